@@ -1,0 +1,18 @@
+using BaseFunc;
+using TypeLibrary;
+
+
+
+namespace ESCore3
+{
+    /// <summary>
+    /// Typed list of insert-detail rules; it adds nothing to BOList.
+    /// </summary>
+    public class cRuleInsDetails : BOList<cRuleInsDetail>
+    {
+        public cRuleInsDetails()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// ESDept集合
+/// </summary>
+public class ESDepts : BOList<ESDept>
+{
+}

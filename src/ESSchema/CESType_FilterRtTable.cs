@@ -1,0 +1,19 @@
+using ObraVan;
+using ClESDB;
+using Newtonsoft.Json;
+using ClCommDBCommon;
+
+namespace ESSchema
+{
+    /// <summary>
+    /// Filter settings for selecting report tables.
+    /// </summary>
+    public class CESType_FilterRtTable
+    {
+        public bool ExcludeHidden;
+        public bool CreatedOnly;
+        public int Style;
+        public int SheetId;
+        public string RtId = "";
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// A default-initialised field or variable of this type is normal (0).
+/// </summary>
+public enum Enum_FldValueState
+{
+	normal,
+	isNull,
+	plainText
+}

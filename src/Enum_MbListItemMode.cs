@@ -1,0 +1,10 @@
+/// <summary>
+/// BindTableFld is 0 and is the default mode.
+/// </summary>
+public enum Enum_MbListItemMode
+{
+	BindTableFld,
+	BindSysVar,
+	Const,
+	Custom
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Data.Common;
+using ObraVan;
+
+public class cRepCase : BOItem
+{
+    public bool Opened;
+    public int State;
+    public bool Locked;
+    public bool LockedDelete;
+
+    internal int __guard_lk;
+    internal int __guard_ly;
+
+    internal override void __n517a53d11601961337305597()
+    {
+        this.ExistsInDB = true;
+        this.Id_0 = this.Id;
+    }
+
+    private string _id;
+
+    public string Id
+    {
+        get { return _id; }
+        internal set { _id = value; }
+    }
+
+    private string _id_0;
+    public string Id_0
+    {
+        get { return _id_0; }
+        internal set { _id_0 = value; }
+    }
+
+    public string RtId = "";
+    public string Desc = "";
+    public CESType_Operator Filler = new CESType_Operator();
+    public CESType_Operator LstFiller = new CESType_Operator();
+    public string OpenByName = "";
+    public DateTime FillDate = new DateTime();
+    public DateTime LstFillDate = new DateTime();
+
+    public string FillUser = "";
+
+    public string RtName = "";
+
+    public string WiId = "";
+
+    internal string m_sCaAdd = "";
+}
+
+public class cRepCases : BOList<cRepCase>
+{
+    public void Add(cRepCase item)
+    {
+        this.Add(item.Id, item);
+    }
+}
