@@ -1,0 +1,2 @@
+// The framework core lives in namespace ObraVan; every file sees it, as the code expects.
+global using ObraVan;

@@ -1,0 +1,395 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ObraVan
+{
+    /// <summary>
+    /// The repository base: a main table and sub tables declared in Init_, foreign keys between
+    /// them, and reading, adding, updating and deleting the set as a whole.
+    /// </summary>
+    public abstract partial class BOSet : BaseDBOperator
+    {
+        public enum Enum_SaveAction { none, add_upd, add, update }
+        public enum Enum_RelaType { One2Many, One2One, None }
+        public enum Enum_DelAction { none, cascade, restrict, setdefault, setnull }
+
+        private class SubInfo
+        {
+            public BOTable Table;
+            public bool AutoLoad;
+            public Enum_SaveAction Save;
+            public Enum_RelaType Rela;
+        }
+
+        private class FkInfo
+        {
+            public string Parent, Sub;
+            public string[] Pks, Fks;
+            public Enum_DelAction OnDelete, OnUpdate;
+            public int ErrNo;
+        }
+
+        private BOTable m_main = new BOTable();
+        private readonly List<SubInfo> m_subs = new List<SubInfo>();
+        private readonly List<FkInfo> m_fks = new List<FkInfo>();
+
+        public BOTable MainTable => m_main;
+
+        protected virtual void Init_() { }
+        protected virtual void GetBO_() { }
+        protected virtual void SetBO_() { }
+
+        #region definition
+        public void SetMainTable(string table, string view = "", string dispName = "", string alias = "", string orderBy = "", string db = "")
+        {
+            m_main.SetTableName(table, view, dispName, alias, db);
+            m_main.OrderBy = orderBy ?? "";
+            _ConnectTablesToDba();
+        }
+
+        public void AddFldInMain(string name, ESDataTypes type, string dispName = "", string alias = "", int maxLength = 0, bool justManEdit = false,
+            CESEnum_SysId sysId = CESEnum_SysId.none, bool viewOnly = false, string s9 = "", string refFld = "", int refErr = 0, bool b12 = false,
+            bool b13 = true, string srcFld = "", bool b15 = false, bool b16 = false)
+        {
+            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, "", refFld, refErr, b12, b13, srcFld);
+            // A self reference (e.g. SuperRoleId -> RoleId) refuses deleting a row others point to.
+            if (!string.IsNullOrEmpty(refFld))
+                m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = m_main.TableName, Pks = new[] { refFld }, Fks = new[] { name }, OnDelete = Enum_DelAction.restrict, ErrNo = refErr });
+        }
+
+        public void AddFldInMain(string name, ESDataTypes type, string dispName, string alias, int size, bool keyInTable, params object[] more) =>
+            AddFldInMain(name, type, dispName, alias, size, keyInTable, CESEnum_SysId.none);
+
+        public BOTable AddSubTable(string name, string view = "", string dispName = "", string alias = "", bool autoLoad = false,
+            Enum_SaveAction onSaveAction = Enum_SaveAction.none, Enum_RelaType relaType = Enum_RelaType.One2Many, string db = "", string mDBKeyName = "")
+        {
+            var t = new BOTable();
+            t.SetTableName(name, view, dispName, alias, db);
+            t.OrderBy = mDBKeyName ?? "";
+            m_subs.RemoveAll(s => s.Table.TableName.Equals(name, StringComparison.OrdinalIgnoreCase));
+            m_subs.Add(new SubInfo { Table = t, AutoLoad = autoLoad, Save = onSaveAction, Rela = relaType });
+            t.m_oDba = m_oDba; t.m_st = m_oConnState;
+            return t;
+        }
+
+        public void AddFldInSub(string sub, string name, ESDataTypes type, string dispName = "", string alias = "", int size = 0, bool keyInTable = false,
+            CESEnum_SysId sysId = CESEnum_SysId.none, bool viewOnly = false, string s10 = "", bool IsSaveFld = true, string srcFld = "", bool b13 = false,
+            bool b14 = false, bool b15 = false)
+        {
+            SubTable(sub).AddField(name, type, dispName, alias, size, keyInTable, sysId, viewOnly || !IsSaveFld, "", s10, 0, false, true, srcFld);
+        }
+
+        public void AddFk(string sub, string fld, string refFld, Enum_DelAction onDelete = Enum_DelAction.cascade, Enum_DelAction onUpdate = Enum_DelAction.none) =>
+            AddFk(m_main.TableName, sub, refFld, fld, onDelete, onUpdate);
+
+        /// <summary>Links sub to parent: pks of the parent, fks of the sub, as comma lists.</summary>
+        public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete, Enum_DelAction onUpdate = Enum_DelAction.none)
+        {
+            m_fks.Add(new FkInfo { Parent = parent, Sub = sub, Pks = Split(pks), Fks = Split(fks), OnDelete = onDelete, OnUpdate = onUpdate });
+        }
+
+        /// <summary>A delete of the main row is refused with errNo while rows of table refer to it.</summary>
+        public void AddRestrictFk(string table, int errNo, string fld, string refFld) =>
+            m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = table, Pks = Split(refFld), Fks = Split(fld), OnDelete = Enum_DelAction.restrict, ErrNo = errNo });
+
+        private static string[] Split(string s) => (s ?? "").Split(',').Select(x => x.Trim()).Where(x => x != "").ToArray();
+
+        /// <summary>A table declared by AddSubTable (or, for a table known only by its foreign key, a bare one).</summary>
+        public BOTable SubTable(string name)
+        {
+            SubInfo s = m_subs.FirstOrDefault(x => x.Table.TableName.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (s != null) return s.Table;
+            if (m_main.TableName.Equals(name, StringComparison.OrdinalIgnoreCase)) return m_main;
+            return null;
+        }
+
+        private BOTable TableOf(string name)
+        {
+            BOTable t = SubTable(name);
+            if (t != null) return t;
+            t = new BOTable();
+            t.SetTableName(name, "", "", "", m_main.Db);
+            t.m_oDba = m_oDba; t.m_st = m_oConnState;
+            return t;
+        }
+
+        public void SetBOTable(BOTable t)
+        {
+            if (m_main.TableName.Equals(t.TableName, StringComparison.OrdinalIgnoreCase) || m_main.TableName == "") { m_main = t; return; }
+            SubInfo s = m_subs.FirstOrDefault(x => x.Table.TableName.Equals(t.TableName, StringComparison.OrdinalIgnoreCase));
+            if (s != null) s.Table = t;
+            else m_subs.Add(new SubInfo { Table = t });
+        }
+        #endregion
+
+        #region connection
+        internal override void OnConnected() => _ConnectTablesToDba();
+
+        public void _ConnectTablesToDba()
+        {
+            foreach (BOTable t in new[] { m_main }.Concat(m_subs.Select(s => s.Table)))
+            {
+                t.m_oDba = m_oDba;
+                t.m_st = m_oConnState;
+            }
+        }
+
+        public IDBAccessor GetLocalDba(string key = "", string file = "") => DBHelper.CreateDba2Local(string.IsNullOrEmpty(key) ? m_sLocalDbKey : key, file);
+        #endregion
+
+        #region values and filters
+        public void ClearValues() { m_main.ClearValues(); ClearSubTables(); }
+        public void ClearFilter() { m_main.ClearFilter(); foreach (SubInfo s in m_subs) s.Table.ClearFilter(); }
+        public void ClearValuesAndFilter() { ClearValues(); ClearFilter(); }
+        public void ClearSubTables() { foreach (SubInfo s in m_subs) s.Table.ClearValues(); }
+
+        public T GetMainFldValue<T>(string fld) => m_main.GetFldValue<T>(fld);
+        public void SetMainFldValue(string fld, object value) => m_main.SetFldValue(fld, value);
+
+        /// <summary>Comma list of the sub tables read with the main rows.</summary>
+        protected virtual string SubTablesToGet_() => string.Join(",", m_subs.Where(s => s.AutoLoad).Select(s => s.Table.TableName));
+
+        private IEnumerable<FkInfo> FksFrom(string parent) => m_fks.Where(f => f.Parent.Equals(parent, StringComparison.OrdinalIgnoreCase) && !(f.Sub.Equals(parent, StringComparison.OrdinalIgnoreCase) && f.OnDelete != Enum_DelAction.restrict));
+
+        private FkInfo FkOf(string sub) => m_fks.FirstOrDefault(f => f.Sub.Equals(sub, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>"(fk1=? and fk2=?) or (...)" over the key values of the given parent rows.</summary>
+        private static string KeysWhere(FkInfo fk, BOTable parent, IEnumerable<int> rows, cESParams p, string prefix = "")
+        {
+            var ors = new List<string>();
+            foreach (int r in rows)
+            {
+                var ands = new List<string>();
+                for (int i = 0; i < fk.Fks.Length && i < fk.Pks.Length; i++)
+                {
+                    ands.Add(prefix + SqlHelper.AddSquareBrackets(fk.Fks[i]) + "=?");
+                    p.Add(fk.Fks[i], parent.GetFldValue<object>(fk.Pks[i], r) ?? DBNull.Value, ESDataTypes.String);
+                }
+                ors.Add("(" + string.Join(" and ", ands) + ")");
+            }
+            return ors.Count == 0 ? "1=0" : "(" + string.Join(" or ", ors) + ")";
+        }
+        #endregion
+
+        #region reading
+        private bool LoadSubs(string names, IEnumerable<int> mainRows, bool append = false)
+        {
+            var rows = mainRows.ToList();
+            foreach (string n in Split(names).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                BOTable t = SubTable(n);
+                FkInfo fk = FkOf(n);
+                if (t == null || t == m_main || fk == null) continue;
+                BOTable parent = fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase) ? m_main : SubTable(fk.Parent) ?? m_main;
+                var p = new cESParams();
+                string where = KeysWhere(fk, parent, parent == m_main ? rows : Enumerable.Range(0, parent.RecordNum), p);
+                if (!t.GetListWhere("", "", where, p, append)) { SetErr(t.ErrInfo); return false; }
+            }
+            return true;
+        }
+
+        /// <summary>The sub-table filters as EXISTS conditions on the main rows.</summary>
+        private string SubFilterWhere(cESParams p)
+        {
+            var parts = new List<string>();
+            string mainRef = m_main.TableAlias != "" ? m_main.TableAlias : m_main.Source();
+            foreach (SubInfo s in m_subs.Where(x => x.Table.HasFilter))
+            {
+                FkInfo fk = FkOf(s.Table.TableName);
+                if (fk == null || !fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase)) continue;
+                string alias = s.Table.TableAlias;
+                s.Table.TableAlias = "s_";
+                string w = s.Table.GetWherePartByFilter(ref p, EnumFldPrefix.tableAlias);
+                s.Table.TableAlias = alias;
+                string join = string.Join(" and ", fk.Fks.Select((f, i) => "s_." + SqlHelper.AddSquareBrackets(f) + "=" + mainRef + "." + SqlHelper.AddSquareBrackets(fk.Pks[i])));
+                parts.Add("exists (select 1 from " + s.Table.Source() + " s_ where " + join + (w != "" ? " and " + w : "") + ")");
+            }
+            return string.Join(" and ", parts);
+        }
+
+        /// <summary>
+        /// Reads the first row matching the filters, with the sub tables read together with it and
+        /// those named in subTabNames. False, with an error, when there is no such row.
+        /// </summary>
+        public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = true, bool b5 = false)
+        {
+            ClearErr();
+            if (!GetList(filterOnMainOnly, false, "", false, mainFlds, "", false, false, 1)) return false;
+            if (m_main.RecordNum == 0)
+            {
+                SetErr(DBHelper.MsgNoRecord(m_main.TableName), CESEnum_ErrType.Customed);
+                return false;
+            }
+            return LoadSubs(SubTablesToGet_() + "," + subTabNames, new[] { 0 });
+        }
+
+        /// <summary>
+        /// Reads all rows matching the filters. mainOnly false applies the sub-table filters too;
+        /// append keeps the rows already read.
+        /// </summary>
+        public bool GetList(bool mainOnly = true, bool append = false, string orderBy = "", bool b4 = false, string mainFlds = "", string subTabs = "", bool b7 = false, bool b8 = false)
+            => GetList(mainOnly, append, orderBy, b4, mainFlds, subTabs, b7, b8, 0);
+
+        private bool GetList(bool mainOnly, bool append, string orderBy, bool b4, string mainFlds, string subTabs, bool b7, bool b8, int topN)
+        {
+            ClearErr();
+            var p = new cESParams();
+            string alias = m_main.TableAlias;
+            string extra = mainOnly ? "" : SubFilterWhere(p);
+            int before = append ? m_main.RecordNum : 0;
+            bool ok = topN > 0 && extra == "" && !append ? m_main.GetList(false, mainFlds, orderBy, false, topN)
+                : m_main.GetListWhere(mainFlds, orderBy, extra, p, append);
+            if (!ok) { SetErr(m_main.ErrInfo); return false; }
+            if (topN > 0) while (m_main.RecordNum > before + topN) m_main.RemoveRecord(m_main.RecordNum - 1);
+            return topN > 0 || LoadSubs(subTabs, Enumerable.Range(0, m_main.RecordNum), append);
+        }
+
+        public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
+            GetList(!UseSubTabFilter, false, "", b4, flds);
+
+        public bool GetSubTableByPk(string sub, int mainRow) => LoadSubs(sub, new[] { mainRow });
+
+        public bool GetSubTableByFilter(string sub, bool b2 = false, bool b3 = false)
+        {
+            BOTable t = SubTable(sub);
+            if (t.GetList()) return true;
+            SetErr(t.ErrInfo);
+            return false;
+        }
+
+        /// <summary>Indexes of the sub-table rows that belong to main row mainRow, as a comma list.</summary>
+        public string LocateInSubTable(string sub, int mainRow)
+        {
+            BOTable t = SubTable(sub);
+            FkInfo fk = FkOf(sub);
+            if (t == null || fk == null) return "";
+            var idx = new List<string>();
+            for (int r = 0; r < t.RecordNum; r++)
+                if (fk.Fks.Select((f, i) => t.GetFldText(f, r) == m_main.GetFldText(fk.Pks[i], mainRow)).All(x => x)) idx.Add(r.ToString());
+            return string.Join(",", idx);
+        }
+        #endregion
+
+        #region writing
+        /// <summary>Gives the sub rows the key of the main row where they have none.</summary>
+        private void FillFks(SubInfo s)
+        {
+            FkInfo fk = FkOf(s.Table.TableName);
+            if (fk == null || !fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase) || m_main.RecordNum == 0) return;
+            for (int r = 0; r < s.Table.RecordNum; r++)
+                for (int i = 0; i < fk.Fks.Length && i < fk.Pks.Length; i++)
+                {
+                    object v = s.Table.GetFldValue<object>(fk.Fks[i], r);
+                    if (v == null || v.ToString() == "" || v.ToString() == "0") s.Table.SetFldValue(fk.Fks[i], m_main.GetFldValue<object>(fk.Pks[i]), r);
+                }
+        }
+
+        /// <summary>Inserts the staged main rows and the sub rows whose save action allows it, inside the open transaction.</summary>
+        public bool Add(bool checkUnique = false, string flds = "", bool b3 = true)
+        {
+            ClearErr();
+            for (int r = 0; checkUnique && r < m_main.RecordNum; r++)
+                if (!m_main.CheckUnique(r)) { SetErr(m_main.ErrInfo); return false; }
+            if (!m_main.Add2DB(-1, flds)) { SetErr(m_main.ErrInfo); return false; }
+            foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add || x.Save == Enum_SaveAction.add_upd))
+            {
+                FillFks(s);
+                if (s.Table.RecordNum > 0 && !s.Table.Add2DB()) { SetErr(s.Table.ErrInfo); return false; }
+            }
+            return true;
+        }
+
+        /// <summary>Updates the main rows by their original keys (only cols when given) and replaces the add_upd sub tables.</summary>
+        public bool Update(bool b1 = false, string flds = "", bool b3 = false, string cols = "")
+        {
+            ClearErr();
+            if (!m_main.Update2DB(-1, "", string.IsNullOrEmpty(cols) ? flds : cols)) { SetErr(m_main.ErrInfo); return false; }
+            foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add_upd || x.Save == Enum_SaveAction.update))
+                if (!UpdateSubTable(s.Table.TableName, s.Save == Enum_SaveAction.add_upd)) return false;
+            return true;
+        }
+
+        /// <summary>Writes one sub table: replaced for the main row, or its staged rows added or updated.</summary>
+        public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string s5 = "", string s6 = "")
+        {
+            SubInfo s = m_subs.FirstOrDefault(x => x.Table.TableName.Equals(sub, StringComparison.OrdinalIgnoreCase));
+            if (s == null) return true;
+            BOTable t = s.Table;
+            FillFks(s);
+            if (deleteFirst)
+            {
+                FkInfo fk = FkOf(sub);
+                if (fk != null && m_main.RecordNum > 0)
+                {
+                    var p = new cESParams();
+                    string sql = "delete from " + t.Source(true) + " where " + KeysWhere(fk, m_main, Enumerable.Range(0, m_main.RecordNum), p);
+                    if (!m_oDba.ExecSql(ref sql, p)) { SetErr(m_oDba.errDescription); return false; }
+                }
+                if (t.RecordNum > 0 && !t.Add2DB()) { SetErr(t.ErrInfo); return false; }
+                return true;
+            }
+            for (int r = 0; r < t.RecordNum; r++)
+            {
+                bool ok = t.CheckUnique(r) ? t.Add2DB(r) : t.Update2DB(r);
+                if (!ok) { SetErr(t.ErrInfo); return false; }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Deletes the main rows the filter selects. Foreign keys cascade the delete to sub rows;
+        /// restrict keys refuse it while referring rows exist.
+        /// </summary>
+        public bool Delete(bool delSub = true, bool b2 = false, bool b3 = true)
+        {
+            ClearErr();
+            var p = new cESParams();
+            string where = m_main.GetWherePartByFilter(ref p);
+            if (where == "" && m_main.RecordNum > 0 && m_main.KeyFlds.Any())
+            {
+                var keyFk = new FkInfo { Pks = m_main.KeyFlds.Select(k => k.FldName).ToArray() };
+                keyFk.Fks = keyFk.Pks;
+                where = KeysWhere(keyFk, m_main, new[] { 0 }, p);
+            }
+            return DeleteRows(m_main, where, p, delSub);
+        }
+
+        private bool DeleteRows(BOTable t, string where, cESParams p, bool cascade)
+        {
+            string w = where != "" ? " where " + where : "";
+            foreach (FkInfo fk in FksFrom(t.TableName).ToList())
+            {
+                if (fk.OnDelete == Enum_DelAction.none || (fk.OnDelete == Enum_DelAction.cascade && !cascade)) continue;
+                BOTable child = TableOf(fk.Sub);
+                string keys = string.Join(",", fk.Pks.Select(k => SqlHelper.AddSquareBrackets(k)));
+                string match = fk.Fks.Length == 1
+                    ? SqlHelper.AddSquareBrackets(fk.Fks[0]) + " in (select " + keys + " from " + t.Source(true) + w + ")"
+                    : "exists (select 1 from " + t.Source(true) + " p_" + w + (w == "" ? " where " : " and ")
+                      + string.Join(" and ", fk.Fks.Select((f, i) => "p_." + SqlHelper.AddSquareBrackets(fk.Pks[i]) + "=" + child.Source(true) + "." + SqlHelper.AddSquareBrackets(f))) + ")";
+                var cp = new cESParams();
+                cp.Items.AddRange(p.Items);
+                if (fk.OnDelete == Enum_DelAction.restrict)
+                {
+                    string sql = "select count(*) from " + child.Source(true) + " where " + match;
+                    if (fk.Sub.Equals(t.TableName, StringComparison.OrdinalIgnoreCase)) sql += where != "" ? " and not (" + where + ")" : " and 1=0";
+                    if (fk.Sub.Equals(t.TableName, StringComparison.OrdinalIgnoreCase)) cp.Items.AddRange(p.Items);
+                    IESRecordset rs = m_oDba.ExecQuery(sql, cp);
+                    if (rs == null) { SetErr(m_oDba.errDescription); return false; }
+                    if (rs.get_fieldsInt(0) > 0)
+                    {
+                        SetErr(fk.ErrNo != 0 ? GetErrMsg(fk.ErrNo) : MsgKey("can_not_delete", fk.Sub), fk.ErrNo != 0 ? fk.ErrNo : -1);
+                        return false;
+                    }
+                    continue;
+                }
+                if (!DeleteRows(child, match, cp, cascade)) return false;
+            }
+            string del = "delete from " + t.Source(true) + w;
+            if (m_oDba.ExecSql(ref del, p)) return true;
+            SetErr(m_oDba.errDescription);
+            return false;
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,11 @@
+namespace ObraVan
+{
+    /// <summary>Sort direction.</summary>
+    public enum CESEnum_OrdType
+    {
+        eOrderByNone,
+        eOrderByAsc,
+        eOrderByDesc,
+        eNoOrder
+    }
+}

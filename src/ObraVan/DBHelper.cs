@@ -1,0 +1,113 @@
+using System;
+using System.Data.Common;
+using System.IO;
+using System.Reflection;
+
+namespace ObraVan
+{
+    /// <summary>Database helpers: accessors, system ids, parameters and type mapping.</summary>
+    public static partial class DBHelper
+    {
+        private static ServerIni s_ini;
+
+        /// <summary>The settings of server.ini beside the program.</summary>
+        public static ServerIni Settings
+        {
+            get
+            {
+                if (s_ini == null)
+                {
+                    var ini = new ServerIni();
+                    ini.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.ini"));
+                    s_ini = ini;
+                }
+                return s_ini;
+            }
+        }
+
+        private static DbProviderFactory Factory(string typeName)
+        {
+            Type t = Type.GetType(typeName, true);
+            FieldInfo f = t.GetField("Instance", BindingFlags.Public | BindingFlags.Static);
+            return (DbProviderFactory)f.GetValue(null);
+        }
+
+        public static string ConnectionString(ServerIni ini) =>
+            $"Host={ini.dbServer};Port={ini.dbPort};Username={ini.dbUid};Password={ini.dbPwd};Database={ini.dbName}";
+
+        /// <summary>A new, independent connection to database db (st.db when empty, else ESSystem).</summary>
+        public static IDBAccessor CreateDba(CESTypeConnState st, string db = "")
+        {
+            if (string.IsNullOrEmpty(db)) db = string.IsNullOrEmpty(st.db) ? "ESSystem" : st.db;
+            ServerIni ini = Settings;
+            return new IDBAccessor(Factory(ini.dbProvider), ConnectionString(ini), db, st.dbmsType);
+        }
+
+        /// <summary>The local cache database (SQLite): the file given, else key.db in the work directory.</summary>
+        public static IDBAccessor CreateDba2Local(string key, string file = "")
+        {
+            if (string.IsNullOrEmpty(file))
+                file = Path.Combine(Settings.Get("localDbDir", Path.Combine(Path.GetTempPath(), "es_local")), (string.IsNullOrEmpty(key) ? "local" : key) + ".db");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
+            return new IDBAccessor(Factory("Mono.Data.Sqlite.SqliteFactory, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756"),
+                "Data Source=" + file, "", DBMSTypes.None);
+        }
+
+        /// <summary>
+        /// Reserves count consecutive ids of the counter kind and returns the first; a counter not
+        /// yet used starts at 1.
+        /// </summary>
+        public static int GetSysId(IDBAccessor dba, CESEnum_SysId kind, int count = 1)
+        {
+            var p = new cESParams();
+            p.SetInt(0, "n", count);
+            p.SetText(1, "IdName", kind.ToString());
+            string sql = "update ESSystem..ES_SysId set CurId=CurId+? where IdName=?";
+            if (!dba.ExecSql(ref sql, p)) throw new ESDBException(dba.errDescription);
+            var q = new cESParams();
+            q.SetText(0, "IdName", kind.ToString());
+            IESRecordset rs = dba.ExecQuery("select CurId from ESSystem..ES_SysId where IdName=?", q);
+            if (rs == null) throw new ESDBException(dba.errDescription);
+            if (!rs.eof) return rs.get_fieldsInt(0) - count + 1;
+            sql = "insert into ESSystem..ES_SysId(IdName,CurId) values (?,?)";
+            q.SetInt(1, "CurId", count);
+            if (!dba.ExecSql(ref sql, q)) throw new ESDBException(dba.errDescription);
+            return 1;
+        }
+
+        public static int GetSysId(CESTypeConnState st, CESEnum_SysId kind, int count = 1) => GetSysId(CreateDba(st), kind, count);
+
+        public static string GetSysId_s(IDBAccessor dba, CESEnum_SysId kind, int count = 1, string prefix = "") => prefix + GetSysId(dba, kind, count);
+        public static string GetSysId_s(CESTypeConnState st, CESEnum_SysId kind, int count = 1, string prefix = "") => prefix + GetSysId(st, kind, count);
+
+        public static bool GetSysDate(IDBAccessor dba, ref DateTime date, ref DateTime now) => dba.GetSysDate(ref date, ref now);
+
+        /// <summary>Appends a parameter: a column for a "?" place, or a &lt;name&gt; for SqlHelper.MakeSql.</summary>
+        public static void SetCol(ref cESParams p, string name, object value, ESDataTypes type = ESDataTypes.String, bool b5 = false, string op = null, bool b7 = false, int size = -1)
+        {
+            if (p == null) p = new cESParams();
+            p.Add(name, value is Enum ? Convert.ToInt32(value) : value ?? DBNull.Value, type, size);
+        }
+
+        public static void SetColObject(ref cESParams p, string name, object value, ESDataTypes type, bool b5 = false, string op = null, bool b7 = false, int size = -1) =>
+            SetCol(ref p, name, value, type, b5, op, b7, size);
+
+        public static void SetColNull(cESParams p, string name, ESDataTypes type, int size = -1) => p.Add(name, DBNull.Value, type, size);
+
+        /// <summary>The kind of a data type: i(nt), f(loat), d(ate), b(lob), t(ext) or s(tring).</summary>
+        internal static char DataType2Kind(ESDataTypes t)
+        {
+            switch ((int)t)
+            {
+                case 3: return 'i';
+                case 5: return 'f';
+                case 135: return 'd';
+                case 205: return 'b';
+                case 203: return 't';
+                default: return 's';
+            }
+        }
+
+        internal static string MsgNoRecord(string table) => BaseDBOperator.MsgKey("no_record", table);
+    }
+}
