@@ -1,6 +1,5 @@
 using ObraVan;
 using System;using System.Collections.Generic;
-using HelperClass;
 
 /// <summary>
 /// 扩展的BOSet类，这个类摒弃了data模型。

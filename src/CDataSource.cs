@@ -1,8 +1,6 @@
 using ObraVan;
 using System.Xml.Serialization;
-using ClESRule;
 using Newtonsoft.Json;
-using ClESRule.Common;
 using JsonDotNet = Newtonsoft.Json; //W parser里有Json，必须定义命名空间
 
 /// <summary>

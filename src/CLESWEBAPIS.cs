@@ -1,6 +1,4 @@
 using ESCore;
-using es_common;
-using es_dbcommon;
 
 
 /// <summary>

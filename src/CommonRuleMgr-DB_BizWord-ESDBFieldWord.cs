@@ -1,10 +1,6 @@
 using System;
 using System.Data.SqlClient;
-using ClApp;
-using CDCMgr;
 using ObraVan;
-using CLEvent;
-using ESEventMethod;
 
 /// <summary>
 /// General Schema object definition for: WordField

@@ -2,11 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Xml;
-using ClApp;
-using CDCMgr;
 using ObraVan;
-using CLEvent;
-using ESEventMethod;
 
 /// <summary>
 /// General Schema object definition for: WordTable

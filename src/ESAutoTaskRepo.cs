@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using ObraVan;
-using ObraVan.EsUtil;
 
 /// <summary>
 /// BRepo类 和BTable类 是仓储，封装了常规的增删改查。

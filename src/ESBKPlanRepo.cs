@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ObraVan;
-using ClESRule;
 using System.IO;
 
 

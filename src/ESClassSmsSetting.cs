@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using ObraVan;
-using ES_ClassFuncton;
 
 /// <summary>
 /// One row of ES_SMSModem plus the UseSms and SmsLogin flags kept in ES_SysInfo row 1; booleans are

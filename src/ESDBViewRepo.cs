@@ -1,7 +1,4 @@
 using ObraVan;
-using ClESBaseObject;
-using ClESRule;
-using ClESSecurity;
 using Newtonsoft.Json;
 using System;
 using System.Xml;

@@ -1,5 +1,4 @@
 using ObraVan;
-using CliUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

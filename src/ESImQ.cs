@@ -5,7 +5,6 @@ using ObraVan;
 using System.IO;
 using System.Collections.Concurrent;
 using System.Reflection;
-using ClESRule;
 
 /// <summary>
 /// Business set over the outgoing message queue: ES_ImQ holds messages in the ok state, ES_ImQ_bak

@@ -3,10 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ObraVan;
-using ClBOCds;
-using ClDBCds;
-using ClESRule;
-using ClESNfs;
 
 public class ESLoginLog
 {

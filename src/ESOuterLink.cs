@@ -1,4 +1,3 @@
-using ClESNfs;
 using ObraVan;
 using System.IO;
 using Newtonsoft.Json;

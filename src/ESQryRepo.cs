@@ -4,13 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ObraVan;
-using CLDBRule;
 using System.Data;
-using CLDBBase;
 using System.Xml;
-using ESSchedule;
-using ClDes;
-using ES_OpenAPI;
 using Newtonsoft.Json.Linq;
 
 public class ESQryRepo : cBORepo

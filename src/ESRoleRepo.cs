@@ -8,14 +8,9 @@ using System.Text;
 using em = ESBasic.Helpers.EnumManager;
 using ESBasic.Helpers;
 using ESBasic;
-using ESBasic.Security;
 using ESBasic.ObjectManagement;
-using ESBasic.Caching;
 
-using ESIntr;
-using ESIntr.DelayXml;
 using ObraVan;
-using ObraVan.Helper;
 
 
 #endregion

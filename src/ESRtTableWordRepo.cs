@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using ObraVan;
-using ClESNfs;
-using ClESRule;
 
 /// <summary>
 /// A repository for report-table definitions: ES_Rtts is the main table, ES_DataTable is one-to-one

@@ -1,21 +1,12 @@
 using System;
 using System.IO;
 using ObraVan;
-using ClESRule;
 using System.Data.SqlClient;
 using System.Xml.XPath;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
-using ClESNfs;
-using ClESNfs.Interface;
-using NPOI.XSSF.UserModel;
-using NPOI.SS.Util;
-using NPOI.XWPF.UserModel;
-using NPOI.SS.UserModel;
-using NpoiHelper;
 using ICSharpCode.SharpZipLib.Zip;
-using NPOI.SS.Formula.Functions;
 using System.Web;
 using System.Runtime;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using ObraVan;
-using CLRE;
 using System.Xml;
 using Newtonsoft.Json;
 

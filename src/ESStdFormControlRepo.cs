@@ -3,8 +3,6 @@ using System.Linq;
 using System.Xml;
 
 using ObraVan;
-using CLDBConn;
-using ESEntities;
 using ESCore;
 
 public class ESStdFormControlRepo : BOSet

@@ -1,17 +1,11 @@
 using System;
 using System.Xml;
 using ObraVan;
-using ClCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ClBaseDataType;
 using ESRuleQuery;
 using Newtonsoft.Json;
 using System.Linq;
-using EsDataSemantic;
-using ClBusinessComp;
-using ES_Seal.CoESDBWrapperLib;
-using ESRPCClient;
 
 /// <summary>
 /// 报表的数据定义

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using ClESRule;
 using ObraVan;
 using System.DirectoryServices.Protocols;
 using System.Runtime.CompilerServices;

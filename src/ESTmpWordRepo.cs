@@ -1,6 +1,4 @@
 using System;
-using com.jallavik.template.Utils;
-using com.jallavik.iesv4;
 using ObraVan;
 using System.Collections.Generic;
 using System.IO;

@@ -5,11 +5,7 @@ using System.Runtime.Remoting;
 using System.Data;
 
 using ObraVan;
-using ClassWizard;
-using CommFun;
 
-using ClESRule;
-using ClESNfs;
 using Newtonsoft.Json;
 
 public partial class ESUserRepo : BOSet

@@ -1,16 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ClQuery;
-using ClRefGeneralBook;
-using ClEsTypes;
-using CLLib.Binary;
-using ClReport;
-using ClQueryLib;
-using ClBusinessComponent;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ClESNfs;
 
 public partial class ESUserRepo : BOSet
 {

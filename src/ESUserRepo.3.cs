@@ -1,12 +1,6 @@
 using ObraVan;
-using ClESNfs;
-using ClESRule;
-using ESBIZCSService;
-using ESDefine;
-using ESDefine.ESInterface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SpireHelper;
 using System;
 using System.Data;
 using System.Data.SqlClient;

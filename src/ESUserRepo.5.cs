@@ -6,8 +6,6 @@ using System.DirectoryServices;
 using Newtonsoft.Json;
 
 using ObraVan;
-using Utility;
-using ClESPub;
 using System.IO;
 
 public partial class ESUserRepo : BOSet

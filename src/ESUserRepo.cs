@@ -1,7 +1,5 @@
 using System;
 using ObraVan;
-using CLDBGesture;
-using CLDBSrv;
 
 /// <summary>
 ///默认表:ES_User

@@ -1,8 +1,4 @@
 using ObraVan;
-using ESEnum;
-using ESRepoAssemble;
-using ESUtil;
-using EsBarcode.rule_context;
 using System;
 using System.Collections.Generic;
 using System.Data;

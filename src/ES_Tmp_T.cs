@@ -11,10 +11,7 @@ using System.Web.UI.HtmlControls;
 
 using ObraVan;
 
-using CodeTranslator;
-using ClESRule;
 
-using ClCustSys;
 
 
 internal class ESTmpBase : BOSet

@@ -1,10 +1,5 @@
 using System.IO;
 using ObraVan;
-using ClBOCds;
-using ClDBCds;
-using ClESNfs;
-using ClESRule;
-using EsSession;
 using Newtonsoft.Json;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using ClESNfs;
 using ClESRule;
 using ObraVan;
 using System.Collections.Generic;

@@ -6,13 +6,9 @@ using System.IO;
 using System.Drawing;
 using ESBasic;
 using ESBasic.Helpers;
-using ESBasic.Collections;
 using ESBasic.ObjectManagement;
 using ObraVan;
-using CLDBBase;
-using CLDB;
 using CLMbEdit;
-using CLEIEdit;
 
 /// <summary>
 /// 移动端功能信息仓储

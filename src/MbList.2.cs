@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ObraVan;
-using CSDBCommon_BasePackage;
-using CSDBCommon;
 
-using iMES.Common;
 using System.Text.RegularExpressions;
 
 

@@ -1,9 +1,5 @@
-using CSDBCommon;
-using CSDBCommon_BasePackage;
 
 using ObraVan;
-using iMES.Common;
-using DBInterface;
 
 /// <summary>
 /// Menu entry business object. MenuId and MenuName map onto the base object's id and name.

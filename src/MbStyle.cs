@@ -1,6 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using ObraVan;
-using ESBIZDataCommon;
 
 /// <summary>
 /// One element style row of ES_MbStyle; a ThemeId of 0 marks a style shared by every theme, since

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using ObraVan;
-using ESBIZDataCommon;
 
 /// <summary>
 /// 移动端元素样式存储库

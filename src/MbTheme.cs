@@ -1,6 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using ObraVan;
-using ESBIZDataCommon;
 
 /// <summary>
 /// One colour theme of ES_MbTheme; Name is an alternate key, so two themes cannot share a name.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using ObraVan;
-using ESBIZDataCommon;
 
 /// <summary>
 /// 移动应用主题存储库

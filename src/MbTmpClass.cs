@@ -1,7 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using ObraVan;
 using System.IO;
-using ESBIZDataCommon;
 
 /// <summary>
 /// A page template folder with an icon, extending the base template class with the stored folder

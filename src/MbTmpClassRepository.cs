@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using ObraVan;
 using System.IO;
-using ESBIZDataCommon;
 
 /// <summary>
 /// 移动应用页面模板仓库

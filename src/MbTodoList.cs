@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using CLSRule;
 using ObraVan;
-using EIS;
 
 /// <summary>
 /// 待办(2015-03-21)，无编辑

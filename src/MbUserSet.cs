@@ -1,7 +1,5 @@
 using System;
-using CLSRule;
 using ObraVan;
-using EIS;
 /// <summary>
 /// 移动端用户设置(2015年4月15日)
 /// </summary>

@@ -4,7 +4,6 @@ using System.Web;
 using System.Xml;
 using ObraVan;
 using System.Collections.Generic;
-using ClESRule.Local;
 
 
 public class NFSFolderRepo : BOSet{

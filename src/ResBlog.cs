@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.IO;
-using CLSRule;
 using ObraVan;
-using EIS;
-using MyTransSrv;
 
 
 public class ResBlog:BOItem

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using ES_ClassFuncton;
-using ESTOOLS;
 using ObraVan;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using CLSRule;
 using ObraVan;
-using EIS;
 
 public class TodoNum_
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ClSyncModel;
 
 /// <summary>
 /// 待办提醒数量实体

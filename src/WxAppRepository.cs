@@ -1,7 +1,6 @@
 using ObraVan;
 using System;
 using System.Collections.Generic;
-using uCommonLib;
 
 /// <summary>
 /// Settings of one messaging app as read from or written to ES_WxApp; Id of 0 marks a record not

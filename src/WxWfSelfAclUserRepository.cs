@@ -1,6 +1,5 @@
 using ObraVan;
 using System;
-using uCommonLib;
 
 /// <summary>
 /// One row linking a workflow instance PiId to a user.

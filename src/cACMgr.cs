@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 #region eApp namespaces
 
-using ES_App;
 using ObraVan;
 
 #endregion

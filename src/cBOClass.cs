@@ -1,4 +1,3 @@
-using CLSJson;
 using ObraVan;
 
 public abstract class cBOClass : BOItem

@@ -1,5 +1,4 @@
 using System;
-using CLSJson;
 using ObraVan;
 
 public sealed class cBOClassFactory

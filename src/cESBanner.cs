@@ -1,5 +1,4 @@
 using ObraVan;
-using CLSJson;
 
 public class cESBannerItem : BOItem
 {

@@ -3,8 +3,6 @@ using System.IO.Compression;
 using System.Collections.Generic;
 using System.Runtime;
 using ObraVan;
-using EsBarcode;
-using ClESRule;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;

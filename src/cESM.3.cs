@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using ObraVan;
-using CLES3OtherSrv;
 
 public partial class cESM : BaseDBOperator
 {

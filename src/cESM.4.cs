@@ -2,13 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using ObraVan;
-using ClESRule;
-using ClESNfs;
 using Newtonsoft.Json.Linq;
 using System.Reflection;using ESCloundProxy;using System.Collections.Generic;
 using Newtonsoft.Json;
 using ICSharpCode.SharpZipLib.Zip;
-using ClESTmp;
 
 /*!\file cESM.cs
 

@@ -4,7 +4,6 @@ using System.Linq;
 using ObraVan;
 using System.Xml;
 using System.Diagnostics;
-using ESCore3.Public;
 
 public partial class cESM : BaseDBOperator
 {

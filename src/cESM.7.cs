@@ -1,19 +1,10 @@
 using System;
 using System.Collections.Generic;
 using ObraVan;
-using ESManage;
-using ESComm;
-using CreateDBInterOp;
 using System.Xml;
-using ClESRule;
-using ESWechat;
 using System.Net.Mail;
-using ClESPublic;
 using Newtonsoft.Json;
 using System.Data.Common;
-using EsBarcode;
-using ClEsTask;
-using ESConcurrentTask;
 
 public partial class cESM : BaseDBOperator
 {

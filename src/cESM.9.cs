@@ -5,7 +5,6 @@ using System.IO;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using ObraVan;
-using CoESDBWrapperLib;
 using Newtonsoft.Json;
 
 /// <summary>

@@ -5,9 +5,6 @@ using System.IO;
 using ObraVan;
 using System.Web;
 using ICSharpCode.SharpZipLib;
-using ClESNfs;
-using ClESRule;
-using NPOI.HSSF.UserModel;
 
 
 public partial class cESM : BaseDBOperator

@@ -1,6 +1,4 @@
 using ObraVan;
-using ClESRule;
-using EsBarcode;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CommonLib;
-using EsCoreTest;
-using EIA;
 using Newtonsoft.Json.Linq;
-using NPOI.SS.UserModel;
-using NPOI.HSSF.UserModel;
 using System.Web;
 using System.Data.SqlClient;
 

@@ -1,9 +1,7 @@
 using System;
 using ObraVan;
 using ESBasic;
-using ESBasic.Owner;
 using ESBasic.Helpers;
-using ESDataCommon;
 
 
 public class cPurDtRepo:BOSet

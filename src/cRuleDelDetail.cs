@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ClESEsrvClient;
 using System.Xml;
 using ClESRule;
 using ObraVan;

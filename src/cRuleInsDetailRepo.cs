@@ -4,7 +4,6 @@ using System.Data;
 using System.Collections.Generic;
 
 using ObraVan;
-using CLMetaBO;
 
 /**
  * SubClass cRuleInsDetailRepo

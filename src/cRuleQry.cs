@@ -2,9 +2,7 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 using System.Linq;
-using protosql;
 using System.Data;
-using ClESNfs;
 using System.Runtime.InteropServices;
 using ObraVan;
 

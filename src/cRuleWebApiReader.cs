@@ -5,7 +5,6 @@ using System.Data;
 
 using ObraVan;
 using ClESRule;
-using ClESNfs;
 
 
 public class cRuleWebApiReader : cRuleBase

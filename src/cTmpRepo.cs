@@ -1,6 +1,5 @@
 using ES;
 using ObraVan;
-using CLESFwd;
 using Newtonsoft.Json;
 
 public partial class cTmpRepo : cBORepo

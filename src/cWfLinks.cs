@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ObraVan;
 using System.Xml;
-using ClESRule;
 
 /// <summary>
 /// 流程连接线对象

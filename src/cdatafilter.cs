@@ -1,6 +1,5 @@
 using System;
 using ObraVan;
-using CLSJson;
 
 public class CESType_DataFilter
 {

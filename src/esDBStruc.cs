@@ -1,4 +1,3 @@
-using CliUtils;
 using System.Collections.Generic;
 using System.Linq;
 

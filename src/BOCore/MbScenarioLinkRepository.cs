@@ -1,5 +1,4 @@
 using ObraVan;
-using CLSqlBuilderForMsAccess;
 using System;
 
 namespace BOCore

@@ -10,13 +10,10 @@ using ObraVan;
 using ESBasic;
 using ESBasic.Helpers;
 
-using ESRuleEngine;
 
-using CoreBaseClasses.TableMetaData;
 
 using System.Text.RegularExpressions;
 using System.Linq;
-using CoreBaseClasses.ConstSchema;
 
 namespace CoreBaseClasses
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using ObraVan;
 
-using ClESNfs;
-using ClESRule;
 using System.Data.Common;
 
 namespace CustomerDevelopment

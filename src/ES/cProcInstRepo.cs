@@ -6,11 +6,7 @@ using Newtonsoft.Json.Linq;
 using System.DirectoryServices;
 
 using ObraVan;
-using CLDataBase;
-using ClESRule;
-using ClESNfs;
 using System.Web;
-using SpireHelper;
 
 namespace ES
 {

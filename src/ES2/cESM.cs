@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObraVan;    // 数据库
-using ClESDataApi;
-using ClESRule;
-using ClESNfs;
 using ESBasic;
-using ESBasic.Security;
 
 namespace ES2
 {

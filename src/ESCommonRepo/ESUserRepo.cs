@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ObraVan;
-using ESEnum;
 using System.Data;
 using System.IO;
 using System.Web;
 using ESBasic.Helpers;
 using System.Drawing.Imaging;
 using System.Collections.Concurrent;
-using ESCommonHelper;
 using ESBasic;
 
 namespace ESCommonRepo

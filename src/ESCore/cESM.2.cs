@@ -2,16 +2,13 @@ namespace ESCore
 {
 using ESBasic;
 using ESBasic.Helpers;
-using ESBasic.Security;
 using System;
 using ObraVan;
 using ESCore;
-using ESCore.RT;
 using ESRule;
 using System.Xml;
 using System.Xml.Serialization;
 using System.Collections.Generic;
-using ESReport;
 using Newtonsoft.Json.Linq;
 
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Xml;
 
-using ClESNfs;
 using ObraVan;
 
 namespace ESCore

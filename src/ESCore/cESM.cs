@@ -1,17 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CLDBBase;
-using Enum;
-using CLDBEnum;
-using ClBusiness;
-using ESBaseBusiness;
-using ESBaseEnum;
 
 using ObraVan;
 using ESBasic;
-using ESBasic.Collections;
-using ESBasic.CheckRight;
-using ClDBTool;
 
 namespace ESCore
 {

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Data.Common;
 using ObraVan;
 using ESBasic;
-using CDBAccess;
 using ESBasic.Helpers;
 
 namespace ESCore

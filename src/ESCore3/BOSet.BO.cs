@@ -6,12 +6,6 @@ using Newtonsoft.Json;
 using ESBasic;
 using ESBasic.Helpers;
 using ESBasic.ObjectManagement;
-using ESBasic.Owner;
-using ESEduCoreDB;
-using ESPlus.Application.CatalogTree;
-using ESPlus.Application.Logging;
-using ESPlus.PublicClass;
-using ESPlus.Rtf.Table;
 
 namespace ESCore3
 {

@@ -7,8 +7,6 @@ using System.Data;
 using System.Xml;
 using Newtonsoft.Json.Linq;
 using System.IO;
-using ClESDbPub;
-using SpireHelper;
 namespace ESCore3
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using ObraVan;
-using ClESCommon;
 using ClESRule;
 using Microsoft.VisualBasic;
 namespace ESCore3

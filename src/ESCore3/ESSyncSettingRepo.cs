@@ -4,7 +4,6 @@ using System.IO;
 using System.Xml;
 using ObraVan;
 using ClESNfs;
-using EsCommon;
 namespace ESCore3
 {
     public class ESSyncSettingRepo : BOSet

@@ -1,6 +1,5 @@
 using System;
 using ObraVan;
-using CLInterfaceC;
 
 namespace ESCore3
 {

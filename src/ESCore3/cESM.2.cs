@@ -1,14 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using ESWrap;
-using CLCCWrapperLib;
-using CESProcWrapper;
-using ClESUtil;
 using ObraVan;
-using CoRule;
-using ClESNfs;
-using ClESCyclingCheck;
 
  
 

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ESCore3.Public;
 using System.Xml;
 using ObraVan;
 using ESBasic;
-using ESBasic.Loggers;
-using ESBasic.Security;
 using ESBasic.Helpers;
-using ClES;
-using ClESRule;
 
 namespace ESCore3
 {

@@ -1,22 +1,11 @@
 using System;
 using System.Collections.Generic;
 
-using BaseFunc;
-using TypeLibrary;
-using CmnLibrary;
-using ProgLibrary;
 
 using System.Data.SqlClient;
-using ClSADoX;
 using System.Xml;
-using ClSApp;
 using System.Data;
-using ClSavStd;
-using ClSavWork;
-using ClSQLWork;
 using ESBasic;
-using ClESDBSql;
-using pocle4.d_Category;
 using ClESRule;
 
 

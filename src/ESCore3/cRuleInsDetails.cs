@@ -1,5 +1,3 @@
-using BaseFunc;
-using TypeLibrary;
 
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using CLInterfaceC;
 using ESCore3;
 
 namespace ESCore3

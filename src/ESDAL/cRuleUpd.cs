@@ -4,10 +4,7 @@ namespace ESDAL
     using System.Collections.Generic;
     using System.Xml;
     using ObraVan;
-    using ClExp;
-    using ClPubFunc;
     using ClESRule;
-    using ESRuleExpParse;
 
     /// <summary>
     /// 保存的规则

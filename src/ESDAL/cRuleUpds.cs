@@ -1,8 +1,5 @@
 namespace ESDAL {
     using ObraVan;
-    using ClExp;
-    using ESRuleExpParse;
-    using ClESRule;
 
     /// <summary>
     /// 规则的容器

@@ -5,17 +5,8 @@ using System.IO;
 using System.Web.UI.WebControls;//added for ControlParamData
 
 using ObraVan;
-using DBProvider;
-using ClCodeGenerator;
-using ClESNfs;
-using ClESRule;
-using ClSeDocOffice;
 
-using OfficeInterface;
-using OfficeProvider;
 
-using MSWord;
-using NPOI.SS.UserModel;
 using ICSharpCode.SharpZipLib.Zip;
 
 

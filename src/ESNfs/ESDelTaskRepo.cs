@@ -5,7 +5,6 @@ using ESBasic;
 using ESBasic.Helpers;
 using ESBasic.ObjectManagement;
 using ObraVan;
-using ESWkfMgr;
 
 namespace ESNfs
 {

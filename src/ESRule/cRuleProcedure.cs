@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Data;
 using ExpressEyes;
-using ExpressEyes.cls;
 using ClESRule;
 using ObraVan;
 

@@ -1,7 +1,5 @@
 using ObraVan;
-using ClESDB;
 using Newtonsoft.Json;
-using ClCommDBCommon;
 
 namespace ESSchema
 {

@@ -1,9 +1,7 @@
 using System;
 using ObraVan;
-using ClESDB;
 using Newtonsoft.Json;
 using System.Xml;
-using ClCommDBCommon;
 
 namespace ESSchema
 {

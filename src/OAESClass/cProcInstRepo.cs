@@ -8,7 +8,6 @@ using System.Xml;
 using System.Security.Cryptography;
 using ObraVan;
 
-using CESCAWDInterface;
 
 namespace OAESClass
 {

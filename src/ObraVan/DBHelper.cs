@@ -32,15 +32,19 @@ namespace ObraVan
             return (DbProviderFactory)f.GetValue(null);
         }
 
-        public static string ConnectionString(ServerIni ini) =>
-            $"Host={ini.dbServer};Port={ini.dbPort};Username={ini.dbUid};Password={ini.dbPwd};Database={ini.dbName}";
+        private static string ConnectionString(string server, int port, string uid, string pwd, string dbName) =>
+            $"Host={server};Port={port};Username={uid};Password={pwd};Database={dbName}";
+
+        /// <summary>An accessor to database db with the given server and credentials.</summary>
+        public static IDBAccessor CreateDba(string server, int port, string uid, string pwd, string dbName, string db) =>
+            new IDBAccessor(Factory(Settings.dbProvider), ConnectionString(server, port, uid, pwd, dbName), db, DBMSTypes.SqlServer);
 
         /// <summary>A new, independent connection to database db (st.db when empty, else ESSystem).</summary>
         public static IDBAccessor CreateDba(CESTypeConnState st, string db = "")
         {
             if (string.IsNullOrEmpty(db)) db = string.IsNullOrEmpty(st.db) ? "ESSystem" : st.db;
             ServerIni ini = Settings;
-            return new IDBAccessor(Factory(ini.dbProvider), ConnectionString(ini), db, st.dbmsType);
+            return CreateDba(ini.dbServer, ini.dbPort, ini.dbUid, ini.dbPwd, ini.dbName, db);
         }
 
         /// <summary>The local cache database (SQLite): the file given, else key.db in the work directory.</summary>

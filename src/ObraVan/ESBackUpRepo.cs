@@ -3,8 +3,6 @@ using System.IO;
 using System.Xml;
 using Newtonsoft.Json;
 using ObraVan;
-using ClESRule;
-using ClESNfs;
 
 
 

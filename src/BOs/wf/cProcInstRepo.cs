@@ -8,40 +8,15 @@ using Microsoft.VisualBasic;
 using System.DirectoryServices;
 
 using ObraVan;
-using ClESRule;
-using ClESNfs;
 
-using Data;
-using Data.TPL;
-using Data.MultiExcel;
-using Data.FX;
-using Data.wf;
-using Data.Esbarcode;
 
-using CoESRule;
 
 using BOs;
 using BOs.wf;
-using BOs.excel;
-using BOs.data;
-using BOs.system;
 
-using Core;
-using Core.SDR;
-using Core.QR;
-using Core.esbarcode;
-using Core.wf;
-using Core.excel;
 
-using CoESOleExcel;
 
 using ES;
-using ES.Settings;
-using ES.Settings.Start;
-using Spire.Xls;
-using esprj.common;
-using esprj.common.message;
-using esrule.var;
 
 
 namespace BOs.wf

@@ -1,6 +1,5 @@
 using System.Xml;
 using System;
-using ES.Rule;
 namespace ES.CESRule3 {
 	///<summary>
 	///自动填单项

@@ -4,7 +4,6 @@ using System.Data;
 using System.Text;
 using ObraVan;
 using System.IO;
-using ClESNfs;
 using System.Xml;
 using System.Data.SqlClient;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ObraVan;
-using ESCore.DataEntity;
 using System.Xml;
 
 namespace ESCore.BO

@@ -1,5 +1,4 @@
 using System;
-using ESCore.Entity.ExcelDef;
 using ESCore.Controllers;
 using System.Xml;
 using ObraVan;

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using ObraVan;
-using ClESRule;
-using ClESRule.Common;
-using ClESRule.UDTClasses;
 
 namespace ESCore.RepoInstance
 {

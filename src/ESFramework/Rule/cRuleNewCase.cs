@@ -4,19 +4,10 @@ using System.Linq;
 using System.Xml;
 
 using ESBasic;
-using ESBasic.Loger;
 using ESBasic.ObjectManagement;
-using ESBasic.CheckTool;
-using ESBasic.Security;
 
 using ESBasic.Helpers;
-using ESBasic.Network;
-using ESBasic.Network.WCF;
-using ESBasic.DynObjLoader;
-using ESBasic.Logic;
 
-using ESFramework.Action;
-using ESFramework.DbInstance.Metadata;
 
 namespace ESFramework.Rule
 {

@@ -1,11 +1,6 @@
 using ESBasic;
-using ESBasic.Loger;
 using ESBasic.Helpers;
-using ESBasic.Network;
-using ESBasic.Network.WCF;
-using ESBasic.DynObjLoader;
 
-using ESFramework.Action;
 
 namespace ESFramework.Rule
 {

@@ -1,12 +1,8 @@
 using System;
 using System.Linq;
 using System.IO;
-using CSSPrintHelper;
-using ClientCore;
 using System.Web;
 using ObraVan;
-using ClQuartz;
-using ESBasic.Security;
 
 namespace ES.DOMS.BLL
 {

@@ -1,0 +1,20 @@
+-- Part A01: sessions, login logs and statistics, tokens; the system id counters and the audit log.
+-- @ESSystem
+create table if not exists ES_SysId (IdName varchar(50) primary key, CurId int not null);
+create table if not exists ES_Log (LogId int primary key, OpTime timestamp, UserId int, UserName varchar(300), SesId varchar(20),
+  AppNo int, LogType int, FuncName varchar(500), OpDesc text, RtId varchar(20), Computer varchar(50), Ip varchar(200));
+create table if not exists ES_SesLog (SesId varchar(20) primary key, AppId int, Computer varchar(50), Ip varchar(200), BeginTime timestamp,
+  UserLogin varchar(50), UserId int, UserName varchar(300), AgentId int, AgentName varchar(300), LastActTime timestamp, ModuName varchar(50),
+  LoginType int, ServerName varchar(50));
+create table if not exists ES_LoginStats (AppId int, LogTime timestamp, LogDate timestamp, SesNumber int);
+-- @App
+create table if not exists ES_Log (LogId int primary key, OpTime timestamp, UserId int, UserName varchar(300), SesId varchar(20),
+  AppNo int, LogType int, FuncName varchar(500), OpDesc text, RtId varchar(20), Computer varchar(50), Ip varchar(200));
+create table if not exists ES_Token (Token varchar(50) primary key, DevName varchar(200), UserLogin varchar(50), State int, CreateTime timestamp);
+create table if not exists ES_LoginLog (LogId varchar(20) primary key, OpTime timestamp, UserId int, UserLogin varchar(50), Computer varchar(50),
+  Ip varchar(100), LoginType int, State int, ErrMsg varchar(500));
+create or replace view ES_v_LoginLog as select l.LogId, l.OpTime, l.UserId, l.UserLogin, l.Computer, l.Ip, l.LoginType,
+  cast(l.LoginType as varchar(20)) as LoginTypeDesc, l.State, cast(l.State as varchar(20)) as StateDesc, l.ErrMsg,
+  cast(null as int) as DeptId, l.UserLogin as UserName
+  from ES_LoginLog l;
+create or replace view ES_SesLog as select * from ESSystem.ES_SesLog;

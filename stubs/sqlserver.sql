@@ -1,0 +1,52 @@
+-- The SQL Server stand-in over PostgreSQL: the SQL Server functions and operators that the given
+-- SQL calls and PostgreSQL lacks, in schema public (every search_path ends with public).
+-- Idempotent: run it as often as wanted.
+
+-- getdate(): the local date and time, fixed for one statement as on SQL Server.
+create or replace function public.getdate() returns timestamp
+    language sql stable as $$ select statement_timestamp()::timestamp $$;
+
+-- isnull(a, b): a unless null; the two sides are brought to a common type (int/bigint,
+-- varchar/text, unknown literals and parameters).
+create or replace function public.isnull(anycompatible, anycompatible) returns anycompatible
+    language sql immutable as $$ select coalesce($1, $2) $$;
+
+-- len(x): length without trailing blanks; numbers are measured as their text.
+create or replace function public.len(text) returns integer
+    language sql immutable as $$ select length(rtrim($1, ' ')) $$;
+create or replace function public.len(numeric) returns integer
+    language sql immutable as $$ select length(rtrim($1::text, ' ')) $$;
+
+-- charindex(find, within): 1-based position of find in within, 0 when absent.
+create or replace function public.charindex(text, text) returns integer
+    language sql immutable as $$ select strpos($2, $1) $$;
+
+-- replicate(s, n): s repeated n times.
+create or replace function public.replicate(text, integer) returns text
+    language sql immutable as $$ select repeat($1, $2) $$;
+
+-- dateadd('part', n, d): the rewriter quotes the date part (DATEADD(MINUTE, ...) -> dateadd('minute', ...)).
+create or replace function public.dateadd(text, integer, timestamp) returns timestamp
+    language sql immutable as $$
+    select $3 + $2 * case lower($1)
+        when 'year' then interval '1 year' when 'yy' then interval '1 year' when 'yyyy' then interval '1 year'
+        when 'quarter' then interval '3 months' when 'qq' then interval '3 months' when 'q' then interval '3 months'
+        when 'month' then interval '1 month' when 'mm' then interval '1 month' when 'm' then interval '1 month'
+        when 'week' then interval '1 week' when 'wk' then interval '1 week' when 'ww' then interval '1 week'
+        when 'day' then interval '1 day' when 'dd' then interval '1 day' when 'd' then interval '1 day'
+        when 'dayofyear' then interval '1 day' when 'dy' then interval '1 day' when 'y' then interval '1 day'
+        when 'weekday' then interval '1 day' when 'dw' then interval '1 day'
+        when 'hour' then interval '1 hour' when 'hh' then interval '1 hour'
+        when 'minute' then interval '1 minute' when 'mi' then interval '1 minute' when 'n' then interval '1 minute'
+        when 'second' then interval '1 second' when 'ss' then interval '1 second' when 's' then interval '1 second'
+        when 'millisecond' then interval '1 millisecond' when 'ms' then interval '1 millisecond'
+    end $$;
+
+-- text + text: string concatenation (varchar, char and unknown literals resolve to it).
+do $$ begin
+    if not exists (select 1 from pg_operator o join pg_namespace n on n.oid = o.oprnamespace
+                   where n.nspname = 'public' and o.oprname = '+'
+                     and o.oprleft = 'text'::regtype and o.oprright = 'text'::regtype) then
+        create operator public.+ (leftarg = text, rightarg = text, function = pg_catalog.textcat);
+    end if;
+end $$;

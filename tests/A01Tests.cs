@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A01Tests
+{
+    private static ESTokenRepo Tokens()
+    {
+        var repo = new ESTokenRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    [Fact]
+    public void TokenIsCreatedReadChangedAndDeleted()
+    {
+        ESTokenRepo repo = Tokens();
+        ESToken t = repo.Create("dev1");
+        Assert.True(t != null, repo.ErrDescription);
+        Assert.Equal(10, t.Token.Length);
+
+        ESToken read = Tokens().GetOne(t.Token);
+        Assert.Equal("dev1", read.DevName);
+        Assert.True(read.ExistsInDB);
+
+        Assert.True(Tokens().UpdState(t.Token, "alice", (ESEnum_TokenState)2));
+        read = Tokens().GetOne(t.Token);
+        Assert.Equal("alice", read.UserLogin);
+        Assert.Equal(2, (int)read.State);
+        Assert.Equal("dev1", read.DevName);
+
+        Assert.True(Tokens().Delete(t.Token));
+        ESTokenRepo after = Tokens();
+        Assert.Null(after.GetOne(t.Token));
+        Assert.NotEqual("", after.ErrDescription);
+    }
+
+    [Fact]
+    public void TokensOlderThanAnHourAreCleared()
+    {
+        ESToken old = Tokens().Create("old");
+        ESToken fresh = Tokens().Create("fresh");
+        Db.Exec("update ES_Token set CreateTime = getdate() - interval '2 hours' where Token = '" + old.Token + "'");
+        Assert.True(Tokens().Clear());
+        Assert.Null(Tokens().GetOne(old.Token));
+        Assert.NotNull(Tokens().GetOne(fresh.Token));
+    }
+
+    [Fact]
+    public void UpdatingAMissingTokenFails()
+    {
+        Assert.False(Tokens().UpdState("nosuchtoken", "bob", (ESEnum_TokenState)1));
+    }
+
+    private static ESLoginLogRepo Logs()
+    {
+        var repo = new ESLoginLogRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    [Fact]
+    public void LoginLogIsWrittenFilteredPagedExportedAndCleared()
+    {
+        Assert.True(Logs().ClearLog());
+        ESLoginLogRepo repo = Logs();
+        Assert.True(repo.Add(7, "alice", "pc1", "10.0.0.1", CESEnum_LoginType.logESWeb, 1), repo.ErrDescription);
+        Assert.True(Logs().Add(8, "bob", "pc2", "10.0.0.2", default(CESEnum_LoginType), 0, "bad password"));
+        Assert.True(Logs().Add(9, "carol", "pc3", "10.0.0.3", default(CESEnum_LoginType), 1));
+
+        int rowCount = 0;
+        var filter = new CESType_FilterLoginLog { likeStr = "bob" };
+        ESLoginLogRepo logs = Logs();
+        IESRecordset rs = logs.GetAll(filter, ref rowCount);
+        Assert.True(rs != null, logs.ErrDescription);
+        Assert.Equal(1, rowCount);
+        Assert.Equal("pc2", rs.get_fieldsText("ES_Log_Computer"));
+        Assert.Equal("bad password", rs.get_fieldsText("ES_LoginLog_ErrMsg"));
+
+        rs = Logs().GetAll(new CESType_FilterLoginLog { userIds = "7,9" }, ref rowCount, 1, 5, "UserLogin", CESEnum_OrdType.eOrderByDesc, false);
+        Assert.Equal(2, rowCount);
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal("alice", rs.get_fieldsText("UserLogin"));
+
+        rs = Logs().GetAll(new CESType_FilterLoginLog { startDate = DateTime.Today.AddDays(1) }, ref rowCount);
+        Assert.Equal(0, rowCount);
+
+        string file = Path.GetTempFileName();
+        Assert.True(Logs().SaveLog(file));
+        Assert.Equal(4, File.ReadAllLines(file).Length);
+
+        Assert.True(Logs().ClearLog());
+        Logs().GetAll(new CESType_FilterLoginLog(), ref rowCount);
+        Assert.Equal(0, rowCount);
+        Assert.False(Db.Query("select 1 from ES_Log where FuncName = 'R26705'").eof);
+    }
+
+    [Fact]
+    public void LoginStatisticsAreListedAndSessionsCounted()
+    {
+        Db.Exec("delete from ES_LoginStats; delete from ES_SesLog", "ESSystem");
+        Db.Exec("insert into ES_LoginStats(AppId,LogTime,LogDate,SesNumber) values (3,'2026-01-05 10:00','2026-01-05',4),(3,'2026-01-05 09:00','2026-01-05',2),(3,'2026-01-06 09:00','2026-01-06',9),(4,'2026-01-05 09:00','2026-01-05',1)", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId,AppId) values ('a',3),('b',3),('c',4)", "ESSystem");
+        var repo = new ESLoginStatsRepo();
+        repo.Connect(Db.St);
+        ESLoginStatses list = repo.GetList(3, new DateTime(2026, 1, 5));
+        Assert.True(list.Count == 2, repo.ErrDescription);
+        Assert.Equal(2, list[0].SesNumber);
+        Assert.Equal(4, list.Item("1").SesNumber);
+        Assert.Equal(2, repo.GetLoginNumber(3));
+        Assert.Equal(3, repo.GetLoginNumber(0));
+    }
+}

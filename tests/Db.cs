@@ -1,0 +1,29 @@
+using ObraVan;
+using Xunit;
+
+/// <summary>The schema, created once in the empty test database, and a connection state for the application database ESApp.</summary>
+public class Db
+{
+    public static readonly CESTypeConnState St;
+
+    static Db()
+    {
+        ESSchema.Install("ESApp");
+        St = new CESTypeConnState { db = "ESApp" };
+        St.loginInfo.userId = 1;
+        St.loginInfo.userName = "admin";
+        St.loginInfo.sesId = "s1";
+    }
+
+    /// <summary>Runs SQL for setting up or checking data that no job of the code writes or reads.</summary>
+    public static IESRecordset Query(string sql, string db = "ESApp") => DBHelper.CreateDba(St, db).ExecQuery(sql);
+
+    public static void Exec(string sql, string db = "ESApp")
+    {
+        IDBAccessor dba = DBHelper.CreateDba(St, db);
+        Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+    }
+}
+
+[CollectionDefinition("db", DisableParallelization = true)]
+public class DbCollection { }

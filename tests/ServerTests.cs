@@ -1,0 +1,26 @@
+using System.Net;
+using System.Net.Sockets;
+using ObraVan;
+using Xunit;
+
+public class ServerTests
+{
+    [Fact]
+    public void ServerAnswersTheHandshakeAndRefusesUnknownRequests()
+    {
+        TcpListener listener = Program.Listen(0);
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var agent = new DBAgent();
+        agent.Init("127.0.0.1:" + port, null);
+        Assert.True(agent.Shakehand(), agent.ErrDesc);
+
+        string ses = "", token = "";
+        Assert.False(agent.Login("127.0.0.1", port, null, "x", ref ses, ref token));
+        Assert.Equal(-1, agent.ErrNum);
+        listener.Stop();
+
+        agent.Init("127.0.0.1:" + port, null);
+        Assert.False(agent.Shakehand());
+        Assert.Equal(10061, agent.ErrNum);
+    }
+}
