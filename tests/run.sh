@@ -1,19 +1,20 @@
 #!/usr/bin/env bash
 # Builds everything and runs every test under Mono against a PostgreSQL cluster of the tests' own
-# (port 5498, database es_test, made anew each run). Prints "N passed, N failed" at the end.
+# (port 5498, the database named in server.ini, made anew each run). Prints "N passed, N failed" at the end.
 set -e
 cd "$(dirname "$0")"
 export PGPORT=5498 PGDATA=/var/tmp/es-pg-test
 source ../server/pg.sh
-psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists es_test" -c "create database es_test owner es"
+db=$(sed -n 's/^dbName=//p' server.ini)
+psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists $db" -c "create database $db owner es"
 dotnet build -nologo -v q ../server/ESServer.csproj
 dotnet build -nologo -v q ESTests.csproj
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-MONO_IOMAP=all mono "$runner" bin/Debug/net48/ESTests.dll -noshadow -parallel none | tee /tmp/es-tests.log
+MONO_IOMAP=all mono "$runner" bin/Debug/net48/ESTests.dll -noshadow -parallel none | tee bin/tests.log
 rc=${PIPESTATUS[0]}
 set -e
-line=$(grep -E "^=== TEST EXECUTION SUMMARY ===" -A3 /tmp/es-tests.log | grep -oE "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" | tail -1)
+line=$(grep -E "^=== TEST EXECUTION SUMMARY ===" -A3 bin/tests.log | grep -oE "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" | tail -1)
 total=$(echo "$line" | sed -E 's/Total: ([0-9]+).*/\1/'); errors=$(echo "$line" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
 failed=$(echo "$line" | sed -E 's/.*Failed: ([0-9]+).*/\1/'); skipped=$(echo "$line" | sed -E 's/.*Skipped: ([0-9]+).*/\1/')
 echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"

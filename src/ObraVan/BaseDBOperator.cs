@@ -7,7 +7,7 @@ namespace ObraVan
     /// Connection, transaction and error plumbing shared by the repositories (BOSet) and the
     /// facades (cESM, cACMgr, cRuleAgent, cWSClientMgr_new).
     /// </summary>
-    public abstract class BaseDBOperator : IErrInfo
+    public abstract partial class BaseDBOperator : IErrInfo
     {
         protected IDBAccessor m_oDba;
         protected CESTypeConnState m_oConnState;
