@@ -7,7 +7,7 @@ using System;
 /// Every other sub-table is declared with Enum_SaveAction.none, so saving this set writes only the
 /// case, its work items and their to-do rows.
 /// </summary>
-public class cProcInstRepo : BOSet1
+public partial class cProcInstRepo : BOSet1
 {
     /// <summary>
     /// Declarations run in order. Each table is added before its fields, and each AddFk comes after

@@ -1,4 +1,5 @@
 using ESBasicClass;
+using BOItem = ESBasicClass.BOItem;
 
 namespace CLDBConfigSys
 {

@@ -15,8 +15,6 @@ using ESBasic.Helpers;
 using System.Text.RegularExpressions;
 using System.Linq;
 
-namespace CoreBaseClasses
-{
     public partial class cTmpRepo : cBORepo
     {
         /// <summary>
@@ -1203,4 +1201,3 @@ namespace CoreBaseClasses
         /// </summary>
         public string TargetFieldName;
     }
-}

@@ -4,9 +4,7 @@ using ObraVan;
 
 using System.Data.Common;
 
-namespace CustomerDevelopment
 
-{
     public partial class cTmpRepo : cBORepo
     {
         #region Protect
@@ -1047,4 +1045,3 @@ namespace CustomerDevelopment
         }
         #endregion
     }
-}

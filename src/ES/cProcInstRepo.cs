@@ -8,8 +8,6 @@ using System.DirectoryServices;
 using ObraVan;
 using System.Web;
 
-namespace ES
-{
     public partial class cProcInstRepo : BOSet1
     {
         private string gjx(
@@ -1047,4 +1045,3 @@ namespace ES
             ghq.gky = "";
         }
     }
-}

@@ -4,8 +4,6 @@ using System.Linq;
 using ObraVan;    // 数据库
 using ESBasic;
 
-namespace ES2
-{
     /// <summary>
     /// 公共服务/节点
     /// </summary>
@@ -935,4 +933,3 @@ namespace ES2
             this.xn = CESEnum_IMesop.esopNone;
         }
     }
-}

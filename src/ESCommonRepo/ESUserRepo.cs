@@ -11,8 +11,6 @@ using System.Drawing.Imaging;
 using System.Collections.Concurrent;
 using ESBasic;
 
-namespace ESCommonRepo
-{
     public partial class ESUserRepo : BOSet
     {
         #region 公有方法
@@ -1135,4 +1133,3 @@ namespace ESCommonRepo
         #endregion 私有方法
 
     }
-}

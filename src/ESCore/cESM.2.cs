@@ -1,5 +1,3 @@
-namespace ESCore
-{
 using ESBasic;
 using ESBasic.Helpers;
 using System;
@@ -786,4 +784,3 @@ using Newtonsoft.Json.Linq;
 
         #endregion
     }
-}

@@ -6,8 +6,6 @@ using System.Xml;
 
 using ObraVan;
 
-namespace ESCore
-{
     public partial class cESM : BaseDBOperator
     {
         public void SaveWordTmpData(string rtId, DataSet ds)
@@ -862,4 +860,3 @@ namespace ESCore
 
         public string CreateBySubServerNo = "";
     }
-}

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using ObraVan;
 using ESBasic;
 
-namespace ESCore
-{
     /// <summary>
     /// 管理一个保险公司的所有专案相关的操作
     /// </summary>
@@ -1202,4 +1200,3 @@ namespace ESCore
             return result;
         }
     }
-}

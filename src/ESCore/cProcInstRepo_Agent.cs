@@ -7,8 +7,6 @@ using ObraVan;
 using ESBasic;
 using ESBasic.Helpers;
 
-namespace ESCore
-{
     public partial class cProcInstRepo : BOSet1
     {
         /// <summary>
@@ -917,4 +915,3 @@ namespace ESCore
         }
         #endregion
     }
-}

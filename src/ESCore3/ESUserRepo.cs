@@ -1,7 +1,5 @@
 using System;
 
-namespace ESCore3
-{
     public partial class ESUserRepo : BOSet
     {
         private const int InetCloud = 1100;
@@ -22,4 +20,3 @@ namespace ESCore3
 
         private static Func<ESUser, int> userKeySelector;
     }
-}

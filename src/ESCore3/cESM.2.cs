@@ -5,7 +5,6 @@ using ObraVan;
 
  
 
-namespace ESCore3 {
     public partial class cESM : BaseDBOperator {
 
         private void abx(string kk, string rtId, string rcId, string wiId = "", bool skipAutoFields = false, bool useSourceRowNo = false)
@@ -907,4 +906,3 @@ namespace ESCore3 {
             }
         }
     }
-}

@@ -6,8 +6,6 @@ using ObraVan;
 using ESBasic;
 using ESBasic.Helpers;
 
-namespace ESCore3
-{
     /// <summary>
     /// 通用方法，包括对工作台数据自动编号、工作台数据填充专用临时表等
     /// </summary>
@@ -893,4 +891,3 @@ namespace ESCore3
         }
         #endregion
     }
-}

@@ -8,8 +8,6 @@ using System.Drawing.Text;
 using Microsoft.VisualBasic;
 using ObraVan;
 
-namespace ESCore3
-{
     public partial class cTmpRepo : cBORepo
     {
         private cl _refAgent;
@@ -1127,4 +1125,3 @@ namespace ESCore3
             }
         }
     }
-}

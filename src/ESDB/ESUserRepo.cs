@@ -8,8 +8,6 @@ using ObraVan;
 using Newtonsoft.Json;
 
 
-namespace ESDB
-{
     public partial class ESUserRepo
     {
         /// <summary>
@@ -1186,4 +1184,3 @@ namespace ESDB
         }
     }
 
-}

@@ -10,8 +10,6 @@ using ObraVan;
 using ICSharpCode.SharpZipLib.Zip;
 
 
-namespace ESMcCore
-{
     /// <summary>
     /// cESM类, 是对ESDT里的数据进行ESMC操作的类, 如cESM.RunESRule用于执行规则
     /// </summary>
@@ -770,4 +768,3 @@ namespace ESMcCore
 
         }
     }
-}

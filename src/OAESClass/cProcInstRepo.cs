@@ -9,8 +9,6 @@ using System.Security.Cryptography;
 using ObraVan;
 
 
-namespace OAESClass
-{
     public partial class cProcInstRepo : BOSet1
     {
         /// <summary>
@@ -1103,4 +1101,3 @@ namespace OAESClass
     }
 
 
-}

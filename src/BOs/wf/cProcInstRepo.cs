@@ -12,15 +12,12 @@ using ObraVan;
 
 
 using BOs;
-using BOs.wf;
 
 
 
 using ES;
 
 
-namespace BOs.wf
-{
     /**
     <summary>
     _wf流程实例集合类 。
@@ -974,4 +971,3 @@ namespace BOs.wf
         }
     
     }  // end class
-} // end namespace

@@ -4,8 +4,6 @@ using System.IO;
 using System.Web;
 using ObraVan;
 
-namespace ES.DOMS.BLL
-{
     public partial class ESUserRepo : BOSet
     {
         public bool SendVerCodeByEmail(string userLogin, string verCode, bool checkFeature = true)
@@ -1173,4 +1171,3 @@ namespace ES.DOMS.BLL
             }
         }
     }
-}

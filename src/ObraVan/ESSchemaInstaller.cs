@@ -11,7 +11,7 @@ namespace ObraVan
     /// part's file of Schema/*.sql. A file's "-- @ESSystem" section is run in the system database,
     /// its "-- @App" section in every application database. Every statement may be run again.
     /// </summary>
-    public static class ESSchema
+    public static class ESSchemaInstaller
     {
         public static string Dir => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Schema");
 
