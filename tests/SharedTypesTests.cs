@@ -48,3 +48,65 @@ public class SharedTypesTests
         Assert.Equal(0, Count("OpDesc = 'rolled back'", "ESSystem"));
     }
 }
+
+[Collection("db")]
+public class SharedDbmTests
+{
+    private static cIDBM Dbm()
+    {
+        var dbm = new cIDBM();
+        dbm.Connect(Db.St, "master");
+        return dbm;
+    }
+
+    [Fact]
+    public void DatabaseIsCreatedFoundAndDropped()
+    {
+        cIDBM dbm = Dbm();
+        Assert.True(dbm.CreateDB("ESTmpDb1", "/tmp"), dbm.ErrDescription);
+        Assert.True(dbm.CheckDbExists("ESTmpDb1"));
+        Assert.True(dbm.DropDB("ESTmpDb1"), dbm.ErrDescription);
+        Assert.False(dbm.CheckDbExists("ESTmpDb1"));
+        Assert.False(dbm.CreateDB("bad name;", ""));
+        Assert.NotEqual("", dbm.ErrDescription);
+    }
+
+    [Fact]
+    public void BackupIsRestoredUnderAnotherNameAndTheSourceStays()
+    {
+        cIDBM dbm = Dbm();
+        Assert.True(dbm.CreateDB("ESBakSrc"));
+        Db.Exec("create table t1 (id int primary key, name varchar(20)); insert into t1 values (1, 'one')", "ESBakSrc");
+        string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "es_types2_bak.sql");
+        Assert.True(dbm.BackupDB("ESBakSrc", file), dbm.ErrDescription);
+        Db.Exec("insert into t1 values (2, 'two')", "ESBakSrc");
+
+        Assert.True(dbm.RestoreDB("ESBakDst", file), dbm.ErrDescription);
+        Assert.Equal(1, Db.Query("select count(*) from t1", "ESBakDst").get_fieldsInt(0));
+        Assert.Equal("one", Db.Query("select name from t1", "ESBakDst").get_fieldsText(0));
+        Assert.Equal(2, Db.Query("select count(*) from t1", "ESBakSrc").get_fieldsInt(0));
+
+        Assert.True(dbm.RestoreDB("ESBakSrc", file), dbm.ErrDescription);
+        Assert.Equal(1, Db.Query("select count(*) from t1", "ESBakSrc").get_fieldsInt(0));
+        Assert.False(dbm.BackupDB("ESNoSuchDb", file));
+        dbm.DropDB("ESBakSrc");
+        dbm.DropDB("ESBakDst");
+    }
+
+    [Fact]
+    public void LinkServerIsFoundAndRemoved()
+    {
+        Db.Exec("insert into ES_LinkSvr (Name, DbmsType, DataSrc, Port, Db) values ('lnk1', 3, 'host1', 3306, 'sales')", "ESSystem");
+        cIDBM dbm = Dbm();
+        DBMSTypes type = DBMSTypes.None; string src = ""; int port = 0; string db = "";
+        Assert.True(dbm.CheckLinkSvrExists("lnk1", ref type, ref src, ref port, ref db));
+        Assert.Equal(DBMSTypes.MySQL, type);
+        Assert.Equal("host1", src);
+        Assert.Equal(3306, port);
+        Assert.Equal("sales", db);
+        Assert.True(dbm.FdsIsODBC(type));
+        Assert.False(dbm.FdsIsODBC(DBMSTypes.SqlServer));
+        Assert.True(dbm.RemoveLinkSvr("lnk1"));
+        Assert.False(dbm.CheckLinkSvrExists("lnk1", ref type, ref src, ref port, ref db));
+    }
+}
