@@ -15,7 +15,7 @@ public static class Program
     public static int Main(string[] args)
     {
         ServerIni ini = DBHelper.Settings;
-        ESSchema.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+        ObraVan.ESSchema.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         Listen(ini.listenPort);
         Console.WriteLine("ESServer listening on 127.0.0.1:" + ini.listenPort);
         Thread.Sleep(Timeout.Infinite);

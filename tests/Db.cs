@@ -8,7 +8,7 @@ public class Db
 
     static Db()
     {
-        ESSchema.Install("ESApp");
+        ObraVan.ESSchema.Install("ESApp");
         St = new CESTypeConnState { db = "ESApp" };
         St.loginInfo.userId = 1;
         St.loginInfo.userName = "admin";
