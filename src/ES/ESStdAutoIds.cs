@@ -1,0 +1,4 @@
+/// <summary>Auto-number standards keyed by name and by StdId.</summary>
+public class ESStdAutoIds : BOList<ESStdAutoId>
+{
+}

@@ -1,0 +1,4 @@
+/// <summary>Data views keyed by name and by DtId.</summary>
+public class ESDBViews : BOList<ESDBView>
+{
+}
