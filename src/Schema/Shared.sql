@@ -16,3 +16,17 @@ create table if not exists ES_GlobalSafe (Id int primary key, TmpProtectPwd varc
 create table if not exists ES_ShareDoc (RcId varchar(20), SesId varchar(20), UserId int, UserName varchar(300), OpenTime timestamp,
   primary key (RcId, SesId));
 create table if not exists ES_ShareDocUpd (SesId varchar(20), UpdTime timestamp, Spec text);
+-- The list screens of mobile functions (MbInventoryListRepository) and their field and display
+-- entries (MbInventoryItemRepository, MbInventoryItemAdvRepository). The views add the entry's
+-- field name and table (FldName, TabId), which come from the template fields' view ES_v_Rtfs once
+-- that is in the schema; until then they are empty.
+create table if not exists ES_MbInventoryList (ListId int primary key, ShowType int not null default 0, TitleFldId int, IconFldId int,
+  LocFldId int, FldTitlePos int, ColNumEachRow int, SysVar varchar(500), MultiFldArrange int, ContainTitle int);
+create table if not exists ES_MbInventoryItem (ItemId int primary key, ListId int not null, FldId int, OrdNum int not null default 0,
+  SysVar varchar(500));
+create table if not exists ES_MbInventoryItemAdv (ItemId int primary key, ListId int not null, FldId int, OrdNum int not null default 0,
+  Title varchar(200), FontSize int, ColSpan int, HideLabel int, Align varchar(20), ShowType int, SysVar varchar(500), Style varchar(1000));
+create or replace view ES_v_MbInventoryItem as select i.*, cast(null as varchar(100)) as FldName, cast(null as int) as TabId from ES_MbInventoryItem i;
+create or replace view ES_v_MbInventoryItemForQry as select * from ES_v_MbInventoryItem;
+create or replace view ES_v_MbInventoryItemAdv as select i.*, cast(null as varchar(100)) as FldName, cast(null as int) as TabId from ES_MbInventoryItemAdv i;
+create or replace view ES_v_MbInventoryItemAdvForQry as select * from ES_v_MbInventoryItemAdv;
