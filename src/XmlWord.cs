@@ -94,9 +94,12 @@ public class XmlWord : IDisposable
         Save(saveTo);
     }
 
+    /// <summary>The bookmark's end: the first one of its id after it in its paragraph, else anywhere in the document.</summary>
     private XmlElement EndOf(XmlElement start)
     {
         string id = start.GetAttribute("id", W);
+        for (XmlNode n = start.NextSibling; n != null; n = n.NextSibling)
+            if (n is XmlElement e && e.LocalName == "bookmarkEnd" && e.GetAttribute("id", W) == id) return e;
         return m_doc.SelectSingleNode("//w:bookmarkEnd[@w:id='" + id + "']", m_ns) as XmlElement;
     }
 
@@ -207,7 +210,11 @@ public class XmlWord : IDisposable
         for (int i = 0; i < Math.Max(n, 1); i++)
         {
             XmlNode target = i == 0 ? row : template.CloneNode(true);
-            if (i > 0) last = row.ParentNode.InsertAfter(target, last);
+            if (i > 0)
+            {
+                last = row.ParentNode.InsertAfter(target, last);
+                RenumberBookmarks(target);
+            }
             foreach (XmlElement s in target.SelectNodes(".//w:bookmarkStart", m_ns).Cast<XmlElement>().ToList())
             {
                 Match m = EsBookmark.Match(BookmarkName(s));
@@ -217,6 +224,26 @@ public class XmlWord : IDisposable
                 if (i > 0) s.SetAttribute("name", W, BookmarkName(s) + "_" + i);
             }
         }
+    }
+
+    /// <summary>Gives the bookmarks of a copied row ids of their own (a bookmark id is unique in a document).</summary>
+    private void RenumberBookmarks(XmlNode copy)
+    {
+        int next = m_doc.SelectNodes("//w:bookmarkStart", m_ns).Cast<XmlElement>()
+            .Select(e => int.TryParse(e.GetAttribute("id", W), out int v) ? v : 0).DefaultIfEmpty(0).Max() + 1;
+        foreach (XmlElement s in copy.SelectNodes(".//w:bookmarkStart", m_ns).Cast<XmlElement>().ToList())
+        {
+            XmlElement end = EndOf(s);
+            string id = (next++).ToString();
+            if (end != null && copy.ParentNode != null && IsIn(end, copy)) end.SetAttribute("id", W, id);
+            s.SetAttribute("id", W, id);
+        }
+    }
+
+    private static bool IsIn(XmlNode n, XmlNode root)
+    {
+        for (XmlNode p = n; p != null; p = p.ParentNode) if (p == root) return true;
+        return false;
     }
 
     private static XmlNode Ancestor(XmlNode n, string local)
@@ -357,7 +384,7 @@ public class XmlWord : IDisposable
     {
         using (var ms = new MemoryStream())
         {
-            doc.Save(ms);
+            using (var w = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false) })) doc.Save(w);
             return ms.ToArray();
         }
     }
