@@ -67,8 +67,16 @@ public class ESRtTable : BOItem
     public bool Created { get => m_oDt.Created; set => m_oDt.Created = value; }
     public bool InLinkServer => m_oDt.InLinkServer;
 
-    /// <summary>The name SQL uses for the data table: the view's RefName, else the bracketed real name.</summary>
-    public string RefName => !string.IsNullOrEmpty(DtRefName) ? DtRefName : m_oDt.RefName(true);
+    /// <summary>The name SQL uses for the data table: the view's RefName, else the bracketed real name (or name).</summary>
+    public string RefName
+    {
+        get
+        {
+            if (!string.IsNullOrEmpty(DtRefName)) return DtRefName;
+            string n = m_oDt.RefName(true);
+            return string.IsNullOrEmpty(n) ? SqlHelper.AddSquareBrackets(Name ?? "") : n;
+        }
+    }
 
     /// <summary>The data source of a table on a linked server (0 for a local table).</summary>
     public int gvf => DsId;
