@@ -100,35 +100,26 @@ public class ESStdAutoId : BOItem
         }
     }
 
-    private static string DateText(CESEnum_YmdStyle style, DateTime d)
-    {
-        switch (style)
-        {
-            case CESEnum_YmdStyle.yyyy: return d.ToString("yyyy");
-            case CESEnum_YmdStyle.yyyyMM: return d.ToString("yyyyMM");
-            case CESEnum_YmdStyle.yy: return d.ToString("yy");
-            case CESEnum_YmdStyle.yyMM: return d.ToString("yyMM");
-            case CESEnum_YmdStyle.yyMMdd: return d.ToString("yyMMdd");
-            default: return d.ToString("yyyyMMdd");
-        }
-    }
+    /// <summary>The date written as the style says (each style's name is its date format, e.g. yyyyMM).</summary>
+    private static string DateText(CESEnum_YmdStyle style, DateTime d) =>
+        Enum.IsDefined(typeof(CESEnum_YmdStyle), style) ? d.ToString(style.ToString()) : d.ToString("yyyyMMdd");
 
     private static string SysVarText(CESEnum_IdSysVar v, CESType_SysVar sv)
     {
         switch (v)
         {
-            case CESEnum_IdSysVar.userId: return sv.UserId.ToString();
-            case CESEnum_IdSysVar.userLogin: return sv.UserLogin ?? "";
-            case CESEnum_IdSysVar.userName: return sv.UserName ?? "";
-            case CESEnum_IdSysVar.userDispName: return sv.UserDispName ?? "";
-            case CESEnum_IdSysVar.deptNo: return sv.DeptNo ?? "";
-            case CESEnum_IdSysVar.deptName: return sv.DeptName ?? "";
-            case CESEnum_IdSysVar.deptDispName: return sv.DeptDispName ?? "";
-            case CESEnum_IdSysVar.deptFullName: return sv.DeptFullName ?? "";
-            case CESEnum_IdSysVar.orgNo: return sv.OrgNo ?? "";
-            case CESEnum_IdSysVar.orgName: return sv.OrgName ?? "";
-            case CESEnum_IdSysVar.orgDispName: return sv.OrgDispName ?? "";
-            case CESEnum_IdSysVar.orgFullName: return sv.OrgFullName ?? "";
+            case CESEnum_IdSysVar.UserId: return sv.UserId.ToString();
+            case CESEnum_IdSysVar.UserLogin: return sv.UserLogin ?? "";
+            case CESEnum_IdSysVar.UserName: return sv.UserName ?? "";
+            case CESEnum_IdSysVar.UserDispName: return sv.UserDispName ?? "";
+            case CESEnum_IdSysVar.DeptNo: return sv.DeptNo ?? "";
+            case CESEnum_IdSysVar.DeptName: return sv.DeptName ?? "";
+            case CESEnum_IdSysVar.DeptDispName: return sv.DeptDispName ?? "";
+            case CESEnum_IdSysVar.DeptFullName: return sv.DeptFullName ?? "";
+            case CESEnum_IdSysVar.OrgNo: return sv.OrgNo ?? "";
+            case CESEnum_IdSysVar.OrgName: return sv.OrgName ?? "";
+            case CESEnum_IdSysVar.OrgDispName: return sv.OrgDispName ?? "";
+            case CESEnum_IdSysVar.OrgFullName: return sv.OrgFullName ?? "";
             default: return "";
         }
     }
