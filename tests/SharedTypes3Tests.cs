@@ -75,3 +75,60 @@ public class DataFilterCondTests
         Assert.Equal(new[] { "b" }, f.CondList_OnlyCount.Select(c => c.FName));
     }
 }
+
+#if A06 // ESStdAutoId comes into the build with part A06's CESType_SysVar, CESEnum_IdReuse, CESEnum_IdSysVar and CESEnum_YmdStyle.
+public class StdAutoIdTests
+{
+    private static ESStdAutoId Rule()
+    {
+        var x = new ESStdAutoId { Name = "contract" };
+        x.AddPart(new CESType_IdPart { PartType = CESEnum_IdPartType.FixText, FixText = "HT" });
+        x.AddPart(new CESType_IdPart { PartType = CESEnum_IdPartType.dateVar, YmdStyle = CESEnum_YmdStyle.yyyyMMdd });
+        x.AddPart(new CESType_IdPart { PartType = CESEnum_IdPartType.sysVar, SysVar = CESEnum_IdSysVar.DeptNo });
+        x.AddPart(new CESType_IdPart { PartType = CESEnum_IdPartType.Num, NumLen = 3 });
+        x.AddPart(new CESType_IdPart { PartType = CESEnum_IdPartType.FixText, FixText = "-A" });
+        return x;
+    }
+
+    private static readonly CESType_SysVar Sv = new CESType_SysVar { DeptNo = "D7", CurrentDate = new System.DateTime(2013, 2, 12) };
+
+    [Fact]
+    public void NumberIsPrefixCounterAndSuffix()
+    {
+        ESStdAutoId x = Rule();
+        Assert.Equal("HT20130212D7", x.GetPrefix(Sv, false));
+        Assert.Equal("20130212", x.GetPrefix(Sv, true));
+        Assert.Equal("-A", x.CreateEndText());
+        Assert.Equal("HT20130212D7042-A", x.GetSample(Sv, 42));
+        Assert.Equal(1, x.SysVarNum);
+    }
+
+    [Fact]
+    public void CounterIsPaddedAndBoundedByItsDigits()
+    {
+        ESStdAutoId x = Rule();
+        Assert.Equal(3, x.NumLen);
+        Assert.Equal(999, x.MaxNum);
+        Assert.Equal("007", x.GetNumText(7));
+        Assert.Equal("1234", x.GetNumText(1234));
+    }
+
+    [Fact]
+    public void CaseBoundPartTakesTheTextSetForIt()
+    {
+        ESStdAutoId x = Rule();
+        x.Parts.Insert(0, new CESType_IdPart { PartType = CESEnum_IdPartType.thisCaseVar, FixText = "C1-" });
+        Assert.StartsWith("C1-HT", x.GetPrefix(Sv, false));
+    }
+
+    [Fact]
+    public void ExportedDefinitionListsItsParts()
+    {
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml(Rule().ToXml());
+        Assert.Equal("contract", doc.DocumentElement.GetAttribute("Name"));
+        Assert.Equal(5, doc.SelectNodes("std/StdVals/StdVal").Count);
+        Assert.Equal("3", ((System.Xml.XmlElement)doc.SelectNodes("std/StdVals/StdVal")[3]).GetAttribute("Val"));
+    }
+}
+#endif
