@@ -8,7 +8,8 @@ namespace ObraVan
     /// <summary>
     /// The client side of the connection to the application server. One request a line, one reply
     /// a line, fields separated by tabs and carried in Base64:
-    /// "SHAKEHAND" -> "OK"; "LOGIN msg" -> "OK sesInfo token" or "ERR number text".
+    /// "SHAKEHAND" -> "OK"; "LOGIN msg" -> "OK sesInfo token" or "ERR number text [sesInfo]" (a refused
+    /// login still tells the client its error count and the like).
     /// </summary>
     public class DBAgent
     {
@@ -17,6 +18,7 @@ namespace ObraVan
 
         public int ErrNum { get; private set; }
         public string ErrDesc { get; private set; } = "";
+        private string[] m_reply = new string[0];
 
         /// <summary>address is "host:port".</summary>
         public void Init(string address, ProxyInfo proxy, string s3 = "", bool b4 = false, object o5 = null)
@@ -46,6 +48,7 @@ namespace ObraVan
                         string line = reader.ReadLine() ?? "";
                         string[] f = line.Split('\t');
                         for (int i = 1; i < f.Length; i++) f[i] = Decode(f[i]);
+                        m_reply = f;
                         if (f[0] == "OK") return f;
                         ErrNum = f.Length > 1 && int.TryParse(f[1], out int n) ? n : -1;
                         ErrDesc = f.Length > 2 ? f[2] : line;
@@ -72,8 +75,13 @@ namespace ObraVan
         /// <summary>Sends the login message; the server's session reply and token come back by reference.</summary>
         public bool Login(string server, int port, ProxyInfo proxy, string loginMsg, ref string sesInfo, ref string token)
         {
+            m_reply = new string[0];
             string[] f = Request(server, port, "LOGIN", loginMsg);
-            if (f == null) return false;
+            if (f == null)
+            {
+                if (m_reply.Length > 3) sesInfo = m_reply[3];
+                return false;
+            }
             sesInfo = f.Length > 1 ? f[1] : "";
             token = f.Length > 2 ? f[2] : "";
             return true;
