@@ -700,6 +700,18 @@ public class ESSessionRepo : BOSet
 
     #region private
 
+    /// <summary>
+    /// Template check-outs expire with their session: releases those of database db whose
+    /// session no longer exists.
+    /// </summary>
+    private void RecalcTmpExpire(string db)
+    {
+        string tmp = (string.IsNullOrEmpty(db) ? "" : db + "..") + "ES_Tmp";
+        string sql = "update " + tmp + " set IfCheckout=0, CheckoutBy=null, CheckoutByName=null, CheckoutBySesId='' where IfCheckout=1"
+            + " and not exists (select 1 from ESSystem..ES_SesLog s where s.SesId=" + tmp + ".CheckoutBySesId)";
+        if (!this.dba.ExecSql(ref sql)) ThrowError(this.dba.errDescription);
+    }
+
     CESType_Session m_session = new CESType_Session();
 
     private enum RowIndex {

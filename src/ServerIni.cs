@@ -20,6 +20,12 @@ public class ServerIni
     public string dbProvider => Get("dbProvider", "SqlServerStandIn.StandInFactory, SqlServerStandIn");
     public int listenPort => int.Parse(Get("listenPort", "7777"));
 
+    /// <summary>
+    /// A database password in the form this file keeps dbPwd, which DBAgent.CanConnect takes: the
+    /// file holds it as plain text, so the form is the password itself.
+    /// </summary>
+    public string EncryPwd(string pwd) => pwd ?? "";
+
     public string Get(string key, string dft = "") => m_values.TryGetValue(key, out string v) && v != "" ? v : dft;
 
     public void Read(string path)

@@ -50,6 +50,14 @@ using ObraVan;
         /// </summary>
         public CESEnum_SyncRole SyncRole = CESEnum_SyncRole.All;
 
+        /// <summary>The id, name and alias as stored, by which an update finds the row after a change.</summary>
+        public int OldAppId { get => _id; set => _id = value; }
+        public string OldAppName { get => _name; set => _name = value; }
+        public string OldAlias { get => _alias; set => _alias = value; }
+
+        /// <summary>Once its row is written: the application as stored, its current id, name and alias the original ones.</summary>
+        public void InitConnState() => __n517a53d11601961337305597();
+
         /// <summary>
         /// Snapshots the id, name and alias and marks the application as already stored.
         /// </summary>

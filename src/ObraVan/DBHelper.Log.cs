@@ -4,8 +4,8 @@ namespace ObraVan
 {
     public static partial class DBHelper
     {
-        /// <summary>Writes an audit entry (ES_Log of the accessor's database) inside the accessor's transaction.</summary>
-        public static bool LogAction(ESLogItem li, IDBAccessor dba, CESTypeConnState st)
+        /// <summary>Writes an audit entry (ES_Log of the accessor's database, or of db) inside the accessor's transaction.</summary>
+        public static bool LogAction(ESLogItem li, IDBAccessor dba, CESTypeConnState st, string db = "")
         {
             var p = new cESParams();
             p.SetInt(0, "LogId", GetSysId(dba, CESEnum_SysId.SysIdLogId));
@@ -19,7 +19,7 @@ namespace ObraVan
             p.SetText(8, "RtId", li.RtId ?? "");
             p.SetText(9, "Computer", st.clientInfo.computerName ?? "");
             p.SetText(10, "Ip", st.clientInfo.ip ?? "");
-            string sql = "insert into ES_Log(LogId,OpTime,UserId,UserName,SesId,AppNo,LogType,FuncName,OpDesc,RtId,Computer,Ip) values (?,getdate(),?,?,?,?,?,?,?,?,?,?)";
+            string sql = "insert into " + (string.IsNullOrEmpty(db) ? "" : db + "..") + "ES_Log(LogId,OpTime,UserId,UserName,SesId,AppNo,LogType,FuncName,OpDesc,RtId,Computer,Ip) values (?,getdate(),?,?,?,?,?,?,?,?,?,?)";
             return dba.ExecSql(ref sql, p);
         }
 

@@ -1,0 +1,6 @@
+/// <summary>Whether a record is open (ES_RepCase.OpenState): 0 closed, 1 opened alone, 2 opened as a shared document.</summary>
+public enum ESEnRepoCaseOpenState
+{
+    OpenedHasClosed = 0,
+    OpenByMe = 2
+}
