@@ -338,7 +338,7 @@ public class ESHomeRepo : BOSet
         ClearValues();
         //原则：除了有默认值则用值
         #region MainTable
-        MainTable.SetFldValue("Id", 1, 1);
+        MainTable.SetFldValue("Id", 1, (object)1);
         MainTable.SetFldValueCurrentTime("UpdTime", recIdx);
         MainTable.SetFldValue("CompanyName", b.CompanyName, recIdx, false, null, Enum_FldValueState.normal, true);
         MainTable.SetFldValue("Address", b.Address, recIdx, false, null, Enum_FldValueState.normal, true);
@@ -455,7 +455,7 @@ public class ESHomeRepo : BOSet
         // The sub table row must carry the same Id of 1 as the main row, because the foreign key
         // declared in Init_ joins the two tables on Id.
         BOTable safeTbl = SubTable("ES_GlobalSafe");
-        safeTbl.SetFldValue("Id", 1, 1);
+        safeTbl.SetFldValue("Id", 1, (object)1);
         safeTbl.SetFldValue("DirectSql", b.DirectSql == true ? 1 : 0, recIdx, false, null, Enum_FldValueState.normal, true);
         #endregion
     }
@@ -707,7 +707,7 @@ public class ESHomeRepo : BOSet
         ClearErr();
         ClearValues();
         MainTable.SetFilter("Id", 1);
-        MainTable.SetFldValue("Id", 1, 1);
+        MainTable.SetFldValue("Id", 1, (object)1);
         MainTable.SetFldValue("WebApiToken", token, 0, false, null, Enum_FldValueState.normal, true);
         MainTable.SetFldValue("WebApiTokenExpDate", expDate, 0, false, null,Enum_FldValueState.normal,true);
         bool bl = false;

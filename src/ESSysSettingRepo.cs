@@ -201,7 +201,7 @@ public class ESSysSettingRepo:BOSet
     }
     void WriteIm(ESImSetting im)
     {
-        MainTable.SetFldValue("Id", 1, 1);
+        MainTable.SetFldValue("Id", 1, (object)1);
         MainTable.SetFldValue("UseIm", im.UseIm ? 1 : 0);
         MainTable.SetFldValue("ImListenPort", im.ImListenPort);
         MainTable.SetFldValue("ImConnIpPort", im.ImConnIpPort);
@@ -211,7 +211,7 @@ public class ESSysSettingRepo:BOSet
     }
     void WriteShareDoc(ESShareDocSetting x)
     {
-        MainTable.SetFldValue("Id", 1, 1);
+        MainTable.SetFldValue("Id", 1, (object)1);
         MainTable.SetFldValue("UseShareDoc", x.UseShareDoc ? 1 : 0);
         MainTable.SetFldValue("ShareDocSvrListenPort", x.ShareDocSvrListenPort);
         MainTable.SetFldValue("ShareDocSvrIpPort", x.ShareDocSvrIpPort);
@@ -264,7 +264,7 @@ public class ESSysSettingRepo:BOSet
 
     void WriteSmtp(ESSmtpSetting smtpSetting)
     {
-        MainTable.SetFldValue("Id", 1, 1);
+        MainTable.SetFldValue("Id", 1, (object)1);
         MainTable.SetFldValue("UseSmtp", smtpSetting.UseSmtp ? 1 : 0);
         MainTable.SetFldValue("SmtpServer", smtpSetting.SmtpServer);
         MainTable.SetFldValue("SmtpPort", smtpSetting.SmtpPort);
