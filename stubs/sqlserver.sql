@@ -50,3 +50,14 @@ do $$ begin
         create operator public.+ (leftarg = text, rightarg = text, function = pg_catalog.textcat);
     end if;
 end $$;
+
+-- Strings assigned to date/time columns convert implicitly, as on SQL Server
+-- (insert ... select convert(nvarchar(10), getdate(), 120) into a datetime column).
+do $$ begin
+    if not exists (select 1 from pg_cast where castsource = 'text'::regtype and casttarget = 'timestamp'::regtype) then
+        create cast (text as timestamp) with inout as assignment;
+    end if;
+    if not exists (select 1 from pg_cast where castsource = 'varchar'::regtype and casttarget = 'timestamp'::regtype) then
+        create cast (varchar as timestamp) with inout as assignment;
+    end if;
+end $$;
