@@ -55,8 +55,11 @@ begin
   TencentCloudSecretKey varchar(100), WaterMarkingUseforWeb int, EnableWebApi int, WebApiAppKey varchar(100), WebApiAppSecret varchar(100),
   WebApiAllowObjIds varchar(4000), WebApiToken varchar(100), WebApiTokenExpDate timestamp, WebApiNames varchar(4000), SynLogin int,
   ExitOnNewLogin int)';
+  -- ES_GlobalSafe as the shared security rules (ESGlobalSafeRepo) declare it too, so either definition makes the same table.
   execute 'create table if not exists ES_GlobalSafe (Id int primary key, TmpProtectPwd varchar(500), DelTmpNeedPwd int, DelTmpDataNeedPwd int,
-  AllowUnprotect int, DelAppNeedPwd int, DelPwd varchar(500), PwdType int, DirectSql int)';
+  AllowUnprotect int, DelAppNeedPwd int, DelPwd varchar(500), PwdType int, DirectSql int,
+  ChgPwdAtFstLogin int, PwdMinLen int, PwdCharset varchar(10), PwdCycle int, PwdMaxDay int, ResetPwdBySMS int,
+  AssDgnScope int, AssDgnDeptSet int, AssRWDeptSet int, AssRWRoleSet int, AssExcludeAdmin int)';
   execute 'insert into ES_HomeInfo(Id, UpdTime) values (1, getdate()) on conflict do nothing';
   execute 'insert into ES_GlobalSafe(Id) values (1) on conflict do nothing';
   -- Home settings with the platform switches (ES_SysInfo), the application's own (ES_Application) and DirectSql (ES_GlobalSafe).
