@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,11 +16,19 @@ public static class Program
     public static int Main(string[] args)
     {
         ServerIni ini = DBHelper.Settings;
+        UseProgramDirectory();
         ESSchemaInstaller.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         Listen(ini.listenPort);
         Console.WriteLine("ESServer listening on 127.0.0.1:" + ini.listenPort);
         Thread.Sleep(Timeout.Infinite);
         return 0;
+    }
+
+    /// <summary>Programs the code starts by name (ESUpgradeDB.exe) are found beside this one.</summary>
+    public static void UseProgramDirectory()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory, path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.Split(Path.PathSeparator).Contains(dir)) Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
     }
 
     /// <summary>Starts answering DBAgent clients on 127.0.0.1:port (0 picks a free port).</summary>
