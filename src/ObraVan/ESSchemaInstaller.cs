@@ -39,7 +39,10 @@ namespace ObraVan
 
         private static IDBAccessor Dba(string db) => DBHelper.CreateDba(new CESTypeConnState { db = db }, db);
 
-        /// <summary>Creates what is missing of the system database and of each application database.</summary>
+        /// <summary>The model application database, which a new application's database is copied from (ESApplicationRepo.Create).</summary>
+        public const string ModelDb = "ESModel";
+
+        /// <summary>Creates what is missing of the system database, the model database and each application database.</summary>
         public static void Install(params string[] appDbs)
         {
             IDBAccessor sys = Dba("ESSystem");
@@ -47,7 +50,7 @@ namespace ObraVan
             string compat = Path.Combine(Dir, "sqlserver.sql");
             if (File.Exists(compat)) Run(sys, File.ReadAllText(compat));
             foreach (string s in Sections("ESSystem")) Run(sys, s);
-            foreach (string db in appDbs.Concat(AppDbs(sys)).Distinct(StringComparer.OrdinalIgnoreCase)) CreateAppDb(db);
+            foreach (string db in new[] { ModelDb }.Concat(appDbs).Concat(AppDbs(sys)).Distinct(StringComparer.OrdinalIgnoreCase)) CreateAppDb(db);
         }
 
         /// <summary>The databases of the registered applications.</summary>
