@@ -112,4 +112,34 @@ public class A01Tests
         Assert.Equal(2, repo.GetLoginNumber(3));
         Assert.Equal(3, repo.GetLoginNumber(0));
     }
+
+    [Fact]
+    public void LocalCacheTablesAreFilledCopiedAndDumped()
+    {
+        var local = new LocalDB();
+        BOTable dd = local.GetLocalTable("case_dd");
+        Assert.Equal("case_dd", dd.TableName);
+        Assert.Null(local.GetLocalTable("nosuch"));
+        Assert.Throws<ESProgException>(() => local.Dba);
+
+        string dir = Path.Combine(Path.GetTempPath(), "es_local_test");
+        Directory.CreateDirectory(dir);
+        string src = Path.Combine(dir, "src.db"), dump = Path.Combine(dir, "dump.db"), copy = Path.Combine(dir, "copy.db");
+        foreach (string f in new[] { src, dump, copy }) File.Delete(f);
+        IDBAccessor srcDba = DBHelper.CreateDba2Local("src", src);
+        string sql = "create table ES_Token (Token text, DevName text, State integer)";
+        Assert.True(srcDba.ExecSql(ref sql), srcDba.errDescription);
+        ESToken t = Tokens().Create("cache");
+        var p = new cESParams();
+        p.SetText(0, "Token", t.Token);
+        LocalDB.RsToLocalDB(DBHelper.CreateDba(Db.St).ExecQuery("select Token, DevName, State from ES_Token where Token = ?", p), "ES_Token", srcDba);
+        Assert.Equal("cache", srcDba.ExecQuery("select DevName from ES_Token").get_fieldsText(0));
+
+        local.CopyDBToFile(dump, srcDba);
+        Assert.Equal(t.Token, DBHelper.CreateDba2Local("dump", dump).ExecQuery("select Token from ES_Token").get_fieldsText(0));
+        IDBAccessor copyDba = DBHelper.CreateDba2Local("copy", copy);
+        local.CopyLocalDB(srcDba, copyDba);
+        Assert.Equal(1, copyDba.ExecQuery("select count(*) from ES_Token").get_fieldsInt(0));
+        local.CloseLocalDB();
+    }
 }
