@@ -81,7 +81,10 @@ public class cIDBM : BaseDBOperator
         }
     }
 
-    private static string Quote(string s) => "\"" + s.Replace("\"", "\\\"") + "\"";
+    /// <summary>A path for the client programs: the code writes Windows separators, which Mono maps (MONO_IOMAP) but they do not.</summary>
+    private static string OsPath(string s) => Path.DirectorySeparatorChar == '/' ? s.Replace('\\', '/') : s;
+
+    private static string Quote(string s) => "\"" + OsPath(s).Replace("\"", "\\\"") + "\"";
 
     /// <summary>Writes database db (its tables, views, functions and rows) to file.</summary>
     public bool BackupDB(string db, string file)
@@ -111,7 +114,7 @@ public class cIDBM : BaseDBOperator
         var lines = new System.Collections.Generic.List<string> { "set client_min_messages to warning;", "drop schema if exists " + target + " cascade;" };
         if (src != target)
             lines.Add($"do $$ begin if exists (select 1 from pg_namespace where nspname='{src}') then execute 'alter schema {src} rename to {aside}'; end if; end $$;");
-        lines.Add("\\i '" + Path.GetFullPath(file).Replace("'", "''") + "'");
+        lines.Add("\\i '" + OsPath(Path.GetFullPath(file)).Replace("'", "''") + "'");
         if (src != target)
         {
             lines.Add("alter schema " + src + " rename to " + target + ";");
