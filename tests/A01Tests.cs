@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using ObraVan;
 using Xunit;
 
@@ -141,5 +143,64 @@ public class A01Tests
         local.CopyLocalDB(srcDba, copyDba);
         Assert.Equal(1, copyDba.ExecQuery("select count(*) from ES_Token").get_fieldsInt(0));
         local.CloseLocalDB();
+    }
+
+    [Fact]
+    public void LoginRequestAndSessionReplyRoundTrip()
+    {
+        var apply = new CESTypeConnApplyInfo { db = "ESApp", loginName = "alice", pwd = "P", AppNo = CESEnum_AppNo.Web, errTimes = 2, changePwd = true, loginType = CESEnum_LoginType.logESWeb };
+        string msg = ESUserConnHelper.LoginInfoSeria(apply);
+        Assert.StartsWith("<<!~>>", msg);
+        var back = new CESTypeConnApplyInfo();
+        ESUserConnHelper.LoginInfoDeseria(msg, ref back);
+        Assert.Equal("alice", back.loginName);
+        Assert.Equal(CESEnum_AppNo.Web, back.AppNo);
+        Assert.Equal(2, back.errTimes);
+        Assert.True(back.changePwd && !back.mustUpgrade);
+        Assert.Equal(CESEnum_LoginType.logESWeb, back.loginType);
+
+        var old = new CESTypeConnApplyInfo();
+        ESUserConnHelper.LoginInfoDeseria("<<!~>>alice", ref old);
+        Assert.True(old.mustUpgrade);
+        Assert.Equal("0", old.clnVersion);
+
+        var ses = new CESTypeSessionInfo { sesId = "s9", userId = 7, userName = "Alice", db = "ESApp", pwdExpired = true, authToken = "t", authTokenExpire = new DateTime(2030, 1, 2, 3, 4, 5), bit = 64 };
+        string reply = ESUserConnHelper.SessionInfoSeria(ses);
+        var got = new CESTypeSessionInfo();
+        ESUserConnHelper.SessionInfoDeseria(reply, ref got);
+        Assert.Equal("s9", got.sesId);
+        Assert.Equal(7, got.userId);
+        Assert.True(got.pwdExpired);
+        Assert.Equal(64, got.bit);
+        Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 5), got.authTokenExpire);
+
+        string shortReply = "abc" + string.Join("<<!~>>", new string[26]);
+        var dft = new CESTypeSessionInfo();
+        ESUserConnHelper.SessionInfoDeseria(shortReply, ref dft);
+        Assert.Equal(32, dft.bit);
+        Assert.Equal("", dft.authToken);
+    }
+
+    [Fact]
+    public void ClientLoginNeedsAServerThatLogsItIn()
+    {
+        var apply = new CESTypeConnApplyInfo { server = "127.0.0.1", port = 1, db = "ESApp", loginName = "alice" };
+        var ret = new CESTypeConnRet();
+        var st = new CESTypeConnState();
+        var conn = new ESUserConnRepo();
+        Assert.False(conn.GetInitConn(apply, ref ret, ref st));
+        Assert.Equal(24605, conn.ErrNumber);
+
+        TcpListener listener = Program.Listen(0);
+        try
+        {
+            apply.port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            conn = new ESUserConnRepo();
+            Assert.False(conn.GetInitConn(apply, ref ret, ref st));
+            Assert.NotEqual("", conn.ErrDescription);
+            Assert.Equal("127.0.0.1", st.server);
+            Assert.False(st.loginInfo.loginOk);
+        }
+        finally { listener.Stop(); }
     }
 }
