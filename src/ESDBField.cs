@@ -101,6 +101,10 @@ public class ESDBField:BOItem
 			return retval;
 		}
 	}
+	/// <summary>The column's name, type or key flag changed since it was loaded (IfChange).</summary>
+	internal bool StructChanged => IfChange;
+	/// <summary>Marks the field as stored after its save committed.</summary>
+	internal void OnAfterSave() => MarkSaved();
 	internal bool IfTypeChange {//表示字段数据类型有变化
 		get {
 			return InnerType != InnerType_0;

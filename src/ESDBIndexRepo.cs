@@ -135,6 +135,11 @@ public class ESDBIndexRepo:BOSet
 		DBHelper.DropIndex(m_oDba,x.DtName,x.Name,x.IsIndex);
 	}
 
+	/// <summary>Drops the physical index (dropIndex), as the facade calls it before fields are renamed.</summary>
+	internal void cci(ESDBIndex x) => dropIndex(x);
+	/// <summary>Rebuilds the physical index (modifyIndex), as the facade calls it after fields were renamed.</summary>
+	internal bool cch(ESDBIndex x, ObraVan.IDBAccessor oDBA) => modifyIndex(x, oDBA);
+
 	public ESDBIndexs GetAll(int dtId, string fldIds = "")
 	{
 		try

@@ -1,7 +1,5 @@
 using System;
 using ObraVan;
-using ESBasic;
-using ESBasic.Helpers;
 
 
 public class cPurDtRepo:BOSet
@@ -99,6 +97,19 @@ public class cPurDtRepo:BOSet
         this.AddRestrictFk("ES_v_DataTableRef", 10120, "DtId", "ObjId");
     }
 
+
+    /// <summary>Add as ESDBTableRepo calls it: the ids are drawn before, so none is filled in here.</summary>
+    protected bool Add(bool m_bAutoFillSysId) => Add(false, "", true);
+
+    protected bool Update(bool m_bAutoFillSysId) => Update(false, "", false, "");
+
+    /// <summary>
+    /// GetList as the designer lists call it: mainOnly false applies the sub-table filters,
+    /// append keeps the rows read before, the fields are read unless noFlds, and subTab names
+    /// further sub tables to read (the main row is read whole whatever onlySimpleFlds says).
+    /// </summary>
+    protected bool GetList(bool mainOnly, bool append, bool noFlds, string subTab = "", bool onlySimpleFlds = false) =>
+        GetList(mainOnly, append, "DtName", false, "", (noFlds ? "" : "ES_DataField,") + subTab);
 
     protected void _GetBO0(ref cPureDt x, int index = 0)
     {

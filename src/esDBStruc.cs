@@ -109,6 +109,14 @@ public class ESDBIndex : BOItem
         }
     }
 
+    /// <summary>The id, name and kind as last loaded or saved (OldId, Name_, IsIndex_).</summary>
+    internal int Id_0 { get { return OldId; } set { OldId = value; } }
+    internal string Name_0 { get { return Name_; } set { Name_ = value; } }
+    internal bool IsIndex_0 { get { return IsIndex_; } set { IsIndex_ = value; } }
+    internal string GetFldsString() => GetFldNames();
+    internal void removeIdxFldForSyncField(int fieldId) => RemoveFldById(fieldId);
+    internal override void __n517a53d11601961337305597() => SetOldValue_();
+
     public int FldCount
     {
         get
@@ -177,6 +185,7 @@ public class ESDBIndex : BOItem
 public class ESDBIndexs : BOList<ESDBIndex>
 {
     private List<ESDBIndex> mDeletedList = new List<ESDBIndex>();
+    internal List<ESDBIndex> DeletedIdxs => mDeletedList;
     internal List<ESDBIndex> DeletedList
     {
         get { return mDeletedList; }

@@ -50,3 +50,25 @@ do $$ begin
         create operator public.+ (leftarg = text, rightarg = text, function = pg_catalog.textcat);
     end if;
 end $$;
+
+-- sp_rename 'table', 'new' renames a table (with its "t$i" indexes, see TSql.Indexes);
+-- sp_rename 'table.column', 'new', 'COLUMN' renames a column. Names are taken without brackets
+-- and lower-cased, as the rewriter folds them.
+create or replace function public.sp_rename(objname text, newname text, objtype text default null) returns void
+    language plpgsql as $$
+declare
+    parts text[] := string_to_array(lower(replace(replace(objname, '[', ''), ']', '')), '.');
+    n text := lower(replace(replace(newname, '[', ''), ']', ''));
+    t text; i record;
+begin
+    if lower(coalesce(objtype, '')) = 'column' then
+        execute format('alter table %I rename column %I to %I', parts[array_length(parts, 1) - 1], parts[array_length(parts, 1)], n);
+    else
+        t := parts[array_length(parts, 1)];
+        execute format('alter table %I rename to %I', t, n);
+        for i in select c.relname from pg_class c join pg_index x on x.indexrelid = c.oid
+                 where x.indrelid = to_regclass(quote_ident(n)) and c.relname like t || '$%' loop
+            execute format('alter index %I rename to %I', i.relname, n || substr(i.relname, length(t) + 1));
+        end loop;
+    end if;
+end $$;

@@ -83,6 +83,15 @@ namespace ESCore3 {
             get { return this.m_lFields; }
             set { this.m_lFields = value; }
         }
+        /// <summary>The fields as loaded (Fields_0), filled together with Fields.</summary>
+        internal ESDBFields gug => this.m_lFields_0;
+        /// <summary>Marks the table and its fields as stored, once their save is committed.</summary>
+        internal void CommitOne () {
+            foreach (ESDBField f in this.m_lFields) {
+                f.MarkSaved ();
+            }
+            this.MarkSaved ();
+        }
         internal ESDBFields Fields_0 {
             get { return this.m_lFields_0; }
             set { this.m_lFields_0 = value; }

@@ -172,6 +172,8 @@ namespace SqlServerStandIn
             if (l[0].Is("set") && l.Count > 1 && l[1].Is("nocount")) return new List<T>();
             bool forUpdate = false;
             Local(l, ref forUpdate);
+            l = Indexes(l);
+            l = AlterColumn(l);
             l = Exec(l);
             TempTables(l);
             l = UpdateFrom(l);
@@ -221,6 +223,55 @@ namespace SqlServerStandIn
                     Type(l, i);
                 else if (t.Is("varchar") && nx != null && nx.Op("(") && i + 2 < l.Count && l[i + 2].Is("max")) Type(l, i);
             }
+        }
+
+        static string Name(T t) => t.S.Trim('"').ToLowerInvariant();
+
+        /// <summary>
+        /// Index names belong to their table on SQL Server and to the schema here, so index i of table t
+        /// is named "t$i": "create [unique] [non]clustered index i on t (..)" (clustered goes),
+        /// "drop index [if exists] i on t" and "drop index t.i".
+        /// </summary>
+        static List<T> Indexes(List<T> l)
+        {
+            if (l[0].Is("create"))
+            {
+                int k = 1;
+                if (k < l.Count && l[k].Is("unique")) k++;
+                if (k < l.Count && l[k].Is("clustered", "nonclustered")) l.RemoveAt(k);
+                if (k + 3 >= l.Count || !l[k].Is("index") || !l[k + 2].Is("on")) return l;
+                int open = l.FindIndex(k + 3, t => t.Op("("));
+                if (open < 0) return l;
+                l[k + 1] = new T(K.Quoted, "\"" + Name(l[open - 1]) + "$" + Name(l[k + 1]) + "\"") { Pre = l[k + 1].Pre };
+            }
+            else if (l[0].Is("drop") && l.Count > 3 && l[1].Is("index"))
+            {
+                int k = l[2].Is("if") && l.Count > 5 && l[3].Is("exists") ? 4 : 2;
+                if (k + 2 < l.Count && l[k + 1].Is("on"))
+                    l = l.Take(k).Concat(new[] { new T(K.Quoted, "\"" + Name(l[l.Count - 1]) + "$" + Name(l[k]) + "\"") { Pre = " " } }).ToList();
+                else if (k + 2 < l.Count && l[k + 1].Op("."))
+                    l = l.Take(k).Concat(new[] { new T(K.Quoted, "\"" + Name(l[k]) + "$" + Name(l[k + 2]) + "\"") { Pre = " " } }).ToList();
+            }
+            return l;
+        }
+
+        /// <summary>"alter table t alter column c type [not] null" -> "alter table t alter column c type type using c::type, alter column c set|drop not null".</summary>
+        static List<T> AlterColumn(List<T> l)
+        {
+            if (!l[0].Is("alter") || l.Count < 7 || !l[1].Is("table")) return l;
+            int a = l.FindIndex(t => t.Is("column"));
+            if (a < 3 || !l[a - 1].Is("alter") || a + 2 >= l.Count || l[a + 2].Is("type", "set", "drop")) return l;
+            int end = l.Count;
+            string nul = null;
+            if (l[end - 1].Is("null")) { nul = end >= 2 && l[end - 2].Is("not") ? "set not null" : "drop not null"; end -= nul[0] == 's' ? 2 : 1; }
+            var type = l.GetRange(a + 2, end - a - 2);
+            var r = l.GetRange(0, a + 2);
+            r.Add(W("type"));
+            r.AddRange(type);
+            r.Add(W("using " + l[a + 1].S + "::"));
+            r.AddRange(type.Select((t, i) => new T(t.Kind, t.S) { Pre = i == 0 ? "" : t.Pre }));
+            if (nul != null) { r.Add(O(",")); r.Add(W("alter column " + l[a + 1].S + " " + nul)); }
+            return r;
         }
 
         /// <summary>Maps the SQL Server type at l[i]: (n)varchar(max) -> text, nvarchar(n) -> varchar(n), datetime -> timestamp, ...</summary>
