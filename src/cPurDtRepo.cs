@@ -105,11 +105,11 @@ public class cPurDtRepo:BOSet
 
     /// <summary>
     /// GetList as the designer lists call it: mainOnly false applies the sub-table filters,
-    /// append keeps the rows read before, the fields are read unless noFlds, and subTab names
-    /// further sub tables to read (the main row is read whole whatever onlySimpleFlds says).
+    /// append keeps the rows read before, the fields and rights are read unless noFlds, and subTab
+    /// names further sub tables to read (the main row is read whole whatever onlySimpleFlds says).
     /// </summary>
     protected bool GetList(bool mainOnly, bool append, bool noFlds, string subTab = "", bool onlySimpleFlds = false) =>
-        GetList(mainOnly, append, "DtName", false, "", (noFlds ? "" : "ES_DataField,") + subTab);
+        GetList(mainOnly, append, "DtName", noFlds, "", subTab);
 
     protected void _GetBO0(ref cPureDt x, int index = 0)
     {

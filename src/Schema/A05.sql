@@ -8,7 +8,7 @@ create table if not exists ES_DataTable (DtId int primary key, DsId int not null
 create unique index if not exists ES_DataTable_DtName on ES_DataTable (DtName);
 create table if not exists ES_DataField (FldId int primary key, DataType varchar(100), DtId int not null, FldName varchar(100) not null,
   FldNo int not null default 0, BaseType int not null default 1, InnerType varchar(50), IsIdentity int not null default 0,
-  NotNull int not null default 0, RealName varchar(200), IfPk int not null default 0, IdxId int not null default 0, PicType varchar(8),
+  "notnull" int not null default 0, RealName varchar(200), IfPk int not null default 0, IdxId int not null default 0, PicType varchar(8),
   L int not null default 0, Expr varchar(4000), IsVirtual int not null default 0, UpdTime timestamp,
   DataEncrypt int not null default 0, DataDecrypt int not null default 0);
 create unique index if not exists ES_DataField_DtFld on ES_DataField (DtId, FldName);
@@ -16,6 +16,7 @@ create table if not exists ES_DtDesignAcl (UserId int not null, DtId int not nul
   Map int not null default 0, UpdTime timestamp, primary key (UserId, DtId));
 create table if not exists ES_IdxTable (IdxId int primary key, DtId int not null, IdxName varchar(50) not null, IsClustered int not null default 0,
   IsUnique int not null default 0, IsIndex int not null default 1, UpdTime timestamp);
+create unique index if not exists ES_IdxTable_Name on ES_IdxTable (DtId, IdxName);
 create table if not exists ES_IdxFld (IdxId int not null, FldId int not null, OrderBy int not null default 0, FldNo int not null default 0,
   UpdTime timestamp, primary key (IdxId, FldId));
 create table if not exists ES_DataDomain (DomainName varchar(100) primary key, DomainId int not null, BaseType int not null default 2,
@@ -48,7 +49,7 @@ create or replace view ES_v_DataTable as select t.DtId, t.DsId, t.DtName, t.Stat
   cast('' as varchar(500)) as DataSrc, 0 as IsWebApi, cast('' as varchar(500)) as WebApiClassPath
   from ES_DataTable t;
 create or replace view ES_v_DataField as select f.FldId, f.DataType, f.DtId, f.FldName, f.FldNo, f.BaseType, f.InnerType, f.IsIdentity,
-  f.NotNull, f.RealName, f.IfPk, f.IdxId, f.PicType, f.L, f.Expr, f.IsVirtual, f.UpdTime, f.DataEncrypt, f.DataDecrypt,
+  f."notnull", f.RealName, f.IfPk, f.IdxId, f.PicType, f.L, f.Expr, f.IsVirtual, f.UpdTime, f.DataEncrypt, f.DataDecrypt,
   t.DtName, t.DtName || '.' || f.FldName as FldFullName, coalesce(nullif(f.RealName, ''), f.FldName) as FldRealName, f.IfPk as IsPk,
   coalesce(nullif(t.RealName, ''), t.DtName) as TabRealName, t.State, t.IsView, t.BuiltIn, t.DsId
   from ES_DataField f join ES_DataTable t on t.DtId = f.DtId;

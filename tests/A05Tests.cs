@@ -1,0 +1,161 @@
+using System;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A05Tests
+{
+    private static T Repo<T>() where T : BaseDBOperator, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    /// <summary>A data table row and its physical table (with the "_wi" and "_bak" copies when copies), as a created table has.</summary>
+    private static int MadeTable(string name, bool copies = true)
+    {
+        int id = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId);
+        Db.Exec($"insert into ES_DataTable(DtId,DsId,DtName,State,RealName) values ({id},0,'{name}',1,'{name}')");
+        foreach (string t in copies ? new[] { name, name + "_wi", name + "_bak" } : new[] { name })
+            Db.Exec($"drop table if exists {t}; create table {t} (Id int not null)");
+        return id;
+    }
+
+    private static string ColType(string table, string col) =>
+        Db.Query($"select data_type from information_schema.columns where table_schema='esapp' and table_name='{table.ToLower()}' and column_name='{col.ToLower()}'") is IESRecordset rs && !rs.eof ? rs.get_fieldsText(0) : "";
+
+    private static bool IndexExists(string name) => Db.Query($"select 1 from pg_indexes where schemaname='esapp' and indexname='{name.ToLower()}'").rowCount > 0;
+
+    private static ESDBField NewField(int dtId, string dt, string name, string innerType = "int", int no = 1) =>
+        new ESDBField { DtId = dtId, DtName = dt, Name = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, No = no };
+
+    [Fact]
+    public void FieldIsAddedRenamedRetypedAndMadeVirtualOnTheTableAndItsCopies()
+    {
+        int dtId = MadeTable("A05_Fld");
+        ESDBField f = NewField(dtId, "A05_Fld", "Amount");
+        ESDBFieldRepo repo = Repo<ESDBFieldRepo>();
+        Assert.True(repo.Save(ref f, true), repo.ErrDescription);
+        Assert.True(f.Id > 0 && f.ExistsInDB);
+        foreach (string t in new[] { "A05_Fld", "A05_Fld_wi", "A05_Fld_bak" }) Assert.Equal("integer", ColType(t, "Amount"));
+
+        Assert.Equal("Amount", Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
+        f.Name = "Total";
+        f.InnerType = "decimal(18,2)";
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, true));
+        Assert.Equal("", ColType("A05_Fld", "Amount"));
+        foreach (string t in new[] { "A05_Fld", "A05_Fld_wi", "A05_Fld_bak" }) Assert.Equal("numeric", ColType(t, "Total"));
+        Assert.Equal("Total", Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
+
+        f.IsVirtual = true;
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, true));
+        Assert.Equal("", ColType("A05_Fld_bak", "Total"));
+        Assert.Equal(0, Repo<ESDBFieldRepo>().GetAllSimple(dtId).Count);
+    }
+
+    [Fact]
+    public void FieldOfATableNotCreatedChangesNoColumnAndItsCopiesNeedNotExist()
+    {
+        int dtId = MadeTable("A05_Plain", false);
+        ESDBField f = NewField(dtId, "A05_Plain", "Qty");
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, false));
+        Assert.Equal("", ColType("A05_Plain", "Qty"));
+        ESDBField h = NewField(dtId, "A05_Plain", "Note", "nvarchar(20)", 2);
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref h, true));
+        Assert.Equal("character varying", ColType("A05_Plain", "Note"));
+        ESDBFields all = Repo<ESDBFieldRepo>().GetAllSimple(dtId);
+        Assert.Equal(new[] { "Qty", "Note" }, new[] { all.Item(0).Name, all.Item(1).Name });
+    }
+
+    [Fact]
+    public void FieldNameIsUniqueWithinItsTable()
+    {
+        int dtId = MadeTable("A05_Dup", false);
+        ESDBField f = NewField(dtId, "A05_Dup", "Code");
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref f));
+        ESDBField again = NewField(dtId, "A05_Dup", "Code");
+        ESDBFieldRepo repo = Repo<ESDBFieldRepo>();
+        Assert.False(repo.Save(ref again));
+        Assert.NotEqual("", repo.ErrDescription);
+    }
+
+    [Fact]
+    public void FieldUsedByARuleCannotBeDeletedOthersCanWithTheirIndexEntries()
+    {
+        int dtId = MadeTable("A05_Ref", false);
+        ESDBField used = NewField(dtId, "A05_Ref", "Used"), free = NewField(dtId, "A05_Ref", "Free", "int", 2);
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref used) && Repo<ESDBFieldRepo>().Save(ref free));
+        Db.Exec($"insert into ES_RuleRel_DtFld(RuleId,FldId) values ('r1',{used.Id}); insert into ES_IdxFld(IdxId,FldId) values (77,{free.Id})");
+        ESDBFieldRepo repo = Repo<ESDBFieldRepo>();
+        Assert.False(repo.Delete(dtId, used.Id.ToString()));
+        Assert.NotEqual("", repo.ErrDescription);
+        Assert.True(Repo<ESDBFieldRepo>().Delete(dtId, free.Id.ToString()));
+        Assert.Equal(0, Db.Query($"select 1 from ES_IdxFld where FldId={free.Id}").rowCount);
+        Assert.Equal(1, Repo<ESDBFieldRepo>().GetAllSimple(dtId).Count);
+    }
+
+    [Fact]
+    public void FingerprintTemplateFieldsAreListed()
+    {
+        int dtId = MadeTable("A05_Fp", false);
+        ESDBField f = NewField(dtId, "A05_Fp", "Fp", "ntext");
+        f.BaseType = (CESEnum_BaseType)11;
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref f));
+        ESDBFields fps = Repo<ESDBFieldRepo>().GetAllFpTmpFields();
+        Assert.Contains(fps, x => x.Id == f.Id && x.DtId == dtId && x.BaseType == (CESEnum_BaseType)11);
+    }
+
+    private static ESDBIndex NewIndex(int dtId, string dt, string name, bool unique, params ESDBField[] flds)
+    {
+        var x = new ESDBIndex { DtId = dtId, DtName = dt, Name = name, IsUnique = unique, IsIndex = true, IsChange = true };
+        int no = 0;
+        foreach (ESDBField f in flds) x.AddFld(new CESType_IdxFld { FldId = f.Id, FldName = f.Name, FldNo = no++, OrderBy = CESEnum_OrdType.eOrderByDesc });
+        return x;
+    }
+
+    [Fact]
+    public void IndexIsDefinedCreatedOnTheTableAndItsWorkCopyAndDropped()
+    {
+        int dtId = MadeTable("A05_Idx");
+        ESDBField a = NewField(dtId, "A05_Idx", "A"), b = NewField(dtId, "A05_Idx", "B", "int", 2);
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref a, true) && Repo<ESDBFieldRepo>().Save(ref b, true));
+        var idxs = new ESDBIndexs();
+        idxs.Add(NewIndex(dtId, "A05_Idx", "IX_A05", true, a, b));
+        ESDBIndexRepo repo = Repo<ESDBIndexRepo>();
+        Assert.True(repo.Save(ref idxs), repo.ErrDescription);
+        Assert.True(IndexExists("A05_Idx$IX_A05") && IndexExists("A05_Idx_wi$IX_A05"));
+        Db.Exec("insert into A05_Idx(Id,A,B) values (1,1,1)");
+        Assert.Throws<Xunit.Sdk.TrueException>(() => Db.Exec("insert into A05_Idx(Id,A,B) values (2,1,1)"));
+
+        ESDBIndexs read = Repo<ESDBIndexRepo>().GetAll(dtId);
+        ESDBIndex x = read.Item("IX_A05");
+        Assert.True(x.IsUnique);
+        Assert.Equal(new[] { "A", "B" }, new[] { x.FldItem(0).FldName, x.FldItem(1).FldName });
+        Assert.Equal(1, Repo<ESDBIndexRepo>().GetAll(dtId, b.Id.ToString()).Count);
+
+        x.IsDelete = true;
+        var del = new ESDBIndexs();
+        del.Add(x);
+        Assert.True(Repo<ESDBIndexRepo>().Save(ref del));
+        Assert.False(IndexExists("A05_Idx$IX_A05") || IndexExists("A05_Idx_wi$IX_A05"));
+        Assert.Equal(0, Repo<ESDBIndexRepo>().GetAll(dtId).Count);
+    }
+
+    [Fact]
+    public void IndexNameIsUniqueWithinItsTableAndFreeNamesAreOffered()
+    {
+        int dtId = MadeTable("A05_Idx2", false);
+        ESDBField a = NewField(dtId, "A05_Idx2", "A");
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref a, true));
+        ESDBIndex one = NewIndex(dtId, "A05_Idx2", "IX_A05_Idx2", false, a);
+        Assert.True(Repo<ESDBIndexRepo>().Save(ref one));
+        ESDBIndexs all = Repo<ESDBIndexRepo>().GetAll(dtId);
+        Assert.Equal("IX_A05_Idx2_1", all.GetIdxName("A05_Idx2"));
+        Assert.False(all.CheckNameUnique("IX_A05_Idx2"));
+        ESDBIndex same = NewIndex(dtId, "A05_Idx2", "IX_A05_Idx2", false, a);
+        ESDBIndexRepo repo = Repo<ESDBIndexRepo>();
+        Assert.False(repo.Save(ref same));
+        Assert.NotEqual("", repo.ErrDescription);
+    }
+}
