@@ -1,5 +1,8 @@
 using System;
 using ObraVan;
+#if A10
+using ESCore.RepoInstance;
+#endif
 using Xunit;
 
 [Collection("db")]
@@ -158,4 +161,102 @@ public class A05Tests
         Assert.False(repo.Save(ref same));
         Assert.NotEqual("", repo.ErrDescription);
     }
+
+#if A10 // ESDBTableRepo comes into the build with part A10's cWorkflowRepo (ESDBTableRepo.AllTmpsNotHasWf).
+    private static ESDBTable NewDt(string name, params ESDBField[] flds)
+    {
+        var dt = new ESDBTable { Name = name, RealName = name };
+        foreach (ESDBField f in flds) dt.Fields.Add(f.Name, f, 0);
+        return dt;
+    }
+
+    private static ESDBField Fld(string name, bool pk = false, string innerType = "int", int no = 0) =>
+        new ESDBField { Name = name, RealName = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, IsPk = pk, No = no };
+
+    [Fact]
+    public void DataTableIsDefinedCreatedWithItsCopiesChangedAndDeleted()
+    {
+        ESDBTable dt = NewDt("A05_Order", Fld("OrderNo", true, "nvarchar(20)"), Fld("Qty", false, "int", 1));
+        ESDBTableRepo repo = Repo<ESDBTableRepo>();
+        Assert.True(repo.Save(ref dt), repo.ErrDescription);
+        Assert.True(dt.Id > 0 && dt.ExistsInDB);
+        Assert.True(Repo<ESDBTableRepo>().CheckDtExist("A05_Order"));
+        Assert.False(Repo<ESDBTableRepo>().CheckDtExist("A05_NoSuch"));
+
+        dt = Repo<ESDBTableRepo>().GetOne("A05_Order");
+        Assert.Equal(new[] { "OrderNo", "Qty" }, new[] { dt.Fields.Item(0).Name, dt.Fields.Item(1).Name });
+        Assert.True(dt.Fields.Item(1).Id > dt.Fields.Item(0).Id);
+        foreach (int mode in new[] { 0, 1, 2 }) Assert.True(Repo<ESDBTableRepo>().CreateSpecialTable(dt, mode));
+        Assert.Equal("character varying", ColType("A05_Order_bak", "OrderNo"));
+        Assert.Equal("integer", ColType("A05_Order_wi", "ExcelServerRn"));
+        Assert.True(IndexExists("A05_Order_wi$idx1") && IndexExists("A05_Order$idx2"));
+        Assert.True(Repo<ESDBTableRepo>().CreateSpecialTable(dt, 1));
+
+        dt.Created = true;
+        ESDBField note = Fld("Note", false, "nvarchar(100)", 2);
+        note.DtName = dt.Name;
+        dt.Fields.Add(note.Name, note, 0);
+        dt.Fields.Remove("Qty");
+        Assert.True(Repo<ESDBTableRepo>().Save(ref dt));
+        foreach (string t in new[] { "A05_Order", "A05_Order_wi", "A05_Order_bak" }) Assert.Equal("character varying", ColType(t, "Note"));
+        dt = Repo<ESDBTableRepo>().GetOne(dt.Id);
+        Assert.True(dt.Created);
+        Assert.Equal(new[] { "OrderNo", "Note" }, new[] { dt.Fields.Item(0).Name, dt.Fields.Item(1).Name });
+        Assert.Equal(1, Db.Query("select 1 from information_schema.table_constraints where table_name='a05_order' and constraint_type='PRIMARY KEY'").rowCount);
+
+        Assert.True(Repo<ESDBTableRepo>().Delete(dt.Id));
+        ESDBTableRepo after = Repo<ESDBTableRepo>();
+        Assert.Null(after.GetOne("A05_Order"));
+        Assert.NotEqual("", after.ErrDescription);
+        Assert.Equal(0, Db.Query($"select 1 from ES_DataField where DtId={dt.Id}").rowCount);
+    }
+
+    [Fact]
+    public void DataTableNameIsUniqueAndAReferencedTableIsKept()
+    {
+        ESDBTable a = NewDt("A05_Same", Fld("X")), b = NewDt("A05_Same", Fld("Y"));
+        Assert.True(Repo<ESDBTableRepo>().Save(ref a));
+        ESDBTableRepo repo = Repo<ESDBTableRepo>();
+        Assert.False(repo.Save(ref b));
+        Assert.NotEqual("", repo.ErrDescription);
+
+        Db.Exec($"insert into ES_DataRef(ObjType,ObjId,RefType,RefId) values (1,{a.Id},9,'q1')");
+        repo = Repo<ESDBTableRepo>();
+        Assert.False(repo.Delete(a.Id));
+        Assert.NotEqual("", repo.ErrDescription);
+        Assert.NotNull(Repo<ESDBTableRepo>().GetOne(a.Id));
+    }
+
+    [Fact]
+    public void TablesAreListedByFilterForDesignersAndFromXml()
+    {
+        ESDBTable a = NewDt("A05_ListA", Fld("Fp")), b = NewDt("A05_ListB", Fld("V"));
+        a.Fields.Item(0).BaseType = (CESEnum_BaseType)11;
+        a.Created = true;
+        Assert.True(Repo<ESDBTableRepo>().Save(ref a) && Repo<ESDBTableRepo>().Save(ref b));
+
+        ESDBTables created = Repo<ESDBTableRepo>().GetAll(new CESType_FilterTable { createdOnly = true, dtNames = "A05_ListA,A05_ListB" });
+        Assert.Equal(new[] { "A05_ListA" }, new[] { created.Item(0).Name });
+        Assert.Equal(1, created.Count);
+        ESDBTables both = Repo<ESDBTableRepo>().GetAll(new CESType_FilterTable { dtIds = a.Id + "," + b.Id, tableType = 1 }, false);
+        Assert.Equal(2, both.Count);
+        Assert.Equal(0, both.Item("A05_ListB").Fields.Count);
+        Assert.Contains(Repo<ESDBTableRepo>().GetHaveFpTmpTables(), t => t.Id == a.Id);
+
+        ESDBTables xml = Repo<ESDBTableRepo>().GetAllFromXml("<dd><tabs><tab name='T1' dispName='Orders'><flds><fld name='N' dispName='No' dt='3' isPK='1'/>" +
+            "<fld name='D' dispName='Day' dt='4'/></flds></tab><tab name='T2' dispName='Other'/></tabs></dd>", "T1");
+        ESDBTable t1 = xml.Item("Orders");
+        Assert.Equal(1, xml.Count);
+        Assert.True(t1.Fields.Item("No").IsPk);
+        Assert.Equal(CESEnum_BaseType.esBaseTypeDate, t1.Fields.Item("Day").BaseType);
+        ESDBTableRepo repo = Repo<ESDBTableRepo>();
+        Assert.Null(repo.GetAllFromXml("<dd><tabs><tab name='T' dispName='T'><flds><fld name='x' dt='text'/></flds></tab></tabs></dd>"));
+        Assert.NotEqual("", repo.ErrDescription);
+
+        Assert.False(repo.CheckCanUseOpenquery(new ESDBTables()));
+        Assert.False(repo.CheckCanUseOpenquery(created));
+        IESRecordset info = Repo<ESDBTableRepo>().GetUserDBTableInfo();
+        Assert.NotNull(info);
+    }
+#endif
 }
