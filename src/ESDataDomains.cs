@@ -199,6 +199,13 @@ public class ESDataDomain : BOItem
     }
 
 
+    /// <summary>Marks the domain as saved: its name and inner type become the stored ones.</summary>
+    internal void FinishSave()
+    {
+        MarkSaved();
+        InnerType_0 = InnerType;
+    }
+
     public ESDataDomain()
     {
         this.Used = false;
