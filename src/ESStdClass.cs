@@ -26,6 +26,13 @@ public class ESStdClassItem
 
     public int OrdNum;
 
+    /// <summary>The saved values under the names the repository uses (SavedId, SavedSuperId, SavedName).</summary>
+    internal int Id_0 { get { return SavedId; } set { SavedId = value; } }
+    internal int SuperId_0 { get { return SavedSuperId; } set { SavedSuperId = value; } }
+    internal string Name_0 { get { return SavedName; } set { SavedName = value; } }
+    /// <summary>After a committed save the live values become the saved ones (KeepSavedValues).</summary>
+    internal void _SetExist() => KeepSavedValues();
+
     internal void KeepSavedValues()
     {
         SavedId = Id;

@@ -20,19 +20,19 @@ public class ESStdClassRepo : BOSet //继承 BOSet
     {
         SetMainTable("ES_StdClass", "ES_v_StdClass", "", "", "", "");
 
-        AddFldInMain("ClassId", ObraVan.ESDataTypes.Int, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id),"", 0, true, CESEnum_SysId.none);
-        AddFldInMain("SuperId", ObraVan.ESDataTypes.Int, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "ClassId", 59604);
-        AddFldInMain("ClassName", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none);
+        AddFldInMain("ClassId", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id),"", 0, true, CESEnum_SysId.none);
+        AddFldInMain("SuperId", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "ClassId", 59604);
+        AddFldInMain("ClassName", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none);
 
-        AddFldInMain("FullName", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none);
-        AddFldInMain("OrdNum", ObraVan.ESDataTypes.Int, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id), "");
-        AddFldInMain("OrdPath", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id), "", 200);
-        AddFldInMain("Path", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id), "", 200);
+        AddFldInMain("FullName", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none);
+        AddFldInMain("OrdNum", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "");
+        AddFldInMain("OrdPath", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200);
+        AddFldInMain("Path", ObraVan.ESDataTypes.Varchar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200);
 
-        AddFldInMain("StdType", ObraVan.ESDataTypes.Int, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id));
+        AddFldInMain("StdType", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
         AddFldInMain("SuperFullName", ObraVan.ESDataTypes.Varchar, "", "", 0, false, CESEnum_SysId.none, true);
         AddFldInMain("Level", ObraVan.ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
-        AddFldInMain("UpdTime", ObraVan.ESDataTypes.DateTime, base.GetDisplayName(BOSet.Enum_DispName.ES_HomeInfo_Id));
+        AddFldInMain("UpdTime", ObraVan.ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
 
         // The alternate key stops two siblings of the same standard type from sharing a name.
         // CheckUnique and getStdClassByNameAndSuper rely on this triple.

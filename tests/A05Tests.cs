@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ObraVan;
 #if A10
 using ESCore.RepoInstance;
@@ -257,6 +258,76 @@ public class A05Tests
         Assert.False(repo.CheckCanUseOpenquery(created));
         IESRecordset info = Repo<ESDBTableRepo>().GetUserDBTableInfo();
         Assert.NotNull(info);
+    }
+#endif
+
+#if TYPES1 // ESDataDomainRepo and ESDataRef come in with the shared enums Enum_DataRef_ObjType/RefType and CESEnum_TimeFmt.
+    private static ESFT.ESDataDomainRepo Domains() => Repo<ESFT.ESDataDomainRepo>();
+
+    [Fact]
+    public void DataDomainIsDefinedFoundByNameIdAndPatternAndRetypesItsFields()
+    {
+        var d = new ESDataDomain { Name = "A05Code", BaseType = CESEnum_BaseType.esBaseTypeString, DataLen = 12, MatchPattern = "code,no" };
+        ESFT.ESDataDomainRepo repo = Domains();
+        Assert.True(repo.Save(ref d), repo.ErrDescription);
+        Assert.Equal("nvarchar(12)", d.InnerType);
+        Assert.False(Domains().CheckUnique("A05Code"));
+        Assert.True(Domains().CheckUnique("A05Other"));
+        Assert.Equal("A05Code", Domains().GetOne(d.Id).Name);
+        Assert.Equal(d.Id, Domains().GetOne("the code of it", false).Id);
+        Assert.Null(Domains().GetOne("xyz", false));
+        Assert.Contains(Domains().GetAll(), x => x.Name == "A05Code" && x.DataLen == 12);
+
+        int dtId = MadeTable("A05_Dom", false);
+        ESDBField f = NewField(dtId, "A05_Dom", "Code", "nvarchar(12)");
+        f.DataType = "A05Code";
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, true));
+        d = Domains().GetOne("A05Code");
+        Assert.True(d.Used);
+        d.DataLen = 30;
+        Assert.True(Domains().Save(ref d));
+        Assert.Equal("nvarchar(30)", Db.Query($"select InnerType from ES_DataField where FldId={f.Id}").get_fieldsText(0));
+    }
+
+    [Fact]
+    public void DataDomainUsedByAFieldCannotBeDeletedAndNamesAreUnique()
+    {
+        var d = new ESDataDomain { Name = "A05Used", BaseType = CESEnum_BaseType.esBaseTypeNum, DataLen = 10, DataDec = 2 };
+        Assert.True(Domains().Save(ref d));
+        Assert.Equal("decimal(10,2)", d.InnerType);
+        var same = new ESDataDomain { Name = "A05Used" };
+        Assert.False(Domains().Save(ref same));
+        int dtId = MadeTable("A05_DomUse", false);
+        ESDBField f = NewField(dtId, "A05_DomUse", "Amt", d.InnerType);
+        f.DataType = "A05Used";
+        Assert.True(Repo<ESDBFieldRepo>().Save(ref f));
+        ESFT.ESDataDomainRepo repo = Domains();
+        Assert.False(repo.Delete("A05Used"));
+        Assert.Equal(4406, repo.ErrNumber);
+        Assert.True(Repo<ESDBFieldRepo>().Delete(dtId, f.Id.ToString()));
+        Assert.True(Domains().Delete("A05Used"));
+        Assert.Null(Domains().GetOne("A05Used"));
+    }
+
+    [Fact]
+    public void ReferencesAreRecordedReplacedAndProtectTheObjectsUsed()
+    {
+        var refs = Repo<ESDataRef>();
+        Assert.True(refs.SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A05q1", "", "", "9001,9002", "9101"), refs.ErrDescription);
+        Assert.False(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
+        Assert.False(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDF, "9101", true));
+        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9101"));
+        IDataRefList list = Repo<ESDataRef>().GetRefList_(Enum_DataRef_RefType.eRefInQry, "9001,9002", "", "", "");
+        Assert.Equal(new[] { 9001, 9002 }, list.Select(r => r.ObjId).OrderBy(x => x));
+
+        Assert.True(Repo<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A05q1", "", "", "9002"));
+        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
+        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDF, "9101"));
+        Assert.False(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001,9002"));
+        ESDataRef bad = Repo<ESDataRef>();
+        Assert.False(bad.SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A05q2", "", "", "x"));
+        Assert.NotEqual("", bad.ErrDescription);
+        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
     }
 #endif
 }

@@ -174,6 +174,7 @@ namespace SqlServerStandIn
             Local(l, ref forUpdate);
             l = Indexes(l);
             l = AlterColumn(l);
+            SelectAliases(l);
             l = Exec(l);
             TempTables(l);
             l = UpdateFrom(l);
@@ -253,6 +254,39 @@ namespace SqlServerStandIn
                     l = l.Take(k).Concat(new[] { new T(K.Quoted, "\"" + Name(l[k]) + "$" + Name(l[k + 2]) + "\"") { Pre = " " } }).ToList();
             }
             return l;
+        }
+
+        /// <summary>"select a, name = expr, ..." -> "select a, expr as name, ..." (a select-list alias before "=", not a @variable).</summary>
+        static void SelectAliases(List<T> l)
+        {
+            for (int i = 0; i < l.Count; i++)
+            {
+                if (!l[i].Is("select")) continue;
+                int k = i + 1;
+                if (k < l.Count && l[k].Is("distinct", "all")) k++;
+                if (k + 1 < l.Count && l[k].Is("top")) k = l[k + 1].Op("(") ? Close(l, k + 1) + 1 : k + 2;
+                int start = k, d = 0;
+                for (; k <= l.Count; k++)
+                {
+                    bool end = k == l.Count || (d == 0 && (l[k].Is("from", "into", "where", "union") || l[k].Op(")") || l[k].Op(",")));
+                    if (k < l.Count && l[k].Op("(")) d++;
+                    else if (k < l.Count && l[k].Op(")") && d > 0) { d--; continue; }
+                    if (!end) continue;
+                    if (k - start > 2 && (l[start].Kind == K.Word && l[start].S[0] != '@' && !Keywords.Contains(l[start].S) || l[start].Kind == K.Quoted)
+                        && l[start + 1].Op("="))
+                    {
+                        T name = l[start];
+                        l.RemoveRange(start, 2);
+                        l[start].Pre = name.Pre;
+                        k -= 2;
+                        l.Insert(k, W("as"));
+                        l.Insert(k + 1, new T(name.Kind, name.S) { Pre = " " });
+                        k += 2;
+                    }
+                    if (k == l.Count || !l[k].Op(",")) break;
+                    start = k + 1;
+                }
+            }
         }
 
         /// <summary>"alter table t alter column c type [not] null" -> "alter table t alter column c type type using c::type, alter column c set|drop not null".</summary>
