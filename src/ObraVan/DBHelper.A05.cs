@@ -31,7 +31,7 @@ namespace ObraVan
         }
 
         /// <summary>Where clause of information_schema rows of table t in the accessor's database (the catalog on SQL Server, the schema here).</summary>
-        private const string InDb = "lower(table_name)=lower(?) and (lower(table_schema)=lower(?) or lower(table_catalog)=lower(?))";
+        private const string InDb = "lower(table_name)=lower(?) and (lower(table_schema)=lower(?) or lower(table_catalog)=lower(?) and table_schema='dbo')";
 
         public static bool TableExists(IDBAccessor dba, string table) =>
             Bare(table) != "" && Scalar(dba, "select count(*) from information_schema.tables where " + InDb, Bare(table), dba.db ?? "", dba.db ?? "") != "0";
