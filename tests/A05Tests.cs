@@ -261,7 +261,6 @@ public class A05Tests
     }
 #endif
 
-#if TYPES1 // ESDataDomainRepo and ESDataRef come in with the shared enums Enum_DataRef_ObjType/RefType and CESEnum_TimeFmt.
     private static ESFT.ESDataDomainRepo Domains() => Repo<ESFT.ESDataDomainRepo>();
 
     [Fact]
@@ -329,5 +328,4 @@ public class A05Tests
         Assert.NotEqual("", bad.ErrDescription);
         Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
     }
-#endif
 }
