@@ -4,7 +4,7 @@ using ObraVan;
 using Xunit;
 
 [Collection("db")]
-public class A06Tests
+public class A06ClassTests
 {
     private static T Repo<T>() where T : BaseDBOperator, new()
     {
