@@ -3,7 +3,6 @@ using System.Xml;
 using ObraVan;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ESRuleQuery;
 using Newtonsoft.Json;
 using System.Linq;
 
@@ -882,7 +881,7 @@ public class ESStdListRepo : BOSet
             //解密敏感字段数据
             if (x.Ds.DsType == 1)
             {
-                rs = ESRuleQuery.DBHelper.DataDecryptSM4_rs(rs);
+                rs = DBHelper.DataDecryptSM4_rs(rs);
             }
             return rs;
         }
@@ -1198,7 +1197,7 @@ public class ESStdListRepo : BOSet
                 base.SetErr(oRuleAgent.ErrInfo);
                 return null;
             }
-            rs = ESRuleQuery.DBHelper.DataDecryptSM4_rs(rs);
+            rs = DBHelper.DataDecryptSM4_rs(rs);
             return rs;
         }
         catch (Exception exp)

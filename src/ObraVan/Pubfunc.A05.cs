@@ -1,14 +1,17 @@
+using System;
+
 namespace ObraVan
 {
     public static partial class Pubfunc
     {
-        /// <summary>Splits s at the first sep into left and right; without sep all of s is left and right is empty.</summary>
-        public static void SplitStr(string s, string sep, ref string left, ref string right)
+        /// <summary>Splits s at the first sep into left and right; false (left all of s, right empty) when s has no sep.</summary>
+        public static bool SplitStr(string s, string sep, ref string left, ref string right)
         {
             s = s ?? "";
-            int i = string.IsNullOrEmpty(sep) ? -1 : s.IndexOf(sep, System.StringComparison.Ordinal);
+            int i = string.IsNullOrEmpty(sep) ? -1 : s.IndexOf(sep, StringComparison.Ordinal);
             left = i < 0 ? s : s.Substring(0, i);
             right = i < 0 ? "" : s.Substring(i + sep.Length);
+            return i >= 0;
         }
     }
 }
