@@ -430,6 +430,10 @@ public class ESStdClassRepo : BOSet //继承 BOSet
     /// <param name="path"></param>
     /// <param name="stdType"></param>
     /// <returns></returns>
+    internal int classpath_get_id_from_name(string path, CESEnum_StdType stdType) => FillStdClassByPath(path, stdType);
+
+    internal int GetId(string path, CESEnum_StdType stdType) => FillStdClassByPath(path, stdType);
+
     internal int FillStdClassByPath(string path, CESEnum_StdType stdType)
     {
         if (string.IsNullOrEmpty(path))

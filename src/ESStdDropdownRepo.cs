@@ -29,6 +29,9 @@ public class ESStdDropdownRepo : BOSet
     private ESStdDropdownFldRepo mo_ESStdDropdownFldRepo = new ESStdDropdownFldRepo();
 
 
+    /// <summary>Add as Add(imsg:) calls it: the staged rows without a uniqueness check.</summary>
+    private bool Add(bool imsg) => Add(false, "", true);
+
     public ESStdDropdownRepo()
     {
         Init_();

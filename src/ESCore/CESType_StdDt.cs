@@ -42,6 +42,9 @@ namespace ESCore
 
         public string Alias = "";
 
+        /// <summary>After a table ("old:new") or its fields were renamed (correctDsItemName).</summary>
+        internal void ChangeDtName(string outName = "", string newName = "") => correctDsItemName(outName, newName);
+
         /// <summary>
         /// 对表别名修改或者表名称修改后调用
         /// </summary>

@@ -62,6 +62,15 @@ namespace ESCore
         internal ESType_RuleRelation Rela{
             get { return this.rela; }
         }
+        /// <summary>The relation of the standard's query (Rela), as the repository reads it.</summary>
+        internal ESType_RuleRelation gvu => Rela;
+
+        /// <summary>Rebuilds the query of a standard drawn from a table (SetStd), with the renames given.</summary>
+        internal void refreshSpec_SetSys(CESTypeConnState connSt, string outName = "", string newName = "") => SetStd(connSt, outName, newName);
+
+        /// <summary>After a committed save the standard is the stored one.</summary>
+        internal void NotifyDispChanged_() => MarkSaved();
+
         /// <summary>
         /// 来源表名称
         /// </summary>

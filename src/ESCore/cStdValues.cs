@@ -22,6 +22,8 @@ namespace ESCore
             item.Fkey = fk;
             base.Add(item);
         }
+        internal XmlElement ToXmlElement(XmlDocument doc) => ToXml(doc);
+        internal void Imp_Xml(XmlElement ele) => FromXml(ele);
         internal XmlElement ToXml(XmlDocument doc)
         {
             // Writes one StdVal element per item, in list order.

@@ -4,6 +4,23 @@ namespace ObraVan
 {
     public static partial class DBHelper
     {
+        /// <summary>The column data type of a base type: numbers with decimals are doubles, without them ints.</summary>
+        public static ESDataTypes BaseType2DataType(CESEnum_BaseType baseType, int len = 0, int dec = 0)
+        {
+            switch (baseType)
+            {
+                case CESEnum_BaseType.esBaseTypeNum: return dec > 0 ? ESDataTypes.Double : ESDataTypes.Int;
+                case CESEnum_BaseType.esBaseTypeDate: return ESDataTypes.DateTime;
+                case CESEnum_BaseType.esBaseTypeNText: return ESDataTypes.Text;
+                case CESEnum_BaseType.esBaseTypePic: return ESDataTypes.Blob;
+                default: return ESDataTypes.String;
+            }
+        }
+
+        /// <summary>The data type of a value compared in a condition on a field of the base type: any number may have decimals.</summary>
+        public static ESDataTypes ConvertExpType2DataType(CESEnum_BaseType baseType) =>
+            baseType == CESEnum_BaseType.esBaseTypeNum ? ESDataTypes.Double : BaseType2DataType(baseType);
+
         /// <summary>
         /// Fills the system variables auto numbers are made from: the user (userId, else the user of
         /// session sesId, else the logged-in one) with the department and organisation it belongs
