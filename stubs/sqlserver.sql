@@ -51,6 +51,17 @@ do $$ begin
     end if;
 end $$;
 
+-- Strings assigned to date/time columns convert implicitly, as on SQL Server
+-- (insert ... select convert(nvarchar(10), getdate(), 120) into a datetime column).
+do $$ begin
+    if not exists (select 1 from pg_cast where castsource = 'text'::regtype and casttarget = 'timestamp'::regtype) then
+        create cast (text as timestamp) with inout as assignment;
+    end if;
+    if not exists (select 1 from pg_cast where castsource = 'varchar'::regtype and casttarget = 'timestamp'::regtype) then
+        create cast (varchar as timestamp) with inout as assignment;
+    end if;
+end $$;
+
 -- sp_rename 'table', 'new' renames a table (with its "t$i" indexes, see TSql.Indexes);
 -- sp_rename 'table.column', 'new', 'COLUMN' renames a column. Names are taken without brackets
 -- and lower-cased, as the rewriter folds them.
