@@ -81,7 +81,7 @@ namespace ObraVan
         }
 
         public void AddFk(string sub, string fld, string refFld, Enum_DelAction onDelete = Enum_DelAction.cascade, Enum_DelAction onUpdate = Enum_DelAction.none) =>
-            AddFk(m_main.TableName, sub, refFld, fld, onDelete, onUpdate);
+            AddFk(m_main.TableName, sub, fld, refFld, onDelete, onUpdate);
 
         /// <summary>Links sub to parent: pks of the parent, fks of the sub, as comma lists.</summary>
         public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete, Enum_DelAction onUpdate = Enum_DelAction.none)
@@ -91,7 +91,7 @@ namespace ObraVan
 
         /// <summary>A delete of the main row is refused with errNo while rows of table refer to it.</summary>
         public void AddRestrictFk(string table, int errNo, string fld, string refFld) =>
-            m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = table, Pks = Split(refFld), Fks = Split(fld), OnDelete = Enum_DelAction.restrict, ErrNo = errNo });
+            m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = table, Pks = Split(fld), Fks = Split(refFld), OnDelete = Enum_DelAction.restrict, ErrNo = errNo });
 
         private static string[] Split(string s) => (s ?? "").Split(',').Select(x => x.Trim()).Where(x => x != "").ToArray();
 
@@ -242,7 +242,8 @@ namespace ObraVan
                 : m_main.GetListWhere(mainFlds, orderBy, extra, p, append);
             if (!ok) { SetErr(m_main.ErrInfo); return false; }
             if (topN > 0) while (m_main.RecordNum > before + topN) m_main.RemoveRecord(m_main.RecordNum - 1);
-            return topN > 0 || LoadSubs(subTabs, Enumerable.Range(0, m_main.RecordNum), append);
+            // The sub tables read with the main rows come too, unless b4 (noFlds) asks for the main rows only.
+            return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
         }
 
         public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
@@ -381,6 +382,12 @@ namespace ObraVan
                         SetErr(fk.ErrNo != 0 ? GetErrMsg(fk.ErrNo) : MsgKey("can_not_delete", fk.Sub), fk.ErrNo != 0 ? fk.ErrNo : -1);
                         return false;
                     }
+                    continue;
+                }
+                if (fk.OnDelete == Enum_DelAction.setnull || fk.OnDelete == Enum_DelAction.setdefault)
+                {
+                    string set = "update " + child.Source(true) + " set " + string.Join(",", fk.Fks.Select(f => SqlHelper.AddSquareBrackets(f) + "=" + (fk.OnDelete == Enum_DelAction.setnull ? "null" : "default"))) + " where " + match;
+                    if (!m_oDba.ExecSql(ref set, cp)) { SetErr(m_oDba.errDescription); return false; }
                     continue;
                 }
                 if (!DeleteRows(child, match, cp, cascade)) return false;
