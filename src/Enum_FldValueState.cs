@@ -5,5 +5,7 @@ public enum Enum_FldValueState
 {
 	normal,
 	isNull,
-	plainText
+	plainText,
+	/// <summary>Writes SQL null, as isNull (ESTmpClassRepo stores a root class's SuperId so).</summary>
+	setnull = isNull
 }
