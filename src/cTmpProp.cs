@@ -258,6 +258,13 @@ public class cTmpProp
         }
     }
 
+    /// <summary>The protection password as ES_Tmp.RtPwd stores it (the encrypted form).</summary>
+    internal string RtPwd
+    {
+        get { return EncProtectPwd; }
+        set { EncProtectPwd = value; }
+    }
+
     private CESEnum_WaterMarkingUseType m_waterMarkingUseType;
     public CESEnum_WaterMarkingUseType WaterMarkingUseType
     {

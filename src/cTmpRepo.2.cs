@@ -2,6 +2,16 @@ using System;
 
 
 public partial class cTmpRepo : cBORepo {
+	// The names the other parts of the class read and write a template by.
+	private cTmp get_Current(int row, bool bySub = true, bool forWF = false) => GetObj_(row, bySub, forWF);
+	private cTmp _GetTmp(int row = 0, bool bySub = true, bool forWF = false) => GetObj_(row, bySub, forWF);
+	private cTmp bac(int row) => GetObj_(row);
+	private void _GetTmp_Tbl(ref cTmp x) => GetProp_ES_Tmp(ref x);
+	private void _FillTblRec2TmpProp(ref cTmp x) => GetProp_ES_TmpProp(ref x);
+	private void _FillTblRec2WaterMarking(ref ESWaterMarking w) => GetProp_ES_TmpWaterMarking(ref w);
+	private void _rdSheet(ref cTmp x) => GetProp_ES_TmpSheet(ref x);
+	private void _SetTmpBinFld(ref cTmp x, string tmpFile, bool addVer) => SetObj_(ref x, tmpFile, addVer);
+	private void _AddSheetInfo2Table(cTmp x) => SetProp_ES_TmpSheet(x);
 	protected override void GetBO_() {
 		base.GetBO_();
 	}

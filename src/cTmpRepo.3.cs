@@ -9,7 +9,14 @@ using ObraVan;
 /// </summary>
 public partial class cTmpRepo : cBORepo
 {
-    private cl m_oDataRef;
+    private cl m_oDataRef => azz;
+
+    /// <summary>The spec of an access expression fitted to the database (see _getDts).</summary>
+    private string _GetSpecFitDb(string rtId, ref string filterCond, ref ESType_RuleRelation rela, string paraVal1 = "", string paraVal2 = "", string dts = "", string joinCond = "")
+        => _getDts(rtId, ref filterCond, ref rela, paraVal1, paraVal2, dts, joinCond);
+
+    /// <summary>The custom watermark of a template as the designer reads it: field ids in its text shown as names.</summary>
+    private void _GetImage(string rtId, ref ESWaterMarking x) => _xfmWaterMarking(rtId, ref x);
 
     #region 基本方法
 

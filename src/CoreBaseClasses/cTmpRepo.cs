@@ -8,7 +8,6 @@ using System.Xml;
 
 using ObraVan;
 using ESBasic;
-using ESBasic.Helpers;
 
 
 
@@ -23,7 +22,19 @@ using System.Linq;
         /// </summary>
         private static Regex reg_Xpath = new Regex(@"<T(\d+).F(\d+)>");
 
+        /// <summary>The field references &lt;Tn.Fm&gt; of an index spec (table id, field id).</summary>
+        private static Regex bab => reg_Xpath;
+
         private IDBAccessor m_localDba;
+
+        /// <summary>The work folder files read from the database are written to.</summary>
+        private string m_sSourceFilePath => DBHelper.GetKKWkDir(m_oConnState);
+
+        /// <summary>Writes the template's pictures to the work folder (under their numbers) for the web form's CSS.</summary>
+        private void _SetPic(string rtId) => MoveTmpWkImg(rtId);
+
+        /// <summary>Stamps the template's business object as changed now by the current user.</summary>
+        private bool bbm(string rtId) => updateEstimatedObjId(rtId);
 
         /// <summary>
         /// U\D\FillFlds\ReadScope\HiddenFlds是表示用户不具有任何权限和带有条件的数据访问范围

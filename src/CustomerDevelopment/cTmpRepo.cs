@@ -332,6 +332,8 @@ using System.Data.Common;
         /// Exactly one relation entry per area is added to outRlyDictionary. The dictionary must
         /// not already hold these three keys, because Dictionary.Add throws on a duplicate key.
         /// </summary>
+        private void _GetAddonTmpReRela(ref cTmp x, ref Dictionary<Enum_DataRef_RefType, ESType_RuleRelation> refLs) => SetTableExpSpec(ref x, ref refLs);
+
         private void SetTableExpSpec(ref cTmp oRtItem, ref System.Collections.Generic.Dictionary<Enum_DataRef_RefType, ESType_RuleRelation> outRlyDictionary)
         {
             var currFilter = "";

@@ -10,7 +10,7 @@ using ObraVan;
 
     public partial class cTmpRepo : cBORepo
     {
-        private cl _refAgent;
+        private cl _refAgent => azz;
 
         /// <summary>
         /// Creates a new template. The creator gets full design rights (Dgn, Map, Qry, Rewrite).
