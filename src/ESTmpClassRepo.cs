@@ -204,6 +204,9 @@ public class ESTmpClassRepo : BOSet
         return objs;
     }
 
+    /// <summary>The class a folder path names, made where missing (see GetSuitableClassId).</summary>
+    internal int cwn(string fullClassPath) => GetSuitableClassId(fullClassPath);
+
     /// <summary>
     /// 假设逗号分隔的tmpClassName都从根节点开始配置。
     /// 查找ES_v_TmpClass中最匹配的项:最接近fullClassPath

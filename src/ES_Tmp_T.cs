@@ -540,6 +540,9 @@ public class ESTmpClass : BOItem
 
     }
     public int SuperId;
+    /// <summary>SuperId and ClassName as last read: the uniqueness check and an update find the stored row by them.</summary>
+    public int SuperId_0 { get; internal set; }
+    public string ClassName_0 { get; internal set; } = "";
     internal int AuxNum { get; set; }
     /// <summary>
     /// Marks the item as matching the database: the current ClassId becomes the stored value and
