@@ -1,0 +1,6 @@
+using ObraVan;
+
+/// <summary>The designers of a business object with their rights.</summary>
+public class cBODesignAcl : BOList<cBODesignAci>
+{
+}
