@@ -38,6 +38,12 @@ public class ESOuterLink : BOItem
         get { return oldId; }
         set { oldId = value; }
     }
+    /// <summary>The key as loaded (OldId), by which Update finds the stored row.</summary>
+    internal int Id0
+    {
+        get { return oldId; }
+        set { oldId = value; }
+    }
     public string Name
     {
         get { return name; }

@@ -26,3 +26,4 @@ global using CLDBConfigSys;
 global using Establish.Portal.DataAccess;
 global using ESPlus.Application.HomeInfo;
 global using ESFT;
+global using CSTools;

@@ -13,6 +13,9 @@ public class cESBannerItem : BOItem
     internal int ClassId_0 = 0;
     internal int BannerId = 0;
     internal int BannerId_0 = 0;
+    /// <summary>The item's number, unique over all banners; No_0 keeps it as loaded.</summary>
+    public int No = 0;
+    internal int No_0 = 0;
     internal override void DataSaved()
     {
     }
@@ -53,6 +56,19 @@ public class cESBanner : BOItem
     public string BannerName = "";
     public string BannerNo = "";
     public cESBannerItems Items = new cESBannerItems();
+
+    /// <summary>After a committed save: the base object and the items keep their saved keys as the stored ones.</summary>
+    public void AcceptChanges()
+    {
+        BaseObj.MarkSaved();
+        DataSaved();
+        foreach (cESBannerItem item in Items)
+        {
+            item.No_0 = item.No;
+            item.ExistsInDB = true;
+        }
+        ExistsInDB = true;
+    }
 }
 
 public class cESBanners : BOList<cESBanner>

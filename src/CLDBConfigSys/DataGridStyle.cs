@@ -28,6 +28,13 @@ namespace CLDBConfigSys
             set{	_lngid= value; }
         }
                 
+        /// <summary>The key as loaded (Lngid), by which an update finds the stored row.</summary>
+        internal int OldId
+        {
+            get { return Lngid; }
+            set { Lngid = value; }
+        }
+
         string _Name;
         /// <summary>
         /// 数据表格样式名称
@@ -369,5 +376,8 @@ namespace CLDBConfigSys
             // reports ExistsInDB always carries a Lngid. This method does no database work itself.
             this.ExistsInDB = true;
         }
+
+        /// <summary>After the style was inserted: its id becomes the stored key and it counts as stored.</summary>
+        internal void altSaveFrom_() => Create();
     }
 }

@@ -67,7 +67,7 @@ namespace ESBase
             // reads entry 22403, replacing the stored name.
             if (vTarget.BuiltIn && vTarget.BuiltInId <= 6)
             {
-                vTarget.BannerName = CSTools.Pubfunc.getLangValue(22400 + vTarget.BuiltInId, "");
+                vTarget.BannerName = Pubfunc.getLangValue(22400 + vTarget.BuiltInId, "");
 
             }
 
@@ -201,7 +201,7 @@ namespace ESBase
                 this.SetErr(banTable.ErrInfo);
                 return null;
             }
-            ESBase.cESBanners banners = new ESBase.cESBanners();
+            cESBanners banners = new cESBanners();
             for (int i = 0; i < banTable.RecordNum; i++)
             {
                 cESBanner banner = this._GetBO(i);
@@ -240,10 +240,10 @@ namespace ESBase
             BOTable banTable = this.SubTable("ES_Banner");
             if (!banTable.GetListFromRs(rs))
             {
-                this.SetErr("Error in cESBannerRepo.GetDgnAll:" + banTable.ErrDescription, CSTools.CESEnum_ErrType.Customed, "");
+                this.SetErr("Error in cESBannerRepo.GetDgnAll:" + banTable.ErrDescription, CESEnum_ErrType.Customed, "");
                 return null;
             }
-            ESBase.cESBanners banners = new ESBase.cESBanners();
+            cESBanners banners = new cESBanners();
             for (int i = 0; i < banTable.RecordNum; i++)
             {
                 banners.Add(this._GetBO(i));
@@ -407,7 +407,7 @@ namespace ESBase
             }
             catch (Exception exp)
             {
-                this.SetErr("Error in cESBannerRepo.SetOrder:" + exp.Message, CSTools.CESEnum_ErrType.Customed, "");
+                this.SetErr("Error in cESBannerRepo.SetOrder:" + exp.Message, CESEnum_ErrType.Customed, "");
                 return false;
             }
             finally

@@ -4,7 +4,6 @@ using System.IO;
 using System.Data.OleDb;
 using Newtonsoft.Json;
 using ESBasic;
-using ESBasic.Helpers;
 using ESBasic.ObjectManagement;
 
 namespace ESCore3
@@ -280,8 +279,8 @@ namespace ESCore3
                     {
                         if (aclDeptTable.GetFldValue<int>("AuthId", j) == aci.AuthId)
                         {
-                            ESBasic.Pubfunc.f_appItemToList(aclDeptTable.GetFldText("DeptId", j), ref depts);
-                            ESBasic.Pubfunc.f_appItemToList(aclDeptTable.GetFldText("DeptName", j), ref deptNames);
+                            Pubfunc.f_appItemToList(aclDeptTable.GetFldText("DeptId", j), ref depts);
+                            Pubfunc.f_appItemToList(aclDeptTable.GetFldText("DeptName", j), ref deptNames);
                         }
                     }
                     aci.DeptIds = depts;
@@ -374,8 +373,8 @@ namespace ESCore3
             // by item.
             foreach(cBODesignAci daci in x.DesignAcl)
             {
-                ESBasic.Pubfunc.f_appItemToList(daci.DesignerId.ToString(), ref des);
-                ESBasic.Pubfunc.f_appItemToList(daci.DesignerName, ref names);
+                Pubfunc.f_appItemToList(daci.DesignerId.ToString(), ref des);
+                Pubfunc.f_appItemToList(daci.DesignerName, ref names);
             }
             x.DesignerIds = des;
             x.DesignerNames = names;
@@ -947,7 +946,7 @@ namespace ESCore3
                 se.SetFldValue("ObjId", x.ObjId, x.ObjId, i);
                 se.SetFldValue("BoOrdNum", x.BoOrdNum, i, false);
                 se.SetFldValue("UpdTime", x.UpdTime, i, false);
-                ESBasic.Pubfunc.f_appItemToList(x.Name, ref names);
+                Pubfunc.f_appItemToList(x.Name, ref names);
             }
 
             bool bTrans = false;
@@ -996,7 +995,7 @@ namespace ESCore3
             string strFindUserIds = toUserIds;
             // The source user is appended to the target list so one query loads the source rights
             // and the targets' existing rights together.
-            ESBasic.Pubfunc.f_appItemToList(userId.ToString(), ref strFindUserIds);
+            Pubfunc.f_appItemToList(userId.ToString(), ref strFindUserIds);
             BOTable aclTable = this.SubTable("ES_Acl");
             aclTable.SetFilterIn("UserId", strFindUserIds);
             // Only person-level rows (AuthBy 1) are loaded. Role-based rights are neither copied

@@ -14,7 +14,7 @@ namespace ESCore3
     /// Repository for the menus a user may open: workflow templates, designer menus and work-item
     /// trees, all read from ES_v_UserMenu and its sub tables.
     /// </summary>
-    public class cMenuRepo : ESCore3.BOSet
+    public class cMenuRepo : BOSet
     {
         public cMenuRepo()
         {
@@ -341,7 +341,7 @@ namespace ESCore3
         {
             // Filters left over from an earlier call would otherwise stack up on the sub table.
             this.ClearValuesAndFilter();
-            ESCore3.BOTable tbl = this.SubTable("ES_v_DesignerMenu");
+            BOTable tbl = this.SubTable("ES_v_DesignerMenu");
             if (userId == 0)
             {
                 tbl.SetFilter("UserId",0,">");

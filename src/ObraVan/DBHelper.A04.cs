@@ -1,0 +1,16 @@
+using System.IO;
+
+namespace ObraVan
+{
+    public static partial class DBHelper
+    {
+        /// <summary>The work directory of the connection (loginInfo.workDir, else one under the temporary folder), or its sub folder kk; made when missing.</summary>
+        public static string GetKKWkDir(CESTypeConnState st, string kk = "")
+        {
+            string dir = string.IsNullOrEmpty(st.loginInfo.workDir) ? Path.Combine(Path.GetTempPath(), "es_wk") : st.loginInfo.workDir;
+            if (!string.IsNullOrEmpty(kk)) dir = Path.Combine(dir, kk);
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
