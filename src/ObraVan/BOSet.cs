@@ -320,10 +320,11 @@ namespace ObraVan
             if (deleteFirst)
             {
                 FkInfo fk = FkOf(sub);
-                if (fk != null && m_main.RecordNum > 0)
+                BOTable parent = fk == null || fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase) ? m_main : SubTable(fk.Parent) ?? m_main;
+                if (fk != null && parent.RecordNum > 0)
                 {
                     var p = new cESParams();
-                    string sql = "delete from " + t.Source(true) + " where " + KeysWhere(fk, m_main, Enumerable.Range(0, m_main.RecordNum), p);
+                    string sql = "delete from " + t.Source(true) + " where " + KeysWhere(fk, parent, Enumerable.Range(0, parent.RecordNum), p);
                     if (!m_oDba.ExecSql(ref sql, p)) { SetErr(m_oDba.errDescription); return false; }
                 }
                 if (t.RecordNum > 0 && !t.Add2DB()) { SetErr(t.ErrInfo); return false; }
