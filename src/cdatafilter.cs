@@ -94,7 +94,7 @@ public class cDataFilterRepo : BOSet
     private void SetDataFilter_(CESType_DataFilter b)
     {
         // Passing the old id lets the table match the existing row when the key itself changes.
-        MainTable.SetFldValue(CESCommField.DfId, b.DfId, b.oldDfId);
+        MainTable.SetFldValue(CESCommField.DfId, b.DfId, (object)b.oldDfId);
         MainTable.SetFldValue(CESCommField.RtId, b.RtId);
         MainTable.SetFldValue(CESCommField.UserId, b.UserId);
         MainTable.SetFldValue(CESCommField.TvType, b.TvType);

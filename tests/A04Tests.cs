@@ -1,0 +1,327 @@
+using System;
+using System.IO;
+using System.Linq;
+using CLDBConfigSys;
+using ESBase;
+using ESCore.Controllers.SystemSetting;
+using ESCore.Entity;
+using ESCore3;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A04Tests
+{
+    private static T Repo<T>() where T : BaseDBOperator, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    /// <summary>A business object stored through ESBORepo, as the repositories built on ES_BO store theirs.</summary>
+    private static ESBO NewBO(string name, CESEnum_objType type = CESEnum_objType.objQry, int classId = 0)
+    {
+        var x = new ESBO { ObjName = name, ObjType = type, ClassId = classId };
+        ESBORepo repo = Repo<ESBORepo>();
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        return x;
+    }
+
+    private static cBOAci Grant(int userId, bool r = true, bool c = false) => new cBOAci { AuthBy = 1, UserId = userId, R = r, C = c };
+
+    /// <summary>Sets the access list and the designers of object objId.</summary>
+    private static void SetAcl(int objId, cBOAci[] acl, params int[] designers)
+    {
+        var bo = new cBO { ObjId = objId, ObjId_0 = objId, ExistsInDB = true };
+        foreach (cBOAci a in acl) bo.Acl.Add(a);
+        foreach (int d in designers) bo.DesignAcl.Add(d.ToString(), new cBODesignAci { DesignerId = d, Dgn = true }, d);
+        cBORepo repo = Repo<cBORepo>();
+        Assert.True(repo.UpdAcl(ref bo), repo.ErrDescription);
+    }
+
+    private static int Count(string sql, string db = "ESApp") => Db.Query(sql, db).get_fieldsInt(0);
+
+    // A04.J1
+    [Fact]
+    public void RegistryListsWhatAUserMayUseOrDesignAndSavesTheirOrder()
+    {
+        ESBO a = NewBO("j1 a"), b = NewBO("j1 b");
+        SetAcl(a.ObjId, new[] { Grant(4101) }, 4102);
+        SetAcl(b.ObjId, new[] { Grant(4101), Grant(4103) });
+
+        cBOs mine = Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4101 });
+        Assert.True(mine.ContainsId(a.ObjId) && mine.ContainsId(b.ObjId));
+        Assert.False(Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ContainsId(a.ObjId));
+        cBOs designed = Repo<cBORepo>().GetAllForDesigner(new CESType_FilterObj { OpType = -1, UserId = 4102 });
+        Assert.Equal(new[] { a.ObjId }, designed.Select(x => x.ObjId));
+
+        cBO bo = mine.ItemById(b.ObjId);
+        bo.BoOrdNum = 7;
+        var list = new cBOs();
+        list.Add(bo);
+        cBORepo repo = Repo<cBORepo>();
+        Assert.True(repo.UpdateOrder(list), repo.ErrDescription);
+        Assert.Equal(7, Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ItemById(b.ObjId).BoOrdNum);
+        Assert.Equal(1, Count("select count(*) from ES_Log where OpDesc = 'j1 b'"));
+    }
+
+    [Fact]
+    public void SavingAnAclReplacesItWithDepartmentsAndDesigners()
+    {
+        ESBO a = NewBO("acl a");
+        SetAcl(a.ObjId, new[] { Grant(4111), Grant(4112) }, 4113);
+        SetAcl(a.ObjId, new[] { new cBOAci { AuthBy = 0, RoleId = 9, DeptScope = 1, DeptIds = "3,4", R = true } }, 4114);
+        Assert.Equal(1, Count("select count(*) from ES_Acl where ObjId = " + a.ObjId));
+        Assert.Equal(2, Count("select count(*) from ES_AclDept where ObjId = " + a.ObjId));
+        Assert.Equal(4114, Count("select UserId from ES_DesignAcl where ObjId = " + a.ObjId));
+        Assert.False(Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4111 }).ContainsId(a.ObjId));
+    }
+
+    [Fact]
+    public void PersonalRightsAreCopiedOnlyWhereTheTargetHasNone()
+    {
+        ESBO a = NewBO("copy a"), b = NewBO("copy b");
+        SetAcl(a.ObjId, new[] { Grant(4121, true, true), Grant(4122, false) });
+        SetAcl(b.ObjId, new[] { Grant(4121) });
+        cBORepo repo = Repo<cBORepo>();
+        Assert.True(repo.CopyUserAuthAssignPerson(4121, "4122,4123"), repo.ErrDescription);
+
+        Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId = {a.ObjId} and UserId = 4122 and R = 0"));
+        Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId = {a.ObjId} and UserId = 4123 and R = 1 and C = 1"));
+        Assert.True(Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4123 }).ContainsId(b.ObjId));
+        Assert.Throws<ESProgException>(() => Repo<cBORepo>().CopyUserAuthAssignPerson(4129, "4123"));
+    }
+
+    // A04.J2
+    [Fact]
+    public void PlainObjectRowsAreAddedReadUpdatedAndDeletedInTheCallersTransaction()
+    {
+        ESBO x = NewBO("plain", CESEnum_objType.objSmsQry);
+        Assert.NotEqual(0, x.ObjId);
+        Assert.True(x.ExistsInDB);
+        ESBO read = Repo<ESBORepo>().GetOne(x.ObjId.ToString());
+        Assert.Equal(CESEnum_objType.objSmsQry, read.ObjType);
+        Assert.Equal("admin", read.CreUName);
+
+        read.ObjName = "plain 2";
+        ESBORepo repo = Repo<ESBORepo>();
+        Assert.True(repo.Save(ref read), repo.ErrDescription);
+        Assert.Equal("plain 2", Repo<ESBORepo>().GetOne(x.ObjId.ToString()).ObjName);
+
+        IDBAccessor dba = DBHelper.CreateDba(Db.St);
+        dba.BeginTrans();
+        var del = new ESBORepo();
+        del.Connect(Db.St);
+        Assert.True(del.Delete(x.ObjId, dba), del.ErrDescription);
+        dba.RollbackTrans();
+        Assert.NotNull(Repo<ESBORepo>().GetOne(x.ObjId.ToString()));
+        Assert.True(Repo<ESBORepo>().Delete(x.ObjId, DBHelper.CreateDba(Db.St)));
+        Assert.Null(Repo<ESBORepo>().GetOne(x.ObjId.ToString()));
+    }
+
+    // A04.J5
+    [Fact]
+    public void MenusShowTheObjectsAUserMayUseUnderTheirClasses()
+    {
+        Db.Exec("insert into ES_TmpClass(ClassId, SuperId, ClassName, OrdNum) values (4501, 0, 'top', 1), (4502, 4501, 'sub', 1)");
+        Db.Exec("select ES_p_AdjustClassPath(0, '-')");
+        Assert.Equal("top-sub", Db.Query("select FullName from ES_TmpClass where ClassId = 4502").get_fieldsText(0));
+        ESBO q = NewBO("menu q", CESEnum_objType.objQry, 4502), r = NewBO("menu r", CESEnum_objType.objQry, 4502);
+        SetAcl(q.ObjId, new[] { Grant(4131), Grant(4132) }, 4133);
+        SetAcl(r.ObjId, new[] { Grant(4131, false, true) });
+
+        cMenuRepo menus = Repo<cMenuRepo>();
+        cMenus m = menus.GetAll(4131);
+        Assert.True(m != null, menus.ErrDescription);
+        Assert.Equal(new[] { "M", "M" }, m.Take(2).Select(i => i.ItmType));
+        Assert.Equal(new[] { "OC", "OR" }, m.Skip(2).Select(i => i.ItmType).OrderBy(t => t));
+        Assert.Equal("top-sub", m.Item(q.ObjId.ToString()).MenuPath);
+        Assert.Equal("top", m.Item("M4502").Menu);
+
+        Assert.Equal(new[] { q.ObjId.ToString() }, Repo<cMenuRepo>().GetAll("4131,4132").Where(i => i.ItmType != "M").Select(i => i.Id));
+        CESType_ESMenuItem d = Repo<cMenuRepo>().GetAllOfDesigner(4133).Single();
+        Assert.Equal("menu q", d.Name);
+        Assert.Equal(".4501.4502.", d.Path);
+        Assert.Empty(Repo<cMenuRepo>().GetAllOfDesigner(4133, true));
+    }
+
+    // A04.J6
+    [Fact]
+    public void BannersAreKeptWithTheirItemsOrderedAndShownToWhoMaySeeThem()
+    {
+        ESBO o1 = NewBO("bn obj 1"), o2 = NewBO("bn obj 2");
+        var a = new cESBanner { BannerName = "bn a" };
+        a.Items.Add(new cESBannerItem { ObjId = o1.ObjId, ObjName = o1.ObjName, IsStart = true });
+        cESBannerRepo repo = Repo<cESBannerRepo>();
+        Assert.True(repo.Add(ref a), repo.ErrDescription);
+        var b = new cESBanner { BannerName = "bn b" };
+        Assert.True(Repo<cESBannerRepo>().Add(ref b));
+        Assert.Equal(a.OrdNo + 1, b.OrdNo);
+
+        cESBanner read = Repo<cESBannerRepo>().GetOne(a.BannerId);
+        Assert.Equal("bn a", read.BannerName);
+        Assert.True(read.Items.Single().IsStart);
+        read.BannerName = "bn a2";
+        read.Items.Add(new cESBannerItem { ObjId = o2.ObjId, ObjName = o2.ObjName });
+        repo = Repo<cESBannerRepo>();
+        Assert.True(repo.Update(ref read), repo.ErrDescription);
+        read = Repo<cESBannerRepo>().GetOne(a.BannerId);
+        Assert.Equal("bn a2", read.BaseObj.Name);
+        Assert.Equal(new[] { o1.ObjId, o2.ObjId }, read.Items.Select(i => i.ObjId).OrderBy(i => i));
+
+        SetAcl(a.BannerId, new[] { Grant(4141) });
+        SetAcl(b.BannerId, new cBOAci[0], 4142);
+        Assert.Equal(new[] { a.BannerId }, Repo<cESBannerRepo>().GetAll(0, 4141).Select(x => x.BannerId));
+        Assert.Equal(new[] { b.BannerId }, Repo<cESBannerRepo>().GetDgnAll(0, 4142).Select(x => x.BannerId));
+
+        Assert.True(Repo<cESBannerRepo>().SetOrder(b.BannerId + "," + a.BannerId));
+        Assert.True(Repo<cESBannerRepo>().GetOne(b.BannerId).OrdNo < Repo<cESBannerRepo>().GetOne(a.BannerId).OrdNo);
+        Assert.False(Repo<cESBannerRepo>().SetOrder(b.BannerId + ",-1"));
+
+        Assert.True(Repo<cESBannerRepo>().Delete(a.BannerId));
+        Assert.Null(Repo<cESBannerRepo>().GetOne(a.BannerId));
+        Assert.Equal(0, Count("select count(*) from ES_BannerItem where BannerId = " + a.BannerId));
+        Assert.Equal(0, Count("select count(*) from ES_Acl where ObjId = " + a.BannerId));
+        Assert.False(Repo<cESBannerRepo>().Delete(0));
+    }
+
+    [Fact]
+    public void ABannerNameIsUniqueOnAddAndOnRename()
+    {
+        var a = new cESBanner { BannerName = "bn dup" };
+        Assert.True(Repo<cESBannerRepo>().Add(ref a));
+        var again = new cESBanner { BannerName = "bn dup" };
+        cESBannerRepo repo = Repo<cESBannerRepo>();
+        Assert.False(repo.Add(ref again));
+        Assert.NotEqual("", repo.ErrDescription);
+
+        var b = new cESBanner { BannerName = "bn other" };
+        Assert.True(Repo<cESBannerRepo>().Add(ref b));
+        cESBanner read = Repo<cESBannerRepo>().GetOne(b.BannerId);
+        read.BannerName = "bn dup";
+        repo = Repo<cESBannerRepo>();
+        Assert.False(repo.Update(ref read));
+        Assert.Equal("bn other", Repo<cESBannerRepo>().GetOne(b.BannerId).BannerName);
+    }
+
+    // A04.J8
+    [Fact]
+    public void PersonalDataFiltersAreSavedListedAndDeleted()
+    {
+        cDataFilterRepo repo = Repo<cDataFilterRepo>();
+        var f = new CESType_DataFilter { RtId = "R4151", UserId = 4151, FilterName = "df mine", DataFilter = "<f/>", TvType = 1 };
+        Assert.True(repo.SetDataFilter(ref f), repo.ErrDescription);
+        Assert.NotEqual(0, f.DfId);
+        var list = new ESDataFilters();
+        list.Add(new CESType_DataFilter { RtId = "R4151", UserId = 4151, FilterName = "df tmp", TvType = 0 });
+        Assert.True(Repo<cDataFilterRepo>().Save(ref list));
+
+        Assert.Equal(new[] { "df mine" }, Repo<cDataFilterRepo>().GetAll(4151, "R4151", -1, 0, 0, false).Select(x => x.FilterName));
+        Assert.Equal(new[] { "df tmp" }, Repo<cDataFilterRepo>().GetAll(4151, "R4151", -1).Select(x => x.FilterName));
+        Assert.Equal("<f/>", Repo<cDataFilterRepo>().GetFilters(f.DfId));
+
+        f.FilterDesc = "changed";
+        Assert.True(Repo<cDataFilterRepo>().SetDataFilter(ref f));
+        Assert.Equal("changed", Repo<cDataFilterRepo>().GetDataFilter(f.DfId).FilterDesc);
+        Assert.True(Repo<cDataFilterRepo>().ExistsName(0, "df mine"));
+        Assert.False(Repo<cDataFilterRepo>().ExistsName(f.DfId, "df mine"));
+
+        Assert.True(Repo<cDataFilterRepo>().DeleteFilters(f.DfId + "," + list[0].DfId));
+        Assert.Null(Repo<cDataFilterRepo>().GetDataFilter(f.DfId));
+        Assert.Equal("", Repo<cDataFilterRepo>().GetFilters(f.DfId));
+    }
+
+    // A04.J9
+    [Fact]
+    public void GridStyleIsSavedAsOneCustomStyleAndBuiltInsComeBack()
+    {
+        DataGridStyleRepo Styles()
+        {
+            var r = new DataGridStyleRepo();
+            r.Connect(Db.St);
+            return r;
+        }
+        Assert.True(Styles().ToResume());
+        Assert.Equal(1, Styles().ReturnValue().Id);
+
+        DataGridStyleRepo repo = Styles();
+        Assert.True(repo.Save(new DataGridStyle { TitBackColor = "#112233", TitHeight = 20, CInRowNum = 5 }), repo.ErrDescription);
+        DataGridStyle s = Styles().ReturnValue();
+        Assert.Equal("defineSelf", s.Name);
+        Assert.Equal("#112233", s.TitBackColor);
+        Assert.Equal(20, s.TitHeight);
+        Assert.True(Styles().Save(new DataGridStyle { TitBackColor = "#445566" }));
+        Assert.Equal(s.Id, Styles().ReturnValue().Id);
+        Assert.Equal("#445566", Styles().ReturnValue().TitBackColor);
+        Assert.Equal(1, Count("select count(*) from ES_WebStyle where builtIn = 0", "ESSystem"));
+
+        Assert.True(Styles().ToResume());
+        Assert.Equal(1, Styles().ReturnValue().Id);
+        Assert.Equal(0, Count("select count(*) from ES_WebStyle where builtIn = 0", "ESSystem"));
+
+        Db.Exec("update ES_WebStyle set Flag = 0", "ESSystem");
+        repo = Styles();
+        Assert.False(repo.Save(new DataGridStyle()));
+        Assert.Equal(33400, repo.ErrNumber);
+        Assert.True(Styles().ToResume());
+    }
+
+    // A04.J10
+    [Fact]
+    public void GridLayoutOfAUserIsRememberedPerTemplateAndQuery()
+    {
+        // ES_UserOption and its row belong to the user (part A03); made here when that part is not in yet.
+        Db.Exec("create table if not exists ES_UserOption (UserId int primary key, GridLayout text)");
+        Db.Exec("insert into ES_UserOption(UserId) values (4161)");
+        var g = new ESGridLayout();
+        g.Connect(Db.St);
+        Assert.True(g.GetInfo(4161), g.ErrDescription);
+        g.SetMainHeight("R1", "rt", "120.5");
+        g.SetRtFldWidth("R1", "5", "dt", "7", "f7", "80");
+        g.SetRtFldWidth("R1", "5", "dt", "8", "f8", "90");
+        g.SetQryFldName("Q1", "3", "c", "55");
+        g.treeWidth = 200;
+        Assert.True(g.Save(4161), g.ErrDescription);
+
+        var h = new ESGridLayout();
+        h.Connect(Db.St);
+        Assert.True(h.GetInfo(4161));
+        Assert.Equal(120.5, h.GetMainHeight("R1"));
+        Assert.Equal(0, h.GetMainHeight("R2"));
+        Assert.Equal(200, h.treeWidth);
+        string ids = "", ws = "", names = "";
+        Assert.True(h.GetRtFldWidth("R1", "5", ref ids, ref ws, ref names));
+        Assert.Equal(("7,8", "80,90", "f7,f8"), (ids, ws, names));
+        Assert.True(h.GetQryFldName("Q1", ref ids, ref ws));
+        Assert.Equal(("3", "55"), (ids, ws));
+        Assert.True(h.GetQryFldName("Q2", ref ids, ref ws));
+        Assert.Equal("", ids);
+    }
+
+    // A04.J12
+    [Fact]
+    public void PortalResourcesAreKeptWithTheirPictureAndOrder()
+    {
+        string img = Path.GetTempFileName();
+        File.WriteAllBytes(img, new byte[] { 1, 2, 3 });
+        var repo = new ResBlogRepo(Db.St);
+        var b = new ResBlog { Title = "rb second", OrdNum = 2, Img = img, Body = "text" };
+        Assert.True(repo.Save(b), repo.ErrDescription);
+        Assert.True(b.ExistsInDB);
+        Assert.True(new ResBlogRepo(Db.St).Save(new ResBlog { Title = "rb first", OrdNum = 1 }));
+
+        ResBlog read = new ResBlogRepo(Db.St).GetOne(b.ResId);
+        Assert.Equal("text", read.Body);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(read.Img));
+        var all = new ResBlogRepo(Db.St).GetAll().Where(x => x.Title.StartsWith("rb ")).Select(x => x.Title);
+        Assert.Equal(new[] { "rb first", "rb second" }, all);
+
+        read.Title = "rb changed";
+        read.Img = "";
+        Assert.True(new ResBlogRepo(Db.St).Save(read));
+        Assert.Equal("rb changed", new ResBlogRepo(Db.St).GetOne(b.ResId).Title);
+        Assert.True(new ResBlogRepo(Db.St).Delete(b.ResId));
+        Assert.Equal(0, new ResBlogRepo(Db.St).GetOne(b.ResId)?.ResId ?? 0);
+    }
+}
