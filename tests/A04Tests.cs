@@ -64,6 +64,7 @@ public class A04Tests
         Assert.True(repo.UpdateOrder(list), repo.ErrDescription);
         Assert.Equal(7, Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ItemById(b.ObjId).BoOrdNum);
         Assert.Equal(1, Count("select count(*) from ES_Log where OpDesc = 'j1 b'"));
+        Assert.Null(Repo<cBORepo>().GetOneByRtId("R-none"));
     }
 
     [Fact]
@@ -140,6 +141,18 @@ public class A04Tests
         Assert.Equal("top", m.Item("M4502").Menu);
 
         Assert.Equal(new[] { q.ObjId.ToString() }, Repo<cMenuRepo>().GetAll("4131,4132").Where(i => i.ItmType != "M").Select(i => i.Id));
+        string logo = Path.GetTempFileName();
+        File.WriteAllBytes(logo, new byte[] { 9, 8 });
+        var bn = new cESBanner { BannerName = "menu bn" };
+        bn.BaseObj.LogoPath = logo;
+        bn.Items.Add(new cESBannerItem { ObjId = q.ObjId, ObjName = q.ObjName, IsStart = true });
+        Assert.True(Repo<cESBannerRepo>().Add(ref bn));
+        SetAcl(bn.BannerId, new[] { Grant(4131) });
+        CESType_ESMenuItem icon = Repo<cMenuRepo>().GetAll(4131, withIcon: true).Item(bn.BannerId.ToString());
+        Assert.Equal(new byte[] { 9, 8 }, File.ReadAllBytes(icon.IconPath));
+        CESType_ESMenuItem onBanner = Repo<cMenuRepo>().GetAll(4131, bannerId: bn.BannerId).Single();
+        Assert.True(onBanner.ObjId == q.ObjId && onBanner.IsStart);
+
         CESType_ESMenuItem d = Repo<cMenuRepo>().GetAllOfDesigner(4133).Single();
         Assert.Equal("menu q", d.Name);
         Assert.Equal(".4501.4502.", d.Path);
