@@ -1,6 +1,7 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace ObraVan
@@ -81,8 +82,10 @@ namespace ObraVan
 
         public static int GetSysId(CESTypeConnState st, CESEnum_SysId kind, int count = 1) => GetSysId(CreateDba(st), kind, count);
 
-        public static string GetSysId_s(IDBAccessor dba, CESEnum_SysId kind, int count = 1, string prefix = "") => prefix + GetSysId(dba, kind, count);
-        public static string GetSysId_s(CESTypeConnState st, CESEnum_SysId kind, int count = 1, string prefix = "") => prefix + GetSysId(st, kind, count);
+        /// <summary>The count reserved ids as a comma list ("7,8,9"). db names the counter's database; all counters live in ESSystem.</summary>
+        public static string GetSysId_s(IDBAccessor dba, CESEnum_SysId kind, int count = 1, string db = "") => IdList(GetSysId(dba, kind, count), count);
+        public static string GetSysId_s(CESTypeConnState st, CESEnum_SysId kind, int count = 1, string db = "") => IdList(GetSysId(st, kind, count), count);
+        private static string IdList(int first, int count) => string.Join(",", Enumerable.Range(first, Math.Max(count, 1)));
 
         public static bool GetSysDate(IDBAccessor dba, ref DateTime date, ref DateTime now) => dba.GetSysDate(ref date, ref now);
 
