@@ -31,7 +31,7 @@ public class A11Tests
     {
         CESExpresstion exp = Exp("Orders,Lines");
         string parsed = "", spec = "", where = "", having = "";
-        Assert.True(exp.Verify(ESRuleDataType.esBool, "Orders.Amt > 10 and sum(Lines.Qty) > 3 and Orders.Cust = {vUserName}", ref parsed), exp.ErrDescription);
+        Assert.True(exp.Verify(ESRuleDataType.esBool, "(Orders.Amt > 10 and sum(Lines.Qty) > 3) and Orders.Cust = {vUserName}", ref parsed), exp.ErrDescription);
         Assert.True(exp.GetSpec(parsed, ESRuleSqlSyntaxType.SqlServer2000, ref spec, ref where, ref having, true), exp.ErrDescription);
         Assert.Equal("[Orders].[Amt] > 10 and [Orders].[Cust] = <{vUserName}>", where);
         Assert.Equal("sum([Lines].[Qty]) > 3", having);

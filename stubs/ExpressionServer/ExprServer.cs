@@ -153,6 +153,8 @@ namespace ExpressionServerStandIn
         {
             if (e.GetAttribute("k") == "op" && e.GetAttribute("o") == "and")
                 return e.ChildNodes.Cast<XmlElement>().SelectMany(Conjuncts);
+            if (e.GetAttribute("k") == "grp" && ((XmlElement)e.FirstChild).GetAttribute("o") == "and")
+                return Conjuncts((XmlElement)e.FirstChild);
             return new[] { e };
         }
 
