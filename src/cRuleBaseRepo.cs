@@ -61,16 +61,23 @@ public class cRuleBaseRepo : BOSet
         AddFk("ES_WftRules", "RuleId", "RuleId", Enum_DelAction.cascade, Enum_DelAction.none);
     }
 
+    /// <summary>The rule of MainTable row 0 as a base rule (GetBO_), or the one SetBO_ stages.</summary>
+    protected cRuleBase m_oBO;
+
+    /// <summary>Reads the common settings of MainTable row 0 into m_oBO (null when no row is loaded).</summary>
     protected override void GetBO_()
     {
-        // The common columns are read per rule by _GetBO0; nothing is kept for the whole set.
-        ClearErr();
+        m_oBO = null;
+        if (MainTable.RecordNum == 0) return;
+        cRuleBase x = new cRuleBase();
+        _GetBO0(ref x, 0);
+        m_oBO = x;
     }
 
+    /// <summary>Stages m_oBO's common settings in MainTable row 0.</summary>
     protected override void SetBO_()
     {
-        // The common columns are written per rule by _SetBO0, which starts from cleared values.
-        ClearErr();
+        if (m_oBO != null) _SetBO0(m_oBO);
     }
 
     #region reading and writing the common columns
