@@ -61,6 +61,10 @@ public class cWfLink
     /// 规则参数
     /// </summary>
     internal string _ruleArgs = "";
+    /// <summary>The fields the link's expression reads (ES_WfLink.Rtfs), a comma list of RtfIds.</summary>
+    internal string glg = "";
+    /// <summary>The RtId of the link's workflow.</summary>
+    internal string glh = "";
 
     /// <summary>
     /// Writes the display and joint attributes only. PId, TId, TTId, RouteId and ExpSpec are not
@@ -178,6 +182,9 @@ public class cWfLinks : BOList<cWfLink>
             throw e;
         }
     }
+
+    /// <summary>Reads the Links element of an imported workflow (see FromXmlElement).</summary>
+    internal void glq(XmlElement elem) => FromXmlElement(elem);
 
     internal void FromXmlElement(XmlElement elem)
     {
