@@ -1,0 +1,102 @@
+-- Part A10: workflow definitions (ES_WorkFlow with its tasks, links, deadlines, performers, field
+-- rights, data transfers, joint conditions, notices and self-service rights; task rules are
+-- ES_WftRules of A11.sql) and the process engine's tables (cases ES_WfCase, work items
+-- ES_WorkItem with their to-do and done users, links and virtual groups).
+-- Views that also read users (A03), templates and their fields (A07) or records (ES_RepCase, A09)
+-- come with those parts' tables; here are the views over this part's own tables.
+-- @App
+create table if not exists ES_WorkFlow (PId int primary key, RtId varchar(20), PName varchar(100), PDesc varchar(200),
+  PSpec bytea, ShowSelf int default 0, ShowAll int default 0, UpdTime timestamp default getdate());
+create index if not exists ES_WorkFlow_RtId on ES_WorkFlow(RtId);
+-- TType: 0 normal, 1 start, 3 transfer (PIdNew/RtIdNew/TIdNew: the target), 4 in-task (the same
+-- columns: its source); Flag: 0 exclusive, 1 parallel, 2 multi-fill; CanReturn: 0 none, 1 to the
+-- sender, 2 to the starter; DelFlag marks a task removed from the drawing.
+create table if not exists ES_WfTask (TId int primary key, RtId varchar(20), PId int, TType int default 0, TName varchar(50),
+  TDesc varchar(500), ShapeName varchar(50), Flag int default 0, IfReadOnly int default 0, IfSendSms int default 0,
+  IfSendEmail int default 0, CanReturn int default 0, PIdNew int default 0, RtIdNew varchar(20), TIdNew int default 0,
+  JointType int default 0, JointNum int default 0, JointNumType int default 0, IfJointData int default 0, QuickOpen int default 0,
+  SaveCaption varchar(50), SavePrompt varchar(500), DelFlag int default 0, CommitByDataWriter int default 0,
+  CommitByDataExecRuleQry int default 0, LogoutAfterCommit int default 0, SaveRetData int default 0, BackData int default 0,
+  NoTempSave int default 0, PrtEnabled int default 0, CanBatchDealWi int default 0, PrtReadEnabled int default 0,
+  OtherVisible int default 0, PrintTimes int default 0, SubmitByMail int default 0, TodoUserCanDel int default 0,
+  SenderIsSelfAutoCommit int default 0, UpdTime timestamp default getdate());
+create index if not exists ES_WfTask_PId on ES_WfTask(PId);
+create index if not exists ES_WfTask_RtId on ES_WfTask(RtId);
+-- A link from task TId to task TTId; HasExp: ExpSpec (compiled from ExpDesc) decides whether it
+-- is taken; Rtfs the fields the expression reads; joint links count their arrivals.
+create table if not exists ES_WfLink (RouteId int primary key, PId int, TId int, TTId int, HasExp int default 0,
+  ExpDesc text, ExpSpec text, JointType int default 0, JointNum int default 0, JointNumType int default 0,
+  ShapeName varchar(50), Rtfs varchar(500), LinkDesc varchar(50), UpdTime timestamp default getdate());
+create index if not exists ES_WfLink_PId on ES_WfLink(PId);
+create index if not exists ES_WfLink_TId on ES_WfLink(TId);
+create index if not exists ES_WfLink_TTId on ES_WfLink(TTId);
+create table if not exists ES_WftDeadline (TId int primary key, IfDeadLine int default 0, TdUnit int default 0, TdNum int default 0,
+  DlDay int default 0, DlWk int default 0, DlTime timestamp, IfRemind int default 0, RmdUnit int default 0, RmdNum int default 0,
+  ReUnit int default 0, ReNum int default 0, AutoCommit int default 0, AutoCommitExecRuleQry int default 0, DlRtfId int default 0,
+  RemindWithMail int default 0, IfRmdTime int default 0, RmdStartTime timestamp, RmdEndTime timestamp, UpdTime timestamp default getdate());
+create table if not exists ES_WftAuth (TId int primary key, AuthType int default 0, ExceptCom int default 0, LogicAnd int default 0,
+  UpdTime timestamp default getdate());
+create table if not exists ES_WftAuthScope (TId int, ScopeType int, RoleDisp varchar(200), ActorType int default 0,
+  Relation varchar(20), RtfMeaning int default 0, RtfIds varchar(500), UserIds varchar(512), UpdTime timestamp default getdate(),
+  primary key (TId, ScopeType));
+create table if not exists ES_WftRoles (TId int, RoleId int, DeptScope int default 0, DeptIds varchar(200), DeptNames varchar(1000),
+  UpdTime timestamp default getdate(), primary key (TId, RoleId));
+create table if not exists ES_WftFld (TId int, RtfId int, Editable int default 0, Hidden int default 0, AutoCommitData varchar(200),
+  RecAuthDisp varchar(500), RecAuth varchar(500), DelData int default 0, ClearAtBack int default 0, UpdTime timestamp default getdate(),
+  primary key (TId, RtfId));
+create table if not exists ES_WftDataTrans (RtfIdTo int, TId int, RtfIdFrom int default 0, IfIndex int default 0,
+  UpdTime timestamp default getdate(), primary key (RtfIdTo, TId));
+create table if not exists ES_WftJointCond (TId int, RtfId int, UpdTime timestamp default getdate(), primary key (TId, RtfId));
+create table if not exists ES_WftNotices (TId int, NoticeType int, NoticeTitle varchar(500), NoticeSpec text,
+  UpdTime timestamp default getdate(), primary key (TId, NoticeType));
+-- AuthBy 0: a role (RoleId, with DeptScope/DeptIds), else a user (UserId).
+create table if not exists ES_WfSelfAcl (PId int, AuthBy int default 0, RoleId int default 0, UserId int default 0,
+  DeptScope int default 0, DeptIds varchar(200), UpdTime timestamp default getdate(), primary key (PId, AuthBy, RoleId, UserId));
+
+-- A process instance of a record (State 0 running, 2 finished) and its work items. WiType and
+-- State are CESEnum_wiType and CESEnum_wiState; IsFirst 1 marks the first item of a process.
+create table if not exists ES_WfCase (PiId varchar(20) primary key, PId int, InitDate timestamp, InitUser int default 0, State int default 0);
+create index if not exists ES_WfCase_PId on ES_WfCase(PId);
+create table if not exists ES_WorkItem (WiId varchar(20) primary key, RcId varchar(20), TId int, PiId varchar(20), WiType int default 0,
+  State int default 0, CreBy int default 0, CreByName varchar(50), CreBy_A int default 0, CreByName_A varchar(50), CreDate timestamp,
+  DlDate timestamp, WiDesc varchar(500), ComBy int default 0, ComByName varchar(50), ComBy_A int default 0, ComByName_A varchar(50),
+  ComDate timestamp, CheckoutBy int default 0, CheckoutByName varchar(50), CheckoutBySesId varchar(20), State1 int default 0,
+  RtnBy int default 0, RtnByName varchar(50), RtnTime timestamp, RmdTime timestamp, IsFirst int default 0, Temp1 int default 0,
+  AutoCommit int default 0, RemindText text);
+create index if not exists ES_WorkItem_RcId on ES_WorkItem(RcId);
+create index if not exists ES_WorkItem_PiId on ES_WorkItem(PiId);
+create index if not exists ES_WorkItem_TId on ES_WorkItem(TId);
+-- Who has a work item to do (HaveRead once he has seen it) and who had it when it was done.
+create table if not exists ES_WiTodo (WiId varchar(20), UserId int, HaveRead int default 0, primary key (WiId, UserId));
+create table if not exists ES_WiTodo_Done (WiId varchar(20), UserId int, primary key (WiId, UserId));
+create table if not exists ES_WiLink (PrevWiId varchar(20), WiId varchar(20), primary key (PrevWiId, WiId));
+create index if not exists ES_WiLink_WiId on ES_WiLink(WiId);
+-- A joint or multi-fill item standing for its sub items (ES_VWiGroup): how many there are and how many are done.
+create table if not exists ES_VirtualWi (WiId varchar(20) primary key, WiType int default 0, SubWiNum int default 0,
+  SubWiComp int default 0, State int default 0);
+create table if not exists ES_VWiGroup (WiId varchar(20), SubWiId varchar(20), primary key (WiId, SubWiId));
+create index if not exists ES_VWiGroup_SubWiId on ES_VWiGroup(SubWiId);
+
+-- Every link, with the target's workflow (a transfer task leads into another workflow).
+create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l left join ES_WorkFlow w on w.PId = l.PId;
+create or replace view ES_v_WfLinkAll as select l.PId, l.TId, l.TTId, t.PId as PIdTo from ES_WfLink l left join ES_WfTask t on t.TId = l.TTId
+  union select t.PId, t.TId, t.TIdNew, t.PIdNew from ES_WfTask t where t.TType = 3 and t.TIdNew <> 0 and t.DelFlag = 0;
+-- Tasks and workflows a record may be transferred to.
+create or replace view ES_v_CanTranTask as select t.PId, t.TId, t.TName from ES_WfTask t where t.DelFlag = 0 and t.TType in (0, 1, 4);
+create or replace view ES_v_CanTranProc as select w.PId, w.PName from ES_WorkFlow w where exists (select 1 from ES_WfTask t where t.PId = w.PId and t.DelFlag = 0);
+-- Open work items (waiting or opened) per task.
+create or replace view ES_v_WftTodoNum as select t.TId, (select count(*) from ES_WorkItem wi where wi.TId = t.TId and wi.State <= 1) as TodoNum from ES_WfTask t;
+-- A virtual item with the task of its items; a group row with its task and the state of its sub item.
+create or replace view ES_v_VirtualWi as select v.*, wi.TId from ES_VirtualWi v join ES_WorkItem wi on wi.WiId = v.WiId;
+create or replace view ES_v_VWiGroup as select g.*, wi.TId, s.State as SubState from ES_VWiGroup g join ES_WorkItem wi on wi.WiId = g.WiId
+  left join ES_WorkItem s on s.WiId = g.SubWiId;
+-- The latest completion among the items a work item came from.
+create or replace view ES_v_PrevWiLstComDate as select l.WiId, max(p.ComDate) as PrevLstComDate from ES_WiLink l join ES_WorkItem p on p.WiId = l.PrevWiId group by l.WiId;
+-- The items a work item came from, with their tasks, and the link each step took.
+create or replace view ES_v_PrevWi as select l.WiId, p.WiId as PrevWiId, p.TId, t.TName, p.State from ES_WiLink l
+  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfTask t on t.TId = p.TId;
+create or replace view ES_v_WiLinkDesc as select wi.PiId, l.PrevWiId, l.WiId, r.LinkDesc from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId
+  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfLink r on r.TId = p.TId and r.TTId = wi.TId;
+-- The records a process passed between (a transfer moves work to another record).
+create or replace view ES_v_WiLinkRc as select wi.PiId, p.RcId as FromRcId, wi.RcId as ToRcId from ES_WiLink l
+  join ES_WorkItem wi on wi.WiId = l.WiId join ES_WorkItem p on p.WiId = l.PrevWiId where p.RcId <> wi.RcId;
