@@ -632,7 +632,7 @@ namespace CoreDS3
             BOTable t = SubTable("ES_WfTask");
             cWfTask ts = new cWfTask();
             ts.TId = t.GetFldValue<int>("TId", i);
-            ts.TId_0 = ts.TId_0;
+            ts.TId_0 = ts.TId;
             ts.RtId = t.GetFldValue<string>("RtId", i);
             ts.TType = (CESEnum_wfTaskType)t.GetFldValue<int>("TType", i);
             ts.TName = t.GetFldValue<string>("TName", i);
@@ -3841,5 +3841,14 @@ namespace CoreDS3
                 return false;
             }
         }
+
+        // The names the process engine calls these lookups by.
+        internal cWorkflow gpx(string rtId, int wftId) => GetWorkflowWithTask(rtId, wftId);
+        internal cWorkflow GetWorkflow(string rtId, int wftId) => GetWorkflowWithTask(rtId, wftId);
+        internal cWfTask gpu(string rtId, int tId0) => GetStartTask(rtId, tId0);
+        internal bool gqm(ref cWfTasks tasks, ref cWfLinks links, int pId) => GetTasksAndLinks(ref tasks, ref links, pId);
+        internal cWfTask FindPreTransTask(int tId) => WftForTdUnit(tId);
+        internal bool GetTaskList_FromFadeIn(int tid, ref string ttids) => GetPrevTaskIds(tid, ref ttids);
+        internal bool GetBranchPaths(int tid, ref List<string> paths) => GetLinkChains(tid, ref paths);
     }
 }
