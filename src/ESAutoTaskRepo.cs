@@ -385,6 +385,12 @@ public class ESAutoTaskRepo : BOSet
         }
     }
 
+    /// <summary>The derived task repositories' name for ClearTaskSche: drops the task's pending plans.</summary>
+    internal void bic(int taskId) => ClearTaskSche(taskId);
+
+    /// <summary>The derived task repositories' name for UpdateSche: plans the task's next run.</summary>
+    internal void bib(ESAutoTask task) => UpdateSche(task);
+
     /// <summary>
     /// 删除.
     /// </summary>

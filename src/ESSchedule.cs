@@ -631,6 +631,7 @@ public class ESSchedule : BOItem
 public enum CESEnum_AutoTaskType
 {
     Unknown
+    , none = Unknown // a filter on no type
     , AutoFill
     , BackupDB
     , DelData
@@ -682,6 +683,9 @@ public class ESAutoTask : BOItem
         Name_0 = Name;
         ExistsInDB = true;
     }
+
+    /// <summary>Marks the task stored after a committed save, keeping its Id and Name as the stored ones.</summary>
+    public void RefreshExistsInDB() => __n517a53d11601961337305597();
 
     public static string GetTaskTypeName(CESEnum_AutoTaskType taskType)
     {
