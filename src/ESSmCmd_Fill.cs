@@ -45,4 +45,18 @@ using System.Collections.Generic;
         /// CmdName_0, so that later edits can be compared with these values.
         /// </summary>
         internal override void __SetExistsInDB() { ExistsInDB = true; _CmdId = CmdId; CmdName_0 = CmdName; }
+
+        /// <summary>The repository marks a saved command stored by this name.</summary>
+        internal override void __n517a53d11601961337305597() => __SetExistsInDB();
+
+        /// <summary>The stored id, by the name the repository uses for _CmdId.</summary>
+        internal int cry { get => _CmdId; set => _CmdId = value; }
+
+        /// <summary>The database of the command's application (ES_v_SmCmdFill.Db).</summary>
+        internal string crz = "";
+
+        /// <summary>The field information of Spec: table id to table name, field id to field name, field id to base type.</summary>
+        internal Dictionary<string, string> csc = new Dictionary<string, string>();
+        internal Dictionary<string, string> csd = new Dictionary<string, string>();
+        internal Dictionary<string, string> csb = new Dictionary<string, string>();
     }

@@ -23,6 +23,13 @@ namespace ESCore.Entity
 		public CESEnum_NoticeType NoticeType;
         public DateTime CreTime;
 		public string DB;
+
+		/// <summary>Marks the notice stored after a committed write; its Id becomes the key a later update finds it by.</summary>
+		internal override void __n517a53d11601961337305597()
+		{
+			ExistsInDB = true;
+			OrigId = Id;
+		}
 	}
     public class ESNoticeList : BOList<ESNotice>
     {
