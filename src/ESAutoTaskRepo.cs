@@ -569,7 +569,7 @@ public class ESAutoTaskRepo : BOSet
             int schNo = DBHelper.GetSysId(this.st, CESEnum_SysId.SysIdSchNo, 1 , "ESSystem");
 
             BOTable tSche = SubTable("ES_TaskSche");
-            tSche.SetFldValue("SchNo", schNo, schNo);
+            tSche.SetFldValue("SchNo", schNo, (object)schNo);
             tSche.SetFldValue("TaskId", tId);
             tSche.SetFldValue("Db", dba.db);
             tSche.SetFldValue("pTime", pTime);

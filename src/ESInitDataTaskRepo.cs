@@ -103,7 +103,7 @@ public class ESInitDataTaskRepo : ESAutoTaskRepo
         _SetBO0(ref abk);
 
         BOTable tSub = SubTable("ES_InitDataTask");
-        tSub.SetFldValue("TaskId", x.Id, x.Id_0);
+        tSub.SetFldValue("TaskId", x.Id, (object)x.Id_0);
         tSub.SetFldValue("RtId", x.RtId, 0, false, null);
         tSub.SetFldValue("XmlData", x.XmlData, 0, false, null);
     }
@@ -553,7 +553,7 @@ public class ESInitDataTaskRepo : ESAutoTaskRepo
     {
         ClearValues();
 
-        MainTable.SetFldValue("TaskId", x.Id, x.Id_0);
+        MainTable.SetFldValue("TaskId", x.Id, (object)x.Id_0);
         MainTable.SetFldValue("TaskName", x.Name, x.Name_0);
         MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType, 0, null);
 

@@ -681,7 +681,7 @@ public class ESResaveTaskRepo : ESAutoTaskRepo
         ClearValues();
         // Only the id, name and type are set, so the uniqueness check sees these three columns
         // alone.
-        MainTable.SetFldValue("TaskId", x.Id, x.Id_0);
+        MainTable.SetFldValue("TaskId", x.Id, (object)x.Id_0);
         MainTable.SetFldValue("TaskName", x.Name, x.Name_0);
         MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType);
 

@@ -675,7 +675,7 @@ public class ESSmsQ : BOSet
             this.ClearValuesAndFilter();
             this.BeginTrans(ref blnTran);
 
-            this.MainTable.SetFldValue("SmId", waitSendSm.SmId, waitSendSm.SmId_0);
+            this.MainTable.SetFldValue("SmId", waitSendSm.SmId, (object)waitSendSm.SmId_0);
 
             DateTime svDate = DateTime.MinValue;
             DateTime esSvDate = DateTime.MaxValue;

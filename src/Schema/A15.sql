@@ -17,3 +17,5 @@ create table if not exists ES_ResaveStep (TaskId int, StepNo int, RtId varchar(2
   primary key (TaskId, StepNo));
 create table if not exists ES_DelStep (TaskId int, StepNo int, RtId varchar(20), HasCond int, CondExp varchar(1500), CondSpec varchar(1500),
   primary key (TaskId, StepNo));
+-- The plans are kept in the system database; an application database reaches them by this name.
+create or replace view ES_TaskSche as select * from ESSystem.ES_TaskSche;
