@@ -7,7 +7,7 @@ namespace ObraVan
         /// <summary>Reserves ids as GetSysId(dba, ...) does, over a new connection to database db (st.db when empty).</summary>
         public static int GetSysId(CESTypeConnState st, CESEnum_SysId kind, int count, string db) => GetSysId(CreateDba(st, db), kind, count);
 
-        /// <summary>Writes an entry of the system log (ESSystem's ES_SysLog) inside the accessor's transaction.</summary>
+        /// <summary>Writes an entry of the system log (ES_SysLog, the audit log of the system database) inside the accessor's transaction.</summary>
         public static bool LogSysAction(IDBAccessor dba, CESTypeConnState st, string func, string desc)
         {
             var p = new cESParams();

@@ -1,4 +1,4 @@
--- Part A15: automatic tasks (definitions, planned runs and their log), the system log, and the
+-- Part A15: automatic tasks (definitions, planned runs and their log), the system log's name, and the
 -- steps of the receive-data, re-save and delete-data tasks.
 -- @ESSystem
 create table if not exists ES_AutoTask (TaskId int primary key, TaskName varchar(50), TaskDesc varchar(500), TaskType int, CTime timestamp,
@@ -6,8 +6,8 @@ create table if not exists ES_AutoTask (TaskId int primary key, TaskName varchar
   HInterval int, SchDesc varchar(500), Months varchar(50), Enable int, BaseTime timestamp, CustomUnit int, CustomInterval int);
 create table if not exists ES_TaskSche (SchNo int primary key, TaskId int, PTime timestamp, ETime timestamp, State int not null default 0,
   Msg varchar(1000), Db varchar(256));
-create table if not exists ES_SysLog (LogId int primary key, OpTime timestamp, UserId int, UserName varchar(300), SesId varchar(20),
-  AppNo int, LogType int, FuncName varchar(500), OpDesc text, RtId varchar(20), Computer varchar(50), Ip varchar(200));
+-- The system log is the platform's audit log, ES_Log of the system database.
+create or replace view ES_SysLog as select * from ES_Log;
 -- @App
 create table if not exists ES_AutoTask (TaskId int primary key, TaskName varchar(50), TaskDesc varchar(500), TaskType int, CTime timestamp,
   SchType int, Cycle int, CycleNum int, Wk varchar(7), Md int, Tod int, StartTime timestamp, EndTime timestamp, IntervalUnit int,
