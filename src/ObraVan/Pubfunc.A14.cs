@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -22,13 +21,6 @@ namespace ObraVan
         {
             string s = getNodeAttr(node, name, (string)null);
             return s != null && int.TryParse(s.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : dft;
-        }
-
-        /// <summary>The MD5 of the text's UTF-8 bytes, as 32 lower-case hex digits.</summary>
-        public static string MD5_Str1(string s)
-        {
-            using (MD5 md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(s ?? "")).Select(b => b.ToString("x2")));
         }
 
         /// <summary>Whether the text is one mail address (name@domain.tld).</summary>
