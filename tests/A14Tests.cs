@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml;
+using ES;
 using ESCore.Controllers;
 using ESCore.Entity;
 using ObraVan;
@@ -57,5 +60,210 @@ public class A14Tests
         Assert.Null(after.GetOne(n.Id));
         Assert.NotEqual("", after.ErrDescription);
         Assert.False(Db.Query("select 1 from ES_Log where FuncName = '41606'").eof);
+    }
+
+    private static ESSmsQ Sms()
+    {
+        var q = new ESSmsQ();
+        q.Connect(Db.St);
+        return q;
+    }
+
+    private static void ClearSms() =>
+        Db.Exec("delete from ES_SmQSend; delete from ES_SmQSend_bak; delete from ES_SmQRecv; delete from ES_SmQRecv_bak; delete from ES_SmCmd", "ESSystem");
+
+    [Fact]
+    public void SmsIsQueuedSentArchivedAndQueuedAgain()
+    {
+        ClearSms();
+        ESSmsQ q = Sms();
+        Assert.True(q.Push(new CESType_SmSend { MobilePhone = "13800000001 13800000002", SmText = "hello", AppId = 7, UserName = "u", Pri = 1 }), q.ErrDescription);
+        Assert.True(Sms().Push(new CESType_SmSend { MobilePhone = "13800000003", SmText = "later", AppId = 8 }));
+        Assert.Equal(2, Sms().GetAll(CESEnum_SmState.smwait, 7).Count);
+
+        CESType_SmSend top = null;
+        Assert.Equal(1, Sms().GetTop(ref top));
+        Assert.Equal("hello", top.SmText);
+        top.ErrDesc = "busy";
+        Assert.True(Sms().UpdateSendSm(top));
+        q = Sms();
+        CESType_SmSend again = q.GetOneWaitSm(top.SmId);
+        Assert.True(again != null, q.ErrDescription);
+        Assert.Equal(1, again.ErrCount);
+        Assert.True(Sms().Remove(top));
+        Assert.Equal(top.SmId, ((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smSucc, 7)[0]).SmId);
+
+        CESType_SmSend next = null;
+        Assert.Equal(1, Sms().GetTop(ref next));
+        Assert.Equal("13800000002", next.MobilePhone);
+        Assert.True(Sms().Remove(next, true, "no signal"));
+        var failed = (CESType_SmSend)Sms().GetAll(CESEnum_SmState.smFail, 7)[0];
+        Assert.Equal("no signal", failed.ErrDesc);
+
+        Assert.True(Sms().SendAgain(failed.SmId.ToString()));
+        Assert.Empty(Sms().GetAll(CESEnum_SmState.smFail, 7));
+        Assert.Equal("", Sms().GetOneWaitSm(((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smwait, 7)[0]).SmId).ErrDesc);
+
+        Assert.True(Sms().Delete(new cCESType_FilterSmQ { State = CESEnum_SmState.smwait, AppId = 7 }));
+        Assert.Empty(Sms().GetAll(CESEnum_SmState.smwait, 7));
+        Assert.Single(Sms().GetAll(CESEnum_SmState.smwait, 8));
+        Assert.Equal(0, Sms().GetOneWaitSm(top.SmId).SmId);
+    }
+
+    [Fact]
+    public void SmsListsAreExportedToTextAndGrid()
+    {
+        ClearSms();
+        Sms().Push(new CESType_SmSend { MobilePhone = "13800000001", SmText = "first", AppId = 7, UserName = "ann" });
+        CESType_SmSend sm = null;
+        Sms().GetTop(ref sm);
+        Sms().Remove(sm);
+
+        string file = Path.GetTempFileName();
+        ESSmsQ q = Sms();
+        q.WriteSms(file, CESEnum_SmState.smSucc, 7);
+        Assert.Equal("", q.ErrDescription);
+        string[] lines = File.ReadAllLines(file);
+        Assert.Equal(2, lines.Length);
+        Assert.StartsWith(sm.SmId + " ", lines[1]);
+        Assert.Contains("ann 13800000001 first", lines[1]);
+
+        Sms().WriteSms(file, CESEnum_SmState.none, 7);
+        Assert.Contains(File.ReadAllLines(file), l => l.Contains("13800000001 first"));
+
+        var doc = new XmlDocument();
+        XmlElement records = doc.CreateElement("records");
+        Sms().ExportToGrid(CESEnum_SmState.smSucc, 7).ExportToGrid(records, doc);
+        Assert.Equal("first", ((XmlElement)records.FirstChild).GetAttribute("SmText"));
+        Assert.Equal("13800000001", Sms().GetAllForExport(CESEnum_SmState.smSucc, 7).get_fieldsText("MobilePhone"));
+    }
+
+    [Fact]
+    public void ReceivedSmsAreMatchedToCommands()
+    {
+        ClearSms();
+        Db.Exec("insert into ES_SmCmd(CmdId, AppId, CmdName, CmdType, CmdDesc) values (5, 7, 'QTY', 1, '')", "ESSystem");
+        Assert.True(Sms().Push(new CESType_SmRecv { MobilePhone = "13800000001", SmText = "QTY#12", State = 0 }));
+        Assert.True(Sms().Push(new CESType_SmRecv { MobilePhone = "13800000002", SmText = "hello", State = 0 }));
+        ESSmsQ q = Sms();
+        Assert.True(q.Parse(), q.ErrDescription);
+
+        CESType_Sms recv = Sms().GetAll(CESEnum_SmState.smRecv);
+        Assert.Equal(2, recv.Count);
+        var cmd = Sms().GetOneRecvSm(recv.Cast<CESType_SmRecv>().First(r => r.SmText == "QTY#12").SmId);
+        Assert.Equal(5, cmd.CmdId);
+        Assert.Equal(7, cmd.AppId);
+        Assert.Equal(CESEnum_SmState.smRecv, cmd.State);
+        var plain = recv.Cast<CESType_SmRecv>().First(r => r.SmText == "hello");
+        Assert.Equal(0, plain.CmdId);
+        Assert.Equal(CESEnum_SmState.smCmd, plain.State);
+
+        CESType_SmRecv first = null;
+        Assert.Equal(1, Sms().GetTop(ref first));
+        Assert.True(Sms().Remove(first));
+        Assert.Single(Sms().GetAll(CESEnum_SmState.smRecv));
+        Assert.Equal(1, Db.Query("select count(*) from ES_SmQRecv_bak", "ESSystem").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void SmsGoesToTheHttpGateway()
+    {
+        using (var gw = new MessageStandIns.SmsGatewayStandIn())
+        {
+            var sender = new ESSmsHttpSender { SendSmsToUrl = gw.Url + "send?mobile={mobile}&content={content}", SuccessFlag = "success" };
+            Assert.True(sender.SendOneMsg("13800000001", "hi"), sender.ErrInfo.ErrDescription);
+            Assert.Equal("hi", gw.Requests[0].Text);
+            Assert.Equal("GET", gw.Requests[0].Method);
+
+            Assert.False(sender.SendOneMsg("nobody", "hi"));
+            Assert.Contains("failed", sender.ErrInfo.ErrDescription);
+
+            var huawei = new ESSmsHttpSender { SendSmsToUrl = gw.Url + "hw", SuccessFlag = "success", PlatformInfo = "<root platformId='6' Account='acc' Password='pw'/>" };
+            Assert.True(huawei.SendOneMsg("13800000002", "code 1"), huawei.ErrInfo.ErrDescription);
+            Assert.Equal("13800000002", gw.Requests[2].Mobile);
+            Assert.Contains("Account=acc&Password=pw", gw.Requests[2].Body);
+
+            var chinasoft = new ESSmsHttpSender { SendSmsToUrl = gw.Url + "cs", SuccessFlag = "success", PlatformInfo = "<root platformId='5' companyName='c' userName='u' pwd='p' sign='s'/>" };
+            Assert.True(chinasoft.SendOneMsg("13800000003", "code 2"));
+            Assert.Equal("code 2", gw.Requests[3].Text);
+        }
+        var down = new ESSmsHttpSender { SendSmsToUrl = "http://127.0.0.1:1/send?m={mobile}&c={content}" };
+        Assert.False(down.SendOneMsg("13800000001", "hi"));
+    }
+
+    private static ESSmsSettingRepo SmsSettings()
+    {
+        var repo = new ESSmsSettingRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    /// <summary>Settings that send through the HTTP gateway at url.</summary>
+    private static void UseGateway(string url, int maxNum = 0)
+    {
+        Db.Exec("delete from ES_SMSModem", "ESSystem");
+        ESSmsSettingRepo repo = SmsSettings();
+        cESSmsSetting s = repo.GetOne();
+        Assert.True(s != null, repo.ErrDescription);
+        s.IfUse = true;
+        s.SmsSenderType = 1;
+        s.SendSmsToUrl = url + "send?mobile={mobile}&content={content}";
+        s.SuccessFlag = "success";
+        s.MaxNum = maxNum;
+        Assert.True(repo.Save(s), repo.ErrDescription);
+    }
+
+    [Fact]
+    public void SmsSettingsAreSavedAndMakeVerificationTexts()
+    {
+        UseGateway("http://127.0.0.1:9/", 10);
+        cESSmsSetting read = SmsSettings().GetOne();
+        Assert.True(read.ExistsInDB && read.IfUse);
+        Assert.Equal("1", read.ModemName);
+        Assert.Equal(10, read.MaxNum);
+        Assert.Equal(1, Db.Query("select UseSms from ES_SysInfo where Id = 1", "ESSystem").get_fieldsInt(0));
+
+        read.IfUse = false;
+        read.PlatformInfo = "<root platformId='6'/>";
+        ESSmsSettingRepo repo = SmsSettings();
+        Assert.True(repo.Save(read), repo.ErrDescription);
+        Assert.False(SmsSettings().GetOne().IfUse);
+        Assert.Equal(0, Db.Query("select UseSms from ES_SysInfo where Id = 1", "ESSystem").get_fieldsInt(0));
+        Assert.Equal(1, Db.Query("select count(*) from ES_SMSModem", "ESSystem").get_fieldsInt(0));
+
+        Assert.Equal("21233 4711 app1", SmsSettings().MakeSmsTxt(0, "sig", "4711", 5, "app1"));
+        read.PlatformInfo = "";
+        SmsSettings().Save(read);
+        Assert.Equal("21213 sig 4711 5", SmsSettings().MakeSmsTxt(0, "sig", "4711", 5, "app1"));
+        repo = SmsSettings();
+        Assert.Equal("", repo.MakeSmsTxt(1, "sig", "4711", 5, "app1"));
+        Assert.NotEqual("", repo.ErrDescription);
+    }
+
+    [Fact]
+    public void ServerSendsWaitingSmsThroughTheGateway()
+    {
+        ClearSms();
+        using (var gw = new MessageStandIns.SmsGatewayStandIn())
+        {
+            UseGateway(gw.Url);
+            Sms().Push(new CESType_SmSend { MobilePhone = "13800000001 13800000002", SmText = "visit", AppId = 7 });
+            Sms().Push(new CESType_SmSend { MobilePhone = "none", SmText = "lost", AppId = 7 });
+            Assert.Equal(2, Program.SendWaitingSms(Db.St));
+            Assert.Equal(3, gw.Requests.Count);
+            Assert.Equal(2, Sms().GetAll(CESEnum_SmState.smSucc, 7).Count);
+            var waiting = Sms().GetOneWaitSm(((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smwait, 7)[0]).SmId);
+            Assert.Equal(1, waiting.ErrCount);
+            Assert.Contains("failed", waiting.ErrDesc);
+
+            for (int i = 0; i < 4; i++) Assert.Equal(0, Program.SendWaitingSms(Db.St));
+            Assert.Empty(Sms().GetAll(CESEnum_SmState.smwait, 7));
+            Assert.Contains("failed", ((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smFail, 7)[0]).ErrDesc);
+
+            UseGateway(gw.Url, 1);
+            Sms().Push(new CESType_SmSend { MobilePhone = "13800000001 13800000002", SmText = "two", AppId = 7 });
+            Assert.Equal(1, Program.SendWaitingSms(Db.St));
+            Assert.Single(Sms().GetAll(CESEnum_SmState.smwait, 7));
+        }
     }
 }

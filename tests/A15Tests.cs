@@ -1,0 +1,157 @@
+using System;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A15Tests
+{
+    private static ESAutoTaskRepo Tasks()
+    {
+        var repo = new ESAutoTaskRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    private static ESSchedule Daily(int hour, int minute)
+    {
+        var s = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, hour, minute, 0) };
+        s.EndTime = s.StartTime;
+        return s;
+    }
+
+    private static IESRecordset Plans(int taskId) =>
+        Db.Query("select SchNo, PTime, State, Db from ES_TaskSche where TaskId = " + taskId + " order by SchNo", "ESSystem");
+
+    [Fact]
+    public void ScheduleGivesTheNextRunOfEachTimetable()
+    {
+        var wed = new DateTime(2026, 3, 11, 9, 0, 0);
+        Assert.Equal(new DateTime(2026, 3, 12, 8, 30, 0), Daily(8, 30).GetNextTime(wed));
+        Assert.Equal(new DateTime(2026, 3, 11, 9, 30, 0), Daily(9, 30).GetNextTime(wed));
+
+        var every2h = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, Interval = 2, StartTime = new DateTime(2000, 1, 1, 8, 0, 0), EndTime = new DateTime(2000, 1, 1, 12, 0, 0) };
+        Assert.Equal(new DateTime(2026, 3, 11, 10, 0, 0), every2h.GetNextTime(wed));
+        Assert.Equal(new DateTime(2026, 3, 12, 8, 0, 0), every2h.GetNextTime(wed.AddHours(3.5)));
+
+        var mondays = new ESSchedule { Cycle = CESEnum_TimeUnit.tuWeek, Wks = "1000000", TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 8, 0, 0) };
+        Assert.Equal(new DateTime(2026, 3, 16, 8, 0, 0), mondays.GetNextTime(wed));
+
+        var monthEnd = new ESSchedule { Cycle = CESEnum_TimeUnit.tuMonth, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 18, 0, 0) };
+        Assert.Equal(new DateTime(2026, 4, 30, 18, 0, 0), monthEnd.GetNextTime(new DateTime(2026, 4, 10)));
+        Assert.Equal(new DateTime(2026, 5, 31, 18, 0, 0), monthEnd.GetNextTime(new DateTime(2026, 4, 30, 19, 0, 0)));
+
+        Assert.Equal("3201 1" + Environment.NewLine + "3205 08:30:00", Daily(8, 30).Description());
+        Assert.Equal("unknown", ESAutoTask.GetTaskTypeName(CESEnum_AutoTaskType.Unknown));
+        Assert.Throws<ArgumentOutOfRangeException>(() => new ESSchedule { Cycle = CESEnum_TimeUnit.tuWeek, TimesOneDay = 1 }.GetNextTime(wed));
+    }
+
+    [Fact]
+    public void TaskIsSavedPlannedDisabledAndDeleted()
+    {
+        var t = new ESAutoTask { Name = "nightly", Description = "d", TaskType = CESEnum_AutoTaskType.Qry, HasSche = true, Schedule = Daily(23, 59) };
+        ESAutoTaskRepo repo = Tasks();
+        Assert.True(repo.Save(ref t), repo.ErrDescription);
+        Assert.True(t.ExistsInDB && t.Id > 0);
+
+        ESAutoTask read = Tasks().GetOne(t.Id);
+        Assert.Equal("nightly", read.Name);
+        Assert.Equal(CESEnum_TimeUnit.tuDay, read.Schedule.Cycle);
+        Assert.Equal(new TimeSpan(23, 59, 0), read.Schedule.StartTime.TimeOfDay);
+        Assert.Equal(t.Id, Tasks().GetAll().Find(x => x.Name == "nightly").Id);
+
+        IESRecordset plan = Plans(t.Id);
+        Assert.Equal(1, plan.rowCount);
+        Assert.Equal(t.Schedule.GetNextTime(DateTime.Now), plan.get_fieldsDate("PTime"));
+        Assert.Equal("ESApp", plan.get_fieldsText("Db"));
+        Assert.Equal(plan.get_fieldsDate("PTime"), Tasks().GetLastPTime(t.Id));
+
+        var same = new ESAutoTask { Name = "nightly", TaskType = CESEnum_AutoTaskType.Qry, Schedule = Daily(1, 0) };
+        repo = Tasks();
+        Assert.False(repo.Save(ref same));
+        Assert.NotEqual("", repo.ErrDescription);
+
+        Assert.True(Tasks().SetEnable(t.Id, false));
+        Assert.False(Tasks().GetOne(t.Id).Enable);
+        Assert.Equal(0, Plans(t.Id).rowCount);
+        repo = Tasks();
+        Assert.True(repo.SetEnable(t.Id, true), repo.ErrDescription);
+        Assert.True(Tasks().GetOne(t.Id).Enable);
+        Assert.Equal(1, Plans(t.Id).rowCount);
+
+        read.Schedule = Daily(6, 0);
+        Assert.True(Tasks().Save(ref read));
+        Assert.Equal(6, Tasks().GetSche(t.Id).StartTime.Hour);
+        repo = Tasks();
+        Assert.True(repo.RefreshSche(read), repo.ErrDescription);
+        plan = Plans(t.Id);
+        Assert.True(plan.rowCount == 1, "after RefreshSche");
+        Assert.Equal(6, plan.get_fieldsDate("PTime").Hour);
+
+        Assert.True(Tasks().DeleteBySchNo(plan.get_fieldsInt("SchNo")));
+        Assert.Equal(0, Plans(t.Id).rowCount);
+        Assert.True(Tasks().Delete(t.Id));
+        Assert.Null(Tasks().GetOne(t.Id));
+    }
+
+    [Fact]
+    public void ServerRunsDueTasksLogsEachRunAndPlansTheNext()
+    {
+        var t = new ESAutoTask { Name = "due", TaskType = CESEnum_AutoTaskType.Qry, HasSche = true, Schedule = Daily(3, 0) };
+        Assert.True(Tasks().Save(ref t));
+        Db.Exec("update ES_TaskSche set PTime = getdate() - interval '1 minute' where TaskId = " + t.Id, "ESSystem");
+        Assert.Equal(0, Program.RunDueTasks(Db.St));
+
+        int runs = 0;
+        Program.TaskRunners[CESEnum_AutoTaskType.Qry] = (task, st) => { runs++; return task.Id == t.Id && st.db == "ESApp" ? null : "wrong task"; };
+        try
+        {
+            Assert.Equal(1, Program.RunDueTasks(Db.St));
+            Assert.Equal(0, Program.RunDueTasks(Db.St));
+            IESRecordset plans = Db.Query("select State, ETime, PTime from ES_TaskSche where TaskId = " + t.Id + " order by SchNo", "ESSystem");
+            Assert.Equal(2, plans.rowCount);
+            Assert.Equal((int)Enum_TaskScheState.Done, plans.get_fieldsInt("State"));
+            Assert.True(plans.get_fieldsDate("ETime") > DateTime.Now.AddMinutes(-1));
+            plans.MoveNext();
+            Assert.Equal((int)Enum_TaskScheState.NotStart, plans.get_fieldsInt("State"));
+            Assert.Equal(3, plans.get_fieldsDate("PTime").Hour);
+
+            Program.TaskRunners[CESEnum_AutoTaskType.Qry] = (task, st) => throw new InvalidOperationException("no data");
+            Db.Exec("update ES_TaskSche set PTime = getdate() - interval '1 minute' where State = 0 and TaskId = " + t.Id, "ESSystem");
+            Assert.Equal(1, Program.RunDueTasks(Db.St));
+            Assert.Equal("no data", Db.Query("select Msg from ES_TaskSche where State = 3 and TaskId = " + t.Id, "ESSystem").get_fieldsText(0));
+            Assert.Equal(1, runs);
+        }
+        finally
+        {
+            Program.TaskRunners.Remove(CESEnum_AutoTaskType.Qry);
+            Tasks().Delete(t.Id);
+        }
+    }
+
+    [Fact]
+    public void TaskRunsAreListedByStateTypeAndName()
+    {
+        var t = new ESAutoTask { Name = "logged run", TaskType = CESEnum_AutoTaskType.Qry, HasSche = true, Schedule = Daily(4, 0) };
+        Assert.True(Tasks().Save(ref t));
+        Db.Exec("update ES_TaskSche set PTime = getdate() - interval '1 minute' where TaskId = " + t.Id, "ESSystem");
+        Program.TaskRunners[CESEnum_AutoTaskType.Qry] = (task, st) => null;
+        try { Assert.Equal(1, Program.RunDueTasks(Db.St)); }
+        finally { Program.TaskRunners.Remove(CESEnum_AutoTaskType.Qry); }
+
+        int rows = 0;
+        var runs = Tasks().GetTaskScheLog(0, 0, ref rows, -1, 0, "logged");
+        Assert.Equal(2, rows);
+        Assert.Equal((int)Enum_TaskScheState.NotStart, runs[0].State);
+        Assert.Equal("logged run", runs[1].TaskName);
+        Assert.Equal((int)Enum_TaskScheState.Done, runs[1].State);
+        Assert.Equal(CESEnum_AutoTaskType.Qry, runs[1].TaskType);
+
+        Assert.Single(Tasks().GetTaskScheLog(0, 0, ref rows, (int)CESEnum_AutoTaskState.Done, (int)CESEnum_AutoTaskType.Qry, "logged"));
+        Assert.Empty(Tasks().GetTaskScheLog(0, 0, ref rows, -1, (int)CESEnum_AutoTaskType.Resave, "logged"));
+        var page = Tasks().GetTaskScheLog(1, 1, ref rows, -1, 0, "logged");
+        Assert.Equal(2, rows);
+        Assert.Equal(runs[1].SchNo, Assert.Single(page).SchNo);
+        Assert.Empty(Tasks().GetTaskScheLog(0, 0, ref rows, -1, 0, "it's not there"));
+        Assert.True(Tasks().Delete(t.Id));
+    }
+}
