@@ -266,4 +266,30 @@ public class A14Tests
             Assert.Single(Sms().GetAll(CESEnum_SmState.smwait, 7));
         }
     }
+
+    [Fact]
+    public void SmtpClientHandsMailToTheSmtpServer()
+    {
+        using (var smtp = new MessageStandIns.SmtpStandIn())
+        {
+            string att = Path.Combine(Path.GetTempPath(), "a14_att.txt");
+            File.WriteAllText(att, "attached");
+            var client = new ESSmtpClient { Host = "127.0.0.1", Port = smtp.Port };
+            client.Connect();
+            client.Authenticate("sender", "pw");
+            var msg = new ESMailMessage { From = "es@example.org", NickName = "ES", To = "a@example.org,b@example.org", Subject = "Work item", Body = "<p>due</p>" };
+            msg.AddAttachment(att);
+            client.Send(msg);
+            msg.To = "reject@example.org";
+            Assert.Throws<InvalidOperationException>(() => client.Send(msg));
+            client.Close();
+
+            var mail = Assert.Single(smtp.Mails);
+            Assert.Equal("sender", mail.User);
+            Assert.Equal(new[] { "a@example.org", "b@example.org" }, mail.To);
+            Assert.Contains("Subject: Work item", mail.Data);
+            Assert.Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("attached")), mail.Data);
+            Assert.Throws<InvalidOperationException>(() => new ESSmtpClient().Send(msg));
+        }
+    }
 }
