@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 export PGPORT=5498 PGDATA=/var/tmp/es-pg-test
 source ../server/pg.sh
 db=$(sed -n 's/^dbName=//p' server.ini)
-psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists $db" -c "create database $db owner es"
+psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists \"$db\"" -c "create database \"$db\" owner es"
 dotnet build -nologo -v q ../server/ESServer.csproj
 dotnet build -nologo -v q ESTests.csproj
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
