@@ -154,4 +154,21 @@ public class A15Tests
         Assert.Empty(Tasks().GetTaskScheLog(0, 0, ref rows, -1, 0, "it's not there"));
         Assert.True(Tasks().Delete(t.Id));
     }
+
+    [Fact]
+    public void ReceiveDataTaskDescribesItsSource()
+    {
+        var t = new ESInitDataTask
+        {
+            XmlData = "<set><para ds='0' mt='orders' wfOption='1' fillerOption='0' filler='ann'><t name='lines'><jion pk='id' fk='order_id'/></t></para></set>"
+        };
+        Assert.Equal(CESEnum_AutoTaskType.InitData, t.TaskType);
+        string[] lines = t.ShowDesc().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+        Assert.Equal("8681686817", lines[0]);
+        Assert.Contains("86819orders", lines);
+        Assert.Contains("86820lines", lines);
+        Assert.Contains("        86822id=86823order_id", lines);
+        Assert.Contains("86827ann", lines);
+        Assert.Equal("", new ESInitDataTask().ShowDesc());
+    }
 }
