@@ -385,6 +385,12 @@ public class ESAutoTaskRepo : BOSet
         }
     }
 
+    /// <summary>The derived task repositories' name for ClearTaskSche: drops the task's pending plans.</summary>
+    internal void bic(int taskId) => ClearTaskSche(taskId);
+
+    /// <summary>The derived task repositories' name for UpdateSche: plans the task's next run.</summary>
+    internal void bib(ESAutoTask task) => UpdateSche(task);
+
     /// <summary>
     /// 删除.
     /// </summary>
@@ -563,7 +569,7 @@ public class ESAutoTaskRepo : BOSet
             int schNo = DBHelper.GetSysId(this.st, CESEnum_SysId.SysIdSchNo, 1 , "ESSystem");
 
             BOTable tSche = SubTable("ES_TaskSche");
-            tSche.SetFldValue("SchNo", schNo, schNo);
+            tSche.SetFldValue("SchNo", schNo, (object)schNo);
             tSche.SetFldValue("TaskId", tId);
             tSche.SetFldValue("Db", dba.db);
             tSche.SetFldValue("pTime", pTime);
