@@ -76,7 +76,6 @@ public class DataFilterCondTests
     }
 }
 
-#if A06 // ESStdAutoId comes into the build with part A06's CESType_SysVar, CESEnum_IdReuse, CESEnum_IdSysVar and CESEnum_YmdStyle.
 public class StdAutoIdTests
 {
     private static ESStdAutoId Rule()
@@ -131,4 +130,3 @@ public class StdAutoIdTests
         Assert.Equal("3", ((System.Xml.XmlElement)doc.SelectNodes("std/StdVals/StdVal")[3]).GetAttribute("Val"));
     }
 }
-#endif
