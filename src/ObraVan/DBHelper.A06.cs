@@ -21,6 +21,15 @@ namespace ObraVan
         public static ESDataTypes ConvertExpType2DataType(CESEnum_BaseType baseType) =>
             baseType == CESEnum_BaseType.esBaseTypeNum ? ESDataTypes.Double : BaseType2DataType(baseType);
 
+        /// <summary>Whether the accessor's database takes part in synchronisation (its ES_SyncSetting row in ESSystem uses sync).</summary>
+        public static bool IsSyncDb(IDBAccessor dba)
+        {
+            var p = new cESParams();
+            p.SetText(0, "DB", dba.db ?? "");
+            IESRecordset rs = dba.ExecQuery("select count(*) from ESSystem..ES_SyncSetting where lower(DB)=lower(?) and UseSync=1", p);
+            return rs != null && !rs.eof && rs.get_fieldsInt(0) > 0;
+        }
+
         /// <summary>
         /// Fills the system variables auto numbers are made from: the user (userId, else the user of
         /// session sesId, else the logged-in one) with the department and organisation it belongs
