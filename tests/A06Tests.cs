@@ -34,4 +34,49 @@ public class A06Tests
         Assert.True(Repo<ESRelationManager>().Save(Enum_DataRef_RefType.eRefInFillStd, std, "", "", "", ""));
         Assert.Equal(0, Refs($"RefId='{std}'"));
     }
+
+    /// <summary>A standard row as the standards' repositories store it (they wait for parts A07, A11, A16 and A20).</summary>
+    private static void Std(int id, string name, CESEnum_StdType type, int creUid = 1, bool otherCanUpd = true, int classId = 0) =>
+        Db.Exec($"insert into ES_FillStd(StdId,StdName,StdType,CreUId,OtherCanUpd,ClassId) values ({id},'{name}',{(int)type},{creUid},{(otherCanUpd ? 1 : 0)},{classId})");
+
+    [Fact]
+    public void StandardsOfEveryKindAreListedByKindIdsAndDesigner()
+    {
+        Std(-71, "A06Auto", CESEnum_StdType.stdAutoId);
+        Std(-72, "A06Drop", CESEnum_StdType.stdDropdown, 7, false);
+        Std(-73, "A06Drop2", CESEnum_StdType.stdDropdown, 8, false);
+        Std(-74, "A06Qry", (CESEnum_StdType)6);
+        var all = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { Id = "-71,-72,-73,-74" });
+        Assert.Equal(4, all.Count);
+        Assert.Equal("A06Drop", all.ItemById(-72).Name);
+        Assert.Equal(CESEnum_StdType.stdDropdown, all.ItemById(-72).StdType);
+
+        var drops = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdDropdown, Ids = "", Id = "-71,-72,-73" });
+        Assert.Equal(2, drops.Count);
+        var notDrops = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdDropdown, StdTypeIsExcludeFilter = true, Id = "-71,-72,-74" });
+        Assert.Equal(2, notDrops.Count);
+        var noQry = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdNotQry, Id = "-71,-74" });
+        Assert.Equal(1, noQry.Count);
+        var mine = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { DesignerId = 7, Id = "-71,-72,-73" });
+        Assert.True(mine.ContainsId(-71) && mine.ContainsId(-72) && !mine.ContainsId(-73));
+        Assert.Single(Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { Name = "A06Drop2" }));
+        var repo = Repo<ESCore.ESFillStdRepo>();
+        Assert.Null(repo.GetAll(new ESCore.CESType_FilterDropdown { Id = "1,,2" }));
+        Assert.NotEqual("", repo.ErrDescription);
+    }
+
+    [Fact]
+    public void WhereAStandardIsUsedIsReported()
+    {
+        Std(-75, "A06Used", CESEnum_StdType.stdList);
+        int dtId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId), fldId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdFldId);
+        Db.Exec($"insert into ES_DataTable(DtId,DtName) values ({dtId},'A06Ref'); insert into ES_DataField(FldId,DtId,FldName) values ({fldId},{dtId},'F')");
+        Db.Exec($"insert into ES_RTF_STD(StdId,RtfId) values (-75,501); insert into ES_WordStd(FldId,StdId) values ({fldId},-75)");
+        IESRecordset rs = Repo<ESCore.ESFillStdRepo>().GetRefInfo(-75);
+        var names = new System.Collections.Generic.List<string>();
+        for (; !rs.eof; rs.MoveNext()) names.Add(rs.get_fieldsInt("ObjType") + ":" + rs.get_fieldsText("ObjName"));
+        names.Sort();
+        Assert.Equal(new[] { "2:A06Ref.F", "4:501" }, names);
+        Assert.True(Repo<ESCore.ESFillStdRepo>().GetRefInfo(-76).eof);
+    }
 }
