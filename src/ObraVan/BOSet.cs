@@ -242,7 +242,8 @@ namespace ObraVan
                 : m_main.GetListWhere(mainFlds, orderBy, extra, p, append);
             if (!ok) { SetErr(m_main.ErrInfo); return false; }
             if (topN > 0) while (m_main.RecordNum > before + topN) m_main.RemoveRecord(m_main.RecordNum - 1);
-            return topN > 0 || LoadSubs(subTabs, Enumerable.Range(0, m_main.RecordNum), append);
+            // The sub tables read with the main rows come too, unless b4 (noFlds) asks for the main rows only.
+            return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
         }
 
         public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
@@ -382,6 +383,12 @@ namespace ObraVan
                         SetErr(fk.ErrNo != 0 ? GetErrMsg(fk.ErrNo) : MsgKey("can_not_delete", fk.Sub), fk.ErrNo != 0 ? fk.ErrNo : -1);
                         return false;
                     }
+                    continue;
+                }
+                if (fk.OnDelete == Enum_DelAction.setnull || fk.OnDelete == Enum_DelAction.setdefault)
+                {
+                    string set = "update " + child.Source(true) + " set " + string.Join(",", fk.Fks.Select(f => SqlHelper.AddSquareBrackets(f) + "=" + (fk.OnDelete == Enum_DelAction.setnull ? "null" : "default"))) + " where " + match;
+                    if (!m_oDba.ExecSql(ref set, cp)) { SetErr(m_oDba.errDescription); return false; }
                     continue;
                 }
                 if (!DeleteRows(child, match, cp, cascade)) return false;
