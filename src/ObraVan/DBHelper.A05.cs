@@ -145,7 +145,5 @@ namespace ObraVan
         /// <summary>Whether tables of a data source of this kind are read by their own names (a SQL Server source) rather than through the link.</summary>
         public static bool DsOpd(DBMSTypes dbms) => dbms == DBMSTypes.SqlServer || dbms == DBMSTypes.SqlServer2000;
 
-        /// <summary>GetSysId over a connection of its own to database db (st's when empty).</summary>
-        public static int GetSysId(CESTypeConnState st, CESEnum_SysId kind, int count, string db) => GetSysId(CreateDba(st, db), kind, count);
     }
 }
