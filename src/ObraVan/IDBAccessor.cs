@@ -192,7 +192,7 @@ namespace ObraVan
 
         public bool SetBlob(string table, cESParams set, cESParams where) => UpdateTable(table, set, where);
 
-        public bool DeleteTable(string table, cESParams where, string s3 = "", string s4 = "", object supportTrans = null)
+        public bool DeleteTable(string table, cESParams where = null, string s3 = "", string s4 = "", object supportTrans = null)
         {
             string sql = "delete from " + table + Where(where);
             return ExecSql(ref sql, NotNull(where));
