@@ -12,6 +12,8 @@ public class ESTmpNotice : BOItem
     /// </summary>
     public string Expr = "";
     internal string Expr_0 = "";
+    /// <summary>The expression as last read (Expr_0).</summary>
+    internal string cwo { get { return Expr_0; } set { Expr_0 = value; } }
     public string Spec = "";
     //数据源，board/customerdb
     public string Db = "";

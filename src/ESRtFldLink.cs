@@ -6,6 +6,8 @@ using System;
 public class ESRtFldLink
 {
     internal string chw = "";
+    /// <summary>LinkPara with its field ids written as table.field names (filled for an export).</summary>
+    public ref string LinkParaDesc => ref chw;
     public CESEnum_linkOpenType LinkEditMode;
     public bool LinkIgnoreFill;
     public string LinkRtId = "";

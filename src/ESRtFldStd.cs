@@ -26,6 +26,10 @@ internal class cm
 /// </remarks>
 public class ESRtFldStd
 {
+    /// <summary>The definition of the standard as XML and the fill list described by names (filled for an export).</summary>
+    public string StdDefXml = "";
+    public string ListFillDesc = "";
+
     public int No = 0; //序号，同一个字段所用的序号
     public string StdName = "";  //所用标准字典名称
     public string DtName="";  //表格名称
@@ -209,6 +213,8 @@ public class ESRtFldStd_BindTo
     public string BindRtfName = "";
     internal string cin = "";
     public string Content = "";
+    /// <summary>The data table of the bound field (filled for an export).</summary>
+    public string BindDtName { get { return cin; } set { cin = value; } }
 }
 
 /// <summary>

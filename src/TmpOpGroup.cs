@@ -9,6 +9,9 @@ public class cTmpOpGroup:BOItem
     internal int mOldId;
     public string OpGroupName = "";
     internal string mOldName = "";
+    /// <summary>The id and name as last read (mOldId, mOldName).</summary>
+    internal int bcm { get { return mOldId; } set { mOldId = value; } }
+    internal string bcn { get { return mOldName; } set { mOldName = value; } }
     /// <summary>
     /// Six characters, and the default is all zeros.
     /// </summary>

@@ -57,6 +57,9 @@ public class cRuleChgFormState : cRuleBase
 		ChangDtNameWithNewOne_(ref Dts, replaceDtName);
 	}
 
+	/// <summary>The spec of the expression (see _GetSpec); empty with the error set when it does not compile.</summary>
+	internal string aqh(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "") => _GetSpec(st, replaceDtName, replaceFldNames);
+
 	internal string _GetSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
 	{
 		try

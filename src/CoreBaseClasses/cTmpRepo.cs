@@ -382,7 +382,7 @@ using System.Linq;
             this.m_localDba = localDb.Dba;
 
             //它会判断是xls还是xlsx类型
-            if (!localDb.dcr(rtid, ref needConvertByDB))
+            if (!localDb.TmpDef2LocalWithVer(rtid, ref needConvertByDB))
             {
                 return;
             }
@@ -808,6 +808,8 @@ using System.Linq;
         /// </summary>
         /// <param name="rtName"></param>
         /// <returns></returns>
+        internal string bbp(string rtName) => get_RtIdByRtName(rtName);
+
         internal string get_RtIdByRtName(string rtName)
         {
             // A null or empty name returns "" without querying, which is the same result as a name

@@ -1423,6 +1423,12 @@ namespace ESCore3
             }
         }
 
+        /// <summary>Removes every table of a template (see DeleteAll).</summary>
+        internal bool cpa(string rtId) => DeleteAll(rtId);
+
+        /// <summary>Makes the local tables of a template table in the local database (see CreateLocalTables).</summary>
+        internal void GenCreateDenySql(ESRtTable t, IDBAccessor dba) => CreateLocalTables(t, dba);
+
         internal bool DeleteAll(string rtId)
         {
             ClearValuesAndFilter();

@@ -1130,6 +1130,32 @@ namespace ES_Kernel_Complex3
         /// </summary>
         /// <param name="rtt"></param>
         /// <param name="brief">只获取字段的基本信息</param>
+        // The names the table repository reads, writes and imports fields by.
+        internal void GetESRtFields(ref ESRtTable rtt, bool brief = false) => GetFldsOnRtt(ref rtt, brief);
+        internal void GetESRtFields(ref ESRtTables rtts, bool brief = false, bool mergeVirtTbl = false) => GetFldsOnRtts(ref rtts, brief, mergeVirtTbl);
+        internal void UpdateFields(ESRtField f, string cols) => UpdFldProps(f, cols);
+        internal void UpdateFields(ESRtFields flds, string cols) => UpdFldProps(flds, cols);
+        internal void FldPropFromXml(XmlElement node, ref ESRtField fld, string dtName, XmlDocument doc, string importKey, ref bool hasLostStd, string removeName = "")
+            => ImportFldProps(node, ref fld, dtName, doc, importKey, ref hasLostStd, removeName);
+        internal void SaveNotNullCond(int rttId, string rtfIds, string oldLiteral = "", string newLiteral = "") => batChgNotNullCond(rttId, rtfIds, oldLiteral, newLiteral);
+        internal void EncryptData(string tblName, ESRtFields flds, Enum_DataEncrypt_TriggerType triggerType, bool useTableRcId = false, bool byCrAndSv = false, string kkValue = "", bool includeWi = true, string rcIds = "")
+            => UpdDataEncrypt(tblName, flds, triggerType, useTableRcId, byCrAndSv, kkValue, includeWi, rcIds);
+
+        /// <summary>Reads the fields of the template's tables ts into them; false with the error set when the read fails.</summary>
+        internal bool GetFields(ref ESRtTables ts, string rtId)
+        {
+            try
+            {
+                GetFldsOnRtts(ref ts, false, true);
+                return true;
+            }
+            catch (Exception e)
+            {
+                SetErr(e);
+                return false;
+            }
+        }
+
         internal void GetFldsOnRtt(ref ESRtTable rtt, bool brief = false)
         {
             this.ClearValuesAndFilter();
