@@ -6,6 +6,14 @@ using System.Xml;
 /// </summary>
 public class ESDBField:BOItem
 {
+	/// <summary>The data domain of the field as a template table exports it (length, decimals, description, pattern, design right, built in).</summary>
+	public int DomainDataLen;
+	public int DomainDataDec;
+	public string DomainDescription = "";
+	public string DomainMatchPattern = "";
+	public bool DomainOtherCanDesign;
+	public bool DomainPreDefined;
+
 	public string DtName = "";
 	public string DtRefName = "";
 	public int DtId;

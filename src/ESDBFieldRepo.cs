@@ -142,6 +142,18 @@ public class ESDBFieldRepo : BOSet
     /// </summary>
     /// <param name="x">数据字段</param>
     /// <param name="tabCreated">数据表是否进行过修改动作</param>
+    /// <summary>Writes only the columns cols (a comma list) of a stored field; false with the error set when the write fails.</summary>
+    internal bool cdp(ESDBField x, string cols)
+    {
+        this.ClearValues();
+        SetBO_(x);
+        if (this.MainTable.Update2DB(-1, "", cols)) return true;
+        SetErr(this.MainTable.ErrInfo);
+        return false;
+    }
+
+    internal bool Update(ESDBField x, string cols) => cdp(x, cols);
+
     public bool Save(ref ESDBField x, bool tabCreated = false, ObraVan.IDBAccessor dba = null)
     {
         bool num = false;

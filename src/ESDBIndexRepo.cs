@@ -319,6 +319,8 @@ public class ESDBIndexRepo:BOSet
 		}
 	}
 
+	internal bool DeleteAll(int dtid) => Delete(dtid);
+
 	internal bool Delete(int dtid)
 	{
 		try

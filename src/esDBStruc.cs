@@ -115,6 +115,7 @@ public class ESDBIndex : BOItem
     internal bool IsIndex_0 { get { return IsIndex_; } set { IsIndex_ = value; } }
     internal string GetFldsString() => GetFldNames();
     internal void removeIdxFldForSyncField(int fieldId) => RemoveFldById(fieldId);
+    internal void ccb(int fieldId) => RemoveFldById(fieldId);
     internal override void __n517a53d11601961337305597() => SetOldValue_();
 
     public int FldCount

@@ -634,6 +634,14 @@ using System.Linq;
             }
         }
 
+        /// <summary>
+        /// Applies a stored rule spec of the template again to its filed records (see SetLock_Rt):
+        /// mode 6 re-evaluates the records whose server flag asks for it, mode 4 those still unset
+        /// with the flag on.
+        /// </summary>
+        private void updTmpFilterXPath(string rtId, string spec, bool dependDate, rv_Filter.enumReferStyle style, int mode)
+            => SetLock_Rt(rtId, spec, dependDate, (int)style, mode);
+
         internal void deLockExpSpec()
         {
             this.ClearValuesAndFilter();
