@@ -94,11 +94,11 @@ public partial class cTmpRepo : cBORepo
     // tables, workflows, menus, data).
     AddSubTable(TableConstStr.ES_v_TmpAclUser);
     Sub(TableConstStr.ES_v_TmpAclUser, "RtId", S);
-    Sub(TableConstStr.ES_v_TmpAclUser, "UserId,R,C,U,D,W,InitData,Export", I);
+    Sub(TableConstStr.ES_v_TmpAclUser, "ObjId,UserId,R,C,U,D,InitData,Export", I);
     AddFk(TableConstStr.ES_v_TmpAclUser, "ObjId", "ObjId", Enum_DelAction.none);
     AddSubTable(TableConstStr.ES_v_TmpAclUser_r);
     Sub(TableConstStr.ES_v_TmpAclUser_r, "RtId,ExpSpec,ByFlds,HiddenFlds", S);
-    Sub(TableConstStr.ES_v_TmpAclUser_r, "UserId,C,U,D,Prt,Export,ExportList,SelfUpd,ReadScope,PartInProc,FillBySub,Lock,Unlock,InitData,"
+    Sub(TableConstStr.ES_v_TmpAclUser_r, "ObjId,UserId,C,U,D,Prt,Export,ExportList,SelfUpd,ReadScope,PartInProc,FillBySub,Lock,Unlock,InitData,"
       + "InitPic,CanWatchWfProc,BatchUpd", I);
     AddFk(TableConstStr.ES_v_TmpAclUser_r, "ObjId", "ObjId", Enum_DelAction.none);
     AddSubTable(TableConstStr.ES_v_ValidAgent);
@@ -118,7 +118,7 @@ public partial class cTmpRepo : cBORepo
     AddFk(TableConstStr.ES_WorkFlow, "RtId", "RtId", Enum_DelAction.none);
     AddSubTable(TableConstStr.ES_v_UserMenu);
     Sub(TableConstStr.ES_v_UserMenu, "ItmType", S);
-    Sub(TableConstStr.ES_v_UserMenu, "UserId,ObjType", I);
+    Sub(TableConstStr.ES_v_UserMenu, "ObjId,UserId,ObjType", I);
     AddFk(TableConstStr.ES_v_UserMenu, "ObjId", "ObjId", Enum_DelAction.none);
     AddSubTable("ES_v_TmpUserData");
     Sub("ES_v_TmpUserData", "RtId", S);
