@@ -5,8 +5,9 @@ namespace ObraVan
     public static partial class DBHelper
     {
         /// <summary>Writes an audit entry (ES_Log of the accessor's database) inside the accessor's transaction.</summary>
-        public static bool LogAction(ESLogItem li, IDBAccessor dba, CESTypeConnState st)
+        public static bool LogAction(ESLogItem li, IDBAccessor dba, CESTypeConnState oConnState)
         {
+            CESTypeConnState st = oConnState;
             var p = new cESParams();
             p.SetInt(0, "LogId", GetSysId(dba, CESEnum_SysId.SysIdLogId));
             p.SetInt(1, "UserId", st.loginInfo.userId);
