@@ -85,6 +85,18 @@ public class ESDept : BOItem
     private string _no0;
     private string _name0;
     private int _superId0;
+    // The repository reads and writes the stored values under these names.
+    internal int Id_orig { get { return Id_0; } set { Id_0 = value; } }
+    internal string No_orig { get { return No_0; } set { No_0 = value; } }
+    internal string Name_orig { get { return Name_0; } set { Name_0 = value; } }
+    internal int SuperId_orig { get { return SuperId_0; } set { SuperId_0 = value; } }
+
+    /// <summary>After a save: the current key, number, name and parent become the stored ones.</summary>
+    internal void UpdateValuesInitialStates()
+    {
+        Id_0 = Id;
+        __n517a53d11601961337305597();
+    }
 
     /// <summary>
     /// add customed properties if any

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using em = ESBasic.Helpers.EnumManager;
-using ESBasic.Helpers;
 using ESBasic;
 using ESBasic.ObjectManagement;
 
@@ -1032,6 +1030,9 @@ public class ESRoleRepo : BOSet
             }
             return s1;
         }
+
+        /// <summary>Every role's id and name (the form ESUserRepo.ImportUsers calls).</summary>
+        internal Dictionary<int, string> GetRoleNameMap() => _GetListSimple();
 
         internal Dictionary<int,string> _GetListSimple()
         {

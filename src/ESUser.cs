@@ -525,4 +525,15 @@ public class ESUser1 : BOItem
     {
         return CheckPwd(pwd, pwdSM4, PwdType);
     }
+    // The forms the repositories use for the members above: the stored password and its type, the
+    // password date, the id, name and login as loaded, and the password check.
+    internal string gwq { get { return PwdSM4; } set { PwdSM4 = value; } }
+    internal CESEnum_PwdType gwp { get { return PwdType; } set { PwdType = value; } }
+    internal System.DateTime ebx { get; set; }
+    internal int gwm { get { return OldId; } set { OldId = value; } }
+    internal string gwn { get { return OldName; } set { OldName = value; } }
+    internal string gwo { get { return OldLogin; } set { OldLogin = value; } }
+    internal static bool edj(string pwd, string stored, CESEnum_PwdType type) => CheckPwd(pwd, stored, type);
+    internal static bool ComparePwd(string pwd, string stored, CESEnum_PwdType type) => CheckPwd(pwd, stored, type);
+    internal static bool ValidatePwd(string pwd, string stored, CESEnum_PwdType type) => CheckPwd(pwd, stored, type);
 }

@@ -6,7 +6,6 @@ using ObraVan;
 using System.Data;
 using System.IO;
 using System.Web;
-using ESBasic.Helpers;
 using System.Drawing.Imaging;
 using System.Collections.Concurrent;
 using ESBasic;
