@@ -285,14 +285,14 @@ namespace ObraVan
                 }
         }
 
-        /// <summary>Inserts the staged main rows and the sub rows whose save action allows it, inside the open transaction.</summary>
+        /// <summary>Inserts the staged main rows and the sub rows whose save action allows it or that subTabs (flds) names, inside the open transaction.</summary>
         public bool Add(bool checkUnique = false, string flds = "", bool b3 = true)
         {
             ClearErr();
             for (int r = 0; checkUnique && r < m_main.RecordNum; r++)
                 if (!m_main.CheckUnique(r)) { SetErr(m_main.ErrInfo); return false; }
-            if (!m_main.Add2DB(-1, flds)) { SetErr(m_main.ErrInfo); return false; }
-            foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add || x.Save == Enum_SaveAction.add_upd))
+            if (!m_main.Add2DB(-1)) { SetErr(m_main.ErrInfo); return false; }
+            foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add || x.Save == Enum_SaveAction.add_upd || Listed(flds, x)))
             {
                 FillFks(s);
                 if (s.Table.RecordNum > 0 && !s.Table.Add2DB()) { SetErr(s.Table.ErrInfo); return false; }
@@ -300,15 +300,18 @@ namespace ObraVan
             return true;
         }
 
-        /// <summary>Updates the main rows by their original keys (only cols when given) and replaces the add_upd sub tables.</summary>
+        /// <summary>Updates the main rows by their original keys (only cols when given) and replaces the add_upd sub tables and those flds names.</summary>
         public bool Update(bool b1 = false, string flds = "", bool b3 = false, string cols = "")
         {
             ClearErr();
-            if (!m_main.Update2DB(-1, "", string.IsNullOrEmpty(cols) ? flds : cols)) { SetErr(m_main.ErrInfo); return false; }
-            foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add_upd || x.Save == Enum_SaveAction.update))
-                if (!UpdateSubTable(s.Table.TableName, s.Save == Enum_SaveAction.add_upd)) return false;
+            if (!m_main.Update2DB(-1, "", cols)) { SetErr(m_main.ErrInfo); return false; }
+            foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add_upd || x.Save == Enum_SaveAction.update || Listed(flds, x)))
+                if (!UpdateSubTable(s.Table.TableName, s.Save != Enum_SaveAction.update)) return false;
             return true;
         }
+
+        /// <summary>Whether the sub table is named in the comma list of sub tables Add/Update are asked to write too.</summary>
+        private static bool Listed(string subTabs, SubInfo s) => Split(subTabs).Contains(s.Table.TableName, StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Writes one sub table: replaced for the main row, or its staged rows added or updated.</summary>
         public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string s5 = "", string s6 = "")
