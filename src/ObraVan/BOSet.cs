@@ -388,6 +388,7 @@ namespace ObraVan
                 }
                 if (!DeleteRows(child, match, cp, cascade)) return false;
             }
+            if (!DeleteFromLists(t, w, p)) return false;
             string del = "delete from " + t.Source(true) + w;
             if (m_oDba.ExecSql(ref del, p)) return true;
             SetErr(m_oDba.errDescription);
