@@ -386,6 +386,12 @@ namespace ObraVan
                     }
                     continue;
                 }
+                if (fk.OnDelete == Enum_DelAction.setnull || fk.OnDelete == Enum_DelAction.setdefault)
+                {
+                    string set = "update " + child.Source(true) + " set " + string.Join(",", fk.Fks.Select(f => SqlHelper.AddSquareBrackets(f) + "=" + (fk.OnDelete == Enum_DelAction.setnull ? "null" : "default"))) + " where " + match;
+                    if (!m_oDba.ExecSql(ref set, cp)) { SetErr(m_oDba.errDescription); return false; }
+                    continue;
+                }
                 if (!DeleteRows(child, match, cp, cascade)) return false;
             }
             if (!DeleteFromLists(t, w, p)) return false;
