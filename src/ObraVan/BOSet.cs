@@ -242,7 +242,7 @@ namespace ObraVan
                 : m_main.GetListWhere(mainFlds, orderBy, extra, p, append);
             if (!ok) { SetErr(m_main.ErrInfo); return false; }
             if (topN > 0) while (m_main.RecordNum > before + topN) m_main.RemoveRecord(m_main.RecordNum - 1);
-            return topN > 0 || LoadSubs(subTabs, Enumerable.Range(0, m_main.RecordNum), append);
+            return topN > 0 || LoadSubs(SubTablesToGet_() + "," + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
         }
 
         public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
