@@ -355,7 +355,7 @@ namespace ObraVan
                 keyFk.Fks = keyFk.Pks;
                 where = KeysWhere(keyFk, m_main, new[] { 0 }, p);
             }
-            return DeleteRows(m_main, where, p, delSub);
+            return DeleteRows(m_main, where, p, true);
         }
 
         private bool DeleteRows(BOTable t, string where, cESParams p, bool cascade)
