@@ -68,7 +68,7 @@ public class ESRoleGroups : BOList<ESRoleGroup>
 			AddFldInMain("UpdTime", ESDataTypes.Date,
 			   "", "", 0,
 			   false);
-			this.MainTable.AddAk("RoleName");
+			this.MainTable.AddAk("GName");
 
 			// Member rows are added or updated together with the group. Deleting the group
 			// cascades to its member rows.

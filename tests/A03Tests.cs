@@ -1,0 +1,177 @@
+using System;
+using System.Linq;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A03Tests
+{
+    private static T Repo<T>(string db = "") where T : BaseDBOperator, new()
+    {
+        var repo = new T();
+        repo.Connect(Db.St, db);
+        return repo;
+    }
+
+    private static int Count(string sql, string db = "ESApp")
+    {
+        IESRecordset rs = Db.Query(sql, db);
+        return rs.get_fieldsInt(0);
+    }
+
+    // --- Passwords (J3): SM3 and SM4 as the password columns store them.
+
+    [Fact]
+    public void PasswordsAreHashedWithSM3AndEncryptedWithSM4()
+    {
+        Assert.Equal("66c7f0f462eeedd9d1f2d46bdc10e4e24167c4875cf2f7a2297da02b8f4ba8e0", DBHelper.SM3_Str("abc"));
+        // SM4 (ECB, PKCS#7) under a key given as 32 hex digits, as OpenSSL's sm4-ecb gives it.
+        Assert.Equal("EE6A185B4C2ED4CEEAEC931BEFC5D0B82AE1CF0E56CB0E1B77E175BAEFFE0695",
+            DBHelper.EncryptSM4("hello world, a longer text!!", "0123456789abcdeffedcba9876543210"));
+        string stored = DBHelper.EncryptSM4(DBHelper.SM3_Str("secret"), "<SM4_KEY>");
+        Assert.Equal(DBHelper.SM3_Str("secret"), DBHelper.DecryptSM4(stored));
+        // The placeholder spellings of the password key name the same key.
+        Assert.Equal("x", DBHelper.DecryptSM4(DBHelper.EncryptSM4("x", "SM4_KEY_PLACEHOLDER")));
+        Assert.NotEqual("x", DBHelper.DecryptSM4(DBHelper.EncryptSM4("x", "another key")));
+        Assert.Equal("", DBHelper.DecryptSM4("not a cipher"));
+    }
+
+    // --- Schema: the built-in rows the code reads.
+
+    [Fact]
+    public void SchemaHoldsTheBuiltInAdministratorAndDepartments()
+    {
+        Assert.Equal(1, Count("select count(*) from ES_User where UserId = 1 and UserLogin = 'admin'"));
+        Assert.Equal(1, Count("select count(*) from ES_User where UserId = 1", "ESSystem"));
+        Assert.Equal(2, Count("select count(*) from ES_Dept where DeptNo in ('_root', '_out')"));
+        Assert.Equal(1, Count("select count(*) from ES_Dept where DeptNo = '_groot'", "ESSystem"));
+        Assert.Equal(1, Count("select IsAdmin from ES_v_UserSysRole where UserId = 1"));
+        Assert.Equal(".2.", Db.Query("select Path from ES_Dept where DeptNo = '_root'").get_fieldsText(0));
+    }
+
+    // --- Role classes and role groups (J21).
+
+    [Fact]
+    public void RoleClassesFormATreeWithPathsAndNames()
+    {
+        var repo = Repo<ESRoleClassRepo>();
+        var top = new ESRoleClassItem { Name = "Office" };
+        Assert.True(repo.Save(top), repo.ErrDescription);
+        var sub = new ESRoleClassItem { Name = "Finance", SuperId = top.Id };
+        Assert.True(Repo<ESRoleClassRepo>().Save(sub));
+        var sub2 = new ESRoleClassItem { Name = "Audit", SuperId = top.Id };
+        Assert.True(Repo<ESRoleClassRepo>().Save(sub2));
+
+        ESRoleClassItem read = Repo<ESRoleClassRepo>().GetOne(sub.Id);
+        Assert.Equal("Office,Finance", read.FullName);
+        Assert.Equal("." + top.Id + "." + sub.Id + ".", read.Path);
+
+        // Renaming the parent recomputes the children's full names.
+        top.Name = "Head office";
+        Assert.True(Repo<ESRoleClassRepo>().Save(top));
+        Assert.Equal("Head office,Finance", Repo<ESRoleClassRepo>().GetOne(sub.Id).FullName);
+
+        Assert.True(Repo<ESRoleClassRepo>().UpdateSubOrder(top.Id, sub2.Id + "," + sub.Id));
+        ESRoleClasses list = Repo<ESRoleClassRepo>().GetList();
+        Assert.Equal(2, list.Item("K" + sub.Id).OrdNum);
+        Assert.Equal(1, list.Item("K" + sub2.Id).OrdNum);
+        Assert.Equal(top.Id, list.First(c => c.Id == sub.Id).SuperId);
+    }
+
+    [Fact]
+    public void ARoleClassWithChildrenOrADuplicateNameIsRefused()
+    {
+        var top = new ESRoleClassItem { Name = "Plant" };
+        Assert.True(Repo<ESRoleClassRepo>().Save(top));
+        var sub = new ESRoleClassItem { Name = "Workshop", SuperId = top.Id };
+        Assert.True(Repo<ESRoleClassRepo>().Save(sub));
+
+        var repo = Repo<ESRoleClassRepo>();
+        Assert.False(repo.CheckUnique(top.Id, "Workshop"));
+        Assert.Equal(60105, repo.ErrNumber);
+        Assert.True(Repo<ESRoleClassRepo>().CheckUnique(top.Id, "Store"));
+
+        repo = Repo<ESRoleClassRepo>();
+        Assert.False(repo.DeleteItem(top.Id));
+        Assert.Equal(60102, repo.ErrNumber);
+
+        // A deleted class gives its roles back to the default class 0.
+        Db.Exec("insert into ES_Role(RoleId, RoleName, ClassId) values (9001, 'Welder', " + sub.Id + ")");
+        Assert.True(Repo<ESRoleClassRepo>().DeleteItem(sub.Id));
+        Assert.Equal(0, Count("select ClassId from ES_Role where RoleId = 9001"));
+        Assert.Null(Repo<ESRoleClassRepo>().GetOne(sub.Id));
+        Assert.True(Repo<ESRoleClassRepo>().DeleteItem(top.Id));
+    }
+
+    [Fact]
+    public void RoleGroupsKeepTheirRoles()
+    {
+        var g = new ESRoleGroup { Name = "Approvers", RoleIds = "1,2" };
+        var repo = Repo<ESRoleGroupRepo>();
+        Assert.True(repo.Save(g), repo.ErrDescription);
+        ESRoleGroup read = Repo<ESRoleGroupRepo>().GetOne("Approvers");
+        Assert.Equal("1,2", read.RoleIds);
+
+        read.RoleIds = "2";
+        Assert.True(Repo<ESRoleGroupRepo>().Save(read));
+        Assert.Equal("2", Repo<ESRoleGroupRepo>().GetOne(g.Id).RoleIds);
+        Assert.Equal("2", Repo<ESRoleGroupRepo>().GetList().Item("Approvers").RoleIds);
+
+        // A second group of the same name is refused.
+        string msg = "";
+        Assert.False(Repo<ESRoleGroupRepo>().CheckUnique(new ESRoleGroup { Name = "Approvers" }, ref msg));
+        Assert.NotEqual("", msg);
+        Assert.False(Repo<ESRoleGroupRepo>().Save(new ESRoleGroup { Name = "Approvers" }));
+
+        Assert.True(Repo<ESRoleGroupRepo>().Delete(g.Id));
+        Assert.Null(Repo<ESRoleGroupRepo>().GetOne(g.Id));
+        Assert.Equal(0, Count("select count(*) from ES_GrpRole where GId = " + g.Id));
+    }
+
+    // --- User roles with department scope (J9).
+
+    [Fact]
+    public void UserRolesAreSavedWithTheirDepartments()
+    {
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin, DeptId) values (9101, 'Ann', 'ann', 2), (9102, 'Bob', 'bob', 2)");
+        Db.Exec("insert into ES_Dept(DeptId, DeptNo, DeptName, SuperId) values (9201, 'D9201', 'Sales', 2), (9202, 'D9202', 'Support', 2)");
+        Db.Exec("insert into ES_Role(RoleId, RoleName) values (9301, 'Clerk'), (9302, 'Buyer')");
+        var roles = new ESUserRoles();
+        roles.Add(new ESUserRole { UserId = 9101, RoleId = 9301, DeptScope = 1, DeptIds = "9201,x,9202" });
+        roles.Add(new ESUserRole { UserId = 9101, RoleId = 9302, DeptScope = 2 });
+        var repo = Repo<ESUserRoleRepo>();
+        Assert.True(repo.Save("9101", roles, true), repo.ErrDescription);
+
+        ESUserRoles read = Repo<ESUserRoleRepo>().GetList(9101, true);
+        Assert.Equal(2, read.Count);
+        ESUserRole clerk = read.First(r => r.RoleId == 9301);
+        Assert.Equal("9201,9202", clerk.DeptIds);
+        Assert.Equal("Sales,Support", clerk.DeptNames);
+        Assert.Equal("2", read.First(r => r.RoleId == 9302).DeptIds);
+        Assert.Equal(2, Count("select count(*) from ES_UserRole_Dept where UserId = 9101 and RoleId = 9301"));
+
+        // By role: the role's users; saving again replaces the user's roles.
+        Assert.Equal("ann", Repo<ESUserRoleRepo>().GetList(9302).Item(0).Login);
+        roles = new ESUserRoles();
+        roles.Add(new ESUserRole { UserId = 9101, RoleId = 9302, DeptScope = 0 });
+        Assert.True(Repo<ESUserRoleRepo>().Save("9101", roles, true));
+        Assert.Equal(1, Repo<ESUserRoleRepo>().GetList(9101, true).Count);
+        Assert.Equal(0, Count("select count(*) from ES_UserRole_Dept where UserId = 9101"));
+
+        Assert.True(Repo<ESUserRoleRepo>().DeleteGlobalUserRoles("9101"));
+        Assert.Equal(0, Repo<ESUserRoleRepo>().GetList(9101, true).Count);
+    }
+
+    [Fact]
+    public void TheDatabaseRoleFunctionsCheckNamesAndDepartments()
+    {
+        Db.Exec("insert into ES_Role(RoleId, RoleName, DeptScope) values (9401, 'Cashier', 1), (9402, 'Guard', 0)");
+        Db.Exec("insert into ES_Job(RoleId, DeptId) values (9401, 9403)");
+        Assert.Equal("9401,9402", Db.Query("select dbo.fJoinRoleIds('Cashier,Nobody,Guard')").get_fieldsText(0));
+        Assert.Equal("Cashier,Guard", Db.Query("select dbo.fJoinRoleNames('Cashier,Guard')").get_fieldsText(0));
+        Assert.Equal(1, Count("select dbo.fCheckRoleNameNotExists('Cashier,Nobody')"));
+        Assert.Equal(0, Count("select dbo.fCheckRoleNameNotExists('Cashier,Guard')"));
+        Assert.Equal("Cashier,Guard", Db.Query("select dbo.fCheckRoles(9403, 'Cashier,Guard')").get_fieldsText(0));
+        Assert.Equal("Guard", Db.Query("select dbo.fCheckRoles(2, 'Cashier,Guard')").get_fieldsText(0));
+    }
+}
