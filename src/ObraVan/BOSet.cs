@@ -250,10 +250,16 @@ namespace ObraVan
 
         public bool GetSubTableByPk(string sub, int mainRow) => LoadSubs(sub, new[] { mainRow });
 
+        /// <summary>Reads a sub table by its own filter and, when the main table has one, only the rows linked to the main rows it selects.</summary>
         public bool GetSubTableByFilter(string sub, bool b2 = false, bool b3 = false)
         {
             BOTable t = SubTable(sub);
-            if (t.GetList()) return true;
+            FkInfo fk = FkOf(sub);
+            var p = new cESParams();
+            string mw = fk != null && fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase) ? m_main.GetWherePartByFilter(ref p) : "";
+            string extra = mw == "" ? "" : "(" + string.Join(",", fk.Fks.Select(f => SqlHelper.AddSquareBrackets(f))) + ") in (select "
+                + string.Join(",", fk.Pks.Select(k => SqlHelper.AddSquareBrackets(k))) + " from " + m_main.Source() + " where " + mw + ")";
+            if (t.GetListWhere("", "", extra, p, false)) return true;
             SetErr(t.ErrInfo);
             return false;
         }
