@@ -81,7 +81,7 @@ namespace ObraVan
         }
 
         public void AddFk(string sub, string fld, string refFld, Enum_DelAction onDelete = Enum_DelAction.cascade, Enum_DelAction onUpdate = Enum_DelAction.none) =>
-            AddFk(m_main.TableName, sub, refFld, fld, onDelete, onUpdate);
+            AddFk(m_main.TableName, sub, fld, refFld, onDelete, onUpdate);
 
         /// <summary>Links sub to parent: pks of the parent, fks of the sub, as comma lists.</summary>
         public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete, Enum_DelAction onUpdate = Enum_DelAction.none)
@@ -91,7 +91,7 @@ namespace ObraVan
 
         /// <summary>A delete of the main row is refused with errNo while rows of table refer to it.</summary>
         public void AddRestrictFk(string table, int errNo, string fld, string refFld) =>
-            m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = table, Pks = Split(refFld), Fks = Split(fld), OnDelete = Enum_DelAction.restrict, ErrNo = errNo });
+            m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = table, Pks = Split(fld), Fks = Split(refFld), OnDelete = Enum_DelAction.restrict, ErrNo = errNo });
 
         private static string[] Split(string s) => (s ?? "").Split(',').Select(x => x.Trim()).Where(x => x != "").ToArray();
 
