@@ -6,6 +6,19 @@ using Xunit;
 [Collection("db")]
 public class A03Tests
 {
+    /// <summary>
+    /// Tables of other parts that user, role and department deletes cascade to (ES_Acl, ES_WiTodo, ...),
+    /// with the columns the links use, for as long as those parts' schema files are not in the build.
+    /// </summary>
+    static A03Tests()
+    {
+        Db.Exec("create table if not exists ES_Acl (UserId int, RoleId int); create table if not exists ES_AclDept (DeptId int);"
+            + "create table if not exists ES_NfsAuth (UserId int, RoleId int); create table if not exists ES_WftRoles (RoleId int);"
+            + "create table if not exists ES_OuterlinkAcl (RoleId int); create table if not exists ES_WiTodo (WiId varchar(20), UserId int);"
+            + "create table if not exists ES_WftAuthScope (tId int, ScopeType int, UserIds varchar(4000), UpdTime timestamp)");
+        Db.Exec("create table if not exists ES_ImQ (UserId int)", "ESSystem");
+    }
+
     private static T Repo<T>(string db = "") where T : BaseDBOperator, new()
     {
         var repo = new T();
@@ -173,5 +186,80 @@ public class A03Tests
         Assert.Equal(0, Count("select dbo.fCheckRoleNameNotExists('Cashier,Guard')"));
         Assert.Equal("Cashier,Guard", Db.Query("select dbo.fCheckRoles(9403, 'Cashier,Guard')").get_fieldsText(0));
         Assert.Equal("Guard", Db.Query("select dbo.fCheckRoles(2, 'Cashier,Guard')").get_fieldsText(0));
+    }
+
+    // --- Roles (J20).
+
+    private static ESRoleRepo Roles() => Repo<ESRoleRepo>();
+
+    [Fact]
+    public void RolesAreSavedWithDepartmentsAndMembers()
+    {
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin, DeptId) values (9501, 'Cid', 'cid', 2)");
+        Db.Exec("insert into ES_Dept(DeptId, DeptNo, DeptName, SuperId) values (9511, 'D9511', 'Plant', 2), (9512, 'D9512', 'Lab', 9511)");
+        Db.Exec("select * from ES_p_AdjustDeptPath(0, '-')");
+        var role = new ESRole { Name = "Inspector", Description = "checks", RestrictDept = 1, RestrictDeptIds = "9511" };
+        role.Users.Add(new ESRoleUser { UserId = 9501, DeptScope = 1, DeptIds = "9511,9512" });
+        ESRoleRepo repo = Roles();
+        Assert.True(repo.Save(role), repo.ErrDescription);
+        Assert.True(role.ExistsInDB);
+
+        ESRole read = Roles().GetOne("Inspector", true);
+        Assert.Equal("checks", read.Description);
+        Assert.Equal("9511", read.RestrictDeptIds);
+        Assert.Equal("Plant", read.RestrictDeptNames);
+        Assert.Equal("cid", read.Users.Item(0).Login);
+        Assert.Equal("9511,9512", read.Users.Item(0).DeptIds);
+        Assert.Equal(1, Roles().GetUsers(role.Id).Count);
+
+        // Roles limited to the department (and below it), and roles not allowed there.
+        ESRoleRepo lr = Roles();
+        Assert.True(lr.GetList(false, "9511").ContainsKey("Inspector"), "list 9511 " + lr.ErrDescription);
+        lr = Roles();
+        Assert.True(lr.GetList(false, "2", true).ContainsKey("Inspector"), "list 2 " + lr.ErrDescription);
+        Assert.False(Roles().GetList(false, "9512").ContainsKey("Inspector"), "list 9512");
+        Assert.Equal("Inspector", Roles().RolesNoJobInDept("Inspector,Administrators", 9512));
+        Assert.Equal("", Roles().RolesNoJobInDept("Inspector,Administrators", 9511));
+        Assert.Equal("Inspector", Roles().GetList(role.Id.ToString()).Item(0).Name);
+
+        read.Description = "checks all";
+        read.RestrictDeptIds = "9512";
+        Assert.True(Roles().Save(read), "save");
+        read = Roles().GetOne(role.Id, true);
+        Assert.Equal("checks all", read.Description);
+        Assert.Equal("9512", read.RestrictDeptIds);
+        Assert.Equal(1, read.Users.Count);
+
+        string deleted = "";
+        Assert.True(Roles().Delete_n(role.Id.ToString(), ref deleted), "delete");
+        Assert.Equal(role.Id.ToString(), deleted);
+        Assert.Null(Roles().GetOne(role.Id));
+        Assert.Equal(0, Count("select count(*) from ES_UserRole where RoleId = " + role.Id));
+        Assert.Equal(0, Count("select count(*) from ES_Job where RoleId = " + role.Id));
+    }
+
+    [Fact]
+    public void ARoleNameIsUniqueAndARoleInUseIsNotDeleted()
+    {
+        var boss = new ESRole { Name = "Foreman" };
+        Assert.True(Roles().Save(boss));
+        string msg = "";
+        Assert.False(Roles().CheckUnique(new ESRole { Name = "Foreman" }, ref msg));
+        Assert.NotEqual("", msg);
+
+        // A sub role keeps its superior role; a manager scope keeps its role.
+        var sub = new ESRole { Name = "Helper", HasSuperRole = true, SuperRoleId = boss.Id };
+        Assert.True(Roles().Save(sub));
+        Assert.Equal("Foreman", Roles().GetOne(sub.Id).SuperRoleName);
+        Assert.False(Roles().Delete(boss.Id));
+        Assert.NotNull(Roles().GetOne(boss.Id));
+
+        Db.Exec("insert into ES_UserMgr(UserId, MgrType, RoleId, DeptId) values (9601, 1, " + sub.Id + ", 2)");
+        Assert.False(Roles().Delete(sub.Id));
+        Db.Exec("delete from ES_UserMgr where UserId = 9601");
+        ESRoleRepo dr = Roles();
+        Assert.True(dr.Delete(sub.Id), dr.ErrDescription);
+        dr = Roles();
+        Assert.True(dr.Delete(boss.Id), dr.ErrDescription);
     }
 }
