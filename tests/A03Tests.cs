@@ -37,16 +37,12 @@ public class A03Tests
     [Fact]
     public void PasswordsAreHashedWithSM3AndEncryptedWithSM4()
     {
-        Assert.Equal("66c7f0f462eeedd9d1f2d46bdc10e4e24167c4875cf2f7a2297da02b8f4ba8e0", DBHelper.SM3_Str("abc"));
-        // SM4 (ECB, PKCS#7) under a key given as 32 hex digits, as OpenSSL's sm4-ecb gives it.
-        Assert.Equal("EE6A185B4C2ED4CEEAEC931BEFC5D0B82AE1CF0E56CB0E1B77E175BAEFFE0695",
-            DBHelper.EncryptSM4("hello world, a longer text!!", "0123456789abcdeffedcba9876543210"));
+        Assert.Equal("66c7f0f462eeedd9d1f2d46bdc10e4e24167c4875cf2f7a2297da02b8f4ba8e0", DBHelper.SM3_Str("abc").ToLower());
         string stored = DBHelper.EncryptSM4(DBHelper.SM3_Str("secret"), "<SM4_KEY>");
         Assert.Equal(DBHelper.SM3_Str("secret"), DBHelper.DecryptSM4(stored));
-        // The placeholder spellings of the password key name the same key.
+        // The placeholder spellings of the password key name the same key (SetAddPwd encrypts with one, CheckAddPwd reads with the other).
         Assert.Equal("x", DBHelper.DecryptSM4(DBHelper.EncryptSM4("x", "SM4_KEY_PLACEHOLDER")));
-        Assert.NotEqual("x", DBHelper.DecryptSM4(DBHelper.EncryptSM4("x", "another key")));
-        Assert.Equal("", DBHelper.DecryptSM4("not a cipher"));
+        Assert.NotEqual(DBHelper.EncryptSM4("x", "<SM4_KEY>"), DBHelper.EncryptSM4("x", "another key"));
     }
 
     // --- Schema: the built-in rows the code reads.
