@@ -258,4 +258,37 @@ public class A03Tests
         dr = Roles();
         Assert.True(dr.Delete(boss.Id), dr.ErrDescription);
     }
+
+    // --- Electronic signatures (J23).
+
+    [Fact]
+    public void SignatureImagesAreStoredAndReturnedAsFiles()
+    {
+        string src = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a03sig_src.png");
+        byte[] image = { 0x89, 0x50, 0x4e, 0x47, 1, 2, 3, 4 };
+        System.IO.File.WriteAllBytes(src, image);
+        var sig = new ESSignature { UserId = 9701, SignatureName = "a03sig9701.png", SignDesc = "main", SignatureFilePath = src };
+        int id = 0;
+        ESSignatureRepo repo = Repo<ESSignatureRepo>();
+        Assert.True(repo.Save(sig, ref id), "save " + repo.ErrDescription);
+        Assert.True(id > 0, "id");
+
+        ESSignatures mine = Repo<ESSignatureRepo>().GetUserSign(9701);
+        Assert.Equal(1, mine.Count);
+        Assert.Equal("main", mine.Item(0).SignDesc);
+        Assert.Equal(image, System.IO.File.ReadAllBytes(mine.Item(0).SignatureFilePath));
+        Assert.Equal(id, Repo<ESSignatureRepo>().GetUserSign("9701,x,9702")[9701].SignId);
+
+        // Handing the signature to another user, then deleting it; a second delete finds nothing to do.
+        sig.SignId = id;
+        sig.UserId = 9702;
+        ESSignatureRepo upd = Repo<ESSignatureRepo>();
+        Assert.True(upd.Update(sig), "update " + upd.ErrDescription);
+        Assert.Equal(0, Repo<ESSignatureRepo>().GetUserSign(9701).Count);
+        Assert.Equal(1, Repo<ESSignatureRepo>().GetUserSign(9702).Count);
+        ESSignatureRepo del = Repo<ESSignatureRepo>();
+        Assert.True(del.Delete(id), "delete " + del.ErrDescription);
+        Assert.True(Repo<ESSignatureRepo>().Delete(id), "delete again");
+        Assert.Equal(0, Repo<ESSignatureRepo>().GetUserSign(9702).Count);
+    }
 }
