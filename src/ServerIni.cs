@@ -26,6 +26,13 @@ public class ServerIni
     /// </summary>
     public string EncryPwd(string pwd) => pwd ?? "";
 
+    /// <summary>The path of a settings file beside the program (e.g. huaweiConfig.xml), or "" when there is none.</summary>
+    public static string _GetIniFile(string fileName)
+    {
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
+        return File.Exists(path) ? path : "";
+    }
+
     public string Get(string key, string dft = "") => m_values.TryGetValue(key, out string v) && v != "" ? v : dft;
 
     public void Read(string path)
