@@ -242,7 +242,8 @@ namespace ObraVan
                 : m_main.GetListWhere(mainFlds, orderBy, extra, p, append);
             if (!ok) { SetErr(m_main.ErrInfo); return false; }
             if (topN > 0) while (m_main.RecordNum > before + topN) m_main.RemoveRecord(m_main.RecordNum - 1);
-            return topN > 0 || LoadSubs(SubTablesToGet_() + "," + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
+            // The sub tables read with the main rows come too, unless b4 (noFlds) asks for the main rows only.
+            return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
         }
 
         public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
@@ -329,10 +330,11 @@ namespace ObraVan
             if (deleteFirst)
             {
                 FkInfo fk = FkOf(sub);
-                if (fk != null && m_main.RecordNum > 0)
+                BOTable parent = fk == null || fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase) ? m_main : SubTable(fk.Parent) ?? m_main;
+                if (fk != null && parent.RecordNum > 0)
                 {
                     var p = new cESParams();
-                    string sql = "delete from " + t.Source(true) + " where " + KeysWhere(fk, m_main, Enumerable.Range(0, m_main.RecordNum), p);
+                    string sql = "delete from " + t.Source(true) + " where " + KeysWhere(fk, parent, Enumerable.Range(0, parent.RecordNum), p);
                     if (!m_oDba.ExecSql(ref sql, p)) { SetErr(m_oDba.errDescription); return false; }
                 }
                 if (t.RecordNum > 0 && !t.Add2DB()) { SetErr(t.ErrInfo); return false; }
