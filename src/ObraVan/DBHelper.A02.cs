@@ -30,6 +30,9 @@ namespace ObraVan
         /// <summary>A 16-byte key made from the key text (its MD5), as SM4 and two-key 3DES take.</summary>
         private static byte[] Key16(string key)
         {
+            // The tree holds the password key only as placeholders spelled differently at different call sites
+            // ("<SM4_KEY>", "SM4_KEY_PLACEHOLDER", ...): they name the one key the one-argument DecryptSM4 reads with.
+            if (key != null && key.Contains("SM4_KEY")) key = PwdSM4Key;
             using (var md5 = MD5.Create()) return md5.ComputeHash(Encoding.UTF8.GetBytes(key ?? ""));
         }
 
