@@ -3,8 +3,9 @@
 // files. No such server can be had here, so every server is one root folder on this machine:
 // a remote path "D:\share\a.png" (or "\\host\share\a.png") is the file <root>/D/share/a.png.
 // The address and login are not checked. Transfers run at once, also when asked to run in the
-// background. A failed call returns false (or "") and leaves ErrNumber/ErrDesc; a missing file or
-// folder is ErrNumber 2 with an ErrDesc starting "No such file or directory", as callers expect.
+// background; GetLoadState reports a folder transfer by its number. A failed call returns false
+// (or "") and leaves ErrNumber/ErrDesc; a missing file or folder is ErrNumber 2 with an ErrDesc
+// starting "No such file or directory", as callers expect.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +19,7 @@ namespace ClESNfs
     {
         public const int E_FAIL = 1, E_FILENOEXIST = 2, E_BADPATH = 3, E_EXISTS = 17;
         private static int s_task;
+        private static readonly Dictionary<int, ClCLSS> s_states = new Dictionary<int, ClCLSS>();
 
         /// <summary>The folder that stands for the file servers.</summary>
         public string Root { get; }
@@ -159,33 +161,62 @@ namespace ClESNfs
         public bool UploadFolder(string ip, int port, string user, string pwd, string localDir, string remoteParent, bool background, int option, ref int task)
         {
             task = Interlocked.Increment(ref s_task);
-            return Run(() =>
+            var state = new ClCLSS { Task = task };
+            bool ok = Run(() =>
             {
                 string src = Local(localDir).TrimEnd('/', '\\');
                 if (!Directory.Exists(src)) return Missing(localDir);
-                CopyDir(src, Path.Combine(Remote(remoteParent), Path.GetFileName(src)));
+                CopyDir(src, Path.Combine(Remote(remoteParent), Path.GetFileName(src)), state);
                 return true;
             });
+            return Ended(state, ok);
         }
 
         /// <summary>Copies a remote folder into a local folder (as localParent/name); task gets the number of this transfer.</summary>
         public bool DownloadFolder(string ip, int port, string user, string pwd, string remoteDir, string localParent, bool background, int option, ref int task)
         {
             task = Interlocked.Increment(ref s_task);
-            return Run(() =>
+            var state = new ClCLSS { Task = task };
+            bool ok = Run(() =>
             {
                 string src = Remote(remoteDir);
                 if (!Directory.Exists(src)) return Missing(remoteDir);
-                CopyDir(src, Path.Combine(Local(localParent), Path.GetFileName(src)));
+                CopyDir(src, Path.Combine(Local(localParent), Path.GetFileName(src)), state);
                 return true;
             });
+            return Ended(state, ok);
         }
 
-        private static void CopyDir(string src, string dst)
+        /// <summary>The state of folder transfer task; an unknown number is error E_BADPATH.</summary>
+        public ClCLSS GetLoadState(int task)
+        {
+            ErrNumber = 0;
+            ErrDesc = "";
+            lock (s_states)
+                if (s_states.TryGetValue(task, out ClCLSS state)) return state;
+            Fail(E_BADPATH, "No such transfer: " + task);
+            return new ClCLSS { Task = task, ErrNumber = ErrNumber, ErrDesc = ErrDesc };
+        }
+
+        private bool Ended(ClCLSS state, bool ok)
+        {
+            state.Done = true;
+            state.ErrNumber = ErrNumber;
+            state.ErrDesc = ErrDesc;
+            lock (s_states) s_states[state.Task] = state;
+            return ok;
+        }
+
+        private static void CopyDir(string src, string dst, ClCLSS state)
         {
             Directory.CreateDirectory(dst);
-            foreach (string f in Directory.GetFiles(src)) File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true);
-            foreach (string d in Directory.GetDirectories(src)) CopyDir(d, Path.Combine(dst, Path.GetFileName(d)));
+            foreach (string f in Directory.GetFiles(src))
+            {
+                File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true);
+                state.Files++;
+                state.Bytes += new FileInfo(f).Length;
+            }
+            foreach (string d in Directory.GetDirectories(src)) CopyDir(d, Path.Combine(dst, Path.GetFileName(d)), state);
         }
 
         /// <summary>The file of a remote path under the root; a path that leaves the root is refused.</summary>
