@@ -512,6 +512,8 @@ namespace ObraVan
 
         public int TaskId;
         internal int bkTaskId;
+        /// <summary>TaskId as loaded (bkTaskId), under the name ESBKPlanRepo reads it by; 0 for a plan never stored.</summary>
+        internal int eft { get => bkTaskId; set => bkTaskId = value; }
         /// <summary>
         /// 计划名称
         /// </summary> 
