@@ -50,3 +50,22 @@ do $$ begin
         create operator public.+ (leftarg = text, rightarg = text, function = pg_catalog.textcat);
     end if;
 end $$;
+
+-- serverproperty(name): the facts SQL Server gives under these names, of this PostgreSQL server:
+-- its version (and major version), 'RTM' for a release (else 'CTP', a pre-release), its kind with its word size.
+create or replace function public.serverproperty(text) returns text
+    language sql stable as $$
+    select case lower($1)
+        when 'productversion' then split_part(current_setting('server_version'), ' ', 1)
+        when 'productlevel' then case when current_setting('server_version') ~ '(devel|beta|rc)' then 'CTP' else 'RTM' end
+        when 'edition' then 'PostgreSQL (' || case when version() like '%64-bit%' then '64' else '32' end || '-bit)'
+        when 'productmajorversion' then current_setting('server_version_num')::int / 10000 || ''
+    end $$;
+
+-- @@version (the rewriter makes @@name a call of "@@name"()): SQL Server's layout, "<product> <release>
+-- (<level>) - <version> (X64|X86)", a Copyright line, then the platform, with this PostgreSQL server's facts.
+create or replace function public."@@version"() returns text
+    language sql stable as $$
+    select 'SQL Server stand-in ' || serverproperty('productmajorversion') || ' (' || serverproperty('productlevel') || ') - '
+        || serverproperty('productversion') || ' (' || case when version() like '%64-bit%' then 'X64' else 'X86' end || ')' || chr(10)
+        || chr(9) || 'Copyright (C) The PostgreSQL Global Development Group' || chr(10) || chr(9) || version() $$;

@@ -210,6 +210,7 @@ namespace SqlServerStandIn
                     continue;
                 }
                 if (t.Is("collate") && nx != null) { l.RemoveRange(i, 2); i--; continue; }
+                if (t.Kind == K.Word && t.S.StartsWith("@@") && t.S.Length > 2) { l[i] = W("\"" + t.S.ToLowerInvariant() + "\"()", t.Pre); continue; }   // @@version -> "@@version"()
                 if (t.Is("dateadd") && nx != null && nx.Op("(") && i + 2 < l.Count && l[i + 2].Kind == K.Word)
                 {
                     l[i + 2] = new T(K.Str, "'" + l[i + 2].S.ToLowerInvariant() + "'") { Pre = l[i + 2].Pre };
