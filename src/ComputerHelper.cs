@@ -4,49 +4,27 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
-/// <summary>Facts about this machine: its name, its addresses, and whether a server name means it.</summary>
+/// <summary>Facts about this computer that a client sends at login, and whether a host name is this computer.</summary>
 public static class ComputerHelper
 {
     public static string GetComputerName() => Environment.MachineName;
 
-    /// <summary>The IPv4 addresses of this machine's working network interfaces, comma separated.</summary>
-    public static string GetIps() => string.Join(",", Addresses().Select(a => a.ToString()));
-
-    private static IPAddress[] Addresses()
+    /// <summary>The IPv4 addresses of this computer's interfaces that are up, comma-separated (loopback when there is no other).</summary>
+    public static string GetIps()
     {
-        try
-        {
-            return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(u => u.Address))
-                .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
-                .Distinct().ToArray();
-        }
-        catch (NetworkInformationException)
-        {
-            return new IPAddress[0];
-        }
+        var ips = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => a.ToString()).Distinct().ToList();
+        return ips.Count == 0 ? IPAddress.Loopback.ToString() : string.Join(",", ips);
     }
 
-    /// <summary>
-    /// Whether server (a database server as written in a connection: a name or an address,
-    /// perhaps with \instance or ,port) is this machine.
-    /// </summary>
-    public static bool IsLocalHost(string server)
+    /// <summary>Whether host names this computer: empty, ".", localhost, a loopback address, its name or one of its addresses.</summary>
+    public static bool IsLocalHost(string host)
     {
-        string host = (server ?? "").Trim();
-        int cut = host.IndexOfAny(new[] { '\\', ',' });
-        if (cut >= 0) host = host.Substring(0, cut);
-        if (host == "" || host == "." || host.Equals("(local)", StringComparison.OrdinalIgnoreCase)
-            || host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-            || host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-            return true;
-        if (!IPAddress.TryParse(host, out IPAddress ip))
-        {
-            try { ip = Dns.GetHostAddresses(host).FirstOrDefault(); }
-            catch (SocketException) { return false; }
-            if (ip == null) return false;
-        }
-        return IPAddress.IsLoopback(ip) || Addresses().Contains(ip);
+        if (string.IsNullOrEmpty(host) || host == "." || host.Equals("localhost", StringComparison.OrdinalIgnoreCase)) return true;
+        string name = host.Split('\\')[0];
+        if (name.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) || name.Equals(Dns.GetHostName(), StringComparison.OrdinalIgnoreCase)) return true;
+        if (!IPAddress.TryParse(name, out IPAddress ip)) return false;
+        return IPAddress.IsLoopback(ip) || GetIps().Split(',').Contains(ip.ToString());
     }
 }
