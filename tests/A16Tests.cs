@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Xml;
 using ObraVan;
 using Xunit;
 
@@ -47,5 +49,35 @@ public class A16Tests
         Assert.False(new ESSyncSetting().CheckDirection("any", 3, ref spec));
         var sub = new ESSyncSetting { SyncRole = CESEnum_SyncRole.Subscriber };
         Assert.Throws<KeyNotFoundException>(() => sub.CheckDirection("any", 0, ref spec));
+    }
+
+    /// <summary>The directory of tests/ldap (slapd started by run.sh), as the home settings point the import at it.</summary>
+    private static united.ESHome Directory() => new united.ESHome
+    {
+        LDHost = "127.0.0.1", LDPort = int.Parse(Environment.GetEnvironmentVariable("LDAPPORT") ?? "3899"),
+        LDBaseDN = "dc=es,dc=test", LDBindDN = "cn=admin,dc=es,dc=test", LDPasswd = "secret"
+    };
+
+    [Fact]
+    public void DirectoryUsersAreReadThroughDirectoryEntryButNotThroughProtocolsOnMono()
+    {
+        string err = "";
+        Assert.Equal("", Directory().GetUsersFromLDSNew(ref err, ""));
+        Assert.Contains("not implemented", err);
+
+        err = "";
+        var doc = new XmlDocument();
+        doc.LoadXml(Directory().GetUsersFromLDSNew2(ref err, ""));
+        Assert.Equal("", err);
+        var ann = (XmlElement)doc.SelectSingleNode("users/user[@uid='ann']");
+        Assert.Equal("uid=ann,ou=people,dc=es,dc=test", ann.GetAttribute("DN"));
+        Assert.Equal("sales", ann.GetAttribute("ou"));
+        Assert.Equal("514", ((XmlElement)doc.SelectSingleNode("users/user[@uid='carl']")).GetAttribute("useraccountcontrol"));
+        Assert.Equal(1, Directory().GetUsersFromLDSNew2(ref err, "(uid=bob)").Split(new[] { "<user " }, StringSplitOptions.None).Length - 1);
+
+        united.ESHome wrong = Directory();
+        wrong.LDPasswd = "bad";
+        Assert.Equal("", wrong.GetUsersFromLDSNew2(ref err, ""));
+        Assert.NotEqual("", err);
     }
 }

@@ -5,6 +5,9 @@ set -e
 cd "$(dirname "$0")"
 export PGPORT=5498 PGDATA=/var/tmp/es-pg-test
 source ../server/pg.sh
+# The LDAP directory the user import reads (slapd on 127.0.0.1:$LDAPPORT, loaded from ldap/users.ldif).
+export LDAPPORT=3899
+bash ldap/slapd.sh
 db=$(sed -n 's/^dbName=//p' server.ini)
 psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists $db" -c "create database $db owner es"
 dotnet build -nologo -v q ../server/ESServer.csproj
