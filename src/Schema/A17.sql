@@ -14,8 +14,16 @@ begin
   execute 'select max(ETime) from essystem.ES_TaskSche where TaskId = $1' into t using tId;
   return t;
 end $$;
+-- A plan's name, kept with its task (ES_AutoTask, part A15): a plan is also looked up by it.
+create or replace function ES_f_BkPlanName(tId int) returns varchar language plpgsql stable as $$
+declare n varchar;
+begin
+  if to_regclass('essystem.es_autotask') is null then return null; end if;
+  execute 'select TaskName from essystem.ES_AutoTask where TaskId = $1' into n using tId;
+  return n;
+end $$;
 create or replace view ES_v_BKPlan as select b.TaskId, b.Path, b.DelOld, b.DelNum, b.DelUnit, b.BkNFSFile, b.FilePath,
-  ES_f_BkPlanLastTime(b.TaskId) as LastTime from ES_BKPlan b;
+  ES_f_BkPlanLastTime(b.TaskId) as LastTime, cast(ES_f_BkPlanName(b.TaskId) as varchar(50)) as TaskName from ES_BKPlan b;
 -- The attachment-space switches of an application (read with the application's row by the NFS repositories).
 do $$ begin
   if to_regclass('essystem.es_application') is not null then
