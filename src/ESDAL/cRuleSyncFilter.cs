@@ -75,6 +75,13 @@ namespace ESDAL
         }
 
         /// <summary>
+        /// The compiled filter (the specs _GetSpecCore builds), as ESSyncSettingRepo stores it for a
+        /// subscribe scope; "" with ErrInfo set when it cannot be compiled.
+        /// </summary>
+        public string CreateFilter(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "") =>
+            _GetSpecCore(st, replaceDtName, replaceFldNames);
+
+        /// <summary>
         /// 内部调用
         /// </summary>
         /// <returns></returns>
