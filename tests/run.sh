@@ -9,7 +9,7 @@ source ../server/pg.sh
 export LDAPPORT=3899
 bash ldap/slapd.sh
 db=$(sed -n 's/^dbName=//p' server.ini)
-psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists $db" -c "create database $db owner es"
+psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists \"$db\"" -c "create database \"$db\" owner es"
 dotnet build -nologo -v q ../server/ESServer.csproj
 dotnet build -nologo -v q ESTests.csproj
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)

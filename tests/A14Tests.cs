@@ -1,0 +1,295 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using ES;
+using ESCore.Controllers;
+using ESCore.Entity;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A14Tests
+{
+    /// <summary>The test login, in application 7.</summary>
+    private static CESTypeConnState App7()
+    {
+        CESTypeConnState st = Db.St;
+        st.loginInfo.appId = 7;
+        return st;
+    }
+
+    private static ESNoticeRepo Notices()
+    {
+        var repo = new ESNoticeRepo();
+        repo.Connect(App7());
+        return repo;
+    }
+
+    [Fact]
+    public void NoticeIsPublishedChangedExpiredAndDeleted()
+    {
+        Db.Exec("delete from ES_Notice", "ESSystem");
+        var n = new ESNotice { Title = "t1", Content = "c1", ValidDates = 3, RtId = "R1" };
+        ESNoticeRepo repo = Notices();
+        Assert.True(repo.Add(ref n), repo.ErrDescription);
+        Assert.True(n.ExistsInDB);
+        Assert.Equal(7, n.AppId);
+
+        ESNotice read = Notices().GetOne(n.Id);
+        Assert.Equal("c1", read.Content);
+        read.Title = "t2";
+        repo = Notices();
+        Assert.True(repo.Update(ref read), repo.ErrDescription);
+        Assert.Equal("t2", Notices().GetOne(n.Id).Title);
+
+        var other = new ESNotice { Title = "o", Content = "o", ValidDates = 1 };
+        Assert.True(Notices().Add(ref other));
+        Assert.Equal(2, Notices().GetAll().Count);
+        Assert.Single(Notices().GetAll(0, -1, "R1"));
+
+        repo = Notices();
+        Assert.True(repo.MarkExpire(n.Id), repo.ErrDescription);
+        Assert.Equal(-1, Notices().GetOne(n.Id).ValidDates);
+        Assert.Equal(other.Id, Notices().GetAll(1)[0].Id);
+        Assert.Equal(n.Id, Notices().GetAll(-1)[0].Id);
+
+        repo = Notices();
+        Assert.True(repo.Delete(n.Id), repo.ErrDescription);
+        ESNoticeRepo after = Notices();
+        Assert.Null(after.GetOne(n.Id));
+        Assert.NotEqual("", after.ErrDescription);
+        Assert.False(Db.Query("select 1 from ES_Log where FuncName = '41606'").eof);
+    }
+
+    private static ESSmsQ Sms()
+    {
+        var q = new ESSmsQ();
+        q.Connect(Db.St);
+        return q;
+    }
+
+    private static void ClearSms() =>
+        Db.Exec("delete from ES_SmQSend; delete from ES_SmQSend_bak; delete from ES_SmQRecv; delete from ES_SmQRecv_bak; delete from ES_SmCmd", "ESSystem");
+
+    [Fact]
+    public void SmsIsQueuedSentArchivedAndQueuedAgain()
+    {
+        ClearSms();
+        ESSmsQ q = Sms();
+        Assert.True(q.Push(new CESType_SmSend { MobilePhone = "13800000001 13800000002", SmText = "hello", AppId = 7, UserName = "u", Pri = 1 }), q.ErrDescription);
+        Assert.True(Sms().Push(new CESType_SmSend { MobilePhone = "13800000003", SmText = "later", AppId = 8 }));
+        Assert.Equal(2, Sms().GetAll(CESEnum_SmState.smwait, 7).Count);
+
+        CESType_SmSend top = null;
+        Assert.Equal(1, Sms().GetTop(ref top));
+        Assert.Equal("hello", top.SmText);
+        top.ErrDesc = "busy";
+        Assert.True(Sms().UpdateSendSm(top));
+        q = Sms();
+        CESType_SmSend again = q.GetOneWaitSm(top.SmId);
+        Assert.True(again != null, q.ErrDescription);
+        Assert.Equal(1, again.ErrCount);
+        Assert.True(Sms().Remove(top));
+        Assert.Equal(top.SmId, ((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smSucc, 7)[0]).SmId);
+
+        CESType_SmSend next = null;
+        Assert.Equal(1, Sms().GetTop(ref next));
+        Assert.Equal("13800000002", next.MobilePhone);
+        Assert.True(Sms().Remove(next, true, "no signal"));
+        var failed = (CESType_SmSend)Sms().GetAll(CESEnum_SmState.smFail, 7)[0];
+        Assert.Equal("no signal", failed.ErrDesc);
+
+        Assert.True(Sms().SendAgain(failed.SmId.ToString()));
+        Assert.Empty(Sms().GetAll(CESEnum_SmState.smFail, 7));
+        Assert.Equal("", Sms().GetOneWaitSm(((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smwait, 7)[0]).SmId).ErrDesc);
+
+        Assert.True(Sms().Delete(new cCESType_FilterSmQ { State = CESEnum_SmState.smwait, AppId = 7 }));
+        Assert.Empty(Sms().GetAll(CESEnum_SmState.smwait, 7));
+        Assert.Single(Sms().GetAll(CESEnum_SmState.smwait, 8));
+        Assert.Equal(0, Sms().GetOneWaitSm(top.SmId).SmId);
+    }
+
+    [Fact]
+    public void SmsListsAreExportedToTextAndGrid()
+    {
+        ClearSms();
+        Sms().Push(new CESType_SmSend { MobilePhone = "13800000001", SmText = "first", AppId = 7, UserName = "ann" });
+        CESType_SmSend sm = null;
+        Sms().GetTop(ref sm);
+        Sms().Remove(sm);
+
+        string file = Path.GetTempFileName();
+        ESSmsQ q = Sms();
+        q.WriteSms(file, CESEnum_SmState.smSucc, 7);
+        Assert.Equal("", q.ErrDescription);
+        string[] lines = File.ReadAllLines(file);
+        Assert.Equal(2, lines.Length);
+        Assert.StartsWith(sm.SmId + " ", lines[1]);
+        Assert.Contains("ann 13800000001 first", lines[1]);
+
+        Sms().WriteSms(file, CESEnum_SmState.none, 7);
+        Assert.Contains(File.ReadAllLines(file), l => l.Contains("13800000001 first"));
+
+        var doc = new XmlDocument();
+        XmlElement records = doc.CreateElement("records");
+        Sms().ExportToGrid(CESEnum_SmState.smSucc, 7).ExportToGrid(records, doc);
+        Assert.Equal("first", ((XmlElement)records.FirstChild).GetAttribute("SmText"));
+        Assert.Equal("13800000001", Sms().GetAllForExport(CESEnum_SmState.smSucc, 7).get_fieldsText("MobilePhone"));
+    }
+
+    [Fact]
+    public void ReceivedSmsAreMatchedToCommands()
+    {
+        ClearSms();
+        Db.Exec("insert into ES_SmCmd(CmdId, AppId, CmdName, CmdType, CmdDesc) values (5, 7, 'QTY', 1, '')", "ESSystem");
+        Assert.True(Sms().Push(new CESType_SmRecv { MobilePhone = "13800000001", SmText = "QTY#12", State = 0 }));
+        Assert.True(Sms().Push(new CESType_SmRecv { MobilePhone = "13800000002", SmText = "hello", State = 0 }));
+        ESSmsQ q = Sms();
+        Assert.True(q.Parse(), q.ErrDescription);
+
+        CESType_Sms recv = Sms().GetAll(CESEnum_SmState.smRecv);
+        Assert.Equal(2, recv.Count);
+        var cmd = Sms().GetOneRecvSm(recv.Cast<CESType_SmRecv>().First(r => r.SmText == "QTY#12").SmId);
+        Assert.Equal(5, cmd.CmdId);
+        Assert.Equal(7, cmd.AppId);
+        Assert.Equal(CESEnum_SmState.smRecv, cmd.State);
+        var plain = recv.Cast<CESType_SmRecv>().First(r => r.SmText == "hello");
+        Assert.Equal(0, plain.CmdId);
+        Assert.Equal(CESEnum_SmState.smCmd, plain.State);
+
+        CESType_SmRecv first = null;
+        Assert.Equal(1, Sms().GetTop(ref first));
+        Assert.True(Sms().Remove(first));
+        Assert.Single(Sms().GetAll(CESEnum_SmState.smRecv));
+        Assert.Equal(1, Db.Query("select count(*) from ES_SmQRecv_bak", "ESSystem").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void SmsGoesToTheHttpGateway()
+    {
+        using (var gw = new MessageStandIns.SmsGatewayStandIn())
+        {
+            var sender = new ESSmsHttpSender { SendSmsToUrl = gw.Url + "send?mobile={mobile}&content={content}", SuccessFlag = "success" };
+            Assert.True(sender.SendOneMsg("13800000001", "hi"), sender.ErrInfo.ErrDescription);
+            Assert.Equal("hi", gw.Requests[0].Text);
+            Assert.Equal("GET", gw.Requests[0].Method);
+
+            Assert.False(sender.SendOneMsg("nobody", "hi"));
+            Assert.Contains("failed", sender.ErrInfo.ErrDescription);
+
+            var huawei = new ESSmsHttpSender { SendSmsToUrl = gw.Url + "hw", SuccessFlag = "success", PlatformInfo = "<root platformId='6' Account='acc' Password='pw'/>" };
+            Assert.True(huawei.SendOneMsg("13800000002", "code 1"), huawei.ErrInfo.ErrDescription);
+            Assert.Equal("13800000002", gw.Requests[2].Mobile);
+            Assert.Contains("Account=acc&Password=pw", gw.Requests[2].Body);
+
+            var chinasoft = new ESSmsHttpSender { SendSmsToUrl = gw.Url + "cs", SuccessFlag = "success", PlatformInfo = "<root platformId='5' companyName='c' userName='u' pwd='p' sign='s'/>" };
+            Assert.True(chinasoft.SendOneMsg("13800000003", "code 2"));
+            Assert.Equal("code 2", gw.Requests[3].Text);
+        }
+        var down = new ESSmsHttpSender { SendSmsToUrl = "http://127.0.0.1:1/send?m={mobile}&c={content}" };
+        Assert.False(down.SendOneMsg("13800000001", "hi"));
+    }
+
+    private static ESSmsSettingRepo SmsSettings()
+    {
+        var repo = new ESSmsSettingRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    /// <summary>Settings that send through the HTTP gateway at url.</summary>
+    private static void UseGateway(string url, int maxNum = 0)
+    {
+        Db.Exec("delete from ES_SMSModem", "ESSystem");
+        ESSmsSettingRepo repo = SmsSettings();
+        cESSmsSetting s = repo.GetOne();
+        Assert.True(s != null, repo.ErrDescription);
+        s.IfUse = true;
+        s.SmsSenderType = 1;
+        s.SendSmsToUrl = url + "send?mobile={mobile}&content={content}";
+        s.SuccessFlag = "success";
+        s.MaxNum = maxNum;
+        Assert.True(repo.Save(s), repo.ErrDescription);
+    }
+
+    [Fact]
+    public void SmsSettingsAreSavedAndMakeVerificationTexts()
+    {
+        UseGateway("http://127.0.0.1:9/", 10);
+        cESSmsSetting read = SmsSettings().GetOne();
+        Assert.True(read.ExistsInDB && read.IfUse);
+        Assert.Equal("1", read.ModemName);
+        Assert.Equal(10, read.MaxNum);
+        Assert.Equal(1, Db.Query("select UseSms from ES_SysInfo where Id = 1", "ESSystem").get_fieldsInt(0));
+
+        read.IfUse = false;
+        read.PlatformInfo = "<root platformId='6'/>";
+        ESSmsSettingRepo repo = SmsSettings();
+        Assert.True(repo.Save(read), repo.ErrDescription);
+        Assert.False(SmsSettings().GetOne().IfUse);
+        Assert.Equal(0, Db.Query("select UseSms from ES_SysInfo where Id = 1", "ESSystem").get_fieldsInt(0));
+        Assert.Equal(1, Db.Query("select count(*) from ES_SMSModem", "ESSystem").get_fieldsInt(0));
+
+        Assert.Equal("21233 4711 app1", SmsSettings().MakeSmsTxt(0, "sig", "4711", 5, "app1"));
+        read.PlatformInfo = "";
+        SmsSettings().Save(read);
+        Assert.Equal("21213 sig 4711 5", SmsSettings().MakeSmsTxt(0, "sig", "4711", 5, "app1"));
+        repo = SmsSettings();
+        Assert.Equal("", repo.MakeSmsTxt(1, "sig", "4711", 5, "app1"));
+        Assert.NotEqual("", repo.ErrDescription);
+    }
+
+    [Fact]
+    public void ServerSendsWaitingSmsThroughTheGateway()
+    {
+        ClearSms();
+        using (var gw = new MessageStandIns.SmsGatewayStandIn())
+        {
+            UseGateway(gw.Url);
+            Sms().Push(new CESType_SmSend { MobilePhone = "13800000001 13800000002", SmText = "visit", AppId = 7 });
+            Sms().Push(new CESType_SmSend { MobilePhone = "none", SmText = "lost", AppId = 7 });
+            Assert.Equal(2, Program.SendWaitingSms(Db.St));
+            Assert.Equal(3, gw.Requests.Count);
+            Assert.Equal(2, Sms().GetAll(CESEnum_SmState.smSucc, 7).Count);
+            var waiting = Sms().GetOneWaitSm(((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smwait, 7)[0]).SmId);
+            Assert.Equal(1, waiting.ErrCount);
+            Assert.Contains("failed", waiting.ErrDesc);
+
+            for (int i = 0; i < 4; i++) Assert.Equal(0, Program.SendWaitingSms(Db.St));
+            Assert.Empty(Sms().GetAll(CESEnum_SmState.smwait, 7));
+            Assert.Contains("failed", ((CESType_SmSend)Sms().GetAll(CESEnum_SmState.smFail, 7)[0]).ErrDesc);
+
+            UseGateway(gw.Url, 1);
+            Sms().Push(new CESType_SmSend { MobilePhone = "13800000001 13800000002", SmText = "two", AppId = 7 });
+            Assert.Equal(1, Program.SendWaitingSms(Db.St));
+            Assert.Single(Sms().GetAll(CESEnum_SmState.smwait, 7));
+        }
+    }
+
+    [Fact]
+    public void SmtpClientHandsMailToTheSmtpServer()
+    {
+        using (var smtp = new MessageStandIns.SmtpStandIn())
+        {
+            string att = Path.Combine(Path.GetTempPath(), "a14_att.txt");
+            File.WriteAllText(att, "attached");
+            var client = new ESSmtpClient { Host = "127.0.0.1", Port = smtp.Port };
+            client.Connect();
+            client.Authenticate("sender", "pw");
+            var msg = new ESMailMessage { From = "es@example.org", NickName = "ES", To = "a@example.org,b@example.org", Subject = "Work item", Body = "<p>due</p>" };
+            msg.AddAttachment(att);
+            client.Send(msg);
+            msg.To = "reject@example.org";
+            Assert.Throws<InvalidOperationException>(() => client.Send(msg));
+            client.Close();
+
+            var mail = Assert.Single(smtp.Mails);
+            Assert.Equal("sender", mail.User);
+            Assert.Equal(new[] { "a@example.org", "b@example.org" }, mail.To);
+            Assert.Contains("Subject: Work item", mail.Data);
+            Assert.Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("attached")), mail.Data);
+            Assert.Throws<InvalidOperationException>(() => new ESSmtpClient().Send(msg));
+        }
+    }
+}
