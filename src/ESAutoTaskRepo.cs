@@ -391,6 +391,10 @@ public class ESAutoTaskRepo : BOSet
     /// <summary>The derived task repositories' name for UpdateSche: plans the task's next run.</summary>
     internal void bib(ESAutoTask task) => UpdateSche(task);
 
+    /// <summary>ESSyncLdapRepo's names for ClearTaskSche and UpdateSche.</summary>
+    internal void delSchedule(int taskId) => ClearTaskSche(taskId);
+    internal void _saveSchedule(ESAutoTask task) => UpdateSche(task);
+
     /// <summary>
     /// 删除.
     /// </summary>

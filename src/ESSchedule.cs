@@ -641,6 +641,7 @@ public enum CESEnum_AutoTaskType
     , TmpRmd     //临期临办事项提醒
     , Ldap       //ldap同步任务
     , LdapNotUpdateDept //ldap同步任务,保留部门信息不变
+    , LdapUpdate = LdapNotUpdateDept // the name ESSyncLdapRepo reads it by (the LDAP update that keeps departments)
     , Resave
     , InitData
 }
