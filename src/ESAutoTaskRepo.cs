@@ -395,6 +395,9 @@ public class ESAutoTaskRepo : BOSet
     internal void delSchedule(int taskId) => ClearTaskSche(taskId);
     internal void _saveSchedule(ESAutoTask task) => UpdateSche(task);
 
+    /// <summary>ESBKPlanRepo's name for ClearTaskSche: drops the task's pending plans before it plans the next.</summary>
+    internal void RemoveOtherSches(int taskId) => ClearTaskSche(taskId);
+
     /// <summary>
     /// 删除.
     /// </summary>
