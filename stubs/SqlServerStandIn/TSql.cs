@@ -172,6 +172,7 @@ namespace SqlServerStandIn
             if (l[0].Is("set") && l.Count > 1 && l[1].Is("nocount")) return new List<T>();
             bool forUpdate = false;
             Local(l, ref forUpdate);
+            CatalogNames(l);
             l = Indexes(l);
             l = AlterColumn(l);
             SelectAliases(l);
@@ -183,6 +184,31 @@ namespace SqlServerStandIn
             Top(l);
             if (forUpdate && l[0].Is("select")) l.Add(W("for update"));
             return l;
+        }
+
+        static readonly HashSet<string> CatalogNameCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            { "table_name", "column_name", "table_schema", "schema_name", "table_catalog", "constraint_name" };
+
+        /// <summary>
+        /// SQL Server compares the names in its catalog without regard to case; PostgreSQL keeps them
+        /// folded to lower case. On information_schema, "x.TABLE_NAME = ?" -> "lower(x.TABLE_NAME) = lower(?)".
+        /// </summary>
+        static void CatalogNames(List<T> l)
+        {
+            if (!l.Any(t => t.Is("information_schema"))) return;
+            for (int i = 0; i + 2 < l.Count; i++)
+            {
+                if (!(l[i].Kind == K.Word && CatalogNameCols.Contains(l[i].S) && l[i + 1].Op("=") && l[i + 2].Kind == K.Param)) continue;
+                int k = i;
+                while (k >= 2 && l[k - 1].Op(".") && l[k - 2].Kind == K.Word) k -= 2;
+                l.InsertRange(i + 3, new[] { O(")") });
+                l.InsertRange(i + 2, new[] { W("lower(", l[i + 2].Pre) });
+                l[i + 3].Pre = "";
+                l.Insert(i + 1, O(")"));
+                l.Insert(k, W("lower(", l[k].Pre));
+                l[k + 1].Pre = "";
+                i += 6;
+            }
         }
 
         static void Local(List<T> l, ref bool forUpdate)
