@@ -1637,7 +1637,7 @@ namespace ESCore3
                     dba, CESEnum_SysId.SysIdSchNo, 1);
 
                 BOTable tab = SubTable("ES_SyncSche");
-                tab.SetFldValue("SchNo", schNo, schNo);
+                tab.SetFldValue("SchNo", schNo, (object)schNo);
                 tab.SetFldValue("SyncId", syncId);
                 tab.SetFldValue("PTime", ptime);
 
