@@ -199,4 +199,40 @@ public class A16SyncTests
         Assert.Equal("10.6.6.6", servers.GetOne(srv.ServerId).Ip);
         Assert.Equal("", nfs.ListFile("", 0, "", "", pub.DistServer.RootPath + @"\SysData\" + db).Replace("<directory_list />", ""));
     }
+
+    /// <summary>
+    /// The LDAP import, as the server runs it (not run yet: ESSyncLdap.cs waits for ESUsers, ESUserRepo
+    /// and ESDeptRepo of part A03). On Mono it reads the directory first through LdapConnection, which
+    /// Mono does not implement, and the given code raises that error even after DirectoryEntry has read
+    /// the users, so the import stops there and creates no user.
+    /// </summary>
+    [Fact]
+    public void LdapImportTaskIsKeptAndStopsAtTheProtocolsPathOnMono()
+    {
+        var homes = new ESHomeRepo();
+        homes.Connect(Db.St, "", "");
+        united.ESHome home = homes.GetOne(true, false);
+        home.LDEnable = true;
+        home.LDHost = "127.0.0.1";
+        home.LDPort = int.Parse(Environment.GetEnvironmentVariable("LDAPPORT") ?? "3899");
+        home.LDBaseDN = "dc=es,dc=test";
+        home.LDBindDN = "cn=admin,dc=es,dc=test";
+        home.LDPasswd = "secret";
+        Assert.True(homes.Save(home), homes.ErrDescription);
+
+        var repo = new ESSyncLdapRepo();
+        repo.Connect(Db.St);
+        ESSyncLdap task = repo.GetOne();
+        Assert.False(task.ExistsInDB);
+        task.Schedule.TimesOneDay = 1;
+        Assert.True(repo.Save(ref task), repo.ErrDescription);
+        Assert.Equal("LDAP", repo.GetOne().Name);
+        Assert.True(repo.RefreshSche(task), repo.ErrDescription);
+
+        ESSyncLdap ran = null;
+        Assert.False(repo.LdapTimingSync(task.Id, ref ran));
+        Assert.Contains("not implemented", repo.ErrDescription);
+        Assert.Equal(0, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));
+        Assert.True(repo.Delete(task.Id), repo.ErrDescription);
+    }
 }
