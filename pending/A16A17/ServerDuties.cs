@@ -1,5 +1,5 @@
 // Duties of parts A16/A17 for server/Program.cs, to go in once their repositories are in the build:
-// ESBKPlanRepo (waits for ESApplicationRepo, through ESBackUpRepo), ESSyncLdapRepo (waits for ESUsers,
+// ESBKPlanRepo (waits for ESApplicationRepo, through ESBackUpRepo), ESSyncLdapRepo (waits for
 // ESUserRepo.GetAll/Save/UpdateUserState, ESDeptRepo of part A03), ESSyncSettingRepo (waits for cRuleBase,
 // cTmpRepo, ESDBTableRepo, ESRtTableRepo, cWorkflowRepo, ESApplicationRepo, Pubfunc.RandomNo/GetTimestamp,
 // DBHelper.DropTable/RenameTable) and ESSyncQueueRepo (waits for cESM, cWorkItemRepo, ESCasePic, cRepCaseRepo).
