@@ -140,7 +140,7 @@ namespace ObraVan
             }
         }
 
-        public static bool IsOracle(DBMSTypes dbms) => dbms == DBMSTypes.Oracle;
+        public static bool IsOracle(DBMSTypes dbms) => dbms == DBMSTypes.Oracle || dbms == DBMSTypes.FDOracle;
 
         /// <summary>Whether tables of a data source of this kind are read by their own names (a SQL Server source) rather than through the link.</summary>
         public static bool DsOpd(DBMSTypes dbms) => dbms == DBMSTypes.SqlServer || dbms == DBMSTypes.SqlServer2000;
