@@ -83,3 +83,89 @@ begin
         end loop;
     end if;
 end $$;
+
+-- The catalog procedures that list a database's tables and columns (ESDataSourceRepo). A database
+-- is a schema here, and the current one is the first of the search_path. Types are named as SQL
+-- Server names them.
+create or replace function public.es_sqlserver_type(udt text) returns text
+    language sql immutable as $$
+    select case udt when 'int4' then 'int' when 'int2' then 'smallint' when 'int8' then 'bigint' when 'float8' then 'float'
+        when 'float4' then 'real' when 'timestamp' then 'datetime' when 'bpchar' then 'char' when 'bytea' then 'image'
+        when 'bool' then 'bit' else udt end $$;
+
+-- sp_tables: TABLE_QUALIFIER (the database), TABLE_OWNER, TABLE_NAME, TABLE_TYPE ('TABLE' or 'VIEW'), REMARKS.
+create or replace function public.sp_tables()
+    returns table (table_qualifier text, table_owner text, table_name text, table_type text, remarks text)
+    language sql stable as $$
+    select t.table_schema::text, 'dbo', t.table_name::text, case t.table_type when 'VIEW' then 'VIEW' else 'TABLE' end, null::text
+      from information_schema.tables t
+     where t.table_schema = trim(both '"' from split_part(current_setting('search_path'), ',', 1))
+     order by 4, 3 $$;
+
+-- sp_MShelpcolumns @tablename: col_name, col_basetypename, col_len (characters or bytes),
+-- col_prec (digits of a number, 0 otherwise), col_scale, col_null, in column order.
+create or replace function public.sp_mshelpcolumns(tablename text)
+    returns table (col_name text, col_id int, col_basetypename text, col_len int, col_prec int, col_scale int, col_null int)
+    language sql stable as $$
+    select c.column_name::text, c.ordinal_position::int, public.es_sqlserver_type(c.udt_name::text),
+           coalesce(c.character_maximum_length, c.numeric_precision / 2, 8)::int,
+           case when c.udt_name = 'numeric' then coalesce(c.numeric_precision, 18) else 0 end::int,
+           coalesce(c.numeric_scale, 0)::int, case c.is_nullable when 'YES' then 1 else 0 end
+      from information_schema.columns c
+     where c.table_schema = trim(both '"' from split_part(current_setting('search_path'), ',', 1))
+       and c.table_name = lower(replace(replace(sp_mshelpcolumns.tablename, '[', ''), ']', ''))
+     order by c.ordinal_position $$;
+
+-- A link server (ESSystem..ES_LinkSvr) whose tables the stand-in can list: a SQL Server (kind -1, 0 or
+-- 14) on this very server, reached by loopback. Other servers and other kinds (Oracle, MySQL, DB2,
+-- Excel, Access, ...) cannot be reached from here, and asking for them is an error.
+create or replace function public.es_linksvr_db(server text, catalog text) returns text
+    language plpgsql stable as $$
+declare s record;
+begin
+    select * into s from essystem.es_linksvr where lower(name) = lower(server);
+    if not found then
+        raise exception 'Could not find server ''%'' in sys.servers.', server;
+    end if;
+    if s.dbmstype not in (-1, 0, 14) or coalesce(s.port, 0) not in (0, inet_server_port())
+       or lower(coalesce(s.datasrc, '')) not in ('127.0.0.1', 'localhost', '.', '(local)', coalesce(host(inet_server_addr()), '')) then
+        raise exception 'The SQL Server stand-in cannot reach link server ''%'' (kind %, %:%).', server, s.dbmstype, s.datasrc, s.port;
+    end if;
+    return lower(coalesce(nullif(catalog, ''), nullif(s.db, ''), 'dbo'));
+end $$;
+
+-- sp_tables_ex @table_server, @table_catalog, @table_schema: TABLE_CAT, TABLE_SCHEM, TABLE_NAME, TABLE_TYPE, REMARKS.
+create or replace function public.sp_tables_ex(table_server text, table_catalog text default null, table_schema text default null)
+    returns table (table_cat text, table_schem text, table_name text, table_type text, remarks text)
+    language plpgsql stable as $$
+declare d text := public.es_linksvr_db(table_server, table_catalog);
+begin
+    return query select t.table_schema::text, 'dbo'::text, t.table_name::text,
+           case t.table_type when 'VIEW' then 'VIEW' else 'TABLE' end::text, null::text
+      from information_schema.tables t
+     where t.table_schema = d and (sp_tables_ex.table_schema is null or lower(sp_tables_ex.table_schema) = 'dbo')
+     order by 4, 3;
+end $$;
+
+-- sp_columns_ex @table_server, @table_catalog, @table_name, @table_schema: TABLE_CAT, TABLE_SCHEM, COLUMN_NAME, DATA_TYPE
+-- (the ODBC type number), TYPE_NAME, COLUMN_SIZE, DECIMAL_DIGITS, NULLABLE, in column order.
+create or replace function public.sp_columns_ex(table_server text, table_catalog text default null, table_name text default null,
+        table_schema text default null)
+    returns table (table_cat text, table_schem text, column_name text, data_type int, type_name text,
+                   column_size int, decimal_digits int, nullable int, ordinal_position int)
+    language plpgsql stable as $$
+declare d text := public.es_linksvr_db(table_server, table_catalog);
+begin
+    return query select c.table_schema::text, 'dbo'::text, c.column_name::text,
+           case c.udt_name when 'int4' then 4 when 'int2' then 5 when 'int8' then -5 when 'numeric' then 2 when 'float8' then 6
+               when 'float4' then 7 when 'timestamp' then 11 when 'date' then 9 when 'bpchar' then 1 when 'varchar' then 12
+               when 'text' then -1 when 'bytea' then -4 when 'bool' then -7 else 12 end,
+           public.es_sqlserver_type(c.udt_name::text),
+           coalesce(c.character_maximum_length, c.numeric_precision, 23)::int, coalesce(c.numeric_scale, 0)::int,
+           case c.is_nullable when 'YES' then 1 else 0 end, c.ordinal_position::int
+      from information_schema.columns c
+     where c.table_schema = d
+       and (sp_columns_ex.table_name is null or c.table_name = lower(sp_columns_ex.table_name))
+       and (sp_columns_ex.table_schema is null or lower(sp_columns_ex.table_schema) = 'dbo')
+     order by c.table_name, c.ordinal_position;
+end $$;

@@ -350,7 +350,7 @@ namespace SqlServerStandIn
             l.InsertRange(i, outp);
         }
 
-        /// <summary>"exec p a,b" and a bare "p ?,?" at statement start -> "select * from p(a,b)".</summary>
+        /// <summary>"exec p a,b" and a bare "p ?,?" at statement start -> "select * from p(a,b)"; "@x=v" arguments -> "x => v".</summary>
         static List<T> Exec(List<T> l)
         {
             int s = 0;
@@ -367,6 +367,8 @@ namespace SqlServerStandIn
             r.Add(O("("));
             r.AddRange(l.Skip(a));
             r.Add(O(")"));
+            for (int i = 1; i + 1 < r.Count; i++)
+                if (r[i].Kind == K.Word && r[i].S[0] == '@' && r[i + 1].Op("=")) { r[i] = W(r[i].S.Substring(1), r[i].Pre); r[i + 1] = O("=>", " "); }
             return r;
         }
 
