@@ -165,7 +165,7 @@ namespace ESCore.BO
                 // A missing row makes ThrowError raise, and the catch block then returns null with
                 // the error recorded.
                 bool bl = this.MainTable.GetOne();
-                if (!bl)
+                if (!bl || this.MainTable.RecordNum == 0)
                 {
                     this.ThrowError(this.MainTable.ErrInfo);
                 }
@@ -185,7 +185,7 @@ namespace ESCore.BO
                 this.ClearValuesAndFilter();
                 this.MainTable.SetFilter("DsName", dsName);
                 bool bl = this.MainTable.GetOne();
-                if (!bl)
+                if (!bl || this.MainTable.RecordNum == 0)
                 {
                     this.ThrowError(this.MainTable.ErrInfo);
                 }

@@ -1,0 +1,239 @@
+using System;
+using System.Linq;
+using ESCore.BO;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A13Tests
+{
+    private static T Repo<T>() where T : BaseDBOperator, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static ESDataSourceRepo DsRepo()
+    {
+        var r = new ESDataSourceRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static int Count(string sql, string db = "ESApp") => Db.Query(sql, db).get_fieldsInt(0);
+
+    /// <summary>A source reached through a link server of its name: a SQL Server (DbmsType None) on this very server.</summary>
+    private static cESDataSource Linked(string name, string db = "ESApp") => new cESDataSource
+    {
+        Name = name, DsType = CESEnum_DsType.ForeignDB, DbmsType = DBMSTypes.None, DataSrc = "127.0.0.1", Port = DBHelper.Settings.dbPort,
+        Db = db, UId = "sa", Pwd = "pw", Provider = "SQLNCLI"
+    };
+
+    #region A13.J8 view classes
+    [Fact]
+    public void ViewClassTreeKeepsPathsNamesAndOrder()
+    {
+        var repo = Repo<ESViewClassRepo>();
+        var top = new ESViewClassItem { Name = "A13_Sales" };
+        Assert.True(repo.AddItem(ref top), repo.ErrDescription);
+        var east = new ESViewClassItem { Name = "East", SuperId = top.Id, OrdNum = 2 };
+        var west = new ESViewClassItem { Name = "West", SuperId = top.Id, OrdNum = 1 };
+        Assert.True(repo.AddItem(ref east) && repo.AddItem(ref west), repo.ErrDescription);
+
+        ESViewClassItem got = repo.GetOne(east.Id);
+        Assert.Equal("A13_Sales,East", got.FullName);
+        Assert.Equal("." + top.Id + "." + east.Id + ".", got.Path);
+        Assert.Equal("A13_Sales", got.SuperFullName);
+
+        // Renaming the top folder carries its new name down the tree.
+        top.Name = "A13_Trade";
+        Assert.True(repo.Update(ref top), repo.ErrDescription);
+        Assert.Equal("A13_Trade,East", repo.GetOne(east.Id).FullName);
+
+        Assert.True(repo.UpdateSubOrder(top.Id, east.Id + "," + west.Id), repo.ErrDescription);
+        var subs = repo.GetAll().Where(c => c.SuperId == top.Id).Select(c => c.Name).ToList();
+        Assert.Equal(new[] { "East", "West" }, subs);
+    }
+
+    [Fact]
+    public void ViewClassRefusesADuplicateNameAndDeletingAFolderWithSubFolders()
+    {
+        var repo = Repo<ESViewClassRepo>();
+        var top = new ESViewClassItem { Name = "A13_Hr" };
+        Assert.True(repo.AddItem(ref top));
+        var sub = new ESViewClassItem { Name = "Pay", SuperId = top.Id };
+        Assert.True(repo.AddItem(ref sub));
+
+        Assert.False(repo.CheckUnique(top.Id, "Pay"));
+        Assert.Equal(59616, repo.ErrNumber);
+        Assert.True(repo.CheckUnique(0, "Pay"));
+
+        Assert.False(repo.DeleteItem(top.Id));
+        Assert.Equal(59604, repo.ErrNumber);
+
+        // A deleted folder's views fall back to no folder.
+        Db.Exec($"insert into ES_ViewTable(DtId, ClassId) values (-{sub.Id}, {sub.Id})");
+        Assert.True(repo.DeleteItem(sub.Id), repo.ErrDescription);
+        Assert.Equal(0, Count($"select ClassId from ES_ViewTable where DtId=-{sub.Id}"));
+        Assert.Null(repo.GetOne(sub.Id));
+        Assert.Equal(59606, repo.ErrNumber);
+    }
+    #endregion
+
+    #region A13.J9 outside data sources
+    [Fact]
+    public void DataSourceIsRegisteredWithItsLinkServerCheckedAndDeleted()
+    {
+        cESDataSource ds = Linked("A13_Erp");
+        ESDataSourceRepo repo = DsRepo();
+        string msg = "";
+        Assert.True(repo.CheckUnique(ds, ref msg), repo.ErrDescription);
+        Assert.True(repo.RegisterFDS(ds), repo.ErrDescription);
+        Assert.True(ds.Id > cESDataSource.HomeInstId);
+        Assert.Equal(1, Count("select count(*) from ES_LinkSvr where Name='A13_Erp' and Db='ESApp'", "ESSystem"));
+
+        cESDataSource got = DsRepo().GetOne("A13_Erp");
+        Assert.Equal(ds.Id, got.Id);
+        Assert.Equal("A13_Erp", got.LnkServerName);
+        Assert.Equal(CESEnum_DsType.ForeignDB, got.DsType);
+        Assert.Equal(DBMSTypes.None, got.DbmsType);
+        Assert.Contains(DsRepo().GetAll(), d => d.Name == "A13_Erp");
+        Assert.True(DsRepo().CheckValid(got));
+        Assert.False(DsRepo().GetOne(ds.Id).InDoubt);
+
+        // The same name again is refused; the source itself keeps its name.
+        ESDataSourceRepo chk = DsRepo();
+        Assert.False(chk.CheckUnique(Linked("A13_Erp"), ref msg));
+        Assert.Equal(55009, chk.ErrNumber);
+        Assert.True(DsRepo().CheckUnique(got, ref msg));
+
+        // Registered again with another database: the link server follows.
+        got.Db = "ESSystem";
+        Assert.True(DsRepo().RegisterFDS(got), repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from ES_LinkSvr where Name='A13_Erp' and Db='ESSystem'", "ESSystem"));
+
+        Assert.True(DsRepo().Delete(ds.Id));
+        Assert.Equal(0, Count("select count(*) from ES_LinkSvr where Name='A13_Erp'", "ESSystem"));
+        Assert.Equal(0, Count("select count(*) from ES_DataSource where DsName='A13_Erp'"));
+    }
+
+    [Fact]
+    public void DataSourceWhoseLinkServerChangedIsMarkedInDoubt()
+    {
+        cESDataSource ds = Linked("A13_Crm");
+        Assert.True(DsRepo().RegisterFDS(ds));
+        Db.Exec("update ES_LinkSvr set Port=1 where Name='A13_Crm'", "ESSystem");
+        ESDataSourceRepo repo = DsRepo();
+        Assert.True(repo.CheckValid(DsRepo().GetOne(ds.Id)), repo.ErrDescription);
+        Assert.True(DsRepo().GetOne(ds.Id).InDoubt);
+
+        // The home instance is checked by its database.
+        var home = new cESDataSource { Id = cESDataSource.HomeInstId, Db = "ESApp" };
+        Assert.True(home.SqlHomeInst);
+        Assert.True(DsRepo().CheckValid(home));
+        Assert.True(DsRepo().Delete(ds.Id));
+    }
+
+    [Fact]
+    public void DataSourceWithUsedTablesCannotBeDeleted()
+    {
+        var repo = DsRepo();
+        cESDataSource ds = repo.Add(new cESDataSource { Name = "A13_Used", DsType = CESEnum_DsType.ForeignDB, SubType = 1, Db = "ESSystem" });
+        Assert.NotNull(ds);
+        int dtId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId);
+        Db.Exec($"insert into ES_DataTable(DtId, DsId, DtName) values ({dtId}, {ds.Id}, 'A13_UsedT')");
+        Db.Exec($"insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values (1, {dtId}, 10, '1')");
+
+        Assert.False(DsRepo().CheckCanDelete(ds.Id));
+        var del = DsRepo();
+        Assert.False(del.Delete(ds.Id));
+        Assert.Equal(55020, del.ErrNumber);
+
+        // Unused, the source goes and its registered tables with it.
+        Db.Exec($"delete from ES_DataRef where ObjId={dtId}");
+        Assert.True(DsRepo().Delete(ds.Id));
+        Assert.Equal(0, Count($"select count(*) from ES_DataTable where DtId={dtId}"));
+    }
+
+    [Fact]
+    public void DataSourceUpdateKeepsTheRecord()
+    {
+        var repo = DsRepo();
+        Assert.NotNull(repo.Add(Linked("A13_Upd")));
+        cESDataSource ds = DsRepo().GetOne("A13_Upd");
+        ds.DataSrc = "db.example";
+        Assert.NotNull(DsRepo().Update(ds));
+        Assert.Equal("db.example", DsRepo().GetOne("A13_Upd").DataSrc);
+        Assert.Contains(DsRepo().GetAppFDS(), d => d.Name == "A13_Upd");
+        Assert.True(DsRepo().Delete(ds.Id));
+    }
+    #endregion
+
+    #region A13.J10 tables and columns of a data source
+    [Fact]
+    public void TablesAndColumnsOfALinkedDatabaseAreListed()
+    {
+        Db.Exec("drop table if exists A13_Ext; create table A13_Ext (Code varchar(20), Amount decimal(12,2), Made datetime, "
+            + "ExcelServerRcId varchar(20), ExcelServerRc1 varchar(20), ExcelServerRtId varchar(20), ExcelServerWiId varchar(20), "
+            + "ExcelServerRn int, ExcelServerCn int, ExcelServerChg int)");
+        cESDataSource ds = Linked("A13_Lnk");
+        Assert.True(DsRepo().RegisterFDS(ds));
+
+        DBMSTypes kind = DBMSTypes.ODBC;
+        string db = "";
+        DDTables tables = DsRepo().GetNativeTables("A13_Lnk", ref kind, ref db);
+        Assert.Equal(DBMSTypes.None, kind);
+        Assert.Equal("ESApp", db);
+        Assert.Contains(tables, t => t.Name == "a13_ext" && t.type == "T");
+        Assert.Contains(tables, t => t.Name == "es_v_datasource" && t.type == "V");
+
+        string linkName = "";
+        bool canMap = false;
+        DDColumns cols = DsRepo().GetNativeTabDef("A13_Lnk", kind, db, "A13_Ext", "dbo", ref linkName, ref canMap);
+        Assert.True(canMap);
+        Assert.Equal(new[] { "code", "amount", "made" }, cols.Select(c => c.columnName));
+        Assert.Equal("varchar(20)", cols.Item(0).mapType);
+        Assert.Equal(CESEnum_BaseType.esBaseTypeNum, cols.Item(1).baseType);
+        Assert.Equal("numeric(12,2)", cols.Item(1).mapType);
+        Assert.Equal(CESEnum_BaseType.esBaseTypeDate, cols.Item(2).baseType);
+        Assert.Equal("[A13_Lnk].[ESApp].[dbo].[A13_Ext]", linkName);
+        Assert.True(DsRepo().Delete(ds.Id));
+    }
+
+    [Fact]
+    public void TablesOfAnotherDatabaseOfTheHomeServerAreListedWithoutLinkServer()
+    {
+        ESDataSourceRepo repo = DsRepo();
+        cESDataSource ds = repo.Add(new cESDataSource { Name = "A13_Sys", DsType = CESEnum_DsType.ForeignDB, DbmsType = DBMSTypes.None, SubType = 1, Db = "ESSystem" });
+        DBMSTypes kind = DBMSTypes.ODBC;
+        string db = "";
+        DDTables tables = DsRepo().GetNativeTables("A13_Sys", ref kind, ref db);
+        Assert.Contains(tables, t => t.Name == "es_linksvr" && t.type == "T" && t.catalog == "essystem");
+
+        string linkName = "";
+        bool canMap = true;
+        DDColumns cols = DsRepo().GetNativeTabDef("", DBMSTypes.None, "ESSystem", "ES_LinkSvr", "", ref linkName, ref canMap);
+        Assert.False(canMap);
+        Assert.Equal("name", cols.Item(0).columnName);
+        Assert.Equal("varchar(128)", cols.Item(0).mapType);
+        Assert.Equal("int", cols.Item(1).mapType);
+        Assert.Equal("[ESSystem]..[ES_LinkSvr]", linkName);
+        Assert.True(DsRepo().Delete(ds.Id));
+    }
+
+    [Fact]
+    public void ALinkServerTheStandInCannotReachIsAnError()
+    {
+        cESDataSource ds = Linked("A13_Ora");
+        ds.DbmsType = DBMSTypes.Oracle;
+        ds.DataSrc = "ora.example";
+        Assert.True(DsRepo().RegisterFDS(ds));
+        DBMSTypes kind = DBMSTypes.None;
+        string db = "";
+        Assert.ThrowsAny<Exception>(() => DsRepo().GetNativeTables("A13_Ora", ref kind, ref db));
+        Assert.Null(DsRepo().GetNativeTables("A13_None", ref kind, ref db));
+        Assert.True(DsRepo().Delete(ds.Id));
+    }
+    #endregion
+}
