@@ -169,3 +169,18 @@ begin
        and (sp_columns_ex.table_schema is null or lower(sp_columns_ex.table_schema) = 'dbo')
      order by c.table_name, c.ordinal_position;
 end $$;
+
+-- sysobjects: the objects of the current database (the first schema of the search_path): tables
+-- (xtype 'U'), views ('V'), scalar functions ('FN'), table functions ('TF') and procedures ('P').
+-- Names compare without regard to case, as on SQL Server (citext).
+create extension if not exists citext schema public;
+create or replace view public.sysobjects as
+    select c.relname::public.citext as name, c.oid::int as id, case c.relkind when 'v' then 'V' else 'U' end::public.citext as xtype,
+           case c.relkind when 'v' then 'V' else 'U' end::public.citext as type
+      from pg_class c join pg_namespace n on n.oid = c.relnamespace
+     where n.nspname = current_schema() and c.relkind in ('r', 'v', 'p')
+    union all
+    select p.proname::public.citext, p.oid::int, t.x::public.citext, t.x::public.citext
+      from pg_proc p join pg_namespace n on n.oid = p.pronamespace
+      cross join lateral (select case when p.prokind = 'p' then 'P' when p.proretset then 'TF' else 'FN' end as x) t
+     where n.nspname = current_schema();

@@ -170,6 +170,7 @@ namespace SqlServerStandIn
         {
             if (l.Count == 0) return l;
             if (l[0].Is("set") && l.Count > 1 && l[1].Is("nocount")) return new List<T>();
+            if (l[0].Is("if")) return If(l);
             bool forUpdate = false;
             Local(l, ref forUpdate);
             l = Indexes(l);
@@ -183,6 +184,27 @@ namespace SqlServerStandIn
             Top(l);
             if (forUpdate && l[0].Is("select")) l.Add(W("for update"));
             return l;
+        }
+
+        /// <summary>"if [not] exists (select ..) stmt" -> "do $es$ begin if [not] exists (select ..) then stmt; end if; end $es$" (no '?' places).</summary>
+        static List<T> If(List<T> l)
+        {
+            int k = 1;
+            if (k < l.Count && l[k].Is("not")) k++;
+            if (k + 1 >= l.Count || !l[k].Is("exists") || !l[k + 1].Op("(")) return l;
+            int e = Close(l, k + 1);
+            if (e + 1 >= l.Count) return l;
+            var r = new List<T> { W("do $es$ begin if", l[0].Pre) };
+            r.AddRange(l.GetRange(1, k + 1));
+            r.AddRange(Statement(l.GetRange(k + 2, e - k - 2)));
+            r.Add(O(")"));
+            r.Add(W("then"));
+            var body = Statement(l.GetRange(e + 1, l.Count - e - 1));
+            if (body.Count > 0) body[0].Pre = " ";
+            r.AddRange(body);
+            r.Add(O(";"));
+            r.Add(W("end if; end $es$"));
+            return r;
         }
 
         static void Local(List<T> l, ref bool forUpdate)
