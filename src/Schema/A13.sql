@@ -54,3 +54,48 @@ begin
 end $p$;
 drop trigger if exists ES_DataSource_Del on ES_DataSource;
 create trigger ES_DataSource_Del after delete on ES_DataSource for each row execute function ES_f_DataSourceDeleted();
+
+-- Queries: a business object (ES_BO, ObjType of a query) whose definition is a fill standard
+-- (ES_FillStd, StdType 6: the data table, its filter and the parsed query Expr / GrpExpr) and whose
+-- reminder settings are in ES_StdQry (AutoRmd, the channels and texts, the schedule task TaskId).
+-- Its fields are ES_StdFld rows (part A06), its sub-tables ES_StdQrySubTab, the links of its
+-- fields ES_QryFldLink.
+alter table ES_FillStd add column if not exists Alias varchar(200);
+create table if not exists ES_StdQry (StdId int primary key, ObjId int not null, ClassId int not null default 0, HasGrp int not null default 0,
+  QryNo varchar(20), AutoRmd int not null default 0, TaskId int not null default 0, RmdByIm int not null default 0,
+  RmdByEmail int not null default 0, RmdBySm int not null default 0, RmdCon int not null default 0, IsDistinct int not null default 0,
+  ImSpec text, EmailTitle text, EmailBody text, SmSpec text, UpdTime timestamp default getdate(), ShowByFilter int not null default 0);
+create index if not exists ES_StdQry_ObjId on ES_StdQry (ObjId);
+create table if not exists ES_StdQrySubTab (StdId int not null, DtId int not null, Alias varchar(200), LabelColor int not null default -1,
+  Expr text, JoinCond text, Num int not null default 0, IsDistinct int not null default 0, UpdTime timestamp default getdate(),
+  primary key (StdId, DtId));
+create table if not exists ES_QryFldLink (FldId int not null, StdId int not null, No int not null, RtId varchar(20), Url varchar(200),
+  Para varchar(1000), EditMode int not null default 0, LinkIgnoreFill int not null default 0, OpCond text, CheckAuth int not null default 0,
+  UpdTime timestamp default getdate(), primary key (FldId, StdId, No));
+-- The mobile portal's entries of a query (deleted with it).
+create table if not exists ES_MbQry (QryId int not null, UpdTime timestamp default getdate());
+create or replace view ES_v_Qry as select q.*, f.StdName, f.DsType, f.DtId, f.Alias, f.Filter, f.Expr, f.GrpExpr, f.UseIsNull, t.DtName
+  from ES_StdQry q join ES_FillStd f on f.StdId = q.StdId left join ES_DataTable t on t.DtId = f.DtId;
+create or replace view ES_v_StdQrySubTab as select s.*, t.DtName from ES_StdQrySubTab s left join ES_DataTable t on t.DtId = s.DtId;
+-- RtName: the name of the template a link opens (its business object's name).
+create or replace view ES_v_QryFldLink as select l.*,
+  (select b.ObjName from ES_f_RtObj() r join ES_BO b on b.ObjId = r.ObjId where r.RtId = l.RtId and r.ObjType = 1 limit 1) as RtName
+  from ES_QryFldLink l;
+-- The users who may read a query (each with export and print rights), from its access list.
+create or replace view ES_v_QryAclUser as select q.StdId, a.RoleId, a.UserId, a.R, a.Export, a.Prt
+  from ES_StdQry q join ES_v_BOAclUser a on a.ObjId = q.ObjId where a.R = 1;
+
+-- Memos: reminders on the data of a template (RtId). TriggerType 0: by the date of field RtfId
+-- (RmdTimeType/Num/Unit: the day itself or so long before), 1: by the condition TriggerCond; checked
+-- on the schedule of task TaskId, whose Enable the view gives.
+create table if not exists ES_TmpRmd (RmdId int primary key, RmdName varchar(50) not null, RtId varchar(20), TaskId int not null default 0,
+  TriggerType int not null default 0, RtfId int not null default 0, Cond text, Expr text, TriggerCond text, TriggerExpr text,
+  RmdTimeType int not null default 0, RmdTimeNum int not null default 0, RmdTimeUnit int not null default 0, RmdTimeVal timestamp,
+  Title varchar(500), Body text, CreTime timestamp, CreUId int, CreUName varchar(50), UpdTime timestamp, UpdUId int, UpdUName varchar(50));
+create unique index if not exists ES_TmpRmd_Name on ES_TmpRmd (RmdName);
+-- ES_AutoTask comes with part A15, whose file runs after this one: the task is looked up when queried.
+create or replace function ES_f_TaskEnable(p_taskid int) returns int language plpgsql stable as $f$
+begin
+  return coalesce((select t.Enable from ES_AutoTask t where t.TaskId = p_taskid), 0);
+end $f$;
+create or replace view ES_v_TmpRmd as select r.*, ES_f_TaskEnable(r.TaskId) as Enable from ES_TmpRmd r;
