@@ -29,7 +29,7 @@ namespace ObraVan
 
         public void SetError(string msg, CESEnum_ErrType type = CESEnum_ErrType.Customed) => SetError(-1, msg, "", type);
 
-        public void SetError(COMException ex, int no, CESEnum_ErrType type) => SetError(no, ex.Message, ex.Source, type);
+        public void SetError(Exception ex, int no, CESEnum_ErrType type) => SetError(no, ex.Message, ex.Source, type);
 
         public void SetError(ESErrInfo other) => SetError(other.ErrNumber, other.ErrDescription, other.ErrSource, other.ErrType);
 
