@@ -392,6 +392,33 @@ public class ESAutoTaskRepo : BOSet
     internal void bib(ESAutoTask task) => UpdateSche(task);
 
     /// <summary>
+    /// The first step of ESQryRepo.RefreshSch: drops the task's pending plans whose time has come (the
+    /// run that just fired), so that the next plan is made after the latest one still ahead.
+    /// </summary>
+    public bool DeleteOutDated(int taskId)
+    {
+        try
+        {
+            BOTable tSche = SubTable("ES_TaskSche");
+            tSche.ClearFilter();
+            tSche.SetFilter("TaskId", taskId);
+            tSche.SetFilter("Db", st.db);
+            tSche.SetFilter("State", (int)Enum_TaskScheState.NotStart);
+            tSche.SetFilter("PTime", DateTime.Now, "<=");
+            if (!tSche.Delete())
+            {
+                this.ThrowError(tSche.ErrInfo);
+            }
+            return true;
+        }
+        catch (Exception err)
+        {
+            this.SetErr(err);
+            return false;
+        }
+    }
+
+    /// <summary>
     /// 删除.
     /// </summary>
     /// <param name="taskId"></param>

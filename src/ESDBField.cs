@@ -167,6 +167,9 @@ public class ESDBField:BOItem
 	/// IsIdentity. The child's values are read last and win. Any flag other than "0" counts as
 	/// true, including a missing attribute.
 	/// </summary>
+	/// <summary>ESDBViewRepo.FromXml's name for loadFromXml.</summary>
+	internal void FromXmlInner(XmlElement x) => loadFromXml(x);
+
 	internal void loadFromXml(XmlElement x) {
 		Name = x.GetAttribute("FldName");
 		// int.Parse throws on a missing or non-numeric attribute.
@@ -200,6 +203,10 @@ public class ESDBField:BOItem
 
 public class ESDBFields:BOList<ESDBField> 
 {	
+	/// <summary>The field of that name (null when none).</summary>
+	[System.Runtime.CompilerServices.IndexerName("At")]
+	public ESDBField this[string name] => Item(name);
+
 	/// <summary>
 	/// Keyed by both name and Id, so both should be set before adding.
 	/// </summary>

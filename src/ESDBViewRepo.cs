@@ -23,8 +23,8 @@ public class ESDBViewRepo : cPurDtRepo
         this.AddFldInSub("ES_ViewTable", "UseIsNull", ESDataTypes.esInt, this.GetDisplayName(ObraVan.Enum_DispName.ES_HomeInfo_Id), "");
         this.AddFldInSub("ES_ViewTable", "ClassId", ESDataTypes.esInt, this.GetDisplayName(ObraVan.Enum_DispName.ES_HomeInfo_Id), "");
         this.AddFldInSub("ES_ViewTable", "Remark", ESDataTypes.esVarchar, "", "", 2000, false);
-        this.AddFldInSub("ES_ViewTable", "Path", ESDataTypes.esVarchar, "", "", 0, false, BOSet.CESEnum_SysId.none, true);
-        this.AddFldInSub("ES_ViewTable", "ClassFullName", ESDataTypes.esVarchar, "", "", 0, false, BOSet.CESEnum_SysId.none, true);
+        this.AddFldInSub("ES_ViewTable", "Path", ESDataTypes.esVarchar, "", "", 0, false, CESEnum_SysId.none, true);
+        this.AddFldInSub("ES_ViewTable", "ClassFullName", ESDataTypes.esVarchar, "", "", 0, false, CESEnum_SysId.none, true);
         this.AddFldInSub("ES_ViewTable", "IsDistinct", ESDataTypes.esInt, this.GetDisplayName(ObraVan.Enum_DispName.ES_HomeInfo_Id), "", 0, false);
         this.AddFldInSub("ES_ViewTable", "UpdTime", ESDataTypes.esDateTime, this.GetDisplayName(ObraVan.Enum_DispName.ES_HomeInfo_Id), "");
         this.AddFldInSub("ES_ViewTable", "NotAddRcIdRel", ESDataTypes.esInt, this.GetDisplayName(ObraVan.Enum_DispName.ES_HomeInfo_Id), "");
@@ -99,7 +99,7 @@ public class ESDBViewRepo : cPurDtRepo
         this.Init_();
     }
 
-    public new void Connect(BOSet.CESTypeConnState st, string otherDB = "", string localDbKey = "")
+    public new void Connect(CESTypeConnState st, string otherDB = "", string localDbKey = "")
     {
         base.Connect(st, otherDB, "");
         this.repo_cl.JoinTrans(this.m_oDba);
@@ -133,7 +133,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception exception)
         {
-            this.SetErr(24201, BOSet.CESEnum_ErrType.Customed, exception.Message);
+            this.SetErr(24201, CESEnum_ErrType.Customed, exception.Message);
             return null;
         }
     }
@@ -161,7 +161,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception exception)
         {
-            this.SetErr(24201, BOSet.CESEnum_ErrType.Customed, exception.Message);
+            this.SetErr(24201, CESEnum_ErrType.Customed, exception.Message);
             return null;
         }
     }
@@ -259,7 +259,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception exception)
         {
-            this.SetErr(24200, BOSet.CESEnum_ErrType.Customed, exception.Message);
+            this.SetErr(24200, CESEnum_ErrType.Customed, exception.Message);
             return false;
         }
         finally
@@ -333,7 +333,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception ex)
         {
-            this.SetErr(ex.Message, BOSet.CESEnum_ErrType.Customed, "");
+            this.SetErr(ex.Message, CESEnum_ErrType.Customed, "");
             return null;
         }
         finally
@@ -374,7 +374,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception exception)
         {
-            this.SetErr(24206, BOSet.CESEnum_ErrType.Customed, exception.Message);
+            this.SetErr(24206, CESEnum_ErrType.Customed, exception.Message);
             return false;
         }
         finally
@@ -436,7 +436,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception exception)
         {
-            this.SetErr("Error in ESDBView:RefreshSpec: " + exception.Message, BOSet.CESEnum_ErrType.Customed);
+            this.SetErr("Error in ESDBView:RefreshSpec: " + exception.Message, CESEnum_ErrType.Customed);
             return false;
         }
         finally
@@ -461,7 +461,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception ex)
         {
-            this.SetErr(24203, BOSet.CESEnum_ErrType.Customed, ex.Message);
+            this.SetErr(24203, CESEnum_ErrType.Customed, ex.Message);
             return false;
         }
     }
@@ -527,7 +527,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception ex)
         {
-            this.SetErr(24203, BOSet.CESEnum_ErrType.Customed, ex.Message);
+            this.SetErr(24203, CESEnum_ErrType.Customed, ex.Message);
             return false;
         }
     }
@@ -569,7 +569,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception ex)
         {
-            this.SetErr("Error in ESDBView.CopyNew: " + ex.Message, BOSet.CESEnum_ErrType.Customed);
+            this.SetErr("Error in ESDBView.CopyNew: " + ex.Message, CESEnum_ErrType.Customed);
             return false;
         }
     }
@@ -619,14 +619,14 @@ public class ESDBViewRepo : cPurDtRepo
             rs = SqlHelper.getPageData(this.m_oDba, stmt, pageSize, pageNo, ref rowCount, this.st.dbMajorVersion, false, false);
             if (rs == null)
             {
-                this.SetErr(this.m_oDba.errDescription, this.m_oDba.errNumber, BOSet.CESEnum_ErrType.Customed);
+                this.SetErr(this.m_oDba.errDescription, this.m_oDba.errNumber, CESEnum_ErrType.Customed);
                 return false;
             }
             return true;
         }
         catch (Exception ex)
         {
-            this.SetErr("Error in ESDBView.GetData: " + ex.Message, BOSet.CESEnum_ErrType.Customed);
+            this.SetErr("Error in ESDBView.GetData: " + ex.Message, CESEnum_ErrType.Customed);
             return false;
         }
     }
@@ -668,7 +668,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception ex)
         {
-            this.SetErr("Error in ESDBView.GetAll: " + ex.Message, BOSet.CESEnum_ErrType.Customed);
+            this.SetErr("Error in ESDBView.GetAll: " + ex.Message, CESEnum_ErrType.Customed);
             return null;
         }
     }
@@ -706,7 +706,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception ex)
         {
-            this.SetErr("Error in ESDBView.GetAllForDesigner: " + ex.Message, BOSet.CESEnum_ErrType.Customed);
+            this.SetErr("Error in ESDBView.GetAllForDesigner: " + ex.Message, CESEnum_ErrType.Customed);
             return null;
         }
     }
@@ -734,7 +734,7 @@ public class ESDBViewRepo : cPurDtRepo
         }
         catch (Exception ex)
         {
-            this.SetErr("Error in ESDBView.GetDependTmps: " + ex.Message, BOSet.CESEnum_ErrType.Customed);
+            this.SetErr("Error in ESDBView.GetDependTmps: " + ex.Message, CESEnum_ErrType.Customed);
             return false;
         }
     }
@@ -802,6 +802,8 @@ public class ESDBViewRepo : cPurDtRepo
 }
 public class CESType_DelStep
 {
+    /// <summary>The delete task the step belongs to (ES_DelStep.TaskId).</summary>
+    public int TaskId;
     public string RtId = "";
     public int StepNo = 0;
     public string CondExp = "";
@@ -816,7 +818,7 @@ public class ESDelTask : ESAutoTask
 
     public ESDelTask()
     {
-        this.TaskType = Script.CESEnum_AutoTaskType.DelData;
+        this.TaskType = CESEnum_AutoTaskType.DelData;
     }
 
     public List<CESType_DelStep> Steps

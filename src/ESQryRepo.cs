@@ -640,7 +640,7 @@ public class ESQryRepo : cBORepo
     {
         if (qry.TaskId != 0)
         {
-            ESSchedule.ESSchedule sche = m_oAutoTaskRepo.GetSche(qry.TaskId);
+            ESSchedule sche = m_oAutoTaskRepo.GetSche(qry.TaskId);
             // A null schedule raises the task repository's error. The line after it assumes sche
             // is not null.
             if (sche == null)

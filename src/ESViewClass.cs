@@ -371,6 +371,9 @@ public class ESViewClassRepo : BOSet
     }
 
     #region "通过名称获取层级id"
+    /// <summary>ESDBViewRepo's name for GetClassIdByName: the id of the folder path "A,B,C", made where missing.</summary>
+    public int GetId(string fullName) => GetClassIdByName(fullName);
+
     //如果最后得到的文件夹不存在就新建
     internal int GetClassIdByName(string fullName)
     {

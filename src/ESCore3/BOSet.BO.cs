@@ -12,7 +12,7 @@ namespace ESCore3
     /// Stores report templates and custom queries in ES_BO, with person, role and department access
     /// in ES_Acl and ES_AclDept, and designer rights in ES_DesignAcl.
     /// </summary>
-    public class cBORepo : BOSet
+    public partial class cBORepo : BOSet
     {
 
         public cBORepo()

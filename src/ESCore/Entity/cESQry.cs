@@ -87,6 +87,10 @@ namespace ESCore.Entity
 			rela = ruleQry.Rela;
 			return spec;
 		}
+
+		/// <summary>ESQryRepo's name for GetOpCondSpec.</summary>
+		internal string j_getLinkRtSpec(CESTypeConnState connState, cESQryFld fld, ref ESType_RuleRelation rela, string param1 = "", string param2 = "")
+			=> GetOpCondSpec(connState, fld, ref rela, param1, param2);
 	}
     /**
 	 * 查询中字段定义类信息
@@ -296,6 +300,8 @@ namespace ESCore.Entity
     }
     public class CESType_ResaveStep
     {
+		/// <summary>The re-save task the step belongs to (ES_ResaveStep.TaskId).</summary>
+		public int chm;
 		public int StepNo;
 		internal int tIndentLvl;
 		public bool HasCond;
