@@ -3,7 +3,7 @@
 // of kind Qry (a query's scheduled reminder) and TmpRmd (a memo) send their notices to the queues
 // (ESMailQ, ESSmsQ, ESImQ), which the server's queue duties then send.
 //
-// In Main, before the timers start (next to the other TaskRunners):
+// Where the server starts, before its timers run (Program.TaskRunners is empty until parts fill it):
 
         TaskRunners[CESEnum_AutoTaskType.Qry] = (task, st) =>
         {
