@@ -14,13 +14,13 @@ using Xunit;
 [Collection("db")]
 public class A07Tests
 {
-    private static int NextId(string table, string col) => Db.Query($"select coalesce(max({col}), 0) + 1 from {table}").get_fieldsInt(0);
+    private static int NextId(CESEnum_SysId kind) => DBHelper.GetSysId(Db.St, kind);
 
     /// <summary>A template (business object, ObjType 1, and its ES_Tmp row) named name; its RtId.</summary>
     internal static string MadeTmp(string name)
     {
-        int objId = NextId("ES_BO", "ObjId");
-        string rtId = objId + ".1";
+        int objId = NextId(CESEnum_SysId.SysIdObjId);
+        string rtId = NextId(CESEnum_SysId.SysIdTmpId) + ".1";
         Db.Exec($"insert into ES_BO(ObjId,ObjName,ObjType,ObjNo) values ({objId},'{name}',1,'{name}')");
         Db.Exec($"insert into ES_Tmp(RtId,ObjId,RtNo,RtName) values ('{rtId}',{objId},'{name}','{name}')");
         return rtId;
@@ -30,7 +30,7 @@ public class A07Tests
 
     /// <summary>A grant to the user of the rights named (set to 1).</summary>
     internal static void Grant(string rtId, int userId, params string[] rights) =>
-        Db.Exec($"insert into ES_Acl(AuthId,ObjId,AuthBy,UserId,{string.Join(",", rights)}) values ({NextId("ES_Acl", "AuthId")},{ObjIdOf(rtId)},1,{userId},"
+        Db.Exec($"insert into ES_Acl(AuthId,ObjId,AuthBy,UserId,{string.Join(",", rights)}) values ({NextId(CESEnum_SysId.SysIdAuthId)},{ObjIdOf(rtId)},1,{userId},"
             + string.Join(",", rights.Select(_ => "1")) + ")");
 
     // A07.J7: a template's protection is derived from its sheets and travels with them as XML.
@@ -125,7 +125,7 @@ public class A07Tests
     public void InvalidReferencesAreRemovedAndValidOnesKept()
     {
         string rtId = MadeTmp("A07_Ref");
-        int dtId = NextId("ES_DataTable", "DtId");
+        int dtId = NextId(CESEnum_SysId.SysIdDtId);
         Db.Exec($"insert into ES_DataTable(DtId,DtName) values ({dtId},'A07_RefDt')");
         Db.Exec($"insert into ES_DataRef(ObjType,ObjId,RefType,RefId) values (1,{dtId},7,'{rtId}'), (4,-77,7,'{rtId}'), (1,{dtId},7,'gone.1')");
         Assert.True(DBHelper.DeleteInvalidRef(Db.St));
@@ -167,5 +167,48 @@ public class A07Tests
         Assert.Equal("", Pubfunc.f_setMixed("1,2", "3", ','));
         Assert.True(Pubfunc.IsNumeric("12.5"));
         Assert.False(Pubfunc.IsNumeric("T12"));
+    }
+
+    // A07.J11: earlier versions of a template's workbook and CSS are kept, read back as files and removed.
+    [Fact]
+    public void TemplateHistoryKeepsAWorkbookVersionAndGivesItBack()
+    {
+        string rtId = MadeTmp("A07_Hist");
+        var repo = new cTmpHistoryRepo();
+        repo.Connect(Db.St);
+        var h = new cTmpHistory { RtId = rtId, CreUid = 1, CreUName = "admin", CreTime = DateTime.Now };
+        Assert.True(repo.Save(ref h), repo.ErrDescription);
+        Assert.True(h.Id > 0 && h.ExistsInDB);
+
+        string book = Path.GetTempFileName(), css = Path.GetTempFileName();
+        File.WriteAllBytes(book, new byte[] { 80, 75, 3, 4, 1, 2, 3 });
+        File.WriteAllText(css, ".c1{color:red}");
+        Assert.True(repo.SaveFile(h, book, css), repo.ErrDescription);
+        Assert.True(repo.SaveFile(h, "", css));
+
+        cTmpHistory back = repo.GetOne(h.Id);
+        Assert.Equal(rtId, back.RtId);
+        string file = "";
+        Assert.True(repo.GetFile(back, ref file), repo.ErrDescription);
+        Assert.EndsWith(rtId + ".xlsx", file);
+        Assert.Equal(new byte[] { 80, 75, 3, 4, 1, 2, 3 }, File.ReadAllBytes(file));
+        Assert.Single(repo.GetAll(rtId));
+
+        Assert.True(repo.Delete(h.Id), repo.ErrDescription);
+        Assert.Empty(repo.GetAll(rtId));
+    }
+
+    // A07.J11: a version without a stored workbook gives no file.
+    [Fact]
+    public void HistoryWithoutWorkbookGivesNoFile()
+    {
+        var repo = new cTmpHistoryRepo();
+        repo.Connect(Db.St);
+        var h = new cTmpHistory { RtId = MadeTmp("A07_Hist2"), CreTime = DateTime.Now };
+        Assert.True(repo.Save(ref h), repo.ErrDescription);
+        string file = "";
+        Assert.False(repo.GetFile(repo.GetOne(h.Id), ref file));
+        Assert.Equal(52805, repo.ErrNumber);
+        Assert.Equal("", file);
     }
 }

@@ -4,7 +4,8 @@
 -- field: links, standards, signatures, file properties, attached fields).
 -- The class tree (ES_TmpClass, ES_v_TmpClass(Tree), ES_p_AdjustClassPath) and the access views
 -- (ES_v_TmpAclUser, ES_v_UserMenu, ES_v_UserAgent) come from part A04; the standards' tables
--- (ES_FillStd, ES_RTF_STD, ES_RTF_IDBIND, ES_IdPart) from part A06.
+-- (ES_FillStd, ES_RTF_STD, ES_RTF_IDBIND, ES_IdPart) from part A06; the watermarks
+-- (ES_TmpWaterMarking) from part A18.
 -- @ESSystem
 -- Conditions on a template's filed records that raise notices, per application.
 create table if not exists ES_TmpNotice (RtId varchar(20) not null, AppId int not null, Expr varchar(1500), Spec text,
@@ -62,12 +63,6 @@ create table if not exists ES_TmpPic (PicNo varchar(20) primary key, RtId varcha
   W int default 0, L int default 0, T int default 0, Sh int default 0, R int default 0, C int default 0, IsNew int default 0,
   UseType int default 0, IsMove int default 0);
 create index if not exists ES_TmpPic_RtId on ES_TmpPic (RtId);
--- Watermarks: the system one (RtId ''), a template's export one (UseFor 1) and its print ones.
-create table if not exists ES_TmpWaterMarking (RtId varchar(20) not null, SheetId int not null default 0, UseFor int not null default 0,
-  WaterMarkingStyle int default 0, WaterMarkingContent varchar(500), WaterMarkingFontName varchar(50), WaterMarkingFontSize int default 0,
-  WaterMarkingFontColor int default 0, WaterMarkingAngle int default 0, WaterMarkingImage bytea, WaterMarkingImageFormat varchar(20),
-  WaterMarkingOpacity int default 0, WaterMarkingPosition int default 0, ImgWidth int default 0, ImgHeight int default 0,
-  UpdTime timestamp default getdate(), primary key (RtId, SheetId, UseFor));
 -- Print settings of the sheets (page header, margins, print area, overprint fields ...).
 create table if not exists ES_SheetProp (RtId varchar(20) not null, PropType int not null, PropName varchar(20) not null,
   SheetId int not null default 0, PropValue1 text, PropValue2 text, DisplayValue text, UpdTime timestamp default getdate(),
