@@ -212,3 +212,143 @@ public class A07Tests
         Assert.Equal("", file);
     }
 }
+
+#if A07 // cTmpRepo, ESTmpClassRepo, ESRtTableRepo, ESRtFieldRepo ... come into the build with the rule types of part A11 (cRuleBase, cRuleQry, cRuleSelectRcId, cRuleAgent), part A03's agent setting (AgentRep.cs: ESAttchField) and part A06's standard repositories.
+/// <summary>The jobs of part A07, run as their callers run them.</summary>
+[Collection("db")]
+public class A07JobTests
+{
+    private static T Repo<T>() where T : BaseDBOperator, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static cTmpRepo TmpRepo() => new cTmpRepo(Db.St);
+
+    private static string TempFile(string text)
+    {
+        string f = Path.GetTempFileName();
+        File.WriteAllText(f, text);
+        return f;
+    }
+
+    /// <summary>A template added as the designer adds one: its RtId.</summary>
+    internal static cTmp NewTmp(string name, string book = "")
+    {
+        var x = new cTmp { Name = name, No = name };
+        cTmpRepo repo = TmpRepo();
+        Assert.True(repo.Add(ref x, book), repo.ErrDescription);
+        return x;
+    }
+
+    // A07.J1: a new template is registered with its workbook, sheets and CSS; each save raises its version.
+    [Fact]
+    public void NewTemplateIsStoredWithWorkbookSheetsAndCss()
+    {
+        cTmp x = NewTmp("A07_New");
+        Assert.EndsWith(".1", x.RtId);
+        Assert.True(x.ObjId > 0);
+        cTmpRepo repo = TmpRepo();
+        cTmp y = repo.GetOne(x.RtId);
+        Assert.Equal("A07_New", y.Name);
+        Assert.True(y.Prop.LockFormula && y.Prop.ProtectOnOpen);
+        int ver = y.Version;
+
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8, IfProtect = true });
+        Assert.True(repo.SaveFile(x.RtId, TempFile("workbook"), sheets.ToXml(), CESEnum_fileFormat.xlsx), repo.ErrDescription);
+        Assert.True(repo.SaveFile(x.RtId, "", ""));
+        y = repo.GetOne(x.RtId, CESEnum_KeyName.esById, true);
+        Assert.Equal(ver + 1, y.Version);
+        Assert.Equal("Main", y.Sheets.Item(0).Name);
+        Assert.Equal(CESEnum_ProtectType.protectAll, y.PrtType);
+        Assert.Equal((int)CESEnum_fileFormat.xlsx, y.FileFormat);
+
+        Assert.True(repo.SaveCss(x.RtId, TempFile(".f{color:red}")), repo.ErrDescription);
+        Assert.Equal(".f{color:red}", File.ReadAllText(repo.GetCss(x.RtId)));
+        Assert.True(repo.UpdatePropMakeWeb(x.RtId, true));
+        Assert.Contains(x.RtId, repo.GetIfMakeWeb(x.RtId));
+    }
+
+    // A07.J1: a second template of the same name or number is refused.
+    [Fact]
+    public void TemplateNameAndNumberAreUnique()
+    {
+        NewTmp("A07_Dup");
+        var x = new cTmp { Name = "A07_Dup", No = "A07_Dup_2" };
+        Assert.False(TmpRepo().Add(ref x, ""));
+        string r = "";
+        Assert.False(TmpRepo().checkUnique_Name("A07_Dup\r\nA07_Free", ref r));
+        Assert.Equal("A07_Dup", r);
+        bool noOk = false, nameOk = false;
+        Assert.True(TmpRepo().IsUnique("A07_Dup", "A07_Other", ref noOk, ref nameOk));
+        Assert.False(noOk);
+        Assert.True(nameOk);
+    }
+
+    // A07.J3: templates are loaded by name and listed with their sheets.
+    [Fact]
+    public void TemplatesAreLoadedByNameAndListed()
+    {
+        cTmp x = NewTmp("A07_Load");
+        cTmpRepo repo = TmpRepo();
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "S1" });
+        sheets.Add(new cTmpSheet { Id = 2, Name = "S2" });
+        Assert.True(repo.SaveFile(x.RtId, "", sheets.ToXml()));
+        Assert.Equal(x.RtId, repo.GetOneByName("A07_Load").RtId);
+        Assert.Null(repo.GetOneByName("A07_NoSuch"));
+        Assert.Equal("S1,S2", repo.getSheet(x.RtId));
+        cTmp y = repo.GetOne(x.RtId);
+        Assert.True(repo.GetSheets(ref y));
+        Assert.Equal(2, y.Sheets.Count);
+        Assert.Contains(repo.GetAll(), t => t.RtId == x.RtId);
+        Assert.Equal("A07_Load", repo.GetRtNames(x.RtId)[x.RtId]);
+    }
+
+    // A07.J4: a template is checked out to one designer with its workbook, refused to a second, and checked in.
+    [Fact]
+    public void TemplateIsCheckedOutOnceAndCheckedIn()
+    {
+        string book = TempFile("the workbook");
+        cTmp x = NewTmp("A07_Co", book);
+        cTmpRepo repo = TmpRepo();
+        string name = "", file = "";
+        int fmt = 0;
+        string dir = Path.Combine(Path.GetTempPath(), "a07co");
+        Assert.True(repo.CheckOut(x.RtId, ref name, true, dir, ref file, ref fmt), repo.ErrDescription);
+        Assert.Equal("A07_Co", name);
+        Assert.Equal("the workbook", File.ReadAllText(file));
+        Assert.False(TmpRepo().CheckOut(x.RtId, ref name, false, dir, ref file, ref fmt));
+        string ext = "";
+        Assert.False(TmpRepo().GetTmpFile(x.RtId, ref file, ref ext));
+        Assert.True(repo.CheckIn(x.RtId), repo.ErrDescription);
+        Assert.True(TmpRepo().GetTmpFile(x.RtId, ref file, ref ext, CESEnum_fileFormat.xlsx), TmpRepo().ErrDescription);
+        Assert.Equal("xls", ext);
+    }
+
+    // A07.J10: the class tree: classes are added under their parent, named uniquely, and kept while they have children.
+    [Fact]
+    public void TemplateClassTreeKeepsPathsAndRefusesDeletingAParent()
+    {
+        var repo = Repo<ESTmpClassRepo>();
+        var top = new ESTmpClass { ClassName = "A07_Top" };
+        Assert.True(repo.AddItem(ref top), repo.ErrDescription);
+        var sub = new ESTmpClass { ClassName = "A07_Sub", SuperId = top.ClassId };
+        Assert.True(repo.AddItem(ref sub), repo.ErrDescription);
+        ESTmpClass back = repo.GetOne(sub.ClassId);
+        Assert.Equal("A07_Top,A07_Sub", back.FullName);
+        Assert.Equal($".{top.ClassId}.{sub.ClassId}.", back.Path);
+        Assert.False(repo.CheckUnique(new ESTmpClass { ClassName = "A07_Sub", SuperId = top.ClassId }));
+        Assert.Equal(sub.ClassId, repo.cwn("A07_Top,A07_Sub"));
+        int made = repo.cwn("A07_Top,A07_Sub,A07_Leaf");
+        Assert.Equal("A07_Top,A07_Sub,A07_Leaf", repo.GetOne(made).FullName);
+        Assert.False(repo.DeleteItem(sub.ClassId));
+        Assert.Equal((int)Enum_PubError.TmpClassHaveSubItems, repo.ErrNumber);
+        Assert.True(repo.DeleteItem(made), repo.ErrDescription);
+        Assert.Null(repo.GetOne(made));
+    }
+}
+#endif

@@ -5,6 +5,9 @@
 /// </summary>
 public class cTmp : cBO
 {
+    /// <summary>A template is a business object of kind objRt.</summary>
+    public cTmp() { ObjType = CESEnum_objType.objRt; }
+
     public string RtId_0 = "";
     public string RtName { get => Name; set => Name = value; }
     public string RtNo { get => No; set => No = value; }
