@@ -268,6 +268,9 @@ public class A07JobTests
 
         Assert.True(repo.SaveCss(x.RtId, TempFile(".f{color:red}")), repo.ErrDescription);
         Assert.Equal(".f{color:red}", File.ReadAllText(repo.GetCss(x.RtId)));
+        CESTypeConnState stranger = Db.St;
+        stranger.loginInfo.userId = 777;
+        Assert.Equal("a", new cTmpRepo(stranger).GetCss(x.RtId));
         Assert.True(repo.UpdatePropMakeWeb(x.RtId, true));
         Assert.Contains(x.RtId, repo.GetIfMakeWeb(x.RtId));
     }
