@@ -54,7 +54,9 @@ namespace ESCore3
             this.MainTable.AddAk("ObjType,ObjName");
             this.MainTable.AddAk("ObjType,ObjNo");
 
-            this.AddSubTable("ES_Acl", "ES_v_Acl");
+            // The access and designer rows staged with a new object are added with it (cTmpRepo.Add
+            // and ESTmpWordRepo.Add give the creator design rights so); later changes go through UpdAcl.
+            this.AddSubTable("ES_Acl", "ES_v_Acl", "", "", false, BOSet.Enum_SaveAction.add);
             this.AddFldInSub("ES_Acl", "AuthId", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true);
             this.AddFldInSub("ES_Acl", "ObjId", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false);
             this.AddFldInSub("ES_Acl", "AuthBy", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false);
@@ -99,7 +101,7 @@ namespace ESCore3
             this.AddFk("ES_Acl", "ObjId", "ObjId", BOSet.Enum_DelAction.cascade, BOSet.Enum_DelAction.none);
 
 
-            this.AddSubTable("ES_AclDept", "ES_v_AclDept");
+            this.AddSubTable("ES_AclDept", "ES_v_AclDept", "", "", false, BOSet.Enum_SaveAction.add);
             this.AddFldInSub("ES_AclDept", "AuthId", ObraVan.ESDataTypes.Int, "", "", 0, true);
             this.AddFldInSub("ES_AclDept", "DeptId", ObraVan.ESDataTypes.Int, "", "", 0, true);
             this.AddFldInSub("ES_AclDept", "ObjId", ObraVan.ESDataTypes.Int, "", "", 0, false);
@@ -107,7 +109,7 @@ namespace ESCore3
             this.AddFldInSub("ES_AclDept", "DeptName", ObraVan.ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true);
             this.AddFk("ES_AclDept", "ObjId", "ObjId", BOSet.Enum_DelAction.cascade, BOSet.Enum_DelAction.none);
 
-            this.AddSubTable("ES_DesignAcl", "ES_v_DesignAcl");
+            this.AddSubTable("ES_DesignAcl", "ES_v_DesignAcl", "", "", false, BOSet.Enum_SaveAction.add);
             this.AddFldInSub("ES_DesignAcl", "UserId", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true);
             this.AddFldInSub("ES_DesignAcl", "ObjId", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true);
             this.AddFldInSub("ES_DesignAcl", "Dgn", ObraVan.ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false);
