@@ -353,5 +353,221 @@ public class A07JobTests
         Assert.True(repo.DeleteItem(made), repo.ErrDescription);
         Assert.Null(repo.GetOne(made));
     }
+
+    private static int Count(string sql) => Db.Query(sql).get_fieldsInt(0);
+
+    /// <summary>A report table of the template with one field per name (numbers, one row each from row 3), made physically when create.</summary>
+    internal static ESRtTable NewTable(cTmp x, string name, bool create, params string[] flds)
+    {
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = name };
+        int col = 2;
+        foreach (string f in flds)
+        {
+            var fld = new ESRtField { RtId = x.RtId, SheetId = 1, Name = f, RealName = f, BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int",
+                DataType = "", DataRng = "R3C" + col, Rf = 3, Rt = 3, Cf = col, Ct = col };
+            col++;
+            t.Fields.Add(fld);
+        }
+        var repo = Repo<ESRtTableRepo>();
+        Assert.True(repo.Add(ref t, create), repo.ErrDescription);
+        return t;
+    }
+
+    // A07.J2: properties and access rights are saved; rights are copied to other templates and designers kept.
+    [Fact]
+    public void PropertiesAndRightsAreSavedAndCopied()
+    {
+        cTmp x = NewTmp("A07_Prop");
+        cTmpRepo repo = TmpRepo();
+        cTmp y = repo.GetOne(x.RtId);
+        y.Prop.CanDownload = true;
+        y.Prop.PrintTimes = 3;
+        y.IndexSpec = "<{vDate}>";
+        Assert.True(repo.UpdateProp(ref y, false), repo.ErrDescription);
+        cTmp z = TmpRepo().GetOne(x.RtId);
+        Assert.True(z.Prop.CanDownload);
+        Assert.Equal(3, z.Prop.PrintTimes);
+
+        A07Tests.Grant(x.RtId, 601, "R", "C");
+        cTmp other = NewTmp("A07_PropTo");
+        Assert.True(TmpRepo().CopyAuth("A07_Prop", ref other), TmpRepo().ErrDescription);
+        Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId={other.ObjId} and UserId=601 and C=1"));
+        Assert.True(TmpRepo().CopyAuth(ref z, "A07_PropTo,A07_NoSuch"));
+
+        cTmp d = TmpRepo().GetOne(x.RtId);
+        TmpRepo().GetDesigners(ref d, "A07_Prop");
+        Assert.Contains(d.DesignAcl, a => a.DesignerId == Db.St.loginInfo.userId && a.Dgn);
+    }
+
+    // A07.J6: a template is made from an exported definition, filed under the class its path names.
+    [Fact]
+    public void TemplateIsImportedFromXmlIntoItsClass()
+    {
+        var x = new cTmp();
+        cTmpRepo repo = TmpRepo();
+        Assert.True(repo.FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo' CanDownload='1' canDownLoad='1' PrintTimes='2' ClassFullName='A07_ImpCls,Sub'/>", "", ref x), repo.ErrDescription);
+        cTmp y = TmpRepo().GetOneByName("A07_Imp");
+        Assert.Equal("A07_ImpNo", y.No);
+        Assert.True(y.Prop.CanDownload);
+        Assert.Equal(2, y.Prop.PrintTimes);
+        Assert.Equal("A07_ImpCls,Sub", Repo<ESTmpClassRepo>().GetOne(y.ClassId).FullName);
+        Assert.False(TmpRepo().FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo2'/>", "", ref x));
+    }
+
+    // A07.J7: versions rise, order and sheet protection are saved.
+    [Fact]
+    public void VersionOrderAndSheetProtectionAreSaved()
+    {
+        cTmp x = NewTmp("A07_Ver");
+        cTmpRepo repo = TmpRepo();
+        int ver = repo.GetOne(x.RtId).Version;
+        Assert.True(repo.IncrementVer(x.RtId), repo.ErrDescription);
+        Assert.True(repo.IncrementVer(x.RtId));
+        Assert.Equal(ver + 2, TmpRepo().GetOne(x.RtId).Version);
+
+        var list = new cTmps();
+        cTmp y = TmpRepo().GetOne(x.RtId);
+        y.OrdNum = 9;
+        list.Add(y);
+        Assert.True(TmpRepo().UpdateOrder(list));
+        Assert.Equal(9, TmpRepo().GetOne(x.RtId).OrdNum);
+
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "A" });
+        sheets.Add(new cTmpSheet { Id = 2, Name = "B" });
+        Assert.True(TmpRepo().SaveFile(x.RtId, "", sheets.ToXml()));
+        cTmp z = TmpRepo().GetOne(x.RtId, CESEnum_KeyName.esById, true);
+        z.Sheets.Item("B").IfProtect = true;
+        z.Prop.ProtectType = z.Sheets.ProtectType;
+        Assert.True(TmpRepo().UpdateSheetsProtect(z), TmpRepo().ErrDescription);
+        Assert.Equal(1, Count($"select count(*) from ES_TmpSheet where RtId='{x.RtId}' and IfProtect=1"));
+        Assert.Equal(CESEnum_ProtectType.protectPartial, TmpRepo().GetOne(x.RtId).PrtType);
+        Assert.False(TmpRepo().hasPk(x.RtId));
+    }
+
+    // A07.J8: a user's fill and read rights on a template, with the hidden fields every grant hides.
+    [Fact]
+    public void UserRightsOnATemplateAreMergedOverGrants()
+    {
+        cTmp x = NewTmp("A07_Auth");
+        A07Tests.Grant(x.RtId, 611, "R", "Prt");
+        Db.Exec($"update ES_Acl set HiddenFlds='1,2,3' where ObjId={x.ObjId} and UserId=611");
+        A07Tests.Grant(x.RtId, 611, "R", "C", "Export");
+        Db.Exec($"update ES_Acl set HiddenFlds='2,3,4' where ObjId={x.ObjId} and UserId=611 and C=1");
+        string hidden = "";
+        var acl = new cUserTmpAcl();
+        string xml = TmpRepo().GetUserAuthData_(x.RtId, 611, 0, ref hidden, ref acl);
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(xml, "<userAuth ").Count);
+        Assert.True(acl.read && acl.create && acl.print && acl.export);
+        Assert.Equal("2,3", hidden);
+        Assert.Equal("2,3", TmpRepo().GetHiddenFlds(x.RtId, 611));
+
+        var none = new cUserTmpAcl();
+        Assert.Equal("", TmpRepo().GetUserAuthData_(x.RtId, 612, 0, ref hidden, ref none));
+        Assert.False(none.read);
+        string clash = "";
+        Assert.False(TmpRepo().checkUnique_No("A07_Auth\nA07_Other", ref clash));
+        Assert.Equal("A07_Auth", clash);
+        Assert.True(TmpRepo().checkUnique_No("A07_Auth\nA07_Auth", ref clash));
+    }
+
+    // A07.J9: pictures are numbered, stored and cleared.
+    [Fact]
+    public void TemplatePicturesAreStoredAndCleared()
+    {
+        cTmp x = NewTmp("A07_Pic");
+        string pic = Path.GetTempFileName();
+        File.WriteAllBytes(pic, new byte[] { 66, 77, 1, 2 });
+        string no = TmpRepo().AddTmpPic(x.RtId, pic);
+        Assert.NotEqual("", no);
+        Assert.NotEqual(no, TmpRepo().AddTmpPic(x.RtId, pic));
+        Assert.Equal(2, Count($"select count(*) from ES_TmpPic where RtId='{x.RtId}' and FileType='.bmp'"));
+        TmpRepo().ClearTmpPic(x.RtId);
+        Assert.Equal(0, Count($"select count(*) from ES_TmpPic where RtId='{x.RtId}'"));
+    }
+
+    // A07.J12: operation groups keep their rules in order and unique names; actions are replaced per template.
+    [Fact]
+    public void OperationGroupsAndActionsAreSaved()
+    {
+        cTmp x = NewTmp("A07_Op");
+        var repo = Repo<cTmpOpGroupRepo>();
+        var g = new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId, RunType = 1 };
+        g.Rules.Add(new cTmpOpGroupRule { RuleId = "R1", OrdNo = 1 });
+        g.Rules.Add(new cTmpOpGroupRule { RuleId = "R2", OrdNo = 2 });
+        Assert.True(repo.Save(ref g), repo.ErrDescription);
+        cTmpOpGroup back = Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId);
+        Assert.Equal("Approve", back.OpGroupName);
+        Assert.Equal(new[] { "R1", "R2" }, back.Rules.Select(r => r.RuleId));
+        Assert.False(Repo<cTmpOpGroupRepo>().CheckUnique(new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId }));
+        Assert.True(Repo<cTmpOpGroupRepo>().Delete(g.OpGroupId));
+        Assert.Null(Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId));
+
+        var acts = new System.Collections.Generic.List<TmpAction> { new TmpAction { SheetName = "S1", ObjId = 5, ObjType = CESEnum_TmpActObjType.Fld, Type = CESEnum_TmpActType.Link, Target = "http://x", TriggerLink = true } };
+        var arepo = new cTmpActionRepo();
+        arepo.Connect(Db.St);
+        Assert.True(arepo.Save(x.RtId, acts), arepo.ErrDescription);
+        Assert.True(arepo.Save(x.RtId, acts));
+        TmpAction a = Assert.Single(arepo.GetList(x.RtId));
+        Assert.Equal(CESEnum_TmpActType.Link, a.Type);
+        Assert.True(a.TriggerLink);
+    }
+
+    // A07.J13: a sheet's print settings are saved from the designer's XML and read back.
+    [Fact]
+    public void SheetPrintSettingsAreSavedAndLoaded()
+    {
+        cTmp x = NewTmp("A07_Prt");
+        var repo = new ESBo.ESSheetPropRepo();
+        repo.Connect(Db.St);
+        repo.Init(x.RtId);
+        Assert.True(repo.Save($"<RTSheetProp><RT RtId='{x.RtId}'><Sheet sh='1'><Prop PropType='0' PropName='Orientation' PropValue1='2' PropValue2='' DisplayValue='landscape'/>"
+            + "<Prop PropType='0' PropName='Zoom' PropValue1='80' PropValue2='' DisplayValue=''/></Sheet></RT></RTSheetProp>"), repo.ErrDescription);
+        var load = new ESBo.ESSheetPropRepo();
+        load.Connect(Db.St);
+        load.Init(x.RtId);
+        Assert.True(load.Load(), load.ErrDescription);
+        Assert.Equal("2", load.Map()["1/Orientation"].PropValue1);
+        Assert.Equal("80", load.Map()["1/Zoom"].PropValue1);
+        Assert.Contains("Orientation", load.Prop());
+        Assert.False(new ESBo.ESSheetPropRepo().Load());
+    }
+
+    // A07.J15: a report table over a new data table is made with its fields and physical table, reordered and grouped.
+    [Fact]
+    public void ReportTableIsMadeWithItsFieldsAndPhysicalTable()
+    {
+        cTmp x = NewTmp("A07_Rt");
+        ESRtTable t = NewTable(x, "A07_RtOrder", true, "Qty", "Price");
+        Assert.True(t.Id > 0 && t.DtId > 0);
+        Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
+        ESRtTables ts = Repo<ESRtTableRepo>().GetRtTablesOnRt(x.RtId);
+        ESRtTable back = Assert.Single(ts);
+        Assert.Equal(new[] { "Qty", "Price" }, back.Fields.Select(f => f.Name));
+        Assert.True(back.Created);
+        Assert.True(Repo<ESRtTableRepo>().ValidFldsRng(back), "ranges");
+        Assert.Equal("A07_RtOrder", Repo<ESRtTableRepo>().GetOne(t.Id).Name);
+        Assert.Contains(Repo<ESRtFieldRepo>().GetAllFldsInTmp(x.RtId), f => f.Name == "Price");
+    }
+
+    // A07.J20/J21: a report field is read, kept unique by name, and given a display format.
+    [Fact]
+    public void ReportFieldIsReadCheckedAndFormatted()
+    {
+        cTmp x = NewTmp("A07_Fld");
+        ESRtTable t = NewTable(x, "A07_FldT", false, "Amount", "Note");
+        var repo = Repo<ESRtFieldRepo>();
+        ESRtField f = repo.GetOne(t.Fields.Item("Amount").Id);
+        Assert.Equal("Amount", f.Name);
+        Assert.Equal(t.Id, f.RttId);
+        Assert.False(Repo<ESRtFieldRepo>().CheckUnique(t.Fields.Item("Note"), "Amount"));
+        Assert.True(Repo<ESRtFieldRepo>().CheckUnique(f, "Amount2"));
+        f.DataFormat = "0.00";
+        Assert.True(Repo<ESRtFieldRepo>().SaveDataFormat(f), repo.ErrDescription);
+        Assert.Equal("0.00", Repo<ESRtFieldRepo>().GetOne(f.Id).DataFormat);
+        Assert.True(Repo<ESRtFieldRepo>().RemoveDataFormat(ref f));
+        Assert.Equal("", Repo<ESRtFieldRepo>().GetOne(f.Id).DataFormat);
+        Assert.Equal(2, Repo<ESRtFieldRepo>().GetAllFldsInTbl(t.Id).Count);
+    }
 }
 #endif
