@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using ObraVan;
+#if A07
+using ESCore3;
+using ES_Kernel_Complex3;
+#endif
 using Xunit;
 
 /// <summary>
