@@ -294,6 +294,8 @@ public class ESTmpClassRepo : BOSet
         // holds the maximum. With no siblings, OrdNum keeps whatever value it already had.
         if (this.MainTable.RecordNum > 0)
             x.OrdNum = this.MainTable.GetFldValue<int>("OrdNum") + 1;
+        // Only the new class is written: the siblings read for their order are let go.
+        this.MainTable.ClearValues();
         SetValue(x);
         bool useTrans = false;
         try

@@ -313,7 +313,8 @@ namespace ObraVan
             ClearErr();
             if (!m_main.Update2DB(-1, "", cols)) { SetErr(m_main.ErrInfo); return false; }
             foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add_upd || x.Save == Enum_SaveAction.update || Listed(flds, x)))
-                if (!UpdateSubTable(s.Table.TableName, s.Save != Enum_SaveAction.update)) return false;
+                // A One2One row is written in place (its unstaged columns kept, expressions such as Ver+1 applied), added when missing.
+                if (!(s.Rela == Enum_RelaType.One2One ? UpsertRows(s) : UpdateSubTable(s.Table.TableName, s.Save != Enum_SaveAction.update))) return false;
             return true;
         }
 
@@ -345,6 +346,14 @@ namespace ObraVan
                 bool ok = t.CheckUnique(r) ? t.Add2DB(r) : t.Update2DB(r);
                 if (!ok) { SetErr(t.ErrInfo); return false; }
             }
+            return true;
+        }
+
+        private bool UpsertRows(SubInfo s)
+        {
+            FillFks(s);
+            for (int r = 0; r < s.Table.RecordNum; r++)
+                if (!(s.Table.StoredRowExists(r) ? s.Table.Update2DB(r) : s.Table.Add2DB(r))) { SetErr(s.Table.ErrInfo); return false; }
             return true;
         }
 

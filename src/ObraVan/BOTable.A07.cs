@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace ObraVan
 {
     public partial class BOTable
@@ -8,6 +10,15 @@ namespace ObraVan
             m_err.Reset();
             string sql = "drop table if exists " + SqlHelper.AddSquareBrackets(TableName);
             return m_oDba.ExecSql(ref sql) || Fail(m_oDba.errDescription);
+        }
+
+        /// <summary>True when a stored row has the (original) key of staged row r; false for a table without key fields.</summary>
+        internal bool StoredRowExists(int r)
+        {
+            if (!KeyFlds.Any() || r >= RecordNum) return false;
+            var p = new cESParams();
+            IESRecordset rs = Query("select count(*) from " + Source(true) + " where " + KeyWhere(r, "", p), p);
+            return rs != null && rs.get_fieldsInt(0) > 0;
         }
 
         /// <summary>
