@@ -231,6 +231,20 @@ public class A07JobTests
 
     private static cTmpRepo TmpRepo() => new cTmpRepo(Db.St);
 
+    private static ESRtTableRepo TableRepo()
+    {
+        var r = new ESRtTableRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static ESRtFieldRepo FieldRepo()
+    {
+        var r = new ESRtFieldRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
     private static string TempFile(string text)
     {
         string f = Path.GetTempFileName();
@@ -372,7 +386,7 @@ public class A07JobTests
             col++;
             t.Fields.Add(fld);
         }
-        var repo = Repo<ESRtTableRepo>();
+        var repo = TableRepo();
         Assert.True(repo.Add(ref t, create), repo.ErrDescription);
         return t;
     }
@@ -545,13 +559,13 @@ public class A07JobTests
         ESRtTable t = NewTable(x, "A07_RtOrder", true, "Qty", "Price");
         Assert.True(t.Id > 0 && t.DtId > 0);
         Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
-        ESRtTables ts = Repo<ESRtTableRepo>().GetRtTablesOnRt(x.RtId);
+        ESRtTables ts = TableRepo().GetRtTablesOnRt(x.RtId);
         ESRtTable back = Assert.Single(ts);
         Assert.Equal(new[] { "Qty", "Price" }, back.Fields.Select(f => f.Name));
         Assert.True(back.Created);
-        Assert.True(Repo<ESRtTableRepo>().ValidFldsRng(back), "ranges");
-        Assert.Equal("A07_RtOrder", Repo<ESRtTableRepo>().GetOne(t.Id).Name);
-        Assert.Contains(Repo<ESRtFieldRepo>().GetAllFldsInTmp(x.RtId), f => f.Name == "Price");
+        Assert.True(TableRepo().ValidFldsRng(back), "ranges");
+        Assert.Equal("A07_RtOrder", TableRepo().GetOne(t.Id).Name);
+        Assert.Contains(FieldRepo().GetAllFldsInTmp(x.RtId), f => f.Name == "Price");
     }
 
     // A07.J20/J21: a report field is read, kept unique by name, and given a display format.
@@ -560,18 +574,18 @@ public class A07JobTests
     {
         cTmp x = NewTmp("A07_Fld");
         ESRtTable t = NewTable(x, "A07_FldT", false, "Amount", "Note");
-        var repo = Repo<ESRtFieldRepo>();
+        var repo = FieldRepo();
         ESRtField f = repo.GetOne(t.Fields.Item("Amount").Id);
         Assert.Equal("Amount", f.Name);
         Assert.Equal(t.Id, f.RttId);
-        Assert.False(Repo<ESRtFieldRepo>().CheckUnique(t.Fields.Item("Note"), "Amount"));
-        Assert.True(Repo<ESRtFieldRepo>().CheckUnique(f, "Amount2"));
+        Assert.False(FieldRepo().CheckUnique(t.Fields.Item("Note"), "Amount"));
+        Assert.True(FieldRepo().CheckUnique(f, "Amount2"));
         f.DataFormat = "0.00";
-        Assert.True(Repo<ESRtFieldRepo>().SaveDataFormat(f), repo.ErrDescription);
-        Assert.Equal("0.00", Repo<ESRtFieldRepo>().GetOne(f.Id).DataFormat);
-        Assert.True(Repo<ESRtFieldRepo>().RemoveDataFormat(ref f));
-        Assert.Equal("", Repo<ESRtFieldRepo>().GetOne(f.Id).DataFormat);
-        Assert.Equal(2, Repo<ESRtFieldRepo>().GetAllFldsInTbl(t.Id).Count);
+        Assert.True(FieldRepo().SaveDataFormat(f), repo.ErrDescription);
+        Assert.Equal("0.00", FieldRepo().GetOne(f.Id).DataFormat);
+        Assert.True(FieldRepo().RemoveDataFormat(ref f));
+        Assert.Equal("", FieldRepo().GetOne(f.Id).DataFormat);
+        Assert.Equal(2, FieldRepo().GetAllFldsInTbl(t.Id).Count);
     }
 }
 #endif

@@ -61,6 +61,13 @@ public class cTmp : cBO
     public string _sLockDeleteExpSpec => LockDeleteExpSpec_0;
     public string _sHidExpSpec => HidExpSpec_0;
 
+    /// <summary>Marked stored: the template's id and rule expressions become the stored ones.</summary>
+    internal override void OnLoadedFromDB()
+    {
+        RtId_0 = RtId;
+        SetOldExp();
+    }
+
     /// <summary>After a committed save: the current expressions become the stored ones.</summary>
     public void SetOldExp()
     {

@@ -57,6 +57,8 @@ using ObraVan;
                 bool ret = CommitTrans(ref bOwnTrans);
                 if (ret)
                 {
+                    // The added template is the stored one from now on (a following UpdateProp finds it by RtId).
+                    x.MarkSaved();
                     int logId = 52836;
                     int noId = 52836;
                     LogAction(logId, GetErrMsg(noId, x.Name),
