@@ -429,7 +429,8 @@ public class A07JobTests
         Assert.True(y.Prop.CanDownload);
         Assert.Equal(2, y.Prop.PrintTimes);
         Assert.Equal("A07_ImpCls,Sub", Repo<ESTmpClassRepo>().GetOne(y.ClassId).FullName);
-        Assert.False(TmpRepo().FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo2'/>", "", ref x));
+        var again = new cTmp();
+        Assert.False(TmpRepo().FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo2'/>", "", ref again));
     }
 
     // A07.J7: versions rise, order and sheet protection are saved.

@@ -314,7 +314,7 @@ namespace ObraVan
             if (!m_main.Update2DB(-1, "", cols)) { SetErr(m_main.ErrInfo); return false; }
             foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add_upd || x.Save == Enum_SaveAction.update || Listed(flds, x)))
                 // A One2One row is written in place (its unstaged columns kept, expressions such as Ver+1 applied), added when missing.
-                if (!(s.Rela == Enum_RelaType.One2One && FkOf(s.Table.TableName) != null ? UpsertRows(s) : UpdateSubTable(s.Table.TableName, s.Save != Enum_SaveAction.update))) return false;
+                if (!(s.Rela == Enum_RelaType.One2One && m_fks.Any(f => f.Sub.Equals(s.Table.TableName, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase)) ? UpsertRows(s) : UpdateSubTable(s.Table.TableName, s.Save != Enum_SaveAction.update))) return false;
             return true;
         }
 
