@@ -588,5 +588,114 @@ public class A07JobTests
         Assert.Equal("", FieldRepo().GetOne(f.Id).DataFormat);
         Assert.Equal(2, FieldRepo().GetAllFldsInTbl(t.Id).Count);
     }
+
+    /// <summary>The filed-record table of part A09 where the schema lacks it (its columns the template code reads and writes).</summary>
+    private static void RepCases() => Db.Exec("create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varchar(20), WiId varchar(20), RcDesc varchar(500), "
+        + "FillUser int default 0, LockState int default 0, LockInServer int default 0, LockDeleteState int default 0, LockDeleteInServer int default 0, "
+        + "HidState int default 0, HidInServer int default 0, NoticeState int default 0, SetNStateInServer int default 0, State int default 0)");
+
+    // A07.J3: the templates a user may fill, design or open from the menu.
+    [Fact]
+    public void TemplateListsFollowTheUsersRights()
+    {
+        cTmp x = NewTmp("A07_List");
+        A07Tests.Grant(x.RtId, 621, "R", "C");
+        Assert.Contains(TmpRepo().GetAll(621, 0, true), t => t.RtId == x.RtId);
+        Assert.DoesNotContain(TmpRepo().GetAll(622, 0, true), t => t.RtId == x.RtId);
+        Assert.Contains(TmpRepo().GetAllByUserAuth(621, C: true), t => t.RtId == x.RtId);
+        Assert.Contains("621", TmpRepo().GetAllByUserAuth(x.RtId).Split(','));
+        Assert.Contains(TmpRepo().GetAllForDesigner(Db.St.loginInfo.userId, true), t => t.RtId == x.RtId);
+        Assert.DoesNotContain(TmpRepo().GetAllForDesigner(623, true), t => t.RtId == x.RtId);
+        Assert.Contains(TmpRepo().GetAll_UseByUser(621), t => t.RtId == x.RtId);
+    }
+
+    // A07.J5: a template with filed records is not deleted; without them it goes with its rows.
+    [Fact]
+    public void TemplateIsDeletedOnlyWithoutFiledRecords()
+    {
+        RepCases();
+        cTmp x = NewTmp("A07_Del");
+        NewTable(x, "A07_DelT", false, "Qty");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId) values ('a07del.1', '{x.RtId}')");
+        Assert.False(TmpRepo().Delete(x.RtId));
+        Assert.Equal(1, Count($"select count(*) from ES_Tmp where RtId='{x.RtId}'"));
+        Db.Exec("delete from ES_RepCase where RcId='a07del.1'");
+        cTmpRepo repo = TmpRepo();
+        Assert.True(repo.Delete(x.RtId), repo.ErrDescription);
+        Assert.Equal(0, Count($"select count(*) from ES_Tmp where RtId='{x.RtId}'"));
+        Assert.Equal(0, Count($"select count(*) from ES_BO where ObjId={x.ObjId}"));
+        Assert.Equal(0, Count($"select count(*) from ES_TmpProp where RtId='{x.RtId}'"));
+        Assert.Equal(0, Count($"select count(*) from ES_Rtts where RtId='{x.RtId}'"));
+        Assert.True(TmpRepo().Delete(x.RtId));
+    }
+
+    // A07.J16: report tables are written as XML and a table is read back from it.
+    [Fact]
+    public void ReportTablesGoToXmlAndComeBack()
+    {
+        cTmp x = NewTmp("A07_Xml");
+        NewTable(x, "A07_XmlT", false, "Qty", "Price");
+        ESRtTables ts = TableRepo().GetAll(x.RtId);
+        string xml = TableRepo().GenerateXML(ts);
+        Assert.Contains("A07_XmlT", xml);
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml(xml);
+        var node = (System.Xml.XmlElement)doc.DocumentElement.SelectSingleNode("//*[@Name='A07_XmlT' or @name='A07_XmlT']");
+        Assert.NotNull(node);
+        var t = new ESRtTable();
+        Assert.True(TableRepo().FromXml(node, ref t, false), TableRepo().ErrDescription);
+        Assert.Equal(new[] { "Qty", "Price" }, t.Fields.Select(f => f.Name));
+    }
+
+    // A07.J17: the session table of a big detail area is made and removed.
+    [Fact]
+    public void BigDetailTableIsMadeAndRemoved()
+    {
+        cTmp x = NewTmp("A07_Big");
+        ESRtTable t = NewTable(x, "A07_BigT", false, "Qty");
+        string name = "S" + Db.St.loginInfo.sesId + "_T" + t.Id;
+        ESRtTableRepo repo = TableRepo();
+        Assert.True(repo.CreateBigDetailTable(t), repo.ErrDescription);
+        Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name));
+        TableRepo().RemoveBigDetailTable(t);
+        Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name));
+    }
+
+    // A07.J19: switching a field to encrypted re-writes its stored values as cipher text.
+    [Fact]
+    public void EncryptingAFieldRewritesItsStoredValues()
+    {
+        cTmp x = NewTmp("A07_Enc2");
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = "A07_EncT" };
+        t.Fields.Add(new ESRtField { RtId = x.RtId, SheetId = 1, Name = "Who", RealName = "Who", BaseType = CESEnum_BaseType.esBaseTypeString, L = 200, InnerType = "nvarchar(200)", DataType = "", Rf = 3, Rt = 3, Cf = 2, Ct = 2 });
+        Assert.True(TableRepo().Add(ref t, true), TableRepo().ErrDescription);
+        Db.Exec("insert into A07_EncT (Who, ExcelServerRcId, ExcelServerRn) values ('Jane', 'rc1', 1)");
+        t.Fields.Item("Who").DataEncrypt = true;
+        ESRtTableRepo repo = TableRepo();
+        Assert.True(repo.EncryptChange(ref t), repo.ErrDescription);
+        string stored = Db.Query("select Who from A07_EncT").get_fieldsText(0);
+        Assert.NotEqual("Jane", stored);
+        Assert.Equal("Jane", DBHelper.DataDecryptSM4(stored));
+    }
+
+    // A07.J21: a field links to another template and the link is removed again.
+    [Fact]
+    public void FieldLinkToAnotherTemplateIsSavedAndRemoved()
+    {
+        cTmp x = NewTmp("A07_Lnk");
+        cTmp target = NewTmp("A07_LnkTo");
+        ESRtTable t = NewTable(x, "A07_LnkT", false, "Code");
+        ESRtTable tt = NewTable(target, "A07_LnkToT", false, "Code2");
+        ESRtField f = FieldRepo().GetOne(t.Fields.Item("Code").Id);
+        f.LinkType = Enum_LinkType.eLinkToRt;
+        f.FldLinks.Add(new ESRtFldLink { LinkRtId = target.RtId, LinkPara = tt.Fields.Item("Code2").Id + "=" + f.Id });
+        ESRtFieldRepo repo = FieldRepo();
+        Assert.True(repo.SaveLink(ref f), repo.ErrDescription);
+        ESRtField back = FieldRepo().GetOne(f.Id);
+        Assert.Equal(Enum_LinkType.eLinkToRt, back.LinkType);
+        Assert.Equal(target.RtId, back.FldLinks[0].LinkRtId);
+        Assert.True(FieldRepo().RemoveLink(ref back));
+        Assert.Equal(0, FieldRepo().GetOne(f.Id).FldLinks.Count);
+    }
 }
 #endif
