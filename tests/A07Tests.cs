@@ -377,12 +377,13 @@ public class A07JobTests
     /// <summary>A report table of the template with one field per name (numbers, one row each from row 3), made physically when create.</summary>
     internal static ESRtTable NewTable(cTmp x, string name, bool create, params string[] flds)
     {
+        Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A07_Int', -7, 2, 'int') on conflict do nothing");
         var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = name };
         int col = 2;
         foreach (string f in flds)
         {
             var fld = new ESRtField { RtId = x.RtId, SheetId = 1, Name = f, RealName = f, BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int",
-                DataType = "", DataRng = "R3C" + col, Rf = 3, Rt = 3, Cf = col, Ct = col };
+                DataType = "A07_Int", DataRng = "R3C" + col, Rf = 3, Rt = 3, Cf = col, Ct = col };
             col++;
             t.Fields.Add(fld);
         }
@@ -590,7 +591,15 @@ public class A07JobTests
     }
 
     /// <summary>The filed-record table of part A09 where the schema lacks it (its columns the template code reads and writes).</summary>
-    private static void RepCases() => Db.Exec("create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varchar(20), WiId varchar(20), RcDesc varchar(500), "
+    /// <summary>Tables of other parts a template's delete cascades into, where the schema lacks them (A09 filed records, A12 web-API rules).</summary>
+    private static void RepCases()
+    {
+        Db.Exec("create table if not exists ES_RuleWebApiReader (RuleId varchar(20), RttIdDest int)");
+        Db.Exec("create table if not exists ES_URuleFillRt (RuleId varchar(20))");
+        RepCaseTable();
+    }
+
+    private static void RepCaseTable() => Db.Exec("create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varchar(20), WiId varchar(20), RcDesc varchar(500), "
         + "FillUser int default 0, LockState int default 0, LockInServer int default 0, LockDeleteState int default 0, LockDeleteInServer int default 0, "
         + "HidState int default 0, HidInServer int default 0, NoticeState int default 0, SetNStateInServer int default 0, State int default 0)");
 
@@ -599,7 +608,7 @@ public class A07JobTests
     public void TemplateListsFollowTheUsersRights()
     {
         cTmp x = NewTmp("A07_List");
-        A07Tests.Grant(x.RtId, 621, "R", "C");
+        A07Tests.Grant(x.RtId, 621, "R", "C", "U");
         Assert.Contains(TmpRepo().GetAll(621, 0, true), t => t.RtId == x.RtId);
         Assert.DoesNotContain(TmpRepo().GetAll(622, 0, true), t => t.RtId == x.RtId);
         Assert.Contains(TmpRepo().GetAllByUserAuth(621, C: true), t => t.RtId == x.RtId);
@@ -691,11 +700,12 @@ public class A07JobTests
         f.FldLinks.Add(new ESRtFldLink { LinkRtId = target.RtId, LinkPara = tt.Fields.Item("Code2").Id + "=" + f.Id });
         ESRtFieldRepo repo = FieldRepo();
         Assert.True(repo.SaveLink(ref f), repo.ErrDescription);
-        ESRtField back = FieldRepo().GetOne(f.Id);
+        ESRtField back = TableRepo().GetOne(t.Id).Fields.Item("Code");
         Assert.Equal(Enum_LinkType.eLinkToRt, back.LinkType);
         Assert.Equal(target.RtId, back.FldLinks[0].LinkRtId);
         Assert.True(FieldRepo().RemoveLink(ref back));
-        Assert.Equal(0, FieldRepo().GetOne(f.Id).FldLinks.Count);
+        Assert.Equal(Enum_LinkType.enolink, TableRepo().GetOne(t.Id).Fields.Item("Code").LinkType);
+        Assert.Equal(0, Count($"select count(*) from ES_RtfLink where RtfId={f.Id}"));
     }
 }
 #endif
