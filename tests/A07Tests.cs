@@ -707,5 +707,95 @@ public class A07JobTests
         Assert.Equal(Enum_LinkType.enolink, TableRepo().GetOne(t.Id).Fields.Item("Code").LinkType);
         Assert.Equal(0, Count($"select count(*) from ES_RtfLink where RtfId={f.Id}"));
     }
+
+    // A07.J18: the filed rows of a template's tables are read into an accessor and a record's rows rewritten.
+    [Fact]
+    public void CaseDataIsReadAndARecordsRowsRewritten()
+    {
+        cTmp x = NewTmp("A07_Data");
+        NewTable(x, "A07_DataT", true, "Qty");
+        Db.Exec($"insert into A07_DataT (Qty, ExcelServerRtId, ExcelServerRcId, ExcelServerRn) values (1, '{x.RtId}', 'rcA', 1), (2, '{x.RtId}', 'rcB', 1)");
+        ESRtTables ts = TableRepo().GetAll(x.RtId);
+        IDBAccessor dba = null;
+        ESRtTableRepo repo = TableRepo();
+        Assert.True(repo.GetRtData(ref dba, x.RtId, ts, false, "rcB"), repo.ErrDescription);
+        IESRecordset rs = dba.get_rsListItem(0);
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal(2, rs.get_fieldsInt("Qty"));
+
+        var rows = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> { new System.Collections.Generic.Dictionary<string, string> { ["Qty"] = "7" } };
+        Assert.True(TableRepo().UpdateRtData(ts.Item(0), x.RtId, "rcB", false, rows), repo.ErrDescription);
+        Assert.Equal(7, Count("select Qty from A07_DataT where ExcelServerRcId='rcB'"));
+        Assert.Equal(1, Count("select Qty from A07_DataT where ExcelServerRcId='rcA'"));
+    }
+
+    // A07.J22: the parts of an OCR and an info-collection standard a field's parts are bound to.
+    [Fact]
+    public void FieldGetsThePartsOfItsOcrAndInfoCollectionStandards()
+    {
+        Db.Exec("insert into ES_OCRParts(StdId, PartId, PartName, PartType) values (-71, 1, 'Name', 3), (-71, 2, 'Id', 4) on conflict do nothing");
+        Db.Exec("insert into ES_InfoCollectionPart(StdId, PartId, PartName, No) values (-72, 1, 'Phone', 1) on conflict do nothing");
+        var f = new ESRtField();
+        ESRtFieldRepo repo = FieldRepo();
+        Assert.True(repo.GetOCRPart(ref f, -71), repo.ErrDescription);
+        Assert.Equal(CESEnum_StdType.stdOCR, f.StdType);
+        Assert.Equal(2, f.FldIdBinds.Count);
+        Assert.True(repo.GetInfoCollectionPart(ref f, -72));
+        Assert.Equal(CESEnum_StdType.stdInfoCollection, f.StdType);
+        Assert.Equal(1, f.FldIdBinds.Count);
+    }
+
+    // A07.J25: clearing a template's lock rule releases the filed records it had locked, not those locked by hand.
+    [Fact]
+    public void ClearedLockRuleReleasesTheRecordsItLocked()
+    {
+        RepCases();
+        cTmp x = NewTmp("A07_Lock");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId, LockState, LockInServer) values ('a07l.1', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1), "
+            + $"('a07l.2', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.force}, 0), ('a07l.3', 'other.1', {(int)CESAcl.CESEnum_ActLevel.force}, 0)");
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 5, "a07l.2");
+        Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.2'"));
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 1);
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 2);
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 6);
+        Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.1'"));
+        Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.3'"));
+    }
+
+    // A07.J23: an attached field computed over the record is saved, renumbered and removed.
+    [Fact]
+    public void AttachedFieldIsSavedAndRemoved()
+    {
+        cTmp x = NewTmp("A07_Att");
+        ESRtTable t = NewTable(x, "A07_AttT", true, "Qty", "Price");
+        var repo = new ESAttchFieldRepo();
+        repo.Connect(Db.St);
+        var a = new ESAttchField { RtId = x.RtId, RttId = t.Id, Name = "Total", AttchType = CESEnum_AttchFldType.ComputeFld, AttchExpr = "A07_AttT.Qty*A07_AttT.Price", Dt = "A07_AttT", No = 1 };
+        Assert.True(repo.Save(a), repo.ErrDescription);
+        Assert.True(a.Id > 0);
+        ESAttchField back = repo.GetOne(a.Id);
+        Assert.Equal("Total", back.Name);
+        Assert.NotEqual("", back.AttchExprSpec);
+        Assert.True(repo.Delete(a.Id), repo.ErrDescription);
+        Assert.Null(repo.GetOne(a.Id));
+    }
+
+    // A07.J14: a template's notice condition is unique per template and application and listed for its designers.
+    [Fact]
+    public void NoticeConditionsAreUniqueAndListedForDesigners()
+    {
+        cTmp x = NewTmp("A07_Ntc");
+        Db.Exec($"insert into essystem.ES_TmpNotice(RtId, AppId, Expr, Spec, ValidDays) values ('{x.RtId}', {Db.St.loginInfo.appId}, 'A07_NtcT.Qty>1', '', 3)");
+        var repo = new ESTmpNoticeRepo();
+        repo.Connect(Db.St);
+        Assert.False(repo.CheckUnique(x.RtId));
+        Assert.True(repo.CheckUnique("none.1"));
+        ESTmpNotice n = repo.GetOne(x.RtId);
+        Assert.Equal("A07_NtcT.Qty>1", n.Expr);
+        Assert.Equal(3, n.ValidDays);
+        ESTmpNotice listed = Assert.Single(repo.GetAllForDesigner(Db.St.loginInfo.userId).Where(t => t.RtId == x.RtId));
+        Assert.Equal("A07_Ntc", listed.RtName);
+        Assert.Empty(repo.GetAllForDesigner(8888).Where(t => t.RtId == x.RtId));
+    }
 }
 #endif
