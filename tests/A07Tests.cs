@@ -724,7 +724,8 @@ public class A07JobTests
         Assert.Equal(2, rs.get_fieldsInt("Qty"));
 
         var rows = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> { new System.Collections.Generic.Dictionary<string, string> { ["Qty"] = "7" } };
-        Assert.True(TableRepo().UpdateRtData(ts.Item(0), x.RtId, "rcB", false, rows), repo.ErrDescription);
+        ESRtTableRepo upd = TableRepo();
+        Assert.True(upd.UpdateRtData(ts.Item(0), x.RtId, "rcB", false, rows), upd.ErrDescription);
         Assert.Equal(7, Count("select Qty from A07_DataT where ExcelServerRcId='rcB'"));
         Assert.Equal(1, Count("select Qty from A07_DataT where ExcelServerRcId='rcA'"));
     }
@@ -785,9 +786,11 @@ public class A07JobTests
     public void NoticeConditionsAreUniqueAndListedForDesigners()
     {
         cTmp x = NewTmp("A07_Ntc");
-        Db.Exec($"insert into essystem.ES_TmpNotice(RtId, AppId, Expr, Spec, ValidDays) values ('{x.RtId}', {Db.St.loginInfo.appId}, 'A07_NtcT.Qty>1', '', 3)");
+        Db.Exec($"insert into essystem.ES_TmpNotice(RtId, AppId, Expr, Spec, ValidDays) values ('{x.RtId}', 1, 'A07_NtcT.Qty>1', '', 3)");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.appId = 1;
         var repo = new ESTmpNoticeRepo();
-        repo.Connect(Db.St);
+        repo.Connect(st);
         Assert.False(repo.CheckUnique(x.RtId));
         Assert.True(repo.CheckUnique("none.1"));
         ESTmpNotice n = repo.GetOne(x.RtId);

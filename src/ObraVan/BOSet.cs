@@ -381,6 +381,9 @@ namespace ObraVan
             foreach (FkInfo fk in FksFrom(t.TableName).ToList())
             {
                 if (fk.OnDelete == Enum_DelAction.none || (fk.OnDelete == Enum_DelAction.cascade && !cascade)) continue;
+                // A read-only One2One sub table is looked up with the row (ESAttchFieldRepo's ES_DataField), not owned by it.
+                if (fk.OnDelete == Enum_DelAction.cascade && m_subs.Any(x => x.Save == Enum_SaveAction.none && x.Rela == Enum_RelaType.One2One
+                    && x.Table.TableName.Equals(fk.Sub, StringComparison.OrdinalIgnoreCase))) continue;
                 BOTable child = TableOf(fk.Sub);
                 string keys = string.Join(",", fk.Pks.Select(k => SqlHelper.AddSquareBrackets(k)));
                 string match = fk.Fks.Length == 1
