@@ -723,7 +723,7 @@ public class A07JobTests
         Assert.Equal(1, rs.rowCount);
         Assert.Equal(2, rs.get_fieldsInt("Qty"));
 
-        var rows = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> { new System.Collections.Generic.Dictionary<string, string> { ["Qty"] = "7" } };
+        var rows = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> { new System.Collections.Generic.Dictionary<string, string> { [ts.Item(0).Fields.Item("Qty").Id.ToString()] = "7" } };
         ESRtTableRepo upd = TableRepo();
         Assert.True(upd.UpdateRtData(ts.Item(0), x.RtId, "rcB", false, rows), upd.ErrDescription);
         Assert.Equal(7, Count("select Qty from A07_DataT where ExcelServerRcId='rcB'"));
