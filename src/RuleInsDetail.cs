@@ -575,9 +575,9 @@ public class cRuleInsDTRepo : cRuleBaseRepo
             }
             // Only fill, update, copy-from-workbook and user-table rules are refreshed; other rule
             // types with matching ids are ignored.
-            MainTable.SetFilter("RuleType", (int)Enum_RuleType.eRuleFill, "in");
+            MainTable.SetFilter("RuleType", (int)Enum_RuleType.eRuleMail, "in");
             MainTable.AddValue2Filter("RuleType", (int)Enum_RuleType.eRuleUpd);
-            MainTable.AddValue2Filter("RuleType", (int)Enum_RuleType.eRuleCpFromWB);
+            MainTable.AddValue2Filter("RuleType", (int)Enum_RuleType.eRuleMessage);
             MainTable.AddValue2Filter("RuleType", (int)Enum_RuleType.eRuleUser);
 
             if (GetList(true, false, "", false) == false)
@@ -723,6 +723,8 @@ public class cRuleInsDTRepo : cRuleBaseRepo
 public class CESType_URuleFillRt
 {
     internal string DtName = "";
+    /// <summary>The destination field's table (DtName), as its repository sets it.</summary>
+    internal ref string arl => ref DtName;
 
     public int RtfIdDest = 0;
     public bool IfIndex = false;
@@ -821,6 +823,9 @@ public class ESRuleNewC_FillManner : BOList<CESType_URuleFillRt>
         // The description is rebuilt because it caches the old expressions.
         MakeDesc();
     }
+
+    internal void _replaceNameInExpr(string replaceDtName = "", string replaceFldNames = "") => ReplaceNames(replaceDtName, replaceFldNames);
+    internal XmlElement ToXmlElement(XmlDocument doc) => ExportManners(doc);
 
     internal XmlElement ExportManners(XmlDocument doc)
     {

@@ -20,6 +20,8 @@ public class ESRuleProcedure_Param
 	public string InputExpr = "";
 	internal string Note = "";
 	public ESRuleQry_FillItem FillItem = new ESRuleQry_FillItem();
+	/// <summary>The SQL of the parameter's value (its input expression, or the output column), set while the rule's SQL is compiled.</summary>
+	internal string AValueSql_ = "";
 }
 /// <summary>
 /// Parameter set keyed by parameter name, with readable description and SQL default literals.
@@ -27,6 +29,22 @@ public class ESRuleProcedure_Param
 public class ESRuleProcedure_ParamSet : BOList<ESRuleProcedure_Param>
 {
 	internal bool Marked = false;
+	/// <summary>Whether an input expression uses variables (set while the rule's SQL is compiled).</summary>
+	internal bool AnyFldSqlInExpHasVar = false;
+	/// <summary>Whether an input expression names a variable or a form field ({...} or &lt;...&gt;).</summary>
+	internal bool AnyParamHasVar()
+	{
+		foreach (ESRuleProcedure_Param p in this)
+		{
+			string e = p.InputExpr ?? "";
+			if (e.IndexOf('{') >= 0 || e.IndexOf('<') >= 0 || e.Contains(RulePubFunc.cst_Rule_input))
+				return true;
+		}
+		return AnyFldSqlInExpHasVar;
+	}
+	internal string _getDefValOf_(string name) => DefaultValueOf(name);
+	internal void replaceNameInContent_(string replaceDtName, string replaceFldNames) => ReplaceNames(replaceDtName, replaceFldNames);
+	internal XmlElement SaveSpec(XmlDocument doc) => ToXml(doc);
 	public string Desc = "";
 	private static Dictionary<ESDataTypes, string> DefaultValues;
 	/// <summary>
@@ -248,6 +266,14 @@ public class SqlObjectInfo
 	/// Prefix for ResName, which is the object name with this prefix.
 	/// </summary>
 	private const string ResPrefix = "ES_Res_";
+	/// <summary>The alias the called object's result has in the rule's SQL.</summary>
+	internal string SqlAliasName
+	{
+		get
+		{
+			return "[" + this.ResName + "]";
+		}
+	}
 	internal string ResName
 	{
 		get

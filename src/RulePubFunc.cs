@@ -275,6 +275,14 @@ public static class RulePubFunc
     /// </summary>
     /// <param name="word"></param>
     /// <returns></returns>
+    public static void AddAttrInNode(XmlElement node, string name, string value)
+    {
+        // Empty values are left out, so a missing attribute reads as "".
+        if (node != null && !string.IsNullOrEmpty(value)) node.SetAttribute(name, value);
+    }
+    /// <summary>
+    /// 增加[]
+    /// </summary>
     public static string AddSquareBrackets(string word)
     {
         if (string.IsNullOrEmpty(word))

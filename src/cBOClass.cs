@@ -45,6 +45,14 @@ public abstract class cBOClass : BOItem
     /// </summary>
     public ESClassType ClassType { get; set; }
 
+    /// <summary>The class id as read or last saved (the key a changed id is found by).</summary>
+    public int LoadingValue
+    {
+        get { return classId_0; }
+        set { classId_0 = value; }
+    }
+    internal override void __n517a53d11601961337305597() => DataSaved();
+
     internal override void DataSaved()
     {
         ExistsInDB = true;

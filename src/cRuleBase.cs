@@ -81,6 +81,8 @@ public class cRuleBase : BOItem
     /// <summary>The rule's last error, as on the repositories.</summary>
     public string ErrDescription => ErrInfo.ErrDescription;
     public int ErrNumber => ErrInfo.ErrNumber;
+    /// <summary>Sets the rule's error with its kind (as the repositories' SetErr).</summary>
+    public void SetErr(string msg, CESEnum_ErrType type, string src = "") => ErrInfo.SetError(-1, msg, src, type);
 
     #region stored key
     /// <summary>RuleId and RuleName as stored, so a changed id or name still finds its row.</summary>
@@ -368,7 +370,41 @@ public class cRuleBase : BOItem
     {
         if (node != null) Collect_(m_oAllExpr, node, clause);
     }
+    /// <summary>Registers a parsed expression's element under a clause of the scope root (a copy, so the element stays where it is).</summary>
+    protected void WrapFromValidOrViewOrUseInTempStorge_(XmlElement node, string clause, ref XmlElement root)
+    {
+        if (node == null) return;
+        if (root == null) root = m_oDoc.CreateElement("root");
+        Collect_(root, (XmlElement)node.CloneNode(true), clause);
+    }
+    /// <summary>Registers a parsed element (or the spec XML of one) under a clause, so its tables and parameters count.</summary>
+    protected void ChangeSubNodeFieldName(XmlElement node, string clause) => AppendExprNode(node, clause);
+    protected void ChangeSubNodeFieldName(string specXml, string clause)
+    {
+        if (string.IsNullOrEmpty(specXml)) return;
+        var doc = new XmlDocument();
+        doc.LoadXml(specXml);
+        AppendExprNode((XmlElement)m_oAllExpr.OwnerDocument.ImportNode(doc.DocumentElement, true), clause);
+    }
+    protected void _setNodeProp_(XmlElement node, string clause) => ChangeSubNodeFieldName(node, clause);
+    protected void _setNodeProp_(string specXml, string clause) => ChangeSubNodeFieldName(specXml, clause);
+
+    /// <summary>Runs the compile of a condition; a fault is left in ErrInfo instead of thrown ("" then).</summary>
+    protected string CondSpec_(Func<string> compile)
+    {
+        try
+        {
+            return compile();
+        }
+        catch (Exception e)
+        {
+            SetErr(e.Message, CESEnum_ErrType.Customed);
+            return "";
+        }
+    }
+
     // The names the rule types use for it.
+    protected void WrapFromValidOrViewOrUseInTempStorge_(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void SetVarInfo_(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _initPara(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _saveSql(XmlElement node, string clause) => AppendExprNode(node, clause);
@@ -465,6 +501,17 @@ public class cRuleBase : BOItem
             AddParam_(scope, cst_SysVar_RcId, (int)Enum_ParamType.esParamRcId, (int)Enum_ExpDataType.esDTypeString);
         }
         foreach (string c in conds) if (!wheres.Contains(c)) wheres.Add(c);
+    }
+
+    /// <summary>Adds a parameter (p element, as the expression client writes them) to a spec's params element, once.</summary>
+    protected void _getSpec_newParam(ref XmlElement pars, Enum_ParamType symbol, Enum_ExpDataType baseType, string name)
+    {
+        if (pars.SelectSingleNode("p[@paramname='" + name.Replace("'", "") + "']") != null) return;
+        XmlElement p = (XmlElement)pars.AppendChild(pars.OwnerDocument.CreateElement("p"));
+        p.SetAttribute("paramsymbol", ((int)symbol).ToString());
+        p.SetAttribute("basetype", ((int)baseType).ToString());
+        p.SetAttribute("paramname", name);
+        p.SetAttribute("desc", "");
     }
 
     private void AddParam_(XmlElement scope, string name, int symbol, int baseType)
@@ -721,6 +768,10 @@ public class cRuleBase : BOItem
         if (!asSpec) return sql;
         return getSpec_(sql, true).OuterXml;
     }
+    protected string _parseString(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
+        => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
+    protected string _modiFilterCond(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
+        => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
     protected string ParseMacroVarInExpr(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
         => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
     protected string GetCalcResultWithCond(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)

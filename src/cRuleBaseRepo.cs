@@ -24,6 +24,25 @@ public class cRuleBaseRepo : BOSet
         Init_();
     }
 
+    #region the names the rule type repositories use
+    /// <summary>Filter operators.</summary>
+    protected static class ESOperator
+    {
+        public const string IN = "in", NotLike = "not like";
+    }
+    // The disabled code of Op (Enum_esRuleOp.eDisabled) under the names the repositories give it.
+    protected enum Enum_OpType { ruleDisabled = (int)Enum_esRuleOp.eDisabled }
+    protected enum Enum_chgFilterOp { none = (int)Enum_esRuleOp.eDisabled }
+    protected enum Enum_RuleOp { DisableByManual = (int)Enum_esRuleOp.eDisabled, 已禁用 = (int)Enum_esRuleOp.eDisabled }
+    protected enum CESEnum_RuleOp { disabled = (int)Enum_esRuleOp.eDisabled, Disabled = (int)Enum_esRuleOp.eDisabled }
+    protected enum CESEnum_RuleType { WebApiWriter = (int)Enum_RuleType.eRuleWebApiWriter }
+    /// <summary>The log entries of the procedure rules: the number of the action and, after it, of its text (added, updated, deleted; OK and failed).</summary>
+    protected enum CESEnum_LogNo
+    {
+        App87000 = 87000, App87001, App87002, App87003, App87004, App87005, App87006, App87007, App87008, App87009, App87010, App87011
+    }
+    #endregion
+
     protected override void Init_()
     {
         SetMainTable("ES_Rules", "", "", "", "RtId,AppOrder", "");
@@ -168,6 +187,29 @@ public class cRuleBaseRepo : BOSet
         }
         x.RefreshDesigner_(m_oConnState);
     }
+
+    /// <summary>
+    /// Checks a rule's assignments before its spec is compiled: there must be one, and each must
+    /// name its field and an expression, a field at most once. A fault is left in x.ErrInfo (the
+    /// callers check it after compiling).
+    /// </summary>
+    protected void CheckExprAndFill_(cRuleBase x, cURule_SetManner sets)
+    {
+        if (sets == null || sets.Count == 0)
+        {
+            x.SetErr(MsgKey("no_fill", x.RuleName), CESEnum_ErrType.Customed);
+            return;
+        }
+        var seen = new HashSet<int>();
+        foreach (CESType_URuleFill f in sets)
+        {
+            if (string.IsNullOrEmpty(f.FldName) || string.IsNullOrEmpty((f.Expr ?? "").Trim()))
+                x.SetErr(MsgKey("empty_fill", x.RuleName, f.FldName), CESEnum_ErrType.Customed);
+            else if (!seen.Add(f.FldIdDest))
+                x.SetErr(MsgKey("not_unique", x.RuleName, f.FldName), CESEnum_ErrType.Customed);
+        }
+    }
+    protected void _ProcessBdVars(cRuleBase x, cURule_SetManner sets) => CheckExprAndFill_(x, sets);
 
     private int MaxAppOrder_(string rtId)
     {

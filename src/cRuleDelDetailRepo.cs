@@ -163,7 +163,7 @@ public class cRuleDelDetailRepo : cRuleBaseRepo
 			ClearValuesAndFilter();
 			MainTable.SetFilter("RuleId", ruleId, "=");
 			BeginTrans(ref transed);
-			if (!Delete(autoDeleteSub: true))
+			if (!Delete(true))
 				return false;
 
 			//write to admin log
@@ -246,7 +246,7 @@ public class cRuleDelDetailRepo : cRuleBaseRepo
 			MainTable.SetFilter("RuleId", arIds[0], "in");
 			for (int i = 1; i < arIds.Length; i++)
 				MainTable.AddValue2Filter("RuleId", arIds[i]);
-			MainTable.SetFilter("RuleType", (int)Enum_RuleType.rtDeleteFromOtherTab, "=");
+			MainTable.SetFilter("RuleType", (int)Enum_RuleType.eRuleDelDetail, "=");
 
 			if (!GetList(true, false))
 				return false;

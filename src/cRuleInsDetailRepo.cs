@@ -372,7 +372,7 @@ public class cRuleInsDetailRepo : cRuleBaseRepo
             for (int i = 1; i < items.Length; i++)
                 this.MainTable.AddValue2Filter("RuleId", items[i]);
             // Only intra-row insert rules are refreshed, even if other rule ids are listed.
-            this.MainTable.SetFilter("RuleType", (int)Enum_RuleType.intraRow_ins);
+            this.MainTable.SetFilter("RuleType", (int)Enum_RuleType.eRuleInsDetail);
 
             if (!GetList())
                 return false;

@@ -214,6 +214,28 @@ public class cRuleNewCaseRepo : cRuleBaseRepo
     }
 
     /// <summary>
+    /// Checks the assignments of a new-case rule before its spec is compiled: there must be one,
+    /// each names its field of the new record and an expression, a field at most once. A fault is
+    /// left in o.ErrInfo.
+    /// </summary>
+    private void _CheckFillManner(cRuleNewCase o)
+    {
+        if (o.FillManner.Count == 0)
+        {
+            o.SetErr(MsgKey("no_fill", o.RuleName), CESEnum_ErrType.Customed);
+            return;
+        }
+        var seen = new HashSet<int>();
+        foreach (CESType_URuleFillRt f in o.FillManner)
+        {
+            if (f.RtfIdDest == 0 || string.IsNullOrEmpty((f.Expr ?? "").Trim()))
+                o.SetErr(MsgKey("empty_fill", o.RuleName, f.FldName), CESEnum_ErrType.Customed);
+            else if (!seen.Add(f.RtfIdDest))
+                o.SetErr(MsgKey("not_unique", o.RuleName, f.FldName), CESEnum_ErrType.Customed);
+        }
+    }
+
+    /// <summary>
     /// 新增，如果名称重复，则返回错误
     /// </summary>
     /// <param name="o"></param>

@@ -1,4 +1,3 @@
-using BOSet;
 using ObraVan;
 using System;
 using System.Collections.Generic;

@@ -1126,7 +1126,7 @@ public class cRuleProceduresRepo : cRuleBaseRepo
                 }
 
                 r.SqlObjectInfo.Name = name;
-                r.SqlObjectInfo.SetTypeByCode(rst.get_fieldsText("type"));
+                r.SqlObjectInfo.SetType(rst.get_fieldsText("type"));
             }
 
             StringBuilder sql2 = new StringBuilder();
@@ -1187,7 +1187,7 @@ public class cRuleProceduresRepo : cRuleBaseRepo
                 // rule types keep their FillManner and RecordsetCols unchanged.
                 if (r.RuleType == Enum_RuleType.eRuleProcedureQry)
                 {
-                    string vals = r.ParamSet.GetVals();
+                    string vals = r.ParamSet.DefaultValueList();
                     string quotedName = _QuoteIdentifier(r.SqlObjectInfo.Name);
                     //2020-9-27:
                     if (r.SqlObjectInfo.IsTableFunction)
@@ -1196,13 +1196,13 @@ public class cRuleProceduresRepo : cRuleBaseRepo
                         // values as arguments.
                         sql = string.Format("select * from {0}({1})", quotedName, vals);
                     }
-                    else if (r.SqlObjectInfo.IsDatabaseFunction)
+                    else if (r.SqlObjectInfo.IsScalarFunction)
                     {
                         // A scalar function is called with the dbo schema and its single value is
                         // aliased as col.
                         sql = string.Format("select dbo.{0}({1}) as col", quotedName, vals);
                     }
-                    else if (r.SqlObjectInfo.IsStoredProcedure)
+                    else if (r.SqlObjectInfo.IsProcedure)
                     {
                         // If the type matches none of these three kinds, sql still holds the name
                         // lookup query from above, and that query is what gets executed.
@@ -1217,7 +1217,7 @@ public class cRuleProceduresRepo : cRuleBaseRepo
                         ESRuleQry_FillSet oldSet = new ESRuleQry_FillSet();
                         foreach (ESRuleQry_FillItem i in r.FillManner)
                         {
-                            oldSet.AddItem(i);
+                            oldSet.AddWithExprKey(i);
                         }
                         r.FillManner.Clear();
                         r.SqlObjectInfo.RecordsetCols = "";
@@ -1229,7 +1229,7 @@ public class cRuleProceduresRepo : cRuleBaseRepo
                                 colName = rst.get_fieldName(j);
                                 // A database function's result column can come back unnamed. It is
                                 // given the name col to match the alias used in the query.
-                                if (r.SqlObjectInfo.Type == Enum_SqlObjectType.eSqlObjectDbFunc && string.IsNullOrEmpty(colName))
+                                if (r.SqlObjectInfo.Type == Enum_SqlObjectType.FN && string.IsNullOrEmpty(colName))
                                     colName = "col";
 
                                 // RecordsetCols is rebuilt as a comma list in result order, for
@@ -1237,11 +1237,11 @@ public class cRuleProceduresRepo : cRuleBaseRepo
                                 Pubfunc.f_appItemToList(colName, ref r.SqlObjectInfo.RecordsetCols, ",", false);
                                 if (oldSet.ContainsKey(colName))
                                 {
-                                    r.FillManner.AddItem(oldSet.Item(colName));
+                                    r.FillManner.AddWithExprKey(oldSet.Item(colName));
                                 }
                                 else
                                 {
-                                    r.FillManner.AddItem(new ESRuleQry_FillItem() { Expr = colName });
+                                    r.FillManner.AddWithExprKey(new ESRuleQry_FillItem() { Expr = colName });
                                 }
                             }
                         }

@@ -1107,6 +1107,14 @@ public class cRuleQry : cRuleBase
         this.ChangeSubNodeFieldName(sSpecXml, "where");
     }
 
+    // The specs of the execution, start and stop conditions as the repository saves them (a fault in ErrInfo).
+    internal string MakeExecConSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+        => CondSpec_(() => getExecCondition_(st, replaceDtName, replaceFldNames));
+    internal string MakeStartCondSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+        => CondSpec_(() => getStartCond_(st, replaceDtName, replaceFldNames));
+    internal string MakeStopCondSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+        => CondSpec_(() => getStopCond_(st, replaceDtName, replaceFldNames));
+
     internal string getStartCond_(CESTypeConnState st, string sKeyFldVals = "", string igRules = "")
     {
         if (string.IsNullOrEmpty(this.StartCondText))
@@ -1171,7 +1179,7 @@ public class cRuleQry : cRuleBase
         else
             desc += GetErrMsg(35611);
 
-        String cpSpace = this.cstSpace;
+        String cpSpace = cstSpace;
         string vbCrLf = System.Environment.NewLine;
         if (!string.IsNullOrEmpty(relation))
             desc = desc + vbCrLf + cpSpace + relation;

@@ -12,6 +12,14 @@ using ObraVan;
 /// </summary>
 public class cRuleQryRepo : BOSet
 {
+    /// <summary>The disabled code of Op (Enum_esRuleOp.eDisabled).</summary>
+    private enum Enum_Op { Off = (int)Enum_esRuleOp.eDisabled }
+    /// <summary>The log entries of the query rules: the number of the action and, after it, of its text.</summary>
+    private enum Enum_AppErrsEs
+    {
+        g1_logs_addRule = 35871, g1_logs_addRule_1, g1_logs_UpdateRule, g1_logs_UpdateRule_1, g1_logs_deleteRule, g1_logs_deleteRule_1
+    }
+
 
     protected override void Init_()
     {
@@ -1088,13 +1096,13 @@ public class cRuleQryRepo : BOSet
 
         string atRuleType;
         int int3; int int1; int int2;
-        int1 = (int)(Enum_RuleType.Cond);
+        int1 = (int)(Enum_RuleType.eRuleQry);
         atRuleType = int1.ToString();
 
-        int2 = (int)(Enum_RuleType.Dedu);
+        int2 = (int)(Enum_RuleType.eRuleQrySimple);
         atRuleType = atRuleType + "," + int2.ToString();
 
-        int3 = (int)(Enum_RuleType.SearchOrAdd);
+        int3 = (int)(Enum_RuleType.eRuleQrySimple);
         atRuleType = atRuleType + "," + int3.ToString();
 
         if (includeCadReader)

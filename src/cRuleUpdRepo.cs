@@ -4,7 +4,6 @@ using System.Data;
 using System.Xml;
 using ObraVan;
 using ESBasic;
-using ESBasic.Helpers;
 
 public partial class cRuleUpdRepo : cRuleBaseRepo
 {
@@ -533,11 +532,11 @@ public partial class cRuleUpdRepo : cRuleBaseRepo
         ru.ReSave = Pubfunc.getNodeAttr(e, "ReSave", 0) == 0 ? false : true;
         ru.DtNameDest = Pubfunc.getNodeAttr(e, "DtNameDest", "");
 
-        baseSetup.ESDBTableRepo tblRepo = new baseSetup.ESDBTableRepo();
+        ESDBTableRepo tblRepo = new ESDBTableRepo();
         tblRepo.Connect(this.m_oDba);
         // The target table is resolved by name, and its fields are needed to map the Manners
         // entries. If the table is missing, the import fails.
-        baseSetup.ESDBTable tbl = tblRepo.GetOne(ru.DtNameDest, true, false, false);
+        ESDBTable tbl = tblRepo.GetOne(ru.DtNameDest, true, false, false);
         if (tbl == null)
         {
             SetErr(tblRepo.ErrInfo);

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Xml;
 using ClESRule;
 using ObraVan;
@@ -94,5 +95,44 @@ public class A11Tests
         Assert.True(exp.GetSpec(parsed, ESRuleSqlSyntaxType.SqlServer2000, ref spec, ref sql, ref agg, true));
         using (IESRecordset rs = Db.Query("select count(*) from t_expr where " + sql))
             Assert.Equal(3, rs.get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void CaxWriterFoldersKeepTheirTreeOrderAndChildren()
+    {
+        IcBOClassRepo repo = cBOClassRepoFacotry.Create(ESClassType.CaxWriterProe, Db.St);
+        cBOClass top = cBOClassFactory.Create(ESClassType.CaxWriterProe);
+        top.ClassName = "Parts" + Pubfunc.RandomString(4);
+        Assert.True(repo.Save(top), repo.ErrDescription);
+        cBOClass a = cBOClassFactory.Create(ESClassType.CaxWriterProe), b = cBOClassFactory.Create(ESClassType.CaxWriterProe);
+        a.ClassName = "a"; a.SuperId = top.ClassId; a.OrdNum = 2;
+        b.ClassName = "b"; b.SuperId = top.ClassId; b.OrdNum = 1;
+        Assert.True(repo.Save(a), repo.ErrDescription);
+        Assert.True(repo.Save(b), repo.ErrDescription);
+        Assert.False(a.IsNew());
+
+        cBOClass readA = repo.GetOne(a.ClassId);
+        Assert.Equal(top.ClassId + "," + a.ClassId, readA.Path);
+        Assert.Equal("Pro/Engineer Writer," + top.ClassName + ",a", readA.ClassFullName);
+        Assert.Equal("Pro/Engineer Writer", repo.GetOne(top.ClassId).ClassFullName.Split(',')[0]);
+        Assert.Null(repo.GetOne(-5));
+        // Parents come before their children, children by their order.
+        var mine = repo.GetAll(ESClassType.CaxWriterProe).Where(c => c.Path.StartsWith(top.ClassId.ToString())).Select(c => c.ClassName).ToList();
+        Assert.Equal(new[] { top.ClassName, "b", "a" }, mine);
+        Assert.DoesNotContain(repo.GetAll(ESClassType.CaxWriterSolidWorks), c => c.ClassId == a.ClassId);
+
+        var order = new cBOClasss();
+        readA.OrdNum = 0;
+        order.Add(readA);
+        Assert.True(repo.UpdateSubOrder(top.ClassId, order), repo.ErrDescription);
+        Assert.Equal(new[] { "a", "b" }, repo.GetAll(ESClassType.CaxWriterProe).Where(c => c.SuperId == top.ClassId).Select(c => c.ClassName));
+
+        // A folder with folders below it is not deleted; an empty one is, and an unknown id is no error.
+        Assert.False(repo.Delete(top.ClassId));
+        Assert.NotEqual(0, repo.ErrNumber);
+        Assert.True(repo.Delete(a.ClassId), repo.ErrDescription);
+        Assert.Null(repo.GetOne(a.ClassId));
+        Assert.True(repo.Delete(-5));
+        Assert.Throws<System.ArgumentException>(() => cBOClassFactory.Create((ESClassType)99));
     }
 }

@@ -64,6 +64,21 @@ namespace ESCore3
         }
 
         /// <summary>
+        /// Whether the destination's data table exists, so that the rows may carry the record's
+        /// values: not for the template rtId a copy is made for (other than RtIdDest), whose tables
+        /// are not created yet.
+        /// </summary>
+        private bool RtTabsCreated(string rtId)
+        {
+            if (!string.IsNullOrEmpty(rtId) && rtId != this.RtIdDest)
+            {
+                return false;
+            }
+            ESDBTable t = this.mdbTable();
+            return t != null && t.Created;
+        }
+
+        /// <summary>
         /// Does nothing when both replacement strings are empty. Otherwise it renames the table and
         /// fields in every stored expression, then refreshes each fill's FldName from the table
         /// holding its FldIdDest and rebuilds the description.

@@ -90,16 +90,16 @@ namespace ESRule
         /// The first fill item that is not a match decides the operation, and a set-formula item
         /// counts as set-value; with only match items, or none, the result is set-value.
         /// </summary>
-        public ExpressEyes.Enum_RuleFillOp FillOp
+        public Enum_RuleFillOp FillOp
         {
             get
             {
-                ExpressEyes.Enum_RuleFillOp eRet = ExpressEyes.Enum_RuleFillOp.esFillOpSetVal;
+                Enum_RuleFillOp eRet = Enum_RuleFillOp.esFillOpSetVal;
                 foreach (ESRuleQry_FillItem iT in this.FillManner)
                 {
-                    if (iT.Op != ExpressEyes.Enum_RuleFillOp.esFillOpMatchWith)
+                    if (iT.Op != Enum_RuleFillOp.esFillOpMatchWith)
                     {
-                        eRet = iT.Op == ExpressEyes.Enum_RuleFillOp.esFillOpSetFormula ? ExpressEyes.Enum_RuleFillOp.esFillOpSetVal : iT.Op;
+                        eRet = iT.Op == Enum_RuleFillOp.esFillOpSetFormula ? Enum_RuleFillOp.esFillOpSetVal : iT.Op;
                         break;
                     }
                 }
@@ -1026,6 +1026,11 @@ namespace ESRule
             string u = this.StartCondText;
             return base.getSqlOfSatisfyCond_(st, this.RtId, ref u, this.Dts, replaceDtName, replaceFldNames,true);
         }
+        // The spec of the start and stop conditions as the repository saves them (a fault in ErrInfo).
+        internal string GetStartCondSpec1(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+            => CondSpec_(() => GetValidateSql(st, replaceDtName, replaceFldNames));
+        internal string GetStopCondSpec1(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+            => CondSpec_(() => GetStopSql(st, replaceDtName, replaceFldNames));
         internal string GetStopSql(CESTypeConnState st, 
                 string replaceDtName = "", string replaceFldNames = "")
         {

@@ -64,6 +64,15 @@ namespace ES.CESRule3 {
 		/// 图片的副本
 		/// </summary>
 		internal string ImgCopy = "";
+		/// <summary>
+		/// The SQL of Expr, and of the item as a column of the called object (procedure rules), set
+		/// while the rule's SQL is compiled.
+		/// </summary>
+		public string SqlExpr = "";
+		internal string strVName = "";
+		/// <summary>A match item compared in the having part (its column grouped) instead of the where part.</summary>
+		public bool IsNullLock = false;
+		internal bool blnUseMaxTrueAsCalcRn = false;
 	}
 	///<summary>
 	///自动填单项合集
@@ -151,6 +160,32 @@ public class ESRuleQry_FillSet : BOList<ESRuleQry_FillItem>
 		/// 以为分割
 		/// </summary>
 		public String DropdownOrdBy = "";
+		/// <summary>Whether an item's expression aggregates (set while the rule's SQL is compiled).</summary>
+		public bool HasAggregate = false;
+		internal bool HasAggFunc
+		{
+			get { return HasAggregate; }
+			set { HasAggregate = value; }
+		}
+		/// <summary>
+		/// Which head of a cross destination the items fill: 0 its body (rows and columns matched),
+		/// else the head mark of the filled fields (1 row head, 2 column head); see GetHeadMark.
+		/// </summary>
+		internal int accV_CreType()
+		{
+			return GetHeadMark();
+		}
+		/// <summary>The number of items that fill a head of a cross destination (0 when the body is filled).</summary>
+		internal int getFillColumnCount()
+		{
+			int n = 0;
+			foreach (ESRuleQry_FillItem item in this)
+			{
+				if (item.Op != Enum_RuleFillOp.esFillOpMatchWith && item.HeadMark != 0)
+					n++;
+			}
+			return n;
+		}
 		/// <summary>
 		/// Takes the HeadMark of the first item that is not a match condition. Returns 0 for an
 		/// empty set or when every item is a match.
@@ -352,6 +387,12 @@ public class ESRuleQry_FillSet : BOList<ESRuleQry_FillItem>
 			///重新生成描述
 			this.MakeDesc();
 		}
+
+		// The names the rule types use for renaming (tables "old:new", fields "T.old:new") and saving.
+		internal void ChangDtFldNameWithNewOne_(string replaceDtName, string replaceFldNames) => ChangTheNameThatRefTo(replaceDtName, replaceFldNames);
+		internal void replaceNameInContent_(string replaceDtName, string replaceFldNames) => ChangTheNameThatRefTo(replaceDtName, replaceFldNames);
+		internal XmlElement GetXmlRtff_(XmlDocument doc) => ToXmlNode(doc);
+		internal XmlElement SaveSpec(XmlDocument doc) => ToXmlNode(doc);
 
 		/// <summary>
 		/// 序列化

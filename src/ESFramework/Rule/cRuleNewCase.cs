@@ -6,7 +6,6 @@ using System.Xml;
 using ESBasic;
 using ESBasic.ObjectManagement;
 
-using ESBasic.Helpers;
 
 
 namespace ESFramework.Rule
@@ -58,6 +57,9 @@ namespace ESFramework.Rule
         /// RtFlow文件名
         /// </summary>
         internal string m_sRtfName = "";
+        /// <summary>The table and name of the field FillerRtfId (as exported).</summary>
+        public string FillerDtName { get { return m_sDTName; } set { m_sDTName = value; } }
+        public string FillerFldName { get { return m_sRtfName; } set { m_sRtfName = value; } }
 
         /// <summary>
         /// 是否快速打开

@@ -1,5 +1,4 @@
 using ESBasic;
-using ESBasic.Helpers;
 
 
 namespace ESFramework.Rule

@@ -1,0 +1,21 @@
+using System;
+using System.Linq;
+
+namespace ObraVan
+{
+    public static partial class Pubfunc
+    {
+        /// <summary>A random number of the given count of digits, as text (the first digit is not 0).</summary>
+        public static string RandomNumber(int length) =>
+            length <= 0 ? "" : Random(1, "123456789") + RandomNumberStr(length - 1);
+
+        /// <summary>s without the wrapper around it ("[a]" with "[" and "]" gives "a"); s as it is when not wrapped.</summary>
+        public static string RemoveWrapper(string s, string left, string right)
+        {
+            s = s ?? "";
+            if (s.Length >= left.Length + right.Length && s.StartsWith(left, StringComparison.Ordinal) && s.EndsWith(right, StringComparison.Ordinal))
+                return s.Substring(left.Length, s.Length - left.Length - right.Length);
+            return s;
+        }
+    }
+}
