@@ -436,6 +436,8 @@ public class ESStdClassRepo : BOSet //继承 BOSet
 
     internal int GetClassId(string path, CESEnum_StdType stdType) => FillStdClassByPath(path, stdType);
 
+    internal int GetClassIdByName(string path, CESEnum_StdType stdType) => FillStdClassByPath(path, stdType);
+
     internal int FillStdClassByPath(string path, CESEnum_StdType stdType)
     {
         if (string.IsNullOrEmpty(path))

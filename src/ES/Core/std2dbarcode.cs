@@ -56,6 +56,18 @@ namespace ES.Core
         internal int Tag;
 
         /// <summary>
+        /// The highest PartId among the parts read from the database; the repository numbers new
+        /// parts (PartId 0) above it when it saves them.
+        /// </summary>
+        internal int dei;
+
+        /// <summary>Before a save: the parts description is made from the parts (MakePartsDesc).</summary>
+        internal void dem() => MakePartsDesc();
+
+        /// <summary>Before a save: separator labels become their characters again (RestoreSplitChars).</summary>
+        internal void del() => RestoreSplitChars();
+
+        /// <summary>
         /// 每一段的说明，用于界面展示，实际生成二维码时没有作用
         /// </summary>
         private string _partsDesc;
