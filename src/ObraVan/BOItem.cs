@@ -46,6 +46,13 @@ namespace ObraVan
         public void SetErr(int code, params string[] args) => ErrInfo.SetError(code, GetErrMsg(code, args));
         public void SetErr(Exception e) => ErrInfo.SetError(-1, e.Message, e.Source);
         public void SetErr(string msg, int code = -1, CESEnum_ErrType type = CESEnum_ErrType.Customed) => ErrInfo.SetError(code, msg, "", type);
+        public void SetErr(string msg, CESEnum_ErrType type) => ErrInfo.SetError(-1, msg, "", type);
+        /// <summary>Records the error and leaves the method by an exception (as BaseDBOperator.ThrowError).</summary>
+        public void ThrowError(ESErrInfo err)
+        {
+            ErrInfo.SetError(err.ErrNumber, err.ErrDescription, err.ErrSource, err.ErrType);
+            throw new ESProgException(err.ErrDescription, err.ErrNumber);
+        }
         public string GetErrMsg(int code, params string[] args) => BaseDBOperator.MsgKey(code, args);
 
         /// <summary>Run after a load: copies the current key values into the original ones and marks the object stored.</summary>

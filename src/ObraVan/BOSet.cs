@@ -58,7 +58,7 @@ namespace ObraVan
                 m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = m_main.TableName, Pks = new[] { refFld }, Fks = new[] { name }, OnDelete = Enum_DelAction.restrict, ErrNo = refErr });
         }
 
-        public void AddFldInMain(string name, ESDataTypes type, string dispName, string alias, int size, bool keyInTable, params object[] more) =>
+        public void AddFldInMain(string name, ESDataTypes type, string dispName, string alias = "", int size = 0, bool keyInTable = false, params object[] more) =>
             AddFldInMain(name, type, dispName, alias, size, keyInTable, CESEnum_SysId.none);
 
         public BOTable AddSubTable(string name, string view = "", string dispName = "", string alias = "", bool autoLoad = false,
