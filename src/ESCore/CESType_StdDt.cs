@@ -45,6 +45,8 @@ namespace ESCore
         /// <summary>After a table ("old:new") or its fields were renamed (correctDsItemName).</summary>
         internal void ChangeDtName(string outName = "", string newName = "") => correctDsItemName(outName, newName);
 
+        internal void ChangeName(string outName = "", string newName = "") => correctDsItemName(outName, newName);
+
         /// <summary>
         /// 对表别名修改或者表名称修改后调用
         /// </summary>

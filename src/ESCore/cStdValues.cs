@@ -23,6 +23,7 @@ namespace ESCore
             base.Add(item);
         }
         internal XmlElement ToXmlElement(XmlDocument doc) => ToXml(doc);
+        internal XmlElement CreateLocalXmlElm(XmlDocument doc) => ToXml(doc);
         internal void Imp_Xml(XmlElement ele) => FromXml(ele);
         internal XmlElement ToXml(XmlDocument doc)
         {
