@@ -61,8 +61,6 @@ namespace ObraVan
         ES_Int = 3,
         eDTLong = 3,
         esDTInt = 3,
-        ebyte = 3,
-        esByte = 3,
         Double = 5,
         esFloat = 5,
         ESDouble = 5,
@@ -119,6 +117,9 @@ namespace ObraVan
         Image = 205,
         Blob = 205,
         esImage = 205,
+        // Byte data: the code keeps pictures in them (a barcode logo, the picture fields that sync skips).
+        ebyte = 205,
+        esByte = 205,
         dci_binary = 205,
         fdt_Img = 205,
         Img = 205,
