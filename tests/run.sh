@@ -5,6 +5,13 @@ set -e
 cd "$(dirname "$0")"
 export PGPORT=5498 PGDATA=/var/tmp/es-pg-test
 source ../server/pg.sh
+# Part A20's outside services: the cloud OCR stand-in reads images with Debian's tesseract and makes its
+# certificate with openssl; the OCR test draws its text in DejaVu Sans.
+need=""
+command -v tesseract >/dev/null || need="$need tesseract-ocr"
+command -v openssl >/dev/null || need="$need openssl"
+[ -e /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf ] || need="$need fonts-dejavu-core"
+[ -z "$need" ] || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null; }
 db=$(sed -n 's/^dbName=//p' server.ini)
 psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists \"$db\"" -c "create database \"$db\" owner es"
 dotnet build -nologo -v q ../server/ESServer.csproj
