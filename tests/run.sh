@@ -5,6 +5,9 @@ set -e
 cd "$(dirname "$0")"
 export PGPORT=5498 PGDATA=/var/tmp/es-pg-test
 source ../server/pg.sh
+# The LDAP directory the user import reads (slapd on 127.0.0.1:$LDAPPORT, loaded from ldap/users.ldif).
+export LDAPPORT=3899
+bash ldap/slapd.sh
 # Part A20's outside services: the cloud OCR stand-in reads images with Debian's tesseract and makes its
 # certificate with openssl; the OCR test draws its text in DejaVu Sans.
 need=""
