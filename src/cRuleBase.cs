@@ -410,6 +410,7 @@ public class cRuleBase : BOItem
     protected void _saveSql(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _MakePoint(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void getSql_procSelVar_(XmlElement node, string clause) => AppendExprNode(node, clause);
+    protected void getSql_procSelVar_(string specXml, string clause) => ChangeSubNodeFieldName(specXml, clause);
 
     /// <summary>True when the node holds an aggregating expression.</summary>
     protected internal bool HasAggregateFunc(XmlElement node) =>

@@ -98,7 +98,17 @@ public class cRuleQry : cRuleBase
 
     public bool HasCurUserParam
     {
-        get { return ESQryRepo.ContainsCurUserParam(this.RuleSpec); }
+        get { return ContainsCurUserParam_(this.RuleSpec); }
+    }
+
+    /// <summary>Whether a spec takes the current user's variables or id as parameters (ESQryRepo has no ContainsCurUserParam).</summary>
+    private static bool ContainsCurUserParam_(string spec)
+    {
+        if (string.IsNullOrEmpty(spec)) return false;
+        var doc = new XmlDocument();
+        doc.LoadXml(spec);
+        return doc.SelectSingleNode(string.Format("//params/p[@paramsymbol='{0}' or @paramsymbol='{1}']",
+            (int)Enum_ParamType.esParamUser, (int)Enum_ParamType.esParamUserId)) != null;
     }
 
     // the dest tab local name is computable, no need to submit to dictionary

@@ -1057,7 +1057,7 @@ public class cRuleQryRepo : BOSet
             tb.SetFilter("TId", filter.wftId);
         }
     // A failed read returns null rather than an empty collection, so callers must check for both.
-    if (!GetList(UseSubTabFilter: useSubTabFilter))
+    if (!GetList(useSubTabFilter))
     {
             return null;
     }

@@ -70,6 +70,13 @@ namespace ClESRule
         /// <summary>Adds the tables (comma list) of a CAX document type's data dictionary to those expressions may use.</summary>
         public void SetCAXDD(int docType, string dictionary)
         {
+            // The dictionary as CaxFunc.GetCaxDD gives it (XML) names its classes in tab elements.
+            if ((dictionary ?? "").TrimStart().StartsWith("<"))
+            {
+                var dd = new System.Xml.XmlDocument();
+                dd.LoadXml(dictionary);
+                dictionary = string.Join(",", dd.SelectNodes("//tab/@name").Cast<System.Xml.XmlNode>().Select(n => n.Value));
+            }
             foreach (string s in (dictionary ?? "").Split(','))
                 if (s.Trim() != "" && !m_dts.Contains(s.Trim(), StringComparer.OrdinalIgnoreCase)) m_dts.Add(s.Trim().Trim('[', ']'));
         }

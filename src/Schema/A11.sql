@@ -35,3 +35,87 @@ create table if not exists ES_CAXWriter (RuleId varchar(20) primary key, CaxDocT
 create or replace view ES_v_CaxWriterList as select w.*, c.Path from ES_CAXWriter w left join ES_CaxWriterClass c on c.ClassId = w.ClassId;
 create table if not exists ES_CAXWriterFld (RuleId varchar(20) not null, FldId varchar(256) not null, FldType int default 0,
   Expr varchar(2000), Op int default 0, FldName varchar(256), primary key (RuleId, FldId));
+
+-- The rule types' own settings, one row per rule (RuleId), and their assignments. ES_URuleFill
+-- (assignments of update, insert-detail, mail and user rules) and ES_RuleRel_DtFld are in A05.sql.
+create table if not exists ES_RuleQry (RuleId varchar(20) primary key, RttIdDest int default 0, SDts varchar(500), JoinCond varchar(4000),
+  SortFlds varchar(4000), InputVars varchar(500), IsDistinct int default 0, TopN int default 0, ExecCondition varchar(1500),
+  ExecConSpec varchar(1500), IfClearDataFld int default 0, IfDelRow int default 0, FillIfNotMatch int default 0, FillAtTop int default 0,
+  IfReOrder int default 0, DistinctFromSelf int default 0, HInterval int default 0, IntervalUnit int default 0, StartCondText varchar(1500),
+  StartCondSpec varchar(1500), StopCondText varchar(1500), StopCondSpec varchar(1500), StopCondJudgeAt int default 0, CaxDocType int default 0,
+  CaxDts varchar(500), CaxDtNames varchar(500), OptimizedManualSelection int default 0, Optimized int default 0, OrdBySpec varchar(3000),
+  OrdBy int default 0, PageSize int default 0, IsNullLock int default 0, IsUnLock int default 0, UpdTime timestamp);
+create table if not exists ES_RuleFill (RuleId varchar(20) not null, RtfIdDest int not null, Expr varchar(5000), Op int default 0,
+  Ord int default 0, Num int default 0, Locked int default 0, UpdTime timestamp, primary key (RuleId, RtfIdDest));
+create table if not exists ES_RuleRel_Dt (RuleId varchar(20) not null, DtId int not null, UpdTime timestamp);
+create table if not exists ES_RuleRel_Rtts (RuleId varchar(20) not null, RttId int not null, UpdTime timestamp);
+create table if not exists ES_RuleRel_Rtfs (RuleId varchar(20) not null, RtfId int not null, UpdTime timestamp);
+create table if not exists ES_RuleUpd (RuleId varchar(20) primary key, DtIdDest int default 0, ExecCond text, UpdTime timestamp);
+create table if not exists ES_RuleInsDetail (RuleId varchar(20) primary key, RtIdDest varchar(20), DtIdDest int default 0,
+  Matcher varchar(3000), DistinctFromSelf int default 0, UpdTime timestamp);
+create table if not exists ES_RuleInsDT (RuleId varchar(20) primary key, DtIdDest int default 0, SDts varchar(500), JoinCond varchar(1000),
+  AttRtfIds varchar(200), AttForm int default 0, AttPdf int default 0, AttShowRtfIds varchar(2000), MsgTarget varchar(20),
+  UpdWhenExists int default 0, UpdTime timestamp);
+create table if not exists ES_RuleDelDetail (RuleId varchar(20) primary key, RtIdDest varchar(20), DtIdDest int default 0, UpdTime timestamp);
+create table if not exists ES_RuleDelCase (RuleId varchar(20) primary key, RtIdDest varchar(20), UpdTime timestamp);
+create table if not exists ES_RuleNewCase (RuleId varchar(20) primary key, RtIdDest varchar(20), FillerType int default 0,
+  FillerRtfId int default 0, IfQuickOpen int default 0, AutoCommit int default 0, DistinctFromSelf int default 0, UpdTime timestamp);
+create table if not exists ES_RuleNewWord (RuleId varchar(20) primary key, RtIdDest varchar(20), DistinctFromSelf int default 0,
+  IfQuickOpen int default 0, ExecCond text, UpdTime timestamp);
+-- Assignments of the new-case, new-Word and web-API rules to fields of the destination template.
+create table if not exists ES_URuleFillRt (RuleId varchar(20) not null, RtfIdDest int not null, Expr varchar(3000), IfIndex int default 0,
+  UpdTime timestamp);
+create table if not exists ES_RuleProcedure (RuleId varchar(20) primary key, RttIdDest int default 0, SDts varchar(500), JoinCond varchar(4000),
+  HInterval int default 0, IntervalUnit int default 0, StartCondText varchar(1500), StartCondSpec varchar(1500), StopCondText varchar(1500),
+  StopCondSpec varchar(1500), StopCondJudgeAt int default 0, ProcedureName varchar(500), SqlObjectType int default 0,
+  RecordsetCols varchar(4000), IfClearDataFld int default 0, IfDelRow int default 0, FillIfNotMatch int default 0, FillAtTop int default 0,
+  UpdTime timestamp);
+create table if not exists ES_RuleProcedureParam (RuleId varchar(20) not null, Name varchar(100) not null, DataType varchar(100), L int default 0,
+  D int default 0, IsOutput int default 0, InputExpr varchar(4000), Num int default 0, RtfIdDest int default 0, UpdTime timestamp,
+  primary key (RuleId, Name));
+
+-- The views add the names the repositories show: of data tables and fields (A05), workflow tasks
+-- (A10), and of templates, their tables and fields (A07: ES_Tmp, ES_v_Rtts, ES_v_Rtfs), which stay
+-- empty while part A07's schema is not there.
+create or replace view ES_v_WftRules as select w.*, t.TName, cast(null as timestamp) as UpdTime
+  from ES_WftRules w left join ES_WfTask t on t.TId = w.TId;
+create or replace view ES_v_RuleUpd as select u.*, d.DtName from ES_RuleUpd u left join ES_DataTable d on d.DtId = u.DtIdDest;
+create or replace view ES_v_URuleFill as select u.*, f.FldName, f.BaseType from ES_URuleFill u left join ES_DataField f on f.FldId = u.FldIdDest;
+create or replace view ES_v_RuleInsDt as select u.*, d.DtName from ES_RuleInsDT u left join ES_DataTable d on d.DtId = u.DtIdDest;
+do $a11$
+declare
+  rtt text := case when to_regclass('es_v_rtts') is null then '(select 0 as RttId, cast(null as varchar) as DtName, 0 as Style, 0 as Num)'
+    else 'ES_v_Rtts' end;
+  rtf text := case when to_regclass('es_v_rtfs') is null then '(select 0 as RtfId, 0 as RttId, 0 as RtfNo, cast(null as varchar) as FldName,'
+    || ' 0 as BaseType, 0 as HeadMark, 0 as SheetId, cast(null as varchar) as PicType, 0 as SpecialBaseType)' else 'ES_v_Rtfs' end;
+  tmp text := case when to_regclass('es_tmp') is null then '(select cast(null as varchar) as RtId, cast(null as varchar) as RtName)'
+    else 'ES_Tmp' end;
+  rtfcols text := case when to_regclass('es_v_rtfs') is not null and not exists (select 1 from information_schema.columns
+    where table_name = 'es_v_rtfs' and column_name = 'specialbasetype') then 'f.FldName, f.BaseType, f.HeadMark, f.SheetId, f.PicType, 0 as SpecialBaseType'
+    else 'f.FldName, f.BaseType, f.HeadMark, f.SheetId, f.PicType, f.SpecialBaseType' end;
+begin
+  execute 'create or replace view ES_v_RuleQry as select r.*, q.RttIdDest, q.SDts, q.JoinCond, q.SortFlds, q.InputVars, q.IsDistinct, q.TopN,
+    q.ExecCondition, q.ExecConSpec, q.IfClearDataFld, q.IfDelRow, q.FillIfNotMatch, q.FillAtTop, q.IfReOrder, q.DistinctFromSelf,
+    q.HInterval, q.IntervalUnit, q.StartCondText, q.StartCondSpec, q.StopCondText, q.StopCondSpec, q.StopCondJudgeAt, q.CaxDocType,
+    q.CaxDts, q.CaxDtNames, q.OptimizedManualSelection, q.Optimized, q.OrdBySpec, q.OrdBy, q.PageSize, q.IsNullLock, q.IsUnLock,
+    t.DtName, t.Style from ES_Rules r join ES_RuleQry q on q.RuleId = r.RuleId left join ' || rtt || ' t on t.RttId = q.RttIdDest';
+  execute 'create or replace view ES_v_RuleProcedure as select r.*, p.ProcedureName, p.SqlObjectType, p.RecordsetCols, p.RttIdDest, p.SDts,
+    p.JoinCond, p.IfClearDataFld, p.IfDelRow, p.FillIfNotMatch, p.FillAtTop, t.DtName, t.Style, p.HInterval, p.IntervalUnit,
+    p.StartCondText, p.StartCondSpec, p.StopCondText, p.StopCondSpec, p.StopCondJudgeAt
+    from ES_Rules r join ES_RuleProcedure p on p.RuleId = r.RuleId left join ' || rtt || ' t on t.RttId = p.RttIdDest';
+  execute 'create or replace view ES_v_RuleFill as select u.*, ' || rtfcols || ' from ES_RuleFill u left join ' || rtf || ' f on f.RtfId = u.RtfIdDest';
+  execute 'create or replace view ES_v_RuleProcedureParam as select u.*, f.FldName, f.BaseType from ES_RuleProcedureParam u left join '
+    || rtf || ' f on f.RtfId = u.RtfIdDest';
+  execute 'create or replace view ES_v_URuleFillRt as select u.*, f.FldName, f.BaseType, f.RttId, t.Style, f.RtfNo, t.DtName
+    from ES_URuleFillRt u left join ' || rtf || ' f on f.RtfId = u.RtfIdDest left join ' || rtt || ' t on t.RttId = f.RttId';
+  execute 'create or replace view ES_v_RuleInsDeta as select u.*, d.DtName, m.RtName as RtNameDest from ES_RuleInsDetail u
+    left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest';
+  execute 'create or replace view ES_v_RuleDelDeta as select u.*, d.DtName, m.RtName as RtNameDest from ES_RuleDelDetail u
+    left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest';
+  execute 'create or replace view ES_v_RuleDelCase as select u.*, m.RtName as RtNameDest from ES_RuleDelCase u left join '
+    || tmp || ' m on m.RtId = u.RtIdDest';
+  execute 'create or replace view ES_v_RuleNewCase as select u.*, m.RtName as RtNameDest from ES_RuleNewCase u left join '
+    || tmp || ' m on m.RtId = u.RtIdDest';
+  execute 'create or replace view ES_v_RuleNewWord as select u.*, m.RtName as RtNameDest from ES_RuleNewWord u left join '
+    || tmp || ' m on m.RtId = u.RtIdDest';
+end $a11$;
