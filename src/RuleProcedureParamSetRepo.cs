@@ -43,6 +43,17 @@ public class ESRuleProcedure_ParamSet : BOList<ESRuleProcedure_Param>
 		return AnyFldSqlInExpHasVar;
 	}
 	internal string _getDefValOf_(string name) => DefaultValueOf(name);
+	/// <summary>The fill items of the output parameters, keyed by parameter name (without @) as the result columns are named.</summary>
+	internal ESRuleQry_FillSet atf()
+	{
+		ESRuleQry_FillSet set = new ESRuleQry_FillSet();
+		foreach (ESRuleProcedure_Param p in this)
+		{
+			if (p.IsOutput && p.FillItem.RtfIdDest != 0)
+				set.Add(p.Name.TrimStart('@'), p.FillItem, p.FillItem.RtfIdDest);
+		}
+		return set;
+	}
 	internal void replaceNameInContent_(string replaceDtName, string replaceFldNames) => ReplaceNames(replaceDtName, replaceFldNames);
 	internal XmlElement SaveSpec(XmlDocument doc) => ToXml(doc);
 	public string Desc = "";

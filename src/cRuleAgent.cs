@@ -859,6 +859,25 @@ public class cRuleAgent : BaseDBOperator
         }
     }
 
+    /// <summary>The client's local database of key (its cached form data).</summary>
+    private IDBAccessor GetLocalDba(string key) => DBHelper.CreateDba2Local(key);
+
+    /// <summary>A table of the client's local database (a form table's cached values, "T" + RttId) with all its columns.</summary>
+    private BOTable CreateLocalDt(string name)
+    {
+        BOTable t = new BOTable();
+        t.SetTableName(name);
+        IDBAccessor dba = _getLocalAssit();
+        t.Connect(dba);
+        using (IESRecordset rs = dba.ExecQuery("select * from " + name + " where 1=0"))
+        {
+            if (rs == null) throw new ESDBException(dba.errDescription);
+            for (int i = 0; i < rs.fieldCount; i++)
+                t.AddField(rs.get_fieldName(i), rs.get_fieldType(i));
+        }
+        return t;
+    }
+
     private IDBAccessor _getLocalAssit()
     {
         if (m_oAssistDba == null)
@@ -3303,6 +3322,8 @@ public class cRuleAgent : BaseDBOperator
         }
     }
 
+    /// <summary>Runs a CAX writer rule over the document's database file dsName (see ExecuteCaxWriter), as its repository calls it.</summary>
+    internal string Execute(cRuleCadWriter rule, string dsName = "", object caller = null) => ExecuteCaxWriter(rule, dsName, caller);
     internal string ExecuteCaxWriter(cRuleCadWriter rule, string dsName = "", object caller = null)
     {
         IDBAccessor localDba = null;
@@ -3346,7 +3367,7 @@ public class cRuleAgent : BaseDBOperator
                     fldValue = rs.get_fields(i);
                     DBHelper.SetColObject(ref ps, fldName, fldValue, rs.get_fieldType(i), fldValue == null);
                 }
-                localDba.InsertTable(tabName, ps, null, null, null);
+                localDba.InsertTable(tabName, ps, null, null, 0);
                 rs.MoveNext();
             }
             localDba.CommitTrans();

@@ -1248,6 +1248,7 @@ namespace ESRule
         /// Turns the current row of rsRule into parameter values, matching columns to parameters by
         /// name. Returns "" at eof or when there are no parameters.
         /// </summary>
+        internal string GetParams(IESRecordset rsRule) => CreateParmSetSql(rsRule);
         internal string CreateParmSetSql(IESRecordset rsRule)
         {
             if (!(rsRule.eof))

@@ -38,6 +38,20 @@ namespace ObraVan
             }
         }
     
+        /// <summary>The data type of a value of an expression type (Enum_ExpDataType, as the rule specs' params give it).</summary>
+        public static ESDataTypes ConvertExpType2DataType(int expDataType)
+        {
+            switch ((Enum_ExpDataType)expDataType)
+            {
+                case Enum_ExpDataType.esDTypeNum: return ESDataTypes.Double;
+                case Enum_ExpDataType.esDTypeDate: return ESDataTypes.DateTime;
+                case Enum_ExpDataType.esDTypeLogic: case Enum_ExpDataType.esDTypeBoolean: return ESDataTypes.Int;
+                case Enum_ExpDataType.esDTypePic: return ESDataTypes.Blob;
+                case Enum_ExpDataType.esDTypeNText: return ESDataTypes.Text;
+                default: return ESDataTypes.String;
+            }
+        }
+
         /// <summary>The field base type of a database type name.</summary>
         public static CESEnum_BaseType DataType2BaseType(string dataType) => DataType2BaseType(DataTypeString2Enum(dataType));
 

@@ -9,6 +9,10 @@ namespace ObraVan
         public static string RandomNumber(int length) =>
             length <= 0 ? "" : Random(1, "123456789") + RandomNumberStr(length - 1);
 
+        /// <summary>Writes a trace line (with detail) to the debug output.</summary>
+        public static void debug_log(string msg, string detail = "") =>
+            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + msg + (string.IsNullOrEmpty(detail) ? "" : ": " + detail));
+
         /// <summary>s without the wrapper around it ("[a]" with "[" and "]" gives "a"); s as it is when not wrapped.</summary>
         public static string RemoveWrapper(string s, string left, string right)
         {

@@ -175,6 +175,7 @@ public class ESRuleQry_FillSet : BOList<ESRuleQry_FillItem>
 		{
 			return GetHeadMark();
 		}
+		internal int auw() => accV_CreType();
 		/// <summary>The number of items that fill a head of a cross destination (0 when the body is filled).</summary>
 		internal int getFillColumnCount()
 		{
