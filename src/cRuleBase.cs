@@ -223,10 +223,17 @@ public class cRuleBase : BOItem
         m_oExp.UseDba(DBHelper.CreateDba(st));
         ChangDtNameWithNewOne_(ref dts, replaceDtName, false);
         DBTables = new ESDBTables();
-        if (!string.IsNullOrEmpty(dts))
+        ESDBTableRepo dtRepo = new ESDBTableRepo();
+        dtRepo.Connect(st);
+        if (string.IsNullOrEmpty(dts))
         {
-            ESDBTableRepo dtRepo = new ESDBTableRepo();
-            dtRepo.Connect(st);
+            // No list: the rule may use every data table of the application (update, insert and
+            // new-record rules name their tables in their expressions).
+            DBTables = dtRepo.GetAll(new CESType_FilterTable(), true, true);
+            if (DBTables == null) throw new ESProgException(dtRepo.ErrDescription);
+        }
+        else
+        {
             foreach (string name in dts.Split(',').Select(s => s.Trim().Trim('[', ']')).Where(s => s != "").Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 ESDBTable dt = dtRepo.GetOne(name, true, true, false);
@@ -307,6 +314,8 @@ public class cRuleBase : BOItem
     /// </summary>
     protected void _ParseExpression(ref XmlElement allExpr, string expr, ESRuleDataType type, ref string sql, ref string having, string clause)
     {
+        // What is split into where and having parts is a condition, whatever type the caller names.
+        if (!type.IsLogic) type = ESRuleDataType.esBool;
         sql = having = "";
         XmlElement spec = Parse_(ref allExpr, expr, type, true, ref sql, ref having);
         if (spec != null) Collect_(allExpr, spec, clause);
@@ -768,6 +777,19 @@ public class cRuleBase : BOItem
             + (wheres.Count > 0 ? " where " + string.Join(" and ", wheres) : "") + (having != "" ? " having " + having : "");
         if (!asSpec) return sql;
         return getSpec_(sql, true).OuterXml;
+    }
+    /// <summary>As getSqlOfSatisfyCond_, for the workflow's link conditions: "" with the error in ErrInfo when the condition does not compile.</summary>
+    internal string aol(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
+    {
+        try
+        {
+            return getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
+        }
+        catch (Exception e)
+        {
+            SetErr(e.Message, CESEnum_ErrType.Customed);
+            return "";
+        }
     }
     protected string _parseString(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
         => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);

@@ -1,4 +1,5 @@
 using System.Linq;
+using ESDAL;
 using ObraVan;
 using Xunit;
 
@@ -137,5 +138,80 @@ public class A11RulesTests
 
         Assert.True(R().aou("rtD" + Run));
         Assert.Equal(0, R().GetAll(new CESType_FilterRule { rtIds = "rtD" + Run, ContainDisabled = true }).Count);
+    }
+
+    #region data tables for the rule types
+    private static int s_dtId = 9100;
+
+    /// <summary>Registers (ES_DataTable/ES_DataField) and makes a data table with the system columns and the given number and text fields.</summary>
+    private static int DataTable(string name, string numFlds, string textFlds)
+    {
+        Db.Exec("drop table if exists " + name);
+        var cols = numFlds.Split(',').Where(f => f != "").Select(f => f + " float").Concat(textFlds.Split(',').Where(f => f != "").Select(f => f + " varchar(50)"));
+        Db.Exec("create table " + name + " (ExcelServerRcId varchar(20), ExcelServerRn int, ExcelServerCn int, ExcelServerRc1 varchar(20), ExcelServerWiId varchar(20), ExcelServerRtId varchar(20), ExcelServerCHG int default 0, "
+            + string.Join(",", cols) + ")");
+        int id = ++s_dtId + System.Math.Abs(Run.GetHashCode() % 1000) * 10;
+        Db.Exec("delete from ES_DataField where DtId in (select DtId from ES_DataTable where DtName='" + name + "')");
+        Db.Exec("delete from ES_DataTable where DtName='" + name + "'");
+        Db.Exec($"insert into ES_DataTable (DtId, DtName, RealName, State) values ({id}, '{name}', '{name}', 1)");
+        int n = 0;
+        foreach (string f in numFlds.Split(',').Where(f => f != ""))
+            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 2, {n}, 'float')");
+        foreach (string f in textFlds.Split(',').Where(f => f != ""))
+            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 1, {n}, 'varchar')");
+        return id;
+    }
+
+    /// <summary>The SQL of a rule's spec for the application database (usedb 1, or the spec itself), its parameters bound.</summary>
+    private static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
+    {
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml(ruleSpec);
+        var spec = (System.Xml.XmlElement)(doc.DocumentElement.Name == "specs" ? doc.DocumentElement.SelectSingleNode("spec[@usedb='1']") : doc.DocumentElement);
+        var ps = new cESParams();
+        foreach (System.Xml.XmlElement p in spec.SelectNodes("params/p"))
+            DBHelper.SetCol(ref ps, p.GetAttribute("paramname"), p.GetAttribute("paramname") == "<rcid>" ? rcId : (object)Db.St.loginInfo.userName);
+        return SqlHelper.MakeSql(spec.GetAttribute(attr), ps, DBMSTypes.SqlServer);
+    }
+    #endregion
+
+    [Fact]
+    public void UpdateRuleSetsFieldsOfTheRowsItsConditionSelects()
+    {
+        int dtId = DataTable("a11_ord", "Qty,Price,Amt", "No");
+        Db.Exec("insert into a11_ord (No, Qty, Price, Amt) values ('a', 2, 5, 0), ('b', 1, 7, 0), ('c', 3, 1, null)");
+        var rule = new cRuleUpd { RtId = "rtU" + Run, RuleName = "amount", Op = "1", DtIdDest = dtId, DtNameDest = "a11_ord", FilterCond = "a11_ord.Qty > 1" };
+        rule.SetManner.Add("Amt", new CESType_URuleFill { FldIdDest = dtId * 100 + 3, FldName = "Amt", Expr = "a11_ord.Qty * a11_ord.Price", BaseType = CESEnum_BaseType.esBaseTypeNum }, dtId * 100 + 3);
+        rule.MakeDesc();
+        var repo = new cRuleUpdRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec(SpecSql(rule.RuleSpec));
+        using (IESRecordset rs = Db.Query("select No, Amt, ExcelServerCHG from a11_ord order by No"))
+        {
+            Assert.Equal(10.0, rs.get_fieldsDouble(1));
+            rs.MoveNext();
+            Assert.Equal(0.0, rs.get_fieldsDouble(1));
+            rs.MoveNext();
+            Assert.Equal(3.0, rs.get_fieldsDouble(1));
+            Assert.Equal(1, rs.get_fieldsInt(2));
+        }
+
+        cRuleUpd read = R2<cRuleUpdRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_ord", read.DtNameDest);
+        Assert.Equal("a11_ord.Qty * a11_ord.Price", read.SetManner.Item(0).Expr);
+        Assert.Contains("Amt", read.RuleDesc);
+        // An assignment naming no expression is refused.
+        read.SetManner.Item(0).Expr = "";
+        Assert.False(R2<cRuleUpdRepo>().Update(ref read));
+        Assert.True(R2<cRuleUpdRepo>().Delete(rule.RuleId));
+        Assert.Null(R2<cRuleUpdRepo>().GetOne(rule.RuleId));
+    }
+
+    private static T R2<T>() where T : BOSet, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
     }
 }
