@@ -5,10 +5,6 @@ namespace ObraVan
 {
     public static partial class Pubfunc
     {
-        /// <summary>A random number of the given count of digits, as text (the first digit is not 0).</summary>
-        public static string RandomNumber(int length) =>
-            length <= 0 ? "" : Random(1, "123456789") + RandomNumberStr(length - 1);
-
         /// <summary>Writes a trace line (with detail) to the debug output.</summary>
         public static void debug_log(string msg, string detail = "") =>
             System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + msg + (string.IsNullOrEmpty(detail) ? "" : ": " + detail));
