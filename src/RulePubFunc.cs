@@ -490,7 +490,10 @@ public static class RulePubFunc
         {
             // Keys are wrapped in braces to match the cst_SysVar_* names, e.g. column vDept gives
             // "{vDept}".
-            varName = "{" + rs.get_fieldName(i) + "}";
+            varName = rs.get_fieldName(i);
+            // The database may give the column in its own case; the variable is named as its field was declared.
+            if (table.Flds.ContainsKey(varName.ToLower())) varName = table.Flds[varName.ToLower()].FldName;
+            varName = "{" + varName + "}";
             if (!hUserInfo.ContainsKey(varName))
             {
                 hUserInfo.Add(varName, rs.get_fields(i));

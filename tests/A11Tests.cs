@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using ClESRule;
@@ -134,5 +135,77 @@ public class A11Tests
         Assert.Null(repo.GetOne(a.ClassId));
         Assert.True(repo.Delete(-5));
         Assert.Throws<System.ArgumentException>(() => cBOClassFactory.Create((ESClassType)99));
+    }
+
+    [Fact]
+    public void RenamedTablesAndFieldsAreCarriedIntoExpressionsAndJoins()
+    {
+        Assert.Equal("Ord2.Num * Ord2.Price > 1", RulePubFunc.ReplaceNameInExpr("Ord.Qty * Ord.Price > 1", "Ord2", "Ord", "Qty:Num"));
+        Assert.Equal("Ord.Qty", RulePubFunc.ReplaceNameInExpr("Ord.Qty", "Ord", "", ""));
+        string join = "<joins><join left=\"Ord.Cust\" right=\"Cust.No\" type=\"inner\"/></joins>";
+        RulePubFunc.ReplaceNameInJoinCondXml(ref join, "Cust:Client", "Client.No:Code");
+        Assert.Equal("<joins><join left=\"Ord.Cust\" right=\"Client.Code\" type=\"inner\" /></joins>", join);
+        string dts = "Ord,Cust,Line";
+        RulePubFunc.ChangDtNameWithNewOne_(ref dts, "Cust:Client");
+        Assert.Equal("Ord,Client,Line", dts);
+        Assert.Equal("[a]", RulePubFunc.AddSquareBrackets("a"));
+        Assert.Equal("#t_R_1_repvar_4", RulePubFunc.GetTabAlias_(enum_fromTableType.tbTempTable, "R.1", 4));
+        Assert.Equal("t_sysVar_Case_T1", RulePubFunc.GetTabAlias_(enum_fromTableType.tbFormVar, "R", 0, "[T1]"));
+        Assert.Throws<ESProgException>(() => RulePubFunc.GetTabAlias_(enum_fromTableType.tbGeneral, "R"));
+    }
+
+    [Fact]
+    public void DataFilterBecomesAWhereAndAHavingClause()
+    {
+        Db.Exec("create table if not exists t_filter (Dept varchar(20), Name varchar(20), Qty int)");
+        Db.Exec("delete from t_filter");
+        Db.Exec("insert into t_filter values ('a', 'pen red', 3), ('a', 'ink', 9), ('b', 'pen', null), ('c', '', 5)");
+        var filter = new CESType_DataFilterCond();
+        filter.CondList.Add(new CESType_DataFilterCondItem { TName = "t_filter", FName = "Name", op = "like", v = "\"pen\"", Logic = "or" });
+        filter.CondList.Add(new CESType_DataFilterCondItem { TName = "t_filter", FName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum, op = ">", v = "8" });
+        filter.CondList.Add(new CESType_DataFilterCondItem { TName = "t_filter", FName = "Dept", op = "count", v = ">1" });
+        IDBAccessor dba = DBHelper.CreateDba(Db.St);
+        string having = "";
+        string where = RulePubFunc.Filter2WhereClause(dba, filter, ref having);
+        Assert.Equal("count([t_filter].[Dept])>1", having);
+        using (IESRecordset rs = Db.Query("select count(*) from t_filter where " + where))
+            Assert.Equal(3, rs.get_fieldsInt(0));
+        using (IESRecordset rs = Db.Query("select Dept from t_filter where " + where + " group by Dept having " + having))
+            Assert.Equal("a", rs.get_fieldsText(0));
+        // Empty texts count as null; a filter of count conditions only has no where clause.
+        filter.CondList.Clear();
+        filter.CondList.Add(new CESType_DataFilterCondItem { TName = "t_filter", FName = "Name", op = "is null" });
+        using (IESRecordset rs = Db.Query("select Dept from t_filter where " + RulePubFunc.Filter2WhereClause(dba, filter)))
+            Assert.Equal("c", rs.get_fieldsText(0));
+        filter.CondList[0].op = "count";
+        Assert.Equal("", RulePubFunc.Filter2WhereClause(dba, filter));
+    }
+
+    [Fact]
+    public void CurrentUsersSystemVariablesComeFromTheUserAndItsDepartments()
+    {
+        Db.Exec("delete from ES_UserRole where UserId = 7301");
+        Db.Exec("delete from ES_User where UserId = 7301");
+        Db.Exec("delete from ES_Dept where DeptId in (7301, 7302)");
+        Db.Exec("insert into ES_Dept (DeptId, DeptNo, DeptName, SuperId, IsOrg, FullName, Path) values (7301, 'O1', 'Org1', 0, 1, 'Org1', '.7301.'), (7302, 'D1', 'Sales', 7301, 0, 'Org1,Sales', '.7301.7302.')");
+        Db.Exec("insert into ES_User (UserId, UserName, UserLogin, DispName, DeptId) values (7301, 'ann', 'ann1', 'Ann', 7302)");
+        Db.Exec("insert into ES_Role (RoleId, RoleName) values (7301, 'r7301') on conflict do nothing");
+        Db.Exec("insert into ES_UserRole (RoleId, UserId, DeptScope) values (7301, 7301, 0)");
+        var vars = new Dictionary<string, object>();
+        RulePubFunc.f_getUserInfo(ref vars, DBHelper.CreateDba(Db.St), 7301, true);
+        Assert.Equal("ann", vars[RulePubFunc.cst_SysVar_userName]);
+        Assert.Equal("Sales", vars[RulePubFunc.cst_SysVar_userDept]);
+        Assert.Equal("Org1,Sales", vars[RulePubFunc.cst_SysVar_userDeptFullName]);
+        Assert.Equal("Sales", vars[RulePubFunc.cst_SysVar_userWorkDept]);
+        Assert.IsType<System.DateTime>(vars[RulePubFunc.cst_SysVar_currentDateTime]);
+
+        var byId = new Dictionary<int, object>();
+        var byName = new Dictionary<string, object>();
+        RulePubFunc.f_getUserInfo(ref byId, ref byName, DBHelper.CreateDba(Db.St), 7301);
+        Assert.Equal("Ann", byId[(int)Enum_esSysStd.esUserDisp]);
+        Assert.Equal(RulePubFunc.cst_SysVar_userDisp, RulePubFunc.getUserInfoKey((int)Enum_esSysStd.esUserDisp));
+        Assert.Equal("", RulePubFunc.getUserInfoKey(-1));
+        var none = new Dictionary<string, object>();
+        Assert.Throws<ESUserInputException>(() => RulePubFunc.f_getUserInfo(ref none, DBHelper.CreateDba(Db.St), 7399));
     }
 }

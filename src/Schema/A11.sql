@@ -119,3 +119,11 @@ begin
   execute 'create or replace view ES_v_RuleNewWord as select u.*, m.RtName as RtNameDest from ES_RuleNewWord u left join '
     || tmp || ' m on m.RtId = u.RtIdDest';
 end $a11$;
+
+-- The current user's system variables the rules read (RulePubFunc.f_getUserInfo): {vUserName},
+-- {vDept}, {vOrg}, ... and the date and time of the database server.
+create or replace view ES_v_sysVar_User1 as select u.UserId, u.UserName as vUserName, u.UserLogin as vUserLogin, d.DeptNo as vDeptNo,
+  d.DeptName as vDept, d.FullName as vDeptFullName, o.OrgName as vOrg, o.OrgNo as vOrgNo, o.OrgFullName as vOrgFullName,
+  u.DispName as vUserDisp, u.MobilePhone as vUserMobilePhone, u.UserPwd as vUserPwd, cast(current_date as timestamp) as vDate,
+  getdate() as vNow, to_char(getdate(), 'YYYYMMDDHH24MISSMS') as vTimeStamp
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId left join ES_v_DeptOrg o on o.DeptId = u.DeptId;
