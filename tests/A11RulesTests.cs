@@ -214,4 +214,146 @@ public class A11RulesTests
         r.Connect(Db.St);
         return r;
     }
+
+    private static CESType_URuleFill Fill(int dtId, int no, string name, string expr, CESEnum_BaseType type = CESEnum_BaseType.esBaseTypeNum, bool unique = false) =>
+        new CESType_URuleFill { FldIdDest = dtId * 100 + no, FldName = name, Expr = expr, BaseType = type, IsUnique = unique };
+
+    [Fact]
+    public void InsertDetailRuleAddsRowsToTheRecordsOfItsTemplateOnce()
+    {
+        int src = DataTable("a11_src", "Qty", "Item");
+        int det = DataTable("a11_det", "Qty", "Item");
+        Db.Exec("insert into a11_src (Item, Qty) values ('x', 2), ('y', 1), ('z', 5)");
+        Db.Exec("insert into a11_det (ExcelServerRcId, ExcelServerRtId, ExcelServerRn, Item, Qty) values ('rc1', 'rtI" + Run + "', 1, 'old', 0)");
+        var rule = new ESCore3.cRuleInsDetail { RtId = "rtS" + Run, RtIdDest = "rtI" + Run, RuleName = "copy", Op = "1", DtIdDest = det, DtNameDest = "a11_det",
+            FilterCond = "a11_src.Qty > 1" };
+        rule.SetManner.Add("Item", Fill(det, 2, "Item", "a11_src.Item", CESEnum_BaseType.esBaseTypeString, true), det * 100 + 2);
+        rule.SetManner.Add("Qty", Fill(det, 1, "Qty", "a11_src.Qty * 2"), det * 100 + 1);
+        rule.MakeDesc();
+        var repo = R2<cRuleInsDetailRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec(SpecSql(rule.RuleSpec, "sql", "rc1"));
+        Db.Exec(SpecSql(rule.RuleSpec, "sql", "rc1"));
+        using (IESRecordset rs = Db.Query("select Item, Qty, ExcelServerRn from a11_det where ExcelServerRcId = 'rc1' order by ExcelServerRn"))
+        {
+            Assert.Equal(3, rs.rowCount);
+            rs.MoveNext();
+            Assert.Equal("x", rs.get_fieldsText(0));
+            Assert.Equal(4.0, rs.get_fieldsDouble(1));
+            Assert.Equal(2, rs.get_fieldsInt(2));
+        }
+        ESCore3.cRuleInsDetail read = R2<cRuleInsDetailRepo>().GetOne(rule.RuleId);
+        Assert.Equal(2, read.SetManner.Count);
+        Assert.True(read.SetManner.Item("Item").IsUnique);
+        Assert.Single(R2<cRuleInsDetailRepo>().GetList(rule.RuleId));
+        Assert.True(R2<cRuleInsDetailRepo>().Delete(rule.RuleId));
+    }
+
+    [Fact]
+    public void DeleteDetailRuleBacksUpAndDeletesTheRowsItsConditionSelects()
+    {
+        int det = DataTable("a11_del", "Qty", "Item");
+        Db.Exec("drop table if exists a11_del_bak");
+        Db.Exec("create table a11_del_bak as select * from a11_del where false");
+        Db.Exec("insert into a11_del (ExcelServerRcId, ExcelServerRtId, ExcelServerRn, Item, Qty) values ('r1', 'rtD', 1, 'a', 0), ('r1', 'rtD', 2, 'b', 3), ('r2', 'rtX', 1, 'c', 0)");
+        var rule = new cRuleDelDetail { RtId = "rtS" + Run, RtIdDest = "rtD", RuleName = "clean", Op = "1", DtIdDest = det, DtNameDest = "a11_del", FilterCond = "a11_del.Qty = 0" };
+        rule.MakeDesc();
+        var repo = R2<cRuleDelDetailRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec(SpecSql(rule.RuleSpec, "baksql"));
+        Db.Exec(SpecSql(rule.RuleSpec));
+        using (IESRecordset rs = Db.Query("select string_agg(Item, ',' order by Item) from a11_del"))
+            Assert.Equal("b,c", rs.get_fieldsText(0));
+        using (IESRecordset rs = Db.Query("select Item from a11_del_bak"))
+            Assert.Equal("a", rs.get_fieldsText(0));
+        cRuleDelDetail read = R2<cRuleDelDetailRepo>().GetOne(rule.RuleName, rule.RtId);
+        Assert.Equal("a11_del", read.DtNameDest);
+        Assert.Contains("a11_del", read.RuleDesc);
+        // A condition on totals is refused (it selects no rows).
+        read.FilterCond = "sum(a11_del.Qty) = 0";
+        var repo2 = R2<cRuleDelDetailRepo>();
+        Assert.False(repo2.Update(ref read));
+        Assert.Contains("35857", repo2.ErrDescription);
+        Assert.True(R2<cRuleDelDetailRepo>().Delete(rule.RuleId));
+    }
+
+    /// <summary>The records table of part A09 (its columns the rules read), while A09's schema is not there.</summary>
+    private static void RepCase() => Db.Exec("create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varchar(20), WiId varchar(20))");
+
+    [Fact]
+    public void DeleteCaseRuleIsStoredWithItsTemplate()
+    {
+        var rule = new cRuleDelCase { RtId = "rtS" + Run, RtIdDest = "rtC" + Run, RuleName = "drop", Op = "2" };
+        var repo = R2<cRuleDelCaseRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        cRuleDelCase read = R2<cRuleDelCaseRepo>().GetOne(rule.RuleId);
+        Assert.Equal("rtC" + Run, read.RtIdDest);
+        // Its spec selects the destination template's records (to be deleted with their work items).
+        RepCase();
+        Db.Exec("insert into ES_RepCase (RcId, RtId) values ('c" + Run + "', 'rtC" + Run + "'), ('d" + Run + "', 'rtX')");
+        using (IESRecordset rs = Db.Query(SpecSql(read.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("c" + Run, rs.get_fieldsText("RcId"));
+        }
+        Assert.Single(R2<cRuleDelCaseRepo>().GetList(rule.RuleId));
+        // A second rule of the same name in the template is refused.
+        var same = new cRuleDelCase { RtId = rule.RtId, RtIdDest = rule.RtIdDest, RuleName = "drop", Op = "2" };
+        Assert.False(R2<cRuleDelCaseRepo>().Add(ref same));
+        Assert.True(R2<cRuleDelCaseRepo>().Delete(rule.RuleId));
+        Assert.Null(R2<cRuleDelCaseRepo>().GetOne(rule.RuleId));
+    }
+
+    [Fact]
+    public void RecordSelectionRuleSelectsTheRecordsWhoseDataMatch()
+    {
+        RepCase();
+        DataTable("a11_sel", "Qty", "");
+        Db.Exec("delete from ES_RepCase where RcId in ('s1', 's2')");
+        Db.Exec("insert into ES_RepCase (RcId, RtId) values ('s1', 'rtR'), ('s2', 'rtR')");
+        Db.Exec("insert into a11_sel (ExcelServerRcId, Qty) values ('s1', 5), ('s2', 1)");
+        var rule = new cRuleSelectRcId { RtId = "rtR", Dts = "a11_sel", FilterCond = "a11_sel.Qty > 2" };
+        string spec = rule.MakeSpec(Db.St);
+        Assert.True(spec != "", rule.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(spec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("s1", rs.get_fieldsText(0));
+        }
+        rule.FilterCond = "a11_sel.Qty >";
+        Assert.Equal("", rule.MakeSpec(Db.St));
+        Assert.NotEqual("", rule.ErrDescription);
+    }
+
+    [Fact]
+    public void MailRuleGivesOneRowPerMailWithItsColumns()
+    {
+        int q = DataTable("a11_mailq", "EmType", "MailTo,EmSubject");
+        int src = DataTable("a11_cust", "Amt", "Mail,Name");
+        Db.Exec("insert into a11_cust (Mail, Name, Amt) values ('a@x', 'A', 5), ('b@x', 'B', 50)");
+        var rule = new cRuleInsDT { RtId = "rtM" + Run, RuleName = "remind", Op = "1", RuleType = Enum_RuleType.eRuleMail, Dts = "a11_cust",
+            DtIdDest = q, DtNameDest = "a11_mailq", FilterCond = "a11_cust.Amt > 10", AttForm = true };
+        rule.SetManner.Add("MailTo", Fill(q, 2, "MailTo", "a11_cust.Mail", CESEnum_BaseType.esBaseTypeString), q * 100 + 2);
+        rule.SetManner.Add("EmSubject", Fill(q, 3, "EmSubject", "'Dear ' + a11_cust.Name", CESEnum_BaseType.esBaseTypeString), q * 100 + 3);
+        rule.MakeDesc();
+        var repo = R2<cRuleInsDTRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("b@x", rs.get_fieldsText("MailTo"));
+            Assert.Equal("Dear B", rs.get_fieldsText("EmSubject"));
+        }
+        cRuleInsDT read = R2<cRuleInsDTRepo>().GetOne(rule.RuleId);
+        Assert.True(read.AttForm);
+        Assert.Equal("a11_cust", read.Dts);
+        Assert.Equal(2, read.SetManner.Count);
+        // The user rule's columns are the user import's.
+        var users = new cRuleInsDT { RuleType = Enum_RuleType.eRuleUser }.MakeRuleUserTable();
+        Assert.Equal("UserName", users.Fields.ItemById(1).Name);
+        // A rule without assignments is refused.
+        var empty = new cRuleInsDT { RtId = rule.RtId, RuleName = "empty", Op = "1", Dts = "a11_cust", DtIdDest = q, DtNameDest = "a11_mailq" };
+        Assert.False(R2<cRuleInsDTRepo>().Add(ref empty));
+        Assert.True(R2<cRuleInsDTRepo>().Delete(rule.RuleId));
+    }
 }

@@ -7,6 +7,8 @@ create table if not exists ES_Rules (RuleId varchar(20) primary key, RtId varcha
   CreTime timestamp, CreUId int, CreUName varchar(50), UpdTime timestamp, UpdUId int, UpdUName varchar(50), Ver int,
   UseIsNull int, NotAddRcIdRel int, RuleRemark varchar(2000), AppHide int, AppMenu int, AppVBA int);
 create index if not exists ES_Rules_Rt on ES_Rules (RtId, AppOrder);
+-- A rule's name is unique within its template (the alternate key cRuleBaseRepo declares).
+create unique index if not exists ES_Rules_Name on ES_Rules (RtId, RuleName);
 create table if not exists ES_WftRules (TId int not null, RuleId varchar(20) not null, primary key (TId, RuleId));
 
 -- CAX (CAD/Office) writer rules (cRuleCadWriterRepo) and their folder tree (ESCaxWriterClassRepo):
