@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using ESCore;
+using ObraVan;
+using Xunit;
+
+/// <summary>Part A20: a record's pictures, links and form file kept in the database (ESCasePic).</summary>
+[Collection("db")]
+public class A20CasePicTests
+{
+    private static readonly string Dir = Path.Combine(Path.GetTempPath(), "es_a20pic_" + Guid.NewGuid().ToString("N"));
+
+    private static ESCasePic Pics()
+    {
+        var p = new ESCasePic();
+        p.Connect(Db.St);
+        return p;
+    }
+
+    private static string File_(string name, byte[] data)
+    {
+        Directory.CreateDirectory(Dir);
+        string f = Path.Combine(Dir, name);
+        File.WriteAllBytes(f, data);
+        return f;
+    }
+
+    private static byte[] Png(int w, int h)
+    {
+        using (var bmp = new Bitmap(w, h))
+        using (var ms = new MemoryStream())
+        {
+            using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Green);
+            bmp.Save(ms, ImageFormat.Png);
+            return ms.ToArray();
+        }
+    }
+
+    private static string Hex(byte[] b) => BitConverter.ToString(b).Replace("-", "");
+
+    // A20.J1
+    [Fact]
+    public void FormFileIsStoredInTheDatabaseReplacedAndReadBack()
+    {
+        var pics = Pics();
+        pics.SaveRcFile_("", "A20PF1", File_("f1.xlsx", new byte[] { 1, 1 }));
+        pics.SaveRcFile_("", "A20PF1", File_("f2.xlsx", new byte[] { 2, 2, 2 }));
+        Assert.Equal(1, Db.Query("select count(*) from ES_RcAdd where RcId='A20PF1'").get_fieldsInt(0));
+
+        string name = "copy.xls";
+        string outDir = Path.Combine(Dir, "out");
+        Directory.CreateDirectory(outDir);
+        Assert.True(pics.GetRcFile("A20PF1", ref name, outDir));
+        Assert.Equal("copy.xlsx", name);
+        Assert.Equal(new byte[] { 2, 2, 2 }, File.ReadAllBytes(Path.Combine(outDir, name)));
+        Assert.False(pics.GetRcFile("A20PF9", ref name, outDir));
+
+        var repo = new ESFormFileRepo();
+        repo.Connect(Db.St);
+        string viaRepo = "v.xlsx";
+        Assert.True(repo.GetFormFile("A20PF1", ref viaRepo, "kkpf", "ESApp"), repo.ErrDescription);
+        Assert.Equal(new byte[] { 2, 2, 2 }, File.ReadAllBytes(viaRepo));
+    }
+
+    // A20.J1
+    [Fact]
+    public void StoredPictureAndLinkFilesAreReplacedAndMissingFilesIgnored()
+    {
+        Db.Exec("insert into ES_CasePic(RcId,PicNo,Img,FileType,SaveInto) values ('A20PU1','PU1',decode('01','hex'),'.png',0)");
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,FileType,Display,SaveInto) values ('A20PU1','LU1',decode('01','hex'),'.txt','a.txt',0)");
+        var pics = Pics();
+        pics.UpdateFile("A20PU1", "PU1", 0, true, File_("new.png", new byte[] { 9, 8, 7 }));
+        pics.UpdateFile("A20PU1", "LU1", 0, false, File_("new.txt", new byte[] { 65, 66 }));
+        pics.UpdateFile("A20PU1", "LU1", 0, false, Path.Combine(Dir, "none.txt"));
+        Assert.Equal(Hex(new byte[] { 9, 8, 7 }), Db.Query("select encode(Img,'hex') from ES_CasePic where PicNo='PU1'").get_fieldsText(0).ToUpper());
+        Assert.Equal("4142", Db.Query("select encode(Data,'hex') from ES_CaseLink where LinkNo='LU1'").get_fieldsText(0));
+    }
+
+    // A20.J2
+    [Fact]
+    public void PicturesAndLinksAreFetchedToALocalFolderWithTheirNames()
+    {
+        Db.Exec("insert into ES_CasePic(RcId,PicNo,Img,FileType,SaveInto) values ('A20PG1','PG1',decode('" + Hex(Png(300, 150)) + "','hex'),'.png',0)");
+        Db.Exec("insert into ES_CasePic(RcId,PicNo,Img,FileType,SaveInto) values ('A20PG1','PG2',decode('0506','hex'),'.jpg',0)");
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,FileType,Display,SaveInto) values ('A20PG1','LG1',decode('414243','hex'),'.txt','notes.txt',0)");
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,FileType,Display,SaveInto) values ('A20PG1','LG2','@URL','http://example.invalid/a',0)");
+        var pics = Pics();
+
+        Dictionary<string, string> got = pics.GetPicsToLocal("PG1,PG2", Path.Combine(Dir, "pics"));
+        Assert.Equal(2, got.Count);
+        Assert.EndsWith("PG2.jpg", got["PG2"]);
+        Assert.Equal(new byte[] { 5, 6 }, File.ReadAllBytes(got["PG2"]));
+
+        var both = pics.GetThumbAndOriToLocal("PG1", Path.Combine(Dir, "thumbs"), true);
+        using (var thumb = new Bitmap(both["PG1"].Item1)) Assert.Equal(new[] { 100, 50 }, new[] { thumb.Width, thumb.Height });
+        using (var ori = new Bitmap(both["PG1"].Item2)) Assert.Equal(300, ori.Width);
+
+        var names = new Dictionary<string, string>();
+        Dictionary<string, string> links = pics.GetLinksToLocal("LG1,LG2", Path.Combine(Dir, "links"), names);
+        Assert.Equal("ABC", File.ReadAllText(links["LG1"]));
+        Assert.Equal("LG1_notes.txt", names["LG1"]);
+        Assert.Equal("http://example.invalid/a", links["LG2"]);
+
+        Assert.Equal("PG2.jpg", pics.GetPicLinkFileName(CESEnum_PicOrLink.ePic, "PG2,PG9")["PG2"]);
+        Assert.Equal("notes.txt", pics.GetPicLinkFileName(CESEnum_PicOrLink.eLink, "LG1")["LG1"]);
+        Assert.Empty(pics.GetPicsToLocal("PG9", Path.Combine(Dir, "pics")));
+    }
+}
