@@ -126,6 +126,21 @@ public class A20Tests
         Assert.Equal(1556, x.ErrInfo.ErrNumber);
     }
 
+    [Fact]
+    public void BarcodeStandardIsImportedOnceByName()
+    {
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml("<std Name=\"A20Imp\" PartNum=\"1\" SplitChars=\",\" CodeType=\"0\" ErrorCorrectionLevel=\"2\" PureBarcode=\"1\">"
+            + "<StdParts><StdPart PartName=\"Code\" PartId=\"4\" No=\"1\" BaseType=\"0\"/></StdParts></std>");
+        var repo = BarcodeRepo();
+        int id = repo.newOneFromOther(doc.DocumentElement, Dir, "A20Imp");
+        ESStd2dBarCode x = repo.GetOne(id);
+        Assert.Equal(CESEnum_ErrorCorrectionLevel.Q, x.ErrorCorrectionLevel);
+        Assert.True(x.PureBarcode);
+        Assert.Equal("Code", x.GetPartById(4).PartName);
+        Assert.Equal(id, repo.newOneFromOther(doc.DocumentElement, Dir, "A20Imp"));
+    }
+
     // A20.J6
     [Fact]
     public void QrCodeAndBarcodePicturesCarryTheirText()
