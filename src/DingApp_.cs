@@ -1,5 +1,7 @@
 using Newtonsoft.Json;
 
+namespace CLES
+{
 /// <summary>
 /// 钉钉应用
 /// </summary>
@@ -137,4 +139,5 @@ public class DingApp_
     {
         text = s;
     }
+}
 }

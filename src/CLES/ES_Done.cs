@@ -165,7 +165,7 @@ namespace CLES
     /// <summary>
     /// 已办记录集合
     /// </summary>
-    public class DoneRepository : CLES.BOSet
+    public class DoneRepository : BOSet
     {
         #region 构造函数
         protected override void Init_()

@@ -72,7 +72,7 @@ namespace CLES
     /// <summary>
     /// Read-only access to the done-count view; set2table is defined but never called here.
     /// </summary>
-    public class DoneNumRepository : CLES.BOSet
+    public class DoneNumRepository : BOSet
     {
         #region 构造函数
         protected override void Init_()
