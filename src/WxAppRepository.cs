@@ -303,7 +303,7 @@ public class WxAppRepository : BOSet {
     /// Save2DB decides what actually reaches the table.
     /// </summary>
     private void Set_Fld_Value(WxApp_ wxapp) {
-        this.MainTable.SetFldValue("Id", wxapp.Id, wxapp.Id0);
+        this.MainTable.SetFldValue("Id", wxapp.Id, (object)wxapp.Id0);
         this.MainTable.SetFldValue("AppId", wxapp.AppId);
         this.MainTable.SetFldValue("Db", wxapp.Db);
         this.MainTable.SetFldValue("CorpId", wxapp.CorpId);

@@ -226,7 +226,7 @@ namespace CLES
         {
             // Passes Id0 alongside Id, likely the value last loaded, so that an update can find
             // the stored row.
-            this.MainTable.SetFldValue("Id", dingApp.Id, dingApp.Id0);
+            this.MainTable.SetFldValue("Id", dingApp.Id, (object)dingApp.Id0);
             this.MainTable.SetFldValue("AppId", dingApp.AppId);
             this.MainTable.SetFldValue("Db", dingApp.Db);
             this.MainTable.SetFldValue("CorpId", dingApp.CorpId);
