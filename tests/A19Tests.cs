@@ -219,4 +219,25 @@ public class A19Tests
         Assert.True(new WxWfSelfAclUserRepository(Db.St).IsShowSelf(p.PiId, p.U3));
         Assert.False(new WxWfSelfAclUserRepository(Db.St).IsShowSelf(Uniq("none"), p.U1));
     }
+
+    /// <summary>A database without the part's views (the system database): the lists report the failed read.</summary>
+    [Fact]
+    public void ListsReportAFailedRead()
+    {
+        var sys = new CESTypeConnState { db = "ESSystem" };
+        var done = new Donelist(sys, 1, 1);
+        Assert.True(done.ErrInfo.HasError());
+        Assert.Empty(done.Items);
+        Assert.Null(new DoneRepository(sys).GetAll(1, 1));
+        var todo = new ESTodoNums(sys);
+        todo.GetAll(1);
+        Assert.True(todo.err.HasError());
+        Assert.Empty(todo);
+        var tasks = new WfTaskRepository(sys);
+        Assert.Empty(tasks.GetAll("x"));
+        Assert.NotEqual(0, tasks.ErrNumber);
+        var self = new WxWfSelfAclUserRepository(sys);
+        Assert.False(self.IsShowSelf("x", 1));
+        Assert.NotEqual(0, self.ErrNumber);
+    }
 }
