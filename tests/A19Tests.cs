@@ -110,7 +110,7 @@ public class A19Tests
     /// A process of workflow rtId: the start item (done by u1) led to an item waiting for u2, and
     /// u1 has an opened item of it.
     /// </summary>
-    private class Proc
+    internal class Proc
     {
         public string RtId = Uniq("rt"), PiId = Uniq("pi"), Wi1 = Uniq("w"), Wi2 = Uniq("w"), Wi3 = Uniq("w");
         public int PId = NewId(), T1 = NewId(), T2 = NewId(), T3 = NewId(), U1 = NewId(), U2 = NewId(), U3 = NewId();
