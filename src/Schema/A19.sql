@@ -70,11 +70,11 @@ create or replace view ES_v_Todo as select wi.RcId, wi.WiId, wi.PiId, wi.TId as 
   ES_f_CanWatchWfProc(wi.PiId, td.UserId) as CanWatchWfProc, t.SaveRetData, td.HaveRead as _read, wi.RemindText
   from ES_WiTodo td join ES_WorkItem wi on wi.WiId = td.WiId join ES_WfTask t on t.TId = wi.TId
   left join ES_User u on u.UserId = td.UserId where wi.State in (0, 1);
--- The items a user completed. LstFiller: the last completion on the record; Undo: every item it
+-- The items a user completed. LstFiller: who completed the record's latest item (as ES_RepCase.LstFiller); Undo: every item it
 -- led to is still waiting, so it may be taken back; _del: a first item so taken back may be deleted.
 create or replace view ES_v_Done as select wi.RcId, wi.WiId, wi.PiId, wi.TId as TaskId, wi.WiDesc, wi.State1, wi.ComDate,
   wi.ComBy, t.RtId, ES_f_RtName(t.RtId) as RtName, t.TName as TaskName, t.IfReadOnly, wi.IsFirst,
-  case when wi.ComDate = (select max(o.ComDate) from ES_WorkItem o where o.RcId = wi.RcId and o.State = 2) then 1 else 0 end as LstFiller,
+  (select o.ComBy from ES_WorkItem o where o.RcId = wi.RcId and o.State = 2 order by o.ComDate desc limit 1) as LstFiller,
   case when n.Cnt > 0 and n.Moved = 0 then 1 else 0 end as Undo,
   case when wi.IsFirst = 1 and n.Cnt > 0 and n.Moved = 0 then 1 else 0 end as _del,
   ES_f_CanWatchWfProc(wi.PiId, wi.ComBy) as CanWatchWfProc
