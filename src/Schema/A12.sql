@@ -1,0 +1,50 @@
+-- Part A12: web APIs and web-service integration.
+-- @App
+-- Folders of web APIs; Path is '.id.id.' from the root, FullName the names joined by the split character.
+create table if not exists ES_WebApiClass (ClassId int primary key, SuperId int not null default 0, ClassName varchar(50) not null,
+  FullName varchar(1500), OrdNum int not null default 0, Path varchar(200), UpdTime timestamp default getdate());
+create unique index if not exists ES_WebApiClass_Name on ES_WebApiClass (SuperId, ClassName);
+create or replace view ES_v_WebApiClass as select c.*, s.FullName as SuperFullName,
+  greatest(length(coalesce(c.Path, '')) - length(replace(coalesce(c.Path, ''), '.', '')) - 1, 1) as Level
+  from ES_WebApiClass c left join ES_WebApiClass s on s.ClassId = c.SuperId;
+-- Rebuilds Path and FullName of the folder id and the folders below it (id 0: all of them).
+create or replace function ES_p_AdjustWebApiClassPath(id int, splitChar varchar) returns void language sql as $p$
+  with recursive t as (
+    select ClassId, '.' || ClassId || '.' as Path, cast(ClassName as varchar(1500)) as FullName from ES_WebApiClass
+      where coalesce(SuperId, 0) = 0 or SuperId = ClassId or SuperId not in (select ClassId from ES_WebApiClass)
+    union all
+    select c.ClassId, t.Path || c.ClassId || '.', cast(t.FullName || splitChar || c.ClassName as varchar(1500))
+      from ES_WebApiClass c join t on c.SuperId = t.ClassId where strpos(t.Path, '.' || c.ClassId || '.') = 0)
+  update ES_WebApiClass c set Path = t.Path, FullName = t.FullName
+    from t where c.ClassId = t.ClassId and (id = 0 or t.Path like '%.' || id || '.%');
+$p$;
+
+-- Outside web APIs: the main row, its request/response tables and their fields (JSON paths).
+create table if not exists ES_WebApi (WebApiId int primary key, WebApiName varchar(100) not null, CreUId int, CreUName varchar(50),
+  CreTime timestamp, UpdUId int, UpdUName varchar(50), UpdTime timestamp default getdate(), OtherCanUpd int default 0,
+  ClassId int default 0, RequestData text, ResponseData text, ApiUrl varchar(200), StruType int default 0, IsDataSource int default 0,
+  Method varchar(20));
+create unique index if not exists ES_WebApi_Name on ES_WebApi (WebApiName);
+create table if not exists ES_WebApiTab (WebApiId int not null, ApiTId int primary key, TabPath varchar(500), TabName varchar(200),
+  TabType int default 0, IsRequest int default 0, DtId int default 0, UpdTime timestamp default getdate());
+create table if not exists ES_WebApiFld (ApiTId int not null, ApiFId int primary key, FldPath varchar(500), FldName varchar(100),
+  DefaultVal varchar(200), IsShow int default 0, SuccCode varchar(500), UpdTime timestamp default getdate(), BaseType int default 0,
+  InnerType varchar(20), DataType varchar(100), L int default 0, FldId int default 0, IgnoreQuotation int default 0);
+create or replace view ES_v_WebApi as select w.*, c.Path, c.FullName as ClassFullName
+  from ES_WebApi w left join ES_WebApiClass c on c.ClassId = w.ClassId;
+-- D: the decimals of the field's data type, e.g. 2 for decimal(18,2).
+create or replace view ES_v_WebApiFld as select f.*, coalesce(cast(substring(f.DataType from ',\s*(\d+)\s*\)') as int), 0) as D from ES_WebApiFld f;
+
+-- Calls of outside APIs (State 1 succeeded) and what is kept of them.
+create table if not exists ES_WebApiLog (LogId varchar(50) primary key, WebApiId varchar(50), State int default 0, OpTime timestamp default getdate(),
+  UserId int, UserLogin varchar(50), UserName varchar(300), Computer varchar(50), Ip varchar(300), OpDesc text, AppNo int,
+  AgentId int, AgentLogin varchar(50), AgentName varchar(300), LoginType int);
+create or replace view ES_v_WebApiLog as select l.*, w.WebApiName, cast(l.LoginType as varchar(20)) as LoginTypeDesc,
+  cast(l.State as varchar(20)) as StateDesc, cast(l.AppNo as varchar(20)) as AppName
+  from ES_WebApiLog l left join ES_WebApi w on cast(w.WebApiId as varchar(50)) = l.WebApiId;
+create table if not exists ES_WebApiLogSetting (Id int primary key, KeepTimeDays int default 0, SaveResponse int default 0, UpdTime timestamp default getdate());
+
+-- Requests outside systems made to this server's Web API (ErrCode 0: succeeded).
+create table if not exists ES_WebApiRequestLog (Hint varchar(20), ErrCode int default 0, ErrMsg varchar(500), ActionName varchar(50),
+  RequestTime timestamp, AppKey varchar(100), FromIp varchar(100));
+create index if not exists ES_WebApiRequestLog_Time on ES_WebApiRequestLog (RequestTime);

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Newtonsoft.Json.Linq;
+using ObraVan;
+using Xunit;
+
+[Collection("db")]
+public class A12Tests
+{
+    private static T Repo<T>() where T : BaseDBOperator, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static int Count(string sql) => Db.Query(sql).get_fieldsInt(0);
+
+    #region A12.J2 API categories
+    [Fact]
+    public void WebApiClassTreeKeepsFullNamesOrderAndUniqueSiblings()
+    {
+        var repo = Repo<ESWebApiClassRepo>();
+        var top = new ESWebApiClassItem { Name = "A12_Erp" };
+        Assert.True(repo.Save(ref top), repo.ErrDescription);
+        var orders = new ESWebApiClassItem { Name = "Orders", SuperId = top.Id };
+        var stock = new ESWebApiClassItem { Name = "Stock", SuperId = top.Id };
+        Assert.True(repo.Save(ref orders), repo.ErrDescription);
+        Assert.True(repo.Save(ref stock), repo.ErrDescription);
+
+        Assert.Equal("A12_Erp,Orders", repo.GetOne(orders.Id).FullName);
+        Assert.True(repo.UpdateSubOrder(top.Id, stock.Id + "," + orders.Id), repo.ErrDescription);
+        var all = repo.GetAll();
+        Assert.NotNull(all);
+        var subs = all.Cast<ESWebApiClassItem>().Where(c => c.SuperId == top.Id).Select(c => c.Name).ToList();
+        Assert.Equal(new[] { "Stock", "Orders" }, subs);
+
+        // A sibling of the same name is refused; the same name under another folder is not.
+        Assert.False(repo.CheckUnique(top.Id, "Orders"));
+        Assert.True(repo.CheckUnique(orders.Id, "Orders"), repo.ErrDescription);
+        var dup = new ESWebApiClassItem { Name = "Orders", SuperId = top.Id };
+        Assert.False(repo.Save(ref dup));
+
+        // A rename reaches the full names below it; deleting a folder leaves its APIs without one.
+        top.Name = "A12_Erp2";
+        Assert.True(repo.Save(ref top), repo.ErrDescription);
+        Assert.Equal("A12_Erp2,Stock", repo.GetOne(stock.Id).FullName);
+        Db.Exec("insert into ES_WebApi(WebApiId, WebApiName, ClassId) values (-1201, 'A12_inStock', " + stock.Id + ")");
+        Assert.True(repo.DeleteItem(stock.Id), repo.ErrDescription);
+        Assert.Null(repo.GetOne(stock.Id));
+        Assert.Equal(0, Count("select ClassId from ES_WebApi where WebApiId = -1201"));
+    }
+    #endregion
+
+    #region A12.J7 inbound request log
+    [Fact]
+    public void RequestLogCountsSuccessesPagesAndExports()
+    {
+        Db.Exec("delete from ES_WebApiRequestLog");
+        var repo = Repo<ESWebApiRequestLogRepo>();
+        DateTime t = new DateTime(2026, 5, 3, 10, 0, 0);
+        Assert.True(repo.AddLog("h1", 0, "", CESEnum_WebApiAction.newCase, t, "key1", "10.0.0.1"), repo.ErrDescription);
+        Assert.True(repo.AddLog("h2", 0, "", CESEnum_WebApiAction.newCase, t.AddMinutes(5), "key1", "10.0.0.1"), repo.ErrDescription);
+        Assert.True(repo.AddLog("h3", 41, "bad token", CESEnum_WebApiAction.newCase, t.AddMinutes(6), "key1", "10.0.0.1"), repo.ErrDescription);
+        Assert.True(repo.AddLog("h4", 0, new string('x', 600), CESEnum_WebApiAction.getToken, t, "key2", "10.0.0.2"), repo.ErrDescription);
+        // A null message is a mistake the call reports.
+        Assert.False(repo.AddLog("h5", 0, null, CESEnum_WebApiAction.getToken, t, "key2", "10.0.0.2"));
+
+        Assert.Equal(2, repo.GetLogCnt("key1", CESEnum_WebApiAction.newCase, t.AddHours(-1), t.AddHours(1)));
+        Assert.Equal(1, repo.GetLogCnt("key1", CESEnum_WebApiAction.newCase, t.AddMinutes(1), t.AddHours(1)));
+        Assert.Equal(500, Count("select max(length(ErrMsg)) from ES_WebApiRequestLog"));
+
+        int rows = 0;
+        var rs = repo.GetAll(new CESType_FilterWebApiRequestLog { startDate = t.Date, endDate = t.Date }, ref rows, 2, 0, "", CESEnum_OrdType.eOrderByNone, false);
+        Assert.NotNull(rs);
+        Assert.Equal(4, rows);
+        Assert.Equal("h3", rs.get_fieldsText("Hint"));
+
+        string file = Path.Combine(Path.GetTempPath(), "a12_reqlog.txt");
+        Assert.True(repo.SaveLog(file), repo.ErrDescription);
+        Assert.Equal(5, File.ReadAllLines(file).Length);
+        Assert.True(repo.ClearLog(), repo.ErrDescription);
+        Assert.Equal(0, Count("select count(*) from ES_WebApiRequestLog"));
+    }
+    #endregion
+
+    #region A12.J4 call an API
+    private static ESWebApi OrderApi(string url)
+    {
+        var api = new ESWebApi { Id = 1, Name = "A12_order", ApiUrl = url, Method = "POST" };
+        var head = new ESWebApiTab("", CESEnum_WebApiTabType.Simple) { TabName = "head", ApiTId = 1, IsRequest = true };
+        head.Flds.Add(new ESWebApiFld("order.no") { ApiFId = 11, FldName = "no", BaseType = CESEnum_BaseType.esBaseTypeString });
+        head.Flds.Add(new ESWebApiFld("order.state") { ApiFId = 12, FldName = "state", DefaultVal = "new", BaseType = CESEnum_BaseType.esBaseTypeString });
+        var lines = new ESWebApiTab("order.lines", CESEnum_WebApiTabType.ObjectArr) { TabName = "lines", ApiTId = 2, IsRequest = true };
+        lines.Flds.Add(new ESWebApiFld("order.lines[0].item") { ApiFId = 21, FldName = "item", BaseType = CESEnum_BaseType.esBaseTypeString });
+        lines.Flds.Add(new ESWebApiFld("order.lines[0].qty") { ApiFId = 22, FldName = "qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        api.RequestTabs.Add(lines);
+        api.RequestTabs.Add(head);
+        api.RequestHeaders = new ESWebApiTab("", CESEnum_WebApiTabType.Simple) { TabName = "headers", ApiTId = 3, IsRequest = true };
+        api.RequestHeaders.Flds.Add(new ESWebApiFld("X-Token") { ApiFId = 31, FldName = "X-Token" });
+        api.RequestQueryParams = new ESWebApiTab("", CESEnum_WebApiTabType.Simple) { TabName = "urlParam", ApiTId = 4, IsRequest = true };
+        api.RequestQueryParams.Flds.Add(new ESWebApiFld("lang") { ApiFId = 41, FldName = "lang" });
+        return api;
+    }
+
+    private static DataTable Table(string name, string[] cols, params object[][] rows)
+    {
+        var dt = new DataTable(name);
+        foreach (string c in cols) dt.Columns.Add(c, typeof(object));
+        foreach (object[] r in rows) dt.Rows.Add(r);
+        return dt;
+    }
+
+    [Fact]
+    public void CallSendsTheBuiltRequestAndKeepsTheAnswer()
+    {
+        using (var ws = new WebApiStandIn.WebApiStandIn())
+        {
+            ESWebApi api = OrderApi(ws.Url + "orders");
+            var ds = new DataSet();
+            ds.Tables.Add(Table("head", new[] { "11", "12" }, new object[] { "SO-7", DBNull.Value }));
+            ds.Tables.Add(Table("lines", new[] { "21", "22" }, new object[] { "bolt", 4 }, new object[] { "nut", 9 }));
+            ds.Tables.Add(Table("headers", new[] { "31" }, new object[] { "t0k" }));
+            ds.Tables.Add(Table("urlParam", new[] { "41" }, new object[] { "en" }));
+            string req = "", lines = "", resp = "", desc = "";
+            var headers = new Dictionary<string, string>();
+            Assert.True(api.GreateRequestData(ds, ref req, ref lines, ref headers), api.ErrInfo.ErrDescription);
+            Assert.Equal("t0k", headers["X-Token"]);
+
+            Assert.True(api.Call("", req + "\n--\n" + lines, headers, ref resp, ref desc), desc);
+            JObject answer = JObject.Parse(resp);
+            Assert.Equal("/orders", (string)answer["path"]);
+            Assert.Equal("en", (string)answer["query"]["lang"]);
+            Assert.Equal("t0k", (string)answer["headers"]["X-Token"]);
+            Assert.Equal("SO-7", (string)answer["body"]["order"]["no"]);
+            Assert.Equal("new", (string)answer["body"]["order"]["state"]);
+            Assert.Equal(9, (int)answer["body"]["order"]["lines"][1]["qty"]);
+            Assert.StartsWith("POST " + ws.Url + "orders?lang=en", desc);
+
+            // An answer with an error status is kept, and the call reports failure.
+            api.ApiUrl = ws.Url + "fail";
+            Assert.False(api.Call("", "{}", new Dictionary<string, string>(), ref resp, ref desc));
+            Assert.Equal(500, (int)JObject.Parse(resp)["code"]);
+            Assert.Equal(2, ws.Requests.Count);
+        }
+    }
+
+    [Fact]
+    public void ExportFormCarriesTabsAndFieldsAndChangesAreSeen()
+    {
+        ESWebApi api = OrderApi("http://127.0.0.1:1/");
+        api.__n517a53d11601961337305597();
+        Assert.False(api.czr());
+        api.ResponseData = "{\"code\":0}";
+        Assert.True(api.czr());
+        Assert.Equal("qty", api.czq(22).FldName);
+        Assert.Null(api.czq(99));
+
+        XmlElement x = api.czw(new XmlDocument());
+        Assert.Equal("A12_order", x.GetAttribute("Name"));
+        Assert.Equal(4, x.SelectNodes("ReqTabs/Tab").Count);
+        Assert.Equal("order.lines[0].qty", ((XmlElement)x.SelectSingleNode("ReqTabs/Tab[@TabName='lines']/Fld[@FldName='qty']")).GetAttribute("FldPath"));
+    }
+    #endregion
+}
