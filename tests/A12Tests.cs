@@ -166,4 +166,38 @@ public class A12Tests
         Assert.Equal("order.lines[0].qty", ((XmlElement)x.SelectSingleNode("ReqTabs/Tab[@TabName='lines']/Fld[@FldName='qty']")).GetAttribute("FldPath"));
     }
     #endregion
+
+    #region A12.J11 push work-item changes to outside web services
+    [Fact]
+    public void WebServiceMgrReadsItsSettingsAndReportsMissingInterfaces()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        using (var ws = new WebApiStandIn.WebApiStandIn())
+        {
+            try
+            {
+                File.WriteAllText(dir + "Settings.xml", "<Settings><ws autoCommit=\"true\" writeLog=\"false\" ws_appConfig=\"a12_ws.xml\"/></Settings>");
+                File.WriteAllText(dir + "a12_ws.xml", "<config/>");
+                var mgr = new Server_WebSvcMgr.cWSClientMgr_new();
+                mgr.Connect(Db.St);
+                mgr.Commit();
+                Assert.Contains("<interfaces> not exists.", mgr.ErrDescription);
+
+                // With its interfaces the settings load; nothing is waiting to be committed, so nothing is sent.
+                File.WriteAllText(dir + "a12_ws.xml", "<config><interfaces><interface name=\"save\" action=\"after\"><ws protocol=\"http\" url=\""
+                    + ws.Url + "wi\" namespace=\"urn:a12\"><method name=\"insert\" std=\"insert\"/></ws></interface></interfaces></config>");
+                mgr = new Server_WebSvcMgr.cWSClientMgr_new();
+                mgr.Connect(Db.St);
+                mgr.Commit();
+                Assert.Equal("", mgr.ErrDescription ?? "");
+                Assert.Empty(ws.Requests);
+            }
+            finally
+            {
+                File.Delete(dir + "Settings.xml");
+                File.Delete(dir + "a12_ws.xml");
+            }
+        }
+    }
+    #endregion
 }
