@@ -275,6 +275,14 @@ public static class RulePubFunc
     /// </summary>
     /// <param name="word"></param>
     /// <returns></returns>
+    public static void AddAttrInNode(XmlElement node, string name, string value)
+    {
+        // Empty values are left out, so a missing attribute reads as "".
+        if (node != null && !string.IsNullOrEmpty(value)) node.SetAttribute(name, value);
+    }
+    /// <summary>
+    /// 增加[]
+    /// </summary>
     public static string AddSquareBrackets(string word)
     {
         if (string.IsNullOrEmpty(word))
@@ -482,7 +490,10 @@ public static class RulePubFunc
         {
             // Keys are wrapped in braces to match the cst_SysVar_* names, e.g. column vDept gives
             // "{vDept}".
-            varName = "{" + rs.get_fieldName(i) + "}";
+            varName = rs.get_fieldName(i);
+            // The database may give the column in its own case; the variable is named as its field was declared.
+            if (table.Flds.ContainsKey(varName.ToLower())) varName = table.Flds[varName.ToLower()].FldName;
+            varName = "{" + varName + "}";
             if (!hUserInfo.ContainsKey(varName))
             {
                 hUserInfo.Add(varName, rs.get_fields(i));
