@@ -200,4 +200,23 @@ public class A12Tests
         }
     }
     #endregion
+
+    #region A12.J9 writer rules: what is sent to the API
+    [Fact]
+    public void FillMannerDescribesAndExportsWhatIsSent()
+    {
+        var fill = new ClassLibraryESRule.ESRuleApi_FillManner();
+        fill.Add(11, "no", "Orders.OrderNo", CESEnum_BaseType.esBaseTypeString);
+        fill.Add(22, "qty", "Lines.Qty*2", CESEnum_BaseType.esBaseTypeNum);
+        Assert.Equal("    no = Orders.OrderNo" + Environment.NewLine + "    qty = Lines.Qty*2", fill.Desc);
+        // A renamed table reaches the expressions and the description.
+        fill.ReplaceNameInExpr("Orders:SalesOrders", "");
+        Assert.Equal("SalesOrders.OrderNo", fill.Item(0).Expr);
+        Assert.StartsWith("    no = SalesOrders.OrderNo", fill.Desc);
+
+        XmlElement x = fill.ToXml(new XmlDocument());
+        Assert.Equal(2, x.SelectNodes("Manner").Count);
+        Assert.Equal(((int)CESEnum_BaseType.esBaseTypeNum).ToString(), ((XmlElement)x.SelectSingleNode("Manner[@FldName='qty']")).GetAttribute("BaseType"));
+    }
+    #endregion
 }
