@@ -1854,7 +1854,7 @@ public class ESWebApiRepo : BOSet
                 classRepo.Connect(this.m_oConnState);
                 // Resolves the class by full name in the target database, because class ids differ
                 // between databases.
-                webApi.ClassId = classRepo.dbk(webApi.ClassFullName);
+                webApi.ClassId = classRepo.AddWebApiClassByPath(webApi.ClassFullName);
             }
 
             XmlElement reqTabs = (XmlElement)node.SelectSingleNode("ReqTabs");

@@ -219,4 +219,19 @@ public class A12Tests
         Assert.Equal(((int)CESEnum_BaseType.esBaseTypeNum).ToString(), ((XmlElement)x.SelectSingleNode("Manner[@FldName='qty']")).GetAttribute("BaseType"));
     }
     #endregion
+
+    #region A12.J4 the answer's rows
+    [Fact]
+    public void AnswerRowsAreReadWithTheirParentRows()
+    {
+        string resp = "{\"code\":0,\"orders\":[{\"no\":\"A\",\"lines\":[{\"item\":\"bolt\"},{\"item\":\"nut\"}]},{\"no\":\"B\",\"lines\":[{\"item\":\"pin\"}]}]}";
+        Assert.Equal("0", ESJsonHelper.JsonSelectToken_1_String(resp, "code"));
+        Assert.Equal("", ESJsonHelper.JsonSelectToken_1_String(resp, "missing"));
+        var prns = new List<int>();
+        Assert.Equal(new object[] { "A", "B" }, ESJsonHelper.JsonSelectToken_n_String(resp, "orders[0].no", ref prns));
+        Assert.Equal(new[] { 1, 1 }, prns);
+        Assert.Equal(new object[] { "bolt", "nut", "pin" }, ESJsonHelper.JsonSelectToken_n_String(resp, "orders[0].lines[0].item", ref prns));
+        Assert.Equal(new[] { 1, 1, 2 }, prns);
+    }
+    #endregion
 }
