@@ -1056,7 +1056,7 @@ public class ESWebApiRepo : BOSet
 
         // A null result means the lookup failed. An empty collection just means no writer rules
         // use this WebApi.
-        cRuleWebApiWriters writers = writerRepo.azb(x.Id);
+        cRuleWebApiWriters writers = writerRepo.GetRefRules(x.Id);
         if (writers == null)
         {
             ThrowError(writerRepo.ErrInfo);
@@ -1099,7 +1099,7 @@ public class ESWebApiRepo : BOSet
         cRuleWebApiReaderRepo readerRepo = new cRuleWebApiReaderRepo();
         readerRepo.JoinTrans((BaseDBOperator)this);
 
-        cRuleWebApiReaders readers = readerRepo.ayl(x.Id);
+        cRuleWebApiReaders readers = readerRepo.GetRefRules(x.Id);
         if (readers == null)
         {
             ThrowError(readerRepo.ErrInfo);
