@@ -84,7 +84,7 @@ namespace ObraVan
             AddFk(m_main.TableName, sub, fld, refFld, onDelete, onUpdate);
 
         /// <summary>Links sub to parent: pks of the parent, fks of the sub, as comma lists.</summary>
-        public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete, Enum_DelAction onUpdate = Enum_DelAction.none)
+        public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete = Enum_DelAction.cascade, Enum_DelAction onUpdate = Enum_DelAction.none)
         {
             m_fks.Add(new FkInfo { Parent = parent, Sub = sub, Pks = Split(pks), Fks = Split(fks), OnDelete = onDelete, OnUpdate = onUpdate });
         }
