@@ -583,7 +583,7 @@ public class ESWebApiRepo : BOSet
     }
 
     /// <summary>
-    /// Appends the system fields held in item.czb to ES_DataField, starting at row idx.
+    /// Appends the system fields held in item.ModifiedFlds to ES_DataField, starting at row idx.
     /// _CreatePhysical fills czb with the four fields from _Create_Fields before this runs.
     /// _UpdatePhysical does not fill it, so there czb holds whatever the tab already carries.
     /// </summary>
@@ -592,9 +592,9 @@ public class ESWebApiRepo : BOSet
         BOTable fld = SubTable("ES_DataField");
 
         //fld
-        for (int i = 0; i < item.czb.Count; i++)
+        for (int i = 0; i < item.ModifiedFlds.Count; i++)
         {
-            ESWebApiFld wf = item.czb.Item(i);
+            ESWebApiFld wf = item.ModifiedFlds.Item(i);
 
             fld.SetFldValue("FldId", wf.FldId, wf.FldId, idx + i);
             fld.SetFldValue("DtId", item.DtId, item.DtId, idx + i);
@@ -1229,7 +1229,7 @@ public class ESWebApiRepo : BOSet
         {
             // Leftover rows from a previous tab would otherwise be inserted again here.
             this.ClearBOTables();
-            item.czb = this._Create_Fields();
+            item.ModifiedFlds = this._Create_Fields();
             this.SetFromObj_Dt(item);
 
             BOTable dtTab = this.SubTable("ES_DataTable");
@@ -1301,7 +1301,7 @@ public class ESWebApiRepo : BOSet
             foreach (ESWebApiFld wf in item.Flds)
             {
                 // gvo marks a field whose type or name must change in the database.
-                if (wf.gvo)
+                if (wf.IsChanged_)
                 {
                     DBHelper.ModifyFldType(m_oDba, item.TabName_0, wf.FldName_0, wf.FldName, wf.InnerType, false);
                 }
@@ -2311,7 +2311,7 @@ public class ESWebApiRepo : BOSet
     private void _CreateWebApiDesignerAcl(ESWebApiTab tab, IDBAccessor dba)
     {
         BOTable bo = new BOTable();
-        bo = tab.czc();
+        bo = tab.CreateTempTab();
         bo.Connect(dba);
         if (!bo.Create(true))
         {

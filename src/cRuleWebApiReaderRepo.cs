@@ -1262,7 +1262,7 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 
                 // The request field is looked up by web API id, tab name and field name, and fldBt
                 // receives its base type. A result of 0 means no match, and the node is skipped.
-                int fId = webApiSet.czx(pptReg.WebApiIdDest, Pubfunc.getNodeAttr(node, "TabName", ""), fld, ref fldBt);
+                int fId = webApiSet.GetFldApiFId(pptReg.WebApiIdDest, Pubfunc.getNodeAttr(node, "TabName", ""), fld, ref fldBt);
                 if (fId != 0)
                 {
                     pptReg.FillMannerReq.Add(fId, fld

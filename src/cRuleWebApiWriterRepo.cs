@@ -96,7 +96,7 @@ public class cRuleWebApiWriterRepo : cRuleBaseRepo
             fldInfo.WebApiApiTIdDest = subTable.GetFldValue<int>("ApiTid", i);
             fldInfo.TabType = (CESEnum_WebApiTabType)subTable.GetFldValue<int>("TabType", i);
             fldInfo.WebApiFldName = subTable.GetFldValue<string>("FldName", i);
-            fldInfo.WebApiTabName = subTable.GetFldValue<string>("TabName", i);
+            fldInfo.TabName = subTable.GetFldValue<string>("TabName", i);
             fldInfo.BaseType = (CESEnum_BaseType)subTable.GetFldValue<int>("BaseType", i);
 
             // The destination field id is used both as the string key and as the id, so two fill
@@ -347,7 +347,7 @@ public class cRuleWebApiWriterRepo : cRuleBaseRepo
             }
             // Restricts the match to writer rules, so ids of other rule types are skipped.
             MainTable.SetFilter("RuleType", (int)CESEnum_RuleType.WebApiWriter, "=");
-            if (!GetList()) return false;
+            if (!GetList(true)) return false;
 
             cRuleWebApiWriter x = null;
             List<cRuleWebApiWriter> rules = new List<cRuleWebApiWriter>();
@@ -386,7 +386,7 @@ public class cRuleWebApiWriterRepo : cRuleBaseRepo
             ClearValuesAndFilter();
             if (!string.IsNullOrEmpty(ruleIds)) MainTable.SetFilterIn("RuleId", ruleIds, false, ',');
             if (!containDisabled) MainTable.SetFilter("Op", ((int)CESEnum_RuleOp.disabled).ToString(), "not like");
-            if (!GetList()) return null;
+            if (!GetList(true)) return null;
 
             cRuleWebApiWriters writers = new cRuleWebApiWriters();
             for (int i = 0; i < MainTable.RecordNum; i++)
@@ -438,7 +438,7 @@ public class cRuleWebApiWriterRepo : cRuleBaseRepo
         ESWebApis webApis;
         ESWebApiRepo webApiRepo = new ESWebApiRepo();
 
-        webApiRepo.Connect(ConnState);
+        webApiRepo.Connect(m_oConnState);
         CESType_FilterWebApi filter = new CESType_FilterWebApi();
         // All web APIs are loaded once so names in the XML can be resolved to ids.
         webApis = webApiRepo.GetAll(filter, true);
@@ -477,7 +477,7 @@ public class cRuleWebApiWriterRepo : cRuleBaseRepo
         }
         else
         {
-            SetErr("Error in " + ErrMsgs.GetErrMsg(6260, "WebApiNameDest: " + writer.WebApiNameDest), CESEnum_ErrType.Customed);
+            SetErr("Error in " + GetErrMsg(6260, "WebApiNameDest: " + writer.WebApiNameDest), CESEnum_ErrType.Customed);
             return null;
         }
 
@@ -494,7 +494,7 @@ public class cRuleWebApiWriterRepo : cRuleBaseRepo
         foreach (System.Xml.XmlElement itm in mannerNode.ChildNodes)
         {
             fldName = Pubfunc.getNodeAttr(itm, "FldName", "");
-            int apiFldId = webApis.GetWebApiFldId(writer.WebApiIdDest, Pubfunc.getNodeAttr(itm, "TabName", ""), fldName, ref baseType);
+            int apiFldId = webApis.GetFldApiFId(writer.WebApiIdDest, Pubfunc.getNodeAttr(itm, "TabName", ""), fldName, ref baseType);
             // Fields not found in the destination API return id 0 and are skipped without an
             // error.
             if (apiFldId != 0)
