@@ -289,7 +289,7 @@ public class cRuleWebApiReader : cRuleBase
         base._ReplaceNameInContent(replaceDtName, replaceFldNames);
 
         FillManner.replaceDtDfNames(replaceDtName, replaceFldNames);
-        FillMannerReq.replaceDtDfNames(replaceDtName, replaceFldNames);
+        FillMannerReq.ReplaceNameInExpr(replaceDtName, replaceFldNames);
 
         //
         // ExecCondition
@@ -1447,7 +1447,7 @@ public class cRuleWebApiReader : cRuleBase
         oRuleNode.SetAttribute("WebApiNameDest", this.WebApiNameDest);
 
         oRuleNode.AppendChild(this.FillManner.MakeSpec(xmlDoc));
-        oRuleNode.AppendChild(this.FillMannerReq.MakeSpec(xmlDoc));
+        oRuleNode.AppendChild(this.FillMannerReq.ToXml(xmlDoc));
         return oRuleNode;
     }
 

@@ -640,7 +640,7 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
             // Errors from the spec builders come back through x.ErrInfo, not the return value, so
             // ErrInfo is checked after every call. RuleSpec must be set before WriteRow, which
             // stores it.
-            x.RuleSpec = x.axn(m_oConnState);
+            x.RuleSpec = x.GetSpec_(m_oConnState);
             if (x.ErrInfo.HasError())
             {
                 this.SetErr(x.ErrInfo);
@@ -651,7 +651,7 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
             // keeps whatever spec the object already holds.
             if (!String.IsNullOrEmpty(x.ExecCondition))
             {
-                x.ExecConSpec = x.axz(m_oConnState);
+                x.ExecConSpec = x.GetSpecExecCondition(m_oConnState);
                 if (x.ErrInfo.HasError())
                 {
                     this.SetErr(x.ErrInfo);
@@ -661,7 +661,7 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 
             if (!String.IsNullOrEmpty(x.StartCondText))
             {
-                x.StartCondSpec = x.aya(m_oConnState);
+                x.StartCondSpec = x.GetSpecStartCond(m_oConnState);
                 if (x.ErrInfo.HasError())
                 {
                     this.SetErr(x.ErrInfo);
@@ -671,7 +671,7 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 
             if (!String.IsNullOrEmpty(x.StopCondText))
             {
-                x.StopCondSpec = x.ayb(m_oConnState);
+                x.StopCondSpec = x.GetSpecStopCond(m_oConnState);
                 if (x.ErrInfo.HasError())
                 {
                     this.SetErr(x.ErrInfo);
@@ -886,28 +886,28 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 
             // Unlike Add, Update rebuilds all four specs even when their text is empty.
             // replaceDtName and replaceFldNames are passed through to the builders.
-            x.RuleSpec = x.axn(m_oConnState, replaceDtName, replaceFldNames);
+            x.RuleSpec = x.GetSpec_(m_oConnState, replaceDtName, replaceFldNames);
             if (x.ErrInfo.HasError())
             {
                 this.SetErr(x.ErrInfo);
                 return false;
             }
 
-            x.ExecConSpec = x.axz(m_oConnState, replaceDtName, replaceFldNames);
+            x.ExecConSpec = x.GetSpecExecCondition(m_oConnState, replaceDtName, replaceFldNames);
             if (x.ErrInfo.HasError())
             {
                 this.SetErr(x.ErrInfo);
                 return false;
             }
 
-            x.StartCondSpec = x.aya(m_oConnState, replaceDtName, replaceFldNames);
+            x.StartCondSpec = x.GetSpecStartCond(m_oConnState, replaceDtName, replaceFldNames);
             if (x.ErrInfo.HasError())
             {
                 this.SetErr(x.ErrInfo);
                 return false;
             }
 
-            x.StopCondSpec = x.ayb(m_oConnState, replaceDtName, replaceFldNames);
+            x.StopCondSpec = x.GetSpecStopCond(m_oConnState, replaceDtName, replaceFldNames);
             if (x.ErrInfo.HasError())
             {
                 this.SetErr(x.ErrInfo);
