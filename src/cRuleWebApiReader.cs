@@ -871,7 +871,7 @@ public class cRuleWebApiReader : cRuleBase
         foreach (ESRuleQry_FillItem oItem in FillManner)
         {
             /// 解析
-            baseType = oItem.Op == ClESRule.Enum_RuleFillOp.esFillOpSetFormula ? CESEnum_BaseType.esBaseTypeString : oItem.BaseType;
+            baseType = oItem.Op == Enum_RuleFillOp.esFillOpSetFormula ? CESEnum_BaseType.esBaseTypeString : oItem.BaseType;
 
             if (!m_oExp.Verify(baseType, oItem.Expr, ref sParsedExpr))
             {

@@ -976,7 +976,7 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 
             // Only rows whose RuleType is WebApiReader are refreshed. Ids of other rule types in
             // ruleIds match nothing and are passed over without an error.
-            MainTable.SetFilter("RuleType", (int)Enum_RuleType.WebApiReader, "=");
+            MainTable.SetFilter("RuleType", (int)Enum_RuleType.eRuleWebApiReader, "=");
             if (!GetList(true))
             {
                 return false;
