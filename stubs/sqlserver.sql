@@ -51,6 +51,16 @@ do $$ begin
     end if;
 end $$;
 
+-- int like text: the number's text is matched, as SQL Server converts it (ErrCode like N'%4%').
+create or replace function public.int_like(a int, p text) returns boolean language sql immutable as $$ select a::text like p $$;
+do $$ begin
+    if not exists (select 1 from pg_operator o join pg_namespace n on n.oid = o.oprnamespace
+                   where n.nspname = 'public' and o.oprname = '~~'
+                     and o.oprleft = 'int'::regtype and o.oprright = 'text'::regtype) then
+        create operator public.~~ (leftarg = int, rightarg = text, function = public.int_like);
+    end if;
+end $$;
+
 -- Strings assigned to date/time columns convert implicitly, as on SQL Server
 -- (insert ... select convert(nvarchar(10), getdate(), 120) into a datetime column).
 do $$ begin

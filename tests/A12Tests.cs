@@ -79,6 +79,11 @@ public class A12Tests
         Assert.NotNull(rs);
         Assert.Equal(4, rows);
         Assert.Equal("h3", rs.get_fieldsText("Hint"));
+        // The search text is looked for in every column, the error code too.
+        rs = repo.GetAll(new CESType_FilterWebApiRequestLog { likeStr = "41" }, ref rows, 0, 0, "", CESEnum_OrdType.eOrderByNone, false);
+        Assert.NotNull(rs);
+        Assert.Equal(1, rows);
+        Assert.Equal("h3", rs.get_fieldsText("Hint"));
 
         string file = Path.Combine(Path.GetTempPath(), "a12_reqlog.txt");
         Assert.True(repo.SaveLog(file), repo.ErrDescription);
