@@ -48,3 +48,38 @@ create table if not exists ES_WebApiLogSetting (Id int primary key, KeepTimeDays
 create table if not exists ES_WebApiRequestLog (Hint varchar(20), ErrCode int default 0, ErrMsg varchar(500), ActionName varchar(50),
   RequestTime timestamp, AppKey varchar(100), FromIp varchar(100));
 create index if not exists ES_WebApiRequestLog_Time on ES_WebApiRequestLog (RequestTime);
+
+-- Web-API rules (main rows in ES_Rules, A11): reader rules fill a form from an API's answer, writer
+-- rules send form data to an API; ES_URuleFillRt (A11) holds what each sends, keyed by the API field.
+create table if not exists ES_RuleWebApiReader (RuleId varchar(20) primary key, RttIdDest int default 0, WebApiIdDest int default 0,
+  SDts varchar(500), JoinCond varchar(1000), InputVars varchar(500), IsDistinct int default 0, TopN int default 0,
+  ExecCondition varchar(1500), ExecConSpec varchar(1500), IfClearDataFld int default 0, IfDelRow int default 0,
+  FillIfNotMatch int default 0, FillAtTop int default 0, IfReOrder int default 0, DistinctFromSelf int default 0,
+  HInterval int default 0, IntervalUnit int default 0, StartCondText varchar(1500), StartCondSpec varchar(1500),
+  StopCondText varchar(1500), StopCondSpec varchar(1500), StopCondJudgeAt int default 0, OrdBySpec varchar(3000), OrdBy int default 0,
+  IsNullLock int default 0, IsUnLock int default 0, UpdTime timestamp default getdate());
+create table if not exists ES_RuleWebApiWriter (RuleId varchar(20) primary key, WebApiIdDest int default 0, DistinctFromSelf int default 0,
+  ExecCond text, SDts varchar(1000), JoinCond varchar(4000), UpdTime timestamp default getdate());
+create or replace view ES_v_RuleWebApiWriter as select u.*, w.WebApiName as WebApiNameDest
+  from ES_RuleWebApiWriter u left join ES_WebApi w on w.WebApiId = u.WebApiIdDest;
+-- What a Web-API rule sends or maps: RtfIdDest is the API field (ES_WebApiFld.ApiFId).
+create or replace view ES_v_URuleFillApi as select u.*, f.FldName, t.TabName, t.TabType, t.ApiTId as ApiTid, f.BaseType
+  from ES_URuleFillRt u left join ES_WebApiFld f on f.ApiFId = u.RtfIdDest left join ES_WebApiTab t on t.ApiTId = f.ApiTId;
+-- The templates whose rules use an API.
+do $a12$
+declare
+  rtt text := case when to_regclass('es_v_rtts') is null then '(select 0 as RttId, cast(null as varchar) as DtName, 0 as Style)'
+    else 'ES_v_Rtts' end;
+  tmp text := case when to_regclass('es_tmp') is null then '(select cast(null as varchar) as RtId, cast(null as varchar) as RtName)'
+    else 'ES_Tmp' end;
+begin
+  execute 'create or replace view ES_v_RuleWebApiReader as select r.*, q.RttIdDest, q.WebApiIdDest, q.SDts, q.JoinCond, q.InputVars,
+    q.IsDistinct, q.TopN, q.ExecCondition, q.ExecConSpec, q.IfClearDataFld, q.IfDelRow, q.FillIfNotMatch, q.FillAtTop, q.IfReOrder,
+    q.DistinctFromSelf, q.HInterval, q.IntervalUnit, q.StartCondText, q.StartCondSpec, q.StopCondText, q.StopCondSpec, q.StopCondJudgeAt,
+    q.OrdBySpec, q.OrdBy, q.IsNullLock, q.IsUnLock, t.DtName, t.Style, w.WebApiName as WebApiNameDest
+    from ES_Rules r join ES_RuleWebApiReader q on q.RuleId = r.RuleId left join ' || rtt || ' t on t.RttId = q.RttIdDest
+    left join ES_WebApi w on w.WebApiId = q.WebApiIdDest';
+  execute 'create or replace view ES_v_WebApiRef as select distinct a.WebApiId, m.RtName from
+    (select RuleId, WebApiIdDest as WebApiId from ES_RuleWebApiReader union select RuleId, WebApiIdDest from ES_RuleWebApiWriter) a
+    join ES_Rules r on r.RuleId = a.RuleId left join ' || tmp || ' m on m.RtId = r.RtId';
+end $a12$;
