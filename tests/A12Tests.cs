@@ -53,6 +53,12 @@ public class A12Tests
         Assert.True(repo.DeleteItem(stock.Id), repo.ErrDescription);
         Assert.Null(repo.GetOne(stock.Id));
         Assert.Equal(0, Count("select ClassId from ES_WebApi where WebApiId = -1201"));
+
+        // An imported API's folder path is found, its missing levels made.
+        int id = repo.AddWebApiClassByPath("A12_Erp2,Sales,East");
+        Assert.Equal("A12_Erp2,Sales,East", repo.GetOne(id).FullName);
+        Assert.Equal(id, repo.AddWebApiClassByPath("A12_Erp2,Sales,East"));
+        Assert.Equal(0, repo.AddWebApiClassByPath(""));
     }
     #endregion
 
@@ -169,6 +175,15 @@ public class A12Tests
         Assert.Equal("A12_order", x.GetAttribute("Name"));
         Assert.Equal(4, x.SelectNodes("ReqTabs/Tab").Count);
         Assert.Equal("order.lines[0].qty", ((XmlElement)x.SelectSingleNode("ReqTabs/Tab[@TabName='lines']/Fld[@FldName='qty']")).GetAttribute("FldPath"));
+
+        // A rule's field names resolve to the API's field ids (A12.J6).
+        var apis = new ESWebApis();
+        apis.Add(api);
+        CESEnum_BaseType bt = CESEnum_BaseType.esBaseTypeString;
+        Assert.Equal(22, apis.GetFldApiFId(1, "lines", "qty", ref bt));
+        Assert.Equal(CESEnum_BaseType.esBaseTypeNum, bt);
+        Assert.Equal(31, apis.GetFldApiFId(1, "headers", "X-Token", ref bt));
+        Assert.Equal(0, apis.GetFldApiFId(2, "lines", "qty", ref bt));
     }
     #endregion
 
