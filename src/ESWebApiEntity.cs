@@ -103,16 +103,18 @@ public class ESWebApi : BOItem
 
     /// <summary>
     /// Builds the request from the tables of ds (one per request table, named after it, a column per
-    /// field id): body tables fill the JSON body at their fields' paths (a row per array element),
-    /// "headers" gives the headers, "urlParam" and "pathParam" are kept in lines as name=value lines
-    /// for Call. A field without a value takes its default value.
+    /// field id): url is ApiUrl with the "pathParam" values put in its {name} places and the
+    /// "urlParam" values added as its query; body is the JSON the body tables fill at their fields'
+    /// paths (a row per array element); "headers" gives the headers. A field without a value takes
+    /// its default value.
     /// </summary>
-    internal bool GreateRequestData(DataSet ds, ref string reqData, ref string lines, ref Dictionary<string, string> headers)
+    internal bool GreateRequestData(DataSet ds, ref string url, ref string body, ref Dictionary<string, string> headers)
     {
         try
         {
-            JObject body = new JObject();
-            StringBuilder sb = new StringBuilder();
+            JObject json = new JObject();
+            string target = ApiUrl ?? "", query = "";
+            if (headers == null) headers = new Dictionary<string, string>();
             foreach (DataTable dt in ds.Tables)
             {
                 ESWebApiTab tab = new[] { RequestHeaders, RequestQueryParams, PathParams }.FirstOrDefault(t => t != null && t.TabName == dt.TableName)
@@ -126,14 +128,16 @@ public class ESWebApi : BOItem
                         string col = tab.GetFldJsonName(f.ApiFId);
                         object v = r < dt.Rows.Count && dt.Columns.Contains(col) && dt.Rows[r][col] != DBNull.Value ? dt.Rows[r][col] : null;
                         if (v == null || v.ToString() == "") v = f.DefaultVal;
-                        if (isBody) SetPath(body, f.FldPath.Replace("[0]", "[" + r + "]"), v);
-                        else if (tab == RequestHeaders) headers[tab.GetFldJsonNameByPath(f.FldPath)] = Convert.ToString(v);
-                        else sb.Append(tab.TabName).Append(':').Append(tab.GetFldJsonNameByPath(f.FldPath)).Append('=').Append(Convert.ToString(v)).Append('\n');
+                        string name = tab.GetFldJsonNameByPath(f.FldPath), text = Convert.ToString(v);
+                        if (isBody) SetPath(json, f.FldPath.Replace("[0]", "[" + r + "]"), v);
+                        else if (tab == RequestHeaders) headers[name] = text;
+                        else if (tab == PathParams) target = target.Replace("{" + name + "}", Uri.EscapeDataString(text));
+                        else query += (query.Length == 0 ? "" : "&") + Uri.EscapeDataString(name) + "=" + Uri.EscapeDataString(text);
                     }
                 }
             }
-            reqData = body.ToString(Newtonsoft.Json.Formatting.None);
-            lines = sb.ToString();
+            url = query.Length == 0 ? target : target + (target.Contains("?") ? "&" : "?") + query;
+            body = json.ToString(Newtonsoft.Json.Formatting.None);
             return true;
         }
         catch (Exception e)
@@ -169,26 +173,14 @@ public class ESWebApi : BOItem
     }
 
     /// <summary>
-    /// Sends the request: to url, or ApiUrl when url is empty, with this API's method. reqData is the
-    /// body (or, for a definition never built into a request, the stored sample), lines from
-    /// GreateRequestData may follow it after a line "\n--\n" with the url and path parameters.
-    /// resp gets the answer's body, desc the request as sent (and the error when it fails).
+    /// Sends the request: to url (as GreateRequestData built it), or ApiUrl when url is empty, with
+    /// this API's method and reqData as the body. resp gets the answer's body, desc the request as
+    /// sent (and the error when it fails).
     /// </summary>
     public bool Call(string url, string reqData, Dictionary<string, string> headers, ref string resp, ref string desc)
     {
         string target = string.IsNullOrEmpty(url) ? ApiUrl : url;
         string body = reqData ?? "";
-        string lines = "";
-        int sep = body.IndexOf("\n--\n", StringComparison.Ordinal);
-        if (sep >= 0) { lines = body.Substring(sep + 4); body = body.Substring(0, sep); }
-        string query = "";
-        foreach (string line in lines.Split('\n').Where(l => l.Contains("=")))
-        {
-            string name = line.Substring(0, line.IndexOf('=')), val = line.Substring(line.IndexOf('=') + 1);
-            if (name.StartsWith("pathParam:")) target = target.Replace("{" + name.Substring(10) + "}", Uri.EscapeDataString(val));
-            else query += (query.Length == 0 ? "" : "&") + Uri.EscapeDataString(name.Substring(name.IndexOf(':') + 1)) + "=" + Uri.EscapeDataString(val);
-        }
-        if (query.Length > 0) target += (target.Contains("?") ? "&" : "?") + query;
         string method = string.IsNullOrEmpty(Method) ? "POST" : Method.ToUpper();
         desc = method + " " + target + "\r\n" + string.Join("\r\n", (headers ?? new Dictionary<string, string>()).Select(h => h.Key + ": " + h.Value))
             + (method == "GET" ? "" : "\r\n\r\n" + body);

@@ -137,12 +137,13 @@ public class A12Tests
             ds.Tables.Add(Table("lines", new[] { "21", "22" }, new object[] { "bolt", 4 }, new object[] { "nut", 9 }));
             ds.Tables.Add(Table("headers", new[] { "31" }, new object[] { "t0k" }));
             ds.Tables.Add(Table("urlParam", new[] { "41" }, new object[] { "en" }));
-            string req = "", lines = "", resp = "", desc = "";
+            string url = "", body = "", resp = "", desc = "";
             var headers = new Dictionary<string, string>();
-            Assert.True(api.GreateRequestData(ds, ref req, ref lines, ref headers), api.ErrInfo.ErrDescription);
+            Assert.True(api.GreateRequestData(ds, ref url, ref body, ref headers), api.ErrInfo.ErrDescription);
+            Assert.Equal(ws.Url + "orders?lang=en", url);
             Assert.Equal("t0k", headers["X-Token"]);
 
-            Assert.True(api.Call("", req + "\n--\n" + lines, headers, ref resp, ref desc), desc);
+            Assert.True(api.Call(url, body, headers, ref resp, ref desc), desc);
             JObject answer = JObject.Parse(resp);
             Assert.Equal("/orders", (string)answer["path"]);
             Assert.Equal("en", (string)answer["query"]["lang"]);
