@@ -289,7 +289,7 @@ public class cRuleWebApiReader : cRuleBase
         base._ReplaceNameInContent(replaceDtName, replaceFldNames);
 
         FillManner.replaceDtDfNames(replaceDtName, replaceFldNames);
-        FillMannerReq.replaceDtDfNames(replaceDtName, replaceFldNames);
+        FillMannerReq.ReplaceNameInExpr(replaceDtName, replaceFldNames);
 
         //
         // ExecCondition
@@ -871,7 +871,7 @@ public class cRuleWebApiReader : cRuleBase
         foreach (ESRuleQry_FillItem oItem in FillManner)
         {
             /// 解析
-            baseType = oItem.Op == ClESRule.Enum_RuleFillOp.esFillOpSetFormula ? CESEnum_BaseType.esBaseTypeString : oItem.BaseType;
+            baseType = oItem.Op == Enum_RuleFillOp.esFillOpSetFormula ? CESEnum_BaseType.esBaseTypeString : oItem.BaseType;
 
             if (!m_oExp.Verify(baseType, oItem.Expr, ref sParsedExpr))
             {
@@ -1447,7 +1447,7 @@ public class cRuleWebApiReader : cRuleBase
         oRuleNode.SetAttribute("WebApiNameDest", this.WebApiNameDest);
 
         oRuleNode.AppendChild(this.FillManner.MakeSpec(xmlDoc));
-        oRuleNode.AppendChild(this.FillMannerReq.MakeSpec(xmlDoc));
+        oRuleNode.AppendChild(this.FillMannerReq.ToXml(xmlDoc));
         return oRuleNode;
     }
 
