@@ -20,7 +20,9 @@ create table if not exists ES_SysOpInterval (OpId int primary key, Interval int,
 insert into ES_SysOpInterval(OpId, Interval, UpdTime) select n, 0, getdate() from generate_series(1, 6) n on conflict do nothing;
 create table if not exists ES_Application (AppId int primary key, AppName varchar(200), Alias varchar(256), Db varchar(256), DbPath varchar(256),
   CreTime timestamp, MultiPwd int, MaxUn int, Icon bytea);
-create or replace view ES_v_SesLog as select s.*, a.AppName, a.Alias as AppAlias, a.Db
+-- Made anew each time, as s.* follows the columns other parts add to ES_SesLog.
+drop view if exists ES_v_SesLog;
+create view ES_v_SesLog as select s.*, a.AppName, a.Alias as AppAlias, a.Db
   from ES_SesLog s left join ES_Application a on a.AppId = s.AppId;
 -- @App
 create or replace view ES_v_SessionUser as select s.SesId, s.AppId, s.UserId, s.UserLogin, s.UserName, s.AgentId, s.AgentName,
@@ -63,7 +65,8 @@ begin
   execute 'insert into ES_HomeInfo(Id, UpdTime) values (1, getdate()) on conflict do nothing';
   execute 'insert into ES_GlobalSafe(Id) values (1) on conflict do nothing';
   -- Home settings with the platform switches (ES_SysInfo), the application's own (ES_Application) and DirectSql (ES_GlobalSafe).
-  execute 'create or replace view ES_v_HomeInfo as select h.*, g.DirectSql, s.UseSmtp, s.UseSMS as UseSms, s.UseOtpAuth, s.RegUserEnabled, s.ResetPwd,
+  execute 'drop view if exists ES_v_HomeInfo';
+  execute 'create view ES_v_HomeInfo as select h.*, g.DirectSql, s.UseSmtp, s.UseSMS as UseSms, s.UseOtpAuth, s.RegUserEnabled, s.ResetPwd,
   s.ConsolidatedAccount, s.MaintainUser, s.SmsLogin, s.AdminCantViewLog, s.AdminCantDelLog,
   (select a.MultiPwd from ESSystem.ES_Application a where lower(a.Db) = current_schema() limit 1) as MultiPwd,
   case when ESSystem.ES_f_SyncRole(current_schema()::varchar) is null then 0 else 1 end as UseSync, ESSystem.ES_f_SyncRole(current_schema()::varchar) as SyncRole
