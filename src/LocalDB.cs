@@ -1482,5 +1482,37 @@ public class LocalDB : ESBaseObj
         CopyDBToFile(dbFile);
     }
 
+    /// <summary>Empties the case tables of the local database before another case's data goes in.</summary>
+    internal void DeleteRecords()
+    {
+        if (caseTables.Count == 0)
+        {
+            InitLocalDBTable();
+        }
+        foreach (BOTable t in caseTables.Values)
+        {
+            string sql = "delete from " + t.TableName;
+            if (!Dba.ExecSql(ref sql))
+            {
+                throw new ESProgException(Dba.errDescription);
+            }
+        }
+    }
+
+    #endregion
+
+    #region the names the facade and the template repositories call these members by
+    internal string gvq => LocalDbPath;
+    internal void dce(CESTypeConnState st, string dbPath = "") => ConnectLocal(st, dbPath);
+    internal void dcf(CESTypeConnState st, string dbPath = "") => OpenLocalDB(st, dbPath);
+    internal void dcd() => CreateLocalDBTable();
+    internal bool dcg(string rtId) => IsCachedRT(rtId);
+    internal bool dcr(string rtId, ref bool changed) => TmpDef2LocalWithVer(rtId, ref changed);
+    internal bool dcs(string rtId, ref bool changed) => TmpDef2LocalWithVerWord(rtId, ref changed);
+    internal bool dcv(string rtId, ref bool changeVer, ref int newVersion, bool checkIfCheckout = true) => IfNeedFetchTmpTableWithVer(rtId, ref changeVer, ref newVersion, checkIfCheckout);
+    internal void dcw(string rtId, int tableVer, bool bCheckout) => TmpDefTable2LocalWithVer(rtId, tableVer, bCheckout);
+    internal void ddb(string sourceTabName, string fldValue, IDBAccessor remoteDba = null) => Insert2Local(sourceTabName, fldValue, remoteDba);
+    internal BOTable ddc(string tableName, bool bClear = true) => GetLocalTableObj(tableName, bClear);
+    internal BOTable dco(string tabName, IESRecordset rs) => CreateLocalBOTable(tabName, rs);
     #endregion
 }//class LocalDB

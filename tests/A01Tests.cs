@@ -146,6 +146,28 @@ public class A01Tests
     }
 
     [Fact]
+    public void LocalCaseTablesAreMadeAndEmptied()
+    {
+        var local = new LocalDB();
+        string dir = Path.Combine(Path.GetTempPath(), "es_local_test");
+        Directory.CreateDirectory(dir);
+        string file = Path.Combine(dir, "case.db");
+        File.Delete(file);
+        local.dce(Db.St, file);
+        Assert.Equal(file, local.gvq);
+        local.dcd();
+        BOTable dd = local.GetLocalTable("case_dd");
+        dd.Connect(local.Dba);
+        dd.SetFldValue("kk", "k1");
+        dd.SetFldValue("cboName", "c1");
+        dd.SetFldValue("colOnSheet", 3);
+        Assert.True(dd.Add2DB(), dd.ErrDescription);
+        Assert.Equal(1, local.Dba.ExecQuery("select count(*) from case_dd").get_fieldsInt(0));
+        local.DeleteRecords();
+        Assert.Equal(0, local.Dba.ExecQuery("select count(*) from case_dd").get_fieldsInt(0));
+    }
+
+    [Fact]
     public void LoginRequestAndSessionReplyRoundTrip()
     {
         var apply = new CESTypeConnApplyInfo { db = "ESApp", loginName = "alice", pwd = "P", AppNo = CESEnum_AppNo.Web, errTimes = 2, changePwd = true, loginType = CESEnum_LoginType.logESWeb };
