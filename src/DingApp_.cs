@@ -1,5 +1,8 @@
 using Newtonsoft.Json;
 
+namespace CLES
+{
+
 /// <summary>
 /// 钉钉应用
 /// </summary>
@@ -137,4 +140,5 @@ public class DingApp_
     {
         text = s;
     }
+}
 }

@@ -11,7 +11,7 @@ namespace CLES
     /// <summary>
     /// 钉钉应用集合
     /// </summary>
-    public class DingAppRepository : CLES.BOSet
+    public class DingAppRepository : BOSet
     {
         #region 构造函数
         /// <summary>
