@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using ESCore3;
 using ObraVan;
@@ -129,5 +130,100 @@ public class A02Tests
         repo = Safe();
         Assert.True(repo.GetPwd("safe1", ref pwd), repo.ErrDescription);
         Assert.Equal("", pwd);
+    }
+
+    private static ESSysSettingRepo Sys()
+    {
+        var repo = new ESSysSettingRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    [Fact]
+    public void SystemOptionsAreSavedReadAndCachedToFile()
+    {
+        ESSysSettingRepo repo = Sys();
+        cESSysSetting s = repo.GetOption();
+        Assert.True(s != null, repo.ErrDescription);
+        s.TimeOut = 30;
+        s.LoginTitle = "t1";
+        s.HasLoginTitle = true;
+        s.Ads = "[{\"View\":0},{\"View\":1}]";
+        Assert.True(Sys().SetOption(s), repo.ErrDescription);
+        Assert.Equal(30, Sys().GetTimeOut());
+        Assert.True(Sys().SaveTimeOutExceptionUsers("<u>7</u>"));
+        cESSysSetting read = Sys().GetOption(true);
+        Assert.Equal("t1", read.LoginTitle);
+        Assert.Equal("<u>7</u>", read.TimeOutExceptionUsers);
+        Assert.True(read.HasLoginTitle);
+        string file = File.ReadAllText(CustomSetting.UiFile);
+        Assert.Contains("\"Title\":\"t1\"", file);
+        Assert.Contains("\"Ads\":\"[{\\\"View\\\":0}]\"", file);
+        Assert.Equal("t1", Sys().GetOne().LoginTitle);
+    }
+
+    [Fact]
+    public void SmtpImAndShareDocSettingsRoundTrip()
+    {
+        var smtp = new ESSmtpSetting { UseSmtp = true, SmtpServer = "127.0.0.1", SmtpPort = 2525, UseSSL = true, EmailAddress = "a@b.c", EmailPassword = "p" };
+        ESSysSettingRepo repo = Sys();
+        Assert.True(repo.SetSmtp(smtp), repo.ErrDescription);
+        ESSmtpSetting s = Sys().GetSmtp();
+        Assert.Equal(2525, s.SmtpPort);
+        Assert.True(s.UseSSL);
+        Assert.Equal("a@b.c", s.EmailAddress);
+
+        Assert.True(Sys().SetIm(new ESImSetting { UseIm = true, ImListenPort = 9000, ImConnIpPort = "127.0.0.1:9000", ImFileSend = true }));
+        ESImSetting im = Sys().GetIm();
+        Assert.True(im.UseIm && im.ImFileSend && !im.ImScreenShot);
+        Assert.Equal(9000, im.ImListenPort);
+
+        Assert.True(Sys().SetShareDoc(new ESShareDocSetting { UseShareDoc = true, ShareDocSvrListenPort = 9100 }));
+        Assert.Equal(9100, Sys().GetShareDocSetting().ShareDocSvrListenPort);
+        Assert.True(Sys().SetShareDoc(new ESShareDocSetting()));
+        Assert.False(Sys().GetShareDocSetting().UseShareDoc);
+        Assert.False(Db.Query("select 1 from ES_Log where FuncName = '36606'", "ESSystem").eof);
+    }
+
+    [Fact]
+    public void AdministratorPasswordIsCheckedChangedAndReset()
+    {
+        Db.Exec("update ES_SysInfo set SysPwd = null", "ESSystem");
+        Assert.True(Sys().CheckPwd(""));
+        ESSysSettingRepo repo = Sys();
+        Assert.True(repo.SetPwd("", "s3cret"), repo.ErrDescription);
+        Assert.True(Sys().CheckPwd("s3cret"));
+        Assert.True(Sys().CheckPwd(DBHelper.SM3_Str("s3cret").ToLower(), true));
+        repo = Sys();
+        Assert.False(repo.CheckPwd("wrong"));
+        Assert.Equal(30034, repo.ErrNumber);
+        repo = Sys();
+        Assert.False(repo.SetPwd("wrong", "x"));
+        Assert.Equal(36605, repo.ErrNumber);
+        Assert.True(Sys().CheckPwd("s3cret"));
+        // ForgotPwd reads BaseDirectory + "server.ini"; under the test runner BaseDirectory has no trailing separator.
+        string ini = AppDomain.CurrentDomain.BaseDirectory + "server.ini";
+        if (!File.Exists(ini)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.ini"), ini);
+        repo = Sys();
+        Assert.True(repo.ForgotPwd(DBHelper.Settings.dbPwd, "again"), repo.ErrDescription);
+        Assert.True(Sys().CheckPwd("again"));
+        Assert.True(Sys().ResetPwd(true));
+        Assert.True(Sys().GetOne().ResetPwd);
+    }
+
+    [Fact]
+    public void OperationIntervalsNeedAllSixOperations()
+    {
+        Assert.True(Sys().SaveSysOpInteval(new Dictionary<int, int> { { 1, 5 }, { 2, 7 } }));
+        Dictionary<CESEnum_SysOpInterval, int> d = Sys().GetSysOpInteval();
+        Assert.Equal(6, d.Count);
+        Assert.Equal(7, d[(CESEnum_SysOpInterval)2]);
+        Db.Exec("delete from ES_SysOpInterval where OpId = 6", "ESSystem");
+        ESSysSettingRepo repo = Sys();
+        Assert.Null(repo.GetSysOpInteval());
+        Assert.NotEqual("", repo.ErrDescription);
+        Db.Exec("insert into ES_SysOpInterval(OpId, Interval) values (6, 0)", "ESSystem");
+        Db.Exec("update ES_SysInfo set FWUrl = 'http://127.0.0.1/fw', FWSyscode = 'c1'", "ESSystem");
+        Assert.Equal("c1", Sys().GetFW().FWSyscode);
     }
 }
