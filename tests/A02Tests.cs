@@ -226,4 +226,26 @@ public class A02Tests
         Db.Exec("update ES_SysInfo set FWUrl = 'http://127.0.0.1/fw', FWSyscode = 'c1'", "ESSystem");
         Assert.Equal("c1", Sys().GetFW().FWSyscode);
     }
+
+    [Fact]
+    public void MobileLoginOptionsAreWrittenForTheWebFolder()
+    {
+        // GetMbOption copies <program dir>\loginImage into the web folder IESWeb and writes the mobile login settings; under the
+        // test runner the program directory has no trailing separator, so the copy lands in "<dir>IESWeb".
+        string dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+        Directory.CreateDirectory(dir + "/IESWeb");
+        Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "IESWeb");
+        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "IESWeb/loginImage");
+        File.WriteAllText(dir + "/loginImage", "img");
+        Db.Exec("update ES_SysInfo set LoginTitle = 'mb', Version = '9.1'", "ESSystem");
+        ESSysSettingRepo repo = Sys();
+        Assert.True(repo.GetMbOption(), repo.ErrDescription);
+        string json = File.ReadAllText(CustomSetting.MbUiFile);
+        Assert.Contains("\"Title\":\"mb\"", json);
+        Assert.Contains("\"Version\":\"9.1\"", json);
+        File.Delete(dir + "/loginImage");
+        repo = Sys();
+        Assert.False(repo.GetMbOption());
+        Assert.NotEqual("", repo.ErrDescription);
+    }
 }
