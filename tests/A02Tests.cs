@@ -248,4 +248,114 @@ public class A02Tests
         Assert.False(repo.GetMbOption());
         Assert.NotEqual("", repo.ErrDescription);
     }
+
+    private static ESApplicationRepo Apps()
+    {
+        var repo = new ESApplicationRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    private static cESApplication NewApp(string name) => new cESApplication { AppName = name, Alias = name.ToLower(), Db = "ESA_" + name, DbPath = Path.GetTempPath() };
+
+    [Fact]
+    public void ApplicationsAreCreatedListedAndLookedUp()
+    {
+        ESApplicationRepo repo = Apps();
+        cESApplication app = NewApp("Sales");
+        Assert.True(repo.Create(app, false), repo.ErrDescription);
+        Assert.True(app.ExistsInDB);
+        Assert.False(Db.Query("select 1 from information_schema.schemata where schema_name = 'esa_sales'").eof);
+        ESSchemaInstaller.CreateAppDb(app.Db);
+        Assert.Equal("Sales", Apps().GetOne(app.AppId).AppName);
+        Assert.Equal(app.AppId, Apps().GetOne(CESEnum_KeyName.esByAlias, "sales").AppId);
+        Assert.Equal(app.AppId, Apps().GetOne(CESEnum_KeyName.esbyname, "Sales").AppId);
+        Assert.Equal(app.AppId, Apps().GetOne("ESA_Sales").AppId);
+        Assert.True(Apps().GetList().ContainsKey(app.AppId.ToString()));
+        Assert.Contains("ESA_Sales", Apps().GetAllAppDb().Split(','));
+        Assert.Contains(app.AppId.ToString(), Apps().GetAllAppIds().Split(','));
+        Assert.Equal("ESA_Sales", Apps().GetDBNameByAppId(app.AppId));
+
+        Db.Exec("insert into ES_ImUser(ImId, AppId, UType, EsUserId) values ('carol@ESA_Sales', " + app.AppId + ", 0, 3) on conflict do nothing", "ESSystem");
+        Assert.Equal("ESA_Sales", Apps().GetContainUserDbs("carol"));
+        Assert.Equal("Sales", Apps().GetContainUserAppNames("carol"));
+        Assert.Equal("", Apps().GetContainUserDbs("nobody"));
+
+        string msg = "";
+        Assert.False(Apps().CheckUnique(ref msg, NewApp("Sales")));
+        Assert.NotEqual("", msg);
+        Assert.True(Apps().CheckUnique(ref msg, NewApp("Other")));
+
+        repo = Apps();
+        Assert.False(repo.Create(new cESApplication { AppName = "NoAlias", Db = "ESA_x" }, false));
+        Assert.Equal(6601, repo.ErrNumber);
+    }
+
+    [Fact]
+    public void ANewApplicationDatabaseNeedsTheRegistration()
+    {
+        ESApplicationRepo repo = Apps();
+        Assert.False(repo.Create(NewApp("Reg"), true));
+        Assert.Contains("not_registered", repo.ErrDescription);
+        Assert.Equal(0, Apps().GetOne(CESEnum_KeyName.esbyname, "Reg").AppId);
+    }
+
+    [Fact]
+    public void AnExistingDatabaseIsAttachedUpgradedAndBoundToItsApplication()
+    {
+        Program.UseProgramDirectory();
+        Db.Exec("drop schema if exists esa_old cascade; create schema esa_old", "ESSystem");
+        ESApplicationRepo repo = Apps();
+        cESApplication bad = NewApp("Old");
+        Assert.False(repo.CreateWithDB(bad));
+        Assert.Contains("6642", repo.ErrDescription);
+
+        ESSchemaInstaller.CreateAppDb("ESA_Old");
+        Db.Exec("drop table ES_Token", "ESA_Old");
+        repo = Apps();
+        cESApplication app = NewApp("Old");
+        Assert.True(repo.CreateWithDB(app), repo.ErrDescription);
+        Assert.Equal(app.AppId, Db.Query("select AppId from ES_HomeInfo where Id = 1", "ESA_Old").get_fieldsInt(0));
+        Assert.False(Db.Query("select 1 from information_schema.tables where table_schema = 'esa_old' and table_name = 'es_token'", "ESSystem").eof);
+    }
+
+    [Fact]
+    public void ApplicationsAreRenamedUpdatedBackedUpAndRestored()
+    {
+        Program.UseProgramDirectory();
+        ESApplicationRepo repo = Apps();
+        cESApplication app = NewApp("Hr");
+        Assert.True(repo.Create(app, false), repo.ErrDescription);
+        ESSchemaInstaller.CreateAppDb(app.Db);
+        Assert.True(Apps().ReName(app.AppId, "Human"));
+        Assert.Equal("Human", Apps().GetOne(app.AppId).AppName);
+        app = Apps().GetOne(app.AppId);
+        app.AppName = "People";
+        app.MultiPwd = true;
+        app.Alias = "hum";
+        Assert.True(Apps().Update(app));
+        app = Apps().GetOne(app.AppId);
+        Assert.True(app.MultiPwd);
+        Assert.Equal("People", app.AppName);
+        Assert.Equal("hr", app.Alias);
+        var apps = new cESApplications();
+        app = Apps().GetOne(app.AppId);
+        app.MaxUn = 9;
+        apps.Add(app);
+        Assert.True(Apps().SetAppMaxUn(apps));
+        Assert.Equal(9, Apps().GetOne(app.AppId).MaxUn);
+
+        string dir = Path.Combine(Path.GetTempPath(), "es_bak_test");
+        Directory.CreateDirectory(dir);
+        foreach (string f in Directory.GetFiles(dir)) File.Delete(f);
+        Db.Exec("update ES_HomeInfo set CompanyName = 'before'", app.Db);
+        repo = Apps();
+        Assert.True(repo.Backup(app.AppId, dir), repo.ErrDescription);
+        string bak = Directory.GetFiles(dir, "ESDBBak_*")[0];
+        Db.Exec("update ES_HomeInfo set CompanyName = 'after'", app.Db);
+        repo = Apps();
+        Assert.True(repo.Restore(app.AppId, bak), repo.ErrDescription);
+        Assert.Equal("before", Db.Query("select CompanyName from ES_HomeInfo", app.Db).get_fieldsText(0));
+
+    }
 }
