@@ -358,4 +358,26 @@ public class A02Tests
         Assert.Equal("before", Db.Query("select CompanyName from ES_HomeInfo", app.Db).get_fieldsText(0));
 
     }
+
+    [Fact]
+    public void AnApplicationIsAttachedFromABackup()
+    {
+        ESApplicationRepo repo = Apps();
+        Assert.False(repo.Attach(new cESApplication { AppName = "Att" }, ""));
+        Assert.Equal("6602", repo.ErrDescription);
+
+        cESApplication src = NewApp("Src");
+        Assert.True(Apps().Create(src, false));
+        ESSchemaInstaller.CreateAppDb(src.Db);
+        Db.Exec("update ES_HomeInfo set CompanyName = 'src'", src.Db);
+        string dir = Path.Combine(Path.GetTempPath(), "es_att_test");
+        Directory.CreateDirectory(dir);
+        foreach (string f in Directory.GetFiles(dir)) File.Delete(f);
+        Assert.True(Apps().Backup(src.AppId, dir));
+
+        repo = Apps();
+        Assert.True(repo.Attach(NewApp("Att"), Directory.GetFiles(dir, "ESDBBak_*")[0]), repo.ErrDescription);
+        Assert.Equal("ESA_Att", Apps().GetOne(CESEnum_KeyName.esbyname, "Att").Db);
+        Assert.Equal("src", Db.Query("select CompanyName from ES_HomeInfo", "ESA_Att").get_fieldsText(0));
+    }
 }
