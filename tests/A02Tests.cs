@@ -380,4 +380,26 @@ public class A02Tests
         Assert.Equal("ESA_Att", Apps().GetOne(CESEnum_KeyName.esbyname, "Att").Db);
         Assert.Equal("src", Db.Query("select CompanyName from ES_HomeInfo", "ESA_Att").get_fieldsText(0));
     }
+
+    [Fact]
+    public void HomeOptionsArePushedToEveryUser()
+    {
+        Db.Exec("insert into ES_UserOption(UserId) select UserId from ES_User where UserId not in (select UserId from ES_UserOption)");
+        ESHome h = Home().GetOne();
+        h.CompanyName = "Acme";
+        h.UiOption.PrimaryTitle = "p1";
+        h.UiOption.GridStyle = "gs";
+        ESHomeRepo repo = Home();
+        Assert.True(repo.Save(h, true, true), repo.ErrDescription);
+        Assert.Equal("Acme", Db.Query("select DeptName from ES_Dept where DeptNo = '_root'").get_fieldsText(0));
+        Assert.Equal(0, Db.Query("select count(*) from ES_UserOption where PrimaryTitle <> 'p1' or GridStyle <> 'gs' or PrimaryTitle is null").get_fieldsInt(0));
+
+        h.UiOption.PageSize = 25;
+        h.UiOption.SynLogin = true;
+        repo = Home();
+        Assert.True(repo.SetBatchOption(h), repo.ErrDescription);
+        Assert.Equal(25, Home().GetOne().UiOption.PageSize);
+        Assert.Equal(0, Db.Query("select count(*) from ES_UserOption where PageSize <> 25 or PageSize is null").get_fieldsInt(0));
+        Assert.Equal(0, Db.Query("select count(*) from ES_User where SynLogin <> 1 or SynLogin is null").get_fieldsInt(0));
+    }
 }
