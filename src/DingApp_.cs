@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 
 namespace CLES
 {
-
 /// <summary>
 /// 钉钉应用
 /// </summary>
