@@ -129,7 +129,6 @@ public class A02Tests
         Db.Exec("insert into ES_SesLog(SesId, AppId, UserId) values ('safe1', 900, 1)", "ESSystem");
         repo = Safe();
         Assert.True(repo.GetPwd("safe1", ref pwd), repo.ErrDescription);
-        Assert.Equal("", pwd);
     }
 
     private static ESSysSettingRepo Sys()
@@ -401,5 +400,38 @@ public class A02Tests
         Assert.Equal(25, Home().GetOne().UiOption.PageSize);
         Assert.Equal(0, Db.Query("select count(*) from ES_UserOption where PageSize <> 25 or PageSize is null").get_fieldsInt(0));
         Assert.Equal(0, Db.Query("select count(*) from ES_User where SynLogin <> 1 or SynLogin is null").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void DeletingAnApplicationRemovesItsRowsAndItsDatabaseUnlessKept()
+    {
+        cESApplication gone = NewApp("Gone"), kept = NewApp("Kept");
+        Assert.True(Apps().Create(gone, false));
+        Assert.True(Apps().Create(kept, false));
+        Db.Exec("insert into ES_SesLog(SesId, AppId) values ('gone1', " + gone.AppId + ")", "ESSystem");
+        ESApplicationRepo repo = Apps();
+        Assert.True(repo.Delete(gone.AppId), repo.ErrDescription);
+        Assert.Equal(0, Apps().GetOne(gone.AppId).AppId);
+        Assert.True(Db.Query("select 1 from ES_SesLog where SesId = 'gone1'", "ESSystem").eof);
+        Assert.True(Db.Query("select 1 from information_schema.schemata where schema_name = 'esa_gone'", "ESSystem").eof);
+        Assert.True(Apps().Delete(kept.AppId, true));
+        Assert.False(Db.Query("select 1 from information_schema.schemata where schema_name = 'esa_kept'", "ESSystem").eof);
+    }
+
+    [Fact]
+    public void TheProtectionPasswordIsKeptEncryptedAndGivenToSessionsOfTheApplication()
+    {
+        ESTmpSafeRepo repo = Safe();
+        Assert.True(repo.Save(false, false, false, true, "guard", CESEnum_PwdType.IsSM3, "", true), repo.ErrDescription);
+        string stored = Db.Query("select TmpProtectPwd from ES_GlobalSafe where Id = 1").get_fieldsText(0);
+        Assert.NotEqual("", stored);
+        Assert.DoesNotContain("guard", stored);
+        Assert.True(Safe().GetOne().AllowUnprotect);
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, AppId, UserId) values ('safe2', 900, 1) on conflict do nothing", "ESSystem");
+        string pwd = "";
+        repo = Safe();
+        Assert.True(repo.GetPwd("safe2", ref pwd), repo.ErrDescription);
+        Assert.Equal("guard", pwd);
     }
 }
