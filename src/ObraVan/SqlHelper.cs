@@ -53,8 +53,9 @@ namespace ObraVan
         }
 
         /// <summary>
-        /// One page (pageNo counts from 0) of the rows of a query; pageSize 0 gives every row.
-        /// rowCount receives the number of matching rows and pageNo is brought back to the last page.
+        /// One page (pageNo counts from 1; below 1 is the first page, ESMbCore20.GetRepcases) of the rows
+        /// of a query; pageSize 0 gives every row. rowCount receives the number of matching rows,
+        /// pageCount the number of pages (DBQry.PageCount), and pageNo is brought back to the last page.
         /// </summary>
         public static IESRecordset GetOnePage(IDBAccessor dba, int pageSize, ref int pageNo, ref int pageIndex, ref int rowCount,
             string cols, string table, string where, string order, cESParams p, int dbMajorVersion, bool b12, bool b13 = false)
@@ -64,14 +65,10 @@ namespace ObraVan
             if (rs == null) return null;
             rowCount = rs.get_fieldsInt(0);
             string sql = "select * from (select " + cols + " from " + table + w + ") t_ order by " + (string.IsNullOrEmpty(order) ? "1" : order);
-            if (pageSize > 0)
-            {
-                int last = Math.Max(0, (rowCount - 1) / pageSize);
-                if (pageNo > last) pageNo = last;
-                if (pageNo < 0) pageNo = 0;
-                sql += " offset " + pageNo * pageSize + " rows fetch next " + pageSize + " rows only";
-            }
-            pageIndex = pageNo;
+            pageIndex = rowCount == 0 ? 0 : pageSize > 0 ? (rowCount + pageSize - 1) / pageSize : 1;
+            if (pageNo > pageIndex) pageNo = pageIndex;
+            if (pageNo < 1) pageNo = 1;
+            if (pageSize > 0) sql += " offset " + (pageNo - 1) * pageSize + " rows fetch next " + pageSize + " rows only";
             return dba.ExecQuery(sql, p);
         }
     }
