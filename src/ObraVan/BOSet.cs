@@ -152,7 +152,19 @@ namespace ObraVan
 
         private IEnumerable<FkInfo> FksFrom(string parent) => m_fks.Where(f => f.Parent.Equals(parent, StringComparison.OrdinalIgnoreCase) && !(f.Sub.Equals(parent, StringComparison.OrdinalIgnoreCase) && f.OnDelete != Enum_DelAction.restrict));
 
-        private FkInfo FkOf(string sub) => m_fks.FirstOrDefault(f => f.Sub.Equals(sub, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase));
+        private FkInfo FkOf(string sub) => m_fks.FirstOrDefault(f => f.Sub.Equals(sub, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase)) ?? SharedKeyFk(sub);
+
+        /// <summary>
+        /// A One2One sub table declared without a foreign key shares the main table's key: it holds every
+        /// key field of the main table under the same name (MbMenuRangeKpiRepo: ES_MbMenuRangeKPI.MRId).
+        /// </summary>
+        private FkInfo SharedKeyFk(string sub)
+        {
+            SubInfo s = m_subs.FirstOrDefault(x => x.Rela == Enum_RelaType.One2One && x.Table.TableName.Equals(sub, StringComparison.OrdinalIgnoreCase));
+            string[] keys = m_main.KeyFlds.Select(k => k.FldName).ToArray();
+            if (s == null || keys.Length == 0 || !keys.All(k => s.Table.Flds.ContainsKey(k.ToLower()))) return null;
+            return new FkInfo { Parent = m_main.TableName, Sub = s.Table.TableName, Pks = keys, Fks = keys, OnDelete = Enum_DelAction.none };
+        }
 
         /// <summary>"(fk1=? and fk2=?) or (...)" over the key values of the given parent rows.</summary>
         private static string KeysWhere(FkInfo fk, BOTable parent, IEnumerable<int> rows, cESParams p, string prefix = "")
