@@ -158,13 +158,13 @@ namespace ObraVan
         private static string Where(cESParams where)
         {
             if (where == null || where.count == 0) return "";
-            return " where " + string.Join(" and ", where.Items.Select(x => SqlHelper.AddSquareBrackets(x.Name) + (x.Value == DBNull.Value ? " is null" : "=?")));
+            return " where " + string.Join(" and ", where.Items.Select(x => SqlHelper.AddSquareBrackets(x.Name) + (x.Op != "" ? " " + x.Op + " " + (x.Plain ? x.Value : "?") : x.Value == DBNull.Value ? " is null" : "=?")));
         }
 
         private static cESParams NotNull(cESParams where)
         {
             var c = new cESParams();
-            if (where != null) c.Items.AddRange(where.Items.Where(x => x.Value != DBNull.Value));
+            if (where != null) c.Items.AddRange(where.Items.Where(x => x.Value != DBNull.Value && !x.Plain));
             return c;
         }
 

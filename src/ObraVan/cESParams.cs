@@ -11,6 +11,10 @@ namespace ObraVan
         public object Value;
         public ESDataTypes DataType;
         public int Size;
+        /// <summary>The operator a where list (IDBAccessor.SelectTable) compares with ("IN"); "=" when empty.</summary>
+        public string Op = "";
+        /// <summary>The value goes into the SQL text as it is (an "(1,2)" list for IN), not as a parameter.</summary>
+        public bool Plain;
     }
 
     /// <summary>
@@ -33,7 +37,12 @@ namespace ObraVan
             Items[idx] = p;
         }
 
-        public void SetText(int idx, string name, string value, bool b4 = false, bool b5 = false, object o6 = null) => Set(idx, name, value, ESDataTypes.String);
+        /// <summary>A text value; with an operator (o6, e.g. "IN") a where list compares by it, and b4 (plain) puts the value into the SQL as it is.</summary>
+        public void SetText(int idx, string name, string value, bool b4 = false, bool b5 = false, object o6 = null)
+        {
+            Set(idx, name, value, ESDataTypes.String);
+            if (o6 is string op && op.Trim() != "") { cESParam x = Items[idx < 0 ? Items.Count - 1 : idx]; x.Op = op.Trim(); x.Plain = b4; }
+        }
         public void SetText(string name, string value) => Set(-1, name, value, ESDataTypes.String);
         public void SetInt(int idx, string name, int value, bool b4 = false, object o5 = null) => Set(idx, name, value, ESDataTypes.Int);
         public void SetInt(string name, int value) => Set(-1, name, value, ESDataTypes.Int);
