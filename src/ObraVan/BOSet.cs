@@ -313,11 +313,14 @@ namespace ObraVan
             return true;
         }
 
-        /// <summary>Updates the main rows by their original keys (only cols when given) and replaces the add_upd sub tables.</summary>
+        /// <summary>
+        /// Updates the main rows by their original keys (only cols when given) and replaces the add_upd sub
+        /// tables. The second argument names tables, not columns (MbMenuRepo: "ES_MbMenu", ESDBViewRepo: "ES_DataField").
+        /// </summary>
         public bool Update(bool b1 = false, string flds = "", bool b3 = false, string cols = "")
         {
             ClearErr();
-            if (!m_main.Update2DB(-1, "", string.IsNullOrEmpty(cols) ? flds : cols)) { SetErr(m_main.ErrInfo); return false; }
+            if (!m_main.Update2DB(-1, "", cols)) { SetErr(m_main.ErrInfo); return false; }
             foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add_upd || x.Save == Enum_SaveAction.update))
                 if (!UpdateSubTable(s.Table.TableName, s.Save == Enum_SaveAction.add_upd)) return false;
             return true;
