@@ -202,10 +202,10 @@ namespace ObraVan
         }
 
         /// <summary>The sub-table filters as EXISTS conditions on the main rows.</summary>
-        private string SubFilterWhere(cESParams p)
+        private string SubFilterWhere(cESParams p, bool write = false)
         {
             var parts = new List<string>();
-            string mainRef = m_main.TableAlias != "" ? m_main.TableAlias : m_main.Source();
+            string mainRef = m_main.TableAlias != "" && !write ? m_main.TableAlias : m_main.Source(write);
             foreach (SubInfo s in m_subs.Where(x => x.Table.HasFilter))
             {
                 FkInfo fk = FkOf(s.Table.TableName);
@@ -355,14 +355,17 @@ namespace ObraVan
         }
 
         /// <summary>
-        /// Deletes the main rows the filter selects. Foreign keys cascade the delete to sub rows;
-        /// restrict keys refuse it while referring rows exist.
+        /// Deletes the main rows the filter selects, with b2 (as GetList's UseSubTabFilter) only those the
+        /// sub-table filters select too (MbMenuRepo.ResetMenu: the menus whose ES_MbMenu row is not built in).
+        /// Foreign keys cascade the delete to sub rows; restrict keys refuse it while referring rows exist.
         /// </summary>
         public bool Delete(bool delSub = true, bool b2 = false, bool b3 = true)
         {
             ClearErr();
             var p = new cESParams();
             string where = m_main.GetWherePartByFilter(ref p);
+            string subWhere = b2 ? SubFilterWhere(p, true) : "";
+            if (subWhere != "") where = where == "" ? subWhere : where + " and " + subWhere;
             if (where == "" && m_main.RecordNum > 0 && m_main.KeyFlds.Any())
             {
                 var keyFk = new FkInfo { Pks = m_main.KeyFlds.Select(k => k.FldName).ToArray() };
