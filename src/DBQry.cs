@@ -138,6 +138,12 @@ public class DBQry : BOSet
         MainTable.AddField(fldName, dataType, "", fldAlias, 0, false, CESEnum_SysId.none, false, fldExpr);
 
     }
+    /// <summary>A field of the main table read as the given type (MbFuncInfoRepository.GetRecent).</summary>
+    public void AddField(string fldName, ESDataTypes dataType)
+    {
+        AddField(fldName, "", dataType);
+    }
+
     /// <summary>
     /// 设置排序的字段
     /// </summary>

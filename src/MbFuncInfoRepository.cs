@@ -5,7 +5,6 @@ using System.Web;
 using System.IO;
 using System.Drawing;
 using ESBasic;
-using ESBasic.Helpers;
 using ESBasic.ObjectManagement;
 using ObraVan;
 using CLMbEdit;

@@ -5,7 +5,6 @@ using System.Text;
 using ObraVan;
 using ESBasic;
 using System.Data;
-using ESBasic.Helpers;
 
 public class MbKpiRepository: BOSet
 {

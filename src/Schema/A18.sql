@@ -1,0 +1,114 @@
+-- Part A18: the mobile portal. Functions published for the phone (ES_MbFunc) with their scenarios,
+-- pages, sections (ranges) and fields, record lists, charts and KPIs; the phone's home menus and
+-- their sections; colour themes and styles; portal-wide and per-user settings; the phone folders.
+-- The list screens (ES_MbInventoryList/Item/ItemAdv) are in Shared.sql, which runs after this file.
+-- Templates (ES_Tmp, ES_v_Rtfs: part A07) and custom queries (ES_StdQry: part A13) may come in files
+-- that run later, so what the views take from them is looked up when they are queried.
+-- @App
+-- Functions: a template (LinkType 0, LinkId its RtId) or a query (LinkType 1, LinkId its StdId).
+create table if not exists ES_MbFunc (FuncId int primary key, FuncNo varchar(50), FuncName varchar(100), LinkType int default 0,
+  LinkId varchar(20), OpType int default 0, Version int default 0, ListId int default 0, MpId int default 0, Icon bytea,
+  UpdTime timestamp default getdate(), Enable int default 0, DirectFill int default 0, DirectFillName varchar(200),
+  IsOuterLink int default 0, LinkUserId int default 0, WaterMarkingUseType int default 0, WaterMarkingUseRange varchar(200),
+  IconProp text, PrtCfg text);
+-- The business object (ES_BO) a function is published from: the template by its RtId, the query by its StdId.
+create or replace function ES_f_MbFuncLink() returns table (FuncId int, ObjId int, LinkName varchar, ClassId int, ClassName varchar,
+  Path varchar, QryOnly int) language plpgsql stable as $f$
+begin
+  return query select f.FuncId, b.ObjId, cast(b.ObjName as varchar), b.ClassId, cast(b.ClassName as varchar), cast(b.Path as varchar),
+    coalesce(b.QryOnly, 0) from ES_MbFunc f join ES_v_BO b on b.RtId = f.LinkId where coalesce(f.LinkType, 0) = 0;
+  if to_regclass('es_stdqry') is not null then
+    return query execute 'select f.FuncId, b.ObjId, cast(b.ObjName as varchar), b.ClassId, cast(b.ClassName as varchar), cast(b.Path as varchar),
+      coalesce(b.QryOnly, 0) from ES_MbFunc f join ES_StdQry q on cast(q.StdId as varchar) = f.LinkId join ES_v_BO b on b.ObjId = q.ObjId
+      where f.LinkType = 1';
+  end if;
+end $f$;
+do $d$ begin
+  if to_regclass('es_user') is not null then
+    create or replace view ES_v_MbFunc as select f.*, l.ObjId, l.LinkName, l.ClassId, l.ClassName, l.Path, coalesce(l.QryOnly, 0) as QryOnly,
+      u.UserName as LinkUserName from ES_MbFunc f left join ES_f_MbFuncLink() l on l.FuncId = f.FuncId left join ES_User u on u.UserId = f.LinkUserId;
+  else
+    create or replace view ES_v_MbFunc as select f.*, l.ObjId, l.LinkName, l.ClassId, l.ClassName, l.Path, coalesce(l.QryOnly, 0) as QryOnly,
+      cast(null as varchar(300)) as LinkUserName from ES_MbFunc f left join ES_f_MbFuncLink() l on l.FuncId = f.FuncId;
+  end if;
+end $d$;
+
+-- Scenarios of a function (fill, view, workflow task, print) and the workflow tasks (TId) they apply to.
+create table if not exists ES_MbScenario (ScenarioId int primary key, FuncId int, ScenarioType int default 0, ShowType int default 0,
+  State int default 0, Layout int default 0, UpdTime timestamp default getdate(), ActionBar text);
+create table if not exists ES_MbScenarioLink (ScenarioId int, TId int, UpdTime timestamp default getdate(), primary key (ScenarioId, TId));
+-- Pages of a scenario, their sections (ranges) and the fields of a section.
+create table if not exists ES_MbPage (PageId int primary key, ScenarioId int, PageTitle varchar(200), UpdTime timestamp default getdate());
+create table if not exists ES_MbRange (RangeId int primary key, PageId int, RangeShowTitle int default 0, RangeTitle varchar(200),
+  TabId int default 0, ShowType int default 0, ListId int default 0, RangeOrder int default 0, AutoExpend int default 0, TitleStyle text,
+  UpdTime timestamp default getdate(), ScenarioId int, RecLayout int default 0, HideLabel int default 0, ColNumEachNum int default 0,
+  FldTitlePos int default 0, FstRowLabel int default 0, DftState int default 0, LeftFixColNum int default 0, ListTitleFldId int default 0,
+  FldsInList varchar(4000), FldsInGrid varchar(4000), FontSize int default 0, CrossMark int default 0, Style text,
+  MultiFldArrange int default 0, ContainTitle int default 0);
+create table if not exists ES_MbRangeItem (ItemId int primary key, RangeId int, RtfId int default 0, Title varchar(200), Expand int default 0,
+  FldOrder int default 0, ListId int default 0, Style text, TitleStyle text, Attrs text, UpdTime timestamp default getdate(),
+  OnlyCamera int default 0, Hidden int default 0, ColSpan int default 0, InputStyle varchar(50), DynamicLayout text, HideLabel int default 0,
+  FontSize int default 0, ShowType int default 0, ChartId int default 0, SwitchOpt text, TAOpt text, StyleFactor text, Phone int default 0);
+-- Charts placed on pages and their series.
+create table if not exists ES_MbChart (ChartId int primary key, PageId int, RangeId int default 0, TabId int default 0, ShowTitle int default 0,
+  Exchange int default 0, Title varchar(200), Type varchar(50), Style text, Ind int default 0, UpdTime timestamp default getdate());
+create table if not exists ES_MbChartItem (ItemId int primary key, ChartId int, Title varchar(200), RtfId int default 0, Type varchar(50),
+  UpdTime timestamp default getdate());
+-- Record lists (ApplyTo: form list or detail list) and their items and grid columns.
+create table if not exists ES_MbList (ListId int primary key, ApplyTo int default 0, ListItemMaxHeight int default 0, ShowType int default 0,
+  State int default 0, UpdTime timestamp default getdate());
+create table if not exists ES_MbListItem (ListItemId int primary key, ListId int, FldIndex int default 0, Mode int default 0, TabId int default 0,
+  FldId int default 0, SysVar varchar(500), ConstContent text, PreviewContent text, CustomContent text, CustomContentInnerSpec text,
+  X int default 0, Y int default 0, W int default 0, H int default 0, Color varchar(20), FontSize int default 0, ShowTitle int default 0,
+  Title varchar(200), ItemType int default 0, Img bytea, GridTitleBold int default 0, GridTitleColor varchar(20), GridTitleBgColor varchar(20),
+  GridContentColor varchar(20), GridContentBgColor varchar(20), GridColsW varchar(500), AutoHeight int default 0, UpdTime timestamp default getdate());
+create table if not exists ES_MbListItemGrid (ListItemId int, FldIndex int default 0, TabId int, FldId int, UpdTime timestamp default getdate(),
+  primary key (ListItemId, TabId, FldId));
+-- KPIs over template data (Spec is the query the rule engine runs) and their fields.
+create table if not exists ES_MbKpi (KPId int primary key, RtId varchar(20), Title varchar(200), ChartType varchar(50), DataScope varchar(50),
+  FilterDesc text, FilterSpec text, Spec text, Dts text, JoinCond text, UpdTime timestamp default getdate());
+create table if not exists ES_MbKpiItem (ItemId int primary key, KPId int, FldId int default 0, ItemType int default 0, StaticType int default 0,
+  GrpType int default 0, OrdNum int default 0, OrdType int default 0, UpdTime timestamp default getdate());
+
+-- The phone's home menus (one business object each, ObjType 9) and their sections: KPI, list,
+-- picture and function icon sections.
+create table if not exists ES_MbMenu (MenuId int primary key, MenuName varchar(50), Icon varchar(500), Valid int default 0, OrdNum int default 0,
+  BuiltIn int default 0, MenuType int default 0, Url varchar(500), ResId int default 0, UseAuth int default 0, UpdTime timestamp default getdate());
+create table if not exists ES_MbMenuRange (MRId int primary key, MenuId int, RangeType int default 0, OrdNum int default 0, Title varchar(200));
+create table if not exists ES_MbMenuRangeKPI (MRId int primary key, KPId int default 0);
+create table if not exists ES_MbMenuRangeList (MRId int primary key, FuncId int default 0, RecNum int default 0);
+create table if not exists ES_MbMenuRangePic (MRId int primary key, SubTitle varchar(200), Height int default 0, BgColor varchar(20),
+  FontColor varchar(20), BgImage bytea);
+create table if not exists ES_MbMenuRangeFuncItem (ItemId int primary key, MRId int, RtId varchar(20), OrdNum int default 0);
+-- A function icon section's items show the function published from their template.
+create or replace view ES_v_MbMenuRangeFuncItem as select i.*, f.FuncName as Name, f.IconProp, r.Title as RangeTitle,
+  f.OpType as FuncOpType, f.DirectFill, f.Icon
+  from ES_MbMenuRangeFuncItem i left join ES_MbMenuRange r on r.MRId = i.MRId
+  left join lateral (select * from ES_MbFunc f where f.LinkId = i.RtId order by f.FuncId limit 1) f on true;
+-- The list screen of a function (ES_MbInventoryList, made by Shared.sql) tells how its records show.
+create or replace function ES_f_MbListShowType(p_list int) returns int language plpgsql stable as $f$
+begin
+  if to_regclass('es_mbinventorylist') is null then return 0; end if;
+  return coalesce((select ShowType from ES_MbInventoryList where ListId = p_list), 0);
+end $f$;
+create or replace view ES_v_MbMenuRangeList as select l.*, r.Title, f.LinkId, ES_f_MbListShowType(f.ListId) as ShowType,
+  coalesce(f.LinkName, f.FuncName) as LinkName
+  from ES_MbMenuRangeList l left join ES_MbMenuRange r on r.MRId = l.MRId left join ES_v_MbFunc f on f.FuncId = l.FuncId;
+
+-- Colour themes (at most one selected) and the styles of a theme (ThemeId 0: the styles every theme shares).
+create table if not exists ES_MbTheme (ThemeId int primary key, Name varchar(100) unique, Selected int default 0, Readonly int default 0,
+  UpdTime timestamp default getdate());
+create table if not exists ES_MbStyle (StyleId int primary key, Name varchar(100), Enable int default 0, Readonly int default 0, Selecter text,
+  Scope varchar(100), Preview text, Page varchar(100), Category varchar(100), Filter text, Content text, Attached text, ThemeId int default 0,
+  UpdTime timestamp default getdate());
+
+-- The portal-wide settings (one row) and each user's own.
+create table if not exists ES_MbSetting (SettingId int primary key, FillInReturnPage int default 0, ShowAllClass int default 0,
+  WorkItemPrompt varchar(500), BarcodeSearchForm int default 0, AppTitle varchar(200), ScenarioLayout int default 0,
+  UpdTime timestamp default getdate(), LoginTitle varchar(200), LoginHeightRatio int default 0, LoginBgColor varchar(20),
+  LoginFontColor varchar(20), LoginBgImg bytea, LoginFont varchar(100), LoginFontSize int default 0, LabelSpan int default 0,
+  ThemeColor varchar(20), BgColor varchar(20), RequireColor varchar(20), Style text);
+create table if not exists ES_MbUserSet (UserId int primary key, DeskSet text);
+-- The phone's folders of functions: a template class with the name and icon it has on the phone.
+create table if not exists ES_MbTmpClass (ClassId int primary key, FolderName varchar(100), IconProp text, Icon bytea,
+  UpdTime timestamp default getdate());
