@@ -6,5 +6,7 @@ public enum Enum_MbListItemMode
 	BindTableFld,
 	BindSysVar,
 	Const,
-	Custom
+	Custom,
+	/// <summary>The default mode under the name MbListRepository reads it by: an item bound to a table field.</summary>
+	Default = BindTableFld
 }

@@ -14,6 +14,9 @@ using CLMbEdit;
 /// </summary>
 public class MbFuncInfoRepository : BOSet
 {
+    /// <summary>The main table, its view and the watermark table the repository reads and writes.</summary>
+    const string T_ES_MbFunc = "ES_MbFunc", T_ES_v_MbFunc = "ES_v_MbFunc", T_ES_TmpWaterMarking = "ES_TmpWaterMarking";
+
     #region 初始化构造函数
 
     /// <summary>

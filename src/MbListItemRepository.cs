@@ -327,6 +327,9 @@ public class MbListItemRepository : BOSet
 
 
 
+    /// <summary>The name MbListRepository writes an item's changed contents (PreviewContent, CustomContent) by.</summary>
+    internal bool UpdateContent(MbListItem x) => Update(x);
+
     #endregion
 
     /// <summary>

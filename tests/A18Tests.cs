@@ -266,6 +266,53 @@ public class A18Tests
         Assert.Equal(0, Count("select count(*) from ES_MbScenarioLink where ScenarioId=1806"));
     }
 
+    /// <summary>The template fields of the local cache (ES_v_RTFS and the master data and fill rules it names), as the phone portal reads them.</summary>
+    private static void LocalTemplateFields(string rtId)
+    {
+        IDBAccessor local = DBHelper.CreateDba2Local("", "");
+        foreach (string sql in new[] {
+            "create table if not exists ES_v_RTFS (RtId text, RttId integer, DtName text, Style integer, FldName text, RtfId integer)",
+            "create table if not exists ES_v_RTFSTD (RtfId integer, ListFill text)",
+            "create table if not exists ES_v_RuleFill (RuleId integer, RtfIdDest integer)",
+            "create table if not exists ES_Rules (RuleId integer, RtId text)",
+            $"delete from ES_v_RTFS where RtId='{rtId}' or RtfId in (1634, 1640, 1650)", "delete from ES_v_RTFSTD where RtfId in (1601, 1602)",
+            "delete from ES_v_RuleFill where RuleId=1690", "delete from ES_Rules where RuleId=1690",
+            $"insert into ES_v_RTFS values ('{rtId}', 161, 'Order', 0, 'No', 1601), ('{rtId}', 161, 'Order', 0, 'Customer', 1602), ('{rtId}', 162, 'Lines', 1, 'Item', 1603)",
+            "insert into ES_v_RTFS values ('RT16M', 169, 'Customers', 0, 'Code', 1634), ('RT16M', 169, 'Customers', 0, 'Name', 1640), ('RT16M', 169, 'Customers', 0, 'City', 1650)",
+            "insert into ES_v_RTFSTD values (1602, '1602->1634,1602->1640')",
+            $"insert into ES_Rules values (1690, '{rtId}')", "insert into ES_v_RuleFill values (1690, 1650)" })
+        {
+            string q = sql;
+            Assert.True(local.ExecSql(ref q), local.errDescription);
+        }
+    }
+
+    // A18.J16 (the fields a scenario may show and fill)
+    [Fact]
+    public void AScenarioWithoutItsOwnFieldsListsTheTemplateFieldsAndTheMasterDataFieldsHidden()
+    {
+        LocalTemplateFields("RT1601");
+        var t = new ESMbTables20(Db.St);
+        Assert.True(t.GetAll("RT1601", Enum_ScenarioType.FillRc), t.ErrDescription);
+        Assert.Equal(new[] { 161, 162, 169 }, t.MbTables.Select(x => x.RttId));
+        ESMbTable20 order = t.FindByKey(161);
+        Assert.Equal("Order", order.Title);
+        Assert.Equal(new[] { "No", "Customer" }, order.Fields.Select(f => f.Title));
+        Assert.All(order.Fields, f => Assert.False(f.Hidden));
+        Assert.Equal(1, t.FindByKey(162).Style);
+        Assert.Equal(new[] { 1634, 1640, 1650 }, t.FindByKey(169).Fields.Select(f => f.RtfId));
+        Assert.All(t.FindByKey(169).Fields, f => Assert.True(f.Hidden));
+
+        int rttId = -1;
+        Assert.True(t.ExistsFld(1640, ref rttId));
+        Assert.Equal(169, rttId);
+        Assert.False(t.ExistsFld(1699, ref rttId));
+        Assert.Equal(0, rttId);
+        Assert.False(t.ExistsFld(0, ref rttId));
+        Assert.Null(t.FindByKey(0));
+        Assert.Null(t.FindByKey(999));
+    }
+
     // A18.J17
     [Fact]
     public void GenericQueryJoinsFiltersAndPages()

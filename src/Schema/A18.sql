@@ -112,3 +112,86 @@ create table if not exists ES_MbUserSet (UserId int primary key, DeskSet text);
 -- The phone's folders of functions: a template class with the name and icon it has on the phone.
 create table if not exists ES_MbTmpClass (ClassId int primary key, FolderName varchar(100), IconProp text, Icon bytea,
   UpdTime timestamp default getdate());
+
+-- A scenario with the function it belongs to, once for each workflow task it applies to (TId 0: none).
+create or replace view ES_v_MbScenario as select s.*, f.FuncName, f.LinkId, f.LinkType, coalesce(l.TId, 0) as TId
+  from ES_MbScenario s left join ES_MbFunc f on f.FuncId = s.FuncId left join ES_MbScenarioLink l on l.ScenarioId = s.ScenarioId;
+
+-- The views that show the template fields (ES_v_Rtfs, ES_Rtts: part A07) of the items: made with them when
+-- they are there, else with the template columns empty (and remade when this file runs after theirs).
+do $d$ begin
+  begin
+    execute 'create or replace view ES_v_MbRangeItem as select i.*, r.RttId, r.BaseType, r.HeadMark, r.NotNull, r.StdId, r.StdType,
+      r.FldName, r.DataType from ES_MbRangeItem i left join ES_v_Rtfs r on r.RtfId = i.RtfId';
+  exception when others then
+    create or replace view ES_v_MbRangeItem as select i.*, cast(null as int) as RttId, cast(null as int) as BaseType,
+      cast(null as int) as HeadMark, cast(null as int) as NotNull, cast(null as int) as StdId, cast(null as int) as StdType,
+      cast(null as varchar(100)) as FldName, cast(null as varchar(50)) as DataType from ES_MbRangeItem i;
+  end;
+  begin
+    execute 'create or replace view ES_v_MbListItemGrid as select g.*, r.FldName from ES_MbListItemGrid g left join ES_v_Rtfs r on r.RtfId = g.FldId';
+  exception when others then
+    create or replace view ES_v_MbListItemGrid as select g.*, cast(null as varchar(100)) as FldName from ES_MbListItemGrid g;
+  end;
+  begin
+    execute 'create or replace view ES_v_MbKpiItem as select i.*, r.FullName, r.BaseType, r.DtId from ES_MbKpiItem i left join ES_v_Rtfs r on r.RtfId = i.FldId';
+  exception when others then
+    create or replace view ES_v_MbKpiItem as select i.*, cast(null as varchar(200)) as FullName, cast(null as int) as BaseType,
+      cast(null as int) as DtId from ES_MbKpiItem i;
+  end;
+  -- The fields a scenario shows or fills (by function LinkId, ScenarioType and task TId), with their table.
+  begin
+    execute 'create or replace view ES_v_MbScenarioField as select s.ScenarioId, f.LinkId, s.ScenarioType, coalesce(l.TId, 0) as TId,
+      r.RttId, t.DtName, t.Style, r.FldName, i.RtfId, coalesce(nullif(i.Title, ''''), r.FldName) as Title, i.Hidden
+      from ES_MbScenario s join ES_MbFunc f on f.FuncId = s.FuncId left join ES_MbScenarioLink l on l.ScenarioId = s.ScenarioId
+      join ES_MbRange g on g.ScenarioId = s.ScenarioId join ES_MbRangeItem i on i.RangeId = g.RangeId
+      join ES_v_Rtfs r on r.RtfId = i.RtfId left join ES_v_Rtts t on t.RttId = r.RttId';
+  exception when others then
+    create or replace view ES_v_MbScenarioField as select s.ScenarioId, f.LinkId, s.ScenarioType, coalesce(l.TId, 0) as TId,
+      cast(null as int) as RttId, cast(null as varchar(100)) as DtName, cast(null as int) as Style, cast(null as varchar(100)) as FldName,
+      i.RtfId, i.Title, i.Hidden
+      from ES_MbScenario s join ES_MbFunc f on f.FuncId = s.FuncId left join ES_MbScenarioLink l on l.ScenarioId = s.ScenarioId
+      join ES_MbRange g on g.ScenarioId = s.ScenarioId join ES_MbRangeItem i on i.RangeId = g.RangeId;
+  end;
+end $d$;
+-- The fields of a query-linked list are the query's fields (ES_StdFld, part A13).
+do $d$ begin
+  execute 'create or replace view ES_v_MbListItemGridForQry as select g.*, q.FldName from ES_MbListItemGrid g left join ES_StdFld q on q.FldId = g.FldId';
+exception when others then
+  create or replace view ES_v_MbListItemGridForQry as select * from ES_v_MbListItemGrid;
+end $d$;
+-- A KPI with the name of its template and the icon of the function published from it.
+create or replace view ES_v_MbKpi as select k.*, b.ObjName as RtName, f.IconProp
+  from ES_MbKpi k left join ES_v_BO b on b.RtId = k.RtId
+  left join lateral (select * from ES_MbFunc f where f.LinkId = k.RtId order by f.FuncId limit 1) f on true;
+
+-- The enabled functions a user may use (read or create the business object they are published from).
+create or replace view ES_v_WxFunc as select f.*, f.LinkId as RtId, u.UserId, u.W
+  from ES_v_MbFunc f join (select ObjId, UserId, max(U) as W from ES_v_BOAclUser where R = 1 or C = 1 group by ObjId, UserId) u on u.ObjId = f.ObjId
+  where coalesce(f.Enable, 0) = 1;
+-- A user's recently opened templates and queries (ES_URecent, part A03: kinds 1 and 5, Pk1 the RtId or
+-- query id) that are published for the phone, newest first by OrdNum; ObjId is the business object.
+do $d$ begin
+  if to_regclass('es_urecent') is not null then
+    create or replace view ES_v_WxFuncRecent as select f.FuncId, r.RecNo as OrdNum, r.UserId, case when f.LinkType = 1 then 4 else 1 end as ObjType,
+      f.ObjId, f.LinkName as ObjName, f.LinkId as RtId, f.QryOnly, case when f.LinkType = 1 then cast(f.LinkId as int) else 0 end as QryId,
+      f.FuncName, f.FuncNo, f.Icon, f.IconProp, f.DirectFill, f.DirectFillName, f.OpType,
+      coalesce((select max(a.U) from ES_v_BOAclUser a where a.ObjId = f.ObjId and a.UserId = r.UserId), 0) as W
+      from ES_URecent r join ES_v_MbFunc f on f.LinkId = r.Pk1 and ((r.RecType = '1' and f.LinkType = 0) or (r.RecType = '5' and f.LinkType = 1))
+      where coalesce(f.Enable, 0) = 1;
+  else
+    create or replace view ES_v_WxFuncRecent as select f.FuncId, 0 as OrdNum, 0 as UserId, 0 as ObjType, f.ObjId, f.LinkName as ObjName,
+      f.LinkId as RtId, f.QryOnly, 0 as QryId, f.FuncName, f.FuncNo, f.Icon, f.IconProp, f.DirectFill, f.DirectFillName, f.OpType, 0 as W
+      from ES_v_MbFunc f where false;
+  end if;
+end $d$;
+
+-- The work items a user has opened (checked out) and not yet finished, with their task and template (part A10).
+do $d$ begin
+  if to_regclass('es_workitem') is not null and to_regclass('es_wftask') is not null then
+    create or replace view ES_v_MbDoing as select w.WiId, w.RcId, w.TId, t.TName, w.WiDesc, t.RtId, b.ObjName as RtName, w.CheckoutBy, f.IconProp
+      from ES_WorkItem w join ES_WfTask t on t.TId = w.TId left join ES_v_BO b on b.RtId = t.RtId
+      left join lateral (select * from ES_MbFunc f where f.LinkId = t.RtId order by f.FuncId limit 1) f on true
+      where coalesce(w.CheckoutBy, 0) <> 0 and coalesce(w.State, 0) in (0, 1);
+  end if;
+end $d$;
