@@ -33,6 +33,14 @@ do $d$ begin
   end if;
 end $d$;
 
+-- Watermarks of a template by use (UseFor: custom print 0, export 1, phone 2); RtId '' holds the system
+-- watermark. Template sheets (part A07, ESSheetPropRepo) and mobile functions read and write them.
+create table if not exists ES_TmpWaterMarking (RtId varchar(20), SheetId int default 0, WaterMarkingStyle int default 0,
+  WaterMarkingContent varchar(500), WaterMarkingFontName varchar(50), WaterMarkingFontSize int default 0, WaterMarkingFontColor int default 0,
+  WaterMarkingAngle int default 0, WaterMarkingImage bytea, WaterMarkingImageFormat varchar(20), WaterMarkingOpacity int default 0,
+  WaterMarkingPosition int default 0, UseFor int default 0, UpdTime timestamp default getdate(), ImgWidth int default 0, ImgHeight int default 0,
+  primary key (RtId, SheetId, UseFor));
+
 -- Scenarios of a function (fill, view, workflow task, print) and the workflow tasks (TId) they apply to.
 create table if not exists ES_MbScenario (ScenarioId int primary key, FuncId int, ScenarioType int default 0, ShowType int default 0,
   State int default 0, Layout int default 0, UpdTime timestamp default getdate(), ActionBar text);
