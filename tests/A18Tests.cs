@@ -326,8 +326,7 @@ public class A18Tests
         q.AddField("FuncId", ESDataTypes.Int);
         q.AddField("FuncName", "", ESDataTypes.Text);
         q.AddField("Upper", "", ESDataTypes.Text, "upper(FuncNo)");
-        q.SetFilter("FuncId", 18200, ">");
-        q.SetFilter("FuncId", 18206, "<");
+        q.SetFilter("FuncId", 18201, "between", 18205);
         q.SetOrderFld("FuncId", true);
         Assert.True(q.GetFirstPage(), q.ErrDescription);
         Assert.Equal((5, 3, 1, 2), (q.TotalRecordCount, q.PageCount, q.PageNo, q.RecordNum));

@@ -10,7 +10,7 @@ create table if not exists ES_MbFunc (FuncId int primary key, FuncNo varchar(50)
   LinkId varchar(20), OpType int default 0, Version int default 0, ListId int default 0, MpId int default 0, Icon bytea,
   UpdTime timestamp default getdate(), Enable int default 0, DirectFill int default 0, DirectFillName varchar(200),
   IsOuterLink int default 0, LinkUserId int default 0, WaterMarkingUseType int default 0, WaterMarkingUseRange varchar(200),
-  IconProp text, PrtCfg text);
+  IconProp text, PrtCfg text, unique (FuncNo, FuncName));
 -- The business object (ES_BO) a function is published from: the template by its RtId, the query by its StdId.
 create or replace function ES_f_MbFuncLink() returns table (FuncId int, ObjId int, LinkName varchar, ClassId int, ClassName varchar,
   Path varchar, QryOnly int) language plpgsql stable as $f$
