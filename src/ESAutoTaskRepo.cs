@@ -391,6 +391,40 @@ public class ESAutoTaskRepo : BOSet
     /// <summary>The derived task repositories' name for UpdateSche: plans the task's next run.</summary>
     internal void bib(ESAutoTask task) => UpdateSche(task);
 
+    /// <summary>ESSyncLdapRepo's names for ClearTaskSche and UpdateSche.</summary>
+    internal void delSchedule(int taskId) => ClearTaskSche(taskId);
+    internal void _saveSchedule(ESAutoTask task) => UpdateSche(task);
+
+    /// <summary>ESBKPlanRepo's name for ClearTaskSche: drops the task's pending plans before it plans the next.</summary>
+    internal void RemoveOtherSches(int taskId) => ClearTaskSche(taskId);
+
+    /// <summary>
+    /// The first step of ESQryRepo.RefreshSch: drops the task's pending plans whose time has come (the
+    /// run that just fired), so that the next plan is made after the latest one still ahead.
+    /// </summary>
+    public bool DeleteOutDated(int taskId)
+    {
+        try
+        {
+            BOTable tSche = SubTable("ES_TaskSche");
+            tSche.ClearFilter();
+            tSche.SetFilter("TaskId", taskId);
+            tSche.SetFilter("Db", st.db);
+            tSche.SetFilter("State", (int)Enum_TaskScheState.NotStart);
+            tSche.SetFilter("PTime", DateTime.Now, "<=");
+            if (!tSche.Delete())
+            {
+                this.ThrowError(tSche.ErrInfo);
+            }
+            return true;
+        }
+        catch (Exception err)
+        {
+            this.SetErr(err);
+            return false;
+        }
+    }
+
     /// <summary>
     /// 删除.
     /// </summary>

@@ -6,6 +6,14 @@ using System.Xml;
 /// </summary>
 public class ESDBField:BOItem
 {
+	/// <summary>The data domain of the field as a template table exports it (length, decimals, description, pattern, design right, built in).</summary>
+	public int DomainDataLen;
+	public int DomainDataDec;
+	public string DomainDescription = "";
+	public string DomainMatchPattern = "";
+	public bool DomainOtherCanDesign;
+	public bool DomainPreDefined;
+
 	public string DtName = "";
 	public string DtRefName = "";
 	public int DtId;
@@ -167,6 +175,9 @@ public class ESDBField:BOItem
 	/// IsIdentity. The child's values are read last and win. Any flag other than "0" counts as
 	/// true, including a missing attribute.
 	/// </summary>
+	/// <summary>ESDBViewRepo.FromXml's name for loadFromXml.</summary>
+	internal void FromXmlInner(XmlElement x) => loadFromXml(x);
+
 	internal void loadFromXml(XmlElement x) {
 		Name = x.GetAttribute("FldName");
 		// int.Parse throws on a missing or non-numeric attribute.
@@ -200,6 +211,10 @@ public class ESDBField:BOItem
 
 public class ESDBFields:BOList<ESDBField> 
 {	
+	/// <summary>The field of that name (null when none).</summary>
+	[System.Runtime.CompilerServices.IndexerName("At")]
+	public ESDBField this[string name] => Item(name);
+
 	/// <summary>
 	/// Keyed by both name and Id, so both should be set before adding.
 	/// </summary>

@@ -98,7 +98,17 @@ public class cRuleQry : cRuleBase
 
     public bool HasCurUserParam
     {
-        get { return ESQryRepo.ContainsCurUserParam(this.RuleSpec); }
+        get { return ContainsCurUserParam_(this.RuleSpec); }
+    }
+
+    /// <summary>Whether a spec takes the current user's variables or id as parameters (ESQryRepo has no ContainsCurUserParam).</summary>
+    private static bool ContainsCurUserParam_(string spec)
+    {
+        if (string.IsNullOrEmpty(spec)) return false;
+        var doc = new XmlDocument();
+        doc.LoadXml(spec);
+        return doc.SelectSingleNode(string.Format("//params/p[@paramsymbol='{0}' or @paramsymbol='{1}']",
+            (int)Enum_ParamType.esParamUser, (int)Enum_ParamType.esParamUserId)) != null;
     }
 
     // the dest tab local name is computable, no need to submit to dictionary
@@ -1107,6 +1117,14 @@ public class cRuleQry : cRuleBase
         this.ChangeSubNodeFieldName(sSpecXml, "where");
     }
 
+    // The specs of the execution, start and stop conditions as the repository saves them (a fault in ErrInfo).
+    internal string MakeExecConSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+        => CondSpec_(() => getExecCondition_(st, replaceDtName, replaceFldNames));
+    internal string MakeStartCondSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+        => CondSpec_(() => getStartCond_(st, replaceDtName, replaceFldNames));
+    internal string MakeStopCondSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
+        => CondSpec_(() => getStopCond_(st, replaceDtName, replaceFldNames));
+
     internal string getStartCond_(CESTypeConnState st, string sKeyFldVals = "", string igRules = "")
     {
         if (string.IsNullOrEmpty(this.StartCondText))
@@ -1171,7 +1189,7 @@ public class cRuleQry : cRuleBase
         else
             desc += GetErrMsg(35611);
 
-        String cpSpace = this.cstSpace;
+        String cpSpace = cstSpace;
         string vbCrLf = System.Environment.NewLine;
         if (!string.IsNullOrEmpty(relation))
             desc = desc + vbCrLf + cpSpace + relation;
