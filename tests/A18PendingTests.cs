@@ -298,6 +298,30 @@ public class A18PendingTests
         Assert.Equal(3, items.GetAll(x.ListId).Count);
     }
 
+    // A18.J12
+    [Fact]
+    public void APhoneFolderKeepsItsNameAndIconAndIsUpdatedInPlace()
+    {
+        string icon = Path.Combine(Path.GetTempPath(), "a18_icon_" + Guid.NewGuid().ToString("N"));
+        File.WriteAllText(icon, "icon");
+        var repo = new MbTmpClassRepository(Db.St);
+        var folder = new MbTmpClass(new ESTmpClass { ClassId = 1870, ClassName = "Sales" }) { Icon = icon, IconProp = "{\"c\":2}" };
+        Assert.Equal("Sales", folder.FolderName);
+        Assert.True(repo.Save(folder), repo.ErrDescription);
+        Assert.False(new MbTmpClassRepository(Db.St).Save(folder));
+
+        MbTmpClass read = repo.GetOne(1870);
+        Assert.True(read.ExistsInDB);
+        Assert.Equal(("Sales", "{\"c\":2}", "icon"), (read.FolderName, read.IconProp, File.ReadAllText(read.Icon)));
+        Assert.EndsWith(".png", read.Icon);
+        read.FolderName = "Sales (phone)";
+        read.Icon = "";
+        Assert.True(repo.Save(read), repo.ErrDescription);
+        Assert.Equal("Sales (phone)", repo.GetAll().Single(x => x.ClassId == 1870).FolderName);
+        Assert.Equal("", repo.GetOne(1870).Icon);
+        Assert.Equal(0, repo.GetOne(1871).ClassId);
+    }
+
     // A18.J16 (loading a function's layout in one call)
     [Fact]
     public void AFunctionsLayoutLoadsItsListAndScenarios()
