@@ -14,12 +14,11 @@ using Xunit;
 [Collection("db")]
 public class A07Tests
 {
-    private static int NextId(string table, string col) => Db.Query($"select coalesce(max({col}), 0) + 1 from {table}").get_fieldsInt(0);
 
     /// <summary>A template (business object, ObjType 1, and its ES_Tmp row) named name; its RtId.</summary>
     internal static string MadeTmp(string name)
     {
-        int objId = NextId("ES_BO", "ObjId");
+        int objId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdObjId);
         string rtId = objId + ".1";
         Db.Exec($"insert into ES_BO(ObjId,ObjName,ObjType,ObjNo) values ({objId},'{name}',1,'{name}')");
         Db.Exec($"insert into ES_Tmp(RtId,ObjId,RtNo,RtName) values ('{rtId}',{objId},'{name}','{name}')");
@@ -30,7 +29,7 @@ public class A07Tests
 
     /// <summary>A grant to the user of the rights named (set to 1).</summary>
     internal static void Grant(string rtId, int userId, params string[] rights) =>
-        Db.Exec($"insert into ES_Acl(AuthId,ObjId,AuthBy,UserId,{string.Join(",", rights)}) values ({NextId("ES_Acl", "AuthId")},{ObjIdOf(rtId)},1,{userId},"
+        Db.Exec($"insert into ES_Acl(AuthId,ObjId,AuthBy,UserId,{string.Join(",", rights)}) values ({DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdAuthId)},{ObjIdOf(rtId)},1,{userId},"
             + string.Join(",", rights.Select(_ => "1")) + ")");
 
     // A07.J7: a template's protection is derived from its sheets and travels with them as XML.

@@ -152,7 +152,19 @@ namespace ObraVan
 
         private IEnumerable<FkInfo> FksFrom(string parent) => m_fks.Where(f => f.Parent.Equals(parent, StringComparison.OrdinalIgnoreCase) && !(f.Sub.Equals(parent, StringComparison.OrdinalIgnoreCase) && f.OnDelete != Enum_DelAction.restrict));
 
-        private FkInfo FkOf(string sub) => m_fks.FirstOrDefault(f => f.Sub.Equals(sub, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase));
+        private FkInfo FkOf(string sub) => m_fks.FirstOrDefault(f => f.Sub.Equals(sub, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase)) ?? SharedKeyFk(sub);
+
+        /// <summary>
+        /// A One2One sub table declared without a foreign key shares the main table's key: it holds every
+        /// key field of the main table under the same name (MbMenuRangeKpiRepo: ES_MbMenuRangeKPI.MRId).
+        /// </summary>
+        private FkInfo SharedKeyFk(string sub)
+        {
+            SubInfo s = m_subs.FirstOrDefault(x => x.Rela == Enum_RelaType.One2One && x.Table.TableName.Equals(sub, StringComparison.OrdinalIgnoreCase));
+            string[] keys = m_main.KeyFlds.Select(k => k.FldName).ToArray();
+            if (s == null || keys.Length == 0 || !keys.All(k => s.Table.Flds.ContainsKey(k.ToLower()))) return null;
+            return new FkInfo { Parent = m_main.TableName, Sub = s.Table.TableName, Pks = keys, Fks = keys, OnDelete = Enum_DelAction.none };
+        }
 
         /// <summary>"(fk1=? and fk2=?) or (...)" over the key values of the given parent rows.</summary>
         private static string KeysWhere(FkInfo fk, BOTable parent, IEnumerable<int> rows, cESParams p, string prefix = "")
@@ -190,10 +202,10 @@ namespace ObraVan
         }
 
         /// <summary>The sub-table filters as EXISTS conditions on the main rows.</summary>
-        private string SubFilterWhere(cESParams p)
+        private string SubFilterWhere(cESParams p, bool write = false)
         {
             var parts = new List<string>();
-            string mainRef = m_main.TableAlias != "" ? m_main.TableAlias : m_main.Source();
+            string mainRef = m_main.TableAlias != "" && !write ? m_main.TableAlias : m_main.Source(write);
             foreach (SubInfo s in m_subs.Where(x => x.Table.HasFilter))
             {
                 FkInfo fk = FkOf(s.Table.TableName);
@@ -349,14 +361,17 @@ namespace ObraVan
         }
 
         /// <summary>
-        /// Deletes the main rows the filter selects. Foreign keys cascade the delete to sub rows;
-        /// restrict keys refuse it while referring rows exist.
+        /// Deletes the main rows the filter selects, with b2 (as GetList's UseSubTabFilter) only those the
+        /// sub-table filters select too (MbMenuRepo.ResetMenu: the menus whose ES_MbMenu row is not built in).
+        /// Foreign keys cascade the delete to sub rows; restrict keys refuse it while referring rows exist.
         /// </summary>
         public bool Delete(bool delSub = true, bool b2 = false, bool b3 = true)
         {
             ClearErr();
             var p = new cESParams();
             string where = m_main.GetWherePartByFilter(ref p);
+            string subWhere = b2 ? SubFilterWhere(p, true) : "";
+            if (subWhere != "") where = where == "" ? subWhere : where + " and " + subWhere;
             if (where == "" && m_main.RecordNum > 0 && m_main.KeyFlds.Any())
             {
                 var keyFk = new FkInfo { Pks = m_main.KeyFlds.Select(k => k.FldName).ToArray() };
