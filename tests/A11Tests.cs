@@ -208,4 +208,43 @@ public class A11Tests
         var none = new Dictionary<string, object>();
         Assert.Throws<ESUserInputException>(() => RulePubFunc.f_getUserInfo(ref none, DBHelper.CreateDba(Db.St), 7399));
     }
+
+    [Fact]
+    public void CaxDocumentDataIsWrittenByItsDataDictionary()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a11cax" + Pubfunc.RandomString(4));
+        System.IO.Directory.CreateDirectory(dir);
+        CaxFunc.DDFolder = dir;
+        System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "1.xml"),
+            "<dd><tabs><tab name=\"Part\"><flds><fld name=\"No\" dt=\"5\" strLen=\"20\"/><fld name=\"Qty\" dt=\"1\"/><fld name=\"Made\" dt=\"3\"/></flds></tab></tabs></dd>");
+        ESDBTables tabs = CaxFunc.GetCaxTables(1, "Part,Missing");
+        Assert.Equal(1, tabs.Count);
+        Assert.Equal(CESEnum_BaseType.esBaseTypeNum, tabs.Item(0).Fields.Item("Qty").BaseType);
+        Assert.Equal("nvarchar(20)", CaxFunc.GetSqlDataType_(5, 20));
+        var dd = new XmlDocument();
+        dd.LoadXml(CaxFunc.GetCaxDD(1));
+        ESDataTypes type = ESDataTypes.String;
+        string real = "";
+        int len = 0;
+        CaxFunc.getFieldInfo("Part", "Qty", ref type, ref real, ref len, dd.DocumentElement, 0);
+        Assert.Equal(ESDataTypes.Int, type);
+        // A document type without a dictionary has no classes.
+        Assert.Equal(0, CaxFunc.GetCaxTables(2, "Part").Count);
+
+        var data = new System.Data.DataSet();
+        System.Data.DataTable part = data.Tables.Add("Part");
+        part.Columns.Add("No");
+        part.Columns.Add("Qty", typeof(int));
+        part.Rows.Add("p1", 3);
+        part.Rows.Add("p2", 4);
+        string file = System.IO.Path.Combine(dir, "caxdb.db");
+        CaxFunc.GetCAXData(data, 1, "Part", ref file);
+        IDBAccessor local = DBHelper.CreateDba2Local(file, file);
+        using (IESRecordset rs = local.ExecQuery("select sum(Qty), count(*) from " + CaxFunc.getCaxTabName_DB("Part")))
+        {
+            Assert.Equal(7, rs.get_fieldsInt(0));
+            Assert.Equal(2, rs.get_fieldsInt(1));
+        }
+        local.CloseConn();
+    }
 }
