@@ -113,12 +113,12 @@ public class A11Tests
         Assert.False(a.IsNew());
 
         cBOClass readA = repo.GetOne(a.ClassId);
-        Assert.Equal(top.ClassId + "," + a.ClassId, readA.Path);
+        Assert.Equal("." + top.ClassId + "." + a.ClassId + ".", readA.Path);
         Assert.Equal("Pro/Engineer Writer," + top.ClassName + ",a", readA.ClassFullName);
         Assert.Equal("Pro/Engineer Writer", repo.GetOne(top.ClassId).ClassFullName.Split(',')[0]);
         Assert.Null(repo.GetOne(-5));
         // Parents come before their children, children by their order.
-        var mine = repo.GetAll(ESClassType.CaxWriterProe).Where(c => c.Path.StartsWith(top.ClassId.ToString())).Select(c => c.ClassName).ToList();
+        var mine = repo.GetAll(ESClassType.CaxWriterProe).Where(c => c.Path.StartsWith("." + top.ClassId + ".")).Select(c => c.ClassName).ToList();
         Assert.Equal(new[] { top.ClassName, "b", "a" }, mine);
         Assert.DoesNotContain(repo.GetAll(ESClassType.CaxWriterSolidWorks), c => c.ClassId == a.ClassId);
 

@@ -12,23 +12,23 @@ create unique index if not exists ES_Rules_Name on ES_Rules (RtId, RuleName);
 create table if not exists ES_WftRules (TId int not null, RuleId varchar(20) not null, primary key (TId, RuleId));
 
 -- CAX (CAD/Office) writer rules (cRuleCadWriterRepo) and their folder tree (ESCaxWriterClassRepo):
--- one tree per writer (ClassType); Path is the ids from the root ("1,5,9"), ClassFullName the names
+-- one tree per writer (ClassType); Path is the ids from the root (".1.5.9.", as the rule lists filter it), ClassFullName the names
 -- joined by the split character, both kept by ES_p_AdjustCaxWriterClassPath. A deleted folder
 -- leaves its rules in folder 0.
 create table if not exists ES_CaxWriterClass (ClassId int primary key, ClassName varchar(50), ClassFullName varchar(1500),
   SuperId int default 0, OrdNum int default 0, Path varchar(200), ClassType int default 0);
 create or replace view ES_v_CaxWriterClass as select c.*, s.ClassFullName as SuperFullName,
-  coalesce(array_length(string_to_array(c.Path, ','), 1), 1) as Level
+  coalesce(array_length(string_to_array(trim(both '.' from c.Path), '.'), 1), 1) as Level
   from ES_CaxWriterClass c left join ES_CaxWriterClass s on s.ClassId = c.SuperId and s.ClassId <> c.ClassId;
 create or replace function ES_p_AdjustCaxWriterClassPath(id int, splitChar varchar, classType int) returns void language sql as $p$
   with recursive t as (
-    select ClassId, cast(ClassId as varchar(200)) as Path, cast(ClassName as varchar(1500)) as FullName from ES_CaxWriterClass c
+    select ClassId, cast('.' || ClassId || '.' as varchar(200)) as Path, cast(ClassName as varchar(1500)) as FullName from ES_CaxWriterClass c
       where c.ClassType = classType and (coalesce(c.SuperId, 0) = 0 or c.SuperId = c.ClassId
         or not exists (select 1 from ES_CaxWriterClass s where s.ClassId = c.SuperId))
     union all
-    select c.ClassId, cast(t.Path || ',' || c.ClassId as varchar(200)), cast(t.FullName || coalesce(splitChar, ',') || c.ClassName as varchar(1500))
+    select c.ClassId, cast(t.Path || c.ClassId || '.' as varchar(200)), cast(t.FullName || coalesce(splitChar, ',') || c.ClassName as varchar(1500))
       from ES_CaxWriterClass c join t on c.SuperId = t.ClassId
-      where c.ClassType = classType and strpos(',' || t.Path || ',', ',' || c.ClassId || ',') = 0)
+      where c.ClassType = classType and strpos(t.Path, '.' || c.ClassId || '.') = 0)
   update ES_CaxWriterClass c set Path = t.Path, ClassFullName = t.FullName from t where c.ClassId = t.ClassId;
 $p$;
 create table if not exists ES_CAXWriter (RuleId varchar(20) primary key, CaxDocType int default 0, TargetDt varchar(50),
