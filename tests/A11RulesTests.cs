@@ -356,4 +356,50 @@ public class A11RulesTests
         Assert.False(R2<cRuleInsDTRepo>().Add(ref empty));
         Assert.True(R2<cRuleInsDTRepo>().Delete(rule.RuleId));
     }
+
+    [Fact]
+    public void CaxWriterRuleWritesDataIntoADocumentClassAndIsListedByDocumentAndFolder()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a11caxw" + Run);
+        System.IO.Directory.CreateDirectory(dir);
+        CaxFunc.DDFolder = dir;
+        System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "1.xml"),
+            "<dd><tabs><tab name=\"Part\"><flds><fld name=\"No\" dt=\"5\" strLen=\"20\"/><fld name=\"Qty\" dt=\"1\"/></flds></tab></tabs></dd>");
+        DataTable("a11_parts", "Qty", "Item");
+        Db.Exec("insert into a11_parts (Item, Qty) values ('p1', 2), ('p2', 9)");
+        IcBOClassRepo classes = cBOClassRepoFacotry.Create(ESClassType.CaxWriterCAD, Db.St);
+        cBOClass folder = cBOClassFactory.Create(ESClassType.CaxWriterCAD);
+        folder.ClassName = "w" + Run;
+        Assert.True(classes.Save(folder), classes.ErrDescription);
+
+        var rule = new cRuleCadWriter { RtId = "", RuleName = "parts" + Run, Op = "1", CaxDocType = CESEnum_CaxDocType.AutoCAD, TargetDt = "Part",
+            TargetDtName = "Part", sDts = "a11_parts", FilterCond = "a11_parts.Qty > 5", ClassId = folder.ClassId };
+        rule.FillManner.Add(new cRuleCadWriter_Fill { FldId = "No", FldName = "No", FldType = (int)CESEnum_BaseType.esBaseTypeString, Expr = "a11_parts.Item" });
+        rule.FillManner.Add(new cRuleCadWriter_Fill { FldId = "Qty", FldName = "Qty", FldType = (int)CESEnum_BaseType.esBaseTypeNum, Expr = "a11_parts.Qty * 10" });
+        rule.MakeDesc();
+        var repo = R2<cRuleCadWriterRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("p2", rs.get_fieldsText("No"));
+            Assert.Equal(90, rs.get_fieldsInt("Qty"));
+            Assert.Equal(0, rs.get_fieldsInt("CAXS_Flag"));
+        }
+        cRuleCadWriter read = R2<cRuleCadWriterRepo>().GetOne(rule.RuleId);
+        Assert.Equal("Part", read.TargetDt);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Contains(R2<cRuleCadWriterRepo>().GetList(CESEnum_CaxDocType.AutoCAD, folder.ClassId), r => r.RuleId == rule.RuleId);
+        Assert.DoesNotContain(R2<cRuleCadWriterRepo>().GetAll(CESEnum_CaxDocType.SolidWorks), r => r.RuleId == rule.RuleId);
+        Assert.Contains(R2<cRuleCadWriterRepo>().GetAll(0), r => r.RuleId == rule.RuleId);
+        // Deleting the folder leaves the rule in folder 0.
+        Assert.True(classes.Delete(folder.ClassId), classes.ErrDescription);
+        Assert.Equal(0, R2<cRuleCadWriterRepo>().GetOne(rule.RuleId).ClassId);
+        read.FillManner.Item(0).Expr = "a11_other.Item";
+        var upd = R2<cRuleCadWriterRepo>();
+        Assert.False(upd.Update(ref read));
+        Assert.NotEqual("", upd.ErrDescription);
+        Assert.True(R2<cRuleCadWriterRepo>().Delete(rule.RuleId));
+        Assert.Null(R2<cRuleCadWriterRepo>().GetOne(rule.RuleId));
+    }
 }
