@@ -402,4 +402,37 @@ public class A11RulesTests
         Assert.True(R2<cRuleCadWriterRepo>().Delete(rule.RuleId));
         Assert.Null(R2<cRuleCadWriterRepo>().GetOne(rule.RuleId));
     }
+
+    [Fact]
+    public void QueryRuleSelectsTheValuesItFillsAndIsStoredWithItsFills()
+    {
+        DataTable("a11_price", "Price", "Item");
+        Db.Exec("insert into a11_price (Item, Price) values ('a', 3), ('b', 8), ('c', 12)");
+        var rule = new cRuleQry { RtId = "rtQ" + Run, RuleName = "prices", Op = "1", Dts = "a11_price", FilterCond = "a11_price.Price > 5" };
+        rule.FillManner.Add(1, "Item", "a11_price.Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByDesc, 1, false, CESEnum_BaseType.esBaseTypeString);
+        rule.FillManner.Add(2, "Price", "a11_price.Price * 2", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        rule.MakeDesc();
+        var repo = R2<cRuleQryRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(2, rs.rowCount);
+            Assert.Equal("c", rs.get_fieldsText(0));
+            Assert.Equal(24, rs.get_fieldsInt(1));
+        }
+        cRuleQry read = R2<cRuleQryRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_price", read.Dts);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Single(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
+        string msg = "";
+        var twin = new cRuleQry { RtId = rule.RtId, RuleName = "prices" };
+        Assert.False(R2<cRuleQryRepo>().CheckUnique(twin, ref msg));
+        // Filling into a table the template does not have is refused.
+        read.FillManner.DtNameDest = "NoSuchTable";
+        var upd = R2<cRuleQryRepo>();
+        Assert.False(upd.Update(ref read));
+        Assert.Contains("NoSuchTable", upd.ErrDescription);
+        Assert.True(R2<cRuleQryRepo>().Delete(rule.RuleId));
+        Assert.Empty(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
+    }
 }
