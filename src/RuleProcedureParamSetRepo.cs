@@ -258,13 +258,14 @@ public class ESRuleProcedure_ParamSet : BOList<ESRuleProcedure_Param>
 	/// </summary>
 	static ESRuleProcedure_ParamSet()
 	{
+		// The type names share numbers (string and nvarchar are one type), so a name may set a default again.
 		Dictionary<ESDataTypes, string> dictionary = new Dictionary<ESDataTypes, string>();
-		dictionary.Add(ESDataTypes.@string, "''");
-		dictionary.Add(ESDataTypes.nvarchar, "''");
-		dictionary.Add(ESDataTypes.@int, 0.ToString());
-		dictionary.Add(ESDataTypes.@decimal, 0m.ToString());
+		dictionary[ESDataTypes.@string] = "''";
+		dictionary[ESDataTypes.nvarchar] = "''";
+		dictionary[ESDataTypes.@int] = 0.ToString();
+		dictionary[ESDataTypes.@decimal] = 0m.ToString();
 		DateTime emptyDate = default(DateTime);
-		dictionary.Add(ESDataTypes.datetime, "'" + emptyDate.ToString() + "'");
+		dictionary[ESDataTypes.datetime] = "'" + emptyDate.ToString() + "'";
 		ESRuleProcedure_ParamSet.DefaultValues = dictionary;
 	}
 }

@@ -83,3 +83,25 @@ begin
         end loop;
     end if;
 end $$;
+
+-- SQL Server's catalog views of procedures and functions and their parameters (sys.all_objects,
+-- sys.all_parameters, sys.types), for the objects of the current database (schema): type P for a
+-- procedure, FN a scalar function, TF a function returning rows; parameters are named @name, type
+-- names as SQL Server writes them, in their order.
+create schema if not exists sys;
+create or replace view sys.all_objects as
+  select cast(p.proname as varchar(128)) as name, cast(p.oid as int) as object_id,
+    cast(case when p.prokind = 'p' then 'P' when p.proretset then 'TF' else 'FN' end as varchar(2)) as type
+  from pg_proc p where p.pronamespace = (select oid from pg_namespace where nspname = current_schema()) and p.prokind in ('p', 'f');
+create or replace view sys.types as
+  select cast(t.oid as int) as user_type_id, cast(case t.typname when 'int4' then 'int' when 'int8' then 'bigint' when 'int2' then 'smallint'
+    when 'varchar' then 'nvarchar' when 'bpchar' then 'nchar' when 'text' then 'ntext' when 'numeric' then 'decimal' when 'float8' then 'float'
+    when 'float4' then 'real' when 'timestamp' then 'datetime' when 'bool' then 'bit' when 'bytea' then 'varbinary' else t.typname end as varchar(128)) as name
+  from pg_type t;
+create or replace view sys.all_parameters as
+  select cast(p.oid as int) as object_id, cast('@' || a.name as varchar(128)) as name, cast(a.n as int) as parameter_id,
+    cast(a.typ as int) as user_type_id, -1 as max_length, 0 as precision, case when a.mode in ('o', 'b') then 1 else 0 end as is_output
+  from pg_proc p, unnest(coalesce(p.proallargtypes, p.proargtypes::oid[]), p.proargnames,
+    coalesce(p.proargmodes, array_fill('i'::"char", array[cardinality(p.proargtypes::oid[])]))) with ordinality as a(typ, name, mode, n)
+  where p.pronamespace = (select oid from pg_namespace where nspname = current_schema()) and a.mode <> 't' and coalesce(a.name, '') <> ''
+  order by p.oid, a.n;

@@ -435,4 +435,34 @@ public class A11RulesTests
         Assert.True(R2<cRuleQryRepo>().Delete(rule.RuleId));
         Assert.Empty(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
     }
+
+    [Fact]
+    public void ProcedureRuleReadsItsFunctionFromTheCatalogueAndPassesItsParameters()
+    {
+        Db.Exec("create or replace function a11_tax(amt float, rate int) returns float language sql as 'select amt * rate / 100.0'");
+        DataTable("a11_inv", "Amt", "No");
+        var repo = R2<cRuleProceduresRepo>();
+        var rule = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureQry) { RtId = "rtP" + Run, RuleName = "tax", Op = "1", Dts = "a11_inv" };
+        Assert.True(repo.GetSqlObjectInfo("a11_tax", ref rule), repo.ErrDescription);
+        Assert.Equal(Enum_SqlObjectType.FN, rule.SqlObjectInfo.Type);
+        Assert.Equal(new[] { "@amt", "@rate" }, rule.ParamSet.Select(p => p.Name));
+        Assert.Equal(CESEnum_BaseType.esBaseTypeNum, rule.ParamSet.Item("@rate").BaseType);
+        Assert.Equal("col", rule.SqlObjectInfo.RecordsetCols);
+        rule.ParamSet.Item("@amt").InputExpr = "a11_inv.Amt";
+        rule.ParamSet.Item("@rate").InputExpr = "8";
+        rule.MakeDesc();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Assert.Contains("a11_tax", rule.RuleSpec);
+        ESRule.cRuleProcedure read = R2<cRuleProceduresRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_tax", read.SqlObjectInfo.Name);
+        Assert.Equal("8", read.ParamSet.Item("@rate").InputExpr);
+        Assert.Single(R2<cRuleProceduresRepo>().GetList(rule.RuleId));
+
+        var none = new ESRule.cRuleProcedure();
+        var bad = R2<cRuleProceduresRepo>();
+        Assert.False(bad.GetSqlObjectInfo("a11_nosuch", ref none));
+        Assert.Contains("a11_nosuch", bad.ErrDescription);
+        Assert.True(R2<cRuleProceduresRepo>().DeleteOnRtId(rule.RtId));
+        Assert.Null(R2<cRuleProceduresRepo>().GetOne(rule.RuleId));
+    }
 }
