@@ -1,5 +1,6 @@
 using System.Linq;
 using ESDAL;
+using ESFramework.Rule;
 using ObraVan;
 using Xunit;
 
@@ -162,12 +163,13 @@ public class A11RulesTests
         return id;
     }
 
-    /// <summary>The SQL of a rule's spec for the application database (usedb 1, or the spec itself), its parameters bound.</summary>
+    /// <summary>The SQL of a rule's spec for the application database (usedb 1, else its only spec), its parameters bound.</summary>
     private static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
     {
         var doc = new System.Xml.XmlDocument();
         doc.LoadXml(ruleSpec);
-        var spec = (System.Xml.XmlElement)(doc.DocumentElement.Name == "specs" ? doc.DocumentElement.SelectSingleNode("spec[@usedb='1']") : doc.DocumentElement);
+        var spec = (System.Xml.XmlElement)(doc.DocumentElement.Name == "specs"
+            ? doc.DocumentElement.SelectSingleNode("spec[@usedb='1']") ?? doc.DocumentElement.SelectSingleNode("spec") : doc.DocumentElement);
         var ps = new cESParams();
         foreach (System.Xml.XmlElement p in spec.SelectNodes("params/p"))
             DBHelper.SetCol(ref ps, p.GetAttribute("paramname"), p.GetAttribute("paramname") == "<rcid>" ? rcId : (object)Db.St.loginInfo.userName);
@@ -464,5 +466,57 @@ public class A11RulesTests
         Assert.Contains("a11_nosuch", bad.ErrDescription);
         Assert.True(R2<cRuleProceduresRepo>().DeleteOnRtId(rule.RtId));
         Assert.Null(R2<cRuleProceduresRepo>().GetOne(rule.RuleId));
+    }
+
+    [Fact]
+    public void NewCaseRuleSelectsTheValuesOfTheNewRecords()
+    {
+        DataTable("a11_orders", "Qty", "Cust");
+        Db.Exec("insert into a11_orders (Cust, Qty) values ('k1', 4), ('k2', 0)");
+        var rule = new cRuleNewCase { RtId = "rtN" + Run, RtIdDest = "rtD" + Run, RuleName = "ship", Op = "1", FilterCond = "a11_orders.Qty > 0", FillerType = 1 };
+        rule.FillManner.Add(501, "Customer", "a11_orders.Cust", false, CESEnum_BaseType.esBaseTypeString);
+        rule.FillManner.Add(502, "Count", "a11_orders.Qty", false, CESEnum_BaseType.esBaseTypeNum);
+        rule.MakeDesc();
+        var repo = R2<cRuleNewCaseRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        // One row per new record, a column per field of it (F and the field's id).
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("k1", rs.get_fieldsText("F501"));
+            Assert.Equal(4, rs.get_fieldsInt("F502"));
+        }
+        cRuleNewCase read = R2<cRuleNewCaseRepo>().GetOne(rule.RuleId);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Equal("rtD" + Run, read.RtIdDest);
+        // A rule that fills nothing, or a field twice, is refused.
+        var empty = new cRuleNewCase { RtId = rule.RtId, RtIdDest = rule.RtIdDest, RuleName = "none", Op = "1" };
+        Assert.False(R2<cRuleNewCaseRepo>().Add(ref empty));
+        Assert.True(R2<cRuleNewCaseRepo>().Delete(rule.RuleId));
+    }
+
+    [Fact]
+    public void NewWordRuleSelectsTheValuesOfTheDocumentWhenItsConditionHolds()
+    {
+        DataTable("a11_letter", "Amt", "Name");
+        Db.Exec("insert into a11_letter (Name, Amt) values ('Ann', 7), ('Bob', 1)");
+        var rule = new cRuleNewWord { RtId = "rtW" + Run, RtIdDest = "wd" + Run, RuleName = "letter", Op = "1", FilterCond = "a11_letter.Amt > 5",
+            ExecCond = "a11_letter.Amt > 0" };
+        rule.FillManner.Add(601, "Name", "a11_letter.Name", false, CESEnum_BaseType.esBaseTypeString);
+        rule.MakeDesc();
+        var repo = R2<cRuleNewWordRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("Ann", rs.get_fieldsText(0));
+        }
+        Assert.NotEqual("", rule.ExecCondSpec);
+        cRuleNewWord read = R2<cRuleNewWordRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_letter.Amt > 0", read.ExecCond);
+        Assert.Equal(1, read.FillManner.Count);
+        read.ExecCond = "a11_letter.Amt >";
+        Assert.False(R2<cRuleNewWordRepo>().Update(ref read));
+        Assert.True(R2<cRuleNewWordRepo>().Delete(rule.RuleId));
     }
 }
