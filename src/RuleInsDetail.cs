@@ -552,6 +552,9 @@ public class cRuleInsDTRepo : cRuleBaseRepo
         }
     }
 
+    // The name the facade calls it by after tables or fields were renamed.
+    internal bool arj(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec(ids, replaceDtName, replaceFldNames);
+
     internal bool RefreshSpec(string ruleIds, string replaceDtName = "", string replaceFldNames = "")
     {
         // An empty id list counts as success with nothing refreshed.

@@ -293,6 +293,9 @@ public class cRuleDelCaseRepo : cRuleBaseRepo
     /// empty list counts as success. Processing stops at the first failed Update, so rules after it
     /// keep their old specs.
     /// </summary>
+    // The name the facade calls it by after tables or fields were renamed.
+    internal bool apu(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec_(ids, replaceDtName, replaceFldNames);
+
     internal bool RefreshSpec_(string ruleIds, string replaceDtName = "", string replaceFldNames = "")
     {
         if(string.IsNullOrEmpty(ruleIds))

@@ -233,6 +233,9 @@ public class cRuleDelDetailRepo : cRuleBaseRepo
 
 	}
 	//替换表名、域名后重新生成规则定义
+	// The name the facade calls it by after tables or fields were renamed.
+	internal bool aqe(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec_(ids, replaceDtName, replaceFldNames);
+
 	internal bool RefreshSpec_(string ruleIds, string replaceDtName = "", string replaceFldNames = "")
 	{
 		if (string.IsNullOrEmpty(ruleIds))

@@ -356,6 +356,10 @@ public class cRuleInsDetailRepo : cRuleBaseRepo
 		}
 	}
 
+    // The names the facade calls them by: the refresh after renames, and a rule's assignments.
+    internal bool aqv(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec_(ids, replaceDtName, replaceFldNames);
+    internal cURule_SetManner aqx(string ruleId) => GetSetMannerOfRule(ruleId);
+
     internal bool RefreshSpec_(string ids
         , string replaceDtName = "", string replaceFldNames = "")
     {

@@ -479,6 +479,9 @@ public class cRuleNewCaseRepo : cRuleBaseRepo
     /// </summary>
     /// <param name="rtId">规则ID，逗号分隔</param>
     /// <returns></returns>
+    // The name the facade calls it by after tables or fields were renamed.
+    internal bool asf(string ids, string replaceDtName = "", string replaceFldNames = "") => _RefreshSpec_(ids, replaceDtName, replaceFldNames);
+
     internal bool _RefreshSpec_(string rtId,
         string replaceDtName = "", string replaceFldNames = "")
     {

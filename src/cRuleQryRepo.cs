@@ -1117,6 +1117,9 @@ public class cRuleQryRepo : BOSet
     #endregion
 
     // 按新的数据表名、字段名重新生成规则说明并保存。
+    // The name the facade calls it by after tables or fields were renamed.
+    internal bool awg(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec(ids, replaceDtName, replaceFldNames);
+
     internal bool RefreshSpec(string Ids, string replaceDtName = "", string replaceFldNames = "")
     {
         // An empty id list counts as success and touches nothing.

@@ -373,6 +373,10 @@ public partial class cRuleUpdRepo : cRuleBaseRepo
     }
 
     //外部表名修改时，刷新规则定义 SQL。
+    // The names the facade calls them by: the refresh after renames, and a rule's assignments.
+    internal bool axa(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec_(ids, replaceDtName, replaceFldNames);
+    internal cURule_SetManner axb(string ruleId) => GetSetMannerFromDb(ruleId);
+
     internal bool RefreshSpec_(string ruleIds, string tblNameOld = "", string fldNamesOld = "")
     {
         // An empty id list means there is nothing to refresh, so it counts as success.
