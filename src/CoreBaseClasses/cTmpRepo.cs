@@ -382,7 +382,7 @@ using System.Linq;
             this.m_localDba = localDb.Dba;
 
             //它会判断是xls还是xlsx类型
-            if (!localDb.dcr(rtid, ref needConvertByDB))
+            if (!localDb.TmpDef2LocalWithVer(rtid, ref needConvertByDB))
             {
                 return;
             }
@@ -634,6 +634,14 @@ using System.Linq;
             }
         }
 
+        /// <summary>
+        /// Applies a stored rule spec of the template again to its filed records (see SetLock_Rt):
+        /// mode 6 re-evaluates the records whose server flag asks for it, mode 4 those still unset
+        /// with the flag on.
+        /// </summary>
+        private void updTmpFilterXPath(string rtId, string spec, bool dependDate, rv_Filter.enumReferStyle style, int mode)
+            => SetLock_Rt(rtId, spec, dependDate, (int)style, mode);
+
         internal void deLockExpSpec()
         {
             this.ClearValuesAndFilter();
@@ -808,6 +816,8 @@ using System.Linq;
         /// </summary>
         /// <param name="rtName"></param>
         /// <returns></returns>
+        internal string bbp(string rtName) => get_RtIdByRtName(rtName);
+
         internal string get_RtIdByRtName(string rtName)
         {
             // A null or empty name returns "" without querying, which is the same result as a name

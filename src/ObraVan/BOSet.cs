@@ -52,13 +52,13 @@ namespace ObraVan
             CESEnum_SysId sysId = CESEnum_SysId.none, bool viewOnly = false, string s9 = "", string refFld = "", int refErr = 0, bool b12 = false,
             bool b13 = true, string srcFld = "", bool b15 = false, bool b16 = false)
         {
-            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, "", refFld, refErr, b12, b13, srcFld);
+            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, s9, refFld, refErr, b12, b13, srcFld);
             // A self reference (e.g. SuperRoleId -> RoleId) refuses deleting a row others point to.
             if (!string.IsNullOrEmpty(refFld))
                 m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = m_main.TableName, Pks = new[] { refFld }, Fks = new[] { name }, OnDelete = Enum_DelAction.restrict, ErrNo = refErr });
         }
 
-        public void AddFldInMain(string name, ESDataTypes type, string dispName, string alias, int size, bool keyInTable, params object[] more) =>
+        public void AddFldInMain(string name, ESDataTypes type, string dispName, string alias = "", int size = 0, bool keyInTable = false, params object[] more) =>
             AddFldInMain(name, type, dispName, alias, size, keyInTable, CESEnum_SysId.none);
 
         public BOTable AddSubTable(string name, string view = "", string dispName = "", string alias = "", bool autoLoad = false,
@@ -84,7 +84,7 @@ namespace ObraVan
             AddFk(m_main.TableName, sub, fld, refFld, onDelete, onUpdate);
 
         /// <summary>Links sub to parent: pks of the parent, fks of the sub, as comma lists.</summary>
-        public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete, Enum_DelAction onUpdate = Enum_DelAction.none)
+        public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete = Enum_DelAction.cascade, Enum_DelAction onUpdate = Enum_DelAction.none)
         {
             m_fks.Add(new FkInfo { Parent = parent, Sub = sub, Pks = Split(pks), Fks = Split(fks), OnDelete = onDelete, OnUpdate = onUpdate });
         }

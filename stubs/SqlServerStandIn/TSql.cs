@@ -170,8 +170,10 @@ namespace SqlServerStandIn
         {
             if (l.Count == 0) return l;
             if (l[0].Is("set") && l.Count > 1 && l[1].Is("nocount")) return new List<T>();
+            if (l[0].Is("if")) return If(l);
             bool forUpdate = false;
             Local(l, ref forUpdate);
+            CatalogNames(l);
             l = Indexes(l);
             l = AlterColumn(l);
             SelectAliases(l);
@@ -183,6 +185,52 @@ namespace SqlServerStandIn
             Top(l);
             if (forUpdate && l[0].Is("select")) l.Add(W("for update"));
             return l;
+        }
+
+        /// <summary>"if [not] exists (select ..) stmt" -> "do $es$ begin if [not] exists (select ..) then stmt; end if; end $es$" (no '?' places).</summary>
+        static List<T> If(List<T> l)
+        {
+            int k = 1;
+            if (k < l.Count && l[k].Is("not")) k++;
+            if (k + 1 >= l.Count || !l[k].Is("exists") || !l[k + 1].Op("(")) return l;
+            int e = Close(l, k + 1);
+            if (e + 1 >= l.Count) return l;
+            var r = new List<T> { W("do $es$ begin if", l[0].Pre) };
+            r.AddRange(l.GetRange(1, k + 1));
+            r.AddRange(Statement(l.GetRange(k + 2, e - k - 2)));
+            r.Add(O(")"));
+            r.Add(W("then"));
+            var body = Statement(l.GetRange(e + 1, l.Count - e - 1));
+            if (body.Count > 0) body[0].Pre = " ";
+            r.AddRange(body);
+            r.Add(O(";"));
+            r.Add(W("end if; end $es$"));
+            return r;
+        }
+
+        static readonly HashSet<string> CatalogNameCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            { "table_name", "column_name", "table_schema", "schema_name", "table_catalog", "constraint_name" };
+
+        /// <summary>
+        /// SQL Server compares the names in its catalog without regard to case; PostgreSQL keeps them
+        /// folded to lower case. On information_schema, "x.TABLE_NAME = ?" -> "lower(x.TABLE_NAME) = lower(?)".
+        /// </summary>
+        static void CatalogNames(List<T> l)
+        {
+            if (!l.Any(t => t.Is("information_schema"))) return;
+            for (int i = 0; i + 2 < l.Count; i++)
+            {
+                if (!(l[i].Kind == K.Word && CatalogNameCols.Contains(l[i].S) && l[i + 1].Op("=") && l[i + 2].Kind == K.Param)) continue;
+                int k = i;
+                while (k >= 2 && l[k - 1].Op(".") && l[k - 2].Kind == K.Word) k -= 2;
+                l.InsertRange(i + 3, new[] { O(")") });
+                l.InsertRange(i + 2, new[] { W("lower(", l[i + 2].Pre) });
+                l[i + 3].Pre = "";
+                l.Insert(i + 1, O(")"));
+                l.Insert(k, W("lower(", l[k].Pre));
+                l[k + 1].Pre = "";
+                i += 6;
+            }
         }
 
         static void Local(List<T> l, ref bool forUpdate)
@@ -213,6 +261,7 @@ namespace SqlServerStandIn
                     continue;
                 }
                 if (t.Is("collate") && nx != null) { l.RemoveRange(i, 2); i--; continue; }
+                if (t.Kind == K.Word && t.S.StartsWith("@@") && t.S.Length > 2) { l[i] = W("\"" + t.S.ToLowerInvariant() + "\"()", t.Pre); continue; }   // @@version -> "@@version"()
                 if (t.Is("dateadd") && nx != null && nx.Op("(") && i + 2 < l.Count && l[i + 2].Kind == K.Word)
                 {
                     l[i + 2] = new T(K.Str, "'" + l[i + 2].S.ToLowerInvariant() + "'") { Pre = l[i + 2].Pre };
@@ -350,7 +399,7 @@ namespace SqlServerStandIn
             l.InsertRange(i, outp);
         }
 
-        /// <summary>"exec p a,b" and a bare "p ?,?" at statement start -> "select * from p(a,b)".</summary>
+        /// <summary>"exec p a,b" and a bare "p ?,?" at statement start -> "select * from p(a,b)"; "@x=v" arguments -> "x => v".</summary>
         static List<T> Exec(List<T> l)
         {
             int s = 0;
@@ -367,6 +416,8 @@ namespace SqlServerStandIn
             r.Add(O("("));
             r.AddRange(l.Skip(a));
             r.Add(O(")"));
+            for (int i = 1; i + 1 < r.Count; i++)
+                if (r[i].Kind == K.Word && r[i].S[0] == '@' && r[i + 1].Op("=")) { r[i] = W(r[i].S.Substring(1), r[i].Pre); r[i + 1] = O("=>", " "); }
             return r;
         }
 
