@@ -806,7 +806,7 @@ public partial class ESUserRepo : BOSet
             }
             if (addPropSettings != null)
             {
-                u.AddProp = base.GetAddProp(u.Id, addPropSettings);
+                u.AddProp = this.GetAddProp(u.Id, addPropSettings);
             }
             return u;
         }

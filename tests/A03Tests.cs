@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ObraVan;
+using ESCore3;
 using Xunit;
 
 [Collection("db")]
@@ -291,4 +292,356 @@ public class A03Tests
         Assert.True(Repo<ESSignatureRepo>().Delete(id), "delete again");
         Assert.Equal(0, Repo<ESSignatureRepo>().GetUserSign(9702).Count);
     }
+
+#if A03 // ESUserRepo and ESDeptRepo come into the build whole: see ESUserRepo.6.cs for what they wait for.
+    // --- Users (J1..J16), through ESUserRepo as the server and the admin console call it.
+
+    private static ESUserRepo Users(string db = "") => Repo<ESUserRepo>(db);
+
+    private static ESUser Saved(string login, int deptId = 0, string pwd = null, string db = "")
+    {
+        var u = new ESUser { Name = "N " + login, Login = login, DeptId = deptId, Email = login + "@example.org", MobilePhone = "139" + login };
+        if (pwd != null) u.Pwd = pwd;
+        ESUserRepo repo = Users(db);
+        Assert.True(repo.Save(ref u), repo.ErrDescription);
+        return u;
+    }
+
+    [Fact]
+    public void UsersAreCreatedReadUpdatedAndDeleted()
+    {
+        ESUser u = Saved("a03dora");
+        Assert.True(u.Id > 100 && u.ExistsInDB);
+        ESUser read = Users().GetOne(u.Id);
+        Assert.Equal("a03dora", read.Login);
+        Assert.Equal(2, read.DeptId);                   // the root department "_root"
+        Assert.Equal(2, read.OrgId);
+        Assert.True(Users().GetOne(u.Id, null, false, false, false, true).Options.NoticeByMail);
+        Assert.Equal("a03dora@ESApp", Db.Query("select ImId from ES_ImUser where ESUserId = " + u.Id, "ESSystem").get_fieldsText(0));
+
+        read.Name = "Dora Two";
+        read.WxAccount = "wx-dora";
+        Assert.True(Users().Save(ref read));
+        Assert.Equal("Dora Two", Users().GetOne("a03dora", CESEnum_KeyName.esByNo).Name);
+        Assert.Equal(u.Id, Users().GetOne("a03dora@example.org", CESEnum_UserFilterType.email).Id);
+        Assert.Equal(1, Count("select count(*) from ES_User where UserId = " + u.Id + " and LstLoginTime is null"));
+
+        // WeChat identities (J15).
+        Assert.True(Users().SaveOpenId("a03dora", "open-1"));
+        Assert.True(Users().SaveWxUserId("a03dora", "wxu-1"));
+        Assert.Equal("open-1", Users().GetOne("open-1", CESEnum_UserFilterType.openId).OpenId);
+
+        Assert.True(Users().Delete(u.Id));
+        Assert.Null(Users().GetOne(u.Id));
+        Assert.Equal(0, Count("select count(*) from ES_UserOption where UserId = " + u.Id));
+        Assert.Equal(0, Count("select count(*) from ES_ImUser where ESUserId = " + u.Id, "ESSystem"));
+        Assert.True(Users().Delete(u.Id));              // a user already gone counts as deleted
+    }
+
+    [Fact]
+    public void ADuplicateLoginAndAManagerOfOthersAreRefused()
+    {
+        ESUser boss = Saved("a03boss"), clerk = Saved("a03clerk");
+        string msg = "";
+        Assert.False(Users().CheckUnique(new ESUser { Name = "Other", Login = "a03boss" }, ref msg));
+        Assert.NotEqual("", msg);
+        var dup = new ESUser { Name = "Other", Login = "a03boss" };
+        Assert.False(Users().Save(ref dup));
+
+        clerk.UserMgr.MgrType = CESEnum_MgrType.specificUser;
+        clerk.UserMgr.MgrId = boss.Id;
+        Assert.True(Users().SetManager(clerk));
+        string deleted = "", failed = "";
+        Assert.True(Users().Delete_n(boss.Id + "," + clerk.Id, ref deleted, ref failed));
+        Assert.Equal(clerk.Id.ToString(), deleted);
+        Assert.Equal(boss.Name, failed);
+        Assert.NotNull(Users().GetOne(boss.Id));
+    }
+
+    [Fact]
+    public void UserListsAreReadByDepartmentRoleAndName()
+    {
+        Db.Exec("insert into ES_Dept(DeptId, DeptNo, DeptName, SuperId) values (9801, 'D9801', 'Works', 2), (9802, 'D9802', 'Yard', 9801)");
+        Db.Exec("select * from ES_p_AdjustDeptPath(0, '-')");
+        ESUser a = Saved("a03lista", 9801), b = Saved("a03listb", 9802);
+        Db.Exec("insert into ES_UserRole(RoleId, UserId) values (2, " + b.Id + ")");
+        Assert.Equal(1, Users().GetAllInDepts("9801").Count);
+        Assert.Equal(2, Users().GetAllInDepts("9801", true).Count);
+        Assert.True(Users().GetList("Dept Admin").ContainsKey(b.Name));
+        Assert.Equal(a.Id + "," + b.Id, Users().GetUserIds(a.Name + "," + b.Name));
+        IESRecordset rs = Users().GetRs(9801);
+        Assert.Equal(2, rs.rowCount);
+        Assert.Equal(2, Users().GetUserLists(0, "9801").rowCount);
+        Assert.True(Users().GetAll().ContainsKey("a03lista"));
+    }
+
+    [Fact]
+    public void PasswordsAreCheckedChangedAndCleared()
+    {
+        ESUser u = Saved("a03pwd", 0, "Secret1");
+        ESUserRepo repo = Users();
+        Assert.True(repo.CheckPwdMd5("a03pwd", Pubfunc.MD5_Str("Secret1")));
+        Assert.False(Users().CheckPwdMd5("a03pwd", Pubfunc.MD5_Str("wrong")));
+        Assert.True(Users().CheckPwd1("a03pwd", "Secret1"));
+        Assert.False(Users().CheckPwd1("a03pwd", "wrong"));
+        Assert.False(Users().CheckPwdMd5("nosuchlogin", ""));
+
+        repo = Users();
+        Assert.False(repo.ChgPwd("wrong", "Secret2", "a03pwd"));
+        Assert.Equal(1129, repo.ErrNumber);
+        repo = Users();
+        Assert.True(repo.ChgPwd("Secret1", "Secret2", "a03pwd"), repo.ErrDescription);
+        Assert.True(Users().CheckPwd1("a03pwd", "Secret2"));
+        Assert.Equal(1, Count("select count(*) from ES_UserPwdHis where UserId = " + u.Id));
+
+        // The rules: minimum length, and no reuse of the last two passwords.
+        Db.Exec("update ES_GlobalSafe set PwdMinLen = 6, PwdCycle = 2 where Id = 1");
+        try
+        {
+            Assert.False(Users().ChgPwd("Secret2", "abc", "a03pwd"));
+            Assert.False(Users().ChgPwd("Secret2", "Secret2", "a03pwd"));
+            Assert.True(Users().ChgPwd("Secret2", "Secret3", "a03pwd"));
+        }
+        finally { Db.Exec("update ES_GlobalSafe set PwdMinLen = 0, PwdCycle = 0 where Id = 1"); }
+
+        // The second password, and clearing the password.
+        Assert.True(Users().SetAddPwd(u.Id, "pin"));
+        Assert.True(Users().CheckAddPwd("a03pwd", "pin"));
+        Assert.False(Users().CheckAddPwd("a03pwd", "nip"));
+        Assert.True(Users().ClearPwd(u.Id));
+        Assert.True(Users().CheckPwd1("a03pwd", ""));
+        bool mustChg = false;
+        Db.Exec("update ES_GlobalSafe set PwdMinLen = 6 where Id = 1");
+        try { Assert.True(Users().CheckMustChgPwd(u.Id, ref mustChg)); Assert.True(mustChg); }
+        finally { Db.Exec("update ES_GlobalSafe set PwdMinLen = 0 where Id = 1"); }
+        Assert.Equal(-1, Users().GetPwExpireDay(u.Id));
+    }
+
+    [Fact]
+    public void AccountsAreLockedAndUnlocked()
+    {
+        ESUser u = Saved("a03lock");
+        Db.Exec("update ES_User set AccState = 1, LockDate = getdate() where UserId = " + u.Id);
+        Assert.True(Users().UnlockUser(u.Id, u.Name));
+        Assert.Equal(1, Count("select count(*) from ES_User where AccState = 0 and LockDate is null and UserId = " + u.Id));
+        Assert.True(Users().UpdateUserState(u.Id.ToString(), CESEnum_UserState.stopped));
+        Assert.Equal(2, Users().GetOne(u.Id).AccState);
+        Assert.False(Users().GetList("", 0, -1, "", false, u.Id.ToString(), true).ContainsKey(u.Name));
+    }
+
+    [Fact]
+    public void OneTimeCodesAreSetVerifiedAndQueued()
+    {
+        ESUser u = Saved("a03code");
+        string code = "";
+        bool bySms = true;
+        Assert.True(Users().SetVerCode("a03code", 5, ref code, ref bySms));
+        Assert.Equal(6, code.Length);
+        Assert.False(bySms);
+        var err = (CESEnum_LoginErrResult)0;
+        Assert.True(Users().VerifyCode("a03code", code, ref err));
+        Assert.False(Users().VerifyCode("a03code", code + "x", ref err));
+        Assert.Equal(CESEnum_LoginErrResult.kloginVerCodeErr, err);
+        Db.Exec("update ES_User set SmsVCodeTime = getdate() - interval '1 minute' where UserId = " + u.Id);
+        Assert.False(Users().VerifyCode("a03code", code, ref err));
+        Assert.Equal(CESEnum_LoginErrResult.kloginVerCodeExpireTime, err);
+
+        // The SMS goes to the queue of part A14 (ESSystem..ES_SmQSend); sending is the queue's job.
+        ESUserRepo repo = Users();
+        repo.SendVerCode(u.Name, u.Id, u.MobilePhone, code, 5);
+        Assert.True(repo.ErrDescription == "", repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from ES_SmQSend where UserId = " + u.Id + " and MobilePhone = '" + u.MobilePhone + "'", "ESSystem"));
+    }
+
+    [Fact]
+    public void PersonalOptionsShortcutsAndRecentItemsAreKept()
+    {
+        ESUser u = Saved("a03opt");
+        CESType_UserOption o = Users().GetOption(u.Id);
+        o.PageSize = 25;
+        o.ShowTodo = false;
+        Assert.True(Users().SetOption(o, u.Id));
+        o = Users().GetOption(u.Id);
+        Assert.Equal(25, o.PageSize);
+        Assert.False(o.ShowTodo);
+        Assert.True(Users().SetOnTime(u.Id, "TimeOnWork", 1));
+        Assert.True(Users().SetShowField(u.Id, "Email,MobilePhone"));
+        Assert.True(Users().GetOption(u.Id).TimeOnWork);
+        Assert.Equal("Email,MobilePhone", Users().GetOption(u.Id).ShowField);
+
+        Assert.True(Users().SetShortcuts("R1,R2", u.Id));
+        Assert.Equal(2, Count("select count(*) from ES_NewRepBar where UserId = " + u.Id));
+        Assert.True(Users().SetHiddenBanners(u.Id, "3,7"));
+        string banners = "";
+        Assert.True(Users().GetHiddenBanners(u.Id, ref banners));
+        Assert.Equal("3,7", banners);
+
+        for (int i = 1; i <= 4; i++) Assert.True(Users().SaveURecent(u.Id, (Enum_URecType)1, "P" + i, 3));
+        Assert.True(Users().SaveURecent(u.Id, (Enum_URecType)1, "P2", 3));
+        Assert.Equal("P2,P4,P3", Users().GetURecent(u.Id, (Enum_URecType)1));
+        Assert.True(Users().SetLoginTime(u.Id));
+        Assert.Equal(1, Count("select count(*) from ES_User where LstLoginTime is not null and UserId = " + u.Id));
+    }
+
+    [Fact]
+    public void ManagerScopesNeedTheirRoleDepartmentOrUser()
+    {
+        ESUser u = Saved("a03mgr");
+        u.UserMgr.MgrType = CESEnum_MgrType.specificRD;
+        u.UserMgr.RoleId = 2;
+        ESUserRepo repo = Users();
+        Assert.False(repo.SetManager(u));
+        Assert.Contains("1115", repo.ErrDescription);
+        u.UserMgr.DeptId = 2;
+        Assert.True(Users().SetManager(u));
+        ESUser read = Users().GetOne(u.Id);
+        Assert.True(Users().GetManager(ref read));
+        Assert.Equal(CESEnum_MgrType.specificRD, read.UserMgr.MgrType);
+        Assert.Equal(2, read.UserMgr.DeptId);
+    }
+
+    [Fact]
+    public void UsersMoveBetweenDepartmentsAndRoles()
+    {
+        Db.Exec("insert into ES_Dept(DeptId, DeptNo, DeptName, SuperId) values (9811, 'D9811', 'Office', 2)");
+        Db.Exec("insert into ES_Role(RoleId, RoleName, DeptScope) values (9821, 'Typist', 1)");
+        Db.Exec("insert into ES_Job(RoleId, DeptId) values (9821, 2)");
+        ESUser u = Saved("a03move");
+        u.Roles.Add(new ESUserRole { UserId = u.Id, RoleId = 9821, DeptScope = 0 });
+        Assert.True(Users().Save(ref u, false, false, true));
+        Assert.Equal("Typist", Users().GetRoles(u.Id).Item(0).RoleName);
+
+        // Typist is held only in department 2, so moving the user to 9811 conflicts with it.
+        string names = "", ids = "";
+        Users().RoleDeptScope(u.Id.ToString(), 9811, ref names, ref ids);
+        Assert.Equal("Typist", names);
+        Assert.True(Users().ChgDept(9811, u.Id.ToString()));
+        Assert.Equal(9811, Users().GetOne(u.Id).DeptId);
+        Assert.True(Users().DelRole("9821", u.Id.ToString()));
+        Assert.Equal(0, Users().GetRoles(u.Id).Count);
+    }
+
+    [Fact]
+    public void UsersAreImportedAndOrdered()
+    {
+        var list = new ESUsers();
+        list.Add("Imp1", new ESUser { Name = "Imp1", Login = "a03imp1", DeptId = 2 });
+        list.Add("Imp2", new ESUser { Name = "Imp2", Login = "a03imp2", DeptId = 2 });
+        ESUserRepo repo = Users();
+        Assert.True(repo.ImportUsers(list), repo.ErrDescription);
+        ESUser i1 = Users().GetOne("a03imp1", CESEnum_KeyName.esByNo), i2 = Users().GetOne("a03imp2", CESEnum_KeyName.esByNo);
+        Assert.True(i2.Id == i1.Id + 1 && i1.OrdNum == i1.Id);
+        i1.OrdNum = 9999;
+        var order = new ESUsers();
+        order.Add(i1.Name, i1, i1.Id);
+        Assert.True(Users().UpdateOrderNum(order));
+        Assert.Equal(9999, Users().GetOne(i1.Id).OrdNum);
+    }
+
+    [Fact]
+    public void PlatformUsersAreKeptInTheSystemDatabase()
+    {
+        var g = new ESUser { Name = "Global G", Login = "a03glob", Email = "g@example.org" };
+        g.Pwd = "Gpwd1";
+        ESUserRepo repo = Users("ESSystem");
+        Assert.True(repo.SaveGlobalUser(ref g, null, false), repo.ErrDescription);
+        Assert.Equal(g.Id, g.LinkId);
+        Assert.Equal(1, Users("ESSystem").GetOne(g.Id).DeptId);    // the platform root "_groot"
+        string err = "";
+        Assert.True(Users("ESSystem").SyncGlobalUser(g, ref err));
+        Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = " + g.Id, "ESSystem"));
+        Assert.True(Users("ESSystem").ChgGlobalUserPwd(g, "Gpwd1", "Gpwd2"));
+        Assert.True(Users("ESSystem").GetOne(g.Id).VerifyPwd("Gpwd2"));
+        Assert.True(Users("ESSystem").DeleteGlobalUser(g.Id));
+        Assert.Null(Users("ESSystem").GetOne(g.Id));
+    }
+
+    [Fact]
+    public void FingerprintTemplatesAreStored()
+    {
+        ESUser u = Saved("a03fp");
+        Assert.True(Users().SetFpTmp(u.Id, u.Name, "TPL-A", "TPL-B"));
+        Assert.Equal(1, Count("select FpGathered from ES_User where UserId = " + u.Id));
+        Assert.Equal("TPL-A", Db.Query("select FpTemplate1 from ES_v_User where UserId = " + u.Id).get_fieldsText(0));
+    }
+
+    [Fact]
+    public void ImContactsAndGroupsAreKept()
+    {
+        ESUser a = Saved("a03ima"), b = Saved("a03imb");
+        Assert.True(Users().AddContactGrp(a.Id, "Friends"));
+        Assert.Contains("Friends", Users().GetImContactGrp(a.Id));
+        var c = new ImUserContacts();
+        c.Add("bee", new ImUserContact { UserId = a.Id, ContactId = b.Id, Alias = "bee" }, b.Id);
+        Assert.True(Users().AddImContact(c));
+        Assert.True(Users().UpdateContactGrp(a.Id, b.Id.ToString(), "Friends"));
+        Assert.Equal("Friends", Users().GetImUserContact(a.Id).Item(0).GrpName);
+        Assert.False(Users().UpdateContactGrp(a.Id, b.Id + ",99999", "Friends"));
+        Assert.True(Users().DelImContact(a.Id, b.Id));
+        Assert.Equal(0, Users().GetImUserContact(a.Id).Count);
+        Assert.True(Users().DelImContactGrp(a.Id, "Friends"));
+        Assert.Empty(Users().GetImContactGrp(a.Id));
+    }
+
+    // --- Departments (J18, J19).
+
+    private static ESDeptRepo Depts(string db = "") => Repo<ESDeptRepo>(db);
+
+    [Fact]
+    public void DepartmentsFormATreeWithAdmins()
+    {
+        var top = new ESDept { No = "A03T", Name = "Trade" };
+        ESDeptRepo repo = Depts();
+        Assert.True(repo.Save(top), repo.ErrDescription);
+        var sub = new ESDept { No = "A03S", Name = "Sales", SuperId = top.Id };
+        Assert.True(Depts().Save(sub));
+        ESDept read = Depts().GetOne("A03S");
+        Assert.Equal("." + top.Id + "." + sub.Id + ".", read.Path);
+        Assert.Equal("Trade-Sales", read.FullName);
+        Assert.Equal("A03T", read.SuperNo);
+        Assert.Equal(2, Depts().GetList(-1, top.Id.ToString()).Count);
+
+        string msg = "";
+        Assert.False(Depts().CheckUnique(new ESDept { No = "A03S", Name = "Other" }, ref msg));
+        Assert.NotEqual("", msg);
+
+        Assert.True(Depts().SetAdmin("1", top.Id));
+        Assert.Equal("1", Depts().GetAdmin(top.Id));
+
+        // A department with users or sub departments stays.
+        ESUser u = Saved("a03deptu", sub.Id);
+        Assert.False(Depts().Delete("A03S"));
+        Assert.False(Depts().Delete("A03T"));
+        Assert.True(Users().Delete(u.Id));
+        string deleted = "";
+        Assert.True(Depts().Delete_n("A03S,A03T", ref deleted));
+        Assert.Equal("A03S,A03T", deleted);
+        Assert.Null(Depts().GetOne("A03T"));
+    }
+
+    [Fact]
+    public void DepartmentsSeeApplications()
+    {
+        Assert.True(Depts("ESSystem").SaveDeptApp(1, 7));
+        Assert.True(Depts("ESSystem").SaveDeptApp(1, 7));
+        Assert.Equal(new System.Collections.Generic.List<int> { 1 }, Depts().GetDeptAppList(7));
+        Assert.True(Depts().DelDeptApp(7));
+        Assert.Empty(Depts().GetDeptAppList(7));
+    }
+
+    // --- IM accounts (J17).
+
+    [Fact]
+    public void ImAccountsAreReadPerApplication()
+    {
+        ESUser u = Saved("a03imacc", 0, "ImPwd1");
+        var im = new ESImUserRepo();
+        im.Connect(Db.St);
+        ESImUser acc = im.GetOne("a03imacc@ESApp");
+        Assert.Equal(u.Id, acc.ESUserId);
+        Assert.True(acc.CheckPwd("ImPwd1"));
+        Assert.False(acc.CheckPwd("x"));
+        Assert.Equal("", im.GetOne("nobody@ESApp").ImId);      // no such account: an empty one
+    }
+#endif
 }
