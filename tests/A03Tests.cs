@@ -293,6 +293,31 @@ public class A03Tests
         Assert.Equal(0, Repo<ESSignatureRepo>().GetUserSign(9702).Count);
     }
 
+    // --- Custom properties of users and departments (J11).
+
+    [Fact]
+    public void CustomPropertiesAreDefinedAndRemoved()
+    {
+        Db.Exec("insert into ES_DataTable(DtId, DtName, RealName) values (9901, 'Users', 'ES_v_User1')");
+        var badge = new ESAddPropSetting { Name = "Badge", DtId = 9901, No = 1, BaseType = CESEnum_BaseType.esBaseTypeString,
+            InnerType = "varchar(20)", RealName = "[APF01]", L = 20, ShowInList = true };
+        var repo = Repo<ESAddPropSettingRepo>();
+        Assert.True(repo.Save(ref badge), repo.ErrDescription);
+        Assert.True(badge.Id > 0 && badge.ExistsInDB);
+        Assert.Equal(1, Count("select ShowInList from ES_v_UserAddPropSetting where FldId = " + badge.Id));
+        Assert.Equal(20, Count("select character_maximum_length from information_schema.columns where table_schema = 'esapp' and table_name = 'es_useraddprop' and column_name = 'apf01'"));
+
+        // A second property of the same name on the same table is refused.
+        var twin = new ESAddPropSetting { Name = "Badge", DtId = 9901, RealName = "[APF02]" };
+        Assert.False(Repo<ESAddPropSettingRepo>().Save(ref twin));
+
+        Db.Exec("insert into ES_UserAddProp(UserId, APF01) values (9902, 'B-7')");
+        Assert.True(Repo<ESAddPropSettingRepo>().Delete(badge.Id.ToString(), "[APF01]"));
+        Assert.Equal(0, Count("select count(*) from ES_DataField where FldId = " + badge.Id));
+        Assert.Equal(0, Count("select count(*) from ES_UserAddPropSetting where FldId = " + badge.Id));
+        Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = 9902 and APF01 is null"));
+    }
+
 #if A03 // ESUserRepo and ESDeptRepo come into the build whole: see ESUserRepo.6.cs for what they wait for.
     // --- Users (J1..J16), through ESUserRepo as the server and the admin console call it.
 
