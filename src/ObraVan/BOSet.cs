@@ -320,8 +320,8 @@ namespace ObraVan
         /// <summary>Whether the sub table is named in the comma list of sub tables Add/Update are asked to write too.</summary>
         private static bool Listed(string subTabs, SubInfo s) => Split(subTabs).Contains(s.Table.TableName, StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Writes one sub table: replaced for the main row, or its staged rows added or updated.</summary>
-        public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string s5 = "", string s6 = "")
+        /// <summary>Writes one sub table: replaced for the main row, or each staged row updated (only cols when given) where it is stored, else added.</summary>
+        public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string cols = "", string s6 = "")
         {
             SubInfo s = m_subs.FirstOrDefault(x => x.Table.TableName.Equals(sub, StringComparison.OrdinalIgnoreCase));
             if (s == null) return true;
@@ -342,7 +342,7 @@ namespace ObraVan
             }
             for (int r = 0; r < t.RecordNum; r++)
             {
-                bool ok = t.CheckUnique(r) ? t.Add2DB(r) : t.Update2DB(r);
+                bool ok = t.RowExists(r) ? t.Update2DB(r, "", cols) : t.Add2DB(r);
                 if (!ok) { SetErr(t.ErrInfo); return false; }
             }
             return true;
