@@ -23,7 +23,9 @@ public class A03Tests
     private static T Repo<T>(string db = "") where T : BaseDBOperator, new()
     {
         var repo = new T();
-        repo.Connect(Db.St, db);
+        CESTypeConnState st = Db.St;
+        if (db != "") st.db = db;
+        repo.Connect(st);
         return repo;
     }
 
@@ -606,6 +608,86 @@ public class A03Tests
         Assert.Equal(0, Users().GetImUserContact(a.Id).Count);
         Assert.True(Users().DelImContactGrp(a.Id, "Friends"));
         Assert.Empty(Users().GetImContactGrp(a.Id));
+    }
+
+    [Fact]
+    public void RegistrationsAreApprovedRefusedAndRolledBack()
+    {
+        var a = new ESUser { Name = "Reg A", Login = "a03rega", Email = "ra@example.org", UserDesc = "please" };
+        ESUserRepo repo = Users();
+        Assert.True(repo.Reg(ref a), repo.ErrDescription);
+        Assert.Equal(CESEnum_UserRegState.waiting, Users().GetOne(a.Id).RegState);
+        Assert.Equal(1, Users().GetRs_reg(CESEnum_UserRegState.waiting).rowCount);
+
+        repo = Users();
+        Assert.True(repo.RegAudit(a.Id.ToString(), true, 2, "2"), "audit " + repo.ErrDescription);
+        ESUser ok = Users().GetOne(a.Id);
+        Assert.Equal(CESEnum_UserRegState.valid, ok.RegState);
+        Assert.Equal(0, ok.AccState);
+        Assert.Equal("Dept Admin", ok.RoleNames);
+        Assert.Equal(1, Users().GetRoles(a.Id).Count);
+        IESRecordset valid = Users().GetRs_reg(CESEnum_UserRegState.valid);
+        Assert.Equal("admin", valid.get_fieldsText(7));       // the columns carry their display names: UserId ... DeptId, Approver, DealTime
+
+        var b = new ESUser { Name = "Reg B", Login = "a03regb" };
+        Assert.True(Users().Reg(ref b), "reg b");
+        repo = Users();
+        Assert.True(repo.RegAudit(b.Id.ToString(), false, 0, "", "incomplete"), "refuse " + repo.ErrDescription);
+        Assert.Null(Users().GetOne(b.Id));
+        IESRecordset refused = Users().GetRs_reg(CESEnum_UserRegState.rejected);
+        Assert.Equal("incomplete", refused.get_fieldsText(9)); // ... Approver, DealTime, NoPassReason
+
+        repo = Users();
+        Assert.True(repo.RollbackRegUser(b.Id.ToString()), "rollback " + repo.ErrDescription);
+        Assert.Equal(CESEnum_UserRegState.waiting, Users().GetOne("a03regb", CESEnum_KeyName.esByNo).RegState);
+        Assert.Equal(0, Users().GetRs_reg(CESEnum_UserRegState.rejected).rowCount);
+
+        var c = new ESUser { Name = "Reg C", Login = "a03regc" };
+        Assert.True(Users().Reg(ref c));
+        Assert.True(Users().RegAudit(c.Id.ToString(), false, 0, "", "no"));
+        Assert.True(Users().DelAuditNoPass(c.Id.ToString()));
+        Assert.Equal(0, Count("select count(*) from ES_UserRegInfoHis where UserId = " + c.Id));
+    }
+
+    [Fact]
+    public void AnImportGridIsCheckedForDuplicatesAndUnknownRoles()
+    {
+        Saved("a03gridold");
+        // The grid comes as Excel gives it: rows and columns counted from 1; cols maps a grid column to a field Fn.
+        object[,] cols = { { 1, 5 }, { 2, 7 }, { 3, 12 } };
+        string[][] data = { new[] { "Grid One", "a03grid1", "Administrators" }, new[] { "Grid Two", "a03gridold", "Nobody" }, new[] { "Grid One", "a03grid3", "" } };
+        var rows = (object[,])Array.CreateInstance(typeof(object), new[] { 3, 3 }, new[] { 1, 1 });
+        for (int r = 0; r < 3; r++) for (int c = 0; c < 3; c++) rows[r + 1, c + 1] = data[r][c];
+        ESUserRepo repo = Users();
+        IESRecordset rs = repo.checkInitDataByPage(false, false, 14, cols, rows);
+        Assert.True(rs != null, repo.ErrDescription);
+        var byLogin = new System.Collections.Generic.Dictionary<string, int>();
+        for (; !rs.eof; rs.MoveNext())
+        {
+            string login = rs.get_fieldsText("F7");
+            if (login == "a03grid1") Assert.Equal("1", rs.get_fieldsText("roleIds"));
+            if (login == "a03gridold") Assert.True(rs.get_fieldsInt("loginExist") == 1 && rs.get_fieldsInt("roleNameNotExists") == 1);
+            byLogin[login] = rs.get_fieldsInt("nameExist");
+        }
+        Assert.Equal(3, byLogin.Count);
+    }
+
+    [Fact]
+    public void PlatformDepartmentsAndUsersAreMirroredIntoAnApplication()
+    {
+        var top = new ESDept { No = "A03GT", Name = "Group" };
+        Assert.True(Depts("ESSystem").Save(top));
+        ESUser g = Saved("a03gsync", top.Id, null, "ESSystem");
+        Assert.True(Depts("ESSystem").SaveDeptApp(top.Id, 1));
+
+        Assert.True(Depts().SyncGlobalDeptAndUser(top.Id.ToString(), "ESApp"));
+        ESDept copy = Depts().GetOne("A03GT");
+        Assert.Equal(top.Id, copy.LinkId);
+        Assert.Equal(2, copy.SuperId);                       // under the application's root
+        ESUser mirrored = Users().GetOne("a03gsync", CESEnum_KeyName.esByNo);
+        Assert.Equal(copy.Id, mirrored.DeptId);
+        Assert.Equal(1, Count("select count(*) from ES_DeptAddProp where DeptId = " + copy.Id));
+        Assert.True(Depts().DelDeptApp(1));
     }
 
     // --- Departments (J18, J19).
