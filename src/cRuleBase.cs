@@ -81,6 +81,8 @@ public class cRuleBase : BOItem
     /// <summary>The rule's last error, as on the repositories.</summary>
     public string ErrDescription => ErrInfo.ErrDescription;
     public int ErrNumber => ErrInfo.ErrNumber;
+    /// <summary>Sets the rule's error with its kind (as the repositories' SetErr).</summary>
+    public void SetErr(string msg, CESEnum_ErrType type, string src = "") => ErrInfo.SetError(-1, msg, src, type);
 
     #region stored key
     /// <summary>RuleId and RuleName as stored, so a changed id or name still finds its row.</summary>
@@ -221,10 +223,17 @@ public class cRuleBase : BOItem
         m_oExp.UseDba(DBHelper.CreateDba(st));
         ChangDtNameWithNewOne_(ref dts, replaceDtName, false);
         DBTables = new ESDBTables();
-        if (!string.IsNullOrEmpty(dts))
+        ESDBTableRepo dtRepo = new ESDBTableRepo();
+        dtRepo.Connect(st);
+        if (string.IsNullOrEmpty(dts))
         {
-            ESDBTableRepo dtRepo = new ESDBTableRepo();
-            dtRepo.Connect(st);
+            // No list: the rule may use every data table of the application (update, insert and
+            // new-record rules name their tables in their expressions).
+            DBTables = dtRepo.GetAll(new CESType_FilterTable(), true, true);
+            if (DBTables == null) throw new ESProgException(dtRepo.ErrDescription);
+        }
+        else
+        {
             foreach (string name in dts.Split(',').Select(s => s.Trim().Trim('[', ']')).Where(s => s != "").Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 ESDBTable dt = dtRepo.GetOne(name, true, true, false);
@@ -305,6 +314,8 @@ public class cRuleBase : BOItem
     /// </summary>
     protected void _ParseExpression(ref XmlElement allExpr, string expr, ESRuleDataType type, ref string sql, ref string having, string clause)
     {
+        // What is split into where and having parts is a condition, whatever type the caller names.
+        if (!type.IsLogic) type = ESRuleDataType.esBool;
         sql = having = "";
         XmlElement spec = Parse_(ref allExpr, expr, type, true, ref sql, ref having);
         if (spec != null) Collect_(allExpr, spec, clause);
@@ -368,12 +379,47 @@ public class cRuleBase : BOItem
     {
         if (node != null) Collect_(m_oAllExpr, node, clause);
     }
+    /// <summary>Registers a parsed expression's element under a clause of the scope root (a copy, so the element stays where it is).</summary>
+    protected void WrapFromValidOrViewOrUseInTempStorge_(XmlElement node, string clause, ref XmlElement root)
+    {
+        if (node == null) return;
+        if (root == null) root = m_oDoc.CreateElement("root");
+        Collect_(root, (XmlElement)node.CloneNode(true), clause);
+    }
+    /// <summary>Registers a parsed element (or the spec XML of one) under a clause, so its tables and parameters count.</summary>
+    protected void ChangeSubNodeFieldName(XmlElement node, string clause) => AppendExprNode(node, clause);
+    protected void ChangeSubNodeFieldName(string specXml, string clause)
+    {
+        if (string.IsNullOrEmpty(specXml)) return;
+        var doc = new XmlDocument();
+        doc.LoadXml(specXml);
+        AppendExprNode((XmlElement)m_oAllExpr.OwnerDocument.ImportNode(doc.DocumentElement, true), clause);
+    }
+    protected void _setNodeProp_(XmlElement node, string clause) => ChangeSubNodeFieldName(node, clause);
+    protected void _setNodeProp_(string specXml, string clause) => ChangeSubNodeFieldName(specXml, clause);
+
+    /// <summary>Runs the compile of a condition; a fault is left in ErrInfo instead of thrown ("" then).</summary>
+    protected string CondSpec_(Func<string> compile)
+    {
+        try
+        {
+            return compile();
+        }
+        catch (Exception e)
+        {
+            SetErr(e.Message, CESEnum_ErrType.Customed);
+            return "";
+        }
+    }
+
     // The names the rule types use for it.
+    protected void WrapFromValidOrViewOrUseInTempStorge_(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void SetVarInfo_(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _initPara(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _saveSql(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _MakePoint(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void getSql_procSelVar_(XmlElement node, string clause) => AppendExprNode(node, clause);
+    protected void getSql_procSelVar_(string specXml, string clause) => ChangeSubNodeFieldName(specXml, clause);
 
     /// <summary>True when the node holds an aggregating expression.</summary>
     protected internal bool HasAggregateFunc(XmlElement node) =>
@@ -465,6 +511,17 @@ public class cRuleBase : BOItem
             AddParam_(scope, cst_SysVar_RcId, (int)Enum_ParamType.esParamRcId, (int)Enum_ExpDataType.esDTypeString);
         }
         foreach (string c in conds) if (!wheres.Contains(c)) wheres.Add(c);
+    }
+
+    /// <summary>Adds a parameter (p element, as the expression client writes them) to a spec's params element, once.</summary>
+    protected void _getSpec_newParam(ref XmlElement pars, Enum_ParamType symbol, Enum_ExpDataType baseType, string name)
+    {
+        if (pars.SelectSingleNode("p[@paramname='" + name.Replace("'", "") + "']") != null) return;
+        XmlElement p = (XmlElement)pars.AppendChild(pars.OwnerDocument.CreateElement("p"));
+        p.SetAttribute("paramsymbol", ((int)symbol).ToString());
+        p.SetAttribute("basetype", ((int)baseType).ToString());
+        p.SetAttribute("paramname", name);
+        p.SetAttribute("desc", "");
     }
 
     private void AddParam_(XmlElement scope, string name, int symbol, int baseType)
@@ -721,6 +778,23 @@ public class cRuleBase : BOItem
         if (!asSpec) return sql;
         return getSpec_(sql, true).OuterXml;
     }
+    /// <summary>As getSqlOfSatisfyCond_, for the workflow's link conditions: "" with the error in ErrInfo when the condition does not compile.</summary>
+    internal string aol(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
+    {
+        try
+        {
+            return getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
+        }
+        catch (Exception e)
+        {
+            SetErr(e.Message, CESEnum_ErrType.Customed);
+            return "";
+        }
+    }
+    protected string _parseString(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
+        => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
+    protected string _modiFilterCond(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
+        => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
     protected string ParseMacroVarInExpr(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
         => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
     protected string GetCalcResultWithCond(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)

@@ -8,7 +8,6 @@ using System.Xml;
 
 using ObraVan;
 using ESBasic;
-using ESBasic.Helpers;
 
 
 
@@ -23,7 +22,19 @@ using System.Linq;
         /// </summary>
         private static Regex reg_Xpath = new Regex(@"<T(\d+).F(\d+)>");
 
+        /// <summary>The field references &lt;Tn.Fm&gt; of an index spec (table id, field id).</summary>
+        private static Regex bab => reg_Xpath;
+
         private IDBAccessor m_localDba;
+
+        /// <summary>The work folder files read from the database are written to.</summary>
+        private string m_sSourceFilePath => DBHelper.GetKKWkDir(m_oConnState);
+
+        /// <summary>Writes the template's pictures to the work folder (under their numbers) for the web form's CSS.</summary>
+        private void _SetPic(string rtId) => MoveTmpWkImg(rtId);
+
+        /// <summary>Stamps the template's business object as changed now by the current user.</summary>
+        private bool bbm(string rtId) => updateEstimatedObjId(rtId);
 
         /// <summary>
         /// U\D\FillFlds\ReadScope\HiddenFlds是表示用户不具有任何权限和带有条件的数据访问范围
@@ -371,7 +382,7 @@ using System.Linq;
             this.m_localDba = localDb.Dba;
 
             //它会判断是xls还是xlsx类型
-            if (!localDb.dcr(rtid, ref needConvertByDB))
+            if (!localDb.TmpDef2LocalWithVer(rtid, ref needConvertByDB))
             {
                 return;
             }
@@ -623,6 +634,14 @@ using System.Linq;
             }
         }
 
+        /// <summary>
+        /// Applies a stored rule spec of the template again to its filed records (see SetLock_Rt):
+        /// mode 6 re-evaluates the records whose server flag asks for it, mode 4 those still unset
+        /// with the flag on.
+        /// </summary>
+        private void updTmpFilterXPath(string rtId, string spec, bool dependDate, rv_Filter.enumReferStyle style, int mode)
+            => SetLock_Rt(rtId, spec, dependDate, (int)style, mode);
+
         internal void deLockExpSpec()
         {
             this.ClearValuesAndFilter();
@@ -797,6 +816,8 @@ using System.Linq;
         /// </summary>
         /// <param name="rtName"></param>
         /// <returns></returns>
+        internal string bbp(string rtName) => get_RtIdByRtName(rtName);
+
         internal string get_RtIdByRtName(string rtName)
         {
             // A null or empty name returns "" without querying, which is the same result as a name
