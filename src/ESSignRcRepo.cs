@@ -143,6 +143,10 @@ using ObraVan;
             MainTable.SetFilter("RcId", rcId);
             MainTable.SetFilter("RtfId", rtfId);
             // ReadItem reads row 0 of the current table data after the filters are set.
+            if (!MainTable.GetOne())
+                ThrowError(MainTable.ErrInfo);
+            if (MainTable.RecordNum == 0)
+                return new ESSignRcInfo();
             ESSignRcInfo o = ReadItem();
             return o;
         }
