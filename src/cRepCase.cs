@@ -38,6 +38,10 @@ public class cRepCase : BOItem
     public CESType_Operator Filler = new CESType_Operator();
     public CESType_Operator LstFiller = new CESType_Operator();
     public string OpenByName = "";
+    /// <summary>The record's check-out state (ES_RepCase.OpenState) and, when Opened, who holds it in which session.</summary>
+    public int OpenState;
+    public int OpenById;
+    public string OpenBySesId = "";
     public DateTime FillDate = new DateTime();
     public DateTime LstFillDate = new DateTime();
 
