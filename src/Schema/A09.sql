@@ -3,3 +3,14 @@
 -- The MD5 of signed content per record and field (ESSignRcRepo).
 create table if not exists ES_SignRc (RcId varchar(50) not null, RtfId int not null, RtId varchar(20), RttId int, SignId int,
   ProtectContent text, BindRtfIds varchar(1000), primary key (RcId, RtfId));
+-- The records (report cases) with their fillers, state, check-out, lock and notice state (cRepCaseRepo).
+create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varchar(20), FillDept int, FillDeptName varchar(200),
+  FillUser int, FillUserName varchar(50), FillDate timestamp default current_timestamp, RcDesc varchar(2000), State int default 0,
+  LstFiller int, LstFillerName varchar(50), LstFillDate timestamp, BackUpdate int default 0, OpenState int default 0, OpenBy int default 0,
+  OpenByName varchar(50), OpenBySesId varchar(20), LockState int default 0, LockInServer int default 0, NoticeState int default 0,
+  SetNStateInServer int default 0, ReplacerId_Fill int, ReplacerName_Fill varchar(50), ReplacerId_LstFill int,
+  ReplacerName_LstFill varchar(50), PrintTime timestamp, WiId varchar(20), CommitByDataWriter int default 0,
+  LockDeleteState int default 0, LockDeleteInServer int default 0, OpenId varchar(100), HidState int default 0, HidInServer int default 0);
+-- One row per print of a record (cRepCaseRepo.setPrintTime, CheckPrintTimes).
+create table if not exists ES_CasePrtLog (PrtId serial primary key, RcId varchar(20), PrtTime timestamp default current_timestamp,
+  PrtUId int, Computer varchar(50), Ip varchar(50), TId int, WiId varchar(20));
