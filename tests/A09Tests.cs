@@ -61,4 +61,20 @@ public class A09Tests
         Assert.True(r1.ClearUpdStack());
         Assert.True(Db.Query("select 1 from ES_ShareDocUpd where SesId = 's1'").eof);
     }
+
+    [Fact]
+    public void SessionsEndingReleaseTheirSharedDocuments()
+    {
+        var r = new ESShareDocRepo(); r.Connect(Db.St);
+        Assert.True(r.CheckOut("A09SD2", 1, "admin", DateTime.Now.AddMinutes(-2)));
+        Assert.True(r.CheckOut("A09SD3", 1, "admin", DateTime.Now.AddMinutes(-2)));
+        Db.Exec("insert into ES_ShareDoc (RcId, SesId, UserId, UserName, OpenTime) values ('A09SD3', 's9', 9, 'u9', now())");
+        var info = new System.Collections.Generic.Dictionary<string, ESShareDocState>();
+        string rcIds = r.CheckInBySesIds("s1", ref info);
+        Assert.Contains("A09SD2", rcIds);
+        Assert.Contains("A09SD3", rcIds);
+        Assert.False(info.ContainsKey("A09SD2"));
+        Assert.Equal(9, info["A09SD3"].OpenBy);
+        Assert.Equal("", r.CheckInBySesIds("s1", ref info));
+    }
 }
