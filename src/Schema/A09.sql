@@ -14,3 +14,8 @@ create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varcha
 -- One row per print of a record (cRepCaseRepo.setPrintTime, CheckPrintTimes).
 create table if not exists ES_CasePrtLog (PrtId serial primary key, RcId varchar(20), PrtTime timestamp default current_timestamp,
   PrtUId int, Computer varchar(50), Ip varchar(50), TId int, WiId varchar(20));
+-- Links between document-management documents and records, and between documents (cRelaMgr).
+create table if not exists ES_DMDOC_RC (RC_ID varchar(20) not null, DOC_ID int not null, CAXFORM int default 0, REVISION int default 0,
+  RT_ID varchar(20), primary key (RC_ID, DOC_ID));
+create table if not exists ES_DMDOC_LINK (DOC_ID int not null, LINKTO_DOC_ID int not null, DEPENDON int default 0,
+  primary key (DOC_ID, LINKTO_DOC_ID));
