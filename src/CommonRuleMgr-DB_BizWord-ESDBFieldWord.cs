@@ -110,6 +110,8 @@ public class ESDBFieldWord : BOItem
     }
 
     public bool IsPk_0 { get; internal set; }
+    /// <summary>Whether the column's type changed since it was loaded.</summary>
+    public bool DefChanged_ => InnerType != InnerType_0;
 
 }
 

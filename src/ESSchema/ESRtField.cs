@@ -277,7 +277,7 @@ namespace ESSchema
         {
             if (string.IsNullOrEmpty(key))
             {
-                throw new ESBasic.ESProgException("The key of field to be find can not be empty.");
+                throw new ESProgException("The key of field to be find can not be empty.");
             }
             if (ContainsKey(key))
             {
@@ -285,7 +285,7 @@ namespace ESSchema
             }
             if (key.ToUpper().Substring(0,1) != "F")
             {
-                throw new ESBasic.ESProgException(string.Format("Field {0} it not in the set of fields.",key));
+                throw new ESProgException(string.Format("Field {0} it not in the set of fields.",key));
             }
             int fldId = 0;
             if (int.TryParse(key.Substring(1),out fldId))
@@ -515,6 +515,18 @@ namespace ESSchema
                 t.Fields.Add(f.Name, f, f.Id);
             }
         }
+        /// <summary>Loads the columns of one report table, or of several, as Add does.</summary>
+        internal void clx(ref ESRtTableWord t, bool bAllFld = false) => Add(ref t, bAllFld);
+        internal void clx(ref ESRtTablesWord ts, bool bAllFld = false) => Add(ref ts, bAllFld);
+        /// <summary>Writes only the columns flds (a comma list) of the ES_Rtfs rows of fs; throws if the write fails.</summary>
+        internal void cly(ESRtFieldsWord fs, string flds)
+        {
+            ClearValues();
+            for (int i = 0; i < fs.Count; i++) SetField2Row_(fs[i], i);
+            if (fs.Count > 0 && !MainTable.Update2DB(-1, "RtfId", flds)) ThrowError(MainTable.ErrInfo);
+        }
+        /// <summary>Saves a column of a table not yet made physical.</summary>
+        public bool Save(ref ESRtFieldWord x) => Save(ref x, false);
         /// <summary>
         /// Saves the base field, unless baseNoChg is set, and then the column row, all in one
         /// transaction. When tabCreated is set, it also adds the physical column, or retypes and

@@ -1,0 +1,4 @@
+/// <summary>Word templates as a list.</summary>
+public class ESTmpWords : BOList<ESTmpWord>
+{
+}
