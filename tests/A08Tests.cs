@@ -49,4 +49,32 @@ public class A08Tests
         Assert.Equal("w_order", back.Name);
         Assert.Equal(new[] { "OrderNo", "Qty" }, back.Fields.Select(f => f.Name).OrderBy(n => n));
     }
+
+    // A08.J8: removing a field of a created Word table drops its column as well; a second table of the same name is refused.
+    [Fact]
+    public void FieldDeleteDropsTheColumnAndATableNameIsUnique()
+    {
+        string rtId = A07Tests.MadeTmp("WordBill");
+        ESRtTableWordRepo repo = Repo();
+        ESRtTableWord t = NewTable(rtId, "w_bill");
+        Assert.True(repo.Add(ref t), repo.ErrInfo.ErrDescription);
+        Assert.True(repo.Create(ref t), repo.ErrInfo.ErrDescription);
+        foreach (var f in new[] { Fld("BillNo", CESEnum_BaseType.esBaseTypeString, 20, "nvarchar(20)"), Fld("Amount", CESEnum_BaseType.esBaseTypeNum, 0, "int") })
+        {
+            f.DtName = t.Name;
+            t.Fields.Add(f.Name, f, 0);
+        }
+        Assert.True(repo.UpdateFlds(ref t, true), repo.ErrInfo.ErrDescription);
+        string cols = "select count(*) from information_schema.columns where lower(table_name)='w_bill' and lower(column_name) in ('billno','amount')";
+        Assert.Equal(2, Db.Query(cols).get_fieldsInt(0));
+
+        var fields = new ESRtFieldWordRepo();
+        fields.Connect(Db.St);
+        Assert.True(fields.Delete(t, t.Fields.Item("Amount").Id.ToString(), "Amount"), fields.ErrInfo.ErrDescription);
+        Assert.Equal(1, Db.Query(cols).get_fieldsInt(0));
+        Assert.Equal(1, Db.Query($"select count(*) from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0));
+
+        ESRtTableWord again = NewTable(A07Tests.MadeTmp("WordBill2"), "w_bill");
+        Assert.False(Repo().Add(ref again));
+    }
 }
