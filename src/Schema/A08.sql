@@ -1,0 +1,17 @@
+-- Part A08: Word templates (ES_TmpWord beside their business object ES_BO; the file in ES_TmpAdd,
+-- part A07), their parameters (ES_WordParam, with the standard's name and kind in ES_v_WordParam)
+-- and the users' own sub-templates (ES_WordSubTmpAdd). The Word report tables and fields use
+-- ES_Rtts/ES_Rtfs (A07); the Word standards of data fields are ES_WordStd (A05).
+-- @App
+create table if not exists ES_TmpWord (RtId varchar(20) primary key, ObjId int, RtNo varchar(50), RtName varchar(100),
+  ClassId int default 0, Ver int default 0, OrdNum int default 0, ExportFileType int default 0, MailMerge int default 0,
+  MergeRow int default 0, MergeCol int default 0, CustomSubTmp int default 0, UpdTime timestamp default now(),
+  CreateNamingRuleSpec varchar(200), ReCreateNamingRuleSpec varchar(200), FileFormat int default 0);
+create table if not exists ES_WordParam (ParamId int primary key, RtId varchar(20), ParamName varchar(10), ParamDesc varchar(100),
+  ParamType int default 0, ParamNo int default 0, MultiLine int default 0, ListFill varchar(4000), StdId int default 0,
+  UpdTime timestamp default now());
+create index if not exists ES_WordParam_RtId on ES_WordParam (RtId);
+create or replace view ES_v_WordParam as select p.*, s.StdName, s.StdType
+  from ES_WordParam p left join ES_FillStd s on s.StdId = p.StdId;
+create table if not exists ES_WordSubTmpAdd (RtId varchar(20), UserId int, TmpFile bytea, UpdTime timestamp default now(),
+  primary key (RtId, UserId));
