@@ -48,6 +48,12 @@ public class A08Tests
         ESRtTableWord back = ts.ItemById(t.Id);
         Assert.Equal("w_order", back.Name);
         Assert.Equal(new[] { "OrderNo", "Qty" }, back.Fields.Select(f => f.Name).OrderBy(n => n));
+
+        // The sort: "qty descending, then the fill date", stored on the fields; an unknown field id is refused.
+        int qty = back.Fields.Item("Qty").Id;
+        Assert.True(Repo().UpdateOrd(back, qty + ":d,-1"), "UpdateOrd");
+        Assert.Equal("1 " + (int)CESEnum_OrdType.eOrderByDesc, Db.Query($"select OrdNo || ' ' || OrdType from ES_Rtfs where RtfId={qty}").get_fields(0).ToString());
+        Assert.False(Repo().UpdateOrd(back, "999999"));
     }
 
     // A08.J8: removing a field of a created Word table drops its column as well; a second table of the same name is refused.
