@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using ObraVan;
+#if A07
+using ESCore3;
+using ES_Kernel_Complex3;
+#endif
 using Xunit;
 
 /// <summary>
@@ -14,12 +18,13 @@ using Xunit;
 [Collection("db")]
 public class A07Tests
 {
+    private static int NextId(CESEnum_SysId kind) => DBHelper.GetSysId(Db.St, kind);
 
     /// <summary>A template (business object, ObjType 1, and its ES_Tmp row) named name; its RtId.</summary>
     internal static string MadeTmp(string name)
     {
-        int objId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdObjId);
-        string rtId = objId + ".1";
+        int objId = NextId(CESEnum_SysId.SysIdObjId);
+        string rtId = NextId(CESEnum_SysId.SysIdTmpId) + ".1";
         Db.Exec($"insert into ES_BO(ObjId,ObjName,ObjType,ObjNo) values ({objId},'{name}',1,'{name}')");
         Db.Exec($"insert into ES_Tmp(RtId,ObjId,RtNo,RtName) values ('{rtId}',{objId},'{name}','{name}')");
         return rtId;
@@ -29,7 +34,7 @@ public class A07Tests
 
     /// <summary>A grant to the user of the rights named (set to 1).</summary>
     internal static void Grant(string rtId, int userId, params string[] rights) =>
-        Db.Exec($"insert into ES_Acl(AuthId,ObjId,AuthBy,UserId,{string.Join(",", rights)}) values ({DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdAuthId)},{ObjIdOf(rtId)},1,{userId},"
+        Db.Exec($"insert into ES_Acl(AuthId,ObjId,AuthBy,UserId,{string.Join(",", rights)}) values ({NextId(CESEnum_SysId.SysIdAuthId)},{ObjIdOf(rtId)},1,{userId},"
             + string.Join(",", rights.Select(_ => "1")) + ")");
 
     // A07.J7: a template's protection is derived from its sheets and travels with them as XML.
@@ -124,7 +129,7 @@ public class A07Tests
     public void InvalidReferencesAreRemovedAndValidOnesKept()
     {
         string rtId = MadeTmp("A07_Ref");
-        int dtId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId);
+        int dtId = NextId(CESEnum_SysId.SysIdDtId);
         Db.Exec($"insert into ES_DataTable(DtId,DtName) values ({dtId},'A07_RefDt')");
         Db.Exec($"insert into ES_DataRef(ObjType,ObjId,RefType,RefId) values (1,{dtId},7,'{rtId}'), (4,-77,7,'{rtId}'), (1,{dtId},7,'gone.1')");
         Assert.True(DBHelper.DeleteInvalidRef(Db.St));
@@ -167,4 +172,421 @@ public class A07Tests
         Assert.True(Pubfunc.IsNumeric("12.5"));
         Assert.False(Pubfunc.IsNumeric("T12"));
     }
+
+    // A07.J11: earlier versions of a template's workbook and CSS are kept, read back as files and removed.
+    [Fact]
+    public void TemplateHistoryKeepsAWorkbookVersionAndGivesItBack()
+    {
+        string rtId = MadeTmp("A07_Hist");
+        var repo = new cTmpHistoryRepo();
+        repo.Connect(Db.St);
+        var h = new cTmpHistory { RtId = rtId, CreUid = 1, CreUName = "admin", CreTime = DateTime.Now };
+        Assert.True(repo.Save(ref h), repo.ErrDescription);
+        Assert.True(h.Id > 0 && h.ExistsInDB);
+
+        string book = Path.GetTempFileName(), css = Path.GetTempFileName();
+        File.WriteAllBytes(book, new byte[] { 80, 75, 3, 4, 1, 2, 3 });
+        File.WriteAllText(css, ".c1{color:red}");
+        Assert.True(repo.SaveFile(h, book, css), repo.ErrDescription);
+        Assert.True(repo.SaveFile(h, "", css));
+
+        cTmpHistory back = repo.GetOne(h.Id);
+        Assert.Equal(rtId, back.RtId);
+        string file = "";
+        Assert.True(repo.GetFile(back, ref file), repo.ErrDescription);
+        Assert.EndsWith(rtId + ".xlsx", file);
+        Assert.Equal(new byte[] { 80, 75, 3, 4, 1, 2, 3 }, File.ReadAllBytes(file));
+        Assert.Single(repo.GetAll(rtId));
+
+        Assert.True(repo.Delete(h.Id), repo.ErrDescription);
+        Assert.Empty(repo.GetAll(rtId));
+    }
+
+    // A07.J11: a version without a stored workbook gives no file.
+    [Fact]
+    public void HistoryWithoutWorkbookGivesNoFile()
+    {
+        var repo = new cTmpHistoryRepo();
+        repo.Connect(Db.St);
+        var h = new cTmpHistory { RtId = MadeTmp("A07_Hist2"), CreTime = DateTime.Now };
+        Assert.True(repo.Save(ref h), repo.ErrDescription);
+        string file = "";
+        Assert.False(repo.GetFile(repo.GetOne(h.Id), ref file));
+        Assert.Equal(52805, repo.ErrNumber);
+        Assert.Equal("", file);
+    }
 }
+
+#if A07 // cTmpRepo, ESTmpClassRepo, ESRtTableRepo, ESRtFieldRepo ... come into the build with the rule types of part A11 (cRuleBase, cRuleQry, cRuleSelectRcId, cRuleAgent), part A03's agent setting (AgentRep.cs: ESAttchField) and part A06's standard repositories.
+/// <summary>The jobs of part A07, run as their callers run them.</summary>
+[Collection("db")]
+public class A07JobTests
+{
+    private static T Repo<T>() where T : BaseDBOperator, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static cTmpRepo TmpRepo() => new cTmpRepo(Db.St);
+
+    private static ESRtTableRepo TableRepo()
+    {
+        var r = new ESRtTableRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static ESRtFieldRepo FieldRepo()
+    {
+        var r = new ESRtFieldRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static string TempFile(string text)
+    {
+        string f = Path.GetTempFileName();
+        File.WriteAllText(f, text);
+        return f;
+    }
+
+    /// <summary>A template added as the designer adds one: its RtId.</summary>
+    internal static cTmp NewTmp(string name, string book = "")
+    {
+        var x = new cTmp { Name = name, No = name };
+        cTmpRepo repo = TmpRepo();
+        Assert.True(repo.Add(ref x, book), repo.ErrDescription);
+        return x;
+    }
+
+    // A07.J1: a new template is registered with its workbook, sheets and CSS; each save raises its version.
+    [Fact]
+    public void NewTemplateIsStoredWithWorkbookSheetsAndCss()
+    {
+        cTmp x = NewTmp("A07_New");
+        Assert.EndsWith(".1", x.RtId);
+        Assert.True(x.ObjId > 0);
+        cTmpRepo repo = TmpRepo();
+        cTmp y = repo.GetOne(x.RtId);
+        Assert.Equal("A07_New", y.Name);
+        Assert.True(y.Prop.LockFormula && y.Prop.ProtectOnOpen);
+        int ver = y.Version;
+
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8, IfProtect = true });
+        Assert.True(repo.SaveFile(x.RtId, TempFile("workbook"), sheets.ToXml(), CESEnum_fileFormat.xlsx), repo.ErrDescription);
+        Assert.True(repo.SaveFile(x.RtId, "", ""));
+        y = repo.GetOne(x.RtId, CESEnum_KeyName.esById, true);
+        Assert.Equal(ver + 1, y.Version);
+        Assert.Equal("Main", y.Sheets.Item(0).Name);
+        Assert.Equal(CESEnum_ProtectType.protectAll, y.PrtType);
+        Assert.Equal((int)CESEnum_fileFormat.xlsx, y.FileFormat);
+
+        Assert.True(repo.SaveCss(x.RtId, TempFile(".f{color:red}")), repo.ErrDescription);
+        Assert.Equal(".f{color:red}", File.ReadAllText(repo.GetCss(x.RtId)));
+        CESTypeConnState stranger = Db.St;
+        stranger.loginInfo.userId = 777;
+        Assert.Equal("a", new cTmpRepo(stranger).GetCss(x.RtId));
+        Assert.True(repo.UpdatePropMakeWeb(x.RtId, true));
+        Assert.Contains(x.RtId, repo.GetIfMakeWeb(x.RtId));
+    }
+
+    // A07.J1: a second template of the same name or number is refused.
+    [Fact]
+    public void TemplateNameAndNumberAreUnique()
+    {
+        NewTmp("A07_Dup");
+        var x = new cTmp { Name = "A07_Dup", No = "A07_Dup_2" };
+        Assert.False(TmpRepo().Add(ref x, ""));
+        string r = "";
+        Assert.False(TmpRepo().checkUnique_Name("A07_Dup\r\nA07_Free", ref r));
+        Assert.Equal("A07_Dup", r);
+        bool noOk = false, nameOk = false;
+        Assert.True(TmpRepo().IsUnique("A07_Dup", "A07_Other", ref noOk, ref nameOk));
+        Assert.False(noOk);
+        Assert.True(nameOk);
+    }
+
+    // A07.J3: templates are loaded by name and listed with their sheets.
+    [Fact]
+    public void TemplatesAreLoadedByNameAndListed()
+    {
+        cTmp x = NewTmp("A07_Load");
+        cTmpRepo repo = TmpRepo();
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "S1" });
+        sheets.Add(new cTmpSheet { Id = 2, Name = "S2" });
+        Assert.True(repo.SaveFile(x.RtId, "", sheets.ToXml()));
+        Assert.Equal(x.RtId, repo.GetOneByName("A07_Load").RtId);
+        Assert.Null(repo.GetOneByName("A07_NoSuch"));
+        Assert.Equal("S1,S2", repo.getSheet(x.RtId));
+        cTmp y = repo.GetOne(x.RtId);
+        Assert.True(repo.GetSheets(ref y));
+        Assert.Equal(2, y.Sheets.Count);
+        Assert.Contains(repo.GetAll(), t => t.RtId == x.RtId);
+        Assert.Equal("A07_Load", repo.GetRtNames(x.RtId)[x.RtId]);
+    }
+
+    // A07.J4: a template is checked out to one designer with its workbook, refused to a second, and checked in.
+    [Fact]
+    public void TemplateIsCheckedOutOnceAndCheckedIn()
+    {
+        string book = TempFile("the workbook");
+        cTmp x = NewTmp("A07_Co", book);
+        cTmpRepo repo = TmpRepo();
+        string name = "", file = "";
+        int fmt = 0;
+        string dir = Path.Combine(Path.GetTempPath(), "a07co");
+        Assert.True(repo.CheckOut(x.RtId, ref name, true, dir, ref file, ref fmt), repo.ErrDescription);
+        Assert.Equal("A07_Co", name);
+        Assert.Equal("the workbook", File.ReadAllText(file));
+        Assert.False(TmpRepo().CheckOut(x.RtId, ref name, false, dir, ref file, ref fmt));
+        string ext = "";
+        Assert.False(TmpRepo().GetTmpFile(x.RtId, ref file, ref ext));
+        Assert.True(repo.CheckIn(x.RtId), repo.ErrDescription);
+        Assert.True(TmpRepo().GetTmpFile(x.RtId, ref file, ref ext, CESEnum_fileFormat.xlsx), TmpRepo().ErrDescription);
+        Assert.Equal("xls", ext);
+    }
+
+    // A07.J10: the class tree: classes are added under their parent, named uniquely, and kept while they have children.
+    [Fact]
+    public void TemplateClassTreeKeepsPathsAndRefusesDeletingAParent()
+    {
+        var repo = Repo<ESTmpClassRepo>();
+        var top = new ESTmpClass { ClassName = "A07_Top" };
+        Assert.True(repo.AddItem(ref top), repo.ErrDescription);
+        var sub = new ESTmpClass { ClassName = "A07_Sub", SuperId = top.ClassId };
+        Assert.True(repo.AddItem(ref sub), repo.ErrDescription);
+        ESTmpClass back = repo.GetOne(sub.ClassId);
+        Assert.Equal("A07_Top,A07_Sub", back.FullName);
+        Assert.Equal($".{top.ClassId}.{sub.ClassId}.", back.Path);
+        Assert.False(repo.CheckUnique(new ESTmpClass { ClassName = "A07_Sub", SuperId = top.ClassId }));
+        Assert.Equal(sub.ClassId, repo.cwn("A07_Top,A07_Sub"));
+        int made = repo.cwn("A07_Top,A07_Sub,A07_Leaf");
+        Assert.Equal("A07_Top,A07_Sub,A07_Leaf", repo.GetOne(made).FullName);
+        Assert.False(repo.DeleteItem(sub.ClassId));
+        Assert.Equal((int)Enum_PubError.TmpClassHaveSubItems, repo.ErrNumber);
+        Assert.True(repo.DeleteItem(made), repo.ErrDescription);
+        Assert.Null(repo.GetOne(made));
+    }
+
+    private static int Count(string sql) => Db.Query(sql).get_fieldsInt(0);
+
+    /// <summary>A report table of the template with one field per name (numbers, one row each from row 3), made physically when create.</summary>
+    internal static ESRtTable NewTable(cTmp x, string name, bool create, params string[] flds)
+    {
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = name };
+        int col = 2;
+        foreach (string f in flds)
+        {
+            var fld = new ESRtField { RtId = x.RtId, SheetId = 1, Name = f, RealName = f, BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int",
+                DataType = "", DataRng = "R3C" + col, Rf = 3, Rt = 3, Cf = col, Ct = col };
+            col++;
+            t.Fields.Add(fld);
+        }
+        var repo = TableRepo();
+        Assert.True(repo.Add(ref t, create), repo.ErrDescription);
+        return t;
+    }
+
+    // A07.J2: properties and access rights are saved; rights are copied to other templates and designers kept.
+    [Fact]
+    public void PropertiesAndRightsAreSavedAndCopied()
+    {
+        cTmp x = NewTmp("A07_Prop");
+        cTmpRepo repo = TmpRepo();
+        cTmp y = repo.GetOne(x.RtId);
+        y.Prop.CanDownload = true;
+        y.Prop.PrintTimes = 3;
+        y.IndexSpec = "<{vDate}>";
+        Assert.True(repo.UpdateProp(ref y, false), repo.ErrDescription);
+        cTmp z = TmpRepo().GetOne(x.RtId);
+        Assert.True(z.Prop.CanDownload);
+        Assert.Equal(3, z.Prop.PrintTimes);
+
+        A07Tests.Grant(x.RtId, 601, "R", "C");
+        cTmp other = NewTmp("A07_PropTo");
+        Assert.True(TmpRepo().CopyAuth("A07_Prop", ref other), TmpRepo().ErrDescription);
+        Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId={other.ObjId} and UserId=601 and C=1"));
+        Assert.True(TmpRepo().CopyAuth(ref z, "A07_PropTo,A07_NoSuch"));
+
+        cTmp d = TmpRepo().GetOne(x.RtId);
+        TmpRepo().GetDesigners(ref d, "A07_Prop");
+        Assert.Contains(d.DesignAcl, a => a.DesignerId == Db.St.loginInfo.userId && a.Dgn);
+    }
+
+    // A07.J6: a template is made from an exported definition, filed under the class its path names.
+    [Fact]
+    public void TemplateIsImportedFromXmlIntoItsClass()
+    {
+        var x = new cTmp();
+        cTmpRepo repo = TmpRepo();
+        Assert.True(repo.FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo' CanDownload='1' canDownLoad='1' PrintTimes='2' ClassFullName='A07_ImpCls,Sub'/>", "", ref x), repo.ErrDescription);
+        cTmp y = TmpRepo().GetOneByName("A07_Imp");
+        Assert.Equal("A07_ImpNo", y.No);
+        Assert.True(y.Prop.CanDownload);
+        Assert.Equal(2, y.Prop.PrintTimes);
+        Assert.Equal("A07_ImpCls,Sub", Repo<ESTmpClassRepo>().GetOne(y.ClassId).FullName);
+        var again = new cTmp();
+        Assert.False(TmpRepo().FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo2'/>", "", ref again));
+    }
+
+    // A07.J7: versions rise, order and sheet protection are saved.
+    [Fact]
+    public void VersionOrderAndSheetProtectionAreSaved()
+    {
+        cTmp x = NewTmp("A07_Ver");
+        cTmpRepo repo = TmpRepo();
+        int ver = repo.GetOne(x.RtId).Version;
+        Assert.True(repo.IncrementVer(x.RtId), repo.ErrDescription);
+        Assert.True(repo.IncrementVer(x.RtId));
+        Assert.Equal(ver + 2, TmpRepo().GetOne(x.RtId).Version);
+
+        var list = new cTmps();
+        cTmp y = TmpRepo().GetOne(x.RtId);
+        y.OrdNum = 9;
+        list.Add(y);
+        Assert.True(TmpRepo().UpdateOrder(list));
+        Assert.Equal(9, TmpRepo().GetOne(x.RtId).OrdNum);
+
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "A" });
+        sheets.Add(new cTmpSheet { Id = 2, Name = "B" });
+        Assert.True(TmpRepo().SaveFile(x.RtId, "", sheets.ToXml()));
+        cTmp z = TmpRepo().GetOne(x.RtId, CESEnum_KeyName.esById, true);
+        z.Sheets.Item("B").IfProtect = true;
+        z.Prop.ProtectType = z.Sheets.ProtectType;
+        Assert.True(TmpRepo().UpdateSheetsProtect(z), TmpRepo().ErrDescription);
+        Assert.Equal(1, Count($"select count(*) from ES_TmpSheet where RtId='{x.RtId}' and IfProtect=1"));
+        Assert.Equal(CESEnum_ProtectType.protectPartial, TmpRepo().GetOne(x.RtId).PrtType);
+        Assert.False(TmpRepo().hasPk(x.RtId));
+    }
+
+    // A07.J8: a user's fill and read rights on a template, with the hidden fields every grant hides.
+    [Fact]
+    public void UserRightsOnATemplateAreMergedOverGrants()
+    {
+        cTmp x = NewTmp("A07_Auth");
+        A07Tests.Grant(x.RtId, 611, "R", "Prt");
+        Db.Exec($"update ES_Acl set HiddenFlds='1,2,3' where ObjId={x.ObjId} and UserId=611");
+        A07Tests.Grant(x.RtId, 611, "R", "C", "Export");
+        Db.Exec($"update ES_Acl set HiddenFlds='2,3,4' where ObjId={x.ObjId} and UserId=611 and C=1");
+        string hidden = "";
+        var acl = new cUserTmpAcl();
+        string xml = TmpRepo().GetUserAuthData_(x.RtId, 611, 0, ref hidden, ref acl);
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(xml, "<userAuth ").Count);
+        Assert.True(acl.read && acl.create && acl.print && acl.export);
+        Assert.Equal("2,3", hidden);
+        Assert.Equal("2,3", TmpRepo().GetHiddenFlds(x.RtId, 611));
+
+        var none = new cUserTmpAcl();
+        Assert.Equal("", TmpRepo().GetUserAuthData_(x.RtId, 612, 0, ref hidden, ref none));
+        Assert.False(none.read);
+        string clash = "";
+        Assert.False(TmpRepo().checkUnique_No("A07_Auth\nA07_Other", ref clash));
+        Assert.Equal("A07_Auth", clash);
+        Assert.True(TmpRepo().checkUnique_No("A07_Auth\nA07_Auth", ref clash));
+    }
+
+    // A07.J9: pictures are numbered, stored and cleared.
+    [Fact]
+    public void TemplatePicturesAreStoredAndCleared()
+    {
+        cTmp x = NewTmp("A07_Pic");
+        string pic = Path.GetTempFileName();
+        File.WriteAllBytes(pic, new byte[] { 66, 77, 1, 2 });
+        string no = TmpRepo().AddTmpPic(x.RtId, pic);
+        Assert.NotEqual("", no);
+        Assert.NotEqual(no, TmpRepo().AddTmpPic(x.RtId, pic));
+        Assert.Equal(2, Count($"select count(*) from ES_TmpPic where RtId='{x.RtId}' and FileType='.bmp'"));
+        TmpRepo().ClearTmpPic(x.RtId);
+        Assert.Equal(0, Count($"select count(*) from ES_TmpPic where RtId='{x.RtId}'"));
+    }
+
+    // A07.J12: operation groups keep their rules in order and unique names; actions are replaced per template.
+    [Fact]
+    public void OperationGroupsAndActionsAreSaved()
+    {
+        cTmp x = NewTmp("A07_Op");
+        var repo = Repo<cTmpOpGroupRepo>();
+        var g = new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId, RunType = 1 };
+        g.Rules.Add(new cTmpOpGroupRule { RuleId = "R1", OrdNo = 1 });
+        g.Rules.Add(new cTmpOpGroupRule { RuleId = "R2", OrdNo = 2 });
+        Assert.True(repo.Save(ref g), repo.ErrDescription);
+        cTmpOpGroup back = Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId);
+        Assert.Equal("Approve", back.OpGroupName);
+        Assert.Equal(new[] { "R1", "R2" }, back.Rules.Select(r => r.RuleId));
+        Assert.False(Repo<cTmpOpGroupRepo>().CheckUnique(new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId }));
+        Assert.True(Repo<cTmpOpGroupRepo>().Delete(g.OpGroupId));
+        Assert.Null(Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId));
+
+        var acts = new System.Collections.Generic.List<TmpAction> { new TmpAction { SheetName = "S1", ObjId = 5, ObjType = CESEnum_TmpActObjType.Fld, Type = CESEnum_TmpActType.Link, Target = "http://x", TriggerLink = true } };
+        var arepo = new cTmpActionRepo();
+        arepo.Connect(Db.St);
+        Assert.True(arepo.Save(x.RtId, acts), arepo.ErrDescription);
+        Assert.True(arepo.Save(x.RtId, acts));
+        TmpAction a = Assert.Single(arepo.GetList(x.RtId));
+        Assert.Equal(CESEnum_TmpActType.Link, a.Type);
+        Assert.True(a.TriggerLink);
+    }
+
+    // A07.J13: a sheet's print settings are saved from the designer's XML and read back.
+    [Fact]
+    public void SheetPrintSettingsAreSavedAndLoaded()
+    {
+        cTmp x = NewTmp("A07_Prt");
+        var repo = new ESBo.ESSheetPropRepo();
+        repo.Connect(Db.St);
+        repo.Init(x.RtId);
+        Assert.True(repo.Save($"<RTSheetProp><RT RtId='{x.RtId}'><Sheet sh='1'><Prop PropType='0' PropName='Orientation' PropValue1='2' PropValue2='' DisplayValue='landscape'/>"
+            + "<Prop PropType='0' PropName='Zoom' PropValue1='80' PropValue2='' DisplayValue=''/></Sheet></RT></RTSheetProp>"), repo.ErrDescription);
+        var load = new ESBo.ESSheetPropRepo();
+        load.Connect(Db.St);
+        load.Init(x.RtId);
+        Assert.True(load.Load(), load.ErrDescription);
+        Assert.Equal("2", load.Map()["1/Orientation"].PropValue1);
+        Assert.Equal("80", load.Map()["1/Zoom"].PropValue1);
+        Assert.Contains("Orientation", load.Prop());
+        Assert.False(new ESBo.ESSheetPropRepo().Load());
+    }
+
+    // A07.J15: a report table over a new data table is made with its fields and physical table, reordered and grouped.
+    [Fact]
+    public void ReportTableIsMadeWithItsFieldsAndPhysicalTable()
+    {
+        cTmp x = NewTmp("A07_Rt");
+        ESRtTable t = NewTable(x, "A07_RtOrder", true, "Qty", "Price");
+        Assert.True(t.Id > 0 && t.DtId > 0);
+        Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
+        ESRtTables ts = TableRepo().GetRtTablesOnRt(x.RtId);
+        ESRtTable back = Assert.Single(ts);
+        Assert.Equal(new[] { "Qty", "Price" }, back.Fields.Select(f => f.Name));
+        Assert.True(back.Created);
+        Assert.True(TableRepo().ValidFldsRng(back), "ranges");
+        Assert.Equal("A07_RtOrder", TableRepo().GetOne(t.Id).Name);
+        Assert.Contains(FieldRepo().GetAllFldsInTmp(x.RtId), f => f.Name == "Price");
+    }
+
+    // A07.J20/J21: a report field is read, kept unique by name, and given a display format.
+    [Fact]
+    public void ReportFieldIsReadCheckedAndFormatted()
+    {
+        cTmp x = NewTmp("A07_Fld");
+        ESRtTable t = NewTable(x, "A07_FldT", false, "Amount", "Note");
+        var repo = FieldRepo();
+        ESRtField f = repo.GetOne(t.Fields.Item("Amount").Id);
+        Assert.Equal("Amount", f.Name);
+        Assert.Equal(t.Id, f.RttId);
+        Assert.False(FieldRepo().CheckUnique(t.Fields.Item("Note"), "Amount"));
+        Assert.True(FieldRepo().CheckUnique(f, "Amount2"));
+        f.DataFormat = "0.00";
+        Assert.True(FieldRepo().SaveDataFormat(f), repo.ErrDescription);
+        Assert.Equal("0.00", FieldRepo().GetOne(f.Id).DataFormat);
+        Assert.True(FieldRepo().RemoveDataFormat(ref f));
+        Assert.Equal("", FieldRepo().GetOne(f.Id).DataFormat);
+        Assert.Equal(2, FieldRepo().GetAllFldsInTbl(t.Id).Count);
+    }
+}
+#endif

@@ -5,6 +5,9 @@
 /// </summary>
 public class cTmp : cBO
 {
+    /// <summary>A template is a business object of kind objRt.</summary>
+    public cTmp() { ObjType = CESEnum_objType.objRt; }
+
     public string RtId_0 = "";
     public string RtName { get => Name; set => Name = value; }
     public string RtNo { get => No; set => No = value; }
@@ -57,6 +60,13 @@ public class cTmp : cBO
     public string _sLockExpSpec => LockExpSpec_0;
     public string _sLockDeleteExpSpec => LockDeleteExpSpec_0;
     public string _sHidExpSpec => HidExpSpec_0;
+
+    /// <summary>Marked stored: the template's id and rule expressions become the stored ones.</summary>
+    internal override void OnLoadedFromDB()
+    {
+        RtId_0 = RtId;
+        SetOldExp();
+    }
 
     /// <summary>After a committed save: the current expressions become the stored ones.</summary>
     public void SetOldExp()
