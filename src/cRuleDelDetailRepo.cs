@@ -163,7 +163,7 @@ public class cRuleDelDetailRepo : cRuleBaseRepo
 			ClearValuesAndFilter();
 			MainTable.SetFilter("RuleId", ruleId, "=");
 			BeginTrans(ref transed);
-			if (!Delete(autoDeleteSub: true))
+			if (!Delete(true))
 				return false;
 
 			//write to admin log
@@ -233,6 +233,9 @@ public class cRuleDelDetailRepo : cRuleBaseRepo
 
 	}
 	//替换表名、域名后重新生成规则定义
+	// The name the facade calls it by after tables or fields were renamed.
+	internal bool aqe(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec_(ids, replaceDtName, replaceFldNames);
+
 	internal bool RefreshSpec_(string ruleIds, string replaceDtName = "", string replaceFldNames = "")
 	{
 		if (string.IsNullOrEmpty(ruleIds))
@@ -246,7 +249,7 @@ public class cRuleDelDetailRepo : cRuleBaseRepo
 			MainTable.SetFilter("RuleId", arIds[0], "in");
 			for (int i = 1; i < arIds.Length; i++)
 				MainTable.AddValue2Filter("RuleId", arIds[i]);
-			MainTable.SetFilter("RuleType", (int)Enum_RuleType.rtDeleteFromOtherTab, "=");
+			MainTable.SetFilter("RuleType", (int)Enum_RuleType.eRuleDelDetail, "=");
 
 			if (!GetList(true, false))
 				return false;

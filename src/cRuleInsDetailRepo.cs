@@ -356,6 +356,10 @@ public class cRuleInsDetailRepo : cRuleBaseRepo
 		}
 	}
 
+    // The names the facade calls them by: the refresh after renames, and a rule's assignments.
+    internal bool aqv(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec_(ids, replaceDtName, replaceFldNames);
+    internal cURule_SetManner aqx(string ruleId) => GetSetMannerOfRule(ruleId);
+
     internal bool RefreshSpec_(string ids
         , string replaceDtName = "", string replaceFldNames = "")
     {
@@ -372,7 +376,7 @@ public class cRuleInsDetailRepo : cRuleBaseRepo
             for (int i = 1; i < items.Length; i++)
                 this.MainTable.AddValue2Filter("RuleId", items[i]);
             // Only intra-row insert rules are refreshed, even if other rule ids are listed.
-            this.MainTable.SetFilter("RuleType", (int)Enum_RuleType.intraRow_ins);
+            this.MainTable.SetFilter("RuleType", (int)Enum_RuleType.eRuleInsDetail);
 
             if (!GetList())
                 return false;

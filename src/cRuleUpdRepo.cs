@@ -4,7 +4,6 @@ using System.Data;
 using System.Xml;
 using ObraVan;
 using ESBasic;
-using ESBasic.Helpers;
 
 public partial class cRuleUpdRepo : cRuleBaseRepo
 {
@@ -374,6 +373,10 @@ public partial class cRuleUpdRepo : cRuleBaseRepo
     }
 
     //外部表名修改时，刷新规则定义 SQL。
+    // The names the facade calls them by: the refresh after renames, and a rule's assignments.
+    internal bool axa(string ids, string replaceDtName = "", string replaceFldNames = "") => RefreshSpec_(ids, replaceDtName, replaceFldNames);
+    internal cURule_SetManner axb(string ruleId) => GetSetMannerFromDb(ruleId);
+
     internal bool RefreshSpec_(string ruleIds, string tblNameOld = "", string fldNamesOld = "")
     {
         // An empty id list means there is nothing to refresh, so it counts as success.
@@ -533,11 +536,11 @@ public partial class cRuleUpdRepo : cRuleBaseRepo
         ru.ReSave = Pubfunc.getNodeAttr(e, "ReSave", 0) == 0 ? false : true;
         ru.DtNameDest = Pubfunc.getNodeAttr(e, "DtNameDest", "");
 
-        baseSetup.ESDBTableRepo tblRepo = new baseSetup.ESDBTableRepo();
+        ESDBTableRepo tblRepo = new ESDBTableRepo();
         tblRepo.Connect(this.m_oDba);
         // The target table is resolved by name, and its fields are needed to map the Manners
         // entries. If the table is missing, the import fails.
-        baseSetup.ESDBTable tbl = tblRepo.GetOne(ru.DtNameDest, true, false, false);
+        ESDBTable tbl = tblRepo.GetOne(ru.DtNameDest, true, false, false);
         if (tbl == null)
         {
             SetErr(tblRepo.ErrInfo);

@@ -1,4 +1,6 @@
 using System.Linq;
+using ESDAL;
+using ESFramework.Rule;
 using ObraVan;
 using Xunit;
 
@@ -137,5 +139,384 @@ public class A11RulesTests
 
         Assert.True(R().aou("rtD" + Run));
         Assert.Equal(0, R().GetAll(new CESType_FilterRule { rtIds = "rtD" + Run, ContainDisabled = true }).Count);
+    }
+
+    #region data tables for the rule types
+    private static int s_dtId = 9100;
+
+    /// <summary>Registers (ES_DataTable/ES_DataField) and makes a data table with the system columns and the given number and text fields.</summary>
+    private static int DataTable(string name, string numFlds, string textFlds)
+    {
+        Db.Exec("drop table if exists " + name);
+        var cols = numFlds.Split(',').Where(f => f != "").Select(f => f + " float").Concat(textFlds.Split(',').Where(f => f != "").Select(f => f + " varchar(50)"));
+        Db.Exec("create table " + name + " (ExcelServerRcId varchar(20), ExcelServerRn int, ExcelServerCn int, ExcelServerRc1 varchar(20), ExcelServerWiId varchar(20), ExcelServerRtId varchar(20), ExcelServerCHG int default 0, "
+            + string.Join(",", cols) + ")");
+        int id = ++s_dtId + System.Math.Abs(Run.GetHashCode() % 1000) * 10;
+        Db.Exec("delete from ES_DataField where DtId in (select DtId from ES_DataTable where DtName='" + name + "')");
+        Db.Exec("delete from ES_DataTable where DtName='" + name + "'");
+        Db.Exec($"insert into ES_DataTable (DtId, DtName, RealName, State) values ({id}, '{name}', '{name}', 1)");
+        int n = 0;
+        foreach (string f in numFlds.Split(',').Where(f => f != ""))
+            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 2, {n}, 'float')");
+        foreach (string f in textFlds.Split(',').Where(f => f != ""))
+            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 1, {n}, 'varchar')");
+        return id;
+    }
+
+    /// <summary>The SQL of a rule's spec for the application database (usedb 1, else its only spec), its parameters bound.</summary>
+    private static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
+    {
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml(ruleSpec);
+        var spec = (System.Xml.XmlElement)(doc.DocumentElement.Name == "specs"
+            ? doc.DocumentElement.SelectSingleNode("spec[@usedb='1']") ?? doc.DocumentElement.SelectSingleNode("spec") : doc.DocumentElement);
+        var ps = new cESParams();
+        foreach (System.Xml.XmlElement p in spec.SelectNodes("params/p"))
+            DBHelper.SetCol(ref ps, p.GetAttribute("paramname"), p.GetAttribute("paramname") == "<rcid>" ? rcId : (object)Db.St.loginInfo.userName);
+        return SqlHelper.MakeSql(spec.GetAttribute(attr), ps, DBMSTypes.SqlServer);
+    }
+    #endregion
+
+    [Fact]
+    public void UpdateRuleSetsFieldsOfTheRowsItsConditionSelects()
+    {
+        int dtId = DataTable("a11_ord", "Qty,Price,Amt", "No");
+        Db.Exec("insert into a11_ord (No, Qty, Price, Amt) values ('a', 2, 5, 0), ('b', 1, 7, 0), ('c', 3, 1, null)");
+        var rule = new cRuleUpd { RtId = "rtU" + Run, RuleName = "amount", Op = "1", DtIdDest = dtId, DtNameDest = "a11_ord", FilterCond = "a11_ord.Qty > 1" };
+        rule.SetManner.Add("Amt", new CESType_URuleFill { FldIdDest = dtId * 100 + 3, FldName = "Amt", Expr = "a11_ord.Qty * a11_ord.Price", BaseType = CESEnum_BaseType.esBaseTypeNum }, dtId * 100 + 3);
+        rule.MakeDesc();
+        var repo = new cRuleUpdRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec(SpecSql(rule.RuleSpec));
+        using (IESRecordset rs = Db.Query("select No, Amt, ExcelServerCHG from a11_ord order by No"))
+        {
+            Assert.Equal(10.0, rs.get_fieldsDouble(1));
+            rs.MoveNext();
+            Assert.Equal(0.0, rs.get_fieldsDouble(1));
+            rs.MoveNext();
+            Assert.Equal(3.0, rs.get_fieldsDouble(1));
+            Assert.Equal(1, rs.get_fieldsInt(2));
+        }
+
+        cRuleUpd read = R2<cRuleUpdRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_ord", read.DtNameDest);
+        Assert.Equal("a11_ord.Qty * a11_ord.Price", read.SetManner.Item(0).Expr);
+        Assert.Contains("Amt", read.RuleDesc);
+        // An assignment naming no expression is refused.
+        read.SetManner.Item(0).Expr = "";
+        Assert.False(R2<cRuleUpdRepo>().Update(ref read));
+        Assert.True(R2<cRuleUpdRepo>().Delete(rule.RuleId));
+        Assert.Null(R2<cRuleUpdRepo>().GetOne(rule.RuleId));
+    }
+
+    private static T R2<T>() where T : BOSet, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static CESType_URuleFill Fill(int dtId, int no, string name, string expr, CESEnum_BaseType type = CESEnum_BaseType.esBaseTypeNum, bool unique = false) =>
+        new CESType_URuleFill { FldIdDest = dtId * 100 + no, FldName = name, Expr = expr, BaseType = type, IsUnique = unique };
+
+    [Fact]
+    public void InsertDetailRuleAddsRowsToTheRecordsOfItsTemplateOnce()
+    {
+        int src = DataTable("a11_src", "Qty", "Item");
+        int det = DataTable("a11_det", "Qty", "Item");
+        Db.Exec("insert into a11_src (Item, Qty) values ('x', 2), ('y', 1), ('z', 5)");
+        Db.Exec("insert into a11_det (ExcelServerRcId, ExcelServerRtId, ExcelServerRn, Item, Qty) values ('rc1', 'rtI" + Run + "', 1, 'old', 0)");
+        var rule = new ESCore3.cRuleInsDetail { RtId = "rtS" + Run, RtIdDest = "rtI" + Run, RuleName = "copy", Op = "1", DtIdDest = det, DtNameDest = "a11_det",
+            FilterCond = "a11_src.Qty > 1" };
+        rule.SetManner.Add("Item", Fill(det, 2, "Item", "a11_src.Item", CESEnum_BaseType.esBaseTypeString, true), det * 100 + 2);
+        rule.SetManner.Add("Qty", Fill(det, 1, "Qty", "a11_src.Qty * 2"), det * 100 + 1);
+        rule.MakeDesc();
+        var repo = R2<cRuleInsDetailRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec(SpecSql(rule.RuleSpec, "sql", "rc1"));
+        Db.Exec(SpecSql(rule.RuleSpec, "sql", "rc1"));
+        using (IESRecordset rs = Db.Query("select Item, Qty, ExcelServerRn from a11_det where ExcelServerRcId = 'rc1' order by ExcelServerRn"))
+        {
+            Assert.Equal(3, rs.rowCount);
+            rs.MoveNext();
+            Assert.Equal("x", rs.get_fieldsText(0));
+            Assert.Equal(4.0, rs.get_fieldsDouble(1));
+            Assert.Equal(2, rs.get_fieldsInt(2));
+        }
+        ESCore3.cRuleInsDetail read = R2<cRuleInsDetailRepo>().GetOne(rule.RuleId);
+        Assert.Equal(2, read.SetManner.Count);
+        Assert.True(read.SetManner.Item("Item").IsUnique);
+        Assert.Single(R2<cRuleInsDetailRepo>().GetList(rule.RuleId));
+        Assert.True(R2<cRuleInsDetailRepo>().Delete(rule.RuleId));
+    }
+
+    [Fact]
+    public void DeleteDetailRuleBacksUpAndDeletesTheRowsItsConditionSelects()
+    {
+        int det = DataTable("a11_del", "Qty", "Item");
+        Db.Exec("drop table if exists a11_del_bak");
+        Db.Exec("create table a11_del_bak as select * from a11_del where false");
+        Db.Exec("insert into a11_del (ExcelServerRcId, ExcelServerRtId, ExcelServerRn, Item, Qty) values ('r1', 'rtD', 1, 'a', 0), ('r1', 'rtD', 2, 'b', 3), ('r2', 'rtX', 1, 'c', 0)");
+        var rule = new cRuleDelDetail { RtId = "rtS" + Run, RtIdDest = "rtD", RuleName = "clean", Op = "1", DtIdDest = det, DtNameDest = "a11_del", FilterCond = "a11_del.Qty = 0" };
+        rule.MakeDesc();
+        var repo = R2<cRuleDelDetailRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec(SpecSql(rule.RuleSpec, "baksql"));
+        Db.Exec(SpecSql(rule.RuleSpec));
+        using (IESRecordset rs = Db.Query("select string_agg(Item, ',' order by Item) from a11_del"))
+            Assert.Equal("b,c", rs.get_fieldsText(0));
+        using (IESRecordset rs = Db.Query("select Item from a11_del_bak"))
+            Assert.Equal("a", rs.get_fieldsText(0));
+        cRuleDelDetail read = R2<cRuleDelDetailRepo>().GetOne(rule.RuleName, rule.RtId);
+        Assert.Equal("a11_del", read.DtNameDest);
+        Assert.Contains("a11_del", read.RuleDesc);
+        // A condition on totals is refused (it selects no rows).
+        read.FilterCond = "sum(a11_del.Qty) = 0";
+        var repo2 = R2<cRuleDelDetailRepo>();
+        Assert.False(repo2.Update(ref read));
+        Assert.Contains("35857", repo2.ErrDescription);
+        Assert.True(R2<cRuleDelDetailRepo>().Delete(rule.RuleId));
+    }
+
+    /// <summary>The records table of part A09 (its columns the rules read), while A09's schema is not there.</summary>
+    private static void RepCase() => Db.Exec("create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varchar(20), WiId varchar(20))");
+
+    [Fact]
+    public void DeleteCaseRuleIsStoredWithItsTemplate()
+    {
+        var rule = new cRuleDelCase { RtId = "rtS" + Run, RtIdDest = "rtC" + Run, RuleName = "drop", Op = "2" };
+        var repo = R2<cRuleDelCaseRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        cRuleDelCase read = R2<cRuleDelCaseRepo>().GetOne(rule.RuleId);
+        Assert.Equal("rtC" + Run, read.RtIdDest);
+        // Its spec selects the destination template's records (to be deleted with their work items).
+        RepCase();
+        Db.Exec("insert into ES_RepCase (RcId, RtId) values ('c" + Run + "', 'rtC" + Run + "'), ('d" + Run + "', 'rtX')");
+        using (IESRecordset rs = Db.Query(SpecSql(read.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("c" + Run, rs.get_fieldsText("RcId"));
+        }
+        Assert.Single(R2<cRuleDelCaseRepo>().GetList(rule.RuleId));
+        // A second rule of the same name in the template is refused.
+        var same = new cRuleDelCase { RtId = rule.RtId, RtIdDest = rule.RtIdDest, RuleName = "drop", Op = "2" };
+        Assert.False(R2<cRuleDelCaseRepo>().Add(ref same));
+        Assert.True(R2<cRuleDelCaseRepo>().Delete(rule.RuleId));
+        Assert.Null(R2<cRuleDelCaseRepo>().GetOne(rule.RuleId));
+    }
+
+    [Fact]
+    public void RecordSelectionRuleSelectsTheRecordsWhoseDataMatch()
+    {
+        RepCase();
+        DataTable("a11_sel", "Qty", "");
+        Db.Exec("delete from ES_RepCase where RcId in ('s1', 's2')");
+        Db.Exec("insert into ES_RepCase (RcId, RtId) values ('s1', 'rtR'), ('s2', 'rtR')");
+        Db.Exec("insert into a11_sel (ExcelServerRcId, Qty) values ('s1', 5), ('s2', 1)");
+        var rule = new cRuleSelectRcId { RtId = "rtR", Dts = "a11_sel", FilterCond = "a11_sel.Qty > 2" };
+        string spec = rule.MakeSpec(Db.St);
+        Assert.True(spec != "", rule.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(spec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("s1", rs.get_fieldsText(0));
+        }
+        rule.FilterCond = "a11_sel.Qty >";
+        Assert.Equal("", rule.MakeSpec(Db.St));
+        Assert.NotEqual("", rule.ErrDescription);
+    }
+
+    [Fact]
+    public void MailRuleGivesOneRowPerMailWithItsColumns()
+    {
+        int q = DataTable("a11_mailq", "EmType", "MailTo,EmSubject");
+        int src = DataTable("a11_cust", "Amt", "Mail,Name");
+        Db.Exec("insert into a11_cust (Mail, Name, Amt) values ('a@x', 'A', 5), ('b@x', 'B', 50)");
+        var rule = new cRuleInsDT { RtId = "rtM" + Run, RuleName = "remind", Op = "1", RuleType = Enum_RuleType.eRuleMail, Dts = "a11_cust",
+            DtIdDest = q, DtNameDest = "a11_mailq", FilterCond = "a11_cust.Amt > 10", AttForm = true };
+        rule.SetManner.Add("MailTo", Fill(q, 2, "MailTo", "a11_cust.Mail", CESEnum_BaseType.esBaseTypeString), q * 100 + 2);
+        rule.SetManner.Add("EmSubject", Fill(q, 3, "EmSubject", "'Dear ' + a11_cust.Name", CESEnum_BaseType.esBaseTypeString), q * 100 + 3);
+        rule.MakeDesc();
+        var repo = R2<cRuleInsDTRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("b@x", rs.get_fieldsText("MailTo"));
+            Assert.Equal("Dear B", rs.get_fieldsText("EmSubject"));
+        }
+        cRuleInsDT read = R2<cRuleInsDTRepo>().GetOne(rule.RuleId);
+        Assert.True(read.AttForm);
+        Assert.Equal("a11_cust", read.Dts);
+        Assert.Equal(2, read.SetManner.Count);
+        // The user rule's columns are the user import's.
+        var users = new cRuleInsDT { RuleType = Enum_RuleType.eRuleUser }.MakeRuleUserTable();
+        Assert.Equal("UserName", users.Fields.ItemById(1).Name);
+        // A rule without assignments is refused.
+        var empty = new cRuleInsDT { RtId = rule.RtId, RuleName = "empty", Op = "1", Dts = "a11_cust", DtIdDest = q, DtNameDest = "a11_mailq" };
+        Assert.False(R2<cRuleInsDTRepo>().Add(ref empty));
+        Assert.True(R2<cRuleInsDTRepo>().Delete(rule.RuleId));
+    }
+
+    [Fact]
+    public void CaxWriterRuleWritesDataIntoADocumentClassAndIsListedByDocumentAndFolder()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a11caxw" + Run);
+        System.IO.Directory.CreateDirectory(dir);
+        CaxFunc.DDFolder = dir;
+        System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "1.xml"),
+            "<dd><tabs><tab name=\"Part\"><flds><fld name=\"No\" dt=\"5\" strLen=\"20\"/><fld name=\"Qty\" dt=\"1\"/></flds></tab></tabs></dd>");
+        DataTable("a11_parts", "Qty", "Item");
+        Db.Exec("insert into a11_parts (Item, Qty) values ('p1', 2), ('p2', 9)");
+        IcBOClassRepo classes = cBOClassRepoFacotry.Create(ESClassType.CaxWriterCAD, Db.St);
+        cBOClass folder = cBOClassFactory.Create(ESClassType.CaxWriterCAD);
+        folder.ClassName = "w" + Run;
+        Assert.True(classes.Save(folder), classes.ErrDescription);
+
+        var rule = new cRuleCadWriter { RtId = "", RuleName = "parts" + Run, Op = "1", CaxDocType = CESEnum_CaxDocType.AutoCAD, TargetDt = "Part",
+            TargetDtName = "Part", sDts = "a11_parts", FilterCond = "a11_parts.Qty > 5", ClassId = folder.ClassId };
+        rule.FillManner.Add(new cRuleCadWriter_Fill { FldId = "No", FldName = "No", FldType = (int)CESEnum_BaseType.esBaseTypeString, Expr = "a11_parts.Item" });
+        rule.FillManner.Add(new cRuleCadWriter_Fill { FldId = "Qty", FldName = "Qty", FldType = (int)CESEnum_BaseType.esBaseTypeNum, Expr = "a11_parts.Qty * 10" });
+        rule.MakeDesc();
+        var repo = R2<cRuleCadWriterRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("p2", rs.get_fieldsText("No"));
+            Assert.Equal(90, rs.get_fieldsInt("Qty"));
+            Assert.Equal(0, rs.get_fieldsInt("CAXS_Flag"));
+        }
+        cRuleCadWriter read = R2<cRuleCadWriterRepo>().GetOne(rule.RuleId);
+        Assert.Equal("Part", read.TargetDt);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Contains(R2<cRuleCadWriterRepo>().GetList(CESEnum_CaxDocType.AutoCAD, folder.ClassId), r => r.RuleId == rule.RuleId);
+        Assert.DoesNotContain(R2<cRuleCadWriterRepo>().GetAll(CESEnum_CaxDocType.SolidWorks), r => r.RuleId == rule.RuleId);
+        Assert.Contains(R2<cRuleCadWriterRepo>().GetAll(0), r => r.RuleId == rule.RuleId);
+        // Deleting the folder leaves the rule in folder 0.
+        Assert.True(classes.Delete(folder.ClassId), classes.ErrDescription);
+        Assert.Equal(0, R2<cRuleCadWriterRepo>().GetOne(rule.RuleId).ClassId);
+        read.FillManner.Item(0).Expr = "a11_other.Item";
+        var upd = R2<cRuleCadWriterRepo>();
+        Assert.False(upd.Update(ref read));
+        Assert.NotEqual("", upd.ErrDescription);
+        Assert.True(R2<cRuleCadWriterRepo>().Delete(rule.RuleId));
+        Assert.Null(R2<cRuleCadWriterRepo>().GetOne(rule.RuleId));
+    }
+
+    [Fact]
+    public void QueryRuleSelectsTheValuesItFillsAndIsStoredWithItsFills()
+    {
+        DataTable("a11_price", "Price", "Item");
+        Db.Exec("insert into a11_price (Item, Price) values ('a', 3), ('b', 8), ('c', 12)");
+        var rule = new cRuleQry { RtId = "rtQ" + Run, RuleName = "prices", Op = "1", Dts = "a11_price", FilterCond = "a11_price.Price > 5" };
+        rule.FillManner.Add(1, "Item", "a11_price.Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByDesc, 1, false, CESEnum_BaseType.esBaseTypeString);
+        rule.FillManner.Add(2, "Price", "a11_price.Price * 2", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        rule.MakeDesc();
+        var repo = R2<cRuleQryRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(2, rs.rowCount);
+            Assert.Equal("c", rs.get_fieldsText(0));
+            Assert.Equal(24, rs.get_fieldsInt(1));
+        }
+        cRuleQry read = R2<cRuleQryRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_price", read.Dts);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Single(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
+        string msg = "";
+        var twin = new cRuleQry { RtId = rule.RtId, RuleName = "prices" };
+        Assert.False(R2<cRuleQryRepo>().CheckUnique(twin, ref msg));
+        // Filling into a table the template does not have is refused.
+        read.FillManner.DtNameDest = "NoSuchTable";
+        var upd = R2<cRuleQryRepo>();
+        Assert.False(upd.Update(ref read));
+        Assert.Contains("NoSuchTable", upd.ErrDescription);
+        Assert.True(R2<cRuleQryRepo>().Delete(rule.RuleId));
+        Assert.Empty(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
+    }
+
+    [Fact]
+    public void ProcedureRuleReadsItsFunctionFromTheCatalogueAndPassesItsParameters()
+    {
+        Db.Exec("create or replace function a11_tax(amt float, rate int) returns float language sql as 'select amt * rate / 100.0'");
+        DataTable("a11_inv", "Amt", "No");
+        var repo = R2<cRuleProceduresRepo>();
+        var rule = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureQry) { RtId = "rtP" + Run, RuleName = "tax", Op = "1", Dts = "a11_inv" };
+        Assert.True(repo.GetSqlObjectInfo("a11_tax", ref rule), repo.ErrDescription);
+        Assert.Equal(Enum_SqlObjectType.FN, rule.SqlObjectInfo.Type);
+        Assert.Equal(new[] { "@amt", "@rate" }, rule.ParamSet.Select(p => p.Name));
+        Assert.Equal(CESEnum_BaseType.esBaseTypeNum, rule.ParamSet.Item("@rate").BaseType);
+        Assert.Equal("col", rule.SqlObjectInfo.RecordsetCols);
+        rule.ParamSet.Item("@amt").InputExpr = "a11_inv.Amt";
+        rule.ParamSet.Item("@rate").InputExpr = "8";
+        rule.MakeDesc();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Assert.Contains("a11_tax", rule.RuleSpec);
+        ESRule.cRuleProcedure read = R2<cRuleProceduresRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_tax", read.SqlObjectInfo.Name);
+        Assert.Equal("8", read.ParamSet.Item("@rate").InputExpr);
+        Assert.Single(R2<cRuleProceduresRepo>().GetList(rule.RuleId));
+
+        var none = new ESRule.cRuleProcedure();
+        var bad = R2<cRuleProceduresRepo>();
+        Assert.False(bad.GetSqlObjectInfo("a11_nosuch", ref none));
+        Assert.Contains("a11_nosuch", bad.ErrDescription);
+        Assert.True(R2<cRuleProceduresRepo>().DeleteOnRtId(rule.RtId));
+        Assert.Null(R2<cRuleProceduresRepo>().GetOne(rule.RuleId));
+    }
+
+    [Fact]
+    public void NewCaseRuleSelectsTheValuesOfTheNewRecords()
+    {
+        DataTable("a11_orders", "Qty", "Cust");
+        Db.Exec("insert into a11_orders (Cust, Qty) values ('k1', 4), ('k2', 0)");
+        var rule = new cRuleNewCase { RtId = "rtN" + Run, RtIdDest = "rtD" + Run, RuleName = "ship", Op = "1", FilterCond = "a11_orders.Qty > 0", FillerType = 1 };
+        rule.FillManner.Add(501, "Customer", "a11_orders.Cust", false, CESEnum_BaseType.esBaseTypeString);
+        rule.FillManner.Add(502, "Count", "a11_orders.Qty", false, CESEnum_BaseType.esBaseTypeNum);
+        rule.MakeDesc();
+        var repo = R2<cRuleNewCaseRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        // One row per new record, a column per field of it (F and the field's id).
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("k1", rs.get_fieldsText("F501"));
+            Assert.Equal(4, rs.get_fieldsInt("F502"));
+        }
+        cRuleNewCase read = R2<cRuleNewCaseRepo>().GetOne(rule.RuleId);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Equal("rtD" + Run, read.RtIdDest);
+        // A rule that fills nothing, or a field twice, is refused.
+        var empty = new cRuleNewCase { RtId = rule.RtId, RtIdDest = rule.RtIdDest, RuleName = "none", Op = "1" };
+        Assert.False(R2<cRuleNewCaseRepo>().Add(ref empty));
+        Assert.True(R2<cRuleNewCaseRepo>().Delete(rule.RuleId));
+    }
+
+    [Fact]
+    public void NewWordRuleSelectsTheValuesOfTheDocumentWhenItsConditionHolds()
+    {
+        DataTable("a11_letter", "Amt", "Name");
+        Db.Exec("insert into a11_letter (Name, Amt) values ('Ann', 7), ('Bob', 1)");
+        var rule = new cRuleNewWord { RtId = "rtW" + Run, RtIdDest = "wd" + Run, RuleName = "letter", Op = "1", FilterCond = "a11_letter.Amt > 5",
+            ExecCond = "a11_letter.Amt > 0" };
+        rule.FillManner.Add(601, "Name", "a11_letter.Name", false, CESEnum_BaseType.esBaseTypeString);
+        rule.MakeDesc();
+        var repo = R2<cRuleNewWordRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("Ann", rs.get_fieldsText(0));
+        }
+        Assert.NotEqual("", rule.ExecCondSpec);
+        cRuleNewWord read = R2<cRuleNewWordRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_letter.Amt > 0", read.ExecCond);
+        Assert.Equal(1, read.FillManner.Count);
+        read.ExecCond = "a11_letter.Amt >";
+        Assert.False(R2<cRuleNewWordRepo>().Update(ref read));
+        Assert.True(R2<cRuleNewWordRepo>().Delete(rule.RuleId));
     }
 }

@@ -8,6 +8,13 @@ source ../server/pg.sh
 # The LDAP directory the user import reads (slapd on 127.0.0.1:$LDAPPORT, loaded from ldap/users.ldif).
 export LDAPPORT=3899
 bash ldap/slapd.sh
+# Part A20's outside services: the cloud OCR stand-in reads images with Debian's tesseract and makes its
+# certificate with openssl; the OCR test draws its text in DejaVu Sans.
+need=""
+command -v tesseract >/dev/null || need="$need tesseract-ocr"
+command -v openssl >/dev/null || need="$need openssl"
+[ -e /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf ] || need="$need fonts-dejavu-core"
+[ -z "$need" ] || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null; }
 db=$(sed -n 's/^dbName=//p' server.ini)
 psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists \"$db\"" -c "create database \"$db\" owner es"
 dotnet build -nologo -v q ../server/ESServer.csproj

@@ -52,13 +52,13 @@ namespace ObraVan
             CESEnum_SysId sysId = CESEnum_SysId.none, bool viewOnly = false, string s9 = "", string refFld = "", int refErr = 0, bool b12 = false,
             bool b13 = true, string srcFld = "", bool b15 = false, bool b16 = false)
         {
-            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, "", refFld, refErr, b12, b13, srcFld);
+            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, s9, refFld, refErr, b12, b13, srcFld);
             // A self reference (e.g. SuperRoleId -> RoleId) refuses deleting a row others point to.
             if (!string.IsNullOrEmpty(refFld))
                 m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = m_main.TableName, Pks = new[] { refFld }, Fks = new[] { name }, OnDelete = Enum_DelAction.restrict, ErrNo = refErr });
         }
 
-        public void AddFldInMain(string name, ESDataTypes type, string dispName, string alias, int size, bool keyInTable, params object[] more) =>
+        public void AddFldInMain(string name, ESDataTypes type, string dispName, string alias = "", int size = 0, bool keyInTable = false, params object[] more) =>
             AddFldInMain(name, type, dispName, alias, size, keyInTable, CESEnum_SysId.none);
 
         public BOTable AddSubTable(string name, string view = "", string dispName = "", string alias = "", bool autoLoad = false,
@@ -84,7 +84,7 @@ namespace ObraVan
             AddFk(m_main.TableName, sub, fld, refFld, onDelete, onUpdate);
 
         /// <summary>Links sub to parent: pks of the parent, fks of the sub, as comma lists.</summary>
-        public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete, Enum_DelAction onUpdate = Enum_DelAction.none)
+        public void AddFk(string parent, string sub, string pks, string fks, Enum_DelAction onDelete = Enum_DelAction.cascade, Enum_DelAction onUpdate = Enum_DelAction.none)
         {
             m_fks.Add(new FkInfo { Parent = parent, Sub = sub, Pks = Split(pks), Fks = Split(fks), OnDelete = onDelete, OnUpdate = onUpdate });
         }
@@ -152,7 +152,19 @@ namespace ObraVan
 
         private IEnumerable<FkInfo> FksFrom(string parent) => m_fks.Where(f => f.Parent.Equals(parent, StringComparison.OrdinalIgnoreCase) && !(f.Sub.Equals(parent, StringComparison.OrdinalIgnoreCase) && f.OnDelete != Enum_DelAction.restrict));
 
-        private FkInfo FkOf(string sub) => m_fks.FirstOrDefault(f => f.Sub.Equals(sub, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase));
+        private FkInfo FkOf(string sub) => m_fks.FirstOrDefault(f => f.Sub.Equals(sub, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase)) ?? SharedKeyFk(sub);
+
+        /// <summary>
+        /// A One2One sub table declared without a foreign key shares the main table's key: it holds every
+        /// key field of the main table under the same name (MbMenuRangeKpiRepo: ES_MbMenuRangeKPI.MRId).
+        /// </summary>
+        private FkInfo SharedKeyFk(string sub)
+        {
+            SubInfo s = m_subs.FirstOrDefault(x => x.Rela == Enum_RelaType.One2One && x.Table.TableName.Equals(sub, StringComparison.OrdinalIgnoreCase));
+            string[] keys = m_main.KeyFlds.Select(k => k.FldName).ToArray();
+            if (s == null || keys.Length == 0 || !keys.All(k => s.Table.Flds.ContainsKey(k.ToLower()))) return null;
+            return new FkInfo { Parent = m_main.TableName, Sub = s.Table.TableName, Pks = keys, Fks = keys, OnDelete = Enum_DelAction.none };
+        }
 
         /// <summary>"(fk1=? and fk2=?) or (...)" over the key values of the given parent rows.</summary>
         private static string KeysWhere(FkInfo fk, BOTable parent, IEnumerable<int> rows, cESParams p, string prefix = "")
@@ -190,10 +202,10 @@ namespace ObraVan
         }
 
         /// <summary>The sub-table filters as EXISTS conditions on the main rows.</summary>
-        private string SubFilterWhere(cESParams p)
+        private string SubFilterWhere(cESParams p, bool write = false)
         {
             var parts = new List<string>();
-            string mainRef = m_main.TableAlias != "" ? m_main.TableAlias : m_main.Source();
+            string mainRef = m_main.TableAlias != "" && !write ? m_main.TableAlias : m_main.Source(write);
             foreach (SubInfo s in m_subs.Where(x => x.Table.HasFilter))
             {
                 FkInfo fk = FkOf(s.Table.TableName);
@@ -246,8 +258,9 @@ namespace ObraVan
             return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
         }
 
+        // Its callers pass true when they set no sub-table filter and false when they do: the flag reads the main table only.
         public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
-            GetList(!UseSubTabFilter, false, "", b4, flds);
+            GetList(UseSubTabFilter, false, "", b4, flds);
 
         public bool GetSubTableByPk(string sub, int mainRow) => LoadSubs(sub, new[] { mainRow });
 
@@ -321,8 +334,8 @@ namespace ObraVan
         /// <summary>Whether the sub table is named in the comma list of sub tables Add/Update are asked to write too.</summary>
         private static bool Listed(string subTabs, SubInfo s) => Split(subTabs).Contains(s.Table.TableName, StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Writes one sub table: replaced for the main row, or its staged rows added or updated.</summary>
-        public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string s5 = "", string s6 = "")
+        /// <summary>Writes one sub table: replaced for the main row, or each staged row updated (only cols when given) where it is stored, else added.</summary>
+        public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string cols = "", string s6 = "")
         {
             SubInfo s = m_subs.FirstOrDefault(x => x.Table.TableName.Equals(sub, StringComparison.OrdinalIgnoreCase));
             if (s == null) return true;
@@ -343,7 +356,7 @@ namespace ObraVan
             }
             for (int r = 0; r < t.RecordNum; r++)
             {
-                bool ok = t.CheckUnique(r) ? t.Add2DB(r) : t.Update2DB(r);
+                bool ok = t.RowExists(r) ? t.Update2DB(r, "", cols) : t.Add2DB(r);
                 if (!ok) { SetErr(t.ErrInfo); return false; }
             }
             return true;
@@ -358,14 +371,17 @@ namespace ObraVan
         }
 
         /// <summary>
-        /// Deletes the main rows the filter selects. Foreign keys cascade the delete to sub rows;
-        /// restrict keys refuse it while referring rows exist.
+        /// Deletes the main rows the filter selects, with b2 (as GetList's UseSubTabFilter) only those the
+        /// sub-table filters select too (MbMenuRepo.ResetMenu: the menus whose ES_MbMenu row is not built in).
+        /// Foreign keys cascade the delete to sub rows; restrict keys refuse it while referring rows exist.
         /// </summary>
         public bool Delete(bool delSub = true, bool b2 = false, bool b3 = true)
         {
             ClearErr();
             var p = new cESParams();
             string where = m_main.GetWherePartByFilter(ref p);
+            string subWhere = b2 ? SubFilterWhere(p, true) : "";
+            if (subWhere != "") where = where == "" ? subWhere : where + " and " + subWhere;
             if (where == "" && m_main.RecordNum > 0 && m_main.KeyFlds.Any())
             {
                 var keyFk = new FkInfo { Pks = m_main.KeyFlds.Select(k => k.FldName).ToArray() };
