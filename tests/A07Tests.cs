@@ -761,6 +761,13 @@ public class A07JobTests
         TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 6);
         Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.1'"));
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.3'"));
+        // A rule undo re-applies the lock rules of the templates it collected, and only theirs.
+        cTmp y = NewTmp("A07_Lock2");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId, LockState, LockInServer) values ('a07l.4', '{y.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1), "
+            + $"('a07l.5', 'other.1', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1)");
+        TmpRepo().bbg(y.RtId + ",none");
+        Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.4'"));
+        Assert.Equal((int)CESAcl.CESEnum_ActLevel.forceR, Count("select LockState from ES_RepCase where RcId='a07l.5'"));
     }
 
     // A07.J23: an attached field computed over the record is saved, renumbered and removed.

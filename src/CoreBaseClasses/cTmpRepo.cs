@@ -642,6 +642,42 @@ using System.Linq;
         private void updTmpFilterXPath(string rtId, string spec, bool dependDate, rv_Filter.enumReferStyle style, int mode)
             => SetLock_Rt(rtId, spec, dependDate, (int)style, mode);
 
+        // The names the facade (cESM) calls these by.
+        internal void bbh() => deLockExpSpec();
+        internal void bbi() => deLockDeleteExpSpec();
+        internal void bbj() => deHidExpSpec();
+        internal bool ban(string rtId, string shXml) => _SaveSheetInfoXml(rtId, shXml);
+        internal void bbc(string rtid, string path, IDBAccessor dba = null) => MoveTmpImg(rtid, path, dba);
+        internal void bbd(string rtid) => MoveTmpWkImg(rtid);
+        internal void bbe(LocalDB localDb, string rtid) => OnStep5Next(localDb, rtid);
+        internal void bbe(LocalDB localDb, string rtid, ref string file, ref string file1, ref string fileExtName, CESEnum_fileFormat fileFormat = CESEnum_fileFormat.xls, bool onlyDown = false)
+            => OnStep5Next(localDb, rtid, ref file, ref file1, ref fileExtName, fileFormat, onlyDown);
+        internal void bar(string rtId, int lockKind = 0, int mode = 0, string rcId = "", string wiId = "") => SetLock_Rt(rtId, lockKind, mode, rcId, wiId);
+        internal void bar(string rtId, string spec, bool dependDate, int lockKind, int mode, string rcId, string wiId) => SetLock_Rt(rtId, spec, dependDate, lockKind, mode, rcId, wiId);
+        internal string GetRtIdByName(string rtName) => get_RtIdByRtName(rtName);
+        internal string GetTmpId(string rtName) => get_RtIdByRtName(rtName);
+        internal string getTmpIdOfProductByTmpName(string rtName) => get_RtIdByRtName(rtName);
+        internal string GetRtId4RtNameAuto(string rtName) => get_RtIdByRtName(rtName);
+        // Per template set (ids joined by ','), as a rule undo collects them: lock, hide, delete lock.
+        internal void bbg(string rtIds) => deXPathByLockExpSpec(rtIds);
+        internal void bbk(string rtIds) => deXPathByHidExpSpec(rtIds);
+        internal void bbl(string rtIds) => deXPathByLockDeleteExpSpec(rtIds);
+
+        /// <summary>True when the template has picture or link fields, whose values a save keeps as pictures or links.</summary>
+        internal bool IsTmpIdHasExp(string rtId)
+        {
+            BOTable bt = this.SubTable(TableConstStr.ES_v_Rtfs);
+            bt.ClearValuesAndFilter();
+            bt.SetFilter(EnumRtfInfo.RtId, rtId, "=");
+            bt.SetFilter(EnumRtfInfo.BaseType, (int)enumBType.TabImage, "in");
+            bt.AddValue2Filter(EnumRtfInfo.BaseType, (int)enumBType.TabLink);
+            if (!bt.GetOne("RtfId"))
+            {
+                this.ThrowError(bt.ErrInfo);
+            }
+            return bt.RecordNum > 0;
+        }
+
         internal void deLockExpSpec()
         {
             this.ClearValuesAndFilter();
@@ -697,6 +733,22 @@ using System.Linq;
             }
         }
 
+        internal void deXPathByLockExpSpec(string rtIds)
+        {
+            this.ClearValuesAndFilter();
+            BOTable bt = this.SubTable(TableConstStr.ES_Tmp);
+            bt.SetFilterIn("RtId", rtIds, false);
+
+            string fldNames = EnumRtInfo.RtId + "," + EnumTmpInfo.LockExpSpec + "," + EnumTmpInfo.LockDependDate;
+            if (!bt.GetList(false, fldNames))
+            {
+                this.ThrowError(bt.ErrInfo);
+            }
+            for (int i = 0; i < bt.RecordNum; i++)
+            {
+                this.updTmpFilterXPath(bt.GetFldText(EnumRtInfo.RtId, i), bt.GetFldText(EnumTmpInfo.LockExpSpec, i), bt.GetFldValue<int>(EnumTmpInfo.LockDependDate, i) != 0, rv_Filter.enumReferStyle.father, 6);
+            }
+        }
         internal void deXPathByHidExpSpec(string rtIds)
         {
             this.ClearValuesAndFilter();
