@@ -291,6 +291,8 @@ public class ESAttchFieldRepo : BOSet {
     /// <param name="o">原旧的数据表名或数据表别名</param>
     /// <param name="n">新的数据表名，为空表示不修改</param>
     /// 
+    /// <summary>The name the facade calls UpdateDtNames_ by.</summary>
+    internal void bgd(string fldIds, string o, string n) => UpdateDtNames_(fldIds, o, n);
     internal void UpdateDtNames_(string fldIds, string o, string n) {
         int iTmp = 0;
         ESAttchField fld;

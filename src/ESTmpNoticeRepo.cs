@@ -628,6 +628,11 @@ public class ESTmpNoticeRepo : BOSet
         }
         return b;
     }
+    // The names the facade calls these by.
+    internal void cwt(string rtIds, string psName, string psValue) => ReparseExprs(rtIds, psName, psValue);
+    internal void cxg(string ids) => RefreshByTemplates(ids);
+    internal void cxg(string ids, string rcId) => RefreshAfterCaseSave(ids, rcId);
+    internal bool cxg() => RefreshAllByServerTime();
     /// <summary>
     /// 根据多个表达式ido病历时刷新提示
     /// </summary>

@@ -1429,6 +1429,28 @@ namespace ESCore3
         /// <summary>Makes the local tables of a template table in the local database (see CreateLocalTables).</summary>
         internal void GenCreateDenySql(ESRtTable t, IDBAccessor dba) => CreateLocalTables(t, dba);
 
+        // The names the facade, rules and other repositories call these by.
+        internal ESRtTable GetByDtName(string rtId, string dtName) => GetOne(rtId, dtName);
+        internal ESRtTable GetOneByName(string rtId, string dtName) => GetOne(rtId, dtName);
+        internal ESRtTable cor(string rtId, string dtName) => GetOne(rtId, dtName);
+        internal BOTable GetNullRecordSet(int rttId = 0, int rtfId = 0) => GetRtFlds(rttId, rtfId);
+        internal void SaveToDB(ESRtTable t, IDBAccessor dba) => CreateLocalTables(t, dba);
+        internal void cpm(ESRtTable t, IDBAccessor dba) => CreateLocalTables(t, dba);
+        internal ESRtTables TablesForDataTable(string dtName) => GetAllByDtName(dtName);
+        internal bool UpdInfoAfterWFDel(string rtId) => RemoveWf(rtId);
+        internal void _DelAllTabData(ESRtTable t, IDBAccessor localdba, string rcIds = "", bool hasWf = false) => ClearData(t, localdba, rcIds, hasWf);
+        internal void cow(ESRtTable t, IDBAccessor localdba, string rcIds = "", bool hasWf = false) => ClearData(t, localdba, rcIds, hasWf);
+        internal bool cpc(ref string msg, string sheetIds, string dtRngs, string rtId) => RefreshDtRng(ref msg, sheetIds, dtRngs, rtId);
+        internal bool com(IDBAccessor dbaLocal, int rttId, string rtfIds = "", string tmpTableND = "", bool addRn = false, int addCn = -1, bool addValues = true,
+            string otherDB = "", bool unCondRnPk = false, bool unCondCnPk = false, int cmdTimeout = -1, bool dataEncrypt = false)
+            => CreateTempTable(dbaLocal, rttId, rtfIds, tmpTableND, addRn, addCn, addValues, otherDB, unCondRnPk, unCondCnPk, cmdTimeout, dataEncrypt);
+        internal void cpo(string rtId, string rtfIds, string kk, ref Dictionary<string, object> data, bool withPrefix = false, IDBAccessor dba = null)
+            => GetLocalData(rtId, rtfIds, kk, ref data, withPrefix, dba);
+        internal void cpo(ESRtTable t, string rtfIds, string kk, ref Dictionary<string, object> data, bool withPrefix = false, IDBAccessor dba = null)
+            => GetLocalData(t, rtfIds, kk, ref data, withPrefix, dba);
+        /// <summary>After a rename, loads again onto the fields of ts the link and standard conditions of the fields rtfIds that refer to them.</summary>
+        internal bool cpl(ref ESRtTables ts, string rtfIds) => coh.loading_wfRt_opCondSpec(ref ts, rtfIds);
+
         internal bool DeleteAll(string rtId)
         {
             ClearValuesAndFilter();

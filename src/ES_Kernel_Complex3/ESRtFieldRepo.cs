@@ -1140,6 +1140,18 @@ namespace ES_Kernel_Complex3
         internal void SaveNotNullCond(int rttId, string rtfIds, string oldLiteral = "", string newLiteral = "") => batChgNotNullCond(rttId, rtfIds, oldLiteral, newLiteral);
         internal void EncryptData(string tblName, ESRtFields flds, Enum_DataEncrypt_TriggerType triggerType, bool useTableRcId = false, bool byCrAndSv = false, string kkValue = "", bool includeWi = true, string rcIds = "")
             => UpdDataEncrypt(tblName, flds, triggerType, useTableRcId, byCrAndSv, kkValue, includeWi, rcIds);
+        internal void clk(string tblName, ESRtFields flds, Enum_DataEncrypt_TriggerType triggerType, bool useTableRcId = false, bool byCrAndSv = false, string kkValue = "", bool includeWi = true, string rcIds = "")
+            => UpdDataEncrypt(tblName, flds, triggerType, useTableRcId, byCrAndSv, kkValue, includeWi, rcIds);
+        // The names the facade and the rules call these by.
+        internal void cko(string rtfIds, string oldLiteral = "", string newLiteral = "") => batChgLinkOpSpec(rtfIds, oldLiteral, newLiteral);
+        internal void ckp(string rtfIds, string oldLiteral = "", string newLiteral = "") => batChgStdOpCond(rtfIds, oldLiteral, newLiteral);
+        internal void clj(int rttId, string rtfIds, string oldLiteral = "", string newLiteral = "") => batChgNotNullCond(rttId, rtfIds, oldLiteral, newLiteral);
+        internal int cld(string dtName, string fldName, string rtId) => GetRtfId(dtName, fldName, rtId);
+        internal int GetRtfId4(string dtName, string fldName, string rtId) => GetRtfId(dtName, fldName, rtId);
+        internal ESRtFields cks(string rtfIds) => GetFldsOnRfs(rtfIds);
+        internal List<cm> clg(string rtId, string rfIds = "*", bool contOnly = false) => GetRfInfoInMgExTrigger(rtId, rfIds, contOnly);
+        internal void clh(string rtId, string fullNames, ref string addrs) => GetRelativeAddress(rtId, fullNames, ref addrs);
+        internal bool clf(ref ESRtTables tbs, string rtfIds) => loading_wfRt_opCondSpec(ref tbs, rtfIds);
 
         /// <summary>Reads the fields of the template's tables ts into them; false with the error set when the read fails.</summary>
         internal bool GetFields(ref ESRtTables ts, string rtId)
