@@ -313,6 +313,33 @@ public class A18Tests
         Assert.Null(t.FindByKey(999));
     }
 
+    [Fact]
+    public void AScenarioWithItsOwnFieldsListsThemWithTheirTitlesAndHiddenFlags()
+    {
+        LocalTemplateFields("RT1602");
+        // The template's tables and fields on the server (parts A05 and A07), as its designer stores them.
+        Db.Exec("insert into ES_DataTable(DtId,DtName) values (18301,'Order'), (18302,'Lines')");
+        Db.Exec("insert into ES_DataField(FldId,DtId,FldName) values (18311,18301,'No'), (18312,18301,'Customer'), (18313,18302,'Item')");
+        Db.Exec("insert into ES_Rtts(RttId,RtId,DtId,Style) values (161,'RT1602',18301,0), (162,'RT1602',18302,1)");
+        Db.Exec("insert into ES_Rtfs(RtfId,RtId,FldId,RttId) values (1601,'RT1602',18311,161), (1602,'RT1602',18312,161), (1603,'RT1602',18313,162)");
+        Db.Exec("insert into ES_MbFunc(FuncId,FuncName,LinkType,LinkId) values (18300,'Fill',0,'RT1602')");
+        Db.Exec("insert into ES_MbScenario(ScenarioId,FuncId,ScenarioType) values (18300,18300,1), (18301,18300,0)");
+        Db.Exec("insert into ES_MbRange(RangeId,PageId,ScenarioId) values (18300,1,18300), (18301,1,18301)");
+        Db.Exec("insert into ES_MbRangeItem(ItemId,RangeId,RtfId,Title,Hidden) values (18300,18300,1602,'Client',0), (18301,18300,1603,'Item',1), (18302,18301,1601,'Number',0)");
+        var t = new ESMbTables20(Db.St);
+        Assert.True(t.GetAll("RT1602", Enum_ScenarioType.FillRc), t.ErrDescription);
+        var fields = t.MbTables.SelectMany(x => x.Fields).ToList();
+        Assert.Equal(new[] { 1602, 1603, 1634, 1640, 1650 }, fields.Select(f => f.RtfId));
+        Assert.Equal(new[] { (161, "Order", 0), (162, "Lines", 1), (169, "Customers", 0) }, t.MbTables.Select(x => (x.RttId, x.Title, x.Style)));
+        Assert.Equal(("Client", false), (fields[0].Title, fields[0].Hidden));
+        Assert.True(fields[1].Hidden);
+        Assert.DoesNotContain(fields, f => f.RtfId == 1601);
+
+        Assert.True(t.GetAll("RT1602", Enum_ScenarioType.Readonly));
+        Assert.Equal("Number", t.MbTables.SelectMany(x => x.Fields).First().Title);
+    }
+
+
     // A18.J17
     [Fact]
     public void GenericQueryJoinsFiltersAndPages()
