@@ -1,5 +1,6 @@
 using System.Linq;
 using ESDAL;
+using ESFramework.Rule;
 using ObraVan;
 using Xunit;
 
@@ -162,12 +163,13 @@ public class A11RulesTests
         return id;
     }
 
-    /// <summary>The SQL of a rule's spec for the application database (usedb 1, or the spec itself), its parameters bound.</summary>
+    /// <summary>The SQL of a rule's spec for the application database (usedb 1, else its only spec), its parameters bound.</summary>
     private static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
     {
         var doc = new System.Xml.XmlDocument();
         doc.LoadXml(ruleSpec);
-        var spec = (System.Xml.XmlElement)(doc.DocumentElement.Name == "specs" ? doc.DocumentElement.SelectSingleNode("spec[@usedb='1']") : doc.DocumentElement);
+        var spec = (System.Xml.XmlElement)(doc.DocumentElement.Name == "specs"
+            ? doc.DocumentElement.SelectSingleNode("spec[@usedb='1']") ?? doc.DocumentElement.SelectSingleNode("spec") : doc.DocumentElement);
         var ps = new cESParams();
         foreach (System.Xml.XmlElement p in spec.SelectNodes("params/p"))
             DBHelper.SetCol(ref ps, p.GetAttribute("paramname"), p.GetAttribute("paramname") == "<rcid>" ? rcId : (object)Db.St.loginInfo.userName);
@@ -355,5 +357,166 @@ public class A11RulesTests
         var empty = new cRuleInsDT { RtId = rule.RtId, RuleName = "empty", Op = "1", Dts = "a11_cust", DtIdDest = q, DtNameDest = "a11_mailq" };
         Assert.False(R2<cRuleInsDTRepo>().Add(ref empty));
         Assert.True(R2<cRuleInsDTRepo>().Delete(rule.RuleId));
+    }
+
+    [Fact]
+    public void CaxWriterRuleWritesDataIntoADocumentClassAndIsListedByDocumentAndFolder()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a11caxw" + Run);
+        System.IO.Directory.CreateDirectory(dir);
+        CaxFunc.DDFolder = dir;
+        System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "1.xml"),
+            "<dd><tabs><tab name=\"Part\"><flds><fld name=\"No\" dt=\"5\" strLen=\"20\"/><fld name=\"Qty\" dt=\"1\"/></flds></tab></tabs></dd>");
+        DataTable("a11_parts", "Qty", "Item");
+        Db.Exec("insert into a11_parts (Item, Qty) values ('p1', 2), ('p2', 9)");
+        IcBOClassRepo classes = cBOClassRepoFacotry.Create(ESClassType.CaxWriterCAD, Db.St);
+        cBOClass folder = cBOClassFactory.Create(ESClassType.CaxWriterCAD);
+        folder.ClassName = "w" + Run;
+        Assert.True(classes.Save(folder), classes.ErrDescription);
+
+        var rule = new cRuleCadWriter { RtId = "", RuleName = "parts" + Run, Op = "1", CaxDocType = CESEnum_CaxDocType.AutoCAD, TargetDt = "Part",
+            TargetDtName = "Part", sDts = "a11_parts", FilterCond = "a11_parts.Qty > 5", ClassId = folder.ClassId };
+        rule.FillManner.Add(new cRuleCadWriter_Fill { FldId = "No", FldName = "No", FldType = (int)CESEnum_BaseType.esBaseTypeString, Expr = "a11_parts.Item" });
+        rule.FillManner.Add(new cRuleCadWriter_Fill { FldId = "Qty", FldName = "Qty", FldType = (int)CESEnum_BaseType.esBaseTypeNum, Expr = "a11_parts.Qty * 10" });
+        rule.MakeDesc();
+        var repo = R2<cRuleCadWriterRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("p2", rs.get_fieldsText("No"));
+            Assert.Equal(90, rs.get_fieldsInt("Qty"));
+            Assert.Equal(0, rs.get_fieldsInt("CAXS_Flag"));
+        }
+        cRuleCadWriter read = R2<cRuleCadWriterRepo>().GetOne(rule.RuleId);
+        Assert.Equal("Part", read.TargetDt);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Contains(R2<cRuleCadWriterRepo>().GetList(CESEnum_CaxDocType.AutoCAD, folder.ClassId), r => r.RuleId == rule.RuleId);
+        Assert.DoesNotContain(R2<cRuleCadWriterRepo>().GetAll(CESEnum_CaxDocType.SolidWorks), r => r.RuleId == rule.RuleId);
+        Assert.Contains(R2<cRuleCadWriterRepo>().GetAll(0), r => r.RuleId == rule.RuleId);
+        // Deleting the folder leaves the rule in folder 0.
+        Assert.True(classes.Delete(folder.ClassId), classes.ErrDescription);
+        Assert.Equal(0, R2<cRuleCadWriterRepo>().GetOne(rule.RuleId).ClassId);
+        read.FillManner.Item(0).Expr = "a11_other.Item";
+        var upd = R2<cRuleCadWriterRepo>();
+        Assert.False(upd.Update(ref read));
+        Assert.NotEqual("", upd.ErrDescription);
+        Assert.True(R2<cRuleCadWriterRepo>().Delete(rule.RuleId));
+        Assert.Null(R2<cRuleCadWriterRepo>().GetOne(rule.RuleId));
+    }
+
+    [Fact]
+    public void QueryRuleSelectsTheValuesItFillsAndIsStoredWithItsFills()
+    {
+        DataTable("a11_price", "Price", "Item");
+        Db.Exec("insert into a11_price (Item, Price) values ('a', 3), ('b', 8), ('c', 12)");
+        var rule = new cRuleQry { RtId = "rtQ" + Run, RuleName = "prices", Op = "1", Dts = "a11_price", FilterCond = "a11_price.Price > 5" };
+        rule.FillManner.Add(1, "Item", "a11_price.Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByDesc, 1, false, CESEnum_BaseType.esBaseTypeString);
+        rule.FillManner.Add(2, "Price", "a11_price.Price * 2", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        rule.MakeDesc();
+        var repo = R2<cRuleQryRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(2, rs.rowCount);
+            Assert.Equal("c", rs.get_fieldsText(0));
+            Assert.Equal(24, rs.get_fieldsInt(1));
+        }
+        cRuleQry read = R2<cRuleQryRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_price", read.Dts);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Single(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
+        string msg = "";
+        var twin = new cRuleQry { RtId = rule.RtId, RuleName = "prices" };
+        Assert.False(R2<cRuleQryRepo>().CheckUnique(twin, ref msg));
+        // Filling into a table the template does not have is refused.
+        read.FillManner.DtNameDest = "NoSuchTable";
+        var upd = R2<cRuleQryRepo>();
+        Assert.False(upd.Update(ref read));
+        Assert.Contains("NoSuchTable", upd.ErrDescription);
+        Assert.True(R2<cRuleQryRepo>().Delete(rule.RuleId));
+        Assert.Empty(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
+    }
+
+    [Fact]
+    public void ProcedureRuleReadsItsFunctionFromTheCatalogueAndPassesItsParameters()
+    {
+        Db.Exec("create or replace function a11_tax(amt float, rate int) returns float language sql as 'select amt * rate / 100.0'");
+        DataTable("a11_inv", "Amt", "No");
+        var repo = R2<cRuleProceduresRepo>();
+        var rule = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureQry) { RtId = "rtP" + Run, RuleName = "tax", Op = "1", Dts = "a11_inv" };
+        Assert.True(repo.GetSqlObjectInfo("a11_tax", ref rule), repo.ErrDescription);
+        Assert.Equal(Enum_SqlObjectType.FN, rule.SqlObjectInfo.Type);
+        Assert.Equal(new[] { "@amt", "@rate" }, rule.ParamSet.Select(p => p.Name));
+        Assert.Equal(CESEnum_BaseType.esBaseTypeNum, rule.ParamSet.Item("@rate").BaseType);
+        Assert.Equal("col", rule.SqlObjectInfo.RecordsetCols);
+        rule.ParamSet.Item("@amt").InputExpr = "a11_inv.Amt";
+        rule.ParamSet.Item("@rate").InputExpr = "8";
+        rule.MakeDesc();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Assert.Contains("a11_tax", rule.RuleSpec);
+        ESRule.cRuleProcedure read = R2<cRuleProceduresRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_tax", read.SqlObjectInfo.Name);
+        Assert.Equal("8", read.ParamSet.Item("@rate").InputExpr);
+        Assert.Single(R2<cRuleProceduresRepo>().GetList(rule.RuleId));
+
+        var none = new ESRule.cRuleProcedure();
+        var bad = R2<cRuleProceduresRepo>();
+        Assert.False(bad.GetSqlObjectInfo("a11_nosuch", ref none));
+        Assert.Contains("a11_nosuch", bad.ErrDescription);
+        Assert.True(R2<cRuleProceduresRepo>().DeleteOnRtId(rule.RtId));
+        Assert.Null(R2<cRuleProceduresRepo>().GetOne(rule.RuleId));
+    }
+
+    [Fact]
+    public void NewCaseRuleSelectsTheValuesOfTheNewRecords()
+    {
+        DataTable("a11_orders", "Qty", "Cust");
+        Db.Exec("insert into a11_orders (Cust, Qty) values ('k1', 4), ('k2', 0)");
+        var rule = new cRuleNewCase { RtId = "rtN" + Run, RtIdDest = "rtD" + Run, RuleName = "ship", Op = "1", FilterCond = "a11_orders.Qty > 0", FillerType = 1 };
+        rule.FillManner.Add(501, "Customer", "a11_orders.Cust", false, CESEnum_BaseType.esBaseTypeString);
+        rule.FillManner.Add(502, "Count", "a11_orders.Qty", false, CESEnum_BaseType.esBaseTypeNum);
+        rule.MakeDesc();
+        var repo = R2<cRuleNewCaseRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        // One row per new record, a column per field of it (F and the field's id).
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("k1", rs.get_fieldsText("F501"));
+            Assert.Equal(4, rs.get_fieldsInt("F502"));
+        }
+        cRuleNewCase read = R2<cRuleNewCaseRepo>().GetOne(rule.RuleId);
+        Assert.Equal(2, read.FillManner.Count);
+        Assert.Equal("rtD" + Run, read.RtIdDest);
+        // A rule that fills nothing, or a field twice, is refused.
+        var empty = new cRuleNewCase { RtId = rule.RtId, RtIdDest = rule.RtIdDest, RuleName = "none", Op = "1" };
+        Assert.False(R2<cRuleNewCaseRepo>().Add(ref empty));
+        Assert.True(R2<cRuleNewCaseRepo>().Delete(rule.RuleId));
+    }
+
+    [Fact]
+    public void NewWordRuleSelectsTheValuesOfTheDocumentWhenItsConditionHolds()
+    {
+        DataTable("a11_letter", "Amt", "Name");
+        Db.Exec("insert into a11_letter (Name, Amt) values ('Ann', 7), ('Bob', 1)");
+        var rule = new cRuleNewWord { RtId = "rtW" + Run, RtIdDest = "wd" + Run, RuleName = "letter", Op = "1", FilterCond = "a11_letter.Amt > 5",
+            ExecCond = "a11_letter.Amt > 0" };
+        rule.FillManner.Add(601, "Name", "a11_letter.Name", false, CESEnum_BaseType.esBaseTypeString);
+        rule.MakeDesc();
+        var repo = R2<cRuleNewWordRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        using (IESRecordset rs = Db.Query(SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("Ann", rs.get_fieldsText(0));
+        }
+        Assert.NotEqual("", rule.ExecCondSpec);
+        cRuleNewWord read = R2<cRuleNewWordRepo>().GetOne(rule.RuleId);
+        Assert.Equal("a11_letter.Amt > 0", read.ExecCond);
+        Assert.Equal(1, read.FillManner.Count);
+        read.ExecCond = "a11_letter.Amt >";
+        Assert.False(R2<cRuleNewWordRepo>().Update(ref read));
+        Assert.True(R2<cRuleNewWordRepo>().Delete(rule.RuleId));
     }
 }

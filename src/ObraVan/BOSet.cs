@@ -258,8 +258,9 @@ namespace ObraVan
             return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
         }
 
+        // Its callers pass true when they set no sub-table filter and false when they do: the flag reads the main table only.
         public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
-            GetList(!UseSubTabFilter, false, "", b4, flds);
+            GetList(UseSubTabFilter, false, "", b4, flds);
 
         public bool GetSubTableByPk(string sub, int mainRow) => LoadSubs(sub, new[] { mainRow });
 
@@ -325,15 +326,16 @@ namespace ObraVan
             ClearErr();
             if (!m_main.Update2DB(-1, "", cols)) { SetErr(m_main.ErrInfo); return false; }
             foreach (SubInfo s in m_subs.Where(x => x.Save == Enum_SaveAction.add_upd || x.Save == Enum_SaveAction.update || Listed(flds, x)))
-                if (!UpdateSubTable(s.Table.TableName, s.Save != Enum_SaveAction.update)) return false;
+                // A One2One row is written in place (its unstaged columns kept, expressions such as Ver+1 applied), added when missing.
+                if (!(s.Rela == Enum_RelaType.One2One && m_fks.Any(f => f.Sub.Equals(s.Table.TableName, StringComparison.OrdinalIgnoreCase) && !f.Sub.Equals(f.Parent, StringComparison.OrdinalIgnoreCase)) ? UpsertRows(s) : UpdateSubTable(s.Table.TableName, s.Save != Enum_SaveAction.update))) return false;
             return true;
         }
 
         /// <summary>Whether the sub table is named in the comma list of sub tables Add/Update are asked to write too.</summary>
         private static bool Listed(string subTabs, SubInfo s) => Split(subTabs).Contains(s.Table.TableName, StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Writes one sub table: replaced for the main row, or its staged rows added or updated.</summary>
-        public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string s5 = "", string s6 = "")
+        /// <summary>Writes one sub table: replaced for the main row, or each staged row updated (only cols when given) where it is stored, else added.</summary>
+        public bool UpdateSubTable(string sub, bool deleteFirst = true, string s3 = "", object o4 = null, string cols = "", string s6 = "")
         {
             SubInfo s = m_subs.FirstOrDefault(x => x.Table.TableName.Equals(sub, StringComparison.OrdinalIgnoreCase));
             if (s == null) return true;
@@ -354,9 +356,17 @@ namespace ObraVan
             }
             for (int r = 0; r < t.RecordNum; r++)
             {
-                bool ok = t.CheckUnique(r) ? t.Add2DB(r) : t.Update2DB(r);
+                bool ok = t.RowExists(r) ? t.Update2DB(r, "", cols) : t.Add2DB(r);
                 if (!ok) { SetErr(t.ErrInfo); return false; }
             }
+            return true;
+        }
+
+        private bool UpsertRows(SubInfo s)
+        {
+            FillFks(s);
+            for (int r = 0; r < s.Table.RecordNum; r++)
+                if (!(s.Table.StoredRowExists(r) ? s.Table.Update2DB(r) : s.Table.Add2DB(r))) { SetErr(s.Table.ErrInfo); return false; }
             return true;
         }
 
