@@ -2,7 +2,7 @@
 -- pages, sections (ranges) and fields, record lists, charts and KPIs; the phone's home menus and
 -- their sections; colour themes and styles; portal-wide and per-user settings; the phone folders.
 -- The list screens (ES_MbInventoryList/Item/ItemAdv) are in Shared.sql, which runs after this file.
--- What the views take from templates (ES_Tmp, ES_v_Rtfs, ES_TmpWaterMarking: part A07), custom queries
+-- What the views take from templates (ES_Tmp, ES_v_Rtfs: part A07), custom queries
 -- (ES_StdQry, ES_StdFld: part A13), users (A03) and work items (A10) is made with those parts' tables
 -- where they are there, else looked up when queried or left empty.
 -- @App
@@ -33,6 +33,14 @@ do $d$ begin
       cast(null as varchar(300)) as LinkUserName from ES_MbFunc f left join ES_f_MbFuncLink() l on l.FuncId = f.FuncId;
   end if;
 end $d$;
+
+-- Watermarks of a template by use (UseFor: custom print 0, export 1, phone 2); RtId '' holds the system
+-- watermark. Template sheets (part A07, ESSheetPropRepo) and mobile functions read and write them.
+create table if not exists ES_TmpWaterMarking (RtId varchar(20) not null, SheetId int not null default 0, UseFor int not null default 0,
+  WaterMarkingStyle int default 0, WaterMarkingContent varchar(500), WaterMarkingFontName varchar(50), WaterMarkingFontSize int default 0,
+  WaterMarkingFontColor int default 0, WaterMarkingAngle int default 0, WaterMarkingImage bytea, WaterMarkingImageFormat varchar(20),
+  WaterMarkingOpacity int default 0, WaterMarkingPosition int default 0, ImgWidth int default 0, ImgHeight int default 0,
+  UpdTime timestamp default getdate(), primary key (RtId, SheetId, UseFor));
 
 -- Scenarios of a function (fill, view, workflow task, print) and the workflow tasks (TId) they apply to.
 create table if not exists ES_MbScenario (ScenarioId int primary key, FuncId int, ScenarioType int default 0, ShowType int default 0,
