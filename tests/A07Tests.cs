@@ -377,12 +377,13 @@ public class A07JobTests
     /// <summary>A report table of the template with one field per name (numbers, one row each from row 3), made physically when create.</summary>
     internal static ESRtTable NewTable(cTmp x, string name, bool create, params string[] flds)
     {
+        Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A07_Int', -7, 2, 'int') on conflict do nothing");
         var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = name };
         int col = 2;
         foreach (string f in flds)
         {
             var fld = new ESRtField { RtId = x.RtId, SheetId = 1, Name = f, RealName = f, BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int",
-                DataType = "", DataRng = "R3C" + col, Rf = 3, Rt = 3, Cf = col, Ct = col };
+                DataType = "A07_Int", DataRng = "R3C" + col, Rf = 3, Rt = 3, Cf = col, Ct = col };
             col++;
             t.Fields.Add(fld);
         }
@@ -587,6 +588,217 @@ public class A07JobTests
         Assert.True(FieldRepo().RemoveDataFormat(ref f));
         Assert.Equal("", FieldRepo().GetOne(f.Id).DataFormat);
         Assert.Equal(2, FieldRepo().GetAllFldsInTbl(t.Id).Count);
+    }
+
+    /// <summary>The filed-record table of part A09 where the schema lacks it (its columns the template code reads and writes).</summary>
+    /// <summary>Tables of other parts a template's delete cascades into, where the schema lacks them (A09 filed records, A12 web-API rules).</summary>
+    private static void RepCases()
+    {
+        Db.Exec("create table if not exists ES_RuleWebApiReader (RuleId varchar(20), RttIdDest int)");
+        Db.Exec("create table if not exists ES_URuleFillRt (RuleId varchar(20))");
+        RepCaseTable();
+    }
+
+    private static void RepCaseTable() => Db.Exec("create table if not exists ES_RepCase (RcId varchar(20) primary key, RtId varchar(20), WiId varchar(20), RcDesc varchar(500), "
+        + "FillUser int default 0, LockState int default 0, LockInServer int default 0, LockDeleteState int default 0, LockDeleteInServer int default 0, "
+        + "HidState int default 0, HidInServer int default 0, NoticeState int default 0, SetNStateInServer int default 0, State int default 0)");
+
+    // A07.J3: the templates a user may fill, design or open from the menu.
+    [Fact]
+    public void TemplateListsFollowTheUsersRights()
+    {
+        cTmp x = NewTmp("A07_List");
+        A07Tests.Grant(x.RtId, 621, "R", "C", "U");
+        Assert.Contains(TmpRepo().GetAll(621, 0, true), t => t.RtId == x.RtId);
+        Assert.DoesNotContain(TmpRepo().GetAll(622, 0, true), t => t.RtId == x.RtId);
+        Assert.Contains(TmpRepo().GetAllByUserAuth(621, C: true), t => t.RtId == x.RtId);
+        Assert.Contains("621", TmpRepo().GetAllByUserAuth(x.RtId).Split(','));
+        Assert.Contains(TmpRepo().GetAllForDesigner(Db.St.loginInfo.userId, true), t => t.RtId == x.RtId);
+        Assert.DoesNotContain(TmpRepo().GetAllForDesigner(623, true), t => t.RtId == x.RtId);
+        Assert.Contains(TmpRepo().GetAll_UseByUser(621), t => t.RtId == x.RtId);
+    }
+
+    // A07.J5: a template with filed records is not deleted; without them it goes with its rows.
+    [Fact]
+    public void TemplateIsDeletedOnlyWithoutFiledRecords()
+    {
+        RepCases();
+        cTmp x = NewTmp("A07_Del");
+        NewTable(x, "A07_DelT", false, "Qty");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId) values ('a07del.1', '{x.RtId}')");
+        Assert.False(TmpRepo().Delete(x.RtId));
+        Assert.Equal(1, Count($"select count(*) from ES_Tmp where RtId='{x.RtId}'"));
+        Db.Exec("delete from ES_RepCase where RcId='a07del.1'");
+        cTmpRepo repo = TmpRepo();
+        Assert.True(repo.Delete(x.RtId), repo.ErrDescription);
+        Assert.Equal(0, Count($"select count(*) from ES_Tmp where RtId='{x.RtId}'"));
+        Assert.Equal(0, Count($"select count(*) from ES_BO where ObjId={x.ObjId}"));
+        Assert.Equal(0, Count($"select count(*) from ES_TmpProp where RtId='{x.RtId}'"));
+        Assert.Equal(0, Count($"select count(*) from ES_Rtts where RtId='{x.RtId}'"));
+        Assert.True(TmpRepo().Delete(x.RtId));
+    }
+
+    // A07.J16: report tables are written as XML and a table is read back from it.
+    [Fact]
+    public void ReportTablesGoToXmlAndComeBack()
+    {
+        cTmp x = NewTmp("A07_Xml");
+        NewTable(x, "A07_XmlT", false, "Qty", "Price");
+        ESRtTables ts = TableRepo().GetAll(x.RtId);
+        string xml = TableRepo().GenerateXML(ts);
+        Assert.Contains("A07_XmlT", xml);
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml(xml);
+        var node = (System.Xml.XmlElement)doc.DocumentElement.SelectSingleNode("//*[@Name='A07_XmlT' or @name='A07_XmlT']");
+        Assert.NotNull(node);
+        var t = new ESRtTable();
+        Assert.True(TableRepo().FromXml(node, ref t, false), TableRepo().ErrDescription);
+        Assert.Equal(new[] { "Qty", "Price" }, t.Fields.Select(f => f.Name));
+    }
+
+    // A07.J17: the session table of a big detail area is made and removed.
+    [Fact]
+    public void BigDetailTableIsMadeAndRemoved()
+    {
+        cTmp x = NewTmp("A07_Big");
+        ESRtTable t = NewTable(x, "A07_BigT", false, "Qty");
+        string name = "S" + Db.St.loginInfo.sesId + "_T" + t.Id;
+        ESRtTableRepo repo = TableRepo();
+        Assert.True(repo.CreateBigDetailTable(t), repo.ErrDescription);
+        Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name));
+        TableRepo().RemoveBigDetailTable(t);
+        Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name));
+    }
+
+    // A07.J19: switching a field to encrypted re-writes its stored values as cipher text.
+    [Fact]
+    public void EncryptingAFieldRewritesItsStoredValues()
+    {
+        cTmp x = NewTmp("A07_Enc2");
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = "A07_EncT" };
+        t.Fields.Add(new ESRtField { RtId = x.RtId, SheetId = 1, Name = "Who", RealName = "Who", BaseType = CESEnum_BaseType.esBaseTypeString, L = 200, InnerType = "nvarchar(200)", DataType = "", Rf = 3, Rt = 3, Cf = 2, Ct = 2 });
+        Assert.True(TableRepo().Add(ref t, true), TableRepo().ErrDescription);
+        Db.Exec("insert into A07_EncT (Who, ExcelServerRcId, ExcelServerRn) values ('Jane', 'rc1', 1)");
+        t.Fields.Item("Who").DataEncrypt = true;
+        ESRtTableRepo repo = TableRepo();
+        Assert.True(repo.EncryptChange(ref t), repo.ErrDescription);
+        string stored = Db.Query("select Who from A07_EncT").get_fieldsText(0);
+        Assert.NotEqual("Jane", stored);
+        Assert.Equal("Jane", DBHelper.DataDecryptSM4(stored));
+    }
+
+    // A07.J21: a field links to another template and the link is removed again.
+    [Fact]
+    public void FieldLinkToAnotherTemplateIsSavedAndRemoved()
+    {
+        cTmp x = NewTmp("A07_Lnk");
+        cTmp target = NewTmp("A07_LnkTo");
+        ESRtTable t = NewTable(x, "A07_LnkT", false, "Code");
+        ESRtTable tt = NewTable(target, "A07_LnkToT", false, "Code2");
+        ESRtField f = FieldRepo().GetOne(t.Fields.Item("Code").Id);
+        f.LinkType = Enum_LinkType.eLinkToRt;
+        f.FldLinks.Add(new ESRtFldLink { LinkRtId = target.RtId, LinkPara = tt.Fields.Item("Code2").Id + "=" + f.Id });
+        ESRtFieldRepo repo = FieldRepo();
+        Assert.True(repo.SaveLink(ref f), repo.ErrDescription);
+        ESRtField back = TableRepo().GetOne(t.Id).Fields.Item("Code");
+        Assert.Equal(Enum_LinkType.eLinkToRt, back.LinkType);
+        Assert.Equal(target.RtId, back.FldLinks[0].LinkRtId);
+        Assert.True(FieldRepo().RemoveLink(ref back));
+        Assert.Equal(Enum_LinkType.enolink, TableRepo().GetOne(t.Id).Fields.Item("Code").LinkType);
+        Assert.Equal(0, Count($"select count(*) from ES_RtfLink where RtfId={f.Id}"));
+    }
+
+    // A07.J18: the filed rows of a template's tables are read into an accessor and a record's rows rewritten.
+    [Fact]
+    public void CaseDataIsReadAndARecordsRowsRewritten()
+    {
+        cTmp x = NewTmp("A07_Data");
+        NewTable(x, "A07_DataT", true, "Qty");
+        Db.Exec($"insert into A07_DataT (Qty, ExcelServerRtId, ExcelServerRcId, ExcelServerRn) values (1, '{x.RtId}', 'rcA', 1), (2, '{x.RtId}', 'rcB', 1)");
+        ESRtTables ts = TableRepo().GetAll(x.RtId);
+        IDBAccessor dba = null;
+        ESRtTableRepo repo = TableRepo();
+        Assert.True(repo.GetRtData(ref dba, x.RtId, ts, false, "rcB"), repo.ErrDescription);
+        IESRecordset rs = dba.get_rsListItem(0);
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal(2, rs.get_fieldsInt("Qty"));
+
+        var rows = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> { new System.Collections.Generic.Dictionary<string, string> { [ts.Item(0).Fields.Item("Qty").Id.ToString()] = "7" } };
+        ESRtTableRepo upd = TableRepo();
+        Assert.True(upd.UpdateRtData(ts.Item(0), x.RtId, "rcB", false, rows), upd.ErrDescription);
+        Assert.Equal(7, Count("select Qty from A07_DataT where ExcelServerRcId='rcB'"));
+        Assert.Equal(1, Count("select Qty from A07_DataT where ExcelServerRcId='rcA'"));
+    }
+
+    // A07.J22: the parts of an OCR and an info-collection standard a field's parts are bound to.
+    [Fact]
+    public void FieldGetsThePartsOfItsOcrAndInfoCollectionStandards()
+    {
+        Db.Exec("insert into ES_OCRParts(StdId, PartId, PartName, PartType) values (-71, 1, 'Name', 3), (-71, 2, 'Id', 4) on conflict do nothing");
+        Db.Exec("insert into ES_InfoCollectionPart(StdId, PartId, PartName, No) values (-72, 1, 'Phone', 1) on conflict do nothing");
+        var f = new ESRtField();
+        ESRtFieldRepo repo = FieldRepo();
+        Assert.True(repo.GetOCRPart(ref f, -71), repo.ErrDescription);
+        Assert.Equal(CESEnum_StdType.stdOCR, f.StdType);
+        Assert.Equal(2, f.FldIdBinds.Count);
+        Assert.True(repo.GetInfoCollectionPart(ref f, -72));
+        Assert.Equal(CESEnum_StdType.stdInfoCollection, f.StdType);
+        Assert.Equal(1, f.FldIdBinds.Count);
+    }
+
+    // A07.J25: clearing a template's lock rule releases the filed records it had locked, not those locked by hand.
+    [Fact]
+    public void ClearedLockRuleReleasesTheRecordsItLocked()
+    {
+        RepCases();
+        cTmp x = NewTmp("A07_Lock");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId, LockState, LockInServer) values ('a07l.1', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1), "
+            + $"('a07l.2', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.force}, 0), ('a07l.3', 'other.1', {(int)CESAcl.CESEnum_ActLevel.force}, 0)");
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 5, "a07l.2");
+        Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.2'"));
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 1);
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 2);
+        TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 6);
+        Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.1'"));
+        Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.3'"));
+    }
+
+    // A07.J23: an attached field computed over the record is saved, renumbered and removed.
+    [Fact]
+    public void AttachedFieldIsSavedAndRemoved()
+    {
+        cTmp x = NewTmp("A07_Att");
+        ESRtTable t = NewTable(x, "A07_AttT", true, "Qty", "Price");
+        var repo = new ESAttchFieldRepo();
+        repo.Connect(Db.St);
+        var a = new ESAttchField { RtId = x.RtId, RttId = t.Id, Name = "Total", AttchType = CESEnum_AttchFldType.ComputeFld, AttchExpr = "A07_AttT.Qty*A07_AttT.Price", Dt = "A07_AttT", No = 1 };
+        Assert.True(repo.Save(a), repo.ErrDescription);
+        Assert.True(a.Id > 0);
+        ESAttchField back = repo.GetOne(a.Id);
+        Assert.Equal("Total", back.Name);
+        Assert.NotEqual("", back.AttchExprSpec);
+        Assert.True(repo.Delete(a.Id), repo.ErrDescription);
+        Assert.Null(repo.GetOne(a.Id));
+    }
+
+    // A07.J14: a template's notice condition is unique per template and application and listed for its designers.
+    [Fact]
+    public void NoticeConditionsAreUniqueAndListedForDesigners()
+    {
+        cTmp x = NewTmp("A07_Ntc");
+        Db.Exec($"insert into essystem.ES_TmpNotice(RtId, AppId, Expr, Spec, ValidDays) values ('{x.RtId}', 1, 'A07_NtcT.Qty>1', '', 3)");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.appId = 1;
+        var repo = new ESTmpNoticeRepo();
+        repo.Connect(st);
+        Assert.False(repo.CheckUnique(x.RtId));
+        Assert.True(repo.CheckUnique("none.1"));
+        ESTmpNotice n = repo.GetOne(x.RtId);
+        Assert.Equal("A07_NtcT.Qty>1", n.Expr);
+        Assert.Equal(3, n.ValidDays);
+        ESTmpNotice listed = Assert.Single(repo.GetAllForDesigner(Db.St.loginInfo.userId).Where(t => t.RtId == x.RtId));
+        Assert.Equal("A07_Ntc", listed.RtName);
+        Assert.Empty(repo.GetAllForDesigner(8888).Where(t => t.RtId == x.RtId));
     }
 }
 #endif
