@@ -21,8 +21,13 @@ dotnet build -nologo -v q ../server/ESServer.csproj
 dotnet build -nologo -v q ESTests.csproj
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-MONO_IOMAP=all mono "$runner" bin/Debug/net48/ESTests.dll -noshadow -parallel none | tee bin/tests.log
-rc=${PIPESTATUS[0]}
+run_tests() {
+  MONO_IOMAP=all mono "$runner" bin/Debug/net48/ESTests.dll -noshadow -parallel none | tee bin/tests.log
+  rc=${PIPESTATUS[0]}
+}
+run_tests
+# Mono has been seen to crash while the runner discovers the tests (no summary then): run them once more.
+grep -q "TEST EXECUTION SUMMARY" bin/tests.log || { psql -h 127.0.0.1 -p $PGPORT -U postgres -qc "drop database if exists \"$db\"" -c "create database \"$db\" owner es"; run_tests; }
 set -e
 line=$(grep -E "^=== TEST EXECUTION SUMMARY ===" -A3 bin/tests.log | grep -oE "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" | tail -1)
 total=$(echo "$line" | sed -E 's/Total: ([0-9]+).*/\1/'); errors=$(echo "$line" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
