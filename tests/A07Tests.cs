@@ -553,6 +553,27 @@ public class A07JobTests
         Assert.False(new ESBo.ESSheetPropRepo().Load());
     }
 
+    // A07.J13: a sheet's picture watermark is stored, changed in place and removed.
+    [Fact]
+    public void SheetWatermarkIsStoredChangedAndRemoved()
+    {
+        cTmp x = NewTmp("A07_Wm");
+        var repo = new ESBo.ESSheetPropRepo();
+        repo.Connect(Db.St);
+        var w = new ESWaterMarking { RtId = x.RtId, SheetId = 1, UseFor = CESEnum_WaterMarkingUseFor.Export };
+        w.WaterMarking.Word = "draft";
+        w.WaterMarking.Image = new System.Drawing.Bitmap(12, 7);
+        w.WaterMarking.ImageFormat = "png";
+        Assert.True(repo.SaveWaterMarking(w), repo.ErrDescription);
+        ESWaterMarking back = repo.GetWaterMarking(x.RtId, 1);
+        Assert.Equal(7, back.WaterMarking.Image.Height);
+        back.WaterMarking.Word = "final";
+        Assert.True(repo.SaveWaterMarking(back), repo.ErrDescription);
+        Assert.Equal("final", repo.GetWaterMarking(x.RtId, 1).WaterMarking.Word);
+        Assert.True(repo.DeleteWaterMarking(x.RtId, 1), repo.ErrDescription);
+        Assert.Null(repo.GetWaterMarking(x.RtId, 1));
+    }
+
     // A07.J15: a report table over a new data table is made with its fields and physical table, reordered and grouped.
     [Fact]
     public void ReportTableIsMadeWithItsFieldsAndPhysicalTable()
