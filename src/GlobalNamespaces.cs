@@ -25,3 +25,5 @@ namespace CLDBConfigSys { }
 namespace Establish.Portal.DataAccess { }
 namespace ESPlus.Application.HomeInfo { }
 namespace ESFT { }
+namespace BOs { }
+namespace ESBasic.Helpers { }
