@@ -955,7 +955,7 @@ public partial class cProcInstRepo : BOSet1
         DateTime lastDLTime = new DateTime();
         // Deadlines are computed only when the task defines one. Otherwise both times keep the
         // DateTime default value.
-        if (oWftNext.DLType.IfDeadLine != CESEnum_wfDeadLineType.deadLineNone)
+        if (oWftNext.DLType.IfDeadLine != CESEnum_wfdlType.judgeNothing)
         {
             this.gkf(oWftNext, ref lastErlyTime, ref lastDLTime, data);
         }

@@ -253,8 +253,8 @@ public partial class cProcInstRepo : BOSet1
 
         cRuleAgent agent = new cRuleAgent();
         agent.Connect(m_oConnState, "");
-        int rtId;
-        int rcId;
+        string rtId;
+        string rcId;
         cWfTask wft;
         string subj = "";
         string body = "";
