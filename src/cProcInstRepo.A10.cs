@@ -52,21 +52,26 @@ public partial class cProcInstRepo : BOSet1
     private WxAppRepository ghn => wxAppRepo;
     private DingAppRepository gho => dingAppRepo;
     private Dictionary<int, bool> ghp => flagsById;
-    private List<cWorkItem> ghr => pendingWorkItems;
+    internal List<cWorkItem> ghr => pendingWorkItems;
 
     // The steps of the engine under the names their callers use.
     internal bool gif(string wiId, ref cWorkItems wilist) => GetWiList(wiId, ref wilist);
     internal bool gij(cWorkItem containerWi, ref cWorkItems wiList, ref string rcIds, ref string wiIds, bool special = false) => UndoWorkitem(containerWi, ref wiList, ref rcIds, ref wiIds, special);
+    internal bool gig(string wiId) => ResignStarter(wiId);
     private void gil(cWorkItem wi) => SyncRtTableWiId(wi);
     private ESRtTables gim(string rtId) => GetRtTables(rtId);
     private ESRtTables _ReadRtTable(string rtId) => GetRtTables(rtId);
+    internal void gin() => ClearRtTablesCache();
     private void gio(string rtId, string wiId) => DeleteWiTableRows(rtId, wiId);
     private void gip(string rtId, string rcId = "", string wiId = "") => DeleteRtTableRows(rtId, rcId, wiId);
     private void giq(string rtId, int tId, string wiId) => ClearInheritedFields(rtId, tId, wiId);
     private void gir(string rcId, string wiId) => RefreshRepCase(rcId, wiId);
     private void gis(ESRtTable rtt, string rcId, string wiId, string wftIs) => SyncRtTableData(rtt, rcId, wiId, wftIs);
     private void git(ESRtTable rtt, string rcId, string wiId) => CopyRtTableToWi(rtt, rcId, wiId);
-    private string gjd(CESType_Operator opUser, string rcId, cWfTask en, string piId, ref string taskUsers, es foundContext = null) => GetTaskUsers(opUser, rcId, en, piId, ref taskUsers, foundContext);
+    internal bool giv(string wiId, CESEnum_wfTaskReturnType returnType, ref string outPrevWiId, ref cWorkItems oWIA, ref string multiFillWiIds, string retComWiIds)
+        => CheckReturnToPrev(wiId, returnType, ref outPrevWiId, ref oWIA, ref multiFillWiIds, retComWiIds);
+    internal void gja(string data, string rtId, string rcId, int tId, ref string nextTIds, ref cWorkflow wf, bool excludeCurUser = false) => GetNextTaskIds(data, rtId, rcId, tId, ref nextTIds, ref wf, excludeCurUser);
+    internal string gjd(CESType_Operator opUser, string rcId, cWfTask en, string piId, ref string taskUsers, es foundContext = null) => GetTaskUsers(opUser, rcId, en, piId, ref taskUsers, foundContext);
     private string gjh(cWfTask en, CESType_Operator opUser, string ukValue, string rcId, string kk, string iDesc, string noticeKey = "", string dlu = "",
         DateTime dl = default(DateTime), DateTime gdl = default(DateTime)) => f_createWorkItemEx(en, opUser, ukValue, rcId, kk, iDesc, noticeKey, dlu, dl, gdl);
     private void gjl(string sWiId, string sMailTo, string sTitle, string sMsg, string sRcId) => _CreateMailMsg(sWiId, sMailTo, sTitle, sMsg, sRcId);
@@ -85,7 +90,14 @@ public partial class cProcInstRepo : BOSet1
     private string gjt(cWfTask oJointTask, CESType_Operator oOperator, string sPiId, string sUpNewIds, ref string sResultCode, ref cWorkflow oWorkflow,
         string sBeginRcId, string sUserId0 = "", string sRemindText = "", cWfTask pTask = null)
         => _CreateWi_ForJoint(oJointTask, oOperator, sPiId, sUpNewIds, ref sResultCode, ref oWorkflow, sBeginRcId, sUserId0, sRemindText, pTask);
+    internal void Update_MyData(CESType_Operator oAct, string rcId, string data, string wiId, ref bool reserved, ref bool wiUpdated, ref string savePrompt, ref string starterUN,
+        ref string nextWiIds, bool isFake = false, string rcRtHistItems = "", bool saveFlag = false, bool reserved1 = false, bool reserved2 = false, string taskAssignedUsers = "",
+        string startPiId = "", int startTId = 0, string startRtId = "")
+        => CreateInitialWorkItems(oAct, rcId, data, wiId, ref reserved, ref wiUpdated, ref savePrompt, ref starterUN, ref nextWiIds, isFake, rcRtHistItems, saveFlag, reserved1, reserved2,
+            taskAssignedUsers, startPiId, startTId, startRtId);
+    internal Dictionary<string, string> gkh(int uid, Enum_AutoCommitType actT) => GetAutoCommitItems(uid, actT);
     internal cWorkItem gki(string wiId) => GetWorkItem(wiId);
+    internal bool gkj(string wiId) => ReleaseWorkItem(wiId);
     internal bool gkk(cWorkItems wis) => ProcessDeadlineRemind(wis);
 
     // The notice and performer steps under the names cProcInstRepo_Agent.cs calls them by.
