@@ -77,6 +77,56 @@ create table if not exists ES_VirtualWi (WiId varchar(20) primary key, WiType in
 create table if not exists ES_VWiGroup (WiId varchar(20), SubWiId varchar(20), primary key (WiId, SubWiId));
 create index if not exists ES_VWiGroup_SubWiId on ES_VWiGroup(SubWiId);
 
+-- The process engine's views (cProcInstRepo). A work item with its task, workflow and deadline settings;
+-- HasGrp: it stands for a group of sub items.
+create or replace view ES_v_WiList as select wi.RcId, wi.WiId, t.TName, t.TName as TaskName, wi.CreByName, wi.CreBy, wi.CreDate,
+  wi.WiDesc, wi.DlDate, wi.ComDate, wi.State, wi.State1, wi.TId, t.PId, wi.PiId, wi.WiType, wi.ComBy, wi.ComByName,
+  wi.CheckoutBy as CheckOutBy, wi.CheckoutByName as CheckOutByName, t.RtId, t.IfReadOnly, wi.ComByName_A, wi.RtnBy, wi.RtnByName,
+  wi.RtnTime, wi.IsFirst, wi.RmdTime, coalesce(d.IfRemind, 0) as IfRemind, coalesce(d.ReUnit, 0) as ReUnit, coalesce(d.ReNum, 0) as ReNum,
+  t.DelFlag, case when exists (select 1 from ES_VWiGroup g where g.WiId = wi.WiId) then 1 else 0 end as HasGrp, wi.AutoCommit,
+  t.LogoutAfterCommit, t.SaveRetData, wi.RemindText
+  from ES_WorkItem wi left join ES_WfTask t on t.TId = wi.TId left join ES_WftDeadline d on d.TId = wi.TId;
+-- The items that came from a work item (PrevWiId), and the completed or open items a work item (NextWi) came from.
+create or replace view ES_v_NextWi_1 as select l.PrevWiId, wi.WiId, wi.WiType, wi.State, wi.State1, wi.ComByName, wi.IsFirst,
+  t.IfReadOnly, t.RtId from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId left join ES_WfTask t on t.TId = wi.TId;
+drop view if exists ES_v_PrevWi;
+create view ES_v_PrevWi as select l.WiId as NextWi, p.WiId, p.WiType, p.TId, t.TName, p.State from ES_WiLink l
+  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfTask t on t.TId = p.TId;
+-- A user with his department and the nearest organisation above it.
+create or replace view ES_v_WiUserInfo as select u.UserId, u.DeptId, coalesce((select o.OrgId from ES_v_DeptOrg o where o.DeptId = u.DeptId
+  order by length(o.OrgPath) desc limit 1), 0) as OrgId from ES_User u;
+-- The organisations a department lies in, with the department's number and names.
+create or replace view ES_v_DeptOrg_1 as select o.DeptId, d.DeptNo, d.FullName as DeptFullName, o.OrgId, o.OrgNo, o.OrgFullName
+  from ES_v_DeptOrg o join ES_Dept d on d.DeptId = o.DeptId;
+-- Who started a process, with his department and organisation.
+create or replace view ES_v_WfStarter as select c.PiId, c.InitUser as UserId, u.DeptId, u.OrgId from ES_WfCase c join ES_v_WiUserInfo u on u.UserId = c.InitUser;
+-- Who may see a whole process: users named in ES_WfSelfAcl, and holders of a named role (DeptScope 0: in any
+-- department, else in one of DeptIds).
+create or replace view ES_v_WfSelfAclUser as select a.PId, a.UserId from ES_WfSelfAcl a where a.AuthBy <> 0
+  union select a.PId, u.UserId from ES_WfSelfAcl a join ES_UserRole ur on ur.RoleId = a.RoleId join ES_User u on u.UserId = ur.UserId
+  where a.AuthBy = 0 and (a.DeptScope = 0 or ',' || coalesce(a.DeptIds, '') || ',' like '%,' || u.DeptId || ',%');
+-- The holders of a role with their department, account state and the role's built-in kind (9: per template, RtId).
+create or replace view ES_v_WftUserRole as select ur.RoleId, ur.UserId, u.DeptId, u.AccState, r.BuiltInId, cast(null as varchar(20)) as RtId
+  from ES_UserRole ur join ES_User u on u.UserId = ur.UserId join ES_Role r on r.RoleId = ur.RoleId;
+-- The last completed, and the last, work item of a record.
+create or replace view ES_v_LastDoneWiIdOfRc as select wi.RcId, wi.WiId from ES_WorkItem wi where wi.State = 2 and wi.WiId =
+  (select w2.WiId from ES_WorkItem w2 where w2.RcId = wi.RcId and w2.State = 2 order by w2.ComDate desc, w2.WiId desc limit 1);
+create or replace view ES_v_LastWiIdOfRc as select wi.RcId, wi.WiId from ES_WorkItem wi where wi.WiId =
+  (select w2.WiId from ES_WorkItem w2 where w2.RcId = wi.RcId order by w2.CreDate desc, w2.WiId desc limit 1);
+-- Open work items to commit automatically, one row per user who has them to do: past their deadline when the task's
+-- deadline commits (ES_v_WiAutoCommit), sent by their own performer when the task says so (ES_v_WiSenderIsSelfAutoCommit),
+-- or of a record a rule marked (ES_RepCase.CommitByDataWriter) when the task lets rules commit (ES_v_WiCommitByURule).
+create or replace view ES_v_WiAutoCommit as select t.RtId, wi.RcId, wi.WiId, wi.TId, t.TName, td.UserId, wi.WiDesc,
+  d.AutoCommitExecRuleQry, u.OrdNum from ES_WorkItem wi join ES_WfTask t on t.TId = wi.TId join ES_WftDeadline d on d.TId = wi.TId
+  join ES_WiTodo td on td.WiId = wi.WiId left join ES_User u on u.UserId = td.UserId
+  where wi.State <= 1 and d.AutoCommit = 1 and wi.DlDate is not null and wi.DlDate <= getdate();
+create or replace view ES_v_WiSenderIsSelfAutoCommit as select t.RtId, wi.RcId, wi.WiId, wi.TId, t.TName, td.UserId, wi.WiDesc
+  from ES_WorkItem wi join ES_WfTask t on t.TId = wi.TId join ES_WiTodo td on td.WiId = wi.WiId
+  where wi.State <= 1 and t.SenderIsSelfAutoCommit = 1 and td.UserId = wi.CreBy;
+create or replace view ES_v_WiCommitByURule as select t.RtId, wi.RcId, wi.WiId, wi.TId, t.TName, td.UserId, wi.State1, wi.ComBy,
+  t.CommitByDataExecRuleQry from ES_WorkItem wi join ES_WfTask t on t.TId = wi.TId join ES_RepCase rc on rc.RcId = wi.RcId
+  join ES_WiTodo td on td.WiId = wi.WiId where wi.State <= 1 and rc.CommitByDataWriter > 0 and t.CommitByDataWriter = 1;
+
 -- Every link, with the target's workflow (a transfer task leads into another workflow).
 create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l left join ES_WorkFlow w on w.PId = l.PId;
 create or replace view ES_v_WfLinkAll as select l.PId, l.TId, l.TTId, t.PId as PIdTo from ES_WfLink l left join ES_WfTask t on t.TId = l.TTId
@@ -92,9 +142,7 @@ create or replace view ES_v_VWiGroup as select g.*, wi.TId, s.State as SubState 
   left join ES_WorkItem s on s.WiId = g.SubWiId;
 -- The latest completion among the items a work item came from.
 create or replace view ES_v_PrevWiLstComDate as select l.WiId, max(p.ComDate) as PrevLstComDate from ES_WiLink l join ES_WorkItem p on p.WiId = l.PrevWiId group by l.WiId;
--- The items a work item came from, with their tasks, and the link each step took.
-create or replace view ES_v_PrevWi as select l.WiId, p.WiId as PrevWiId, p.TId, t.TName, p.State from ES_WiLink l
-  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfTask t on t.TId = p.TId;
+-- The link each step took.
 create or replace view ES_v_WiLinkDesc as select wi.PiId, l.PrevWiId, l.WiId, r.LinkDesc from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId
   join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfLink r on r.TId = p.TId and r.TTId = wi.TId;
 -- The records a process passed between (a transfer moves work to another record).
