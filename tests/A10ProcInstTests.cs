@@ -1,0 +1,194 @@
+using System.Collections.Generic;
+using ObraVan;
+using Xunit;
+
+/// <summary>The process engine (cProcInstRepo): starting processes, working out performers, routing, notices, progress, stopping, undoing and automatic commits.</summary>
+[Collection("db")]
+public class A10ProcInstTests
+{
+    private static readonly CESType_Operator Admin = new CESType_Operator { UserId = 1, UserName = "admin" };
+
+    /// <summary>The engine as the facade connects it; the workflow definitions it reads "locally" are the server's here.</summary>
+    private static cProcInstRepo Repo()
+    {
+        var p = new cProcInstRepo();
+        p.Connect(Db.St);
+        p.lx(DBHelper.CreateDba(Db.St));
+        return p;
+    }
+
+    private static int Int(string sql) => Db.Query(sql).get_fieldsInt(0);
+    private static string Text(string sql) => Db.Query(sql).get_fieldsText(0);
+
+    /// <summary>A user who may act (AccState 0) or not (2).</summary>
+    private static void User(int id, string name, int accState = 0) =>
+        Db.Exec($"insert into ES_User(UserId, UserName, UserLogin, DeptId, AccState, Email, OrdNum) values ({id}, '{name}', '{name}', 2, {accState}, '{name}@x.org', {id}) on conflict do nothing");
+
+    /// <summary>A template with one physical table and its workflow Start -> Check -> End; Check is done by the users named.</summary>
+    private static cWorkflow Flow(string name, string checkUsers, System.Action<cWfTask> check = null)
+    {
+        cTmp x = A07JobTests.NewTmp(name);
+        A07JobTests.NewTable(x, name + "_T", true, "F1");
+        var wf = new cWorkflow { RtId = x.RtId, PName = name };
+        var start = new cWfTask { TName = "Start", ShapeName = "s1", TType = CESEnum_wfTaskType.startTask, RtId = x.RtId };
+        var chk = new cWfTask { TName = "Check", ShapeName = "s2", RtId = x.RtId };
+        chk.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = checkUsers });
+        check?.Invoke(chk);
+        wf.Tasks.Add(start);
+        wf.Tasks.Add(chk);
+        wf.Tasks.Add(new cWfTask { TName = "End", ShapeName = "s3", TType = CESEnum_wfTaskType.TermTask, RtId = x.RtId });
+        wf.Links.Add(new cWfLink { ShapeName = "l1", FromTaskName = "Start", ToTaskName = "Check" });
+        wf.Links.Add(new cWfLink { ShapeName = "l2", FromTaskName = "Check", ToTaskName = "End" });
+        var r = new cWorkflowRepo();
+        r.Connect(Db.St);
+        Assert.True(r.Save(ref wf), r.ErrDescription);
+        return r.GetOne(x.RtId);
+    }
+
+    /// <summary>Starts the process of one record of the workflow: its first work item.</summary>
+    private static string Start(cProcInstRepo p, cWorkflow wf, string rcId)
+    {
+        var ops = new cRcOperators();
+        ops.Add(new CESType_RcOperator { RcId = rcId, opUser = Admin });
+        string wiIds = "", piIds = "", tName = "";
+        int tId = 0;
+        Assert.True(p.Start(wf.RtId, rcId, ref wiIds, ref piIds, ref tId, ref tName, ops), p.ErrDescription);
+        return wiIds;
+    }
+
+    /// <summary>Commits a work item as the save of the case does: the next tasks get their work items.</summary>
+    private static string Commit(cProcInstRepo p, string rcId, string wiId)
+    {
+        bool reserved = false, updated = false;
+        string prompt = "", openIds = "", nextWiIds = "";
+        p.Update_MyData(Admin, rcId, "", wiId, ref reserved, ref updated, ref prompt, ref openIds, ref nextWiIds);
+        return nextWiIds;
+    }
+
+    // A10.J3: one process instance and one first work item, open and checked out by its starter, for each record.
+    [Fact]
+    public void ProcessStartsForEachRecord()
+    {
+        cWorkflow wf = Flow("A10_PI_Start", "1");
+        var ops = new cRcOperators();
+        ops.Add(new CESType_RcOperator { RcId = "PI_J3a", opUser = Admin });
+        ops.Add(new CESType_RcOperator { RcId = "PI_J3b", opUser = Admin });
+        string wiIds = "", piIds = "", tName = "";
+        int tId = 0;
+        cProcInstRepo p = Repo();
+        Assert.True(p.Start(wf.RtId, "PI_J3a,PI_J3b", ref wiIds, ref piIds, ref tId, ref tName, ops), p.ErrDescription);
+        Assert.Equal("Start", tName);
+        string[] wis = wiIds.Split(','), pis = piIds.Split(',');
+        Assert.Equal(2, wis.Length);
+        Assert.Equal(2, pis.Length);
+        Assert.Equal(wf.PId, Int($"select PId from ES_WfCase where PiId='{pis[1]}'"));
+        Assert.Equal("PI_J3b", Text($"select RcId from ES_WorkItem where WiId='{wis[1]}' and PiId='{pis[1]}' and TId={tId} and State=1 and IsFirst=1 and CheckoutBy=1"));
+        Assert.Equal(1, Int($"select UserId from ES_WiTodo where WiId='{wis[0]}'"));
+    }
+
+    // A10.J4: a task's performers are its scopes' users who may act; an actor scope names the starter.
+    [Fact]
+    public void TaskUsersAreWorkedOut()
+    {
+        User(1002, "pi_bob");
+        User(1003, "pi_gone", 2);
+        var wft = new cWfTask { TName = "Check", RtId = "x" };
+        wft.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = "1002,1003" });
+        cProcInstRepo p = Repo();
+        Assert.Equal("pi_bob", p.TestTaskUser(wft, 1, 1));
+        var byStarter = new cWfTask { TName = "Check", RtId = "x" };
+        byStarter.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.Actor, ActorType = CESEnum_wftActorType.initiator });
+        Assert.Equal("pi_bob", p.TestTaskUser(byStarter, 1002, 1));
+        Assert.Equal("", p.TestTaskUser(new cWfTask { TName = "Free", RtId = "x" }, 1, 1));
+    }
+
+    // A10.J5: committing the first item routes the record to the next task, whose performers get it to do.
+    [Fact]
+    public void CommitRoutesToTheNextTask()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Route", "1002");
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J5");
+        string next = Commit(p, "PI_J5", wiId);
+        Assert.False(string.IsNullOrEmpty(next));
+        Assert.Equal(2, Int($"select State from ES_WorkItem where WiId='{wiId}'"));
+        Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
+        Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next}'"));
+        Assert.Equal(1, Int($"select count(*) from ES_WiLink where PrevWiId='{wiId}' and WiId='{next}'"));
+    }
+
+    // A10.J6: the performers of a new work item get the task's to-do mail and news.
+    [Fact]
+    public void PerformersAreNotified()
+    {
+        User(1002, "pi_bob");
+        var wft = new cWfTask { TName = "Check", RtId = "x", RtName = "Leave", IfSendEmail = true };
+        wft.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.Todo, NoticeTitle = "To do", NoticeSpec = "Please check" });
+        wft.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news, NoticeTitle = "", NoticeSpec = "News" });
+        var wi = new cWorkItem { WiId = "PI_J6W", RcId = "PI_J6", UserIds = "1002", CreByName = "admin", TName = "Check" };
+        Repo()._CreateWi_Notice(Admin, wft, ref wi, "", "Leave of bob");
+        Assert.Equal("pi_bob@x.org", Text("select MailTo from ESSystem..ES_MailQ where WiId='PI_J6W'"));
+        Assert.Equal(1002, Int("select UserId from ESSystem..ES_ImQ where SourceId='PI_J6W' and Target=0"));
+    }
+
+    // A10.J7: the progress of a process lists its steps.
+    [Fact]
+    public void ScheduleShowsTheSteps()
+    {
+        cWorkflow wf = Flow("A10_PI_Sch", "1");
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J7");
+        string spec = "", startWiId = "";
+        var links = new Dictionary<string, string>();
+        Assert.True(p.GetSchedule(wiId, ref spec, ref startWiId, ref links), p.ErrDescription);
+        Assert.Contains(wiId, spec);
+    }
+
+    // A10.J8: stopping a record's process closes its open items and the process.
+    [Fact]
+    public void ProcessIsStopped()
+    {
+        cWorkflow wf = Flow("A10_PI_Stop", "1");
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J8");
+        string stopped = "";
+        Assert.True(p.StopProc("PI_J8", ref stopped), p.ErrDescription);
+        Assert.Equal(2, Int($"select State from ES_WorkItem where WiId='{wiId}'"));
+        Assert.Equal(0, Int($"select count(*) from ES_WiTodo where WiId='{wiId}'"));
+        Assert.Equal(1, Int($"select count(*) from ES_WiTodo_Done where WiId='{wiId}' and UserId=1"));
+        Assert.Equal(2, Int($"select c.State from ES_WfCase c join ES_WorkItem w on w.PiId=c.PiId where w.WiId='{wiId}'"));
+    }
+
+    // A10.J10: a committed item is taken back: the next item goes and the item is open again; a checked-out item is released.
+    [Fact]
+    public void CommitIsUndoneAndItemReleased()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Undo", "1002");
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J10");
+        string next = Commit(p, "PI_J10", wiId);
+        cWorkItems wis = new cWorkItems();
+        Assert.True(p.gif(wiId, ref wis), p.ErrDescription);
+        string rcIds = "", wiIds = "";
+        Assert.True(p.gij(wis.Item(wiId), ref wis, ref rcIds, ref wiIds), p.ErrDescription);
+        Assert.Equal(0, Int($"select count(*) from ES_WorkItem where WiId='{next}'"));
+        Assert.True(Int($"select State from ES_WorkItem where WiId='{wiId}'") < 2);
+        Assert.True(p.gkj(wiId), p.ErrDescription);
+        Assert.Equal(0, Int($"select ComBy from ES_WorkItem where WiId='{wiId}'"));
+    }
+
+    // A10.J13: items whose performer sent them to himself are committed automatically when the task says so.
+    [Fact]
+    public void SelfSentItemsAreAutoCommitted()
+    {
+        cWorkflow wf = Flow("A10_PI_Auto", "1");
+        Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=1 where PId={wf.PId} and TName='Start'");
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J13");
+        Dictionary<string, string> items = p.gkh(1, Enum_AutoCommitType.SenderIsSelf);
+        Assert.Contains($"PI_J13@|#${wiId}@|#$", items[wf.RtId]);
+        Assert.DoesNotContain(wf.RtId, p.gkh(1, Enum_AutoCommitType.SenderInStepUser).Keys);
+    }
+}
