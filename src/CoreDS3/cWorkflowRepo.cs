@@ -3850,5 +3850,6 @@ namespace CoreDS3
         internal cWfTask FindPreTransTask(int tId) => WftForTdUnit(tId);
         internal bool GetTaskList_FromFadeIn(int tid, ref string ttids) => GetPrevTaskIds(tid, ref ttids);
         internal bool GetBranchPaths(int tid, ref List<string> paths) => GetLinkChains(tid, ref paths);
+        internal string gpy(int tId) => GetDelDataFields(tId);
     }
 }

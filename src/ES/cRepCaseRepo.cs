@@ -1424,5 +1424,7 @@ namespace ES
             }
         }
 
+        // The name the process engine calls it by.
+        internal void qt(string rcId, string rtfIds) => case_deletePic_(rcId, rtfIds);
 	}	
 }

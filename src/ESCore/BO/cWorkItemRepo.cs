@@ -2326,5 +2326,9 @@ left join ESSystem..ES_SesLog b on b.sesId = a.checkoutBySesId where wiId = ?";
                 Pubfunc.f_appItemToList(string.Format("{0}:{1}", MainTable.GetFldValue<int>("TId", i, false), MainTable.GetFldValue<string>("WiId", i, false)), ref tplWiIds);
             return tplWiIds;
         }
+
+        // The names the process engine calls these by.
+        internal bool grm(string piId, ref string schedule, ref string wiId, bool onlyMine = false) => GetSchedule(piId, ref schedule, ref wiId, onlyMine);
+        internal string gsw(string piId) => GetPiWiTIdIds(piId);
     }
 }
