@@ -19,3 +19,6 @@ create table if not exists ES_DMDOC_RC (RC_ID varchar(20) not null, DOC_ID int n
   RT_ID varchar(20), primary key (RC_ID, DOC_ID));
 create table if not exists ES_DMDOC_LINK (DOC_ID int not null, LINKTO_DOC_ID int not null, DEPENDON int default 0,
   primary key (DOC_ID, LINKTO_DOC_ID));
+-- Cell formats of a record's fields (cRepCaseRepo: staged to and from the local cache).
+create table if not exists ES_CaseFormat (RcId varchar(20), RtfId int, R int, C int, Sh int, Data text, UpdTime timestamp default getdate(),
+  primary key (RcId, RtfId, R, C));

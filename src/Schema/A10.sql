@@ -53,6 +53,30 @@ create table if not exists ES_WftNotices (TId int, NoticeType int, NoticeTitle v
 create table if not exists ES_WfSelfAcl (PId int, AuthBy int default 0, RoleId int default 0, UserId int default 0,
   DeptScope int default 0, DeptIds varchar(200), UpdTime timestamp default getdate(), primary key (PId, AuthBy, RoleId, UserId));
 
+-- The definition rows with the names of their fields and tables (cWorkflowRepo reads through these).
+create or replace view ES_v_WftFld as select w.*, d.DtName, df.FldName, r.Alias as TabAlias, f.FldAlias, r.Style, df.BaseType, f.RttId,
+  f.RtId, f.RtfNo, coalesce(df.IsVirtual, 0) as IsVirtual
+  from ES_WftFld w left join ES_Rtfs f on f.RtfId = w.RtfId left join ES_DataField df on df.FldId = f.FldId
+  left join ES_DataTable d on d.DtId = df.DtId left join ES_Rtts r on r.RttId = f.RttId;
+-- A data transfer with both fields: names, real names, tables (the name SQL refers to the data table by) and table styles.
+create or replace view ES_v_WftDataTrans as select x.*, dt.DtName, df.DtName as DtNameFrom, tf.FldName as RtfNameTo, ff.FldName as RtfNameFrom,
+  t.RttId as RttIdTo, f.RttId as RttIdFrom, coalesce(nullif(ff.RealName, ''), ff.FldName) as FldRealName_From,
+  coalesce(nullif(tf.RealName, ''), tf.FldName) as FldRealName_To,
+  coalesce(nullif(df.RefName, ''), nullif(df.RealName, ''), df.DtName) as RefName_From,
+  coalesce(nullif(dt.RefName, ''), nullif(dt.RealName, ''), dt.DtName) as RefName_To, fr.Style as Style_From, tr.Style as Style_To
+  from ES_WftDataTrans x left join ES_Rtfs t on t.RtfId = x.RtfIdTo left join ES_DataField tf on tf.FldId = t.FldId
+  left join ES_DataTable dt on dt.DtId = tf.DtId left join ES_Rtts tr on tr.RttId = t.RttId
+  left join ES_Rtfs f on f.RtfId = x.RtfIdFrom left join ES_DataField ff on ff.FldId = f.FldId
+  left join ES_DataTable df on df.DtId = ff.DtId left join ES_Rtts fr on fr.RttId = f.RttId;
+create or replace view ES_v_WftJointCond as select j.*, d.DtName, df.FldName from ES_WftJointCond j left join ES_Rtfs f on f.RtfId = j.RtfId
+  left join ES_DataField df on df.FldId = f.FldId left join ES_DataTable d on d.DtId = df.DtId;
+-- Who may look at the processes of a workflow: a role (AuthBy 0) or a user, by name.
+create or replace view ES_v_WfSelfAcl as select a.*, case when a.AuthBy = 0 then r.RoleName else u.UserName end as AuthName
+  from ES_WfSelfAcl a left join ES_Role r on r.RoleId = a.RoleId left join ES_User u on u.UserId = a.UserId;
+-- Per template, how many start tasks name their performers (roles or scopes): the starter is given.
+create or replace view ES_v_WfStarterAssign as select t.RtId, count(*) as N from ES_WfTask t where t.TType = 1 and t.DelFlag = 0
+  and (exists (select 1 from ES_WftRoles r where r.TId = t.TId) or exists (select 1 from ES_WftAuthScope s where s.TId = t.TId)) group by t.RtId;
+
 -- A process instance of a record (State 0 running, 2 finished) and its work items. WiType and
 -- State are CESEnum_wiType and CESEnum_wiState; IsFirst 1 marks the first item of a process.
 create table if not exists ES_WfCase (PiId varchar(20) primary key, PId int, InitDate timestamp, InitUser int default 0, State int default 0);
@@ -77,6 +101,38 @@ create table if not exists ES_VirtualWi (WiId varchar(20) primary key, WiType in
 create table if not exists ES_VWiGroup (WiId varchar(20), SubWiId varchar(20), primary key (WiId, SubWiId));
 create index if not exists ES_VWiGroup_SubWiId on ES_VWiGroup(SubWiId);
 
+-- Who has a work item to do, with name, state and mail (reminders, schedules).
+create or replace view ES_v_Witodo as select td.WiId, td.UserId, td.HaveRead, u.UserName, u.AccState, u.Email, u.OrdNum
+  from ES_WiTodo td left join ES_User u on u.UserId = td.UserId;
+-- The to-do (waiting or opened, per to-do user), done (per completer) and opened (per holder) lists of
+-- cWorkItemRepo.GetList: the shown columns, then the system columns "_..." the client reads.
+create or replace view ES_v_Wi_todo as select t.TName, wi.CreByName, wi.CreDate, wi.WiDesc, wi.DlDate, td.UserId as TodoUserId,
+  rc.RtId, wi.RcId as _rcId, wi.WiId as _wiId, wi.PiId as _piId, wi.State1 as _state1, wi.DlDate as _dlDate, wi.IsFirst as _First,
+  rc.LockState as _lockState, rc.LockDeleteState as _lockDeleteState, rc.LstFillerName as _lstFiller, wi.IsFirst as _del,
+  case when w.ShowSelf = 1 or w.ShowAll = 1 then 1 else 0 end as _canWatchWfProc, td.HaveRead as _read, wi.TId as _tId,
+  t.CanReturn as _canReturn, t.SaveRetData as _saveRetData, t.TodoUserCanDel as _todoUserCanDel
+  from ES_WorkItem wi join ES_WiTodo td on td.WiId = wi.WiId join ES_WfTask t on t.TId = wi.TId
+  left join ES_WorkFlow w on w.PId = t.PId left join ES_RepCase rc on rc.RcId = wi.RcId where wi.State in (0, 1);
+create or replace view ES_v_Wi_done as select t.TName, wi.CreByName, wi.CreDate, wi.WiDesc, wi.DlDate, wi.ComDate, wi.ComByName_A, wi.ComBy,
+  rc.RtId, wi.RcId as _rcId, wi.WiId as _wiId, wi.PiId as _piId, wi.ComDate as _comDate, wi.State1 as _state1, wi.DlDate as _dlDate,
+  wi.IsFirst as _First, rc.LockState as _lockState, rc.LockDeleteState as _lockDeleteState, rc.LstFillerName as _lstFiller,
+  wi.IsFirst as _del, case when w.ShowSelf = 1 or w.ShowAll = 1 then 1 else 0 end as _canWatchWfProc
+  from ES_WorkItem wi join ES_WfTask t on t.TId = wi.TId left join ES_WorkFlow w on w.PId = t.PId
+  left join ES_RepCase rc on rc.RcId = wi.RcId where wi.State = 2;
+create or replace view ES_v_Wi_open as select t.TName, wi.CreByName, wi.CreDate, wi.WiDesc, wi.DlDate, wi.CheckoutBy,
+  rc.RtId, wi.RcId as _rcId, wi.WiId as _wiId, wi.PiId as _piId, wi.State1 as _state1, wi.DlDate as _dlDate, wi.IsFirst as _First,
+  rc.LockState as _lockState, rc.LockDeleteState as _lockDeleteState, rc.LstFillerName as _lstFiller, wi.IsFirst as _del,
+  case when w.ShowSelf = 1 or w.ShowAll = 1 then 1 else 0 end as _canWatchWfProc
+  from ES_WorkItem wi join ES_WfTask t on t.TId = wi.TId left join ES_WorkFlow w on w.PId = t.PId
+  left join ES_RepCase rc on rc.RcId = wi.RcId where wi.State = 1 and wi.CheckoutBy <> 0;
+-- Whether a work item is open and by whom (its check-out), and whether its task only reads.
+create or replace view ES_v_WiOpenState as select wi.WiId, wi.State, wi.WiType, case when wi.CheckoutBy <> 0 then 1 else 0 end as OpenState,
+  wi.CheckoutByName as OpenByName, wi.CheckoutBy as OpenById, wi.CheckoutBySesId, coalesce(t.IfReadOnly, 0) as IfReadOnly
+  from ES_WorkItem wi left join ES_WfTask t on t.TId = wi.TId;
+
+-- Prints with the printing user's name and the client (computer, address).
+create or replace view ES_v_CasePrtLog as select p.*, t.TName, u.UserName, coalesce(p.Computer, '') || coalesce('(' || p.Ip || ')', '') as Client
+  from ES_CasePrtLog p left join ES_WfTask t on t.TId = p.TId left join ES_User u on u.UserId = p.PrtUId;
 -- Every link, with the target's workflow (a transfer task leads into another workflow).
 create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l left join ES_WorkFlow w on w.PId = l.PId;
 create or replace view ES_v_WfLinkAll as select l.PId, l.TId, l.TTId, t.PId as PIdTo from ES_WfLink l left join ES_WfTask t on t.TId = l.TTId
