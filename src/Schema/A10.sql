@@ -101,6 +101,30 @@ create table if not exists ES_VirtualWi (WiId varchar(20) primary key, WiType in
 create table if not exists ES_VWiGroup (WiId varchar(20), SubWiId varchar(20), primary key (WiId, SubWiId));
 create index if not exists ES_VWiGroup_SubWiId on ES_VWiGroup(SubWiId);
 
+-- Every link, with the target's workflow (a transfer task leads into another workflow).
+create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l left join ES_WorkFlow w on w.PId = l.PId;
+create or replace view ES_v_WfLinkAll as select l.PId, l.TId, l.TTId, t.PId as PIdTo from ES_WfLink l left join ES_WfTask t on t.TId = l.TTId
+  union select t.PId, t.TId, t.TIdNew, t.PIdNew from ES_WfTask t where t.TType = 3 and t.TIdNew <> 0 and t.DelFlag = 0;
+-- Tasks and workflows a record may be transferred to.
+create or replace view ES_v_CanTranTask as select t.PId, t.TId, t.TName from ES_WfTask t where t.DelFlag = 0 and t.TType in (0, 1, 4);
+create or replace view ES_v_CanTranProc as select w.PId, w.PName from ES_WorkFlow w where exists (select 1 from ES_WfTask t where t.PId = w.PId and t.DelFlag = 0);
+-- Open work items (waiting or opened) per task.
+create or replace view ES_v_WftTodoNum as select t.TId, (select count(*) from ES_WorkItem wi where wi.TId = t.TId and wi.State <= 1) as TodoNum from ES_WfTask t;
+-- A virtual item with the task of its items; a group row with its task and the state of its sub item.
+create or replace view ES_v_VirtualWi as select v.*, wi.TId from ES_VirtualWi v join ES_WorkItem wi on wi.WiId = v.WiId;
+create or replace view ES_v_VWiGroup as select g.*, wi.TId, s.State as SubState from ES_VWiGroup g join ES_WorkItem wi on wi.WiId = g.WiId
+  left join ES_WorkItem s on s.WiId = g.SubWiId;
+-- The latest completion among the items a work item came from.
+create or replace view ES_v_PrevWiLstComDate as select l.WiId, max(p.ComDate) as PrevLstComDate from ES_WiLink l join ES_WorkItem p on p.WiId = l.PrevWiId group by l.WiId;
+-- The items a work item came from, with their tasks, and the link each step took.
+create or replace view ES_v_PrevWi as select l.WiId, p.WiId as PrevWiId, p.TId, t.TName, p.State from ES_WiLink l
+  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfTask t on t.TId = p.TId;
+create or replace view ES_v_WiLinkDesc as select wi.PiId, l.PrevWiId, l.WiId, r.LinkDesc from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId
+  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfLink r on r.TId = p.TId and r.TTId = wi.TId;
+-- The records a process passed between (a transfer moves work to another record).
+create or replace view ES_v_WiLinkRc as select wi.PiId, p.RcId as FromRcId, wi.RcId as ToRcId from ES_WiLink l
+  join ES_WorkItem wi on wi.WiId = l.WiId join ES_WorkItem p on p.WiId = l.PrevWiId where p.RcId <> wi.RcId;
+
 -- Who has a work item to do, with name, state and mail (reminders, schedules).
 create or replace view ES_v_Witodo as select td.WiId, td.UserId, td.HaveRead, u.UserName, u.AccState, u.Email, u.OrdNum
   from ES_WiTodo td left join ES_User u on u.UserId = td.UserId;
@@ -133,26 +157,3 @@ create or replace view ES_v_WiOpenState as select wi.WiId, wi.State, wi.WiType, 
 -- Prints with the printing user's name and the client (computer, address).
 create or replace view ES_v_CasePrtLog as select p.*, t.TName, u.UserName, coalesce(p.Computer, '') || coalesce('(' || p.Ip || ')', '') as Client
   from ES_CasePrtLog p left join ES_WfTask t on t.TId = p.TId left join ES_User u on u.UserId = p.PrtUId;
--- Every link, with the target's workflow (a transfer task leads into another workflow).
-create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l left join ES_WorkFlow w on w.PId = l.PId;
-create or replace view ES_v_WfLinkAll as select l.PId, l.TId, l.TTId, t.PId as PIdTo from ES_WfLink l left join ES_WfTask t on t.TId = l.TTId
-  union select t.PId, t.TId, t.TIdNew, t.PIdNew from ES_WfTask t where t.TType = 3 and t.TIdNew <> 0 and t.DelFlag = 0;
--- Tasks and workflows a record may be transferred to.
-create or replace view ES_v_CanTranTask as select t.PId, t.TId, t.TName from ES_WfTask t where t.DelFlag = 0 and t.TType in (0, 1, 4);
-create or replace view ES_v_CanTranProc as select w.PId, w.PName from ES_WorkFlow w where exists (select 1 from ES_WfTask t where t.PId = w.PId and t.DelFlag = 0);
--- Open work items (waiting or opened) per task.
-create or replace view ES_v_WftTodoNum as select t.TId, (select count(*) from ES_WorkItem wi where wi.TId = t.TId and wi.State <= 1) as TodoNum from ES_WfTask t;
--- A virtual item with the task of its items; a group row with its task and the state of its sub item.
-create or replace view ES_v_VirtualWi as select v.*, wi.TId from ES_VirtualWi v join ES_WorkItem wi on wi.WiId = v.WiId;
-create or replace view ES_v_VWiGroup as select g.*, wi.TId, s.State as SubState from ES_VWiGroup g join ES_WorkItem wi on wi.WiId = g.WiId
-  left join ES_WorkItem s on s.WiId = g.SubWiId;
--- The latest completion among the items a work item came from.
-create or replace view ES_v_PrevWiLstComDate as select l.WiId, max(p.ComDate) as PrevLstComDate from ES_WiLink l join ES_WorkItem p on p.WiId = l.PrevWiId group by l.WiId;
--- The items a work item came from, with their tasks, and the link each step took.
-create or replace view ES_v_PrevWi as select l.WiId, p.WiId as PrevWiId, p.TId, t.TName, p.State from ES_WiLink l
-  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfTask t on t.TId = p.TId;
-create or replace view ES_v_WiLinkDesc as select wi.PiId, l.PrevWiId, l.WiId, r.LinkDesc from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId
-  join ES_WorkItem p on p.WiId = l.PrevWiId left join ES_WfLink r on r.TId = p.TId and r.TTId = wi.TId;
--- The records a process passed between (a transfer moves work to another record).
-create or replace view ES_v_WiLinkRc as select wi.PiId, p.RcId as FromRcId, wi.RcId as ToRcId from ES_WiLink l
-  join ES_WorkItem wi on wi.WiId = l.WiId join ES_WorkItem p on p.WiId = l.PrevWiId where p.RcId <> wi.RcId;
