@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using ObraVan;
 
-public class cRuleAgent : BaseDBOperator
+public partial class cRuleAgent : BaseDBOperator
 {
     private const int spec_error = 37200;
     private const string cst_blankExcelServerRc1 = "*+-=";

@@ -418,6 +418,8 @@ public class cRuleBase : BOItem
     protected void _initPara(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _saveSql(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void _MakePoint(XmlElement node, string clause) => AppendExprNode(node, clause);
+    protected void _initPara(string specXml, string clause) => ChangeSubNodeFieldName(specXml, clause);
+    protected void _MakePoint(string specXml, string clause) => ChangeSubNodeFieldName(specXml, clause);
     protected void getSql_procSelVar_(XmlElement node, string clause) => AppendExprNode(node, clause);
     protected void getSql_procSelVar_(string specXml, string clause) => ChangeSubNodeFieldName(specXml, clause);
 
@@ -791,6 +793,8 @@ public class cRuleBase : BOItem
             return "";
         }
     }
+    protected string _getSpec(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
+        => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
     protected string _parseString(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)
         => getSqlOfSatisfyCond_(st, rtId, ref expr, dts, replaceDtName, replaceFldNames, asSpec);
     protected string _modiFilterCond(CESTypeConnState st, string rtId, ref string expr, string dts, string replaceDtName = "", string replaceFldNames = "", bool asSpec = true)

@@ -9,7 +9,7 @@ using ObraVan;
 using ClESRule;
 
 
-public class cRuleQry : cRuleBase
+public partial class cRuleQry : cRuleBase
 {
     public string Dts = "";
 

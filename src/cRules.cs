@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-public class cRules : BOList<cRuleBase> {
+public partial class cRules : BOList<cRuleBase> {
 
     public cRuleBase Item(string key)
     {

@@ -8,7 +8,7 @@ namespace ESDAL {
     /// <summary>
     /// 保存查询得到RcIds的规则
     /// </summary>
-    public class cRuleSelectRcId : cRuleBase
+    public partial class cRuleSelectRcId : cRuleBase
     {
         /// <summary>
         /// 参与连接的字典

@@ -7,7 +7,7 @@ namespace ES.CESRule3 {
 	///</summary>
 	 
 	[Serializable]
-	public class ESRuleQry_FillItem {
+	public partial class ESRuleQry_FillItem {
 		///<summary>
 		///目标表体Id
 		///</summary>
@@ -80,7 +80,7 @@ namespace ES.CESRule3 {
 	///</summary>
 	 
 	[Serializable]
-public class ESRuleQry_FillSet : BOList<ESRuleQry_FillItem>
+public partial class ESRuleQry_FillSet : BOList<ESRuleQry_FillItem>
 	{
 		private enum TransEnumId
 		{

@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using ObraVan;
+
+public partial class cRuleAgent
+{
+    /// <summary>
+    /// The workflow's variables of a notice (template name, task, case description, creator,
+    /// deadline, users to do, committer; keys the cst_SysVar_* names), filled by the workflow before
+    /// a notice text is made with aka; they take precedence over the user's system variables.
+    /// </summary>
+    public Dictionary<string, object> m_oWfVars => m_oUserInfoForUty;
+    public Dictionary<string, object> ahu => m_oUserInfoForUty;
+    public Dictionary<string, object> varBag => m_oUserInfoForUty;
+
+    /// <summary>
+    /// A notice text with its variables (&lt;{vTask}&gt;...) and the current record's fields
+    /// (&lt;T3.F17&gt;) put in (see GetIndexSpec_); errTag names the notice in the error raised when
+    /// that fails. An empty text stays empty.
+    /// </summary>
+    public string aka(string spec, string errTag) => GetIndexSpec_(spec, errTag);
+
+    /// <summary>The SQL and parameters of a rule spec (see _pszParseSpec_), as the callers outside the agent name it.</summary>
+    internal void aip(string specXml, ref string sql, ref cESParams ps, bool isRequest = false, bool bak = false,
+        bool distinctFromSelf = true, IDBAccessor dba = null, Enum_RuleType ruleType = Enum_RuleType.eRuleQry)
+        => _pszParseSpec_(specXml, ref sql, ref ps, isRequest, bak, distinctFromSelf, dba, ruleType);
+    internal void AppendItemIpart_(string specXml, ref string sql, ref cESParams ps, bool isRequest = false, bool bak = false,
+        bool distinctFromSelf = true, IDBAccessor dba = null, Enum_RuleType ruleType = Enum_RuleType.eRuleQry)
+        => _pszParseSpec_(specXml, ref sql, ref ps, isRequest, bak, distinctFromSelf, dba, ruleType);
+}
