@@ -476,6 +476,18 @@ public class ESStd2dBarCodeRepo : BOSet {
     return sPrior.Id;
   }
 
+  /// <summary>Imports a barcode standard from its std element (newOneFromOther; a logo path is taken under otherPath) and returns its id; 0 with the error kept when it fails.</summary>
+  internal int deu(System.Xml.XmlElement eStd, string otherPath, string stdName) {
+    try { return newOneFromOther(eStd, otherPath, stdName); }
+    catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+  }
+
+  /// <summary>The standards with these ids (comma list; all when empty).</summary>
+  public ESStd2dBarCodes GetAll(string ids) {
+    try { return GetByIdstr(ids); }
+    catch (Exception ex) { SetErr("Error in ESStd2dBarCodeRepo.GetAll: " + ex.Message); return null; }
+  }
+
   public ESStd2dBarCodes GetAll(CESType_FilterDropdown filter) {
     try {
       ESStd2dBarCodes bs = new ESStd2dBarCodes();

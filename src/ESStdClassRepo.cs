@@ -438,6 +438,10 @@ public class ESStdClassRepo : BOSet //继承 BOSet
 
     internal int GetClassIdByName(string path, CESEnum_StdType stdType) => FillStdClassByPath(path, stdType);
 
+    internal int cta(string path, CESEnum_StdType stdType) => FillStdClassByPath(path, stdType);
+
+    internal int GetClsId2(string path, CESEnum_StdType stdType) => FillStdClassByPath(path, stdType);
+
     internal int FillStdClassByPath(string path, CESEnum_StdType stdType)
     {
         if (string.IsNullOrEmpty(path))

@@ -863,4 +863,18 @@ public class ESStdDropdownRepo : BOSet
         }
         return d.Id;
     }
+
+    /// <summary>Imports a dropdown from its std element (Imp) and returns its id; 0 with the error kept when it fails.</summary>
+    internal int dhz(XmlElement e, string name)
+    {
+        try { return Imp(e, name); }
+        catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+    }
+
+    /// <summary>Imports a dropdown from its std element (Imp) and returns its id; 0 with the error kept when it fails.</summary>
+    internal int FromXml_Std(XmlElement e, string name)
+    {
+        try { return Imp(e, name); }
+        catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+    }
 }

@@ -25,6 +25,12 @@ public class ESStdFormControl : StdBase
     internal ESType_RuleRelation gvv { get { return _Rela; } }
 
     public string DtName { get { return Ds.DtName; } set { Ds.DtName = value; } }
+    /// <summary>Parses the control's query again (Rela_InDie), renaming a table and fields on the way.</summary>
+    internal void ReloadFilter_(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "") => Rela_InDie(st, replaceDtName, replaceFldNames);
+    /// <summary>After a committed save: the current id and name become the stored ones.</summary>
+    internal void RefreshOriginValues() => __n517a53d11601961337305597();
+    /// <summary>The control as an std element (the form ESStdFormControlRepo.OneFormConfig_Import reads).</summary>
+    public string ToXml() => ConstructionVFldStdof();
     internal override void __n517a53d11601961337305597()
     {
         this.ExistsInDB = true;

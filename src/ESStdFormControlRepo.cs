@@ -710,4 +710,11 @@ public class ESStdFormControlRepo : BOSet
         }
         return o.Id;
     }
+
+    /// <summary>Imports a form control from its std element (OneFormConfig_Import) and returns its id; 0 with the error kept when it fails.</summary>
+    internal int dio(XmlElement ele, string name)
+    {
+        try { return OneFormConfig_Import(ele, name); }
+        catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+    }
 }

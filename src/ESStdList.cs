@@ -47,6 +47,9 @@ public class ESStdList : StdBase
 
     /// <summary>After a committed save: the current id and name become the stored ones.</summary>
     public void UpdateKeysBackUp() => __n517a53d11601961337305597();
+    /// <summary>The list as an std element, with the elements of the trees its columns use (see ToXml).</summary>
+    public string ToXml_Std(ESStdTrees trees) => ToXml(trees);
+    internal string diw(ESStdTrees trees) => ToXml(trees);
 
     /// <summary>One condition of a data filter (XML) as SQL, with its values added to param.</summary>
     public string f_SubNode_Esdf2Sql(XmlElement node, ref cESParams param, string opLogic, DateTime curDate) =>

@@ -1433,4 +1433,18 @@ public class ESStdListRepo : BOSet
         ret = stdList;
         return stdList.Id;
     }
+
+    /// <summary>Imports a list (and the trees of its columns) from its std element (StdList_Import), returns its id; 0 with the error kept when it fails.</summary>
+    internal int djj(XmlElement root, string name, ref ESStdList ret)
+    {
+        try { return StdList_Import(root, name, ref ret); }
+        catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+    }
+
+    /// <summary>Imports a list (and the trees of its columns) from its std element (StdList_Import), returns its id; 0 with the error kept when it fails.</summary>
+    internal int FromXml_Std(XmlElement root, string name, ref ESStdList ret)
+    {
+        try { return StdList_Import(root, name, ref ret); }
+        catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+    }
 }

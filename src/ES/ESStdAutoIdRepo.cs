@@ -1805,6 +1805,13 @@ namespace ES
             return t.Id;
         }
 
+        /// <summary>Imports an auto-number standard from its std element (UpdateIfNotExist); 0 with the error kept when it fails.</summary>
+        internal int dgx(XmlElement autoId, string name, ref bool genAtSave)
+        {
+            try { return UpdateIfNotExist(autoId, name, ref genAtSave); }
+            catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+        }
+
 
         /// <summary>
         /// Clears counters, pool and used rows for the comma-separated standard ids, so numbering

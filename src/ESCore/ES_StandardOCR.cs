@@ -379,6 +379,25 @@ namespace ESCore
 
         internal ESType_RuleRelation Rela { get { return this._rela; } }
 
+        /// <summary>The tables, fields, templates and template fields the tree's query reads.</summary>
+        internal ESType_RuleRelation gvx => _rela;
+
+        /// <summary>
+        /// Parses the tree into ExpSpec within template rtId, with relaFilter (a relation filter) added to
+        /// its own filter; replaceDtName/replaceFldNames rename a table and fields while parsing and then in
+        /// the tree's own names and filter. gvx gets what the query reads.
+        /// </summary>
+        internal void djz(CESTypeConnState st, string rtId, string relaFilter, string replaceDtName, string replaceFldNames)
+        {
+            BuildSpec_(st, rtId, relaFilter, replaceDtName, replaceFldNames);
+            ChangeNames(replaceDtName, replaceFldNames);
+        }
+
+        /// <summary>The tree as an std element (the form ESStdTreeRepo.ImportFromXml reads).</summary>
+        public string ToXml() => CreateStdXmlStr_();
+        public string ToXml_Std() => CreateStdXmlStr_();
+        internal string dka() => CreateStdXmlStr_();
+
         /// <summary>
         /// The index argument is not used; fields are always appended, so their order is the order
         /// of the calls.

@@ -64,6 +64,10 @@ namespace ESCore
         }
         /// <summary>The relation of the standard's query (Rela), as the repository reads it.</summary>
         internal ESType_RuleRelation gvu => Rela;
+        /// <summary>The dropdown as an std element (the form ESStdDropdownRepo.Imp reads).</summary>
+        public string ToXml() => ToXmlString();
+        public string ToXml_Std() => ToXmlString();
+        internal string dhs() => ToXmlString();
 
         /// <summary>Rebuilds the query of a standard drawn from a table (SetStd), with the renames given.</summary>
         internal void refreshSpec_SetSys(CESTypeConnState connSt, string outName = "", string newName = "") => SetStd(connSt, outName, newName);

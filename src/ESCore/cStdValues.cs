@@ -25,6 +25,8 @@ namespace ESCore
         internal XmlElement ToXmlElement(XmlDocument doc) => ToXml(doc);
         internal XmlElement CreateLocalXmlElm(XmlDocument doc) => ToXml(doc);
         internal void Imp_Xml(XmlElement ele) => FromXml(ele);
+        internal void dhk(XmlElement ele) => FromXml(ele);
+        internal void FromXmlElement(XmlElement ele) => FromXml(ele);
         internal XmlElement ToXml(XmlDocument doc)
         {
             // Writes one StdVal element per item, in list order.

@@ -1321,5 +1321,22 @@ namespace ESCore3
                 ThrowError(ErrInfo);
             return tree.Id;
         }
+
+        /// <summary>Imports a tree from its std element (ImportFromXml); a failure is thrown.</summary>
+        internal int StdTreeImport(XmlElement node, string name) => ImportFromXml(node, name);
+
+        /// <summary>Imports a tree from its std element (ImportFromXml) and returns its id; 0 with the error kept when it fails.</summary>
+        internal int dko(XmlElement node, string name)
+        {
+            try { return ImportFromXml(node, name); }
+            catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+        }
+
+        /// <summary>Imports a tree from its std element (ImportFromXml) and returns its id; 0 with the error kept when it fails.</summary>
+        internal int FromXml_Std(XmlElement node, string name)
+        {
+            try { return ImportFromXml(node, name); }
+            catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
+        }
     }
 }

@@ -67,6 +67,9 @@ namespace ES.Core
         /// <summary>Before a save: separator labels become their characters again (RestoreSplitChars).</summary>
         internal void del() => RestoreSplitChars();
 
+        /// <summary>The standard as an std element; a logo is copied under workDir for the export.</summary>
+        public string ToXml(string workDir) => makeStdXmlDocFromRunTime(workDir);
+
         /// <summary>
         /// 每一段的说明，用于界面展示，实际生成二维码时没有作用
         /// </summary>
