@@ -20,6 +20,7 @@ public static class Program
         ServerIni ini = DBHelper.Settings;
         UseProgramDirectory();
         ESSchemaInstaller.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+        AutoIdStart.Run(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         Listen(ini.listenPort);
         StartDuties(ini);
         Console.WriteLine("ESServer listening on 127.0.0.1:" + ini.listenPort);
