@@ -1434,6 +1434,9 @@ public class ESStdListRepo : BOSet
         return stdList.Id;
     }
 
+    /// <summary>After a table or field rename: the filters of the report fields rtfIds (all when empty) that use the list are parsed again.</summary>
+    internal bool dje(ESStdList x, string rtfIds, string replaceDtName, string replaceFldNames) => RefreshFilterOnRtf(x, rtfIds, replaceDtName, replaceFldNames);
+
     /// <summary>Imports a list (and the trees of its columns) from its std element (StdList_Import), returns its id; 0 with the error kept when it fails.</summary>
     internal int djj(XmlElement root, string name, ref ESStdList ret)
     {

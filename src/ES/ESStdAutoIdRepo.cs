@@ -1812,6 +1812,15 @@ namespace ES
             catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
         }
 
+        /// <summary>Whether number theId is saved for record rcId (NowInUsing).</summary>
+        internal bool dgu(string rcId, int stdId, string theId) => NowInUsing(rcId, stdId, theId);
+
+        /// <summary>A record's value for the case-variable part partId of the next numbers (SetFixText).</summary>
+        internal void dgv(int stdId, string value, int partId) => SetFixText(stdId, value, partId);
+
+        /// <summary>Releases the tab-separated numbers a record no longer holds (FreeIds_).</summary>
+        internal bool dgw(int stdId, string theIds) => FreeIds_(stdId, theIds);
+
 
         /// <summary>
         /// Clears counters, pool and used rows for the comma-separated standard ids, so numbering

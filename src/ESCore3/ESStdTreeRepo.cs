@@ -1325,6 +1325,9 @@ namespace ESCore3
         /// <summary>Imports a tree from its std element (ImportFromXml); a failure is thrown.</summary>
         internal int StdTreeImport(XmlElement node, string name) => ImportFromXml(node, name);
 
+        /// <summary>After a table or field rename: the filters of the report fields rtfIds (all when empty) that use the tree are parsed again.</summary>
+        internal bool dkh(ESCore.ESStdTree tree, string rtfIds, string replaceDtName, string replaceFldNames) => RefreshFilterOnRtf(tree, rtfIds, replaceDtName, replaceFldNames);
+
         /// <summary>Imports a tree from its std element (ImportFromXml) and returns its id; 0 with the error kept when it fails.</summary>
         internal int dko(XmlElement node, string name)
         {
