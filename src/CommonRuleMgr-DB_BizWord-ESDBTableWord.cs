@@ -25,7 +25,7 @@ using ObraVan;
 /// CacheType == 1 联合主键 Pk_Key
 /// CacheType == 2 全记录，AC is available, Acl cached in client side
 /// </summary>
-public class ESDBTableWord : BOItem
+public partial class ESDBTableWord : BOItem
 {
     private int m_iId;
     private int m_iId_DB;

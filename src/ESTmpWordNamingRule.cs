@@ -3,7 +3,7 @@ using System;
 /// <summary>
 /// 临时变量命名规则对象
 /// </summary>
-public class ESTmpWordNamingRule
+public partial class ESTmpWordNamingRule
 {
 
     #region 成员变量

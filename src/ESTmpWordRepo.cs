@@ -5,7 +5,7 @@ using System.IO;
 using System.Xml;
 using System.Text;
 
-public class ESTmpWordRepo : cBORepo
+public partial class ESTmpWordRepo : cBORepo
 {
     cl dataRef = new cl();
     public void Connect(CESTypeConnState st, string otherDB = "", string localDbKey = "")

@@ -278,7 +278,7 @@ namespace ESCore
 
         }
 
-    public class ESStdTree : StdBase
+    public partial class ESStdTree : StdBase
     {
         public CESType_StdDt Ds
         {

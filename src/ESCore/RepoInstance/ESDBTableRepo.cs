@@ -8,7 +8,7 @@ namespace ESCore.RepoInstance
     /// <summary>
     /// 数据源[ESDBTable]数据包管理器(cES_DTRepo_ESDBTable)
     /// </summary>
-    public class ESDBTableRepo : cPurDtRepo
+    public partial class ESDBTableRepo : cPurDtRepo
     {
         /// <summary>
         /// Cache built only when _GetBO_Rts runs for row 0: it maps a table id to two comma-joined
