@@ -1,7 +1,7 @@
 using System;
 using ObraVan;
 
-public partial class ESStd2dBarCodeRepo : BOSet {
+public class ESStd2dBarCodeRepo : BOSet {
   public ESStd2dBarCodeRepo()
     : base() {
     Init_();

@@ -23,7 +23,7 @@ public class ESWordParams : BOList<ESWordParam>
                 Add(name, p);
             }
             p.ParamDesc = Pubfunc.getNodeAttr(n, "paramDesc");
-            p.ParamType = Pubfunc.getNodeAttr(n, "paramType", (int)CESEnum_ParamType.StringParam);
+            p.ParamType = Pubfunc.getNodeAttr(n, "paramType", 0);
             p.ParamNo = Pubfunc.getNodeAttr(n, "paramNo", 0);
             p.MultiLine = Pubfunc.getNodeAttr(n, "multiLine", 0) == 1;
             p.ListFillDesc = Pubfunc.getNodeAttr(n, "ListFillDesc");

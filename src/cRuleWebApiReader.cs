@@ -7,7 +7,7 @@ using ObraVan;
 using ClESRule;
 
 
-public partial class cRuleWebApiReader : cRuleBase
+public class cRuleWebApiReader : cRuleBase
 {
     /// <summary>
     /// Build 120617

@@ -278,7 +278,7 @@ namespace ESCore
 
         }
 
-    public partial class ESStdTree : StdBase
+    public class ESStdTree : StdBase
     {
         public CESType_StdDt Ds
         {

@@ -12,7 +12,7 @@ namespace ES.Core
     /// <summary>
     /// 2D barcode standard
     /// </summary>
-    public partial class ESStd2dBarCode : StdBase
+    public class ESStd2dBarCode : StdBase
     {
         public CESEnum_StdType StdType
         {

@@ -1,7 +1,0 @@
-/// <summary>The value type of a Word template parameter (ES_WordParam.ParamType); rules refer to a parameter as Name[S], Name[N] or Name[D].</summary>
-public enum CESEnum_ParamType
-{
-    StringParam = 0,
-    NumberParam = 1,
-    DateParam = 2
-}
