@@ -356,7 +356,7 @@ public class ESAgentSetRepo : BOSet
     }
 }
 
-public class ESAttchField : BOItem
+public partial class ESAttchField : BOItem
 {
     public int Id;//表内级联ID
     public int RttId;

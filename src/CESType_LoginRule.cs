@@ -7,6 +7,8 @@ using System.Linq;
 /// </summary>
 public class CESType_LoginRule
 {
+    /// <summary>A user must change the password at the first login.</summary>
+    public bool ChgPwdAtFstLogin;
     public int PwdMinLen;
     /// <summary>Three flags ("000".."111"): a letter, a digit, another character is required.</summary>
     public string PwdCharset = "000";

@@ -1036,7 +1036,7 @@ public class ESMbCore20 : ObraVan.BOSet
                         this.AppendSysVarWhereSql(filter, item.SysVar, ref hs, ref colsSql, ref whereSql_Local);
                         continue;
                     }
-                    if (item.ShowType == Enum_MbInventoryShowType.Field)
+                    if (item.ShowType == Enum_MbInventoryItemAdvShowType.isField)
                     {
                         AppendFldWhereSql(item.TabId, item.FldId, filter, showTodoWi, rttabs_Local, ref colsSql, ref whereSql_Local,
                             ref tblsNameList, ref tablesSqlBeforeScan, ref tablesSqlWi, ref fldIdList, ref rttab_Local, filterList);

@@ -81,6 +81,65 @@ public partial class ESUserRepo : BOSet
         if (!DBHelper.LogAction(item, m_oDba, m_oConnState)) ThrowError(m_oDba.errDescription);
     }
 
+    /// <summary>
+    /// The users of a comma list of ids with all their fields, keyed by name and id (ids that are
+    /// not users are skipped); null, with the error, when the read fails.
+    /// </summary>
+    public ESUsers GetByIds(string userIds)
+    {
+        var users = new ESUsers();
+        try
+        {
+            if ((userIds ?? "").Trim(',', ' ') == "") return users;
+            ClearValuesAndFilter();
+            MainTable.SetFilterIn("UserId", userIds, false);
+            if (!MainTable.GetList(false, "", "UserId", false, 0)) ThrowError(MainTable.ErrInfo);
+            for (int i = 0; i < MainTable.RecordNum; i++)
+            {
+                ESUser u = feeItem(i);
+                users.Add(u.Name, u, u.Id);
+            }
+            return users;
+        }
+        catch (Exception e)
+        {
+            SetErr(e);
+            return null;
+        }
+    }
+    public ESUsers FindByIds(string userIds) => GetByIds(userIds);
+    internal ESUsers eak(string userIds) => GetByIds(userIds);
+    internal ESUsers eai(string userIds) => GetByIds(userIds);
+
+    /// <summary>The direct managers (ES_v_UserMgr) of a comma list of users.</summary>
+    public string f_getParent(string userIds) => GetMyMgrIds(userIds);
+
+    /// <summary>All subordinates of a comma list of users, down every level of ES_v_UserMgr.</summary>
+    public string f_getAll_subs(string userIds)
+    {
+        string s = "";
+        RecursiverDeleteUserIds(userIds, ref s);
+        return s;
+    }
+
+    /// <summary>
+    /// Adds to found anyone on the management line of the users: they themselves, their managers
+    /// up every level and their subordinates down every level.
+    /// </summary>
+    public void f_getAny(string userIds, ref string found)
+    {
+        string line = userIds ?? "", up = GetMyMgrIds(userIds);
+        Pubfunc.f_setMinus(ref up, line);
+        while (!string.IsNullOrEmpty(up))
+        {
+            Pubfunc.f_mergeSet(up, ref line);
+            up = GetMyMgrIds(up);
+            Pubfunc.f_setMinus(ref up, line);
+        }
+        Pubfunc.f_mergeSet(line, ref found, ',');
+        Pubfunc.f_mergeSet(f_getAll_subs(userIds), ref found, ',');
+    }
+
     /// <summary>Message texts by resource key; the texts are resources this tree does not hold, so the key stands for its text.</summary>
     private MsgResources ResMgr { get; } = new MsgResources();
 

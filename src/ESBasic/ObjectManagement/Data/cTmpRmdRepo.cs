@@ -621,7 +621,7 @@ AddFldInMain("Enable", ObraVan.ESDataTypes.ESInt, "", "", 0, false, CESEnum_SysI
         }
     }
 
-    public class ESAgentSet {
+    public partial class ESAgentSet {
         private System.Xml.XmlDocument _xmlDoc = new System.Xml.XmlDocument();
         private System.Xml.XmlElement _agentUsers;
         /// <summary>
