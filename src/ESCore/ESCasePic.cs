@@ -13,7 +13,7 @@ using ICSharpCode.SharpZipLib.Zip;
 
 namespace ESCore
 {
-    public class ESCasePic : BOSet1
+    public partial class ESCasePic : BOSet1
     {
          ClESNfs.NFS_Cmd nfsCmd;
         /// <summary>
