@@ -71,6 +71,7 @@ public static class Program
                     case "SHAKEHAND":
                         writer.WriteLine("OK");
                         break;
+                    case "LOGIN": writer.WriteLine(LoginHandler.Reply(f)); break;
                     default:
                         writer.WriteLine("ERR\t" + DBAgent.Encode("-1") + "\t" + DBAgent.Encode("Unknown request: " + f[0]));
                         break;
@@ -87,6 +88,7 @@ public static class Program
     /// <summary>Starts the periodic duties, each on a thread of its own.</summary>
     public static void StartDuties(ServerIni ini)
     {
+        ReminderDuties.Register();
         Every(() => SmsPeriod(ini), () => SendWaitingSms(DutyState()), "SMS queue");
         Every(() => int.Parse(ini.Get("taskPeriod", "60")), () => RunDueTasks(DutyState()), "automatic tasks");
     }
