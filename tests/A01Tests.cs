@@ -225,4 +225,57 @@ public class A01Tests
         }
         finally { listener.Stop(); }
     }
+
+    [Fact]
+    public void LoginThroughTheServerOpensALoggedSessionThatCanActForAnotherUserAndEnd()
+    {
+        var users = new ESUserRepo();
+        users.Connect(Db.St);
+        var u = new ESUser { Name = "Login User", Login = "a01login", Pwd = "Secret1" };
+        Assert.True(users.Save(ref u), users.ErrDescription);
+        var other = new ESUser { Name = "Client User", Login = "a01client" };
+        Assert.True(users.Save(ref other), users.ErrDescription);
+
+        TcpListener listener = Program.Listen(0);
+        try
+        {
+            var apply = new CESTypeConnApplyInfo { server = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port, db = "ESApp",
+                loginName = "a01login", pwd = Pubfunc.MD5_Str("wrong"), hostname = "pc9", ipAddr = "10.0.0.9", errTimes = 2 };
+            var ret = new CESTypeConnRet();
+            var st = new CESTypeConnState();
+            var conn = new ESUserConnRepo();
+            Assert.False(conn.GetInitConn(apply, ref ret, ref st));
+            Assert.Equal(1134, conn.ErrNumber);
+            Assert.Equal(3, ret.pwdErrTimes);
+
+            apply.pwd = Pubfunc.MD5_Str("Secret1");
+            conn = new ESUserConnRepo();
+            Assert.True(conn.GetInitConn(apply, ref ret, ref st), conn.ErrDescription);
+            Assert.True(st.loginInfo.loginOk);
+            Assert.Equal(u.Id, st.loginInfo.userId);
+            Assert.Equal("a01login", st.loginInfo.userLogin);
+            Assert.Equal("ESApp", st.db);
+            Assert.NotEqual("", st.token);
+            string sesId = st.loginInfo.sesId;
+            Assert.Equal(1, Db.Query("select count(*) from ES_LoginLog where UserLogin = 'a01login' and State = 1").get_fieldsInt(0));
+            Assert.Equal(1, Db.Query("select count(*) from ES_LoginLog where UserLogin = 'a01login' and State = 0").get_fieldsInt(0));
+            Assert.False(Db.Query("select 1 from ES_User where UserId = " + u.Id + " and LstLoginTime is not null").eof);
+
+            var sessions = new ESSessionRepo();
+            sessions.Connect(st);
+            Assert.True(sessions.CheckSesIdExists(sesId));
+            Assert.Equal("pc9", sessions.GetOne(sesId).Computer);
+            Assert.True(sessions.OnBehalf(sesId, other.Id), sessions.ErrDescription);
+            Assert.Equal(other.Id, sessions.GetOne(sesId).UserId);
+            Assert.Equal(u.Id, sessions.GetOne(sesId).AgentId);
+            Assert.True(sessions.UnBehalf(sesId), sessions.ErrDescription);
+            Assert.Equal(u.Id, sessions.GetOne(sesId).UserId);
+            Assert.True(sessions.Terminate(sesId), sessions.ErrDescription);
+            Assert.False(new ESUserConnRepo().GetInitConn(new CESTypeConnApplyInfo { server = "127.0.0.1", port = apply.port, db = "ESApp", loginName = "nobody" }, ref ret, ref st));
+            sessions = new ESSessionRepo();
+            sessions.Connect(st);
+            Assert.False(sessions.CheckSesIdExists(sesId));
+        }
+        finally { listener.Stop(); }
+    }
 }

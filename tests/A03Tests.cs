@@ -750,5 +750,88 @@ public class A03Tests
         Assert.False(acc.CheckPwd("x"));
         Assert.Equal("", im.GetOne("nobody@ESApp").ImId);      // no such account: an empty one
     }
+    // --- Manager line (J8) as the workflow finds actors, and users by ids.
+
+    private static void ManagedBy(ESUser u, ESUser mgr)
+    {
+        u.UserMgr.MgrType = CESEnum_MgrType.specificUser;
+        u.UserMgr.MgrId = mgr.Id;
+        ESUserRepo repo = Users();
+        Assert.True(repo.SetManager(u), repo.ErrDescription);
+    }
+
+    [Fact]
+    public void ManagersAndSubordinatesAreFoundAlongTheManagerLine()
+    {
+        ESUser top = Saved("a03top"), mid = Saved("a03mid"), low = Saved("a03low"), other = Saved("a03other");
+        ManagedBy(mid, top);
+        ManagedBy(low, mid);
+        Assert.Equal(mid.Id.ToString(), Users().f_getParent(low.Id.ToString()));
+        Assert.Equal(new[] { mid.Id, low.Id }, Users().f_getAll_subs(top.Id.ToString()).Split(',').Select(int.Parse).OrderBy(i => i));
+        string found = other.Id.ToString();
+        Users().f_getAny(mid.Id.ToString(), ref found);
+        Assert.Equal(new[] { top.Id, mid.Id, low.Id, other.Id }, found.Split(',').Select(int.Parse).OrderBy(i => i));
+
+        ESUsers us = Users().GetByIds(top.Id + "," + low.Id + ",999999");
+        Assert.Equal(2, us.Count);
+        Assert.Equal("139a03low", us.ItemById(low.Id).MobilePhone);
+        Assert.Equal(0, Users().FindByIds("").Count);
+    }
+
+    // --- Impact check and authorisations (J13).
+
+    [Fact]
+    public void DeletingAUserWithFilledCasesIsAnnounced()
+    {
+        ESUser busy = Saved("a03busy"), idle = Saved("a03idle");
+        Db.Exec("insert into ES_RepCase (RcId, FillUser) values ('rc_a03busy', " + busy.Id + ")");
+        ESUserRepo repo = Users();
+        Assert.Contains("21219", repo.GetMessageBeforeDelete(busy.Id + "," + idle.Id));
+        Assert.Equal("", Users().GetMessageBeforeDelete(idle.Id.ToString()));
+        Assert.NotNull(Users().GetUserAuth(idle.Id));
+    }
+
+    // --- WeChat identities (J15).
+
+    [Fact]
+    public void WeChatIdentitiesAreBoundToALogin()
+    {
+        ESUser u = Saved("a03wx");
+        Assert.True(Users().SaveOpenId("a03wx", "open-1"));
+        Assert.True(Users().SaveWxUserId("a03wx", "wx-1"));
+        IESRecordset rs = Db.Query("select OpenId, WxUserId from ES_User where UserId = " + u.Id);
+        Assert.Equal("open-1", rs.get_fieldsText(0));
+        Assert.Equal("wx-1", rs.get_fieldsText(1));
+    }
+
+    // --- Agents (J22).
+
+    [Fact]
+    public void AnAgentIsAppointedFoundRevokedAndADelegationEndsOnItsDueDay()
+    {
+        ESUser boss = Saved("a03boss"), agent = Saved("a03agent");
+        var x = new ESBasic.ObjectManagement.Data.ESAgentSet { ClientID = boss.Id, BeginTime = DateTime.Now.AddDays(-1), DueTime = DateTime.Today.AddDays(3) };
+        x.AddItem(agent.Id, 0, "");
+        var repo = Repo<ESAgentSetRepo>();
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        var cur = Repo<ESAgentSetRepo>().GetCurrent(boss.Id);
+        Assert.Equal(3, cur.holydays);
+        Assert.Equal(agent.Id.ToString(), ((System.Xml.XmlElement)cur.Scope.FirstChild).GetAttribute("AgentUserID"));
+        string clients = "";
+        Assert.True(Repo<ESAgentSetRepo>().GetClients(agent.Id, ref clients));
+        Assert.StartsWith(boss.Id + "|N a03boss|", clients);
+
+        Assert.True(Repo<ESAgentSetRepo>().Revoke(ref x));
+        repo = Repo<ESAgentSetRepo>();
+        Assert.Null(repo.GetCurrent(boss.Id));
+        Assert.Equal(31702, repo.ErrNumber);
+
+        x.DueTime = DateTime.Today;
+        Assert.True(Repo<ESAgentSetRepo>().Save(ref x));
+        repo = Repo<ESAgentSetRepo>();
+        Assert.Null(repo.GetCurrent(boss.Id));
+        Assert.Equal(31714, repo.ErrNumber);
+        Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));
+    }
 #endif
 }

@@ -111,6 +111,10 @@ end $d$;
 -- The rights of each user on each template (RtId), one row per entry; _rf the entries that let it be read.
 create or replace view ES_v_TmpAclUser as select a.*, r.RtId from ES_v_BOAclUser a join ES_f_RtObj() r on r.ObjId = a.ObjId and r.ObjType = 1;
 create or replace view ES_v_TmpAclUser_rf as select * from ES_v_TmpAclUser where R = 1;
+-- A user's rights on each object, all entries that reach the user taken together (ESUserRepo.GetUserAuth).
+create or replace view ES_v_BoAclUser_0 as select UserId, ObjId, ObjType, ObjName, max(C) as C, max(U) as U, max(D) as D, max(R) as R,
+  max(Prt) as Prt, max(SaveLocal) as SaveLocal, max(Export) as Export, max(CreateWord) as CreateWord, max(Lock) as Lock,
+  max(Unlock) as Unlock, max(CanWatchWfProc) as CanWatchWfProc from ES_v_BOAclUser group by UserId, ObjId, ObjType, ObjName;
 
 -- Menus. A user's menu: the objects an entry lets the user read or create, filed under their
 -- classes, and (ItmType "M") the classes above them. A template's ItmType is "T" and the rights it
