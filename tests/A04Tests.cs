@@ -337,4 +337,57 @@ public class A04Tests
         Assert.True(new ResBlogRepo(Db.St).Delete(b.ResId));
         Assert.Equal(0, new ResBlogRepo(Db.St).GetOne(b.ResId)?.ResId ?? 0);
     }
+
+    // A04.J3
+    [Fact]
+    public void AUserMayCreateCasesOfATemplateOnlyWhenAnEntryLetsHim()
+    {
+        ESBO bo = NewBO("a04 form", CESEnum_objType.objRt);
+        Db.Exec($"insert into ES_Tmp (RtId, ObjId, RtNo, RtName) values ('rt_a04c', {bo.ObjId}, 'A04C', 'a04 form')");
+        SetAcl(bo.ObjId, new[] { Grant(1, true, true), Grant(2, true, false) });
+        string rtId = "";
+        cUserTmpAcl acl = null;
+        cACMgr mgr = Repo<cACMgr>();
+        Assert.True(mgr.UserCanNewCase(CESEnum_KeyName.esByNo, "A04C", 1, ref rtId, ref acl), mgr.ErrDescription);
+        Assert.Equal("rt_a04c", rtId);
+        Assert.False(Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esById, "rt_a04c", 2, ref rtId, ref acl));
+        Assert.False(acl.create);
+        Assert.False(Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esbyname, "no such form", 1, ref rtId, ref acl));
+    }
+
+    // A04.J4
+    [Fact]
+    public void DesignOfStandardsAndDomainsIsHandedOverAndTheGiversRecentListCleared()
+    {
+        var users = Repo<ESUserRepo>();
+        var to = new ESUser { Name = "Heir", Login = "a04heir" };
+        Assert.True(users.Save(ref to), users.ErrDescription);
+        Db.Exec("insert into ES_FillStd (StdId, StdName, CreUId) values (9401, 'a04 std', 1)");
+        Db.Exec("insert into ES_URecent (UserId, RecType, RecNo) values (1, 'T', 1)");
+        cACMgr mgr = Repo<cACMgr>();
+        Assert.True(mgr.HandOverDesign(1, to.Id, false, "<x sStdIds=\"9401\"/>"), mgr.ErrDescription);
+        Assert.Equal(to.Id, Count("select CreUId from ES_FillStd where StdId = 9401"));
+        Assert.Equal(0, Count("select count(*) from ES_URecent where UserId = 1"));
+        Assert.True(Repo<cACMgr>().HandOverDesign(1, 999999));   // no such heir: nothing to hand over
+    }
+
+    // A04.J7
+    [Fact]
+    public void OuterLinksAreKeptWithTheRolesThatSeeThem()
+    {
+        var link = new ESOuterLink { Name = "a04 portal", Url = "http://127.0.0.1/p", IfShow = true };
+        link.Acl.Add(new CESType_OuterLinkAci { RoleId = 2, AllDept = true });
+        ESOuterLinkRepo repo = Repo<ESOuterLinkRepo>();
+        Assert.True(repo.Add(link), repo.ErrDescription);
+        ESOuterLink read = Repo<ESOuterLinkRepo>().GetOne("a04 portal");
+        Assert.Equal(link.Id, read.Id);
+        Assert.Equal("http://127.0.0.1/p", read.Url);
+        Assert.Equal(2, Repo<ESOuterLinkRepo>().GetAcl(link.Id).Single().RoleId);
+        read.Url = "http://127.0.0.1/q";
+        Assert.True(Repo<ESOuterLinkRepo>().Update(read));
+        Assert.Equal("http://127.0.0.1/q", Repo<ESOuterLinkRepo>().GetOne(link.Id).Url);
+        Assert.Contains(Repo<ESOuterLinkRepo>().GetAll(), l => l.Id == link.Id);
+        Assert.True(Repo<ESOuterLinkRepo>().Delete(link.Id));
+        Assert.Equal(0, Count("select count(*) from ES_OuterLinkAcl where LinkId = " + link.Id));
+    }
 }
