@@ -250,4 +250,25 @@ public class A13Tests
         Assert.Equal(next.ToString("yyyy-MM-dd HH:mm"), tasks.GetLastPTime(9130).ToString("yyyy-MM-dd HH:mm"));
     }
     #endregion
+
+    #region A13.J7 SQL views
+    [Fact]
+    public void AViewGivenBySqlIsCheckedCreatedPagedAndDropped()
+    {
+        var x = new ESDBView { Name = "a13_users", DefineType = CESEnum_ViewDefineType.DirectSql, SelectStmt = "select UserId, UserName from ES_User" };
+        var repo = new ESDBViewRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        int rows = 0;
+        IESRecordset rs = null;
+        repo = new ESDBViewRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.GetData("a13_users", 10, 1, ref rows, ref rs), repo.ErrDescription);
+        Assert.Equal(Count("select count(*) from ES_User"), rows);
+        Assert.Equal("a13_users", repo.GetOne(x.Id).Name);
+        Assert.False(repo.VerifySelectSql("select NoSuchColumn from ES_User"));
+        Assert.True(repo.Delete(x.Id), repo.ErrDescription);
+        Assert.True(Db.Query("select 1 from information_schema.views where table_schema = 'esapp' and table_name = 'a13_users'").eof);
+    }
+    #endregion
 }
