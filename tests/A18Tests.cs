@@ -401,4 +401,31 @@ public class A18Tests
         Assert.True(q.GetList());
         Assert.True(q.RecordNum > 0);
     }
+
+    // A18.J3
+    [Fact]
+    public void TheProposedFunctionNumberFollowsTheHighestOne()
+    {
+        Db.Exec("insert into ES_MbFunc (FuncId, FuncNo, FuncName) values (18301, 'ZZ0099', 'a18 last')");
+        var core = new ESMbCore20(Db.St, "");
+        Assert.Equal("ZZ0100", core.RecommandNo());
+        Assert.False(core.ErrInfo.HasError());
+        Db.Exec("delete from ES_MbFunc where FuncId = 18301");
+    }
+
+    // A18.J15
+    [Fact]
+    public void ToDoPagesAndItemsOfAUserOnThePhone()
+    {
+        var p = new A19Tests.Proc();
+        var list = new MbTodoList(Db.St);
+        Assert.True(list.GetPage(p.T2, p.U2, 1, "", ""), list.ErrDescription);
+        Assert.Equal(p.Wi2, list.GetFldText("WiId"));
+        Assert.Equal(1, list.RecordNum);
+        Assert.True(list.GetPage(p.T1, p.U2, 1, "", ""));
+        Assert.Equal(0, list.RecordNum);
+        Assert.True(new MbTodoList(Db.St).GetOne(p.Wi2));
+        Assert.False(new MbTodoList(Db.St).GetOne("nosuchwi"));
+        Assert.NotNull(new MbTodoList(Db.St).GetDoingList(p.U1));
+    }
 }
