@@ -428,4 +428,21 @@ public class A18Tests
         Assert.False(new MbTodoList(Db.St).GetOne("nosuchwi"));
         Assert.NotNull(new MbTodoList(Db.St).GetDoingList(p.U1));
     }
+
+    // A18.J9
+    [Fact]
+    public void AKpiIsStoredUnderItsNumberedTitleWithItsItemsAndDeleted()
+    {
+        var repo = new MbKpiRepository(Db.St);
+        var kpi = new MbKpi { RtId = "rt_a18kpi", Title = "Sales", ChartType = "bar" };
+        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1 });
+        Assert.True(repo.Save(ref kpi), repo.ErrDescription);
+        MbKpi read = new MbKpiRepository(Db.St).GetOne(kpi.KPId);
+        Assert.Equal("Sales" + kpi.KPId, read.Title);
+        Assert.Equal("bar", read.ChartType);
+        Assert.Single(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
+        Assert.Equal(1, Count("select count(*) from ES_MbKpiItem where KPId = " + kpi.KPId));
+        Assert.True(new MbKpiRepository(Db.St).Delete(read));
+        Assert.Empty(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
+    }
 }
