@@ -434,4 +434,39 @@ public class A02Tests
         Assert.True(repo.GetPwd("safe2", ref pwd), repo.ErrDescription);
         Assert.Equal("guard", pwd);
     }
+
+    // A02.J14 (ESGlobalSafeRepo): the password and rights rules of a database.
+    [Fact]
+    public void SecurityRulesAreReadFromTheDatabaseAndDefaultToNone()
+    {
+        var repo = new ESGlobalSafeRepo();
+        repo.Connect(Db.St);
+        CESType_AclRule none = repo.GetAclRule();
+        Assert.Equal(0, none.DgnScope);
+        Assert.False(none.ExcludeAdmin);
+        Assert.False(repo.GetLoginRule().ChgPwdAtFstLogin);
+
+        Db.Exec("update ES_GlobalSafe set ChgPwdAtFstLogin = 1, PwdCycle = 3, PwdMaxDay = 90, ResetPwdBySMS = 1, AssDgnScope = 2, AssDgnDeptSet = 1,"
+            + " AssRWDeptSet = 2, AssRWRoleSet = 1, AssExcludeAdmin = 1 where Id = 1", "ESSystem");
+        try
+        {
+            repo.Connect(Db.St, "ESSystem");
+            CESType_AclRule r = repo.GetAclRule();
+            Assert.Equal(2, r.DgnScope);
+            Assert.Equal(1, r.DgnDeptSet);
+            Assert.Equal(2, r.RWDeptSet);
+            Assert.Equal(1, r.RWRoleSet);
+            Assert.True(r.ExcludeAdmin);
+            CESType_LoginRule lr = repo.GetLoginRule();
+            Assert.True(lr.ChgPwdAtFstLogin);
+            Assert.Equal(3, lr.PwdCycle);
+            Assert.Equal(90, lr.PwdMaxDay);
+            Assert.True(lr.ResetPwdBySMS);
+        }
+        finally
+        {
+            Db.Exec("update ES_GlobalSafe set ChgPwdAtFstLogin = null, PwdCycle = null, PwdMaxDay = null, ResetPwdBySMS = null, AssDgnScope = null,"
+                + " AssDgnDeptSet = null, AssRWDeptSet = null, AssRWRoleSet = null, AssExcludeAdmin = null where Id = 1", "ESSystem");
+        }
+    }
 }
