@@ -8,7 +8,7 @@ using System.Data;
 using System.Xml;
 using Newtonsoft.Json.Linq;
 
-public class ESQryRepo : cBORepo
+public partial class ESQryRepo : cBORepo
 {
     /// <summary>
     /// Once the base connection exists, the task repository and the relation repository join the

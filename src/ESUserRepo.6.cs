@@ -111,6 +111,13 @@ public partial class ESUserRepo : BOSet
     internal ESUsers eak(string userIds) => GetByIds(userIds);
     internal ESUsers eai(string userIds) => GetByIds(userIds);
 
+    /// <summary>
+    /// The users whose fingerprints may confirm a field (cESM.GetFpTmp): in a new case the to-do
+    /// scope is the current user alone; v is the field's value the field-scope compares with.
+    /// </summary>
+    internal bool eaj(CESEnum_ScopeOfFpMatch scope, CESEnum_RtnTypeOnFpMatched rtnType, CESEnum_FldMeanForFpMatch fldMean, bool newCase, string wiId, string v, ref string userIds, ref string userTmps)
+        => CheckFpDb(scope, rtnType, fldMean, newCase, wiId, v, "", ref userIds, ref userTmps);
+
     /// <summary>The direct managers (ES_v_UserMgr) of a comma list of users.</summary>
     public string f_getParent(string userIds) => GetMyMgrIds(userIds);
 

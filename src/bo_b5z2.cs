@@ -6,7 +6,7 @@ using ObraVan;
 using ESBasic;
 using System.Data;
 
-public class MbKpiRepository: BOSet
+public partial class MbKpiRepository: BOSet
 {
 	protected override void Init_()
 	{

@@ -12,7 +12,7 @@ using ObraVan;
 /// ownership from one user to another. Public checks report failures through SetErr and return
 /// false.
 /// </summary>
-public class cACMgr : BaseDBOperator
+public partial class cACMgr : BaseDBOperator
 {
     /// <summary>
     /// Finds the template by id, name or number, then returns its create flag from UserTmpAcl. rtId
