@@ -271,4 +271,52 @@ public class A13Tests
         Assert.True(Db.Query("select 1 from information_schema.views where table_schema = 'esapp' and table_name = 'a13_users'").eof);
     }
     #endregion
+
+    #region A13.J1 J2 J4 queries
+    private static ESQryRepo Qrys()
+    {
+        var r = new ESQryRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    [Fact]
+    public void AQueryIsDefinedRunByPagesGivenRightsAndDeleted()
+    {
+        Db.Exec("drop table if exists a13_stock; create table a13_stock (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50), Qty float);"
+            + "insert into a13_stock (Item, Qty) values ('a', 1), ('b', 5), ('c', 9);"
+            + "delete from ES_DataField where DtId = 9131; delete from ES_DataTable where DtId = 9131;"
+            + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9131, 'a13_stock', 'a13_stock', 1);"
+            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913101, 9131, 'Item', 'Item', 1, 1, 'varchar'), (913102, 9131, 'Qty', 'Qty', 2, 2, 'float')");
+        var q = new cESQry { Name = "a13 stock", No = "A13Q" };
+        q.Ds.DtName = "a13_stock";
+        q.Ds.DtId = 9131;
+        q.AddFld(new cESQryFld { FldId = 913101, FldName = "Item", DtId = 9131, BaseType = CESEnum_BaseType.esBaseTypeString });
+        q.AddFld(new cESQryFld { FldId = 913102, FldName = "Qty", DtId = 9131, BaseType = CESEnum_BaseType.esBaseTypeNum });
+        ESQryRepo repo = Qrys();
+        Assert.True(repo.Save(ref q), repo.ErrDescription);
+
+        cESQry read = Qrys().GetOne(q.Id);
+        Assert.Equal("a13 stock", read.Name);
+        Assert.Equal(2, read.FldCount());
+        int total = 0;
+        string hidden = "";
+        repo = Qrys();
+        IESRecordset rs = repo.GetData(read, ref total, ref hidden, 2, 1);
+        Assert.True(rs != null, repo.ErrDescription);
+        Assert.Equal(3, total);
+        Assert.Equal(2, rs.rowCount);
+        string msg = "";
+        Assert.False(Qrys().CheckUnique("a13 stock", "other", ref msg));
+        Assert.True(Qrys().CheckUnique("a13 other", "A13R", ref msg), msg);
+
+        read.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1, R = true });
+        repo = Qrys();
+        Assert.True(repo.UpdateAcl(ref read), repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from ES_Acl where ObjId = " + read.ObjId));
+        repo = Qrys();
+        Assert.True(repo.Delete(read), repo.ErrDescription);
+        Assert.Equal(0, Count("select count(*) from ES_StdQry where StdId = " + q.Id));
+    }
+    #endregion
 }
