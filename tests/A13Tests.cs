@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ESCore.BO;
+using ESCore3;
 using ObraVan;
 using Xunit;
 
