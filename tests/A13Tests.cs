@@ -320,4 +320,26 @@ public class A13Tests
         Assert.Equal(0, Count("select count(*) from ES_StdQry where StdId = " + q.Id));
     }
     #endregion
+
+    #region A13.J6 memos
+    [Fact]
+    public void AMemoIsSavedReadUniqueByNameAndDeleted()
+    {
+        var repo = new ESBasic.ObjectManagement.Data.cTmpRmdRepo();
+        repo.Connect(Db.St);
+        var rmd = new cTmpRmd { RmdName = "a13 memo", RtId = "rt_a13m", Title = "t", Body = "b", Enable = true };
+        Assert.True(repo.CheckUnique(rmd), repo.ErrDescription);
+        Assert.True(repo.Save(ref rmd), repo.ErrDescription);
+        Assert.True(rmd.RmdId > 0);
+        repo = new ESBasic.ObjectManagement.Data.cTmpRmdRepo();
+        repo.Connect(Db.St);
+        cTmpRmd read = repo.GetOne(rmd.RmdId);
+        Assert.Equal("a13 memo", read.RmdName);
+        Assert.Equal("b", read.Body);
+        Assert.Single(repo.GetAll("rt_a13m"));
+        Assert.False(repo.CheckUnique(new cTmpRmd { RmdName = "a13 memo" }));
+        Assert.True(repo.Delete(rmd.RmdId), repo.ErrDescription);
+        Assert.Empty(repo.GetAll("rt_a13m"));
+    }
+    #endregion
 }
