@@ -270,6 +270,11 @@ public class A01Tests
             Assert.Equal(u.Id, sessions.GetOne(sesId).AgentId);
             Assert.True(sessions.UnBehalf(sesId), sessions.ErrDescription);
             Assert.Equal(u.Id, sessions.GetOne(sesId).UserId);
+            Db.Exec("update ES_SesLog set LastActTime = '2000-01-01' where SesId = '" + sesId + "'", "ESSystem");
+            var wf = new cWorkflowRepo();
+            wf.Connect(st);
+            wf.KeepAction();
+            Assert.Equal(DateTime.Now.Year, sessions.GetOne(sesId).LastActTime.Year);
             Assert.True(sessions.Terminate(sesId), sessions.ErrDescription);
             Assert.False(new ESUserConnRepo().GetInitConn(new CESTypeConnApplyInfo { server = "127.0.0.1", port = apply.port, db = "ESApp", loginName = "nobody" }, ref ret, ref st));
             sessions = new ESSessionRepo();
