@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ESCore.BO;
+using ESCore3;
 using ObraVan;
 using Xunit;
 
@@ -248,6 +249,97 @@ public class A13Tests
         Assert.True(tasks.DeleteOutDated(9130), tasks.ErrDescription);
         Assert.Equal(1, Count("select count(*) from ES_TaskSche where TaskId=9130", "ESSystem"));
         Assert.Equal(next.ToString("yyyy-MM-dd HH:mm"), tasks.GetLastPTime(9130).ToString("yyyy-MM-dd HH:mm"));
+    }
+    #endregion
+
+    #region A13.J7 SQL views
+    [Fact]
+    public void AViewGivenBySqlIsCheckedCreatedPagedAndDropped()
+    {
+        var x = new ESDBView { Name = "a13_users", DefineType = CESEnum_ViewDefineType.DirectSql, SelectStmt = "select UserId, UserName from ES_User" };
+        var repo = new ESDBViewRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        int rows = 0;
+        IESRecordset rs = null;
+        repo = new ESDBViewRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.GetData("a13_users", 10, 1, ref rows, ref rs), repo.ErrDescription);
+        Assert.Equal(Count("select count(*) from ES_User"), rows);
+        Assert.Equal("a13_users", repo.GetOne(x.Id).Name);
+        Assert.False(repo.VerifySelectSql("select NoSuchColumn from ES_User"));
+        Assert.True(repo.Delete(x.Id), repo.ErrDescription);
+        Assert.True(Db.Query("select 1 from information_schema.views where table_schema = 'esapp' and table_name = 'a13_users'").eof);
+    }
+    #endregion
+
+    #region A13.J1 J2 J4 queries
+    private static ESQryRepo Qrys()
+    {
+        var r = new ESQryRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    [Fact]
+    public void AQueryIsDefinedRunByPagesGivenRightsAndDeleted()
+    {
+        Db.Exec("drop table if exists a13_stock; create table a13_stock (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50), Qty float);"
+            + "insert into a13_stock (Item, Qty) values ('a', 1), ('b', 5), ('c', 9);"
+            + "delete from ES_DataField where DtId = 9131; delete from ES_DataTable where DtId = 9131;"
+            + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9131, 'a13_stock', 'a13_stock', 1);"
+            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913101, 9131, 'Item', 'Item', 1, 1, 'varchar'), (913102, 9131, 'Qty', 'Qty', 2, 2, 'float')");
+        var q = new cESQry { Name = "a13 stock", No = "A13Q" };
+        q.Ds.DtName = "a13_stock";
+        q.Ds.DtId = 9131;
+        q.AddFld(new cESQryFld { FldId = 913101, FldName = "Item", DtId = 9131, BaseType = CESEnum_BaseType.esBaseTypeString });
+        q.AddFld(new cESQryFld { FldId = 913102, FldName = "Qty", DtId = 9131, BaseType = CESEnum_BaseType.esBaseTypeNum });
+        ESQryRepo repo = Qrys();
+        Assert.True(repo.Save(ref q), repo.ErrDescription);
+
+        cESQry read = Qrys().GetOne(q.Id);
+        Assert.Equal("a13 stock", read.Name);
+        Assert.Equal(2, read.FldCount());
+        int total = 0;
+        string hidden = "";
+        repo = Qrys();
+        IESRecordset rs = repo.GetData(read, ref total, ref hidden, 2, 1);
+        Assert.True(rs != null, repo.ErrDescription);
+        Assert.Equal(3, total);
+        Assert.Equal(2, rs.rowCount);
+        string msg = "";
+        Assert.False(Qrys().CheckUnique("a13 stock", "other", ref msg));
+        Assert.True(Qrys().CheckUnique("a13 other", "A13R", ref msg), msg);
+
+        read.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1, R = true });
+        repo = Qrys();
+        Assert.True(repo.UpdateAcl(ref read), repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from ES_Acl where ObjId = " + read.ObjId));
+        repo = Qrys();
+        Assert.True(repo.Delete(read), repo.ErrDescription);
+        Assert.Equal(0, Count("select count(*) from ES_StdQry where StdId = " + q.Id));
+    }
+    #endregion
+
+    #region A13.J6 memos
+    [Fact]
+    public void AMemoIsSavedReadUniqueByNameAndDeleted()
+    {
+        var repo = new ESBasic.ObjectManagement.Data.cTmpRmdRepo();
+        repo.Connect(Db.St);
+        var rmd = new cTmpRmd { RmdName = "a13 memo", RtId = "rt_a13m", Title = "t", Body = "b", Enable = true };
+        Assert.True(repo.CheckUnique(rmd), repo.ErrDescription);
+        Assert.True(repo.Save(ref rmd), repo.ErrDescription);
+        Assert.True(rmd.RmdId > 0);
+        repo = new ESBasic.ObjectManagement.Data.cTmpRmdRepo();
+        repo.Connect(Db.St);
+        cTmpRmd read = repo.GetOne(rmd.RmdId);
+        Assert.Equal("a13 memo", read.RmdName);
+        Assert.Equal("b", read.Body);
+        Assert.Single(repo.GetAll("rt_a13m"));
+        Assert.False(repo.CheckUnique(new cTmpRmd { RmdName = "a13 memo" }));
+        Assert.True(repo.Delete(rmd.RmdId), repo.ErrDescription);
+        Assert.Empty(repo.GetAll("rt_a13m"));
     }
     #endregion
 }
