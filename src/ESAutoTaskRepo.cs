@@ -9,7 +9,7 @@ using ObraVan;
 /// BRepo类继承于BOSet。BOSet类 是 一个对象的操作集合。
 /// 自动任务时间表
 /// </summary>
-public class ESAutoTaskRepo : BOSet
+public partial class ESAutoTaskRepo : BOSet
 {
 
     public ESAutoTaskRepo()

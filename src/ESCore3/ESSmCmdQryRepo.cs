@@ -8,7 +8,7 @@ namespace ESCore3 {
     /// ES_SmQry row and an ES_SmCmd row sharing CmdId. It also reads sender grants and queues
     /// replies in ES_SmQSend.
     /// </summary>
-    public class ESSmCmdQryRepo : cBORepo {
+    public partial class ESSmCmdQryRepo : cBORepo {
         public void Connect(CESTypeConnState st, string otherDB = "", string localDbKey = "") {
             base.Connect(st, otherDB, localDbKey);
             // Every connect and join path also joins m_ruleJoin to the same accessor. Save and

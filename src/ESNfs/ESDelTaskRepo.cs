@@ -8,7 +8,7 @@ using ObraVan;
 
 namespace ESNfs
 {
-    public class ESDelTaskRepo : ESAutoTaskRepo
+    public partial class ESDelTaskRepo : ESAutoTaskRepo
     {
         dlCommon common = new dlCommon();
 
@@ -608,7 +608,7 @@ namespace ESNfs
                 {
                     rcIds2000 = rcIds2000.Substring(0, 2000);
                 }
-                log.ESLogItem li = new log.ESLogItem(em.gby(53134, "") + "(" + em.gca(41016, planName) + ")", rcIds2000, CESEnum_AppNo.ExcelClient, CESEnum_LogType.AutoTask);
+                ESLogItem li = new ESLogItem(em.gby(53134, "") + "(" + em.gca(41016, planName) + ")", rcIds2000, CESEnum_AppNo.ExcelClient, CESEnum_LogType.AutoTask);
                 logRepo.Add(li);
             }
             else
@@ -633,7 +633,7 @@ namespace ESNfs
                 {
                     log2000 = log2000.Substring(0, 2000);
                 }
-                log.ESLogItem li = new log.ESLogItem(em.gby(53134, "") + "(" + em.gca(41016, planName) + ")", log2000, CESEnum_AppNo.ExcelClient, CESEnum_LogType.AutoTask);
+                ESLogItem li = new ESLogItem(em.gby(53134, "") + "(" + em.gca(41016, planName) + ")", log2000, CESEnum_AppNo.ExcelClient, CESEnum_LogType.AutoTask);
                 logRepo.Add(li);
             }
 

@@ -1,0 +1,6 @@
+using ObraVan;
+
+/// <summary>SMS query commands keyed by name, with their ObjId as id (ESSmCmdQryRepo.GetAll).</summary>
+public class ESSmCmdQrys : BOList<ESSmCmdQry>
+{
+}
