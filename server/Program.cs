@@ -20,6 +20,7 @@ public static class Program
         ServerIni ini = DBHelper.Settings;
         UseProgramDirectory();
         ESSchemaInstaller.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+        ServerDuties.RefreshSyncInfo(DutyState());
         Listen(ini.listenPort);
         StartDuties(ini);
         Console.WriteLine("ESServer listening on 127.0.0.1:" + ini.listenPort);
@@ -87,8 +88,12 @@ public static class Program
     /// <summary>Starts the periodic duties, each on a thread of its own.</summary>
     public static void StartDuties(ServerIni ini)
     {
+        TaskRunners[CESEnum_AutoTaskType.BackupDB] = ServerDuties.RunBackupPlan;
+        TaskRunners[CESEnum_AutoTaskType.Ldap] = TaskRunners[CESEnum_AutoTaskType.LdapUpdate] = ServerDuties.RunLdapImport;
         Every(() => SmsPeriod(ini), () => SendWaitingSms(DutyState()), "SMS queue");
         Every(() => int.Parse(ini.Get("taskPeriod", "60")), () => RunDueTasks(DutyState()), "automatic tasks");
+        Every(() => int.Parse(ini.Get("syncPeriod", "60")), () => ServerDuties.RunDueSyncs(DutyState()), "synchronisation");
+        Every(() => int.Parse(ini.Get("mailPeriod", "60")), () => ServerDuties.SendWaitingMail(DutyState()), "mail queue");
     }
 
     /// <summary>Runs duty, then waits period() seconds, for ever; a failure is written out and the next run comes.</summary>

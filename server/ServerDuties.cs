@@ -1,0 +1,89 @@
+using System;
+using ESCore3;
+using ezCORE3;
+using ObraVan;
+
+/// <summary>
+/// The start-up and periodic duties of the queues, synchronisation, LDAP and backup parts
+/// (A14, A16, A17), called from Program: the synchronisation info is refreshed at start
+/// (ESSyncSettingRepo.RefreshSyncInfo, "called when the server starts"); backup plans and LDAP
+/// imports are automatic tasks (ES_AutoTask of type BackupDB, Ldap or LdapUpdate) that
+/// Program.RunDueTasks runs through TaskRunners; the planned runs of the synchronisation settings
+/// (ES_SyncSche) are looked at every server.ini syncPeriod seconds and the mail queue is sent
+/// every mailPeriod seconds.
+/// </summary>
+public static class ServerDuties
+{
+    /// <summary>Start-up duty of part A16: the synchronisation info of the settings in use.</summary>
+    public static void RefreshSyncInfo(CESTypeConnState sys)
+    {
+        var repo = new ESSyncSettingRepo();
+        repo.Connect(sys);
+        if (!repo.RefreshSyncInfo()) Console.Error.WriteLine("synchronisation info: " + repo.ErrDescription);
+    }
+
+    /// <summary>Runs the backup plan an automatic task of type BackupDB is (ESBKPlanRepo.Exec); plans live in the system database.</summary>
+    public static string RunBackupPlan(ESAutoTask task, CESTypeConnState st)
+    {
+        st.db = "ESSystem";
+        var repo = new ESBKPlanRepo();
+        repo.Connect(st);
+        cESBKPlan plan = repo.GetOne(task.Id);
+        if (plan == null) return repo.ErrDescription;
+        return repo.Exec(plan) ? null : repo.ErrDescription;
+    }
+
+    /// <summary>Imports the users of the directory of the task's database (ESSyncLdapRepo.LdapTimingSync).</summary>
+    public static string RunLdapImport(ESAutoTask task, CESTypeConnState st)
+    {
+        var repo = new ESSyncLdapRepo();
+        repo.Connect(st);
+        ESSyncLdap ldap = null;
+        return repo.LdapTimingSync(task.Id, ref ldap) ? null : repo.ErrDescription;
+    }
+
+    /// <summary>
+    /// Runs the due planned runs of the synchronisation settings in use (ESSyncSettingRepo.GetNeedExecSche):
+    /// a publisher exports its changed definitions (ExportSysTab, since its last successful run), a
+    /// subscriber imports them (ImportSysTab); both ship their queued data and replay their partner's
+    /// (ESSyncQueueRepo). Each run is completed with its end time and message and the next one planned
+    /// from the setting's schedule (CompleteSche). Returns the number of runs made.
+    /// </summary>
+    public static int RunDueSyncs(CESTypeConnState sys)
+    {
+        var repo = new ESSyncSettingRepo();
+        repo.Connect(sys);
+        ESSyncSches due = repo.GetNeedExecSche();
+        if (due == null) throw new ESProgException(repo.ErrDescription);
+        int runs = 0;
+        foreach (ESSyncSche sche in due)
+        {
+            ESSyncSetting s = repo.GetOne(sche.SyncId);
+            if (s == null || !s.UseSync) continue;
+            CESTypeConnState st = sys;
+            st.db = s.DB;
+            var queue = new ESSyncQueueRepo();
+            queue.Connect(st);
+            bool ok = s.SyncRole == CESEnum_SyncRole.Publisher
+                ? repo.ExportSysTab(s, repo.GetLstSuccScheETime(s.SyncId))
+                : s.SyncRole != CESEnum_SyncRole.Subscriber || repo.ImportSysTab(s);
+            string err = ok ? null : repo.ErrDescription;
+            if (ok && !(queue.ExportDataTab(s) && queue.ReadSyncDataFile(s) && queue.ImportDataTab(s))) err = queue.ErrDescription;
+            sche.ETime = DateTime.Now;
+            sche.State = err == null ? CESEnum_SyncScheState.Success : CESEnum_SyncScheState.Failed;
+            sche.Msg = err ?? "";
+            if (!repo.CompleteSche(sche, s.Schedule.GetNextTime(DateTime.Now))) throw new ESProgException(repo.ErrDescription);
+            runs++;
+        }
+        return runs;
+    }
+
+    /// <summary>Sends the waiting mails of the queue through the SMTP server of the system options (ESMailQ.SendWaitingEmail).</summary>
+    public static void SendWaitingMail(CESTypeConnState sys)
+    {
+        var queue = new ESMailQ();
+        queue.Connect(sys);
+        string err = "";
+        if (!queue.SendWaitingEmail("", ref err) && err != "") Console.Error.WriteLine("mail queue: " + err);
+    }
+}
