@@ -166,7 +166,7 @@ public class ESInitDataTaskRepo : ESAutoTaskRepo
             //删除相关对象
             __m_repoDesignLocals.JoinTrans(this.m_oDba);
             __m_repoDesignLocals.cbk(
-                BOSet.Enum_DataRef_RefType.eRefInInitDataTask, "", "", "", "", "", id.ToString());
+                Enum_DataRef_RefType.eRefInInitDataTask, "", "", "", "", "", id.ToString());
 
 
             //记录日志
@@ -295,7 +295,7 @@ public class ESInitDataTaskRepo : ESAutoTaskRepo
             ESType_RuleRelation rela = new ESType_RuleRelation();
             PrepareRelation(ref x, ref rela);
 
-            if (!__m_repoDesignLocals.cbk(BOSet.Enum_DataRef_RefType.eRefInInitDataTask, x.RtId, rela.RelaRtts, rela.RelaRtfs,
+            if (!__m_repoDesignLocals.cbk(Enum_DataRef_RefType.eRefInInitDataTask, x.RtId, rela.RelaRtts, rela.RelaRtfs,
                            rela.RelaDataTables, rela.RelaDataFields, x.Id.ToString()))
             {
                 ThrowError(__m_repoDesignLocals.ErrInfo);

@@ -131,6 +131,7 @@ namespace ObraVan
         _Img = 205,
         esToBinaryType = 205,
         DTTypeBlob = 205,
+        eBlob = 205,
         ESImg = 205,
         ESDataType_image = 205,
         image = 205,
