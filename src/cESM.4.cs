@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using ObraVan;
 using Newtonsoft.Json.Linq;
-using System.Reflection;using ESCloundProxy;using System.Collections.Generic;
+using System.Reflection;using System.Collections.Generic;
 using Newtonsoft.Json;
 using ICSharpCode.SharpZipLib.Zip;
 
