@@ -244,7 +244,7 @@ using ESBasic.Helpers;
                         }
                         if (!this.m_oDba.ExecQueryBatch())
                         {
-                            throw new ESDBException(this.m_oDba.errDescription);
+                            throw new ESBasic.ESDBException(this.m_oDba.errDescription);
                         }
                         if (this.m_oDba.rsListLengh > 0)
                         {
