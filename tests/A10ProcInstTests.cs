@@ -191,4 +191,23 @@ public class A10ProcInstTests
         Assert.Contains($"PI_J13@|#${wiId}@|#$", items[wf.RtId]);
         Assert.DoesNotContain(wf.RtId, p.gkh(1, Enum_AutoCommitType.SenderInStepUser).Keys);
     }
+
+    // A10.J14: a work item due for reminding gets the task's deadline mail; a one-time reminder is not repeated.
+    [Fact]
+    public void DeadlineReminderIsMailed()
+    {
+        cWorkflow wf = Flow("A10_PI_Rmd", "1", t =>
+        {
+            t.DLType.IfRemind = CESEnum_wfrmdManner.once;
+            t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.deadLine, NoticeTitle = "Late", NoticeSpec = "Check it" });
+        });
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J14");
+        Db.Exec($"update ES_WorkItem set RmdTime=getdate() where WiId='{wiId}'");
+        var wis = new cWorkItems();
+        wis.Add(wiId, new cWorkItem { WiId = wiId, RcId = "PI_J14", TId = wf.Tasks.Item("Check").TId, MailTo = "bob@x.org", CreByName = "admin", Desc = "Leave" }, 0);
+        Assert.True(p.gkk(wis), p.ErrDescription);
+        Assert.Equal("Late", Text($"select EmSubject from ESSystem..ES_MailQ where WiId='{wiId}' and MailTo='bob@x.org'"));
+        Assert.Equal(0, Int($"select count(*) from ES_WorkItem where WiId='{wiId}' and RmdTime is not null"));
+    }
 }
