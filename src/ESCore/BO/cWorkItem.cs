@@ -88,8 +88,9 @@ public class cWorkItem : BOItem
     public bool IsJoin => WiType == CESEnum_wiType.JoinWi;
 
     // Names the process engine's undo code uses for the same members.
-    public ref string gqo => ref NextWiIds;
-    public ref string gqp => ref SubWiIds;
+    // gqo: the items this one came from (an item undone takes back those listing it here); gqp: the items it led to.
+    public ref string gqo => ref PrevWiIds;
+    public ref string gqp => ref NextWiIds;
     public ref string gqr => ref TodoUserNames;
     public ref string gqs => ref UserIds;
     public bool gxz => IsTransit;
