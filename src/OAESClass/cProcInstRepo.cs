@@ -753,7 +753,7 @@ using ObraVan;
 
             foreach (cWorkItem wi in wilist)
             {
-                if (wi.WiId != rcId || wi.State1 == CESEnum_wiState1.wiState_Save || wi.State == CESEnum_wiState.wiState_Open)
+                if (wi.WiId != rcId && (wi.State1 == CESEnum_wiState1.wiState_Save || wi.State == CESEnum_wiState.wiState_Open))
                 {
                     if (!wi.gxz && !wi.gyc)
                     {
