@@ -78,9 +78,19 @@ public partial class cProcInstRepo : BOSet1
     private cWorkItem gjo(CESType_Operator oOperator, cWfTask oNewTask, string sWiId, string sPiId, string sNewRcId, string sReceiveRt, string sUpdatedIds = "",
         DateTime dlDatetime = default(DateTime), DateTime dtRemind = default(DateTime), string sRemindText = "", bool bIsSessionHost = false, string sTransteeId = "", bool bBegin = false)
         => _CreateWiObject(oOperator, oNewTask, sWiId, sPiId, sNewRcId, sReceiveRt, sUpdatedIds, dlDatetime, dtRemind, sRemindText, bIsSessionHost, sTransteeId, bBegin);
+    /// <summary>
+    /// The work item of f_createWorkItemEx, built as _CreateWiObject builds it and ready for the work item store's gsi and for
+    /// _CreateWi_Notice: the item it came from as its previous item, its performers as its to-do users.
+    /// </summary>
     private cWorkItem CreateWi(CESType_Operator oOperator, cWfTask oNewTask, string sWiId, string sPiId, string sNewRcId, string sReceiveRt, string sUpdatedIds = "",
         DateTime dlDatetime = default(DateTime), DateTime dtRemind = default(DateTime), string sRemindText = "", bool bIsSessionHost = false, string sTransteeId = "", bool bBegin = false)
-        => _CreateWiObject(oOperator, oNewTask, sWiId, sPiId, sNewRcId, sReceiveRt, sUpdatedIds, dlDatetime, dtRemind, sRemindText, bIsSessionHost, sTransteeId, bBegin);
+    {
+        cWorkItem wi = _CreateWiObject(oOperator, oNewTask, sWiId, sPiId, sNewRcId, sReceiveRt, sUpdatedIds, dlDatetime, dtRemind, sRemindText, bIsSessionHost, sTransteeId, bBegin);
+        wi.PrevWiIds = wi.ReceiveRtId;
+        wi.TodoUserIds = wi.UpNewIds;
+        wi.UserIds = wi.UpNewIds;
+        return wi;
+    }
     private string gjp(cWfTask oNewTask, CESType_Operator oOperator, string sNextUserIds, string sPiId, string sWiId, string sRcId, string sPId = "", string sRemindText = "",
         DateTime dlDatetime = default(DateTime), DateTime dtRemind = default(DateTime), bool bIsInFadeOut = false)
         => _CreateWi_ToMulti_Parallel(oNewTask, oOperator, sNextUserIds, sPiId, sWiId, sRcId, sPId, sRemindText, dlDatetime, dtRemind, bIsInFadeOut);

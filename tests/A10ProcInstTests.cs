@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CoreDS3;
 using ObraVan;
 using Xunit;
 
@@ -8,11 +9,13 @@ public class A10ProcInstTests
 {
     private static readonly CESType_Operator Admin = new CESType_Operator { UserId = 1, UserName = "admin" };
 
-    /// <summary>The engine as the facade connects it; the workflow definitions it reads "locally" are the server's here.</summary>
+    /// <summary>The engine joined to a connected repository as the facade joins it; the workflow definitions it reads "locally" are the server's here.</summary>
     private static cProcInstRepo Repo()
     {
+        var host = new cProcInstRepo();
+        host.Connect(Db.St);
         var p = new cProcInstRepo();
-        p.Connect(Db.St);
+        p.JoinTrans(host, new LocalDB());
         p.lx(DBHelper.CreateDba(Db.St));
         return p;
     }
@@ -24,11 +27,14 @@ public class A10ProcInstTests
     private static void User(int id, string name, int accState = 0) =>
         Db.Exec($"insert into ES_User(UserId, UserName, UserLogin, DeptId, AccState, Email, OrdNum) values ({id}, '{name}', '{name}', 2, {accState}, '{name}@x.org', {id}) on conflict do nothing");
 
-    /// <summary>A template with one physical table and its workflow Start -> Check -> End; Check is done by the users named.</summary>
+    /// <summary>A template with one physical table (and its work items' copy) and its workflow Start -> Check -> End; Check is done by the users named.</summary>
     private static cWorkflow Flow(string name, string checkUsers, System.Action<cWfTask> check = null)
     {
         cTmp x = A07JobTests.NewTmp(name);
-        A07JobTests.NewTable(x, name + "_T", true, "F1");
+        ESRtTable table = A07JobTests.NewTable(x, name + "_T", true, "F1");
+        var dts = new ESCore.RepoInstance.ESDBTableRepo();
+        dts.Connect(Db.St);
+        Assert.True(dts.DoCreate(dts.GetOne(table.DtId), 1), dts.ErrDescription); // the work items' copy of the table
         var wf = new cWorkflow { RtId = x.RtId, PName = name };
         var start = new cWfTask { TName = "Start", ShapeName = "s1", TType = CESEnum_wfTaskType.startTask, RtId = x.RtId };
         var chk = new cWfTask { TName = "Check", ShapeName = "s2", RtId = x.RtId };
@@ -42,7 +48,9 @@ public class A10ProcInstTests
         var r = new cWorkflowRepo();
         r.Connect(Db.St);
         Assert.True(r.Save(ref wf), r.ErrDescription);
-        return r.GetOne(x.RtId);
+        cWorkflow back = r.GetOne(x.RtId);
+        Assert.True(back != null, r.ErrDescription);
+        return back;
     }
 
     /// <summary>Starts the process of one record of the workflow: its first work item.</summary>
@@ -57,11 +65,11 @@ public class A10ProcInstTests
     }
 
     /// <summary>Commits a work item as the save of the case does: the next tasks get their work items.</summary>
-    private static string Commit(cProcInstRepo p, string rcId, string wiId)
+    private static string Commit(cProcInstRepo p, cWorkflow wf, string rcId, string wiId, string task = "Start")
     {
         bool reserved = false, updated = false;
         string prompt = "", openIds = "", nextWiIds = "";
-        p.Update_MyData(Admin, rcId, "", wiId, ref reserved, ref updated, ref prompt, ref openIds, ref nextWiIds);
+        p.Update_MyData(Admin, rcId, "", wiId, ref reserved, ref updated, ref prompt, ref openIds, ref nextWiIds, false, "", false, false, false, "", "", wf.Tasks.Item(task).TId, wf.RtId);
         return nextWiIds;
     }
 
@@ -110,7 +118,7 @@ public class A10ProcInstTests
         cWorkflow wf = Flow("A10_PI_Route", "1002");
         cProcInstRepo p = Repo();
         string wiId = Start(p, wf, "PI_J5");
-        string next = Commit(p, "PI_J5", wiId);
+        string next = Commit(p, wf, "PI_J5", wiId);
         Assert.False(string.IsNullOrEmpty(next));
         Assert.Equal(2, Int($"select State from ES_WorkItem where WiId='{wiId}'"));
         Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
@@ -123,9 +131,14 @@ public class A10ProcInstTests
     public void PerformersAreNotified()
     {
         User(1002, "pi_bob");
-        var wft = new cWfTask { TName = "Check", RtId = "x", RtName = "Leave", IfSendEmail = true };
-        wft.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.Todo, NoticeTitle = "To do", NoticeSpec = "Please check" });
-        wft.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news, NoticeTitle = "", NoticeSpec = "News" });
+        cWorkflow wf = Flow("A10_PI_Note", "1002", t =>
+        {
+            t.IfSendEmail = true;
+            t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.Todo, NoticeTitle = "To do", NoticeSpec = "Please check" });
+            t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news, NoticeTitle = "", NoticeSpec = "News" });
+        });
+        cWfTask wft = wf.Tasks.Item("Check");
+        wft.IfSendEmail = true;
         var wi = new cWorkItem { WiId = "PI_J6W", RcId = "PI_J6", UserIds = "1002", CreByName = "admin", TName = "Check" };
         Repo()._CreateWi_Notice(Admin, wft, ref wi, "", "Leave of bob");
         Assert.Equal("pi_bob@x.org", Text("select MailTo from ESSystem..ES_MailQ where WiId='PI_J6W'"));
@@ -168,7 +181,7 @@ public class A10ProcInstTests
         cWorkflow wf = Flow("A10_PI_Undo", "1002");
         cProcInstRepo p = Repo();
         string wiId = Start(p, wf, "PI_J10");
-        string next = Commit(p, "PI_J10", wiId);
+        string next = Commit(p, wf, "PI_J10", wiId);
         cWorkItems wis = new cWorkItems();
         Assert.True(p.gif(wiId, ref wis), p.ErrDescription);
         string rcIds = "", wiIds = "";
