@@ -52,6 +52,10 @@ public class cRepCase : BOItem
     public string WiId = "";
 
     internal string m_sCaAdd = "";
+
+    /// <summary>Who holds the record open (OpenById) and how (OpenState: 1 alone, 2 as a shared document).</summary>
+    internal int qd => OpenById;
+    internal int qe => OpenState;
 }
 
 public class cRepCases : BOList<cRepCase>

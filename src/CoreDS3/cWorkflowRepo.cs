@@ -3851,5 +3851,9 @@ namespace CoreDS3
         internal bool GetTaskList_FromFadeIn(int tid, ref string ttids) => GetPrevTaskIds(tid, ref ttids);
         internal bool GetBranchPaths(int tid, ref List<string> paths) => GetLinkChains(tid, ref paths);
         internal string gpy(int tId) => GetDelDataFields(tId);
+        internal bool gpp(string rtId, ref bool isExist) => Delete(rtId, ref isExist);
+        internal void gpt(string allRoute, string roleName, string userName) => DelRoute(allRoute, roleName, userName);
+        internal bool gpw(int tid, ref string needFlds) => GetNextTaskFields(tid, ref needFlds);
+        internal string gqc(int tId, string rtId) => CommitByData_Fields(tId, rtId);
     }
 }

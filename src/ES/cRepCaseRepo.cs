@@ -1426,5 +1426,20 @@ namespace ES
 
         // The name the process engine calls it by.
         internal void qt(string rcId, string rtfIds) => case_deletePic_(rcId, rtfIds);
+        internal bool qn(ref cRepCase rcd, bool setOpenState = false, int openUId = 0, string openUName = "") => case_newRc_(ref rcd, setOpenState, openUId, openUName);
+        internal bool qo(List<cRepCase> rcd, bool setOpenState = false, int openUId = 0, string openUName = "") => case_newRc_s(rcd, setOpenState, openUId, openUName);
+        internal bool qp(cRepCase rcd, bool resetOpenState) => case_updateRc_(rcd, resetOpenState);
+        internal void qq(string rcId, string sesId, ref bool owner) => case_checkOwner_(rcId, sesId, ref owner);
+        internal void qr(string rcId) => case_deleteRc_(rcId);
+        internal void qs(string rtId) => case_delRcByRT_(rtId);
+        internal void qu(string kk, string rcId) => case_getFormat2Local_(kk, rcId);
+        internal void qv(string kk, string rcId, bool bAppend = false) => case_getFormatFromLocal_(kk, rcId, bAppend);
+        internal void qw(string rcIds, bool owner = false) => case_updateOpenLockStates(rcIds, owner);
+
+        /// <summary>
+        /// The sub records a form saves with its record (cESM._CaseSave with ifSaveSubCases, which no
+        /// caller sets): their definition is not in this tree, so the save is refused.
+        /// </summary>
+        internal void CreateSubCases(string sId, string rcId, bool isNewCase) => throw new NotSupportedException(nameof(CreateSubCases));
 	}	
 }

@@ -2330,5 +2330,92 @@ left join ESSystem..ES_SesLog b on b.sesId = a.checkoutBySesId where wiId = ?";
         // The names the process engine calls these by.
         internal bool grm(string piId, ref string schedule, ref string wiId, bool onlyMine = false) => GetSchedule(piId, ref schedule, ref wiId, onlyMine);
         internal string gsw(string piId) => GetPiWiTIdIds(piId);
+        internal void grl(string wiId, string sesId, ref bool myOwn) => SetWiOpenState(wiId, sesId, ref myOwn);
+        internal void grq(string wiId, ref cWorkItems wis) => GetRelWis(wiId, ref wis);
+        internal void grr(string rcId, ref string rtId, ref cWorkItems wis) => GetPubedWis(rcId, ref rtId, ref wis);
+        internal void grs(string rcIds, ref string pRcIds) => GetPrivedRcIds(rcIds, ref pRcIds);
+        internal void grt(string rcIds, ref string pRcIds) => GetPubedRcIds(rcIds, ref pRcIds);
+        internal cWorkItem gru(string wiId) => GetWiById(wiId);
+        internal cWorkItem grv(string piId, string rcId, int nextTId, CESEnum_wiState state) => GetNextEntWi(piId, rcId, nextTId, state);
+        internal void gry(cWorkItem wi) => ResetVirtualWi(wi);
+        internal void grz(string piId) => DeleteEmptyVirtualWis(piId);
+        internal bool gsa(cWorkItem wi, ref string delWiIds) => DeleteWi(wi, ref delWiIds);
+        internal bool gsb(cWorkItem wi, ref cWorkItems wis, bool isReturn = false) => ReopenWi(wi, ref wis, isReturn);
+        internal bool gse(string wiId, int userId, bool done, ref cWorkItem wi) => GetUserWi(wiId, userId, done, ref wi);
+        internal bool gsf(string subWiId, CESType_Operator oper, ref string vWiId, ref string nextTIds, ref cWorkflow wf, string rcId, string data = "")
+            => SubWiCompleted(subWiId, oper, ref vWiId, ref nextTIds, ref wf, rcId, data);
+        internal void gsg(string wiId, CESType_Operator oper, bool save = false, bool autoCommit = false, int descMode = 0, string desc = "", bool isVirtual = false)
+            => CompleteWi(wiId, oper, save, autoCommit, descMode, desc, isVirtual);
+        internal bool gsh(string rcId, string tIds) => HasTaskWi(rcId, tIds);
+        internal void gsi(cWorkItem wi) => AddWi(wi);
+        internal void gsi(cWorkItems wis) => AddWi(wis);
+        internal string gsk(string wiId) => GetPrevTaskName(wiId);
+        internal void gso(string wiIds, bool force = false) => Delete(wiIds, force);
+        internal bool gsp(string wiId, int userId) => SetWiOpened(wiId, userId);
+        internal bool gss(string wiId, int userId, bool ifDoubleDel, bool ifWindowOpen, ref bool ifReadOnly) => IfBeOpened(wiId, userId, ifDoubleDel, ifWindowOpen, ref ifReadOnly);
+        internal string gst(int tId, string ignoreWiIds, int userId, ref string rcId, int forward = 1) => GetWi(tId, ignoreWiIds, userId, ref rcId, forward);
+        internal cWorkItems gsu() => GetReminds();
+        internal bool gsv(cWorkItem wi, int userId) => Repeat(wi, userId);
+
+        // The engine of BOs/wf/cProcInstRepo.cs names an item's links and performers by what it received:
+        // ReceiveRtId the items it came from, UpNewIds its to-do users, HandledIds (of a joint) the
+        // arrivals joined in it.
+        /// <summary>Writes new items as AddWi does, their links, to-do users and joined arrivals taken from those fields where unset.</summary>
+        internal void InsertOnBatch(cWorkItems wis)
+        {
+            foreach (cWorkItem wi in wis)
+            {
+                if (string.IsNullOrEmpty(wi.PrevWiIds)) wi.PrevWiIds = wi.ReceiveRtId;
+                if (string.IsNullOrEmpty(wi.TodoUserIds)) wi.TodoUserIds = wi.UpNewIds;
+                if (wi.IsVirtual && string.IsNullOrEmpty(wi.SubWiIds))
+                {
+                    wi.SubWiIds = wi.HandledIds;
+                    wi.SubWiNum = string.IsNullOrEmpty(wi.HandledIds) ? 0 : wi.HandledIds.Split(',').Length;
+                }
+            }
+            AddWi(wis);
+        }
+
+        internal void InsertOnBatch(cWorkItem wi)
+        {
+            var wis = new cWorkItems();
+            wis.Add(wi.WiId, wi, 0);
+            InsertOnBatch(wis);
+        }
+
+        /// <summary>The waiting items of the task in the process (GetNextEntWis), each with the arrivals joined in it as HandledIds.</summary>
+        internal cWorkItems FindByTask(cWfTask task, string piId, ref bool exists)
+        {
+            cWorkItems wis = GetNextEntWis(task, piId, ref exists);
+            foreach (cWorkItem wi in wis) wi.HandledIds = wi.SubWiIds;
+            return wis;
+        }
+
+        /// <summary>Joins the arrivals ids (a comma list) in the joint item: counted, grouped and linked as its previous items (AddSubWi).</summary>
+        internal void UpdateJoinerIds(ref cWorkItem wi, string ids)
+        {
+            foreach (string id in (ids ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (Pubfunc.f_itemExists(id, wi.SubWiIds)) continue;
+                wi.SubWiNum++;
+                AddSubWi(ref wi, id);
+                Pubfunc.f_appItemToList(id, ref wi.HandledIds);
+            }
+        }
+
+        /// <summary>Counts the arrival on the joint item and, when every branch has arrived, completes it (JointCompleted); nextTIds gets the tasks after it.</summary>
+        internal bool SaveCircIds(CESType_Operator oper, cWfTask task, cWorkItem wi, ref string nextTIds, ref cWorkflow wf, string data)
+            => JointCompleted(oper, task, wi, ref nextTIds, ref wf, data);
+
+        /// <summary>A saved first item of a process (IsFirst 1) becomes 2: its record has been saved at the task and its filler may delete it.</summary>
+        internal void Modify_WiFirst(int tId, string wiId)
+        {
+            string sql = "update ES_WorkItem set IsFirst=2 where WiId=? and TId=? and IsFirst=1";
+            cESParams prms = new cESParams();
+            DBHelper.SetCol(ref prms, "WiId", wiId, ESDataTypes.eString, false, null, false, -1);
+            DBHelper.SetCol(ref prms, "TId", tId, ESDataTypes.eInteger, false, null, false, -1);
+            if (!m_oDba.ExecSql(ref sql, prms))
+                ThrowError(m_oDba.errDescription);
+        }
     }
 }
