@@ -42,7 +42,7 @@ public class A10Tests
         Assert.True(r.HasWorkflow("RT_J1"));
         Assert.True(r.Delete("RT_J1"), r.ErrDescription);
         Assert.False(r.HasWorkflow("RT_J1"));
-        Assert.Equal(0, r.GetOne("RT_J1").PId);
+        Assert.Null(r.GetOne("RT_J1"));
     }
 
     [Fact]

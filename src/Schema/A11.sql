@@ -10,6 +10,8 @@ create index if not exists ES_Rules_Rt on ES_Rules (RtId, AppOrder);
 -- A rule's name is unique within its template (the alternate key cRuleBaseRepo declares).
 create unique index if not exists ES_Rules_Name on ES_Rules (RtId, RuleName);
 create table if not exists ES_WftRules (TId int not null, RuleId varchar(20) not null, primary key (TId, RuleId));
+-- cWorkflowRepo stores the task rules with their UpdTime.
+alter table ES_WftRules add column if not exists UpdTime timestamp default getdate();
 
 -- CAX (CAD/Office) writer rules (cRuleCadWriterRepo) and their folder tree (ESCaxWriterClassRepo):
 -- one tree per writer (ClassType); Path is the ids from the root (".1.5.9.", as the rule lists filter it), ClassFullName the names
@@ -79,7 +81,7 @@ create table if not exists ES_RuleProcedureParam (RuleId varchar(20) not null, N
 -- The views add the names the repositories show: of data tables and fields (A05), workflow tasks
 -- (A10), and of templates, their tables and fields (A07: ES_Tmp, ES_v_Rtts, ES_v_Rtfs), which stay
 -- empty while part A07's schema is not there.
-create or replace view ES_v_WftRules as select w.*, t.TName, cast(null as timestamp) as UpdTime
+create or replace view ES_v_WftRules as select w.TId, w.RuleId, t.TName, w.UpdTime
   from ES_WftRules w left join ES_WfTask t on t.TId = w.TId;
 create or replace view ES_v_RuleUpd as select u.*, d.DtName from ES_RuleUpd u left join ES_DataTable d on d.DtId = u.DtIdDest;
 create or replace view ES_v_URuleFill as select u.*, f.FldName, f.BaseType from ES_URuleFill u left join ES_DataField f on f.FldId = u.FldIdDest;
