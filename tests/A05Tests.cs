@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using ObraVan;
-#if A10
 using ESCore.RepoInstance;
-#endif
 using Xunit;
 
 [Collection("db")]
@@ -163,7 +161,6 @@ public class A05Tests
         Assert.NotEqual("", repo.ErrDescription);
     }
 
-#if A10 // ESDBTableRepo comes into the build with part A10's cWorkflowRepo (ESDBTableRepo.AllTmpsNotHasWf).
     private static ESDBTable NewDt(string name, params ESDBField[] flds)
     {
         var dt = new ESDBTable { Name = name, RealName = name };
@@ -259,7 +256,6 @@ public class A05Tests
         IESRecordset info = Repo<ESDBTableRepo>().GetUserDBTableInfo();
         Assert.NotNull(info);
     }
-#endif
 
     private static ESFT.ESDataDomainRepo Domains() => Repo<ESFT.ESDataDomainRepo>();
 

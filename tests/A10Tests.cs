@@ -1,4 +1,3 @@
-#if A10 // cWorkflowRepo, cWorkflow and cWfTasks come into the build with cWfLinks.cs (part A07's ESRtTables/ESRtField) and the repositories cWorkflowRepo calls (A05 ESDBTableRepo, A07 cTmpRepo/ESRtTableRepo/ESRtFieldRepo, A11 rule repositories, A03 ESRoleRepo/ESDeptRepo).
 using CoreDS3;
 using ObraVan;
 using Xunit;
@@ -90,4 +89,3 @@ public class A10Tests
         Assert.Equal("7|42", other);
     }
 }
-#endif

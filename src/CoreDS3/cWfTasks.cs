@@ -1,4 +1,3 @@
-#if A10 // waits with cWfLinks.cs (its roles, scopes and links), which needs part A07's ESRtTables/ESRtField in the build
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -189,4 +188,3 @@ public class cWfTasks : BOList<cWfTask>
         if (s != null && rts != null) auth.Scopes.FromXmlElement(s, roleDisp, rts);
     }
 }
-#endif

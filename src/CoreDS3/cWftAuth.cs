@@ -1,4 +1,3 @@
-#if A10 // waits with cWfLinks.cs (its roles, scopes and links), which needs part A07's ESRtTables/ESRtField in the build
 using System;
 
 /// <summary>
@@ -50,4 +49,3 @@ public class cWftAuth
         }
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if A10 // waits with cWfLinks.cs (its roles, scopes and links), which needs part A07's ESRtTables/ESRtField in the build
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,4 +79,3 @@ public class cWorkflow : BOItem
         return false;
     }
 }
-#endif
