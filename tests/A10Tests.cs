@@ -1,4 +1,6 @@
+using System.Linq;
 using CoreDS3;
+using ESCore.BO;
 using ObraVan;
 using Xunit;
 
@@ -87,5 +89,90 @@ public class A10Tests
         end.TType = CESEnum_wfTaskType.transTask; end.PIdNew = 7; end.TIdNew = 42;
         Assert.False(wf.CheckRoute("s1", false, ref other, CESEnum_wfTaskType.InTask, CESEnum_wftaskCoManner.unknown));
         Assert.Equal("7|42", other);
+    }
+
+    [Fact]
+    public void WorkItemsMakeTheToDoAndDoneLists() // J9
+    {
+        cWorkflow wf = Flow("RT_J9");
+        Assert.True(Repo().Save(ref wf), "save");
+        int check = wf.Tasks.Item("Check").TId;
+        Db.Exec("insert into ES_RepCase (RcId, RtId, HidState, LstFillerName) values ('J9RC', 'RT_J9', 0, 'admin')");
+        var wis = new cWorkItemRepo();
+        wis.Connect(Db.St);
+        wis.gsi(new cWorkItem { WiId = "J9W1", RcId = "J9RC", TId = check, PiId = "J9P", TodoUserIds = "1", CreBy = 2, CreByName = "u2", Desc = "leave" });
+        cWorkItem wi = wis.GetOne("J9W1");
+        Assert.Equal("Check", wi.TName);
+        Assert.Equal(CESEnum_wiState.wiState_Wait, wi.State);
+        string wiId = "";
+        Assert.True(wis.GetWiId(1, "J9RC", ref wiId));
+        Assert.Equal("J9W1", wiId);
+        Assert.True(wis.GetWiId("J9RC", check, CESEnum_wiState.wiState_Wait, ref wiId));
+        Assert.Equal("J9W1", wiId);
+        Assert.Equal("J9W1", wis.GetTodoWiId("J9RC"));
+        Assert.True(wis.HasUnComWi("J9W1"));
+        Assert.Equal(check + ":J9W1", wis.gsw("J9P"));
+
+        int rows = 0;
+        string sort = "";
+        IESRecordset todo = wis.GetList(1, CESEnum_wiState.wiState_Wait, ref rows, ref sort);
+        Assert.True(todo != null, wis.ErrDescription);
+        Assert.Equal("J9W1", todo.get_fieldsText("_wiId"));
+        Assert.Equal(0, todo.get_fieldsInt("_read"));
+        wis.SetRead(1);
+        Assert.Equal(1, Db.Query("select HaveRead from ES_WiTodo where WiId = 'J9W1'").get_fieldsInt(0));
+
+        wis.gsg("J9W1", new CESType_Operator { UserId = 1, UserName = "admin" });
+        Assert.False(wis.HasUnComWi("J9W1"));
+        Assert.Equal("", wis.GetTodoWiId("J9RC"));
+        IESRecordset done = wis.GetList(1, CESEnum_wiState.wiState_Com, ref rows, ref sort);
+        Assert.Equal("J9W1", done.get_fieldsText("_wiId"));
+        Assert.False(Db.Query("select 1 from ES_WiTodo_Done where WiId = 'J9W1' and UserId = 1").eof);
+    }
+
+    [Fact]
+    public void DataTransferQueryReadsTheSourceRowsOfTheRecord()
+    {
+        Db.Exec("create table if not exists A10Src (Qty int, Name varchar(20), ExcelServerRcId varchar(20), ExcelServerRn int)");
+        Db.Exec("create table if not exists A10SrcMain (Dept varchar(20), ExcelServerRcId varchar(20))");
+        Db.Exec("delete from A10Src; delete from A10SrcMain");
+        Db.Exec("insert into A10SrcMain values ('Sales', 'R1'), ('Other', 'R2')");
+        Db.Exec("insert into A10Src values (5, 'b', 'R1', 2), (3, 'a', 'R1', 1), (9, 'x', 'R2', 1)");
+        var dt = new cWftDataTrans();
+        dt.Add(new CESType_wftDataTran { RtfIdTo = 11, RttIdTo = 1, Style_To = CESEnum_TabStyle.simple, RttIdFrom = 7, Style_From = CESEnum_TabStyle.simple, RefName_From = "A10SrcMain", FldRealName_From = "Dept" });
+        dt.Add(new CESType_wftDataTran { RtfIdTo = 21, RttIdTo = 2, Style_To = CESEnum_TabStyle.byRow, RttIdFrom = 8, Style_From = CESEnum_TabStyle.byRow, RefName_From = "A10Src", FldRealName_From = "Qty" });
+        dt.Add(new CESType_wftDataTran { RtfIdTo = 22, RttIdTo = 2, Style_To = CESEnum_TabStyle.byRow, RttIdFrom = 8, Style_From = CESEnum_TabStyle.byRow, RefName_From = "A10Src", FldRealName_From = "Name" });
+        int main = 0;
+        Assert.Equal("F11", dt.gmn(ref main));
+        Assert.Equal(1, main);
+        Assert.Equal(new[] { 1, 2 }, dt.gxs.ToArray());
+        Assert.Equal(new[] { 21, 22 }, dt.gmo(2).ToArray());
+        IESRecordset rs = Db.Query(dt.gmm("R1"));
+        Assert.Equal("Sales", rs.get_fieldsText("F11"));
+        Assert.Equal("a", rs.get_fieldsText("F22"));
+        rs.MoveNext();
+        Assert.Equal(5, rs.get_fieldsInt("F21"));
+        rs.MoveNext();
+        Assert.True(rs.eof);
+        // The staged form reads the local tables T{RttIdFrom} under the key.
+        Assert.Contains("from T7 a7,T8 a8 where a7.kk='k''1' and a8.kk='k''1'", dt.gml("k'1"));
+    }
+
+    [Fact]
+    public void PerformerChoiceSaysWhoseDataItNeeds()
+    {
+        var auth = new cWftAuth();
+        bool starter = false, ops = false, last = false;
+        auth.glx(ref starter, ref ops, ref last);
+        Assert.False(starter || ops || last);
+        auth.Roles.Add("1", new CESType_wftRole { RoleId = 1, DeptScope = CESEnum_wfDeptScope.sameOrgAsCreator }, 1);
+        auth.Roles.Add("2", new CESType_wftRole { RoleId = 2, DeptScope = CESEnum_wfDeptScope.SubDept }, 2);
+        auth.glx(ref starter, ref ops, ref last);
+        Assert.True(starter && ops && !last);
+        starter = ops = false;
+        auth.Roles.Clear();
+        auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.Actor, ActorType = CESEnum_wftActorType.sender });
+        auth.glx(ref starter, ref ops, ref last);
+        Assert.True(last && !starter && !ops);
     }
 }
