@@ -77,4 +77,124 @@ public class A09Tests
         Assert.Equal(9, info["A09SD3"].OpenBy);
         Assert.Equal("", r.CheckInBySesIds("s1", ref info));
     }
+
+    private static ES.cRepCaseRepo Cases()
+    {
+        var r = new ES.cRepCaseRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static void NewCase(string rcId, string rtId, string desc, string extra = "", string values = "") =>
+        Db.Exec("insert into ES_RepCase (RcId, RtId, RcDesc, FillDate, LstFillerName" + extra + ") values ('" + rcId + "', '" + rtId + "', '" + desc + "', '2026-03-01', 'admin'" + values + ")");
+
+    [Fact]
+    public void RecordLocksToggleAndTheStateTellsWhoHoldsTheRecord() // J3
+    {
+        NewCase("A09L1", "RT9L", "locked one");
+        ES.cRepCaseRepo repo = Cases();
+        var rc = new cRepCase();
+        Assert.True(repo.CheckState("A09L1", ref rc));
+        Assert.False(rc.Locked);
+        Assert.True(repo.OpenLock("A09L1"), repo.ErrDescription);
+        Assert.True(repo.CheckState("A09L1", ref rc));
+        Assert.True(rc.Locked);
+        Assert.Equal((int)RC_LockState.LockedByMgr, Db.Query("select LockState from ES_RepCase where RcId = 'A09L1'").get_fieldsInt(0));
+        Assert.True(repo.OpenLock("A09L1"));
+        Assert.Equal((int)RC_LockState.LockedByServerMgr, Db.Query("select LockState from ES_RepCase where RcId = 'A09L1'").get_fieldsInt(0));
+        Assert.True(repo.CheckState("A09L1", ref rc));
+        Assert.False(rc.Locked);
+        // A delete lock of the owner turns into its server form and clears a manager lock.
+        Assert.True(repo.OpenLock("A09L1", (int)RC_LockState.LockedByMgr, (int)RC_LockState.LockedByOwner));
+        IESRecordset rs = Db.Query("select LockState, LockDeleteState from ES_RepCase where RcId = 'A09L1'");
+        Assert.Equal((int)RC_LockState.LockedByServerMgr, rs.get_fieldsInt("LockState"));
+        Assert.Equal((int)RC_LockState.LockedByServerOwner, rs.get_fieldsInt("LockDeleteState"));
+        Assert.False(repo.CheckState("A09NONE", ref rc));
+
+        // Open in a live session: the holder is named; once the session is gone the record reads as closed.
+        Db.Exec("insert into ES_SesLog (SesId, UserId, UserName) values ('sA09', 1, 'admin')", "ESSystem");
+        Db.Exec("update ES_RepCase set OpenState = 1, OpenBy = 1, OpenByName = 'admin', OpenBySesId = 'sA09' where RcId = 'A09L1'");
+        string names = "";
+        Assert.True(repo.HasCheckoutRC("RT9L", ref names), repo.ErrDescription);
+        Assert.Contains("admin", names);
+        string rtId = "", lastWi = "", openBy = "", desc = "";
+        bool opened = false, unlock = false, own = false, lockedDelete = false;
+        int openState = 0;
+        Assert.True(repo.CheckState("A09L1", ref rtId, ref lastWi, ref opened, ref openBy, ref desc, ref unlock, ref own, ref lockedDelete, ref openState));
+        // Opened by the same user in another session than Db.St's: not his own check-out.
+        Assert.True(opened && !own);
+        Assert.Equal("admin", openBy);
+        Db.Exec("delete from ES_SesLog where SesId = 'sA09'", "ESSystem");
+        Assert.True(repo.CheckState("A09L1", ref rtId, ref lastWi, ref opened, ref openBy, ref desc, ref unlock, ref own, ref lockedDelete, ref openState));
+        Assert.False(opened);
+        Assert.Equal(0, openState);
+        Assert.False(repo.HasCheckoutRC("RT9L", ref names));
+    }
+
+    [Fact]
+    public void RecordsAreDescribedDatedAndTheirLinksFound() // J10
+    {
+        NewCase("A09D1", "RT9D", "first");
+        NewCase("A09D2", "RT9D", "second", ", OpenId, State", ", 'oid9', 1");
+        Db.Exec("insert into ES_CaseLink (LinkNo, RcId, RtfId, Display) values ('LN9', 'A09D1', 4, 'see also')");
+        ES.cRepCaseRepo repo = Cases();
+        Assert.Equal("first", repo.GetOne("A09D1").Desc);
+        Assert.Null(repo.GetOne("A09NONE"));
+        var descs = repo.GetRcDesc("A09D1,A09D2");
+        Assert.Equal("second", descs["A09D2_RT9D"]);
+        string start = "", end = "";
+        Assert.True(repo.GetTime("RT9D", ref start, ref end, 0));
+        Assert.Equal(DateTime.Parse("2026-03-01"), DateTime.Parse(start));
+        Assert.False(repo.GetTime("RT9NONE", ref start, ref end, 0));
+        IESRecordset links = repo.GetCaseLinkByLinkNos("LN9");
+        Assert.Equal("A09D1", links.get_fieldsText("RcId"));
+        Assert.Null(repo.GetCaseLinkByLinkNos(""));
+        Assert.False(repo.ExistsRcByOpenId("RT9D"));
+        var st = new CESTypeConnState { db = "ESApp" };
+        st.loginInfo.userId = 1; st.loginInfo.openId = "oid9";
+        var byOpenId = new ES.cRepCaseRepo();
+        byOpenId.Connect(st);
+        Assert.True(byOpenId.ExistsRcByOpenId("RT9D"));
+    }
+
+    [Fact]
+    public void PrintsAreLoggedListedAndDeleted() // J11
+    {
+        NewCase("A09P1", "RT9P", "printed");
+        ES.cRepCaseRepo repo = Cases();
+        Assert.True(repo.setPrintTime("A09P1"), repo.ErrDescription);
+        Assert.False(Db.Query("select 1 from ES_RepCase where RcId = 'A09P1' and PrintTime is not null").eof);
+        cCasePrtLogs logs = repo.GetPrintLog("A09P1");
+        Assert.Equal(1, logs.Count);
+        Assert.True(repo.DelPrintLog(logs[0].PrtId.ToString()), repo.ErrDescription);
+        Assert.Equal(0, repo.GetPrintLog("A09P1").Count);
+    }
+
+    [Fact]
+    public void DocumentsAreLinkedToRecordsAndToEachOther() // J12
+    {
+        NewCase("A09R1", "RT9R", "with a drawing");
+        NewCase("A09R2", "RT9R", "another");
+        var rela = new cRelaMgr();
+        rela.Connect(Db.St);
+        Assert.True(rela.AddRcForDoc(90, "A09R1,A09R2"), rela.ErrDescription);
+        cRepCases rcs = rela.GetRcForDoc(90);
+        Assert.Equal(2, rcs.Count);
+        // Only a document administrator, or a user the template lets unlink documents, takes a record off.
+        Assert.False(rela.DeleteRcForDoc(90, "A09R2"));
+        var admin = new CESTypeConnState { db = "ESApp" };
+        admin.loginInfo.userId = 1; admin.loginInfo.isAdmin = true;
+        rela = new cRelaMgr();
+        rela.Connect(admin);
+        Assert.True(rela.DeleteRcForDoc(90, "A09R2"), rela.ErrDescription);
+        Assert.Equal("with a drawing", rela.GetRcForDoc(90)[0].Desc);
+        Assert.True(rela.AddDocForRc("A09R2", "91,92"));
+        Assert.Equal(1, rela.GetRcForDoc(91).Count);
+        Assert.True(rela.AddDocForDoc(90, "91", 1));
+        Assert.False(Db.Query("select 1 from ES_DMDOC_LINK where DOC_ID = 90 and LINKTO_DOC_ID = 91 and DEPENDON = 1").eof);
+        Assert.True(rela.DeleteDocForDoc(90, "91"));
+        Assert.True(Db.Query("select 1 from ES_DMDOC_LINK where DOC_ID = 90").eof);
+        Assert.True(rela.DeleteDocRela(90));
+        Assert.Equal(0, rela.GetRcForDoc(90).Count);
+    }
 }

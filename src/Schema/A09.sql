@@ -22,3 +22,10 @@ create table if not exists ES_DMDOC_LINK (DOC_ID int not null, LINKTO_DOC_ID int
 -- Cell formats of a record's fields (cRepCaseRepo: staged to and from the local cache).
 create table if not exists ES_CaseFormat (RcId varchar(20), RtfId int, R int, C int, Sh int, Data text, UpdTime timestamp default getdate(),
   primary key (RcId, RtfId, R, C));
+-- Documents linked to records, with the record's description, date and template. The documents
+-- themselves live in the document-management system, which this tree does not hold: their name,
+-- file, type, state, holder, time and folder read empty.
+create or replace view ES_v_DMDOC_RC as select d.*, cast(null as varchar(200)) as DOC_NAME, cast(null as varchar(256)) as FILENAME_USER,
+  cast(null as int) as CAXDOCTYPE, cast(null as int) as STATE, cast(null as int) as CHECKOUT_BY_ID, cast(null as timestamp) as OPERATE_TIME,
+  cast(null as varchar(500)) as PATH_NAME, rc.RcDesc, rc.FillDate, rc.RtId, t.RtName
+  from ES_DMDOC_RC d left join ES_RepCase rc on rc.RcId = d.RC_ID left join ES_Tmp t on t.RtId = rc.RtId;
