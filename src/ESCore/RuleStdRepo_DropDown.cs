@@ -8,7 +8,7 @@ namespace ESCore
     /// Drop-down standard. SetStd builds its query and stores the result in ExpSpec, and ToXml
     /// writes its definition.
     /// </summary>
-    public partial class ESStdDropdown : StdBase
+    public class ESStdDropdown : StdBase
     {
         /// <summary>
         /// 标准显示的字段编号
