@@ -8,7 +8,7 @@ using System.Xml;
 /// <summary>
 /// WebApi
 /// </summary>
-public class ESWebApiRepo : BOSet
+public partial class ESWebApiRepo : BOSet
 {
     /// <summary>
     /// Message ids for logging and errors. Members without an explicit value take the previous
@@ -1156,11 +1156,9 @@ public class ESWebApiRepo : BOSet
                 // Called when only the table name changed too, with an empty field list.
                 if (!string.IsNullOrEmpty(renamedFlds) || wt.TabName != wt.TabName_0)
                 {
-#if CESM
                     cESM esm = new cESM();
                     esm.JoinTrans((BaseDBOperator)this);
                     esm.yl(wt.TabName, wt.TabName_0, renamedFlds, wt.DtId, renamedFldIds, 0, "");
-#endif
                 }
             }
         }

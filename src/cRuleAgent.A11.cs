@@ -27,3 +27,19 @@ public partial class cRuleAgent
         bool distinctFromSelf = true, IDBAccessor dba = null, Enum_RuleType ruleType = Enum_RuleType.eRuleQry)
         => _pszParseSpec_(specXml, ref sql, ref ps, isRequest, bak, distinctFromSelf, dba, ruleType);
 }
+
+public partial class cRuleAgent
+{
+    /// <summary>Checks the rules' form tables for a run on data that is not the server's (see CheckRulesRtts).</summary>
+    internal void ajr(cRules rules, Enum_DataIn dataIn) => CheckRulesRtts(rules, dataIn);
+
+    /// <summary>Runs one rule of a rule set on the record (see ApplyRule_); false with the error in ErrInfo.</summary>
+    internal bool ajt(cRuleBase rule, Enum_DataIn dataIn, ref IESRecordset recordSet, ref string rootBackupSpec, bool isInTrans = false, bool isUsedForWr = false)
+        => ApplyRule_(rule, dataIn, ref recordSet, ref rootBackupSpec, isInTrans, isUsedForWr);
+
+    /// <summary>Undoes what a rule did to the record rcId (its rollback SQL), on dba and in its transaction (see ExecRollbackSql).</summary>
+    internal void ajz(IDBAccessor dba, string specXml, string rcId, bool bak = true) => ExecRollbackSql(dba, specXml, rcId, bak);
+
+    /// <summary>A formula text with the variables and the record's fields put in (see GetIndexSpec_).</summary>
+    public string AnswerExecRuleAndGetString(string spec, string errTag) => GetIndexSpec_(spec, errTag);
+}

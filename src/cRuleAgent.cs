@@ -916,16 +916,12 @@ public partial class cRuleAgent : BaseDBOperator
                     syncSql = SqlHelper.MakeSql(syncSql, syncPs, m_oConnState.dbmsType, "");
                     rs = syncDba.CommitQuery(syncSql);
                 }
-#if CESM
                 cESM oESM = new cESM();
                 oESM.Connect(m_oConnState);
                 using (rs)
                 {
                     oESM.m_insertDatas(rs, m_oRuleQry.RuleId, true, m_tUserProps.m_sRcId, Enum_DataIn.eDataInLocalDB);
                 }
-#else
-                rs?.Dispose();
-#endif
             }
             else if (m_oRuleQry.RuleType == Enum_RuleType.eRuleProcedureQry)
             {

@@ -7,7 +7,7 @@ using ObraVan;
 using ClESRule;
 
 
-public class cRuleWebApiReader : cRuleBase
+public partial class cRuleWebApiReader : cRuleBase
 {
     /// <summary>
     /// Build 120617

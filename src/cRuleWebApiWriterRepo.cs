@@ -6,7 +6,7 @@ using ObraVan;
 /// Repository for rules that push form data to a web service. It adds the writer's one-to-one
 /// detail row and its one-to-many field fill rows to the base rule tables.
 /// </summary>
-public class cRuleWebApiWriterRepo : cRuleBaseRepo
+public partial class cRuleWebApiWriterRepo : cRuleBaseRepo
 {
     public cRuleWebApiWriterRepo()
     {

@@ -519,4 +519,73 @@ public class A11RulesTests
         Assert.False(R2<cRuleNewWordRepo>().Update(ref read));
         Assert.True(R2<cRuleNewWordRepo>().Delete(rule.RuleId));
     }
+
+    [Fact]
+    public void RuleAgentQueuesRulesInApplicationOrderAndRunsEachOnce()
+    {
+        var rules = new cRules();
+        rules.Add("u", new cRuleBase { RuleId = "u", RuleName = "upd", AppOrder = 3, RuleType = Enum_RuleType.eRuleUpd }, 0);
+        rules.Add("q", new cRuleQry { RuleId = "q", RuleName = "qry", AppOrder = 1 }, 0);
+        rules.Add("n", new cRuleBase { RuleId = "n", RuleName = "new", AppOrder = 2, RuleType = Enum_RuleType.eRuleNewCase }, 0);
+        Assert.True(rules.Exists(r => r.RuleName == "new"));
+        Assert.False(rules.Exists(r => r.RuleName == "none"));
+        var agent = new cRuleAgent();
+        agent.Connect(Db.St);
+        agent.InitForApp("", 0, "", "", "", null, rules, false);
+        agent.AppendRules("upd,qry", true);
+        cRuleBase rule = null;
+        agent.Pop(ref rule);
+        Assert.IsType<cRuleQry>(rule);
+        // A rule already run is not queued again (the template does not let rules cycle).
+        agent.AppendRules("qry,new", true);
+        agent.Pop(ref rule);
+        Assert.Equal("new", rule.RuleName);
+        agent.Pop(ref rule);
+        Assert.Equal("upd", rule.RuleName);
+        agent.Pop(ref rule);
+        Assert.Null(rule);
+        Assert.True(agent.IsEmpty);
+        agent.Reset();
+        agent.AppendRules("q");
+        Assert.False(agent.IsEmpty);
+    }
+
+    [Fact]
+    public void RuleAgentRunsASpecPagedAndAnswersConditionsAndNoticeTexts()
+    {
+        DataTable("a11_stock", "Qty", "Item");
+        Db.Exec("insert into a11_stock (Item, Qty) values ('a', 1), ('b', 6), ('c', 9)");
+        var rule = new cRuleQry { RtId = "rtG" + Run, RuleName = "stock", Dts = "a11_stock", FilterCond = "a11_stock.Qty > 2" };
+        rule.FillManner.Add(1, "Item", "a11_stock.Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByAsc, 1, false, CESEnum_BaseType.esBaseTypeString);
+        string spec = rule.GetSpec_(Db.St);
+        Assert.True(spec != "", rule.ErrDescription);
+        var agent = new cRuleAgent();
+        agent.Connect(Db.St);
+        int total = 0;
+        using (IESRecordset rs = agent.ApplySimple(spec, ref total, 1, 2))
+        {
+            Assert.Equal(2, total);
+            Assert.Equal("c", rs.get_fieldsText(0));
+        }
+        using (IESRecordset rs = Db.Query(agent.getFinalSql_(spec)))
+            Assert.Equal(2, rs.rowCount);
+
+        // A condition's spec counts the rows for which it holds.
+        string cond = "a11_stock.Qty > 5";
+        string condSpec = new cRuleQry().aom(Db.St, "rtG" + Run, 0, ref cond, "a11_stock");
+        Assert.True(agent.AnswerIsTrue(condSpec));
+        cond = "a11_stock.Qty > 50";
+        Assert.False(agent.AnswerIsTrue(new cRuleQry().aom(Db.St, "rtG" + Run, 0, ref cond, "a11_stock")));
+        cond = "a11_stock.Qty >";
+        var bad = new cRuleQry();
+        Assert.Equal("", bad.aom(Db.St, "rtG" + Run, 0, ref cond, "a11_stock"));
+        Assert.NotEqual("", bad.ErrDescription);
+
+        // A notice text gets the workflow's variables; an empty one stays empty.
+        agent.varBag.Clear();
+        agent.varBag.Add(RulePubFunc.cst_SysVar_currentTask, "Approve");
+        agent.ahu.Add(RulePubFunc.cst_SysVar_CreBy, "ann");
+        Assert.Equal("Approve for ann", agent.aka("<" + RulePubFunc.cst_SysVar_currentTask + "> for <" + RulePubFunc.cst_SysVar_CreBy + ">", "tag"));
+        Assert.Equal("", agent.aka("", "tag"));
+    }
 }
