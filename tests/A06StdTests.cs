@@ -131,6 +131,18 @@ public class A06StdTests
         Assert.Equal(id, Repo<ESStdAutoIdRepo>().dgx(Xml(xml), "A06Auto5", ref genAtSave));
     }
 
+    [Fact]
+    public void AtServerStartNumbersOfSavedRecordsStayUsedAndTheOthersGoBackToThePool()
+    {
+        ESStdAutoId x = AutoId("A06Auto6", "S", 2);
+        Assert.Equal("S01", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc61"));
+        Assert.Equal("S02", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc62"));
+        Db.Exec("insert into ES_RepCase(RcId) values ('A06Rc61')");
+        AutoIdStart.FreeAutoIds("ESApp");
+        Assert.Equal(new[] { "S01" }, Used(x.Id, "2"));
+        Assert.Equal(new[] { "S02" }, Pool(x.Id));
+    }
+
     private static ESStdDropdown FixedDropdown(string name, params string[] vals)
     {
         var d = new ESStdDropdown { Name = name };
