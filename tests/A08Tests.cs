@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using ESSchema;
 using ObraVan;
@@ -82,5 +83,171 @@ public class A08Tests
 
         ESRtTableWord again = NewTable(A07Tests.MadeTmp("WordBill2"), "w_bill");
         Assert.False(Repo().Add(ref again));
+    }
+}
+
+/// <summary>The Word-template jobs of part A08 (ESTmpWordRepo, its naming rule, ESDBTableWordRepo), run as their callers run them.</summary>
+[Collection("db")]
+public class A08JobTests
+{
+    private static ESTmpWordRepo Repo()
+    {
+        var r = new ESTmpWordRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static ESTmpWord Saved(string name, params string[] paramNames)
+    {
+        var x = new ESTmpWord { RtName = name, RtNo = name };
+        foreach (string p in paramNames) x.AddParam(new ESWordParam { ParamName = p, ParamType = (int)CESEnum_ParamType.NumberParam });
+        ESTmpWordRepo repo = Repo();
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        return x;
+    }
+
+    /// <summary>A .docx whose body holds the bookmarks named.</summary>
+    private static string Docx(params string[] bookmarks)
+    {
+        string f = System.IO.Path.GetTempFileName() + ".docx";
+        string body = string.Concat(bookmarks.Select((b, i) => $"<w:p><w:bookmarkStart w:id='{i}' w:name='{b}'/><w:r><w:t>x</w:t></w:r><w:bookmarkEnd w:id='{i}'/></w:p>"));
+        using (var zip = System.IO.Compression.ZipFile.Open(f, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new System.IO.StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            w.Write($"<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body>{body}</w:body></w:document>");
+        return f;
+    }
+
+    // A08.J1: a Word template is saved with its parameters, found by id, number and name, listed, and deleted.
+    [Fact]
+    public void WordTemplateIsSavedFoundListedAndDeleted()
+    {
+        ESTmpWord x = Saved("A08_Letter", "Qty", "Who");
+        Assert.EndsWith(".1", x.RtId);
+        ESTmpWord back = Repo().GetOne(x.RtId);
+        Assert.Equal("A08_Letter", back.RtName);
+        Assert.Equal(new[] { "Qty", "Who" }, back.Params.Select(p => p.ParamName).OrderBy(n => n));
+        Assert.All(back.Params, p => Assert.NotEqual(0, p.ParamId));
+        Assert.Equal(x.RtId, Repo().GetOne("A08_Letter", CESEnum_KeyName.esByNo).RtId);
+        Assert.Contains(Repo().GetAll(), t => t.RtId == x.RtId);
+
+        bool noFree = false, nameFree = false;
+        Repo().isUnique("A08_Letter", "A08_Other", ref noFree, ref nameFree);
+        Assert.False(noFree); Assert.True(nameFree);
+        noFree = nameFree = false;
+        Repo().isUnique("A08_Letter", "A08_Letter", ref noFree, ref nameFree, x.RtId);
+        Assert.True(noFree && nameFree);
+
+        ESTmpWordRepo repo = Repo();
+        Assert.True(repo.Delete(back), repo.ErrDescription);
+        Assert.Null(Repo().GetOneByName("A08_Letter"));
+        Assert.Equal(0, Db.Query($"select 1 from ES_WordParam where RtId='{x.RtId}'").rowCount);
+    }
+
+    // A08.J2: the template's file is stored and extracted under the name asked for.
+    [Fact]
+    public void WordTemplateFileIsStoredAndExtracted()
+    {
+        ESTmpWord x = Saved("A08_File");
+        string src = Docx("F1");
+        ESTmpWordRepo repo = Repo();
+        Assert.True(repo.SaveFile(x.RtId, src), repo.ErrDescription);
+        string to = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a08_out_" + Guid.NewGuid().ToString("N")), ext = "docx";
+        Assert.True(Repo().GetTmpFile(x.RtId, ref to, ref ext), "GetTmpFile");
+        Assert.EndsWith(".docx", to);
+        Assert.Equal(System.IO.File.ReadAllBytes(src), System.IO.File.ReadAllBytes(to));
+    }
+
+    // A08.J3: a user's own sub-template must carry the field bookmarks; it is stored, replaced and removed.
+    [Fact]
+    public void SubTemplateNeedsBookmarksAndIsStoredReplacedAndRemoved()
+    {
+        ESTmpWord x = Saved("A08_Sub");
+        ESTmpWordRepo repo = Repo();
+        Assert.False(repo.SaveSubTmp(x.RtId, 1, Docx("Intro"), true));
+        Assert.NotEqual("", repo.ErrDescription);
+        Assert.True(Repo().SaveSubTmp(x.RtId, 1, Docx("F7", "F7"), true));
+        Assert.True(Repo().SaveSubTmp(x.RtId, 1, Docx("F8"), false));
+        string sql = $"select count(*) from ES_WordSubTmpAdd where RtId='{x.RtId}' and UserId=1";
+        Assert.Equal(1, Db.Query(sql).get_fieldsInt(0));
+        Assert.True(Repo().DeleteSubTmp(x.RtId, 1));
+        Assert.Equal(0, Db.Query(sql).get_fieldsInt(0));
+    }
+
+    // A08.J4: a template comes from its export with its parameters, and the naming rule's names become table and field ids.
+    [Fact]
+    public void WordTemplateIsImportedWithParametersAndNamingRule()
+    {
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml("<tmp><TmpProp rtName='A08_Imp' rtNo='A08_Imp' MailMerge='1' CreateNamingRule='&lt;w_imp.BillNo&gt;-x'/>" +
+            "<wordParams><p paramName='Amount' paramType='1' paramNo='2' multiLine='1'/><p paramDesc='nameless'/></wordParams></tmp>");
+        var x = new ESTmpWord();
+        ESTmpWordRepo repo = Repo();
+        Assert.True(repo.FromXml(doc.DocumentElement, ref x), repo.ErrDescription);
+        ESTmpWord back = Repo().GetOneByName("A08_Imp");
+        Assert.True(back.MailMerge);
+        ESWordParam p = back.Params.Item("Amount");
+        Assert.Equal(1, back.Params.Count);
+        Assert.Equal((int)CESEnum_ParamType.NumberParam, p.ParamType);
+        Assert.True(p.MultiLine);
+        Assert.True(Repo().FromXml_ParamStd(doc.DocumentElement, back));
+
+        var tabs = new ESRtTableWordRepo();
+        tabs.Connect(Db.St);
+        var t = new ESRtTableWord { RtId = back.RtId, Name = "w_imp" };
+        t.Fields.Add("BillNo", new ESRtFieldWord { Name = "BillNo", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" }, 0);
+        Assert.True(tabs.Add(ref t) && tabs.UpdateFlds(ref t, true), tabs.ErrInfo.ErrDescription);
+        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0);
+        Assert.True(Repo().FromXml_NamingRule(doc.DocumentElement, back), "FromXml_NamingRule");
+        Assert.Equal($"<T{t.Id}.F{rtfId}>-x", Repo().GetOne(back.RtId).NamingRule.CreateNamingRuleSpec);
+    }
+
+    // A08.J5: a version bump, designers and the views a template depends on.
+    [Fact]
+    public void WordTemplateVersionDesignersAndDependenciesAreKept()
+    {
+        ESTmpWord x = Saved("A08_Ver");
+        int ver = Repo().GetOne(x.RtId).Ver;
+        Assert.True(Repo().IncrementVer(x.RtId));
+        Assert.Equal(ver + 1, Repo().GetOne(x.RtId).Ver);
+        Assert.Equal("", Repo().GetDependViews(x.RtId));
+        string ids = "", names = "";
+        Assert.True(Repo().GetDependTmps(x, ref ids, ref names));
+        Assert.Equal("", ids);
+
+        ESTmpWord y = Repo().GetOne(x.RtId);
+        Repo().GetDesigners(ref y, y.RtName);
+        Assert.True(Repo().SetDesigners(y));
+        Assert.True(Repo().SetAcl(ref y));
+    }
+
+    // A08.J6: a document is named by the template's rule, or by the default one when the rule is empty.
+    [Fact]
+    public void NamingRuleFallsBackToTheDefault()
+    {
+        var r = new ESTmpWordNamingRule();
+        string dft = r.DefaultNotice(CESEnum_TmpWordNamingRule.create);
+        Assert.Equal(dft, r.GetSpec_(CESEnum_TmpWordNamingRule.create));
+        Assert.NotEqual(dft, r.DefaultNotice(CESEnum_TmpWordNamingRule.reCreate));
+        r.ReCreateNamingRuleSpec = "<T1.F2>";
+        Assert.Equal("<T1.F2>", r.GetSpec_(CESEnum_TmpWordNamingRule.reCreate));
+    }
+
+    // A08.J9: a data table of Word fields is saved with its fields, read back by name and deleted.
+    [Fact]
+    public void WordDataTableIsSavedReadAndDeleted()
+    {
+        var dt = new ESDBTableWord { Name = "A08_WDt", RealName = "A08_WDt" };
+        dt.Fields.Add(new ESDBFieldWord { Name = "Title", RealName = "Title", DataType = "s", BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "nvarchar(50)" });
+        var repo = new ESDBTableWordRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref dt), repo.ErrDescription);
+        Assert.Equal(dt.Id, dt.Id_0);
+        var read = new ESDBTableWordRepo();
+        read.Connect(Db.St);
+        ESDBTableWord back = read.GetOne("A08_WDt");
+        Assert.Equal("Title", back.Fields.Item(0).Name);
+        Assert.True(read.CheckDtExist("A08_WDt"));
+        Assert.True(read.Delete(dt.Id), read.ErrDescription);
+        Assert.Equal(0, Db.Query($"select 1 from ES_DataTable where DtId={dt.Id}").rowCount);
     }
 }
