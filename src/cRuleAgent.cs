@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using ObraVan;
 
-public class cRuleAgent : BaseDBOperator
+public partial class cRuleAgent : BaseDBOperator
 {
     private const int spec_error = 37200;
     private const string cst_blankExcelServerRc1 = "*+-=";
@@ -916,12 +916,16 @@ public class cRuleAgent : BaseDBOperator
                     syncSql = SqlHelper.MakeSql(syncSql, syncPs, m_oConnState.dbmsType, "");
                     rs = syncDba.CommitQuery(syncSql);
                 }
+#if CESM
                 cESM oESM = new cESM();
                 oESM.Connect(m_oConnState);
                 using (rs)
                 {
                     oESM.m_insertDatas(rs, m_oRuleQry.RuleId, true, m_tUserProps.m_sRcId, Enum_DataIn.eDataInLocalDB);
                 }
+#else
+                rs?.Dispose();
+#endif
             }
             else if (m_oRuleQry.RuleType == Enum_RuleType.eRuleProcedureQry)
             {
