@@ -4,7 +4,7 @@ using System.Xml;
 /// Field definition. The members ending in _0 hold the values last stored, and comparing them with
 /// the current values shows what changed.
 /// </summary>
-public class ESDBField:BOItem
+public partial class ESDBField:BOItem
 {
 	/// <summary>The data domain of the field as a template table exports it (length, decimals, description, pattern, design right, built in).</summary>
 	public int DomainDataLen;
