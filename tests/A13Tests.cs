@@ -342,4 +342,32 @@ public class A13Tests
         Assert.Empty(repo.GetAll("rt_a13m"));
     }
     #endregion
+
+    #region A13.J5 J6 the server's reminder duty
+    [Fact]
+    public void TheServerRunsDueQueryAndMemoReminders()
+    {
+        var tasks = new ESAutoTaskRepo();
+        tasks.Connect(Db.St);
+        var t = new ESAutoTask { Name = "a13 memo run", TaskType = CESEnum_AutoTaskType.TmpRmd, HasSche = true,
+            Schedule = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 3, 0, 0) } };
+        Assert.True(tasks.Save(ref t), tasks.ErrDescription);
+        Db.Exec("update ES_TaskSche set PTime = getdate() - interval '1 minute' where TaskId = " + t.Id, "ESSystem");
+        ReminderDuties.Register();
+        try
+        {
+            Assert.Equal(1, Program.RunDueTasks(Db.St));
+            // No memo belongs to the task: the run is made and fails with the repository's error.
+            IESRecordset run = Db.Query("select State, Msg from ES_TaskSche where TaskId = " + t.Id + " and State <> 0", "ESSystem");
+            Assert.Equal((int)Enum_TaskScheState.Fail, run.get_fieldsInt("State"));
+            Assert.NotEqual("", run.get_fieldsText("Msg"));
+        }
+        finally
+        {
+            Program.TaskRunners.Remove(CESEnum_AutoTaskType.Qry);
+            Program.TaskRunners.Remove(CESEnum_AutoTaskType.TmpRmd);
+            tasks.Delete(t.Id);
+        }
+    }
+    #endregion
 }
