@@ -350,7 +350,7 @@ public class A13Tests
         var tasks = new ESAutoTaskRepo();
         tasks.Connect(Db.St);
         var t = new ESAutoTask { Name = "a13 memo run", TaskType = CESEnum_AutoTaskType.TmpRmd, HasSche = true,
-            Schedule = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 3, 0, 0) } };
+            Schedule = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 3, 0, 0), EndTime = new DateTime(2000, 1, 1, 3, 0, 0) } };
         Assert.True(tasks.Save(ref t), tasks.ErrDescription);
         Db.Exec("update ES_TaskSche set PTime = getdate() - interval '1 minute' where TaskId = " + t.Id, "ESSystem");
         ReminderDuties.Register();
