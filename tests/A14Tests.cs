@@ -292,4 +292,122 @@ public class A14Tests
             Assert.Throws<InvalidOperationException>(() => new ESSmtpClient().Send(msg));
         }
     }
+
+    private static ezCORE3.ESMailQ Mails()
+    {
+        var q = new ezCORE3.ESMailQ();
+        q.Connect(App7());
+        return q;
+    }
+
+    [Fact]
+    public void MailIsQueuedSentByTheServerArchivedResentAndCleared()
+    {
+        Db.Exec("delete from ES_MailQ; delete from ES_MailQ_Bak", "ESSystem");
+        using (var smtp = new MessageStandIns.SmtpStandIn())
+        {
+            Db.Exec($"update ES_SysInfo set SmtpServer = '127.0.0.1', SmtpPort = {smtp.Port}, SmtpAuth = 0, SmtpUseSSL = 0, SmtpMaxNum = 0, EmailAddress = 'es@example.org' where Id = 1", "ESSystem");
+            try
+            {
+                var ok = new CESType_mail { AppId = 7, MailTo = "a@example.org,not-an-address", Subject = "Due", Body = "work item", EmType = CESEnum_mailType.emQryRmd };
+                var bad = new CESType_mail { AppId = 7, MailTo = "reject@example.org", Subject = "Due", Body = "refused", EmType = CESEnum_mailType.emWi };
+                ezCORE3.ESMailQ q = Mails();
+                q.Push(ok, DBHelper.CreateDba(Db.St, "ESSystem"));
+                q.Push(bad, DBHelper.CreateDba(Db.St, "ESSystem"));
+                Assert.False(string.IsNullOrEmpty(ok.Id));
+                int rows = 0;
+                Assert.Equal(2, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailWait, 7).rowCount);
+
+                ServerDuties.SendWaitingMail(App7());
+                var mail = Assert.Single(smtp.Mails);
+                Assert.Equal(new[] { "a@example.org" }, mail.To);
+                Assert.Equal(0, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailWait, 7).rowCount);
+                Assert.Equal(1, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailSucc, 7).rowCount);
+                IESRecordset failed = Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailFail, 7);
+                Assert.Equal(bad.Id, failed.get_fieldsText("EmId"));
+
+                Assert.True(Mails().Resend(bad.Id));
+                Assert.Equal(1, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailWait, 7).rowCount);
+                Assert.True(Mails().DeleteMailWait(bad.Id));
+                Assert.True(Mails().ClearSent(7));
+                Assert.Equal(0, Db.Query("select count(*) from ES_v_MailQ where AppId = 7", "ESSystem").get_fieldsInt(0));
+            }
+            finally { Db.Exec("update ES_SysInfo set SmtpServer = null, SmtpPort = null where Id = 1", "ESSystem"); }
+        }
+    }
+
+    private static ESImQ Ims()
+    {
+        var q = new ESImQ();
+        q.Connect(App7());
+        return q;
+    }
+
+    [Fact]
+    public void ImMessagesAreQueuedListedSentAgainAndDeleted()
+    {
+        Db.Exec("delete from ES_ImQ where AppId = 7; delete from ES_ImQ_bak where AppId = 7", "ESSystem");
+        var im = new CESType_Im { AppId = 7, UserId = 1, UserName = "admin", ImBody = "new work", CreTime = DateTime.Now, SendTime = DateTime.Now,
+            SourceType = CESEnum_ImQSourceType.wfTodo, SourceId = "wi1", State = CESEnum_ImQSendState.ok, Target = CESEnum_ImQTarget.client, ErrDesc = "", FromDisp = "" };
+        Ims().Push(im, false, true);
+        int rows = 0;
+        IESRecordset rs = Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all, Content = "%work%" }, ref rows, 7);
+        Assert.Equal(1, rs.rowCount);
+        int id = rs.get_fieldsInt("ImId");
+        Assert.True(Ims().SendNow(id.ToString()));
+
+        Db.Exec($"insert into ES_ImQ_bak(ImId, CreTime, UserId, AppId, ImBody, UserName, SendTime, SourceType, SourceId, State, ErrDesc, Target) values ({id + 100000}, getdate(), 1, 7, 'failed', 'admin', getdate(), 0, 'wi2', 1, 'no route', 0)", "ESSystem");
+        Assert.Equal(1, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all, State = CESEnum_ImQSendState.err }, ref rows, 7).rowCount);
+        Assert.True(Ims().SendAgain((id + 100000).ToString()));
+        Assert.Equal(0, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all, State = CESEnum_ImQSendState.err }, ref rows, 7).rowCount);
+        Assert.Equal(2, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all }, ref rows, 7).rowCount);
+
+        Assert.True(Ims().Delete(7, "wi1,wi2"));
+        Assert.Equal(0, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all }, ref rows, 7).rowCount);
+    }
+
+    private static ESCore3.ESSmCmdQryRepo SmQry()
+    {
+        var r = new ESCore3.ESSmCmdQryRepo();
+        r.Connect(App7());
+        return r;
+    }
+
+    [Fact]
+    public void SmsQueryCommandIsSavedAndAnswersOnlyGrantedPhonesWithTheRightValues()
+    {
+        string name = "q" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var cmd = new ESSmCmdQry { Name = name, CmdDesc = "stock", RtnSyntax = "in stock", QryParams = "<ps><p n=\"code\" t=\"2\"/></ps>" };
+        ESCore3.ESSmCmdQryRepo repo = SmQry();
+        Assert.True(repo.Save(ref cmd), repo.ErrDescription);
+        Assert.True(SmQry().CheckUnique(name));
+        ESSmCmdQry read = SmQry().GetOne(name);
+        Assert.Equal(cmd.Id, read.Id);
+        Assert.Equal(1, read.ParaCount);
+        Assert.Equal(CESEnum_BaseType.esBaseTypeNum, read.Para(0).DType);
+        Assert.Equal(name, SmQry().GetOne(cmd.Id).Name);
+        Assert.Contains(SmQry().GetAll(), c => c.Name == name);
+        Assert.Equal((int)Enum_SmCmdType.ObjQry, Db.Query($"select CmdType from ES_SmCmd where CmdId = {cmd.Id}", "ESSystem").get_fieldsInt(0));
+
+        Assert.True(SmQry().Execute_Test(ref read, name + "#12"));
+        Assert.Equal("in stock", read.RtnVars);
+        Assert.False(SmQry().Execute_Test(ref read, name + "#1#2"));
+        Assert.Equal("29204", read.RtnVars);
+
+        int userId = 900000 + new Random().Next(99999);
+        Db.Exec($"insert into ES_User(UserId, UserName, MobilePhone) values ({userId}, 'sms user', '13900000001')");
+        Db.Exec($"insert into ES_Acl(AuthId, ObjId, AuthBy, UserId, R) values ({userId}, {cmd.ObjId}, 1, {userId}, 1)");
+        Db.Exec("delete from ES_SmQSend where MobilePhone in ('13900000001', '13900000002')", "ESSystem");
+        Assert.True(SmQry().Execute(name + "#12", "13900000001"));
+        Assert.True(SmQry().Execute(name + "#12", "13900000002"));
+        IESRecordset sent = Db.Query("select SmText, SmType, State from ES_SmQSend where MobilePhone = '13900000001'", "ESSystem");
+        Assert.Equal("in stock", sent.get_fieldsText("SmText"));
+        Assert.Equal((int)Enum_SmType.SmQry, sent.get_fieldsInt("SmType"));
+        Assert.Equal((int)CESEnum_SmState.smwait, sent.get_fieldsInt("State"));
+        Assert.Equal("29203", Db.Query("select SmText from ES_SmQSend where MobilePhone = '13900000002'", "ESSystem").get_fieldsText("SmText"));
+
+        Assert.True(SmQry().Delete(cmd.ObjId));
+        Assert.Null(SmQry().GetOne(name));
+        Assert.Equal(0, Db.Query($"select count(*) from ES_SmCmd where CmdId = {cmd.Id}", "ESSystem").get_fieldsInt(0));
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ObraVan;
 using Xunit;
 
@@ -170,5 +171,75 @@ public class A15Tests
         Assert.Contains("        86822id=86823order_id", lines);
         Assert.Contains("86827ann", lines);
         Assert.Equal("", new ESInitDataTask().ShowDesc());
+    }
+
+    private static ESNfs.ESDelTaskRepo DelTasks()
+    {
+        var repo = new ESNfs.ESDelTaskRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    private static int Waiting(int taskId) =>
+        Db.Query("select count(*) from ES_TaskSche where State = 0 and TaskId = " + taskId, "ESSystem").get_fieldsInt(0);
+
+    [Fact]
+    public void DeleteTaskIsSavedPlannedListedAndGoesWithItsOnlyTemplate()
+    {
+        string rt = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var one = new ESDelTask { Name = "del" + rt, HasSche = true, Schedule = Daily(2, 0) };
+        one.Steps.Add(new CESType_DelStep { RtId = rt });
+        var two = new ESDelTask { Name = "del2" + rt, HasSche = true, Schedule = Daily(3, 0) };
+        two.Steps.Add(new CESType_DelStep { RtId = rt });
+        two.Steps.Add(new CESType_DelStep { RtId = rt + "b" });
+        string msg = "";
+        Assert.True(DelTasks().CheckUnique(one, ref msg));
+        ESNfs.ESDelTaskRepo repo = DelTasks();
+        Assert.True(repo.Save(ref one), repo.ErrDescription);
+        repo = DelTasks();
+        Assert.True(repo.Save(ref two), repo.ErrDescription);
+        Assert.False(DelTasks().CheckUnique(new ESDelTask { Name = one.Name }, ref msg));
+
+        ESDelTask read = DelTasks().GetOne(two.Id);
+        Assert.Equal(new[] { rt, rt + "b" }, read.Steps.Select(s => s.RtId));
+        Assert.Equal(new[] { 1, 2 }, read.Steps.Select(s => s.StepNo));
+        Assert.Equal(one.Id, DelTasks().GetOne(one.Name).Id);
+        Assert.Contains(DelTasks().GetAll(), x => x.Id == two.Id);
+        Assert.Equal(1, Waiting(one.Id));
+
+        // The template is deleted (cTmpRepo.Delete): the task of only its step goes, the other keeps its other step.
+        Assert.True(DelTasks().cgl(rt));
+        Assert.Null(DelTasks().GetOne(one.Id));
+        Assert.Equal(0, Waiting(one.Id));
+        Assert.Equal(new[] { rt + "b" }, DelTasks().GetOne(two.Id).Steps.Select(s => s.RtId));
+        ESDelTask done = null;
+        Assert.True(DelTasks().Delete(two.Id));
+        Assert.False(DelTasks().Execute(two.Id, ref done));
+        Assert.Null(done);
+    }
+
+    private static ESResaveTaskRepo Resaves()
+    {
+        var repo = new ESResaveTaskRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    [Fact]
+    public void ResaveTaskIsSavedListedAndGoesWithItsOnlyTemplate()
+    {
+        string rt = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var t = new ESResaveTask { Name = "re" + rt, HasSche = true, Schedule = Daily(4, 0) };
+        t.Steps.Add(new CESType_ResaveStep { RtId = rt });
+        ESResaveTaskRepo repo = Resaves();
+        Assert.True(repo.Save(ref t), repo.ErrDescription);
+        string msg = "";
+        Assert.False(Resaves().CheckUnique(new ESResaveTask { Name = t.Name }, ref msg));
+        Assert.Equal(rt, Resaves().GetOne(t.Name).Steps.Single().RtId);
+        Assert.Contains(Resaves().GetAll(), x => x.Id == t.Id);
+        Assert.Equal(1, Waiting(t.Id));
+        Assert.True(Resaves().chs(rt));
+        Assert.Null(Resaves().GetOne(t.Id));
+        Assert.Equal(0, Waiting(t.Id));
     }
 }

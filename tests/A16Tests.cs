@@ -80,4 +80,34 @@ public class A16Tests
         Assert.Equal("", wrong.GetUsersFromLDSNew2(ref err, ""));
         Assert.NotEqual("", err);
     }
+
+    private static ESSyncQueueRepo Queue()
+    {
+        var repo = new ESSyncQueueRepo();
+        repo.Connect(Db.St);
+        return repo;
+    }
+
+    [Fact]
+    public void ChangesAreQueuedListedArchivedAndCleared()
+    {
+        Db.Exec("delete from ES_SyncQueue where DB = 'ESApp'");
+        var l = new ESSyncQueues();
+        l.Add(new ESSyncQueue { SubServerId = 2, Type = CESEnum_SyncQueueType.WaitExport, Op = CESEnum_SyncQueueOp.Add, DB = "ESApp", RtId = "rt1", RcId = "rc1", UndoNext = true });
+        l.Add(new ESSyncQueue { SubServerId = 1, Type = CESEnum_SyncQueueType.WaitExport, Op = CESEnum_SyncQueueOp.Upd, DB = "ESApp", RtId = "rt1", RcId = "rc1" });
+        l.Add(new ESSyncQueue { SubServerId = 1, Type = CESEnum_SyncQueueType.WaitImport, Op = CESEnum_SyncQueueOp.Del, DB = "ESApp", RtId = "rt1", RcId = "rc2" });
+        Queue().Add(l);
+
+        ESSyncQueues export = Queue().GetList(CESEnum_SyncQueueType.WaitExport);
+        Assert.Equal(new[] { 1, 2 }, new[] { export[0].SubServerId, export[1].SubServerId });
+        Assert.Equal(CESEnum_SyncQueueOp.Add, export[1].Op);
+        Assert.True(export[1].UndoNext);
+        Assert.True(export[0].QueueId > 0 && export[1].QueueId != export[0].QueueId);
+
+        Assert.True(Queue().ToBak("ESApp", CESEnum_SyncQueueType.WaitExport));
+        Assert.Equal(0, Queue().GetList(CESEnum_SyncQueueType.WaitExport).Count);
+        Assert.Equal(2, Db.Query($"select count(*) from ES_SyncQueue_bak where QueueId in ({export[0].QueueId}, {export[1].QueueId})").get_fieldsInt(0));
+        Assert.True(Queue().Delete(CESEnum_SyncQueueType.WaitImport));
+        Assert.Equal(0, Queue().GetList(CESEnum_SyncQueueType.WaitImport).Count);
+    }
 }

@@ -31,6 +31,8 @@ public class ESSmCmdQry : cBO
     /// <summary>The templates, fields, data tables and data fields the compiled query reads.</summary>
     public ESType_RuleRelation RelaInfo = new ESType_RuleRelation();
 
+    public ESSmCmdQry() => ObjType = CESEnum_objType.objSmsQry;
+
     internal override void OnLoadedFromDB() => Id_0 = Id;
 
     public int ParaCount => Paras().Count;

@@ -53,3 +53,15 @@ begin
   execute 'create or replace view ES_v_SmCmdFill as select f.CmdId, f.RtId, f.Spec, f.SepaT, f.SepaR, f.SepaF, f.UpdTime, x.AppId, x.CmdName, '
     || 'x.CmdType, x.CmdDesc, ' || app_db || ' as Db from ES_SmFill f join ES_SmCmd x on x.CmdId = f.CmdId';
 end $$;
+-- @App
+-- The query commands' own rows (ESSmCmdQryRepo, beside their ES_BO object and the ES_SmCmd row in
+-- ESSystem), and who may run each by SMS: every user its access entries reach with the read right,
+-- with his mobile phone.
+create table if not exists ES_SmQry (CmdId int primary key, ObjId int, QryParams varchar(500), RtnSyntax varchar(500),
+  DataSrc varchar(500), JoinCond varchar(1000), Filter text, FillManner text, QryDesc text, QrySpec text, UpdTime timestamp);
+do $$ begin
+  if to_regclass('es_user') is not null then
+    create or replace view ES_v_SmQryAclUser as select distinct q.CmdId, a.ObjName as CmdName, a.UserId, u.UserName, u.MobilePhone
+      from ES_SmQry q join ES_v_BOAclUser a on a.ObjId = q.ObjId join ES_User u on u.UserId = a.UserId where a.R = 1;
+  end if;
+end $$;

@@ -1,0 +1,238 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using ClESNfs;
+using ESCore3;
+using ObraVan;
+using Xunit;
+
+/// <summary>
+/// Synchronisation settings, sub-servers, planned runs and the exchange of definitions between two
+/// application databases through a distribution server (a folder of the file service).
+/// </summary>
+[Collection("db")]
+public class A16SyncTests
+{
+    private static string Uniq(string s) => s + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    private static ESSyncSettingRepo Sync()
+    {
+        var r = new ESSyncSettingRepo();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    private static ESSyncSetting NewSetting(string db, CESEnum_SyncRole role, int port = 0)
+    {
+        var s = new ESSyncSetting { DB = db, UseSync = true, SyncRole = role, ListenPort = port };
+        s.Schedule.Cycle = CESEnum_TimeUnit.tuDay;
+        s.Schedule.TimesOneDay = 1;
+        s.Schedule.StartTime = DateTime.Today.AddHours(3);
+        s.DistServer = new ESDistServer { DistServerName = Uniq("dist"), DistServerIp = "10.0.0.9", DistServerPort = 9000, WinLogin = "u", WinPwd = "p", RootPath = @"D:\" + Uniq("dist") };
+        ESSyncSettingRepo repo = Sync();
+        Assert.True(repo.Save(s), repo.ErrDescription);
+        return s;
+    }
+
+    private static int Waiting(int syncId) =>
+        Db.Query($"select count(*) from ES_SyncSche where SyncId = {syncId} and State = 0", "ESSystem").get_fieldsInt(0);
+
+    [Fact]
+    public void SettingIsSavedReadListedStoppedAndDeleted()
+    {
+        string db = Uniq("db");
+        ESSyncSetting s = NewSetting(db, CESEnum_SyncRole.Publisher);
+        Assert.True(s.SyncId > 0 && s.DistServerId > 0 && s.ExistsInDB);
+        Assert.Equal(1, Waiting(s.SyncId));
+
+        ESSyncSetting read = Sync().GetOne(db);
+        Assert.Equal(s.SyncId, read.SyncId);
+        Assert.Equal(s.DistServer.RootPath, read.DistServer.RootPath);
+        Assert.Equal(CESEnum_TimeUnit.tuDay, read.Schedule.Cycle);
+        Assert.Equal(db, Sync().GetOne(s.SyncId).DB);
+        Assert.Contains(Sync().GetList(CESEnum_SyncRole.Publisher), x => x.SyncId == s.SyncId);
+        Assert.DoesNotContain(Sync().GetList(CESEnum_SyncRole.Subscriber), x => x.SyncId == s.SyncId);
+        Assert.True(Sync().UseSync());
+        Assert.Contains(Sync().GetDistServers(), d => d.DistServerName == s.DistServer.DistServerName);
+        var dist = new ESDistServer();
+        Assert.True(Sync().DistServerExists(s.DistServer.DistServerName, ref dist));
+        Assert.Equal(s.DistServerId, dist.DistServerId);
+        Assert.False(Sync().DistServerExists(Uniq("none"), ref dist));
+
+        Assert.True(Sync().StopUseSync(s.SyncId));
+        Assert.False(Sync().GetOne(db).UseSync);
+        Assert.Equal(0, Waiting(s.SyncId));
+        Assert.True(Sync().Delete(s.SyncId));
+        Assert.Null(Sync().GetOne(db));
+    }
+
+    [Fact]
+    public void SubServersAreRegisteredNumberedRenamedAndRemoved()
+    {
+        string db = Uniq("db");
+        ESSyncSetting centre = NewSetting(db, CESEnum_SyncRole.Scheduler, 7101);
+        Assert.Equal(7101, Sync().GetListenPort());
+        string name = Uniq("sub");
+        Assert.True(Sync().RegistSubServer(name, db));
+        ESSyncSettingRepo repo = Sync();
+        Assert.False(repo.RegistSubServer(name, db));
+        Assert.Equal("36622 " + name, repo.ErrDescription);
+        repo = Sync();
+        Assert.False(repo.RegistSubServer(Uniq("sub"), "nosuchdb"));
+        Assert.Equal("36621 nosuchdb", repo.ErrDescription);
+
+        centre = Sync().GetOne(db);
+        ESSyncSubServer sub = centre.SubServers.Item(name);
+        sub.SubServerNo = Uniq("N");
+        Assert.True(Sync().Save(centre));
+        Assert.Equal(sub.SubServerNo, Sync().GetOne(db).SubServers.Item(name).SubServerNo);
+
+        // The rename is kept; renaming it in the synchronisation info of the distribution servers then
+        // stops at the first one that has none (the file service answers "No such file").
+        string renamed = Uniq("sub");
+        Sync().ChangeServerName(renamed, sub.SubServerNo);
+        Assert.True(Sync().GetOne(db).SubServers.ContainsKey(renamed));
+        repo = Sync();
+        Assert.False(repo.ChangeServerName(renamed, sub.SubServerNo));
+        Assert.Equal("36622 " + renamed, repo.ErrDescription);
+
+        Assert.True(Sync().DeleteSubServer(sub.SubServerId.ToString()));
+        Assert.Equal(0, Sync().GetOne(db).SubServers.Count);
+    }
+
+    [Fact]
+    public void DueRunsAreListedAndCompletedAndTheNextIsPlanned()
+    {
+        ESSyncSetting s = NewSetting(Uniq("db"), CESEnum_SyncRole.Publisher);
+        Assert.DoesNotContain(Sync().GetNeedExecSche(), x => x.SyncId == s.SyncId);
+        Db.Exec($"update ES_SyncSche set PTime = getdate() - interval '1 minute' where SyncId = {s.SyncId}", "ESSystem");
+        ESSyncSche due = Sync().GetNeedExecSche().Single(x => x.SyncId == s.SyncId);
+        Assert.Equal(DateTime.MinValue, Sync().GetLstSuccScheETime(s.SyncId));
+
+        due.State = CESEnum_SyncScheState.Success;
+        due.ETime = DateTime.Now;
+        due.Msg = "ok";
+        Assert.True(Sync().CompleteSche(due, s.Schedule.GetNextTime(DateTime.Now)));
+        Assert.DoesNotContain(Sync().GetNeedExecSche(), x => x.SyncId == s.SyncId);
+        Assert.Equal(1, Waiting(s.SyncId));
+        Assert.True(Math.Abs((Sync().GetLstSuccScheETime(s.SyncId) - due.ETime).TotalSeconds) < 1);
+    }
+
+    /// <summary>A publisher of database db with sub-server name (numbered no) subscribing template rtId.</summary>
+    private static ESSyncSetting Publisher(string db, string name, string no, string rtId)
+    {
+        NewSetting(db, CESEnum_SyncRole.Scheduler);
+        Assert.True(Sync().RegistSubServer(name, db));
+        ESSyncSetting pub = NewSetting(db, CESEnum_SyncRole.Publisher);
+        pub = Sync().GetOne(pub.SyncId);
+        ESSyncSubServer sub = pub.SubServers.Item(name);
+        sub.SubServerNo = no;
+        var scopes = new ESSubscribeScopes();
+        scopes.Add(rtId, new ESSubscribeScope { RtId = rtId, SubServerId = sub.SubServerId, Direction = CESEnum_SyncDirection.Both, FilterDesc = "T.a>1" }, 0);
+        pub.Scopes[sub.SubServerId] = scopes;
+        ESSyncSettingRepo repo = Sync();
+        Assert.True(repo.Save(pub), repo.ErrDescription);
+        return Sync().GetOne(pub.SyncId);
+    }
+
+    [Fact]
+    public void SubscriberTakesItsNumberScopesAndDistributionServerFromTheSyncInfo()
+    {
+        string db = Uniq("db"), name = Uniq("sub"), no = Uniq("N");
+        ESSyncSetting pub = Publisher(db, name, no, "rt1");
+        string spec = pub.Scopes[pub.SubServers.Item(name).SubServerId].Item("rt1").FilterSpec;
+        Assert.NotEqual("", spec);
+        Sync().CreateSyncInfo(pub, null);
+
+        var sub = new ESSyncSetting { DB = db, UseSync = true, SyncRole = CESEnum_SyncRole.Subscriber, SubServerName = name,
+            DistServerId = pub.DistServerId, DistServer = pub.DistServer };
+        sub.Schedule.TimesOneDay = 1;
+        ESSyncSettingRepo repo = Sync();
+        Assert.True(repo.Save(sub), repo.ErrDescription);
+        repo = Sync();
+        Assert.True(repo.RefreshSyncInfo(), repo.ErrDescription);
+
+        ESSyncSetting read = Sync().GetOne(sub.SyncId);
+        Assert.Equal(no, read.SubServerNo);
+        ESSubscribeScope scope = read.Scopes[0].Item("rt1");
+        Assert.Equal(CESEnum_SyncDirection.Both, scope.Direction);
+        Assert.Equal(spec, scope.FilterSpec);
+        // The subscriber's entry is taken out of the info once applied.
+        string local = Path.Combine(Path.GetTempPath(), Uniq("info"));
+        NFS_Cmd nfs = NFSCmd.GetNFSCmd(Db.St);
+        int size = 0;
+        Assert.True(nfs.Download("", 0, "", "", pub.DistServer.RootPath + @"\SyncInfo\" + db + ".xml", local, "i.xml", false, ref size), nfs.ErrDesc);
+        var doc = new XmlDocument();
+        doc.Load(Path.Combine(local, "i.xml"));
+        Assert.Null(doc.SelectSingleNode($"Root/SubServers/SubServer[@name='{name}']"));
+        Assert.True(Sync().Delete(sub.SyncId));
+    }
+
+    [Fact]
+    public void ChangedDefinitionsAreExportedForEachSubServerAndReplayedOnImport()
+    {
+        string db = "ESApp16x";
+        ESSchemaInstaller.CreateAppDb(db);
+        string no = Uniq("N");
+        ESSyncSetting pub = Publisher(db, Uniq("sub"), no, "rt1");
+        CESTypeConnState st = Db.St;
+        st.db = db;
+        var servers = new NFSServerRepo();
+        servers.Connect(st);
+        var srv = new cNFSServer { ServerName = Uniq("srv"), Ip = "10.6.6.6", Port = 1 };
+        Assert.True(servers.Save(srv), servers.ErrDescription);
+
+        ESSyncSettingRepo repo = Sync();
+        Assert.True(repo.ExportSysTab(pub, DateTime.Now.AddMinutes(-5)), repo.ErrDescription);
+        NFS_Cmd nfs = NFSCmd.GetNFSCmd(Db.St);
+        var list = new XmlDocument();
+        list.LoadXml(nfs.ListFile("", 0, "", "", pub.DistServer.RootPath + @"\SysData\" + db));
+        string file = ((XmlElement)list.SelectSingleNode("directory_list/file")).GetAttribute("name");
+        Assert.StartsWith(no + "_", file);
+
+        Db.Exec($"delete from ES_NFSServer where ServerId = {srv.ServerId}", db);
+        repo = Sync();
+        Assert.True(repo.ImportSysTab(pub), repo.ErrDescription);
+        servers = new NFSServerRepo();
+        servers.Connect(st);
+        Assert.Equal("10.6.6.6", servers.GetOne(srv.ServerId).Ip);
+        Assert.Equal("", nfs.ListFile("", 0, "", "", pub.DistServer.RootPath + @"\SysData\" + db).Replace("<directory_list />", ""));
+    }
+
+    /// <summary>
+    /// The LDAP import, as the server runs it (not run yet: ESSyncLdap.cs waits for ESUsers, ESUserRepo
+    /// and ESDeptRepo of part A03). On Mono it reads the directory first through LdapConnection, which
+    /// Mono does not implement, and the given code raises that error even after DirectoryEntry has read
+    /// the users, so the import stops there and creates no user.
+    /// </summary>
+    [Fact]
+    public void LdapImportTaskIsKeptAndStopsAtTheProtocolsPathOnMono()
+    {
+        var homes = new ESHomeRepo();
+        homes.Connect(Db.St, "", "");
+        united.ESHome home = homes.GetOne(true, false);
+        home.LDEnable = true;
+        home.LDHost = "127.0.0.1";
+        home.LDPort = int.Parse(Environment.GetEnvironmentVariable("LDAPPORT") ?? "3899");
+        home.LDBaseDN = "dc=es,dc=test";
+        home.LDBindDN = "cn=admin,dc=es,dc=test";
+        home.LDPasswd = "secret";
+        Assert.True(homes.Save(home), homes.ErrDescription);
+
+        var repo = new ESSyncLdapRepo();
+        repo.Connect(Db.St);
+        ESSyncLdap task = repo.GetOne();
+        Assert.False(task.ExistsInDB);
+        task.Schedule.TimesOneDay = 1;
+        Assert.True(repo.Save(ref task), repo.ErrDescription);
+        Assert.Equal("LDAP", repo.GetOne().Name);
+        Assert.True(repo.RefreshSche(task), repo.ErrDescription);
+
+        ESSyncLdap ran = null;
+        Assert.False(repo.LdapTimingSync(task.Id, ref ran));
+        Assert.Contains("not implemented", repo.ErrDescription);
+        Assert.Equal(0, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));
+        Assert.True(repo.Delete(task.Id), repo.ErrDescription);
+    }
+}
