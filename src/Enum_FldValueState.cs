@@ -7,5 +7,9 @@ public enum Enum_FldValueState
 	isNull,
 	plainText,
 	/// <summary>Writes SQL null, as isNull (ESTmpClassRepo stores a root class's SuperId so).</summary>
-	setnull = isNull
+	setnull = isNull,
+	/// <summary>An empty cell of a form (null value, cESM's table copy): written as SQL null, as isNull.</summary>
+	empty = isNull,
+	/// <summary>A variable without a value (null, cESM's data import): written as SQL null, as isNull.</summary>
+	isVar = isNull
 }

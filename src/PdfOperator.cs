@@ -1,0 +1,8 @@
+/// <summary>
+/// Spreadsheet-to-PDF conversion. The converter the code calls is not in this tree, so no PDF is
+/// made: Excel2PDF refuses, and its caller attaches the spreadsheet itself.
+/// </summary>
+public static class PdfOperator
+{
+    public static bool Excel2PDF(string xlsFile, string pdfFile) => false;
+}
