@@ -6,7 +6,7 @@ using ObraVan;
 /// <summary>
 /// 字段固定值生成任务的 DB 类型
 /// </summary>
-public class ESInitDataTaskRepo : ESAutoTaskRepo
+public partial class ESInitDataTaskRepo : ESAutoTaskRepo
 {
     /// <summary>
     /// 连接数据库时，为所有成员都连接数据库
