@@ -6,6 +6,7 @@ namespace ObraVan
     public class ESCustomedException : Exception
     {
         public int ErrNumber { get; }
+        public int errNumber => ErrNumber;
 
         public ESCustomedException(string msg) : base(msg) { ErrNumber = -1; }
         public ESCustomedException(string msg, int no) : base(msg) { ErrNumber = no; }
