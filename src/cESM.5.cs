@@ -662,7 +662,7 @@ public partial class cESM : BaseDBOperator
     /// Reverts a work item to its earlier state inside one transaction. Returns true at once when
     /// the item is not a first item.
     /// </summary>
-    public bool RepearWorkItem(string wiId, ref string delWiIds, ref cSaveResult saveResult, bool ifCheckUndo = true)
+    public bool RepearWorkItem(string wiId, ref string delWiIds, ref cSaveResult saveResult, bool checkUndo = true)
     {
         bool doStart = false;
         bool onTransTmp = false;
@@ -694,7 +694,7 @@ public partial class cESM : BaseDBOperator
                 undoWis = null;
                 _CasePhySendBack(wiId, ref delWiIds, ref sRcIds,
                     ref undoWis, ref saveResult,
-                    true, ifCheckUndo);
+                    true, checkUndo);
                 wi = undoWis.Item(wiId);
             }
 

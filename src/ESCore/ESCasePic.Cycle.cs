@@ -9,6 +9,7 @@ namespace ESCore
     public partial class ESCasePic
     {
         internal void bxa(string rcIds, bool noMerge = false, string excludeNos = "", CESEnum_PicOrLink kind = CESEnum_PicOrLink.none) => CollectNfsFilesToDel(rcIds, noMerge, excludeNos, kind);
+        internal void bxa(ESRtField field, bool delete = true) => DelFilesOfField(field, delete);
         internal void RmTmps(string rcIds) => CollectNfsFilesToDel(rcIds);
         internal void bxd() => EndApplyPicLinkRefresh();
         internal void bxe() => CancelApplyPicLinkRefresh();

@@ -9,7 +9,7 @@ namespace ESPlus.Application.HomeInfo
     /// Maps ESLocation to the ES_Location table; a record is keyed by ExcelServerRCID, RtfId and
     /// ExcelServerRN together.
     /// </summary>
-    public class ESLocationRepo : BOSet
+    public partial class ESLocationRepo : BOSet
     {
         public ESLocationRepo()
         {
