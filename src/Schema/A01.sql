@@ -28,6 +28,9 @@ begin
   return query select sid;
 end $$;
 create table if not exists ES_LoginStats (AppId int, LogTime timestamp, LogDate timestamp, SesNumber int);
+-- The to-do changes of work items queued for the external to-do portal (FWRepo; cESM.doDeleteFW, SendFWNotify).
+create table if not exists ES_FW (NotifyId serial primary key, DB varchar(50), TodoWis text, DoneWis text, DeleteWis text,
+  SendState int default 0, CreTime timestamp, SendTime timestamp, ErrMsg varchar(500));
 -- @App
 create table if not exists ES_Log (LogId int primary key, OpTime timestamp, UserId int, UserName varchar(300), SesId varchar(20),
   AppNo int, LogType int, FuncName varchar(500), OpDesc text, RtId varchar(20), Computer varchar(50), Ip varchar(200));

@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using ObraVan;
+using Xunit;
+
+/// <summary>Issue 24: the cESM facade as the server joins it (Connect per client state, its periodic duties).</summary>
+[Collection("db")]
+public class A24FacadeTests
+{
+    private static CESTypeConnState State(string sesId)
+    {
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = sesId;
+        return st;
+    }
+
+    private static cESM Facade(string sesId = cESM.cstStaticConnSesId)
+    {
+        var m = new cESM();
+        m.Connect(State(sesId));
+        return m;
+    }
+
+    private static void SysInfo(string set)
+    {
+        Db.Exec("insert into ES_SysInfo(Id) values (1) on conflict do nothing", "ESSystem");
+        Db.Exec("update ES_SysInfo set " + set + " where Id=1", "ESSystem");
+    }
+
+    private static void App() =>
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+
+    [Fact]
+    public void ConnectStaticOrBySessionOfAKnownUser()
+    {
+        Assert.True(cESM.IsStaticConn(State("")));
+        Assert.True(cESM.IsStaticConn(State(cESM.cstStaticConnSesId)));
+        Assert.False(cESM.IsStaticConn(State("A24S1")));
+        Facade();
+        Assert.Throws<ESProgException>(() => Facade("A24NOSES"));
+        Db.Exec("delete from ES_SesLog where SesId='A24S1'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A24S1', 1, 'admin', 'admin', getdate())", "ESSystem");
+        cESM m = Facade("A24S1");
+        Assert.True(m.TerminateSession("A24S1"), m.ErrDescription);
+    }
+
+    [Fact]
+    public void BindSpireKeyTakesTheKeyOfTheSystemInfo()
+    {
+        SysInfo("SpireKey='A24KEY'");
+        Facade().BindSpireKey();
+        Assert.Equal("A24KEY", SpireHelper.SpireHelper.Key);
+    }
+
+    [Fact]
+    public void RecentItemsOfAUser()
+    {
+        cESM m = Facade();
+        Assert.True(m.SaveURecent(1, Enum_URecType.eRecTmpOpen, "A24RT1"), m.ErrDescription);
+        Assert.Contains("A24RT1", m.GetURecent(1, Enum_URecType.eRecTmpOpen));
+    }
+
+    [Fact]
+    public void PeriodicDutiesRunOverTheApplications()
+    {
+        App();
+        cESM m = Facade();
+        Assert.True(m.SetNoticeState(), m.ErrDescription);
+        Assert.True(m.SetLocks(), m.ErrDescription);
+        m.RevokeAgent();
+        Assert.Equal(0, m.ErrNumber);
+        m.QryRefreshSch();
+        Assert.Equal(0, m.ErrNumber);
+        Assert.True(m.AutoCommit(), m.ErrDescription);
+        Assert.True(m.MakeReminderMails(), m.ErrDescription);
+    }
+
+    [Fact]
+    public void ToDoChangesArePostedToThePortalAndMarked()
+    {
+        int port = 18000 + new Random().Next(1000);
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        listener.Start();
+        Task<string> got = Task.Run(() =>
+        {
+            HttpListenerContext c = listener.GetContext();
+            string body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
+            c.Response.StatusCode = 200;
+            c.Response.Close();
+            return body;
+        });
+        try
+        {
+            SysInfo("FWSyscode='A24SYS', FWUrl='http://127.0.0.1:" + port + "/'");
+            Db.Exec("delete from ES_FW", "ESSystem");
+            Db.Exec("insert into ES_FW(DB, TodoWis, DoneWis, DeleteWis, SendState) values ('ESApp', 'A24W1', '', '', 0)", "ESSystem");
+            cESM m = Facade();
+            Assert.True(m.SendFWNotify(), m.ErrDescription);
+            Assert.True(got.Wait(5000));
+            Assert.Contains("A24W1", got.Result);
+            Assert.Contains("A24SYS", got.Result);
+            Assert.Equal(1, Db.Query("select SendState from ES_FW where TodoWis='A24W1'", "ESSystem").get_fieldsInt(0));
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public void AnUnreachablePortalMarksTheChangeFailedAndNoPortalSendsNothing()
+    {
+        SysInfo("FWSyscode='A24SYS', FWUrl='http://127.0.0.1:1/'");
+        Db.Exec("delete from ES_FW", "ESSystem");
+        Db.Exec("insert into ES_FW(DB, TodoWis, DoneWis, DeleteWis, SendState) values ('ESApp', 'A24W2', '', '', 0)", "ESSystem");
+        Assert.True(Facade().SendFWNotify());
+        IESRecordset rs = Db.Query("select SendState, ErrMsg from ES_FW where TodoWis='A24W2'", "ESSystem");
+        Assert.Equal(2, rs.get_fieldsInt(0));
+        Assert.NotEqual("", rs.get_fieldsText(1));
+        SysInfo("FWUrl=''");
+        Db.Exec("update ES_FW set SendState=0", "ESSystem");
+        Assert.True(Facade().SendFWNotify());
+        Assert.Equal(0, Db.Query("select SendState from ES_FW where TodoWis='A24W2'", "ESSystem").get_fieldsInt(0));
+    }
+}
