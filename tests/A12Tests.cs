@@ -255,4 +255,90 @@ public class A12Tests
         Assert.Equal(new[] { 1, 1, 2 }, prns);
     }
     #endregion
+
+    #region A12.J1/J3/J5/J6 defining APIs, their export, log and uses
+    private static ESWebApi StockApi(string name, bool dataSource)
+    {
+        var api = new ESWebApi { Name = name, ApiUrl = "http://127.0.0.1:1/stock", Method = "GET", IsDataSource = dataSource };
+        var req = new ESWebApiTab("", CESEnum_WebApiTabType.Simple) { TabName = name + "_q", IsRequest = true };
+        req.Flds.Add(new ESWebApiFld("item") { FldName = "item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+        api.RequestTabs.Add(req);
+        var res = new ESWebApiTab("rows", CESEnum_WebApiTabType.ObjectArr) { TabName = name + "_r" };
+        res.Flds.Add(new ESWebApiFld("rows[0].item") { FldName = "item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+        res.Flds.Add(new ESWebApiFld("rows[0].qty") { FldName = "qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        api.ResponseTabs.Add(res);
+        return api;
+    }
+
+    [Fact]
+    public void WebApiIsStoredExportedImportedAndLogged()
+    {
+        string name = "a12_" + Pubfunc.RandomString(5).ToLower();
+        ESWebApi api = StockApi(name, false);
+        var repo = Repo<ESWebApiRepo>();
+        Assert.True(repo.Add(ref api), repo.ErrDescription);
+        Assert.NotEqual(0, api.Id);
+        ESWebApi read = Repo<ESWebApiRepo>().GetOne(name);
+        Assert.Equal(api.Id, read.Id);
+        Assert.Equal("rows[0].qty", read.ResponseTabs.Item(name + "_r").Flds.Item("qty").FldPath);
+        string msg = "";
+        Assert.False(Repo<ESWebApiRepo>().CheckUnique(StockApi(name, false), ref msg));
+        read.ApiUrl = "http://127.0.0.1:2/stock";
+        Assert.True(Repo<ESWebApiRepo>().Update(ref read), repo.ErrDescription);
+        Assert.Equal("http://127.0.0.1:2/stock", Repo<ESWebApiRepo>().GetOne(api.Id).ApiUrl);
+
+        // Exported with a template whose rule calls it (A12.J3), it comes back under its name.
+        string rtId = "rt" + name;
+        Db.Exec("insert into ES_Rules (RuleId, RtId, RuleName, RuleType) values ('" + name + "', '" + rtId + "', 'w', " + (int)Enum_RuleType.eRuleWebApiWriter + ")");
+        Db.Exec("insert into ES_RuleWebApiWriter (RuleId, WebApiIdDest) values ('" + name + "', " + api.Id + ")");
+        Db.Exec("insert into ES_Tmp (RtId, RtName) values ('" + rtId + "', '" + rtId + "')");
+        string xml = Repo<ESWebApiRepo>().ToXml(rtId);
+        Assert.Contains(name, xml);
+        // Where it is used (A12.J6).
+        using (IESRecordset rs = Repo<ESWebApiRepo>().GetRefInfo(api.Id))
+            Assert.Equal(rtId, rs.get_fieldsText("RtName"));
+        Assert.True(Repo<ESWebApiRepo>().Delete(api.Id, false, false), repo.ErrDescription);
+        Assert.Null(Repo<ESWebApiRepo>().GetOne(name));
+        var doc = new XmlDocument();
+        doc.LoadXml(xml);
+        Assert.True(Repo<ESWebApiRepo>().FromXml((XmlElement)doc.DocumentElement.FirstChild), repo.ErrDescription);
+        Assert.Equal("item", Repo<ESWebApiRepo>().GetOne(name).RequestTabs.Item(name + "_q").Flds.Item("item").FldName);
+
+        // The log keeps what the settings say (A12.J5).
+        Assert.True(repo.SaveLogSetting(new ESWebApiLogSetting { KeepTimeDays = 7, SaveResponse = true }), repo.ErrDescription);
+        Assert.Equal(7, Repo<ESWebApiRepo>().GetLogSetting().KeepTimeDays);
+        Assert.True(Repo<ESWebApiRepo>().GetLogSetting().SaveResponse);
+        Db.Exec("insert into ES_WebApiLog (LogId, OpTime, WebApiName, OpDesc) values ('a12l1', getdate() - interval '30 days', 'x', 'old'), ('a12l2', getdate(), 'x', 'new')");
+        Assert.True(Repo<ESWebApiRepo>().ClearLog(7), repo.ErrDescription);
+        Assert.Equal("", Repo<ESWebApiRepo>().GetOpDesc("a12l1"));
+        Assert.Equal("new", Repo<ESWebApiRepo>().GetOpDesc("a12l2"));
+        int rows = 0;
+        Assert.NotNull(Repo<ESWebApiRepo>().GetLog(ref rows, 10, 1));
+        Assert.True(rows >= 1);
+    }
+    #endregion
+
+    #region A12.J8 reader rules
+    [Fact]
+    public void ReaderRuleIsStoredWithTheApiItReadsFrom()
+    {
+        string name = "a12_" + Pubfunc.RandomString(5).ToLower();
+        ESWebApi api = StockApi(name, true);
+        var repo = Repo<ESWebApiRepo>();
+        Assert.True(repo.Add(ref api), repo.ErrDescription);
+        var rule = new cRuleWebApiReader { RtId = "rt" + name, RuleName = "stock", Op = "1", WebApiIdDest = api.Id, FilterCond = name + "_r.qty > 0" };
+        rule.FillManner.Add(1, "qty", name + "_r.qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        var rr = Repo<cRuleWebApiReaderRepo>();
+        Assert.True(rr.Add(ref rule), rr.ErrDescription);
+        Assert.Contains(name + "_r", rule.RuleSpec);
+        cRuleWebApiReader read = Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId, true);
+        Assert.Equal(api.Id, read.WebApiIdDest);
+        Assert.Equal(name, read.WebApiDest.Name);
+        Assert.Single(Repo<cRuleWebApiReaderRepo>().GetList(rule.RuleId));
+        string msg = "";
+        Assert.False(Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg));
+        Assert.True(Repo<cRuleWebApiReaderRepo>().Delete(rule.RuleId));
+        Assert.Null(Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId));
+    }
+    #endregion
 }
