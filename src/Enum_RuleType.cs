@@ -30,5 +30,7 @@ public enum Enum_RuleType
 	eRuleExecCon = 20,
 	eWiFlowCon,
 	eWiFldAclAdv,
-	eLockExp = 30
+	eLockExp = 30,
+	/// <summary>The plain query (fill) rule, eRuleQry, as the rename check names it among the query-like types.</summary>
+	eRuleNon = eRuleQry
 }
