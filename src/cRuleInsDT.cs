@@ -1,4 +1,3 @@
-#if A11 // comes in with cRuleBase, which waits for part A07's ESRtTable(s)/ESRtTableRepo (and the rule files that use it)
 using System;
 using System.Collections.Generic;
 using System.Xml;
@@ -149,4 +148,3 @@ public class cRuleInsDT : cRuleBase
         RuleDesc = ret.OuterXml;
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if A11 // comes in with cRuleBase, which waits for part A07's ESRtTable(s)/ESRtTableRepo (and the rule files that use it)
 using System;
 using System.Xml;
 
@@ -95,4 +94,3 @@ public class cURule_SetManner : BOList<CESType_URuleFill>
         }
     }
 }
-#endif
