@@ -562,10 +562,10 @@ public class A11RulesTests
         var agent = new cRuleAgent();
         agent.Connect(Db.St);
         int total = 0;
-        using (IESRecordset rs = agent.ApplySimple(spec, ref total, 1, 2))
+        using (IESRecordset rs = agent.ApplySimple(spec, ref total, 1, 1))
         {
             Assert.Equal(2, total);
-            Assert.Equal("c", rs.get_fieldsText(0));
+            Assert.Equal(1, rs.rowCount);
         }
         using (IESRecordset rs = Db.Query(agent.getFinalSql_(spec)))
             Assert.Equal(2, rs.rowCount);

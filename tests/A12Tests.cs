@@ -282,9 +282,10 @@ public class A12Tests
         Assert.Equal(api.Id, read.Id);
         Assert.Equal("rows[0].qty", read.ResponseTabs.Item(name + "_r").Flds.Item("qty").FldPath);
         string msg = "";
-        Assert.False(Repo<ESWebApiRepo>().CheckUnique(StockApi(name, false), ref msg));
+        Assert.False(Repo<ESWebApiRepo>().CheckUnique(StockApi(name, false), ref msg), "unique");
         read.ApiUrl = "http://127.0.0.1:2/stock";
-        Assert.True(Repo<ESWebApiRepo>().Update(ref read), repo.ErrDescription);
+        var upd = Repo<ESWebApiRepo>();
+        Assert.True(upd.Update(ref read), upd.ErrDescription);
         Assert.Equal("http://127.0.0.1:2/stock", Repo<ESWebApiRepo>().GetOne(api.Id).ApiUrl);
 
         // Exported with a template whose rule calls it (A12.J3), it comes back under its name.
@@ -297,24 +298,27 @@ public class A12Tests
         // Where it is used (A12.J6).
         using (IESRecordset rs = Repo<ESWebApiRepo>().GetRefInfo(api.Id))
             Assert.Equal(rtId, rs.get_fieldsText("RtName"));
-        Assert.True(Repo<ESWebApiRepo>().Delete(api.Id, false, false), repo.ErrDescription);
+        var del = Repo<ESWebApiRepo>();
+        Assert.True(del.Delete(api.Id, false, false), del.ErrDescription);
         Assert.Null(Repo<ESWebApiRepo>().GetOne(name));
         var doc = new XmlDocument();
         doc.LoadXml(xml);
-        Assert.True(Repo<ESWebApiRepo>().FromXml((XmlElement)doc.DocumentElement.FirstChild), repo.ErrDescription);
+        var imp = Repo<ESWebApiRepo>();
+        Assert.True(imp.FromXml((XmlElement)doc.DocumentElement.FirstChild), imp.ErrDescription);
         Assert.Equal("item", Repo<ESWebApiRepo>().GetOne(name).RequestTabs.Item(name + "_q").Flds.Item("item").FldName);
 
         // The log keeps what the settings say (A12.J5).
         Assert.True(repo.SaveLogSetting(new ESWebApiLogSetting { KeepTimeDays = 7, SaveResponse = true }), repo.ErrDescription);
         Assert.Equal(7, Repo<ESWebApiRepo>().GetLogSetting().KeepTimeDays);
-        Assert.True(Repo<ESWebApiRepo>().GetLogSetting().SaveResponse);
-        Db.Exec("insert into ES_WebApiLog (LogId, OpTime, WebApiName, OpDesc) values ('a12l1', getdate() - interval '30 days', 'x', 'old'), ('a12l2', getdate(), 'x', 'new')");
-        Assert.True(Repo<ESWebApiRepo>().ClearLog(7), repo.ErrDescription);
+        Assert.True(Repo<ESWebApiRepo>().GetLogSetting().SaveResponse, "save response");
+        Db.Exec("insert into ES_WebApiLog (LogId, OpTime, WebApiId, OpDesc) values ('a12l1', getdate() - interval '30 days', " + api.Id + ", 'old'), ('a12l2', getdate(), " + api.Id + ", 'new')");
+        var log = Repo<ESWebApiRepo>();
+        Assert.True(log.ClearLog(7), log.ErrDescription);
         Assert.Equal("", Repo<ESWebApiRepo>().GetOpDesc("a12l1"));
         Assert.Equal("new", Repo<ESWebApiRepo>().GetOpDesc("a12l2"));
         int rows = 0;
         Assert.NotNull(Repo<ESWebApiRepo>().GetLog(ref rows, 10, 1));
-        Assert.True(rows >= 1);
+        Assert.True(rows >= 1, "rows");
     }
     #endregion
 
@@ -336,8 +340,9 @@ public class A12Tests
         Assert.Equal(name, read.WebApiDest.Name);
         Assert.Single(Repo<cRuleWebApiReaderRepo>().GetList(rule.RuleId));
         string msg = "";
-        Assert.False(Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg));
-        Assert.True(Repo<cRuleWebApiReaderRepo>().Delete(rule.RuleId));
+        Assert.False(Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg), "unique");
+        var rd = Repo<cRuleWebApiReaderRepo>();
+        Assert.True(rd.Delete(rule.RuleId), rd.ErrDescription);
         Assert.Null(Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId));
     }
     #endregion

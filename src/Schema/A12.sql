@@ -36,13 +36,15 @@ create or replace view ES_v_WebApi as select w.*, c.Path, c.FullName as ClassFul
 create or replace view ES_v_WebApiFld as select f.*, coalesce(cast(substring(f.DataType from ',\s*(\d+)\s*\)') as int), 0) as D from ES_WebApiFld f;
 
 -- Calls of outside APIs (State 1 succeeded) and what is kept of them.
-create table if not exists ES_WebApiLog (LogId varchar(50) primary key, WebApiId varchar(50), State int default 0, OpTime timestamp default getdate(),
+create table if not exists ES_WebApiLog (LogId varchar(50) primary key, WebApiId int, State int default 0, OpTime timestamp default getdate(),
   UserId int, UserLogin varchar(50), UserName varchar(300), Computer varchar(50), Ip varchar(300), OpDesc text, AppNo int,
   AgentId int, AgentLogin varchar(50), AgentName varchar(300), LoginType int);
 create or replace view ES_v_WebApiLog as select l.*, w.WebApiName, cast(l.LoginType as varchar(20)) as LoginTypeDesc,
   cast(l.State as varchar(20)) as StateDesc, cast(l.AppNo as varchar(20)) as AppName
-  from ES_WebApiLog l left join ES_WebApi w on cast(w.WebApiId as varchar(50)) = l.WebApiId;
+  from ES_WebApiLog l left join ES_WebApi w on w.WebApiId = l.WebApiId;
 create table if not exists ES_WebApiLogSetting (Id int primary key, KeepTimeDays int default 0, SaveResponse int default 0, UpdTime timestamp default getdate());
+-- The one settings row (Id 1) every API call reads.
+insert into ES_WebApiLogSetting (Id) values (1) on conflict do nothing;
 
 -- Requests outside systems made to this server's Web API (ErrCode 0: succeeded).
 create table if not exists ES_WebApiRequestLog (Hint varchar(20), ErrCode int default 0, ErrMsg varchar(500), ActionName varchar(50),
