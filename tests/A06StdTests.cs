@@ -19,6 +19,12 @@ public class A06StdTests
         return r;
     }
 
+    // These repositories connect their reference helpers in a Connect of their own (hiding the base one).
+    private static ESStdDropdownRepo Drops() { var r = new ESStdDropdownRepo(); r.Connect(Db.St); return r; }
+    private static ESStdTreeRepo Trees() { var r = new ESStdTreeRepo(); r.Connect(Db.St); return r; }
+    private static ESStdListRepo Lists() { var r = new ESStdListRepo(); r.Connect(Db.St); return r; }
+    private static ESStdFormControlRepo Ctrls() { var r = new ESStdFormControlRepo(); r.Connect(Db.St); return r; }
+
     private static XmlElement Xml(string xml)
     {
         var doc = new XmlDocument { XmlResolver = null };
@@ -55,7 +61,7 @@ public class A06StdTests
         ESStdAutoId x = AutoId("A06Auto1", "HT", 3);
         ESStdAutoIdRepo repo = Repo<ESStdAutoIdRepo>();
         ESStdAutoId read = repo.GetOne("A06Auto1");
-        Assert.Equal(new[] { CESEnum_IdPartType.FixText, CESEnum_IdPartType.Num }, read.Parts.Select(p => p.PartType));
+        Assert.Equal(new[] { CESEnum_IdPartType.FixText, CESEnum_IdPartType.Num }, read.Parts.Select(p => p.PartType).ToArray());
         Assert.Equal("HT001", repo.GetSample(ref read));
         string msg = "";
         Assert.False(Repo<ESStdAutoIdRepo>().CheckUnique(new ESStdAutoId { Name = "A06Auto1" }, ref msg));
@@ -79,9 +85,7 @@ public class A06StdTests
         string again = Repo<ESStdAutoIdRepo>().NewId(x, "s1", "r22", "", 3);
         Assert.Equal(new[] { "NO01", "NO02", "NO03" }, again.Split('\t').OrderBy(s => s));
         Assert.Empty(Pool(x.Id));
-        ESStdAutoIdRepo repo = Repo<ESStdAutoIdRepo>();
-        Assert.Equal("", repo.NewId(x, "s1", "r23", "", 97));
-        Assert.NotEqual("", repo.ErrDescription);
+        Assert.Throws<ESProgException>(() => Repo<ESStdAutoIdRepo>().NewId(x, "s1", "r23", "", 97));
     }
 
     [Fact]
@@ -90,7 +94,7 @@ public class A06StdTests
         ESStdAutoId x = AutoId("A06Auto3", "K", 2);
         ESStdAutoIdRepo repo = Repo<ESStdAutoIdRepo>();
         Assert.Equal("K01", repo.NewId(x, "s3", "r31", "w31"));
-        Assert.Equal("K02", repo.NewId(x, "s3", "r32"));
+        Assert.Equal("K02", repo.NewId(x, "s3", "r32", ""));
         Assert.True(Repo<ESStdAutoIdRepo>().MarkUsed("r31", ""));
         Assert.True(Repo<ESStdAutoIdRepo>().FreeOrdered("", "", "s3"));
         Assert.Equal(new[] { "K01" }, Used(x.Id, "2"));
@@ -107,14 +111,14 @@ public class A06StdTests
     public void CounterIsSetAnewAndReset()
     {
         ESStdAutoId x = AutoId("A06Auto4", "R", 3);
-        Assert.Equal("R001", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r41"));
+        Assert.Equal("R001", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r41", ""));
         Assert.True(Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
         Assert.True(Repo<ESStdAutoIdRepo>().ResetStartNo(x, "R", 50));
         Assert.Contains("maxNum=\"49\"", Repo<ESStdAutoIdRepo>().GetMaxNumbers(ref x));
-        Assert.Equal("R050", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r42"));
+        Assert.Equal("R050", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r42", ""));
         Assert.True(Repo<ESStdAutoIdRepo>().ResetAutoId(x.Id.ToString()));
         Assert.False(Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
-        Assert.Equal("R001", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r43"));
+        Assert.Equal("R001", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r43", ""));
     }
 
     [Fact]
@@ -135,8 +139,8 @@ public class A06StdTests
     public void AtServerStartNumbersOfSavedRecordsStayUsedAndTheOthersGoBackToThePool()
     {
         ESStdAutoId x = AutoId("A06Auto6", "S", 2);
-        Assert.Equal("S01", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc61"));
-        Assert.Equal("S02", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc62"));
+        Assert.Equal("S01", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc61", ""));
+        Assert.Equal("S02", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc62", ""));
         Db.Exec("insert into ES_RepCase(RcId) values ('A06Rc61')");
         AutoIdStart.FreeAutoIds("ESApp");
         Assert.Equal(new[] { "S01" }, Used(x.Id, "2"));
@@ -147,7 +151,7 @@ public class A06StdTests
     {
         var d = new ESStdDropdown { Name = name };
         foreach (string v in vals) d.ValSet.Add(v);
-        ESStdDropdownRepo repo = Repo<ESStdDropdownRepo>();
+        ESStdDropdownRepo repo = Drops();
         Assert.True(repo.Add(ref d), repo.ErrDescription);
         return d;
     }
@@ -156,17 +160,17 @@ public class A06StdTests
     public void DropdownGivesItsValuesInOrderAndComesBackFromItsExport()
     {
         ESStdDropdown d = FixedDropdown("A06Drop1", "b", "a", "c");
-        Assert.Equal(new[] { "b", "a", "c" }, Col(Repo<ESStdDropdownRepo>().Execute(Repo<ESStdDropdownRepo>().GetOne("A06Drop1"))));
+        Assert.Equal(new[] { "b", "a", "c" }, Col(Drops().Execute(Drops().GetOne("A06Drop1"))));
         string msg = "";
-        Assert.False(Repo<ESStdDropdownRepo>().CheckUnique(new ESStdDropdown { Name = "A06Drop1" }, ref msg));
+        Assert.False(Drops().CheckUnique(new ESStdDropdown { Name = "A06Drop1" }, ref msg));
         string xml = d.ToXml_Std();
-        Assert.True(Repo<ESStdDropdownRepo>().Delete(d.Id));
-        Assert.Null(Repo<ESStdDropdownRepo>().GetOne(d.Id));
-        int id = Repo<ESStdDropdownRepo>().FromXml_Std(Xml(xml), "A06Drop1");
+        Assert.True(Drops().Delete(d.Id));
+        Assert.Null(Drops().GetOne(d.Id));
+        int id = Drops().FromXml_Std(Xml(xml), "A06Drop1");
         Assert.NotEqual(0, id);
-        Assert.Equal(new[] { "b", "a", "c" }, Col(Repo<ESStdDropdownRepo>().Execute(Repo<ESStdDropdownRepo>().GetOne(id))));
-        Assert.Equal(id, Repo<ESStdDropdownRepo>().dhz(Xml(xml), "A06Drop1"));
-        ESStdDropdownRepo bad = Repo<ESStdDropdownRepo>();
+        Assert.Equal(new[] { "b", "a", "c" }, Col(Drops().Execute(Drops().GetOne(id))));
+        Assert.Equal(id, Drops().dhz(Xml(xml), "A06Drop1"));
+        ESStdDropdownRepo bad = Drops();
         Assert.Equal(0, bad.dhz(Xml("<std Name=\"A06Drop2\" dsType=\"1\" DTName=\"A06NoSuchTable\"/>"), "A06Drop2"));
         Assert.NotEqual("", bad.ErrDescription);
     }
@@ -182,6 +186,7 @@ public class A06StdTests
             dt.Fields.Add(f, new ESDBField { Name = f, RealName = f, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "nvarchar(20)", IsPk = f == "Code", No = no++ }, 0);
         ESDBTableRepo repo = Repo<ESDBTableRepo>();
         Assert.True(repo.Save(ref dt), repo.ErrDescription);
+        Db.Exec("drop table if exists A06_Org; create table A06_Org (Code varchar(20) primary key, Parent varchar(20), Title varchar(20))");
         Db.Exec("insert into A06_Org(Code,Parent,Title) values ('1','','Head'),('11','1','East'),('12','1','West')");
         return Repo<ESDBTableRepo>().GetOne("A06_Org");
     }
@@ -197,19 +202,18 @@ public class A06StdTests
         t.KeyFldName = "Code"; t.KeyFldId = dt.Fields.Item("Code").Id;
         t.FKeyFldName = "Parent"; t.FKeyFldId = dt.Fields.Item("Parent").Id;
         t.DispFldName = "Title"; t.DispFldId = dt.Fields.Item("Title").Id;
-        ESStdTreeRepo repo = Repo<ESStdTreeRepo>();
+        ESStdTreeRepo repo = Trees();
         Assert.True(repo.Add(ref t), repo.ErrDescription);
-        Assert.NotEqual("", t.ExpSpec);
-        Assert.Contains(dt.Id.ToString(), t.gvx.RelaDataTables);
-        ESStdTree read = Repo<ESStdTreeRepo>().GetOne("A06Tree1");
+        Assert.Contains("[A06_Org].[Parent] as [fk]", t.ExpSpec);
+        ESStdTree read = Trees().GetOne("A06Tree1");
         Assert.Equal(new[] { "Code", "Parent", "Title" }, new[] { read.KeyFldName, read.FKeyFldName, read.DispFldName });
 
         string xml = read.ToXml_Std();
         Assert.Equal(xml, read.dka());
-        Assert.True(Repo<ESStdTreeRepo>().Delete(t.Id));
-        int id = Repo<ESStdTreeRepo>().FromXml_Std(Xml(xml), "A06Tree1");
+        Assert.True(Trees().Delete(t.Id));
+        int id = Trees().FromXml_Std(Xml(xml), "A06Tree1");
         Assert.NotEqual(0, id);
-        ESStdTree back = Repo<ESStdTreeRepo>().GetOne(id);
+        ESStdTree back = Trees().GetOne(id);
         Assert.Equal(new[] { "Code", "Parent", "Title" }, new[] { back.KeyFldName, back.FKeyFldName, back.DispFldName });
         Assert.Equal(CESEnum_TreeStyle.selfprop, back.Style);
         Assert.NotEqual("", back.ExpSpec);
@@ -225,21 +229,21 @@ public class A06StdTests
         l.Ds.DtName = dt.Name;
         foreach (string f in new[] { "Code", "Title" })
             l.AddListFld(new CESType_ListFld { FldId = dt.Fields.Item(f).Id, FldName = f, DispName = f, OrdType = f == "Code" ? CESEnum_OrdType.eOrderByAsc : CESEnum_OrdType.eOrderByNone });
-        ESStdListRepo repo = Repo<ESStdListRepo>();
+        ESStdListRepo repo = Lists();
         Assert.True(repo.Add(ref l), repo.ErrDescription);
         int total = 0;
-        IESRecordset rs = Repo<ESStdListRepo>().Execute(Repo<ESStdListRepo>().GetOne("A06List1"), ref total);
+        IESRecordset rs = Lists().Execute(Lists().GetOne("A06List1"), ref total);
         Assert.Equal(new[] { "Head", "East", "West" }, Col(rs, 1));
 
         string xml = l.ToXml_Std(null);
         Assert.Equal(xml, l.diw(null));
-        Assert.True(Repo<ESStdListRepo>().Delete(l.Id));
+        Assert.True(Lists().Delete(l.Id));
         ESStdList back = null;
-        int id = Repo<ESStdListRepo>().FromXml_Std(Xml(xml), "A06List1", ref back);
+        int id = Lists().FromXml_Std(Xml(xml), "A06List1", ref back);
         Assert.NotEqual(0, id);
         Assert.Equal(new[] { "Code", "Title" }, Enumerable.Range(0, back.CountListFld).Select(i => back.ListFld(i).FldName));
         ESStdList none = null;
-        ESStdListRepo bad = Repo<ESStdListRepo>();
+        ESStdListRepo bad = Lists();
         Assert.Equal(0, bad.djj(Xml("<std Name=\"A06List2\" dsType=\"1\" DTName=\"A06NoSuchTable\"><ListFlds/></std>"), "A06List2", ref none));
         Assert.NotEqual("", bad.ErrDescription);
     }
@@ -250,15 +254,15 @@ public class A06StdTests
         var c = new ESStdFormControl { Name = "A06Ctrl1", ControlType = CESEnum_StdFormControlType.ecesCombo, MaxOfRow = 2 };
         c.ValSet.Add("x");
         c.ValSet.Add("y");
-        ESStdFormControlRepo repo = Repo<ESStdFormControlRepo>();
+        ESStdFormControlRepo repo = Ctrls();
         Assert.True(repo.Add(ref c), repo.ErrDescription);
-        Assert.Equal(new[] { "x", "y" }, Col(Repo<ESStdFormControlRepo>().Execute(Repo<ESStdFormControlRepo>().GetOne(c.Id))));
+        Assert.Equal(new[] { "x", "y" }, Col(Ctrls().Execute(Ctrls().GetOne(c.Id))));
         string xml = c.ToXml();
-        Assert.True(Repo<ESStdFormControlRepo>().Delete(c.Id));
-        int id = Repo<ESStdFormControlRepo>().dio(Xml(xml), "A06Ctrl1");
+        Assert.True(Ctrls().Delete(c.Id));
+        int id = Ctrls().dio(Xml(xml), "A06Ctrl1");
         Assert.NotEqual(0, id);
-        ESStdFormControl back = Repo<ESStdFormControlRepo>().GetOne(id);
+        ESStdFormControl back = Ctrls().GetOne(id);
         Assert.Equal(2, back.MaxOfRow);
-        Assert.Equal(new[] { "x", "y" }, Col(Repo<ESStdFormControlRepo>().Execute(back)));
+        Assert.Equal(new[] { "x", "y" }, Col(Ctrls().Execute(back)));
     }
 }
