@@ -208,6 +208,12 @@ public class A06StdTests
         ESStdTree read = Trees().GetOne("A06Tree1");
         Assert.Equal(new[] { "Code", "Parent", "Title" }, new[] { read.KeyFldName, read.FKeyFldName, read.DispFldName });
 
+        Db.Exec($"update ES_DataField set FldName='Caption' where DtId={dt.Id} and FldName='Title'");
+        Assert.True(Trees().RefreshSpec(read, null, "", "A06_Org.Title:Caption"));
+        Assert.Equal("Caption", read.DispFldName);
+        Assert.Contains("[A06_Org].[Caption] as [v]", Trees().GetOne(t.Id).ExpSpec);
+        Db.Exec($"update ES_DataField set FldName='Title' where DtId={dt.Id} and FldName='Caption'");
+        read = Trees().GetOne(t.Id);
         string xml = read.ToXml_Std();
         Assert.Equal(xml, read.dka());
         Assert.True(Trees().Delete(t.Id));
