@@ -255,6 +255,24 @@ public class A06StdTests
     }
 
     [Fact]
+    public void BarcodeStandardComesBackFromItsExport()
+    {
+        var x = new ES.Core.ESStd2dBarCode { Name = "A06Qr", SplitChars = "|", PartNum = 2 };
+        x.SetPart(new CESType_2dBarCodePart { PartName = "Order", No = 1 }, 0);
+        x.SetPart(new CESType_2dBarCodePart { PartName = "Qty", No = 2 }, 1);
+        var repo = new ESStd2dBarCodeRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        string xml = repo.GetAll(x.Id.ToString()).ItemById(x.Id).ToXml(System.IO.Path.GetTempPath());
+        Assert.True(repo.Delete(x.Id));
+        int id = repo.deu(Xml(xml), System.IO.Path.GetTempPath(), "A06Qr");
+        Assert.NotEqual(0, id);
+        Assert.Equal("Order|Qty", repo.GetOne(id).PartsDesc);
+        Assert.Equal(0, repo.deu(Xml("<std Name=\"A06Qr2\"/>"), "", "A06Qr2"));
+        Assert.NotEqual("", repo.ErrDescription);
+    }
+
+    [Fact]
     public void FormControlOfFixedValuesRunsAndComesBackFromItsExport()
     {
         var c = new ESStdFormControl { Name = "A06Ctrl1", ControlType = CESEnum_StdFormControlType.ecesCombo, MaxOfRow = 2 };
