@@ -66,6 +66,8 @@ create or replace view ES_v_FillStd as select f.StdId, f.StdName, f.StdType, f.B
   from ES_FillStd f left join ES_v_StdClass c on c.ClassId = f.ClassId left join ES_DataTable t on t.DtId = f.DtId;
 create or replace view ES_v_AutoId as select f.*, r.Pattern, r.Sample, r.ReUse, r.GenAtSave
   from ES_v_FillStd f left join ES_IdRule r on r.StdId = f.StdId where f.StdType = 2;
+-- The numbers issued and saved, as the session repository reads them when a session ends.
+create or replace view ES_v_IdUsed as select TheId, StdId, SesId, RcId, WiId, State, Prefix, Prefix_1, Ymd, Yy, Mm, Dd from ES_IdUsed;
 -- A dropdown's or form control's value field (Op 1 / 11) and sort field (Op 10 / 12).
 create or replace view ES_v_StdDropdown as select f.*, v.FldId as VFldId, vf.FldName as VFldName, o.FldId as OrdFldId,
   ofl.FldName as OrdFldName, coalesce(o.OrdType, 0) as OrdType
