@@ -208,6 +208,11 @@ public class A06StdTests
         ESStdTree read = Trees().GetOne("A06Tree1");
         Assert.Equal(new[] { "Code", "Parent", "Title" }, new[] { read.KeyFldName, read.FKeyFldName, read.DispFldName });
 
+        IDBAccessor local = DBHelper.CreateDba2Local("a06tree", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a06tree_" + Guid.NewGuid().ToString("N") + ".db"));
+        int nodes = 0;
+        ESStdTreeRepo trees = Trees();
+        Assert.True(trees.CreateLocalData("a06tree", read, ref nodes, "", "", local), trees.ErrDescription);
+        Assert.Equal(new[] { "1::1", "11:1:0", "12:1:0" }, Col(local.ExecQuery($"select k || ':' || fk || ':' || flag from Tree_{t.Id} order by k")));
         Db.Exec($"update ES_DataField set FldName='Caption' where DtId={dt.Id} and FldName='Title'");
         Assert.True(Trees().RefreshSpec(read, null, "", "A06_Org.Title:Caption"));
         Assert.Equal("Caption", read.DispFldName);
