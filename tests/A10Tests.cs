@@ -1,4 +1,3 @@
-#if A10 // cWorkflowRepo, cWorkflow and cWfTasks come into the build with cWfLinks.cs (part A07's ESRtTables/ESRtField) and the repositories cWorkflowRepo calls (A05 ESDBTableRepo, A07 cTmpRepo/ESRtTableRepo/ESRtFieldRepo, A11 rule repositories, A03 ESRoleRepo/ESDeptRepo).
 using CoreDS3;
 using ObraVan;
 using Xunit;
@@ -42,7 +41,7 @@ public class A10Tests
         Assert.True(r.HasWorkflow("RT_J1"));
         Assert.True(r.Delete("RT_J1"), r.ErrDescription);
         Assert.False(r.HasWorkflow("RT_J1"));
-        Assert.Equal(0, r.GetOne("RT_J1").PId);
+        Assert.Null(r.GetOne("RT_J1"));
     }
 
     [Fact]
@@ -90,4 +89,3 @@ public class A10Tests
         Assert.Equal("7|42", other);
     }
 }
-#endif
