@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ESCore3;
 using ESSchema;
 using ObraVan;
 using Xunit;
@@ -111,9 +112,12 @@ public class A08JobTests
     {
         string f = System.IO.Path.GetTempFileName() + ".docx";
         string body = string.Concat(bookmarks.Select((b, i) => $"<w:p><w:bookmarkStart w:id='{i}' w:name='{b}'/><w:r><w:t>x</w:t></w:r><w:bookmarkEnd w:id='{i}'/></w:p>"));
-        using (var zip = System.IO.Compression.ZipFile.Open(f, System.IO.Compression.ZipArchiveMode.Create))
-        using (var w = new System.IO.StreamWriter(zip.CreateEntry("word/document.xml").Open()))
-            w.Write($"<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body>{body}</w:body></w:document>");
+        byte[] xml = System.Text.Encoding.UTF8.GetBytes($"<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body>{body}</w:body></w:document>");
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(System.IO.File.Create(f)))
+        {
+            zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("word/document.xml"));
+            zip.Write(xml, 0, xml.Length);
+        }
         return f;
     }
 
@@ -193,9 +197,10 @@ public class A08JobTests
 
         var tabs = new ESRtTableWordRepo();
         tabs.Connect(Db.St);
-        var t = new ESRtTableWord { RtId = back.RtId, Name = "w_imp" };
+        var t = new ESRtTableWord { RtId = back.RtId, Name = "w_imp", Style = CESEnum_TabStyle.simple };
+        Assert.True(tabs.Add(ref t), tabs.ErrInfo.ErrDescription);
         t.Fields.Add("BillNo", new ESRtFieldWord { Name = "BillNo", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" }, 0);
-        Assert.True(tabs.Add(ref t) && tabs.UpdateFlds(ref t, true), tabs.ErrInfo.ErrDescription);
+        Assert.True(tabs.UpdateFlds(ref t, true), tabs.ErrInfo.ErrDescription);
         int rtfId = Db.Query($"select RtfId from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0);
         Assert.True(Repo().FromXml_NamingRule(doc.DocumentElement, back), "FromXml_NamingRule");
         Assert.Equal($"<T{t.Id}.F{rtfId}>-x", Repo().GetOne(back.RtId).NamingRule.CreateNamingRuleSpec);
