@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using ObraVan;
-#if A07
 using ESCore3;
 using ES_Kernel_Complex3;
-#endif
 using Xunit;
 
 /// <summary>
@@ -217,7 +215,6 @@ public class A07Tests
     }
 }
 
-#if A07 // cTmpRepo, ESTmpClassRepo, ESRtTableRepo, ESRtFieldRepo ... come into the build with the rule types of part A11 (cRuleBase, cRuleQry, cRuleSelectRcId, cRuleAgent), part A03's agent setting (AgentRep.cs: ESAttchField) and part A06's standard repositories.
 /// <summary>The jobs of part A07, run as their callers run them.</summary>
 [Collection("db")]
 public class A07JobTests
@@ -829,4 +826,3 @@ public class A07JobTests
         Assert.Empty(repo.GetAllForDesigner(8888).Where(t => t.RtId == x.RtId));
     }
 }
-#endif
