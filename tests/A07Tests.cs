@@ -7,11 +7,9 @@ using ES_Kernel_Complex3;
 using Xunit;
 
 /// <summary>
-/// Part A07 (form templates, report tables and fields). The repositories (cTmpRepo, ESRtTableRepo,
-/// ESRtFieldRepo, ...) wait in the Compile Remove list for the rule, agent and standard types of
-/// parts A03, A06 and A11 (see A07JobTests below); these tests cover what is in the build: the
-/// template's sheets and properties, sheet ranges, a user's access level, field encryption,
-/// reference cleanup and the physical-table helpers.
+/// Part A07 (form templates, report tables and fields): the template's sheets and properties, sheet
+/// ranges, a user's access level, field encryption, reference cleanup and the physical-table
+/// helpers; the repositories' jobs are in A07JobTests below.
 /// </summary>
 [Collection("db")]
 public class A07Tests

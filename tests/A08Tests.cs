@@ -6,9 +6,8 @@ using ObraVan;
 using Xunit;
 
 /// <summary>
-/// Part A08 (Word templates and Word data). ESTmpWordRepo, ESTmpWordNamingRule and ESDBTableWordRepo
-/// wait in the Compile Remove list for ESRtTables and ESStdList (parts A06/A07); these tests cover
-/// the Word report tables and fields (ESRtTableWordRepo, ESRtFieldWordRepo).
+/// Part A08 (Word templates and Word data): the Word report tables and fields (ESRtTableWordRepo,
+/// ESRtFieldWordRepo); the Word templates' jobs are in A08JobTests below.
 /// </summary>
 [Collection("db")]
 public class A08Tests
