@@ -108,4 +108,33 @@ public class A20CasePicTests
         Assert.Equal("notes.txt", pics.GetPicLinkFileName(CESEnum_PicOrLink.eLink, "LG1")["LG1"]);
         Assert.Empty(pics.GetPicsToLocal("PG9", Path.Combine(Dir, "pics")));
     }
+
+    // A20.J3: pictures sent as base64 are stored under the numbers their table's rows hold, at the rows' cells.
+    [Fact]
+    public void Base64PicturesAreStoredAtTheCellsOfTheRowsHoldingTheirNumbers()
+    {
+        Db.Exec("drop table if exists a20_batch; create table a20_batch (Pic varchar(20), ExcelServerRcId varchar(20), ExcelServerRn int, ExcelServerCn int)");
+        Db.Exec("insert into a20_batch values ('PB1','A20BR1',2,0), ('PB2','A20BR1',3,0)");
+        var t = new ESRtTable { Name = "a20_batch" };
+        t.Fields.Add(new ESRtField { Id = 501, Name = "Pic", Rf = 4, Cf = 2, BaseType = CESEnum_BaseType.esBaseTypePic });
+        var ts = new ESRtTables();
+        ts.Add(t.Name, t, 1);
+        string png = Convert.ToBase64String(Png(20, 10));
+        var infos = new Dictionary<string, List<CESType_PicOrLinkInfoByBase64>>
+        {
+            ["a20_batch"] = new List<CESType_PicOrLinkInfoByBase64>
+            {
+                new CESType_PicOrLinkInfoByBase64 { iType = 1, base64 = png, fileName = "a.png", no = "PB1", rtfId = 501, rtfName = "Pic" },
+                new CESType_PicOrLinkInfoByBase64 { iType = 1, base64 = png, fileName = "b.png", no = "PB2", rtfId = 501, rtfName = "Pic" },
+            }
+        };
+        var pics = Pics();
+        Assert.True(pics.BatchInsPicOrLink(infos, "", ts), pics.ErrDescription);
+        IESRecordset rs = Db.Query("select PicNo, R, C, RtfId, encode(Img,'hex') from ES_CasePic where RcId='A20BR1' order by PicNo");
+        Assert.Equal(2, rs.rowCount);
+        Assert.Equal(new object[] { "PB1", 5, 2, 501 }, new object[] { rs.get_fieldsText(0), rs.get_fieldsInt(1), rs.get_fieldsInt(2), rs.get_fieldsInt(3) });
+        Assert.Equal(Hex(Png(20, 10)), rs.get_fieldsText(4).ToUpper());
+        rs.MoveNext();
+        Assert.Equal(6, rs.get_fieldsInt(1));
+    }
 }

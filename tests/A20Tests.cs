@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using ES.Core;
@@ -290,5 +291,38 @@ public class A20Tests
         Assert.StartsWith("ImageToBase64 Error:", OcrCaller.ToBase64(Path.Combine(Dir, "none.png")));
         string answer = new OcrCaller("id", "key").Post("127.0.0.1:1", "GeneralBasicOCR", "{}");
         Assert.Contains("Errror:", answer);
+    }
+
+    // A20.J8: an OCR standard is found by id and by name with the parts of its result; an unknown one is none.
+    [Fact]
+    public void OcrStandardIsFoundByIdAndNameWithItsParts()
+    {
+        Db.Exec("insert into ES_FillStd(StdId,StdName,StdType) values (9801,'A20_Invoice',9)");
+        Db.Exec("insert into ES_StdOCR(StdId,OcrName,OcrType) values (9801,'invoice',2)");
+        Db.Exec("insert into ES_OCRParts(StdId,PartId,PartName,PartType) values (9801,1,'Number',0), (9801,2,'Amount',1)");
+        var repo = new ESCore.ESStdOCRRepo();
+        repo.Connect(Db.St);
+        ESCore.ESStdOCR ocr = repo.GetOne(9801);
+        Assert.Equal(new object[] { "A20_Invoice", "invoice", 2 }, new object[] { ocr.Name, ocr.OCRName, (int)ocr.OCRType });
+        Assert.Equal(new[] { "Amount", "Number" }, ocr.ResultParts.ConvertAll(p => p.PartName).ToArray().OrderBy(n => n));
+        Assert.Equal(9801, repo.GetOne("A20_Invoice").Id);
+        Assert.Null(repo.GetOne("A20_NoSuch"));
+        Assert.Null(repo.GetOne(9899));
+    }
+
+    // A20.J8: a tree standard's grade fields keep their order; a grade outside them is an error.
+    [Fact]
+    public void TreeGradeFieldsKeepTheirOrderAndAGradeOutsideIsAnError()
+    {
+        var tree = new ESCore.ESStdTree();
+        tree.AddGradeFld(0, 11, "Region");
+        tree.AddGradeFld(0, 12, "City", CESEnum_OrdType.eOrderByDesc);
+        int id = 0; string name = ""; var ord = CESEnum_OrdType.eOrderByNone;
+        Assert.True(tree.GradeFld(1, ref id, ref name, ref ord));
+        Assert.Equal(new object[] { 12, "City", CESEnum_OrdType.eOrderByDesc }, new object[] { id, name, ord });
+        Assert.False(tree.GradeFld(2, ref id, ref name, ref ord));
+        Assert.Equal("City", name);
+        tree.ClearGradeFlds();
+        Assert.Equal(0, tree.GradeFldsCount());
     }
 }

@@ -68,7 +68,7 @@ namespace ESCore
             MainTable.AddAk(ESDBConfig.F_StdName + "," + ESDBConfig.F_StdType, 0);
             // Parts are registered with no save action; through this set they are only read, and
             // the cascade key below removes them along with their standard.
-            AddSubTable(ESDBConfig.ES_OCRParts, onSaveAction: Enum_SaveAction.none, relaType: Enum_RelaType.One2Many, mDBKeyName: ESDBConfig.F_StdId + "," + ESDBConfig.F_PartId);
+            AddSubTable(ESDBConfig.ES_OCRParts, autoLoad: true, onSaveAction: Enum_SaveAction.none, relaType: Enum_RelaType.One2Many, mDBKeyName: ESDBConfig.F_StdId + "," + ESDBConfig.F_PartId);
 
             AddFldInSub(ESDBConfig.ES_OCRParts, ESDBConfig.F_StdId, ESDataTypes.Int, keyInTable: true, IsSaveFld: true);
             AddFldInSub(ESDBConfig.ES_OCRParts, ESDBConfig.F_PartId, ESDataTypes.Int, keyInTable: true, IsSaveFld: true);
