@@ -271,7 +271,7 @@ public class A01Tests
             Assert.True(sessions.UnBehalf(sesId), sessions.ErrDescription);
             Assert.Equal(u.Id, sessions.GetOne(sesId).UserId);
             Db.Exec("update ES_SesLog set LastActTime = '2000-01-01' where SesId = '" + sesId + "'", "ESSystem");
-            var wf = new cWorkflowRepo();
+            var wf = new CoreDS3.cWorkflowRepo();
             wf.Connect(st);
             wf.KeepAction();
             Assert.Equal(DateTime.Now.Year, sessions.GetOne(sesId).LastActTime.Year);

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using ESCore.BO;
 using ESCore3;
+using ESCore.Entity;
 using ObraVan;
 using Xunit;
 
