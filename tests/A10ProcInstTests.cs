@@ -192,6 +192,23 @@ public class A10ProcInstTests
         Assert.Equal(0, Int($"select ComBy from ES_WorkItem where WiId='{wiId}'"));
     }
 
+    // A10.J10: work sent back from the next task returns to the item it came from, and the returning item waits again.
+    [Fact]
+    public void WorkIsReturnedToTheSender()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Back", "1002");
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J10b");
+        string next = Commit(p, wf, "PI_J10b", wiId);
+        string prev = "", multi = "";
+        var wis = new cWorkItems();
+        Assert.True(p.giv(next, CESEnum_wfTaskReturnType.backToSender, ref prev, ref wis, ref multi, ""), p.ErrDescription);
+        Assert.Equal(wiId, prev);
+        Assert.Equal(CESEnum_wiState.wiState_Wait, wis.Item(next).State);
+        Assert.Equal("", multi);
+    }
+
     // A10.J13: items whose performer sent them to himself are committed automatically when the task says so.
     [Fact]
     public void SelfSentItemsAreAutoCommitted()
