@@ -1,4 +1,3 @@
-#if A10 // cProcInstRepo compiles only whole (its 8 files); see the part's note for what its files still wait for.
 using System;
 using System.Collections.Generic;
 
@@ -119,4 +118,3 @@ public partial class cProcInstRepo : BOSet1
     private bool f_IfEnableDingChat() => IsImAppEnabled();
     private void _CreateObjectFromRServer() => gjz();
 }
-#endif
