@@ -46,6 +46,8 @@ public class ImServerStandIn : IDisposable
         }
         catch (SocketException) { }
         catch (ObjectDisposedException) { }
+        // Stopped before the thread reached AcceptTcpClient (Mono says "Not listening").
+        catch (InvalidOperationException) { }
     }
 
     public void Dispose() => m_listener.Stop();
