@@ -14,10 +14,10 @@ public partial class cRuleAgent
 
     /// <summary>
     /// A notice text with its variables (&lt;{vTask}&gt;...) and the current record's fields
-    /// (&lt;T3.F17&gt;) put in (see GetIndexSpec_); errTag names the notice in the error raised when
-    /// that fails. An empty text stays empty.
+    /// (&lt;T3.F17&gt;) put in (see GetIndexSpec_); a notice without text gets the default text
+    /// dflt, which also names the notice in the error raised when the text cannot be made.
     /// </summary>
-    public string aka(string spec, string errTag) => GetIndexSpec_(spec, errTag);
+    public string aka(string spec, string dflt) => string.IsNullOrEmpty(spec) ? dflt : GetIndexSpec_(spec, dflt);
 
     /// <summary>The SQL and parameters of a rule spec (see _pszParseSpec_), as the callers outside the agent name it.</summary>
     internal void aip(string specXml, ref string sql, ref cESParams ps, bool isRequest = false, bool bak = false,

@@ -581,11 +581,11 @@ public class A11RulesTests
         Assert.Equal("", bad.aom(Db.St, "rtG" + Run, 0, ref cond, "a11_stock"));
         Assert.NotEqual("", bad.ErrDescription);
 
-        // A notice text gets the workflow's variables; an empty one stays empty.
+        // A notice text gets the workflow's variables; a notice without text gets the default.
         agent.varBag.Clear();
         agent.varBag.Add(RulePubFunc.cst_SysVar_currentTask, "Approve");
         agent.ahu.Add(RulePubFunc.cst_SysVar_CreBy, "ann");
         Assert.Equal("Approve for ann", agent.aka("<" + RulePubFunc.cst_SysVar_currentTask + "> for <" + RulePubFunc.cst_SysVar_CreBy + ">", "tag"));
-        Assert.Equal("", agent.aka("", "tag"));
+        Assert.Equal("default", agent.aka("", "default"));
     }
 }

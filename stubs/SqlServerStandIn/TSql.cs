@@ -62,8 +62,28 @@ namespace SqlServerStandIn
                     if (t.Pre.Length == 0 && sb.Length > 0 && IsWordChar(sb[sb.Length - 1]) && IsWordChar(text[0])) sb.Append(' ');
                     sb.Append(t.Pre).Append(text);
                 }
+                sb.Append(ParamOrder(st));
             }
             return sb.Append(tail).ToString();
+        }
+
+        /// <summary>
+        /// SQL Server lists a routine's parameters (sys.all_parameters) in their order; a select of
+        /// them without an order of its own gets " order by alias.parameter_id", as a join may not
+        /// keep the view's order here.
+        /// </summary>
+        static string ParamOrder(List<T> st)
+        {
+            if (st.Count == 0 || !st[0].Is("select") || st.Any(t => t.Is("order"))) return "";
+            for (int i = 0; i + 2 < st.Count; i++)
+            {
+                if (!(st[i].Is("sys") && st[i + 1].Op(".") && st[i + 2].Is("all_parameters"))) continue;
+                int j = i + 3;
+                if (j < st.Count && st[j].Is("as")) j++;
+                bool alias = j < st.Count && st[j].Kind == K.Word && !st[j].Is("where", "join", "inner", "left", "right", "on", "group", "union");
+                return " order by " + (alias ? st[j].S : "all_parameters") + ".parameter_id";
+            }
+            return "";
         }
 
         static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '#' || c == '@' || c == '$';
