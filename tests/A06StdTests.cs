@@ -278,6 +278,25 @@ public class A06StdTests
     }
 
     [Fact]
+    public void ListIsGroupedByItsGroupColumn()
+    {
+        ESDBTable dt = OrgTable();
+        var l = new ESStdList { Name = "A06List3", GrpType = CESEnum_ListGrpType.GrpOther };
+        l.Ds.DsType = 1;
+        l.Ds.DtId = dt.Id;
+        l.Ds.DtName = dt.Name;
+        l.AddListFld(new CESType_ListFld { FldId = dt.Fields.Item("Parent").Id, FldName = "Parent", DispName = "Parent", IsGrp = true, OrdType = CESEnum_OrdType.eOrderByAsc });
+        l.AddListFld(new CESType_ListFld { FldId = dt.Fields.Item("Code").Id, FldName = "Code", DispName = "Code", OrdType = CESEnum_OrdType.eOrderByAsc });
+        ESStdListRepo repo = Lists();
+        Assert.True(repo.Add(ref l), repo.ErrDescription);
+        Assert.NotEqual("", l.GrpSpec);
+        Assert.Equal(new[] { "", "1" }, Col(Lists().ExecuteGrp(l)));
+        int total = 0;
+        Assert.Equal(new[] { "1", "11", "12" }, Col(Lists().Execute(l, ref total), 1));
+        Assert.Equal(3, total);
+    }
+
+    [Fact]
     public void FormControlOfFixedValuesRunsAndComesBackFromItsExport()
     {
         var c = new ESStdFormControl { Name = "A06Ctrl1", ControlType = CESEnum_StdFormControlType.ecesCombo, MaxOfRow = 2 };
