@@ -2,18 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using ObraVan;
-#if A07
 using ESCore3;
 using ES_Kernel_Complex3;
-#endif
 using Xunit;
 
 /// <summary>
-/// Part A07 (form templates, report tables and fields). The repositories (cTmpRepo, ESRtTableRepo,
-/// ESRtFieldRepo, ...) wait in the Compile Remove list for the rule, agent and standard types of
-/// parts A03, A06 and A11 (see A07JobTests below); these tests cover what is in the build: the
-/// template's sheets and properties, sheet ranges, a user's access level, field encryption,
-/// reference cleanup and the physical-table helpers.
+/// Part A07 (form templates, report tables and fields): the template's sheets and properties, sheet
+/// ranges, a user's access level, field encryption, reference cleanup and the physical-table
+/// helpers; the repositories' jobs are in A07JobTests below.
 /// </summary>
 [Collection("db")]
 public class A07Tests
@@ -217,7 +213,6 @@ public class A07Tests
     }
 }
 
-#if A07 // cTmpRepo, ESTmpClassRepo, ESRtTableRepo, ESRtFieldRepo ... come into the build with the rule types of part A11 (cRuleBase, cRuleQry, cRuleSelectRcId, cRuleAgent), part A03's agent setting (AgentRep.cs: ESAttchField) and part A06's standard repositories.
 /// <summary>The jobs of part A07, run as their callers run them.</summary>
 [Collection("db")]
 public class A07JobTests
@@ -829,4 +824,3 @@ public class A07JobTests
         Assert.Empty(repo.GetAllForDesigner(8888).Where(t => t.RtId == x.RtId));
     }
 }
-#endif
