@@ -324,4 +324,28 @@ public class A05Tests
         Assert.NotEqual("", bad.ErrDescription);
         Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
     }
+
+    // A05.J8 and A05.J7: the facade registers a batch of tables; a field renamed afterwards is saved with the rename
+    // carried to what refers to it (cESM.yl) in the same transaction.
+    [Fact]
+    public void TablesAreRegisteredInABatchAndAFieldIsRenamed()
+    {
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        var dt = new ESDBTable { Name = "A05_Reg", RealName = "A05_Reg" };
+        dt.Fields.Add("Qty", new ESDBField { Name = "Qty", RealName = "Qty", DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int" }, 0);
+        var tables = new ESDBTables();
+        tables.Add(dt.Name, dt, 0);
+        Assert.True(m.SaveRegFldsTablesInBatch(ref tables), m.ErrDescription);
+        Assert.Equal(1, Db.Query("select count(*) from ES_DataField f join ES_DataTable t on t.DtId=f.DtId where t.DtName='A05_Reg' and f.FldName='Qty'").get_fieldsInt(0));
+
+        var repo = new ESCore.RepoInstance.ESDBTableRepo();
+        repo.Connect(Db.St);
+        ESDBTable back = repo.GetOne("A05_Reg");
+        back.Fields.Item("Qty").Name = "Amount";
+        Assert.True(m.saveRegFldsTable(ref back, back.Name), m.ErrDescription);
+        Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id}").get_fieldsText(0));
+    }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using ESCore;
 using ObraVan;
 using Xunit;
@@ -136,5 +137,23 @@ public class A20CasePicTests
         Assert.Equal(Hex(Png(20, 10)), rs.get_fieldsText(4).ToUpper());
         rs.MoveNext();
         Assert.Equal(6, rs.get_fieldsInt(1));
+    }
+
+    // A20.J4: the facade lists a template's records whose pictures or links are kept in the database and those on the file server.
+    [Fact]
+    public void RecordsWithPicturesInTheDatabaseOrOnTheFileServerAreListed()
+    {
+        Db.Exec("insert into ES_Rtfs(RtfId,RtId) values (9701,'A20RT.1'), (9702,'A20RT.1')");
+        Db.Exec("insert into ES_CasePic(RcId,PicNo,Img,RtfId,SaveInto) values ('A20DB1','PD1',decode('01','hex'),9701,0), ('A20NF1','PD2',null,9701,1)");
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,RtfId,SaveInto) values ('A20DB2','LD1',decode('01','hex'),9702,0), ('A20DB1','LD2',decode('01','hex'),9702,0)");
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        string inDb = "", inNfs = "";
+        Assert.True(m.GetRcIdsExsitsLinkAndPic("A20RT.1", ref inDb), m.ErrDescription);
+        Assert.Equal(new[] { "A20DB1", "A20DB2" }, inDb.Split(',').OrderBy(x => x));
+        Assert.True(m.GetRcIdsExsitsLinkAndPicInNFS("A20RT.1", ref inNfs), m.ErrDescription);
+        Assert.Equal("A20NF1", inNfs);
     }
 }
