@@ -55,3 +55,6 @@ create or replace view ES_v_StdOCR as select f.StdId, f.StdName, f.StdType, f.Cr
 create table if not exists ES_Location (ExcelServerRCID varchar(20) not null, RtfId int not null, ExcelServerRN int not null default 0,
   Address varchar(100), RealLat float8, RealLon float8, Latitude float8, Longitude float8, Name varchar(100),
   primary key (ExcelServerRCID, RtfId, ExcelServerRN));
+-- The rules of a template that write data (update, new record, insert/delete detail, delete record, CAX writer, new Word,
+-- web-API writer, procedure), which ESRtTableRepo lists per field and the local cache copies. Here, after part A11's ES_Rules.
+create or replace view ES_v_AllUpdRules as select * from ES_Rules where RuleType in (1, 2, 3, 4, 7, 10, 12, 14, 17);
