@@ -586,6 +586,24 @@ public class A07JobTests
         Assert.Contains(FieldRepo().GetAllFldsInTmp(x.RtId), f => f.Name == "Price");
     }
 
+    // A07.J24: the facade saves a renamed field of a created report table, column and definition together.
+    [Fact]
+    public void FacadeSavesARenamedFieldWithItsColumn()
+    {
+        cTmp x = NewTmp("A07_Fac");
+        NewTable(x, "A07_FacT", true, "Qty", "Price");
+        ESRtTables ts = TableRepo().GetAll(x.RtId);
+        ESRtField f = ts.Item("A07_FacT").Fields.Item("Price");
+        f.Name = "Cost";
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        Assert.True(m.SaveTabFld(ref ts, ref f), m.ErrDescription);
+        Assert.Equal(1, Db.Query("select count(*) from information_schema.columns where table_name='a07_fact' and column_name='cost'").get_fieldsInt(0));
+        Assert.Contains(FieldRepo().GetAllFldsInTmp(x.RtId), g => g.Name == "Cost");
+    }
+
     // A07.J20/J21: a report field is read, kept unique by name, and given a display format.
     [Fact]
     public void ReportFieldIsReadCheckedAndFormatted()
