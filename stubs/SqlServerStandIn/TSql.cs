@@ -240,6 +240,8 @@ namespace SqlServerStandIn
             {
                 T t = l[i], nx = i + 1 < l.Count ? l[i + 1] : null;
                 if (t.Op(".") && nx != null && nx.Op(".")) { l.RemoveAt(i + 1); i--; continue; }          // db..x -> db.x
+                if (!ddl && t.Kind == K.Str && t.S.StartsWith("'") && i > 0 && l[i - 1].Is("as"))      // x as 'name' -> x as "name"
+                { l[i] = new T(K.Quoted, "\"" + t.S.Substring(1, t.S.Length - 2).Replace("''", "'").ToLowerInvariant() + "\"") { Pre = t.Pre }; continue; }
                 if (t.Is("dbo") && nx != null && nx.Op("."))                                            // db.dbo.x / dbo.x -> x
                 {
                     l.RemoveRange(i, 2);
