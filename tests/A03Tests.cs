@@ -809,7 +809,7 @@ public class A03Tests
     [Fact]
     public void AnAgentIsAppointedFoundRevokedAndADelegationEndsOnItsDueDay()
     {
-        ESUser boss = Saved("a03boss"), agent = Saved("a03agent");
+        ESUser boss = Saved("a03chief"), agent = Saved("a03agent");
         var x = new ESBasic.ObjectManagement.Data.ESAgentSet { ClientID = boss.Id, BeginTime = DateTime.Now.AddDays(-1), DueTime = DateTime.Today.AddDays(3) };
         x.AddItem(agent.Id, 0, "");
         var repo = Repo<ESAgentSetRepo>();
@@ -819,7 +819,7 @@ public class A03Tests
         Assert.Equal(agent.Id.ToString(), ((System.Xml.XmlElement)cur.Scope.FirstChild).GetAttribute("AgentUserID"));
         string clients = "";
         Assert.True(Repo<ESAgentSetRepo>().GetClients(agent.Id, ref clients));
-        Assert.StartsWith(boss.Id + "|N a03boss|", clients);
+        Assert.StartsWith(boss.Id + "|N a03chief|", clients);
 
         Assert.True(Repo<ESAgentSetRepo>().Revoke(ref x));
         repo = Repo<ESAgentSetRepo>();
