@@ -227,7 +227,8 @@ namespace ObraVan
         public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = true, bool b5 = false)
         {
             ClearErr();
-            if (!GetList(filterOnMainOnly, false, "", false, mainFlds, "", false, false, 1)) return false;
+            // With no filter on the main table the sub tables' filters pick the row (ESQryRepo.GetOne filters ES_StdQry.StdId).
+            if (!GetList(filterOnMainOnly && m_main.HasFilter, false, "", false, mainFlds, "", false, false, 1)) return false;
             if (m_main.RecordNum == 0)
             {
                 SetErr(DBHelper.MsgNoRecord(m_main.TableName), CESEnum_ErrType.Customed);
