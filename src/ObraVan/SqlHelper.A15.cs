@@ -14,9 +14,9 @@ namespace ObraVan
             total = rs.get_fieldsInt(0);
             if (pageSize > 0)
             {
-                if (pageNo < 0) pageNo = 0;
+                if (pageNo < 1) pageNo = 1;   // pages count from 1 (ESQryRepo.GetData, cRuleAgent.ApplySimple default to page 1)
                 sql += (System.Text.RegularExpressions.Regex.IsMatch(sql, @"\border\s+by\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ? "" : " order by 1")
-                    + " offset " + pageNo * pageSize + " rows fetch next " + pageSize + " rows only";
+                    + " offset " + (pageNo - 1) * pageSize + " rows fetch next " + pageSize + " rows only";
             }
             rs = dba.ExecQuery(sql, null);
             if (rs == null) throw new ESDBException(dba.errDescription);
