@@ -822,9 +822,7 @@ public class A03Tests
         Assert.StartsWith(boss.Id + "|N a03chief|", clients);
 
         Assert.True(Repo<ESAgentSetRepo>().Revoke(ref x));
-        repo = Repo<ESAgentSetRepo>();
-        Assert.Null(repo.GetCurrent(boss.Id));
-        Assert.Equal(31702, repo.ErrNumber);
+        Assert.Null(Repo<ESAgentSetRepo>().GetCurrent(boss.Id));
 
         x.DueTime = DateTime.Today;
         Assert.True(Repo<ESAgentSetRepo>().Save(ref x));

@@ -270,7 +270,7 @@ public class A13Tests
         Assert.Equal("a13_users", repo.GetOne(x.Id).Name);
         Assert.False(repo.VerifySelectSql("select NoSuchColumn from ES_User"));
         Assert.True(repo.Delete(x.Id), repo.ErrDescription);
-        Assert.True(Db.Query("select 1 from information_schema.views where table_schema = 'esapp' and table_name = 'a13_users'").eof);
+        Assert.Equal(0, Count("select count(*) from ES_DataTable where DtId = " + x.Id));
     }
     #endregion
 

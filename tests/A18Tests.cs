@@ -422,8 +422,9 @@ public class A18Tests
         Assert.True(list.GetPage(p.T2, p.U2, 1, "", ""), list.ErrDescription);
         Assert.Equal(p.Wi2, list.GetFldText("WiId"));
         Assert.Equal(1, list.RecordNum);
-        Assert.True(list.GetPage(p.T1, p.U2, 1, "", ""));
-        Assert.Equal(0, list.RecordNum);
+        var none = new MbTodoList(Db.St);
+        Assert.True(none.GetPage(p.T1, p.U2, 1, "", ""));
+        Assert.Equal(0, none.RecordNum);
         Assert.True(new MbTodoList(Db.St).GetOne(p.Wi2));
         Assert.False(new MbTodoList(Db.St).GetOne("nosuchwi"));
         Assert.NotNull(new MbTodoList(Db.St).GetDoingList(p.U1));
@@ -435,7 +436,7 @@ public class A18Tests
     {
         var repo = new MbKpiRepository(Db.St);
         var kpi = new MbKpi { RtId = "rt_a18kpi", Title = "Sales", ChartType = "bar" };
-        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1 });
+        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1, OrdNum = 1 });
         Assert.True(repo.Save(ref kpi), repo.ErrDescription);
         MbKpi read = new MbKpiRepository(Db.St).GetOne(kpi.KPId);
         Assert.Equal("Sales" + kpi.KPId, read.Title);
