@@ -123,4 +123,49 @@ public class A24FacadeTests
         Assert.True(Facade().SendFWNotify());
         Assert.Equal(0, Db.Query("select SendState from ES_FW where TodoWis='A24W2'", "ESSystem").get_fieldsInt(0));
     }
+
+    [Fact]
+    public void ACaseIsMadeSavedOpenedAndDeleted()
+    {
+        string n = "A24_Case" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        A07JobTests.NewTable(x, n + "T", true, "Qty");
+        Db.Exec("delete from ES_SesLog where SesId='A24S2'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A24S2', 1, 'admin', 'admin', getdate())", "ESSystem");
+        var m = new cESM();
+        m.Connect(State("A24S2"), "", "A24KEY");
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        Assert.Equal(x.RtId, Db.Query("select RtId from ES_RepCase where RcId='" + rcId + "'").get_fieldsText(0));
+        string autoIds = "", prompt = "", openIds = "", wiIds = "", reSave = "";
+        Assert.True(m.CaseSave(kk, x.RtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref reSave, true), m.ErrDescription);
+        var open = new cOpenResult();
+        Assert.True(m.CaseOpen(ref open, rcId, true), m.ErrDescription);
+        Assert.Equal(x.RtId, open.rtId);
+        var result = new cSaveResult();
+        Assert.True(m.CaseDelete(rcId, x.RtId, ref result), m.ErrDescription);
+        Assert.True(Db.Query("select RtId from ES_RepCase where RcId='" + rcId + "'").eof);
+    }
+
+    [Fact]
+    public void ToDoCountAndInfoOfAUserWithNothingToDo()
+    {
+        cESM m = Facade();
+        string notes = "";
+        Assert.Equal(0, m.GetCurrentMsgNum(9901, DateTime.Now.AddDays(-1), ref notes));
+        Assert.Equal(0, m.ErrNumber);
+        Assert.Equal("", m.GetToDoInfo("A24NOWI", 9901));
+        Assert.Equal(0, m.ErrNumber);
+    }
+
+    [Fact]
+    public void DesignRightsAreListedAndHandedOver()
+    {
+        cESM m = Facade();
+        Assert.True(m.GetDesignAcl(9901).StartsWith("<itms"), m.ErrDescription);
+        Assert.True(m.HandOverDesign(9901, 9902), m.ErrDescription);
+        Assert.False(m.HandoverJob("A24RT", 9901, 9902));
+    }
 }
