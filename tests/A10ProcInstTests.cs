@@ -126,6 +126,22 @@ public class A10ProcInstTests
         Assert.Equal(1, Int($"select count(*) from ES_WiLink where PrevWiId='{wiId}' and WiId='{next}'"));
     }
 
+    // A10.J5: a parallel task gives each performer a work item; the first keeps the record, the others work on copies of it.
+    [Fact]
+    public void ParallelTaskGivesEachPerformerAnItem()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Par", "1,1002", t => t.Flag = CESEnum_wftaskCoManner.parallel);
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J5p");
+        string[] next = Commit(p, wf, "PI_J5p", wiId).Split(',');
+        Assert.Equal(2, next.Length);
+        Assert.Equal("PI_J5p", Text($"select RcId from ES_WorkItem where WiId='{next[0]}'"));
+        Assert.NotEqual("PI_J5p", Text($"select RcId from ES_WorkItem where WiId='{next[1]}'"));
+        Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next[1]}'"));
+        Assert.Equal((int)CESEnum_wiType.ParallelWi, Int($"select WiType from ES_WorkItem where WiId='{next[1]}'"));
+    }
+
     // A10.J6: the performers of a new work item get the task's to-do mail and news.
     [Fact]
     public void PerformersAreNotified()
