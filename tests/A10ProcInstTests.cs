@@ -94,6 +94,25 @@ public class A10ProcInstTests
         Assert.Equal(1, Int($"select UserId from ES_WiTodo where WiId='{wis[0]}'"));
     }
 
+    // A10.J3/J5 errors: no process starts for a template without a workflow; work is not routed to a task nobody may do.
+    [Fact]
+    public void NoStartWithoutWorkflowNoRouteWithoutPerformers()
+    {
+        var ops = new cRcOperators();
+        ops.Add(new CESType_RcOperator { RcId = "PI_E1", opUser = Admin });
+        string wiIds = "", piIds = "", tName = "";
+        int tId = 0;
+        cProcInstRepo p = Repo();
+        Assert.False(p.Start("no_such_rt", "PI_E1", ref wiIds, ref piIds, ref tId, ref tName, ops));
+        Assert.NotEqual("", p.ErrDescription);
+
+        User(1003, "pi_gone", 2);
+        cWorkflow wf = Flow("A10_PI_Nobody", "1003");
+        string wiId = Start(p, wf, "PI_E2");
+        var e = Assert.Throws<ESProgException>(() => Commit(p, wf, "PI_E2", wiId));
+        Assert.Contains("35513", e.Message);
+    }
+
     // A10.J4: a task's performers are its scopes' users who may act; an actor scope names the starter.
     [Fact]
     public void TaskUsersAreWorkedOut()
@@ -140,6 +159,20 @@ public class A10ProcInstTests
         Assert.NotEqual("PI_J5p", Text($"select RcId from ES_WorkItem where WiId='{next[1]}'"));
         Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next[1]}'"));
         Assert.Equal((int)CESEnum_wiType.ParallelWi, Int($"select WiType from ES_WorkItem where WiId='{next[1]}'"));
+    }
+
+    // A10.J5: a multi-person task gives each performer an item on the same record, and a host item that gathers them.
+    [Fact]
+    public void MultiPersonTaskGathersItsItemsUnderAHost()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Multi", "1,1002", t => t.Flag = CESEnum_wftaskCoManner.MultiFill);
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J5m");
+        string next = Commit(p, wf, "PI_J5m", wiId);
+        Assert.Equal(2, next.Split(',').Length);
+        Assert.Equal(3, Int("select count(*) from ES_WorkItem where RcId='PI_J5m' and TId=" + wf.Tasks.Item("Check").TId));
+        Assert.Equal(1, Int($"select count(*) from ES_WorkItem where RcId='PI_J5m' and WiType={(int)CESEnum_wiType.MultiBeginWi}"));
     }
 
     // A10.J6: the performers of a new work item get the task's to-do mail and news.
