@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ObraVan;
+using ESCore.Entity;
 using Xunit;
 
 [Collection("db")]
