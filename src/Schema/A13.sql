@@ -99,6 +99,3 @@ begin
   return coalesce((select t.Enable from ES_AutoTask t where t.TaskId = p_taskid), 0);
 end $f$;
 create or replace view ES_v_TmpRmd as select r.*, ES_f_TaskEnable(r.TaskId) as Enable from ES_TmpRmd r;
--- The numbers issued to sessions, as ESSessionRepo (A01) reads them when it ends sessions; here
--- because the files run in name order and ES_IdUsed (A06) must exist first.
-create or replace view ES_v_IdUsed as select * from ES_IdUsed;
