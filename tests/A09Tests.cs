@@ -197,4 +197,31 @@ public class A09Tests
         Assert.True(rela.DeleteDocRela(90));
         Assert.Equal(0, rela.GetRcForDoc(90).Count);
     }
+
+    [Fact]
+    public void CaseDataAndTheWorkbenchRightsOfATemplate() // J9, J6
+    {
+        cTmp x = A07JobTests.NewTmp("A09_Lst");
+        A07JobTests.NewTable(x, "A09_LstT", true, "Qty");
+        NewCase("A09G1", x.RtId, "listed");
+        Db.Exec("insert into A09_LstT (Qty, ExcelServerRcId, ExcelServerRtId) values (7, 'A09G1', '" + x.RtId + "')");
+        var tables = new ESCore3.ESRtTableRepo();
+        tables.Connect(Db.St);
+        ESRtTables ts = tables.GetAll(new ESSchema.CESType_FilterRtTable { RtId = x.RtId, CreatedOnly = true }, true, false, false);
+        // J6: the workbench takes the user's rights on the template onto its tables.
+        A07Tests.Grant(x.RtId, 1, "R");
+        var facade = new cESM();
+        var st = new CESTypeConnState { db = "ESApp" };
+        st.loginInfo.userId = 1; st.loginInfo.userName = "admin"; st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        facade.Connect(st);
+        var acl = new cUserTmpAcl();
+        Assert.True(facade.GetBenchTmpTable_auth(ref ts, ref acl, x.RtId, 1, new ESCore3.CESType_UserOption()), facade.ErrDescription);
+        Assert.NotEqual("", ts.Item(0).cmf);
+        var data = new cGetData();
+        data.Connect(Db.St);
+        Assert.Equal("listed", data.GetRcData("A09G1").get_fieldsText("RcDesc"));
+        Assert.True(data.GetWorkItemData("A09G1").eof);
+        // GetData pages the rows of the table with the record's columns; it waits for BOTable.FldNames to give
+        // a sub table's column its alias and expression (rep.LstFiller as _lstFiller, isNull(wt.prtEnabled,0) as _dealPrt).
+    }
 }
