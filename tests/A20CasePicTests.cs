@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using ESCore;
 using ObraVan;
 using Xunit;
@@ -107,5 +108,52 @@ public class A20CasePicTests
         Assert.Equal("PG2.jpg", pics.GetPicLinkFileName(CESEnum_PicOrLink.ePic, "PG2,PG9")["PG2"]);
         Assert.Equal("notes.txt", pics.GetPicLinkFileName(CESEnum_PicOrLink.eLink, "LG1")["LG1"]);
         Assert.Empty(pics.GetPicsToLocal("PG9", Path.Combine(Dir, "pics")));
+    }
+
+    // A20.J3: pictures sent as base64 are stored under the numbers their table's rows hold, at the rows' cells.
+    [Fact]
+    public void Base64PicturesAreStoredAtTheCellsOfTheRowsHoldingTheirNumbers()
+    {
+        Db.Exec("drop table if exists a20_batch; create table a20_batch (Pic varchar(20), ExcelServerRcId varchar(20), ExcelServerRn int, ExcelServerCn int)");
+        Db.Exec("insert into a20_batch values ('PB1','A20BR1',2,0), ('PB2','A20BR1',3,0)");
+        var t = new ESRtTable { Name = "a20_batch" };
+        t.Fields.Add(new ESRtField { Id = 501, Name = "Pic", Rf = 4, Cf = 2, BaseType = CESEnum_BaseType.esBaseTypePic });
+        var ts = new ESRtTables();
+        ts.Add(t.Name, t, 1);
+        string png = Convert.ToBase64String(Png(20, 10));
+        var infos = new Dictionary<string, List<CESType_PicOrLinkInfoByBase64>>
+        {
+            ["a20_batch"] = new List<CESType_PicOrLinkInfoByBase64>
+            {
+                new CESType_PicOrLinkInfoByBase64 { iType = 1, base64 = png, fileName = "a.png", no = "PB1", rtfId = 501, rtfName = "Pic" },
+                new CESType_PicOrLinkInfoByBase64 { iType = 1, base64 = png, fileName = "b.png", no = "PB2", rtfId = 501, rtfName = "Pic" },
+            }
+        };
+        var pics = Pics();
+        Assert.True(pics.BatchInsPicOrLink(infos, "", ts), pics.ErrDescription);
+        IESRecordset rs = Db.Query("select PicNo, R, C, RtfId, encode(Img,'hex') from ES_CasePic where RcId='A20BR1' order by PicNo");
+        Assert.Equal(2, rs.rowCount);
+        Assert.Equal(new object[] { "PB1", 5, 2, 501 }, new object[] { rs.get_fieldsText(0), rs.get_fieldsInt(1), rs.get_fieldsInt(2), rs.get_fieldsInt(3) });
+        Assert.Equal(Hex(Png(20, 10)), rs.get_fieldsText(4).ToUpper());
+        rs.MoveNext();
+        Assert.Equal(6, rs.get_fieldsInt(1));
+    }
+
+    // A20.J4: the facade lists a template's records whose pictures or links are kept in the database and those on the file server.
+    [Fact]
+    public void RecordsWithPicturesInTheDatabaseOrOnTheFileServerAreListed()
+    {
+        Db.Exec("insert into ES_Rtfs(RtfId,RtId) values (9701,'A20RT.1'), (9702,'A20RT.1')");
+        Db.Exec("insert into ES_CasePic(RcId,PicNo,Img,RtfId,SaveInto) values ('A20DB1','PD1',decode('01','hex'),9701,0), ('A20NF1','PD2',null,9701,1)");
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,RtfId,SaveInto) values ('A20DB2','LD1',decode('01','hex'),9702,0), ('A20DB1','LD2',decode('01','hex'),9702,0)");
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        string inDb = "", inNfs = "";
+        Assert.True(m.GetRcIdsExsitsLinkAndPic("A20RT.1", ref inDb), m.ErrDescription);
+        Assert.Equal(new[] { "A20DB1", "A20DB2" }, inDb.Split(',').OrderBy(x => x));
+        Assert.True(m.GetRcIdsExsitsLinkAndPicInNFS("A20RT.1", ref inNfs), m.ErrDescription);
+        Assert.Equal("A20NF1", inNfs);
     }
 }
