@@ -145,7 +145,7 @@ public class A11RulesTests
     private static int s_dtId = 9100;
 
     /// <summary>Registers (ES_DataTable/ES_DataField) and makes a data table with the system columns and the given number and text fields.</summary>
-    private static int DataTable(string name, string numFlds, string textFlds)
+    internal static int DataTable(string name, string numFlds, string textFlds)
     {
         Db.Exec("drop table if exists " + name);
         var cols = numFlds.Split(',').Where(f => f != "").Select(f => f + " float").Concat(textFlds.Split(',').Where(f => f != "").Select(f => f + " varchar(50)"));
@@ -164,7 +164,7 @@ public class A11RulesTests
     }
 
     /// <summary>The SQL of a rule's spec for the application database (usedb 1, else its only spec), its parameters bound.</summary>
-    private static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
+    internal static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
     {
         var doc = new System.Xml.XmlDocument();
         doc.LoadXml(ruleSpec);

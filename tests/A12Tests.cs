@@ -346,4 +346,39 @@ public class A12Tests
         Assert.Null(Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId));
     }
     #endregion
+
+    #region A12.J9 writer rules
+    [Fact]
+    public void WriterRuleSelectsWhatIsSentToTheApi()
+    {
+        A11RulesTests.DataTable("a12_orders", "Qty", "No");
+        Db.Exec("insert into a12_orders (No, Qty) values ('o1', 3), ('o2', 0)");
+        string name = "a12_" + Pubfunc.RandomString(5).ToLower();
+        ESWebApi api = StockApi(name, false);
+        var repo = Repo<ESWebApiRepo>();
+        Assert.True(repo.Add(ref api), repo.ErrDescription);
+        int fid = api.RequestTabs.Single().Flds.Single().ApiFId;
+        var rule = new ClassLibraryESRule.cRuleWebApiWriter { RtId = "rt" + name, RuleName = "send", Op = "1", WebApiIdDest = api.Id, Dts = "a12_orders",
+            FilterCond = "a12_orders.Qty > 0" };
+        rule.FillManner.Add(fid, "item", "a12_orders.No", CESEnum_BaseType.esBaseTypeString);
+        var wr = Repo<cRuleWebApiWriterRepo>();
+        Assert.True(wr.Add(ref rule), wr.ErrDescription);
+        // One row per request, a column per API field (F and the field's id).
+        using (IESRecordset rs = Db.Query(A11RulesTests.SpecSql(rule.RuleSpec)))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("o1", rs.get_fieldsText("F" + fid));
+        }
+        ClassLibraryESRule.cRuleWebApiWriter read = Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId, true);
+        Assert.Equal(name, read.WebApiDest.Name);
+        Assert.Equal("a12_orders.No", read.FillManner.Item(0).Expr);
+        Assert.Single(Repo<cRuleWebApiWriterRepo>().GetList(rule.RuleId));
+        // An expression over a table the rule does not name is refused.
+        read.FillManner.Item(0).Expr = "a12_nosuch.No";
+        var upd = Repo<cRuleWebApiWriterRepo>();
+        Assert.False(upd.Update(ref read));
+        Assert.True(Repo<cRuleWebApiWriterRepo>().Delete(rule.RuleId));
+        Assert.Null(Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId));
+    }
+    #endregion
 }
