@@ -1,4 +1,3 @@
-#if A03 // ESUserRepo compiles only whole (its 10 files, with ESDeptRepo and ESUser1); they wait for ESCasePic and CESType_PicOrLinkInfo (A20, A07's ESRtFields), ESGlobalSafeRepo (shared types), ESSysSettingRepo/ESApplicationRepo (A02), ESImQ/ESMailQ (A14) and DingAppRepository (A19) in the build.
 using System;
 using System.Collections.Generic;
 using ObraVan;
@@ -155,4 +154,3 @@ public partial class ESUserRepo : BOSet
         public string GetString(string key, string dft = "") => em.gby(key, dft);
     }
 }
-#endif

@@ -320,7 +320,6 @@ public class A03Tests
         Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = 9902 and APF01 is null"));
     }
 
-#if A03 // ESUserRepo and ESDeptRepo come into the build whole: see ESUserRepo.6.cs for what they wait for.
     // --- Users (J1..J16), through ESUserRepo as the server and the admin console call it.
 
     private static ESUserRepo Users(string db = "") => Repo<ESUserRepo>(db);
@@ -831,5 +830,4 @@ public class A03Tests
         Assert.Equal(31714, repo.ErrNumber);
         Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));
     }
-#endif
 }
