@@ -112,8 +112,8 @@ begin
     || rtf || ' f on f.RtfId = u.RtfIdDest';
   execute 'create or replace view ES_v_URuleFillRt as select u.*, f.FldName, f.BaseType, f.RttId, t.Style, f.RtfNo, t.DtName
     from ES_URuleFillRt u left join ' || rtf || ' f on f.RtfId = u.RtfIdDest left join ' || rtt || ' t on t.RttId = f.RttId';
-  execute 'create or replace view ES_v_RuleInsDeta as select u.*, d.DtName, m.RtName as RtNameDest from ES_RuleInsDetail u
-    left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest';
+  execute 'create or replace view ES_v_RuleInsDeta as select u.*, d.DtName, m.RtName as RtNameDest, r.RtId from ES_RuleInsDetail u
+    left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest left join ES_Rules r on r.RuleId = u.RuleId';
   execute 'create or replace view ES_v_RuleDelDeta as select u.*, d.DtName, m.RtName as RtNameDest from ES_RuleDelDetail u
     left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest';
   execute 'create or replace view ES_v_RuleDelCase as select u.*, m.RtName as RtNameDest from ES_RuleDelCase u left join '
