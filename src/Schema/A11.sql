@@ -124,6 +124,15 @@ begin
     || tmp || ' m on m.RtId = u.RtIdDest';
 end $a11$;
 
+-- The data-writing rules' parts the client's local cache copies with a template's rules
+-- (LocalDB.GetRuleDefFromTmpDB): the update rules, the new-case rules' auto-commit flag, and the
+-- destination template of every rule kind that has one.
+create or replace view ES_v_RuleUpd_CalcState as select RuleId, DtIdDest from ES_RuleUpd;
+create or replace view ES_v_RuleUpd_AutoCommit as select RuleId, AutoCommit from ES_RuleNewCase;
+create or replace view ES_v_RuleUpd_RtIdDest as select RuleId, RtIdDest from ES_RuleInsDetail
+  union all select RuleId, RtIdDest from ES_RuleDelDetail union all select RuleId, RtIdDest from ES_RuleDelCase
+  union all select RuleId, RtIdDest from ES_RuleNewCase union all select RuleId, RtIdDest from ES_RuleNewWord;
+
 -- The current user's system variables the rules read (RulePubFunc.f_getUserInfo): {vUserName},
 -- {vDept}, {vOrg}, ... and the date and time of the database server.
 create or replace view ES_v_sysVar_User1 as select u.UserId, u.UserName as vUserName, u.UserLogin as vUserLogin, d.DeptNo as vDeptNo,
