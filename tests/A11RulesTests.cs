@@ -588,4 +588,41 @@ public class A11RulesTests
         Assert.Equal("Approve for ann", agent.aka("<" + RulePubFunc.cst_SysVar_currentTask + "> for <" + RulePubFunc.cst_SysVar_CreBy + ">", "tag"));
         Assert.Equal("default", agent.aka("", "default"));
     }
+
+    [Fact]
+    public void FacadeRunsTheRulesOfARecordInOneTransaction()
+    {
+        int dtId = DataTable("a11_exq", "Qty,Amt", "No");
+        Db.Exec("insert into a11_exq (No, Qty, Amt) values ('a', 2, 0), ('b', 0, 0)");
+        string n = "A11_Ex" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        A07JobTests.NewTable(x, n + "T", true, "Qty");
+        var rule = new cRuleUpd { RtId = x.RtId, RuleName = "double", Op = "1", DtIdDest = dtId, DtNameDest = "a11_exq", FilterCond = "a11_exq.Qty > 1" };
+        rule.SetManner.Add("Amt", Fill(dtId, 2, "Amt", "a11_exq.Qty * 2"), dtId * 100 + 2);
+        rule.MakeDesc();
+        var repo = R2<cRuleUpdRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec("delete from ES_SesLog where SesId='A11S1'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S1', 1, 'admin', 'admin', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "A11S1";
+        var m = new cESM();
+        m.Connect(st, "", "A11KEY");
+        var rules = new cRules();
+        rules.Add(rule.RuleId, rule, 0);
+        string openIds = "", words = "", reSave = "";
+        Assert.True(m.ExecURules(rules, x.RtId, "rcA11", ref openIds, ref words, ref reSave), m.ErrDescription);
+        using (IESRecordset rs = Db.Query("select Amt from a11_exq order by No"))
+        {
+            Assert.Equal(4.0, rs.get_fieldsDouble(0));
+            rs.MoveNext();
+            Assert.Equal(0.0, rs.get_fieldsDouble(0));
+        }
+        // A rule that fails leaves nothing done.
+        Db.Exec("update a11_exq set Amt = 0");
+        var bad = new cRuleUpd { RtId = x.RtId, RuleName = "bad", RuleId = "badA11", RuleSpec = "<specs><spec usedb=\"1\" sql=\"update a11_exq set Amt = 1;update a11_nosuch set x = 1\"/></specs>" };
+        rules.Add(bad.RuleId, bad, 0);
+        Assert.False(m.ExecURules(rules, x.RtId, "rcA11", ref openIds, ref words, ref reSave));
+        Assert.Equal(0, Db.Query("select count(*) from a11_exq where Amt <> 0").get_fieldsInt(0));
+    }
 }
