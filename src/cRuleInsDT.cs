@@ -93,6 +93,12 @@ public class cRuleInsDT : cRuleBase
                     orders.Add(sql + (f.Ord == CESEnum_OrdType.eOrderByDesc ? " desc" : ""));
             }
             if (selects.Count == 0) throw new ESUserInputException(GetErrMsg(35815));
+            if (RuleType == Enum_RuleType.eRuleMail)
+            {
+                // The server queues each row under its application and mail kind (cESM.AddMailQueue).
+                if (!selects.ContainsKey(_AddSquareBrackets("AppId"))) selects[_AddSquareBrackets("AppId")] = st.loginInfo.appId.ToString();
+                if (!selects.ContainsKey(_AddSquareBrackets("EmType"))) selects[_AddSquareBrackets("EmType")] = ((int)CESEnum_mailType.emUnknow).ToString();
+            }
             if (!string.IsNullOrEmpty(FilterCond))
             {
                 string where = "", having = "";

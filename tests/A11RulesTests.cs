@@ -625,4 +625,39 @@ public class A11RulesTests
         Assert.False(m.ExecURules(rules, x.RtId, "rcA11", ref openIds, ref words, ref reSave));
         Assert.Equal(0, Db.Query("select count(*) from a11_exq where Amt <> 0").get_fieldsInt(0));
     }
+
+    [Fact]
+    public void FacadeQueuesOneMailPerRowOfAMailRule()
+    {
+        int q = DataTable("a11_mq2", "EmType", "MailTo,EmSubject,EmBody");
+        DataTable("a11_cust2", "Amt", "Mail,Name");
+        Db.Exec("insert into a11_cust2 (Mail, Name, Amt) values ('a@x', 'A', 5), ('b@x', 'B', 50)");
+        string n = "A11_Mail" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        A07JobTests.NewTable(x, n + "T", true, "Qty");
+        var rule = new cRuleInsDT { RtId = x.RtId, RuleName = "remind", Op = "1", RuleType = Enum_RuleType.eRuleMail, Dts = "a11_cust2",
+            DtIdDest = q, DtNameDest = "a11_mq2", FilterCond = "a11_cust2.Amt > 10" };
+        rule.SetManner.Add("MailTo", Fill(q, 2, "MailTo", "a11_cust2.Mail", CESEnum_BaseType.esBaseTypeString), q * 100 + 2);
+        rule.SetManner.Add("EmSubject", Fill(q, 3, "EmSubject", "'Dear ' + a11_cust2.Name", CESEnum_BaseType.esBaseTypeString), q * 100 + 3);
+        rule.SetManner.Add("EmBody", Fill(q, 4, "EmBody", "'Your balance is high'", CESEnum_BaseType.esBaseTypeString), q * 100 + 4);
+        rule.MakeDesc();
+        var repo = R2<cRuleInsDTRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec("delete from ES_SesLog where SesId='A11S2'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S2', 1, 'admin', 'admin', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "A11S2";
+        var m = new cESM();
+        m.Connect(st, "", "A11KEY2");
+        var rules = new cRules();
+        rules.Add(rule.RuleId, rule, 0);
+        string openIds = "", words = "", reSave = "";
+        Assert.True(m.ExecURules(rules, x.RtId, "rcA11M", ref openIds, ref words, ref reSave), m.ErrDescription);
+        using (IESRecordset rs = Db.Query("select MailTo, EmSubject from ES_MailQ where RcId = 'rcA11M'", "ESSystem"))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("b@x", rs.get_fieldsText(0));
+            Assert.Equal("Dear B", rs.get_fieldsText(1));
+        }
+    }
 }
