@@ -221,8 +221,9 @@ namespace ObraVan
         }
 
         /// <summary>
-        /// Reads the first row matching the filters, with the sub tables read together with it and
-        /// those named in subTabNames. False, with an error, when there is no such row.
+        /// Reads the first row matching the filters, with the sub tables read together with it, or only
+        /// those named in subTabNames when it names some (cWorkflowRepo.GetOne "basic", GetOneWithTask:
+        /// a workflow without its other tables). False, with an error, when there is no such row.
         /// </summary>
         public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = true, bool b5 = false)
         {
@@ -234,7 +235,7 @@ namespace ObraVan
                 SetErr(DBHelper.MsgNoRecord(m_main.TableName), CESEnum_ErrType.Customed);
                 return false;
             }
-            return LoadSubs(SubTablesToGet_() + "," + subTabNames, new[] { 0 });
+            return LoadSubs(string.IsNullOrEmpty(subTabNames) ? SubTablesToGet_() : subTabNames, new[] { 0 });
         }
 
         /// <summary>
