@@ -143,6 +143,10 @@ public class A10ProcInstTests
         Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
         Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next}'"));
         Assert.Equal(1, Int($"select count(*) from ES_WiLink where PrevWiId='{wiId}' and WiId='{next}'"));
+        // The last step leads only to the end: the process is finished and no item is made.
+        Assert.Equal("", Commit(p, wf, "PI_J5", next, "Check"));
+        Assert.Equal(2, Int("select count(*) from ES_WorkItem where RcId='PI_J5'"));
+        Assert.Equal(1, Int($"select State from ES_WfCase where PiId=(select PiId from ES_WorkItem where WiId='{next}')"));
     }
 
     // A10.J5: a parallel task gives each performer a work item; the first keeps the record, the others work on copies of it.
