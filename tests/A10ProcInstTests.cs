@@ -262,6 +262,22 @@ public class A10ProcInstTests
         Assert.Equal("", multi);
     }
 
+    // A10.J12: the next steps of a task and who will be assigned to them.
+    [Fact]
+    public void NextStepsAndTheirPerformersAreTold()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Plan", "1002");
+        cProcInstRepo p = Repo();
+        string next = "", users = "";
+        cWorkflow loaded = null;
+        p.gja("", wf.RtId, "PI_J12", wf.Tasks.Item("Start").TId, ref next, ref loaded);
+        int check = wf.Tasks.Item("Check").TId;
+        Assert.Equal(check.ToString(), next);
+        p.gjd(Admin, "PI_J12", loaded.Tasks.ItemById(check), "", ref users);
+        Assert.Equal("1002", users);
+    }
+
     // A10.J13: items whose performer sent them to himself are committed automatically when the task says so.
     [Fact]
     public void SelfSentItemsAreAutoCommitted()
