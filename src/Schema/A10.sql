@@ -205,3 +205,6 @@ create or replace view ES_v_WiOpenState as select wi.WiId, wi.State, wi.WiType, 
 -- Prints with the printing user's name and the client (computer, address).
 create or replace view ES_v_CasePrtLog as select p.*, t.TName, u.UserName, coalesce(p.Computer, '') || coalesce('(' || p.Ip || ')', '') as Client
   from ES_CasePrtLog p left join ES_WfTask t on t.TId = p.TId left join ES_User u on u.UserId = p.PrtUId;
+
+-- Design rights and their hand-over (cESM.GetDesignAcl/HandOverDesign) read who created a Word template, as of a template.
+alter table ES_TmpWord add column if not exists CreUId int default 0;
