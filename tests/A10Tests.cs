@@ -175,4 +175,40 @@ public class A10Tests
         auth.glx(ref starter, ref ops, ref last);
         Assert.True(last && !starter && !ops);
     }
+
+    [Fact]
+    public void ATaskNamesTheFieldsWhoseDataItsUndoDeletes()
+    {
+        cWorkflow wf = Flow("RT_DEL");
+        cWfTask check = wf.Tasks.Item("Check");
+        check.Flds.Add(new CESType_wftFld { RtfId = 31, DelData = true });
+        check.Flds.Add(new CESType_wftFld { RtfId = 32, Editable = true });
+        Assert.True(Repo().Save(ref wf), "save");
+        Assert.Equal("31", Repo().gpy(check.TId));
+        Assert.Equal("", Repo().gpy(wf.Tasks.Item("End").TId));
+    }
+
+    [Fact]
+    public void AJointItemGathersItsArrivals()
+    {
+        cWorkflow wf = Flow("RT_JNT");
+        Assert.True(Repo().Save(ref wf), "save");
+        cWfTask end = wf.Tasks.Item("End");
+        var wis = new cWorkItemRepo();
+        wis.Connect(Db.St);
+        bool exists = false;
+        Assert.Equal(0, wis.FindByTask(end, "JNTP", ref exists).Count);
+        Assert.False(exists);
+        wis.InsertOnBatch(new cWorkItem { WiId = "JNT0", RcId = "JNTRC", TId = end.TId, PiId = "JNTP", WiType = CESEnum_wiType.JointWi,
+            ReceiveRtId = "JNTA", HandledIds = "JNTA", UpNewIds = "1" });
+        cWorkItems found = wis.FindByTask(end, "JNTP", ref exists);
+        Assert.True(exists);
+        cWorkItem joint = found.Item("JNT0");
+        Assert.Equal("JNTA", joint.HandledIds);
+        wis.UpdateJoinerIds(ref joint, "JNTB,JNTA");
+        Assert.Equal("JNTA,JNTB", joint.HandledIds);
+        Assert.Equal(2, Db.Query("select SubWiNum from ES_VirtualWi where WiId = 'JNT0'").get_fieldsInt(0));
+        Assert.Equal("JNTA,JNTB", wis.FindByTask(end, "JNTP", ref exists).Item("JNT0").HandledIds);
+        Assert.False(Db.Query("select 1 from ES_WiTodo where WiId = 'JNT0' and UserId = 1").eof);
+    }
 }

@@ -2383,11 +2383,15 @@ left join ESSystem..ES_SesLog b on b.sesId = a.checkoutBySesId where wiId = ?";
             InsertOnBatch(wis);
         }
 
-        /// <summary>The waiting items of the task in the process (GetNextEntWis), each with the arrivals joined in it as HandledIds.</summary>
+        /// <summary>The waiting items of the task in the process (GetNextEntWis), each with the arrivals joined in it as HandledIds (and their number).</summary>
         internal cWorkItems FindByTask(cWfTask task, string piId, ref bool exists)
         {
             cWorkItems wis = GetNextEntWis(task, piId, ref exists);
-            foreach (cWorkItem wi in wis) wi.HandledIds = wi.SubWiIds;
+            foreach (cWorkItem wi in wis)
+            {
+                wi.HandledIds = wi.SubWiIds;
+                wi.SubWiNum = string.IsNullOrEmpty(wi.SubWiIds) ? 0 : wi.SubWiIds.Split(',').Length;
+            }
             return wis;
         }
 
