@@ -32,6 +32,7 @@ public class A05Tests
     private static ESDBField NewField(int dtId, string dt, string name, string innerType = "int", int no = 1) =>
         new ESDBField { DtId = dtId, DtName = dt, Name = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, No = no };
 
+    // A05.J3
     [Fact]
     public void FieldIsAddedRenamedRetypedAndMadeVirtualOnTheTableAndItsCopies()
     {
@@ -116,6 +117,7 @@ public class A05Tests
         return x;
     }
 
+    // A05.J4
     [Fact]
     public void IndexIsDefinedCreatedOnTheTableAndItsWorkCopyAndDropped()
     {
@@ -171,6 +173,7 @@ public class A05Tests
     private static ESDBField Fld(string name, bool pk = false, string innerType = "int", int no = 0) =>
         new ESDBField { Name = name, RealName = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, IsPk = pk, No = no };
 
+    // A05.J1
     [Fact]
     public void DataTableIsDefinedCreatedWithItsCopiesChangedAndDeleted()
     {
@@ -225,6 +228,7 @@ public class A05Tests
         Assert.NotNull(Repo<ESDBTableRepo>().GetOne(a.Id));
     }
 
+    // A05.J2
     [Fact]
     public void TablesAreListedByFilterForDesignersAndFromXml()
     {
@@ -259,6 +263,7 @@ public class A05Tests
 
     private static ESFT.ESDataDomainRepo Domains() => Repo<ESFT.ESDataDomainRepo>();
 
+    // A05.J5
     [Fact]
     public void DataDomainIsDefinedFoundByNameIdAndPatternAndRetypesItsFields()
     {
@@ -304,6 +309,7 @@ public class A05Tests
         Assert.Null(Domains().GetOne("A05Used"));
     }
 
+    // A05.J6
     [Fact]
     public void ReferencesAreRecordedReplacedAndProtectTheObjectsUsed()
     {
