@@ -354,4 +354,20 @@ public class A05Tests
         Assert.True(m.saveRegFldsTable(ref back, back.Name), m.ErrDescription);
         Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id}").get_fieldsText(0));
     }
+
+    // A05.J1: the workflow and sync callers make a table's copies on demand; a table not defined is refused.
+    [Fact]
+    public void CopiesOfATableAreMadeOnDemandAndAnUnknownTableIsRefused()
+    {
+        var dt = new ESDBTable { Name = "A05_Cp", RealName = "A05_Cp" };
+        dt.Fields.Add("N", new ESDBField { Name = "N", RealName = "N", DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int" }, 0);
+        var repo = new ESCore.RepoInstance.ESDBTableRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref dt), repo.ErrDescription);
+        IDBAccessor dba = DBHelper.CreateDba(Db.St);
+        Assert.True(repo.DoCreate(dt, 0, dba) && repo.Save(dt, 1) && repo.ChkDSCond("A05_Cp", 2), repo.ErrDescription);
+        foreach (string t in new[] { "A05_Cp", "A05_Cp_wi", "A05_Cp_bak" }) Assert.True(DBHelper.TableExists(dba, t), t);
+        Assert.True(repo.DoCreate(dt, 1));
+        Assert.False(repo.ChkDSCond("A05_NoSuch", 2));
+    }
 }

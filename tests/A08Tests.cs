@@ -254,4 +254,21 @@ public class A08JobTests
         Assert.True(read.Delete(dt.Id), read.ErrDescription);
         Assert.Equal(0, Db.Query($"select 1 from ES_DataTable where DtId={dt.Id}").rowCount);
     }
+
+    // A08.J4: parameters read from an export update those of the same name, which keep their ids; nameless ones are skipped.
+    [Fact]
+    public void ExportedParametersUpdateThoseOfTheSameName()
+    {
+        var ps = new ESWordParams();
+        ps.Add("Qty", new ESWordParam { ParamId = 41, ParamName = "Qty", ParamType = 0 }, 41);
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml("<wordParams><p paramName='qty' paramType='2' paramDesc='How many' ListFillDesc='a->Qty'/><p paramName='Day' paramNo='3'/><p/></wordParams>");
+        ps.FromXml(doc.DocumentElement);
+        Assert.Equal(2, ps.Count);
+        Assert.Same(ps.ItemById(41), ps.Item("Qty"));
+        Assert.Equal(new object[] { (int)CESEnum_ParamType.DateParam, "How many", "a->Qty" }, new object[] { ps.Item("Qty").ParamType, ps.Item("Qty").ParamDesc, ps.Item("Qty").ListFillDesc });
+        Assert.Equal(new object[] { 0, 3 }, new object[] { ps.Item("Day").ParamId, ps.Item("Day").ParamNo });
+        ps.FromXml(null);
+        Assert.Equal(2, ps.Count);
+    }
 }
