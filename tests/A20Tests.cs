@@ -142,6 +142,22 @@ public class A20Tests
         Assert.Equal(id, repo.newOneFromOther(doc.DocumentElement, Dir, "A20Imp"));
     }
 
+    // A20.J7: a standard's export comes back with the right of others to design it.
+    [Fact]
+    public void BarcodeStandardComesBackFromItsExportWithItsDesignRight()
+    {
+        ESStd2dBarCode x = Barcode("A20Exp", "Code");
+        x.OtherCanDesign = true;
+        var repo = BarcodeRepo();
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        string xml = BarcodeRepo().GetAll(x.Id.ToString()).ItemById(x.Id).ToXml(Dir);
+        Assert.True(BarcodeRepo().Delete(x.Id));
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml(xml);
+        int id = BarcodeRepo().newOneFromOther(doc.DocumentElement, Dir, "A20Exp");
+        Assert.True(BarcodeRepo().GetOne(id).OtherCanDesign);
+    }
+
     // A20.J6
     [Fact]
     public void QrCodeAndBarcodePicturesCarryTheirText()

@@ -378,7 +378,7 @@ namespace ES.Core
             elStd = doc.CreateElement("std");
             elStd.SetAttribute("StdType", ((int)CESEnum_StdType.std2dBarcode).ToString());
             elStd.SetAttribute("Name", Name);
-            elStd.SetAttribute("OtherCanDesign", this.OtherCanDesign ? "1" : "0");
+            elStd.SetAttribute("otherCanDesign", this.OtherCanDesign ? "1" : "0");
             elStd.SetAttribute("PartNum", PartNum.ToString());
             elStd.SetAttribute("SplitChars", this.SplitChars);
             elStd.SetAttribute("CodeType", ((int)this.CodeType).ToString());
