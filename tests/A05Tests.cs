@@ -370,4 +370,20 @@ public class A05Tests
         Assert.True(repo.DoCreate(dt, 1));
         Assert.False(repo.ChkDSCond("A05_NoSuch", 2));
     }
+
+    // A05.J1: the tables sharing a template with a table are found (created ones only); a template without workflow lets
+    // its tables go without one.
+    [Fact]
+    public void TablesOnTheSameTemplateAreFound()
+    {
+        Db.Exec("insert into ES_DataTable(DtId,DtName,State) values (9501,'A05_Ra',1), (9502,'A05_Rb',1), (9503,'A05_Rc',0), (9504,'A05_Rd',1)");
+        Db.Exec("insert into ES_Rtts(RttId,RtId,DtId) values (9501,'A05RT.1',9501), (9502,'A05RT.1',9502), (9503,'A05RT.1',9503)");
+        var repo = new ESCore.RepoInstance.ESDBTableRepo();
+        repo.Connect(Db.St);
+        Assert.Equal(new[] { "A05_Ra", "A05_Rb" }, repo.GetRelaDtNames("A05RT.1", "A05_Ra").Split(',').OrderBy(n => n));
+        Assert.Equal(new[] { "A05_Ra", "A05_Rb" }, repo.GetRelaDtNames("", "A05_Rc").Split(',').OrderBy(n => n));
+        Assert.Equal("A05_Rd", repo.GetRelaDtNames("", "A05_Rd"));
+        Assert.True(repo.AllTmpsNotHasWf("A05_Ra"));
+        Assert.False(repo.AllTmpsNotHasWf("A05_Rd"));
+    }
 }

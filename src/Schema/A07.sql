@@ -194,3 +194,8 @@ end $d$;
 -- Notice conditions of this application's templates, with the template's name and object.
 create or replace view ES_v_TmpNotice as select n.*, v.Db, t.RtName, t.ObjId
   from essystem.ES_TmpNotice n join ES_Tmp t on t.RtId = n.RtId left join essystem.ES_v_TmpNotice v on v.RtId = n.RtId and v.AppId = n.AppId;
+-- Pairs of data tables mapped by the same template, each with itself too (ESDBTableRepo: the tables a rule on one of them
+-- may also read, and whether a template of the table has a workflow).
+create or replace view ES_v_DtOnSameRt as select distinct a.RtId, a.DtId as DtId1, d1.DtName as DtName1, d1.State as State1,
+  b.DtId as DtId2, d2.DtName as DtName2, d2.State as State2
+  from ES_Rtts a join ES_Rtts b on b.RtId = a.RtId join ES_DataTable d1 on d1.DtId = a.DtId join ES_DataTable d2 on d2.DtId = b.DtId;
