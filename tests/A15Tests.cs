@@ -150,7 +150,7 @@ public class A15Tests
 
         Assert.Single(Tasks().GetTaskScheLog(0, 0, ref rows, (int)CESEnum_AutoTaskState.Done, (int)CESEnum_AutoTaskType.Qry, "logged"));
         Assert.Empty(Tasks().GetTaskScheLog(0, 0, ref rows, -1, (int)CESEnum_AutoTaskType.Resave, "logged"));
-        var page = Tasks().GetTaskScheLog(1, 1, ref rows, -1, 0, "logged");
+        var page = Tasks().GetTaskScheLog(2, 1, ref rows, -1, 0, "logged");   // pages count from 1 (SqlHelper.getPageData)
         Assert.Equal(2, rows);
         Assert.Equal(runs[1].SchNo, Assert.Single(page).SchNo);
         Assert.Empty(Tasks().GetTaskScheLog(0, 0, ref rows, -1, 0, "it's not there"));

@@ -154,11 +154,13 @@ create or replace view ES_v_RtfStd as select s.*, fs.StdName, fs.StdType, d.DtNa
   from ES_RTF_STD s left join ES_FillStd fs on fs.StdId = s.StdId left join ES_DataTable d on d.DtId = fs.DtId
   left join ES_Rtfs f on f.RtfId = s.RtfId left join ES_Tmp t on t.RtId = s.LinkRtId;
 create or replace view ES_v_RtfIdBind as select b.*, p.No, p.PartType, p.SysVar, p.YmdStyle, p.FixText, p.NumLen,
-  cast(null as varchar(50)) as PartName, df.FldName as BindRtfName, bf.RttId as BindRttId
+  cast(null as varchar(50)) as PartName, df.FldName as BindRtfName, bf.RttId as BindRttId, rf.RtId, rf.RttId
   from ES_RTF_IDBIND b left join ES_IdPart p on p.StdId = b.StdId and p.PartId = b.PartId
-  left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId;
-create or replace view ES_v_Rtf_FilePropBind as select b.*, df.FldName as BindRtfName
-  from ES_Rtf_FilePropBind b left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId;
+  left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId
+  left join ES_Rtfs rf on rf.RtfId = b.RtfId;
+create or replace view ES_v_Rtf_FilePropBind as select b.*, df.FldName as BindRtfName, rf.RtId, rf.RttId
+  from ES_Rtf_FilePropBind b left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId
+  left join ES_Rtfs rf on rf.RtfId = b.RtfId;
 -- The report fields of all templates over the same data field (what a field delete leaves in use).
 create or replace view ES_v_RtfMatchOnSameFld as select f.FldId, df.FldName, f.RtfId, f.RttId, f.RtId as RtId1, t.RtName as RtName1
   from ES_Rtfs f join ES_DataField df on df.FldId = f.FldId left join ES_Tmp t on t.RtId = f.RtId;
