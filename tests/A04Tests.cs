@@ -390,4 +390,20 @@ public class A04Tests
         Assert.True(Repo<ESOuterLinkRepo>().Delete(link.Id));
         Assert.Equal(0, Count("select count(*) from ES_OuterLinkAcl where LinkId = " + link.Id));
     }
+
+    // A04.J11
+    [Fact]
+    public void FunctionMapsAreStoredReadAndDeleted()
+    {
+        var map = new cESMap { MapName = "a04 map", MapSpec = "<map><n id='1'/></map>" };
+        map.BaseObj.Name = "a04 map";
+        cESMapRepo repo = Repo<cESMapRepo>();
+        Assert.True(repo.Add(ref map), repo.ErrDescription);
+        cESMap read = Repo<cESMapRepo>().GetOne(map.MapId);
+        Assert.Equal("a04 map", read.MapName);
+        Assert.Equal("<map><n id=\"1\" /></map>", read.MapSpec);
+
+        Assert.True(Repo<cESMapRepo>().Delete(map.MapId));
+        Assert.Equal(0, Count("select count(*) from ES_FuncMap where MapId = " + map.MapId));
+    }
 }
