@@ -224,7 +224,7 @@ namespace ObraVan
         /// Reads the first row matching the filters, with the sub tables read together with it and
         /// those named in subTabNames. False, with an error, when there is no such row.
         /// </summary>
-        public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = true, bool b5 = false)
+        public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = false, bool b5 = false)
         {
             ClearErr();
             // With no filter on the main table the sub tables' filters pick the row (ESQryRepo.GetOne filters ES_StdQry.StdId).
