@@ -225,7 +225,7 @@ namespace ObraVan
         /// those named in subTabNames when it names some (cWorkflowRepo.GetOne "basic", GetOneWithTask:
         /// a workflow without its other tables). False, with an error, when there is no such row.
         /// </summary>
-        public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = true, bool b5 = false)
+        public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = false, bool b5 = false)
         {
             ClearErr();
             // With no filter on the main table the sub tables' filters pick the row (ESQryRepo.GetOne filters ES_StdQry.StdId).
