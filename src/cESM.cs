@@ -530,7 +530,7 @@ public partial class cESM : BaseDBOperator
     private string GetEditableFldsOfTask(int tId)
     {
         string fldIds = "";
-        BOTable taskFlds = xf.ddc("");
+        BOTable taskFlds = xf.ddc("ES_WftFld");
         taskFlds.Connect(yc);
         taskFlds.SetFilter("TId", tId);
         taskFlds.SetFilter("Editable", 1);
@@ -591,7 +591,7 @@ public partial class cESM : BaseDBOperator
         {
             return "";
         }
-        BOTable flds = xf.ddc("");
+        BOTable flds = xf.ddc("ES_v_Rtfs");
         flds.Connect(yc);
         flds.SetFilter("RtId", rtId);
         if (fldIds != "*")
@@ -639,7 +639,7 @@ public partial class cESM : BaseDBOperator
         {
             return "";
         }
-        BOTable flds = xf.ddc("");
+        BOTable flds = xf.ddc("ES_v_Rtf_FilePropBind");
         flds.Connect(yc);
         flds.SetFilter("RtId", rtId);
         if (fldIds != "*")
@@ -686,7 +686,7 @@ public partial class cESM : BaseDBOperator
 
     private void SaveCaseSpec()
     {
-        BOTable spec = xf.ddc("");
+        BOTable spec = xf.ddc("rt_fillprop");
         spec.Connect(yc);
         spec.SetFilter("RtId", xe.adv);
         if (!spec.GetOne("IndexSpec", false))
@@ -698,7 +698,7 @@ public partial class cESM : BaseDBOperator
             xe.ady = spec.GetFldText("IndexSpec", 0);
         }
 
-        spec = xf.ddc("");
+        spec = xf.ddc("rt_fillprop");
         spec.JoinTrans(yc);
         spec.SetFilter("RtId", xe.adv);
         spec.SetFilter("TId", xe.aeb);
@@ -726,7 +726,7 @@ public partial class cESM : BaseDBOperator
         {
             return;
         }
-        BOTable spec = xf.ddc("");
+        BOTable spec = xf.ddc("rt_fillprop");
         spec.ClearValuesAndFilter();
         spec.SetFilter("RtId", rtId);
         spec.SetFilter("TId", tId);
@@ -746,7 +746,7 @@ public partial class cESM : BaseDBOperator
 
     private string GetLockFlds(string rtId, string fldsHasAuth)
     {
-        BOTable flds = xf.ddc("");
+        BOTable flds = xf.ddc("ES_v_Rtfs");
         flds.Connect(yc);
         flds.SetFilter("RtId", rtId);
         flds.SetFilter("Locked", 1);
@@ -802,7 +802,7 @@ public partial class cESM : BaseDBOperator
         {
             return "";
         }
-        BOTable flds = xf.ddc("");
+        BOTable flds = xf.ddc("ES_v_Rtfs");
         flds.SetFilter("RtId", rtId);
         flds.SetFilterIn("RtfId", hiddenIds);
         if (!flds.GetList(false, "RttId,RtfId", "RttId"))
@@ -872,7 +872,7 @@ public partial class cESM : BaseDBOperator
     private string GetHiddenFldsOfTask(int tId, bool onlyShowCompletedFlds = false, string wiId = "", string rtId = "")
     {
         string hiddenIds = "";
-        BOTable taskFlds = xf.ddc("");
+        BOTable taskFlds = xf.ddc("ES_WftFld");
         taskFlds.Connect(yc);
         taskFlds.SetFilter("TId", tId);
         taskFlds.SetFilter("Hidden", 1);
@@ -909,7 +909,7 @@ public partial class cESM : BaseDBOperator
         }
         string shownIds = taskFlds.LinkFldValue("RtfId", "", ",");
         Pubfunc.f_setMinus(ref shownIds, hiddenIds, ',');
-        BOTable allFlds = xf.ddc("");
+        BOTable allFlds = xf.ddc("ES_v_Rtfs");
         allFlds.SetFilter("RtId", rtId);
         if (!allFlds.GetList(false, "RtfId", ""))
         {
