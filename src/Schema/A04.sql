@@ -110,7 +110,8 @@ do $d$ begin
 end $d$;
 -- The rights of each user on each template (RtId), one row per entry; _rf the entries that let it be read.
 create or replace view ES_v_TmpAclUser as select a.*, r.RtId from ES_v_BOAclUser a join ES_f_RtObj() r on r.ObjId = a.ObjId and r.ObjType = 1;
-create or replace view ES_v_TmpAclUser_rf as select * from ES_v_TmpAclUser where R = 1;
+-- CU: the grant lets the user create or update (fill) records (cESM.GetFillFldsOfUser reads it).
+create or replace view ES_v_TmpAclUser_rf as select *, case when C = 1 or U = 1 then 1 else 0 end as CU from ES_v_TmpAclUser where R = 1;
 -- A user's rights on each object, all entries that reach the user taken together (ESUserRepo.GetUserAuth).
 create or replace view ES_v_BoAclUser_0 as select UserId, ObjId, ObjType, ObjName, max(C) as C, max(U) as U, max(D) as D, max(R) as R,
   max(Prt) as Prt, max(SaveLocal) as SaveLocal, max(Export) as Export, max(CreateWord) as CreateWord, max(Lock) as Lock,
