@@ -130,10 +130,18 @@ public class A24FacadeTests
         string n = "A24_Case" + Pubfunc.RandomNumberStr(6);
         cTmp x = A07JobTests.NewTmp(n);
         A07JobTests.NewTable(x, n + "T", true, "Qty");
+        string book = Path.GetTempFileName();
+        File.WriteAllText(book, "workbook");
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        var tmps = new cTmpRepo(Db.St);
+        Assert.True(tmps.SaveFile(x.RtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        A07Tests.Grant(x.RtId, 1, "R", "C", "U", "D");
         Db.Exec("delete from ES_SesLog where SesId='A24S2'", "ESSystem");
         Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A24S2', 1, 'admin', 'admin', getdate())", "ESSystem");
         var m = new cESM();
         m.Connect(State("A24S2"), "", "A24KEY");
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
         string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
         int wftId = 0;
         bool logout = false;
@@ -144,6 +152,7 @@ public class A24FacadeTests
         var open = new cOpenResult();
         Assert.True(m.CaseOpen(ref open, rcId, true), m.ErrDescription);
         Assert.Equal(x.RtId, open.rtId);
+        Assert.True(m.CheckIn(rcId, ""), m.ErrDescription);
         var result = new cSaveResult();
         Assert.True(m.CaseDelete(rcId, x.RtId, ref result), m.ErrDescription);
         Assert.True(Db.Query("select RtId from ES_RepCase where RcId='" + rcId + "'").eof);
