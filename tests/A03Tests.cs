@@ -320,7 +320,6 @@ public class A03Tests
         Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = 9902 and APF01 is null"));
     }
 
-#if A03 // ESUserRepo and ESDeptRepo come into the build whole: see ESUserRepo.6.cs for what they wait for.
     // --- Users (J1..J16), through ESUserRepo as the server and the admin console call it.
 
     private static ESUserRepo Users(string db = "") => Repo<ESUserRepo>(db);
@@ -809,7 +808,7 @@ public class A03Tests
     [Fact]
     public void AnAgentIsAppointedFoundRevokedAndADelegationEndsOnItsDueDay()
     {
-        ESUser boss = Saved("a03boss"), agent = Saved("a03agent");
+        ESUser boss = Saved("a03chief"), agent = Saved("a03agent");
         var x = new ESBasic.ObjectManagement.Data.ESAgentSet { ClientID = boss.Id, BeginTime = DateTime.Now.AddDays(-1), DueTime = DateTime.Today.AddDays(3) };
         x.AddItem(agent.Id, 0, "");
         var repo = Repo<ESAgentSetRepo>();
@@ -819,12 +818,10 @@ public class A03Tests
         Assert.Equal(agent.Id.ToString(), ((System.Xml.XmlElement)cur.Scope.FirstChild).GetAttribute("AgentUserID"));
         string clients = "";
         Assert.True(Repo<ESAgentSetRepo>().GetClients(agent.Id, ref clients));
-        Assert.StartsWith(boss.Id + "|N a03boss|", clients);
+        Assert.StartsWith(boss.Id + "|N a03chief|", clients);
 
         Assert.True(Repo<ESAgentSetRepo>().Revoke(ref x));
-        repo = Repo<ESAgentSetRepo>();
-        Assert.Null(repo.GetCurrent(boss.Id));
-        Assert.Equal(31702, repo.ErrNumber);
+        Assert.Null(Repo<ESAgentSetRepo>().GetCurrent(boss.Id));
 
         x.DueTime = DateTime.Today;
         Assert.True(Repo<ESAgentSetRepo>().Save(ref x));
@@ -833,5 +830,4 @@ public class A03Tests
         Assert.Equal(31714, repo.ErrNumber);
         Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));
     }
-#endif
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CoreDS3;
 using ObraVan;
 using Xunit;
 
@@ -8,11 +9,13 @@ public class A10ProcInstTests
 {
     private static readonly CESType_Operator Admin = new CESType_Operator { UserId = 1, UserName = "admin" };
 
-    /// <summary>The engine as the facade connects it; the workflow definitions it reads "locally" are the server's here.</summary>
+    /// <summary>The engine joined to a connected repository as the facade joins it; the workflow definitions it reads "locally" are the server's here.</summary>
     private static cProcInstRepo Repo()
     {
+        var host = new cProcInstRepo();
+        host.Connect(Db.St);
         var p = new cProcInstRepo();
-        p.Connect(Db.St);
+        p.JoinTrans(host, new LocalDB());
         p.lx(DBHelper.CreateDba(Db.St));
         return p;
     }
@@ -24,11 +27,14 @@ public class A10ProcInstTests
     private static void User(int id, string name, int accState = 0) =>
         Db.Exec($"insert into ES_User(UserId, UserName, UserLogin, DeptId, AccState, Email, OrdNum) values ({id}, '{name}', '{name}', 2, {accState}, '{name}@x.org', {id}) on conflict do nothing");
 
-    /// <summary>A template with one physical table and its workflow Start -> Check -> End; Check is done by the users named.</summary>
+    /// <summary>A template with one physical table (and its work items' copy) and its workflow Start -> Check -> End; Check is done by the users named.</summary>
     private static cWorkflow Flow(string name, string checkUsers, System.Action<cWfTask> check = null)
     {
         cTmp x = A07JobTests.NewTmp(name);
-        A07JobTests.NewTable(x, name + "_T", true, "F1");
+        ESRtTable table = A07JobTests.NewTable(x, name + "_T", true, "F1");
+        var dts = new ESCore.RepoInstance.ESDBTableRepo();
+        dts.Connect(Db.St);
+        Assert.True(dts.DoCreate(dts.GetOne(table.DtId), 1), dts.ErrDescription); // the work items' copy of the table
         var wf = new cWorkflow { RtId = x.RtId, PName = name };
         var start = new cWfTask { TName = "Start", ShapeName = "s1", TType = CESEnum_wfTaskType.startTask, RtId = x.RtId };
         var chk = new cWfTask { TName = "Check", ShapeName = "s2", RtId = x.RtId };
@@ -42,7 +48,9 @@ public class A10ProcInstTests
         var r = new cWorkflowRepo();
         r.Connect(Db.St);
         Assert.True(r.Save(ref wf), r.ErrDescription);
-        return r.GetOne(x.RtId);
+        cWorkflow back = r.GetOne(x.RtId);
+        Assert.True(back != null, r.ErrDescription);
+        return back;
     }
 
     /// <summary>Starts the process of one record of the workflow: its first work item.</summary>
@@ -57,11 +65,11 @@ public class A10ProcInstTests
     }
 
     /// <summary>Commits a work item as the save of the case does: the next tasks get their work items.</summary>
-    private static string Commit(cProcInstRepo p, string rcId, string wiId)
+    private static string Commit(cProcInstRepo p, cWorkflow wf, string rcId, string wiId, string task = "Start")
     {
         bool reserved = false, updated = false;
         string prompt = "", openIds = "", nextWiIds = "";
-        p.Update_MyData(Admin, rcId, "", wiId, ref reserved, ref updated, ref prompt, ref openIds, ref nextWiIds);
+        p.Update_MyData(Admin, rcId, "", wiId, ref reserved, ref updated, ref prompt, ref openIds, ref nextWiIds, false, "", false, false, false, "", "", wf.Tasks.Item(task).TId, wf.RtId);
         return nextWiIds;
     }
 
@@ -84,6 +92,25 @@ public class A10ProcInstTests
         Assert.Equal(wf.PId, Int($"select PId from ES_WfCase where PiId='{pis[1]}'"));
         Assert.Equal("PI_J3b", Text($"select RcId from ES_WorkItem where WiId='{wis[1]}' and PiId='{pis[1]}' and TId={tId} and State=1 and IsFirst=1 and CheckoutBy=1"));
         Assert.Equal(1, Int($"select UserId from ES_WiTodo where WiId='{wis[0]}'"));
+    }
+
+    // A10.J3/J5 errors: no process starts for a template without a workflow; work is not routed to a task nobody may do.
+    [Fact]
+    public void NoStartWithoutWorkflowNoRouteWithoutPerformers()
+    {
+        var ops = new cRcOperators();
+        ops.Add(new CESType_RcOperator { RcId = "PI_E1", opUser = Admin });
+        string wiIds = "", piIds = "", tName = "";
+        int tId = 0;
+        cProcInstRepo p = Repo();
+        Assert.False(p.Start("no_such_rt", "PI_E1", ref wiIds, ref piIds, ref tId, ref tName, ops));
+        Assert.NotEqual("", p.ErrDescription);
+
+        User(1003, "pi_gone", 2);
+        cWorkflow wf = Flow("A10_PI_Nobody", "1003");
+        string wiId = Start(p, wf, "PI_E2");
+        var e = Assert.Throws<ESProgException>(() => Commit(p, wf, "PI_E2", wiId));
+        Assert.Contains("35513", e.Message);
     }
 
     // A10.J4: a task's performers are its scopes' users who may act; an actor scope names the starter.
@@ -110,7 +137,7 @@ public class A10ProcInstTests
         cWorkflow wf = Flow("A10_PI_Route", "1002");
         cProcInstRepo p = Repo();
         string wiId = Start(p, wf, "PI_J5");
-        string next = Commit(p, "PI_J5", wiId);
+        string next = Commit(p, wf, "PI_J5", wiId);
         Assert.False(string.IsNullOrEmpty(next));
         Assert.Equal(2, Int($"select State from ES_WorkItem where WiId='{wiId}'"));
         Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
@@ -118,14 +145,49 @@ public class A10ProcInstTests
         Assert.Equal(1, Int($"select count(*) from ES_WiLink where PrevWiId='{wiId}' and WiId='{next}'"));
     }
 
+    // A10.J5: a parallel task gives each performer a work item; the first keeps the record, the others work on copies of it.
+    [Fact]
+    public void ParallelTaskGivesEachPerformerAnItem()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Par", "1,1002", t => t.Flag = CESEnum_wftaskCoManner.parallel);
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J5p");
+        string[] next = Commit(p, wf, "PI_J5p", wiId).Split(',');
+        Assert.Equal(2, next.Length);
+        Assert.Equal("PI_J5p", Text($"select RcId from ES_WorkItem where WiId='{next[0]}'"));
+        Assert.NotEqual("PI_J5p", Text($"select RcId from ES_WorkItem where WiId='{next[1]}'"));
+        Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next[1]}'"));
+        Assert.Equal((int)CESEnum_wiType.ParallelWi, Int($"select WiType from ES_WorkItem where WiId='{next[1]}'"));
+    }
+
+    // A10.J5: a multi-person task gives each performer an item on the same record, and a host item that gathers them.
+    [Fact]
+    public void MultiPersonTaskGathersItsItemsUnderAHost()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Multi", "1,1002", t => t.Flag = CESEnum_wftaskCoManner.MultiFill);
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J5m");
+        string next = Commit(p, wf, "PI_J5m", wiId);
+        Assert.Equal(2, next.Split(',').Length);
+        Assert.Equal(3, Int("select count(*) from ES_WorkItem where RcId='PI_J5m' and TId=" + wf.Tasks.Item("Check").TId));
+        Assert.Equal(1, Int($"select count(*) from ES_WorkItem where RcId='PI_J5m' and WiType={(int)CESEnum_wiType.MultiBeginWi}"));
+    }
+
     // A10.J6: the performers of a new work item get the task's to-do mail and news.
     [Fact]
     public void PerformersAreNotified()
     {
         User(1002, "pi_bob");
-        var wft = new cWfTask { TName = "Check", RtId = "x", RtName = "Leave", IfSendEmail = true };
-        wft.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.Todo, NoticeTitle = "To do", NoticeSpec = "Please check" });
-        wft.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news, NoticeTitle = "", NoticeSpec = "News" });
+        cWorkflow wf = Flow("A10_PI_Note", "1002", t =>
+        {
+            t.IfSendEmail = true;
+            t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.Todo, NoticeTitle = "To do", NoticeSpec = "Please check" });
+            t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news, NoticeTitle = "", NoticeSpec = "News" });
+        });
+        cWfTask wft = wf.Tasks.Item("Check");
+        wft.IfSendEmail = true;
         var wi = new cWorkItem { WiId = "PI_J6W", RcId = "PI_J6", UserIds = "1002", CreByName = "admin", TName = "Check" };
         Repo()._CreateWi_Notice(Admin, wft, ref wi, "", "Leave of bob");
         Assert.Equal("pi_bob@x.org", Text("select MailTo from ESSystem..ES_MailQ where WiId='PI_J6W'"));
@@ -168,7 +230,7 @@ public class A10ProcInstTests
         cWorkflow wf = Flow("A10_PI_Undo", "1002");
         cProcInstRepo p = Repo();
         string wiId = Start(p, wf, "PI_J10");
-        string next = Commit(p, "PI_J10", wiId);
+        string next = Commit(p, wf, "PI_J10", wiId);
         cWorkItems wis = new cWorkItems();
         Assert.True(p.gif(wiId, ref wis), p.ErrDescription);
         string rcIds = "", wiIds = "";
@@ -177,6 +239,23 @@ public class A10ProcInstTests
         Assert.True(Int($"select State from ES_WorkItem where WiId='{wiId}'") < 2);
         Assert.True(p.gkj(wiId), p.ErrDescription);
         Assert.Equal(0, Int($"select ComBy from ES_WorkItem where WiId='{wiId}'"));
+    }
+
+    // A10.J10: work sent back from the next task returns to the item it came from, and the returning item waits again.
+    [Fact]
+    public void WorkIsReturnedToTheSender()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Back", "1002");
+        cProcInstRepo p = Repo();
+        string wiId = Start(p, wf, "PI_J10b");
+        string next = Commit(p, wf, "PI_J10b", wiId);
+        string prev = "", multi = "";
+        var wis = new cWorkItems();
+        Assert.True(p.giv(next, CESEnum_wfTaskReturnType.backToSender, ref prev, ref wis, ref multi, ""), p.ErrDescription);
+        Assert.Equal(wiId, prev);
+        Assert.Equal(CESEnum_wiState.wiState_Wait, wis.Item(next).State);
+        Assert.Equal("", multi);
     }
 
     // A10.J13: items whose performer sent them to himself are committed automatically when the task says so.

@@ -145,7 +145,7 @@ public class A11RulesTests
     private static int s_dtId = 9100;
 
     /// <summary>Registers (ES_DataTable/ES_DataField) and makes a data table with the system columns and the given number and text fields.</summary>
-    private static int DataTable(string name, string numFlds, string textFlds)
+    internal static int DataTable(string name, string numFlds, string textFlds)
     {
         Db.Exec("drop table if exists " + name);
         var cols = numFlds.Split(',').Where(f => f != "").Select(f => f + " float").Concat(textFlds.Split(',').Where(f => f != "").Select(f => f + " varchar(50)"));
@@ -164,7 +164,7 @@ public class A11RulesTests
     }
 
     /// <summary>The SQL of a rule's spec for the application database (usedb 1, else its only spec), its parameters bound.</summary>
-    private static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
+    internal static string SpecSql(string ruleSpec, string attr = "sql", string rcId = "")
     {
         var doc = new System.Xml.XmlDocument();
         doc.LoadXml(ruleSpec);
@@ -581,11 +581,11 @@ public class A11RulesTests
         Assert.Equal("", bad.aom(Db.St, "rtG" + Run, 0, ref cond, "a11_stock"));
         Assert.NotEqual("", bad.ErrDescription);
 
-        // A notice text gets the workflow's variables; an empty one stays empty.
+        // A notice text gets the workflow's variables; a notice without text gets the default.
         agent.varBag.Clear();
         agent.varBag.Add(RulePubFunc.cst_SysVar_currentTask, "Approve");
         agent.ahu.Add(RulePubFunc.cst_SysVar_CreBy, "ann");
         Assert.Equal("Approve for ann", agent.aka("<" + RulePubFunc.cst_SysVar_currentTask + "> for <" + RulePubFunc.cst_SysVar_CreBy + ">", "tag"));
-        Assert.Equal("", agent.aka("", "tag"));
+        Assert.Equal("default", agent.aka("", "default"));
     }
 }
