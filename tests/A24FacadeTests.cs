@@ -177,4 +177,15 @@ public class A24FacadeTests
         Assert.True(m.HandOverDesign(9901, 9902), m.ErrDescription);
         Assert.False(m.HandoverJob("A24RT", 9901, 9902));
     }
+
+    [Fact]
+    public void ATemplateIsFoundByItsObjectAndItsWorkflowRemoved()
+    {
+        cTmp x = A07JobTests.NewTmp("A24_Obj" + Pubfunc.RandomNumberStr(6));
+        int objId = Db.Query("select ObjId from ES_Tmp where RtId='" + x.RtId + "'").get_fieldsInt(0);
+        cESM m = Facade();
+        Assert.Equal(x.RtId, m.GetRtId(objId, CESEnum_objType.objRt));
+        Assert.Equal("", m.GetRtId(-424, CESEnum_objType.objRt));
+        Assert.True(m.RemoveWf(x.RtId), m.ErrDescription);
+    }
 }
