@@ -143,6 +143,10 @@ public class A10ProcInstTests
         Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
         Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next}'"));
         Assert.Equal(1, Int($"select count(*) from ES_WiLink where PrevWiId='{wiId}' and WiId='{next}'"));
+        // The last step leads only to the end: the process is finished and no item is made.
+        Assert.Equal("", Commit(p, wf, "PI_J5", next, "Check"));
+        Assert.Equal(2, Int("select count(*) from ES_WorkItem where RcId='PI_J5'"));
+        Assert.Equal(1, Int($"select State from ES_WfCase where PiId=(select PiId from ES_WorkItem where WiId='{next}')"));
     }
 
     // A10.J5: a parallel task gives each performer a work item; the first keeps the record, the others work on copies of it.
@@ -256,6 +260,22 @@ public class A10ProcInstTests
         Assert.Equal(wiId, prev);
         Assert.Equal(CESEnum_wiState.wiState_Wait, wis.Item(next).State);
         Assert.Equal("", multi);
+    }
+
+    // A10.J12: the next steps of a task and who will be assigned to them.
+    [Fact]
+    public void NextStepsAndTheirPerformersAreTold()
+    {
+        User(1002, "pi_bob");
+        cWorkflow wf = Flow("A10_PI_Plan", "1002");
+        cProcInstRepo p = Repo();
+        string next = "", users = "";
+        cWorkflow loaded = null;
+        p.gja("", wf.RtId, "PI_J12", wf.Tasks.Item("Start").TId, ref next, ref loaded);
+        int check = wf.Tasks.Item("Check").TId;
+        Assert.Equal(check.ToString(), next);
+        p.gjd(Admin, "PI_J12", loaded.Tasks.ItemById(check), "", ref users);
+        Assert.Equal("1002", users);
     }
 
     // A10.J13: items whose performer sent them to himself are committed automatically when the task says so.

@@ -154,11 +154,13 @@ create or replace view ES_v_RtfStd as select s.*, fs.StdName, fs.StdType, d.DtNa
   from ES_RTF_STD s left join ES_FillStd fs on fs.StdId = s.StdId left join ES_DataTable d on d.DtId = fs.DtId
   left join ES_Rtfs f on f.RtfId = s.RtfId left join ES_Tmp t on t.RtId = s.LinkRtId;
 create or replace view ES_v_RtfIdBind as select b.*, p.No, p.PartType, p.SysVar, p.YmdStyle, p.FixText, p.NumLen,
-  cast(null as varchar(50)) as PartName, df.FldName as BindRtfName, bf.RttId as BindRttId
+  cast(null as varchar(50)) as PartName, df.FldName as BindRtfName, bf.RttId as BindRttId, rf.RtId, rf.RttId
   from ES_RTF_IDBIND b left join ES_IdPart p on p.StdId = b.StdId and p.PartId = b.PartId
-  left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId;
-create or replace view ES_v_Rtf_FilePropBind as select b.*, df.FldName as BindRtfName
-  from ES_Rtf_FilePropBind b left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId;
+  left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId
+  left join ES_Rtfs rf on rf.RtfId = b.RtfId;
+create or replace view ES_v_Rtf_FilePropBind as select b.*, df.FldName as BindRtfName, rf.RtId, rf.RttId
+  from ES_Rtf_FilePropBind b left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId
+  left join ES_Rtfs rf on rf.RtfId = b.RtfId;
 -- The report fields of all templates over the same data field (what a field delete leaves in use).
 create or replace view ES_v_RtfMatchOnSameFld as select f.FldId, df.FldName, f.RtfId, f.RttId, f.RtId as RtId1, t.RtName as RtName1
   from ES_Rtfs f join ES_DataField df on df.FldId = f.FldId left join ES_Tmp t on t.RtId = f.RtId;
@@ -194,3 +196,8 @@ end $d$;
 -- Notice conditions of this application's templates, with the template's name and object.
 create or replace view ES_v_TmpNotice as select n.*, v.Db, t.RtName, t.ObjId
   from essystem.ES_TmpNotice n join ES_Tmp t on t.RtId = n.RtId left join essystem.ES_v_TmpNotice v on v.RtId = n.RtId and v.AppId = n.AppId;
+-- Pairs of data tables mapped by the same template, each with itself too (ESDBTableRepo: the tables a rule on one of them
+-- may also read, and whether a template of the table has a workflow).
+create or replace view ES_v_DtOnSameRt as select distinct a.RtId, a.DtId as DtId1, d1.DtName as DtName1, d1.State as State1,
+  b.DtId as DtId2, d2.DtName as DtName2, d2.State as State2
+  from ES_Rtts a join ES_Rtts b on b.RtId = a.RtId join ES_DataTable d1 on d1.DtId = a.DtId join ES_DataTable d2 on d2.DtId = b.DtId;
