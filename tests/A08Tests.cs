@@ -251,6 +251,9 @@ public class A08JobTests
         ESDBTableWord back = read.GetOne("A08_WDt");
         Assert.Equal("Title", back.Fields.Item(0).Name);
         Assert.True(read.CheckDtExist("A08_WDt"));
+        Db.Exec($"insert into ES_FillStd(StdId,StdName,StdType) values (9811,'A08_Std',1); insert into ES_WordStd(FldId,StdId) values ({back.Fields.Item(0).Id},9811)");
+        ESDBFieldWord bound = read.GetAll(new CESType_FilterTable { dtNames = "A08_WDt" }).Item(0).Fields.Item(0);
+        Assert.Equal(new object[] { 9811, "A08_Std", (CESEnum_StdType)1 }, new object[] { bound.StdId, bound.StdName, bound.StdType });
         Assert.True(read.Delete(dt.Id), read.ErrDescription);
         Assert.Equal(0, Db.Query($"select 1 from ES_DataTable where DtId={dt.Id}").rowCount);
     }

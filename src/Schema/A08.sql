@@ -15,3 +15,5 @@ create or replace view ES_v_WordParam as select p.*, s.StdName, s.StdType
   from ES_WordParam p left join ES_FillStd s on s.StdId = p.StdId;
 create table if not exists ES_WordSubTmpAdd (RtId varchar(20), UserId int, TmpFile bytea, UpdTime timestamp default now(),
   primary key (RtId, UserId));
+-- A data field's Word standard with the standard's name and kind (ESDBTableWordRepo, ESDBFieldWordRepo).
+create or replace view ES_v_WordStd as select w.*, s.StdName, s.StdType from ES_WordStd w left join ES_FillStd s on s.StdId = w.StdId;
