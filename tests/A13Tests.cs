@@ -312,6 +312,16 @@ public class A13Tests
         Assert.False(Qrys().CheckUnique("a13 stock", "other", ref msg));
         Assert.True(Qrys().CheckUnique("a13 other", "A13R", ref msg), msg);
 
+        // A13.J3: the whole result exported as a text file named after the query's title.
+        string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a13_" + Guid.NewGuid().ToString("N")) + "/";
+        System.IO.Directory.CreateDirectory(folder);
+        string fileName = "stock";
+        IESRecordset exported = null;
+        repo = Qrys();
+        Assert.True(repo.GetTxtFile("viewId|" + q.Id, folder, true, 0, ref fileName, ref exported, ref hidden), repo.ErrDescription);
+        string[] lines = System.IO.File.ReadAllLines(folder + fileName);
+        Assert.Equal("a13 stock", lines[0]);
+        Assert.Contains(lines, l => l.Contains("c") && l.Contains("9"));
         read.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1, R = true });
         repo = Qrys();
         Assert.True(repo.UpdateAcl(ref read), repo.ErrDescription);
