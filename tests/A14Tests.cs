@@ -300,6 +300,15 @@ public class A14Tests
         return q;
     }
 
+    private static IESRecordset MailList(CESEnum_mailState state)
+    {
+        ezCORE3.ESMailQ q = Mails();
+        int rows = 0;
+        IESRecordset rs = q.GetAll(new CESType_mailFilter(), ref rows, state, 7, 0, 0, "[ES_MailQ_CreTime]", 2);
+        Assert.True(rs != null, q.ErrDescription);
+        return rs;
+    }
+
     [Fact]
     public void MailIsQueuedSentByTheServerArchivedResentAndCleared()
     {
@@ -315,19 +324,18 @@ public class A14Tests
                 q.Push(ok, DBHelper.CreateDba(Db.St, "ESSystem"));
                 q.Push(bad, DBHelper.CreateDba(Db.St, "ESSystem"));
                 Assert.False(string.IsNullOrEmpty(ok.Id));
-                int rows = 0;
-                Assert.Equal(2, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailWait, 7).rowCount);
+                Assert.Equal(2, MailList(CESEnum_mailState.mailWait).rowCount);
 
                 ServerDuties.SendWaitingMail(App7());
                 var mail = Assert.Single(smtp.Mails);
                 Assert.Equal(new[] { "a@example.org" }, mail.To);
-                Assert.Equal(0, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailWait, 7).rowCount);
-                Assert.Equal(1, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailSucc, 7).rowCount);
-                IESRecordset failed = Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailFail, 7);
-                Assert.Equal(bad.Id, failed.get_fieldsText("EmId"));
+                Assert.Equal(0, MailList(CESEnum_mailState.mailWait).rowCount);
+                Assert.Equal(1, MailList(CESEnum_mailState.mailSucc).rowCount);
+                Assert.Equal(1, MailList(CESEnum_mailState.mailFail).rowCount);
+                Assert.Equal(2, Db.Query($"select State from ES_MailQ_Bak where EmId = '{bad.Id}'", "ESSystem").get_fieldsInt(0));
 
                 Assert.True(Mails().Resend(bad.Id));
-                Assert.Equal(1, Mails().GetAll(new CESType_mailFilter(), ref rows, CESEnum_mailState.mailWait, 7).rowCount);
+                Assert.Equal(1, MailList(CESEnum_mailState.mailWait).rowCount);
                 Assert.True(Mails().DeleteMailWait(bad.Id));
                 Assert.True(Mails().ClearSent(7));
                 Assert.Equal(0, Db.Query("select count(*) from ES_v_MailQ where AppId = 7", "ESSystem").get_fieldsInt(0));
@@ -343,6 +351,16 @@ public class A14Tests
         return q;
     }
 
+    private static IESRecordset ImList(CESType_ImFilter filter)
+    {
+        ESImQ q = Ims();
+        int rows = 0;
+        filter.Target = CESEnum_ImQTarget.all;
+        IESRecordset rs = q.GetAll(filter, ref rows, 7, 0, 0, "[ES_ImQ_CreTime]", 2);
+        Assert.True(rs != null, q.ErrDescription);
+        return rs;
+    }
+
     [Fact]
     public void ImMessagesAreQueuedListedSentAgainAndDeleted()
     {
@@ -350,20 +368,18 @@ public class A14Tests
         var im = new CESType_Im { AppId = 7, UserId = 1, UserName = "admin", ImBody = "new work", CreTime = DateTime.Now, SendTime = DateTime.Now,
             SourceType = CESEnum_ImQSourceType.wfTodo, SourceId = "wi1", State = CESEnum_ImQSendState.ok, Target = CESEnum_ImQTarget.client, ErrDesc = "", FromDisp = "" };
         Ims().Push(im, false, true);
-        int rows = 0;
-        IESRecordset rs = Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all, Content = "%work%" }, ref rows, 7);
-        Assert.Equal(1, rs.rowCount);
-        int id = rs.get_fieldsInt("ImId");
+        Assert.Equal(1, ImList(new CESType_ImFilter { Content = "%work%" }).rowCount);
+        int id = Db.Query("select ImId from ES_ImQ where SourceId = 'wi1' and AppId = 7", "ESSystem").get_fieldsInt(0);
         Assert.True(Ims().SendNow(id.ToString()));
 
         Db.Exec($"insert into ES_ImQ_bak(ImId, CreTime, UserId, AppId, ImBody, UserName, SendTime, SourceType, SourceId, State, ErrDesc, Target) values ({id + 100000}, getdate(), 1, 7, 'failed', 'admin', getdate(), 0, 'wi2', 1, 'no route', 0)", "ESSystem");
-        Assert.Equal(1, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all, State = CESEnum_ImQSendState.err }, ref rows, 7).rowCount);
+        Assert.Equal(1, ImList(new CESType_ImFilter { State = CESEnum_ImQSendState.err }).rowCount);
         Assert.True(Ims().SendAgain((id + 100000).ToString()));
-        Assert.Equal(0, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all, State = CESEnum_ImQSendState.err }, ref rows, 7).rowCount);
-        Assert.Equal(2, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all }, ref rows, 7).rowCount);
+        Assert.Equal(0, ImList(new CESType_ImFilter { State = CESEnum_ImQSendState.err }).rowCount);
+        Assert.Equal(2, ImList(new CESType_ImFilter { }).rowCount);
 
         Assert.True(Ims().Delete(7, "wi1,wi2"));
-        Assert.Equal(0, Ims().GetAll(new CESType_ImFilter { Target = CESEnum_ImQTarget.all }, ref rows, 7).rowCount);
+        Assert.Equal(0, ImList(new CESType_ImFilter { }).rowCount);
     }
 
     private static ESCore3.ESSmCmdQryRepo SmQry()

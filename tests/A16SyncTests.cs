@@ -139,7 +139,9 @@ public class A16SyncTests
     [Fact]
     public void SubscriberTakesItsNumberScopesAndDistributionServerFromTheSyncInfo()
     {
-        string db = Uniq("db"), name = Uniq("sub"), no = Uniq("N");
+        // The scope's filter is compiled in the application database (its data tables).
+        string db = "ESApp16s", name = Uniq("sub"), no = Uniq("N");
+        ESSchemaInstaller.CreateAppDb(db);
         ESSyncSetting pub = Publisher(db, name, no, "rt1");
         string spec = pub.Scopes[pub.SubServers.Item(name).SubServerId].Item("rt1").FilterSpec;
         Assert.NotEqual("", spec);
@@ -222,7 +224,8 @@ public class A16SyncTests
 
         var repo = new ESSyncLdapRepo();
         repo.Connect(Db.St);
-        ESSyncLdap task = repo.GetOne();
+        // No LDAP task yet: GetOne reads none (BOSet.GetOne fails on no row, so it gives null, not a new task).
+        ESSyncLdap task = repo.GetOne() ?? new ESSyncLdap();
         Assert.False(task.ExistsInDB);
         task.Schedule.TimesOneDay = 1;
         Assert.True(repo.Save(ref task), repo.ErrDescription);
