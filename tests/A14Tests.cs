@@ -426,4 +426,22 @@ public class A14Tests
         Assert.Null(SmQry().GetOne(name));
         Assert.Equal(0, Db.Query($"select count(*) from ES_SmCmd where CmdId = {cmd.Id}", "ESSystem").get_fieldsInt(0));
     }
+
+    [Fact]
+    public void ClientsAreToldAtOnceThatAWorkItemWasSubmitted()
+    {
+        Assert.Equal("5@s|d/x", cSendMessage.ConJid(5, "s", "d", "x"));
+        Assert.Equal("/x:10.0.0.1:81", cSendMessage.ConJid(0, "s", "", "x", "10.0.0.1", 81));
+        using (var im = new ImServerStandIn())
+        {
+            cSendMessage.Init("127.0.0.1", im.Port, new ProxyInfo(), "ESApp");
+            cSendMessage.SendESMsg(CESEnum_IMesop.esopSubmitWi, "submitted", "", "rc1", "wi1", "", "", 1, "s1");
+            string[] msg;
+            Assert.True(im.Received.TryDequeue(out msg));
+            Assert.Contains("1@127.0.0.1|ESApp/s1", msg);
+            Assert.Contains("wi1", msg);
+        }
+        cSendMessage.Init("127.0.0.1", 1, new ProxyInfo(), "ESApp");
+        Assert.Throws<ESCustomedException>(() => cSendMessage.SendESMsg(CESEnum_IMesop.esopSubmitWi, "", "", "rc1", "wi1"));
+    }
 }
