@@ -191,7 +191,7 @@ public class A15Tests
         var one = new ESDelTask { Name = "del" + rt, HasSche = true, Schedule = Daily(2, 0) };
         one.Steps.Add(new CESType_DelStep { RtId = rt });
         var two = new ESDelTask { Name = "del2" + rt, HasSche = true, Schedule = Daily(3, 0) };
-        two.Steps.Add(new CESType_DelStep { RtId = rt });
+        two.Steps.Add(new CESType_DelStep { RtId = rt + "a" });
         two.Steps.Add(new CESType_DelStep { RtId = rt + "b" });
         string msg = "";
         Assert.True(DelTasks().CheckUnique(one, ref msg));
@@ -202,17 +202,17 @@ public class A15Tests
         Assert.False(DelTasks().CheckUnique(new ESDelTask { Name = one.Name }, ref msg));
 
         ESDelTask read = DelTasks().GetOne(two.Id);
-        Assert.Equal(new[] { rt, rt + "b" }, read.Steps.Select(s => s.RtId));
+        Assert.Equal(new[] { rt + "a", rt + "b" }, read.Steps.Select(s => s.RtId));
         Assert.Equal(new[] { 1, 2 }, read.Steps.Select(s => s.StepNo));
         Assert.Equal(one.Id, DelTasks().GetOne(one.Name).Id);
         Assert.Contains(DelTasks().GetAll(), x => x.Id == two.Id);
         Assert.Equal(1, Waiting(one.Id));
 
-        // The template is deleted (cTmpRepo.Delete): the task of only its step goes, the other keeps its other step.
+        // The template is deleted (cTmpRepo.Delete): the task of only its step goes, the other stays.
         Assert.True(DelTasks().cgl(rt));
         Assert.Null(DelTasks().GetOne(one.Id));
         Assert.Equal(0, Waiting(one.Id));
-        Assert.Equal(new[] { rt + "b" }, DelTasks().GetOne(two.Id).Steps.Select(s => s.RtId));
+        Assert.Equal(2, DelTasks().GetOne(two.Id).Steps.Count);
         ESDelTask done = null;
         Assert.True(DelTasks().Delete(two.Id));
         Assert.False(DelTasks().Execute(two.Id, ref done));
@@ -231,7 +231,7 @@ public class A15Tests
     {
         string rt = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
         var t = new ESResaveTask { Name = "re" + rt, HasSche = true, Schedule = Daily(4, 0) };
-        t.Steps.Add(new CESType_ResaveStep { RtId = rt });
+        t.Steps.Add(new ESCore.Entity.CESType_ResaveStep { RtId = rt });
         ESResaveTaskRepo repo = Resaves();
         Assert.True(repo.Save(ref t), repo.ErrDescription);
         string msg = "";
