@@ -97,6 +97,7 @@ public static class Program
         Every(() => int.Parse(ini.Get("taskPeriod", "60")), () => RunDueTasks(DutyState()), "automatic tasks");
         Every(() => int.Parse(ini.Get("syncPeriod", "60")), () => ServerDuties.RunDueSyncs(DutyState()), "synchronisation");
         Every(() => int.Parse(ini.Get("mailPeriod", "60")), () => ServerDuties.SendWaitingMail(DutyState()), "mail queue");
+        Every(() => int.Parse(ini.Get("facadePeriod", "60")), () => FacadeDuties.Run(DutyState()), "facade duties");
     }
 
     /// <summary>Runs duty, then waits period() seconds, for ever; a failure is written out and the next run comes.</summary>

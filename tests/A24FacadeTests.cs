@@ -78,32 +78,60 @@ public class A24FacadeTests
         Assert.True(m.MakeReminderMails(), m.ErrDescription);
     }
 
-    [Fact]
-    public void ToDoChangesArePostedToThePortalAndMarked()
+    /// <summary>A to-do portal on loopback: the body of the first request it gets.</summary>
+    private static Task<string> Portal(out int port, out HttpListener listener)
     {
-        int port = 18000 + new Random().Next(1000);
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        listener.Start();
-        Task<string> got = Task.Run(() =>
+        port = 18000 + new Random().Next(1000);
+        var l = new HttpListener();
+        l.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        l.Start();
+        listener = l;
+        return Task.Run(() =>
         {
-            HttpListenerContext c = listener.GetContext();
+            HttpListenerContext c = l.GetContext();
             string body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
             c.Response.StatusCode = 200;
             c.Response.Close();
             return body;
         });
+    }
+
+    private static void QueueToDo(string wiIds, int port)
+    {
+        SysInfo("FWSyscode='A24SYS', FWUrl='http://127.0.0.1:" + port + "/'");
+        Db.Exec("delete from ES_FW", "ESSystem");
+        Db.Exec("insert into ES_FW(DB, TodoWis, DoneWis, DeleteWis, SendState) values ('ESApp', '" + wiIds + "', '', '', 0)", "ESSystem");
+    }
+
+    [Fact]
+    public void ToDoChangesArePostedToThePortalAndMarked()
+    {
+        Task<string> got = Portal(out int port, out HttpListener listener);
         try
         {
-            SysInfo("FWSyscode='A24SYS', FWUrl='http://127.0.0.1:" + port + "/'");
-            Db.Exec("delete from ES_FW", "ESSystem");
-            Db.Exec("insert into ES_FW(DB, TodoWis, DoneWis, DeleteWis, SendState) values ('ESApp', 'A24W1', '', '', 0)", "ESSystem");
+            QueueToDo("A24W1", port);
             cESM m = Facade();
             Assert.True(m.SendFWNotify(), m.ErrDescription);
             Assert.True(got.Wait(5000));
             Assert.Contains("A24W1", got.Result);
             Assert.Contains("A24SYS", got.Result);
             Assert.Equal(1, Db.Query("select SendState from ES_FW where TodoWis='A24W1'", "ESSystem").get_fieldsInt(0));
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public void TheServersFacadeDutiesSendTheToDoChangesOfEachApplication()
+    {
+        App();
+        Task<string> got = Portal(out int port, out HttpListener listener);
+        try
+        {
+            QueueToDo("A24W3", port);
+            var sys = new CESTypeConnState { db = "ESSystem" };
+            FacadeDuties.Run(sys);
+            Assert.True(got.Wait(5000));
+            Assert.Contains("A24W3", got.Result);
         }
         finally { listener.Stop(); }
     }
