@@ -32,6 +32,7 @@ public class A05Tests
     private static ESDBField NewField(int dtId, string dt, string name, string innerType = "int", int no = 1) =>
         new ESDBField { DtId = dtId, DtName = dt, Name = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, No = no };
 
+    // A05.J3
     [Fact]
     public void FieldIsAddedRenamedRetypedAndMadeVirtualOnTheTableAndItsCopies()
     {
@@ -116,6 +117,7 @@ public class A05Tests
         return x;
     }
 
+    // A05.J4
     [Fact]
     public void IndexIsDefinedCreatedOnTheTableAndItsWorkCopyAndDropped()
     {
@@ -171,6 +173,7 @@ public class A05Tests
     private static ESDBField Fld(string name, bool pk = false, string innerType = "int", int no = 0) =>
         new ESDBField { Name = name, RealName = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, IsPk = pk, No = no };
 
+    // A05.J1
     [Fact]
     public void DataTableIsDefinedCreatedWithItsCopiesChangedAndDeleted()
     {
@@ -225,6 +228,7 @@ public class A05Tests
         Assert.NotNull(Repo<ESDBTableRepo>().GetOne(a.Id));
     }
 
+    // A05.J2
     [Fact]
     public void TablesAreListedByFilterForDesignersAndFromXml()
     {
@@ -259,6 +263,7 @@ public class A05Tests
 
     private static ESFT.ESDataDomainRepo Domains() => Repo<ESFT.ESDataDomainRepo>();
 
+    // A05.J5
     [Fact]
     public void DataDomainIsDefinedFoundByNameIdAndPatternAndRetypesItsFields()
     {
@@ -304,6 +309,7 @@ public class A05Tests
         Assert.Null(Domains().GetOne("A05Used"));
     }
 
+    // A05.J6
     [Fact]
     public void ReferencesAreRecordedReplacedAndProtectTheObjectsUsed()
     {
@@ -347,5 +353,37 @@ public class A05Tests
         back.Fields.Item("Qty").Name = "Amount";
         Assert.True(m.saveRegFldsTable(ref back, back.Name), m.ErrDescription);
         Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id}").get_fieldsText(0));
+    }
+
+    // A05.J1: the workflow and sync callers make a table's copies on demand; a table not defined is refused.
+    [Fact]
+    public void CopiesOfATableAreMadeOnDemandAndAnUnknownTableIsRefused()
+    {
+        var dt = new ESDBTable { Name = "A05_Cp", RealName = "A05_Cp" };
+        dt.Fields.Add("N", new ESDBField { Name = "N", RealName = "N", DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int" }, 0);
+        var repo = new ESCore.RepoInstance.ESDBTableRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref dt), repo.ErrDescription);
+        IDBAccessor dba = DBHelper.CreateDba(Db.St);
+        Assert.True(repo.DoCreate(dt, 0, dba) && repo.Save(dt, 1) && repo.ChkDSCond("A05_Cp", 2), repo.ErrDescription);
+        foreach (string t in new[] { "A05_Cp", "A05_Cp_wi", "A05_Cp_bak" }) Assert.True(DBHelper.TableExists(dba, t), t);
+        Assert.True(repo.DoCreate(dt, 1));
+        Assert.False(repo.ChkDSCond("A05_NoSuch", 2));
+    }
+
+    // A05.J1: the tables sharing a template with a table are found (created ones only); a template without workflow lets
+    // its tables go without one.
+    [Fact]
+    public void TablesOnTheSameTemplateAreFound()
+    {
+        Db.Exec("insert into ES_DataTable(DtId,DtName,State) values (9501,'A05_Ra',1), (9502,'A05_Rb',1), (9503,'A05_Rc',0), (9504,'A05_Rd',1)");
+        Db.Exec("insert into ES_Rtts(RttId,RtId,DtId) values (9501,'A05RT.1',9501), (9502,'A05RT.1',9502), (9503,'A05RT.1',9503)");
+        var repo = new ESCore.RepoInstance.ESDBTableRepo();
+        repo.Connect(Db.St);
+        Assert.Equal(new[] { "A05_Ra", "A05_Rb" }, repo.GetRelaDtNames("A05RT.1", "A05_Ra").Split(',').OrderBy(n => n));
+        Assert.Equal(new[] { "A05_Ra", "A05_Rb" }, repo.GetRelaDtNames("", "A05_Rc").Split(',').OrderBy(n => n));
+        Assert.Equal("A05_Rd", repo.GetRelaDtNames("", "A05_Rd"));
+        Assert.True(repo.AllTmpsNotHasWf("A05_Ra"));
+        Assert.False(repo.AllTmpsNotHasWf("A05_Rd"));
     }
 }

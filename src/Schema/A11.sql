@@ -112,8 +112,8 @@ begin
     || rtf || ' f on f.RtfId = u.RtfIdDest';
   execute 'create or replace view ES_v_URuleFillRt as select u.*, f.FldName, f.BaseType, f.RttId, t.Style, f.RtfNo, t.DtName
     from ES_URuleFillRt u left join ' || rtf || ' f on f.RtfId = u.RtfIdDest left join ' || rtt || ' t on t.RttId = f.RttId';
-  execute 'create or replace view ES_v_RuleInsDeta as select u.*, d.DtName, m.RtName as RtNameDest from ES_RuleInsDetail u
-    left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest';
+  execute 'create or replace view ES_v_RuleInsDeta as select u.*, d.DtName, m.RtName as RtNameDest, r.RtId from ES_RuleInsDetail u
+    left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest left join ES_Rules r on r.RuleId = u.RuleId';
   execute 'create or replace view ES_v_RuleDelDeta as select u.*, d.DtName, m.RtName as RtNameDest from ES_RuleDelDetail u
     left join ES_DataTable d on d.DtId = u.DtIdDest left join ' || tmp || ' m on m.RtId = u.RtIdDest';
   execute 'create or replace view ES_v_RuleDelCase as select u.*, m.RtName as RtNameDest from ES_RuleDelCase u left join '
@@ -123,6 +123,15 @@ begin
   execute 'create or replace view ES_v_RuleNewWord as select u.*, m.RtName as RtNameDest from ES_RuleNewWord u left join '
     || tmp || ' m on m.RtId = u.RtIdDest';
 end $a11$;
+
+-- The data-writing rules' parts the client's local cache copies with a template's rules
+-- (LocalDB.GetRuleDefFromTmpDB): the update rules, the new-case rules' auto-commit flag, and the
+-- destination template of every rule kind that has one.
+create or replace view ES_v_RuleUpd_CalcState as select RuleId, DtIdDest from ES_RuleUpd;
+create or replace view ES_v_RuleUpd_AutoCommit as select RuleId, AutoCommit from ES_RuleNewCase;
+create or replace view ES_v_RuleUpd_RtIdDest as select RuleId, RtIdDest from ES_RuleInsDetail
+  union all select RuleId, RtIdDest from ES_RuleDelDetail union all select RuleId, RtIdDest from ES_RuleDelCase
+  union all select RuleId, RtIdDest from ES_RuleNewCase union all select RuleId, RtIdDest from ES_RuleNewWord;
 
 -- The current user's system variables the rules read (RulePubFunc.f_getUserInfo): {vUserName},
 -- {vDept}, {vOrg}, ... and the date and time of the database server.
