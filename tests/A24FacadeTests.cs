@@ -216,4 +216,24 @@ public class A24FacadeTests
         Assert.Equal("", m.GetRtId(-424, CESEnum_objType.objRt));
         Assert.True(m.RemoveWf(x.RtId), m.ErrDescription);
     }
+
+    [Fact]
+    public void StartInformationIsReadFromTheLocalFiles()
+    {
+        string s = Path.Combine(Path.GetTempPath(), "A24init" + Pubfunc.RandomNumberStr(6));
+        foreach (var f in new[] { new[] { "_a", "3\\A24C\\A24TOKEN" }, new[] { "_b", "x//A24FEATURE" } })
+        {
+            IDBAccessor dba = DBHelper.CreateDba2Local("A24init", s + f[0]);
+            string sql = "create table t1 (v text)";
+            Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+            sql = "insert into t1 values ('" + f[1] + "')";
+            Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+        }
+        CESTypeConnState st = State("");
+        Facade().GetInitInfo(ref st, s, out string c);
+        Assert.Equal(3, st.loginInfo.feature);
+        Assert.Equal("A24C", c);
+        Assert.Equal("A24TOKEN", st.token);
+        Assert.Equal("A24FEATURE", st.loginInfo.featureName);
+    }
 }
