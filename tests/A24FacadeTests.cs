@@ -203,7 +203,15 @@ public class A24FacadeTests
         cESM m = Facade();
         Assert.True(m.GetDesignAcl(9901).StartsWith("<itms"), m.ErrDescription);
         Assert.True(m.HandOverDesign(9901, 9902), m.ErrDescription);
+    }
+
+    [Fact]
+    public void PendingWorkIsHandedOverOnlyBetweenKnownUsers()
+    {
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9903, 'a24u', 'a24u') on conflict do nothing");
+        cESM m = Facade();
         Assert.False(m.HandoverJob("A24RT", 9901, 9902));
+        Assert.True(m.HandoverJob("A24RT", 1, 9903), m.ErrDescription);
     }
 
     [Fact]
