@@ -78,32 +78,60 @@ public class A24FacadeTests
         Assert.True(m.MakeReminderMails(), m.ErrDescription);
     }
 
-    [Fact]
-    public void ToDoChangesArePostedToThePortalAndMarked()
+    /// <summary>A to-do portal on loopback: the body of the first request it gets.</summary>
+    private static Task<string> Portal(out int port, out HttpListener listener)
     {
-        int port = 18000 + new Random().Next(1000);
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        listener.Start();
-        Task<string> got = Task.Run(() =>
+        port = 18000 + new Random().Next(1000);
+        var l = new HttpListener();
+        l.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        l.Start();
+        listener = l;
+        return Task.Run(() =>
         {
-            HttpListenerContext c = listener.GetContext();
+            HttpListenerContext c = l.GetContext();
             string body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
             c.Response.StatusCode = 200;
             c.Response.Close();
             return body;
         });
+    }
+
+    private static void QueueToDo(string wiIds, int port)
+    {
+        SysInfo("FWSyscode='A24SYS', FWUrl='http://127.0.0.1:" + port + "/'");
+        Db.Exec("delete from ES_FW", "ESSystem");
+        Db.Exec("insert into ES_FW(DB, TodoWis, DoneWis, DeleteWis, SendState) values ('ESApp', '" + wiIds + "', '', '', 0)", "ESSystem");
+    }
+
+    [Fact]
+    public void ToDoChangesArePostedToThePortalAndMarked()
+    {
+        Task<string> got = Portal(out int port, out HttpListener listener);
         try
         {
-            SysInfo("FWSyscode='A24SYS', FWUrl='http://127.0.0.1:" + port + "/'");
-            Db.Exec("delete from ES_FW", "ESSystem");
-            Db.Exec("insert into ES_FW(DB, TodoWis, DoneWis, DeleteWis, SendState) values ('ESApp', 'A24W1', '', '', 0)", "ESSystem");
+            QueueToDo("A24W1", port);
             cESM m = Facade();
             Assert.True(m.SendFWNotify(), m.ErrDescription);
             Assert.True(got.Wait(5000));
             Assert.Contains("A24W1", got.Result);
             Assert.Contains("A24SYS", got.Result);
             Assert.Equal(1, Db.Query("select SendState from ES_FW where TodoWis='A24W1'", "ESSystem").get_fieldsInt(0));
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public void TheServersFacadeDutiesSendTheToDoChangesOfEachApplication()
+    {
+        App();
+        Task<string> got = Portal(out int port, out HttpListener listener);
+        try
+        {
+            QueueToDo("A24W3", port);
+            var sys = new CESTypeConnState { db = "ESSystem" };
+            FacadeDuties.Run(sys);
+            Assert.True(got.Wait(5000));
+            Assert.Contains("A24W3", got.Result);
         }
         finally { listener.Stop(); }
     }
@@ -175,7 +203,15 @@ public class A24FacadeTests
         cESM m = Facade();
         Assert.True(m.GetDesignAcl(9901).StartsWith("<itms"), m.ErrDescription);
         Assert.True(m.HandOverDesign(9901, 9902), m.ErrDescription);
+    }
+
+    [Fact]
+    public void PendingWorkIsHandedOverOnlyBetweenKnownUsers()
+    {
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9903, 'a24u', 'a24u') on conflict do nothing");
+        cESM m = Facade();
         Assert.False(m.HandoverJob("A24RT", 9901, 9902));
+        Assert.True(m.HandoverJob("A24RT", 1, 9903), m.ErrDescription);
     }
 
     [Fact]
@@ -187,5 +223,25 @@ public class A24FacadeTests
         Assert.Equal(x.RtId, m.GetRtId(objId, CESEnum_objType.objRt));
         Assert.Equal("", m.GetRtId(-424, CESEnum_objType.objRt));
         Assert.True(m.RemoveWf(x.RtId), m.ErrDescription);
+    }
+
+    [Fact]
+    public void StartInformationIsReadFromTheLocalFiles()
+    {
+        string s = Path.Combine(Path.GetTempPath(), "A24init" + Pubfunc.RandomNumberStr(6));
+        foreach (var f in new[] { new[] { "_a", "3\\A24C\\A24TOKEN" }, new[] { "_b", "x//A24FEATURE" } })
+        {
+            IDBAccessor dba = DBHelper.CreateDba2Local("A24init", s + f[0]);
+            string sql = "create table t1 (v text)";
+            Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+            sql = "insert into t1 values ('" + f[1] + "')";
+            Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+        }
+        CESTypeConnState st = State("");
+        Facade().GetInitInfo(ref st, s, out string c);
+        Assert.Equal(3, st.loginInfo.feature);
+        Assert.Equal("A24C", c);
+        Assert.Equal("A24TOKEN", st.token);
+        Assert.Equal("A24FEATURE", st.loginInfo.featureName);
     }
 }
