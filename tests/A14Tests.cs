@@ -444,4 +444,26 @@ public class A14Tests
         cSendMessage.Init("127.0.0.1", 1, new ProxyInfo(), "ESApp");
         Assert.Throws<ESCustomedException>(() => cSendMessage.SendESMsg(CESEnum_IMesop.esopSubmitWi, "", "", "rc1", "wi1"));
     }
+
+    [Fact]
+    public void UsersWhoMayFillATemplateAreRemindedTheWaysTheyChose()
+    {
+        string rtId = A07Tests.MadeTmp("A14_Plan" + Guid.NewGuid().ToString("N").Substring(0, 6));
+        int byAll = 910000 + new Random().Next(9999), byNone = byAll + 1, noRight = byAll + 2;
+        foreach (int u in new[] { byAll, byNone, noRight })
+            Db.Exec($"insert into ES_User(UserId, UserName, UserLogin, MobilePhone, Email) values ({u}, 'u{u}', 'u{u}', '1370{u}', 'u{u}@example.org')");
+        Db.Exec($"insert into ES_UserOption(UserId, NoticeByMail, NoticeBySm, NoticeByIm) values ({byAll}, 1, 1, 1), ({byNone}, 0, 0, 0), ({noRight}, 1, 1, 1)");
+        A07Tests.Grant(rtId, byAll, "C");
+        A07Tests.Grant(rtId, byNone, "C");
+        A07Tests.Grant(rtId, noRight, "R");
+
+        var m = new cESM();
+        CESTypeConnState st = App7();
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        m.Connect(st);
+        Assert.True(m.NewCaseNotify(new ESAFPlan { Id = 77, RtIds = rtId, UserIds = $"{byAll},{byNone},{noRight}" }), m.ErrDescription);
+        Assert.Equal(1, Db.Query($"select count(*) from ES_MailQ where MailTo like 'u{byAll}@%' or MailTo like 'u{byNone}@%' or MailTo like 'u{noRight}@%'", "ESSystem").get_fieldsInt(0));
+        Assert.Equal(1, Db.Query($"select count(*) from ES_SmQSend where MobilePhone in ('1370{byAll}', '1370{byNone}', '1370{noRight}') and RelaId = '77'", "ESSystem").get_fieldsInt(0));
+        Assert.Equal(byAll, Db.Query($"select UserId from ES_ImQ where SourceId = '{rtId}'", "ESSystem").get_fieldsInt(0));
+    }
 }
