@@ -244,4 +244,17 @@ public class A24FacadeTests
         Assert.Equal("A24TOKEN", st.token);
         Assert.Equal("A24FEATURE", st.loginInfo.featureName);
     }
+
+    [Fact]
+    public void AFailedTaskIsToldToTheAdministrator()
+    {
+        App();
+        SysInfo("UseIM=1, TaskErrRemind='<taskTypes><item taskType=\"" + (int)CESEnum_AutoTaskType.Qry + "\" news=\"1\" sendToAdmin=\"1\"/></taskTypes>'");
+        Db.Exec("delete from ES_ImQ where ImBody='A24 task failed'", "ESSystem");
+        Facade().NotifyTaskExecErr(424, CESEnum_AutoTaskType.Qry, "ESApp", 0, "A24 task failed");
+        IESRecordset rs = Db.Query("select UserId, TaskId from ES_ImQ where ImBody='A24 task failed'", "ESSystem");
+        Assert.False(rs.eof);
+        Assert.Equal(1, rs.get_fieldsInt(0));
+        Assert.Equal(424, rs.get_fieldsInt(1));
+    }
 }
