@@ -359,6 +359,7 @@ public class ESDBViewRepo : cPurDtRepo
             this.ClearFilter();
             this.MainTable.SetFilter("DtId", id);
             this.BeginTrans(ref b);
+            this._DropView(id);
             if (!this.Delete(true, false, true))
             {
                 return false;
@@ -368,7 +369,6 @@ public class ESDBViewRepo : cPurDtRepo
                 this.SetErr(this.repo_cl.ErrInfo);
                 return false;
             }
-            this._DropView(id);
             bool result = this.CommitTrans(ref b);
             return result;
         }

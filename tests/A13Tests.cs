@@ -271,6 +271,7 @@ public class A13Tests
         Assert.False(repo.VerifySelectSql("select NoSuchColumn from ES_User"));
         Assert.True(repo.Delete(x.Id), repo.ErrDescription);
         Assert.Equal(0, Count("select count(*) from ES_DataTable where DtId = " + x.Id));
+        Assert.Equal(0, Count("select count(*) from information_schema.views where table_name = 'a13_users'"));
     }
     #endregion
 
