@@ -274,4 +274,28 @@ public class A08JobTests
         ps.FromXml(null);
         Assert.Equal(2, ps.Count);
     }
+
+    // A08.J11: the values a Word form collected are stored as a new record of the template's table.
+    [Fact]
+    public void ValuesOfAWordFormAreStoredAsANewRecord()
+    {
+        ESTmpWord x = Saved("A08_Data");
+        var tabs = new ESRtTableWordRepo();
+        tabs.Connect(Db.St);
+        var t = new ESRtTableWord { RtId = x.RtId, Name = "w_data", Style = CESEnum_TabStyle.simple };
+        Assert.True(tabs.Add(ref t), tabs.ErrInfo.ErrDescription);
+        t.Fields.Add("Title", new ESRtFieldWord { Name = "Title", RealName = "Title", DtName = "w_data", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" }, 0);
+        Assert.True(tabs.UpdateFlds(ref t, true) && tabs.Create(ref t), tabs.ErrInfo.ErrDescription);
+        var ds = new System.Data.DataSet();
+        System.Data.DataTable dt = ds.Tables.Add("T" + t.Id + "|" + (int)CESEnum_TabStyle.simple);
+        dt.Columns.Add("Title");
+        dt.Rows.Add("hello");
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st, "", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a08_local_" + Guid.NewGuid().ToString("N") + ".db"));
+        m.SaveWordTmpData(x.RtId, ds);
+        IESRecordset rs = Db.Query("select w.Title, c.RtId from w_data w join ES_RepCase c on c.RcId = w.ExcelServerRcId");
+        Assert.Equal(new[] { "hello", x.RtId }, new[] { rs.get_fieldsText(0), rs.get_fieldsText(1) });
+    }
 }
