@@ -243,4 +243,30 @@ public class A15Tests
         Assert.Null(Resaves().GetOne(t.Id));
         Assert.Equal(0, Waiting(t.Id));
     }
+
+    [Fact]
+    public void AFailedRunIsReportedToTheTaskCreatorTheWaysTheSettingsName()
+    {
+        int creator = 920000 + new Random().Next(9999);
+        Db.Exec($"insert into ES_User(UserId, UserName, UserLogin, MobilePhone, Email) values ({creator}, 'c{creator}', 'c{creator}', '1360{creator}', 'c{creator}@example.org')");
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        Db.Exec("update ES_SysInfo set UseSmtp = 1, UseSMS = 1, UseIM = 1, TaskErrRemind = "
+            + "'<taskTypes><item taskType=\"4\" news=\"1\" email=\"1\" sms=\"1\" sendToCreator=\"1\"/></taskTypes>' where Id = 1", "ESSystem");
+        try
+        {
+            // The server's facade, in the system database (where the queues are).
+            CESTypeConnState st = Db.St;
+            st.db = "ESSystem";
+            st.loginInfo.sesId = cESM.cstStaticConnSesId;
+            var m = new cESM();
+            m.Connect(st);
+            m.NotifyTaskExecErr(55, CESEnum_AutoTaskType.Qry, "ESApp", creator, "no data");
+            m.NotifyTaskExecErr(56, CESEnum_AutoTaskType.Resave, "ESApp", creator, "not reported");
+            Assert.Equal("no data", Db.Query($"select EmBody from ES_MailQ where MailTo = 'c{creator}@example.org'", "ESSystem").get_fieldsText(0));
+            Assert.Equal(1, Db.Query($"select count(*) from ES_SmQSend where MobilePhone = '1360{creator}'", "ESSystem").get_fieldsInt(0));
+            Assert.Equal(55, Db.Query($"select TaskId from ES_ImQ where UserId = {creator}", "ESSystem").get_fieldsInt(0));
+            Assert.Equal(0, Db.Query("select count(*) from ES_ImQ where TaskId = 56", "ESSystem").get_fieldsInt(0));
+        }
+        finally { Db.Exec("update ES_SysInfo set UseSmtp = 0, UseSMS = 0, UseIM = 0, TaskErrRemind = null where Id = 1", "ESSystem"); }
+    }
 }
