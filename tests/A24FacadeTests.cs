@@ -164,9 +164,11 @@ public class A24FacadeTests
         sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
         var tmps = new cTmpRepo(Db.St);
         Assert.True(tmps.SaveFile(x.RtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
-        A07Tests.Grant(x.RtId, 1, "R", "C", "U", "D");
+        // A user of its own, so that no work item other tests leave to the user commits with the save.
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9904, 'a24filler', 'a24filler') on conflict do nothing");
+        A07Tests.Grant(x.RtId, 9904, "R", "C", "U", "D");
         Db.Exec("delete from ES_SesLog where SesId='A24S2'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A24S2', 1, 'admin', 'admin', getdate())", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A24S2', 9904, 'a24filler', 'a24filler', getdate())", "ESSystem");
         var m = new cESM();
         m.Connect(State("A24S2"), "", "A24KEY");
         m.xlFileFormat = CESEnum_fileFormat.xlsx;
