@@ -289,6 +289,7 @@ public class A10ProcInstTests
         Dictionary<string, string> items = p.gkh(1, Enum_AutoCommitType.SenderIsSelf);
         Assert.Contains($"PI_J13@|#${wiId}@|#$", items[wf.RtId]);
         Assert.DoesNotContain(wf.RtId, p.gkh(1, Enum_AutoCommitType.SenderInStepUser).Keys);
+        Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=0 where PId={wf.PId}"); // PI_J13 has no case row: later saves of user 1 must not commit its item
     }
 
     // A10.J14: a work item due for reminding gets the task's deadline mail; a one-time reminder is not repeated.
