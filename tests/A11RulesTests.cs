@@ -589,9 +589,20 @@ public class A11RulesTests
         Assert.Equal("default", agent.aka("", "default"));
     }
 
+    /// <summary>
+    /// A user of these tests' own; and no work item of other tests waits to be committed, as the
+    /// facade commits every pending self-sent or rule-committed item after the rules.
+    /// </summary>
+    private static void RuleUser()
+    {
+        Db.Exec("insert into ES_User (UserId, UserName, UserLogin, DispName, DeptId) values (7311, 'a11ex', 'a11ex', 'A11 Ex', 0) on conflict do nothing");
+        Db.Exec("delete from ES_WiTodo where WiId in (select WiId from ES_v_WiSenderIsSelfAutoCommit union select WiId from ES_v_WiCommitByURule)");
+    }
+
     [Fact]
     public void FacadeRunsTheRulesOfARecordInOneTransaction()
     {
+        RuleUser();
         int dtId = DataTable("a11_exq", "Qty,Amt", "No");
         Db.Exec("insert into a11_exq (No, Qty, Amt) values ('a', 2, 0), ('b', 0, 0)");
         string n = "A11_Ex" + Pubfunc.RandomNumberStr(6);
@@ -603,7 +614,7 @@ public class A11RulesTests
         var repo = R2<cRuleUpdRepo>();
         Assert.True(repo.Add(ref rule), repo.ErrDescription);
         Db.Exec("delete from ES_SesLog where SesId='A11S1'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S1', 1, 'admin', 'admin', getdate())", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S1', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
         CESTypeConnState st = Db.St;
         st.loginInfo.sesId = "A11S1";
         var m = new cESM();
@@ -629,6 +640,7 @@ public class A11RulesTests
     [Fact]
     public void FacadeQueuesOneMailPerRowOfAMailRule()
     {
+        RuleUser();
         int q = DataTable("a11_mq2", "EmType", "MailTo,EmSubject,EmBody");
         DataTable("a11_cust2", "Amt", "Mail,Name");
         Db.Exec("insert into a11_cust2 (Mail, Name, Amt) values ('a@x', 'A', 5), ('b@x', 'B', 50)");
@@ -644,7 +656,7 @@ public class A11RulesTests
         var repo = R2<cRuleInsDTRepo>();
         Assert.True(repo.Add(ref rule), repo.ErrDescription);
         Db.Exec("delete from ES_SesLog where SesId='A11S2'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S2', 1, 'admin', 'admin', getdate())", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S2', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
         CESTypeConnState st = Db.St;
         st.loginInfo.sesId = "A11S2";
         var m = new cESM();
