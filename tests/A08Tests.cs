@@ -298,4 +298,37 @@ public class A08JobTests
         IESRecordset rs = Db.Query("select w.Title, c.RtId from w_data w join ES_RepCase c on c.RcId = w.ExcelServerRcId");
         Assert.Equal(new[] { "hello", x.RtId }, new[] { rs.get_fieldsText(0), rs.get_fieldsText(1) });
     }
+
+    // A08.J10: a document is made from each record with the record's values at the fields' bookmarks, named by the rule.
+    [Fact]
+    public void DocumentsAreMadeFromRecords()
+    {
+        ESTmpWord x = Saved("A08_Doc");
+        var tabs = new ESRtTableWordRepo();
+        tabs.Connect(Db.St);
+        var t = new ESRtTableWord { RtId = x.RtId, Name = "w_doc", Style = CESEnum_TabStyle.simple };
+        Assert.True(tabs.Add(ref t), tabs.ErrInfo.ErrDescription);
+        t.Fields.Add("Title", new ESRtFieldWord { Name = "Title", RealName = "Title", DtName = "w_doc", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" }, 0);
+        Assert.True(tabs.UpdateFlds(ref t, true) && tabs.Create(ref t), tabs.ErrInfo.ErrDescription);
+        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0);
+        Assert.True(Repo().SaveFile(x.RtId, Docx("F" + rtfId)));
+        Db.Exec($"insert into ES_RepCase(RcId,RtId) values ('A08RD1','{x.RtId}')");
+        Db.Exec($"insert into w_doc(Title,ExcelServerRtId,ExcelServerRcId,ExcelServerRn,ExcelServerCn) values ('Dear reader','{x.RtId}','A08RD1',1,0)");
+        ESTmpWordRepo repo = Repo();
+        ESTmpWord tmp = repo.GetOne(x.RtId, CESEnum_KeyName.esById, true);
+        Assert.True(tmp != null, repo.ErrDescription);
+        tmp.NamingRule.ReCreateNamingRuleSpec = "doc-<rcid>";
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st, "", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a08_local_" + Guid.NewGuid().ToString("N") + ".db"));
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a08_docs_" + Guid.NewGuid().ToString("N"));
+        System.IO.Directory.CreateDirectory(dir);
+        Assert.True(m.CreateWordByRc(tmp, "A08RD1", dir), m.ErrDescription);
+        string made = System.IO.Path.Combine(dir, "doc-A08RD1.docx");
+        Assert.True(System.IO.File.Exists(made), string.Join(",", System.IO.Directory.GetFiles(dir)));
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(made))
+        using (var r = new System.IO.StreamReader(zip.GetInputStream(zip.GetEntry("word/document.xml"))))
+            Assert.Contains("Dear reader", r.ReadToEnd());
+    }
 }

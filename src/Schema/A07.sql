@@ -36,7 +36,8 @@ create table if not exists ES_Tmp (RtId varchar(20) primary key, ObjId int, RtNo
   UpdTime timestamp default getdate());
 create unique index if not exists ES_Tmp_ObjId on ES_Tmp (ObjId);
 -- The workbook file and the web form's CSS.
-create table if not exists ES_TmpAdd (RtId varchar(20) primary key, TmpFile bytea, Css bytea);
+create table if not exists ES_TmpAdd (RtId varchar(20) primary key, TmpFile bytea, Css bytea, UpdTime timestamp);
+alter table ES_TmpAdd add column if not exists UpdTime timestamp;
 -- Protection, saving, printing and filling settings (flags are 0/1).
 create table if not exists ES_TmpProp (RtId varchar(20) primary key, SelLockedCell int default 0, LockFormula int default 0,
   NoPaste int default 0, PasteVOnly int default 0, CheckValid int default 0, CheckDataType int default 0, SaveFile int default 0,
