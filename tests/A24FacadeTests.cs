@@ -259,4 +259,17 @@ public class A24FacadeTests
         Assert.Equal(1, rs.get_fieldsInt(0));
         Assert.Equal(424, rs.get_fieldsInt(1));
     }
+
+    [Fact]
+    public void AllDataOfATemplateIsDeleted()
+    {
+        string n = "A24_Del" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        A07JobTests.NewTable(x, n + "T", true, "Qty");
+        Db.Exec("insert into " + n + "T(ExcelServerRcId, ExcelServerRtId, Qty) values ('" + n + "R', '" + x.RtId + "', 5)");
+        Db.Exec("insert into ES_RepCase(RcId, RtId) values ('" + n + "R', '" + x.RtId + "')");
+        cESM m = Facade();
+        Assert.True(m.DelTmpData(x.RtId, true, n), m.ErrDescription);
+        Assert.Equal(0, Db.Query("select count(*) from " + n + "T").get_fieldsInt(0));
+    }
 }
