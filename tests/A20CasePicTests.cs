@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using ESCore;
+using ESCore3;
 using ObraVan;
 using Xunit;
 
@@ -155,5 +156,31 @@ public class A20CasePicTests
         Assert.Equal(new[] { "A20DB1", "A20DB2" }, inDb.Split(',').OrderBy(x => x));
         Assert.True(m.GetRcIdsExsitsLinkAndPicInNFS("A20RT.1", ref inNfs), m.ErrDescription);
         Assert.Equal("A20NF1", inNfs);
+    }
+
+    // A20.J10: the hash of the values of a record's signed fields, taken from the facade's local cache.
+    [Fact]
+    public void SignatureHashIsTakenOverTheSignedFieldsValues()
+    {
+        cTmp x = A07JobTests.NewTmp("A20_Sign");
+        ESRtTable t = A07JobTests.NewTable(x, "A20_SignT", true, "Qty", "Price");
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        string local = Path.Combine(Path.GetTempPath(), "a20_local_" + Guid.NewGuid().ToString("N") + ".db");
+        var m = new cESM();
+        m.Connect(st, "", local);
+        Assert.Equal(Pubfunc.MD5_Str(""), m.GetSignFldsValues("kkA20", x.RtId, ""));
+        string flds = string.Join("||", t.Fields.Select(f => t.Id + "." + f.Id));
+        // The record being edited: its row in the table's local staging table.
+        IDBAccessor dba = DBHelper.CreateDba2Local(local);
+        var tables = new ESRtTableRepo();
+        tables.Connect(Db.St);
+        tables.CreateLocalTables(t, dba);
+        string cols = string.Join(",", t.Fields.Select(f => "F" + f.Id));
+        string sql = $"insert into T{t.Id}(kk,rn,{cols}) values ('kkA20',1,5,7)";
+        Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+        string hash = m.GetSignFldsValues("kkA20", x.RtId, flds);
+        Assert.Equal(Pubfunc.MD5_Str("5|||7"), hash);
+        Assert.NotEqual(hash, m.GetSignFldsValues("kkA20", x.RtId, t.Id + "." + t.Fields.Item(1).Id + "||" + t.Id + "." + t.Fields.Item(0).Id));
     }
 }
