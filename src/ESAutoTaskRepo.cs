@@ -383,6 +383,7 @@ public partial class ESAutoTaskRepo : BOSet
         {
             this.ThrowError(tSche.ErrInfo);
         }
+        tSche.ClearFilter();
     }
 
     /// <summary>The derived task repositories' name for ClearTaskSche: drops the task's pending plans.</summary>
