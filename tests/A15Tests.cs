@@ -269,4 +269,27 @@ public class A15Tests
         }
         finally { Db.Exec("update ES_SysInfo set UseSmtp = 0, UseSMS = 0, UseIM = 0, TaskErrRemind = null where Id = 1", "ESSystem"); }
     }
+
+    [Fact]
+    public void ReceiveDataTaskIsSavedReadPlannedAndGoesWithItsTemplate()
+    {
+        string rt = A07Tests.MadeTmp("A15_In" + Pubfunc.RandomNumberStr(6));
+        A11RulesTests.DataTable("a15_orders", "Qty", "No");
+        var t = new ESInitDataTask { Name = "init" + rt, RtId = rt, HasSche = true, Schedule = Daily(5, 0),
+            XmlData = "<set><para ds='0' mt='a15_orders' pk='No' wfOption='1' fillerOption='0' filler='ann'/></set>" };
+        var repo = new ESInitDataTaskRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref t), repo.ErrDescription);
+        Assert.Equal(1, Waiting(t.Id));
+        repo = new ESInitDataTaskRepo();
+        repo.Connect(Db.St);
+        ESInitDataTask read = repo.GetOne(t.Name);
+        Assert.Equal(rt, read.RtId);
+        Assert.Contains("mt='a15_orders'", read.XmlData.Replace("\"", "'"));
+        Assert.True(repo.RefreshSche(read), repo.ErrDescription);
+        Assert.Equal(1, Waiting(t.Id));
+        Assert.True(repo.cgu(rt), repo.ErrDescription);
+        Assert.Equal(0, Db.Query("select count(*) from ES_InitDataTask where RtId = '" + rt + "'").get_fieldsInt(0));
+        Assert.Equal(0, Waiting(t.Id));
+    }
 }
