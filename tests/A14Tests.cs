@@ -466,4 +466,45 @@ public class A14Tests
         Assert.Equal(1, Db.Query($"select count(*) from ES_SmQSend where MobilePhone in ('1370{byAll}', '1370{byNone}', '1370{noRight}') and RelaId = '77'", "ESSystem").get_fieldsInt(0));
         Assert.Equal(byAll, Db.Query($"select UserId from ES_ImQ where SourceId = '{rtId}'", "ESSystem").get_fieldsInt(0));
     }
+
+    [Fact]
+    public void SmsFillCommandIsSavedAndTurnsAGrantedSendersMessageIntoRecordData()
+    {
+        string n = "A14_Fill" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        ESRtTable tab = A07JobTests.NewTable(x, n + "T", true, "qty", "price");
+        int f1 = tab.Fields[0].Id, f2 = tab.Fields[1].Id;
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.appId = 900;
+        var repo = new ESSmCmdFillRepo();
+        repo.Connect(st);
+        var cmd = new ESSmCmd_Fill { CmdName = n, RtId = x.RtId, Spec = $"{tab.Id},{f1},{f2}", SepaSigT = "/", SepaSigR = ";", SepaSigF = "," };
+        Assert.True(repo.Save(ref cmd), repo.ErrDescription);
+        var bad = new ESSmCmd_Fill { CmdName = n + "b", RtId = x.RtId, Spec = $"{tab.Id},{f1},999999", SepaSigT = "/", SepaSigR = ";", SepaSigF = "," };
+        Assert.False(repo.Save(ref bad));
+        Assert.Equal(x.RtId, repo.GetOne(CESEnum_KeyName.esbyname, n).RtId);
+
+        int userId = 930000 + new Random().Next(9999);
+        Db.Exec($"insert into ES_User(UserId, UserName, MobilePhone) values ({userId}, 'filler', '1350{userId}')");
+        string data = "", rtId = "", db = "";
+        int uid = 0, appId = 0;
+        repo = new ESSmCmdFillRepo();
+        repo.Connect(st);
+        Assert.False(repo.Execute(n + "#3,4;5,6", "1350" + userId, ref data, ref uid, ref rtId, ref db, ref appId));
+        Assert.Equal("28109", repo.ErrDescription);
+        A07Tests.Grant(x.RtId, userId, "C");
+        repo = new ESSmCmdFillRepo();
+        repo.Connect(st);
+        Assert.True(repo.Execute(n + "#3,4;5,6", "1350" + userId, ref data, ref uid, ref rtId, ref db, ref appId), repo.ErrDescription);
+        Assert.Equal(userId, uid);
+        Assert.Equal("ESApp", db);
+        var doc = new XmlDocument();
+        doc.LoadXml(data);
+        Assert.Equal(x.RtId, doc.DocumentElement.GetAttribute("rtid"));
+        Assert.Equal(new[] { "3", "4", "5", "6" }, doc.SelectNodes("d/t/r/f").Cast<XmlElement>().Select(e => e.GetAttribute("v")));
+        Assert.False(repo.Execute(n + "#3;5,6", "1350" + userId, ref data, ref uid, ref rtId, ref db, ref appId));
+        Assert.True(repo.Delete(cmd.CmdId));
+        Assert.Null(repo.GetOne(CESEnum_KeyName.esbyname, n));
+    }
 }

@@ -17,8 +17,6 @@ create or replace view ES_v_SmQ as
   union all select SmId, CreTime, UserName, MobilePhone, SmText, SendTime, ErrDesc, null, cast(State as varchar(8)), AppId from ES_SmQSend_bak
   union all select SmId, GetTime, '', MobilePhone, SmText, null, '', RecvTime, cast(State as varchar(8)), AppId from ES_SmQRecv;
 create table if not exists ES_SmCmd (CmdId int primary key, AppId int, CmdName varchar(100), CmdType int, CmdDesc varchar(200));
-create table if not exists ES_SmFill (CmdId int primary key, RtId varchar(20), Spec varchar(2000), SepaT varchar(10), SepaR varchar(10),
-  SepaF varchar(10), UpdTime timestamp);
 create table if not exists ES_SMSModem (ModemName varchar(20) primary key, CommPort int, Settings varchar(20), HandShaking int,
   SmsCCode varchar(50), MaxLen int, IfUse int, Interval int, RegionCode varchar(20), KeepTime int, KeepTimeUnit int, TimeSpace int,
   MaxNum int, ModemType int, SmsSenderType int, SendSmsToUrl varchar(500), SuccessFlag varchar(50), EncodeUrl int, PlatformInfo varchar(2000));
@@ -50,13 +48,18 @@ begin
     || app_db || ' as Db from ES_Notice x';
   execute 'create or replace view ES_v_ImQ as select x.*, ' || app_name || ' as AppName from ES_ImQ x';
   execute 'create or replace view ES_v_ImQ_bak as select x.*, ' || app_name || ' as AppName from ES_ImQ_bak x';
-  execute 'create or replace view ES_v_SmCmdFill as select f.CmdId, f.RtId, f.Spec, f.SepaT, f.SepaR, f.SepaF, f.UpdTime, x.AppId, x.CmdName, '
-    || 'x.CmdType, x.CmdDesc, ' || app_db || ' as Db from ES_SmFill f join ES_SmCmd x on x.CmdId = f.CmdId';
 end $$;
 -- @App
 -- The query commands' own rows (ESSmCmdQryRepo, beside their ES_BO object and the ES_SmCmd row in
 -- ESSystem), and who may run each by SMS: every user its access entries reach with the read right,
 -- with his mobile phone.
+-- The fill commands' own rows, read with their ES_SmCmd row and their application's database (the
+-- repository works in the application's database, beside the template's tables and rights).
+create table if not exists ES_SmFill (CmdId int primary key, RtId varchar(20), Spec varchar(2000), SepaT varchar(10), SepaR varchar(10),
+  SepaF varchar(10), UpdTime timestamp);
+create or replace view ES_v_SmCmdFill as select f.CmdId, f.RtId, f.Spec, f.SepaT, f.SepaR, f.SepaF, f.UpdTime, x.AppId, x.CmdName,
+  x.CmdType, x.CmdDesc, cast((select a.Db from ESSystem.ES_Application a where a.AppId = x.AppId) as varchar(256)) as Db
+  from ES_SmFill f join ESSystem.ES_SmCmd x on x.CmdId = f.CmdId;
 create table if not exists ES_SmQry (CmdId int primary key, ObjId int, QryParams varchar(500), RtnSyntax varchar(500),
   DataSrc varchar(500), JoinCond varchar(1000), Filter text, FillManner text, QryDesc text, QrySpec text, UpdTime timestamp);
 do $$ begin
