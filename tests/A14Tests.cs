@@ -507,4 +507,25 @@ public class A14Tests
         Assert.True(repo.Delete(cmd.CmdId));
         Assert.Null(repo.GetOne(CESEnum_KeyName.esbyname, n));
     }
+
+    [Fact]
+    public void SmsQueryCommandAnswersOneLinePerRowOfItsQuery()
+    {
+        A11RulesTests.DataTable("a14_stock", "Qty", "Code");
+        Db.Exec("insert into a14_stock (Code, Qty) values ('A', 5), ('B', 7), ('C', 0)");
+        string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var cmd = new ESSmCmdQry { Name = name, RtnSyntax = "${c}: ${q}", DataSrc = "a14_stock", Filter = "a14_stock.Qty > 0",
+            FillManner = "<vs><v n=\"c\" t=\"a14_stock.Code\"/><v n=\"q\" t=\"a14_stock.Qty\"/></vs>" };
+        ESCore3.ESSmCmdQryRepo repo = SmQry();
+        Assert.True(repo.Save(ref cmd), repo.ErrDescription);
+        ESSmCmdQry read = SmQry().GetOne(name);
+        Assert.Equal(2, read.VarCount);
+        Assert.NotEqual("", read.QrySpec);
+        Assert.Contains("from [a14_stock] where [a14_stock].[Qty] &gt; 0", read.QrySpec);
+        Assert.True(SmQry().Execute_Test(ref read, name), read.RtnVars);
+        Assert.Matches("^[AB]: [57]$", read.RtnVars);
+        Db.Exec("delete from a14_stock where Qty > 0");
+        Assert.False(SmQry().Execute_Test(ref read, name));
+        Assert.Equal("29206", read.RtnVars);
+    }
 }
