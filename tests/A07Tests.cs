@@ -840,5 +840,6 @@ public class A07JobTests
         ESTmpNotice listed = Assert.Single(repo.GetAllForDesigner(Db.St.loginInfo.userId).Where(t => t.RtId == x.RtId));
         Assert.Equal("A07_Ntc", listed.RtName);
         Assert.Empty(repo.GetAllForDesigner(8888).Where(t => t.RtId == x.RtId));
+        Db.Exec($"delete from essystem.ES_TmpNotice where RtId='{x.RtId}'"); // its Spec is not compiled: the server's notice duty must not meet it
     }
 }
