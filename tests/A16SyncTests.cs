@@ -238,4 +238,20 @@ public class A16SyncTests
         Assert.Equal(0, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));
         Assert.True(repo.Delete(task.Id), repo.ErrDescription);
     }
+
+    [Fact]
+    public void ServerRunsTheDueSynchronisationOfAPublisherAndPlansTheNext()
+    {
+        string db = "ESApp16d";
+        ESSchemaInstaller.CreateAppDb(db);
+        ESSyncSetting pub = Publisher(db, Uniq("sub"), Uniq("N"), "rt1");
+        Db.Exec($"update ES_SyncSche set PTime = getdate() - interval '1 minute' where SyncId = {pub.SyncId} and State = 0", "ESSystem");
+        CESTypeConnState sys = Db.St;
+        sys.db = "ESSystem";
+        Assert.True(ServerDuties.RunDueSyncs(sys) >= 1);
+        IESRecordset done = Db.Query($"select State, Msg from ES_SyncSche where SyncId = {pub.SyncId} and State <> 0", "ESSystem");
+        Assert.Equal((int)CESEnum_SyncScheState.Success, done.get_fieldsInt("State"));
+        Assert.Equal(1, Waiting(pub.SyncId));
+        Assert.DoesNotContain(Sync().GetNeedExecSche(), x => x.SyncId == pub.SyncId);
+    }
 }
