@@ -22,7 +22,9 @@ dotnet build -nologo -v q ESTests.csproj
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
 run_tests() {
-  MONO_IOMAP=all mono "$runner" bin/Debug/net48/ESTests.dll -noshadow -parallel none | tee bin/tests.log
+  # the clients' local caches (SQLite files in the temporary folder) go with the database they copy
+  rm -rf bin/tmp && mkdir -p bin/tmp
+  TMPDIR=$PWD/bin/tmp MONO_IOMAP=all mono "$runner" bin/Debug/net48/ESTests.dll -noshadow -parallel none | tee bin/tests.log
   rc=${PIPESTATUS[0]}
 }
 run_tests
