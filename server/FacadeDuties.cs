@@ -3,7 +3,7 @@ using ObraVan;
 
 /// <summary>
 /// The facade's periodic duties (issue 24), run every server.ini facadePeriod seconds from
-/// Program.StartDuties: work items due for automatic commit, the lock / delete-lock / hide
+/// Program.StartDuties: the facades of ended sessions let go (SessionFacades), work items due for automatic commit, the lock / delete-lock / hide
 /// expressions, the notices, expired agents, the scheduled query refreshes and the deadline
 /// reminders (each over every application), then the to-do changes of each application to the
 /// external to-do portal.
@@ -12,6 +12,7 @@ public static class FacadeDuties
 {
     public static void Run(CESTypeConnState sys)
     {
+        SessionFacades.DropEnded(sys);
         sys.loginInfo.sesId = cESM.cstStaticConnSesId;
         var m = new cESM();
         m.Connect(sys);

@@ -5,7 +5,7 @@ using ObraVan;
 /// The server side of a DBAgent login ("LOGIN msg", msg as ESUserConnHelper.LoginInfoSeria packs
 /// it): checks the user and the MD5 password (and a one-time code when one is sent) with
 /// ESUserRepo, opens the session with ESSessionRepo.BeginOne and logs the attempt with
-/// ESLoginLogRepo.Add. Replies "OK sesInfo token" or "ERR number text [sesInfo]". The reply claims
+/// ESLoginLogRepo.Add, and connects the session's facade (SessionFacades). Replies "OK sesInfo token" or "ERR number text [sesInfo]". The reply claims
 /// no licence: edition, registration state and licensed user count stay 0.
 /// </summary>
 public static class LoginHandler
@@ -63,6 +63,15 @@ public static class LoginHandler
         ses.pwdExpired = mustChg;
         ses.authToken = row.AuthToken;
         ses.authTokenExpire = row.AuthTokenExpire;
+        st.loginInfo.sesId = sesId;
+        st.loginInfo.userId = u.Id;
+        st.loginInfo.userName = u.Name;
+        st.loginInfo.userLogin = u.Login;
+        st.loginInfo.appId = ses.appId;
+        st.loginInfo.appNo = (int)apply.AppNo;
+        st.loginInfo.loginType = apply.loginType;
+        st.loginInfo.loginOk = true;
+        SessionFacades.Connect(st);
         return "OK\t" + DBAgent.Encode(ESUserConnHelper.SessionInfoSeria(ses)) + "\t" + DBAgent.Encode(Guid.NewGuid().ToString("N"));
     }
 

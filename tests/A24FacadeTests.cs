@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using ObraVan;
@@ -45,6 +46,40 @@ public class A24FacadeTests
         Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A24S1', 1, 'admin', 'admin', getdate())", "ESSystem");
         cESM m = Facade("A24S1");
         Assert.True(m.TerminateSession("A24S1"), m.ErrDescription);
+    }
+
+    [Fact]
+    public void ALoginThroughTheServerConnectsAFacadeForTheSessionUntilItEnds()
+    {
+        var users = new ESUserRepo();
+        users.Connect(Db.St);
+        string login = "a24l" + Pubfunc.RandomNumberStr(6);
+        var u = new ESUser { Name = login, Login = login, Pwd = "Secret1" };
+        Assert.True(users.Save(ref u), users.ErrDescription);
+        TcpListener listener = Program.Listen(0);
+        try
+        {
+            var apply = new CESTypeConnApplyInfo { server = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port, db = "ESApp", loginName = login, pwd = Pubfunc.MD5_Str("Secret1") };
+            var ret = new CESTypeConnRet();
+            var st = new CESTypeConnState();
+            var conn = new ESUserConnRepo();
+            Assert.True(conn.GetInitConn(apply, ref ret, ref st), conn.ErrDescription);
+            cESM m = SessionFacades.Open[st.loginInfo.sesId];
+            Assert.Equal(u.Id, m.st.loginInfo.userId);
+            Assert.False(cESM.IsStaticConn(m.st));
+            // No licence feature files ship: GetInitInfo refuses and the session keeps feature 0.
+            Assert.Equal(0, m.st.loginInfo.feature);
+            Assert.True(m.SaveURecent(u.Id, Enum_URecType.eRecTmpOpen, "A24RT9"), m.ErrDescription);
+            var sys = new CESTypeConnState { db = "ESSystem" };
+            SessionFacades.DropEnded(sys);
+            Assert.True(SessionFacades.Open.ContainsKey(st.loginInfo.sesId));
+            cESM client = new cESM();
+            client.Connect(st);
+            Assert.True(client.TerminateSession(st.loginInfo.sesId), client.ErrDescription);
+            SessionFacades.DropEnded(sys);
+            Assert.False(SessionFacades.Open.ContainsKey(st.loginInfo.sesId));
+        }
+        finally { listener.Stop(); }
     }
 
     [Fact]
