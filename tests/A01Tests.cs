@@ -283,4 +283,16 @@ public class A01Tests
         }
         finally { listener.Stop(); }
     }
+
+    // A01.J6: a desktop client's session (login type 0) is ended from another session, which logs it by its kind.
+    [Fact]
+    public void ADesktopSessionIsEndedFromAnotherSession()
+    {
+        Db.Exec("delete from ES_SesLog where SesId='A01D1'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime, LastActTime, LoginType) values ('A01D1', 1, 'admin', 'admin', getdate(), getdate(), 0)", "ESSystem");
+        var sessions = new ESSessionRepo();
+        sessions.Connect(Db.St);
+        Assert.True(sessions.Terminate("A01D1"), sessions.ErrDescription);
+        Assert.False(sessions.CheckSesIdExists("A01D1"));
+    }
 }
