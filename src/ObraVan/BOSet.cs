@@ -223,7 +223,9 @@ namespace ObraVan
         /// <summary>
         /// Reads the first row matching the filters, with the sub tables read together with it, or only
         /// those named in subTabNames when it names some (cWorkflowRepo.GetOne "basic", GetOneWithTask:
-        /// a workflow without its other tables). False, with an error, when there is no such row.
+        /// a workflow without its other tables); b true reads only those named, none when none are (the
+        /// callers that read only the main row: HasWorkflow on the local cache, which holds no ES_v_WfSelfAcl,
+        /// CheckSesIdExists). False, with an error, when there is no such row.
         /// </summary>
         public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = false, bool b5 = false)
         {
@@ -235,7 +237,7 @@ namespace ObraVan
                 SetErr(DBHelper.MsgNoRecord(m_main.TableName), CESEnum_ErrType.Customed);
                 return false;
             }
-            return LoadSubs(string.IsNullOrEmpty(subTabNames) ? SubTablesToGet_() : subTabNames, new[] { 0 });
+            return LoadSubs(string.IsNullOrEmpty(subTabNames) && !b ? SubTablesToGet_() : subTabNames, new[] { 0 });
         }
 
         /// <summary>
