@@ -7,26 +7,27 @@ namespace ObraVan
         /// <summary>All matching rows, reading only the columns flds.</summary>
         public bool GetList(string flds) => GetList(false, flds);
 
-        private static string LocalType(ESDataTypes t)
+        private static string LocalType(ESDataTypes t, bool server = false)
         {
             switch (DBHelper.DataType2Kind(t))
             {
                 case 'i': return "integer";
                 case 'f': return "real";
                 case 'd': return "datetime";
-                case 'b': return "blob";
+                case 'b': return server ? "image" : "blob";
                 default: return "text";
             }
         }
 
         /// <summary>
         /// Creates the table with its stored fields (key fields as the primary key) where it does not
-        /// exist yet, in the connected database: the local cache database (SQLite) keeps its tables so.
+        /// exist yet, in the connected database: the local cache database (SQLite) keeps its tables so;
+        /// on the server a blob is an image column.
         /// </summary>
         public bool Create(bool b1 = false, int i2 = -1)
         {
             m_err.Reset();
-            var cols = Flds.Values.Where(f => !f.ViewOnly).Select(f => SqlHelper.AddSquareBrackets(f.FldName) + " " + LocalType(f.DataType)).ToList();
+            var cols = Flds.Values.Where(f => !f.ViewOnly).Select(f => SqlHelper.AddSquareBrackets(f.FldName) + " " + LocalType(f.DataType, m_oDba.DBMSType != DBMSTypes.None)).ToList();
             var keys = KeyFlds.Select(f => SqlHelper.AddSquareBrackets(f.FldName)).ToList();
             if (keys.Count > 0) cols.Add("primary key (" + string.Join(",", keys) + ")");
             string sql = "create table if not exists " + SqlHelper.AddSquareBrackets(TableName) + " (" + string.Join(",", cols) + ")";
