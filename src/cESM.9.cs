@@ -690,8 +690,8 @@ public partial class cESM : BaseDBOperator
 
                 boCase.ClearValuesAndFilter();
                 boCase.SetFilter("kk", kk, "=", null);
-                boCase.SetFilter("rn", rn, "=", null);
-                boCase.SetFilter("cn", cn, "=", null);
+                if (rs.get_fields("rn") == null) boCase.SetFilterNullOrEmpty("rn"); else boCase.SetFilter("rn", rn, "=", null);
+                if (rs.get_fields("cn") == null) boCase.SetFilterNullOrEmpty("cn"); else boCase.SetFilter("cn", cn, "=", null);
                 boCase.SetFldValue("mark", 1);
                 // Every row of the case in this table gets the same file name and path.
                 boCase.SetFldValue(string.Format("F{0}", rtf.Id), fileName);
@@ -799,8 +799,8 @@ public partial class cESM : BaseDBOperator
                 // table is updated.
                 if (rn > 0 || cn > 0)
                 {
-                    boCase.SetFilter("rn", rn, "=", null);
-                    boCase.SetFilter("cn", cn, "=", null);
+                    if (rs.get_fields("rn") == null) boCase.SetFilterNullOrEmpty("rn"); else boCase.SetFilter("rn", rn, "=", null);
+                    if (rs.get_fields("cn") == null) boCase.SetFilterNullOrEmpty("cn"); else boCase.SetFilter("cn", cn, "=", null);
                 }
                 boCase.SetFldValue("mark", 0);
                 // The cell text becomes replaceStr, which defaults to empty, and mark is reset to

@@ -251,7 +251,8 @@ public class ESRtTable : BOItem
         foreach (ESRtField f in Fields)
         {
             if (!isCross || f.HeadMark == part)
-                bt.AddField("F" + f.Id, DBHelper.BaseType2DataType(f.BaseType, f.L, f.D));
+                // A picture field's cell holds the picture's name, then its number (ESCasePic, cESM.InsertPicToLocalDB), not its bytes.
+                bt.AddField("F" + f.Id, f.BaseType == CESEnum_BaseType.esBaseTypePic ? ESDataTypes.ESftString : DBHelper.BaseType2DataType(f.BaseType, f.L, f.D));
         }
         bt.AddField("kk", ESDataTypes.ESftString);
         bt.AddField("rn", ESDataTypes.ESftInteger);
