@@ -183,4 +183,45 @@ public class A20CasePicTests
         Assert.Equal(Pubfunc.MD5_Str("5|||7"), hash);
         Assert.NotEqual(hash, m.GetSignFldsValues("kkA20", x.RtId, t.Id + "." + t.Fields.Item(1).Id + "||" + t.Id + "." + t.Fields.Item(0).Id));
     }
+    // A20.J5: a picture put into and taken out of a picture field of the case being edited, in the facade's local cache.
+    [Fact]
+    public void PictureIsInsertedIntoAndDeletedFromTheCaseInTheLocalCache()
+    {
+        string n = "A20_Pic" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A20_Pic', -20, 6, 'image') on conflict do nothing");
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = n + "T" };
+        t.Fields.Add(new ESRtField { RtId = x.RtId, SheetId = 1, Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic,
+            DataType = "A20_Pic", DataRng = "R3C2", Rf = 3, Rt = 3, Cf = 2, Ct = 2 });
+        var tables = new ESRtTableRepo();
+        tables.Connect(Db.St);
+        Assert.True(tables.Add(ref t, true), tables.ErrDescription);
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        var tmps = new cTmpRepo(Db.St);
+        Assert.True(tmps.SaveFile(x.RtId, File_("pic.xlsx", new byte[] { 1 }), sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        string localDb = Path.Combine(Path.GetTempPath(), "a20_pic_" + Guid.NewGuid().ToString("N") + ".db");
+        m.Connect(st, "", localDb);
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        int fld = t.Fields.Item(0).Id;
+        IDBAccessor local = DBHelper.CreateDba2Local(localDb);
+        Func<string, IESRecordset> q = sql => local.ExecQuery(sql, new cESParams());
+
+        Assert.True(m.InsertPicToLocalDB(kk, x.RtId, t.Id, fld, "a.png", "/pics/a.png", 80, 60), m.ErrDescription);
+        IESRecordset rs = q($"select name, path, r, c, w, h, rtfId from case_pic where kk='{kk}'");
+        Assert.Equal(new object[] { "a.png", "/pics/a.png", 3, 2, 80, 60, fld }, new object[] { rs.get_fieldsText(0), rs.get_fieldsText(1), rs.get_fieldsInt(2), rs.get_fieldsInt(3), rs.get_fieldsInt(4), rs.get_fieldsInt(5), rs.get_fieldsInt(6) });
+        Assert.Equal("a.png", q($"select F{fld} from T{t.Id} where kk='{kk}' and mark=1").get_fieldsText(0));
+
+        Assert.True(m.DeletePicFromLocalDB(kk, x.RtId, t.Id, fld), m.ErrDescription);
+        rs = q($"select r, c from case_pic where kk='{kk}'");
+        Assert.Equal(new[] { 0, 0 }, new[] { rs.get_fieldsInt(0), rs.get_fieldsInt(1) });
+        Assert.Equal("", q($"select F{fld} from T{t.Id} where kk='{kk}' and mark=0").get_fieldsText(0));
+    }
 }
