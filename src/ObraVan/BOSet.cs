@@ -77,7 +77,8 @@ namespace ObraVan
             CESEnum_SysId sysId = CESEnum_SysId.none, bool viewOnly = false, string s10 = "", bool IsSaveFld = true, string srcFld = "", bool b13 = false,
             bool b14 = false, bool b15 = false)
         {
-            SubTable(sub).AddField(name, type, dispName, alias, size, keyInTable, sysId, viewOnly || (!IsSaveFld && DBHelper.DataType2Kind(type) != 'b'), "", s10, 0, false, true, srcFld);
+            SubTable(sub).AddField(name, type, dispName, alias, size, keyInTable, sysId, viewOnly || (!IsSaveFld && DBHelper.DataType2Kind(type) != 'b'), "", "", 0, false, true, srcFld, 0, "", "", b14)
+                .ListExpr = s10 ?? ""; // the column as lists show it (ESSmsQ's State text); reads and writes keep the column
         }
 
         public void AddFk(string sub, string fld, string refFld, Enum_DelAction onDelete = Enum_DelAction.cascade, Enum_DelAction onUpdate = Enum_DelAction.none) =>
