@@ -221,7 +221,41 @@ public class A09Tests
         data.Connect(Db.St);
         Assert.Equal("listed", data.GetRcData("A09G1").get_fieldsText("RcDesc"));
         Assert.True(data.GetWorkItemData("A09G1").eof);
-        // GetData pages the rows of the table with the record's columns; it waits for BOTable.FldNames to give
-        // a sub table's column its alias and expression (rep.LstFiller as _lstFiller, isNull(wt.prtEnabled,0) as _dealPrt).
+    }
+
+    [Fact]
+    public void ListPageShowsTheRowsOfTheTemplatesTableWithTheirRecordColumns() // J9
+    {
+        cTmp x = A07JobTests.NewTmp("A09_Page");
+        A07JobTests.NewTable(x, "A09_PageT", true, "Qty");
+        NewCase("A09P7", x.RtId, "first", ", State, LstFiller", ", 1, 3");
+        NewCase("A09P8", x.RtId, "second", ", State", ", 1");
+        NewCase("A09P9", x.RtId, "deleted", ", State", ", 0");
+        foreach (var (rc, qty) in new[] { ("A09P7", 7), ("A09P8", 8), ("A09P9", 9) })
+            Db.Exec("insert into A09_PageT (Qty, ExcelServerRcId, ExcelServerRtId) values (" + qty + ", '" + rc + "', '" + x.RtId + "')");
+        A07Tests.Grant(x.RtId, 1, "R");
+        var st = new CESTypeConnState { db = "ESApp" };
+        st.loginInfo.userId = 1; st.loginInfo.userName = "admin"; st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var facade = new cESM();
+        facade.Connect(st);
+        var tables = new ESCore3.ESRtTableRepo();
+        tables.Connect(Db.St);
+        ESRtTables ts = tables.GetAll(new ESSchema.CESType_FilterRtTable { RtId = x.RtId, CreatedOnly = true }, true, false, false);
+        var acl = new cUserTmpAcl();
+        Assert.True(facade.GetBenchTmpTable_auth(ref ts, ref acl, x.RtId, 1, new ESCore3.CESType_UserOption()), facade.ErrDescription);
+        var data = new cGetData();
+        data.Connect(st);
+        int rows = 0;
+        string hidden = "";
+        IESRecordset rs = data.GetData(x.RtId, ts, "A09_PageT", ref rows, ref hidden, new ESCore3.CESType_UserOption(), 10, 1, 1,
+            showField: "<f name=\"report\"><c fldName=\"RcDesc\">RcDesc</c></f>");
+        Assert.True(rs != null, data.ErrDescription);
+        Assert.Equal(2, rows);
+        Assert.Equal("A09P8", rs.get_fieldsText("_rcId"));
+        Assert.Equal(8, rs.get_fieldsInt("Qty"));
+        Assert.Equal("second", rs.get_fieldsText("RcDesc"));
+        rs.MoveNext();
+        Assert.Equal(3, rs.get_fieldsInt("_lstFiller"));
+        Assert.Equal(0, rs.get_fieldsInt("_dealPrt"));
     }
 }
