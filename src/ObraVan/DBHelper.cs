@@ -93,6 +93,8 @@ namespace ObraVan
         public static void SetCol(ref cESParams p, string name, object value, ESDataTypes type = ESDataTypes.String, bool b5 = false, string op = null, bool b7 = false, int size = -1)
         {
             if (p == null) p = new cESParams();
+            // An empty text for a number or date column is no value (as a synchronised record's null fields travel).
+            if (value is string s && s.Length == 0 && (type == ESDataTypes.Int || type == ESDataTypes.Double || type == ESDataTypes.DateTime)) value = null;
             p.Add(name, value is Enum ? Convert.ToInt32(value) : value ?? DBNull.Value, type, size);
         }
 
