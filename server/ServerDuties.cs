@@ -63,7 +63,7 @@ public static class ServerDuties
             CESTypeConnState st = sys;
             st.db = s.DB;
             var queue = new ESSyncQueueRepo();
-            queue.Connect(st);
+            queue.Connect(st, "", "sync_" + s.DB);  // the replay saves each record through the local cache
             bool ok = s.SyncRole == CESEnum_SyncRole.Publisher
                 ? repo.ExportSysTab(s, repo.GetLstSuccScheETime(s.SyncId))
                 : s.SyncRole != CESEnum_SyncRole.Subscriber || repo.ImportSysTab(s);

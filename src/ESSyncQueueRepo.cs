@@ -1140,7 +1140,7 @@ public class ESSyncQueueRepo : BOSet
             }
             //执行队列操作，先进行带入，再触发对应动作，最后备份队列数据
             cESM eSm = new cESM();
-            eSm.Connect(st);
+            eSm.Connect(st, "", m_sLocalDbKey);
             cWorkItemRepo ciW = new cWorkItemRepo();
             ciW.Connect(st);
             //判断队列列表，进行相关操作
