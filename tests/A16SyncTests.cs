@@ -202,6 +202,96 @@ public class A16SyncTests
         Assert.Equal("", nfs.ListFile("", 0, "", "", pub.DistServer.RootPath + @"\SysData\" + db).Replace("<directory_list />", ""));
     }
 
+    /// <summary>A template with one table of one number field in the application database of st, as the designer adds it.</summary>
+    private static ESRtTable TemplateIn(CESTypeConnState st, string name)
+    {
+        var x = new cTmp { Name = name, No = name };
+        var tmps = new cTmpRepo(st);
+        Assert.True(tmps.Add(ref x, ""), tmps.ErrDescription);
+        IDBAccessor dba = DBHelper.CreateDba(st);
+        string sql = "insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A16_Int', -16, 2, 'int') on conflict do nothing";
+        Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = name + "T" };
+        t.Fields.Add(new ESRtField { RtId = x.RtId, SheetId = 1, Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int",
+            DataType = "A16_Int", DataRng = "R3C2", Rf = 3, Rt = 3, Cf = 2, Ct = 2 });
+        var tables = new ESRtTableRepo();
+        tables.Connect(st);
+        Assert.True(tables.Add(ref t, true), tables.ErrDescription);
+        string book = Path.GetTempFileName();
+        File.WriteAllText(book, "workbook");
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        Assert.True(tmps.SaveFile(x.RtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        return t;
+    }
+
+    /// <summary>The tables of application database from and their rows copied into to: the same definitions on both servers.</summary>
+    private static void CopyDefinitions(string from, string to)
+    {
+        IESRecordset rs = Db.Query($"select table_name from information_schema.tables where table_schema='{from.ToLower()}' and table_type='BASE TABLE'", from);
+        for (; !rs.eof; rs.MoveNext())
+        {
+            string t = rs.get_fieldsText(0);
+            Db.Exec($"create table if not exists {to}.{t} (like {from}.{t} including all); insert into {to}.{t} select * from {from}.{t} on conflict do nothing", to);
+        }
+    }
+
+    /// <summary>
+    /// A16.J6: a record filed in the subscriber's application database is queued, shipped to the distribution
+    /// server, read back by the publisher's and replayed there. (The two servers' databases share one name; here
+    /// they are two schemas, and the publisher's setting names the subscriber's so that both use one folder.)
+    /// </summary>
+    [Fact]
+    public void AQueuedRecordIsShippedAndReplayedInTheOtherDatabase()
+    {
+        string dbA = "ESApp16qa", dbB = "ESApp16qb", no = Uniq("N");
+        CESTypeConnState stA = Db.St, stB = Db.St;
+        stA.db = dbA;
+        stB.db = dbB;
+        stA.loginInfo.sesId = stB.loginInfo.sesId = cESM.cstStaticConnSesId;
+        ESSchemaInstaller.CreateAppDb(dbA);
+        ESSchemaInstaller.CreateAppDb(dbB);
+        ESRtTable tA = TemplateIn(stA, "A16Q");
+        CopyDefinitions(dbA, dbB);
+
+        // A record is filed on the subscriber, its quantity set, and the change queued for export.
+        var m = new cESM();
+        m.Connect(stA, "", "A16KEY");
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "", autoIds = "", prompt = "", openIds = "", wiIds = "", reSave = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(tA.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        Assert.True(m.CaseSave(kk, tA.RtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref reSave, true), m.ErrDescription);
+        var tables = new ESRtTableRepo();
+        tables.Connect(stA);
+        var row = new System.Collections.Generic.Dictionary<string, string> { [tA.Fields.Item("Qty").Id.ToString()] = "7" };
+        Assert.True(tables.UpdateRtData(tA, tA.RtId, rcId, false, new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> { row }), tables.ErrDescription);
+        var queue = new ESSyncQueueRepo();
+        queue.Connect(stA);
+        queue.Add(new ESSyncQueues { new ESSyncQueue { Type = CESEnum_SyncQueueType.WaitExport, Op = CESEnum_SyncQueueOp.Add, DB = dbA, RtId = tA.RtId, RcId = rcId, CreateBySubServerNo = no } });
+
+        var dist = new ESDistServer { DistServerName = Uniq("dist"), DistServerIp = "10.0.0.9", DistServerPort = 9000, WinLogin = "u", WinPwd = "p", RootPath = @"D:\" + Uniq("dist") };
+        var sub = new ESSyncSetting { DB = dbA, SyncRole = CESEnum_SyncRole.Subscriber, SubServerNo = no, DistServer = dist };
+        queue = new ESSyncQueueRepo();
+        queue.Connect(stA);
+        Assert.True(queue.ExportDataTab(sub), queue.ErrDescription);
+        Assert.Equal(0, queue.GetList(CESEnum_SyncQueueType.WaitExport).Count);
+
+        // The publisher reads the file into its queue and replays it: the record is filed there with its quantity.
+        var pub = new ESSyncSetting { DB = dbA, SyncRole = CESEnum_SyncRole.Publisher, DistServer = dist };
+        var target = new ESSyncQueueRepo();
+        target.Connect(stB, "", "A16KEYB");
+        Assert.True(target.ReadSyncDataFile(pub), target.ErrDescription);
+        Assert.Single(target.GetList(CESEnum_SyncQueueType.WaitImport));
+        target = new ESSyncQueueRepo();
+        target.Connect(stB, "", "A16KEYB");
+        Assert.True(target.ImportDataTab(pub), target.ErrDescription);
+        Assert.Equal(0, target.GetList(CESEnum_SyncQueueType.WaitImport).Count);
+        Assert.Equal(7, Db.Query($"select Qty from {tA.Name} where ExcelServerRcId='{rcId}'", dbB).get_fieldsInt(0));
+        Assert.Equal(1, Db.Query($"select State from ES_RepCase where RcId='{rcId}'", dbB).get_fieldsInt(0));
+    }
+
     /// <summary>
     /// The LDAP import, as the server runs it (not run yet: ESSyncLdap.cs waits for ESUsers, ESUserRepo
     /// and ESDeptRepo of part A03). On Mono it reads the directory first through LdapConnection, which
