@@ -446,4 +446,41 @@ public class A18Tests
         Assert.True(new MbKpiRepository(Db.St).Delete(read));
         Assert.Empty(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
     }
+
+    // A18.J14
+    [Fact]
+    public void ATemplatesRecordsAreListedPageByPageOnThePhone()
+    {
+        cTmp x = A07JobTests.NewTmp("A18_Rc" + Pubfunc.RandomNumberStr(6));
+        ESRtTable t = A07JobTests.NewTable(x, "A18_RcT" + Pubfunc.RandomNumberStr(6), true, "Qty");
+        for (int i = 1; i <= 3; i++)
+        {
+            Db.Exec($"insert into {t.Name} (Qty, ExcelServerRtId, ExcelServerRcId, ExcelServerRn) values ({i * 10}, '{x.RtId}', '{x.RtId}r{i}', 1)");
+            Db.Exec($"insert into ES_RepCase(RcId, RtId, State, WiId, HidState, LockState, LockDeleteState) values ('{x.RtId}r{i}', '{x.RtId}', {(i == 3 ? 0 : 1)}, '', 0, 0, 0)");
+        }
+        // The user may read the template; the portal takes its tables with the user's rights on them.
+        A07Tests.Grant(x.RtId, Db.St.loginInfo.userId, "R");
+        var tables = new ESCore3.ESRtTableRepo();
+        tables.Connect(Db.St);
+        ESRtTables tabs = tables.GetRtTablesOnRt(x.RtId);
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        var acl = new cUserTmpAcl();
+        Assert.True(m.GetBenchTmpTable_auth(ref tabs, ref acl, x.RtId, st.loginInfo.userId, new ESCore3.CESType_UserOption()), m.ErrDescription);
+        var list = new MbInventoryList { ShowType = Enum_MbInventoryShowType.Normal };
+        list.Items.Add(new MbInventoryItem { TabId = t.Id, FldId = t.Fields.Item("Qty").Id });
+        var core = new ESMbCore20(Db.St, "");
+        int page = 1, sysFlds = 0, pages = 0, rows = 0;
+        // One record a page, newest first; the record not in force (state 0) is not listed.
+        IESRecordset rs = core.GetRepcases(list, Db.St, x.RtId, tabs, ref page, "", false, ref sysFlds, ref pages, ref rows, 1);
+        Assert.True(rs != null, core.ErrDescription);
+        Assert.Equal((2, 2, 1), (rows, pages, rs.rowCount));
+        Assert.Equal((x.RtId + "r2", 20), (rs.get_fieldsText("_rcId"), rs.get_fieldsInt("F" + t.Fields.Item("Qty").Id)));
+        page = 2;
+        rs = core.GetRepcases(list, Db.St, x.RtId, tabs, ref page, "", false, ref sysFlds, ref pages, ref rows, 1);
+        Assert.True(rs != null, core.ErrDescription);
+        Assert.Equal((2, x.RtId + "r1", 10), (page, rs.get_fieldsText("_rcId"), rs.get_fieldsInt("F" + t.Fields.Item("Qty").Id)));
+    }
 }
