@@ -89,17 +89,17 @@ namespace ObraVan
 
         public static bool GetSysDate(IDBAccessor dba, ref DateTime date, ref DateTime now) => dba.GetSysDate(ref date, ref now);
 
-        /// <summary>Appends a parameter: a column for a "?" place, or a &lt;name&gt; for SqlHelper.MakeSql.</summary>
-        public static void SetCol(ref cESParams p, string name, object value, ESDataTypes type = ESDataTypes.String, bool b5 = false, string op = null, bool b7 = false, int size = -1)
+        /// <summary>Appends a parameter (or puts it at place idx, a column of a staged row): a column for a "?" place, or a &lt;name&gt; for SqlHelper.MakeSql.</summary>
+        public static void SetCol(ref cESParams p, string name, object value, ESDataTypes type = ESDataTypes.String, bool b5 = false, string op = null, bool b7 = false, int idx = -1)
         {
             if (p == null) p = new cESParams();
-            p.Add(name, value is Enum ? Convert.ToInt32(value) : value ?? DBNull.Value, type, size);
+            p.Set(idx, name, value is Enum ? Convert.ToInt32(value) : value ?? DBNull.Value, type);
         }
 
-        public static void SetColObject(ref cESParams p, string name, object value, ESDataTypes type, bool b5 = false, string op = null, bool b7 = false, int size = -1) =>
-            SetCol(ref p, name, value, type, b5, op, b7, size);
+        public static void SetColObject(ref cESParams p, string name, object value, ESDataTypes type, bool b5 = false, string op = null, bool b7 = false, int idx = -1) =>
+            SetCol(ref p, name, value, type, b5, op, b7, idx);
 
-        public static void SetColNull(cESParams p, string name, ESDataTypes type, int size = -1) => p.Add(name, DBNull.Value, type, size);
+        public static void SetColNull(cESParams p, string name, ESDataTypes type, int idx = -1) => p.Set(idx, name, DBNull.Value, type);
 
         /// <summary>The kind of a data type: i(nt), f(loat), d(ate), b(lob), t(ext) or s(tring).</summary>
         internal static char DataType2Kind(ESDataTypes t)

@@ -175,8 +175,17 @@ namespace ObraVan
             return ExecQuery(sql, NotNull(where));
         }
 
+        /// <summary>Inserts the row of values, after the rows staged before it (cESParams.Rows, which it takes).</summary>
         public bool InsertTable(string table, cESParams values, string s3 = "", string s4 = "", int i5 = 0)
         {
+            List<cESParam[]> rows = values.Rows.ToList();
+            values.Rows.Clear();
+            foreach (cESParam[] row in rows)
+            {
+                var r = new cESParams();
+                r.Items.AddRange(row);
+                if (!InsertTable(table, r)) return false;
+            }
             string sql = "insert into " + table + "(" + string.Join(",", values.Items.Select(x => SqlHelper.AddSquareBrackets(x.Name)))
                 + ") values (" + string.Join(",", values.Items.Select(x => "?")) + ")";
             return ExecSql(ref sql, values);

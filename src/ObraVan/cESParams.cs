@@ -29,10 +29,14 @@ namespace ObraVan
 
         public cESParam this[int i] => Items[i];
 
-        private void Set(int idx, string name, object value, ESDataTypes type, int size = 0)
+        /// <summary>The rows finished before the current one: a value put at place 0 again starts a new row (rows staged for one IDBAccessor.InsertTable).</summary>
+        internal readonly List<cESParam[]> Rows = new List<cESParam[]>();
+
+        internal void Set(int idx, string name, object value, ESDataTypes type, int size = 0)
         {
             var p = new cESParam { Name = name, Value = value, DataType = type, Size = size };
             if (idx < 0) { Items.Add(p); return; }
+            if (idx == 0 && Items.Count > 0 && Items[0] != null) Rows.Add(Items.ToArray());
             while (Items.Count <= idx) Items.Add(null);
             Items[idx] = p;
         }
@@ -55,7 +59,7 @@ namespace ObraVan
         public void InitParam(int idx, string name, ESDataTypes type, int size) => Set(idx, name, DBNull.Value, type, size);
         internal void Add(string name, object value, ESDataTypes type, int size = 0) => Set(-1, name, value, type, size);
 
-        public void Clear() => Items.Clear();
+        public void Clear() { Items.Clear(); Rows.Clear(); }
 
         public void Dispose() => Items.Clear();
     }
