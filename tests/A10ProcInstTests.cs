@@ -179,6 +179,41 @@ public class A10ProcInstTests
         Assert.Equal(1, Int($"select count(*) from ES_WorkItem where RcId='PI_J5m' and WiType={(int)CESEnum_wiType.MultiBeginWi}"));
     }
 
+    // A10.J5: two parallel branches meet in a joint task; the task after it gets its item only when both branches are committed.
+    [Fact]
+    public void JointWaitsForEveryBranch()
+    {
+        User(1002, "pi_bob");
+        cTmp x = A07JobTests.NewTmp("A10_PI_Joint");
+        var wf = new cWorkflow { RtId = x.RtId, PName = "A10_PI_Joint" };
+        var types = new[] { CESEnum_wfTaskType.startTask, CESEnum_wfTaskType.ProcTask, CESEnum_wfTaskType.ProcTask, CESEnum_wfTaskType.JointTask, CESEnum_wfTaskType.ProcTask, CESEnum_wfTaskType.TermTask };
+        string[] names = { "Start", "A", "B", "J", "Check", "End" };
+        for (int i = 0; i < names.Length; i++)
+        {
+            var t = new cWfTask { TName = names[i], ShapeName = "s" + i, TType = types[i], RtId = x.RtId };
+            t.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = names[i] == "Check" ? "1002" : "1" });
+            wf.Tasks.Add(t);
+        }
+        foreach (string l in new[] { "Start-A", "Start-B", "A-J", "B-J", "J-Check", "Check-End" })
+            wf.Links.Add(new cWfLink { ShapeName = l, FromTaskName = l.Split('-')[0], ToTaskName = l.Split('-')[1] });
+        var r = new cWorkflowRepo();
+        r.Connect(Db.St);
+        Assert.True(r.Save(ref wf), r.ErrDescription);
+        wf = r.GetOne(x.RtId);
+        var local = new LocalDB(); // the work item store reads the joint's workflow from the local cache
+        local.dce(Db.St, "local");
+        bool changed = false;
+        Assert.True(local.dcr(x.RtId, ref changed));
+        cProcInstRepo p = Repo();
+        string[] branches = Commit(p, wf, "PI_J5j", Start(p, wf, "PI_J5j")).Split(',');
+        Assert.Equal(2, branches.Length);
+        Assert.Equal("", Commit(p, wf, "PI_J5j", branches[0], "A"));
+        Assert.Equal(0, Int("select count(*) from ES_WorkItem where RcId='PI_J5j' and TId=" + wf.Tasks.Item("Check").TId));
+        string next = Commit(p, wf, "PI_J5j", branches[1], "B");
+        Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next}'"));
+        Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
+    }
+
     // A10.J6: the performers of a new work item get the task's to-do mail and news.
     [Fact]
     public void PerformersAreNotified()

@@ -2383,7 +2383,11 @@ left join ESSystem..ES_SesLog b on b.sesId = a.checkoutBySesId where wiId = ?";
             InsertOnBatch(wis);
         }
 
-        /// <summary>The waiting items of the task in the process (GetNextEntWis), each with the arrivals joined in it as HandledIds (and their number).</summary>
+        /// <summary>
+        /// The waiting items of the task in the process (GetNextEntWis), each with the arrivals joined in it as HandledIds (and their number),
+        /// and the arrivals counted so far (ES_VirtualWi.SubWiComp, which JointCompleted raises by one; not GetNextEntWis's count of the
+        /// completed arrivals, which already holds the arrival being routed).
+        /// </summary>
         internal cWorkItems FindByTask(cWfTask task, string piId, ref bool exists)
         {
             cWorkItems wis = GetNextEntWis(task, piId, ref exists);
@@ -2391,6 +2395,12 @@ left join ESSystem..ES_SesLog b on b.sesId = a.checkoutBySesId where wiId = ?";
             {
                 wi.HandledIds = wi.SubWiIds;
                 wi.SubWiNum = string.IsNullOrEmpty(wi.SubWiIds) ? 0 : wi.SubWiIds.Split(',').Length;
+                BOTable v = SubTable("ES_VirtualWi");
+                v.ClearValuesAndFilter();
+                v.SetFilter("WiId", wi.WiId);
+                if (!v.GetOne("SubWiComp"))
+                    ThrowError(v.ErrInfo);
+                wi.SubWiComp = v.RecordNum == 0 ? 0 : v.GetFldValue<int>("SubWiComp", 0, false);
             }
             return wis;
         }
