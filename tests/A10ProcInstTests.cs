@@ -9,11 +9,11 @@ public class A10ProcInstTests
 {
     private static readonly CESType_Operator Admin = new CESType_Operator { UserId = 1, UserName = "admin" };
 
-    /// <summary>The engine joined to a connected repository as the facade joins it; the workflow definitions it reads "locally" are the server's here.</summary>
-    private static cProcInstRepo Repo()
+    /// <summary>The engine joined to a connected repository as the facade joins it; the workflow definitions it reads "locally" are the server's here (the work item store's: the local cache named localKey).</summary>
+    private static cProcInstRepo Repo(string localKey = "")
     {
         var host = new cProcInstRepo();
-        host.Connect(Db.St);
+        host.Connect(Db.St, "", localKey);
         var p = new cProcInstRepo();
         p.JoinTrans(host, new LocalDB());
         p.lx(DBHelper.CreateDba(Db.St));
@@ -200,11 +200,11 @@ public class A10ProcInstTests
         r.Connect(Db.St);
         Assert.True(r.Save(ref wf), r.ErrDescription);
         wf = r.GetOne(x.RtId);
-        var local = new LocalDB(); // the work item store reads the joint's workflow from the local cache
-        local.dce(Db.St, "local");
+        var local = new LocalDB(); // the work item store reads the joint's workflow from a local cache of the test's own
+        local.dce(Db.St, "A10_PI_Joint");
         bool changed = false;
         Assert.True(local.dcr(x.RtId, ref changed));
-        cProcInstRepo p = Repo();
+        cProcInstRepo p = Repo("A10_PI_Joint");
         string[] branches = Commit(p, wf, "PI_J5j", Start(p, wf, "PI_J5j")).Split(',');
         Assert.Equal(2, branches.Length);
         Assert.Equal("", Commit(p, wf, "PI_J5j", branches[0], "A"));
