@@ -10,12 +10,12 @@ public class A10ProcInstTests
     private static readonly CESType_Operator Admin = new CESType_Operator { UserId = 1, UserName = "admin" };
 
     /// <summary>The engine joined to a connected repository as the facade joins it; the workflow definitions it reads "locally" are the server's here (the work item store's: the local cache named localKey).</summary>
-    private static cProcInstRepo Repo(string localKey = "")
+    private static cProcInstRepo Repo(string localKey = "", LocalDB local = null)
     {
         var host = new cProcInstRepo();
         host.Connect(Db.St, "", localKey);
         var p = new cProcInstRepo();
-        p.JoinTrans(host, new LocalDB());
+        p.JoinTrans(host, local ?? new LocalDB());
         p.lx(DBHelper.CreateDba(Db.St));
         return p;
     }
@@ -212,6 +212,43 @@ public class A10ProcInstTests
         string next = Commit(p, wf, "PI_J5j", branches[1], "B");
         Assert.Equal(1002, Int($"select UserId from ES_WiTodo where WiId='{next}'"));
         Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
+    }
+
+    // A10.J5: a transfer task hands the record's data to a new record of another workflow; the transfer's performers get its first item to do.
+    [Fact]
+    public void TransferStartsTheOtherWorkflow()
+    {
+        User(1002, "pi_bob");
+        cWorkflow target = Flow("A10_PI_TrT", "1002");
+        cTmp x = A07JobTests.NewTmp("A10_PI_TrS");
+        ESRtTable table = A07JobTests.NewTable(x, "A10_PI_TrS_T", true, "F1");
+        var wf = new cWorkflow { RtId = x.RtId, PName = "A10_PI_TrS" };
+        wf.Tasks.Add(new cWfTask { TName = "Start", ShapeName = "s1", TType = CESEnum_wfTaskType.startTask, RtId = x.RtId });
+        var tr = new cWfTask { TName = "Trans", ShapeName = "s2", TType = CESEnum_wfTaskType.transTask, RtId = x.RtId, RtIdNew = target.RtId, PIdNew = target.PId, TIdNew = target.Tasks.Item("Start").TId };
+        tr.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = "1" });
+        tr.DataTrans.Add(new CESType_wftDataTran { RtfIdFrom = Int($"select RtfId from ES_Rtfs where RtId='{x.RtId}'"), RtfIdTo = Int($"select RtfId from ES_Rtfs where RtId='{target.RtId}'") });
+        wf.Tasks.Add(tr);
+        wf.Tasks.Add(new cWfTask { TName = "End", ShapeName = "s3", TType = CESEnum_wfTaskType.TermTask, RtId = x.RtId });
+        wf.Links.Add(new cWfLink { ShapeName = "l1", FromTaskName = "Start", ToTaskName = "Trans" });
+        wf.Links.Add(new cWfLink { ShapeName = "l2", FromTaskName = "Trans", ToTaskName = "End" });
+        var r = new cWorkflowRepo();
+        r.Connect(Db.St);
+        Assert.True(r.Save(ref wf), r.ErrDescription);
+        wf = r.GetOne(x.RtId);
+        Db.Exec($"insert into {table.RefName}(ExcelServerRcId, ExcelServerRn, F1) values ('PI_TR', 1, 42)");
+        var tables = new ESCore3.ESRtTableRepo();
+        tables.Connect(Db.St);
+        BOTable form = tables.GetRtTablesOnRt(target.RtId).Item(0).cnk(); // the form the target record opens in (the client's "local" tables are the server's here)
+        form.Connect(DBHelper.CreateDba(Db.St));
+        Assert.True(form.Create(false, -1), form.ErrDescription);
+        var local = new LocalDB(); // the target's definitions are fetched into the client's local cache
+        local.dce(Db.St, "A10_PI_Tr");
+        cProcInstRepo p = Repo("A10_PI_Tr", local);
+        string next = Commit(p, wf, "PI_TR", Start(p, wf, "PI_TR"));
+        Assert.Equal(target.Tasks.Item("Start").TId, Int($"select TId from ES_WorkItem where WiId='{next}' and RcId<>'PI_TR'"));
+        Assert.Equal(1, Int($"select UserId from ES_WiTodo where WiId='{next}'"));
+        Assert.Equal(1, Int($"select count(*) from ES_WiLink l join ES_WorkItem w on w.WiId=l.PrevWiId where l.WiId='{next}' and w.RcId='PI_TR' and w.TId={wf.Tasks.Item("Trans").TId}"));
+        Assert.Equal(42, Int($"select F1 from A10_PI_TrT_T_wi where ExcelServerWiId='{next}'"));
     }
 
     // A10.J6: the performers of a new work item get the task's to-do mail and news.

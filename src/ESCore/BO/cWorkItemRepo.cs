@@ -2347,7 +2347,7 @@ left join ESSystem..ES_SesLog b on b.sesId = a.checkoutBySesId where wiId = ?";
         internal void gsg(string wiId, CESType_Operator oper, bool save = false, bool autoCommit = false, int descMode = 0, string desc = "", bool isVirtual = false)
             => CompleteWi(wiId, oper, save, autoCommit, descMode, desc, isVirtual);
         internal bool gsh(string rcId, string tIds) => HasTaskWi(rcId, tIds);
-        internal void gsi(cWorkItem wi) => AddWi(wi);
+        internal void gsi(cWorkItem wi) => InsertOnBatch(wi); // the engine builds its items with their links and to-do users in ReceiveRtId and UpNewIds
         internal void gsi(cWorkItems wis) => AddWi(wis);
         internal string gsk(string wiId) => GetPrevTaskName(wiId);
         internal void gso(string wiIds, bool force = false) => Delete(wiIds, force);
