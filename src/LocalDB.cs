@@ -644,8 +644,7 @@ public class LocalDB : ESBaseObj
         string colName = "";
         while (!rs.eof)
         {
-            // Parameters are keyed by column ordinal, and InsertTable runs once after all rows
-            // have been read.
+            // Parameters are keyed by column ordinal; each row is inserted once it is read.
             for (i = 0; i < n; i++)
             {
                 type = rs.get_fieldType(i);
@@ -679,9 +678,9 @@ public class LocalDB : ESBaseObj
                     DBHelper.SetColObject(ref ps, colName, colObj, type, colObj == null, null, false, i);
                 }
             }
+            localDba.InsertTable(tableName, ps);
             rs.MoveNext();
         }
-        localDba.InsertTable(tableName, ps);
     }
 
     /// <summary>
