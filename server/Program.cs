@@ -74,6 +74,7 @@ public static class Program
                         writer.WriteLine("OK");
                         break;
                     case "LOGIN": writer.WriteLine(LoginHandler.Reply(f)); break;
+                    case "MSG": writer.WriteLine(SessionFacades.Relay(f)); break;
                     default:
                         writer.WriteLine("ERR\t" + DBAgent.Encode("-1") + "\t" + DBAgent.Encode("Unknown request: " + f[0]));
                         break;

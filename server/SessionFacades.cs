@@ -32,4 +32,17 @@ public static class SessionFacades
             if (!sessions.CheckSesIdExists(sesId)) Open.TryRemove(sesId, out _);
         }
     }
+
+    /// <summary>
+    /// A facade's operation message ("MSG" and cIMA's fields in Base64, as cSendMessage sends it to
+    /// the server of its state) handed on to the platform's IM server (nothing to hand on when the
+    /// platform uses none): "OK", or "ERR" when it cannot be delivered.
+    /// </summary>
+    public static string Relay(string[] f)
+    {
+        string F(int i) => f.Length > i ? DBAgent.Decode(f[i]) : "";
+        var msg = new cMsgInfo { MsgType = (CESEnum_IMmsgType)int.Parse(F(1)), ESop = (CESEnum_IMesop)int.Parse(F(2)), FromJid = F(3), Subject = F(4),
+            Body = F(5), ESRcId = F(6), ESWiId = F(7), BackWi = F(8), StopSesIds = F(9) };
+        return cIMA.SendMsgNotify(new CESTypeConnState { db = "ESSystem" }, msg) ? "OK" : "ERR";
+    }
 }

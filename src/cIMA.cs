@@ -66,7 +66,7 @@ public class cIMA
     /// Sends msg, from st's user and session, to the IM server that ES_SysInfo names (ImConnIpPort
     /// "host:port"). Nothing is sent, and that is no error, when the platform does not use IM.
     /// </summary>
-    private static bool SendMsgNotify(CESTypeConnState st, cMsgInfo msg)
+    public static bool SendMsgNotify(CESTypeConnState st, cMsgInfo msg)
     {
         IDBAccessor dba = DBHelper.CreateDba(st, "ESSystem");
         try

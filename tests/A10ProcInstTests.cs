@@ -28,7 +28,7 @@ public class A10ProcInstTests
         Db.Exec($"insert into ES_User(UserId, UserName, UserLogin, DeptId, AccState, Email, OrdNum) values ({id}, '{name}', '{name}', 2, {accState}, '{name}@x.org', {id}) on conflict do nothing");
 
     /// <summary>A template with one physical table (and its work items' copy) and its workflow Start -> Check -> End; Check is done by the users named.</summary>
-    private static cWorkflow Flow(string name, string checkUsers, System.Action<cWfTask> check = null)
+    internal static cWorkflow Flow(string name, string checkUsers, System.Action<cWfTask> check = null)
     {
         cTmp x = A07JobTests.NewTmp(name);
         ESRtTable table = A07JobTests.NewTable(x, name + "_T", true, "F1");

@@ -9,7 +9,7 @@ using Xunit;
 
 /// <summary>Issue 24: the cESM facade as the server joins it (Connect per client state, its periodic duties).</summary>
 [Collection("db")]
-public class A24FacadeTests
+public partial class A24FacadeTests
 {
     private static CESTypeConnState State(string sesId)
     {
@@ -306,5 +306,126 @@ public class A24FacadeTests
         cESM m = Facade();
         Assert.True(m.DelTmpData(x.RtId, true, n), m.ErrDescription);
         Assert.Equal(0, Db.Query("select count(*) from " + n + "T").get_fieldsInt(0));
+    }
+}
+
+public partial class A24FacadeTests
+{
+    /// <summary>The server the facades below are logged in to: their operation messages go to it.</summary>
+    private static readonly TcpListener Server = Program.Listen(0);
+
+    /// <summary>A facade of a session of a user of its own, who may read, create, change and delete records of the template.</summary>
+    private static cESM UserFacade(int userId, string sesId, string rtId)
+    {
+        string name = "a24u" + userId;
+        Db.Exec($"insert into ES_User(UserId, UserName, UserLogin) values ({userId}, '{name}', '{name}') on conflict do nothing");
+        A07Tests.Grant(rtId, userId, "R", "C", "U", "D");
+        Db.Exec($"delete from ES_SesLog where SesId='{sesId}'", "ESSystem");
+        Db.Exec($"insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('{sesId}', {userId}, '{name}', '{name}', getdate())", "ESSystem");
+        CESTypeConnState st = State(sesId);
+        st.server = "127.0.0.1";
+        st.port = ((IPEndPoint)Server.LocalEndpoint).Port;
+        var m = new cESM();
+        m.Connect(st, "", "A24KEY");
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
+        return m;
+    }
+
+    /// <summary>A template with a workbook and one table (a workflow Start -> Check -> End, Check by checkUsers, when given).</summary>
+    private static string Template(string name, string checkUsers = null, Action<cWfTask> check = null)
+    {
+        string rtId = checkUsers == null ? A07JobTests.NewTmp(name).RtId : A10ProcInstTests.Flow(name, checkUsers, check).RtId;
+        if (checkUsers == null) A07JobTests.NewTable(new cTmpRepo(Db.St).GetOne(rtId), name + "_T", true, "F1");
+        string book = Path.GetTempFileName();
+        File.WriteAllText(book, "workbook");
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        var tmps = new cTmpRepo(Db.St);
+        Assert.True(tmps.SaveFile(rtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        return rtId;
+    }
+
+    /// <summary>A new case of the template saved through m: its RcId; wiId is its first work item, nextWiIds those its save made.</summary>
+    private static string NewCase(cESM m, string rtId, out string wiId, out string nextWiIds)
+    {
+        string file = "", rcId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        wiId = "";
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        string autoIds = "", prompt = "", openIds = "", reSave = "";
+        nextWiIds = "";
+        Assert.True(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref nextWiIds, ref reSave, true, wiId, wftId, wftName), m.ErrDescription);
+        return rcId;
+    }
+
+    [Fact]
+    public void ACaseIsCheckedOutByOneSessionAtATimeAndInAgain()
+    {
+        string rtId = Template("A24_Chk" + Pubfunc.RandomNumberStr(6));
+        cESM m = UserFacade(9906, "A24S6", rtId), other = UserFacade(9907, "A24S7", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        Assert.True(m.CheckIn(rcId, ""), m.ErrDescription);
+        DateTime t = DateTime.MinValue;
+        string rcIds = rcId, wiIds = "";
+        Assert.True(m.CheckOut(ref t, false, ref rcIds, ref wiIds), m.ErrDescription);
+        Assert.Equal(rcId, rcIds);
+        bool mine = false;
+        Assert.True(m.CheckoutState(rcId, "", "A24S6", ref mine), m.ErrDescription);
+        Assert.True(mine);
+        rcIds = rcId;
+        Assert.False(other.CheckOut(ref t, false, ref rcIds, ref wiIds));
+        Assert.Equal("", rcIds);
+        Assert.True(m.CheckIn(rcId, ""), m.ErrDescription);
+        Assert.True(m.CheckoutState(rcId, "", "A24S6", ref mine), m.ErrDescription);
+        Assert.False(mine);
+        rcIds = rcId;
+        Assert.True(other.CheckOut(ref t, false, ref rcIds, ref wiIds), other.ErrDescription);
+    }
+
+    [Fact]
+    public void AWorkflowCaseIsSentOnAndItsSendingUndone()
+    {
+        string rtId = Template("A24_Undo" + Pubfunc.RandomNumberStr(6), "9908");
+        cESM m = UserFacade(9908, "A24S8", rtId);
+        string rcId = NewCase(m, rtId, out string wiId, out string next);
+        Assert.NotEqual("", next);
+        Assert.Equal(1, Db.Query($"select count(*) from ES_WorkItem where RcId='{rcId}' and WiId='{next}'").get_fieldsInt(0));
+        Assert.True(m.NextStepsHasCom(wiId) == false, m.ErrDescription);
+        string delWiIds = "", delRcIds = "";
+        var result = new cSaveResult();
+        using (var im = new ImServerStandIn())
+        {
+            SysInfo("UseIM=1, ImConnIpPort='127.0.0.1:" + im.Port + "'");
+            Assert.True(m.Undo(wiId, ref delWiIds, ref delRcIds, ref result), m.ErrDescription);
+            SysInfo("UseIM=0");
+            Assert.Contains(im.Received, f => f[1] == ((int)CESEnum_IMesop.esopUntreadWi).ToString() && f[6].Contains(next));
+        }
+        Assert.Contains(next, delWiIds);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void AWorkItemIsSentBack()
+    {
+        string rtId = Template("A24_Back" + Pubfunc.RandomNumberStr(6), "9909", t => t.ReturnType = CESEnum_wfTaskReturnType.backToSender);
+        cESM m = UserFacade(9909, "A24S9", rtId);
+        string rcId = NewCase(m, rtId, out string wiId, out string next);
+        string delIds = "", backWi = "";
+        var result = new cSaveResult();
+        Assert.True(m.BackWorkItem(next, ref delIds, rcId, rtId, "", ref backWi, ref result), m.ErrDescription);
+        Assert.NotEqual("", backWi);
+        Assert.Equal(1, Db.Query($"select count(*) from ES_WorkItem where WiId='{backWi}' and RcId='{rcId}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void WorkItemsOfOneStepAreDealtWithTogether()
+    {
+        string rtId = Template("A24_Deal" + Pubfunc.RandomNumberStr(6), "9910");
+        cESM m = UserFacade(9910, "A24S10", rtId);
+        string rc1 = NewCase(m, rtId, out _, out string wi1), rc2 = NewCase(m, rtId, out _, out string wi2);
+        Assert.Equal(2, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
+        Assert.True(m.DealWis(rtId, wi1 + "," + wi2, "", rc1 + "," + rc2), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
     }
 }
