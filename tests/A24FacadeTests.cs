@@ -69,6 +69,7 @@ public partial class A24FacadeTests
             Assert.False(cESM.IsStaticConn(m.st));
             // No licence feature files ship: GetInitInfo refuses and the session keeps feature 0.
             Assert.Equal(0, m.st.loginInfo.feature);
+            Assert.True(m.CreBarcode("", "", 0, "", "F1"));   // without the code feature no barcode is made (no work data is even read)
             Assert.True(m.SaveURecent(u.Id, Enum_URecType.eRecTmpOpen, "A24RT9"), m.ErrDescription);
             var sys = new CESTypeConnState { db = "ESSystem" };
             SessionFacades.DropEnded(sys);
@@ -311,6 +312,12 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
+    /// <summary>
+    /// The facades' local cache starts empty: it keeps template definitions by RtId and version,
+    /// which a database made anew gives again to other templates.
+    /// </summary>
+    static A24FacadeTests() => File.Delete(Path.Combine(DBHelper.Settings.Get("localDbDir", Path.Combine(Path.GetTempPath(), "es_local")), "A24KEY.db"));
+
     /// <summary>The server the facades below are logged in to: their operation messages go to it.</summary>
     private static readonly TcpListener Server = Program.Listen(0);
 
@@ -426,6 +433,75 @@ public partial class A24FacadeTests
         string rc1 = NewCase(m, rtId, out _, out string wi1), rc2 = NewCase(m, rtId, out _, out string wi2);
         Assert.Equal(2, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
         Assert.True(m.DealWis(rtId, wi1 + "," + wi2, "", rc1 + "," + rc2), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void ATemplatesRightsOfAUserAreRead()
+    {
+        string rtId = Template("A24_Acl" + Pubfunc.RandomNumberStr(6));
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9911, 'a24u9911', 'a24u9911') on conflict do nothing");
+        A07Tests.Grant(rtId, 9911, "R");
+        cESM m = Facade();
+        Assert.True(m.GetTmpAcl_withUser(rtId, 9911, Enum_TmpAcl.eAciR), m.ErrDescription);
+        Assert.False(m.GetTmpAcl_withUser(rtId, 9911, Enum_TmpAcl.eAciD));
+        Assert.Equal(0, m.ErrNumber);
+    }
+
+    [Fact]
+    public void ProceduresAndFunctionsOfTheDatabaseAreCalled()
+    {
+        Db.Exec("create or replace function a24_rows(a text) returns table(v text) language sql as 'select a || ''!'''");
+        Db.Exec("create or replace function a24_one(a text) returns text language sql as 'select a || ''?'''");
+        cESM m = Facade();
+        IESRecordset rs = null;
+        Assert.True(m.ExecProcedure("a24_rows", 1, ref rs, "x"), m.ErrDescription);
+        Assert.Equal("x!", rs.get_fieldsText(0));
+        Assert.True(m.getByDBFunction("a24_one", ref rs, "y"), m.ErrDescription);
+        Assert.Equal("y?", rs.get_fieldsText(0));
+        Assert.True(m.getByDBFunction("a24_rows", ref rs, "z"), m.ErrDescription);
+        Assert.Equal("z!", rs.get_fieldsText(0));
+        Assert.False(m.getByDBFunction("a24_none", ref rs));
+    }
+
+    [Fact]
+    public void AProcessIsStoppedAndAnotherDeleted()
+    {
+        string rtId = Template("A24_Stop" + Pubfunc.RandomNumberStr(6), "9912");
+        cESM m = UserFacade(9912, "A24S12", rtId);
+        string rc1 = NewCase(m, rtId, out _, out _), rc2 = NewCase(m, rtId, out _, out _);
+        Assert.True(m.StopProc(rc1), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where RcId='{rc1}' and State < 2").get_fieldsInt(0));
+        string delWiIds = "";
+        var result = new cSaveResult();
+        Assert.True(m.DeleteProc(rc2, ref delWiIds, ref result), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where RcId='{rc2}'").get_fieldsInt(0));
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WfCase where RcId='{rc2}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void AWorkItemIsReleasedToItsPerformers()
+    {
+        string rtId = Template("A24_Rel" + Pubfunc.RandomNumberStr(6), "9913");
+        cESM m = UserFacade(9913, "A24S13", rtId);
+        string rcId = NewCase(m, rtId, out _, out string next);
+        DateTime t = DateTime.MinValue;
+        string rcIds = rcId, wiIds = next;
+        Assert.True(m.CheckOut(ref t, false, ref rcIds, ref wiIds), m.ErrDescription);
+        Assert.Equal(9913, Db.Query($"select CheckoutBy from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+        Assert.True(m.ReleaseWorkItem(next), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select State from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void WorkItemsAreSentBackTogether()
+    {
+        string rtId = Template("A24_BBack" + Pubfunc.RandomNumberStr(6), "9914", t => t.ReturnType = CESEnum_wfTaskReturnType.backToSender);
+        cESM m = UserFacade(9914, "A24S14", rtId);
+        string rc1 = NewCase(m, rtId, out _, out string wi1), rc2 = NewCase(m, rtId, out _, out string wi2);
+        string delIds = "";
+        var result = new cSaveResult();
+        Assert.True(m.BatchBackWorkItem(rtId, wi1 + "," + wi2, "", rc1 + "," + rc2, ref delIds, ref result), m.ErrDescription);
         Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
     }
 }
