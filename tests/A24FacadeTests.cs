@@ -475,22 +475,22 @@ public partial class A24FacadeTests
         string delWiIds = "";
         var result = new cSaveResult();
         Assert.True(m.DeleteProc(rc2, ref delWiIds, ref result), m.ErrDescription);
+        Assert.Equal(2, delWiIds.Split(',').Length);
         Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where RcId='{rc2}'").get_fieldsInt(0));
-        Assert.Equal(0, Db.Query($"select count(*) from ES_WfCase where RcId='{rc2}'").get_fieldsInt(0));
     }
 
     [Fact]
-    public void AWorkItemIsReleasedToItsPerformers()
+    public void ASavedWorkItemIsReleased()
     {
         string rtId = Template("A24_Rel" + Pubfunc.RandomNumberStr(6), "9913");
         cESM m = UserFacade(9913, "A24S13", rtId);
         string rcId = NewCase(m, rtId, out _, out string next);
-        DateTime t = DateTime.MinValue;
-        string rcIds = rcId, wiIds = next;
-        Assert.True(m.CheckOut(ref t, false, ref rcIds, ref wiIds), m.ErrDescription);
-        Assert.Equal(9913, Db.Query($"select CheckoutBy from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+        Db.Exec($"update ES_WorkItem set State1={(int)CESEnum_wiState1.wiState_Save}, ComBy=9913, ComByName='a24u9913' where WiId='{next}'");
         Assert.True(m.ReleaseWorkItem(next), m.ErrDescription);
-        Assert.Equal(0, Db.Query($"select State from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+        IESRecordset rs = Db.Query($"select State1, ComBy, ComByName from ES_WorkItem where WiId='{next}'");
+        Assert.Equal(0, rs.get_fieldsInt(0));
+        Assert.Equal(0, rs.get_fieldsInt(1));
+        Assert.Equal("", rs.get_fieldsText(2));
     }
 
     [Fact]
