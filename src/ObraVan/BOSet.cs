@@ -262,9 +262,9 @@ namespace ObraVan
             return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
         }
 
-        // Its callers pass true when they set no sub-table filter and false when they do: the flag reads the main table only.
+        // Its callers pass true when they set no sub-table filter and false when they do: the flag reads the main table only. s5 orders the rows (cWorkItemRepo.GetWi: "CreDate desc").
         public bool GetList(bool b1, bool UseSubTabFilter, bool b3 = false, bool b4 = false, string s5 = "", string flds = "", params object[] more) =>
-            GetList(UseSubTabFilter, false, "", b4, flds);
+            GetList(UseSubTabFilter, false, s5, b4, flds);
 
         public bool GetSubTableByPk(string sub, int mainRow) => LoadSubs(sub, new[] { mainRow });
 
