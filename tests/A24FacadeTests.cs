@@ -504,4 +504,38 @@ public partial class A24FacadeTests
         Assert.True(m.BatchBackWorkItem(rtId, wi1 + "," + wi2, "", rc1 + "," + rc2, ref delIds, ref result), m.ErrDescription);
         Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
     }
+
+    [Fact]
+    public void TheNextItemToDoOfATaskIsPicked()
+    {
+        string rtId = Template("A24_Next" + Pubfunc.RandomNumberStr(6), "9915");
+        cESM m = UserFacade(9915, "A24S15", rtId);
+        string rc1 = NewCase(m, rtId, out _, out string wi1), rc2 = NewCase(m, rtId, out _, out string wi2);
+        int tId = Db.Query($"select TId from ES_WorkItem where WiId='{wi1}'").get_fieldsInt(0);
+        Db.Exec($"update ES_WorkItem set CreDate = CreDate - interval '1 minute' where WiId='{wi1}'");
+        string rcId = "";
+        Assert.Equal(wi2, m.getNextWi(tId, "", 9915, ref rcId));
+        Assert.Equal(rc2, rcId);
+        Assert.Equal(wi1, m.getNextWi(tId, "", 9915, ref rcId, 0));
+        Assert.Equal(rc1, rcId);
+        Assert.Equal("", m.getNextWi(tId, "", 9901, ref rcId));
+    }
+
+    [Fact]
+    public void TheWorkBenchHasTheTablesAndRightsOfTheUser()
+    {
+        string name = "A24_Bench" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        cESM m = UserFacade(9916, "A24S16", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        ESRtTables tabs = null;
+        var acl = new cUserTmpAcl();
+        Assert.True(m.GetBenchTmpTable(ref tabs, ref acl, rtId, 9916, new ESCore3.CESType_UserOption()), m.ErrDescription);
+        bool found = false;
+        foreach (ESRtTable t in tabs) found |= t.Name.Equals(name + "_T", StringComparison.OrdinalIgnoreCase);
+        Assert.True(found);
+        Assert.True(acl.read && acl.create);
+        IESRecordset rs = null;
+        Assert.True(m.GetCaseInfo("ES_RepCase", rcId, rtId, ref rs), m.ErrDescription);
+        Assert.Equal(rtId, rs.get_fieldsText("RtId"));
+    }
 }
