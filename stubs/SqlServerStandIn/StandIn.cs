@@ -188,7 +188,13 @@ namespace SqlServerStandIn
             finally { if (!reader) c.Dispose(); }
         }
 
-        public override int ExecuteNonQuery() => Guarded(c => c.ExecuteNonQuery());
+        // A new extension's types (citext, of sqlserver.sql) are unknown to the type cache loaded before it: reload it, and open new connections.
+        public override int ExecuteNonQuery() => Guarded(c =>
+        {
+            int r = c.ExecuteNonQuery();
+            if (c.CommandText.IndexOf("create extension", StringComparison.OrdinalIgnoreCase) >= 0) { Conn.Inner.ReloadTypes(); NpgsqlConnection.ClearAllPools(); }
+            return r;
+        });
         public override object ExecuteScalar() => Guarded(c => c.ExecuteScalar());
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Guarded<DbDataReader>(c => c.ExecuteReader(behavior), true);
     }
