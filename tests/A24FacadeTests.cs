@@ -538,4 +538,18 @@ public partial class A24FacadeTests
         Assert.True(m.GetCaseInfo("ES_RepCase", rcId, rtId, ref rs), m.ErrDescription);
         Assert.Equal(rtId, rs.get_fieldsText("RtId"));
     }
+
+    [Fact]
+    public void TheNextStepsWhosePerformersTheSenderAssignsAreTold()
+    {
+        string rtId = Template("A24_Plan" + Pubfunc.RandomNumberStr(6), "9917", t => t.Auth.AuthType = CESEnum_wfAuthType.Assign);
+        cESM m = UserFacade(9917, "A24S17", rtId);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "", next = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        Assert.True(m.CheckNextWfts(kk, rtId, rcId, piId, wftId, ref next), m.ErrDescription);
+        Assert.Contains("Name=\"Check\"", next);
+        Assert.Contains("AllUser=\"1\"", next);
+    }
 }
