@@ -552,4 +552,16 @@ public partial class A24FacadeTests
         Assert.Contains("Name=\"Check\"", next);
         Assert.Contains("AllUser=\"1\"", next);
     }
+
+    [Fact]
+    public void AQueuedCaseIsSavedAgainFromItsStoredData()
+    {
+        string name = "A24_Queue" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        cESM m = UserFacade(9918, "A24S18", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        Db.Exec($"update {name}_T set F1 = '7' where ExcelServerRcId = '{rcId}'");
+        m.SaveQueueData(rtId, rcId, "", false, "", "", 0, "");
+        Assert.Equal("7", Db.Query($"select F1 from {name}_T where ExcelServerRcId = '{rcId}'").get_fieldsText(0));
+        Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RcId = '{rcId}'").get_fieldsInt(0));
+    }
 }
