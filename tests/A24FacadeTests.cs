@@ -564,4 +564,18 @@ public partial class A24FacadeTests
         Assert.Equal("7", Db.Query($"select F1 from {name}_T where ExcelServerRcId = '{rcId}'").get_fieldsText(0));
         Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RcId = '{rcId}'").get_fieldsInt(0));
     }
+
+    [Fact]
+    public void ASentFirstWorkItemIsRepairedAwayWithItsRecordData()
+    {
+        string name = "A24_Rep" + Pubfunc.RandomNumberStr(6), rtId = Template(name, "9919");
+        cESM m = UserFacade(9919, "A24S19", rtId);
+        string rcId = NewCase(m, rtId, out string wiId, out string next);
+        string delWiIds = "";
+        var result = new cSaveResult();
+        Assert.True(m.RepearWorkItem(wiId, ref delWiIds, ref result), m.ErrDescription);
+        Assert.Contains(next, delWiIds);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+        Assert.Equal(0, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
+    }
 }
