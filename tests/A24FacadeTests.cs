@@ -9,7 +9,7 @@ using Xunit;
 
 /// <summary>Issue 24: the cESM facade as the server joins it (Connect per client state, its periodic duties).</summary>
 [Collection("db")]
-public class A24FacadeTests
+public partial class A24FacadeTests
 {
     private static CESTypeConnState State(string sesId)
     {
@@ -69,6 +69,7 @@ public class A24FacadeTests
             Assert.False(cESM.IsStaticConn(m.st));
             // No licence feature files ship: GetInitInfo refuses and the session keeps feature 0.
             Assert.Equal(0, m.st.loginInfo.feature);
+            Assert.True(m.CreBarcode("", "", 0, "", "F1"));   // without the code feature no barcode is made (no work data is even read)
             Assert.True(m.SaveURecent(u.Id, Enum_URecType.eRecTmpOpen, "A24RT9"), m.ErrDescription);
             var sys = new CESTypeConnState { db = "ESSystem" };
             SessionFacades.DropEnded(sys);
@@ -306,5 +307,275 @@ public class A24FacadeTests
         cESM m = Facade();
         Assert.True(m.DelTmpData(x.RtId, true, n), m.ErrDescription);
         Assert.Equal(0, Db.Query("select count(*) from " + n + "T").get_fieldsInt(0));
+    }
+}
+
+public partial class A24FacadeTests
+{
+    /// <summary>
+    /// The facades' local cache starts empty: it keeps template definitions by RtId and version,
+    /// which a database made anew gives again to other templates.
+    /// </summary>
+    static A24FacadeTests() => File.Delete(Path.Combine(DBHelper.Settings.Get("localDbDir", Path.Combine(Path.GetTempPath(), "es_local")), "A24KEY.db"));
+
+    /// <summary>The server the facades below are logged in to: their operation messages go to it.</summary>
+    private static readonly TcpListener Server = Program.Listen(0);
+
+    /// <summary>A facade of a session of a user of its own, who may read, create, change and delete records of the template.</summary>
+    private static cESM UserFacade(int userId, string sesId, string rtId)
+    {
+        string name = "a24u" + userId;
+        Db.Exec($"insert into ES_User(UserId, UserName, UserLogin) values ({userId}, '{name}', '{name}') on conflict do nothing");
+        A07Tests.Grant(rtId, userId, "R", "C", "U", "D");
+        Db.Exec($"delete from ES_SesLog where SesId='{sesId}'", "ESSystem");
+        Db.Exec($"insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('{sesId}', {userId}, '{name}', '{name}', getdate())", "ESSystem");
+        CESTypeConnState st = State(sesId);
+        st.server = "127.0.0.1";
+        st.port = ((IPEndPoint)Server.LocalEndpoint).Port;
+        var m = new cESM();
+        m.Connect(st, "", "A24KEY");
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
+        return m;
+    }
+
+    /// <summary>A template with a workbook and one table (a workflow Start -> Check -> End, Check by checkUsers, when given).</summary>
+    private static string Template(string name, string checkUsers = null, Action<cWfTask> check = null)
+    {
+        string rtId = checkUsers == null ? A07JobTests.NewTmp(name).RtId : A10ProcInstTests.Flow(name, checkUsers, check).RtId;
+        if (checkUsers == null) A07JobTests.NewTable(new cTmpRepo(Db.St).GetOne(rtId), name + "_T", true, "F1");
+        string book = Path.GetTempFileName();
+        File.WriteAllText(book, "workbook");
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        var tmps = new cTmpRepo(Db.St);
+        Assert.True(tmps.SaveFile(rtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        return rtId;
+    }
+
+    /// <summary>A new case of the template saved through m: its RcId; wiId is its first work item, nextWiIds those its save made.</summary>
+    private static string NewCase(cESM m, string rtId, out string wiId, out string nextWiIds)
+    {
+        string file = "", rcId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        wiId = "";
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        string autoIds = "", prompt = "", openIds = "", reSave = "";
+        nextWiIds = "";
+        Assert.True(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref nextWiIds, ref reSave, true, wiId, wftId, wftName), m.ErrDescription);
+        return rcId;
+    }
+
+    [Fact]
+    public void ACaseIsCheckedOutByOneSessionAtATimeAndInAgain()
+    {
+        string rtId = Template("A24_Chk" + Pubfunc.RandomNumberStr(6));
+        cESM m = UserFacade(9906, "A24S6", rtId), other = UserFacade(9907, "A24S7", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        Assert.True(m.CheckIn(rcId, ""), m.ErrDescription);
+        DateTime t = DateTime.MinValue;
+        string rcIds = rcId, wiIds = "";
+        Assert.True(m.CheckOut(ref t, false, ref rcIds, ref wiIds), m.ErrDescription);
+        Assert.Equal(rcId, rcIds);
+        bool mine = false;
+        Assert.True(m.CheckoutState(rcId, "", "A24S6", ref mine), m.ErrDescription);
+        Assert.True(mine);
+        rcIds = rcId;
+        Assert.False(other.CheckOut(ref t, false, ref rcIds, ref wiIds));
+        Assert.Equal("", rcIds);
+        Assert.True(m.CheckIn(rcId, ""), m.ErrDescription);
+        Assert.True(m.CheckoutState(rcId, "", "A24S6", ref mine), m.ErrDescription);
+        Assert.False(mine);
+        rcIds = rcId;
+        Assert.True(other.CheckOut(ref t, false, ref rcIds, ref wiIds), other.ErrDescription);
+    }
+
+    [Fact]
+    public void AWorkflowCaseIsSentOnAndItsSendingUndone()
+    {
+        string rtId = Template("A24_Undo" + Pubfunc.RandomNumberStr(6), "9908");
+        cESM m = UserFacade(9908, "A24S8", rtId);
+        string rcId = NewCase(m, rtId, out string wiId, out string next);
+        Assert.NotEqual("", next);
+        Assert.Equal(1, Db.Query($"select count(*) from ES_WorkItem where RcId='{rcId}' and WiId='{next}'").get_fieldsInt(0));
+        Assert.True(m.NextStepsHasCom(wiId) == false, m.ErrDescription);
+        string delWiIds = "", delRcIds = "";
+        var result = new cSaveResult();
+        using (var im = new ImServerStandIn())
+        {
+            SysInfo("UseIM=1, ImConnIpPort='127.0.0.1:" + im.Port + "'");
+            Assert.True(m.Undo(wiId, ref delWiIds, ref delRcIds, ref result), m.ErrDescription);
+            SysInfo("UseIM=0");
+            Assert.Contains(im.Received, f => f[1] == ((int)CESEnum_IMesop.esopUntreadWi).ToString() && f[6].Contains(next));
+        }
+        Assert.Contains(next, delWiIds);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void AWorkItemIsSentBack()
+    {
+        string rtId = Template("A24_Back" + Pubfunc.RandomNumberStr(6), "9909", t => t.ReturnType = CESEnum_wfTaskReturnType.backToSender);
+        cESM m = UserFacade(9909, "A24S9", rtId);
+        string rcId = NewCase(m, rtId, out string wiId, out string next);
+        string delIds = "", backWi = "";
+        var result = new cSaveResult();
+        Assert.True(m.BackWorkItem(next, ref delIds, rcId, rtId, "", ref backWi, ref result), m.ErrDescription);
+        Assert.NotEqual("", backWi);
+        Assert.Equal(1, Db.Query($"select count(*) from ES_WorkItem where WiId='{backWi}' and RcId='{rcId}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void WorkItemsOfOneStepAreDealtWithTogether()
+    {
+        string rtId = Template("A24_Deal" + Pubfunc.RandomNumberStr(6), "9910");
+        cESM m = UserFacade(9910, "A24S10", rtId);
+        string rc1 = NewCase(m, rtId, out _, out string wi1), rc2 = NewCase(m, rtId, out _, out string wi2);
+        Assert.Equal(2, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
+        Assert.True(m.DealWis(rtId, wi1 + "," + wi2, "", rc1 + "," + rc2), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void ATemplatesRightsOfAUserAreRead()
+    {
+        string rtId = Template("A24_Acl" + Pubfunc.RandomNumberStr(6));
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9911, 'a24u9911', 'a24u9911') on conflict do nothing");
+        A07Tests.Grant(rtId, 9911, "R");
+        cESM m = Facade();
+        Assert.True(m.GetTmpAcl_withUser(rtId, 9911, Enum_TmpAcl.eAciR), m.ErrDescription);
+        Assert.False(m.GetTmpAcl_withUser(rtId, 9911, Enum_TmpAcl.eAciD));
+        Assert.Equal(0, m.ErrNumber);
+    }
+
+    [Fact]
+    public void ProceduresAndFunctionsOfTheDatabaseAreCalled()
+    {
+        Db.Exec("create or replace function a24_rows(a text) returns table(v text) language sql as 'select a || ''!'''");
+        Db.Exec("create or replace function a24_one(a text) returns text language sql as 'select a || ''?'''");
+        cESM m = Facade();
+        IESRecordset rs = null;
+        Assert.True(m.ExecProcedure("a24_rows", 1, ref rs, "x"), m.ErrDescription);
+        Assert.Equal("x!", rs.get_fieldsText(0));
+        Assert.True(m.getByDBFunction("a24_one", ref rs, "y"), m.ErrDescription);
+        Assert.Equal("y?", rs.get_fieldsText(0));
+        Assert.True(m.getByDBFunction("a24_rows", ref rs, "z"), m.ErrDescription);
+        Assert.Equal("z!", rs.get_fieldsText(0));
+        Assert.False(m.getByDBFunction("a24_none", ref rs));
+    }
+
+    [Fact]
+    public void AProcessIsStoppedAndAnotherDeleted()
+    {
+        string rtId = Template("A24_Stop" + Pubfunc.RandomNumberStr(6), "9912");
+        cESM m = UserFacade(9912, "A24S12", rtId);
+        string rc1 = NewCase(m, rtId, out _, out _), rc2 = NewCase(m, rtId, out _, out _);
+        Assert.True(m.StopProc(rc1), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where RcId='{rc1}' and State < 2").get_fieldsInt(0));
+        string delWiIds = "";
+        var result = new cSaveResult();
+        Assert.True(m.DeleteProc(rc2, ref delWiIds, ref result), m.ErrDescription);
+        Assert.Equal(2, delWiIds.Split(',').Length);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where RcId='{rc2}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void ASavedWorkItemIsReleased()
+    {
+        string rtId = Template("A24_Rel" + Pubfunc.RandomNumberStr(6), "9913");
+        cESM m = UserFacade(9913, "A24S13", rtId);
+        string rcId = NewCase(m, rtId, out _, out string next);
+        Db.Exec($"update ES_WorkItem set State1={(int)CESEnum_wiState1.wiState_Save}, ComBy=9913, ComByName='a24u9913' where WiId='{next}'");
+        Assert.True(m.ReleaseWorkItem(next), m.ErrDescription);
+        IESRecordset rs = Db.Query($"select State1, ComBy, ComByName from ES_WorkItem where WiId='{next}'");
+        Assert.Equal(0, rs.get_fieldsInt(0));
+        Assert.Equal(0, rs.get_fieldsInt(1));
+        Assert.Equal("", rs.get_fieldsText(2));
+    }
+
+    [Fact]
+    public void WorkItemsAreSentBackTogether()
+    {
+        string rtId = Template("A24_BBack" + Pubfunc.RandomNumberStr(6), "9914", t => t.ReturnType = CESEnum_wfTaskReturnType.backToSender);
+        cESM m = UserFacade(9914, "A24S14", rtId);
+        string rc1 = NewCase(m, rtId, out _, out string wi1), rc2 = NewCase(m, rtId, out _, out string wi2);
+        string delIds = "";
+        var result = new cSaveResult();
+        Assert.True(m.BatchBackWorkItem(rtId, wi1 + "," + wi2, "", rc1 + "," + rc2, ref delIds, ref result), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wi1}','{wi2}') and State < 2").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void TheNextItemToDoOfATaskIsPicked()
+    {
+        string rtId = Template("A24_Next" + Pubfunc.RandomNumberStr(6), "9915");
+        cESM m = UserFacade(9915, "A24S15", rtId);
+        string rc1 = NewCase(m, rtId, out _, out string wi1), rc2 = NewCase(m, rtId, out _, out string wi2);
+        int tId = Db.Query($"select TId from ES_WorkItem where WiId='{wi1}'").get_fieldsInt(0);
+        Db.Exec($"update ES_WorkItem set CreDate = CreDate - interval '1 minute' where WiId='{wi1}'");
+        string rcId = "";
+        Assert.Equal(wi2, m.getNextWi(tId, "", 9915, ref rcId));
+        Assert.Equal(rc2, rcId);
+        Assert.Equal(wi1, m.getNextWi(tId, "", 9915, ref rcId, 0));
+        Assert.Equal(rc1, rcId);
+        Assert.Equal("", m.getNextWi(tId, "", 9901, ref rcId));
+    }
+
+    [Fact]
+    public void TheWorkBenchHasTheTablesAndRightsOfTheUser()
+    {
+        string name = "A24_Bench" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        cESM m = UserFacade(9916, "A24S16", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        ESRtTables tabs = null;
+        var acl = new cUserTmpAcl();
+        Assert.True(m.GetBenchTmpTable(ref tabs, ref acl, rtId, 9916, new ESCore3.CESType_UserOption()), m.ErrDescription);
+        bool found = false;
+        foreach (ESRtTable t in tabs) found |= t.Name.Equals(name + "_T", StringComparison.OrdinalIgnoreCase);
+        Assert.True(found);
+        Assert.True(acl.read && acl.create);
+        IESRecordset rs = null;
+        Assert.True(m.GetCaseInfo("ES_RepCase", rcId, rtId, ref rs), m.ErrDescription);
+        Assert.Equal(rtId, rs.get_fieldsText("RtId"));
+    }
+
+    [Fact]
+    public void TheNextStepsWhosePerformersTheSenderAssignsAreTold()
+    {
+        string rtId = Template("A24_Plan" + Pubfunc.RandomNumberStr(6), "9917", t => t.Auth.AuthType = CESEnum_wfAuthType.Assign);
+        cESM m = UserFacade(9917, "A24S17", rtId);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "", next = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        Assert.True(m.CheckNextWfts(kk, rtId, rcId, piId, wftId, ref next), m.ErrDescription);
+        Assert.Contains("Name=\"Check\"", next);
+        Assert.Contains("AllUser=\"1\"", next);
+    }
+
+    [Fact]
+    public void AQueuedCaseIsSavedAgainFromItsStoredData()
+    {
+        string name = "A24_Queue" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        cESM m = UserFacade(9918, "A24S18", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        Db.Exec($"update {name}_T set F1 = '7' where ExcelServerRcId = '{rcId}'");
+        m.SaveQueueData(rtId, rcId, "", false, "", "", 0, "");
+        Assert.Equal("7", Db.Query($"select F1 from {name}_T where ExcelServerRcId = '{rcId}'").get_fieldsText(0));
+        Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RcId = '{rcId}'").get_fieldsInt(0));
+    }
+
+    [Fact]
+    public void ASentFirstWorkItemIsRepairedAwayWithItsRecordData()
+    {
+        string name = "A24_Rep" + Pubfunc.RandomNumberStr(6), rtId = Template(name, "9919");
+        cESM m = UserFacade(9919, "A24S19", rtId);
+        string rcId = NewCase(m, rtId, out string wiId, out string next);
+        string delWiIds = "";
+        var result = new cSaveResult();
+        Assert.True(m.RepearWorkItem(wiId, ref delWiIds, ref result), m.ErrDescription);
+        Assert.Contains(next, delWiIds);
+        Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
+        Assert.Equal(0, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
     }
 }
