@@ -638,12 +638,12 @@ public class LocalDB : ESBaseObj
     {
         int n = rs.fieldCount;
         int i;
+        cESParams ps = new cESParams();
         object colObj;
         ESDataTypes type;
         string colName = "";
         while (!rs.eof)
         {
-            cESParams ps = new cESParams();
             // Parameters are keyed by column ordinal; each row is inserted once it is read.
             for (i = 0; i < n; i++)
             {
