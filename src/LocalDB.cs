@@ -644,7 +644,8 @@ public class LocalDB : ESBaseObj
         string colName = "";
         while (!rs.eof)
         {
-            // Parameters are keyed by column ordinal; each row is inserted once it is read.
+            // Parameters are keyed by column ordinal, and InsertTable runs once after all rows
+            // have been read.
             for (i = 0; i < n; i++)
             {
                 type = rs.get_fieldType(i);
@@ -678,9 +679,9 @@ public class LocalDB : ESBaseObj
                     DBHelper.SetColObject(ref ps, colName, colObj, type, colObj == null, null, false, i);
                 }
             }
-            localDba.InsertTable(tableName, ps);
             rs.MoveNext();
         }
+        localDba.InsertTable(tableName, ps);
     }
 
     /// <summary>
