@@ -1,3 +1,4 @@
+// Stand-in for an office library this tree does not hold (see README, "Office libraries").
 namespace SpireHelper
 {
     /// <summary>
