@@ -672,4 +672,38 @@ public class A11RulesTests
             Assert.Equal("Dear B", rs.get_fieldsText(1));
         }
     }
+    // A11.J4: a new-case rule run through the facade makes one new record of its target template per selected row.
+    [Fact]
+    public void FacadeNewCaseRuleMakesTheNewRecords()
+    {
+        RuleUser();
+        DataTable("a11_nco", "Qty", "Cust");
+        Db.Exec("insert into a11_nco (Cust, Qty) values ('k1', 4), ('k2', 0)");
+        string n = "A11_Nc" + Pubfunc.RandomNumberStr(6);
+        cTmp src = A07JobTests.NewTmp(n), dest = A07JobTests.NewTmp(n + "D");
+        A07JobTests.NewTable(src, n + "S", true, "Qty");
+        ESRtTable t = A07JobTests.NewTable(dest, n + "T", true, "Cnt");
+        var rule = new cRuleNewCase { RtId = src.RtId, RtIdDest = dest.RtId, RuleName = "ship", Op = "1", FilterCond = "a11_nco.Qty > 0", AutoCommit = true };
+        rule.FillManner.Add(t.Fields.Item(0).Id, "Cnt", "a11_nco.Qty", false, CESEnum_BaseType.esBaseTypeNum, t.Id);
+        rule.MakeDesc();
+        var repo = R2<cRuleNewCaseRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Assert.StartsWith("R", rule.RuleId);
+        Db.Exec("delete from ES_SesLog where SesId='A11S3'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S3', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "A11S3";
+        var m = new cESM();
+        m.Connect(st, "", "A11KEY3");
+        var rules = new cRules();
+        rules.Add(rule.RuleId, rule, 0);
+        string openIds = "", words = "", reSave = "";
+        Assert.True(m.ExecURules(rules, src.RtId, "rcA11N", ref openIds, ref words, ref reSave), m.ErrDescription);
+        using (IESRecordset rs = Db.Query("select Cnt from " + n + "T"))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal(4, rs.get_fieldsInt(0));
+        }
+        Assert.Equal(1, Db.Query("select count(*) from ES_RepCase where RtId = '" + dest.RtId + "'").get_fieldsInt(0));
+    }
 }
