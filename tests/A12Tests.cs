@@ -381,4 +381,46 @@ public class A12Tests
         Assert.Null(Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId));
     }
     #endregion
+
+    #region A12.J10 API answers applied to a case
+    [Fact]
+    public void FacadeSendsAWriterRuleRowsToTheApiAndKeepsTheAnswer()
+    {
+        A11RulesTests.DataTable("a12_orders2", "Qty", "No");
+        Db.Exec("insert into a12_orders2 (No, Qty) values ('o1', 3), ('o2', 0)");
+        using (var ws = new WebApiStandIn.WebApiStandIn())
+        {
+            string name = "a12_" + Pubfunc.RandomString(5).ToLower();
+            ESWebApi api = StockApi(name, true);
+            api.ResponseTabs.Single().Flds.Cast<ESWebApiFld>().First(f => f.FldName == "item").FldPath = "body.item";
+            api.ApiUrl = ws.Url + "stock";
+            api.Method = "POST";
+            var repo = Repo<ESWebApiRepo>();
+            Assert.True(repo.Add(ref api), repo.ErrDescription);
+            int fid = api.RequestTabs.Single().Flds.Single().ApiFId;
+            cTmp x = A07JobTests.NewTmp(name);
+            A07JobTests.NewTable(x, name + "T", true, "Qty");
+            var rule = new ClassLibraryESRule.cRuleWebApiWriter { RtId = x.RtId, RuleName = "send", Op = "1", WebApiIdDest = api.Id, Dts = "a12_orders2",
+                FilterCond = "a12_orders2.Qty > 0" };
+            rule.FillManner.Add(fid, "item", "a12_orders2.No", CESEnum_BaseType.esBaseTypeString);
+            var wr = Repo<cRuleWebApiWriterRepo>();
+            Assert.True(wr.Add(ref rule), wr.ErrDescription);
+            Db.Exec("insert into ES_User (UserId, UserName, UserLogin, DispName, DeptId) values (7312, 'a12ex', 'a12ex', 'A12 Ex', 0) on conflict do nothing");
+            Db.Exec("delete from ES_SesLog where SesId='A12S1'", "ESSystem");
+            Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A12S1', 7312, 'a12ex', 'a12ex', getdate())", "ESSystem");
+            CESTypeConnState st = Db.St;
+            st.loginInfo.sesId = "A12S1";
+            var m = new cESM();
+            m.Connect(st, "", "A12KEY");
+            var rules = new cRules();
+            rules.Add(rule.RuleId, rule, 0);
+            string openIds = "", words = "", reSave = "";
+            Assert.True(m.ExecURules(rules, rule.RtId, "rcA12", ref openIds, ref words, ref reSave), m.ErrDescription);
+            WebApiStandIn.WebApiStandIn.Request sent = Assert.Single(ws.Requests);
+            Assert.Equal("o1", (string)JObject.Parse(sent.Body)["item"]);
+            // The API is a data source: its answer (the stand-in echoes the body) is kept in its answer table.
+            Assert.Equal(1, Count("select count(*) from " + name + "_r where item = 'o1'"));
+        }
+    }
+    #endregion
 }
