@@ -33,7 +33,8 @@ public partial class cESM
     private ESRtTables GetTabsInfo(string rtId) => ESGetTable(rtId);
     private ESRtTables GetLocalRtTabDefo(string rtId) => ESGetTable(rtId);
     private ESRtTables Pub_GetRelativeRts(string rtId) => ESGetTable(rtId);
-    private ESRtTables Pub_GetRelativeRtsAll(string rtId) => ESGetTable(rtId);
+    // CaseDelete_Word's: a Word template (ES_TmpWord, no ES_Tmp row) is loaded by the Word loader.
+    private ESRtTables Pub_GetRelativeRtsAll(string rtId) => ESGetWordTable(rtId);
 
     private cRules f_GetRules(string rtId, string op, int wftId = 0) => GetRules(rtId, op, wftId);
 

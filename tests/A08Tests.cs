@@ -331,4 +331,29 @@ public class A08JobTests
         using (var r = new System.IO.StreamReader(zip.GetInputStream(zip.GetEntry("word/document.xml"))))
             Assert.Contains("Dear reader", r.ReadToEnd());
     }
+
+    // A08.J12: records of a Word template are deleted with their rows in the template's tables.
+    [Fact]
+    public void RecordsOfAWordTemplateAreDeleted()
+    {
+        ESTmpWord x = Saved("A08_Del");
+        var tabs = new ESRtTableWordRepo();
+        tabs.Connect(Db.St);
+        var t = new ESRtTableWord { RtId = x.RtId, Name = "w_del", Style = CESEnum_TabStyle.simple };
+        Assert.True(tabs.Add(ref t), tabs.ErrInfo.ErrDescription);
+        t.Fields.Add("Title", new ESRtFieldWord { Name = "Title", RealName = "Title", DtName = "w_del", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" }, 0);
+        Assert.True(tabs.UpdateFlds(ref t, true) && tabs.Create(ref t), tabs.ErrInfo.ErrDescription);
+        foreach (string rc in new[] { "A08DW1", "A08DW2" })
+        {
+            Db.Exec($"insert into ES_RepCase(RcId,RtId) values ('{rc}','{x.RtId}')");
+            Db.Exec($"insert into w_del(Title,ExcelServerRtId,ExcelServerRcId,ExcelServerRn,ExcelServerCn) values ('t','{x.RtId}','{rc}',1,0)");
+        }
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st, "", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a08_local_" + Guid.NewGuid().ToString("N") + ".db"));
+        Assert.True(m.CaseDelete_Word("A08DW1", x.RtId), m.ErrDescription);
+        Assert.Equal(new[] { "A08DW2" }, Db.Query($"select ExcelServerRcId from w_del").get_fieldsText(0).Split());
+        Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RtId='{x.RtId}'").get_fieldsInt(0));
+    }
 }
