@@ -182,6 +182,9 @@ namespace SqlServerStandIn
             {
                 T r = run(c);
                 if (!reader) conn.AfterCommand(true);   // a reader's savepoint is closed by the next command
+                // Npgsql knows the types a database had when its pool first opened: after an extension
+                // (citext, which sysobjects gives) is made, its types are loaded anew (and the idle connections, which lack them, let go).
+                if (c.CommandText.IndexOf("create extension", StringComparison.OrdinalIgnoreCase) >= 0) { conn.Inner.ReloadTypes(); NpgsqlConnection.ClearAllPools(); }
                 return r;
             }
             catch { conn.AfterCommand(false); throw; }
