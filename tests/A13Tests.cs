@@ -382,4 +382,23 @@ public class A13Tests
         }
     }
     #endregion
+
+    #region A13.J11 database procedures and functions
+    [Fact]
+    public void TheFacadeCallsADatabaseFunctionAndProcedure()
+    {
+        Db.Exec("create or replace function a13_twice(v text) returns int language sql as $$ select v::int * 2 $$");
+        Db.Exec("create or replace function a13_rows(v text) returns table(n int) language sql as $$ select generate_series(1, v::int) $$");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        IESRecordset rs = null;
+        Assert.True(m.getByDBFunction("a13_twice", ref rs, 21), m.ErrDescription);
+        Assert.Equal(42, rs.get_fieldsInt(0));
+        Assert.True(m.ExecProcedure("a13_rows", 1, ref rs, 3), m.ErrDescription);
+        Assert.Equal(3, rs.rowCount);
+        Assert.False(m.getByDBFunction("a13_none", ref rs));
+    }
+    #endregion
 }
