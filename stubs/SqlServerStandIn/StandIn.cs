@@ -191,13 +191,7 @@ namespace SqlServerStandIn
             finally { if (!reader) c.Dispose(); }
         }
 
-        // A new extension's types (citext, of sqlserver.sql) are unknown to the type cache loaded before it: reload it, and open new connections.
-        public override int ExecuteNonQuery() => Guarded(c =>
-        {
-            int r = c.ExecuteNonQuery();
-            if (c.CommandText.IndexOf("create extension", StringComparison.OrdinalIgnoreCase) >= 0) { Conn.Inner.ReloadTypes(); NpgsqlConnection.ClearAllPools(); }
-            return r;
-        });
+        public override int ExecuteNonQuery() => Guarded(c => c.ExecuteNonQuery());
         public override object ExecuteScalar() => Guarded(c => c.ExecuteScalar());
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Guarded<DbDataReader>(c => c.ExecuteReader(behavior), true);
     }
