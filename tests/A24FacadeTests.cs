@@ -578,4 +578,44 @@ public partial class A24FacadeTests
         Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
         Assert.Equal(0, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
     }
+
+    [Fact]
+    public void TheLocalCacheIsOpenedDumpedAndClosed()
+    {
+        var m = new cESM();
+        m.Connect(State(cESM.cstStaticConnSesId), "", "A24KEY");
+        Assert.True(m.OpenLocalDB(), m.ErrDescription);
+        string file = "";
+        m.DumpDB(ref file);
+        Assert.True(File.Exists(file));
+        IDBAccessor dba = DBHelper.CreateDba2Local("A24dump", file);
+        IESRecordset rs = dba.ExecQuery("select count(*) from sqlite_master where type='table' and lower(name)='es_tmp'", new cESParams());
+        Assert.Equal(1, rs.get_fieldsInt(0));
+        dba.CloseConn();
+        m.CloseLocalDB();
+        string again = "none";
+        m.DumpDB(ref again);
+        Assert.Equal("none", again);
+    }
+
+    [Fact]
+    public void TheDataOfACaseIsCopiedToTheLocalCache()
+    {
+        string name = "A24_Loc" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        cESM m = UserFacade(9920, "A24S20", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        Db.Exec($"update {name}_T set F1 = '8' where ExcelServerRcId = '{rcId}'");
+        string kk = "";
+        m.RepCaseData2local(rtId, rcId, ref kk);
+        Assert.NotEqual("", kk);
+        int rttId = Db.Query($"select RttId from ES_Rtts where RtId='{rtId}'").get_fieldsInt(0);
+        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RttId={rttId}").get_fieldsInt(0);
+        IDBAccessor dba = DBHelper.CreateDba2Local("A24KEY");
+        var ps = new cESParams();
+        ps.SetText(0, "kk", kk);
+        IESRecordset rs = dba.ExecQuery($"select F{rtfId} from T{rttId} where kk=?", ps);
+        Assert.False(rs.eof);
+        Assert.Equal("8", rs.get_fieldsText(0));
+        dba.CloseConn();
+    }
 }
