@@ -618,4 +618,22 @@ public partial class A24FacadeTests
         Assert.Equal("8", rs.get_fieldsText(0));
         dba.CloseConn();
     }
+
+    [Fact]
+    public void TheAutoNumbersOfATemplateGoOnAfterTheLargestInItsRecords()
+    {
+        string name = "A24_Max" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        var x = new ESStdAutoId { Name = name };
+        x.AddPart(new CESType_IdPart { PartId = 1, PartType = CESEnum_IdPartType.FixText, FixText = "1" });
+        x.AddPart(new CESType_IdPart { PartId = 2, PartType = CESEnum_IdPartType.Num, NumLen = 2 });
+        var ids = new ES.ESStdAutoIdRepo();
+        ids.Connect(Db.St);
+        Assert.True(ids.Add(ref x), ids.ErrDescription);
+        Db.Exec($"insert into ES_RTF_STD(StdId, RtfId, No) select {x.Id}, RtfId, 1 from ES_Rtfs where RtId='{rtId}'");
+        Db.Exec($"insert into {name}_T(ExcelServerRcId, ExcelServerRtId, F1) values ('{name}1', '{rtId}', 105), ('{name}2', '{rtId}', 107)");
+        cESM m = Facade();
+        Assert.True(m.InitMaxAutoId(rtId), m.ErrDescription);
+        Assert.Equal(7, Db.Query($"select MaxNum from ES_IdRec where StdId={x.Id} and Prefix='1'").get_fieldsInt(0));
+        Assert.Equal("108", ids.NewId(ids.GetOne(x.Id), "A24S", name + "3", ""));
+    }
 }
