@@ -636,4 +636,34 @@ public partial class A24FacadeTests
         Assert.Equal(7, Db.Query($"select MaxNum from ES_IdRec where StdId={x.Id} and Prefix='1'").get_fieldsInt(0));
         Assert.Equal("108", ids.NewId(ids.GetOne(x.Id), "A24S", name + "3", ""));
     }
+
+    [Fact]
+    public void AnAutoNumberIsGivenToTheCaseBeforeItIsSaved()
+    {
+        string name = "A24_Auto" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        var x = new ESStdAutoId { Name = name };
+        x.AddPart(new CESType_IdPart { PartId = 1, PartType = CESEnum_IdPartType.FixText, FixText = "2" });
+        x.AddPart(new CESType_IdPart { PartId = 2, PartType = CESEnum_IdPartType.Num, NumLen = 2 });
+        var ids = new ES.ESStdAutoIdRepo();
+        ids.Connect(Db.St);
+        Assert.True(ids.Add(ref x), ids.ErrDescription);
+        int rttId = Db.Query($"select RttId from ES_Rtts where RtId='{rtId}'").get_fieldsInt(0);
+        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RttId={rttId}").get_fieldsInt(0);
+        Db.Exec($"update ES_Rtfs set StdType={(int)CESEnum_StdType.stdAutoId}, StdId={x.Id} where RtfId={rtfId}");
+        Db.Exec($"insert into ES_RTF_STD(StdId, RtfId, No, AutoIdGen) values ({x.Id}, {rtfId}, 1, 1)");
+        cESM m = UserFacade(9921, "A24S21", rtId);
+        App();   // the session's variables (ES_v_SessionUser) are of a session in the application
+        Db.Exec("update ES_SesLog set AppId=900 where SesId='A24S21'", "ESSystem");
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "", flds = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        Assert.True(m.CreAutoIdBeforeSave(kk, rtId, wftId, rcId, wiId, ref flds, "", 9921), m.ErrDescription);
+        Assert.Equal($"T{rttId}:F{rtfId}", flds);
+        IDBAccessor dba = DBHelper.CreateDba2Local("A24KEY");
+        var ps = new cESParams();
+        ps.SetText(0, "kk", kk);
+        Assert.Equal("201", dba.ExecQuery($"select F{rtfId} from T{rttId} where kk=?", ps).get_fieldsText(0));
+        dba.CloseConn();
+    }
 }
