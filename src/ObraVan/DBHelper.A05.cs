@@ -123,7 +123,7 @@ namespace ObraVan
 
         /// <summary>
         /// The SQL Server column type of a base type: text of len characters (unlimited when len is 0),
-        /// int or decimal(len,dec) (18 digits unless len says more than dec), datetime, ntext, image; a link is a text of len (500 by default).
+        /// int or decimal(len,dec) (18 digits unless len says more than dec), datetime, ntext; a picture or link is the text of its number, of len (500 by default).
         /// </summary>
         public static string TypeSpec(CESEnum_BaseType baseType, int len = 0, int dec = 0, DBMSTypes dbms = default(DBMSTypes))
         {
@@ -134,7 +134,7 @@ namespace ObraVan
                 case CESEnum_BaseType.esBaseTypeDate: return "datetime";
                 case CESEnum_BaseType.esBaseTypeNText:
                 case CESEnum_BaseType.esBaseTypeFpTmp: return "ntext";
-                case CESEnum_BaseType.esBaseTypePic: return "image";
+                case CESEnum_BaseType.esBaseTypePic:
                 case CESEnum_BaseType.esBaseTypeLink: return "nvarchar(" + (len > 0 ? len : 500) + ")";
                 default: return len > 0 && len <= 4000 ? "nvarchar(" + len + ")" : "nvarchar(max)";
             }

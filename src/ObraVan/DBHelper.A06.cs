@@ -12,7 +12,6 @@ namespace ObraVan
                 case CESEnum_BaseType.esBaseTypeNum: return dec > 0 ? ESDataTypes.Double : ESDataTypes.Int;
                 case CESEnum_BaseType.esBaseTypeDate: return ESDataTypes.DateTime;
                 case CESEnum_BaseType.esBaseTypeNText: return ESDataTypes.Text;
-                case CESEnum_BaseType.esBaseTypePic: return ESDataTypes.Blob;
                 default: return ESDataTypes.String;
             }
         }
