@@ -224,4 +224,33 @@ public class A20CasePicTests
         Assert.Equal(new[] { 0, 0 }, new[] { rs.get_fieldsInt(0), rs.get_fieldsInt(1) });
         Assert.Equal("", q($"select F{fld} from T{t.Id} where kk='{kk}' and mark=0").get_fieldsText(0));
     }
+    // A20: a template's stored pictures are turned into links (cESM.HasPicData / ChangePic2Link).
+    [Fact]
+    public void StoredPicturesOfATemplateFieldBecomeLinks()
+    {
+        string n = "A20_P2L" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A20_PicNo', -21, 6, 'varchar(50)') on conflict do nothing");
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = n + "T" };
+        t.Fields.Add(new ESRtField { RtId = x.RtId, SheetId = 1, Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic,
+            DataType = "A20_PicNo", L = 50, DataRng = "R3C2", Rf = 3, Rt = 3, Cf = 2, Ct = 2 });
+        var tables = new ESRtTableRepo();
+        tables.Connect(Db.St);
+        Assert.True(tables.Add(ref t, true), tables.ErrDescription);
+        string pic = "P" + Pubfunc.RandomNumberStr(8);
+        Db.Exec($"insert into {n}T(ExcelServerRtId, ExcelServerRcId, Photo) values ('{x.RtId}', 'A20P2L1', '{pic}')");
+        Db.Exec($"insert into ES_CasePic(RcId,PicNo,Img,FileType,SaveInto) values ('A20P2L1','{pic}',decode('0102','hex'),'.png',0)");
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        Assert.True(m.HasPicData(t, "Photo"), m.ErrDescription);
+        Assert.True(m.ChangePic2Link(t, "Photo"), m.ErrDescription);
+        Assert.False(m.HasPicData(t, "Photo"));
+        string link = Db.Query($"select Photo from {n}T where ExcelServerRcId='A20P2L1'").get_fieldsText(0);
+        Assert.NotEqual(pic, link);
+        IESRecordset rs = Db.Query($"select RcId, encode(Data,'hex'), Display from ES_CaseLink where LinkNo='{link}'");
+        Assert.Equal(new[] { "A20P2L1", "0102", pic + ".png" }, new[] { rs.get_fieldsText(0), rs.get_fieldsText(1), rs.get_fieldsText(2) });
+        Assert.True(Db.Query($"select 1 from ES_CasePic where PicNo='{pic}'").eof);
+    }
 }
