@@ -578,4 +578,25 @@ public partial class A24FacadeTests
         Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId='{next}'").get_fieldsInt(0));
         Assert.Equal(0, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
     }
+    // A24: the record a link matches by its field values (cESM.GetLinkCaseRcId), with its work item, lock and last filler.
+    [Fact]
+    public void TheLinkedRecordIsFoundByItsFieldValues()
+    {
+        string n = "A24_Link" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        ESRtTable t = A07JobTests.NewTable(x, n + "T", true, "Qty");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId, WiId, LockState, LstFiller) values ('{n.Substring(4)}', '{x.RtId}', 'A24WI1', 2, 9905)");
+        Db.Exec($"insert into {n}T(ExcelServerRtId, ExcelServerRcId, Qty) values ('{x.RtId}', '{n.Substring(4)}', 7)");
+        var para = new object[6, 1] { { t.Fields.Item(0).Id }, { (int)CESEnum_BaseType.esBaseTypeNum }, { 7 }, { 1 }, { 1 }, { null } };
+        string sql = "", rcId = "", wiId = "";
+        bool hasWi = false, locked = false;
+        int filler = 0;
+        cESM m = Facade();
+        Assert.True(m.GetLinkCaseRcId(ref sql, ref para, 0, x.RtId, ref rcId, ref hasWi, ref wiId, ref filler, ref locked, 1), m.ErrDescription);
+        Assert.Equal(new object[] { n.Substring(4), "A24WI1", true, true, 9905, n + "T.Qty" }, new object[] { rcId, wiId, hasWi, locked, filler, para[5, 0] });
+        para[2, 0] = 8;
+        rcId = "";
+        Assert.True(m.GetLinkCaseRcId(ref sql, ref para, 0, x.RtId, ref rcId, ref hasWi, ref wiId, ref filler, ref locked, 1), m.ErrDescription);
+        Assert.Equal("", rcId);
+    }
 }
