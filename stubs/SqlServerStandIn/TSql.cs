@@ -117,7 +117,7 @@ namespace SqlServerStandIn
                     t = new T(K.Str, s.Substring(b, i - b));
                 }
                 else if (c == '[' || c == '"')
-                {   // [name] / "name" -> "name" lower-cased; [#tmp] -> temp table "tmp"
+                {   // [name] / "name" -> "name" lower-cased; [#tmp] -> temp table "#tmp"
                     char close = c == '[' ? ']' : '"'; var name = new StringBuilder();
                     for (i++; i < n; i++)
                     {
@@ -126,13 +126,13 @@ namespace SqlServerStandIn
                         i++; break;
                     }
                     string nm = name.ToString();
-                    t = new T(K.Quoted, "\"" + nm.TrimStart('#').ToLowerInvariant().Replace("\"", "\"\"") + "\"") { Temp = nm.StartsWith("#") };
+                    t = new T(K.Quoted, "\"" + nm.ToLowerInvariant().Replace("\"", "\"\"") + "\"") { Temp = nm.StartsWith("#") };
                 }
                 else if (char.IsLetter(c) || c == '_' || c == '#' || c == '@')
-                {   // #tmp -> tmp (PostgreSQL looks in pg_temp first)
+                {   // #tmp -> temp table "#tmp" (kept apart from a table tmp, as in SQL Server)
                     while (i < n && IsWordChar(s[i])) i++;
                     string w = s.Substring(b, i - b);
-                    t = w[0] == '#' && w.Length > 1 ? new T(K.Word, w.TrimStart('#')) { Temp = true } : new T(K.Word, w);
+                    t = w[0] == '#' && w.Length > 1 ? new T(K.Quoted, "\"" + w.ToLowerInvariant() + "\"") { Temp = true } : new T(K.Word, w);
                 }
                 else if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(s[i + 1])))
                 {
