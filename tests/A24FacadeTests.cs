@@ -599,4 +599,32 @@ public partial class A24FacadeTests
         Assert.True(m.GetLinkCaseRcId(ref sql, ref para, 0, x.RtId, ref rcId, ref hasWi, ref wiId, ref filler, ref locked, 1), m.ErrDescription);
         Assert.Equal("", rcId);
     }
+
+    // A24: rows of a business table not yet received become cases of the template (cESM.initData).
+    [Fact]
+    public void BusinessRowsAreReceivedAsCases()
+    {
+        string n = "A24_Recv" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        ESRtTable t = A07JobTests.NewTable(x, n + "T", true, "Code", "Qty");
+        string book = Path.GetTempFileName();
+        File.WriteAllText(book, "workbook");
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        var tmps = new cTmpRepo(Db.St);
+        Assert.True(tmps.SaveFile(x.RtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9904, 'a24filler', 'a24filler') on conflict do nothing");
+        Db.Exec($"insert into {n}T(Code, Qty) values (1, 10), (2, 20)");
+        var m = new cESM();
+        m.Connect(State(cESM.cstStaticConnSesId), "", Path.Combine(Path.GetTempPath(), "a24_recv_" + Guid.NewGuid().ToString("N") + ".db"));
+        var rtts = new ESRtTables();
+        rtts.Add(t);
+        string wiIds = "", rcIds = "", ruleRcIds = "";
+        string para = $"<r mt='{n}T' pk='Code' rtid='{x.RtId}' fillerOption='0' filler='a24filler'/>";
+        Assert.True(m.initData(para, rtts, ref wiIds, ref rcIds, ref ruleRcIds, 0, 9904), m.ErrDescription);
+        IESRecordset rs = Db.Query($"select count(*), count(distinct c.RcId), min(c.FillUser), min(c.RtId) from {n}T d join ES_RepCase c on c.RcId = d.ExcelServerRcId");
+        Assert.Equal(new object[] { 2, 2, 9904, x.RtId }, new object[] { rs.get_fieldsInt(0), rs.get_fieldsInt(1), rs.get_fieldsInt(2), rs.get_fieldsText(3) });
+        Assert.True(m.initData(para, rtts, ref wiIds, ref rcIds, ref ruleRcIds, 0, 9904), m.ErrDescription);
+        Assert.Equal(2, Db.Query("select count(*) from ES_RepCase where RtId='" + x.RtId + "'").get_fieldsInt(0));
+    }
 }
