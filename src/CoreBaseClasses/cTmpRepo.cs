@@ -659,7 +659,7 @@ using System.Linq;
         internal string getTmpIdOfProductByTmpName(string rtName) => get_RtIdByRtName(rtName);
         internal string GetRtId4RtNameAuto(string rtName) => get_RtIdByRtName(rtName);
         // Per template set (ids joined by ','), as a rule undo collects them: lock, hide, delete lock.
-        internal void bbg(string rtIds) => deXPathByLockExpSpec(rtIds);
+        internal void bbg(string rtIds) => deXPath(rtIds);
         internal void bbk(string rtIds) => deXPathByHidExpSpec(rtIds);
         internal void bbl(string rtIds) => deXPathByLockDeleteExpSpec(rtIds);
 
@@ -733,22 +733,6 @@ using System.Linq;
             }
         }
 
-        internal void deXPathByLockExpSpec(string rtIds)
-        {
-            this.ClearValuesAndFilter();
-            BOTable bt = this.SubTable(TableConstStr.ES_Tmp);
-            bt.SetFilterIn("RtId", rtIds, false);
-
-            string fldNames = EnumRtInfo.RtId + "," + EnumTmpInfo.LockExpSpec + "," + EnumTmpInfo.LockDependDate;
-            if (!bt.GetList(false, fldNames))
-            {
-                this.ThrowError(bt.ErrInfo);
-            }
-            for (int i = 0; i < bt.RecordNum; i++)
-            {
-                this.updTmpFilterXPath(bt.GetFldText(EnumRtInfo.RtId, i), bt.GetFldText(EnumTmpInfo.LockExpSpec, i), bt.GetFldValue<int>(EnumTmpInfo.LockDependDate, i) != 0, rv_Filter.enumReferStyle.father, 6);
-            }
-        }
         internal void deXPathByHidExpSpec(string rtIds)
         {
             this.ClearValuesAndFilter();
