@@ -64,4 +64,78 @@ public partial class A24FacadeTests
         Assert.Equal(DBHelper.SM3_Str("a24pwd"), DBHelper.DecryptSM4(pwd));
         Db.Exec("update ES_SysInfo set SysPwd = null", "ESSystem");
     }
+
+    /// <summary>
+    /// Makes the application keep its files in the file service, in a default attachment space of its own, while act runs;
+    /// act gets the folder that stands for the space.
+    /// </summary>
+    private static void InFileService(Action<string> act)
+    {
+        var servers = new NFSServerRepo();
+        servers.Connect(Db.St);
+        var srv = new cNFSServer { ServerName = "a24srv" + Pubfunc.RandomNumberStr(6), Ip = "127.0.0.1", Port = 1, WinUser = "u" };
+        Assert.True(servers.Save(srv), servers.ErrDescription);
+        var folders = new NFSFolderRepo();
+        folders.Connect(Db.St);
+        var f = new cNFSFolder { ServerId = srv.ServerId, FolderName = "a24att" + Pubfunc.RandomNumberStr(6), Path = @"D:\a24att" + Pubfunc.RandomNumberStr(6), DftAttSpace = true };
+        Assert.True(folders.Save(f), folders.ErrDescription);
+        Db.Exec("update ES_HomeInfo set SaveFileInNfs = 1");
+        try { act(Path.Combine(NFSCmd.GetNFSCmd(Db.St).Root, "D", f.Path.Substring(3))); }
+        finally { Db.Exec("update ES_HomeInfo set SaveFileInNfs = 0"); }
+    }
+
+    [Fact]
+    public void PicturesAndLinksOfARecordMoveToTheFileServiceAndBack()
+    {
+        string rtId = Template("A24_Nfs" + Pubfunc.RandomNumberStr(6));
+        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RtId = '{rtId}'").get_fieldsInt(0);
+        PicAndLink("A24NF1", "A24NP1", "A24NL1");
+        Db.Exec($"update ES_CasePic set RtfId = {rtfId} where RcId = 'A24NF1'");
+        Db.Exec($"update ES_CaseLink set RtfId = {rtfId} where RcId = 'A24NF1'");
+        InFileService(space =>
+        {
+            cESM m = Facade();
+            Assert.True(m.SavePicOrLinkToNFS(rtId, "A24NF1"), m.ErrDescription);
+            IESRecordset rs = Db.Query("select SaveInto, Img is null, RelaFolder, PhyFilename from ES_CasePic where RcId = 'A24NF1'");
+            Assert.Equal(1, rs.get_fieldsInt(0));
+            Assert.Equal("P_A24NF1_A24NP1.png", rs.get_fieldsText(3));
+            string inNfs = "";
+            Assert.True(m.GetRcIdsExsitsLinkAndPicInNFS(rtId, ref inNfs), m.ErrDescription);
+            Assert.Equal("A24NF1", inNfs);
+            Assert.Equal(2, Directory.GetFiles(space, "*", SearchOption.AllDirectories).Length);
+            // The files now come from the file service.
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(m.picToLocal("A24NP1")));
+            Assert.Equal("ABC", File.ReadAllText(m.picToLocal("A24NL1", (int)CESEnum_PicOrLink.eLink)));
+
+            Assert.True(m.SavePicOrLinkToDB(rtId, "A24NF1"), m.ErrDescription);
+            rs = Db.Query("select SaveInto, encode(Img, 'hex') from ES_CasePic where RcId = 'A24NF1'");
+            Assert.Equal(new object[] { 0, "0102" }, new object[] { rs.get_fieldsInt(0), rs.get_fieldsText(1) });
+            Assert.Equal("414243", Db.Query("select encode(Data, 'hex') from ES_CaseLink where RcId = 'A24NF1' and SaveInto = 0").get_fieldsText(0));
+            Assert.True(m.GetRcIdsExsitsLinkAndPicInNFS(rtId, ref inNfs));
+            Assert.Equal("", inNfs);
+            Assert.Empty(Directory.GetFiles(space, "*", SearchOption.AllDirectories));
+        });
+    }
+
+    [Fact]
+    public void AFileMissingInTheFileServiceKeepsItsRecordThereWhileTheOthersComeBack()
+    {
+        string rtId = Template("A24_NfsE" + Pubfunc.RandomNumberStr(6));
+        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RtId = '{rtId}'").get_fieldsInt(0);
+        string rcId = "A24NE" + Pubfunc.RandomNumberStr(6);
+        PicAndLink(rcId, rcId + "P", rcId + "L");
+        Db.Exec($"update ES_CasePic set RtfId = {rtfId} where RcId = '{rcId}'");
+        Db.Exec($"update ES_CaseLink set RtfId = {rtfId} where RcId = '{rcId}'");
+        InFileService(space =>
+        {
+            cESM m = Facade();
+            Assert.True(m.SavePicOrLinkToNFS(rtId, rcId), m.ErrDescription);
+            foreach (string f in Directory.GetFiles(space, "L_*", SearchOption.AllDirectories)) File.Delete(f);
+            Assert.False(m.SavePicOrLinkToDB(rtId, rcId));
+            Assert.Equal(43702, m.ErrNumber);
+            // The pictures came back before the links failed; the link stays in the file service.
+            Assert.Equal("0102", Db.Query($"select encode(Img, 'hex') from ES_CasePic where RcId = '{rcId}' and SaveInto = 0").get_fieldsText(0));
+            Assert.Equal(1, Db.Query($"select SaveInto from ES_CaseLink where RcId = '{rcId}'").get_fieldsInt(0));
+        });
+    }
 }
