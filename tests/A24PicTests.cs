@@ -138,4 +138,29 @@ public partial class A24FacadeTests
             Assert.Equal(1, Db.Query($"select SaveInto from ES_CaseLink where RcId = '{rcId}'").get_fieldsInt(0));
         });
     }
+
+    [Fact]
+    public void PicturesAndLinksSentInABatchReplaceThoseOfTheRowsCells()
+    {
+        Db.Exec("drop table if exists a24_batch; create table a24_batch (Pic varchar(50), Doc varchar(50), ExcelServerRcId varchar(20), ExcelServerRn int)");
+        Db.Exec("insert into a24_batch values ('A24OLDP', null, 'A24B1', 1), ('A24KEEP', null, 'A24B1', 2)");
+        Db.Exec("insert into ES_CasePic(RcId, PicNo, Img) values ('A24B1', 'A24OLDP', decode('09','hex')), ('A24B1', 'A24KEEP', decode('09','hex')) on conflict do nothing");
+        string png = Path.GetTempFileName(), txt = Path.GetTempFileName();
+        File.WriteAllBytes(png, new byte[] { 1, 2, 3 });
+        File.WriteAllText(txt, "doc");
+        CESType_PicOrLinkInfo Info(int type, string col, int r, string src) => new CESType_PicOrLinkInfo { iType = type, tbName = "a24_batch", name = col, rcId = "A24B1",
+            rtId = "A24RTB", r = r, c = type, rtfId = 9750 + type, sourcePath = src, fileType = type == 1 ? ".png" : ".txt", display = "d.txt" };
+        var infos = new CESType_PicOrLinkInfo[2, 2] { { Info(1, "Pic", 1, png), Info(2, "Doc", 1, txt) }, { Info(1, "Pic", 2, ""), Info(2, "Doc", 2, "") } };
+        cESM m = Facade();
+        Assert.True(m.BatchInsPicOrLink(infos, 1, 1), m.ErrDescription);
+        IESRecordset rs = Db.Query("select Pic, Doc from a24_batch order by ExcelServerRn");
+        string pic = rs.get_fieldsText(0), doc = rs.get_fieldsText(1);
+        Assert.Equal("010203", Db.Query($"select encode(Img, 'hex') from ES_CasePic where PicNo = '{pic}' and RcId = 'A24B1' and R = 1").get_fieldsText(0));
+        rs = Db.Query($"select encode(Data, 'hex'), Display from ES_CaseLink where LinkNo = '{doc}'");
+        Assert.Equal(new[] { "646f63", "d.txt" }, new[] { rs.get_fieldsText(0), rs.get_fieldsText(1) });
+        Assert.True(Db.Query("select 1 from ES_CasePic where PicNo = 'A24OLDP'").eof);
+        // A cell without a file keeps its picture.
+        Assert.Equal("A24KEEP", Db.Query("select Pic from a24_batch where ExcelServerRn = 2").get_fieldsText(0));
+        Assert.False(Db.Query("select 1 from ES_CasePic where PicNo = 'A24KEEP'").eof);
+    }
 }
