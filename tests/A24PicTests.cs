@@ -163,4 +163,65 @@ public partial class A24FacadeTests
         Assert.Equal("A24KEEP", Db.Query("select Pic from a24_batch where ExcelServerRn = 2").get_fieldsText(0));
         Assert.False(Db.Query("select 1 from ES_CasePic where PicNo = 'A24KEEP'").eof);
     }
+
+    /// <summary>A new user with the fingerprint templates given (none when null): its id.</summary>
+    private static int FpUser(string login, string main, string add)
+    {
+        var users = new ESUserRepo();
+        users.Connect(Db.St);
+        var u = new ESUser { Name = login, Login = login, Pwd = "Secret1" };
+        Assert.True(users.Save(ref u), users.ErrDescription);
+        if (main != null) Assert.True(users.SetFpTmp(u.Id, login, main, add), users.ErrDescription);
+        return u.Id;
+    }
+
+    [Fact]
+    public void FingerprintsThatMayConfirmAFieldAreThoseOfTheUsersItsScopeNames()
+    {
+        string login = "a24fp" + Pubfunc.RandomNumberStr(6), other = login + "x";
+        int id = FpUser(login, "A24M1", "A24A1");
+        FpUser(other, null, null);
+        var f = new ESRtField { ScopeOfFpMatch = CESEnum_ScopeOfFpMatch.kUsersInFldScope, FldMeanForFpMatch = CESEnum_FldMeanForFpMatch.kMatchUserLogin,
+            RtnTypeOnFpMatched = CESEnum_RtnTypeOnFpMatched.kRtnUserName };
+        cESM m = Facade();
+        string users = "", tmps = "";
+        Assert.True(m.GetFpTmp(f, false, "", login, ref users, ref tmps), m.ErrDescription);
+        Assert.Equal(new[] { login + "," + login, "A24M1,A24A1" }, new[] { users, tmps });
+        users = tmps = "";
+        // A user without gathered fingerprints is no candidate.
+        Assert.True(m.GetFpTmp(f, false, "", other, ref users, ref tmps), m.ErrDescription);
+        Assert.Equal("", tmps);
+
+        // The session's own user, by id.
+        Db.Exec("delete from ES_SesLog where SesId = 'A24FP'", "ESSystem");
+        Db.Exec($"insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A24FP', {id}, '{login}', '{login}', getdate())", "ESSystem");
+        CESTypeConnState st = State("A24FP");
+        st.loginInfo.userId = id;
+        var own = new cESM();
+        own.Connect(st);
+        f.ScopeOfFpMatch = CESEnum_ScopeOfFpMatch.kUserOnThisSession;
+        f.RtnTypeOnFpMatched = CESEnum_RtnTypeOnFpMatched.kRtnConst;
+        users = tmps = "";
+        Assert.True(own.GetFpTmp(f, true, "", "", ref users, ref tmps), own.ErrDescription);
+        Assert.Equal(id + "," + id, users);
+    }
+
+    [Fact]
+    public void FingerprintsKeptInACaseTableAreReadWithTheirShowValues()
+    {
+        Db.Exec("drop table if exists a24_fp; create table a24_fp (Emp varchar(20), Fp varchar(200))");
+        Db.Exec("insert into a24_fp values ('ann', 'FPA'), ('bob', 'FPB1,FPB2'), ('cy', '')");
+        Db.Exec("insert into ES_DataTable(DtId, DtName) values (9760, 'a24_fp') on conflict do nothing");
+        Db.Exec("insert into ES_DataField(FldId, DtId, FldName, BaseType) values (9761, 9760, 'Fp', 11), (9762, 9760, 'Emp', 1) on conflict do nothing");
+        var f = new ESRtField { FpTmpSource = 1, FpTmpFldId = 9761, ShowFld = 9762 };
+        cESM m = Facade();
+        string show = "", tmps = "";
+        Assert.True(m.GetFpTmpFromCase(f, ref show, ref tmps), m.ErrDescription);
+        Assert.Equal(new[] { "ann,bob,bob", "FPA,FPB1,FPB2" }, new[] { show, tmps });
+        // Without a fingerprint field there is no template column to read; templates of the users are not read here.
+        f.FpTmpFldId = 9762;
+        Assert.False(m.GetFpTmpFromCase(f, ref show, ref tmps));
+        f.FpTmpSource = 0;
+        Assert.False(m.GetFpTmpFromCase(f, ref show, ref tmps));
+    }
 }
