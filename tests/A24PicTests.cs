@@ -224,4 +224,36 @@ public partial class A24FacadeTests
         f.FpTmpSource = 0;
         Assert.False(m.GetFpTmpFromCase(f, ref show, ref tmps));
     }
+
+    /// <summary>UserFacade whose state carries its user, as a login gives it.</summary>
+    private static cESM LoggedIn(int userId, string sesId, string rtId)
+    {
+        CESTypeConnState st = UserFacade(userId, sesId, rtId).st;
+        st.loginInfo.userId = userId;
+        st.loginInfo.userName = st.loginInfo.userLogin = "a24u" + userId;
+        var m = new cESM();
+        m.Connect(st, "", "A24KEY");
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
+        return m;
+    }
+
+    [Fact]
+    public void ACaseHeldByAnotherSessionOpensThereOnlyToRead()
+    {
+        string rtId = Template("A24_Mark" + Pubfunc.RandomNumberStr(6));
+        cESM m = LoggedIn(9931, "A24S31", rtId), other = LoggedIn(9932, "A24S32", rtId);
+        string rcId = NewCase(m, rtId, out _, out _);
+        bool readOnly = false;
+        Assert.True(m.MarkOpen(rcId, "", false, ref readOnly), m.ErrDescription);
+        Assert.False(other.MarkOpen(rcId, "", false, ref readOnly));
+        Assert.EndsWith("53108 a24u9931", other.ErrDescription);
+        Assert.True(other.MarkOpen(rcId, "", true, ref readOnly), other.ErrDescription);
+        Assert.True(m.CheckIn(rcId, ""), m.ErrDescription);
+        Assert.True(other.MarkOpen(rcId, "", false, ref readOnly), other.ErrDescription);
+        // A locked case opens to write only through a work item.
+        Db.Exec($"update ES_RepCase set LockState = {(int)RC_LockState.LockedByOwner} where RcId = '{rcId}'");
+        Assert.False(other.MarkOpen(rcId, "", false, ref readOnly));
+        Assert.EndsWith("53109", other.ErrDescription);
+        Assert.True(other.MarkOpen(rcId, "", true, ref readOnly), other.ErrDescription);
+    }
 }
