@@ -30,8 +30,8 @@ namespace ObraVan
             return path.Substring(i + 1);
         }
 
-        /// <summary>The extension of a file name (with its dot when withDot), or dft when it has none.</summary>
-        public static string GetFileExtend(string fileName, bool withDot = false, string dft = "")
+        /// <summary>The extension of a file name (with its dot unless withDot is false), or dft when it has none.</summary>
+        public static string GetFileExtend(string fileName, bool withDot = true, string dft = "")
         {
             string ext = Path.GetExtension(fileName ?? "");
             if (ext == "") return dft;
