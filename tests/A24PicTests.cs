@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ESCore3;
 using ObraVan;
 using Xunit;
 
@@ -255,5 +256,43 @@ public partial class A24FacadeTests
         Assert.False(other.MarkOpen(rcId, "", false, ref readOnly));
         Assert.EndsWith("53109", other.ErrDescription);
         Assert.True(other.MarkOpen(rcId, "", true, ref readOnly), other.ErrDescription);
+    }
+
+    [Fact]
+    public void PicturesAndLinksOfRecordsAreFetchedUnderTheNamesAFieldGives()
+    {
+        string n = "A24_PLL" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A24_Text', -24, 1, 'varchar(50)') on conflict do nothing");
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = n + "T" };
+        int col = 2;
+        foreach (var (name, type) in new[] { ("Photo", CESEnum_BaseType.esBaseTypePic), ("Doc", CESEnum_BaseType.esBaseTypeLink), ("Title", CESEnum_BaseType.esBaseTypeString) })
+        {
+            t.Fields.Add(new ESRtField { RtId = x.RtId, SheetId = 1, Name = name, RealName = name, BaseType = type, DataType = "A24_Text", L = 50,
+                DataRng = "R3C" + col, Rf = 3, Rt = 3, Cf = col, Ct = col });
+            col++;
+        }
+        var tables = new ESRtTableRepo();
+        tables.Connect(Db.St);
+        Assert.True(tables.Add(ref t, true), tables.ErrDescription);
+        string rc1 = n.Substring(4) + "1", rc2 = n.Substring(4) + "2";
+        PicAndLink(rc1, rc1 + "P", rc1 + "L");
+        PicAndLink(rc2, rc2 + "P", rc2 + "L");
+        Db.Exec($"insert into {t.Name}(ExcelServerRtId, ExcelServerRcId, Photo, Doc, Title) values ('{x.RtId}', '{rc1}', '{rc1}P', '{rc1}L', 'Anna'), " +
+            $"('{x.RtId}', '{rc2}', '{rc2}P', '{rc2}L', 'Anna')");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId) values ('{rc1}', '{x.RtId}'), ('{rc2}', '{x.RtId}')");
+        var rtts = new ESRtTables();
+        rtts.Add(t);
+        int photo = t.Fields.Item(0).Id, doc = t.Fields.Item(1).Id, title = t.Fields.Item(2).Id;
+        // The pictures are named after the title; the links after the field's name and the title.
+        var source = new Dictionary<int, string> { [t.Id] = $"{photo}:{title},{doc}:{title}:1" };
+        string dir = Path.Combine(Path.GetTempPath(), "a24pll" + Pubfunc.RandomNumberStr(6));
+        cESM m = Facade();
+        Assert.True(m.PicLinkToLocal(rtts, rc1 + "," + rc2, source, dir), m.ErrDescription);
+        Assert.Equal(new[] { "Anna.png", "Anna1.png", "Doc_Anna.txt", "Doc_Anna1.txt" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+        Assert.Equal("ABC", File.ReadAllText(Path.Combine(dir, "Doc_Anna.txt")));
+        // A field id that is no number fails the call.
+        source[t.Id] = "Photo:0";
+        Assert.False(m.PicLinkToLocal(rtts, rc1, source, dir));
     }
 }
