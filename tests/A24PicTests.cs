@@ -295,4 +295,26 @@ public partial class A24FacadeTests
         source[t.Id] = "Photo:0";
         Assert.False(m.PicLinkToLocal(rtts, rc1, source, dir));
     }
+
+    [Fact]
+    public void ABatchForATemplateKeepingItsFilesInTheFileServicePutsThemThere()
+    {
+        string rtId = Template("A24_BNfs" + Pubfunc.RandomNumberStr(6));
+        Db.Exec("drop table if exists a24_batchn; create table a24_batchn (Pic varchar(50), ExcelServerRcId varchar(20), ExcelServerRn int)");
+        Db.Exec("insert into a24_batchn values (null, 'A24BN1', 1)");
+        string png = Path.GetTempFileName();
+        File.WriteAllBytes(png, new byte[] { 4, 5 });
+        var infos = new CESType_PicOrLinkInfo[1, 1] { { new CESType_PicOrLinkInfo { iType = 1, tbName = "a24_batchn", name = "Pic", rcId = "A24BN1", rtId = rtId,
+            r = 1, sourcePath = png, fileType = ".png" } } };
+        InFileService(space =>
+        {
+            cESM m = Facade();
+            Assert.True(m.BatchInsPicOrLink(infos, 1, 0), m.ErrDescription);
+            string pic = Db.Query("select Pic from a24_batchn").get_fieldsText(0);
+            IESRecordset rs = Db.Query($"select SaveInto, Img is null from ES_CasePic where PicNo = '{pic}'");
+            Assert.Equal(new object[] { 1, true }, new object[] { rs.get_fieldsInt(0), rs.get_fields(1) });
+            Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Directory.GetFiles(space, "P_A24BN1_*", SearchOption.AllDirectories).Single()));
+            Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(m.picToLocal(pic)));
+        });
+    }
 }
