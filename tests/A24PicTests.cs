@@ -205,6 +205,13 @@ public partial class A24FacadeTests
         users = tmps = "";
         Assert.True(own.GetFpTmp(f, true, "", "", ref users, ref tmps), own.ErrDescription);
         Assert.Equal(id + "," + id, users);
+        // Those who have the work item to do.
+        Db.Exec($"insert into ES_WiTodo(WiId, UserId) values ('A24WI{id}', {id})");
+        f.ScopeOfFpMatch = CESEnum_ScopeOfFpMatch.kUsersThisWiTodo;
+        f.RtnTypeOnFpMatched = CESEnum_RtnTypeOnFpMatched.kRtnUserLogin;
+        users = tmps = "";
+        Assert.True(m.GetFpTmp(f, false, "A24WI" + id, "", ref users, ref tmps), m.ErrDescription);
+        Assert.Equal(login + "," + login, users);
     }
 
     [Fact]
