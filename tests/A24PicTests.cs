@@ -324,4 +324,17 @@ public partial class A24FacadeTests
             Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(m.picToLocal(pic)));
         });
     }
+
+    [Fact]
+    public void ACaseIsOpenedToWriteThroughAWorkItemStillToDo()
+    {
+        string rtId = Template("A24_MarkWi" + Pubfunc.RandomNumberStr(6), "9933");
+        cESM m = LoggedIn(9933, "A24S33", rtId);
+        string rcId = NewCase(m, rtId, out string done, out string next);
+        bool readOnly = false;
+        Assert.True(m.MarkOpen(rcId, next, false, ref readOnly), m.ErrDescription);
+        Assert.False(m.MarkOpen(rcId, done, false, ref readOnly));
+        Assert.Contains("34502", m.ErrDescription);
+        Assert.True(m.MarkOpen(rcId, done, true, ref readOnly), m.ErrDescription);
+    }
 }
