@@ -51,6 +51,9 @@ public partial class A24FacadeTests
         Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(src));
         Assert.Equal(link, local.ExecQuery("select path from case_link where kk='kkA24'", new cESParams()).get_fieldsText(0));
         Assert.Equal(src, local.ExecQuery("select path from case_pic where kk='kkA24'", new cESParams()).get_fieldsText(0));
+        // A link that is a web address is that address.
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,FileType,Display,SaveInto) values ('A24PL1','A24L2','@URL','http://example.invalid/a24',0) on conflict do nothing");
+        Assert.Equal("http://example.invalid/a24", m.linkToLocal("kkA24", "A24PL1", "A24L2"));
     }
 
     [Fact]
