@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// The references (ES_DataRef) of one kind to data tables, data fields, template tables or
+/// The references (ES_v_DataRef: ES_DataRef and the rules' ES_RuleRel_*) of one kind to data tables, data fields, template tables or
 /// template fields, for renaming what refers to them. SourceCondId is the referring object
 /// (MainRefId, else RefId), SourceFilterCondId the reference itself (RefId).
 /// </summary>
@@ -27,7 +27,7 @@ public class RuleDiffListRepo : BOSet
         Objs(Enum_DataRef_ObjType.eObjIsRF, rtfIds);
         var items = new RuleDiffListItems();
         if (ors.Count == 0) return items;
-        IESRecordset rs = m_oDba.ExecQuery("select distinct RefId, MainRefId from ES_DataRef where RefType=? and (" + string.Join(" or ", ors) + ") order by RefId", p);
+        IESRecordset rs = m_oDba.ExecQuery("select distinct RefId, MainRefId from ES_v_DataRef where RefType=? and (" + string.Join(" or ", ors) + ") order by RefId", p);
         if (rs == null) { SetErr(m_oDba.errDescription); return null; }
         for (; !rs.eof; rs.MoveNext())
         {

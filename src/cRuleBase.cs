@@ -354,17 +354,23 @@ public class cRuleBase : BOItem
         doc.LoadXml(specXml);
         XmlElement spec = (XmlElement)allExpr.OwnerDocument.ImportNode(doc.DocumentElement, true);
         spec.SetAttribute("expr", expr);
-        foreach (XmlElement t in spec.SelectNodes("tag"))
+        AddRela_(spec);
+        return spec;
+    }
+
+    /// <summary>Adds the data tables and fields (tag) and template tables and fields (rtf) a parsed expression uses to Rela.</summary>
+    private void AddRela_(XmlElement spec)
+    {
+        foreach (XmlElement t in spec.SelectNodes(".//tag"))
         {
             Pubfunc.f_appItemToList(t.GetAttribute("dtId"), ref Rela.RelaDataTables);
             Pubfunc.f_appItemToList(t.GetAttribute("fldId"), ref Rela.RelaDataFields);
         }
-        foreach (XmlElement r in spec.SelectNodes("rtf"))
+        foreach (XmlElement r in spec.SelectNodes(".//rtf"))
         {
             Pubfunc.f_appItemToList(r.GetAttribute("rttId"), ref Rela.RelaRtts);
             Pubfunc.f_appItemToList(r.GetAttribute("rtfId"), ref Rela.RelaRtfs);
         }
-        return spec;
     }
 
     private void Collect_(XmlElement allExpr, XmlElement node, string clause)
@@ -374,10 +380,12 @@ public class cRuleBase : BOItem
         c.AppendChild(node.OwnerDocument == allExpr.OwnerDocument ? node : allExpr.OwnerDocument.ImportNode(node, true));
     }
 
-    /// <summary>Registers a parsed expression's element (with its spec inside) under a clause, such as "select".</summary>
+    /// <summary>Registers a parsed expression's element (with its spec inside) under a clause, such as "select"; what it uses goes to Rela.</summary>
     protected void AppendExprNode(XmlElement node, string clause)
     {
-        if (node != null) Collect_(m_oAllExpr, node, clause);
+        if (node == null) return;
+        Collect_(m_oAllExpr, node, clause);
+        AddRela_(node);
     }
     /// <summary>Registers a parsed expression's element under a clause of the scope root (a copy, so the element stays where it is).</summary>
     protected void WrapFromValidOrViewOrUseInTempStorge_(XmlElement node, string clause, ref XmlElement root)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using ESDAL;
 using ObraVan;
 using Xunit;
 
@@ -70,5 +71,36 @@ public partial class A24FacadeTests
         Assert.Contains("NoSuch", m.ErrDescription);
         Assert.Equal(2, Db.Query($"select count(*) from {n}T").get_fieldsInt(0));
         Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RtId = '{x.RtId}'").get_fieldsInt(0));
+    }
+}
+
+public partial class A24FacadeTests
+{
+    // A05.J8 and A05.J7: a field of a registered table renamed through the facade (saveRegFldsTable); the query rule whose expressions name it is rewritten (cESM.yl).
+    [Fact]
+    public void AFieldRenamedThroughTheFacadeIsRenamedInTheRulesThatNameIt()
+    {
+        string n = "a24_ren" + Pubfunc.RandomNumberStr(4);
+        A11RulesTests.DataTable(n, "Qty", "Item");
+        Db.Exec($"insert into {n} (Item, Qty) values ('a', 3), ('b', 8)");
+        var rule = new cRuleQry { RtId = "rt" + n, RuleName = "stock", Op = "1", Dts = n, FilterCond = n + ".Qty > 5" };
+        rule.FillManner.Add(1, "Item", n + ".Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeString);
+        rule.MakeDesc();
+        var rules = new cRuleQryRepo();
+        rules.Connect(Db.St);
+        Assert.True(rules.Add(ref rule), rules.ErrDescription);
+        var tables = new ESCore.RepoInstance.ESDBTableRepo();
+        tables.Connect(Db.St);
+        ESDBTable t = tables.GetOne(n);
+        // The column was renamed in the database; the registration follows it.
+        Db.Exec($"alter table {n} rename column Qty to Cnt");
+        t.Fields.Item("Qty").Name = t.Fields.Item("Qty").RealName = "Cnt";
+        cESM m = Facade();
+        Assert.True(m.saveRegFldsTable(ref t, t.Name), m.ErrDescription);
+        rules = new cRuleQryRepo();
+        rules.Connect(Db.St);
+        string spec = rules.GetOne(rule.RuleId).RuleSpec;
+        Assert.DoesNotContain("Qty", spec);
+        Assert.Equal("b", Db.Query(A11RulesTests.SpecSql(spec)).get_fieldsText(0));
     }
 }

@@ -35,8 +35,13 @@ create table if not exists ES_DataRef (ObjType int not null, ObjId int not null,
 create index if not exists ES_DataRef_Obj on ES_DataRef (ObjType, ObjId);
 create index if not exists ES_DataRef_Ref on ES_DataRef (RefType, RefId);
 -- Rows of other parts that refer to data fields and so keep them from being deleted: field
--- references of rules (A11), update-rule fills (A11) and Word standards (A08).
+-- references of rules (A11), update-rule fills (A11) and Word standards (A08). The rules keep
+-- their references (data tables, data fields, template tables and fields) in ES_RuleRel_*, which
+-- ES_v_DataRef gives as references of RefType 1 (eRefInRuleExp) by RuleId.
 create table if not exists ES_RuleRel_DtFld (RuleId varchar(20) not null, FldId int not null, UpdTime timestamp);
+create table if not exists ES_RuleRel_Dt (RuleId varchar(20) not null, DtId int not null, UpdTime timestamp);
+create table if not exists ES_RuleRel_Rtts (RuleId varchar(20) not null, RttId int not null, UpdTime timestamp);
+create table if not exists ES_RuleRel_Rtfs (RuleId varchar(20) not null, RtfId int not null, UpdTime timestamp);
 create table if not exists ES_URuleFill (RuleId varchar(20) not null, FldIdDest int not null, Expr varchar(3000), IsUnique int not null default 0,
   Ord int not null default 0, UpdTime timestamp);
 create table if not exists ES_WordStd (FldId int not null, StdId int not null, ListFill varchar(4000), UpdTime timestamp);
@@ -64,12 +69,19 @@ create or replace view ES_v_IdxFld as select x.IdxId, x.FldId, x.OrderBy, x.FldN
 create or replace view ES_v_DataDomain as select d.*,
   case when exists (select 1 from ES_DataField f where f.DataType = d.DomainName) then 1 else 0 end as BeenUsed
   from ES_DataDomain d;
--- The references with the name of the object used (ObjName); RtName, RefName and CreUId, which
--- name the referring object, are filled by the parts that own those objects.
+-- The references (those of the rules too) with the name of the object used (ObjName) and, for the
+-- kinds a template holds itself (lock, hide, notice and summary expressions: RefId is its RtId),
+-- the template (RtId); RtName, RefName and CreUId, which name the referring object, are filled by
+-- the parts that own those objects.
 create or replace view ES_v_DataRef as select r.ObjType, r.ObjId, r.RefType, r.RefId, r.MainRefId, r.UpdTime,
   coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(null as varchar(200)) as RtName, cast(null as int) as RefName,
-  cast(null as varchar(20)) as RtId, cast(null as int) as CreUId
-  from ES_DataRef r left join ES_DataTable t on r.ObjType = 1 and t.DtId = r.ObjId
+  cast(case when r.RefType in (7, 8, 14, 15, 18) then r.RefId end as varchar(20)) as RtId, cast(null as int) as CreUId
+  from (select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
+    union all select 1, DtId, 1, RuleId, null, UpdTime from ES_RuleRel_Dt
+    union all select 2, FldId, 1, RuleId, null, UpdTime from ES_RuleRel_DtFld
+    union all select 3, RttId, 1, RuleId, null, UpdTime from ES_RuleRel_Rtts
+    union all select 4, RtfId, 1, RuleId, null, UpdTime from ES_RuleRel_Rtfs) r
+  left join ES_DataTable t on r.ObjType = 1 and t.DtId = r.ObjId
   left join ES_v_DataField f on r.ObjType = 2 and f.FldId = r.ObjId;
 create or replace view ES_v_DataRef_1 as select ObjType, ObjId, RefType, RefId, MainRefId from ES_DataRef;
 create or replace view ES_v_DataTableRef as select ObjId, RefType, RefId, RefName, RtId, RtName from ES_v_DataRef where ObjType = 1;

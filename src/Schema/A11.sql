@@ -41,7 +41,7 @@ create table if not exists ES_CAXWriterFld (RuleId varchar(20) not null, FldId v
   Expr varchar(2000), Op int default 0, FldName varchar(256), primary key (RuleId, FldId));
 
 -- The rule types' own settings, one row per rule (RuleId), and their assignments. ES_URuleFill
--- (assignments of update, insert-detail, mail and user rules) and ES_RuleRel_DtFld are in A05.sql.
+-- (assignments of update, insert-detail, mail and user rules) and the rules' references ES_RuleRel_* are in A05.sql.
 create table if not exists ES_RuleQry (RuleId varchar(20) primary key, RttIdDest int default 0, SDts varchar(500), JoinCond varchar(4000),
   SortFlds varchar(4000), InputVars varchar(500), IsDistinct int default 0, TopN int default 0, ExecCondition varchar(1500),
   ExecConSpec varchar(1500), IfClearDataFld int default 0, IfDelRow int default 0, FillIfNotMatch int default 0, FillAtTop int default 0,
@@ -51,9 +51,6 @@ create table if not exists ES_RuleQry (RuleId varchar(20) primary key, RttIdDest
   OrdBy int default 0, PageSize int default 0, IsNullLock int default 0, IsUnLock int default 0, UpdTime timestamp);
 create table if not exists ES_RuleFill (RuleId varchar(20) not null, RtfIdDest int not null, Expr varchar(5000), Op int default 0,
   Ord int default 0, Num int default 0, Locked int default 0, UpdTime timestamp, primary key (RuleId, RtfIdDest));
-create table if not exists ES_RuleRel_Dt (RuleId varchar(20) not null, DtId int not null, UpdTime timestamp);
-create table if not exists ES_RuleRel_Rtts (RuleId varchar(20) not null, RttId int not null, UpdTime timestamp);
-create table if not exists ES_RuleRel_Rtfs (RuleId varchar(20) not null, RtfId int not null, UpdTime timestamp);
 create table if not exists ES_RuleUpd (RuleId varchar(20) primary key, DtIdDest int default 0, ExecCond text, UpdTime timestamp);
 create table if not exists ES_RuleInsDetail (RuleId varchar(20) primary key, RtIdDest varchar(20), DtIdDest int default 0,
   Matcher varchar(3000), DistinctFromSelf int default 0, UpdTime timestamp);
