@@ -104,3 +104,110 @@ public partial class A24FacadeTests
         Assert.Equal("b", Db.Query(A11RulesTests.SpecSql(spec)).get_fieldsText(0));
     }
 }
+
+public partial class A24FacadeTests
+{
+    private static T Connected<T>() where T : BaseDBOperator, new()
+    {
+        var r = new T();
+        r.Connect(Db.St);
+        return r;
+    }
+
+    // A05.J6: who uses a data field (a query rule reading it), which views are used and which are not (cESM.getRefInfo / getRefInfo2).
+    [Fact]
+    public void TheUsersOfAFieldAndTheUsedAndUnusedViewsAreListed()
+    {
+        string n = "a24_ref" + Pubfunc.RandomNumberStr(4);
+        int dtId = A11RulesTests.DataTable(n, "Qty", "Item");
+        var rule = new cRuleQry { RtId = "rt" + n, RuleName = "stock", Op = "1", Dts = n, FilterCond = n + ".Qty > 5" };
+        rule.FillManner.Add(1, "Item", n + ".Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeString);
+        rule.MakeDesc();
+        cRuleQryRepo rules = Connected<cRuleQryRepo>();
+        Assert.True(rules.Add(ref rule), rules.ErrDescription);
+        cESM m = Facade();
+        IESRecordset rs = m.getRefInfo("0:" + (dtId * 100 + 1), false);
+        Assert.True(rs != null, m.ErrDescription);
+        Assert.Equal(new object[] { (int)Enum_DataRef_RefType.eRefInRuleExp, rule.RuleId, n + ".Qty" }, new object[] { rs.get_fieldsInt("RefType"), rs.get_fieldsText("RefId"), rs.get_fieldsText("ObjName") });
+
+        var v = new ESDBView { Name = n + "_v", DefineType = CESEnum_ViewDefineType.DirectSql, SelectStmt = "select Item from " + n };
+        var views = new ESDBViewRepo();
+        views.Connect(Db.St);
+        Assert.True(views.Save(ref v), views.ErrDescription);
+        rs = m.getRefInfo2(true);
+        Assert.True(rs != null, m.ErrDescription);
+        Assert.Contains(v.Id, Ids(rs, "DtId"));
+        Assert.True(Connected<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A24Q" + n.Substring(7), "", "", v.Id.ToString()));
+        Assert.DoesNotContain(v.Id, Ids(m.getRefInfo2(true), "DtId"));
+        rs = m.getRefInfo2();
+        var used = new List<string>();
+        for (; !rs.eof; rs.MoveNext()) used.Add(rs.get_fieldsText("DtName"));
+        Assert.Contains(n + "_v", used);
+    }
+
+    private static List<int> Ids(IESRecordset rs, string fld)
+    {
+        var ids = new List<int>();
+        for (; !rs.eof; rs.MoveNext()) ids.Add(rs.get_fieldsInt(fld));
+        return ids;
+    }
+
+    // A05.J6: a view's references are bound when it is saved and go when it is deleted (ESDataRefRepo, named for ESDataRef.SetDataRef_).
+    [Fact]
+    public void AViewsReferencesAreReplacedAndRemovedWithIt()
+    {
+        var refs = new ESDataRefRepo();
+        refs.Connect(Db.St);
+        Assert.True(refs.RemoveRefAndBind(Enum_DataRef_RefType.eRefInView, "9241", "", "", "9241,9242", "924101", ""), refs.ErrDescription);
+        Assert.True(refs.RemoveRefAndBind(Enum_DataRef_RefType.eRefInView, "9241", "", "", "9242", "", ""), refs.ErrDescription);
+        Assert.Equal("9242", Db.Query("select string_agg(cast(ObjId as varchar), ',') from ES_DataRef where RefType=11 and RefId='9241'").get_fieldsText(0));
+        Assert.True(refs.SaveRefs(Enum_DataRef_RefType.eRefInView, "9241", "", "", "", ""), refs.ErrDescription);
+        Assert.Equal(0, Db.Query("select count(*) from ES_DataRef where RefType=11 and RefId='9241'").get_fieldsInt(0));
+        Assert.False(refs.SaveRefs(Enum_DataRef_RefType.eRefInView, "9241", "", "", "x", ""));
+    }
+}
+
+public partial class A24FacadeTests
+{
+    // A04.J3: a user may open an object of a banner only with rights on both; the item gives its kind and id (cESM.CheckObjAuth / CheckContentAuth).
+    [Fact]
+    public void AnObjectOfABannerIsOpenedOnlyWithRightsOnBoth()
+    {
+        string rtId = Template("A24_Bn" + Pubfunc.RandomNumberStr(6));
+        int objId = Db.Query($"select ObjId from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0);
+        var bn = new cESBanner { BannerName = "a24 bn" + Pubfunc.RandomNumberStr(4) };
+        bn.Items.Add(new cESBannerItem { ObjId = objId, ObjName = "t", IsStart = true });
+        ESBase.cESBannerRepo banners = Connected<ESBase.cESBannerRepo>();
+        Assert.True(banners.Add(ref bn), banners.ErrDescription);
+        UserFacade(9931, "A24S31", rtId);
+        CESTypeConnState st = State("A24S31");
+        st.loginInfo.userId = 9931;   // the client's state names its user
+        var m = new cESM();
+        m.Connect(st);
+        var type = CESEnum_objType.objQry;
+        string itm = "", id = "";
+        Assert.False(m.CheckObjAuth(bn.BannerId, objId, ref type, ref itm, ref id), "no right on the banner");
+        Db.Exec($"insert into ES_Acl(AuthId, ObjId, AuthBy, UserId, R) values ({900000 + bn.BannerId}, {bn.BannerId}, 1, 9931, 1)");
+        Assert.True(m.CheckObjAuth(bn.BannerId, objId, ref type, ref itm, ref id), "rights on both " + m.ErrDescription);
+        Assert.Equal(new object[] { CESEnum_objType.objRt, "TRWC", rtId }, new object[] { type, itm, id });
+        Assert.True(m.CheckContentAuth(objId, 9931, 1), m.ErrDescription);
+        Assert.False(m.CheckContentAuth(objId, 9932, 1));
+        Assert.False(m.CheckContentAuth(objId, 9931, 2));
+    }
+
+    // A11 through the facade: the system variables of the session's user (cESM.getUserInfo / getUserInfoKey).
+    [Fact]
+    public void TheSessionUsersVariablesAreRead()
+    {
+        string rtId = Template("A24_Var" + Pubfunc.RandomNumberStr(6));
+        cESM m = UserFacade(9933, "A24S33", rtId);
+        App();
+        Db.Exec("update ES_SesLog set AppId=900 where SesId='A24S33'", "ESSystem");
+        var vars = new Dictionary<string, object>();
+        m.getUserInfo(ref vars, 9933, true);
+        Assert.Equal("a24u9933", vars[m.getUserInfoKey((int)Enum_esSysStd.esuserName)]);
+        Assert.Equal("", vars[RulePubFunc.cst_SysVar_userAgentName]);
+        Assert.IsType<DateTime>(vars[RulePubFunc.cst_SysVar_currentDateTime]);
+        Assert.Throws<ESUserInputException>(() => { var none = new Dictionary<string, object>(); m.getUserInfo(ref none, 9939); });
+    }
+}

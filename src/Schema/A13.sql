@@ -44,8 +44,8 @@ create table if not exists ES_ViewTable (DtId int primary key, DefineType int no
   CreateStmt text, ViewDesc text, BaseTables varchar(500), JoinCond varchar(1000), Filter text, UseIsNull int not null default 0,
   ClassId int not null default 0, Remark varchar(2000), IsDistinct int not null default 0, UpdTime timestamp default getdate(),
   NotAddRcIdRel int not null default 0);
-create or replace view ES_v_View as select v.*, c.Path, c.FullName as ClassFullName
-  from ES_ViewTable v left join ES_ViewClass c on c.ClassId = v.ClassId;
+create or replace view ES_v_View as select v.*, c.Path, c.FullName as ClassFullName, t.DtName
+  from ES_ViewTable v left join ES_ViewClass c on c.ClassId = v.ClassId left join ES_DataTable t on t.DtId = v.DtId;
 -- A source's registered tables go with it (ES_DataTable.DsId cascades; local tables have DsId 0, no source).
 create or replace function ES_f_DataSourceDeleted() returns trigger language plpgsql as $p$
 begin
