@@ -211,3 +211,45 @@ public partial class A24FacadeTests
         Assert.Throws<ESUserInputException>(() => { var none = new Dictionary<string, object>(); m.getUserInfo(ref none, 9939); });
     }
 }
+
+public partial class A24FacadeTests
+{
+    // A05.J7: after a template's fields change, the other templates tied to the same data table (references of kind 15) are read into the local cache again (cESM.refreshTmpTableWithMap).
+    [Fact]
+    public void TheTemplatesTiedToTheSameDataTableAreRefreshedInTheLocalCache()
+    {
+        string n = "a24_map" + Pubfunc.RandomNumberStr(4);
+        int dtId = A11RulesTests.DataTable(n, "Qty", "");
+        string a = Template("A24_MapA" + n.Substring(7)), b = Template("A24_MapB" + n.Substring(7)), c = Template("A24_MapC" + n.Substring(7));
+        foreach (string rtId in new[] { a, b })
+            Assert.True(Connected<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInSummary, rtId, "", "", dtId.ToString()));
+        string local = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a24_map_" + Guid.NewGuid().ToString("N") + ".db");
+        var m = new cESM();
+        m.Connect(State(cESM.cstStaticConnSesId), "", local);
+        Assert.True(m.refreshTmpTableWithMap(a), m.ErrDescription);
+        IDBAccessor dba = DBHelper.CreateDba2Local(local);
+        var cached = new List<string>();
+        for (IESRecordset rs = dba.ExecQuery("select RtId from ES_Tmp", new cESParams()); !rs.eof; rs.MoveNext()) cached.Add(rs.get_fieldsText(0));
+        dba.CloseConn();
+        Assert.Equal(new[] { b }, cached.ToArray());
+    }
+}
+
+public partial class A24FacadeTests
+{
+    // A09.J8: a sheet row of an Excel-side id the id sheet does not give undoes the whole import; a sheet of only its header imports nothing.
+    [Fact]
+    public void ARowOfAnUnknownCaseUndoesTheImportAndAnEmptySheetImportsNothing()
+    {
+        string n = "A24_ImpX" + Pubfunc.RandomNumberStr(6);
+        ESRtTables rtts = Tables(n, out cTmp x, out _, "Qty");
+        object[] head = { "Qty", "ExcelServerRcId", "ExcelServerRn", "ExcelServerCn" };
+        object[,] ids = Sheet(new object[] { "ExcelServerRcId" }, new object[] { "e1" });
+        cESM m = Facade();
+        Assert.False(m.ImportData15(rtts, new[] { n + "T", "" }, new object[] { Sheet(head, new object[] { 5, "e1", 1, 1 }, new object[] { 6, "e9", 1, 1 }), ids }, x.RtId, null));
+        Assert.Contains("e9", m.ErrDescription);
+        Assert.True(m.ImportData15(rtts, new[] { n + "T", "" }, new object[] { Sheet(head), ids }, x.RtId, null), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from {n}T").get_fieldsInt(0));
+        Assert.Equal(0, Db.Query($"select count(*) from ES_RepCase where RtId = '{x.RtId}'").get_fieldsInt(0));
+    }
+}
