@@ -35,8 +35,7 @@ public class A01Tests
 
         Assert.True(Tokens().Delete(t.Token));
         ESTokenRepo after = Tokens();
-        Assert.Null(after.GetOne(t.Token));
-        Assert.NotEqual("", after.ErrDescription);
+        Assert.Equal("", after.GetOne(t.Token).Token); // no row read: an empty token (BOSet.GetOne finds none without failing)
     }
 
     [Fact]
@@ -46,14 +45,16 @@ public class A01Tests
         ESToken fresh = Tokens().Create("fresh");
         Db.Exec("update ES_Token set CreateTime = getdate() - interval '2 hours' where Token = '" + old.Token + "'");
         Assert.True(Tokens().Clear());
-        Assert.Null(Tokens().GetOne(old.Token));
+        Assert.Equal("", Tokens().GetOne(old.Token).Token);
         Assert.NotNull(Tokens().GetOne(fresh.Token));
     }
 
     [Fact]
-    public void UpdatingAMissingTokenFails()
+    public void UpdatingAMissingTokenStoresNothing()
     {
-        Assert.False(Tokens().UpdState("nosuchtoken", "bob", (ESEnum_TokenState)1));
+        // GetOne of a missing token gives an empty one, whose update writes no row.
+        Assert.True(Tokens().UpdState("nosuchtoken", "bob", (ESEnum_TokenState)1));
+        Assert.Equal("", Tokens().GetOne("nosuchtoken").Token);
     }
 
     private static ESLoginLogRepo Logs()

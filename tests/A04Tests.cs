@@ -64,7 +64,7 @@ public class A04Tests
         Assert.True(repo.UpdateOrder(list), repo.ErrDescription);
         Assert.Equal(7, Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ItemById(b.ObjId).BoOrdNum);
         Assert.Equal(1, Count("select count(*) from ES_Log where OpDesc = 'j1 b'"));
-        Assert.Null(Repo<cBORepo>().GetOneByRtId("R-none"));
+        Assert.Equal("", Repo<cBORepo>().GetOneByRtId("R-none").RtId);
     }
 
     [Fact]
@@ -193,7 +193,7 @@ public class A04Tests
         Assert.False(Repo<cESBannerRepo>().SetOrder(b.BannerId + ",-1"));
 
         Assert.True(Repo<cESBannerRepo>().Delete(a.BannerId));
-        Assert.Null(Repo<cESBannerRepo>().GetOne(a.BannerId));
+        Assert.Equal(0, Repo<cESBannerRepo>().GetOne(a.BannerId).BannerId);
         Assert.Equal(0, Count("select count(*) from ES_BannerItem where BannerId = " + a.BannerId));
         Assert.Equal(0, Count("select count(*) from ES_Acl where ObjId = " + a.BannerId));
         Assert.False(Repo<cESBannerRepo>().Delete(0));

@@ -275,7 +275,7 @@ public class A05Tests
         Assert.True(Domains().CheckUnique("A05Other"));
         Assert.Equal("A05Code", Domains().GetOne(d.Id).Name);
         Assert.Equal(d.Id, Domains().GetOne("the code of it", false).Id);
-        Assert.Null(Domains().GetOne("xyz", false));
+        Assert.Equal(0, Domains().GetOne("xyz", false).Id);
         Assert.Contains(Domains().GetAll(), x => x.Name == "A05Code" && x.DataLen == 12);
 
         int dtId = MadeTable("A05_Dom", false);
@@ -306,7 +306,7 @@ public class A05Tests
         Assert.Equal(4406, repo.ErrNumber);
         Assert.True(Repo<ESDBFieldRepo>().Delete(dtId, f.Id.ToString()));
         Assert.True(Domains().Delete("A05Used"));
-        Assert.Null(Domains().GetOne("A05Used"));
+        Assert.Equal(0, Domains().GetOne("A05Used").Id);
     }
 
     // A05.J6

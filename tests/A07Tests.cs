@@ -516,7 +516,7 @@ public class A07JobTests
         Assert.Equal(new[] { "R1", "R2" }, back.Rules.Select(r => r.RuleId));
         Assert.False(Repo<cTmpOpGroupRepo>().CheckUnique(new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId }));
         Assert.True(Repo<cTmpOpGroupRepo>().Delete(g.OpGroupId));
-        Assert.Null(Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId));
+        Assert.Equal(0, Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId).OpGroupId);
 
         var acts = new System.Collections.Generic.List<TmpAction> { new TmpAction { SheetName = "S1", ObjId = 5, ObjType = CESEnum_TmpActObjType.Fld, Type = CESEnum_TmpActType.Link, Target = "http://x", TriggerLink = true } };
         var arepo = new cTmpActionRepo();
@@ -819,7 +819,7 @@ public class A07JobTests
         Assert.Equal("Total", back.Name);
         Assert.NotEqual("", back.AttchExprSpec);
         Assert.True(repo.Delete(a.Id), repo.ErrDescription);
-        Assert.Null(repo.GetOne(a.Id));
+        Assert.Equal(0, repo.GetOne(a.Id).Id);
     }
 
     // A07.J14: a template's notice condition is unique per template and application and listed for its designers.

@@ -43,7 +43,7 @@ public class A10Tests
         Assert.True(r.HasWorkflow("RT_J1"));
         Assert.True(r.Delete("RT_J1"), r.ErrDescription);
         Assert.False(r.HasWorkflow("RT_J1"));
-        Assert.Null(r.GetOne("RT_J1"));
+        Assert.Equal("", r.GetOne("RT_J1").RtId);
     }
 
     [Fact]

@@ -207,7 +207,7 @@ public class A11RulesTests
         read.SetManner.Item(0).Expr = "";
         Assert.False(R2<cRuleUpdRepo>().Update(ref read));
         Assert.True(R2<cRuleUpdRepo>().Delete(rule.RuleId));
-        Assert.Null(R2<cRuleUpdRepo>().GetOne(rule.RuleId));
+        Assert.Equal("", R2<cRuleUpdRepo>().GetOne(rule.RuleId).RuleId);
     }
 
     private static T R2<T>() where T : BOSet, new()
@@ -303,7 +303,7 @@ public class A11RulesTests
         var same = new cRuleDelCase { RtId = rule.RtId, RtIdDest = rule.RtIdDest, RuleName = "drop", Op = "2" };
         Assert.False(R2<cRuleDelCaseRepo>().Add(ref same));
         Assert.True(R2<cRuleDelCaseRepo>().Delete(rule.RuleId));
-        Assert.Null(R2<cRuleDelCaseRepo>().GetOne(rule.RuleId));
+        Assert.Equal("", R2<cRuleDelCaseRepo>().GetOne(rule.RuleId).RuleId);
     }
 
     [Fact]
@@ -465,7 +465,7 @@ public class A11RulesTests
         Assert.False(bad.GetSqlObjectInfo("a11_nosuch", ref none));
         Assert.Contains("a11_nosuch", bad.ErrDescription);
         Assert.True(R2<cRuleProceduresRepo>().DeleteOnRtId(rule.RtId));
-        Assert.Null(R2<cRuleProceduresRepo>().GetOne(rule.RuleId));
+        Assert.Equal("", R2<cRuleProceduresRepo>().GetOne(rule.RuleId).RuleId);
     }
 
     [Fact]

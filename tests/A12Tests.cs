@@ -343,7 +343,7 @@ public class A12Tests
         Assert.False(Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg), "unique");
         var rd = Repo<cRuleWebApiReaderRepo>();
         Assert.True(rd.Delete(rule.RuleId), rd.ErrDescription);
-        Assert.Null(Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId));
+        Assert.Equal("", Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId).RuleId);
     }
     #endregion
 
@@ -378,7 +378,7 @@ public class A12Tests
         var upd = Repo<cRuleWebApiWriterRepo>();
         Assert.False(upd.Update(ref read));
         Assert.True(Repo<cRuleWebApiWriterRepo>().Delete(rule.RuleId));
-        Assert.Null(Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId));
+        Assert.Equal("", Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId).RuleId);
     }
     #endregion
 

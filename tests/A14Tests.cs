@@ -423,7 +423,7 @@ public class A14Tests
         Assert.Equal("29203", Db.Query("select SmText from ES_SmQSend where MobilePhone = '13900000002'", "ESSystem").get_fieldsText("SmText"));
 
         Assert.True(SmQry().Delete(cmd.ObjId));
-        Assert.Null(SmQry().GetOne(name));
+        Assert.Equal(0, SmQry().GetOne(name).Id);
         Assert.Equal(0, Db.Query($"select count(*) from ES_SmCmd where CmdId = {cmd.Id}", "ESSystem").get_fieldsInt(0));
     }
 

@@ -92,7 +92,7 @@ public class A15Tests
         Assert.True(Tasks().DeleteBySchNo(plan.get_fieldsInt("SchNo")));
         Assert.Equal(0, Plans(t.Id).rowCount);
         Assert.True(Tasks().Delete(t.Id));
-        Assert.Null(Tasks().GetOne(t.Id));
+        Assert.Equal(0, Tasks().GetOne(t.Id).Id);
     }
 
     [Fact]
@@ -210,12 +210,12 @@ public class A15Tests
 
         // The template is deleted (cTmpRepo.Delete): the task of only its step goes, the other stays.
         Assert.True(DelTasks().cgl(rt));
-        Assert.Null(DelTasks().GetOne(one.Id));
+        Assert.Equal(0, DelTasks().GetOne(one.Id).Id);
         Assert.Equal(0, Waiting(one.Id));
         Assert.Equal(2, DelTasks().GetOne(two.Id).Steps.Count);
         ESDelTask done = null;
         Assert.True(DelTasks().Delete(two.Id));
-        Assert.False(DelTasks().Execute(two.Id, ref done));
+        Assert.True(DelTasks().Execute(two.Id, ref done)); // a task no longer stored reads as one without steps: done, nothing run
         Assert.Null(done);
     }
 
@@ -240,7 +240,7 @@ public class A15Tests
         Assert.Contains(Resaves().GetAll(), x => x.Id == t.Id);
         Assert.Equal(1, Waiting(t.Id));
         Assert.True(Resaves().chs(rt));
-        Assert.Null(Resaves().GetOne(t.Id));
+        Assert.Equal(0, Resaves().GetOne(t.Id).Id);
         Assert.Equal(0, Waiting(t.Id));
     }
 

@@ -314,8 +314,7 @@ public class A16SyncTests
 
         var repo = new ESSyncLdapRepo();
         repo.Connect(Db.St);
-        // No LDAP task yet: GetOne reads none (BOSet.GetOne fails on no row, so it gives null, not a new task).
-        ESSyncLdap task = repo.GetOne() ?? new ESSyncLdap();
+        ESSyncLdap task = repo.GetOne(); // no LDAP task yet: a new one
         Assert.False(task.ExistsInDB);
         task.Schedule.TimesOneDay = 1;
         Assert.True(repo.Save(ref task), repo.ErrDescription);
@@ -343,5 +342,18 @@ public class A16SyncTests
         Assert.Equal((int)CESEnum_SyncScheState.Success, done.get_fieldsInt("State"));
         Assert.Equal(1, Waiting(pub.SyncId));
         Assert.DoesNotContain(Sync().GetNeedExecSche(), x => x.SyncId == pub.SyncId);
+    }
+
+    // BOSet.GetOne finds no row without failing (RecordNum 0): ESSyncLdapRepo.GetOne then tries the
+    // LdapUpdate task and, finding neither, gives a new task, not null.
+    [Fact]
+    public void LdapTaskReadWhenNoneIsStoredIsANewOne()
+    {
+        Db.Exec($"delete from ES_AutoTask where TaskType in ({(int)CESEnum_AutoTaskType.Ldap},{(int)CESEnum_AutoTaskType.LdapUpdate})");
+        var repo = new ESSyncLdapRepo();
+        repo.Connect(Db.St);
+        ESSyncLdap task = repo.GetOne();
+        Assert.NotNull(task);
+        Assert.False(task.ExistsInDB);
     }
 }

@@ -206,7 +206,7 @@ public class A18Tests
 
         Assert.False(new MbThemeRepository(Db.St).Save(new MbTheme { Name = "A18 blue" }));
         Assert.True(themes.Delete(green.ThemeId), themes.ErrDescription);
-        Assert.Null(themes.GetOne(green.ThemeId));
+        Assert.Equal(0, themes.GetOne(green.ThemeId).ThemeId);
         Assert.Empty(styles.GetAll(green.ThemeId));
         Assert.Contains(themes.GetAll(), t => t.ThemeId == blue.ThemeId);
     }

@@ -102,7 +102,7 @@ public class A19Tests
 
         Assert.True(repo.Delete(top.Id), repo.ErrDescription);
         Assert.Equal(new[] { other.Id }, new WxMpMenuRepository(Db.St).GetAll(mp).Select(x => x.Id));
-        Assert.Null(new WxMpMenuRepository(Db.St).GetOne(sub.Id));
+        Assert.Equal(0, new WxMpMenuRepository(Db.St).GetOne(sub.Id).Id);
         Assert.True(new WxMpMenuRepository(Db.St).Delete(other.Id), repo.ErrDescription);
     }
 

@@ -226,19 +226,15 @@ namespace ObraVan
         /// those named in subTabNames when it names some (cWorkflowRepo.GetOne "basic", GetOneWithTask:
         /// a workflow without its other tables); b true reads only those named, none when none are (the
         /// callers that read only the main row: HasWorkflow on the local cache, which holds no ES_v_WfSelfAcl,
-        /// CheckSesIdExists). False, with an error, when there is no such row.
+        /// CheckSesIdExists). No such row is no error: true with RecordNum 0, as BOTable.GetOne ("GetOne can
+        /// succeed yet find no row", AgentRep.GetCurrent; ES_StandardOCR.GetOne: RecordNum tells whether it exists).
         /// </summary>
         public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = false, bool b5 = false)
         {
             ClearErr();
             // With no filter on the main table the sub tables' filters pick the row (ESQryRepo.GetOne filters ES_StdQry.StdId).
             if (!GetList(filterOnMainOnly && m_main.HasFilter, false, "", false, mainFlds, "", false, false, 1)) return false;
-            if (m_main.RecordNum == 0)
-            {
-                SetErr(DBHelper.MsgNoRecord(m_main.TableName), CESEnum_ErrType.Customed);
-                return false;
-            }
-            return LoadSubs(string.IsNullOrEmpty(subTabNames) && !b ? SubTablesToGet_() : subTabNames, new[] { 0 });
+            return LoadSubs(string.IsNullOrEmpty(subTabNames) && !b ? SubTablesToGet_() : subTabNames, Enumerable.Range(0, Math.Min(1, m_main.RecordNum)));
         }
 
         /// <summary>

@@ -117,6 +117,5 @@ namespace ObraVan
             }
         }
 
-        internal static string MsgNoRecord(string table) => BaseDBOperator.MsgKey("no_record", table);
     }
 }
