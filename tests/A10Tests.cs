@@ -211,4 +211,21 @@ public class A10Tests
         Assert.Equal("JNTA,JNTB", wis.FindByTask(end, "JNTP", ref exists).Item("JNT0").HandledIds);
         Assert.False(Db.Query("select 1 from ES_WiTodo where WiId = 'JNT0' and UserId = 1").eof);
     }
+
+    // BOTable.SetFilterIn's third argument asks for NOT IN: cWorkItemRepo.GetWi skips the items listed.
+    [Fact]
+    public void NextWorkItemOfATaskSkipsTheListedOnes()
+    {
+        cWorkflow wf = Flow("RT_SKIP");
+        Assert.True(Repo().Save(ref wf), "save");
+        int check = wf.Tasks.Item("Check").TId;
+        Db.Exec("insert into ES_RepCase (RcId, RtId, HidState, LstFillerName) values ('SKRC', 'RT_SKIP', 0, 'admin')");
+        var wis = new cWorkItemRepo();
+        wis.Connect(Db.St);
+        foreach (string id in new[] { "SKW1", "SKW2" })
+            wis.gsi(new cWorkItem { WiId = id, RcId = "SKRC", TId = check, PiId = "SKP", TodoUserIds = "1", CreBy = 2, CreByName = "u2" });
+        string rcId = "";
+        Assert.Equal("SKW2", wis.GetWi(check, "SKW1", 1, ref rcId));
+        Assert.Equal("SKRC", rcId);
+    }
 }
