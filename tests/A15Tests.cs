@@ -292,4 +292,26 @@ public class A15Tests
         Assert.Equal(0, Db.Query("select count(*) from ES_InitDataTask where RtId = '" + rt + "'").get_fieldsInt(0));
         Assert.Equal(0, Waiting(t.Id));
     }
+
+    // A sub-table filter picks the main rows; the sub tables read with them come whole: a task with
+    // another template's step too loses only the deleted template's step (ESDelTaskRepo.cgl, ESResaveTaskRepo.chs).
+    [Fact]
+    public void ATaskOfSeveralTemplatesLosesOnlyTheDeletedOnesStep()
+    {
+        string rt = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var del = new ESDelTask { Name = "dm" + rt };
+        del.Steps.Add(new CESType_DelStep { RtId = rt });
+        del.Steps.Add(new CESType_DelStep { RtId = rt + "x" });
+        var re = new ESResaveTask { Name = "rm" + rt };
+        re.Steps.Add(new ESCore.Entity.CESType_ResaveStep { RtId = rt });
+        re.Steps.Add(new ESCore.Entity.CESType_ResaveStep { RtId = rt + "x" });
+        ESNfs.ESDelTaskRepo dr = DelTasks();
+        Assert.True(dr.Save(ref del), dr.ErrDescription);
+        ESResaveTaskRepo rr = Resaves();
+        Assert.True(rr.Save(ref re), rr.ErrDescription);
+        Assert.True(DelTasks().cgl(rt));
+        Assert.True(Resaves().chs(rt));
+        Assert.Equal(rt + "x", DelTasks().GetOne(del.Id).Steps.Single().RtId);
+        Assert.Equal(rt + "x", Resaves().GetOne(re.Id).Steps.Single().RtId);
+    }
 }

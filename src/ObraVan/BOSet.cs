@@ -186,7 +186,12 @@ namespace ObraVan
         #endregion
 
         #region reading
-        private bool LoadSubs(string names, IEnumerable<int> mainRows, bool append = false)
+        /// <summary>
+        /// Reads the named sub tables' rows of the given main rows. Those listed in filtered (all when it is null) are read
+        /// with their own filter too; the others (read because they come with the main rows) are read whole: a filter on
+        /// them picks the main rows only (ESDelTaskRepo.DeleteBySymDbKey, ESResaveTaskRepo.chs count a task's steps).
+        /// </summary>
+        private bool LoadSubs(string names, IEnumerable<int> mainRows, bool append = false, string filtered = null)
         {
             var rows = mainRows.ToList();
             foreach (string n in Split(names).Distinct(StringComparer.OrdinalIgnoreCase))
@@ -197,7 +202,8 @@ namespace ObraVan
                 BOTable parent = fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase) ? m_main : SubTable(fk.Parent) ?? m_main;
                 var p = new cESParams();
                 string where = KeysWhere(fk, parent, parent == m_main ? rows : Enumerable.Range(0, parent.RecordNum), p);
-                if (!t.GetListWhere("", "", where, p, append)) { SetErr(t.ErrInfo); return false; }
+                bool own = filtered == null || Split(filtered).Contains(n, StringComparer.OrdinalIgnoreCase);
+                if (!t.GetListWhere("", "", where, p, append, own)) { SetErr(t.ErrInfo); return false; }
             }
             return true;
         }
@@ -234,7 +240,7 @@ namespace ObraVan
             ClearErr();
             // With no filter on the main table the sub tables' filters pick the row (ESQryRepo.GetOne filters ES_StdQry.StdId).
             if (!GetList(filterOnMainOnly && m_main.HasFilter, false, "", false, mainFlds, "", false, false, 1)) return false;
-            return LoadSubs(string.IsNullOrEmpty(subTabNames) && !b ? SubTablesToGet_() : subTabNames, Enumerable.Range(0, Math.Min(1, m_main.RecordNum)));
+            return LoadSubs(string.IsNullOrEmpty(subTabNames) && !b ? SubTablesToGet_() : subTabNames, Enumerable.Range(0, Math.Min(1, m_main.RecordNum)), false, subTabNames ?? "");
         }
 
         /// <summary>
@@ -256,7 +262,7 @@ namespace ObraVan
             if (!ok) { SetErr(m_main.ErrInfo); return false; }
             if (topN > 0) while (m_main.RecordNum > before + topN) m_main.RemoveRecord(m_main.RecordNum - 1);
             // The sub tables read with the main rows come too, unless b4 (noFlds) asks for the main rows only.
-            return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
+            return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append, subTabs ?? "");
         }
 
         // Its callers pass true when they set no sub-table filter and false when they do: the flag reads the main table only. s5 orders the rows (cWorkItemRepo.GetWi: "CreDate desc").
