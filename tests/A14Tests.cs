@@ -528,4 +528,17 @@ public class A14Tests
         Assert.False(SmQry().Execute_Test(ref read, name));
         Assert.Equal("29206", read.RtnVars);
     }
+
+    // AddFldInMain's ninth argument is how lists show the column (ESImQ's SourceType/Target texts); the
+    // column itself is written: ESImQ.Push stores the message's source type and target.
+    [Fact]
+    public void ImMessageIsStoredWithItsSourceTypeAndTarget()
+    {
+        Db.Exec("delete from ES_ImQ where SourceId = 'st1'", "ESSystem");
+        Ims().Push(new CESType_Im { AppId = 7, UserId = 1, ImBody = "due", CreTime = DateTime.Now, SendTime = DateTime.Now, SourceId = "st1",
+            SourceType = CESEnum_ImQSourceType.smartRmd, Target = CESEnum_ImQTarget.app, ErrDesc = "", FromDisp = "" }, false, true);
+        IESRecordset rs = Db.Query("select SourceType, Target from ES_ImQ where SourceId = 'st1'", "ESSystem");
+        Assert.Equal((int)CESEnum_ImQSourceType.smartRmd, rs.get_fieldsInt("SourceType"));
+        Assert.Equal((int)CESEnum_ImQTarget.app, rs.get_fieldsInt("Target"));
+    }
 }

@@ -52,7 +52,10 @@ namespace ObraVan
             CESEnum_SysId sysId = CESEnum_SysId.none, bool viewOnly = false, string s9 = "", string refFld = "", int refErr = 0, bool b12 = false,
             bool b13 = true, string srcFld = "", bool b15 = false, bool b16 = false)
         {
-            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, s9, refFld, refErr, b12, b13, srcFld);
+            // s9 is the column as lists show it (ESImQ's SourceType text), as AddFldInSub's s10: reads and writes keep the column;
+            // a view-only field has no column of its own and is read by it (ESCasePic's Img1).
+            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, viewOnly ? s9 : "", refFld, refErr, b12, b13, srcFld)
+                .ListExpr = viewOnly ? "" : s9 ?? "";
             // A self reference (e.g. SuperRoleId -> RoleId) refuses deleting a row others point to.
             if (!string.IsNullOrEmpty(refFld))
                 m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = m_main.TableName, Pks = new[] { refFld }, Fks = new[] { name }, OnDelete = Enum_DelAction.restrict, ErrNo = refErr });
