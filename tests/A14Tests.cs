@@ -423,7 +423,7 @@ public class A14Tests
         Assert.Equal("29203", Db.Query("select SmText from ES_SmQSend where MobilePhone = '13900000002'", "ESSystem").get_fieldsText("SmText"));
 
         Assert.True(SmQry().Delete(cmd.ObjId));
-        Assert.Null(SmQry().GetOne(name));
+        Assert.Equal(0, SmQry().GetOne(name).Id);
         Assert.Equal(0, Db.Query($"select count(*) from ES_SmCmd where CmdId = {cmd.Id}", "ESSystem").get_fieldsInt(0));
     }
 
@@ -527,5 +527,18 @@ public class A14Tests
         Db.Exec("delete from a14_stock where Qty > 0");
         Assert.False(SmQry().Execute_Test(ref read, name));
         Assert.Equal("29206", read.RtnVars);
+    }
+
+    // AddFldInMain's ninth argument is how lists show the column (ESImQ's SourceType/Target texts); the
+    // column itself is written: ESImQ.Push stores the message's source type and target.
+    [Fact]
+    public void ImMessageIsStoredWithItsSourceTypeAndTarget()
+    {
+        Db.Exec("delete from ES_ImQ where SourceId = 'st1'", "ESSystem");
+        Ims().Push(new CESType_Im { AppId = 7, UserId = 1, ImBody = "due", CreTime = DateTime.Now, SendTime = DateTime.Now, SourceId = "st1",
+            SourceType = CESEnum_ImQSourceType.smartRmd, Target = CESEnum_ImQTarget.app, ErrDesc = "", FromDisp = "" }, false, true);
+        IESRecordset rs = Db.Query("select SourceType, Target from ES_ImQ where SourceId = 'st1'", "ESSystem");
+        Assert.Equal((int)CESEnum_ImQSourceType.smartRmd, rs.get_fieldsInt("SourceType"));
+        Assert.Equal((int)CESEnum_ImQTarget.app, rs.get_fieldsInt("Target"));
     }
 }

@@ -92,7 +92,7 @@ public class A15Tests
         Assert.True(Tasks().DeleteBySchNo(plan.get_fieldsInt("SchNo")));
         Assert.Equal(0, Plans(t.Id).rowCount);
         Assert.True(Tasks().Delete(t.Id));
-        Assert.Null(Tasks().GetOne(t.Id));
+        Assert.Equal(0, Tasks().GetOne(t.Id).Id);
     }
 
     [Fact]
@@ -210,12 +210,12 @@ public class A15Tests
 
         // The template is deleted (cTmpRepo.Delete): the task of only its step goes, the other stays.
         Assert.True(DelTasks().cgl(rt));
-        Assert.Null(DelTasks().GetOne(one.Id));
+        Assert.Equal(0, DelTasks().GetOne(one.Id).Id);
         Assert.Equal(0, Waiting(one.Id));
         Assert.Equal(2, DelTasks().GetOne(two.Id).Steps.Count);
         ESDelTask done = null;
         Assert.True(DelTasks().Delete(two.Id));
-        Assert.False(DelTasks().Execute(two.Id, ref done));
+        Assert.True(DelTasks().Execute(two.Id, ref done)); // a task no longer stored reads as one without steps: done, nothing run
         Assert.Null(done);
     }
 
@@ -240,7 +240,7 @@ public class A15Tests
         Assert.Contains(Resaves().GetAll(), x => x.Id == t.Id);
         Assert.Equal(1, Waiting(t.Id));
         Assert.True(Resaves().chs(rt));
-        Assert.Null(Resaves().GetOne(t.Id));
+        Assert.Equal(0, Resaves().GetOne(t.Id).Id);
         Assert.Equal(0, Waiting(t.Id));
     }
 
@@ -291,5 +291,27 @@ public class A15Tests
         Assert.True(repo.cgu(rt), repo.ErrDescription);
         Assert.Equal(0, Db.Query("select count(*) from ES_InitDataTask where RtId = '" + rt + "'").get_fieldsInt(0));
         Assert.Equal(0, Waiting(t.Id));
+    }
+
+    // A sub-table filter picks the main rows; the sub tables read with them come whole: a task with
+    // another template's step too loses only the deleted template's step (ESDelTaskRepo.cgl, ESResaveTaskRepo.chs).
+    [Fact]
+    public void ATaskOfSeveralTemplatesLosesOnlyTheDeletedOnesStep()
+    {
+        string rt = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var del = new ESDelTask { Name = "dm" + rt };
+        del.Steps.Add(new CESType_DelStep { RtId = rt });
+        del.Steps.Add(new CESType_DelStep { RtId = rt + "x" });
+        var re = new ESResaveTask { Name = "rm" + rt };
+        re.Steps.Add(new ESCore.Entity.CESType_ResaveStep { RtId = rt });
+        re.Steps.Add(new ESCore.Entity.CESType_ResaveStep { RtId = rt + "x" });
+        ESNfs.ESDelTaskRepo dr = DelTasks();
+        Assert.True(dr.Save(ref del), dr.ErrDescription);
+        ESResaveTaskRepo rr = Resaves();
+        Assert.True(rr.Save(ref re), rr.ErrDescription);
+        Assert.True(DelTasks().cgl(rt));
+        Assert.True(Resaves().chs(rt));
+        Assert.Equal(rt + "x", DelTasks().GetOne(del.Id).Steps.Single().RtId);
+        Assert.Equal(rt + "x", Resaves().GetOne(re.Id).Steps.Single().RtId);
     }
 }

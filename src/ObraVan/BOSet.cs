@@ -52,7 +52,10 @@ namespace ObraVan
             CESEnum_SysId sysId = CESEnum_SysId.none, bool viewOnly = false, string s9 = "", string refFld = "", int refErr = 0, bool b12 = false,
             bool b13 = true, string srcFld = "", bool b15 = false, bool b16 = false)
         {
-            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, s9, refFld, refErr, b12, b13, srcFld);
+            // s9 is the column as lists show it (ESImQ's SourceType text), as AddFldInSub's s10: reads and writes keep the column;
+            // a view-only field has no column of its own and is read by it (ESCasePic's Img1).
+            m_main.AddField(name, type, dispName, alias, maxLength, justManEdit, sysId, viewOnly, viewOnly ? s9 : "", refFld, refErr, b12, b13, srcFld)
+                .ListExpr = viewOnly ? "" : s9 ?? "";
             // A self reference (e.g. SuperRoleId -> RoleId) refuses deleting a row others point to.
             if (!string.IsNullOrEmpty(refFld))
                 m_fks.Add(new FkInfo { Parent = m_main.TableName, Sub = m_main.TableName, Pks = new[] { refFld }, Fks = new[] { name }, OnDelete = Enum_DelAction.restrict, ErrNo = refErr });
@@ -186,7 +189,12 @@ namespace ObraVan
         #endregion
 
         #region reading
-        private bool LoadSubs(string names, IEnumerable<int> mainRows, bool append = false)
+        /// <summary>
+        /// Reads the named sub tables' rows of the given main rows. Those listed in filtered (all when it is null) are read
+        /// with their own filter too; the others (read because they come with the main rows) are read whole: a filter on
+        /// them picks the main rows only (ESDelTaskRepo.DeleteBySymDbKey, ESResaveTaskRepo.chs count a task's steps).
+        /// </summary>
+        private bool LoadSubs(string names, IEnumerable<int> mainRows, bool append = false, string filtered = null)
         {
             var rows = mainRows.ToList();
             foreach (string n in Split(names).Distinct(StringComparer.OrdinalIgnoreCase))
@@ -197,7 +205,8 @@ namespace ObraVan
                 BOTable parent = fk.Parent.Equals(m_main.TableName, StringComparison.OrdinalIgnoreCase) ? m_main : SubTable(fk.Parent) ?? m_main;
                 var p = new cESParams();
                 string where = KeysWhere(fk, parent, parent == m_main ? rows : Enumerable.Range(0, parent.RecordNum), p);
-                if (!t.GetListWhere("", "", where, p, append)) { SetErr(t.ErrInfo); return false; }
+                bool own = filtered == null || Split(filtered).Contains(n, StringComparer.OrdinalIgnoreCase);
+                if (!t.GetListWhere("", "", where, p, append, own)) { SetErr(t.ErrInfo); return false; }
             }
             return true;
         }
@@ -226,19 +235,15 @@ namespace ObraVan
         /// those named in subTabNames when it names some (cWorkflowRepo.GetOne "basic", GetOneWithTask:
         /// a workflow without its other tables); b true reads only those named, none when none are (the
         /// callers that read only the main row: HasWorkflow on the local cache, which holds no ES_v_WfSelfAcl,
-        /// CheckSesIdExists). False, with an error, when there is no such row.
+        /// CheckSesIdExists). No such row is no error: true with RecordNum 0, as BOTable.GetOne ("GetOne can
+        /// succeed yet find no row", AgentRep.GetCurrent; ES_StandardOCR.GetOne: RecordNum tells whether it exists).
         /// </summary>
         public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = false, bool b5 = false)
         {
             ClearErr();
             // With no filter on the main table the sub tables' filters pick the row (ESQryRepo.GetOne filters ES_StdQry.StdId).
             if (!GetList(filterOnMainOnly && m_main.HasFilter, false, "", false, mainFlds, "", false, false, 1)) return false;
-            if (m_main.RecordNum == 0)
-            {
-                SetErr(DBHelper.MsgNoRecord(m_main.TableName), CESEnum_ErrType.Customed);
-                return false;
-            }
-            return LoadSubs(string.IsNullOrEmpty(subTabNames) && !b ? SubTablesToGet_() : subTabNames, new[] { 0 });
+            return LoadSubs(string.IsNullOrEmpty(subTabNames) && !b ? SubTablesToGet_() : subTabNames, Enumerable.Range(0, Math.Min(1, m_main.RecordNum)), false, subTabNames ?? "");
         }
 
         /// <summary>
@@ -260,7 +265,7 @@ namespace ObraVan
             if (!ok) { SetErr(m_main.ErrInfo); return false; }
             if (topN > 0) while (m_main.RecordNum > before + topN) m_main.RemoveRecord(m_main.RecordNum - 1);
             // The sub tables read with the main rows come too, unless b4 (noFlds) asks for the main rows only.
-            return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append);
+            return topN > 0 || LoadSubs((b4 ? "" : SubTablesToGet_() + ",") + subTabs, Enumerable.Range(0, m_main.RecordNum), append, subTabs ?? "");
         }
 
         // Its callers pass true when they set no sub-table filter and false when they do: the flag reads the main table only. s5 orders the rows (cWorkItemRepo.GetWi: "CreDate desc").
