@@ -179,11 +179,7 @@ public partial class A24FacadeTests
         bn.Items.Add(new cESBannerItem { ObjId = objId, ObjName = "t", IsStart = true });
         ESBase.cESBannerRepo banners = Connected<ESBase.cESBannerRepo>();
         Assert.True(banners.Add(ref bn), banners.ErrDescription);
-        UserFacade(9931, "A24S31", rtId);
-        CESTypeConnState st = State("A24S31");
-        st.loginInfo.userId = 9931;   // the client's state names its user
-        var m = new cESM();
-        m.Connect(st);
+        cESM m = UserFacade(9931, "A24S31", rtId);
         var type = CESEnum_objType.objQry;
         string itm = "", id = "";
         Assert.False(m.CheckObjAuth(bn.BannerId, objId, ref type, ref itm, ref id), "no right on the banner");

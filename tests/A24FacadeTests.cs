@@ -330,6 +330,8 @@ public partial class A24FacadeTests
         Db.Exec($"delete from ES_SesLog where SesId='{sesId}'", "ESSystem");
         Db.Exec($"insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('{sesId}', {userId}, '{name}', '{name}', getdate())", "ESSystem");
         CESTypeConnState st = State(sesId);
+        st.loginInfo.userId = userId;   // the client's state names its user, as a login gives it
+        st.loginInfo.userName = st.loginInfo.userLogin = name;
         st.server = "127.0.0.1";
         st.port = ((IPEndPoint)Server.LocalEndpoint).Port;
         var m = new cESM();

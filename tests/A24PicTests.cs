@@ -236,23 +236,11 @@ public partial class A24FacadeTests
         Assert.False(m.GetFpTmpFromCase(f, ref show, ref tmps));
     }
 
-    /// <summary>UserFacade whose state carries its user, as a login gives it.</summary>
-    private static cESM LoggedIn(int userId, string sesId, string rtId)
-    {
-        CESTypeConnState st = UserFacade(userId, sesId, rtId).st;
-        st.loginInfo.userId = userId;
-        st.loginInfo.userName = st.loginInfo.userLogin = "a24u" + userId;
-        var m = new cESM();
-        m.Connect(st, "", "A24KEY");
-        m.xlFileFormat = CESEnum_fileFormat.xlsx;
-        return m;
-    }
-
     [Fact]
     public void ACaseHeldByAnotherSessionOpensThereOnlyToRead()
     {
         string rtId = Template("A24_Mark" + Pubfunc.RandomNumberStr(6));
-        cESM m = LoggedIn(9931, "A24S31", rtId), other = LoggedIn(9932, "A24S32", rtId);
+        cESM m = UserFacade(9931, "A24S31", rtId), other = UserFacade(9932, "A24S32", rtId);
         string rcId = NewCase(m, rtId, out _, out _);
         bool readOnly = false;
         Assert.True(m.MarkOpen(rcId, "", false, ref readOnly), m.ErrDescription);
@@ -332,7 +320,7 @@ public partial class A24FacadeTests
     public void ACaseIsOpenedToWriteThroughAWorkItemStillToDo()
     {
         string rtId = Template("A24_MarkWi" + Pubfunc.RandomNumberStr(6), "9933");
-        cESM m = LoggedIn(9933, "A24S33", rtId);
+        cESM m = UserFacade(9933, "A24S33", rtId);
         string rcId = NewCase(m, rtId, out string done, out string next);
         bool readOnly = false;
         Assert.True(m.MarkOpen(rcId, next, false, ref readOnly), m.ErrDescription);
