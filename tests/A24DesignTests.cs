@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using ObraVan;
+using ESCore3;
+using Xunit;
+
+/// <summary>Issue 24: the cESM facade's calls for template design and the local cache of template definitions (A07.J24, A01.J15).</summary>
+public partial class A24FacadeTests
+{
+    // A07.J24: a designer's save of the workbook moves the fields' ranges, raises the template's version and logs the save.
+    [Fact]
+    public void ATemplateIsSavedWithItsSheetsAndFieldRanges()
+    {
+        string name = "A24_TSave" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        int ver = Db.Query($"select Ver from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0);
+        IESRecordset rs = Db.Query($"select RttId, RtfId from ES_Rtfs where RtId='{rtId}'");
+        int rttId = rs.get_fieldsInt(0), rtfId = rs.get_fieldsInt(1);
+        string book = Path.GetTempFileName();
+        File.WriteAllText(book, "workbook 2");
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 30, Cn = 8 });
+        sheets.Add(new cTmpSheet { Id = 2, Name = "Second", Rn = 10, Cn = 4 });
+        cESM m = UserFacade(9930, "A24S30", rtId);
+        Assert.True(m.OpenLocalDB(), m.ErrDescription);
+        // a picture the designer put on the sheet: its row in the local cache, its file in the work folder
+        IDBAccessor local = DBHelper.CreateDba2Local("A24KEY");
+        string sql = $"insert into ES_TmpPic(RtId, PicNo, FileType, Sh, R, C) values ('{rtId}', 'pic1', '.png', 1, 2, 3)";
+        Assert.True(local.ExecSql(ref sql), local.errDescription);
+        File.WriteAllText(Path.Combine(DBHelper.GetKKWkDir(Db.St), "pic1.png"), "the picture");
+        string echo = "";
+        Assert.True(m.TmpSave(ref echo, rtId, book, sheets.ToXml(), $"{rttId}:2", $"{rtfId}:R5C3", CESEnum_fileFormat.xlsx), m.ErrDescription);
+        Assert.Contains("23811", echo);
+        Assert.Equal(ver + 2, Db.Query($"select Ver from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0));
+        rs = Db.Query($"select DataRng, Rf, Cf, SheetId from ES_Rtfs where RtfId={rtfId}");
+        Assert.Equal(new object[] { "R5C3", 5, 3, 2 }, new object[] { rs.get_fieldsText(0), rs.get_fieldsInt(1), rs.get_fieldsInt(2), rs.get_fieldsInt(3) });
+        Assert.Equal(2, Db.Query($"select SheetId from ES_Rtts where RttId={rttId}").get_fieldsInt(0));
+        Assert.Equal("Main,Second", new cTmpRepo(Db.St).getSheet(rtId));
+        Assert.Equal("the picture", Db.Query($"select convert_from(Img, 'UTF8') from ES_TmpPic where RtId='{rtId}' and PicNo='pic1'").get_fieldsText(0));
+    }
+
+    private static IESRecordset Local(string sql)
+    {
+        IDBAccessor dba = DBHelper.CreateDba2Local("A24KEY");
+        return dba.ExecQuery(sql, new cESParams());
+    }
+
+    // A01.J15, A07.J24: a client reads the template of a case from its local cache, fetched again when the template's version
+    // changed; the designer's sheets go to the server and the local cache at once.
+    [Fact]
+    public void TheTemplateOfACaseIsReadFromTheLocalCacheAndItsSheetsKeptInBoth()
+    {
+        string name = "A24_TLoc" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        cESM m = UserFacade(9931, "A24S31", rtId);
+        Assert.True(m.OpenLocalDB(), m.ErrDescription);
+        string rcId = NewCase(m, rtId, out _, out _);
+        cTmp x = m.GetTmpFromLocalWithRefreshTmp(rcId);
+        Assert.Equal(0, m.ErrNumber);
+        Assert.Equal(name, x.Name);
+        Db.Exec($"update ES_Tmp set RtName='{name}b', Ver=Ver+1 where RtId='{rtId}'");
+        Assert.Equal(name + "b", m.GetTmpFromLocalWithRefreshTmp(rcId).Name);
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8, IfProtect = true });
+        sheets.Add(new cTmpSheet { Id = 2, Name = "Notes", Rn = 5, Cn = 2 });
+        Assert.True(m.TmpInitSheetInfo(rtId, sheets.ToXml()), m.ErrDescription);
+        Assert.Equal((int)CESEnum_ProtectType.protectPartial, Db.Query($"select ProtectType from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0));
+        Assert.Equal("Main,Notes", new cTmpRepo(Db.St).getSheet(rtId));
+        Assert.Equal(2, Local($"select count(*) from ES_TmpSheet where RtId='{rtId}'").get_fieldsInt(0));
+        Assert.Equal((int)CESEnum_ProtectType.protectPartial, Local($"select ProtectType from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0));
+        Assert.Null(m.GetTmpFromLocalWithRefreshTmp("A24NOCASE"));
+        Assert.NotEqual(0, m.ErrNumber);
+    }
+
+    private static ESRtTables Tables(string rtId)
+    {
+        var repo = new ESRtTableRepo();
+        repo.Connect(Db.St);
+        ESRtTables ts = repo.GetAll(rtId);
+        Assert.True(ts != null, repo.ErrDescription);
+        return ts;
+    }
+
+    // A07.J24: a designer renames one table of a template, then several in one call; the physical tables follow.
+    [Fact]
+    public void TablesOfATemplateAreRenamedOneAndManyAtATime()
+    {
+        string name = "A24_TRen" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        ESRtTable t = A07JobTests.NewTable(new cTmpRepo(Db.St).GetOne(rtId), name + "_D", true, "G1");
+        cESM m = Facade();
+        ESRtTables ts = Tables(rtId);
+        ESRtTable a = ts.Item(name + "_T");
+        // the lock rule of the template refers to the table: the rename rewrites it
+        Db.Exec($"update ES_Tmp set LockExpSpec='[{name}_T].[F1] > 3' where RtId='{rtId}'");
+        Db.Exec($"insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values ({(int)Enum_DataRef_ObjType.eObjIsDT}, {a.DtId}, {(int)Enum_DataRef_RefType.eRefInLockExp}, '{rtId}')");
+        a.Name = name + "_A";
+        Assert.True(m.SaveTabInfo(ref a), m.ErrDescription);
+        Assert.Equal($"[{name}_A].[F1] > 3", Db.Query($"select LockExpSpec from ES_Tmp where RtId='{rtId}'").get_fieldsText(0));
+        Assert.Equal(0, Db.Query($"select count(*) from {name}_A").get_fieldsInt(0));
+        Assert.Equal(name + "_A", Db.Query($"select DtName from ES_DataTable where DtId={a.DtId}").get_fieldsText(0));
+        Assert.Equal(name + "_A", a.Name_0);
+        ts = Tables(rtId);
+        ts.Item(name + "_A").Name = name + "_B";
+        ts.Item(name + "_D").Name = name + "_E";
+        Assert.True(m.SaveTabsInfo(ref ts), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from {name}_B").get_fieldsInt(0) + Db.Query($"select count(*) from {name}_E").get_fieldsInt(0));
+        Assert.Equal(2, Db.Query($"select count(*) from ES_v_Rtts where RtId='{rtId}' and DtName in ('{name}_B', '{name}_E')").get_fieldsInt(0));
+        // a name another table has already: nothing of the call is kept
+        Db.Exec($"create table {name}_Z (Id int)");
+        ts = Tables(rtId);
+        ts.Item(name + "_B").Name = name + "_C";
+        ts.Item(name + "_E").Name = name + "_Z";
+        Assert.False(m.SaveTabsInfo(ref ts));
+        Assert.Equal(2, Db.Query($"select count(*) from ES_v_Rtts where RtId='{rtId}' and DtName in ('{name}_B', '{name}_E')").get_fieldsInt(0));
+        Assert.Equal(0, Db.Query($"select count(*) from {name}_B").get_fieldsInt(0));
+    }
+}
