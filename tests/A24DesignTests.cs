@@ -112,4 +112,43 @@ public partial class A24FacadeTests
         Assert.Equal(2, Db.Query($"select count(*) from ES_v_Rtts where RtId='{rtId}' and DtName in ('{name}_B', '{name}_E')").get_fieldsInt(0));
         Assert.Equal(0, Db.Query($"select count(*) from {name}_B").get_fieldsInt(0));
     }
+
+    private static bool HasColumn(string table, string column) =>
+        Db.Query($"select count(*) from information_schema.columns where lower(table_name)=lower('{table}') and lower(column_name)=lower('{column}')").get_fieldsInt(0) == 1;
+
+    // A07.J24: a designer renames the fields of a table in one save, then one field alone, making it the table's key;
+    // the columns follow.
+    [Fact]
+    public void FieldsOfATableAreRenamedTogetherAndOneAlone()
+    {
+        string name = "A24_FRen" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        A07JobTests.NewTable(new cTmpRepo(Db.St).GetOne(rtId), name + "_D", true, "Qty", "Memo");
+        cESM m = Facade();
+        ESRtTables ts = Tables(rtId);
+        ESRtTable t = ts.Item(name + "_D");
+        t.Fields.Item("Qty").Name = "Amount";
+        t.Fields.Item("Memo").Name = "Note";
+        Assert.True(m.SaveTabFlds(ref t, ref ts), m.ErrDescription);
+        Assert.True(HasColumn(name + "_D", "Amount") && HasColumn(name + "_D", "Note") && !HasColumn(name + "_D", "Qty"));
+        Assert.Equal(2, Db.Query($"select count(*) from ES_v_Rtfs where RttId={t.Id} and FldName in ('Amount', 'Note')").get_fieldsInt(0));
+        ts = Tables(rtId);
+        ESRtField f = ts.Item(name + "_D").Fields.Item("Amount");
+        f.Name = f.RealName = "Total";   // the designer names the column (the key is made of the columns' real names)
+        f.IsPk = true;
+        Assert.True(m.SaveTabFld(ref ts, ref f), m.ErrDescription);
+        Assert.True(HasColumn(name + "_D", "Total"));
+        Assert.NotNull(ts.Item(name + "_D").Fields.Item("Total"));
+        // a field some rule refers to is not made virtual (its column would go); one nothing refers to is
+        f = ts.Item(name + "_D").Fields.Item("Note");
+        Db.Exec($"insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values ({(int)Enum_DataRef_ObjType.eObjIsRF}, {f.Id}, {(int)Enum_DataRef_RefType.eRefInLockExp}, '{rtId}')");
+        t = ts.Item(name + "_D");
+        f.IsVirtual = true;
+        Assert.False(m.SaveTabFlds(ref t, ref ts));
+        Assert.Equal(24143, m.ErrNumber);
+        Assert.True(HasColumn(name + "_D", "Note"));
+        Db.Exec($"delete from ES_DataRef where ObjId={f.Id}");
+        Assert.True(m.SaveTabFlds(ref t, ref ts), m.ErrDescription);
+        Assert.False(HasColumn(name + "_D", "Note"));
+        Assert.Equal("total", Db.Query($"select a.attname from pg_index i join pg_attribute a on a.attrelid=i.indrelid and a.attnum=any(i.indkey) where i.indisprimary and i.indrelid=lower('{name}_D')::regclass").get_fieldsText(0));
+    }
 }
