@@ -151,4 +151,73 @@ public partial class A24FacadeTests
         Assert.False(HasColumn(name + "_D", "Note"));
         Assert.Equal("total", Db.Query($"select a.attname from pg_index i join pg_attribute a on a.attrelid=i.indrelid and a.attnum=any(i.indkey) where i.indisprimary and i.indrelid=lower('{name}_D')::regclass").get_fieldsText(0));
     }
+
+    // A07.J24: a designer's view is made in the database, then renamed; what refers to it follows, and a view without its SQL is refused.
+    [Fact]
+    public void AViewIsSavedAndRenamed()
+    {
+        string name = "a24_v" + Pubfunc.RandomNumberStr(6), rtId = Template("A24_View" + name);
+        var v = new ESDBView { Name = name, DefineType = CESEnum_ViewDefineType.DirectSql, SelectStmt = "select UserId, UserName from ES_User" };
+        cESM m = Facade();
+        Assert.True(m.SaveView(ref v), m.ErrDescription);
+        Assert.Equal(1, Db.Query($"select CreUid from ES_DataTable where DtId={v.Id}").get_fieldsInt(0));
+        Assert.Equal(Db.Query("select count(*) from ES_User").get_fieldsInt(0), Db.Query($"select count(*) from {name}").get_fieldsInt(0));
+        Db.Exec($"update ES_Tmp set HidExpSpec='[{name}].[UserId] = 1' where RtId='{rtId}'");
+        Db.Exec($"insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values ({(int)Enum_DataRef_ObjType.eObjIsDT}, {v.Id}, {(int)Enum_DataRef_RefType.eRefInHidExp}, '{rtId}')");
+        v.Name = name + "b";
+        Assert.True(m.SaveView(ref v), m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from information_schema.views where table_name='{name}'").get_fieldsInt(0));
+        Assert.Equal(1, Db.Query($"select UpdUid from ES_DataTable where DtId={v.Id} and DtName='{name}b'").get_fieldsInt(0));
+        Assert.Equal($"[{name}b].[UserId] = 1", Db.Query($"select HidExpSpec from ES_Tmp where RtId='{rtId}'").get_fieldsText(0));
+        v.SelectStmt = "";
+        Assert.False(m.SaveView(ref v));
+        Assert.Equal(24204, m.ErrNumber);
+    }
+
+    // A07.J24: after a table's key or system columns are made or dropped, the rules reading it are made again from the table as it is now.
+    [Fact]
+    public void RulesOnATableAreMadeAgainAfterItIsCreatedOrUncreated()
+    {
+        string name = "A24_Spec" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        var rule = new cRuleQry { RtId = rtId, RuleName = "f1", Op = "1", Dts = name + "_T", FilterCond = name + "_T.F1 > 5" };
+        rule.FillManner.Add(1, "F1", name + "_T.F1", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        rule.MakeDesc();
+        var rules = new cRuleQryRepo();
+        rules.Connect(Db.St);
+        Assert.True(rules.Add(ref rule), rules.ErrDescription);
+        string spec = Db.Query($"select RuleSpec from ES_Rules where RuleId='{rule.RuleId}'").get_fieldsText(0);
+        Db.Exec($"update ES_Rules set RuleSpec='<specs/>' where RuleId='{rule.RuleId}'");
+        ESRtTable t = Tables(rtId).Item(name + "_T");
+        // the rule's reference to the table (the rule saves here keep theirs in ES_RuleRel_*, not in ES_DataRef)
+        Db.Exec($"insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values ({(int)Enum_DataRef_ObjType.eObjIsDT}, {t.DtId}, {(int)Enum_DataRef_RefType.eRefInRuleExp}, '{rule.RuleId}')");
+        cESM m = Facade();
+        Assert.True(m.RefreshSpecAfterCreateAndUnCreate(t), m.ErrDescription);
+        Assert.Equal(spec, Db.Query($"select RuleSpec from ES_Rules where RuleId='{rule.RuleId}'").get_fieldsText(0));
+    }
+
+    // A07.J24, A01.J15: a client's cached definition of a template's tables is fetched again (at once, or when its version changed)
+    // and its local tables made; the form is saved the new way.
+    [Fact]
+    public void TheCachedTablesOfATemplateAreRefreshed()
+    {
+        string name = "A24_TRef" + Pubfunc.RandomNumberStr(6), rtId = Template(name);
+        cESM m = UserFacade(9932, "A24S32", rtId);
+        Assert.True(m.OpenLocalDB(), m.ErrDescription);
+        string rcId = NewCase(m, rtId, out _, out _);
+        Assert.NotNull(m.GetTmpFromLocalWithRefreshTmp(rcId));
+        ESRtTable t = A07JobTests.NewTable(new cTmpRepo(Db.St).GetOne(rtId), name + "_D", true, "G1");
+        string local = $"select count(*) from ES_Rtts where RttId={t.Id}";
+        Assert.True(m.refreshTmpTable(rtId, true), m.ErrDescription);
+        Assert.Equal(0, Local(local).get_fieldsInt(0));   // the template's version did not change
+        Assert.True(new cTmpRepo(Db.St).IncrementVer(rtId));
+        Assert.True(m.refreshTmpTable(rtId, true), m.ErrDescription);
+        Assert.Equal(1, Local(local).get_fieldsInt(0));
+        t = A07JobTests.NewTable(new cTmpRepo(Db.St).GetOne(rtId), name + "_E", true, "G2");
+        m.RefreshTmp(rtId);
+        Assert.Equal(1, Local($"select count(*) from ES_v_Rtfs where RttId={t.Id}").get_fieldsInt(0));
+        Assert.Equal(1, Local($"select count(*) from sqlite_master where type='table' and name='T{t.Id}'").get_fieldsInt(0));
+        string err = "x";
+        Assert.True(m.UseNewVersionOfSaveForm(rtId, 0, ref err));
+        Assert.Equal("", err);
+    }
 }
