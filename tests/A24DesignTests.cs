@@ -24,9 +24,9 @@ public partial class A24FacadeTests
         Assert.True(m.OpenLocalDB(), m.ErrDescription);
         // a picture the designer put on the sheet: its row in the local cache, its file in the work folder
         IDBAccessor local = DBHelper.CreateDba2Local("A24KEY");
-        string sql = $"insert into ES_TmpPic(RtId, PicNo, FileType, Sh, R, C) values ('{rtId}', 'pic1', '.png', 1, 2, 3)";
+        string sql = $"insert into ES_TmpPic(RtId, PicNo, FileType, Sh, R, C) values ('{rtId}', '{name}', '.png', 1, 2, 3)";
         Assert.True(local.ExecSql(ref sql), local.errDescription);
-        File.WriteAllText(Path.Combine(DBHelper.GetKKWkDir(Db.St), "pic1.png"), "the picture");
+        File.WriteAllText(Path.Combine(DBHelper.GetKKWkDir(Db.St), name + ".png"), "the picture");
         string echo = "";
         Assert.True(m.TmpSave(ref echo, rtId, book, sheets.ToXml(), $"{rttId}:2", $"{rtfId}:R5C3", CESEnum_fileFormat.xlsx), m.ErrDescription);
         Assert.Contains("23811", echo);
@@ -35,7 +35,10 @@ public partial class A24FacadeTests
         Assert.Equal(new object[] { "R5C3", 5, 3, 2 }, new object[] { rs.get_fieldsText(0), rs.get_fieldsInt(1), rs.get_fieldsInt(2), rs.get_fieldsInt(3) });
         Assert.Equal(2, Db.Query($"select SheetId from ES_Rtts where RttId={rttId}").get_fieldsInt(0));
         Assert.Equal("Main,Second", new cTmpRepo(Db.St).getSheet(rtId));
-        Assert.Equal("the picture", Db.Query($"select convert_from(Img, 'UTF8') from ES_TmpPic where RtId='{rtId}' and PicNo='pic1'").get_fieldsText(0));
+        Assert.Equal("the picture", Db.Query($"select convert_from(Img, 'UTF8') from ES_TmpPic where RtId='{rtId}' and PicNo='{name}'").get_fieldsText(0));
+        // a range that is none: nothing of the save is kept
+        Assert.False(m.TmpSave(ref echo, rtId, book, sheets.ToXml(), "", $"{rtfId}:nowhere", CESEnum_fileFormat.xlsx));
+        Assert.Equal(ver + 2, Db.Query($"select Ver from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0));
     }
 
     private static IESRecordset Local(string sql)
@@ -66,6 +69,9 @@ public partial class A24FacadeTests
         Assert.Equal("Main,Notes", new cTmpRepo(Db.St).getSheet(rtId));
         Assert.Equal(2, Local($"select count(*) from ES_TmpSheet where RtId='{rtId}'").get_fieldsInt(0));
         Assert.Equal((int)CESEnum_ProtectType.protectPartial, Local($"select ProtectType from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0));
+        // a template a designer has checked out is not fetched
+        Db.Exec($"update ES_Tmp set IfCheckout=1, CheckoutByName='a24d' where RtId='{rtId}'");
+        Assert.Contains("52808", Assert.ThrowsAny<Exception>(() => m.GetTmpFromLocalWithRefreshTmp(rcId)).Message);
         Assert.Null(m.GetTmpFromLocalWithRefreshTmp("A24NOCASE"));
         Assert.NotEqual(0, m.ErrNumber);
     }
@@ -219,5 +225,18 @@ public partial class A24FacadeTests
         string err = "x";
         Assert.True(m.UseNewVersionOfSaveForm(rtId, 0, ref err));
         Assert.Equal("", err);
+    }
+
+    // A07.J24: the pictures of a mobile form list are written to a folder; no list gives nothing.
+    [Fact]
+    public void ThePicturesOfAMobileFormListAreWrittenToAFolder()
+    {
+        string n = "A24M" + Pubfunc.RandomNumberStr(6), dir = Path.Combine(Path.GetTempPath(), n);
+        Db.Exec($"insert into ES_CasePic(RcId, PicNo, Img, FileType, SaveInto) values ('{n}', '{n}1', decode('0102','hex'), '.png', 0), ('{n}', '{n}2', decode('0304','hex'), '.jpg', 0)");
+        cESM m = Facade();
+        Assert.True(m.GetFileByMbFormList($"{n}1,{n}2", dir));
+        Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(dir, n + "1.png")));
+        Assert.Equal(new byte[] { 3, 4 }, File.ReadAllBytes(Path.Combine(dir, n + "2.jpg")));
+        Assert.False(m.GetFileByMbFormList("", dir));
     }
 }
