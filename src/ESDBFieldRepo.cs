@@ -172,6 +172,8 @@ public class ESDBFieldRepo : BOSet
                 // The id is allocated before SetBO_ so that the inserted row carries it.
                 x.Id = DBHelper.GetSysId(this.m_oConnState, CESEnum_SysId.SysIdFldId, 1, "");
             }
+            // A renamed field whose real name was its column's old name keeps naming the column (renamed below).
+            if (!flag && x.Name != x.Name_0 && x.RealName == x.Name_0) x.RealName = x.Name;
             this.SetBO_(x);
             // The transaction opens after the values are staged. num records whether this call
             // opened it, and EndTrans in finally uses that to close only its own transaction.

@@ -1499,6 +1499,8 @@ namespace ESCore3
             try
             {
                 ClearValues();
+                // As Add: the real name of a table not in a linked server is its name (a rename below renames it).
+                if (!x.InLinkServer) x.RealName = x.Name;
                 SetESRtTable(x);
                 BeginTrans(ref isITrans);
                 if (!Update(true, "", false, ""))
