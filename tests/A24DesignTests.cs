@@ -103,11 +103,15 @@ public partial class A24FacadeTests
         Assert.Equal(0, Db.Query($"select count(*) from {name}_A").get_fieldsInt(0));
         Assert.Equal(name + "_A", Db.Query($"select DtName from ES_DataTable where DtId={a.DtId}").get_fieldsText(0));
         Assert.Equal(name + "_A", a.Name_0);
+        // the renamed table is where the records go now
+        cESM u = UserFacade(9933, "A24S33", rtId);
+        string rcId = NewCase(u, rtId, out _, out _);
+        Assert.Equal(1, Db.Query($"select count(*) from {name}_A where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
         ts = Tables(rtId);
         ts.Item(name + "_A").Name = name + "_B";
         ts.Item(name + "_D").Name = name + "_E";
         Assert.True(m.SaveTabsInfo(ref ts), m.ErrDescription);
-        Assert.Equal(0, Db.Query($"select count(*) from {name}_B").get_fieldsInt(0) + Db.Query($"select count(*) from {name}_E").get_fieldsInt(0));
+        Assert.Equal(2, Db.Query($"select count(*) from {name}_B where ExcelServerRcId='{rcId}'").get_fieldsInt(0) + Db.Query($"select count(*) from {name}_E where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
         Assert.Equal(2, Db.Query($"select count(*) from ES_v_Rtts where RtId='{rtId}' and DtName in ('{name}_B', '{name}_E')").get_fieldsInt(0));
         // a name another table has already: nothing of the call is kept
         Db.Exec($"create table {name}_Z (Id int)");
@@ -116,7 +120,7 @@ public partial class A24FacadeTests
         ts.Item(name + "_E").Name = name + "_Z";
         Assert.False(m.SaveTabsInfo(ref ts));
         Assert.Equal(2, Db.Query($"select count(*) from ES_v_Rtts where RtId='{rtId}' and DtName in ('{name}_B', '{name}_E')").get_fieldsInt(0));
-        Assert.Equal(0, Db.Query($"select count(*) from {name}_B").get_fieldsInt(0));
+        Assert.Equal(1, Db.Query($"select count(*) from {name}_B").get_fieldsInt(0));
     }
 
     private static bool HasColumn(string table, string column) =>
@@ -137,9 +141,13 @@ public partial class A24FacadeTests
         Assert.True(m.SaveTabFlds(ref t, ref ts), m.ErrDescription);
         Assert.True(HasColumn(name + "_D", "Amount") && HasColumn(name + "_D", "Note") && !HasColumn(name + "_D", "Qty"));
         Assert.Equal(2, Db.Query($"select count(*) from ES_v_Rtfs where RttId={t.Id} and FldName in ('Amount', 'Note')").get_fieldsInt(0));
+        cESM u = UserFacade(9934, "A24S34", rtId);
+        string rcId = NewCase(u, rtId, out _, out _);
+        Assert.Equal(1, Db.Query($"select count(*) from {name}_D where ExcelServerRcId='{rcId}'").get_fieldsInt(0));   // records go to the renamed columns
+        Db.Exec($"update {name}_D set Amount=1");   // a key has a value in every record
         ts = Tables(rtId);
         ESRtField f = ts.Item(name + "_D").Fields.Item("Amount");
-        f.Name = f.RealName = "Total";   // the designer names the column (the key is made of the columns' real names)
+        f.Name = "Total";
         f.IsPk = true;
         Assert.True(m.SaveTabFld(ref ts, ref f), m.ErrDescription);
         Assert.True(HasColumn(name + "_D", "Total"));
