@@ -7,7 +7,7 @@ using Xunit;
 /// <summary>Issue 24: the cESM facade's calls for template design and the local cache of template definitions (A07.J24, A01.J15).</summary>
 public partial class A24FacadeTests
 {
-    // A07.J24: a designer's save of the workbook moves the fields' ranges, raises the template's version and logs the save.
+    // A07.J24: a designer's save of the workbook moves the fields' ranges and sheets, stores its pictures and raises the template's version.
     [Fact]
     public void ATemplateIsSavedWithItsSheetsAndFieldRanges()
     {
