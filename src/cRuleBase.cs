@@ -489,7 +489,6 @@ public class cRuleBase : BOItem
                     break;
                 }
     }
-    protected void getSql_getJoinApiTabRcId(ref List<string> wheres, Dictionary<string, string> froms) => getSql_getJoinRcId(ref wheres, froms);
 
     /// <summary>With the form's data in the database, the tables of the rule's template are limited to the current record.</summary>
     protected void getSql_formVarInDB(ref Dictionary<string, string> froms, ref List<string> wheres, XmlElement scope = null)

@@ -423,4 +423,27 @@ public class A12Tests
         }
     }
     #endregion
+
+    #region A12.J8 reader rules read the answer of the record they run for
+    [Fact]
+    public void ReaderRuleReadsOnlyTheAnswerKeptForTheCurrentRecord()
+    {
+        string name = "a12_" + Pubfunc.RandomString(5).ToLower();
+        ESWebApi api = StockApi(name, true);
+        var repo = Repo<ESWebApiRepo>();
+        Assert.True(repo.Add(ref api), repo.ErrDescription);
+        foreach (string rc in new[] { "rcA", "rcB" })
+            Assert.True(Repo<ESWebApiRepo>().SaveResp2DB(api, "{\"rows\":[{\"item\":\"" + rc + "\",\"qty\":1}]}", rc));
+        var rule = new cRuleWebApiReader { RtId = "rt" + name, RuleName = "stock", Op = "1", WebApiIdDest = api.Id };
+        rule.FillManner.Add(1, "item", name + "_r.item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeString);
+        var rr = Repo<cRuleWebApiReaderRepo>();
+        Assert.True(rr.Add(ref rule), rr.ErrDescription);
+        // The rule agent puts the record's id in for @rcid before it reads (cRuleAgent._getRecordset_).
+        using (IESRecordset rs = Db.Query(A11RulesTests.SpecSql(rule.RuleSpec).Replace("@rcid", "'rcA'")))
+        {
+            Assert.Equal(1, rs.rowCount);
+            Assert.Equal("rcA", rs.get_fieldsText(0));
+        }
+    }
+    #endregion
 }
