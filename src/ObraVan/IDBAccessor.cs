@@ -36,6 +36,14 @@ namespace ObraVan
 
         public bool inTrans => m_trans != null;
 
+        /// <summary>The accessors with a transaction open on this thread, the latest last.</summary>
+        [ThreadStatic] private static List<IDBAccessor> s_inTrans;
+        /// <summary>
+        /// The accessor with a transaction open on this thread on the same database, else this one: what
+        /// reads during a save go through to see it (on SQL Server their own connections read it uncommitted).
+        /// </summary>
+        public IDBAccessor InOpenTrans => s_inTrans?.LastOrDefault(a => a.inTrans && a.m_connStr == m_connStr && a.db == db) ?? this;
+
         private void SetErr(Exception e)
         {
             errNumber = e is DbException de && de.ErrorCode != 0 ? de.ErrorCode : -1;
@@ -125,7 +133,7 @@ namespace ObraVan
             ClearErr();
             try
             {
-                if (m_trans == null) m_trans = Open().BeginTransaction();
+                if (m_trans == null) { m_trans = Open().BeginTransaction(); (s_inTrans ??= new List<IDBAccessor>()).Add(this); }
                 return true;
             }
             catch (Exception e) { SetErr(e); return false; }
@@ -137,7 +145,7 @@ namespace ObraVan
             if (m_trans == null) return true;
             try { m_trans.Commit(); return true; }
             catch (Exception e) { SetErr(e); return false; }
-            finally { m_trans.Dispose(); m_trans = null; Release(); }
+            finally { m_trans.Dispose(); m_trans = null; s_inTrans?.Remove(this); Release(); }
         }
 
         public bool RollbackTrans()
@@ -145,7 +153,7 @@ namespace ObraVan
             if (m_trans == null) return true;
             try { m_trans.Rollback(); return true; }
             catch (Exception e) { SetErr(e); return false; }
-            finally { m_trans.Dispose(); m_trans = null; Release(); }
+            finally { m_trans.Dispose(); m_trans = null; s_inTrans?.Remove(this); Release(); }
         }
 
         private static cESParams Copy(cESParams p)
