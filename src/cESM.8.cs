@@ -807,7 +807,7 @@ public partial class cESM : BaseDBOperator
             // there also undoes the Save.
             if (isRenamed)
             {
-                yl(dt.Name, oldName, fl1, 0, "");
+                yl(dt.Name, oldName, fl1, dt.Id, "");
             }
             bool value = this.CommitTrans(ref resu);
             return value;

@@ -220,11 +220,13 @@ public class cRuleBase : BOItem
     {
         m_oConnState = st;
         m_oExp.Connect(st.server, st.port, st.getProxyInfo(), st.db, st.token, (int)st.dbmsType, st.isLocal != 0, st.isWeb, st.loginInfo.sesId);
-        m_oExp.UseDba(DBHelper.CreateDba(st));
+        // Inside a save (a rename) the tables and fields are read through its transaction, so the compile sees them renamed.
+        IDBAccessor dba = DBHelper.CreateDba(st).InOpenTrans;
+        m_oExp.UseDba(dba);
         ChangDtNameWithNewOne_(ref dts, replaceDtName, false);
         DBTables = new ESDBTables();
         ESDBTableRepo dtRepo = new ESDBTableRepo();
-        dtRepo.Connect(st);
+        dtRepo.Connect(dba);
         if (string.IsNullOrEmpty(dts))
         {
             // No list: the rule may use every data table of the application (update, insert and
@@ -245,7 +247,7 @@ public class cRuleBase : BOItem
         if (!string.IsNullOrEmpty(rtId))
         {
             ESRtTableRepo rtRepo = new ESRtTableRepo();
-            rtRepo.Connect(st);
+            rtRepo.Connect(dba);
             RtTables = rtRepo.GetAll(rtId);
             if (RtTables == null) throw new ESProgException(rtRepo.ErrDescription);
         }

@@ -102,6 +102,8 @@ public partial class A24FacadeTests
         string spec = rules.GetOne(rule.RuleId).RuleSpec;
         Assert.DoesNotContain("Qty", spec);
         Assert.Equal("b", Db.Query(A11RulesTests.SpecSql(spec)).get_fieldsText(0));
+        // the rule still refers to the renamed field (its compile read the field inside the save)
+        Assert.Equal(1, Db.Query($"select count(*) from ES_v_DataRef where RefId='{rule.RuleId}' and ObjName='{n}.Cnt'").get_fieldsInt(0));
     }
 }
 
@@ -247,5 +249,30 @@ public partial class A24FacadeTests
         Assert.True(m.ImportData15(rtts, new[] { n + "T", "" }, new object[] { Sheet(head), ids }, x.RtId, null), m.ErrDescription);
         Assert.Equal(0, Db.Query($"select count(*) from {n}T").get_fieldsInt(0));
         Assert.Equal(0, Db.Query($"select count(*) from ES_RepCase where RtId = '{x.RtId}'").get_fieldsInt(0));
+    }
+}
+
+public partial class A24FacadeTests
+{
+    // A05.J8 and A05.J7: a registered table renamed through the facade (saveRegFldsTable); the query rule reading it is rewritten and still runs (cESM.yl).
+    [Fact]
+    public void ATableRenamedThroughTheFacadeIsRenamedInTheRulesThatReadIt()
+    {
+        string n = "a24_tren" + Pubfunc.RandomNumberStr(4), n2 = n + "b";
+        A11RulesTests.DataTable(n, "Qty", "Item");
+        Db.Exec($"drop table if exists {n2}");
+        Db.Exec($"insert into {n} (Item, Qty) values ('a', 3), ('b', 8)");
+        var rule = new cRuleQry { RtId = "rt" + n, RuleName = "stock", Op = "1", Dts = n, FilterCond = n + ".Qty > 5" };
+        rule.FillManner.Add(1, "Item", n + ".Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeString);
+        rule.MakeDesc();
+        Assert.True(Connected<cRuleQryRepo>().Add(ref rule));
+        ESDBTable t = Connected<ESCore.RepoInstance.ESDBTableRepo>().GetOne(n);
+        Db.Exec($"alter table {n} rename to {n2}");
+        t.Name = t.RealName = n2;
+        cESM m = Facade();
+        Assert.True(m.saveRegFldsTable(ref t, n), m.ErrDescription);
+        string spec = Connected<cRuleQryRepo>().GetOne(rule.RuleId).RuleSpec;
+        Assert.DoesNotContain("[" + n + "]", spec);
+        Assert.Equal("b", Db.Query(A11RulesTests.SpecSql(spec)).get_fieldsText(0));
     }
 }
