@@ -132,6 +132,8 @@ begin
     case when coalesce(u.LoginCheckType, '') like '%1%' or coalesce(u.LoginCheckType, '') like '%2%' then 1 else 0 end as FpEnabled,
     o.FpTemplate1, o.FpTemplate2, 0 as SleepMn
     from ES_User u left join ES_Dept d on d.DeptId = u.DeptId left join ES_UserOption o on o.UserId = u.UserId;
+  -- Users with their department's number and full name (the performers a field's values name: cProcInstRepo_Agent).
+  create or replace view ES_v_User1 as select u.*, d.DeptNo, d.FullName as DeptFullName from ES_User u left join ES_Dept d on d.DeptId = u.DeptId;
   create or replace view ES_v_UserOption as select * from ES_UserOption;
   create or replace view ES_v_UserAddPropSetting as select s.*, cast(null as varchar(100)) as StdName from ES_UserAddPropSetting s;
   -- A user's roles with the departments each covers: scope 0 all, 1 the listed ones (one row each), 2 the user's own.
