@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using ObraVan;
+using Xunit;
+
+/// <summary>Issue 24: saving and workflow through the facade, Word forms and CAX forms (A09, A10, A08, A11).</summary>
+public partial class A24FacadeTests
+{
+    // A09.J4: a CAX form's save is left open and its commit comes later (CaseSaveCommitOutside).
+    [Fact]
+    public void ACaxFormsSaveIsCommittedOutside()
+    {
+        string rtId = Template("A24_Cax" + Pubfunc.RandomNumberStr(6), "9440");
+        cESM m = UserFacade(9440, "A24F4S40", rtId);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        string autoIds = "", prompt = "", openIds = "", next = "", reSave = "";
+        Assert.True(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref next, ref reSave, true, wiId, wftId, wftName, isCaxForm: true), m.ErrDescription);
+        Assert.NotEqual("", next);
+        string count = $"select count(*) from ES_WorkItem where WiId='{next}'";
+        Assert.Equal(0, Db.Query(count).get_fieldsInt(0));
+        string wiIds = next;
+        Assert.True(m.CaseSaveCommitOutside(ref wiIds, kk), m.ErrDescription);
+        Assert.Equal(1, Db.Query(count).get_fieldsInt(0));
+        Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RcId='{rcId}'").get_fieldsInt(0));
+    }
+
+    // A10: work items their performer sent to himself are committed by the facade when their task says so.
+    [Fact]
+    public void SelfSentWorkItemsAreCommittedByTheFacade()
+    {
+        string rtId = Template("A24_Self" + Pubfunc.RandomNumberStr(6), "9441");
+        cESM m = UserFacade(9441, "A24F4S41", rtId);
+        NewCase(m, rtId, out _, out string next);
+        int tId = Db.Query($"select TId from ES_WorkItem where WiId='{next}'").get_fieldsInt(0);
+        Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=1 where TId={tId}");
+        try
+        {
+            string wiIds = "";
+            Assert.True(m.CommitDataWriterWorkItems(ref wiIds), m.ErrDescription);
+            Assert.Contains(next, wiIds);
+            Assert.Equal(0, Db.Query($"select count(*) from ES_WorkItem where WiId='{next}' and State < 2").get_fieldsInt(0));
+        }
+        finally { Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=0 where TId={tId}"); }
+    }
+
+    // A10: the fields whose values name the performers of the next task are asked for, filled and the case saved.
+    [Fact]
+    public void TheFieldsNamingTheNextPerformersAreFilledBeforeTheSave()
+    {
+        string rtfId = "";
+        string rtId = Template("A24_Actor" + Pubfunc.RandomNumberStr(6), "9442", t =>
+        {
+            rtfId = Db.Query($"select RtfId from ES_Rtfs where RtId='{t.RtId}'").get_fieldsText(0);
+            t.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.byField, RtfMeaning = CESEnum_wfMean.Login, RtfIds = rtfId });
+        });
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9443, 'a24u9443', '9443') on conflict do nothing");
+        cESM m = UserFacade(9442, "A24F4S42", rtId);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        string flds = "";
+        Assert.True(m.GetFldIdNextWftActor(wftId, ref flds), m.ErrDescription);
+        Assert.Equal(rtfId, flds);
+        int rttId = Db.Query($"select RttId from ES_Rtfs where RtfId={rtfId}").get_fieldsInt(0);
+        IDBAccessor dba = DBHelper.CreateDba2Local("A24KEY");
+        var ps = new cESParams();
+        ps.SetText(0, "kk", kk);
+        string sql = $"update T{rttId} set F{rtfId}=9443 where kk=?";
+        Assert.True(dba.ExecSql(ref sql, ps), dba.errDescription);
+        dba.CloseConn();
+        string autoIds = "", prompt = "", openIds = "", next = "", reSave = "";
+        Assert.True(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref next, ref reSave, true, wiId, wftId, wftName), m.ErrDescription);
+        Assert.Equal("9442,9443", Db.Query($"select string_agg(cast(UserId as varchar), ',' order by UserId) from ES_WiTodo where WiId='{next}'").get_fieldsText(0));
+    }
+
+    // A09.J6: the latest CAX form record of a document.
+    [Fact]
+    public void TheLatestCaxRecordOfADocumentIsFound()
+    {
+        string rtId = Template("A24_CaxRc" + Pubfunc.RandomNumberStr(6));
+        string rc = "A24C" + Pubfunc.RandomNumberStr(6);
+        Db.Exec($"insert into ES_RepCase(RcId, RtId) values ('{rc}1', '{rtId}'), ('{rc}2', '{rtId}'), ('{rc}3', '{rtId}')");
+        Db.Exec($"insert into ES_DMDOC_RC(RC_ID, DOC_ID, CAXFORM, REVISION) values ('{rc}1', 424, 1, 1), ('{rc}2', 424, 1, 2), ('{rc}3', 424, 0, 3)");
+        cESM m = Facade();
+        Assert.Equal(rc + "2", m.GetCaxRcId(424, rtId));
+        Assert.Equal("", m.GetCaxRcId(425, rtId));
+        Assert.Equal(0, m.ErrNumber);
+    }
+}
