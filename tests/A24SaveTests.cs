@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ESSchema;
 using ObraVan;
 using Xunit;
 
@@ -89,5 +90,50 @@ public partial class A24FacadeTests
         Assert.Equal(rc + "2", m.GetCaxRcId(424, rtId));
         Assert.Equal("", m.GetCaxRcId(425, rtId));
         Assert.Equal(0, m.ErrNumber);
+    }
+}
+
+public partial class A24FacadeTests
+{
+    /// <summary>A Word template with one created table of one text field, Title; its RtId.</summary>
+    private static string WordTemplate(string name, out ESRtTableWord t)
+    {
+        var x = new ESTmpWord { RtName = name, RtNo = name };
+        var words = new ESTmpWordRepo();
+        words.Connect(Db.St);
+        Assert.True(words.Save(ref x), words.ErrDescription);
+        var tabs = new ESRtTableWordRepo();
+        tabs.Connect(Db.St);
+        t = new ESRtTableWord { RtId = x.RtId, Name = name + "_w", Style = CESEnum_TabStyle.simple };
+        Assert.True(tabs.Add(ref t), tabs.ErrInfo.ErrDescription);
+        t.Fields.Add("Title", new ESRtFieldWord { Name = "Title", RealName = "Title", DtName = t.Name, BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" }, 0);
+        Assert.True(tabs.UpdateFlds(ref t, true) && tabs.Create(ref t), tabs.ErrInfo.ErrDescription);
+        return x.RtId;
+    }
+
+    /// <summary>A facade of a session of a user of its own (no template rights given), with the local cache.</summary>
+    private static cESM SessionFacade(int userId, string sesId)
+    {
+        string name = "a24u" + userId;
+        Db.Exec($"insert into ES_User(UserId, UserName, UserLogin) values ({userId}, '{name}', '{name}') on conflict do nothing");
+        Db.Exec($"delete from ES_SesLog where SesId='{sesId}'", "ESSystem");
+        Db.Exec($"insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('{sesId}', {userId}, '{name}', '{name}', getdate())", "ESSystem");
+        var m = new cESM();
+        m.Connect(State(sesId), "", "A24KEY");
+        return m;
+    }
+
+    // A08: the Word template's workbench has its created tables and the user's Word rights.
+    [Fact]
+    public void AWordTemplatesWorkbenchHasItsTablesAndTheUsersRights()
+    {
+        string name = "a24_wb" + Pubfunc.RandomNumberStr(6), rtId = WordTemplate(name, out _);
+        int objId = Db.Query($"select ObjId from ES_TmpWord where RtId='{rtId}'").get_fieldsInt(0);
+        Db.Exec($"insert into ES_Acl(AuthId, ObjId, AuthBy, UserId, R, D, CreateWord) values ({DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdAuthId)}, {objId}, 1, 9444, 1, 1, 1)");
+        cESM m = SessionFacade(9444, "A24F4S44");
+        ESRtTables tabs = null;
+        Assert.True(m.GetBenchTmpTable_Word(ref tabs, rtId, 9444), m.ErrDescription);
+        Assert.Equal(name + "_w", tabs.Item(0).Name, ignoreCase: true);
+        Assert.Equal("<userAuths><userAuth d=\"1\" createWord=\"1\" /></userAuths>", tabs.Item(0).cmf);
     }
 }
