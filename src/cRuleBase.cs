@@ -655,10 +655,11 @@ public class cRuleBase : BOItem
     }
 
     /// <summary>
-    /// Joins a map: values only, or with withKey "value as key" (just the value where key and
-    /// value are the same); bracketKey brackets the keys.
+    /// Joins a map: "value as key" (just the value where key and value are the same; the select
+    /// items of a Word rule are named so by default), or without withKey values only; bracketKey
+    /// brackets the keys.
     /// </summary>
-    protected internal string Set2String_(Dictionary<string, string> items, string sep, bool withKey = false, string keyOp = " as ", bool bracketKey = false)
+    protected internal string Set2String_(Dictionary<string, string> items, string sep, bool withKey = true, string keyOp = " as ", bool bracketKey = false)
     {
         return string.Join(sep, items.Select(kv =>
         {

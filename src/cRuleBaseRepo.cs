@@ -312,12 +312,41 @@ public class cRuleBaseRepo : BOSet
                 if (Matches_(r, filter) && !rules.ContainsKey(r.RuleId))
                     rules.Add(r.RuleId, r);
             }
+            ReadDestinations_(rules);
             return rules;
         }
         catch (Exception e)
         {
             SetErr(e);
             return null;
+        }
+    }
+
+    /// <summary>
+    /// Gives the rules of the types that write to another template (new and deleted records, inserted
+    /// and deleted details, Word documents) that template's RtId, kept in their type's table: the rule
+    /// engine reads it from the base rule.
+    /// </summary>
+    private void ReadDestinations_(cRules rules)
+    {
+        if (rules.Count == 0) return;
+        var p = new cESParams();
+        var marks = new List<string>();
+        foreach (cRuleBase r in rules)
+        {
+            marks.Add("?");
+            DBHelper.SetCol(ref p, "RuleId", r.RuleId, ESDataTypes.String);
+        }
+        string dest = string.Join(" union all ", new[] { "ES_RuleNewCase", "ES_RuleDelCase", "ES_RuleInsDetail", "ES_RuleDelDetail", "ES_RuleNewWord" }
+            .Select(t => "select RuleId, RtIdDest from " + t));
+        using (IESRecordset rs = m_oDba.ExecQuery("select RuleId, RtIdDest from (" + dest + ") d where RuleId in (" + string.Join(",", marks) + ")", p))
+        {
+            if (rs == null) throw new ESDBException(m_oDba.errDescription);
+            for (; !rs.eof; rs.MoveNext())
+            {
+                cRuleBase r = rules.Find(x => x.RuleId == rs.get_fieldsText(0));
+                if (r != null) r.RtIdDest = rs.get_fieldsText(1);
+            }
         }
     }
 
