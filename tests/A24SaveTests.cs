@@ -136,4 +136,86 @@ public partial class A24FacadeTests
         Assert.Equal(name + "_w", tabs.Item(0).Name, ignoreCase: true);
         Assert.Equal("<userAuths><userAuth d=\"1\" createWord=\"1\" /></userAuths>", tabs.Item(0).cmf);
     }
+
+    /// <summary>A .docx whose body holds the bookmarks named.</summary>
+    private static string Docx(params string[] bookmarks)
+    {
+        string f = Path.GetTempFileName() + ".docx", body = "";
+        for (int i = 0; i < bookmarks.Length; i++) body += $"<w:p><w:bookmarkStart w:id='{i}' w:name='{bookmarks[i]}'/><w:r><w:t>x</w:t></w:r><w:bookmarkEnd w:id='{i}'/></w:p>";
+        byte[] xml = System.Text.Encoding.UTF8.GetBytes($"<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body>{body}</w:body></w:document>");
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(f)))
+        {
+            zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("word/document.xml"));
+            zip.Write(xml, 0, xml.Length);
+        }
+        return f;
+    }
+
+    private static string DocumentText(string file)
+    {
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(file))
+        using (var r = new StreamReader(zip.GetInputStream(zip.GetEntry("word/document.xml"))))
+            return r.ReadToEnd();
+    }
+
+    /// <summary>
+    /// A template whose Word rule (run on saving) writes a document of a Word template, titled by the
+    /// name of each row of a24_letter with an amount over 5; withFile false leaves the Word template without its file.
+    /// </summary>
+    private static string TemplateWithWordRule(string name, bool withFile, out ESRtTableWord t)
+    {
+        A11RulesTests.DataTable("a24_letter", "Amt", "Name");
+        Db.Exec("insert into a24_letter (Name, Amt) values ('Ann', 7), ('Bob', 1), ('Cid', 9)");
+        string wordRtId = WordTemplate(name + "_d", out t);
+        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0);
+        var words = new ESTmpWordRepo();
+        words.Connect(Db.St);
+        if (withFile) Assert.True(words.SaveFile(wordRtId, Docx("F" + rtfId)), words.ErrDescription);
+        ESTmpWord w = words.GetOne(wordRtId);
+        w.NamingRule.CreateNamingRuleSpec = $"letter-<T{t.Id}.F{rtfId}>";
+        Assert.True(words.Save(ref w), words.ErrDescription);
+        string rtId = Template(name);
+        var rule = new cRuleNewWord { RtId = rtId, RtIdDest = wordRtId, RuleName = "letter", Op = ((int)Enum_esRuleOp.eSave).ToString(),
+            FilterCond = "a24_letter.Amt > 5", IfQuickOpen = true };
+        rule.FillManner.Add(rtfId, "Title", "a24_letter.Name", false, CESEnum_BaseType.esBaseTypeString, t.Id);
+        rule.MakeDesc();
+        var repo = new cRuleNewWordRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        return rtId;
+    }
+
+    // A08.J10, A11: saving a record runs its template's Word rule, which writes one document per row it selects.
+    [Fact]
+    public void SavingARecordWritesTheDocumentsOfItsWordRule()
+    {
+        string name = "A24_Wsrc" + Pubfunc.RandomNumberStr(6), rtId = TemplateWithWordRule(name, true, out _);
+        cESM m = UserFacade(9445, "A24F4S45", rtId);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        string autoIds = "", prompt = "", openIds = "", wiIds = "", files = "", reSave = "";
+        Assert.True(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref files, ref reSave, true), m.ErrDescription);
+        Assert.Equal(new[] { "letter-Ann.docx", "letter-Cid.docx" }, files.Split(','));
+        string dir = DBHelper.GetKKWkDir(m.st) + "\\wordTmpFile\\";
+        Assert.Contains(">Cid<", DocumentText(dir + "letter-Cid.docx"));
+        Assert.Equal(1, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
+    }
+
+    // A Word rule whose Word template has no file fails the save: nothing of the record is kept.
+    [Fact]
+    public void AWordRuleWithoutItsWordFileFailsTheSave()
+    {
+        string name = "A24_Wnof" + Pubfunc.RandomNumberStr(6), rtId = TemplateWithWordRule(name, false, out _);
+        cESM m = UserFacade(9446, "A24F4S46", rtId);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        string autoIds = "", prompt = "", openIds = "", wiIds = "", files = "", reSave = "";
+        Assert.False(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref files, ref reSave, true));
+        Assert.Contains("53146", m.ErrDescription);
+        Assert.Equal(0, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
+    }
 }
