@@ -739,7 +739,8 @@ public partial class cESM : BaseDBOperator
             {
                 if (byFieldId)
                 {
-                    if (!sourceRs.get_fieldName(i).StartsWith("F"))
+                    // The rule's result comes from the server, whose names may come back in lower case.
+                    if (!sourceRs.get_fieldName(i).StartsWith("F", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
