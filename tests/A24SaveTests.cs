@@ -95,8 +95,8 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    /// <summary>A Word template with one created table of one text field, Title; its RtId.</summary>
-    private static string WordTemplate(string name, out ESRtTableWord t)
+    /// <summary>A Word template with one created table of a text field, Title (and with photo a picture field, Photo); its RtId.</summary>
+    private static string WordTemplate(string name, out ESRtTableWord t, bool photo = false)
     {
         var x = new ESTmpWord { RtName = name, RtNo = name };
         var words = new ESTmpWordRepo();
@@ -107,6 +107,7 @@ public partial class A24FacadeTests
         t = new ESRtTableWord { RtId = x.RtId, Name = name + "_w", Style = CESEnum_TabStyle.simple };
         Assert.True(tabs.Add(ref t), tabs.ErrInfo.ErrDescription);
         t.Fields.Add("Title", new ESRtFieldWord { Name = "Title", RealName = "Title", DtName = t.Name, BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" }, 0);
+        if (photo) t.Fields.Add("Photo", new ESRtFieldWord { Name = "Photo", RealName = "Photo", DtName = t.Name, BaseType = CESEnum_BaseType.esBaseTypePic, L = 50, InnerType = "nvarchar(50)" }, 0);
         Assert.True(tabs.UpdateFlds(ref t, true) && tabs.Create(ref t), tabs.ErrInfo.ErrDescription);
         return x.RtId;
     }
@@ -159,25 +160,27 @@ public partial class A24FacadeTests
     }
 
     /// <summary>
-    /// A template whose Word rule (run on saving) writes a document of a Word template, titled by the
-    /// name of each row of a24_letter with an amount over 5; withFile false leaves the Word template without its file.
+    /// A template whose Word rule (run on saving) writes a document of a Word template for each row of
+    /// a24_letter with an amount over 5, titled by its name and showing its picture; withFile false
+    /// leaves the Word template without its file. The row of Ann has the picture pic.
     /// </summary>
-    private static string TemplateWithWordRule(string name, bool withFile, out ESRtTableWord t)
+    private static string TemplateWithWordRule(string name, bool withFile, string pic = "")
     {
-        A11RulesTests.DataTable("a24_letter", "Amt", "Name");
-        Db.Exec("insert into a24_letter (Name, Amt) values ('Ann', 7), ('Bob', 1), ('Cid', 9)");
-        string wordRtId = WordTemplate(name + "_d", out t);
-        int rtfId = Db.Query($"select RtfId from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0);
+        A11RulesTests.DataTable("a24_letter", "Amt", "Name,Pic");
+        Db.Exec($"insert into a24_letter (Name, Amt, Pic) values ('Ann', 7, '{pic}'), ('Bob', 1, null), ('Cid', 9, null)");
+        string wordRtId = WordTemplate(name + "_d", out ESRtTableWord t, true);
+        int title = t.Fields.Item("Title").Id, photo = t.Fields.Item("Photo").Id;
         var words = new ESTmpWordRepo();
         words.Connect(Db.St);
-        if (withFile) Assert.True(words.SaveFile(wordRtId, Docx("F" + rtfId)), words.ErrDescription);
+        if (withFile) Assert.True(words.SaveFile(wordRtId, Docx("F" + title, "F" + photo)), words.ErrDescription);
         ESTmpWord w = words.GetOne(wordRtId);
-        w.NamingRule.CreateNamingRuleSpec = $"letter-<T{t.Id}.F{rtfId}>";
+        w.NamingRule.CreateNamingRuleSpec = $"letter-<T{t.Id}.F{title}>";
         Assert.True(words.Save(ref w), words.ErrDescription);
         string rtId = Template(name);
         var rule = new cRuleNewWord { RtId = rtId, RtIdDest = wordRtId, RuleName = "letter", Op = ((int)Enum_esRuleOp.eSave).ToString(),
             FilterCond = "a24_letter.Amt > 5", IfQuickOpen = true };
-        rule.FillManner.Add(rtfId, "Title", "a24_letter.Name", false, CESEnum_BaseType.esBaseTypeString, t.Id);
+        rule.FillManner.Add(title, "Title", "a24_letter.Name", false, CESEnum_BaseType.esBaseTypeString, t.Id);
+        rule.FillManner.Add(photo, "Photo", "a24_letter.Pic", false, CESEnum_BaseType.esBaseTypePic, t.Id);
         rule.MakeDesc();
         var repo = new cRuleNewWordRepo();
         repo.Connect(Db.St);
@@ -185,21 +188,42 @@ public partial class A24FacadeTests
         return rtId;
     }
 
-    // A08.J10, A11: saving a record runs its template's Word rule, which writes one document per row it selects.
+    /// <summary>Makes a new case of the template through m and saves it: whether the save succeeded; files are the Word documents it wrote.</summary>
+    private static bool SaveNewCase(cESM m, string rtId, out string rcId, out string files)
+    {
+        string file = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        rcId = "";
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        string autoIds = "", prompt = "", openIds = "", wiIds = "", reSave = "";
+        files = "";
+        return m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref files, ref reSave, true);
+    }
+
+    // A08.J10, A11: saving a record runs its template's Word rule, which writes one document per row it selects, its picture in it.
     [Fact]
     public void SavingARecordWritesTheDocumentsOfItsWordRule()
     {
-        string name = "A24_Wsrc" + Pubfunc.RandomNumberStr(6), rtId = TemplateWithWordRule(name, true, out _);
+        string name = "A24_Wsrc" + Pubfunc.RandomNumberStr(6), pic = "A24P" + Pubfunc.RandomNumberStr(6);
+        byte[] png;
+        using (var bmp = new System.Drawing.Bitmap(4, 3))
+        using (var ms = new MemoryStream())
+        {
+            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            png = ms.ToArray();
+        }
+        Db.Exec($"insert into ES_CasePic(RcId, PicNo, Img, FileType, SaveInto) values ('{pic}', '{pic}', decode('{BitConverter.ToString(png).Replace("-", "")}', 'hex'), '.png', 0)");
+        string rtId = TemplateWithWordRule(name, true, pic);
         cESM m = UserFacade(9445, "A24F4S45", rtId);
-        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
-        int wftId = 0;
-        bool logout = false;
-        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
-        string autoIds = "", prompt = "", openIds = "", wiIds = "", files = "", reSave = "";
-        Assert.True(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref files, ref reSave, true), m.ErrDescription);
+        Assert.True(SaveNewCase(m, rtId, out string rcId, out string files), m.ErrDescription);
         Assert.Equal(new[] { "letter-Ann.docx", "letter-Cid.docx" }, files.Split(','));
         string dir = DBHelper.GetKKWkDir(m.st) + "\\wordTmpFile\\";
         Assert.Contains(">Cid<", DocumentText(dir + "letter-Cid.docx"));
+        Assert.DoesNotContain("<w:drawing", DocumentText(dir + "letter-Cid.docx"));
+        Assert.Contains("<w:drawing", DocumentText(dir + "letter-Ann.docx"));
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(dir + "letter-Ann.docx"))
+            Assert.Equal(png.Length, zip.GetEntry("word/media/es_image1.png").Size);
         Assert.Equal(1, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
     }
 
@@ -207,14 +231,9 @@ public partial class A24FacadeTests
     [Fact]
     public void AWordRuleWithoutItsWordFileFailsTheSave()
     {
-        string name = "A24_Wnof" + Pubfunc.RandomNumberStr(6), rtId = TemplateWithWordRule(name, false, out _);
+        string name = "A24_Wnof" + Pubfunc.RandomNumberStr(6), rtId = TemplateWithWordRule(name, false);
         cESM m = UserFacade(9446, "A24F4S46", rtId);
-        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
-        int wftId = 0;
-        bool logout = false;
-        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
-        string autoIds = "", prompt = "", openIds = "", wiIds = "", files = "", reSave = "";
-        Assert.False(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref files, ref reSave, true));
+        Assert.False(SaveNewCase(m, rtId, out string rcId, out _));
         Assert.Contains("53146", m.ErrDescription);
         Assert.Equal(0, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
     }
