@@ -162,9 +162,10 @@ public partial class A24FacadeTests
     /// <summary>
     /// A template whose Word rule (run on saving) writes a document of a Word template for each row of
     /// a24_letter with an amount over 5, titled by its name and showing its picture; withFile false
-    /// leaves the Word template without its file. The row of Ann has the picture pic.
+    /// leaves the Word template without its file, mailMerge writes one document for all rows. The row
+    /// of Ann has the picture pic.
     /// </summary>
-    private static string TemplateWithWordRule(string name, bool withFile, string pic = "")
+    private static string TemplateWithWordRule(string name, bool withFile, string pic = "", bool mailMerge = false)
     {
         A11RulesTests.DataTable("a24_letter", "Amt", "Name,Pic");
         Db.Exec($"insert into a24_letter (Name, Amt, Pic) values ('Ann', 7, '{pic}'), ('Bob', 1, null), ('Cid', 9, null)");
@@ -175,6 +176,7 @@ public partial class A24FacadeTests
         if (withFile) Assert.True(words.SaveFile(wordRtId, Docx("F" + title, "F" + photo)), words.ErrDescription);
         ESTmpWord w = words.GetOne(wordRtId);
         w.NamingRule.CreateNamingRuleSpec = $"letter-<T{t.Id}.F{title}>";
+        w.MailMerge = mailMerge;
         Assert.True(words.Save(ref w), words.ErrDescription);
         string rtId = Template(name);
         var rule = new cRuleNewWord { RtId = rtId, RtIdDest = wordRtId, RuleName = "letter", Op = ((int)Enum_esRuleOp.eSave).ToString(),
@@ -225,6 +227,18 @@ public partial class A24FacadeTests
         using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(dir + "letter-Ann.docx"))
             Assert.Equal(png.Length, zip.GetEntry("word/media/es_image1.png").Size);
         Assert.Equal(1, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
+    }
+
+    // A Word template set to mail merge gets one document for all the rows, one page each.
+    [Fact]
+    public void AMailMergeWordRuleWritesOneDocumentForAllRows()
+    {
+        string rtId = TemplateWithWordRule("A24_Wmm" + Pubfunc.RandomNumberStr(6), true, mailMerge: true);
+        cESM m = UserFacade(9447, "A24F4S47", rtId);
+        Assert.True(SaveNewCase(m, rtId, out _, out string files), m.ErrDescription);
+        Assert.Equal("letter-Ann.docx", files);
+        string doc = DocumentText(DBHelper.GetKKWkDir(m.st) + "\\wordTmpFile\\" + files);
+        Assert.True(doc.IndexOf(">Ann<") < doc.IndexOf("w:type=\"page\"") && doc.IndexOf("w:type=\"page\"") < doc.IndexOf(">Cid<"), doc);
     }
 
     // A Word rule whose Word template has no file fails the save: nothing of the record is kept.
