@@ -47,6 +47,30 @@ public partial class A24FacadeTests
         finally { Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=0 where TId={tId}"); }
     }
 
+    // A10: a work item whose deadline passed is committed when its task says so (the server's automatic
+    // commit; its facade saves the record through the local cache, which cESM.AutoCommit's own facades lack).
+    [Fact]
+    public void WorkItemsPastTheirDeadlineAreCommitted()
+    {
+        string rtId = Template("A24_Dl" + Pubfunc.RandomNumberStr(6), "9448", t =>
+        {
+            t.DLType.IfDeadLine = CESEnum_wfdlType.Interval;
+            t.DLType.TdUnit = CESEnum_wftimeUnit.tuDay;
+            t.DLType.TdNum = 1;
+            t.DLType.AutoCommit = true;
+        });
+        NewCase(UserFacade(9448, "A24F4S48", rtId), rtId, out _, out string next);
+        var server = new cESM();
+        server.Connect(State(cESM.cstStaticConnSesId), "", "A24KEY");
+        string wiIds = "", open = $"select count(*) from ES_WorkItem where WiId='{next}' and State < 2";
+        Assert.True(server.CommitDataWriterWorkItems(ref wiIds, true), server.ErrDescription);
+        Assert.Equal(1, Db.Query(open).get_fieldsInt(0));
+        Db.Exec($"update ES_WorkItem set DlDate = getdate() - interval '1 hour' where WiId='{next}'");
+        Assert.True(server.CommitDataWriterWorkItems(ref wiIds, true), server.ErrDescription);
+        Assert.Contains(next, wiIds);
+        Assert.Equal(0, Db.Query(open).get_fieldsInt(0));
+    }
+
     // A10: the fields whose values name the performers of the next task are asked for, filled and the case saved.
     [Fact]
     public void TheFieldsNamingTheNextPerformersAreFilledBeforeTheSave()
