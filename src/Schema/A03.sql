@@ -136,10 +136,13 @@ begin
   create or replace view ES_v_User1 as select u.*, d.DeptNo, d.FullName as DeptFullName from ES_User u left join ES_Dept d on d.DeptId = u.DeptId;
   create or replace view ES_v_UserOption as select * from ES_UserOption;
   create or replace view ES_v_UserAddPropSetting as select s.*, cast(null as varchar(100)) as StdName from ES_UserAddPropSetting s;
-  -- A user's roles with the departments each covers: scope 0 all, 1 the listed ones (one row each), 2 the user's own.
+  -- A user's roles with the departments each covers: scope 0 all, 1 the listed ones (one row each), 2 the user's own;
+  -- with the user's account state and the listed department's number and full name (the holders of a role in the
+  -- departments of an organisation a field names: cProcInstRepo_Agent).
   create or replace view ES_v_UserRole_0 as select ur.RoleId, ur.UserId, u.UserName, u.UserLogin, ur.DeptScope,
     case when ur.DeptScope = 1 then urd.DeptId end as DeptId, case when ur.DeptScope = 1 then d.DeptName end as DeptName,
-    u.DeptId as UserDeptId, r.RoleName
+    u.DeptId as UserDeptId, r.RoleName, u.AccState, case when ur.DeptScope = 1 then d.DeptNo end as DeptNo,
+    case when ur.DeptScope = 1 then d.FullName end as DeptFullName
     from ES_UserRole ur join ES_User u on u.UserId = ur.UserId join ES_Role r on r.RoleId = ur.RoleId
     left join ES_UserRole_Dept urd on ur.DeptScope = 1 and urd.UserId = ur.UserId and urd.RoleId = ur.RoleId
     left join ES_Dept d on d.DeptId = urd.DeptId;
