@@ -71,18 +71,20 @@ public partial class A24FacadeTests
         Assert.Equal(0, Db.Query(open).get_fieldsInt(0));
     }
 
-    // A10: the fields whose values name the performers of the next task are asked for, filled and the case saved.
-    [Fact]
-    public void TheFieldsNamingTheNextPerformersAreFilledBeforeTheSave()
+    /// <summary>
+    /// A new case of a workflow whose Check step goes to user 9442 and to the users its field names
+    /// (meaning): the client asks which fields name the next performers, fills the field with value and
+    /// saves. The users of the Check work item.
+    /// </summary>
+    private static string PerformersNamedByAField(CESEnum_wfMean meaning, int value, int userId, string sesId)
     {
         string rtfId = "";
         string rtId = Template("A24_Actor" + Pubfunc.RandomNumberStr(6), "9442", t =>
         {
             rtfId = Db.Query($"select RtfId from ES_Rtfs where RtId='{t.RtId}'").get_fieldsText(0);
-            t.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.byField, RtfMeaning = CESEnum_wfMean.Login, RtfIds = rtfId });
+            t.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.byField, RtfMeaning = meaning, RtfIds = rtfId });
         });
-        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9443, 'a24u9443', '9443') on conflict do nothing");
-        cESM m = UserFacade(9442, "A24F4S42", rtId);
+        cESM m = UserFacade(userId, sesId, rtId);
         string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
         int wftId = 0;
         bool logout = false;
@@ -94,12 +96,30 @@ public partial class A24FacadeTests
         IDBAccessor dba = DBHelper.CreateDba2Local("A24KEY");
         var ps = new cESParams();
         ps.SetText(0, "kk", kk);
-        string sql = $"update T{rttId} set F{rtfId}=9443 where kk=?";
+        string sql = $"update T{rttId} set F{rtfId}={value} where kk=?";
         Assert.True(dba.ExecSql(ref sql, ps), dba.errDescription);
         dba.CloseConn();
         string autoIds = "", prompt = "", openIds = "", next = "", reSave = "";
         Assert.True(m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref next, ref reSave, true, wiId, wftId, wftName), m.ErrDescription);
-        Assert.Equal("9442,9443", Db.Query($"select string_agg(cast(UserId as varchar), ',' order by UserId) from ES_WiTodo where WiId='{next}'").get_fieldsText(0));
+        return Db.Query($"select string_agg(cast(UserId as varchar), ',' order by UserId) from ES_WiTodo where WiId='{next}'").get_fieldsText(0);
+    }
+
+    // A09.J6, A10: the fields whose values name the performers of the next task are asked for, filled (a login) and the case saved.
+    [Fact]
+    public void TheFieldsNamingTheNextPerformersAreFilledBeforeTheSave()
+    {
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9443, 'a24u9443', '9443') on conflict do nothing");
+        Assert.Equal("9442,9443", PerformersNamedByAField(CESEnum_wfMean.Login, 9443, 9442, "A24F4S42"));
+    }
+
+    // A10: a field naming an organisation (by its number) gives the next step to the users of its departments.
+    [Fact]
+    public void AFieldNamingAnOrganisationGivesTheStepToItsDepartmentsUsers()
+    {
+        Db.Exec("insert into ES_Dept(DeptId, DeptNo, DeptName, SuperId, IsOrg) values (9449, '9449', 'a24org', 2, 1), (9450, '9450', 'a24dept', 9449, 0) on conflict do nothing");
+        Db.Exec("select ES_p_AdjustDeptPath(0, '-')");
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin, DeptId) values (9451, 'a24u9451', 'a24u9451', 9450) on conflict do nothing");
+        Assert.Equal("9442,9451", PerformersNamedByAField(CESEnum_wfMean.orgId, 9449, 9452, "A24F4S52"));
     }
 
     // A09.J6: the latest CAX form record of a document.
