@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ESFramework.Rule;
 using ESSchema;
 using ObraVan;
 using Xunit;
@@ -271,6 +272,27 @@ public partial class A24FacadeTests
         using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(dir + "letter-Ann.docx"))
             Assert.Equal(png.Length, zip.GetEntry("word/media/es_image1.png").Size);
         Assert.Equal(1, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
+    }
+
+    // A11: saving a record runs its new-record rule, which makes a record of its destination template per row it selects.
+    [Fact]
+    public void SavingARecordRunsItsNewRecordRule()
+    {
+        A11RulesTests.DataTable("a24_ship", "Qty", "Cust");
+        Db.Exec("insert into a24_ship (Cust, Qty) values ('k1', 4), ('k2', 0), ('k3', 6)");
+        string n = "A24_Nc" + Pubfunc.RandomNumberStr(6), rtId = Template(n);
+        cTmp dest = A07JobTests.NewTmp(n + "D");
+        ESRtTable t = A07JobTests.NewTable(dest, n + "_D", true, "Cnt");
+        var rule = new cRuleNewCase { RtId = rtId, RtIdDest = dest.RtId, RuleName = "ship", Op = ((int)Enum_esRuleOp.eSave).ToString(), FilterCond = "a24_ship.Qty > 0" };
+        rule.FillManner.Add(t.Fields.Item(0).Id, "Cnt", "a24_ship.Qty", false, CESEnum_BaseType.esBaseTypeNum, t.Id);
+        rule.MakeDesc();
+        var repo = new cRuleNewCaseRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        cESM m = UserFacade(9453, "A24F4S53", rtId);
+        Assert.True(SaveNewCase(m, rtId, out _, out _), m.ErrDescription);
+        Assert.Equal("4,6", Db.Query($"select string_agg(cast(Cnt as varchar), ',' order by Cnt) from {n}_D").get_fieldsText(0));
+        Assert.Equal(2, Db.Query($"select count(*) from ES_RepCase where RtId='{dest.RtId}'").get_fieldsInt(0));
     }
 
     // A Word template set to mail merge gets one document for all the rows, one page each.
