@@ -171,11 +171,9 @@ public class A20CasePicTests
         m.Connect(st, "", local);
         Assert.Equal(Pubfunc.MD5_Str(""), m.GetSignFldsValues("kkA20", x.RtId, ""));
         string flds = string.Join("||", t.Fields.Select(f => t.Id + "." + f.Id));
-        // The record being edited: its row in the table's local staging table.
+        // The facade loads the template, making its local tables anew, then the record being edited is put in.
+        Assert.Equal(Pubfunc.MD5_Str(""), m.GetSignFldsValues("kkA20", x.RtId, flds));
         IDBAccessor dba = DBHelper.CreateDba2Local(local);
-        var tables = new ESRtTableRepo();
-        tables.Connect(Db.St);
-        tables.CreateLocalTables(t, dba);
         string cols = string.Join(",", t.Fields.Select(f => "F" + f.Id));
         string sql = $"insert into T{t.Id}(kk,rn,{cols}) values ('kkA20',1,5,7)";
         Assert.True(dba.ExecSql(ref sql), dba.errDescription);
