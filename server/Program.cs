@@ -22,6 +22,7 @@ public static class Program
         ESSchemaInstaller.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         AutoIdStart.Run(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         ServerDuties.RefreshSyncInfo(DutyState());
+        cESM.IsInLocalDbMode = true;   // the server's facades commit and save through a local database of their own
         Listen(ini.listenPort);
         StartDuties(ini);
         Console.WriteLine("ESServer listening on 127.0.0.1:" + ini.listenPort);
@@ -119,7 +120,7 @@ public static class Program
     /// <summary>The connection state of the server's own duties: the system database.</summary>
     private static CESTypeConnState DutyState()
     {
-        var st = new CESTypeConnState { db = "ESSystem" };
+        var st = new CESTypeConnState { db = "ESSystem", server = "127.0.0.1", port = DBHelper.Settings.listenPort };   // the duties' operation messages come here
         st.loginInfo.userName = "ESServer";
         return st;
     }

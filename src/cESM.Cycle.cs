@@ -257,3 +257,16 @@ public partial class cESM
     /// <summary>Keeps a table just written by the save in the facade's table cache under its name (see abk).</summary>
     private void SetBOTable(BOTable t) => xu[t.TableName] = t;
 }
+
+public partial class cESM
+{
+    /// <summary>
+    /// A facade connected with no local key gets a local database of its own all the same ("IsInLocalDbMode=True
+    /// also connects LocalDB", see Connect): the server's facades, which commit and save records through one as a
+    /// client's do (e.g. AutoCommit's per application). Their key names the application and the session.
+    /// </summary>
+    public static bool IsInLocalDbMode { get; set; }
+
+    public new void Connect(CESTypeConnState st, string otherDB, string localDbKey, string s4) =>
+        base.Connect(st, otherDB, string.IsNullOrEmpty(localDbKey) && IsInLocalDbMode ? st.db + "_" + (IsStaticConn(st) ? cstStaticConnSesId : st.loginInfo.sesId) : localDbKey, s4);
+}

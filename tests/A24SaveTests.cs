@@ -48,8 +48,8 @@ public partial class A24FacadeTests
         finally { Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=0 where TId={tId}"); }
     }
 
-    // A10: a work item whose deadline passed is committed when its task says so (the server's automatic
-    // commit; its facade saves the record through the local cache, which cESM.AutoCommit's own facades lack).
+    // A10: a work item whose deadline passed is committed by the server's automatic commit when its task says
+    // so (cESM.AutoCommit over the applications; the server's facades have local databases of their own).
     [Fact]
     public void WorkItemsPastTheirDeadlineAreCommitted()
     {
@@ -61,15 +61,23 @@ public partial class A24FacadeTests
             t.DLType.AutoCommit = true;
         });
         NewCase(UserFacade(9448, "A24F4S48", rtId), rtId, out _, out string next);
-        var server = new cESM();
-        server.Connect(State(cESM.cstStaticConnSesId), "", "A24KEY");
-        string wiIds = "", open = $"select count(*) from ES_WorkItem where WiId='{next}' and State < 2";
-        Assert.True(server.CommitDataWriterWorkItems(ref wiIds, true), server.ErrDescription);
-        Assert.Equal(1, Db.Query(open).get_fieldsInt(0));
-        Db.Exec($"update ES_WorkItem set DlDate = getdate() - interval '1 hour' where WiId='{next}'");
-        Assert.True(server.CommitDataWriterWorkItems(ref wiIds, true), server.ErrDescription);
-        Assert.Contains(next, wiIds);
-        Assert.Equal(0, Db.Query(open).get_fieldsInt(0));
+        App();
+        string open = $"select count(*) from ES_WorkItem where WiId='{next}' and State < 2";
+        cESM.IsInLocalDbMode = true;
+        try
+        {
+            CESTypeConnState st = State(cESM.cstStaticConnSesId);
+            st.server = "127.0.0.1";   // the server the pushed work items are announced to
+            st.port = ((System.Net.IPEndPoint)Server.LocalEndpoint).Port;
+            var server = new cESM();
+            server.Connect(st);
+            Assert.True(server.AutoCommit(), server.ErrDescription);
+            Assert.Equal(1, Db.Query(open).get_fieldsInt(0));
+            Db.Exec($"update ES_WorkItem set DlDate = getdate() - interval '1 hour' where WiId='{next}'");
+            Assert.True(server.AutoCommit(), server.ErrDescription);
+            Assert.Equal(0, Db.Query(open).get_fieldsInt(0));
+        }
+        finally { cESM.IsInLocalDbMode = false; }
     }
 
     /// <summary>
