@@ -22,7 +22,7 @@ public static class Program
         ESSchemaInstaller.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         AutoIdStart.Run(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         ServerDuties.RefreshSyncInfo(DutyState());
-        cESM.IsInLocalDbMode = true;   // the server's facades commit and save through a local database of their own
+        cESM.IsInLocalDbMode = true;   // the facades of the server's duties commit and save through a local database of their own
         Listen(ini.listenPort);
         StartDuties(ini);
         Console.WriteLine("ESServer listening on 127.0.0.1:" + ini.listenPort);

@@ -261,12 +261,12 @@ public partial class cESM
 public partial class cESM
 {
     /// <summary>
-    /// A facade connected with no local key gets a local database of its own all the same ("IsInLocalDbMode=True
-    /// also connects LocalDB", see Connect): the server's facades, which commit and save records through one as a
-    /// client's do (e.g. AutoCommit's per application). Their key names the application and the session.
+    /// A facade of the server's own (a static connection) connected with no local key gets a local database all
+    /// the same ("IsInLocalDbMode=True also connects LocalDB", see Connect): the server's duties commit and save
+    /// records through one as a client does (e.g. AutoCommit's facade of each application, keyed by it).
     /// </summary>
     public static bool IsInLocalDbMode { get; set; }
 
     public new void Connect(CESTypeConnState st, string otherDB, string localDbKey, string s4) =>
-        base.Connect(st, otherDB, string.IsNullOrEmpty(localDbKey) && IsInLocalDbMode ? st.db + "_" + (IsStaticConn(st) ? cstStaticConnSesId : st.loginInfo.sesId) : localDbKey, s4);
+        base.Connect(st, otherDB, string.IsNullOrEmpty(localDbKey) && IsInLocalDbMode && IsStaticConn(st) ? st.db + "_" + cstStaticConnSesId : localDbKey, s4);
 }
