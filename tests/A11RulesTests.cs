@@ -142,7 +142,6 @@ public class A11RulesTests
     }
 
     #region data tables for the rule types
-    private static int s_dtId = 9100;
 
     /// <summary>Registers (ES_DataTable/ES_DataField) and makes a data table with the system columns and the given number and text fields.</summary>
     internal static int DataTable(string name, string numFlds, string textFlds)
@@ -151,7 +150,7 @@ public class A11RulesTests
         var cols = numFlds.Split(',').Where(f => f != "").Select(f => f + " float").Concat(textFlds.Split(',').Where(f => f != "").Select(f => f + " varchar(50)"));
         Db.Exec("create table " + name + " (ExcelServerRcId varchar(20), ExcelServerRn int, ExcelServerCn int, ExcelServerRc1 varchar(20), ExcelServerWiId varchar(20), ExcelServerRtId varchar(20), ExcelServerCHG int default 0, "
             + string.Join(",", cols) + ")");
-        int id = ++s_dtId + System.Math.Abs(Run.GetHashCode() % 1000) * 10;
+        int id = 20000 + DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId);   // above the ids other tests give by hand, its fields (id * 100 + n) too
         Db.Exec("delete from ES_DataField where DtId in (select DtId from ES_DataTable where DtName='" + name + "')");
         Db.Exec("delete from ES_DataTable where DtName='" + name + "'");
         Db.Exec($"insert into ES_DataTable (DtId, DtName, RealName, State) values ({id}, '{name}', '{name}', 1)");
