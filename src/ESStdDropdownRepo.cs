@@ -871,10 +871,6 @@ public class ESStdDropdownRepo : BOSet
         catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
     }
 
-    /// <summary>Imports a dropdown from its std element (Imp) and returns its id; 0 with the error kept when it fails.</summary>
-    internal int FromXml_Std(XmlElement e, string name)
-    {
-        try { return Imp(e, name); }
-        catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
-    }
+    /// <summary>The same import under the name the Word tables' import (ESDBTableWordRepo) calls it by (dhz).</summary>
+    internal int FromXml_Std(XmlElement e, string name) => dhz(e, name);
 }

@@ -1444,10 +1444,6 @@ public class ESStdListRepo : BOSet
         catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
     }
 
-    /// <summary>Imports a list (and the trees of its columns) from its std element (StdList_Import), returns its id; 0 with the error kept when it fails.</summary>
-    internal int FromXml_Std(XmlElement root, string name, ref ESStdList ret)
-    {
-        try { return StdList_Import(root, name, ref ret); }
-        catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
-    }
+    /// <summary>The same import under the name the Word tables' import (ESDBTableWordRepo) calls it by (djj).</summary>
+    internal int FromXml_Std(XmlElement root, string name, ref ESStdList ret) => djj(root, name, ref ret);
 }

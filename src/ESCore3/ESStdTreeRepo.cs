@@ -1335,11 +1335,7 @@ namespace ESCore3
             catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
         }
 
-        /// <summary>Imports a tree from its std element (ImportFromXml) and returns its id; 0 with the error kept when it fails.</summary>
-        internal int FromXml_Std(XmlElement node, string name)
-        {
-            try { return ImportFromXml(node, name); }
-            catch (Exception ex) { if (ErrNumber == 0) SetErr(ex); return 0; }
-        }
+        /// <summary>The same import under the name the Word tables' import (ESDBTableWordRepo) calls it by (dko).</summary>
+        internal int FromXml_Std(XmlElement node, string name) => dko(node, name);
     }
 }
