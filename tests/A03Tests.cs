@@ -20,15 +20,6 @@ public class A03Tests
         Db.Exec("create table if not exists ES_ImQ (UserId int)", "ESSystem");
     }
 
-    private static T Repo<T>(string db = "") where T : BaseDBOperator, new()
-    {
-        var repo = new T();
-        CESTypeConnState st = Db.St;
-        if (db != "") st.db = db;
-        repo.Connect(st);
-        return repo;
-    }
-
     private static int Count(string sql, string db = "ESApp")
     {
         IESRecordset rs = Db.Query(sql, db);
@@ -66,25 +57,25 @@ public class A03Tests
     [Fact]
     public void RoleClassesFormATreeWithPathsAndNames()
     {
-        var repo = Repo<ESRoleClassRepo>();
+        var repo = Db.Repo<ESRoleClassRepo>();
         var top = new ESRoleClassItem { Name = "Office" };
         Assert.True(repo.Save(top), repo.ErrDescription);
         var sub = new ESRoleClassItem { Name = "Finance", SuperId = top.Id };
-        Assert.True(Repo<ESRoleClassRepo>().Save(sub));
+        Assert.True(Db.Repo<ESRoleClassRepo>().Save(sub));
         var sub2 = new ESRoleClassItem { Name = "Audit", SuperId = top.Id };
-        Assert.True(Repo<ESRoleClassRepo>().Save(sub2));
+        Assert.True(Db.Repo<ESRoleClassRepo>().Save(sub2));
 
-        ESRoleClassItem read = Repo<ESRoleClassRepo>().GetOne(sub.Id);
+        ESRoleClassItem read = Db.Repo<ESRoleClassRepo>().GetOne(sub.Id);
         Assert.Equal("Office,Finance", read.FullName);
         Assert.Equal("." + top.Id + "." + sub.Id + ".", read.Path);
 
         // Renaming the parent recomputes the children's full names.
         top.Name = "Head office";
-        Assert.True(Repo<ESRoleClassRepo>().Save(top));
-        Assert.Equal("Head office,Finance", Repo<ESRoleClassRepo>().GetOne(sub.Id).FullName);
+        Assert.True(Db.Repo<ESRoleClassRepo>().Save(top));
+        Assert.Equal("Head office,Finance", Db.Repo<ESRoleClassRepo>().GetOne(sub.Id).FullName);
 
-        Assert.True(Repo<ESRoleClassRepo>().UpdateSubOrder(top.Id, sub2.Id + "," + sub.Id));
-        ESRoleClasses list = Repo<ESRoleClassRepo>().GetList();
+        Assert.True(Db.Repo<ESRoleClassRepo>().UpdateSubOrder(top.Id, sub2.Id + "," + sub.Id));
+        ESRoleClasses list = Db.Repo<ESRoleClassRepo>().GetList();
         Assert.Equal(2, list.Item("K" + sub.Id).OrdNum);
         Assert.Equal(1, list.Item("K" + sub2.Id).OrdNum);
         Assert.Equal(top.Id, list.First(c => c.Id == sub.Id).SuperId);
@@ -94,49 +85,49 @@ public class A03Tests
     public void ARoleClassWithChildrenOrADuplicateNameIsRefused()
     {
         var top = new ESRoleClassItem { Name = "Plant" };
-        Assert.True(Repo<ESRoleClassRepo>().Save(top));
+        Assert.True(Db.Repo<ESRoleClassRepo>().Save(top));
         var sub = new ESRoleClassItem { Name = "Workshop", SuperId = top.Id };
-        Assert.True(Repo<ESRoleClassRepo>().Save(sub));
+        Assert.True(Db.Repo<ESRoleClassRepo>().Save(sub));
 
-        var repo = Repo<ESRoleClassRepo>();
+        var repo = Db.Repo<ESRoleClassRepo>();
         Assert.False(repo.CheckUnique(top.Id, "Workshop"));
         Assert.Equal(60105, repo.ErrNumber);
-        Assert.True(Repo<ESRoleClassRepo>().CheckUnique(top.Id, "Store"));
+        Assert.True(Db.Repo<ESRoleClassRepo>().CheckUnique(top.Id, "Store"));
 
-        repo = Repo<ESRoleClassRepo>();
+        repo = Db.Repo<ESRoleClassRepo>();
         Assert.False(repo.DeleteItem(top.Id));
         Assert.Equal(60102, repo.ErrNumber);
 
         // A deleted class gives its roles back to the default class 0.
         Db.Exec("insert into ES_Role(RoleId, RoleName, ClassId) values (9001, 'Welder', " + sub.Id + ")");
-        Assert.True(Repo<ESRoleClassRepo>().DeleteItem(sub.Id));
+        Assert.True(Db.Repo<ESRoleClassRepo>().DeleteItem(sub.Id));
         Assert.Equal(0, Count("select ClassId from ES_Role where RoleId = 9001"));
-        Assert.Null(Repo<ESRoleClassRepo>().GetOne(sub.Id));
-        Assert.True(Repo<ESRoleClassRepo>().DeleteItem(top.Id));
+        Assert.Null(Db.Repo<ESRoleClassRepo>().GetOne(sub.Id));
+        Assert.True(Db.Repo<ESRoleClassRepo>().DeleteItem(top.Id));
     }
 
     [Fact]
     public void RoleGroupsKeepTheirRoles()
     {
         var g = new ESRoleGroup { Name = "Approvers", RoleIds = "1,2" };
-        var repo = Repo<ESRoleGroupRepo>();
+        var repo = Db.Repo<ESRoleGroupRepo>();
         Assert.True(repo.Save(g), repo.ErrDescription);
-        ESRoleGroup read = Repo<ESRoleGroupRepo>().GetOne("Approvers");
+        ESRoleGroup read = Db.Repo<ESRoleGroupRepo>().GetOne("Approvers");
         Assert.Equal("1,2", read.RoleIds);
 
         read.RoleIds = "2";
-        Assert.True(Repo<ESRoleGroupRepo>().Save(read));
-        Assert.Equal("2", Repo<ESRoleGroupRepo>().GetOne(g.Id).RoleIds);
-        Assert.Equal("2", Repo<ESRoleGroupRepo>().GetList().Item("Approvers").RoleIds);
+        Assert.True(Db.Repo<ESRoleGroupRepo>().Save(read));
+        Assert.Equal("2", Db.Repo<ESRoleGroupRepo>().GetOne(g.Id).RoleIds);
+        Assert.Equal("2", Db.Repo<ESRoleGroupRepo>().GetList().Item("Approvers").RoleIds);
 
         // A second group of the same name is refused.
         string msg = "";
-        Assert.False(Repo<ESRoleGroupRepo>().CheckUnique(new ESRoleGroup { Name = "Approvers" }, ref msg));
+        Assert.False(Db.Repo<ESRoleGroupRepo>().CheckUnique(new ESRoleGroup { Name = "Approvers" }, ref msg));
         Assert.NotEqual("", msg);
-        Assert.False(Repo<ESRoleGroupRepo>().Save(new ESRoleGroup { Name = "Approvers" }));
+        Assert.False(Db.Repo<ESRoleGroupRepo>().Save(new ESRoleGroup { Name = "Approvers" }));
 
-        Assert.True(Repo<ESRoleGroupRepo>().Delete(g.Id));
-        Assert.Null(Repo<ESRoleGroupRepo>().GetOne(g.Id));
+        Assert.True(Db.Repo<ESRoleGroupRepo>().Delete(g.Id));
+        Assert.Null(Db.Repo<ESRoleGroupRepo>().GetOne(g.Id));
         Assert.Equal(0, Count("select count(*) from ES_GrpRole where GId = " + g.Id));
     }
 
@@ -151,10 +142,10 @@ public class A03Tests
         var roles = new ESUserRoles();
         roles.Add(new ESUserRole { UserId = 9101, RoleId = 9301, DeptScope = 1, DeptIds = "9201,x,9202" });
         roles.Add(new ESUserRole { UserId = 9101, RoleId = 9302, DeptScope = 2 });
-        var repo = Repo<ESUserRoleRepo>();
+        var repo = Db.Repo<ESUserRoleRepo>();
         Assert.True(repo.Save("9101", roles, true), repo.ErrDescription);
 
-        ESUserRoles read = Repo<ESUserRoleRepo>().GetList(9101, true);
+        ESUserRoles read = Db.Repo<ESUserRoleRepo>().GetList(9101, true);
         Assert.Equal(2, read.Count);
         ESUserRole clerk = read.First(r => r.RoleId == 9301);
         Assert.Equal("9201,9202", clerk.DeptIds);
@@ -163,15 +154,15 @@ public class A03Tests
         Assert.Equal(2, Count("select count(*) from ES_UserRole_Dept where UserId = 9101 and RoleId = 9301"));
 
         // By role: the role's users; saving again replaces the user's roles.
-        Assert.Equal("ann", Repo<ESUserRoleRepo>().GetList(9302).Item(0).Login);
+        Assert.Equal("ann", Db.Repo<ESUserRoleRepo>().GetList(9302).Item(0).Login);
         roles = new ESUserRoles();
         roles.Add(new ESUserRole { UserId = 9101, RoleId = 9302, DeptScope = 0 });
-        Assert.True(Repo<ESUserRoleRepo>().Save("9101", roles, true));
-        Assert.Equal(1, Repo<ESUserRoleRepo>().GetList(9101, true).Count);
+        Assert.True(Db.Repo<ESUserRoleRepo>().Save("9101", roles, true));
+        Assert.Equal(1, Db.Repo<ESUserRoleRepo>().GetList(9101, true).Count);
         Assert.Equal(0, Count("select count(*) from ES_UserRole_Dept where UserId = 9101"));
 
-        Assert.True(Repo<ESUserRoleRepo>().DeleteGlobalUserRoles("9101"));
-        Assert.Equal(0, Repo<ESUserRoleRepo>().GetList(9101, true).Count);
+        Assert.True(Db.Repo<ESUserRoleRepo>().DeleteGlobalUserRoles("9101"));
+        Assert.Equal(0, Db.Repo<ESUserRoleRepo>().GetList(9101, true).Count);
     }
 
     [Fact]
@@ -189,7 +180,7 @@ public class A03Tests
 
     // --- Roles (J20).
 
-    private static ESRoleRepo Roles() => Repo<ESRoleRepo>();
+    private static ESRoleRepo Roles() => Db.Repo<ESRoleRepo>();
 
     [Fact]
     public void RolesAreSavedWithDepartmentsAndMembers()
@@ -272,27 +263,27 @@ public class A03Tests
         System.IO.File.WriteAllBytes(src, image);
         var sig = new ESSignature { UserId = 9701, SignatureName = "a03sig9701.png", SignDesc = "main", SignatureFilePath = src };
         int id = 0;
-        ESSignatureRepo repo = Repo<ESSignatureRepo>();
+        ESSignatureRepo repo = Db.Repo<ESSignatureRepo>();
         Assert.True(repo.Save(sig, ref id), "save " + repo.ErrDescription);
         Assert.True(id > 0, "id");
 
-        ESSignatures mine = Repo<ESSignatureRepo>().GetUserSign(9701);
+        ESSignatures mine = Db.Repo<ESSignatureRepo>().GetUserSign(9701);
         Assert.Equal(1, mine.Count);
         Assert.Equal("main", mine.Item(0).SignDesc);
         Assert.Equal(image, System.IO.File.ReadAllBytes(mine.Item(0).SignatureFilePath));
-        Assert.Equal(id, Repo<ESSignatureRepo>().GetUserSign("9701,x,9702")[9701].SignId);
+        Assert.Equal(id, Db.Repo<ESSignatureRepo>().GetUserSign("9701,x,9702")[9701].SignId);
 
         // Handing the signature to another user, then deleting it; a second delete finds nothing to do.
         sig.SignId = id;
         sig.UserId = 9702;
-        ESSignatureRepo upd = Repo<ESSignatureRepo>();
+        ESSignatureRepo upd = Db.Repo<ESSignatureRepo>();
         Assert.True(upd.Update(sig), "update " + upd.ErrDescription);
-        Assert.Equal(0, Repo<ESSignatureRepo>().GetUserSign(9701).Count);
-        Assert.Equal(1, Repo<ESSignatureRepo>().GetUserSign(9702).Count);
-        ESSignatureRepo del = Repo<ESSignatureRepo>();
+        Assert.Equal(0, Db.Repo<ESSignatureRepo>().GetUserSign(9701).Count);
+        Assert.Equal(1, Db.Repo<ESSignatureRepo>().GetUserSign(9702).Count);
+        ESSignatureRepo del = Db.Repo<ESSignatureRepo>();
         Assert.True(del.Delete(id), "delete " + del.ErrDescription);
-        Assert.True(Repo<ESSignatureRepo>().Delete(id), "delete again");
-        Assert.Equal(0, Repo<ESSignatureRepo>().GetUserSign(9702).Count);
+        Assert.True(Db.Repo<ESSignatureRepo>().Delete(id), "delete again");
+        Assert.Equal(0, Db.Repo<ESSignatureRepo>().GetUserSign(9702).Count);
     }
 
     // --- Custom properties of users and departments (J11).
@@ -303,7 +294,7 @@ public class A03Tests
         Db.Exec("insert into ES_DataTable(DtId, DtName, RealName) values (9901, 'Users', 'ES_v_User1')");
         var badge = new ESAddPropSetting { Name = "Badge", DtId = 9901, No = 1, BaseType = CESEnum_BaseType.esBaseTypeString,
             InnerType = "varchar(20)", RealName = "[APF01]", L = 20, ShowInList = true };
-        var repo = Repo<ESAddPropSettingRepo>();
+        var repo = Db.Repo<ESAddPropSettingRepo>();
         Assert.True(repo.Save(ref badge), repo.ErrDescription);
         Assert.True(badge.Id > 0 && badge.ExistsInDB);
         Assert.Equal(1, Count("select ShowInList from ES_v_UserAddPropSetting where FldId = " + badge.Id));
@@ -311,10 +302,10 @@ public class A03Tests
 
         // A second property of the same name on the same table is refused.
         var twin = new ESAddPropSetting { Name = "Badge", DtId = 9901, RealName = "[APF02]" };
-        Assert.False(Repo<ESAddPropSettingRepo>().Save(ref twin));
+        Assert.False(Db.Repo<ESAddPropSettingRepo>().Save(ref twin));
 
         Db.Exec("insert into ES_UserAddProp(UserId, APF01) values (9902, 'B-7')");
-        Assert.True(Repo<ESAddPropSettingRepo>().Delete(badge.Id.ToString(), "[APF01]"));
+        Assert.True(Db.Repo<ESAddPropSettingRepo>().Delete(badge.Id.ToString(), "[APF01]"));
         Assert.Equal(0, Count("select count(*) from ES_DataField where FldId = " + badge.Id));
         Assert.Equal(0, Count("select count(*) from ES_UserAddPropSetting where FldId = " + badge.Id));
         Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = 9902 and APF01 is null"));
@@ -322,7 +313,7 @@ public class A03Tests
 
     // --- Users (J1..J16), through ESUserRepo as the server and the admin console call it.
 
-    private static ESUserRepo Users(string db = "") => Repo<ESUserRepo>(db);
+    private static ESUserRepo Users(string db = "") => Db.Repo<ESUserRepo>(db);
 
     private static ESUser Saved(string login, int deptId = 0, string pwd = null, string db = "")
     {
@@ -691,7 +682,7 @@ public class A03Tests
 
     // --- Departments (J18, J19).
 
-    private static ESDeptRepo Depts(string db = "") => Repo<ESDeptRepo>(db);
+    private static ESDeptRepo Depts(string db = "") => Db.Repo<ESDeptRepo>(db);
 
     [Fact]
     public void DepartmentsFormATreeWithAdmins()
@@ -811,21 +802,21 @@ public class A03Tests
         ESUser boss = Saved("a03chief"), agent = Saved("a03agent");
         var x = new ESBasic.ObjectManagement.Data.ESAgentSet { ClientID = boss.Id, BeginTime = DateTime.Now.AddDays(-1), DueTime = DateTime.Today.AddDays(3) };
         x.AddItem(agent.Id, 0, "");
-        var repo = Repo<ESAgentSetRepo>();
+        var repo = Db.Repo<ESAgentSetRepo>();
         Assert.True(repo.Save(ref x), repo.ErrDescription);
-        var cur = Repo<ESAgentSetRepo>().GetCurrent(boss.Id);
+        var cur = Db.Repo<ESAgentSetRepo>().GetCurrent(boss.Id);
         Assert.Equal(3, cur.holydays);
         Assert.Equal(agent.Id.ToString(), ((System.Xml.XmlElement)cur.Scope.FirstChild).GetAttribute("AgentUserID"));
         string clients = "";
-        Assert.True(Repo<ESAgentSetRepo>().GetClients(agent.Id, ref clients));
+        Assert.True(Db.Repo<ESAgentSetRepo>().GetClients(agent.Id, ref clients));
         Assert.StartsWith(boss.Id + "|N a03chief|", clients);
 
-        Assert.True(Repo<ESAgentSetRepo>().Revoke(ref x));
-        Assert.Null(Repo<ESAgentSetRepo>().GetCurrent(boss.Id));
+        Assert.True(Db.Repo<ESAgentSetRepo>().Revoke(ref x));
+        Assert.Null(Db.Repo<ESAgentSetRepo>().GetCurrent(boss.Id));
 
         x.DueTime = DateTime.Today;
-        Assert.True(Repo<ESAgentSetRepo>().Save(ref x));
-        repo = Repo<ESAgentSetRepo>();
+        Assert.True(Db.Repo<ESAgentSetRepo>().Save(ref x));
+        repo = Db.Repo<ESAgentSetRepo>();
         Assert.Null(repo.GetCurrent(boss.Id));
         Assert.Equal(31714, repo.ErrNumber);
         Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));

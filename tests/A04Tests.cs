@@ -12,18 +12,11 @@ using Xunit;
 [Collection("db")]
 public class A04Tests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     /// <summary>A business object stored through ESBORepo, as the repositories built on ES_BO store theirs.</summary>
     private static ESBO NewBO(string name, CESEnum_objType type = CESEnum_objType.objQry, int classId = 0)
     {
         var x = new ESBO { ObjName = name, ObjType = type, ClassId = classId };
-        ESBORepo repo = Repo<ESBORepo>();
+        ESBORepo repo = Db.Repo<ESBORepo>();
         Assert.True(repo.Save(ref x), repo.ErrDescription);
         return x;
     }
@@ -36,7 +29,7 @@ public class A04Tests
         var bo = new cBO { ObjId = objId, ObjId_0 = objId, ExistsInDB = true };
         foreach (cBOAci a in acl) bo.Acl.Add(a);
         foreach (int d in designers) bo.DesignAcl.Add(d.ToString(), new cBODesignAci { DesignerId = d, Dgn = true }, d);
-        cBORepo repo = Repo<cBORepo>();
+        cBORepo repo = Db.Repo<cBORepo>();
         Assert.True(repo.UpdAcl(ref bo), repo.ErrDescription);
     }
 
@@ -50,21 +43,21 @@ public class A04Tests
         SetAcl(a.ObjId, new[] { Grant(4101) }, 4102);
         SetAcl(b.ObjId, new[] { Grant(4101), Grant(4103) });
 
-        cBOs mine = Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4101 });
+        cBOs mine = Db.Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4101 });
         Assert.True(mine.ContainsId(a.ObjId) && mine.ContainsId(b.ObjId));
-        Assert.False(Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ContainsId(a.ObjId));
-        cBOs designed = Repo<cBORepo>().GetAllForDesigner(new CESType_FilterObj { OpType = -1, UserId = 4102 });
+        Assert.False(Db.Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ContainsId(a.ObjId));
+        cBOs designed = Db.Repo<cBORepo>().GetAllForDesigner(new CESType_FilterObj { OpType = -1, UserId = 4102 });
         Assert.Equal(new[] { a.ObjId }, designed.Select(x => x.ObjId));
 
         cBO bo = mine.ItemById(b.ObjId);
         bo.BoOrdNum = 7;
         var list = new cBOs();
         list.Add(bo);
-        cBORepo repo = Repo<cBORepo>();
+        cBORepo repo = Db.Repo<cBORepo>();
         Assert.True(repo.UpdateOrder(list), repo.ErrDescription);
-        Assert.Equal(7, Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ItemById(b.ObjId).BoOrdNum);
+        Assert.Equal(7, Db.Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4103 }).ItemById(b.ObjId).BoOrdNum);
         Assert.Equal(1, Count("select count(*) from ES_Log where OpDesc = 'j1 b'"));
-        Assert.Equal("", Repo<cBORepo>().GetOneByRtId("R-none").RtId);
+        Assert.Equal("", Db.Repo<cBORepo>().GetOneByRtId("R-none").RtId);
     }
 
     [Fact]
@@ -76,7 +69,7 @@ public class A04Tests
         Assert.Equal(1, Count("select count(*) from ES_Acl where ObjId = " + a.ObjId));
         Assert.Equal(2, Count("select count(*) from ES_AclDept where ObjId = " + a.ObjId));
         Assert.Equal(4114, Count("select UserId from ES_DesignAcl where ObjId = " + a.ObjId));
-        Assert.False(Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4111 }).ContainsId(a.ObjId));
+        Assert.False(Db.Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4111 }).ContainsId(a.ObjId));
     }
 
     [Fact]
@@ -85,13 +78,13 @@ public class A04Tests
         ESBO a = NewBO("copy a"), b = NewBO("copy b");
         SetAcl(a.ObjId, new[] { Grant(4121, true, true), Grant(4122, false) });
         SetAcl(b.ObjId, new[] { Grant(4121) });
-        cBORepo repo = Repo<cBORepo>();
+        cBORepo repo = Db.Repo<cBORepo>();
         Assert.True(repo.CopyUserAuthAssignPerson(4121, "4122,4123"), repo.ErrDescription);
 
         Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId = {a.ObjId} and UserId = 4122 and R = 0"));
         Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId = {a.ObjId} and UserId = 4123 and R = 1 and C = 1"));
-        Assert.True(Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4123 }).ContainsId(b.ObjId));
-        Assert.Throws<ESProgException>(() => Repo<cBORepo>().CopyUserAuthAssignPerson(4129, "4123"));
+        Assert.True(Db.Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4123 }).ContainsId(b.ObjId));
+        Assert.Throws<ESProgException>(() => Db.Repo<cBORepo>().CopyUserAuthAssignPerson(4129, "4123"));
     }
 
     // A04.J2
@@ -101,14 +94,14 @@ public class A04Tests
         ESBO x = NewBO("plain", CESEnum_objType.objSmsQry);
         Assert.NotEqual(0, x.ObjId);
         Assert.True(x.ExistsInDB);
-        ESBO read = Repo<ESBORepo>().GetOne(x.ObjId.ToString());
+        ESBO read = Db.Repo<ESBORepo>().GetOne(x.ObjId.ToString());
         Assert.Equal(CESEnum_objType.objSmsQry, read.ObjType);
         Assert.Equal("admin", read.CreUName);
 
         read.ObjName = "plain 2";
-        ESBORepo repo = Repo<ESBORepo>();
+        ESBORepo repo = Db.Repo<ESBORepo>();
         Assert.True(repo.Save(ref read), repo.ErrDescription);
-        Assert.Equal("plain 2", Repo<ESBORepo>().GetOne(x.ObjId.ToString()).ObjName);
+        Assert.Equal("plain 2", Db.Repo<ESBORepo>().GetOne(x.ObjId.ToString()).ObjName);
 
         IDBAccessor dba = DBHelper.CreateDba(Db.St);
         dba.BeginTrans();
@@ -116,9 +109,9 @@ public class A04Tests
         del.Connect(Db.St);
         Assert.True(del.Delete(x.ObjId, dba), del.ErrDescription);
         dba.RollbackTrans();
-        Assert.NotNull(Repo<ESBORepo>().GetOne(x.ObjId.ToString()));
-        Assert.True(Repo<ESBORepo>().Delete(x.ObjId, DBHelper.CreateDba(Db.St)));
-        Assert.Null(Repo<ESBORepo>().GetOne(x.ObjId.ToString()));
+        Assert.NotNull(Db.Repo<ESBORepo>().GetOne(x.ObjId.ToString()));
+        Assert.True(Db.Repo<ESBORepo>().Delete(x.ObjId, DBHelper.CreateDba(Db.St)));
+        Assert.Null(Db.Repo<ESBORepo>().GetOne(x.ObjId.ToString()));
     }
 
     // A04.J5
@@ -132,7 +125,7 @@ public class A04Tests
         SetAcl(q.ObjId, new[] { Grant(4131), Grant(4132) }, 4133);
         SetAcl(r.ObjId, new[] { Grant(4131, false, true) });
 
-        cMenuRepo menus = Repo<cMenuRepo>();
+        cMenuRepo menus = Db.Repo<cMenuRepo>();
         cMenus m = menus.GetAll(4131);
         Assert.True(m != null, menus.ErrDescription);
         Assert.Equal(new[] { "M", "M" }, m.Take(2).Select(i => i.ItmType));
@@ -140,23 +133,23 @@ public class A04Tests
         Assert.Equal("top-sub", m.Item(q.ObjId.ToString()).MenuPath);
         Assert.Equal("top", m.Item("M4502").Menu);
 
-        Assert.Equal(new[] { q.ObjId.ToString() }, Repo<cMenuRepo>().GetAll("4131,4132").Where(i => i.ItmType != "M").Select(i => i.Id));
+        Assert.Equal(new[] { q.ObjId.ToString() }, Db.Repo<cMenuRepo>().GetAll("4131,4132").Where(i => i.ItmType != "M").Select(i => i.Id));
         string logo = Path.GetTempFileName();
         File.WriteAllBytes(logo, new byte[] { 9, 8 });
         var bn = new cESBanner { BannerName = "menu bn" };
         bn.BaseObj.LogoPath = logo;
         bn.Items.Add(new cESBannerItem { ObjId = q.ObjId, ObjName = q.ObjName, IsStart = true });
-        Assert.True(Repo<cESBannerRepo>().Add(ref bn));
+        Assert.True(Db.Repo<cESBannerRepo>().Add(ref bn));
         SetAcl(bn.BannerId, new[] { Grant(4131) });
-        CESType_ESMenuItem icon = Repo<cMenuRepo>().GetAll(4131, withIcon: true).Item(bn.BannerId.ToString());
+        CESType_ESMenuItem icon = Db.Repo<cMenuRepo>().GetAll(4131, withIcon: true).Item(bn.BannerId.ToString());
         Assert.Equal(new byte[] { 9, 8 }, File.ReadAllBytes(icon.IconPath));
-        CESType_ESMenuItem onBanner = Repo<cMenuRepo>().GetAll(4131, bannerId: bn.BannerId).Single();
+        CESType_ESMenuItem onBanner = Db.Repo<cMenuRepo>().GetAll(4131, bannerId: bn.BannerId).Single();
         Assert.True(onBanner.ObjId == q.ObjId && onBanner.IsStart);
 
-        CESType_ESMenuItem d = Repo<cMenuRepo>().GetAllOfDesigner(4133).Single();
+        CESType_ESMenuItem d = Db.Repo<cMenuRepo>().GetAllOfDesigner(4133).Single();
         Assert.Equal("menu q", d.Name);
         Assert.Equal(".4501.4502.", d.Path);
-        Assert.Empty(Repo<cMenuRepo>().GetAllOfDesigner(4133, true));
+        Assert.Empty(Db.Repo<cMenuRepo>().GetAllOfDesigner(4133, true));
     }
 
     // A04.J6
@@ -166,83 +159,83 @@ public class A04Tests
         ESBO o1 = NewBO("bn obj 1"), o2 = NewBO("bn obj 2");
         var a = new cESBanner { BannerName = "bn a" };
         a.Items.Add(new cESBannerItem { ObjId = o1.ObjId, ObjName = o1.ObjName, IsStart = true });
-        cESBannerRepo repo = Repo<cESBannerRepo>();
+        cESBannerRepo repo = Db.Repo<cESBannerRepo>();
         Assert.True(repo.Add(ref a), repo.ErrDescription);
         var b = new cESBanner { BannerName = "bn b" };
-        Assert.True(Repo<cESBannerRepo>().Add(ref b));
+        Assert.True(Db.Repo<cESBannerRepo>().Add(ref b));
         Assert.Equal(a.OrdNo + 1, b.OrdNo);
 
-        cESBanner read = Repo<cESBannerRepo>().GetOne(a.BannerId);
+        cESBanner read = Db.Repo<cESBannerRepo>().GetOne(a.BannerId);
         Assert.Equal("bn a", read.BannerName);
         Assert.True(read.Items.Single().IsStart);
         read.BannerName = "bn a2";
         read.Items.Add(new cESBannerItem { ObjId = o2.ObjId, ObjName = o2.ObjName });
-        repo = Repo<cESBannerRepo>();
+        repo = Db.Repo<cESBannerRepo>();
         Assert.True(repo.Update(ref read), repo.ErrDescription);
-        read = Repo<cESBannerRepo>().GetOne(a.BannerId);
+        read = Db.Repo<cESBannerRepo>().GetOne(a.BannerId);
         Assert.Equal("bn a2", read.BaseObj.Name);
         Assert.Equal(new[] { o1.ObjId, o2.ObjId }, read.Items.Select(i => i.ObjId).OrderBy(i => i));
 
         SetAcl(a.BannerId, new[] { Grant(4141) });
         SetAcl(b.BannerId, new cBOAci[0], 4142);
-        Assert.Equal(new[] { a.BannerId }, Repo<cESBannerRepo>().GetAll(0, 4141).Select(x => x.BannerId));
-        Assert.Equal(new[] { b.BannerId }, Repo<cESBannerRepo>().GetDgnAll(0, 4142).Select(x => x.BannerId));
+        Assert.Equal(new[] { a.BannerId }, Db.Repo<cESBannerRepo>().GetAll(0, 4141).Select(x => x.BannerId));
+        Assert.Equal(new[] { b.BannerId }, Db.Repo<cESBannerRepo>().GetDgnAll(0, 4142).Select(x => x.BannerId));
 
-        Assert.True(Repo<cESBannerRepo>().SetOrder(b.BannerId + "," + a.BannerId));
-        Assert.True(Repo<cESBannerRepo>().GetOne(b.BannerId).OrdNo < Repo<cESBannerRepo>().GetOne(a.BannerId).OrdNo);
-        Assert.False(Repo<cESBannerRepo>().SetOrder(b.BannerId + ",-1"));
+        Assert.True(Db.Repo<cESBannerRepo>().SetOrder(b.BannerId + "," + a.BannerId));
+        Assert.True(Db.Repo<cESBannerRepo>().GetOne(b.BannerId).OrdNo < Db.Repo<cESBannerRepo>().GetOne(a.BannerId).OrdNo);
+        Assert.False(Db.Repo<cESBannerRepo>().SetOrder(b.BannerId + ",-1"));
 
-        Assert.True(Repo<cESBannerRepo>().Delete(a.BannerId));
-        Assert.Equal(0, Repo<cESBannerRepo>().GetOne(a.BannerId).BannerId);
+        Assert.True(Db.Repo<cESBannerRepo>().Delete(a.BannerId));
+        Assert.Equal(0, Db.Repo<cESBannerRepo>().GetOne(a.BannerId).BannerId);
         Assert.Equal(0, Count("select count(*) from ES_BannerItem where BannerId = " + a.BannerId));
         Assert.Equal(0, Count("select count(*) from ES_Acl where ObjId = " + a.BannerId));
-        Assert.False(Repo<cESBannerRepo>().Delete(0));
+        Assert.False(Db.Repo<cESBannerRepo>().Delete(0));
     }
 
     [Fact]
     public void ABannerNameIsUniqueOnAddAndOnRename()
     {
         var a = new cESBanner { BannerName = "bn dup" };
-        Assert.True(Repo<cESBannerRepo>().Add(ref a));
+        Assert.True(Db.Repo<cESBannerRepo>().Add(ref a));
         var again = new cESBanner { BannerName = "bn dup" };
-        cESBannerRepo repo = Repo<cESBannerRepo>();
+        cESBannerRepo repo = Db.Repo<cESBannerRepo>();
         Assert.False(repo.Add(ref again));
         Assert.NotEqual("", repo.ErrDescription);
 
         var b = new cESBanner { BannerName = "bn other" };
-        Assert.True(Repo<cESBannerRepo>().Add(ref b));
-        cESBanner read = Repo<cESBannerRepo>().GetOne(b.BannerId);
+        Assert.True(Db.Repo<cESBannerRepo>().Add(ref b));
+        cESBanner read = Db.Repo<cESBannerRepo>().GetOne(b.BannerId);
         read.BannerName = "bn dup";
-        repo = Repo<cESBannerRepo>();
+        repo = Db.Repo<cESBannerRepo>();
         Assert.False(repo.Update(ref read));
-        Assert.Equal("bn other", Repo<cESBannerRepo>().GetOne(b.BannerId).BannerName);
+        Assert.Equal("bn other", Db.Repo<cESBannerRepo>().GetOne(b.BannerId).BannerName);
     }
 
     // A04.J8
     [Fact]
     public void PersonalDataFiltersAreSavedListedAndDeleted()
     {
-        cDataFilterRepo repo = Repo<cDataFilterRepo>();
+        cDataFilterRepo repo = Db.Repo<cDataFilterRepo>();
         var f = new CESType_DataFilter { RtId = "R4151", UserId = 4151, FilterName = "df mine", DataFilter = "<f/>", TvType = 1 };
         Assert.True(repo.SetDataFilter(ref f), repo.ErrDescription);
         Assert.NotEqual(0, f.DfId);
         var list = new ESDataFilters();
         list.Add(new CESType_DataFilter { RtId = "R4151", UserId = 4151, FilterName = "df tmp", TvType = 0 });
-        Assert.True(Repo<cDataFilterRepo>().Save(ref list));
+        Assert.True(Db.Repo<cDataFilterRepo>().Save(ref list));
 
-        Assert.Equal(new[] { "df mine" }, Repo<cDataFilterRepo>().GetAll(4151, "R4151", -1, 0, 0, false).Select(x => x.FilterName));
-        Assert.Equal(new[] { "df tmp" }, Repo<cDataFilterRepo>().GetAll(4151, "R4151", -1).Select(x => x.FilterName));
-        Assert.Equal("<f/>", Repo<cDataFilterRepo>().GetFilters(f.DfId));
+        Assert.Equal(new[] { "df mine" }, Db.Repo<cDataFilterRepo>().GetAll(4151, "R4151", -1, 0, 0, false).Select(x => x.FilterName));
+        Assert.Equal(new[] { "df tmp" }, Db.Repo<cDataFilterRepo>().GetAll(4151, "R4151", -1).Select(x => x.FilterName));
+        Assert.Equal("<f/>", Db.Repo<cDataFilterRepo>().GetFilters(f.DfId));
 
         f.FilterDesc = "changed";
-        Assert.True(Repo<cDataFilterRepo>().SetDataFilter(ref f));
-        Assert.Equal("changed", Repo<cDataFilterRepo>().GetDataFilter(f.DfId).FilterDesc);
-        Assert.True(Repo<cDataFilterRepo>().ExistsName(0, "df mine"));
-        Assert.False(Repo<cDataFilterRepo>().ExistsName(f.DfId, "df mine"));
+        Assert.True(Db.Repo<cDataFilterRepo>().SetDataFilter(ref f));
+        Assert.Equal("changed", Db.Repo<cDataFilterRepo>().GetDataFilter(f.DfId).FilterDesc);
+        Assert.True(Db.Repo<cDataFilterRepo>().ExistsName(0, "df mine"));
+        Assert.False(Db.Repo<cDataFilterRepo>().ExistsName(f.DfId, "df mine"));
 
-        Assert.True(Repo<cDataFilterRepo>().DeleteFilters(f.DfId + "," + list[0].DfId));
-        Assert.Null(Repo<cDataFilterRepo>().GetDataFilter(f.DfId));
-        Assert.Equal("", Repo<cDataFilterRepo>().GetFilters(f.DfId));
+        Assert.True(Db.Repo<cDataFilterRepo>().DeleteFilters(f.DfId + "," + list[0].DfId));
+        Assert.Null(Db.Repo<cDataFilterRepo>().GetDataFilter(f.DfId));
+        Assert.Equal("", Db.Repo<cDataFilterRepo>().GetFilters(f.DfId));
     }
 
     // A04.J9
@@ -347,28 +340,28 @@ public class A04Tests
         SetAcl(bo.ObjId, new[] { Grant(1, true, true), Grant(2, true, false) });
         string rtId = "";
         cUserTmpAcl acl = null;
-        cACMgr mgr = Repo<cACMgr>();
+        cACMgr mgr = Db.Repo<cACMgr>();
         Assert.True(mgr.UserCanNewCase(CESEnum_KeyName.esByNo, "A04C", 1, ref rtId, ref acl), mgr.ErrDescription);
         Assert.Equal("rt_a04c", rtId);
-        Assert.False(Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esById, "rt_a04c", 2, ref rtId, ref acl));
+        Assert.False(Db.Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esById, "rt_a04c", 2, ref rtId, ref acl));
         Assert.False(acl.create);
-        Assert.False(Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esbyname, "no such form", 1, ref rtId, ref acl));
+        Assert.False(Db.Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esbyname, "no such form", 1, ref rtId, ref acl));
     }
 
     // A04.J4
     [Fact]
     public void DesignOfStandardsAndDomainsIsHandedOverAndTheGiversRecentListCleared()
     {
-        var users = Repo<ESUserRepo>();
+        var users = Db.Repo<ESUserRepo>();
         var to = new ESUser { Name = "Heir", Login = "a04heir" };
         Assert.True(users.Save(ref to), users.ErrDescription);
         Db.Exec("insert into ES_FillStd (StdId, StdName, CreUId) values (9401, 'a04 std', 1)");
         Db.Exec("insert into ES_URecent (UserId, RecType, RecNo) values (1, 'T', 1)");
-        cACMgr mgr = Repo<cACMgr>();
+        cACMgr mgr = Db.Repo<cACMgr>();
         Assert.True(mgr.HandOverDesign(1, to.Id, false, "<x sStdIds=\"9401\"/>"), mgr.ErrDescription);
         Assert.Equal(to.Id, Count("select CreUId from ES_FillStd where StdId = 9401"));
         Assert.Equal(0, Count("select count(*) from ES_URecent where UserId = 1"));
-        Assert.True(Repo<cACMgr>().HandOverDesign(1, 999999));   // no such heir: nothing to hand over
+        Assert.True(Db.Repo<cACMgr>().HandOverDesign(1, 999999));   // no such heir: nothing to hand over
     }
 
     // A04.J7
@@ -377,17 +370,17 @@ public class A04Tests
     {
         var link = new ESOuterLink { Name = "a04 portal", Url = "http://127.0.0.1/p", IfShow = true };
         link.Acl.Add(new CESType_OuterLinkAci { RoleId = 2, AllDept = true });
-        ESOuterLinkRepo repo = Repo<ESOuterLinkRepo>();
+        ESOuterLinkRepo repo = Db.Repo<ESOuterLinkRepo>();
         Assert.True(repo.Add(link), repo.ErrDescription);
-        ESOuterLink read = Repo<ESOuterLinkRepo>().GetOne("a04 portal");
+        ESOuterLink read = Db.Repo<ESOuterLinkRepo>().GetOne("a04 portal");
         Assert.Equal(link.Id, read.Id);
         Assert.Equal("http://127.0.0.1/p", read.Url);
-        Assert.Equal(2, Repo<ESOuterLinkRepo>().GetAcl(link.Id).Single().RoleId);
+        Assert.Equal(2, Db.Repo<ESOuterLinkRepo>().GetAcl(link.Id).Single().RoleId);
         read.Url = "http://127.0.0.1/q";
-        Assert.True(Repo<ESOuterLinkRepo>().Update(read));
-        Assert.Equal("http://127.0.0.1/q", Repo<ESOuterLinkRepo>().GetOne(link.Id).Url);
-        Assert.Contains(Repo<ESOuterLinkRepo>().GetAll(), l => l.Id == link.Id);
-        Assert.True(Repo<ESOuterLinkRepo>().Delete(link.Id));
+        Assert.True(Db.Repo<ESOuterLinkRepo>().Update(read));
+        Assert.Equal("http://127.0.0.1/q", Db.Repo<ESOuterLinkRepo>().GetOne(link.Id).Url);
+        Assert.Contains(Db.Repo<ESOuterLinkRepo>().GetAll(), l => l.Id == link.Id);
+        Assert.True(Db.Repo<ESOuterLinkRepo>().Delete(link.Id));
         Assert.Equal(0, Count("select count(*) from ES_OuterLinkAcl where LinkId = " + link.Id));
     }
 
@@ -397,13 +390,13 @@ public class A04Tests
     {
         var map = new cESMap { MapName = "a04 map", MapSpec = "<map><n id='1'/></map>" };
         map.BaseObj.Name = "a04 map";
-        cESMapRepo repo = Repo<cESMapRepo>();
+        cESMapRepo repo = Db.Repo<cESMapRepo>();
         Assert.True(repo.Add(ref map), repo.ErrDescription);
-        cESMap read = Repo<cESMapRepo>().GetOne(map.MapId);
+        cESMap read = Db.Repo<cESMapRepo>().GetOne(map.MapId);
         Assert.Equal("a04 map", read.MapName);
         Assert.Equal("<map><n id=\"1\" /></map>", read.MapSpec);
 
-        Assert.True(Repo<cESMapRepo>().Delete(map.MapId));
+        Assert.True(Db.Repo<cESMapRepo>().Delete(map.MapId));
         Assert.Equal(0, Count("select count(*) from ES_FuncMap where MapId = " + map.MapId));
     }
 }

@@ -7,13 +7,6 @@ using Xunit;
 [Collection("db")]
 public class A05Tests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     /// <summary>A data table row and its physical table (with the "_wi" and "_bak" copies when copies), as a created table has.</summary>
     private static int MadeTable(string name, bool copies = true)
     {
@@ -38,23 +31,23 @@ public class A05Tests
     {
         int dtId = MadeTable("A05_Fld");
         ESDBField f = NewField(dtId, "A05_Fld", "Amount");
-        ESDBFieldRepo repo = Repo<ESDBFieldRepo>();
+        ESDBFieldRepo repo = Db.Repo<ESDBFieldRepo>();
         Assert.True(repo.Save(ref f, true), repo.ErrDescription);
         Assert.True(f.Id > 0 && f.ExistsInDB);
         foreach (string t in new[] { "A05_Fld", "A05_Fld_wi", "A05_Fld_bak" }) Assert.Equal("integer", ColType(t, "Amount"));
 
-        Assert.Equal("Amount", Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
+        Assert.Equal("Amount", Db.Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
         f.Name = "Total";
         f.InnerType = "decimal(18,2)";
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, true));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f, true));
         Assert.Equal("", ColType("A05_Fld", "Amount"));
         foreach (string t in new[] { "A05_Fld", "A05_Fld_wi", "A05_Fld_bak" }) Assert.Equal("numeric", ColType(t, "Total"));
-        Assert.Equal("Total", Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
+        Assert.Equal("Total", Db.Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
 
         f.IsVirtual = true;
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, true));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f, true));
         Assert.Equal("", ColType("A05_Fld_bak", "Total"));
-        Assert.Equal(0, Repo<ESDBFieldRepo>().GetAllSimple(dtId).Count);
+        Assert.Equal(0, Db.Repo<ESDBFieldRepo>().GetAllSimple(dtId).Count);
     }
 
     [Fact]
@@ -62,12 +55,12 @@ public class A05Tests
     {
         int dtId = MadeTable("A05_Plain", false);
         ESDBField f = NewField(dtId, "A05_Plain", "Qty");
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, false));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f, false));
         Assert.Equal("", ColType("A05_Plain", "Qty"));
         ESDBField h = NewField(dtId, "A05_Plain", "Note", "nvarchar(20)", 2);
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref h, true));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref h, true));
         Assert.Equal("character varying", ColType("A05_Plain", "Note"));
-        ESDBFields all = Repo<ESDBFieldRepo>().GetAllSimple(dtId);
+        ESDBFields all = Db.Repo<ESDBFieldRepo>().GetAllSimple(dtId);
         Assert.Equal(new[] { "Qty", "Note" }, new[] { all.Item(0).Name, all.Item(1).Name });
     }
 
@@ -76,9 +69,9 @@ public class A05Tests
     {
         int dtId = MadeTable("A05_Dup", false);
         ESDBField f = NewField(dtId, "A05_Dup", "Code");
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref f));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f));
         ESDBField again = NewField(dtId, "A05_Dup", "Code");
-        ESDBFieldRepo repo = Repo<ESDBFieldRepo>();
+        ESDBFieldRepo repo = Db.Repo<ESDBFieldRepo>();
         Assert.False(repo.Save(ref again));
         Assert.NotEqual("", repo.ErrDescription);
     }
@@ -88,14 +81,14 @@ public class A05Tests
     {
         int dtId = MadeTable("A05_Ref", false);
         ESDBField used = NewField(dtId, "A05_Ref", "Used"), free = NewField(dtId, "A05_Ref", "Free", "int", 2);
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref used) && Repo<ESDBFieldRepo>().Save(ref free));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref used) && Db.Repo<ESDBFieldRepo>().Save(ref free));
         Db.Exec($"insert into ES_RuleRel_DtFld(RuleId,FldId) values ('r1',{used.Id}); insert into ES_IdxFld(IdxId,FldId) values (77,{free.Id})");
-        ESDBFieldRepo repo = Repo<ESDBFieldRepo>();
+        ESDBFieldRepo repo = Db.Repo<ESDBFieldRepo>();
         Assert.False(repo.Delete(dtId, used.Id.ToString()));
         Assert.NotEqual("", repo.ErrDescription);
-        Assert.True(Repo<ESDBFieldRepo>().Delete(dtId, free.Id.ToString()));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Delete(dtId, free.Id.ToString()));
         Assert.Equal(0, Db.Query($"select 1 from ES_IdxFld where FldId={free.Id}").rowCount);
-        Assert.Equal(1, Repo<ESDBFieldRepo>().GetAllSimple(dtId).Count);
+        Assert.Equal(1, Db.Repo<ESDBFieldRepo>().GetAllSimple(dtId).Count);
     }
 
     [Fact]
@@ -104,8 +97,8 @@ public class A05Tests
         int dtId = MadeTable("A05_Fp", false);
         ESDBField f = NewField(dtId, "A05_Fp", "Fp", "ntext");
         f.BaseType = (CESEnum_BaseType)11;
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref f));
-        ESDBFields fps = Repo<ESDBFieldRepo>().GetAllFpTmpFields();
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f));
+        ESDBFields fps = Db.Repo<ESDBFieldRepo>().GetAllFpTmpFields();
         Assert.Contains(fps, x => x.Id == f.Id && x.DtId == dtId && x.BaseType == (CESEnum_BaseType)11);
     }
 
@@ -123,27 +116,27 @@ public class A05Tests
     {
         int dtId = MadeTable("A05_Idx");
         ESDBField a = NewField(dtId, "A05_Idx", "A"), b = NewField(dtId, "A05_Idx", "B", "int", 2);
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref a, true) && Repo<ESDBFieldRepo>().Save(ref b, true));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref a, true) && Db.Repo<ESDBFieldRepo>().Save(ref b, true));
         var idxs = new ESDBIndexs();
         idxs.Add(NewIndex(dtId, "A05_Idx", "IX_A05", true, a, b));
-        ESDBIndexRepo repo = Repo<ESDBIndexRepo>();
+        ESDBIndexRepo repo = Db.Repo<ESDBIndexRepo>();
         Assert.True(repo.Save(ref idxs), repo.ErrDescription);
         Assert.True(IndexExists("A05_Idx$IX_A05") && IndexExists("A05_Idx_wi$IX_A05"));
         Db.Exec("insert into A05_Idx(Id,A,B) values (1,1,1)");
         Assert.Throws<Xunit.Sdk.TrueException>(() => Db.Exec("insert into A05_Idx(Id,A,B) values (2,1,1)"));
 
-        ESDBIndexs read = Repo<ESDBIndexRepo>().GetAll(dtId);
+        ESDBIndexs read = Db.Repo<ESDBIndexRepo>().GetAll(dtId);
         ESDBIndex x = read.Item("IX_A05");
         Assert.True(x.IsUnique);
         Assert.Equal(new[] { "A", "B" }, new[] { x.FldItem(0).FldName, x.FldItem(1).FldName });
-        Assert.Equal(1, Repo<ESDBIndexRepo>().GetAll(dtId, b.Id.ToString()).Count);
+        Assert.Equal(1, Db.Repo<ESDBIndexRepo>().GetAll(dtId, b.Id.ToString()).Count);
 
         x.IsDelete = true;
         var del = new ESDBIndexs();
         del.Add(x);
-        Assert.True(Repo<ESDBIndexRepo>().Save(ref del));
+        Assert.True(Db.Repo<ESDBIndexRepo>().Save(ref del));
         Assert.False(IndexExists("A05_Idx$IX_A05") || IndexExists("A05_Idx_wi$IX_A05"));
-        Assert.Equal(0, Repo<ESDBIndexRepo>().GetAll(dtId).Count);
+        Assert.Equal(0, Db.Repo<ESDBIndexRepo>().GetAll(dtId).Count);
     }
 
     [Fact]
@@ -151,14 +144,14 @@ public class A05Tests
     {
         int dtId = MadeTable("A05_Idx2", false);
         ESDBField a = NewField(dtId, "A05_Idx2", "A");
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref a, true));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref a, true));
         ESDBIndex one = NewIndex(dtId, "A05_Idx2", "IX_A05_Idx2", false, a);
-        Assert.True(Repo<ESDBIndexRepo>().Save(ref one));
-        ESDBIndexs all = Repo<ESDBIndexRepo>().GetAll(dtId);
+        Assert.True(Db.Repo<ESDBIndexRepo>().Save(ref one));
+        ESDBIndexs all = Db.Repo<ESDBIndexRepo>().GetAll(dtId);
         Assert.Equal("IX_A05_Idx2_1", all.GetIdxName("A05_Idx2"));
         Assert.False(all.CheckNameUnique("IX_A05_Idx2"));
         ESDBIndex same = NewIndex(dtId, "A05_Idx2", "IX_A05_Idx2", false, a);
-        ESDBIndexRepo repo = Repo<ESDBIndexRepo>();
+        ESDBIndexRepo repo = Db.Repo<ESDBIndexRepo>();
         Assert.False(repo.Save(ref same));
         Assert.NotEqual("", repo.ErrDescription);
     }
@@ -178,35 +171,35 @@ public class A05Tests
     public void DataTableIsDefinedCreatedWithItsCopiesChangedAndDeleted()
     {
         ESDBTable dt = NewDt("A05_Order", Fld("OrderNo", true, "nvarchar(20)"), Fld("Qty", false, "int", 1));
-        ESDBTableRepo repo = Repo<ESDBTableRepo>();
+        ESDBTableRepo repo = Db.Repo<ESDBTableRepo>();
         Assert.True(repo.Save(ref dt), repo.ErrDescription);
         Assert.True(dt.Id > 0 && dt.ExistsInDB);
-        Assert.True(Repo<ESDBTableRepo>().CheckDtExist("A05_Order"));
-        Assert.False(Repo<ESDBTableRepo>().CheckDtExist("A05_NoSuch"));
+        Assert.True(Db.Repo<ESDBTableRepo>().CheckDtExist("A05_Order"));
+        Assert.False(Db.Repo<ESDBTableRepo>().CheckDtExist("A05_NoSuch"));
 
-        dt = Repo<ESDBTableRepo>().GetOne("A05_Order");
+        dt = Db.Repo<ESDBTableRepo>().GetOne("A05_Order");
         Assert.Equal(new[] { "OrderNo", "Qty" }, new[] { dt.Fields.Item(0).Name, dt.Fields.Item(1).Name });
         Assert.True(dt.Fields.Item(1).Id > dt.Fields.Item(0).Id);
-        foreach (int mode in new[] { 0, 1, 2 }) Assert.True(Repo<ESDBTableRepo>().CreateSpecialTable(dt, mode));
+        foreach (int mode in new[] { 0, 1, 2 }) Assert.True(Db.Repo<ESDBTableRepo>().CreateSpecialTable(dt, mode));
         Assert.Equal("character varying", ColType("A05_Order_bak", "OrderNo"));
         Assert.Equal("integer", ColType("A05_Order_wi", "ExcelServerRn"));
         Assert.True(IndexExists("A05_Order_wi$idx1") && IndexExists("A05_Order$idx2"));
-        Assert.True(Repo<ESDBTableRepo>().CreateSpecialTable(dt, 1));
+        Assert.True(Db.Repo<ESDBTableRepo>().CreateSpecialTable(dt, 1));
 
         dt.Created = true;
         ESDBField note = Fld("Note", false, "nvarchar(100)", 2);
         note.DtName = dt.Name;
         dt.Fields.Add(note.Name, note, 0);
         dt.Fields.Remove("Qty");
-        Assert.True(Repo<ESDBTableRepo>().Save(ref dt));
+        Assert.True(Db.Repo<ESDBTableRepo>().Save(ref dt));
         foreach (string t in new[] { "A05_Order", "A05_Order_wi", "A05_Order_bak" }) Assert.Equal("character varying", ColType(t, "Note"));
-        dt = Repo<ESDBTableRepo>().GetOne(dt.Id);
+        dt = Db.Repo<ESDBTableRepo>().GetOne(dt.Id);
         Assert.True(dt.Created);
         Assert.Equal(new[] { "OrderNo", "Note" }, new[] { dt.Fields.Item(0).Name, dt.Fields.Item(1).Name });
         Assert.Equal(1, Db.Query("select 1 from information_schema.table_constraints where table_name='a05_order' and constraint_type='PRIMARY KEY'").rowCount);
 
-        Assert.True(Repo<ESDBTableRepo>().Delete(dt.Id));
-        ESDBTableRepo after = Repo<ESDBTableRepo>();
+        Assert.True(Db.Repo<ESDBTableRepo>().Delete(dt.Id));
+        ESDBTableRepo after = Db.Repo<ESDBTableRepo>();
         Assert.Null(after.GetOne("A05_Order"));
         Assert.NotEqual("", after.ErrDescription);
         Assert.Equal(0, Db.Query($"select 1 from ES_DataField where DtId={dt.Id}").rowCount);
@@ -216,16 +209,16 @@ public class A05Tests
     public void DataTableNameIsUniqueAndAReferencedTableIsKept()
     {
         ESDBTable a = NewDt("A05_Same", Fld("X")), b = NewDt("A05_Same", Fld("Y"));
-        Assert.True(Repo<ESDBTableRepo>().Save(ref a));
-        ESDBTableRepo repo = Repo<ESDBTableRepo>();
+        Assert.True(Db.Repo<ESDBTableRepo>().Save(ref a));
+        ESDBTableRepo repo = Db.Repo<ESDBTableRepo>();
         Assert.False(repo.Save(ref b));
         Assert.NotEqual("", repo.ErrDescription);
 
         Db.Exec($"insert into ES_DataRef(ObjType,ObjId,RefType,RefId) values (1,{a.Id},9,'q1')");
-        repo = Repo<ESDBTableRepo>();
+        repo = Db.Repo<ESDBTableRepo>();
         Assert.False(repo.Delete(a.Id));
         Assert.NotEqual("", repo.ErrDescription);
-        Assert.NotNull(Repo<ESDBTableRepo>().GetOne(a.Id));
+        Assert.NotNull(Db.Repo<ESDBTableRepo>().GetOne(a.Id));
     }
 
     // A05.J2
@@ -235,33 +228,33 @@ public class A05Tests
         ESDBTable a = NewDt("A05_ListA", Fld("Fp")), b = NewDt("A05_ListB", Fld("V"));
         a.Fields.Item(0).BaseType = (CESEnum_BaseType)11;
         a.Created = true;
-        Assert.True(Repo<ESDBTableRepo>().Save(ref a) && Repo<ESDBTableRepo>().Save(ref b));
+        Assert.True(Db.Repo<ESDBTableRepo>().Save(ref a) && Db.Repo<ESDBTableRepo>().Save(ref b));
 
-        ESDBTables created = Repo<ESDBTableRepo>().GetAll(new CESType_FilterTable { createdOnly = true, dtNames = "A05_ListA,A05_ListB" });
+        ESDBTables created = Db.Repo<ESDBTableRepo>().GetAll(new CESType_FilterTable { createdOnly = true, dtNames = "A05_ListA,A05_ListB" });
         Assert.Equal(new[] { "A05_ListA" }, new[] { created.Item(0).Name });
         Assert.Equal(1, created.Count);
-        ESDBTables both = Repo<ESDBTableRepo>().GetAll(new CESType_FilterTable { dtIds = a.Id + "," + b.Id, tableType = 1 }, false);
+        ESDBTables both = Db.Repo<ESDBTableRepo>().GetAll(new CESType_FilterTable { dtIds = a.Id + "," + b.Id, tableType = 1 }, false);
         Assert.Equal(2, both.Count);
         Assert.Equal(0, both.Item("A05_ListB").Fields.Count);
-        Assert.Contains(Repo<ESDBTableRepo>().GetHaveFpTmpTables(), t => t.Id == a.Id);
+        Assert.Contains(Db.Repo<ESDBTableRepo>().GetHaveFpTmpTables(), t => t.Id == a.Id);
 
-        ESDBTables xml = Repo<ESDBTableRepo>().GetAllFromXml("<dd><tabs><tab name='T1' dispName='Orders'><flds><fld name='N' dispName='No' dt='3' isPK='1'/>" +
+        ESDBTables xml = Db.Repo<ESDBTableRepo>().GetAllFromXml("<dd><tabs><tab name='T1' dispName='Orders'><flds><fld name='N' dispName='No' dt='3' isPK='1'/>" +
             "<fld name='D' dispName='Day' dt='4'/></flds></tab><tab name='T2' dispName='Other'/></tabs></dd>", "T1");
         ESDBTable t1 = xml.Item("Orders");
         Assert.Equal(1, xml.Count);
         Assert.True(t1.Fields.Item("No").IsPk);
         Assert.Equal(CESEnum_BaseType.esBaseTypeDate, t1.Fields.Item("Day").BaseType);
-        ESDBTableRepo repo = Repo<ESDBTableRepo>();
+        ESDBTableRepo repo = Db.Repo<ESDBTableRepo>();
         Assert.Null(repo.GetAllFromXml("<dd><tabs><tab name='T' dispName='T'><flds><fld name='x' dt='text'/></flds></tab></tabs></dd>"));
         Assert.NotEqual("", repo.ErrDescription);
 
         Assert.False(repo.CheckCanUseOpenquery(new ESDBTables()));
         Assert.False(repo.CheckCanUseOpenquery(created));
-        IESRecordset info = Repo<ESDBTableRepo>().GetUserDBTableInfo();
+        IESRecordset info = Db.Repo<ESDBTableRepo>().GetUserDBTableInfo();
         Assert.NotNull(info);
     }
 
-    private static ESFT.ESDataDomainRepo Domains() => Repo<ESFT.ESDataDomainRepo>();
+    private static ESFT.ESDataDomainRepo Domains() => Db.Repo<ESFT.ESDataDomainRepo>();
 
     // A05.J5
     [Fact]
@@ -281,7 +274,7 @@ public class A05Tests
         int dtId = MadeTable("A05_Dom", false);
         ESDBField f = NewField(dtId, "A05_Dom", "Code", "nvarchar(12)");
         f.DataType = "A05Code";
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref f, true));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f, true));
         d = Domains().GetOne("A05Code");
         Assert.True(d.Used);
         d.DataLen = 30;
@@ -300,11 +293,11 @@ public class A05Tests
         int dtId = MadeTable("A05_DomUse", false);
         ESDBField f = NewField(dtId, "A05_DomUse", "Amt", d.InnerType);
         f.DataType = "A05Used";
-        Assert.True(Repo<ESDBFieldRepo>().Save(ref f));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f));
         ESFT.ESDataDomainRepo repo = Domains();
         Assert.False(repo.Delete("A05Used"));
         Assert.Equal(4406, repo.ErrNumber);
-        Assert.True(Repo<ESDBFieldRepo>().Delete(dtId, f.Id.ToString()));
+        Assert.True(Db.Repo<ESDBFieldRepo>().Delete(dtId, f.Id.ToString()));
         Assert.True(Domains().Delete("A05Used"));
         Assert.Equal(0, Domains().GetOne("A05Used").Id);
     }
@@ -313,22 +306,22 @@ public class A05Tests
     [Fact]
     public void ReferencesAreRecordedReplacedAndProtectTheObjectsUsed()
     {
-        var refs = Repo<ESDataRef>();
+        var refs = Db.Repo<ESDataRef>();
         Assert.True(refs.SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A05q1", "", "", "9001,9002", "9101"), refs.ErrDescription);
-        Assert.False(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
-        Assert.False(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDF, "9101", true));
-        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9101"));
-        IDataRefList list = Repo<ESDataRef>().GetRefList_(Enum_DataRef_RefType.eRefInQry, "9001,9002", "", "", "");
+        Assert.False(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
+        Assert.False(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDF, "9101", true));
+        Assert.True(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9101"));
+        IDataRefList list = Db.Repo<ESDataRef>().GetRefList_(Enum_DataRef_RefType.eRefInQry, "9001,9002", "", "", "");
         Assert.Equal(new[] { 9001, 9002 }, list.Select(r => r.ObjId).OrderBy(x => x));
 
-        Assert.True(Repo<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A05q1", "", "", "9002"));
-        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
-        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDF, "9101"));
-        Assert.False(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001,9002"));
-        ESDataRef bad = Repo<ESDataRef>();
+        Assert.True(Db.Repo<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A05q1", "", "", "9002"));
+        Assert.True(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
+        Assert.True(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDF, "9101"));
+        Assert.False(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001,9002"));
+        ESDataRef bad = Db.Repo<ESDataRef>();
         Assert.False(bad.SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A05q2", "", "", "x"));
         Assert.NotEqual("", bad.ErrDescription);
-        Assert.True(Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
+        Assert.True(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
     }
 
     // A05.J8 and A05.J7: the facade registers a batch of tables; a field renamed afterwards is saved with the rename

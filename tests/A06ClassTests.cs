@@ -6,17 +6,10 @@ using Xunit;
 [Collection("db")]
 public class A06ClassTests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     private static ESStdClassItem SavedClass(string name, CESEnum_StdType type, int superId = 0, int ord = 0)
     {
         var x = new ESStdClassItem { Name = name, StdType = type, SuperId = superId, OrdNum = ord };
-        ESStdClassRepo repo = Repo<ESStdClassRepo>();
+        ESStdClassRepo repo = Db.Repo<ESStdClassRepo>();
         Assert.True(repo.Save(ref x), repo.ErrDescription);
         return x;
     }
@@ -26,20 +19,20 @@ public class A06ClassTests
     {
         ESStdClassItem root = SavedClass("A06Root", CESEnum_StdType.stdList);
         ESStdClassItem b = SavedClass("B", CESEnum_StdType.stdList, root.Id, 2), a = SavedClass("A", CESEnum_StdType.stdList, root.Id, 1);
-        ESStdClassItem read = Repo<ESStdClassRepo>().GetOne(b.Id);
+        ESStdClassItem read = Db.Repo<ESStdClassRepo>().GetOne(b.Id);
         Assert.Equal("A06Root,B", read.FullName);
         Assert.Equal($".{root.Id}.{b.Id}.", read.Path);
 
-        ESStdClass all = Repo<ESStdClassRepo>().GetAll(CESEnum_StdType.stdList);
+        ESStdClass all = Db.Repo<ESStdClassRepo>().GetAll(CESEnum_StdType.stdList);
         Assert.Equal(new[] { "A06Root", "A", "B" }, all.Where(c => c.Id == root.Id || c.SuperId == root.Id).Select(c => c.Name));
-        Assert.True(Repo<ESStdClassRepo>().UpdateSubOrder(root.Id, b.Id + "," + a.Id, (int)CESEnum_StdType.stdList));
-        all = Repo<ESStdClassRepo>().GetAll(((int)CESEnum_StdType.stdList).ToString());
+        Assert.True(Db.Repo<ESStdClassRepo>().UpdateSubOrder(root.Id, b.Id + "," + a.Id, (int)CESEnum_StdType.stdList));
+        all = Db.Repo<ESStdClassRepo>().GetAll(((int)CESEnum_StdType.stdList).ToString());
         Assert.Equal(new[] { "B", "A" }, all.Where(c => c.SuperId == root.Id).Select(c => c.Name));
 
         b.Name = "B2";
-        Assert.True(Repo<ESStdClassRepo>().Save(ref b));
-        Assert.Equal("A06Root,B2", Repo<ESStdClassRepo>().GetOne(b.Id).FullName);
-        Assert.Empty(Repo<ESStdClassRepo>().GetAll(CESEnum_StdType.stdTree).Where(c => c.Id == root.Id));
+        Assert.True(Db.Repo<ESStdClassRepo>().Save(ref b));
+        Assert.Equal("A06Root,B2", Db.Repo<ESStdClassRepo>().GetOne(b.Id).FullName);
+        Assert.Empty(Db.Repo<ESStdClassRepo>().GetAll(CESEnum_StdType.stdTree).Where(c => c.Id == root.Id));
     }
 
     [Fact]
@@ -47,26 +40,26 @@ public class A06ClassTests
     {
         ESStdClassItem root = SavedClass("A06Uniq", CESEnum_StdType.stdTree);
         SavedClass("X", CESEnum_StdType.stdTree, root.Id);
-        ESStdClassRepo repo = Repo<ESStdClassRepo>();
+        ESStdClassRepo repo = Db.Repo<ESStdClassRepo>();
         Assert.False(repo.CheckUnique(root.Id, (int)CESEnum_StdType.stdTree, "X"));
         Assert.NotEqual("", repo.ErrDescription);
-        Assert.True(Repo<ESStdClassRepo>().CheckUnique(root.Id, (int)CESEnum_StdType.stdList, "X"));
+        Assert.True(Db.Repo<ESStdClassRepo>().CheckUnique(root.Id, (int)CESEnum_StdType.stdList, "X"));
         var again = new ESStdClassItem { Name = "X", StdType = CESEnum_StdType.stdTree, SuperId = root.Id };
-        Assert.False(Repo<ESStdClassRepo>().Save(ref again));
+        Assert.False(Db.Repo<ESStdClassRepo>().Save(ref again));
     }
 
     [Fact]
     public void ClassWithSubClassesIsKeptALeafClassIsDeleted()
     {
         ESStdClassItem root = SavedClass("A06Del", CESEnum_StdType.stdDropdown), leaf = SavedClass("Leaf", CESEnum_StdType.stdDropdown, root.Id);
-        ESStdClassRepo repo = Repo<ESStdClassRepo>();
+        ESStdClassRepo repo = Db.Repo<ESStdClassRepo>();
         Assert.False(repo.DeleteItem(root.Id));
         Assert.NotEqual("", repo.ErrDescription);
         Db.Exec($"insert into ES_FillStd(StdId,StdName,StdType,ClassId) values (-{leaf.Id},'A06InLeaf',3,{leaf.Id})");
-        Assert.True(Repo<ESStdClassRepo>().DeleteItem(leaf.Id));
+        Assert.True(Db.Repo<ESStdClassRepo>().DeleteItem(leaf.Id));
         Assert.Equal(0, Db.Query($"select ClassId from ES_FillStd where StdId=-{leaf.Id}").get_fieldsInt(0));
-        ESStdClassRepo after = Repo<ESStdClassRepo>();
+        ESStdClassRepo after = Db.Repo<ESStdClassRepo>();
         Assert.Null(after.GetOne(leaf.Id));
-        Assert.True(Repo<ESStdClassRepo>().DeleteItem(root.Id));
+        Assert.True(Db.Repo<ESStdClassRepo>().DeleteItem(root.Id));
     }
 }

@@ -12,13 +12,6 @@ using Xunit;
 [Collection("db")]
 public class A06StdTests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     // These repositories connect their reference helpers in a Connect of their own (hiding the base one).
     private static ESStdDropdownRepo Drops() { var r = new ESStdDropdownRepo(); r.Connect(Db.St); return r; }
     private static ESStdTreeRepo Trees() { var r = new ESStdTreeRepo(); r.Connect(Db.St); return r; }
@@ -45,7 +38,7 @@ public class A06StdTests
         var x = new ESStdAutoId { Name = name, Reuse = reuse };
         x.AddPart(new CESType_IdPart { PartId = 1, PartType = CESEnum_IdPartType.FixText, FixText = prefix });
         x.AddPart(new CESType_IdPart { PartId = 2, PartType = CESEnum_IdPartType.Num, NumLen = len });
-        ESStdAutoIdRepo repo = Repo<ESStdAutoIdRepo>();
+        ESStdAutoIdRepo repo = Db.Repo<ESStdAutoIdRepo>();
         Assert.True(repo.Add(ref x), repo.ErrDescription);
         return x;
     }
@@ -59,66 +52,66 @@ public class A06StdTests
     public void AutoNumberIsDefinedWithASampleAndAUniqueName()
     {
         ESStdAutoId x = AutoId("A06Auto1", "HT", 3);
-        ESStdAutoIdRepo repo = Repo<ESStdAutoIdRepo>();
+        ESStdAutoIdRepo repo = Db.Repo<ESStdAutoIdRepo>();
         ESStdAutoId read = repo.GetOne("A06Auto1");
         Assert.Equal(new[] { CESEnum_IdPartType.FixText, CESEnum_IdPartType.Num }, read.Parts.Select(p => p.PartType).ToArray());
         Assert.Equal("HT001", repo.GetSample(ref read));
         string msg = "";
-        Assert.False(Repo<ESStdAutoIdRepo>().CheckUnique(new ESStdAutoId { Name = "A06Auto1" }, ref msg));
+        Assert.False(Db.Repo<ESStdAutoIdRepo>().CheckUnique(new ESStdAutoId { Name = "A06Auto1" }, ref msg));
         Assert.NotEqual("", msg);
         read.Reuse = CESEnum_IdReuse.monthly;
-        Assert.True(Repo<ESStdAutoIdRepo>().Update(ref read));
-        Assert.Equal(CESEnum_IdReuse.monthly, Repo<ESStdAutoIdRepo>().GetOne(x.Id).Reuse);
-        Assert.False(Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
-        Assert.True(Repo<ESStdAutoIdRepo>().Delete(x.Id));
-        Assert.Null(Repo<ESStdAutoIdRepo>().GetOne(x.Id));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().Update(ref read));
+        Assert.Equal(CESEnum_IdReuse.monthly, Db.Repo<ESStdAutoIdRepo>().GetOne(x.Id).Reuse);
+        Assert.False(Db.Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().Delete(x.Id));
+        Assert.Null(Db.Repo<ESStdAutoIdRepo>().GetOne(x.Id));
     }
 
     [Fact]
     public void NewNumbersFollowTheCounterAndFreedOnesAreReused()
     {
         ESStdAutoId x = AutoId("A06Auto2", "NO", 2, CESEnum_IdReuse.yearly);
-        Assert.Equal("NO01\tNO02", Repo<ESStdAutoIdRepo>().NewId("A06Auto2", "s1", "r21", "", 2));
+        Assert.Equal("NO01\tNO02", Db.Repo<ESStdAutoIdRepo>().NewId("A06Auto2", "s1", "r21", "", 2));
         Assert.Equal(new[] { "NO01", "NO02" }, Used(x.Id, "1"));
-        Assert.True(Repo<ESStdAutoIdRepo>().FreeOrdered("r21"));
-        Assert.Equal("NO01,NO02", Repo<ESStdAutoIdRepo>().GetFreeIds(ref x));
-        string again = Repo<ESStdAutoIdRepo>().NewId(x, "s1", "r22", "", 3);
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().FreeOrdered("r21"));
+        Assert.Equal("NO01,NO02", Db.Repo<ESStdAutoIdRepo>().GetFreeIds(ref x));
+        string again = Db.Repo<ESStdAutoIdRepo>().NewId(x, "s1", "r22", "", 3);
         Assert.Equal(new[] { "NO01", "NO02", "NO03" }, again.Split('\t').OrderBy(s => s));
         Assert.Empty(Pool(x.Id));
-        Assert.Throws<ESProgException>(() => Repo<ESStdAutoIdRepo>().NewId(x, "s1", "r23", "", 97));
+        Assert.Throws<ESProgException>(() => Db.Repo<ESStdAutoIdRepo>().NewId(x, "s1", "r23", "", 97));
     }
 
     [Fact]
     public void SavedNumbersStayUsedUnsavedAndDeletedOnesGoBackToThePool()
     {
         ESStdAutoId x = AutoId("A06Auto3", "K", 2);
-        ESStdAutoIdRepo repo = Repo<ESStdAutoIdRepo>();
+        ESStdAutoIdRepo repo = Db.Repo<ESStdAutoIdRepo>();
         Assert.Equal("K01", repo.NewId(x, "s3", "r31", "w31"));
         Assert.Equal("K02", repo.NewId(x, "s3", "r32", ""));
-        Assert.True(Repo<ESStdAutoIdRepo>().MarkUsed("r31", ""));
-        Assert.True(Repo<ESStdAutoIdRepo>().FreeOrdered("", "", "s3"));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().MarkUsed("r31", ""));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().FreeOrdered("", "", "s3"));
         Assert.Equal(new[] { "K01" }, Used(x.Id, "2"));
         Assert.Equal(new[] { "K02" }, Pool(x.Id));
         IDBAccessor dba = DBHelper.CreateDba(Db.St, "");
-        Assert.True(Repo<ESStdAutoIdRepo>().FreeUsed_(dba, "", "w31"));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().FreeUsed_(dba, "", "w31"));
         Assert.Equal(new[] { "K01", "K02" }, Pool(x.Id));
-        Assert.True(Repo<ESStdAutoIdRepo>().DelFreeId("K01", x.Id));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().DelFreeId("K01", x.Id));
         Assert.Equal(new[] { "K02" }, Pool(x.Id));
-        Assert.False(Repo<ESStdAutoIdRepo>().MarkUsed("", ""));
+        Assert.False(Db.Repo<ESStdAutoIdRepo>().MarkUsed("", ""));
     }
 
     [Fact]
     public void CounterIsSetAnewAndReset()
     {
         ESStdAutoId x = AutoId("A06Auto4", "R", 3);
-        Assert.Equal("R001", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r41", ""));
-        Assert.True(Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
-        Assert.True(Repo<ESStdAutoIdRepo>().ResetStartNo(x, "R", 50));
-        Assert.Contains("maxNum=\"49\"", Repo<ESStdAutoIdRepo>().GetMaxNumbers(ref x));
-        Assert.Equal("R050", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r42", ""));
-        Assert.True(Repo<ESStdAutoIdRepo>().ResetAutoId(x.Id.ToString()));
-        Assert.False(Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
-        Assert.Equal("R001", Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r43", ""));
+        Assert.Equal("R001", Db.Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r41", ""));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().ResetStartNo(x, "R", 50));
+        Assert.Contains("maxNum=\"49\"", Db.Repo<ESStdAutoIdRepo>().GetMaxNumbers(ref x));
+        Assert.Equal("R050", Db.Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r42", ""));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().ResetAutoId(x.Id.ToString()));
+        Assert.False(Db.Repo<ESStdAutoIdRepo>().CheckBeenUsed(x.Id));
+        Assert.Equal("R001", Db.Repo<ESStdAutoIdRepo>().NewId(x, "s4", "r43", ""));
     }
 
     [Fact]
@@ -126,21 +119,21 @@ public class A06StdTests
     {
         ESStdAutoId x = AutoId("A06Auto5", "EX", 4);
         string xml = x.ToXml();
-        Assert.True(Repo<ESStdAutoIdRepo>().Delete(x.Id));
+        Assert.True(Db.Repo<ESStdAutoIdRepo>().Delete(x.Id));
         bool genAtSave = true;
-        int id = Repo<ESStdAutoIdRepo>().dgx(Xml(xml), "A06Auto5", ref genAtSave);
+        int id = Db.Repo<ESStdAutoIdRepo>().dgx(Xml(xml), "A06Auto5", ref genAtSave);
         Assert.NotEqual(0, id);
         Assert.False(genAtSave);
-        Assert.Equal("EX0001", Repo<ESStdAutoIdRepo>().NewId("A06Auto5", "s5", "r51"));
-        Assert.Equal(id, Repo<ESStdAutoIdRepo>().dgx(Xml(xml), "A06Auto5", ref genAtSave));
+        Assert.Equal("EX0001", Db.Repo<ESStdAutoIdRepo>().NewId("A06Auto5", "s5", "r51"));
+        Assert.Equal(id, Db.Repo<ESStdAutoIdRepo>().dgx(Xml(xml), "A06Auto5", ref genAtSave));
     }
 
     [Fact]
     public void AtServerStartNumbersOfSavedRecordsStayUsedAndTheOthersGoBackToThePool()
     {
         ESStdAutoId x = AutoId("A06Auto6", "S", 2);
-        Assert.Equal("S01", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc61", ""));
-        Assert.Equal("S02", Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc62", ""));
+        Assert.Equal("S01", Db.Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc61", ""));
+        Assert.Equal("S02", Db.Repo<ESStdAutoIdRepo>().NewId(x, "s6", "A06Rc62", ""));
         Db.Exec("insert into ES_RepCase(RcId) values ('A06Rc61')");
         AutoIdStart.FreeAutoIds("ESApp");
         Assert.Equal(new[] { "S01" }, Used(x.Id, "2"));
@@ -178,17 +171,17 @@ public class A06StdTests
     /// <summary>A data table A06_Org(Code, Parent, Title) with rows, defined through the table repository.</summary>
     private static ESDBTable OrgTable()
     {
-        ESDBTable dt = Repo<ESDBTableRepo>().GetOne("A06_Org");
+        ESDBTable dt = Db.Repo<ESDBTableRepo>().GetOne("A06_Org");
         if (dt != null) return dt;
         dt = new ESDBTable { Name = "A06_Org", RealName = "A06_Org" };
         int no = 0;
         foreach (string f in new[] { "Code", "Parent", "Title" })
             dt.Fields.Add(f, new ESDBField { Name = f, RealName = f, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "nvarchar(20)", IsPk = f == "Code", No = no++ }, 0);
-        ESDBTableRepo repo = Repo<ESDBTableRepo>();
+        ESDBTableRepo repo = Db.Repo<ESDBTableRepo>();
         Assert.True(repo.Save(ref dt), repo.ErrDescription);
         Db.Exec("drop table if exists A06_Org; create table A06_Org (Code varchar(20) primary key, Parent varchar(20), Title varchar(20))");
         Db.Exec("insert into A06_Org(Code,Parent,Title) values ('1','','Head'),('11','1','East'),('12','1','West')");
-        return Repo<ESDBTableRepo>().GetOne("A06_Org");
+        return Db.Repo<ESDBTableRepo>().GetOne("A06_Org");
     }
 
     [Fact]

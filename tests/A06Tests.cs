@@ -5,33 +5,26 @@ using Xunit;
 [Collection("db")]
 public class A06Tests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     private static int Refs(string where) => Db.Query("select count(*) from ES_DataRef where " + where).get_fieldsInt(0);
 
     [Fact]
     public void StandardReferencesAreReplacedAndTheirDerivedOnesDropped()
     {
         const string std = "-61";
-        var rel = Repo<ESRelationManager>();
+        var rel = Db.Repo<ESRelationManager>();
         Assert.True(rel.Save(Enum_DataRef_RefType.eRefInFillStd, std, "", "", "9301", "9302,9303"), rel.ErrDescription);
         Assert.Equal(3, Refs($"RefType=2 and RefId='{std}'"));
         Db.Exec($"insert into ES_DataRef(ObjType,ObjId,RefType,RefId,MainRefId) values (2,9304,2,'-62','{std}')");
-        Assert.True(Repo<ESBizStd_DataRef>().Update_RelaInfo(Enum_DataRef_RefType.eRefInFillStd, std, "", "", "9301", "", ""));
+        Assert.True(Db.Repo<ESBizStd_DataRef>().Update_RelaInfo(Enum_DataRef_RefType.eRefInFillStd, std, "", "", "9301", "", ""));
         Assert.Equal(1, Refs($"RefType=2 and RefId='{std}'"));
         Assert.Equal(1, Refs($"MainRefId='{std}'"));
-        Assert.True(Repo<Pub_Class>().ClearInvalidSemantic(Enum_DataRef_RefType.eRefInFillStd, std));
+        Assert.True(Db.Repo<Pub_Class>().ClearInvalidSemantic(Enum_DataRef_RefType.eRefInFillStd, std));
         Assert.Equal(0, Refs($"MainRefId='{std}'"));
         Assert.Equal(1, Refs($"RefType=2 and RefId='{std}'"));
-        Assert.True(Repo<ESDataRefRepoNew>().delRefByFromModule(Enum_DataRef_RefType.eRefInFillStd, std));
-        Assert.True(Repo<ESStdDropdownFldRepo>().DeleteAll(Enum_DataRef_RefType.eRefInFillStd, std));
+        Assert.True(Db.Repo<ESDataRefRepoNew>().delRefByFromModule(Enum_DataRef_RefType.eRefInFillStd, std));
+        Assert.True(Db.Repo<ESStdDropdownFldRepo>().DeleteAll(Enum_DataRef_RefType.eRefInFillStd, std));
         Assert.Equal(1, Refs($"RefType=2 and RefId='{std}'"));
-        Assert.True(Repo<ESRelationManager>().Save(Enum_DataRef_RefType.eRefInFillStd, std, "", "", "", ""));
+        Assert.True(Db.Repo<ESRelationManager>().Save(Enum_DataRef_RefType.eRefInFillStd, std, "", "", "", ""));
         Assert.Equal(0, Refs($"RefId='{std}'"));
     }
 
@@ -46,21 +39,21 @@ public class A06Tests
         Std(-72, "A06Drop", CESEnum_StdType.stdDropdown, 7, false);
         Std(-73, "A06Drop2", CESEnum_StdType.stdDropdown, 8, false);
         Std(-74, "A06Qry", (CESEnum_StdType)6);
-        var all = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { Id = "-71,-72,-73,-74" });
+        var all = Db.Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { Id = "-71,-72,-73,-74" });
         Assert.Equal(4, all.Count);
         Assert.Equal("A06Drop", all.ItemById(-72).Name);
         Assert.Equal(CESEnum_StdType.stdDropdown, all.ItemById(-72).StdType);
 
-        var drops = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdDropdown, Ids = "", Id = "-71,-72,-73" });
+        var drops = Db.Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdDropdown, Ids = "", Id = "-71,-72,-73" });
         Assert.Equal(2, drops.Count);
-        var notDrops = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdDropdown, StdTypeIsExcludeFilter = true, Id = "-71,-72,-74" });
+        var notDrops = Db.Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdDropdown, StdTypeIsExcludeFilter = true, Id = "-71,-72,-74" });
         Assert.Equal(2, notDrops.Count);
-        var noQry = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdNotQry, Id = "-71,-74" });
+        var noQry = Db.Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { stdType = CESEnum_StdType.stdNotQry, Id = "-71,-74" });
         Assert.Equal(1, noQry.Count);
-        var mine = Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { DesignerId = 7, Id = "-71,-72,-73" });
+        var mine = Db.Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { DesignerId = 7, Id = "-71,-72,-73" });
         Assert.True(mine.ContainsId(-71) && mine.ContainsId(-72) && !mine.ContainsId(-73));
-        Assert.Single(Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { Name = "A06Drop2" }));
-        var repo = Repo<ESCore.ESFillStdRepo>();
+        Assert.Single(Db.Repo<ESCore.ESFillStdRepo>().GetAll(new ESCore.CESType_FilterDropdown { Name = "A06Drop2" }));
+        var repo = Db.Repo<ESCore.ESFillStdRepo>();
         Assert.Null(repo.GetAll(new ESCore.CESType_FilterDropdown { Id = "1,,2" }));
         Assert.NotEqual("", repo.ErrDescription);
     }
@@ -72,11 +65,11 @@ public class A06Tests
         int dtId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId), fldId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdFldId);
         Db.Exec($"insert into ES_DataTable(DtId,DtName) values ({dtId},'A06Ref'); insert into ES_DataField(FldId,DtId,FldName) values ({fldId},{dtId},'F')");
         Db.Exec($"insert into ES_RTF_STD(StdId,RtfId) values (-75,501); insert into ES_WordStd(FldId,StdId) values ({fldId},-75)");
-        IESRecordset rs = Repo<ESCore.ESFillStdRepo>().GetRefInfo(-75);
+        IESRecordset rs = Db.Repo<ESCore.ESFillStdRepo>().GetRefInfo(-75);
         var names = new System.Collections.Generic.List<string>();
         for (; !rs.eof; rs.MoveNext()) names.Add(rs.get_fieldsInt("ObjType") + ":" + rs.get_fieldsText("ObjName"));
         names.Sort();
         Assert.Equal(new[] { "2:A06Ref.F", "4:501" }, names);
-        Assert.True(Repo<ESCore.ESFillStdRepo>().GetRefInfo(-76).eof);
+        Assert.True(Db.Repo<ESCore.ESFillStdRepo>().GetRefInfo(-76).eof);
     }
 }

@@ -217,13 +217,6 @@ public class A07Tests
 [Collection("db")]
 public class A07JobTests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     private static cTmpRepo TmpRepo() => new cTmpRepo(Db.St);
 
     private static ESRtTableRepo TableRepo()
@@ -349,7 +342,7 @@ public class A07JobTests
     [Fact]
     public void TemplateClassTreeKeepsPathsAndRefusesDeletingAParent()
     {
-        var repo = Repo<ESTmpClassRepo>();
+        var repo = Db.Repo<ESTmpClassRepo>();
         var top = new ESTmpClass { ClassName = "A07_Top" };
         Assert.True(repo.AddItem(ref top), repo.ErrDescription);
         var sub = new ESTmpClass { ClassName = "A07_Sub", SuperId = top.ClassId };
@@ -424,7 +417,7 @@ public class A07JobTests
         Assert.Equal("A07_ImpNo", y.No);
         Assert.True(y.Prop.CanDownload);
         Assert.Equal(2, y.Prop.PrintTimes);
-        Assert.Equal("A07_ImpCls,Sub", Repo<ESTmpClassRepo>().GetOne(y.ClassId).FullName);
+        Assert.Equal("A07_ImpCls,Sub", Db.Repo<ESTmpClassRepo>().GetOne(y.ClassId).FullName);
         var again = new cTmp();
         Assert.False(TmpRepo().FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo2'/>", "", ref again));
     }
@@ -506,17 +499,17 @@ public class A07JobTests
     public void OperationGroupsAndActionsAreSaved()
     {
         cTmp x = NewTmp("A07_Op");
-        var repo = Repo<cTmpOpGroupRepo>();
+        var repo = Db.Repo<cTmpOpGroupRepo>();
         var g = new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId, RunType = 1 };
         g.Rules.Add(new cTmpOpGroupRule { RuleId = "R1", OrdNo = 1 });
         g.Rules.Add(new cTmpOpGroupRule { RuleId = "R2", OrdNo = 2 });
         Assert.True(repo.Save(ref g), repo.ErrDescription);
-        cTmpOpGroup back = Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId);
+        cTmpOpGroup back = Db.Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId);
         Assert.Equal("Approve", back.OpGroupName);
         Assert.Equal(new[] { "R1", "R2" }, back.Rules.Select(r => r.RuleId));
-        Assert.False(Repo<cTmpOpGroupRepo>().CheckUnique(new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId }));
-        Assert.True(Repo<cTmpOpGroupRepo>().Delete(g.OpGroupId));
-        Assert.Equal(0, Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId).OpGroupId);
+        Assert.False(Db.Repo<cTmpOpGroupRepo>().CheckUnique(new cTmpOpGroup { OpGroupName = "Approve", RtId = x.RtId }));
+        Assert.True(Db.Repo<cTmpOpGroupRepo>().Delete(g.OpGroupId));
+        Assert.Equal(0, Db.Repo<cTmpOpGroupRepo>().GetOne(g.OpGroupId).OpGroupId);
 
         var acts = new System.Collections.Generic.List<TmpAction> { new TmpAction { SheetName = "S1", ObjId = 5, ObjType = CESEnum_TmpActObjType.Fld, Type = CESEnum_TmpActType.Link, Target = "http://x", TriggerLink = true } };
         var arepo = new cTmpActionRepo();

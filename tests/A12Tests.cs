@@ -11,20 +11,13 @@ using Xunit;
 [Collection("db")]
 public class A12Tests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     private static int Count(string sql) => Db.Query(sql).get_fieldsInt(0);
 
     #region A12.J2 API categories
     [Fact]
     public void WebApiClassTreeKeepsFullNamesOrderAndUniqueSiblings()
     {
-        var repo = Repo<ESWebApiClassRepo>();
+        var repo = Db.Repo<ESWebApiClassRepo>();
         var top = new ESWebApiClassItem { Name = "A12_Erp" };
         Assert.True(repo.Save(ref top), repo.ErrDescription);
         var orders = new ESWebApiClassItem { Name = "Orders", SuperId = top.Id };
@@ -67,7 +60,7 @@ public class A12Tests
     public void RequestLogCountsSuccessesPagesAndExports()
     {
         Db.Exec("delete from ES_WebApiRequestLog");
-        var repo = Repo<ESWebApiRequestLogRepo>();
+        var repo = Db.Repo<ESWebApiRequestLogRepo>();
         DateTime t = new DateTime(2026, 5, 3, 10, 0, 0);
         Assert.True(repo.AddLog("h1", 0, "", CESEnum_WebApiAction.newCase, t, "key1", "10.0.0.1"), repo.ErrDescription);
         Assert.True(repo.AddLog("h2", 0, "", CESEnum_WebApiAction.newCase, t.AddMinutes(5), "key1", "10.0.0.1"), repo.ErrDescription);
@@ -275,49 +268,49 @@ public class A12Tests
     {
         string name = "a12_" + Pubfunc.RandomString(5).ToLower();
         ESWebApi api = StockApi(name, false);
-        var repo = Repo<ESWebApiRepo>();
+        var repo = Db.Repo<ESWebApiRepo>();
         Assert.True(repo.Add(ref api), repo.ErrDescription);
         Assert.NotEqual(0, api.Id);
-        ESWebApi read = Repo<ESWebApiRepo>().GetOne(name);
+        ESWebApi read = Db.Repo<ESWebApiRepo>().GetOne(name);
         Assert.Equal(api.Id, read.Id);
         Assert.Equal("rows[0].qty", read.ResponseTabs.Item(name + "_r").Flds.Item("qty").FldPath);
         string msg = "";
-        Assert.False(Repo<ESWebApiRepo>().CheckUnique(StockApi(name, false), ref msg), "unique");
+        Assert.False(Db.Repo<ESWebApiRepo>().CheckUnique(StockApi(name, false), ref msg), "unique");
         read.ApiUrl = "http://127.0.0.1:2/stock";
-        var upd = Repo<ESWebApiRepo>();
+        var upd = Db.Repo<ESWebApiRepo>();
         Assert.True(upd.Update(ref read), upd.ErrDescription);
-        Assert.Equal("http://127.0.0.1:2/stock", Repo<ESWebApiRepo>().GetOne(api.Id).ApiUrl);
+        Assert.Equal("http://127.0.0.1:2/stock", Db.Repo<ESWebApiRepo>().GetOne(api.Id).ApiUrl);
 
         // Exported with a template whose rule calls it (A12.J3), it comes back under its name.
         string rtId = "rt" + name;
         Db.Exec("insert into ES_Rules (RuleId, RtId, RuleName, RuleType) values ('" + name + "', '" + rtId + "', 'w', " + (int)Enum_RuleType.eRuleWebApiWriter + ")");
         Db.Exec("insert into ES_RuleWebApiWriter (RuleId, WebApiIdDest) values ('" + name + "', " + api.Id + ")");
         Db.Exec("insert into ES_Tmp (RtId, RtName) values ('" + rtId + "', '" + rtId + "')");
-        string xml = Repo<ESWebApiRepo>().ToXml(rtId);
+        string xml = Db.Repo<ESWebApiRepo>().ToXml(rtId);
         Assert.Contains(name, xml);
         // Where it is used (A12.J6).
-        using (IESRecordset rs = Repo<ESWebApiRepo>().GetRefInfo(api.Id))
+        using (IESRecordset rs = Db.Repo<ESWebApiRepo>().GetRefInfo(api.Id))
             Assert.Equal(rtId, rs.get_fieldsText("RtName"));
-        var del = Repo<ESWebApiRepo>();
+        var del = Db.Repo<ESWebApiRepo>();
         Assert.True(del.Delete(api.Id, false, false), del.ErrDescription);
-        Assert.Null(Repo<ESWebApiRepo>().GetOne(name));
+        Assert.Null(Db.Repo<ESWebApiRepo>().GetOne(name));
         var doc = new XmlDocument();
         doc.LoadXml(xml);
-        var imp = Repo<ESWebApiRepo>();
+        var imp = Db.Repo<ESWebApiRepo>();
         Assert.True(imp.FromXml((XmlElement)doc.DocumentElement.FirstChild), imp.ErrDescription);
-        Assert.Equal("item", Repo<ESWebApiRepo>().GetOne(name).RequestTabs.Item(name + "_q").Flds.Item("item").FldName);
+        Assert.Equal("item", Db.Repo<ESWebApiRepo>().GetOne(name).RequestTabs.Item(name + "_q").Flds.Item("item").FldName);
 
         // The log keeps what the settings say (A12.J5).
         Assert.True(repo.SaveLogSetting(new ESWebApiLogSetting { KeepTimeDays = 7, SaveResponse = true }), repo.ErrDescription);
-        Assert.Equal(7, Repo<ESWebApiRepo>().GetLogSetting().KeepTimeDays);
-        Assert.True(Repo<ESWebApiRepo>().GetLogSetting().SaveResponse, "save response");
+        Assert.Equal(7, Db.Repo<ESWebApiRepo>().GetLogSetting().KeepTimeDays);
+        Assert.True(Db.Repo<ESWebApiRepo>().GetLogSetting().SaveResponse, "save response");
         Db.Exec("insert into ES_WebApiLog (LogId, OpTime, WebApiId, OpDesc) values ('a12l1', getdate() - interval '30 days', " + api.Id + ", 'old'), ('a12l2', getdate(), " + api.Id + ", 'new')");
-        var log = Repo<ESWebApiRepo>();
+        var log = Db.Repo<ESWebApiRepo>();
         Assert.True(log.ClearLog(7), log.ErrDescription);
-        Assert.Equal("", Repo<ESWebApiRepo>().GetOpDesc("a12l1"));
-        Assert.Equal("new", Repo<ESWebApiRepo>().GetOpDesc("a12l2"));
+        Assert.Equal("", Db.Repo<ESWebApiRepo>().GetOpDesc("a12l1"));
+        Assert.Equal("new", Db.Repo<ESWebApiRepo>().GetOpDesc("a12l2"));
         int rows = 0;
-        Assert.NotNull(Repo<ESWebApiRepo>().GetLog(ref rows, 10, 1));
+        Assert.NotNull(Db.Repo<ESWebApiRepo>().GetLog(ref rows, 10, 1));
         Assert.True(rows >= 1, "rows");
     }
     #endregion
@@ -328,22 +321,22 @@ public class A12Tests
     {
         string name = "a12_" + Pubfunc.RandomString(5).ToLower();
         ESWebApi api = StockApi(name, true);
-        var repo = Repo<ESWebApiRepo>();
+        var repo = Db.Repo<ESWebApiRepo>();
         Assert.True(repo.Add(ref api), repo.ErrDescription);
         var rule = new cRuleWebApiReader { RtId = "rt" + name, RuleName = "stock", Op = "1", WebApiIdDest = api.Id, FilterCond = name + "_r.qty > 0" };
         rule.FillManner.Add(1, "qty", name + "_r.qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
-        var rr = Repo<cRuleWebApiReaderRepo>();
+        var rr = Db.Repo<cRuleWebApiReaderRepo>();
         Assert.True(rr.Add(ref rule), rr.ErrDescription);
         Assert.Contains(name + "_r", rule.RuleSpec);
-        cRuleWebApiReader read = Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId, true);
+        cRuleWebApiReader read = Db.Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId, true);
         Assert.Equal(api.Id, read.WebApiIdDest);
         Assert.Equal(name, read.WebApiDest.Name);
-        Assert.Single(Repo<cRuleWebApiReaderRepo>().GetList(rule.RuleId));
+        Assert.Single(Db.Repo<cRuleWebApiReaderRepo>().GetList(rule.RuleId));
         string msg = "";
-        Assert.False(Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg), "unique");
-        var rd = Repo<cRuleWebApiReaderRepo>();
+        Assert.False(Db.Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg), "unique");
+        var rd = Db.Repo<cRuleWebApiReaderRepo>();
         Assert.True(rd.Delete(rule.RuleId), rd.ErrDescription);
-        Assert.Equal("", Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId).RuleId);
+        Assert.Equal("", Db.Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId).RuleId);
     }
     #endregion
 
@@ -355,13 +348,13 @@ public class A12Tests
         Db.Exec("insert into a12_orders (No, Qty) values ('o1', 3), ('o2', 0)");
         string name = "a12_" + Pubfunc.RandomString(5).ToLower();
         ESWebApi api = StockApi(name, false);
-        var repo = Repo<ESWebApiRepo>();
+        var repo = Db.Repo<ESWebApiRepo>();
         Assert.True(repo.Add(ref api), repo.ErrDescription);
         int fid = api.RequestTabs.Single().Flds.Single().ApiFId;
         var rule = new ClassLibraryESRule.cRuleWebApiWriter { RtId = "rt" + name, RuleName = "send", Op = "1", WebApiIdDest = api.Id, Dts = "a12_orders",
             FilterCond = "a12_orders.Qty > 0" };
         rule.FillManner.Add(fid, "item", "a12_orders.No", CESEnum_BaseType.esBaseTypeString);
-        var wr = Repo<cRuleWebApiWriterRepo>();
+        var wr = Db.Repo<cRuleWebApiWriterRepo>();
         Assert.True(wr.Add(ref rule), wr.ErrDescription);
         // One row per request, a column per API field (F and the field's id).
         using (IESRecordset rs = Db.Query(A11RulesTests.SpecSql(rule.RuleSpec)))
@@ -369,16 +362,16 @@ public class A12Tests
             Assert.Equal(1, rs.rowCount);
             Assert.Equal("o1", rs.get_fieldsText("F" + fid));
         }
-        ClassLibraryESRule.cRuleWebApiWriter read = Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId, true);
+        ClassLibraryESRule.cRuleWebApiWriter read = Db.Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId, true);
         Assert.Equal(name, read.WebApiDest.Name);
         Assert.Equal("a12_orders.No", read.FillManner.Item(0).Expr);
-        Assert.Single(Repo<cRuleWebApiWriterRepo>().GetList(rule.RuleId));
+        Assert.Single(Db.Repo<cRuleWebApiWriterRepo>().GetList(rule.RuleId));
         // An expression over a table the rule does not name is refused.
         read.FillManner.Item(0).Expr = "a12_nosuch.No";
-        var upd = Repo<cRuleWebApiWriterRepo>();
+        var upd = Db.Repo<cRuleWebApiWriterRepo>();
         Assert.False(upd.Update(ref read));
-        Assert.True(Repo<cRuleWebApiWriterRepo>().Delete(rule.RuleId));
-        Assert.Equal("", Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId).RuleId);
+        Assert.True(Db.Repo<cRuleWebApiWriterRepo>().Delete(rule.RuleId));
+        Assert.Equal("", Db.Repo<cRuleWebApiWriterRepo>().GetOne(rule.RuleId).RuleId);
     }
     #endregion
 
@@ -395,7 +388,7 @@ public class A12Tests
             api.ResponseTabs.Single().Flds.Cast<ESWebApiFld>().First(f => f.FldName == "item").FldPath = "body.item";
             api.ApiUrl = ws.Url + "stock";
             api.Method = "POST";
-            var repo = Repo<ESWebApiRepo>();
+            var repo = Db.Repo<ESWebApiRepo>();
             Assert.True(repo.Add(ref api), repo.ErrDescription);
             int fid = api.RequestTabs.Single().Flds.Single().ApiFId;
             cTmp x = A07JobTests.NewTmp(name);
@@ -403,7 +396,7 @@ public class A12Tests
             var rule = new ClassLibraryESRule.cRuleWebApiWriter { RtId = x.RtId, RuleName = "send", Op = "1", WebApiIdDest = api.Id, Dts = "a12_orders2",
                 FilterCond = "a12_orders2.Qty > 0" };
             rule.FillManner.Add(fid, "item", "a12_orders2.No", CESEnum_BaseType.esBaseTypeString);
-            var wr = Repo<cRuleWebApiWriterRepo>();
+            var wr = Db.Repo<cRuleWebApiWriterRepo>();
             Assert.True(wr.Add(ref rule), wr.ErrDescription);
             Db.Exec("insert into ES_User (UserId, UserName, UserLogin, DispName, DeptId) values (7312, 'a12ex', 'a12ex', 'A12 Ex', 0) on conflict do nothing");
             Db.Exec("delete from ES_SesLog where SesId='A12S1'", "ESSystem");
@@ -430,13 +423,13 @@ public class A12Tests
     {
         string name = "a12_" + Pubfunc.RandomString(5).ToLower();
         ESWebApi api = StockApi(name, true);
-        var repo = Repo<ESWebApiRepo>();
+        var repo = Db.Repo<ESWebApiRepo>();
         Assert.True(repo.Add(ref api), repo.ErrDescription);
         foreach (string rc in new[] { "rcA", "rcB" })
-            Assert.True(Repo<ESWebApiRepo>().SaveResp2DB(api, "{\"rows\":[{\"item\":\"" + rc + "\",\"qty\":1}]}", rc));
+            Assert.True(Db.Repo<ESWebApiRepo>().SaveResp2DB(api, "{\"rows\":[{\"item\":\"" + rc + "\",\"qty\":1}]}", rc));
         var rule = new cRuleWebApiReader { RtId = "rt" + name, RuleName = "stock", Op = "1", WebApiIdDest = api.Id };
         rule.FillManner.Add(1, "item", name + "_r.item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeString);
-        var rr = Repo<cRuleWebApiReaderRepo>();
+        var rr = Db.Repo<cRuleWebApiReaderRepo>();
         Assert.True(rr.Add(ref rule), rr.ErrDescription);
         // The rule agent puts the record's id in for @rcid before it reads (cRuleAgent._getRecordset_).
         using (IESRecordset rs = Db.Query(A11RulesTests.SpecSql(rule.RuleSpec).Replace("@rcid", "'rcA'")))

@@ -9,13 +9,6 @@ using Xunit;
 [Collection("db")]
 public class A13Tests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     private static ESDataSourceRepo DsRepo()
     {
         var r = new ESDataSourceRepo();
@@ -36,7 +29,7 @@ public class A13Tests
     [Fact]
     public void ViewClassTreeKeepsPathsNamesAndOrder()
     {
-        var repo = Repo<ESViewClassRepo>();
+        var repo = Db.Repo<ESViewClassRepo>();
         var top = new ESViewClassItem { Name = "A13_Sales" };
         Assert.True(repo.AddItem(ref top), repo.ErrDescription);
         var east = new ESViewClassItem { Name = "East", SuperId = top.Id, OrdNum = 2 };
@@ -61,7 +54,7 @@ public class A13Tests
     [Fact]
     public void ViewClassRefusesADuplicateNameAndDeletingAFolderWithSubFolders()
     {
-        var repo = Repo<ESViewClassRepo>();
+        var repo = Db.Repo<ESViewClassRepo>();
         var top = new ESViewClassItem { Name = "A13_Hr" };
         Assert.True(repo.AddItem(ref top));
         var sub = new ESViewClassItem { Name = "Pay", SuperId = top.Id };

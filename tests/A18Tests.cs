@@ -10,13 +10,6 @@ using Xunit;
 [Collection("db")]
 public class A18Tests
 {
-    private static T Repo<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     private static int Count(string sql) => Db.Query(sql).get_fieldsInt(0);
 
     private static string TempFile(string text)

@@ -109,13 +109,6 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    private static T Connected<T>() where T : BaseDBOperator, new()
-    {
-        var r = new T();
-        r.Connect(Db.St);
-        return r;
-    }
-
     // A05.J6: who uses a data field (a query rule reading it), which views are used and which are not (cESM.getRefInfo / getRefInfo2).
     [Fact]
     public void TheUsersOfAFieldAndTheUsedAndUnusedViewsAreListed()
@@ -125,7 +118,7 @@ public partial class A24FacadeTests
         var rule = new cRuleQry { RtId = "rt" + n, RuleName = "stock", Op = "1", Dts = n, FilterCond = n + ".Qty > 5" };
         rule.FillManner.Add(1, "Item", n + ".Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeString);
         rule.MakeDesc();
-        cRuleQryRepo rules = Connected<cRuleQryRepo>();
+        cRuleQryRepo rules = Db.Repo<cRuleQryRepo>();
         Assert.True(rules.Add(ref rule), rules.ErrDescription);
         cESM m = Facade();
         IESRecordset rs = m.getRefInfo("0:" + (dtId * 100 + 1), false);
@@ -139,7 +132,7 @@ public partial class A24FacadeTests
         rs = m.getRefInfo2(true);
         Assert.True(rs != null, m.ErrDescription);
         Assert.Contains(v.Id, Ids(rs, "DtId"));
-        Assert.True(Connected<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A24Q" + n.Substring(7), "", "", v.Id.ToString()));
+        Assert.True(Db.Repo<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInQry, "A24Q" + n.Substring(7), "", "", v.Id.ToString()));
         Assert.DoesNotContain(v.Id, Ids(m.getRefInfo2(true), "DtId"));
         rs = m.getRefInfo2();
         var used = new List<string>();
@@ -179,7 +172,7 @@ public partial class A24FacadeTests
         int objId = Db.Query($"select ObjId from ES_Tmp where RtId='{rtId}'").get_fieldsInt(0);
         var bn = new cESBanner { BannerName = "a24 bn" + Pubfunc.RandomNumberStr(4) };
         bn.Items.Add(new cESBannerItem { ObjId = objId, ObjName = "t", IsStart = true });
-        ESBase.cESBannerRepo banners = Connected<ESBase.cESBannerRepo>();
+        ESBase.cESBannerRepo banners = Db.Repo<ESBase.cESBannerRepo>();
         Assert.True(banners.Add(ref bn), banners.ErrDescription);
         cESM m = UserFacade(9931, "A24S31", rtId);
         var type = CESEnum_objType.objQry;
@@ -220,7 +213,7 @@ public partial class A24FacadeTests
         int dtId = A11RulesTests.DataTable(n, "Qty", "");
         string a = Template("A24_MapA" + n.Substring(7)), b = Template("A24_MapB" + n.Substring(7)), c = Template("A24_MapC" + n.Substring(7));
         foreach (string rtId in new[] { a, b })
-            Assert.True(Connected<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInSummary, rtId, "", "", dtId.ToString()));
+            Assert.True(Db.Repo<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInSummary, rtId, "", "", dtId.ToString()));
         string local = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a24_map_" + Guid.NewGuid().ToString("N") + ".db");
         var m = new cESM();
         m.Connect(State(cESM.cstStaticConnSesId), "", local);
@@ -265,13 +258,13 @@ public partial class A24FacadeTests
         var rule = new cRuleQry { RtId = "rt" + n, RuleName = "stock", Op = "1", Dts = n, FilterCond = n + ".Qty > 5" };
         rule.FillManner.Add(1, "Item", n + ".Item", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeString);
         rule.MakeDesc();
-        Assert.True(Connected<cRuleQryRepo>().Add(ref rule));
-        ESDBTable t = Connected<ESCore.RepoInstance.ESDBTableRepo>().GetOne(n);
+        Assert.True(Db.Repo<cRuleQryRepo>().Add(ref rule));
+        ESDBTable t = Db.Repo<ESCore.RepoInstance.ESDBTableRepo>().GetOne(n);
         Db.Exec($"alter table {n} rename to {n2}");
         t.Name = t.RealName = n2;
         cESM m = Facade();
         Assert.True(m.saveRegFldsTable(ref t, n), m.ErrDescription);
-        string spec = Connected<cRuleQryRepo>().GetOne(rule.RuleId).RuleSpec;
+        string spec = Db.Repo<cRuleQryRepo>().GetOne(rule.RuleId).RuleSpec;
         Assert.DoesNotContain("[" + n + "]", spec);
         Assert.Equal("b", Db.Query(A11RulesTests.SpecSql(spec)).get_fieldsText(0));
     }

@@ -18,6 +18,16 @@ public class Db
     /// <summary>Runs SQL for setting up or checking data that no job of the code writes or reads.</summary>
     public static IESRecordset Query(string sql, string db = "ESApp") => DBHelper.CreateDba(St, db).ExecQuery(sql);
 
+    /// <summary>A repository connected as its callers connect it, to the application database or to db.</summary>
+    public static T Repo<T>(string db = "") where T : BaseDBOperator, new()
+    {
+        var repo = new T();
+        CESTypeConnState st = St;
+        if (db != "") st.db = db;
+        repo.Connect(st);
+        return repo;
+    }
+
     public static void Exec(string sql, string db = "ESApp")
     {
         IDBAccessor dba = DBHelper.CreateDba(St, db);
