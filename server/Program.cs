@@ -20,6 +20,7 @@ public static class Program
         ServerIni ini = DBHelper.Settings;
         UseProgramDirectory();
         ESSchemaInstaller.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+        RegisterAppDbs(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         AutoIdStart.Run(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
         ServerDuties.RefreshSyncInfo(DutyState());
         cESM.IsInLocalDbMode = true;   // the facades of the server's duties commit and save through a local database of their own
@@ -28,6 +29,19 @@ public static class Program
         Console.WriteLine("ESServer listening on 127.0.0.1:" + ini.listenPort);
         Thread.Sleep(Timeout.Infinite);
         return 0;
+    }
+
+    /// <summary>Registers each application database of the settings that no application names yet, as ESApplicationRepo.CreateWithDB registers an existing database.</summary>
+    public static void RegisterAppDbs(IEnumerable<string> appDbs)
+    {
+        foreach (string db in appDbs)
+        {
+            var repo = new ESApplicationRepo();
+            repo.Connect(DutyState());
+            cESApplication app = repo.GetOne(db);
+            if (app == null) throw new ESDBException(repo.ErrDescription);
+            if (app.AppId == 0 && !repo.CreateWithDB(new cESApplication { AppName = db, Alias = db, Db = db })) throw new ESDBException(repo.ErrDescription);
+        }
     }
 
     /// <summary>Programs the code starts by name (ESUpgradeDB.exe) are found beside this one.</summary>

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using ObraVan;
 using Xunit;
 
+[Collection("db")]
 public class ServerTests
 {
     [Fact]
@@ -22,5 +23,17 @@ public class ServerTests
         agent.Init("127.0.0.1:" + port, null);
         Assert.False(agent.Shakehand());
         Assert.Equal(10061, agent.ErrNum);
+    }
+
+    [Fact]
+    public void TheSettingsApplicationDatabasesAreRegisteredOnceAtStart()
+    {
+        Program.UseProgramDirectory();
+        ESSchemaInstaller.Install("ESA_Start");
+        Program.RegisterAppDbs(new[] { "ESA_Start" });
+        Program.RegisterAppDbs(new[] { "ESA_Start" });
+        IESRecordset rs = Db.Query("select AppId from ES_Application where Db = 'ESA_Start'", "ESSystem");
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal(rs.get_fieldsInt(0), Db.Query("select AppId from ES_HomeInfo where Id = 1", "ESA_Start").get_fieldsInt(0));
     }
 }
