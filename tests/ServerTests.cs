@@ -29,7 +29,7 @@ public class ServerTests
     public void TheSettingsApplicationDatabasesAreRegisteredOnceAtStart()
     {
         Program.UseProgramDirectory();
-        ESSchemaInstaller.Install("ESA_Start");
+        ESSchemaInstaller.CreateAppDb("ESA_Start");
         Program.RegisterAppDbs(new[] { "ESA_Start" });
         Program.RegisterAppDbs(new[] { "ESA_Start" });
         IESRecordset rs = Db.Query("select AppId from ES_Application where Db = 'ESA_Start'", "ESSystem");
