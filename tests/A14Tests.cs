@@ -198,8 +198,8 @@ public class A14Tests
         return repo;
     }
 
-    /// <summary>Settings that send through the HTTP gateway at url.</summary>
-    private static void UseGateway(string url, int maxNum = 0)
+    /// <summary>Settings that send through the HTTP gateway at url (by the URL's placeholders, or the platform of platformInfo).</summary>
+    private static void UseGateway(string url, int maxNum = 0, string platformInfo = "")
     {
         Db.Exec("delete from ES_SMSModem", "ESSystem");
         ESSmsSettingRepo repo = SmsSettings();
@@ -207,9 +207,10 @@ public class A14Tests
         Assert.True(s != null, repo.ErrDescription);
         s.IfUse = true;
         s.SmsSenderType = 1;
-        s.SendSmsToUrl = url + "send?mobile={mobile}&content={content}";
+        s.SendSmsToUrl = url + (platformInfo == "" ? "send?mobile={mobile}&content={content}" : "");   // a platform posts its own body
         s.SuccessFlag = "success";
         s.MaxNum = maxNum;
+        s.PlatformInfo = platformInfo;
         Assert.True(repo.Save(s), repo.ErrDescription);
     }
 
@@ -264,6 +265,12 @@ public class A14Tests
             Sms().Push(new CESType_SmSend { MobilePhone = "13800000001 13800000002", SmText = "two", AppId = 7 });
             Assert.Equal(1, Program.SendWaitingSms(Db.St));
             Assert.Single(Sms().GetAll(CESEnum_SmState.smwait, 7));
+
+            // The ChinaSoft platform posts its JSON in Base64, here ("visit") padded with '='.
+            UseGateway(gw.Url, 0, "<root platformId='5' companyName='c' userName='u' pwd='p' sign='s'/>");
+            Sms().Push(new CESType_SmSend { MobilePhone = "13800000003", SmText = "visit", AppId = 7 });
+            Assert.Equal(2, Program.SendWaitingSms(Db.St));
+            Assert.EndsWith("=", gw.Requests.Last().Body);
         }
     }
 

@@ -72,10 +72,11 @@ namespace MessageStandIns
             var req = new Request { Method = ctx.Request.HttpMethod, Url = ctx.Request.RawUrl };
             using (var sr = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) req.Body = sr.ReadToEnd();
             NameValueCollection query = HttpUtility.ParseQueryString(ctx.Request.Url.Query);
-            NameValueCollection form = HttpUtility.ParseQueryString(req.Body.Contains("=") ? req.Body : "");
+            bool isForm = req.Body.TrimEnd('=').Contains("=");   // a Base64 body has '=' only as padding at its end
+            NameValueCollection form = HttpUtility.ParseQueryString(isForm ? req.Body : "");
             req.Mobile = First(query, form, "mobile", "mobiles", "to", "Phone");
             req.Text = First(query, form, "content", "text", "msg", "Content");
-            if (req.Mobile == "" && req.Body != "" && !req.Body.Contains("="))
+            if (req.Mobile == "" && req.Body != "" && !isForm)
             {
                 try
                 {
