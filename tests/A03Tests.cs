@@ -660,6 +660,7 @@ public class A03Tests
             byLogin[login] = rs.get_fieldsInt("nameExist");
         }
         Assert.Equal(3, byLogin.Count);
+        Assert.Equal(3, Users().checkInitDataByPage(false, false, 14, cols, rows).rowCount);   // #InitUsers is the session's own
     }
 
     [Fact]

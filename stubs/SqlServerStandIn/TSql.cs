@@ -443,12 +443,14 @@ namespace SqlServerStandIn
             return r;
         }
 
-        /// <summary>"create table #t" -> "create temp table t"; "select ... into #t" -> "select ... into temp t".</summary>
+        /// <summary>"create table [if not exists] #t" -> "create temp table [if not exists] t"; "select ... into #t" -> "select ... into temp t".</summary>
         static void TempTables(List<T> l)
         {
             for (int i = 1; i + 1 < l.Count; i++)
             {
-                if (!l[i + 1].Temp) continue;
+                int k = i + 1;
+                if (l[i].Is("table") && k + 3 < l.Count && l[k].Is("if") && l[k + 1].Is("not") && l[k + 2].Is("exists")) k += 3;
+                if (!l[k].Temp) continue;
                 if (l[i].Is("table") && l[i - 1].Is("create")) l.Insert(i, W("temp"));
                 else if (l[i].Is("into") && !l[i - 1].Is("insert")) l.Insert(i + 1, W("temp"));
             }
