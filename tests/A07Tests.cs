@@ -683,18 +683,26 @@ public class A07JobTests
         Assert.Equal(new[] { "Qty", "Price" }, t.Fields.Select(f => f.Name));
     }
 
-    // A07.J17: the session table of a big detail area is made and removed.
+    // A07.J17: the session tables of a big detail area and of a big cross area (three tables and a view over them) are made and removed.
     [Fact]
     public void BigDetailTableIsMadeAndRemoved()
     {
         cTmp x = NewTmp("A07_Big");
-        ESRtTable t = NewTable(x, "A07_BigT", false, "Qty");
+        ESRtTable t = NewTable(x, "A07_BigT", false, "Qty", "RowHead", "ColHead");
         string name = "S" + Db.St.loginInfo.sesId + "_T" + t.Id;
         ESRtTableRepo repo = TableRepo();
         Assert.True(repo.CreateBigDetailTable(t), repo.ErrDescription);
         Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name));
         TableRepo().RemoveBigDetailTable(t);
         Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name));
+
+        t.Fields.Item("RowHead").HeadMark = 1;
+        t.Fields.Item("ColHead").HeadMark = 2;
+        repo = TableRepo();
+        Assert.True(repo.CreateBigCrossTable(t), repo.ErrDescription);
+        Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name) && DBHelper.TableExists(DBHelper.CreateDba(Db.St), name + "_2"));
+        TableRepo().RemoveBigCrossTable(t);
+        Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name) || DBHelper.TableExists(DBHelper.CreateDba(Db.St), name + "_0"));
     }
 
     // A07.J19: switching a field to encrypted re-writes its stored values as cipher text.

@@ -202,6 +202,7 @@ namespace SqlServerStandIn
             l = UpdateFrom(l);
             l = DeleteFrom(l);
             if (l.Count > 1 && l[0].Is("insert") && !l[1].Is("into")) l.Insert(1, W("into"));
+            if (l.Count > 2 && l[0].Is("drop") && l[1].Is("table") && !l[l.Count - 1].Is("cascade")) l.Add(W("cascade"));   // SQL Server drops a table that views read
             Top(l);
             if (forUpdate && l[0].Is("select")) l.Add(W("for update"));
             return l;
