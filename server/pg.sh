@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Installs what the server needs where it is missing (Mono, PostgreSQL 15) and starts a PostgreSQL
+# Installs what the server needs where it is missing (Mono, PostgreSQL 15, LibreOffice's Writer and Calc
+# without the desktop, which make the PDF output) and starts a PostgreSQL
 # cluster of its own on 127.0.0.1:$PGPORT (data in $PGDATA), with role and database "es".
 set -e
 PGPORT=${PGPORT:-5432}
@@ -9,6 +10,8 @@ need=""
 command -v mono >/dev/null || need="$need mono-complete"
 [ -x $PGBIN/initdb ] || need="$need postgresql"
 [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || dpkg -s libgdiplus >/dev/null 2>&1 || need="$need libgdiplus"
+[ -e /usr/lib/libreoffice/program/libswlo.so ] || need="$need libreoffice-writer-nogui"
+[ -e /usr/lib/libreoffice/program/libsclo.so ] || need="$need libreoffice-calc-nogui"
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi

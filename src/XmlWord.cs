@@ -389,9 +389,17 @@ public class XmlWord : IDisposable
         }
     }
 
-    /// <summary>Writes the document, as it now is, to path (the template is not changed unless path is its own).</summary>
+    /// <summary>Writes the document, as it now is, to path (the template is not changed unless path is its own); a path ending in ".pdf" gets it as PDF.</summary>
     public void Save(string path)
     {
+        if (path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
+        {   // a PDF is the Word document converted (PdfOperator, with LibreOffice)
+            Save(path + ".docx");
+            bool made = PdfOperator.ToPdf(path + ".docx", path);
+            File.Delete(path + ".docx");
+            if (!made) throw new IOException("No PDF made of " + path + ".docx");
+            return;
+        }
         foreach (XmlElement s in m_doc.SelectNodes("//w:bookmarkStart[@filled]", m_ns)) s.RemoveAttribute("filled");
         m_parts["word/document.xml"] = ToBytes(m_doc);
         string dir = Path.GetDirectoryName(Path.GetFullPath(path));

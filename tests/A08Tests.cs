@@ -112,11 +112,21 @@ public class A08JobTests
         string f = System.IO.Path.GetTempFileName() + ".docx";
         string body = string.Concat(bookmarks.Select((b, i) => $"<w:p><w:bookmarkStart w:id='{i}' w:name='{b}'/><w:r><w:t>x</w:t></w:r><w:bookmarkEnd w:id='{i}'/></w:p>"));
         byte[] xml = System.Text.Encoding.UTF8.GetBytes($"<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body>{body}</w:body></w:document>");
-        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(System.IO.File.Create(f)))
+        // The package's parts as Word writes them: its content types and its relationship to the document (LibreOffice reads none without).
+        var parts = new System.Collections.Generic.Dictionary<string, byte[]>
         {
-            zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("word/document.xml"));
-            zip.Write(xml, 0, xml.Length);
-        }
+            ["[Content_Types].xml"] = System.Text.Encoding.UTF8.GetBytes("<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='rels' ContentType='application/vnd.openxmlformats-package.relationships+xml'/>"
+                + "<Default Extension='xml' ContentType='application/xml'/><Override PartName='/word/document.xml' ContentType='application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml'/></Types>"),
+            ["_rels/.rels"] = System.Text.Encoding.UTF8.GetBytes("<Relationships xmlns='http://schemas.openxmlformats.org/package/2006/relationships'><Relationship Id='r1' "
+                + "Type='http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument' Target='word/document.xml'/></Relationships>"),
+            ["word/document.xml"] = xml,
+        };
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(System.IO.File.Create(f)))
+            foreach (var p in parts)
+            {
+                zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(p.Key));
+                zip.Write(p.Value, 0, p.Value.Length);
+            }
         return f;
     }
 
@@ -330,6 +340,10 @@ public class A08JobTests
         using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(made))
         using (var r = new System.IO.StreamReader(zip.GetInputStream(zip.GetEntry("word/document.xml"))))
             Assert.Contains("Dear reader", r.ReadToEnd());
+        // Exported as PDF only: the document converted (LibreOffice), not Word content under a ".pdf" name.
+        tmp.ExportFileType = CESEnum_ExportFileType.PdfOnly;
+        Assert.True(m.CreateWordByRc(tmp, "A08RD1", dir), m.ErrDescription);
+        Assert.StartsWith("%PDF", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "doc-A08RD1.pdf")));
     }
 
     // A08.J12: records of a Word template are deleted with their rows in the template's tables.
