@@ -37,7 +37,7 @@ namespace TencentCloudStandIn
             public string Answer = "";
         }
 
-        private readonly TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener m_listener;
         private readonly Dictionary<string, string> m_keys;
         private readonly string m_folder;
         private volatile bool m_stop;
@@ -47,9 +47,10 @@ namespace TencentCloudStandIn
         /// <summary>The host to post to ("127.0.0.1:port").</summary>
         public string Host => "127.0.0.1:" + Port;
 
-        /// <summary>keys: the secret key of each SecretId; folder: where the certificate and the images handed to OCR go.</summary>
-        public TencentCloudStandIn(Dictionary<string, string> keys, string folder)
+        /// <summary>keys: the secret key of each SecretId; folder: where the certificate and the images handed to OCR go; port: 0 picks a free one.</summary>
+        public TencentCloudStandIn(Dictionary<string, string> keys, string folder, int port = 0)
         {
+            m_listener = new TcpListener(IPAddress.Loopback, port);
             m_keys = keys;
             m_folder = Directory.CreateDirectory(folder).FullName;
             Certificate = MakeCertificate(m_folder);
