@@ -974,7 +974,8 @@ public class MbFuncInfoRepository : BOSet
         // A list id of 0 or less means the function has no list.
         if (findFunc.FormList > 0)
         {
-            MbInventoryList list = repList.GetOne(findFunc.FormList);
+            // A form list (ES_MbList, MbListRepository.SaveFormList) has no card fields: only its references are rewritten.
+            MbInventoryList list = repList.GetOne(findFunc.FormList) ?? new MbInventoryList { ListId = findFunc.FormList };
             if (flds.Contains(list.TitleFldId))
             {
                 isListUpd = true;

@@ -116,6 +116,9 @@ public class A18PendingTests
         Assert.Equal(new[] { 75 }, new MbRangeItemRepository(Db.St).GetAll(18140).Select(i => i.RtfId));
         Assert.Equal(0, new MbRangeRepository(Db.St).GetOne(18140).ListTitleFldId);
         repo.DeleteFlds("RT_NONE", "71");
+        MbFuncInfo g = NewFunc("A18 flds list", "RT1815");
+        Assert.True(new MbListRepository(Db.St).SaveFormList(new MbList(), g.FuncId));
+        repo.DeleteFlds("RT1815", "71");
     }
 
     [Fact]
