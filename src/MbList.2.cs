@@ -635,6 +635,8 @@ public class MbListItemGridRepository : BOSet
 
             ClearValuesAndFilter();
             MainTable.SetFilter("ListItemId", item.ListItemId);
+            MainTable.SetFilter("TabId", item.TabId);
+            MainTable.SetFilter("FldId", item.FldId);
             if (!MainTable.Delete())
             {
                 SetErr(MainTable.ErrInfo);

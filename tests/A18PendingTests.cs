@@ -271,7 +271,10 @@ public class A18PendingTests
 
         MbList read = new MbListRepository(Db.St).GetOne(x.ListId);
         Assert.Equal((80, 10, 40, 2), (read.ListItemMaxHeight, read.MaxY, read.MaxH, read.Items.Count));
-        Assert.Equal(new[] { 12, 11 }, read.Items.Single(i => i.ShowType == Enum_ListItemType.Grid).GridCols.Select(g => g.FldId));
+        MbListItem readGrid = read.Items.Single(i => i.ShowType == Enum_ListItemType.Grid);
+        Assert.Equal(new[] { 12, 11 }, readGrid.GridCols.Select(g => g.FldId));
+        Assert.True(new MbListItemGridRepository(Db.St).Delete(readGrid.GridCols[0]));
+        Assert.Equal(new[] { 11 }, new MbListItemGridRepository(Db.St).GetAll(readGrid.ListItemId).Select(g => g.FldId));
         Assert.Null(repo.GetOne(0));
 
         Assert.True(repo.Delete(x.ListId), repo.ErrDescription);
