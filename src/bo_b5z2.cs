@@ -169,15 +169,15 @@ public partial class MbKpiRepository: BOSet
 		try
 		{
 			this.BeginTrans(ref b_inTrans);
+	        // Spec is regenerated before each save, so the stored query follows the current
+	        // definition.
+	        x.GetSpec_(this.st, "", "");
 		    if (!x.ExistsInDB)
 	        {
 		        Insert(x);
 		    }
 	        else 
 	        {
-	            // Spec is regenerated before an update only, so the stored query follows the
-	            // current definition. An insert writes whatever Spec the caller set.
-	            x.GetSpec_(this.st, "", "");
 		        Update(x);
 		    }
 		
@@ -833,8 +833,8 @@ public class MbKpiItemRepository : BOSet
 			//保存数据
 			this.ClearValuesAndFilter();
 			MbKpiItemValues(x);//put
-            // Add2DB(-1) is called on every save, whether the item is new or already stored.
-            if (!MainTable.Add2DB(-1))
+            // A new item (ItemId 0) is added and gets its id; a stored one is updated.
+            if (x.ItemId == 0 ? !MainTable.Add2DB(-1) : !MainTable.Update2DB(-1))
 			{
 			    SetErr(MainTable.ErrInfo);
 			    return false;

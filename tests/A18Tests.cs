@@ -428,10 +428,14 @@ public class A18Tests
     public void AKpiIsStoredUnderItsNumberedTitleWithItsItemsAndDeleted()
     {
         var repo = new MbKpiRepository(Db.St);
-        var kpi = new MbKpi { RtId = "rt_a18kpi", Title = "Sales", ChartType = "bar" };
-        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1, OrdNum = 1 });
+        A11RulesTests.DataTable("a18_kpi", "Qty", "");
+        Db.Exec("insert into a18_kpi (Qty) values (2), (5)");
+        var kpi = new MbKpi { RtId = "rt_a18kpi", Title = "Sales", ChartType = "bar", Dts = "a18_kpi" };
+        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1, StaticType = 1, OrdNum = 1, FullName = "a18_kpi.Qty", BaseType = 2 });
         Assert.True(repo.Save(ref kpi), repo.ErrDescription);
         MbKpi read = new MbKpiRepository(Db.St).GetOne(kpi.KPId);
+        Assert.Equal(7, repo.GetData(read).get_fieldsInt(0));
+        Assert.True(repo.Save(ref read), repo.ErrDescription);
         Assert.Equal("Sales" + kpi.KPId, read.Title);
         Assert.Equal("bar", read.ChartType);
         Assert.Single(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
