@@ -292,6 +292,7 @@ public class MbMenuRepo: cBORepo
             cBO boo = x;
 
             var mbTable = this.SubTable("ES_MbMenu");
+            mbTable.SetFldValue("MenuId", x.MenuId, x.MenuId, 0);
             mbTable.SetFldValue("UseAuth", x.UseAuth, 0, false, null, Enum_FldValueState.normal, true, false, true);
             mbTable.SetFilter("MenuId", x.MenuId);
 

@@ -112,11 +112,14 @@ public class A18Tests
         Assert.False(new MbMenuRepo(Db.St).Save(again));
         Assert.Equal(1, Count("select count(*) from ES_MbMenu where MenuName='A18 dup'"));
 
+        var other = new MbMenu { MenuName = "A18 dup other" };
+        Assert.True(repo.Save(other), repo.ErrDescription);
         m.UseAuth = true;
         m.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1801, R = true });
         Assert.True(repo.UpdateAcl(m), repo.ErrDescription);
         MbMenu read = new MbMenuRepo(Db.St).GetOne(m.MenuId, true);
         Assert.True(read.UseAuth);
+        Assert.False(new MbMenuRepo(Db.St).GetOne(other.MenuId).UseAuth);
         Assert.Equal(1801, read.Acl.Item(0).UserId);
     }
 
