@@ -265,7 +265,7 @@ public class A18Tests
     /// <summary>The template fields of the local cache (ES_v_RTFS and the master data and fill rules it names), as the phone portal reads them.</summary>
     private static void LocalTemplateFields(string rtId)
     {
-        IDBAccessor local = DBHelper.CreateDba2Local("", "");
+        IDBAccessor local = DBHelper.CreateDba2Local("a18", "");
         foreach (string sql in new[] {
             "create table if not exists ES_v_RTFS (RtId text, RttId integer, DtName text, Style integer, FldName text, RtfId integer)",
             "create table if not exists ES_v_RTFSTD (RtfId integer, ListFill text)",
@@ -288,7 +288,8 @@ public class A18Tests
     public void AScenarioWithoutItsOwnFieldsListsTheTemplateFieldsAndTheMasterDataFieldsHidden()
     {
         LocalTemplateFields("RT1601");
-        var t = new ESMbTables20(Db.St);
+        var t = new ESMbTables20();
+        t.Connect(Db.St, "", "a18");
         Assert.True(t.GetAll("RT1601", Enum_ScenarioType.FillRc), t.ErrDescription);
         Assert.Equal(new[] { 161, 162, 169 }, t.MbTables.Select(x => x.RttId));
         ESMbTable20 order = t.FindByKey(161);
@@ -322,7 +323,12 @@ public class A18Tests
         Db.Exec("insert into ES_MbScenario(ScenarioId,FuncId,ScenarioType) values (18300,18300,1), (18301,18300,0)");
         Db.Exec("insert into ES_MbRange(RangeId,PageId,ScenarioId) values (18300,1,18300), (18301,1,18301)");
         Db.Exec("insert into ES_MbRangeItem(ItemId,RangeId,RtfId,Title,Hidden) values (18300,18300,1602,'Client',0), (18301,18300,1603,'Item',1), (18302,18301,1601,'Number',0)");
-        var t = new ESMbTables20(Db.St);
+        // Without a local cache the template's fields are read from the server.
+        var server = new ESMbTables20(Db.St);
+        Assert.True(server.GetAll("RT1602", Enum_ScenarioType.Default), server.ErrDescription);
+        Assert.Equal(new[] { 1601, 1602, 1603 }, server.MbTables.SelectMany(x => x.Fields).Select(f => f.RtfId));
+        var t = new ESMbTables20();
+        t.Connect(Db.St, "", "a18");
         Assert.True(t.GetAll("RT1602", Enum_ScenarioType.FillRc), t.ErrDescription);
         var fields = t.MbTables.SelectMany(x => x.Fields).ToList();
         Assert.Equal(new[] { 1602, 1603, 1634, 1640, 1650 }, fields.Select(f => f.RtfId));

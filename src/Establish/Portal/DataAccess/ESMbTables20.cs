@@ -37,7 +37,7 @@ namespace Establish.Portal.DataAccess
             string safeRtId = (rtId ?? "").Replace("'", "''");
 
             string strSQL = "SELECT ListFill as RtfId FROM ES_v_RTFSTD WHERE RtfId IN (SELECT RtfId FROM ES_v_Rtfs WHERE RtId='" + safeRtId + "')";
-            IDBAccessor oDba = this.GetLocalDba("", "");
+            IDBAccessor oDba = string.IsNullOrEmpty(m_sLocalDbKey) ? this.m_oDba : this.GetLocalDba("", "");
             IESRecordset oRs = oDba.ExecQuery(strSQL);
             string rtfidlist = "";
             while (!oRs.eof)
@@ -100,7 +100,7 @@ namespace Establish.Portal.DataAccess
                 // all visible and titled by their field names.
                 if (rsMain.eof)
                 {
-                    IDBAccessor oDba = this.GetLocalDba("", "");
+                    IDBAccessor oDba = string.IsNullOrEmpty(m_sLocalDbKey) ? this.m_oDba : this.GetLocalDba("", "");
                     paras.Clear();
                     paras.SetText(0, "RtId", rtId, false, false, null);
                     // Errors from this fallback query are not checked before its rows are read.
@@ -115,7 +115,7 @@ namespace Establish.Portal.DataAccess
 
                 if (!string.IsNullOrEmpty(mainRtfIdlist))
                 {
-                    IDBAccessor oDba1 = this.GetLocalDba("", "");
+                    IDBAccessor oDba1 = string.IsNullOrEmpty(m_sLocalDbKey) ? this.m_oDba : this.GetLocalDba("", "");
                     paras.Clear();
                     // The id list is passed in parentheses with the IN operator, e.g. "(34,40)".
                     paras.SetText(0, "RtfId", "(" + mainRtfIdlist + ")",true,false, "IN");
