@@ -235,7 +235,7 @@ public class A20CasePicTests
         var tables = new ESRtTableRepo();
         tables.Connect(Db.St);
         Assert.True(tables.Add(ref t, true), tables.ErrDescription);
-        string pic = "P" + Pubfunc.RandomNumberStr(8);
+        string pic = DBHelper.GetSysId_s(Db.St, CESEnum_SysId.SysIdPicNo);   // a picture number as the server gives it
         Db.Exec($"insert into {n}T(ExcelServerRtId, ExcelServerRcId, Photo) values ('{x.RtId}', 'A20P2L1', '{pic}')");
         Db.Exec($"insert into ES_CasePic(RcId,PicNo,Img,FileType,SaveInto) values ('A20P2L1','{pic}',decode('0102','hex'),'.png',0)");
         var st = Db.St;

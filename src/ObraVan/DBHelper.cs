@@ -82,10 +82,10 @@ namespace ObraVan
 
         public static int GetSysId(CESTypeConnState st, CESEnum_SysId kind, int count = 1) => GetSysId(CreateDba(st), kind, count);
 
-        /// <summary>The count reserved ids as a comma list ("7,8,9"; rule ids "R7,R8": they name local work tables). db names the counter's database; all counters live in ESSystem.</summary>
+        /// <summary>The count reserved ids as a comma list ("7,8,9"; rule ids "R7,R8": they name local work tables; picture and link numbers "P7", "L7", as ESCasePic.GetNosNotInDb tells them apart). db names the counter's database; all counters live in ESSystem.</summary>
         public static string GetSysId_s(IDBAccessor dba, CESEnum_SysId kind, int count = 1, string db = "") => IdList(kind, GetSysId(dba, kind, count), count);
         public static string GetSysId_s(CESTypeConnState st, CESEnum_SysId kind, int count = 1, string db = "") => IdList(kind, GetSysId(st, kind, count), count);
-        private static string IdList(CESEnum_SysId kind, int first, int count) => string.Join(",", Enumerable.Range(first, Math.Max(count, 1)).Select(i => (kind == CESEnum_SysId.SysIdRuleId ? "R" : "") + i));
+        private static string IdList(CESEnum_SysId kind, int first, int count) => string.Join(",", Enumerable.Range(first, Math.Max(count, 1)).Select(i => (kind == CESEnum_SysId.SysIdRuleId ? "R" : kind == CESEnum_SysId.SysIdPicNo ? "P" : kind == CESEnum_SysId.SysIdLinkNo ? "L" : "") + i));
 
         public static bool GetSysDate(IDBAccessor dba, ref DateTime date, ref DateTime now) => dba.GetSysDate(ref date, ref now);
 
