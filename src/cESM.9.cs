@@ -559,17 +559,18 @@ public partial class cESM : BaseDBOperator
                     fldKey = arrFlds[n].Split('.')[1];
                     int tabId = int.Parse(rtKey);
                     int fldId = int.Parse(fldKey);
+                    // Each value is read as text: one union-all column would take the first field's type.
                     //不是十字表，则生成语句就行了
                     if (!tag.Contains("," + rtKey + ","))
                     {
-                        Pubfunc.f_appItemToList(string.Format("select T{0}.F{1} as V from T{0} where kk = '{2}'", tabId, fldId, SqlStr(kk)), ref strsql, " union all ", false);
+                        Pubfunc.f_appItemToList(string.Format("select cast(T{0}.F{1} as text) as V from T{0} where kk = '{2}'", tabId, fldId, SqlStr(kk)), ref strsql, " union all ", false);
                     }
                     else    //是十字表，需要再区分一下表头
                     {
                         barcodeFldKey = rts.Item("T" + rtKey).Fields.Item("F" + fldKey).HeadMark.ToString();
                         // A cross table keeps its data in T{id}_{headMark}, so the head mark of
                         // the field picks the physical table.
-                        Pubfunc.f_appItemToList(string.Format("select T{0}.F{1} as V from T{0} where kk = '{2}'", (tabId.ToString() + "_" + barcodeFldKey), fldId, SqlStr(kk)), ref strsql, " union all ", false);
+                        Pubfunc.f_appItemToList(string.Format("select cast(T{0}.F{1} as text) as V from T{0} where kk = '{2}'", (tabId.ToString() + "_" + barcodeFldKey), fldId, SqlStr(kk)), ref strsql, " union all ", false);
                     }
 
                 }

@@ -180,6 +180,12 @@ public class A20CasePicTests
         string hash = m.GetSignFldsValues("kkA20", x.RtId, flds);
         Assert.Equal(Pubfunc.MD5_Str("5|||7"), hash);
         Assert.NotEqual(hash, m.GetSignFldsValues("kkA20", x.RtId, t.Id + "." + t.Fields.Item(1).Id + "||" + t.Id + "." + t.Fields.Item(0).Id));
+        // A text field after a number field reads as text: changing it changes the hash.
+        sql = $"alter table T{t.Id} add column F9 varchar(50)";
+        Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+        sql = $"update T{t.Id} set F9='signed'";
+        Assert.True(dba.ExecSql(ref sql), dba.errDescription);
+        Assert.Equal(Pubfunc.MD5_Str("5|||7|||signed"), m.GetSignFldsValues("kkA20", x.RtId, flds + "||" + t.Id + ".9"));
     }
     // A20.J5: a picture put into and taken out of a picture field of the case being edited, in the facade's local cache.
     [Fact]
