@@ -174,6 +174,9 @@ namespace TencentCloudStandIn
             var scope = credential.Split('/');
             if (scope.Length != 4) return "AuthFailure.InvalidAuthorization";
             if (!m_keys.TryGetValue(scope[0], out string secretKey)) return "AuthFailure.SecretIdNotFound";
+            // The service signs with the UTC date of the request's timestamp, so a credential of another date does not verify.
+            long.TryParse(Header(headers, "X-TC-Timestamp"), out long timestamp);
+            if (scope[1] != DateTimeOffset.FromUnixTimeSeconds(timestamp).UtcDateTime.ToString("yyyy-MM-dd")) return "AuthFailure.SignatureFailure";
             string signedHeaders = fields.TryGetValue("SignedHeaders", out string sh) ? sh : "";
             string canonicalHeaders = string.Concat(signedHeaders.Split(';').Select(h => h + ":" + Header(headers, h).ToLowerInvariant() + "\n"));
             string canonicalRequest = "POST\n/\n\n" + canonicalHeaders + "\n" + signedHeaders + "\n" + Sha256Hex(req.Body);
