@@ -267,6 +267,7 @@ public class A20Tests
         {
             RemoteCertificateValidationCallback prior = ServicePointManager.ServerCertificateValidationCallback;
             ServicePointManager.ServerCertificateValidationCallback = (o, cert, chain, errors) => cert != null && cert.GetCertHashString() == cloud.Certificate.GetCertHashString();
+            string tz = Environment.GetEnvironmentVariable("TZ");
             try
             {
                 string img = Path.Combine(Dir, "text.png");
@@ -287,10 +288,18 @@ public class A20Tests
 
                 JObject bad = JObject.Parse(new OcrCaller("AKIDa20", "wrong").Ocr(cloud.Host, img));
                 Assert.Equal("AuthFailure.SignatureFailure", (string)bad["Response"]["Error"]["Code"]);
+                // In a zone whose date is not UTC's the request is still signed with the UTC date.
+                Environment.SetEnvironmentVariable("TZ", DateTime.UtcNow.Hour < 12 ? "Etc/GMT+12" : "Etc/GMT-14");
+                System.Globalization.CultureInfo.CurrentCulture.ClearCachedData();
                 JObject noImage = JObject.Parse(new OcrCaller("AKIDa20", "secret20").Post(cloud.Host, "GeneralBasicOCR", "{}"));
                 Assert.Equal("InvalidParameter", (string)noImage["Response"]["Error"]["Code"]);
             }
-            finally { ServicePointManager.ServerCertificateValidationCallback = prior; }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = prior;
+                Environment.SetEnvironmentVariable("TZ", tz);
+                System.Globalization.CultureInfo.CurrentCulture.ClearCachedData();
+            }
         }
     }
 

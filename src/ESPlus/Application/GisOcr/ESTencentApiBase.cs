@@ -62,10 +62,8 @@ namespace ESPlus.Application.GisOcr
                 string version = "2018-11-19";
                 string algorithm = "TC3-HMAC-SHA256";
                 string timestamp = Convert.ToInt64((DateTime.Now - measureEpoch).TotalSeconds).ToString();
-                // The date is taken from the local clock, but the service checks it against the
-                // UTC date of the timestamp; near midnight the two can differ and the signature is
-                // rejected.
-                string date = DateTime.Now.ToString("yyyy-MM-dd");
+                // The service checks the date against the UTC date of the timestamp.
+                string date = DateTime.UtcNow.ToString("yyyy-MM-dd");
                 //************* 步骤 1：拼接规范请求串 **************/
                 string httpRequestMethod = "POST";
                 string canonicalURI = "/";
