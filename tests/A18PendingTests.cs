@@ -116,6 +116,9 @@ public class A18PendingTests
         Assert.Equal(new[] { 75 }, new MbRangeItemRepository(Db.St).GetAll(18140).Select(i => i.RtfId));
         Assert.Equal(0, new MbRangeRepository(Db.St).GetOne(18140).ListTitleFldId);
         repo.DeleteFlds("RT_NONE", "71");
+        MbFuncInfo g = NewFunc("A18 flds list", "RT1815");
+        Assert.True(new MbListRepository(Db.St).SaveFormList(new MbList(), g.FuncId));
+        repo.DeleteFlds("RT1815", "71");
     }
 
     [Fact]
@@ -268,7 +271,10 @@ public class A18PendingTests
 
         MbList read = new MbListRepository(Db.St).GetOne(x.ListId);
         Assert.Equal((80, 10, 40, 2), (read.ListItemMaxHeight, read.MaxY, read.MaxH, read.Items.Count));
-        Assert.Equal(new[] { 12, 11 }, read.Items.Single(i => i.ShowType == Enum_ListItemType.Grid).GridCols.Select(g => g.FldId));
+        MbListItem readGrid = read.Items.Single(i => i.ShowType == Enum_ListItemType.Grid);
+        Assert.Equal(new[] { 12, 11 }, readGrid.GridCols.Select(g => g.FldId));
+        Assert.True(new MbListItemGridRepository(Db.St).Delete(readGrid.GridCols[0]));
+        Assert.Equal(new[] { 11 }, new MbListItemGridRepository(Db.St).GetAll(readGrid.ListItemId).Select(g => g.FldId));
         Assert.Null(repo.GetOne(0));
 
         Assert.True(repo.Delete(x.ListId), repo.ErrDescription);

@@ -112,11 +112,14 @@ public class A18Tests
         Assert.False(new MbMenuRepo(Db.St).Save(again));
         Assert.Equal(1, Count("select count(*) from ES_MbMenu where MenuName='A18 dup'"));
 
+        var other = new MbMenu { MenuName = "A18 dup other" };
+        Assert.True(repo.Save(other), repo.ErrDescription);
         m.UseAuth = true;
         m.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1801, R = true });
         Assert.True(repo.UpdateAcl(m), repo.ErrDescription);
         MbMenu read = new MbMenuRepo(Db.St).GetOne(m.MenuId, true);
         Assert.True(read.UseAuth);
+        Assert.False(new MbMenuRepo(Db.St).GetOne(other.MenuId).UseAuth);
         Assert.Equal(1801, read.Acl.Item(0).UserId);
     }
 
@@ -262,7 +265,7 @@ public class A18Tests
     /// <summary>The template fields of the local cache (ES_v_RTFS and the master data and fill rules it names), as the phone portal reads them.</summary>
     private static void LocalTemplateFields(string rtId)
     {
-        IDBAccessor local = DBHelper.CreateDba2Local("", "");
+        IDBAccessor local = DBHelper.CreateDba2Local("a18", "");
         foreach (string sql in new[] {
             "create table if not exists ES_v_RTFS (RtId text, RttId integer, DtName text, Style integer, FldName text, RtfId integer)",
             "create table if not exists ES_v_RTFSTD (RtfId integer, ListFill text)",
@@ -285,7 +288,8 @@ public class A18Tests
     public void AScenarioWithoutItsOwnFieldsListsTheTemplateFieldsAndTheMasterDataFieldsHidden()
     {
         LocalTemplateFields("RT1601");
-        var t = new ESMbTables20(Db.St);
+        var t = new ESMbTables20();
+        t.Connect(Db.St, "", "a18");
         Assert.True(t.GetAll("RT1601", Enum_ScenarioType.FillRc), t.ErrDescription);
         Assert.Equal(new[] { 161, 162, 169 }, t.MbTables.Select(x => x.RttId));
         ESMbTable20 order = t.FindByKey(161);
@@ -319,7 +323,12 @@ public class A18Tests
         Db.Exec("insert into ES_MbScenario(ScenarioId,FuncId,ScenarioType) values (18300,18300,1), (18301,18300,0)");
         Db.Exec("insert into ES_MbRange(RangeId,PageId,ScenarioId) values (18300,1,18300), (18301,1,18301)");
         Db.Exec("insert into ES_MbRangeItem(ItemId,RangeId,RtfId,Title,Hidden) values (18300,18300,1602,'Client',0), (18301,18300,1603,'Item',1), (18302,18301,1601,'Number',0)");
-        var t = new ESMbTables20(Db.St);
+        // Without a local cache the template's fields are read from the server.
+        var server = new ESMbTables20(Db.St);
+        Assert.True(server.GetAll("RT1602", Enum_ScenarioType.Default), server.ErrDescription);
+        Assert.Equal(new[] { 1601, 1602, 1603 }, server.MbTables.SelectMany(x => x.Fields).Select(f => f.RtfId));
+        var t = new ESMbTables20();
+        t.Connect(Db.St, "", "a18");
         Assert.True(t.GetAll("RT1602", Enum_ScenarioType.FillRc), t.ErrDescription);
         var fields = t.MbTables.SelectMany(x => x.Fields).ToList();
         Assert.Equal(new[] { 1602, 1603, 1634, 1640, 1650 }, fields.Select(f => f.RtfId));
@@ -428,10 +437,14 @@ public class A18Tests
     public void AKpiIsStoredUnderItsNumberedTitleWithItsItemsAndDeleted()
     {
         var repo = new MbKpiRepository(Db.St);
-        var kpi = new MbKpi { RtId = "rt_a18kpi", Title = "Sales", ChartType = "bar" };
-        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1, OrdNum = 1 });
+        A11RulesTests.DataTable("a18_kpi", "Qty", "");
+        Db.Exec("insert into a18_kpi (Qty) values (2), (5)");
+        var kpi = new MbKpi { RtId = "rt_a18kpi", Title = "Sales", ChartType = "bar", Dts = "a18_kpi" };
+        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1, StaticType = 1, OrdNum = 1, FullName = "a18_kpi.Qty", BaseType = 2 });
         Assert.True(repo.Save(ref kpi), repo.ErrDescription);
         MbKpi read = new MbKpiRepository(Db.St).GetOne(kpi.KPId);
+        Assert.Equal(7, repo.GetData(read).get_fieldsInt(0));
+        Assert.True(repo.Save(ref read), repo.ErrDescription);
         Assert.Equal("Sales" + kpi.KPId, read.Title);
         Assert.Equal("bar", read.ChartType);
         Assert.Single(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
