@@ -396,9 +396,10 @@ public class A07JobTests
         Assert.Equal(3, z.Prop.PrintTimes);
 
         A07Tests.Grant(x.RtId, 601, "R", "C");
-        cTmp other = NewTmp("A07_PropTo");
+        cTmp other = TmpRepo().GetOne(NewTmp("A07_PropTo").RtId);
         Assert.True(TmpRepo().CopyAuth("A07_Prop", ref other), TmpRepo().ErrDescription);
         Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId={other.ObjId} and UserId=601 and C=1"));
+        Assert.Equal(1, Count($"select count(*) from ES_DesignAcl where ObjId={other.ObjId}"));
         Assert.True(TmpRepo().CopyAuth(ref z, "A07_PropTo,A07_NoSuch"));
 
         cTmp d = TmpRepo().GetOne(x.RtId);

@@ -1093,6 +1093,9 @@ using ObraVan;
                 Dictionary<int, ESType_RuleRelation> userRolRefLs =
                     new Dictionary<int, ESType_RuleRelation>();
                 ESType_RuleRelation objTmp = null;
+                // UpdAcl rewrites the designers too: they are taken as stored, so only the ACLs change.
+                x.DesignAcl.Clear();
+                GetDesigners(ref x, x.Name);
                 cBO bo = x;
 
                 _GetAcl_ExpReRela(ref x, ref userRolRefLs);
