@@ -798,7 +798,7 @@ public class A07JobTests
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.forceR, Count("select LockState from ES_RepCase where RcId='a07l.5'"));
     }
 
-    // A07.J23: an attached field computed over the record is saved, renumbered and removed.
+    // A07.J15/J23: an attached field computed over the record is saved with its report table, renumbered and removed.
     [Fact]
     public void AttachedFieldIsSavedAndRemoved()
     {
@@ -807,7 +807,9 @@ public class A07JobTests
         var repo = new ESAttchFieldRepo();
         repo.Connect(Db.St);
         var a = new ESAttchField { RtId = x.RtId, RttId = t.Id, Name = "Total", AttchType = CESEnum_AttchFldType.ComputeFld, AttchExpr = "A07_AttT.Qty*A07_AttT.Price", Dt = "A07_AttT", No = 1 };
-        Assert.True(repo.Save(a), repo.ErrDescription);
+        t.AttchFields.Add(a);
+        ESRtTableRepo tr = TableRepo();
+        Assert.True(tr.UpdateAttchFlds(ref t), tr.ErrDescription);
         Assert.True(a.Id > 0);
         ESAttchField back = repo.GetOne(a.Id);
         Assert.Equal("Total", back.Name);

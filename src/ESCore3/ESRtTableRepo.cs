@@ -1148,26 +1148,17 @@ namespace ESCore3
                     DBHelper.DropPk(m_oDba, x.Name);
                 }
 
-                ESRtField fld = null;
-                for (int i = 0; i < x.Fields.Count; i++)
+                ESAttchFieldRepo coa = new ESAttchFieldRepo();
+                coa.JoinTrans(this);
+                ESAttchField fld = null;
+                for (int i = 0; i < x.AttchFields.Count; i++)
                 {
-                    fld = x.Fields[i];
+                    fld = x.AttchFields[i];
                     if (!newOnly || !fld.ExistsInDB)
                     {
-                        if (fld.IsVirtual && fld.IsVirtual != fld.IsVirtual_0)
+                        if (!coa.Save(fld))
                         {
-                            if (fld.OrdType != default(CESEnum_OrdType) || fld.GrpOrdType != default(CESEnum_OrdType))
-                            {
-                                fld.OrdNo = 0;
-                                fld.OrdType = CESEnum_OrdType.eOrderByNone;
-                                fld.GrpNo = 0;
-                                fld.GrpOrdType = CESEnum_OrdType.eOrderByNone;
-                                coh.UpdateFields(fld, "OrdNo,OrdType,GrpNo,GrpOrdType");
-                            }
-                        }
-                        if (!coh.Save(ref fld, baseNoChg, x.Created))
-                        {
-                            SetErr(coh.ErrInfo);
+                            SetErr(coa.ErrInfo);
                             return false;
                         }
                     }
