@@ -781,7 +781,8 @@ public class A07JobTests
         RepCases();
         cTmp x = NewTmp("A07_Lock");
         Db.Exec($"insert into ES_RepCase(RcId, RtId, LockState, LockInServer) values ('a07l.1', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1), "
-            + $"('a07l.2', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.force}, 0), ('a07l.3', 'other.1', {(int)CESAcl.CESEnum_ActLevel.force}, 0)");
+            + $"('a07l.2', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.force}, 0), ('a07l.3', 'other.1', {(int)CESAcl.CESEnum_ActLevel.force}, 0), "
+            + $"('a07l.6', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 0)");
         TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 5, "a07l.2");
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.2'"));
         TmpRepo().SetLock_Rt(x.RtId, "", false, 1);
@@ -789,6 +790,10 @@ public class A07JobTests
         TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 6);
         Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.1'"));
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.3'"));
+        // The rule cleared in the template's properties (UpdateProp): what it locked (forceR, as its SQL writes) is released, a hand lock kept.
+        TmpRepo().SetLock_Rt(x.RtId, "", false);
+        Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.6'"));
+        Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.2'"));
         // A rule undo re-applies the lock rules of the templates it collected, and only theirs.
         cTmp y = NewTmp("A07_Lock2");
         Db.Exec($"insert into ES_RepCase(RcId, RtId, LockState, LockInServer) values ('a07l.4', '{y.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1), "

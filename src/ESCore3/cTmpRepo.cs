@@ -571,10 +571,10 @@ using ObraVan;
             switch (mode)
             {
                 case 0:
-                    // Mode 0 with lockKind 0 leaves forceR rows alone, so a template-wide re-run
-                    // does not undo a forced read-only state.
+                    // Mode 0 with lockKind 0 leaves force rows alone, so a template-wide re-run
+                    // does not undo a lock set by hand; the rule's own forceR rows are released.
                     if (lockKind == 0)
-                        t.SetFilter(aFld2TgtS, (int)CESAcl.CESEnum_ActLevel.forceR, esOperator: "<>");
+                        t.SetFilter(aFld2TgtS, (int)CESAcl.CESEnum_ActLevel.force, esOperator: "<>");
                     // Only mode 0 resets both columns. Modes 5 to 8 reset only the state column,
                     // and mode 4 resets nothing here.
                     fldListA = string.Format("{0},{1}", aFld2TgtS, sActLvlFld);
