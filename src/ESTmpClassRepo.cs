@@ -84,9 +84,9 @@ public class ESTmpClassRepo : BOSet
         MainTable.SetFldValue("FullName", obj.FullName, k);
         MainTable.SetFldValue("CreUId", obj.CreUid, k);
         MainTable.SetFldValue("CreUName", obj.CreUName, k);
-        // Existing rows get the current time for CreTime, while new rows keep the time already set
+        // New rows get the current time for CreTime, while existing rows keep the time already set
         // on the object.
-        if (obj.ExistsInDB)
+        if (!obj.ExistsInDB)
             MainTable.SetFldValueCurrentTime("CreTime", k);
         else MainTable.SetFldValue("CreTime", obj.CreTime, k);
         MainTable.SetFldValue("UpdUId", obj.UpdUid, k);

@@ -338,7 +338,7 @@ public class A07JobTests
         Assert.Equal("xls", ext);
     }
 
-    // A07.J10: the class tree: classes are added under their parent, named uniquely, and kept while they have children.
+    // A07.J10: the class tree: classes are added under their parent, named uniquely, renamed keeping their creation time, and kept while they have children.
     [Fact]
     public void TemplateClassTreeKeepsPathsAndRefusesDeletingAParent()
     {
@@ -354,6 +354,11 @@ public class A07JobTests
         Assert.Equal(sub.ClassId, repo.cwn("A07_Top,A07_Sub"));
         int made = repo.cwn("A07_Top,A07_Sub,A07_Leaf");
         Assert.Equal("A07_Top,A07_Sub,A07_Leaf", repo.GetOne(made).FullName);
+        Db.Exec($"update ES_TmpClass set CreTime='2020-01-02' where ClassId={made}");
+        ESTmpClass leaf = repo.GetOne(made);
+        leaf.ClassName = "A07_Leaf2";
+        Assert.True(repo.UpdateItem(ref leaf), repo.ErrDescription);
+        Assert.Equal(new DateTime(2020, 1, 2), repo.GetOne(made).CreTime);
         Assert.False(repo.DeleteItem(sub.ClassId));
         Assert.Equal((int)Enum_PubError.TmpClassHaveSubItems, repo.ErrNumber);
         Assert.True(repo.DeleteItem(made), repo.ErrDescription);
