@@ -57,7 +57,7 @@ public class A08Tests
         Assert.False(Repo().UpdateOrd(back, "999999"));
     }
 
-    // A08.J8: removing a field of a created Word table drops its column as well; a second table of the same name is refused.
+    // A08.J8: a field saved alone joins its table's data table; removing a field of a created Word table drops its column as well; a second table of the same name is refused.
     [Fact]
     public void FieldDeleteDropsTheColumnAndATableNameIsUnique()
     {
@@ -80,6 +80,10 @@ public class A08Tests
         Assert.True(fields.Delete(t, t.Fields.Item("Amount").Id.ToString(), "Amount"), fields.ErrInfo.ErrDescription);
         Assert.Equal(1, Db.Query(cols).get_fieldsInt(0));
         Assert.Equal(1, Db.Query($"select count(*) from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0));
+        // A field a client adds (it cannot set DtId) belongs to the table's data table.
+        var memo = new ESRtFieldWord { RtId = rtId, RttId = t.Id, DtName = t.Name, Name = "Memo", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" };
+        Assert.True(fields.Save(ref memo, true), fields.ErrInfo.ErrDescription);
+        Assert.Equal(t.DtId, Db.Query($"select DtId from ES_DataField where FldId={memo.BaseFldId}").get_fieldsInt(0));
 
         ESRtTableWord again = NewTable(A07Tests.MadeTmp("WordBill2"), "w_bill");
         Assert.False(Repo().Add(ref again));

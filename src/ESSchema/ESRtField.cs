@@ -552,6 +552,13 @@ namespace ESSchema
                     {
                         x.BaseFldId = DBHelper.GetSysId(m_oDba, CESEnum_SysId.SysIdFldId);
                     }
+                    // A client cannot set DtId: the base field belongs to the data table of its report table.
+                    if (x.DtId == 0)
+                    {
+                        cESParams p = new cESParams();
+                        p.SetInt(0, "RttId", x.RttId);
+                        x.DtId = m_oDba.ExecQuery("select DtId from ES_Rtts where RttId=?", p).get_fieldsInt(0);
+                    }
                 }
                 SetField2Row_(x);
 
