@@ -270,7 +270,7 @@ public class A10ProcInstTests
         Assert.Equal(1002, Int("select UserId from ESSystem..ES_ImQ where SourceId='PI_J6W' and Target=0"));
     }
 
-    // A10.J7: the progress of a process lists its steps.
+    // A10.J7: the progress of a process lists its steps; its instance is read by a work item.
     [Fact]
     public void ScheduleShowsTheSteps()
     {
@@ -281,6 +281,9 @@ public class A10ProcInstTests
         var links = new Dictionary<string, string>();
         Assert.True(p.GetSchedule(wiId, ref spec, ref startWiId, ref links), p.ErrDescription);
         Assert.Contains(wiId, spec);
+        ESCore3.cProcInst pi = Repo().GetOne(wiId);
+        Assert.Equal(wf.PId, pi.PId);
+        Assert.Equal(Text($"select PiId from ES_WorkItem where WiId='{wiId}'"), pi.PiId);
     }
 
     // A10.J8: stopping a record's process closes its open items and the process.

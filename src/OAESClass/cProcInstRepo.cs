@@ -147,7 +147,7 @@ using ObraVan;
                 return null;
             }
 
-            return null;
+            return MainTable.RecordNum == 0 ? null : ReadProcInst();
         }
 
         /// <summary>
