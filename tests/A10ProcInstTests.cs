@@ -251,7 +251,7 @@ public class A10ProcInstTests
         Assert.Equal(42, Int($"select F1 from A10_PI_TrT_T_wi where ExcelServerWiId='{next}'"));
     }
 
-    // A10.J6: the performers of a new work item get the task's to-do mail and news.
+    // A10.J1/J6: the performers of a new work item get the to-do mail and news of the task as its workflow was saved.
     [Fact]
     public void PerformersAreNotified()
     {
@@ -259,11 +259,12 @@ public class A10ProcInstTests
         cWorkflow wf = Flow("A10_PI_Note", "1002", t =>
         {
             t.IfSendEmail = true;
+            t.IfSendSms = true;
             t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.Todo, NoticeTitle = "To do", NoticeSpec = "Please check" });
             t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news, NoticeTitle = "", NoticeSpec = "News" });
         });
         cWfTask wft = wf.Tasks.Item("Check");
-        wft.IfSendEmail = true;
+        Assert.True(wft.IfSendEmail && wft.IfSendSms);
         var wi = new cWorkItem { WiId = "PI_J6W", RcId = "PI_J6", UserIds = "1002", CreByName = "admin", TName = "Check" };
         Repo()._CreateWi_Notice(Admin, wft, ref wi, "", "Leave of bob");
         Assert.Equal("pi_bob@x.org", Text("select MailTo from ESSystem..ES_MailQ where WiId='PI_J6W'"));

@@ -667,6 +667,8 @@ namespace CoreDS3
             ts.CanBatchDealWi = t.GetFldValue<int>("CanBatchDealWi", i) == 0 ? false : true;
             ts.PrtReadEnabled = t.GetFldValue<int>("PrtReadEnabled", i) == 0 ? false : true;
             ts.SubmitByMail = t.GetFldValue<int>("SubmitByMail", i) == 0 ? false : true;
+            ts.IfSendSms = t.GetFldValue<int>("IfSendSms", i) == 0 ? false : true;
+            ts.IfSendEmail = t.GetFldValue<int>("IfSendEmail", i) == 0 ? false : true;
             ts.PId = t.GetFldValue<int>("PId", i);
             ts.OtherVisible = t.GetFldValue<int>("OtherVisible", i) == 0 ? false : true;
             ts.PrintTimes = t.GetFldValue<int>("PrintTimes", i);
