@@ -1201,6 +1201,8 @@ public class cGetData : BOSet
 
     void _paxFlds2String(string fldXml, ref string tableName, ref string toGetFlds, ref string hiddenCols)
     {
+        // A user with no stored list layout gets the default one: no record columns besides the table's.
+        if (string.IsNullOrEmpty(fldXml)) return;
         mXmlDoc.LoadXml(fldXml);
         XmlElement root = mXmlDoc.DocumentElement;
         string fldName = "";

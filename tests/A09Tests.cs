@@ -257,5 +257,9 @@ public class A09Tests
         rs.MoveNext();
         Assert.Equal(3, rs.get_fieldsInt("_lstFiller"));
         Assert.Equal(0, rs.get_fieldsInt("_dealPrt"));
+        // A new user has no stored list layout: the rows come with the table's columns only.
+        rs = data.GetData(x.RtId, ts, "A09_PageT", ref rows, ref hidden, new ESCore3.CESType_UserOption(), 10, 1, 1);
+        Assert.True(rs != null, data.ErrDescription);
+        Assert.Equal(8, rs.get_fieldsInt("Qty"));
     }
 }
