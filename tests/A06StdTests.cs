@@ -169,7 +169,7 @@ public class A06StdTests
     }
 
     /// <summary>A data table A06_Org(Code, Parent, Title) with rows, defined through the table repository.</summary>
-    private static ESDBTable OrgTable()
+    internal static ESDBTable OrgTable()
     {
         ESDBTable dt = Db.Repo<ESDBTableRepo>().GetOne("A06_Org");
         if (dt != null) return dt;

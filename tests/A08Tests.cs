@@ -240,7 +240,7 @@ public class A08JobTests
         Assert.Equal("<T1.F2>", r.GetSpec_(CESEnum_TmpWordNamingRule.reCreate));
     }
 
-    // A08.J9: a data table of Word fields is saved with its fields, read back by name and deleted.
+    // A08.J9: a data table of Word fields is saved with its fields, read back by name and for export, and deleted.
     [Fact]
     public void WordDataTableIsSavedReadAndDeleted()
     {
@@ -258,6 +258,22 @@ public class A08JobTests
         Db.Exec($"insert into ES_FillStd(StdId,StdName,StdType) values (9811,'A08_Std',1); insert into ES_WordStd(FldId,StdId) values ({back.Fields.Item(0).Id},9811)");
         ESDBFieldWord bound = read.GetAll(new CESType_FilterTable { dtNames = "A08_WDt" }).Item(0).Fields.Item(0);
         Assert.Equal(new object[] { 9811, "A08_Std", (CESEnum_StdType)1 }, new object[] { bound.StdId, bound.StdName, bound.StdType });
+        // Bound to a list grouped by another column, whose group column is a tree: the export carries that tree.
+        ESDBTable org = A06StdTests.OrgTable();
+        var tree = new ESCore.ESStdTree { Name = "A08Tree", Style = CESEnum_TreeStyle.selfprop, OtherCanDesign = true, KeyFldName = "Code", KeyFldId = org.Fields.Item("Code").Id,
+            FKeyFldName = "Parent", FKeyFldId = org.Fields.Item("Parent").Id, DispFldName = "Title", DispFldId = org.Fields.Item("Title").Id };
+        tree.Ds.DsType = 1; tree.Ds.DtId = org.Id; tree.Ds.DtName = org.Name;
+        var trees = new ESStdTreeRepo();
+        trees.Connect(Db.St);
+        Assert.True(trees.Add(ref tree), trees.ErrDescription);
+        var list = new ESStdList { Name = "A08List", GrpType = CESEnum_ListGrpType.GrpOther, OtherCanDesign = true };
+        list.Ds.DsType = 1; list.Ds.DtId = org.Id; list.Ds.DtName = org.Name;
+        list.AddListFld(new CESType_ListFld { FldId = org.Fields.Item("Parent").Id, FldName = "Parent", DispName = "Parent", IsGrp = true, TreeId = tree.Id });
+        var lists = new ESStdListRepo();
+        lists.Connect(Db.St);
+        Assert.True(lists.Add(ref list), lists.ErrDescription);
+        Db.Exec($"update ES_WordStd set StdId={list.Id} where FldId={back.Fields.Item(0).Id}");
+        Assert.Contains("TreeName=\"A08Tree\"", read.GetAll(new CESType_FilterTable { dtNames = "A08_WDt" }, true, false, true).Item(0).Fields.Item(0).StdXml_);
         Assert.True(read.Delete(dt.Id), read.ErrDescription);
         Assert.Equal(0, Db.Query($"select 1 from ES_DataTable where DtId={dt.Id}").rowCount);
     }

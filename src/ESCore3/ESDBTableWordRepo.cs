@@ -904,18 +904,6 @@ namespace ESCore3
                 }
             }
 
-            if (!string.IsNullOrEmpty(trees))
-            {
-                ft.Ids = trees;
-                ESStdTreeRepo rp = new ESStdTreeRepo();
-                rp.Connect(this.m_oDba);
-                trees_v = rp.GetAll(ft, true); //list all
-                if (trees_v == null)
-                {
-                    this.ThrowError(rp.ErrInfo);
-                }
-            }
-
             ESStdLists lists_v = new ESStdLists();
             if (!string.IsNullOrEmpty(lists))
             {
@@ -930,9 +918,8 @@ namespace ESCore3
                 //append stdlist related trees to trees
                 foreach (ESStdList lm in lists_v)
                 {
-                    // Trees used by list fields of GrpOther lists are added to trees, but only
-                    // after trees_v was loaded above, so those trees are not fetched into trees_v
-                    // here.
+                    // Trees used by list fields of GrpOther lists are added to trees before
+                    // trees_v is loaded below, so the export carries those trees too.
                     if (lm.GrpType == CESEnum_ListGrpType.GrpOther)
                     {
                         for (int i = 0; i < lm.CountListFld; i++)
@@ -943,6 +930,18 @@ namespace ESCore3
                             }
                         }
                     }
+                }
+            }
+
+            if (!string.IsNullOrEmpty(trees))
+            {
+                ft.Ids = trees;
+                ESStdTreeRepo rp = new ESStdTreeRepo();
+                rp.Connect(this.m_oDba);
+                trees_v = rp.GetAll(ft, true); //list all
+                if (trees_v == null)
+                {
+                    this.ThrowError(rp.ErrInfo);
                 }
             }
 
