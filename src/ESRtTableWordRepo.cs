@@ -628,6 +628,22 @@ public class ESRtTableWordRepo : BOSet
             }
             else
             {
+                // A renamed table renames its data table and physical table (as ESRtTableRepo.Update) rather than making a second one.
+                if (x.Name != x.Name_0)
+                {
+                    BOTable sub = SubTable("ES_DataTable");
+                    sub.SetFldValue("DtId", x.DtId, (object)x.DtId);
+                    sub.SetFldValue("RealName", x.Name);
+                    if (!sub.Update2DB(-1, "DtId", "DtName,RealName,UpdTime"))
+                    {
+                        SetErr(sub.ErrInfo);
+                        return false;
+                    }
+                    if (x.Created && !tableExists)
+                    {
+                        tableExists = DBHelper.RenameTable(m_oDba, x.Name_0, x.Name);
+                    }
+                }
                 if (withField)
                 {
                     br = Update(false, "", false, "");
@@ -738,7 +754,7 @@ public class ESRtTableWordRepo : BOSet
             for (k = 0; k < x.Fields.Count; k++)
             {
                 fWord = x.Fields[k];
-                if (!rtfWordRp.Save(ref fWord, tabExists && x.Created, true))
+                if (!rtfWordRp.Save(ref fWord, tabExists && x.Created, fWord.ExistsInDB))
                 {
                     SetErr(rtfWordRp.ErrInfo);
                     return false;
@@ -835,6 +851,14 @@ public class ESRtTableWordRepo : BOSet
             if (rt.Created && x.DefChanged_)
             {
                 DBHelper.ModifyFldType(m_oDba, rt.Name, x.Name_0, x.Name, x.InnerType);
+            }
+            // The field's definition (ES_DataField) follows its column's new name and type.
+            ESDBFieldWordRepo baseRepo = new ESDBFieldWordRepo();
+            ESDBFieldWord bf = x.BaseFld;
+            if (bf.IsChanged && !baseRepo.Save(ref bf, m_oDba))
+            {
+                SetErr(baseRepo.ErrInfo);
+                return false;
             }
             br = true;
             if (dba == null)

@@ -29,7 +29,7 @@ public class A08Tests
         return repo;
     }
 
-    // A08.J7: a Word report table is defined with its fields, made physical and read back with the template's tables.
+    // A08.J7: a Word report table is defined with its fields, made physical, read back with the template's tables, changed and renamed.
     [Fact]
     public void WordTableIsAddedCreatedAndReadBack()
     {
@@ -55,6 +55,24 @@ public class A08Tests
         Assert.True(Repo().UpdateOrd(back, qty + ":d,-1"), "UpdateOrd");
         Assert.Equal("1 " + (int)CESEnum_OrdType.eOrderByDesc, Db.Query($"select OrdNo || ' ' || OrdType from ES_Rtfs where RtfId={qty}").get_fields(0).ToString());
         Assert.False(Repo().UpdateOrd(back, "999999"));
+
+        // A field added, a field renamed and retyped, the table renamed: definitions, columns and table stay together.
+        var memo = Fld("Memo", CESEnum_BaseType.esBaseTypeString, 50, "nvarchar(50)");
+        memo.DtName = back.Name;
+        back.Fields.Add(memo.Name, memo, 0);
+        Assert.True(Repo().UpdateFlds(ref back, (IDBAccessor)null), "UpdateFlds");
+        back = Repo().GetRtTablesOnRt(rtId).ItemById(t.Id);
+        Assert.Contains(back.Fields, f => f.Name == "Memo");
+        ESRtFieldWord no = back.Fields.Item("OrderNo");
+        no.Name = "OrderCode";
+        no.InnerType = "nvarchar(30)";
+        Assert.True(Repo().UpdateField(back, ref no), "UpdateField");
+        Assert.Equal("OrderCode", Db.Query($"select FldName from ES_DataField where FldId={no.BaseFldId}").get_fieldsText(0));
+        back.Name = "w_order2";
+        Assert.True(Repo().Save(ref back), "Save");
+        Assert.Equal("w_order2", Db.Query($"select DtName from ES_DataTable where DtId={t.DtId}").get_fieldsText(0));
+        Assert.Equal(0, Db.Query("select count(*) from information_schema.tables where lower(table_name)='w_order'").get_fieldsInt(0));
+        Assert.Equal(2, Db.Query("select count(*) from information_schema.columns where lower(table_name)='w_order2' and lower(column_name) in ('ordercode','memo')").get_fieldsInt(0));
     }
 
     // A08.J8: a field saved alone joins its table's data table; removing a field of a created Word table drops its column as well; a second table of the same name is refused.
