@@ -338,7 +338,7 @@ public class A07JobTests
         Assert.Equal("xls", ext);
     }
 
-    // A07.J10: the class tree: classes are added under their parent, named uniquely, and kept while they have children.
+    // A07.J10: the class tree: classes are added under their parent, named uniquely, renamed keeping their creation time, and kept while they have children.
     [Fact]
     public void TemplateClassTreeKeepsPathsAndRefusesDeletingAParent()
     {
@@ -354,6 +354,11 @@ public class A07JobTests
         Assert.Equal(sub.ClassId, repo.cwn("A07_Top,A07_Sub"));
         int made = repo.cwn("A07_Top,A07_Sub,A07_Leaf");
         Assert.Equal("A07_Top,A07_Sub,A07_Leaf", repo.GetOne(made).FullName);
+        Db.Exec($"update ES_TmpClass set CreTime='2020-01-02' where ClassId={made}");
+        ESTmpClass leaf = repo.GetOne(made);
+        leaf.ClassName = "A07_Leaf2";
+        Assert.True(repo.UpdateItem(ref leaf), repo.ErrDescription);
+        Assert.Equal(new DateTime(2020, 1, 2), repo.GetOne(made).CreTime);
         Assert.False(repo.DeleteItem(sub.ClassId));
         Assert.Equal((int)Enum_PubError.TmpClassHaveSubItems, repo.ErrNumber);
         Assert.True(repo.DeleteItem(made), repo.ErrDescription);
@@ -396,9 +401,10 @@ public class A07JobTests
         Assert.Equal(3, z.Prop.PrintTimes);
 
         A07Tests.Grant(x.RtId, 601, "R", "C");
-        cTmp other = NewTmp("A07_PropTo");
+        cTmp other = TmpRepo().GetOne(NewTmp("A07_PropTo").RtId);
         Assert.True(TmpRepo().CopyAuth("A07_Prop", ref other), TmpRepo().ErrDescription);
         Assert.Equal(1, Count($"select count(*) from ES_Acl where ObjId={other.ObjId} and UserId=601 and C=1"));
+        Assert.Equal(1, Count($"select count(*) from ES_DesignAcl where ObjId={other.ObjId}"));
         Assert.True(TmpRepo().CopyAuth(ref z, "A07_PropTo,A07_NoSuch"));
 
         cTmp d = TmpRepo().GetOne(x.RtId);
@@ -788,7 +794,8 @@ public class A07JobTests
         RepCases();
         cTmp x = NewTmp("A07_Lock");
         Db.Exec($"insert into ES_RepCase(RcId, RtId, LockState, LockInServer) values ('a07l.1', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1), "
-            + $"('a07l.2', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.force}, 0), ('a07l.3', 'other.1', {(int)CESAcl.CESEnum_ActLevel.force}, 0)");
+            + $"('a07l.2', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.force}, 0), ('a07l.3', 'other.1', {(int)CESAcl.CESEnum_ActLevel.force}, 0), "
+            + $"('a07l.6', '{x.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 0)");
         TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 5, "a07l.2");
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.2'"));
         TmpRepo().SetLock_Rt(x.RtId, "", false, 1);
@@ -796,6 +803,10 @@ public class A07JobTests
         TmpRepo().SetLock_Rt(x.RtId, "", false, 0, 6);
         Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.1'"));
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.3'"));
+        // The rule cleared in the template's properties (UpdateProp): what it locked (forceR, as its SQL writes) is released, a hand lock kept.
+        TmpRepo().SetLock_Rt(x.RtId, "", false);
+        Assert.Equal(0, Count("select LockState from ES_RepCase where RcId='a07l.6'"));
+        Assert.Equal((int)CESAcl.CESEnum_ActLevel.force, Count("select LockState from ES_RepCase where RcId='a07l.2'"));
         // A rule undo re-applies the lock rules of the templates it collected, and only theirs.
         cTmp y = NewTmp("A07_Lock2");
         Db.Exec($"insert into ES_RepCase(RcId, RtId, LockState, LockInServer) values ('a07l.4', '{y.RtId}', {(int)CESAcl.CESEnum_ActLevel.forceR}, 1), "
@@ -805,7 +816,7 @@ public class A07JobTests
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.forceR, Count("select LockState from ES_RepCase where RcId='a07l.5'"));
     }
 
-    // A07.J23: an attached field computed over the record is saved, renumbered and removed.
+    // A07.J15/J23: an attached field computed over the record is saved with its report table, renumbered and removed.
     [Fact]
     public void AttachedFieldIsSavedAndRemoved()
     {
@@ -814,7 +825,9 @@ public class A07JobTests
         var repo = new ESAttchFieldRepo();
         repo.Connect(Db.St);
         var a = new ESAttchField { RtId = x.RtId, RttId = t.Id, Name = "Total", AttchType = CESEnum_AttchFldType.ComputeFld, AttchExpr = "A07_AttT.Qty*A07_AttT.Price", Dt = "A07_AttT", No = 1 };
-        Assert.True(repo.Save(a), repo.ErrDescription);
+        t.AttchFields.Add(a);
+        ESRtTableRepo tr = TableRepo();
+        Assert.True(tr.UpdateAttchFlds(ref t), tr.ErrDescription);
         Assert.True(a.Id > 0);
         ESAttchField back = repo.GetOne(a.Id);
         Assert.Equal("Total", back.Name);

@@ -29,7 +29,7 @@ public class A08Tests
         return repo;
     }
 
-    // A08.J7: a Word report table is defined with its fields, made physical and read back with the template's tables.
+    // A08.J7: a Word report table is defined with its fields, made physical, read back with the template's tables, changed and renamed.
     [Fact]
     public void WordTableIsAddedCreatedAndReadBack()
     {
@@ -55,9 +55,27 @@ public class A08Tests
         Assert.True(Repo().UpdateOrd(back, qty + ":d,-1"), "UpdateOrd");
         Assert.Equal("1 " + (int)CESEnum_OrdType.eOrderByDesc, Db.Query($"select OrdNo || ' ' || OrdType from ES_Rtfs where RtfId={qty}").get_fields(0).ToString());
         Assert.False(Repo().UpdateOrd(back, "999999"));
+
+        // A field added, a field renamed and retyped, the table renamed: definitions, columns and table stay together.
+        var memo = Fld("Memo", CESEnum_BaseType.esBaseTypeString, 50, "nvarchar(50)");
+        memo.DtName = back.Name;
+        back.Fields.Add(memo.Name, memo, 0);
+        Assert.True(Repo().UpdateFlds(ref back, (IDBAccessor)null), "UpdateFlds");
+        back = Repo().GetRtTablesOnRt(rtId).ItemById(t.Id);
+        Assert.Contains(back.Fields, f => f.Name == "Memo");
+        ESRtFieldWord no = back.Fields.Item("OrderNo");
+        no.Name = "OrderCode";
+        no.InnerType = "nvarchar(30)";
+        Assert.True(Repo().UpdateField(back, ref no), "UpdateField");
+        Assert.Equal("OrderCode", Db.Query($"select FldName from ES_DataField where FldId={no.BaseFldId}").get_fieldsText(0));
+        back.Name = "w_order2";
+        Assert.True(Repo().Save(ref back), "Save");
+        Assert.Equal("w_order2", Db.Query($"select DtName from ES_DataTable where DtId={t.DtId}").get_fieldsText(0));
+        Assert.Equal(0, Db.Query("select count(*) from information_schema.tables where lower(table_name)='w_order'").get_fieldsInt(0));
+        Assert.Equal(2, Db.Query("select count(*) from information_schema.columns where lower(table_name)='w_order2' and lower(column_name) in ('ordercode','memo')").get_fieldsInt(0));
     }
 
-    // A08.J8: removing a field of a created Word table drops its column as well; a second table of the same name is refused.
+    // A08.J8: a field saved alone joins its table's data table; removing a field of a created Word table drops its column as well; a second table of the same name is refused.
     [Fact]
     public void FieldDeleteDropsTheColumnAndATableNameIsUnique()
     {
@@ -80,6 +98,10 @@ public class A08Tests
         Assert.True(fields.Delete(t, t.Fields.Item("Amount").Id.ToString(), "Amount"), fields.ErrInfo.ErrDescription);
         Assert.Equal(1, Db.Query(cols).get_fieldsInt(0));
         Assert.Equal(1, Db.Query($"select count(*) from ES_Rtfs where RttId={t.Id}").get_fieldsInt(0));
+        // A field a client adds (it cannot set DtId) belongs to the table's data table.
+        var memo = new ESRtFieldWord { RtId = rtId, RttId = t.Id, DtName = t.Name, Name = "Memo", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" };
+        Assert.True(fields.Save(ref memo, true), fields.ErrInfo.ErrDescription);
+        Assert.Equal(t.DtId, Db.Query($"select DtId from ES_DataField where FldId={memo.BaseFldId}").get_fieldsInt(0));
 
         ESRtTableWord again = NewTable(A07Tests.MadeTmp("WordBill2"), "w_bill");
         Assert.False(Repo().Add(ref again));
@@ -246,7 +268,7 @@ public class A08JobTests
         Assert.Equal("<T1.F2>", r.GetSpec_(CESEnum_TmpWordNamingRule.reCreate));
     }
 
-    // A08.J9: a data table of Word fields is saved with its fields, read back by name and deleted.
+    // A08.J9: a data table of Word fields is saved with its fields, read back by name and for export, and deleted.
     [Fact]
     public void WordDataTableIsSavedReadAndDeleted()
     {
@@ -264,6 +286,22 @@ public class A08JobTests
         Db.Exec($"insert into ES_FillStd(StdId,StdName,StdType) values (9811,'A08_Std',1); insert into ES_WordStd(FldId,StdId) values ({back.Fields.Item(0).Id},9811)");
         ESDBFieldWord bound = read.GetAll(new CESType_FilterTable { dtNames = "A08_WDt" }).Item(0).Fields.Item(0);
         Assert.Equal(new object[] { 9811, "A08_Std", (CESEnum_StdType)1 }, new object[] { bound.StdId, bound.StdName, bound.StdType });
+        // Bound to a list grouped by another column, whose group column is a tree: the export carries that tree.
+        ESDBTable org = A06StdTests.OrgTable();
+        var tree = new ESCore.ESStdTree { Name = "A08Tree", Style = CESEnum_TreeStyle.selfprop, OtherCanDesign = true, KeyFldName = "Code", KeyFldId = org.Fields.Item("Code").Id,
+            FKeyFldName = "Parent", FKeyFldId = org.Fields.Item("Parent").Id, DispFldName = "Title", DispFldId = org.Fields.Item("Title").Id };
+        tree.Ds.DsType = 1; tree.Ds.DtId = org.Id; tree.Ds.DtName = org.Name;
+        var trees = new ESStdTreeRepo();
+        trees.Connect(Db.St);
+        Assert.True(trees.Add(ref tree), trees.ErrDescription);
+        var list = new ESStdList { Name = "A08List", GrpType = CESEnum_ListGrpType.GrpOther, OtherCanDesign = true };
+        list.Ds.DsType = 1; list.Ds.DtId = org.Id; list.Ds.DtName = org.Name;
+        list.AddListFld(new CESType_ListFld { FldId = org.Fields.Item("Parent").Id, FldName = "Parent", DispName = "Parent", IsGrp = true, TreeId = tree.Id });
+        var lists = new ESStdListRepo();
+        lists.Connect(Db.St);
+        Assert.True(lists.Add(ref list), lists.ErrDescription);
+        Db.Exec($"update ES_WordStd set StdId={list.Id} where FldId={back.Fields.Item(0).Id}");
+        Assert.Contains("TreeName=\"A08Tree\"", read.GetAll(new CESType_FilterTable { dtNames = "A08_WDt" }, true, false, true).Item(0).Fields.Item(0).StdXml_);
         Assert.True(read.Delete(dt.Id), read.ErrDescription);
         Assert.Equal(0, Db.Query($"select 1 from ES_DataTable where DtId={dt.Id}").rowCount);
     }

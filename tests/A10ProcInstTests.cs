@@ -251,7 +251,7 @@ public class A10ProcInstTests
         Assert.Equal(42, Int($"select F1 from A10_PI_TrT_T_wi where ExcelServerWiId='{next}'"));
     }
 
-    // A10.J6: the performers of a new work item get the task's to-do mail and news.
+    // A10.J1/J6: the performers of a new work item get the to-do mail and news of the task as its workflow was saved.
     [Fact]
     public void PerformersAreNotified()
     {
@@ -259,18 +259,19 @@ public class A10ProcInstTests
         cWorkflow wf = Flow("A10_PI_Note", "1002", t =>
         {
             t.IfSendEmail = true;
+            t.IfSendSms = true;
             t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.Todo, NoticeTitle = "To do", NoticeSpec = "Please check" });
             t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news, NoticeTitle = "", NoticeSpec = "News" });
         });
         cWfTask wft = wf.Tasks.Item("Check");
-        wft.IfSendEmail = true;
+        Assert.True(wft.IfSendEmail && wft.IfSendSms);
         var wi = new cWorkItem { WiId = "PI_J6W", RcId = "PI_J6", UserIds = "1002", CreByName = "admin", TName = "Check" };
         Repo()._CreateWi_Notice(Admin, wft, ref wi, "", "Leave of bob");
         Assert.Equal("pi_bob@x.org", Text("select MailTo from ESSystem..ES_MailQ where WiId='PI_J6W'"));
         Assert.Equal(1002, Int("select UserId from ESSystem..ES_ImQ where SourceId='PI_J6W' and Target=0"));
     }
 
-    // A10.J7: the progress of a process lists its steps.
+    // A10.J7: the progress of a process lists its steps; its instance is read by a work item.
     [Fact]
     public void ScheduleShowsTheSteps()
     {
@@ -281,6 +282,9 @@ public class A10ProcInstTests
         var links = new Dictionary<string, string>();
         Assert.True(p.GetSchedule(wiId, ref spec, ref startWiId, ref links), p.ErrDescription);
         Assert.Contains(wiId, spec);
+        ESCore3.cProcInst pi = Repo().GetOne(wiId);
+        Assert.Equal(wf.PId, pi.PId);
+        Assert.Equal(Text($"select PiId from ES_WorkItem where WiId='{wiId}'"), pi.PiId);
     }
 
     // A10.J8: stopping a record's process closes its open items and the process.
