@@ -364,7 +364,7 @@ public class A10ProcInstTests
         Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=0 where PId={wf.PId}"); // PI_J13 has no case row: later saves of user 1 must not commit its item
     }
 
-    // A10.J14: a work item due for reminding gets the task's deadline mail; a one-time reminder is not repeated.
+    // A10.J14: a work item due for reminding is listed and gets the task's deadline mail; a one-time reminder is not repeated.
     [Fact]
     public void DeadlineReminderIsMailed()
     {
@@ -374,8 +374,11 @@ public class A10ProcInstTests
             t.Notices.Add(new CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.deadLine, NoticeTitle = "Late", NoticeSpec = "Check it" });
         });
         cProcInstRepo p = Repo();
-        string wiId = Start(p, wf, "PI_J14");
+        string wiId = Commit(p, wf, "PI_J14", Start(p, wf, "PI_J14"));
         Db.Exec($"update ES_WorkItem set RmdTime=getdate() where WiId='{wiId}'");
+        var items = new ESCore.BO.cWorkItemRepo();
+        items.Connect(Db.St);
+        Assert.True(items.GetReminds().ContainsKey(wiId), items.ErrDescription); // the item waiting at a task with a deadline notice
         var wis = new cWorkItems();
         wis.Add(wiId, new cWorkItem { WiId = wiId, RcId = "PI_J14", TId = wf.Tasks.Item("Check").TId, MailTo = "bob@x.org", CreByName = "admin", Desc = "Leave" }, 0);
         Assert.True(p.gkk(wis), p.ErrDescription);
