@@ -215,6 +215,8 @@ public partial class A24FacadeTests
         Assert.Equal(x.RtId, Db.Query("select RtId from ES_RepCase where RcId='" + rcId + "'").get_fieldsText(0));
         string autoIds = "", prompt = "", openIds = "", wiIds = "", reSave = "";
         Assert.True(m.CaseSave(kk, x.RtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref reSave, true), m.ErrDescription);
+        // A picture kept in the database is fetched with the case (ESCasePic.Db2Local_ reads it back as Img).
+        Db.Exec($"insert into ES_CasePic(RcId,PicNo,Img,FileType,SaveInto) values ('{rcId}','A24CP1',decode('0102','hex'),'.png',0)");
         var open = new cOpenResult();
         Assert.True(m.CaseOpen(ref open, rcId, true), m.ErrDescription);
         Assert.Equal(x.RtId, open.rtId);
