@@ -280,6 +280,12 @@ public class A12Tests
         var upd = Db.Repo<ESWebApiRepo>();
         Assert.True(upd.Update(ref read), upd.ErrDescription);
         Assert.Equal("http://127.0.0.1:2/stock", Db.Repo<ESWebApiRepo>().GetOne(api.Id).ApiUrl);
+        // Saved as another API, a read one gets an id of its own.
+        ESWebApi copy = Db.Repo<ESWebApiRepo>().GetOne(api.Id);
+        copy.Name = name + "c";
+        var saveAs = Db.Repo<ESWebApiRepo>();
+        Assert.True(saveAs.SaveAs(ref copy), saveAs.ErrDescription);
+        Assert.NotEqual(api.Id, Db.Repo<ESWebApiRepo>().GetOne(name + "c").Id);
 
         // Exported with a template whose rule calls it (A12.J3), it comes back under its name.
         string rtId = "rt" + name;
