@@ -162,8 +162,9 @@ public class A09Tests
     {
         NewCase("A09P1", "RT9P", "printed");
         ES.cRepCaseRepo repo = Cases();
-        Assert.True(repo.setPrintTime("A09P1"), repo.ErrDescription);
+        Assert.True(repo.setPrintTime("A09P1", 97, "A09W1"), repo.ErrDescription);
         Assert.False(Db.Query("select 1 from ES_RepCase where RcId = 'A09P1' and PrintTime is not null").eof);
+        Assert.False(Db.Query("select 1 from ES_CasePrtLog where RcId = 'A09P1' and TId = 97 and WiId = 'A09W1'").eof); // a step's prints count against its limit
         cCasePrtLogs logs = repo.GetPrintLog("A09P1");
         Assert.Equal(1, logs.Count);
         Assert.True(repo.DelPrintLog(logs[0].PrtId.ToString()), repo.ErrDescription);

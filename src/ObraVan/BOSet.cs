@@ -70,6 +70,9 @@ namespace ObraVan
             var t = new BOTable();
             t.SetTableName(name, view, dispName, alias, db);
             t.OrderBy = mDBKeyName ?? "";
+            // A table declared again keeps the fields declared before (cRepCaseRepo's ES_CasePrtLog: TId, WiId, PrtId).
+            foreach (SubInfo old in m_subs.Where(s => s.Table.TableName.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                foreach (BOFld f in old.Table.Flds.Values) { f.Table = t; t.Flds[f.FldName.ToLower()] = f; }
             m_subs.RemoveAll(s => s.Table.TableName.Equals(name, StringComparison.OrdinalIgnoreCase));
             m_subs.Add(new SubInfo { Table = t, AutoLoad = autoLoad, Save = onSaveAction, Rela = relaType });
             t.m_oDba = m_oDba; t.m_st = m_oConnState;
