@@ -588,6 +588,61 @@ public class A11RulesTests
         Assert.Equal("default", agent.aka("", "default"));
     }
 
+    // A11.J1: a query rule fills the rows it reads, in its order, into the repeating table of the open form (its local copy, under the form's key).
+    [Fact]
+    public void QueryRuleFillsTheRowsItReadsIntoTheOpenForm()
+    {
+        DataTable("a11_fill", "Qty", "Item");
+        Db.Exec("insert into a11_fill (Item, Qty) values ('b', 9), ('a', 6), ('c', 1)");
+        string n = "A11_Fill" + Pubfunc.RandomNumberStr(6);
+        cTmp x = A07JobTests.NewTmp(n);
+        Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A07_Int', -7, 2, 'int') on conflict do nothing");
+        var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.byRow, Name = n + "T" };
+        t.Fields.Add(new ESRtField { RtId = x.RtId, SheetId = 1, Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int",
+            DataType = "A07_Int", DataRng = "R3C2:R8C2", Rf = 3, Rt = 8, Cf = 2, Ct = 2 });
+        var tables = new ESCore3.ESRtTableRepo();
+        tables.Connect(Db.St);
+        Assert.True(tables.Add(ref t, true), tables.ErrDescription);
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        string book = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(book, "workbook");
+        var tmps = new cTmpRepo(Db.St);
+        Assert.True(tmps.SaveFile(x.RtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        string localDb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a11_fill_" + System.Guid.NewGuid().ToString("N") + ".db");
+        var m = new cESM();
+        m.Connect(st, "", localDb);
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+
+        int fld = t.Fields.Item(0).Id;
+        var rule = new cRuleQry { RtId = x.RtId, RuleName = "fill", Dts = "a11_fill", FilterCond = "a11_fill.Qty > 2" };
+        rule.FillManner.RttIdDest = t.Id;
+        rule.FillManner.DestTabStyle = CESEnum_TabStyle.byRow;
+        rule.FillManner.Add(fld, "Qty", "a11_fill.Qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByAsc, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        rule.RuleSpec = rule.GetSpec_(Db.St);
+        var agent = new cRuleAgent();
+        agent.Connect(st, "", localDb);
+        agent.InitForApp(x.RtId, 1, rcId, kk, "", null, null, false);
+        agent.AppendRuleObj(rule);
+        cRuleBase popped = null;
+        agent.Pop(ref popped);
+        bool b = false;
+        string ins = "";
+        int total = 0;
+        Assert.True(agent.ApplyQry(false, ref b, ref b, ref ins, ref b, ref total), agent.ErrDescription);
+        IDBAccessor local = DBHelper.CreateDba2Local(localDb);
+        IESRecordset rs = local.ExecQuery($"select F{fld} from T{t.Id} where kk='{kk}' order by rowid", new cESParams());
+        var filled = new System.Collections.Generic.List<int>();
+        for (; !rs.eof; rs.MoveNext()) filled.Add(rs.get_fieldsInt(0));
+        Assert.Equal(new[] { 6, 9 }, filled);
+    }
+
     /// <summary>
     /// A user of these tests' own; and no work item of other tests waits to be committed, as the
     /// facade commits every pending self-sent or rule-committed item after the rules.

@@ -249,13 +249,16 @@ namespace ObraVan
             return true;
         }
 
-        /// <summary>Copies a recordset's rows into a table of this (local) database.</summary>
+        /// <summary>Copies a recordset's rows into a table of this (local) database: under the key s3 (kk) when one is given,
+        /// without the fields the rows were ordered by (s4, a comma list; cRuleAgent's ord_ fields).</summary>
         public bool SaveIntoLocalDB(IESRecordset rs, string table, string s3 = "", string s4 = "")
         {
             for (int r = 0; r < rs.Rows.Count; r++)
             {
                 var values = new cESParams();
-                for (int i = 0; i < rs.fieldCount; i++) values.Add(rs.get_fieldName(i), rs.Rows[r][i], rs.get_fieldType(i));
+                if (!string.IsNullOrEmpty(s3)) values.Add("kk", s3, ESDataTypes.String);
+                for (int i = 0; i < rs.fieldCount; i++)
+                    if (!("," + s4 + ",").Contains("," + rs.get_fieldName(i) + ",")) values.Add(rs.get_fieldName(i), rs.Rows[r][i], rs.get_fieldType(i));
                 if (!InsertTable(table, values)) return false;
             }
             return true;
