@@ -670,9 +670,12 @@ public class A03Tests
         ESUser g = Saved("a03gsync", top.Id, null, "ESSystem");
         Assert.True(Depts("ESSystem").SaveDeptApp(top.Id, 1));
 
-        Assert.True(Depts().SyncGlobalDeptAndUser(top.Id.ToString(), "ESApp"));
+        // Run from a login to the platform, as its console runs it: each step works in the database the repository connected to.
+        Assert.True(Depts("ESSystem").SyncGlobalDeptAndUser(top.Id.ToString(), "ESApp"));
+        Assert.Equal(top.Id, Depts("ESSystem").GetOne("A03GT").LinkId);  // the platform keeps its links
         ESDept copy = Depts().GetOne("A03GT");
         Assert.Equal(top.Id, copy.LinkId);
+        Assert.Equal("a03gsync@ESApp", Db.Query("select ImId from ES_User where UserLogin = 'a03gsync'").get_fieldsText(0));
         Assert.Equal(2, copy.SuperId);                       // under the application's root
         ESUser mirrored = Users().GetOne("a03gsync", CESEnum_KeyName.esByNo);
         Assert.Equal(copy.Id, mirrored.DeptId);

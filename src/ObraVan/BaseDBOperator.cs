@@ -23,10 +23,11 @@ namespace ObraVan
         public string ErrDescription => m_err.ErrDescription;
 
         #region connection and transactions
-        /// <summary>Opens an accessor for st, or for the database otherDB (e.g. "ESSystem").</summary>
+        /// <summary>Opens an accessor for st, or for the database otherDB (e.g. "ESSystem"), which this.st then names.</summary>
         public void Connect(CESTypeConnState st, string otherDB = "", string localDbKey = "", string s4 = "")
         {
             m_oConnState = st;
+            if (!string.IsNullOrEmpty(otherDB)) m_oConnState.db = otherDB;
             m_sLocalDbKey = localDbKey ?? "";
             m_oDba = DBHelper.CreateDba(st, string.IsNullOrEmpty(otherDB) ? st.db : otherDB);
             m_bInTransTriggerByOther = false;
