@@ -621,10 +621,11 @@ public class A11RulesTests
         Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
 
         int fld = t.Fields.Item(0).Id;
-        var rule = new cRuleQry { RtId = x.RtId, RuleName = "fill", Dts = "a11_fill", FilterCond = "a11_fill.Qty > 2" };
+        var rule = new cRuleQry { RtId = x.RtId, RuleName = "fill", Dts = "a11_fill", FilterCond = "a11_fill.Qty > 2", IsDistinct = true,
+            SortFlds = "<sorts><sort fld=\"a11_fill.Item\" desc=\"1\"/></sorts>" }; // distinct: the field it is sorted by is read too
         rule.FillManner.RttIdDest = t.Id;
         rule.FillManner.DestTabStyle = CESEnum_TabStyle.byRow;
-        rule.FillManner.Add(fld, "Qty", "a11_fill.Qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByAsc, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        rule.FillManner.Add(fld, "Qty", "a11_fill.Qty", expType: CESEnum_BaseType.esBaseTypeNum);
         rule.RuleSpec = rule.GetSpec_(Db.St);
         var agent = new cRuleAgent();
         agent.Connect(st, "", localDb);
@@ -640,7 +641,7 @@ public class A11RulesTests
         IESRecordset rs = local.ExecQuery($"select F{fld} from T{t.Id} where kk='{kk}' order by rowid", new cESParams());
         var filled = new System.Collections.Generic.List<int>();
         for (; !rs.eof; rs.MoveNext()) filled.Add(rs.get_fieldsInt(0));
-        Assert.Equal(new[] { 6, 9 }, filled);
+        Assert.Equal(new[] { 9, 6 }, filled);
     }
 
     /// <summary>
