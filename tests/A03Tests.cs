@@ -212,6 +212,14 @@ public class A03Tests
         Assert.Equal("", Roles().RolesNoJobInDept("Inspector,Administrators", 9511));
         Assert.Equal("Inspector", Roles().GetList(role.Id.ToString()).Item(0).Name);
 
+        // Its rights: a grant on a template, and two workflow tasks of that template it performs.
+        Db.Exec("insert into ES_BO(ObjId, ObjName, ObjType) values (9521, 'Audit', 1); insert into ES_Tmp(RtId, ObjId, RtName) values ('rt_a03acl', 9521, 'Audit')");
+        Db.Exec($"insert into ES_Acl(AuthId, ObjId, AuthBy, RoleId, R, U) values (9521, 9521, 0, {role.Id}, 1, 1)");
+        Db.Exec($"insert into ES_WfTask(TId, RtId, TName) values (9521, 'rt_a03acl', 'Check'), (9522, 'rt_a03acl', 'Sign'); insert into ES_WftRoles(TId, RoleId) values (9521, {role.Id}), (9522, {role.Id})");
+        ESRoleAclItem acl = Roles().GetAcl(role.Id).Item("1||Audit");
+        Assert.True(acl.R && acl.W);
+        Assert.Equal("Check,Sign", string.Join(",", acl.WftNames.Split(',').OrderBy(n => n)));
+
         read.Description = "checks all";
         read.RestrictDeptIds = "9512";
         Assert.True(Roles().Save(read), "save");

@@ -76,6 +76,15 @@ create or replace view ES_v_WfSelfAcl as select a.*, case when a.AuthBy = 0 then
 -- Per template, how many start tasks name their performers (roles or scopes): the starter is given.
 create or replace view ES_v_WfStarterAssign as select t.RtId, count(*) as N from ES_WfTask t where t.TType = 1 and t.DelFlag = 0
   and (exists (select 1 from ES_WftRoles r where r.TId = t.TId) or exists (select 1 from ES_WftAuthScope s where s.TId = t.TId)) group by t.RtId;
+-- A role's rights on objects (its grants in ES_Acl; W: update) and, as rows of their template with the role's
+-- rights on it, the workflow tasks it performs (TName) (ESRoleRepo.GetAcl).
+create or replace view ES_v_RoleAcl as
+  with acl as (select RoleId, ObjId, max(R) as R, max(U) as W from ES_Acl where AuthBy = 0 group by RoleId, ObjId)
+  select a.RoleId, b.ObjType, b.ObjId, b.ObjName, a.W, a.R, cast(null as varchar(50)) as TName from acl a join ES_BO b on b.ObjId = a.ObjId
+  union all
+  select r.RoleId, b.ObjType, b.ObjId, b.ObjName, coalesce(a.W, 0), coalesce(a.R, 0), t.TName from ES_WftRoles r
+    join ES_WfTask t on t.TId = r.TId and t.DelFlag = 0 join ES_Tmp m on m.RtId = t.RtId join ES_BO b on b.ObjId = m.ObjId
+    left join acl a on a.RoleId = r.RoleId and a.ObjId = b.ObjId;
 
 -- A process instance of a record (State 0 running, 2 finished) and its work items. WiType and
 -- State are CESEnum_wiType and CESEnum_wiState; IsFirst 1 marks the first item of a process.
