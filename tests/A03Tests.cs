@@ -504,6 +504,14 @@ public class A03Tests
         for (int i = 1; i <= 4; i++) Assert.True(Users().SaveURecent(u.Id, (Enum_URecType)1, "P" + i, 3));
         Assert.True(Users().SaveURecent(u.Id, (Enum_URecType)1, "P2", 3));
         Assert.Equal("P2,P4,P3", Users().GetURecent(u.Id, (Enum_URecType)1));
+        // Recently opened templates and the templates of recent new records (those filled on the web), with their names.
+        Db.Exec("insert into ES_Tmp(RtId, RtName) values ('rt_a03o1', 'Opened'), ('rt_a03n1', 'Filled'); insert into ES_TmpProp(RtId, WebFillable) values ('rt_a03n1', 1)");
+        Assert.True(Users().SaveURecent(u.Id, Enum_URecType.eRecTmpOpen, "rt_a03o1") && Users().SaveURecent(u.Id, Enum_URecType.eRecTmpNewCase, "rt_a03n1"));
+        ESUserRepo ur = Users();
+        Assert.True(ur.RefreshUiCustom(ref u), ur.ErrDescription);
+        Assert.Equal("rt_a03o1|Opened", u.RecentDgnTmps);
+        Assert.Equal("rt_a03n1|Filled", u.RecentFillTmps);
+        Assert.Equal("rt_a03n1|Filled", Users().GetRecentNewCase(u.Id, 10, true));
         Assert.True(Users().SetLoginTime(u.Id));
         Assert.Equal(1, Count("select count(*) from ES_User where LstLoginTime is not null and UserId = " + u.Id));
     }

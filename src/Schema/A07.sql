@@ -194,6 +194,14 @@ do $d$ begin
     create or replace view ES_v_TmpUserData as select cast(null as varchar(20)) as RtId, 0 as UserId where false;
   end if;
 end $d$;
+-- A user's recently opened templates and the templates of his recent new records (ES_URecent RecType 1 and 3,
+-- Enum_URecType), newest with the highest RecNo (ESUserRepo.GetRecentNewCase, RefreshUiCustom, which also reads the shortcuts).
+create or replace view ES_v_RecentOpenTmp as select r.UserId, t.RtId, t.RtName, r.RecNo
+  from ES_URecent r join ES_Tmp t on t.RtId = r.Pk1 where r.RecType = '1';
+create or replace view ES_v_RecentNewCase as select r.UserId, t.RtId, t.RtName, r.RecNo, coalesce(p.WebFillable, 0) as WebFillable
+  from ES_URecent r join ES_Tmp t on t.RtId = r.Pk1 left join ES_TmpProp p on p.RtId = t.RtId where r.RecType = '3';
+-- A user's shortcuts to new records (ES_NewRepBar) with their template's number and name.
+create or replace view ES_v_UserShortcut as select b.UserId, b.RtId, t.RtNo, t.RtName from ES_NewRepBar b left join ES_Tmp t on t.RtId = b.RtId;
 -- Notice conditions of this application's templates, with the template's name and object.
 create or replace view ES_v_TmpNotice as select n.*, v.Db, t.RtName, t.ObjId
   from essystem.ES_TmpNotice n join ES_Tmp t on t.RtId = n.RtId left join essystem.ES_v_TmpNotice v on v.RtId = n.RtId and v.AppId = n.AppId;
