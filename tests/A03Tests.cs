@@ -299,17 +299,20 @@ public class A03Tests
     [Fact]
     public void CustomPropertiesAreDefinedAndRemoved()
     {
-        Db.Exec("insert into ES_DataTable(DtId, DtName, RealName) values (9901, 'Users', 'ES_v_User1')");
-        var badge = new ESAddPropSetting { Name = "Badge", DtId = 9901, No = 1, BaseType = CESEnum_BaseType.esBaseTypeString,
+        int dtId = Count("select DtId from ES_DataTable where RealName = 'ES_v_User1'");
+        var badge = new ESAddPropSetting { Name = "Badge", DtId = dtId, No = 1, BaseType = CESEnum_BaseType.esBaseTypeString,
             InnerType = "varchar(20)", RealName = "[APF01]", L = 20, ShowInList = true };
         var repo = Db.Repo<ESAddPropSettingRepo>();
         Assert.True(repo.Save(ref badge), repo.ErrDescription);
         Assert.True(badge.Id > 0 && badge.ExistsInDB);
         Assert.Equal(1, Count("select ShowInList from ES_v_UserAddPropSetting where FldId = " + badge.Id));
         Assert.Equal(20, Count("select character_maximum_length from information_schema.columns where table_schema = 'esapp' and table_name = 'es_useraddprop' and column_name = 'apf01'"));
+        int readDtId = 0;
+        Assert.Equal(badge.Id, Db.Repo<ESAddPropSettingRepo>().GetAll(ref readDtId).Item("Badge").Id);
+        Assert.True(readDtId == dtId && dtId > 0);
 
         // A second property of the same name on the same table is refused.
-        var twin = new ESAddPropSetting { Name = "Badge", DtId = 9901, RealName = "[APF02]" };
+        var twin = new ESAddPropSetting { Name = "Badge", DtId = dtId, RealName = "[APF02]" };
         Assert.False(Db.Repo<ESAddPropSettingRepo>().Save(ref twin));
 
         Db.Exec("insert into ES_UserAddProp(UserId, APF01) values (9902, 'B-7')");
@@ -564,6 +567,7 @@ public class A03Tests
         Assert.True(repo.ImportUsers(list), repo.ErrDescription);
         ESUser i1 = Users().GetOne("a03imp1", CESEnum_KeyName.esByNo), i2 = Users().GetOne("a03imp2", CESEnum_KeyName.esByNo);
         Assert.True(i2.Id == i1.Id + 1 && i1.OrdNum == i1.Id);
+        Assert.Equal(2, Count("select count(*) from ES_UserAddProp where UserId in (" + i1.Id + "," + i2.Id + ")"));
         i1.OrdNum = 9999;
         var order = new ESUsers();
         order.Add(i1.Name, i1, i1.Id);
@@ -623,6 +627,7 @@ public class A03Tests
         ESUserRepo repo = Users();
         Assert.True(repo.Reg(ref a), repo.ErrDescription);
         Assert.Equal(CESEnum_UserRegState.waiting, Users().GetOne(a.Id).RegState);
+        Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = " + a.Id));
         Assert.Equal(1, Users().GetRs_reg(CESEnum_UserRegState.waiting).rowCount);
 
         repo = Users();
@@ -712,6 +717,7 @@ public class A03Tests
         Assert.Equal("." + top.Id + "." + sub.Id + ".", read.Path);
         Assert.Equal("Trade-Sales", read.FullName);
         Assert.Equal("A03T", read.SuperNo);
+        Assert.Equal(50, Depts().GetOne("A03S", true).AddProp.List.Count);   // APF01 .. APF50
         Assert.Equal(2, Depts().GetList(-1, top.Id.ToString()).Count);
 
         string msg = "";

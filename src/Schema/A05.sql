@@ -56,8 +56,17 @@ create or replace view ES_v_DataTable as select t.DtId, t.DsId, t.DtName, t.Stat
 create or replace view ES_v_DataField as select f.FldId, f.DataType, f.DtId, f.FldName, f.FldNo, f.BaseType, f.InnerType, f.IsIdentity,
   f."notnull", f.RealName, f.IfPk, f.IdxId, f.PicType, f.L, f.Expr, f.IsVirtual, f.UpdTime, f.DataEncrypt, f.DataDecrypt,
   t.DtName, t.DtName || '.' || f.FldName as FldFullName, coalesce(nullif(f.RealName, ''), f.FldName) as FldRealName, f.IfPk as IsPk,
-  coalesce(nullif(t.RealName, ''), t.DtName) as TabRealName, t.State, t.IsView, t.BuiltIn, t.DsId
-  from ES_DataField f join ES_DataTable t on t.DtId = f.DtId;
+  coalesce(nullif(t.RealName, ''), t.DtName) as TabRealName, t.State, t.IsView, t.BuiltIn, t.DsId, coalesce(dd.D, 0) as D
+  from ES_DataField f join ES_DataTable t on t.DtId = f.DtId left join ES_DataDomain dd on dd.DomainName = f.DataType;
+-- The data tables whose fields (RealName [APF01] .. [APF50]) are the additional properties of users (ES_UserAddProp)
+-- and of departments (ES_DeptAddProp): ESAddPropSettingRepo finds them by TabRealName. Their ids follow the
+-- highest one, and the id counter (ESSystem's SysIdDtId) continues after them.
+insert into ES_DataTable(DtId, DtName, RealName, BuiltIn, IfCanMap) select (select coalesce(max(DtId), 0) + 1 from ES_DataTable),
+  'ES_v_User1', 'ES_v_User1', 1, 0 where not exists (select 1 from ES_DataTable where RealName = 'ES_v_User1');
+insert into ES_DataTable(DtId, DtName, RealName, BuiltIn, IfCanMap) select (select coalesce(max(DtId), 0) + 1 from ES_DataTable),
+  'ES_v_dept', 'ES_v_dept', 1, 0 where not exists (select 1 from ES_DataTable where RealName = 'ES_v_dept');
+insert into ESSystem.ES_SysId(IdName, CurId) select 'SysIdDtId', max(DtId) from ES_DataTable
+  on conflict (IdName) do update set CurId = greatest(ES_SysId.CurId, excluded.CurId);
 -- Dgn: the user made the table.
 create or replace view ES_v_DtDesignAcl as select a.UserId, a.DtId, a.Qry, a.ReWrite as Rewrite, a.Map,
   case when t.CreUId = a.UserId then 1 else 0 end as Dgn
