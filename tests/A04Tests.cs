@@ -346,6 +346,15 @@ public class A04Tests
         Assert.False(Db.Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esById, "rt_a04c", 2, ref rtId, ref acl));
         Assert.False(acl.create);
         Assert.False(Db.Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esbyname, "no such form", 1, ref rtId, ref acl));
+
+        // Documents of a Word template: an entry's CreateWord right lets the user make them.
+        ESBO word = NewBO("a04 word", CESEnum_objType.objWord);
+        Db.Exec($"insert into ES_TmpWord (RtId, ObjId, RtNo, RtName) values ('rt_a04w', {word.ObjId}, 'A04W', 'a04 word')");
+        Db.Exec($"insert into ES_Acl (AuthId, ObjId, AuthBy, UserId, R, CreateWord) values ({DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdAuthId)}, {word.ObjId}, 1, 1, 1, 1)");
+        mgr = Db.Repo<cACMgr>();
+        Assert.True(mgr.UserCanNewWord(CESEnum_KeyName.esByNo, "A04W", 1, ref rtId), mgr.ErrDescription);
+        Assert.Equal("rt_a04w", rtId);
+        Assert.False(Db.Repo<cACMgr>().UserCanNewWord(CESEnum_KeyName.esbyname, "a04 word", 2, ref rtId));
     }
 
     // A04.J4

@@ -17,3 +17,5 @@ create table if not exists ES_WordSubTmpAdd (RtId varchar(20), UserId int, TmpFi
   primary key (RtId, UserId));
 -- A data field's Word standard with the standard's name and kind (ESDBTableWordRepo, ESDBFieldWordRepo).
 create or replace view ES_v_WordStd as select w.*, s.StdName, s.StdType from ES_WordStd w left join ES_FillStd s on s.StdId = w.StdId;
+-- Word templates by id, number or name with their object (cACMgr.UserCanNewWord).
+create or replace view ES_v_TmpWord as select RtId, RtName, RtNo, ObjId from ES_TmpWord;
