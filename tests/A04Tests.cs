@@ -150,6 +150,16 @@ public class A04Tests
         Assert.Equal("menu q", d.Name);
         Assert.Equal(".4501.4502.", d.Path);
         Assert.Empty(Db.Repo<cMenuRepo>().GetAllOfDesigner(4133, true));
+
+        // The to-do tree: per task of a template, the user's open items, under the template's class.
+        ESBO t = NewBO("menu t", CESEnum_objType.objRt, 4502);
+        Db.Exec($"insert into ES_Tmp(RtId, ObjId, RtNo, RtName) values ('rt_a04m', {t.ObjId}, 'A04M', 'menu t'); insert into ES_WfTask(TId, RtId, TName) values (4511, 'rt_a04m', 'Approve')");
+        Db.Exec("insert into ES_RepCase(RcId, RtId) values ('rc_a04m', 'rt_a04m'); insert into ES_WorkItem(WiId, RcId, TId) values ('wi_a04m', 'rc_a04m', 4511);"
+            + "insert into ES_WiTodo(WiId, UserId, HaveRead) values ('wi_a04m', 4131, 1)");
+        menus = Db.Repo<cMenuRepo>();
+        CESType_ESMenuItem task = menus.GetWiTree(4131, CESEnum_wiState.wiState_All)?.Single();
+        Assert.True(task != null, menus.ErrDescription);
+        Assert.Equal(new[] { "rt_a04m/4511-0", "Approve", "menu t", ".4501.4502.", "1" }, new[] { task.Id, task.Name, task.Path, task.MenuIdPath, task.MenuPath });
     }
 
     // A04.J6

@@ -194,6 +194,9 @@ do $d$ begin
     create or replace view ES_v_TmpUserData as select cast(null as varchar(20)) as RtId, 0 as UserId where false;
   end if;
 end $d$;
+-- Templates with their object's class: its Path and OrdPath (cMenuRepo.GetWiTree files the to-do tree under them).
+create or replace view ES_v_Tmp as select t.RtId, t.RtName, t.HasGrp, c.Path, c.OrdPath, t.OrdNum, t.RtNo, t.ObjId
+  from ES_Tmp t left join ES_BO b on b.ObjId = t.ObjId left join ES_TmpClass c on c.ClassId = b.ClassId;
 -- A user's recently opened templates and the templates of his recent new records (ES_URecent RecType 1 and 3,
 -- Enum_URecType), newest with the highest RecNo (ESUserRepo.GetRecentNewCase, RefreshUiCustom, which also reads the shortcuts).
 create or replace view ES_v_RecentOpenTmp as select r.UserId, t.RtId, t.RtName, r.RecNo
