@@ -477,6 +477,11 @@ public class A07JobTests
         Assert.False(TmpRepo().checkUnique_No("A07_Auth\nA07_Other", ref clash));
         Assert.Equal("A07_Auth", clash);
         Assert.True(TmpRepo().checkUnique_No("A07_Auth\nA07_Auth", ref clash));
+
+        // The templates a user may read or write (update), the grants taken together.
+        A07Tests.Grant(x.RtId, 613, "U");
+        TmpWriteReadAcl rw = TmpRepo().GetAllCanWriteOrRead(611, x.RtId).Single(), w = TmpRepo().GetAllCanWriteOrRead(613).Single();
+        Assert.Equal(new[] { 1, 0, 0, 1 }, new[] { rw.R, rw.W, w.R, w.W });
     }
 
     // A07.J9: pictures are numbered, stored and cleared.

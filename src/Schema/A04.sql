@@ -108,9 +108,11 @@ do $d$ begin
       select a.*, b.ObjType, b.ObjName from ES_Acl a join ES_BO b on b.ObjId = a.ObjId where a.AuthBy = 1;
   end if;
 end $d$;
--- The rights of each user on each template (RtId), one row per entry; _rf the entries that let it be read.
-create or replace view ES_v_TmpAclUser as select a.*, r.RtId from ES_v_BOAclUser a join ES_f_RtObj() r on r.ObjId = a.ObjId and r.ObjType = 1;
+-- The rights of each user on each template (RtId), one row per entry, W the right to write (update: cTmpRepo.GetAllCanWriteOrRead);
+-- _rf the entries that let it be read (made anew: its columns follow those of ES_v_TmpAclUser).
+create or replace view ES_v_TmpAclUser as select a.*, r.RtId, a.U as W from ES_v_BOAclUser a join ES_f_RtObj() r on r.ObjId = a.ObjId and r.ObjType = 1;
 -- CU: the grant lets the user create or update (fill) records (cESM.GetFillFldsOfUser reads it).
+drop view if exists ES_v_TmpAclUser_rf;
 create or replace view ES_v_TmpAclUser_rf as select *, case when C = 1 or U = 1 then 1 else 0 end as CU from ES_v_TmpAclUser where R = 1;
 -- A user's rights on each object, all entries that reach the user taken together (ESUserRepo.GetUserAuth).
 create or replace view ES_v_BoAclUser_0 as select UserId, ObjId, ObjType, ObjName, max(C) as C, max(U) as U, max(D) as D, max(R) as R,
