@@ -582,6 +582,15 @@ public class A07JobTests
         Assert.True(TableRepo().ValidFldsRng(back), "ranges");
         Assert.Equal("A07_RtOrder", TableRepo().GetOne(t.Id).Name);
         Assert.Contains(FieldRepo().GetAllFldsInTmp(x.RtId), f => f.Name == "Price");
+
+        // A field no other template maps goes with its column and data field; the physical table is dropped again.
+        ESRtTableRepo del = TableRepo();
+        Assert.True(del.DeleteFlds(ref back, back.Fields.Item("Price").Id.ToString()), del.ErrDescription);
+        Assert.Equal(0, Count("select count(*) from information_schema.columns where table_name='a07_rtorder' and column_name='price'"));
+        Assert.Equal(0, Count($"select count(*) from ES_DataField where DtId={t.DtId} and FldName='Price'"));
+        ESRtTableRepo un = TableRepo();
+        Assert.True(un.UnCreateTable(ref back), un.ErrDescription);
+        Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
     }
 
     // A07.J24: the facade saves a renamed field of a created report table, column and definition together.

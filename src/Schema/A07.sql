@@ -162,9 +162,11 @@ create or replace view ES_v_RtfIdBind as select b.*, p.No, p.PartType, p.SysVar,
 create or replace view ES_v_Rtf_FilePropBind as select b.*, df.FldName as BindRtfName, rf.RtId, rf.RttId
   from ES_Rtf_FilePropBind b left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId
   left join ES_Rtfs rf on rf.RtfId = b.RtfId;
--- The report fields of all templates over the same data field (what a field delete leaves in use).
-create or replace view ES_v_RtfMatchOnSameFld as select f.FldId, df.FldName, f.RtfId, f.RttId, f.RtId as RtId1, t.RtName as RtName1
-  from ES_Rtfs f join ES_DataField df on df.FldId = f.FldId left join ES_Tmp t on t.RtId = f.RtId;
+-- For each report field (RtfId, RttId), the other report fields over the same data field, with their template
+-- (RtId1, RtName1): what keeps a field's data field and column, or a table's physical table, in use.
+create or replace view ES_v_RtfMatchOnSameFld as select f.FldId, df.FldName, f.RtfId, f.RttId, o.RtId as RtId1, t.RtName as RtName1
+  from ES_Rtfs f join ES_DataField df on df.FldId = f.FldId join ES_Rtfs o on o.FldId = f.FldId and o.RtfId <> f.RtfId
+  left join ES_Tmp t on t.RtId = o.RtId;
 -- The designers of a template.
 create or replace view ES_v_TmpDesigner as select d.UserId, t.RtId, d.UserName, d.Qry, d.ReWrite, d.Map, d.Dgn
   from ES_v_DesignAcl d join ES_Tmp t on t.ObjId = d.ObjId;
