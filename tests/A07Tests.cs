@@ -665,8 +665,15 @@ public class A07JobTests
     {
         RepCases();
         cTmp x = NewTmp("A07_Del");
-        NewTable(x, "A07_DelT", false, "Qty");
-        Db.Exec($"insert into ES_RepCase(RcId, RtId) values ('a07del.1', '{x.RtId}')");
+        ESRtTable t = NewTable(x, "A07_DelT", false, "Qty");
+        // A view over its table (the view's reference to the table) is one it depends on.
+        int viewId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId);
+        Db.Exec($"insert into ES_DataTable(DtId, DtName, IsView) values ({viewId}, 'A07_DelV', 1); insert into ES_ViewTable(DtId, BaseTables) values ({viewId}, 'A07_DelT');"
+            + $"insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values (1, {t.DtId}, {(int)enumRefType.DataTable_DataTable}, '{viewId}')");
+        Assert.Equal(viewId.ToString(), TmpRepo().GetDependViews(x.RtId));
+        string ids = "", names = "";
+        Assert.True(TmpRepo().GetDependTmps(x, ref ids, ref names));
+        Db.Exec($"delete from ES_DataRef where RefId = '{viewId}'; insert into ES_RepCase(RcId, RtId) values ('a07del.1', '{x.RtId}')");
         Assert.False(TmpRepo().Delete(x.RtId));
         Assert.Equal(1, Count($"select count(*) from ES_Tmp where RtId='{x.RtId}'"));
         Db.Exec("delete from ES_RepCase where RcId='a07del.1'");

@@ -167,6 +167,17 @@ create or replace view ES_v_Rtf_FilePropBind as select b.*, df.FldName as BindRt
 create or replace view ES_v_RtfMatchOnSameFld as select f.FldId, df.FldName, f.RtfId, f.RttId, o.RtId as RtId1, t.RtName as RtName1
   from ES_Rtfs f join ES_DataField df on df.FldId = f.FldId join ES_Rtfs o on o.FldId = f.FldId and o.RtfId <> f.RtfId
   left join ES_Tmp t on t.RtId = o.RtId;
+-- Text compared with an int: SQL Server converts the text to a number, PostgreSQL has no such operator. A text
+-- (or varchar) value equals an int when it holds that number (cTmpRepo.GetDependViews: es_v_dataref.RefId = DtId).
+create or replace function ES_f_TextEqInt(t text, i int) returns boolean language sql immutable as $p$
+  select case when t ~ '^\s*[-+]?[0-9]+\s*$' then cast(t as numeric) = i end;
+$p$;
+do $d$ begin
+  if not exists (select 1 from pg_operator where oprname = '=' and oprnamespace = current_schema()::regnamespace
+                 and oprleft = 'text'::regtype and oprright = 'int'::regtype) then
+    create operator = (leftarg = text, rightarg = int, function = ES_f_TextEqInt);
+  end if;
+end $d$;
 -- The designers of a template.
 create or replace view ES_v_TmpDesigner as select d.UserId, t.RtId, d.UserName, d.Qry, d.ReWrite, d.Map, d.Dgn
   from ES_v_DesignAcl d join ES_Tmp t on t.ObjId = d.ObjId;
