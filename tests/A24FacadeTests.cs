@@ -249,7 +249,14 @@ public partial class A24FacadeTests
         Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9903, 'a24u', 'a24u') on conflict do nothing");
         cESM m = Facade();
         Assert.False(m.HandoverJob("A24RT", 9901, 9902));
+        Db.Exec("insert into ES_RepCase(RcId, RtId, FillUser) values ('A24HRC', 'A24RT', 1); insert into ES_WorkItem(WiId, RcId, CreBy) values ('A24HWI', 'A24HRC', 1);"
+            + "insert into ES_WiTodo(WiId, UserId) values ('A24HWI', 1)");
         Assert.True(m.HandoverJob("A24RT", 1, 9903), m.ErrDescription);
+        Assert.Equal(9903, Db.Query("select FillUser from ES_RepCase where RcId = 'A24HRC'").get_fieldsInt(0));
+        // the hand-over's log: who to whom, the records and the work items (with whether the giver had it to do)
+        IESRecordset log = Db.Query("select j.FromUserName, j.ToUserName, w.Todo from ES_HandoverJob j join ES_HandoverRc r on r.HId = j.HId and r.RcId = 'A24HRC'"
+            + " join ES_handoverWi w on w.HId = j.HId and w.WiId = 'A24HWI' where j.FromUserId = 1 and j.ToUserId = 9903 and j.RtId = 'A24RT'");
+        Assert.Equal("admin,a24u,1", log.get_fieldsText(0) + "," + log.get_fieldsText(1) + "," + log.get_fieldsInt(2));
     }
 
     [Fact]

@@ -217,3 +217,10 @@ create or replace view ES_v_CasePrtLog as select p.*, t.TName, u.UserName, coale
 
 -- Design rights and their hand-over (cESM.GetDesignAcl/HandOverDesign) read who created a Word template, as of a template.
 alter table ES_TmpWord add column if not exists CreUId int default 0;
+
+-- The log of hand-overs of pending work (cESM.HandoverJob): who gave a template's work to whom and when, the
+-- records moved and the work items moved (Todo: the giver had the item to do).
+create table if not exists ES_HandoverJob (HId int primary key, FromUserId int, FromUserName varchar(300), ToUserId int,
+  ToUserName varchar(300), RtId varchar(20), HTime timestamp);
+create table if not exists ES_HandoverRc (HId int, RcId varchar(20), primary key (HId, RcId));
+create table if not exists ES_HandoverWi (HId int, WiId varchar(20), CreBy int, ComBy int, Todo int, primary key (HId, WiId));
