@@ -18,7 +18,7 @@ public class ESTmpWord : cBO
     public string RtId_0 = "";
     public string RtName { get => Name; set => Name = value; }
     public string RtNo { get => No; set => No = value; }
-    public int Ver;
+    public int Ver = 1;
     public int OrdNum;
     public CESEnum_ExportFileType ExportFileType;
     public bool MailMerge;

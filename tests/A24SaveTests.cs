@@ -189,6 +189,10 @@ public partial class A24FacadeTests
         Assert.True(m.GetBenchTmpTable_Word(ref tabs, rtId, 9444), m.ErrDescription);
         Assert.Equal(name + "_w", tabs.Item(0).Name, ignoreCase: true);
         Assert.Equal("<userAuths><userAuth d=\"1\" createWord=\"1\" /></userAuths>", tabs.Item(0).cmf);
+        // A01.J15: the template's table changed and its version raised (the first time), the local cache has it anew.
+        Db.Exec($"update ES_Rtts set Alias = 'a24b' where RtId = '{rtId}'; update ES_TmpWord set Ver = Ver + 1 where RtId = '{rtId}'");
+        Assert.True(m.GetBenchTmpTable_Word(ref tabs, rtId, 9444), m.ErrDescription);
+        Assert.Equal("a24b", DBHelper.CreateDba2Local("A24KEY").ExecQuery($"select Alias from ES_Rtts where RtId = '{rtId}'", new cESParams()).get_fieldsText(0));
     }
 
     /// <summary>A .docx whose body holds the bookmarks named.</summary>

@@ -4,9 +4,13 @@
 -- ES_Rtts/ES_Rtfs (A07); the Word standards of data fields are ES_WordStd (A05).
 -- @App
 create table if not exists ES_TmpWord (RtId varchar(20) primary key, ObjId int, RtNo varchar(50), RtName varchar(100),
-  ClassId int default 0, Ver int default 0, OrdNum int default 0, ExportFileType int default 0, MailMerge int default 0,
+  ClassId int default 0, Ver int default 1, OrdNum int default 0, ExportFileType int default 0, MailMerge int default 0,
   MergeRow int default 0, MergeCol int default 0, CustomSubTmp int default 0, UpdTime timestamp default now(),
   CreateNamingRuleSpec varchar(200), ReCreateNamingRuleSpec varchar(200), FileFormat int default 0);
+-- Versions start at 1, as the Excel templates' do: a client's local cache reads version 0 as 1 and would miss the
+-- first raise (LocalDB.IfNeedFetchTmpTableWithVerWord); templates made before start there too.
+alter table ES_TmpWord alter column Ver set default 1;
+update ES_TmpWord set Ver = 1 where Ver = 0;
 create table if not exists ES_WordParam (ParamId int primary key, RtId varchar(20), ParamName varchar(10), ParamDesc varchar(100),
   ParamType int default 0, ParamNo int default 0, MultiLine int default 0, ListFill varchar(4000), StdId int default 0,
   UpdTime timestamp default now());
