@@ -185,6 +185,9 @@ public class A16SyncTests
         var srv = new cNFSServer { ServerName = Uniq("srv"), Ip = "10.6.6.6", Port = 1 };
         Assert.True(servers.Save(srv), servers.ErrDescription);
 
+        // references and password history: rows found again on import by their tables' keys
+        Db.Exec("insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values (1, -16, 11, 'A16R'); insert into ES_UserPwdHis(UserId, Pwd) values (-16, 'A16P')", db);
+
         ESSyncSettingRepo repo = Sync();
         Assert.True(repo.ExportSysTab(pub, DateTime.Now.AddMinutes(-5)), repo.ErrDescription);
         NFS_Cmd nfs = NFSCmd.GetNFSCmd(Db.St);
@@ -193,9 +196,10 @@ public class A16SyncTests
         string file = ((XmlElement)list.SelectSingleNode("directory_list/file")).GetAttribute("name");
         Assert.StartsWith(no + "_", file);
 
-        Db.Exec($"delete from ES_NFSServer where ServerId = {srv.ServerId}", db);
+        Db.Exec($"delete from ES_NFSServer where ServerId = {srv.ServerId}; delete from ES_DataRef where ObjId = -16; delete from ES_UserPwdHis where UserId = -16", db);
         repo = Sync();
         Assert.True(repo.ImportSysTab(pub), repo.ErrDescription);
+        Assert.Equal(2, Db.Query("select (select count(*) from ES_DataRef where ObjId = -16 and RefId = 'A16R') + (select count(*) from ES_UserPwdHis where UserId = -16 and Pwd = 'A16P')", db).get_fieldsInt(0));
         servers = new NFSServerRepo();
         servers.Connect(st);
         Assert.Equal("10.6.6.6", servers.GetOne(srv.ServerId).Ip);

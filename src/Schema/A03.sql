@@ -67,6 +67,11 @@ begin
     WxAccount varchar(100));
   create table if not exists ES_UserPwdHis (UserId int, CreTime timestamp default getdate(), Pwd varchar(200), PwdType int default 0,
     UpdTime timestamp default getdate());
+  -- Its key: a user's password of a time (ImportSysTab finds a shipped row by it); tables made before get it too.
+  if not exists (select 1 from pg_constraint where conrelid = 'es_userpwdhis'::regclass and contype = 'p') then
+    delete from ES_UserPwdHis a using ES_UserPwdHis b where a.ctid < b.ctid and a.UserId = b.UserId and a.CreTime = b.CreTime;
+    alter table ES_UserPwdHis add primary key (UserId, CreTime);
+  end if;
   create table if not exists ES_NewRepBar (UserId int, RtId varchar(20), primary key (UserId, RtId));
   create table if not exists ES_UserBanner (UserId int, BannerId int, UpdTime timestamp default getdate(), primary key (UserId, BannerId));
   create table if not exists ES_URecent (UserId int, RecType varchar(50), RecNo int, Pk1 varchar(50), RecTime timestamp default getdate(),

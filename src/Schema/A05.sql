@@ -33,6 +33,15 @@ create table if not exists ES_DomainMatch (DomainName varchar(100) not null, Pat
 create table if not exists ES_DataRef (ObjType int not null, ObjId int not null, RefType int not null, RefId varchar(20) not null,
   MainRefId varchar(20), UpdTime timestamp default getdate());
 create index if not exists ES_DataRef_Obj on ES_DataRef (ObjType, ObjId);
+-- Its key: one link of an object to a referrer (ESDataRef rewrites a referrer's links, one per object); ImportSysTab
+-- finds a shipped row by it. Tables made before get it, less repeated links.
+do $d$ begin
+  if not exists (select 1 from pg_constraint where conrelid = 'es_dataref'::regclass and contype = 'p') then
+    delete from ES_DataRef a using ES_DataRef b where a.ctid < b.ctid and a.ObjType = b.ObjType and a.ObjId = b.ObjId
+      and a.RefType = b.RefType and a.RefId = b.RefId;
+    alter table ES_DataRef add primary key (ObjType, ObjId, RefType, RefId);
+  end if;
+end $d$;
 create index if not exists ES_DataRef_Ref on ES_DataRef (RefType, RefId);
 -- Rows of other parts that refer to data fields and so keep them from being deleted: field
 -- references of rules (A11), update-rule fills (A11) and Word standards (A08). The rules keep
