@@ -588,6 +588,9 @@ public class A07JobTests
         Assert.True(del.DeleteFlds(ref back, back.Fields.Item("Price").Id.ToString()), del.ErrDescription);
         Assert.Equal(0, Count("select count(*) from information_schema.columns where table_name='a07_rtorder' and column_name='price'"));
         Assert.Equal(0, Count($"select count(*) from ES_DataField where DtId={t.DtId} and FldName='Price'"));
+        Db.Exec($"insert into ES_Rtfs(RtfId, RtId, FldId) values (-157, 'a07other', {back.Fields.Item("Qty").BaseFldId})");
+        Assert.False(TableRepo().UnCreateTable(ref back));   // while another template maps one of its data fields
+        Db.Exec("delete from ES_Rtfs where RtfId = -157");
         ESRtTableRepo un = TableRepo();
         Assert.True(un.UnCreateTable(ref back), un.ErrDescription);
         Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
