@@ -212,6 +212,14 @@ public class A03Tests
         Assert.Equal("", Roles().RolesNoJobInDept("Inspector,Administrators", 9511));
         Assert.Equal("Inspector", Roles().GetList(role.Id.ToString()).Item(0).Name);
 
+        // Its rights: a grant on a template, and two workflow tasks of that template it performs.
+        Db.Exec("insert into ES_BO(ObjId, ObjName, ObjType) values (9521, 'Audit', 1); insert into ES_Tmp(RtId, ObjId, RtName) values ('rt_a03acl', 9521, 'Audit')");
+        Db.Exec($"insert into ES_Acl(AuthId, ObjId, AuthBy, RoleId, R, U) values (9521, 9521, 0, {role.Id}, 1, 1)");
+        Db.Exec($"insert into ES_WfTask(TId, RtId, TName) values (9521, 'rt_a03acl', 'Check'), (9522, 'rt_a03acl', 'Sign'); insert into ES_WftRoles(TId, RoleId) values (9521, {role.Id}), (9522, {role.Id})");
+        ESRoleAclItem acl = Roles().GetAcl(role.Id).Item("1||Audit");
+        Assert.True(acl.R && acl.W);
+        Assert.Equal("Check,Sign", string.Join(",", acl.WftNames.Split(',').OrderBy(n => n)));
+
         read.Description = "checks all";
         read.RestrictDeptIds = "9512";
         Assert.True(Roles().Save(read), "save");
@@ -291,17 +299,20 @@ public class A03Tests
     [Fact]
     public void CustomPropertiesAreDefinedAndRemoved()
     {
-        Db.Exec("insert into ES_DataTable(DtId, DtName, RealName) values (9901, 'Users', 'ES_v_User1')");
-        var badge = new ESAddPropSetting { Name = "Badge", DtId = 9901, No = 1, BaseType = CESEnum_BaseType.esBaseTypeString,
+        int dtId = Count("select DtId from ES_DataTable where RealName = 'ES_v_User1'");
+        var badge = new ESAddPropSetting { Name = "Badge", DtId = dtId, No = 1, BaseType = CESEnum_BaseType.esBaseTypeString,
             InnerType = "varchar(20)", RealName = "[APF01]", L = 20, ShowInList = true };
         var repo = Db.Repo<ESAddPropSettingRepo>();
         Assert.True(repo.Save(ref badge), repo.ErrDescription);
         Assert.True(badge.Id > 0 && badge.ExistsInDB);
         Assert.Equal(1, Count("select ShowInList from ES_v_UserAddPropSetting where FldId = " + badge.Id));
         Assert.Equal(20, Count("select character_maximum_length from information_schema.columns where table_schema = 'esapp' and table_name = 'es_useraddprop' and column_name = 'apf01'"));
+        int readDtId = 0;
+        Assert.Equal(badge.Id, Db.Repo<ESAddPropSettingRepo>().GetAll(ref readDtId).Item("Badge").Id);
+        Assert.True(readDtId == dtId && dtId > 0);
 
         // A second property of the same name on the same table is refused.
-        var twin = new ESAddPropSetting { Name = "Badge", DtId = 9901, RealName = "[APF02]" };
+        var twin = new ESAddPropSetting { Name = "Badge", DtId = dtId, RealName = "[APF02]" };
         Assert.False(Db.Repo<ESAddPropSettingRepo>().Save(ref twin));
 
         Db.Exec("insert into ES_UserAddProp(UserId, APF01) values (9902, 'B-7')");
@@ -496,6 +507,14 @@ public class A03Tests
         for (int i = 1; i <= 4; i++) Assert.True(Users().SaveURecent(u.Id, (Enum_URecType)1, "P" + i, 3));
         Assert.True(Users().SaveURecent(u.Id, (Enum_URecType)1, "P2", 3));
         Assert.Equal("P2,P4,P3", Users().GetURecent(u.Id, (Enum_URecType)1));
+        // Recently opened templates and the templates of recent new records (those filled on the web), with their names.
+        Db.Exec("insert into ES_Tmp(RtId, RtName) values ('rt_a03o1', 'Opened'), ('rt_a03n1', 'Filled'); insert into ES_TmpProp(RtId, WebFillable) values ('rt_a03n1', 1)");
+        Assert.True(Users().SaveURecent(u.Id, Enum_URecType.eRecTmpOpen, "rt_a03o1") && Users().SaveURecent(u.Id, Enum_URecType.eRecTmpNewCase, "rt_a03n1"));
+        ESUserRepo ur = Users();
+        Assert.True(ur.RefreshUiCustom(ref u), ur.ErrDescription);
+        Assert.Equal("rt_a03o1|Opened", u.RecentDgnTmps);
+        Assert.Equal("rt_a03n1|Filled", u.RecentFillTmps);
+        Assert.Equal("rt_a03n1|Filled", Users().GetRecentNewCase(u.Id, 10, true));
         Assert.True(Users().SetLoginTime(u.Id));
         Assert.Equal(1, Count("select count(*) from ES_User where LstLoginTime is not null and UserId = " + u.Id));
     }
@@ -548,6 +567,7 @@ public class A03Tests
         Assert.True(repo.ImportUsers(list), repo.ErrDescription);
         ESUser i1 = Users().GetOne("a03imp1", CESEnum_KeyName.esByNo), i2 = Users().GetOne("a03imp2", CESEnum_KeyName.esByNo);
         Assert.True(i2.Id == i1.Id + 1 && i1.OrdNum == i1.Id);
+        Assert.Equal(2, Count("select count(*) from ES_UserAddProp where UserId in (" + i1.Id + "," + i2.Id + ")"));
         i1.OrdNum = 9999;
         var order = new ESUsers();
         order.Add(i1.Name, i1, i1.Id);
@@ -607,6 +627,7 @@ public class A03Tests
         ESUserRepo repo = Users();
         Assert.True(repo.Reg(ref a), repo.ErrDescription);
         Assert.Equal(CESEnum_UserRegState.waiting, Users().GetOne(a.Id).RegState);
+        Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = " + a.Id));
         Assert.Equal(1, Users().GetRs_reg(CESEnum_UserRegState.waiting).rowCount);
 
         repo = Users();
@@ -700,6 +721,7 @@ public class A03Tests
         Assert.Equal("." + top.Id + "." + sub.Id + ".", read.Path);
         Assert.Equal("Trade-Sales", read.FullName);
         Assert.Equal("A03T", read.SuperNo);
+        Assert.Equal(50, Depts().GetOne("A03S", true).AddProp.List.Count);   // APF01 .. APF50
         Assert.Equal(2, Depts().GetList(-1, top.Id.ToString()).Count);
 
         string msg = "";

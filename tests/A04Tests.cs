@@ -150,6 +150,16 @@ public class A04Tests
         Assert.Equal("menu q", d.Name);
         Assert.Equal(".4501.4502.", d.Path);
         Assert.Empty(Db.Repo<cMenuRepo>().GetAllOfDesigner(4133, true));
+
+        // The to-do tree: per task of a template, the user's open items, under the template's class.
+        ESBO t = NewBO("menu t", CESEnum_objType.objRt, 4502);
+        Db.Exec($"insert into ES_Tmp(RtId, ObjId, RtNo, RtName) values ('rt_a04m', {t.ObjId}, 'A04M', 'menu t'); insert into ES_WfTask(TId, RtId, TName) values (4511, 'rt_a04m', 'Approve')");
+        Db.Exec("insert into ES_RepCase(RcId, RtId) values ('rc_a04m', 'rt_a04m'); insert into ES_WorkItem(WiId, RcId, TId) values ('wi_a04m', 'rc_a04m', 4511);"
+            + "insert into ES_WiTodo(WiId, UserId, HaveRead) values ('wi_a04m', 4131, 1)");
+        menus = Db.Repo<cMenuRepo>();
+        CESType_ESMenuItem task = menus.GetWiTree(4131, CESEnum_wiState.wiState_All)?.Single();
+        Assert.True(task != null, menus.ErrDescription);
+        Assert.Equal(new[] { "rt_a04m/4511-0", "Approve", "menu t", ".4501.4502.", "1" }, new[] { task.Id, task.Name, task.Path, task.MenuIdPath, task.MenuPath });
     }
 
     // A04.J6
@@ -346,6 +356,15 @@ public class A04Tests
         Assert.False(Db.Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esById, "rt_a04c", 2, ref rtId, ref acl));
         Assert.False(acl.create);
         Assert.False(Db.Repo<cACMgr>().UserCanNewCase(CESEnum_KeyName.esbyname, "no such form", 1, ref rtId, ref acl));
+
+        // Documents of a Word template: an entry's CreateWord right lets the user make them.
+        ESBO word = NewBO("a04 word", CESEnum_objType.objWord);
+        Db.Exec($"insert into ES_TmpWord (RtId, ObjId, RtNo, RtName) values ('rt_a04w', {word.ObjId}, 'A04W', 'a04 word')");
+        Db.Exec($"insert into ES_Acl (AuthId, ObjId, AuthBy, UserId, R, CreateWord) values ({DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdAuthId)}, {word.ObjId}, 1, 1, 1, 1)");
+        mgr = Db.Repo<cACMgr>();
+        Assert.True(mgr.UserCanNewWord(CESEnum_KeyName.esByNo, "A04W", 1, ref rtId), mgr.ErrDescription);
+        Assert.Equal("rt_a04w", rtId);
+        Assert.False(Db.Repo<cACMgr>().UserCanNewWord(CESEnum_KeyName.esbyname, "a04 word", 2, ref rtId));
     }
 
     // A04.J4

@@ -483,6 +483,11 @@ public class A07JobTests
         Assert.False(TmpRepo().checkUnique_No("A07_Auth\nA07_Other", ref clash));
         Assert.Equal("A07_Auth", clash);
         Assert.True(TmpRepo().checkUnique_No("A07_Auth\nA07_Auth", ref clash));
+
+        // The templates a user may read or write (update), the grants taken together.
+        A07Tests.Grant(x.RtId, 613, "U");
+        TmpWriteReadAcl rw = TmpRepo().GetAllCanWriteOrRead(611, x.RtId).Single(), w = TmpRepo().GetAllCanWriteOrRead(613).Single();
+        Assert.Equal(new[] { 1, 0, 0, 1 }, new[] { rw.R, rw.W, w.R, w.W });
     }
 
     // A07.J9: pictures are numbered, stored and cleared.
@@ -583,6 +588,18 @@ public class A07JobTests
         Assert.True(TableRepo().ValidFldsRng(back), "ranges");
         Assert.Equal("A07_RtOrder", TableRepo().GetOne(t.Id).Name);
         Assert.Contains(FieldRepo().GetAllFldsInTmp(x.RtId), f => f.Name == "Price");
+
+        // A field no other template maps goes with its column and data field; the physical table is dropped again.
+        ESRtTableRepo del = TableRepo();
+        Assert.True(del.DeleteFlds(ref back, back.Fields.Item("Price").Id.ToString()), del.ErrDescription);
+        Assert.Equal(0, Count("select count(*) from information_schema.columns where table_name='a07_rtorder' and column_name='price'"));
+        Assert.Equal(0, Count($"select count(*) from ES_DataField where DtId={t.DtId} and FldName='Price'"));
+        Db.Exec($"insert into ES_Rtfs(RtfId, RtId, FldId) values (-157, 'a07other', {back.Fields.Item("Qty").BaseFldId})");
+        Assert.False(TableRepo().UnCreateTable(ref back));   // while another template maps one of its data fields
+        Db.Exec("delete from ES_Rtfs where RtfId = -157");
+        ESRtTableRepo un = TableRepo();
+        Assert.True(un.UnCreateTable(ref back), un.ErrDescription);
+        Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
     }
 
     // A07.J24: the facade saves a renamed field of a created report table, column and definition together.
@@ -657,8 +674,15 @@ public class A07JobTests
     {
         RepCases();
         cTmp x = NewTmp("A07_Del");
-        NewTable(x, "A07_DelT", false, "Qty");
-        Db.Exec($"insert into ES_RepCase(RcId, RtId) values ('a07del.1', '{x.RtId}')");
+        ESRtTable t = NewTable(x, "A07_DelT", false, "Qty");
+        // A view over its table (the view's reference to the table) is one it depends on.
+        int viewId = DBHelper.GetSysId(Db.St, CESEnum_SysId.SysIdDtId);
+        Db.Exec($"insert into ES_DataTable(DtId, DtName, IsView) values ({viewId}, 'A07_DelV', 1); insert into ES_ViewTable(DtId, BaseTables) values ({viewId}, 'A07_DelT');"
+            + $"insert into ES_DataRef(ObjType, ObjId, RefType, RefId) values (1, {t.DtId}, {(int)enumRefType.DataTable_DataTable}, '{viewId}')");
+        Assert.Equal(viewId.ToString(), TmpRepo().GetDependViews(x.RtId));
+        string ids = "", names = "";
+        Assert.True(TmpRepo().GetDependTmps(x, ref ids, ref names));
+        Db.Exec($"delete from ES_DataRef where RefId = '{viewId}'; insert into ES_RepCase(RcId, RtId) values ('a07del.1', '{x.RtId}')");
         Assert.False(TmpRepo().Delete(x.RtId));
         Assert.Equal(1, Count($"select count(*) from ES_Tmp where RtId='{x.RtId}'"));
         Db.Exec("delete from ES_RepCase where RcId='a07del.1'");

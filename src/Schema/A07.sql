@@ -162,9 +162,22 @@ create or replace view ES_v_RtfIdBind as select b.*, p.No, p.PartType, p.SysVar,
 create or replace view ES_v_Rtf_FilePropBind as select b.*, df.FldName as BindRtfName, rf.RtId, rf.RttId
   from ES_Rtf_FilePropBind b left join ES_Rtfs bf on bf.RtfId = b.BindRtfId left join ES_DataField df on df.FldId = bf.FldId
   left join ES_Rtfs rf on rf.RtfId = b.RtfId;
--- The report fields of all templates over the same data field (what a field delete leaves in use).
-create or replace view ES_v_RtfMatchOnSameFld as select f.FldId, df.FldName, f.RtfId, f.RttId, f.RtId as RtId1, t.RtName as RtName1
-  from ES_Rtfs f join ES_DataField df on df.FldId = f.FldId left join ES_Tmp t on t.RtId = f.RtId;
+-- For each report field (RtfId, RttId), the other report fields over the same data field, with their template
+-- (RtId1, RtName1): what keeps a field's data field and column, or a table's physical table, in use.
+create or replace view ES_v_RtfMatchOnSameFld as select f.FldId, df.FldName, f.RtfId, f.RttId, o.RtId as RtId1, t.RtName as RtName1
+  from ES_Rtfs f join ES_DataField df on df.FldId = f.FldId join ES_Rtfs o on o.FldId = f.FldId and o.RtfId <> f.RtfId
+  left join ES_Tmp t on t.RtId = o.RtId;
+-- Text compared with an int: SQL Server converts the text to a number, PostgreSQL has no such operator. A text
+-- (or varchar) value equals an int when it holds that number (cTmpRepo.GetDependViews: es_v_dataref.RefId = DtId).
+create or replace function ES_f_TextEqInt(t text, i int) returns boolean language sql immutable as $p$
+  select case when t ~ '^\s*[-+]?[0-9]+\s*$' then cast(t as numeric) = i end;
+$p$;
+do $d$ begin
+  if not exists (select 1 from pg_operator where oprname = '=' and oprnamespace = current_schema()::regnamespace
+                 and oprleft = 'text'::regtype and oprright = 'int'::regtype) then
+    create operator = (leftarg = text, rightarg = int, function = ES_f_TextEqInt);
+  end if;
+end $d$;
 -- The designers of a template.
 create or replace view ES_v_TmpDesigner as select d.UserId, t.RtId, d.UserName, d.Qry, d.ReWrite, d.Map, d.Dgn
   from ES_v_DesignAcl d join ES_Tmp t on t.ObjId = d.ObjId;
@@ -194,6 +207,17 @@ do $d$ begin
     create or replace view ES_v_TmpUserData as select cast(null as varchar(20)) as RtId, 0 as UserId where false;
   end if;
 end $d$;
+-- Templates with their object's class: its Path and OrdPath (cMenuRepo.GetWiTree files the to-do tree under them).
+create or replace view ES_v_Tmp as select t.RtId, t.RtName, t.HasGrp, c.Path, c.OrdPath, t.OrdNum, t.RtNo, t.ObjId
+  from ES_Tmp t left join ES_BO b on b.ObjId = t.ObjId left join ES_TmpClass c on c.ClassId = b.ClassId;
+-- A user's recently opened templates and the templates of his recent new records (ES_URecent RecType 1 and 3,
+-- Enum_URecType), newest with the highest RecNo (ESUserRepo.GetRecentNewCase, RefreshUiCustom, which also reads the shortcuts).
+create or replace view ES_v_RecentOpenTmp as select r.UserId, t.RtId, t.RtName, r.RecNo
+  from ES_URecent r join ES_Tmp t on t.RtId = r.Pk1 where r.RecType = '1';
+create or replace view ES_v_RecentNewCase as select r.UserId, t.RtId, t.RtName, r.RecNo, coalesce(p.WebFillable, 0) as WebFillable
+  from ES_URecent r join ES_Tmp t on t.RtId = r.Pk1 left join ES_TmpProp p on p.RtId = t.RtId where r.RecType = '3';
+-- A user's shortcuts to new records (ES_NewRepBar) with their template's number and name.
+create or replace view ES_v_UserShortcut as select b.UserId, b.RtId, t.RtNo, t.RtName from ES_NewRepBar b left join ES_Tmp t on t.RtId = b.RtId;
 -- Notice conditions of this application's templates, with the template's name and object.
 create or replace view ES_v_TmpNotice as select n.*, v.Db, t.RtName, t.ObjId
   from essystem.ES_TmpNotice n join ES_Tmp t on t.RtId = n.RtId left join essystem.ES_v_TmpNotice v on v.RtId = n.RtId and v.AppId = n.AppId;
