@@ -314,10 +314,10 @@ public class ESSchedule : BOItem
 
                     if (flag)
                     {
-                        // Offset from today to weekday i within this week; for i == 7 (Sunday) and
-                        // today Wednesday (3) this adds 4 days. The i == 0 branch is never reached
-                        // because i starts at 1.
-                        baseTime = nowTime.AddDays((i == 0 ? 6 : i - (int)nowTime.DayOfWeek));
+                        // Offset from today to weekday i within this week (Monday to Sunday); for
+                        // i == 7 (Sunday) and today Wednesday (3) this adds 4 days, and on a Sunday
+                        // today counts as day 7.
+                        baseTime = nowTime.AddDays(i - (nowTime.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)nowTime.DayOfWeek));
                         baseTime = new DateTime(baseTime.Year, baseTime.Month, baseTime.Day);
                         int j = StartTime.Hour * 60 + StartTime.Minute;
                         while (j < 24 * 60)

@@ -37,6 +37,8 @@ public class A15Tests
 
         var mondays = new ESSchedule { Cycle = CESEnum_TimeUnit.tuWeek, Wks = "1000000", TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 8, 0, 0) };
         Assert.Equal(new DateTime(2026, 3, 16, 8, 0, 0), mondays.GetNextTime(wed));
+        var sundays = new ESSchedule { Cycle = CESEnum_TimeUnit.tuWeek, Wks = "0000001", TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 20, 0, 0) };
+        Assert.Equal(new DateTime(2026, 3, 15, 20, 0, 0), sundays.GetNextTime(new DateTime(2026, 3, 15, 9, 0, 0)));   // on a Sunday, today's slot
 
         var monthEnd = new ESSchedule { Cycle = CESEnum_TimeUnit.tuMonth, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 18, 0, 0) };
         Assert.Equal(new DateTime(2026, 4, 30, 18, 0, 0), monthEnd.GetNextTime(new DateTime(2026, 4, 10)));
