@@ -421,7 +421,7 @@ public class ESBKPlanRepo : BOSet
         bRefresh.SetFldValue("PTime", pTime);
         // Inserts just the listed columns. A failure throws, so the caller's transaction rolls
         // back.
-        bool result = bRefresh.Add2DB(-1, "SchNo,TaskId,PTime");
+        bool result = bRefresh.Add2DB(-1, "SchNo,TaskId,PTime,Db");
         if (!result)
         {
             this.ThrowError(bRefresh.ErrInfo);

@@ -245,6 +245,9 @@ public class A17SpaceTests
         Assert.Equal(1, Db.Query($"select count(*) from ES_TaskSche where TaskId = {plan.TaskId} and State = 0", "ESSystem").get_fieldsInt(0));
 
         cESBKPlan read = repo.GetOne(plan.TaskId);
+        Assert.True(repo.RefreshSche(read), repo.ErrDescription);
+        Assert.True(repo.Save(ref read), repo.ErrDescription);   // a changed plan keeps one planned run, of the system database
+        Assert.Equal("ESSystem", Db.Query($"select string_agg(coalesce(Db, '-'), ',') from ES_TaskSche where TaskId = {plan.TaskId} and State = 0", "ESSystem").get_fieldsText(0));
         Assert.Equal(plan.TaskName, read.TaskName);
         Assert.Equal("1702", read.AppIds);
         Assert.True(read.DelOld);
