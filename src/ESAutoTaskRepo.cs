@@ -375,7 +375,7 @@ public partial class ESAutoTaskRepo : BOSet
         BOTable tSche = SubTable("ES_TaskSche");
         tSche.ClearFilter();
         tSche.SetFilter("TaskId", taskId);
-        tSche.SetFilter("Db", st.db);
+        tSche.SetFilter("Db", dba.db);
         tSche.SetFilter("State", (int)Enum_TaskScheState.NotStart);
 
         success = tSche.Delete();
@@ -563,9 +563,9 @@ public partial class ESAutoTaskRepo : BOSet
 
             param.SetInt(0, "TaskId", tId);
             param.SetInt(1, "State", (int)Enum_TaskScheState.NotStart);
-            param.SetText(2, "Db", st.db);
+            param.SetText(2, "Db", dba.db);
 
-            // This takes the latest pending PTime for this task in the current database. With no
+            // This takes the latest pending PTime for this task in the connected database. With no
             // row the current time is returned, and MinValue signals an error.
             IESRecordset rs = dba.SelectTable("ES_TaskSche", "Max(PTime)", param);
             if (dba.errNumber != 0)

@@ -348,6 +348,11 @@ public class A02Tests
         Directory.CreateDirectory(dir);
         foreach (string f in Directory.GetFiles(dir)) File.Delete(f);
         Db.Exec("update ES_HomeInfo set CompanyName = 'before'", app.Db);
+        // A task of the application with the number of one of ESApp's: the restore plans its run, ESApp's stays.
+        var task = new ESAutoTask { Name = "hr" + app.AppId, TaskType = CESEnum_AutoTaskType.Qry, HasSche = true, Schedule = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = DateTime.Today.AddHours(5) } };
+        ESAutoTaskRepo tasks = Db.Repo<ESAutoTaskRepo>();
+        Assert.True(tasks.Save(ref task), tasks.ErrDescription);
+        Db.Exec($"insert into ES_AutoTask select * from ESApp..ES_AutoTask where TaskId = {task.Id}", app.Db);
         repo = Apps();
         Assert.True(repo.Backup(app.AppId, dir), repo.ErrDescription);
         string bak = Directory.GetFiles(dir, "ESDBBak_*")[0];
@@ -355,6 +360,14 @@ public class A02Tests
         repo = Apps();
         Assert.True(repo.Restore(app.AppId, bak), repo.ErrDescription);
         Assert.Equal("before", Db.Query("select CompanyName from ES_HomeInfo", app.Db).get_fieldsText(0));
+        IESRecordset plans = Db.Query($"select Db, PTime from ES_TaskSche where TaskId = {task.Id} and State = 0 order by Db", "ESSystem");
+        Assert.Equal(2, plans.rowCount);
+        Assert.Equal("ESA_Hr", plans.get_fieldsText("Db"));
+        DateTime hrRun = plans.get_fieldsDate("PTime");
+        plans.MoveNext();
+        Assert.Equal("ESApp", plans.get_fieldsText("Db"));
+        Assert.Equal(plans.get_fieldsDate("PTime"), hrRun);
+        Assert.True(Db.Repo<ESAutoTaskRepo>().Delete(task.Id));
 
     }
 
