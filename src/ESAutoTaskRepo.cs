@@ -626,12 +626,12 @@ public partial class ESAutoTaskRepo : BOSet
     {
         // The system database branch is given AppId 0 and an empty AppName.
         string s1 = @"select s.TaskId,SchNo,'' as AppName,0 as AppId,t.TaskName,T.TaskType,PTime,ETime,s.State,Msg
-            from ES_AutoTask t join ES_TaskSche s on t.TaskId=s.TaskId ";
+            from ESSystem.dbo.ES_AutoTask t join ESSystem.dbo.ES_TaskSche s on t.TaskId=s.TaskId ";
 
 
         //备注：ESSystem db的别名是appid=0.
         string s2 = @"select s.TaskId,SchNo,a.AppName,a.AppId,t.TaskName,T.TaskType,PTime,ETime,s.State,Msg
-            from {0}.dbo.ES_AutoTask t join ES_TaskSche s on t.TaskId=s.TaskId and s.db ='{0}' join ES_Application a on a.AppId = '{1}' ";
+            from {0}.dbo.ES_AutoTask t join ESSystem.dbo.ES_TaskSche s on t.TaskId=s.TaskId and s.db ='{0}' join ESSystem.dbo.ES_Application a on a.AppId = '{1}' ";
 
         string sFilter = "";
         if (state != (int)CESEnum_AutoTaskState.none)
@@ -645,7 +645,7 @@ public partial class ESAutoTaskRepo : BOSet
             }
             
         }
-        string sql = @"select AppId,Db from ES_Application";
+        string sql = @"select AppId,Db from ESSystem.dbo.ES_Application";
         StringBuilder sb = new StringBuilder();
         sb.AppendLine(s1);
         sb.AppendLine(sFilter);
@@ -679,7 +679,7 @@ public partial class ESAutoTaskRepo : BOSet
         // is a prefixed "-" plus AppName. The left join leaves AppName empty when the sync
         // database is not an application.
         sqlTask += @" select s.SyncId as TaskId,sche.SchNo,a.AppName,a.AppId,'{0}'+a.AppName as TaskName,{1} as TaskType,sche.PTime,sche.ETime,sche.State,sche.Msg";
-        sqlTask += @" from ES_SyncSetting s inner join ES_SyncSche sche on s.SyncId = sche.SyncId left join ES_Application a on s.DB = a.Db";
+        sqlTask += @" from ESSystem.dbo.ES_SyncSetting s inner join ESSystem.dbo.ES_SyncSche sche on s.SyncId = sche.SyncId left join ESSystem.dbo.ES_Application a on s.DB = a.Db";
         if (filter.State != (int)CESEnum_AutoTaskState.none)
         {
             sqlTask += " where sche.State =" + filter.State;
@@ -703,7 +703,7 @@ public partial class ESAutoTaskRepo : BOSet
             // Every system-log row for the fixed function name counts as one run, with OpTime as
             // both start and end.
             sqlTask += @" select 0 as TaskId,0 as SchNo,'' as AppName,0 as AppId,FuncName as TaskName,{0} as TaskType,OpTime as PTime,OpTime as ETime,2 as State,OpDesc as Msg";
-            sqlTask += @" from ES_SysLog";
+            sqlTask += @" from ESSystem.dbo.ES_SysLog";
             sqlTask += @" where FuncName ='{1}'";
 
             //EsSql.Escape 需要转义.
@@ -915,7 +915,7 @@ public partial class ESAutoTaskRepo : BOSet
             cESParams param = new cESParams();
             // Rows with state 0 are kept, so pending plans survive. The doc comment on
             // GetTaskScheLog lists state 0 as not started.
-            string sql = "delete from ES_TaskSche where state <> 0";
+            string sql = "delete from ESSystem.dbo.ES_TaskSche where state <> 0";
 
             if (!dba.ExecSql(ref sql, param))
             {
@@ -924,7 +924,7 @@ public partial class ESAutoTaskRepo : BOSet
                 return false;
             }
 
-            sql = "delete from ES_SyncSche where state <> 0";
+            sql = "delete from ESSystem.dbo.ES_SyncSche where state <> 0";
             if (!dba.ExecSql(ref sql, param))
             {
                 this.SetErr(dba.errDescription, CESEnum_ErrType.Customed);
@@ -932,7 +932,7 @@ public partial class ESAutoTaskRepo : BOSet
             }
 
             // This removes the same system-log rows that GetTaskScheLog shows as history.
-            sql = string.Format("delete from ES_SysLog where FuncName ='{0}'", EsSql.Escape(em.gcb(53151)));
+            sql = string.Format("delete from ESSystem.dbo.ES_SysLog where FuncName ='{0}'", EsSql.Escape(em.gcb(53151)));
             if (!dba.ExecSql(ref sql, param))
             {
                 this.SetErr(dba.errDescription, CESEnum_ErrType.Customed);

@@ -156,6 +156,21 @@ public class A15Tests
         Assert.Equal(2, rows);
         Assert.Equal(runs[1].SchNo, Assert.Single(page).SchNo);
         Assert.Empty(Tasks().GetTaskScheLog(0, 0, ref rows, -1, 0, "it's not there"));
+
+        // From an application login: the log of every database, its export, and its clearing (the pending run stays).
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        ESAutoTaskRepo repo = Tasks();
+        var log = repo.GetTaskScheLog(0, 0, ref rows, new CESType_FilterTaskSche { TaskType = CESEnum_AutoTaskType.Qry });
+        Assert.True(log.Count > 0, repo.ErrDescription);
+        Assert.Equal("App", log.Single(x => x.SchNo == runs[1].SchNo).AppName);
+        string file = System.IO.Path.GetTempFileName();
+        repo = Tasks();
+        Assert.True(repo.SaveLog(file), repo.ErrDescription);
+        Assert.Contains("\tlogged run\tApp\t", System.IO.File.ReadAllText(file));
+        repo = Tasks();
+        Assert.True(repo.ClearSLog(), repo.ErrDescription);
+        Assert.Equal(0, Db.Query("select count(*) from ES_TaskSche where State <> 0 and TaskId = " + t.Id, "ESSystem").get_fieldsInt(0));
+        Assert.Equal(1, Waiting(t.Id));
         Assert.True(Tasks().Delete(t.Id));
     }
 
