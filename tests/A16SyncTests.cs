@@ -88,11 +88,19 @@ public class A16SyncTests
         Assert.True(Sync().Save(centre));
         Assert.Equal(sub.SubServerNo, Sync().GetOne(db).SubServers.Item(name).SubServerNo);
 
-        // The rename is kept; renaming it in the synchronisation info of the distribution servers then
-        // stops at the first one that has none (the file service answers "No such file").
-        string renamed = Uniq("sub");
-        Sync().ChangeServerName(renamed, sub.SubServerNo);
+        // The rename is kept, and made in the synchronisation info of every distribution server that has one
+        // (the centre's has none: the file service answers "No such file").
+        ESDistServer other = NewSetting(Uniq("db"), CESEnum_SyncRole.Publisher).DistServer;
+        string info = Path.GetTempFileName(), renamed = Uniq("sub");
+        File.WriteAllText(info, $"<Root><SubServers><SubServer name='{name}'/></SubServers></Root>");
+        NFS_Cmd nfs = NFSCmd.GetNFSCmd(Db.St);
+        int size = 0;
+        Assert.True(nfs.Upload("", 0, "", "", info, other.RootPath + @"\SyncInfo\x.xml", false, ref size), nfs.ErrDesc);
+        repo = Sync();
+        Assert.True(repo.ChangeServerName(renamed, sub.SubServerNo), repo.ErrDescription);
         Assert.True(Sync().GetOne(db).SubServers.ContainsKey(renamed));
+        Assert.True(nfs.Download("", 0, "", "", other.RootPath + @"\SyncInfo\x.xml", Path.GetDirectoryName(info), "x.xml", false, ref size), nfs.ErrDesc);
+        Assert.Contains($"name=\"{renamed}\"", File.ReadAllText(Path.Combine(Path.GetDirectoryName(info), "x.xml")));
         repo = Sync();
         Assert.False(repo.ChangeServerName(renamed, sub.SubServerNo));
         Assert.Equal("36622 " + renamed, repo.ErrDescription);

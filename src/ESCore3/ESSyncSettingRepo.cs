@@ -1088,16 +1088,18 @@ namespace ESCore3
                         remotePath = Pubfunc.FileSpec(dist.RootPath, "SyncInfo");
                         string resStr = g_oNFSCmd
                             .ListFile(dist.DistServerIp, dist.DistServerPort, dist.WinLogin, dist.WinPwd, remotePath);
+                        // A distribution server without synchronisation info (the file service answers
+                        // "No such file") has nothing to rename: the next one is looked at.
                         if (string.IsNullOrEmpty(resStr))
                         {
-                            if (g_oNFSCmd.ErrNumber != 0)
+                            if (g_oNFSCmd.ErrNumber != 0 && g_oNFSCmd.ErrDesc.IndexOf("No such file") == -1)
                             {
                                 SetErr("Error in ChangeServerName:" + g_oNFSCmd.ErrDesc,
                                     CESEnum_ErrType.Customed);
                                 return false;
                             }
 
-                            return true;
+                            continue;
                         }
 
                         m_oDoc.LoadXml(resStr);
