@@ -104,20 +104,13 @@ public class ESSyncLdapRepo : ESAutoTaskRepo
     }
 
     /// <summary>
-    /// The second filter replaces the first query, so only LdapUpdate rows are in MainTable when
-    /// the list is built.
+    /// The tasks of both kinds, Ldap and LdapUpdate.
     /// </summary>
     public ESSyncLdaps GetAll()
     {
         this.ClearValuesAndFilter();
         MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.Ldap);
-        if (!this.GetList(true, false))
-        {
-            return null;
-        }
-
-        this.ClearValuesAndFilter();
-        MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.LdapUpdate);
+        MainTable.AddValue2Filter("TaskType", (int)CESEnum_AutoTaskType.LdapUpdate);
         if (!this.GetList(true, false))
         {
             return null;
@@ -277,16 +270,17 @@ public class ESSyncLdapRepo : ESAutoTaskRepo
             string errInfo = "";
 
             string strXml = home.GetUsersFromLDSNew(ref errInfo, "");
-            // If the first fetch reports an error, a second fetch is tried, but an error is raised
-            // afterwards on either branch. Its result never reaches the user loop.
+            // If the first fetch reports an error, a second fetch is tried (DirectoryEntry); an
+            // error is raised only when that one fails too.
             if (!string.IsNullOrEmpty(errInfo))
             {
+                errInfo = "";
                 strXml= home.GetUsersFromLDSNew2(ref errInfo, "");
                 if (errInfo == "1")
                 {
                     ThrowError(GetErrMsg(55606));
                 }
-                else
+                else if (errInfo != "")
                 {
                     ThrowError(errInfo);
                 }

@@ -301,13 +301,11 @@ public class A16SyncTests
     }
 
     /// <summary>
-    /// The LDAP import, as the server runs it (not run yet: ESSyncLdap.cs waits for ESUsers, ESUserRepo
-    /// and ESDeptRepo of part A03). On Mono it reads the directory first through LdapConnection, which
-    /// Mono does not implement, and the given code raises that error even after DirectoryEntry has read
-    /// the users, so the import stops there and creates no user.
+    /// The LDAP import, as the server runs it. On Mono it reads the directory first through LdapConnection,
+    /// which Mono does not implement, then through DirectoryEntry, whose users it imports.
     /// </summary>
     [Fact]
-    public void LdapImportTaskIsKeptAndStopsAtTheProtocolsPathOnMono()
+    public void LdapImportTaskIsListedAndImportsTheDirectorysUsers()
     {
         var homes = new ESHomeRepo();
         homes.Connect(Db.St, "", "");
@@ -329,10 +327,10 @@ public class A16SyncTests
         Assert.Equal("LDAP", repo.GetOne().Name);
         Assert.True(repo.RefreshSche(task), repo.ErrDescription);
 
-        ESSyncLdap ran = null;
-        Assert.False(repo.LdapTimingSync(task.Id, ref ran));
-        Assert.Contains("not implemented", repo.ErrDescription);
-        Assert.Equal(0, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));
+        Assert.Contains(repo.GetAll(), x => x.Id == task.Id);
+
+        Assert.Null(ServerDuties.RunLdapImport(task, Db.St));
+        Assert.Equal(2, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));   // ann and bob; carl's account is disabled
         Assert.True(repo.Delete(task.Id), repo.ErrDescription);
     }
 
