@@ -183,7 +183,8 @@ public static class Program
     /// <summary>
     /// Runs the planned runs that are due (ES_TaskSche, state not started, planned time past) of
     /// the enabled tasks that have a runner: each run is marked running, then done or failed with
-    /// its end time and message, and the task's next run is planned (ESAutoTaskRepo.RefreshSche).
+    /// its end time and message (a failure reported by cESM.NotifyTaskExecErr), and the task's next
+    /// run is planned (ESAutoTaskRepo.RefreshSche).
     /// Returns the number of runs made.
     /// </summary>
     public static int RunDueTasks(CESTypeConnState sys)
@@ -215,6 +216,7 @@ public static class Program
             p.SetInt(2, "SchNo", due.get_fieldsInt("SchNo"));
             string sql = "update ES_TaskSche set State = ?, ETime = getdate(), Msg = ? where SchNo = ?";
             if (!dba.ExecSql(ref sql, p)) throw new ESDBException(dba.errDescription);
+            if (err != null) ServerDuties.Facade(st).NotifyTaskExecErr(task.Id, task.TaskType, st.db == "ESSystem" ? "" : st.db, 0, err);   // a system task's to the first application's administrator
             if (!repo.RefreshSche(task)) throw new ESProgException(repo.ErrDescription);
             runs++;
         }

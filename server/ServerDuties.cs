@@ -14,6 +14,15 @@ using ObraVan;
 /// </summary>
 public static class ServerDuties
 {
+    /// <summary>The server's facade in the database of st (the automatic tasks' notices and distribution plans).</summary>
+    public static cESM Facade(CESTypeConnState st)
+    {
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        return m;
+    }
+
     /// <summary>Start-up duty of part A16: the synchronisation info of the settings in use.</summary>
     public static void RefreshSyncInfo(CESTypeConnState sys)
     {

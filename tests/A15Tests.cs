@@ -119,14 +119,19 @@ public class A15Tests
             Assert.Equal((int)Enum_TaskScheState.NotStart, plans.get_fieldsInt("State"));
             Assert.Equal(3, plans.get_fieldsDate("PTime").Hour);
 
+            // A failed run is logged and reported as the settings name (here: a notice to the task's creator, the administrator).
             Program.TaskRunners[CESEnum_AutoTaskType.Qry] = (task, st) => throw new InvalidOperationException("no data");
+            Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+            Db.Exec("update ES_SysInfo set UseIM = 1, TaskErrRemind = '<taskTypes><item taskType=\"4\" news=\"1\" sendToCreator=\"1\"/></taskTypes>' where Id = 1", "ESSystem");
             Db.Exec("update ES_TaskSche set PTime = getdate() - interval '1 minute' where State = 0 and TaskId = " + t.Id, "ESSystem");
             Assert.Equal(1, Program.RunDueTasks(Db.St));
             Assert.Equal("no data", Db.Query("select Msg from ES_TaskSche where State = 3 and TaskId = " + t.Id, "ESSystem").get_fieldsText(0));
+            Assert.Equal("no data", Db.Query("select ImBody from ES_ImQ where UserId = 1 and TaskId = " + t.Id, "ESSystem").get_fieldsText(0));
             Assert.Equal(1, runs);
         }
         finally
         {
+            Db.Exec("update ES_SysInfo set UseIM = 0, TaskErrRemind = null where Id = 1", "ESSystem");
             Program.TaskRunners.Remove(CESEnum_AutoTaskType.Qry);
             Tasks().Delete(t.Id);
         }
@@ -271,9 +276,8 @@ public class A15Tests
             + "'<taskTypes><item taskType=\"4\" news=\"1\" email=\"1\" sms=\"1\" sendToCreator=\"1\"/></taskTypes>' where Id = 1", "ESSystem");
         try
         {
-            // The server's facade, in the system database (where the queues are).
+            // An application's facade: the queues are in the system database.
             CESTypeConnState st = Db.St;
-            st.db = "ESSystem";
             st.loginInfo.sesId = cESM.cstStaticConnSesId;
             var m = new cESM();
             m.Connect(st);

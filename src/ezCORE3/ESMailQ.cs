@@ -42,7 +42,7 @@ namespace ezCORE3
 
             // ES_MailQ holds waiting mail. ES_MailQ_Bak uses the same columns for mail that was
             // sent or failed.
-            SetMainTable("ES_MailQ", "", "", "", "", "");
+            SetMainTable("ES_MailQ", "", "", "", "", "ESSystem");
             AddFldInMain("EmId", ObraVan.ESDataTypes.t_char, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, true, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false);
             AddFldInMain("AppId", ObraVan.ESDataTypes.t_int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false);
             AddFldInMain("CreTime", ObraVan.ESDataTypes.t_datetime, GetDisplayName(Enum_DispName.ES_MailQ_CreTime), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false);
