@@ -93,6 +93,7 @@ public static class Program
     public static void StartDuties(ServerIni ini)
     {
         ReminderDuties.Register();
+        ServerDuties.Register();
         TaskRunners[CESEnum_AutoTaskType.BackupDB] = ServerDuties.RunBackupPlan;
         TaskRunners[CESEnum_AutoTaskType.Ldap] = TaskRunners[CESEnum_AutoTaskType.LdapUpdate] = ServerDuties.RunLdapImport;
         Every(() => SmsPeriod(ini), () => SendWaitingSms(DutyState()), "SMS queue");

@@ -1,4 +1,5 @@
 using System;
+using System.Xml;
 using ESCore3;
 using ezCORE3;
 using ObraVan;
@@ -8,7 +9,8 @@ using ObraVan;
 /// (A14, A16, A17), called from Program: the synchronisation info is refreshed at start
 /// (ESSyncSettingRepo.RefreshSyncInfo, "called when the server starts"); backup plans and LDAP
 /// imports are automatic tasks (ES_AutoTask of type BackupDB, Ldap or LdapUpdate) that
-/// Program.RunDueTasks runs through TaskRunners; the planned runs of the synchronisation settings
+/// Program.RunDueTasks runs through TaskRunners, as are (Register) the receive-data, re-save and
+/// delete-data tasks of part A15 and the distribution plans of part A14; the planned runs of the synchronisation settings
 /// (ES_SyncSche) are looked at every server.ini syncPeriod seconds and the mail queue is sent
 /// every mailPeriod seconds.
 /// </summary>
@@ -21,6 +23,89 @@ public static class ServerDuties
         var m = new cESM();
         m.Connect(st);
         return m;
+    }
+
+    /// <summary>Puts the runners of the receive-data, re-save, delete-data tasks and distribution plans in Program.TaskRunners.</summary>
+    public static void Register()
+    {
+        Program.TaskRunners[CESEnum_AutoTaskType.InitData] = RunInitDataTask;
+        Program.TaskRunners[CESEnum_AutoTaskType.Resave] = RunResaveTask;
+        Program.TaskRunners[CESEnum_AutoTaskType.DelData] = RunDelTask;
+        Program.TaskRunners[CESEnum_AutoTaskType.AutoFill] = RunDistributionPlan;
+    }
+
+    /// <summary>Receives the new rows of the task's business tables as records of its template (cESM.initData, one per para).</summary>
+    public static string RunInitDataTask(ESAutoTask task, CESTypeConnState st)
+    {
+        var repo = new ESInitDataTaskRepo();
+        repo.Connect(st);
+        ESInitDataTask t = repo.GetOne(task.Id);
+        if (t == null) return repo.ErrDescription;
+        var tables = new ESRtTableRepo();
+        tables.Connect(st);
+        ESRtTables rtts = tables.GetRtTablesOnRt(t.RtId, true);
+        if (rtts == null) return tables.ErrDescription;
+        var doc = new XmlDocument();
+        doc.LoadXml(t.XmlData);
+        cESM m = Facade(st);
+        foreach (XmlElement para in doc.DocumentElement.SelectNodes("para"))
+        {
+            para.SetAttribute("rtid", t.RtId);
+            string wiIds = "", rcIds = "", ruleRcIds = "";
+            if (!m.initData(para.OuterXml, rtts, ref wiIds, ref rcIds, ref ruleRcIds)) return m.ErrDescription;
+        }
+        return null;
+    }
+
+    /// <summary>Saves again, from their stored data, the records the task's steps select (ESResaveTaskRepo.GetResaveRcIds, cESM.SaveQueueData).</summary>
+    public static string RunResaveTask(ESAutoTask task, CESTypeConnState st)
+    {
+        var repo = new ESResaveTaskRepo();
+        repo.Connect(st);
+        ESResaveTask t = null;
+        string rcIds = "";
+        if (!repo.GetResaveRcIds(task.Id, ref t, ref rcIds)) return repo.ErrDescription;
+        cESM m = Facade(st);
+        var cases = new ES.cRepCaseRepo();
+        cases.Connect(st);
+        foreach (string rcId in rcIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            cRepCase c = cases.GetOne(rcId);
+            if (c == null) return cases.ErrDescription;
+            m.SaveQueueData(c.RtId, rcId, "", false, "", "", 0, "");
+        }
+        return null;
+    }
+
+    /// <summary>Deletes the records the task's steps select (ESDelTaskRepo.Execute).</summary>
+    public static string RunDelTask(ESAutoTask task, CESTypeConnState st)
+    {
+        var repo = new ESNfs.ESDelTaskRepo();
+        repo.Connect(st);
+        ESDelTask done = null;
+        return repo.Execute(task.Id, ref done) ? null : repo.ErrDescription;
+    }
+
+    /// <summary>
+    /// Reminds the users of a distribution plan (ES_AfPlan: a row per user, with the template) to
+    /// fill its template (cESM.NewCaseNotify).
+    /// </summary>
+    public static string RunDistributionPlan(ESAutoTask task, CESTypeConnState st)
+    {
+        var p = new cESParams();
+        p.SetInt(0, "TaskId", task.Id);
+        IDBAccessor dba = DBHelper.CreateDba(st);
+        IESRecordset rs = dba.ExecQuery("select UserId, RtIds from ES_AfPlan where TaskId = ?", p);
+        if (rs == null) return dba.errDescription;
+        var plan = new ESAFPlan { Id = task.Id, Name = task.Name, Schedule = task.Schedule };
+        for (; !rs.eof; rs.MoveNext())
+        {
+            plan.RtIds = rs.get_fieldsText("RtIds");
+            Pubfunc.f_appItemToList(rs.get_fieldsText("UserId"), ref plan.UserIds, ",", false);
+        }
+        if (plan.UserIds == "") return null;
+        cESM m = Facade(st);
+        return m.NewCaseNotify(plan) ? null : m.ErrDescription;
     }
 
     /// <summary>Start-up duty of part A16: the synchronisation info of the settings in use.</summary>

@@ -457,13 +457,15 @@ public class A14Tests
         A07Tests.Grant(rtId, byNone, "C");
         A07Tests.Grant(rtId, noRight, "R");
 
-        var m = new cESM();
-        CESTypeConnState st = App7();
-        st.loginInfo.sesId = cESM.cstStaticConnSesId;
-        m.Connect(st);
-        Assert.True(m.NewCaseNotify(new ESAFPlan { Id = 77, RtIds = rtId, UserIds = $"{byAll},{byNone},{noRight}" }), m.ErrDescription);
+        // The plan (a task of type AutoFill, a row per user) is run by the server's task duty (cESM.NewCaseNotify).
+        var plan = new ESAutoTask { Name = "plan" + rtId, TaskType = CESEnum_AutoTaskType.AutoFill, HasSche = true,
+            Schedule = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = DateTime.Today.AddHours(7) } };
+        ESAutoTaskRepo tasks = Db.Repo<ESAutoTaskRepo>();
+        Assert.True(tasks.Save(ref plan), tasks.ErrDescription);
+        Db.Exec($"insert into ES_AfPlan(TaskId, UserId, RtIds) values ({plan.Id}, {byAll}, '{rtId}'), ({plan.Id}, {byNone}, '{rtId}'), ({plan.Id}, {noRight}, '{rtId}')");
+        Assert.Equal("Done ", A15Tests.RunByServer(plan.Id));
         Assert.Equal(1, Db.Query($"select count(*) from ES_MailQ where MailTo like 'u{byAll}@%' or MailTo like 'u{byNone}@%' or MailTo like 'u{noRight}@%'", "ESSystem").get_fieldsInt(0));
-        Assert.Equal(1, Db.Query($"select count(*) from ES_SmQSend where MobilePhone in ('1370{byAll}', '1370{byNone}', '1370{noRight}') and RelaId = '77'", "ESSystem").get_fieldsInt(0));
+        Assert.Equal(1, Db.Query($"select count(*) from ES_SmQSend where MobilePhone in ('1370{byAll}', '1370{byNone}', '1370{noRight}') and RelaId = '{plan.Id}'", "ESSystem").get_fieldsInt(0));
         Assert.Equal(byAll, Db.Query($"select UserId from ES_ImQ where SourceId = '{rtId}'", "ESSystem").get_fieldsInt(0));
     }
 

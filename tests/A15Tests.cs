@@ -24,6 +24,40 @@ public class A15Tests
     private static IESRecordset Plans(int taskId) =>
         Db.Query("select SchNo, PTime, State, Db from ES_TaskSche where TaskId = " + taskId + " order by SchNo", "ESSystem");
 
+    /// <summary>A template of one table (its business table made) with its workbook, as the designer saves it.</summary>
+    internal static cTmp Template(string name, params string[] flds)
+    {
+        cTmp x = A07JobTests.NewTmp(name);
+        A07JobTests.NewTable(x, name + "T", true, flds);
+        string book = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(book, "workbook");
+        var sheets = new cTmpSheets();
+        sheets.Add(new cTmpSheet { Id = 1, Name = "Main", Rn = 20, Cn = 8 });
+        var tmps = new cTmpRepo(Db.St);
+        Assert.True(tmps.SaveFile(x.RtId, book, sheets.ToXml(), CESEnum_fileFormat.xlsx), tmps.ErrDescription);
+        return x;
+    }
+
+    /// <summary>
+    /// Runs the task's planned run, made due, through the server's task duty with the runners it registers
+    /// (ServerDuties.Register; its facades with a local database, as at the server's start): the run's state and message.
+    /// </summary>
+    internal static string RunByServer(int taskId)
+    {
+        Db.Exec("update ES_TaskSche set PTime = getdate() - interval '1 minute' where State = 0 and TaskId = " + taskId, "ESSystem");
+        ServerDuties.Register();
+        cESM.IsInLocalDbMode = true;
+        try { Assert.True(Program.RunDueTasks(Db.St) > 0); }
+        finally
+        {
+            cESM.IsInLocalDbMode = false;
+            foreach (var k in new[] { CESEnum_AutoTaskType.InitData, CESEnum_AutoTaskType.Resave, CESEnum_AutoTaskType.DelData, CESEnum_AutoTaskType.AutoFill })
+                Program.TaskRunners.Remove(k);
+        }
+        IESRecordset run = Db.Query("select State, Msg from ES_TaskSche where State <> 0 and TaskId = " + taskId + " order by SchNo desc", "ESSystem");
+        return (Enum_TaskScheState)run.get_fieldsInt("State") + " " + run.get_fieldsText("Msg");
+    }
+
     [Fact]
     public void ScheduleGivesTheNextRunOfEachTimetable()
     {
@@ -209,7 +243,7 @@ public class A15Tests
     [Fact]
     public void DeleteTaskIsSavedPlannedListedAndGoesWithItsOnlyTemplate()
     {
-        string rt = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string n = "A15_Del" + Pubfunc.RandomNumberStr(6), rt = Template(n, "F1").RtId;
         var one = new ESDelTask { Name = "del" + rt, HasSche = true, Schedule = Daily(2, 0) };
         one.Steps.Add(new CESType_DelStep { RtId = rt });
         var two = new ESDelTask { Name = "del2" + rt, HasSche = true, Schedule = Daily(3, 0) };
@@ -229,6 +263,11 @@ public class A15Tests
         Assert.Equal(one.Id, DelTasks().GetOne(one.Name).Id);
         Assert.Contains(DelTasks().GetAll(), x => x.Id == two.Id);
         Assert.Equal(1, Waiting(one.Id));
+
+        // The server runs it: the template's record goes.
+        Db.Exec($"insert into ES_RepCase(RcId, RtId, State) values ('{n}', '{rt}', 1); insert into {n}T(ExcelServerRcId, F1) values ('{n}', 5)");
+        Assert.Equal("Done ", RunByServer(one.Id));
+        Assert.Equal(0, Db.Query($"select count(*) from ES_RepCase where RcId = '{n}'").get_fieldsInt(0) + Db.Query($"select count(*) from {n}T").get_fieldsInt(0));
 
         // The template is deleted (cTmpRepo.Delete): the task of only its step goes, the other stays.
         Assert.True(DelTasks().cgl(rt));
@@ -251,7 +290,7 @@ public class A15Tests
     [Fact]
     public void ResaveTaskIsSavedListedAndGoesWithItsOnlyTemplate()
     {
-        string rt = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string n = "A15_Re" + Pubfunc.RandomNumberStr(6), rt = Template(n, "F1").RtId;
         var t = new ESResaveTask { Name = "re" + rt, HasSche = true, Schedule = Daily(4, 0) };
         t.Steps.Add(new ESCore.Entity.CESType_ResaveStep { RtId = rt });
         ESResaveTaskRepo repo = Resaves();
@@ -261,6 +300,11 @@ public class A15Tests
         Assert.Equal(rt, Resaves().GetOne(t.Name).Steps.Single().RtId);
         Assert.Contains(Resaves().GetAll(), x => x.Id == t.Id);
         Assert.Equal(1, Waiting(t.Id));
+
+        // The server runs it: the template's record is saved again (its last save now).
+        Db.Exec($"insert into ES_RepCase(RcId, RtId, State, LstFillDate) values ('{n}', '{rt}', 1, '2000-01-01'); insert into {n}T(ExcelServerRcId, F1) values ('{n}', 5)");
+        Assert.Equal("Done ", RunByServer(t.Id));
+        Assert.True(Db.Query($"select LstFillDate from ES_RepCase where RcId = '{n}'").get_fieldsDate(0) > DateTime.Now.AddMinutes(-1));
         Assert.True(Resaves().chs(rt));
         Assert.Equal(0, Resaves().GetOne(t.Id).Id);
         Assert.Equal(0, Waiting(t.Id));
@@ -294,10 +338,9 @@ public class A15Tests
     [Fact]
     public void ReceiveDataTaskIsSavedReadPlannedAndGoesWithItsTemplate()
     {
-        string rt = A07Tests.MadeTmp("A15_In" + Pubfunc.RandomNumberStr(6));
-        A11RulesTests.DataTable("a15_orders", "Qty", "No");
+        string n = "A15_In" + Pubfunc.RandomNumberStr(6), rt = Template(n, "No", "Qty").RtId;
         var t = new ESInitDataTask { Name = "init" + rt, RtId = rt, HasSche = true, Schedule = Daily(5, 0),
-            XmlData = "<set><para ds='0' mt='a15_orders' pk='No' wfOption='1' fillerOption='0' filler='ann'/></set>" };
+            XmlData = $"<set><para ds='0' mt='{n}T' pk='No' wfOption='0' fillerOption='0' filler='admin'/></set>" };
         var repo = new ESInitDataTaskRepo();
         repo.Connect(Db.St);
         Assert.True(repo.Save(ref t), repo.ErrDescription);
@@ -306,9 +349,14 @@ public class A15Tests
         repo.Connect(Db.St);
         ESInitDataTask read = repo.GetOne(t.Name);
         Assert.Equal(rt, read.RtId);
-        Assert.Contains("mt='a15_orders'", read.XmlData.Replace("\"", "'"));
+        Assert.Contains($"mt='{n}T'", read.XmlData.Replace("\"", "'"));
         Assert.True(repo.RefreshSche(read), repo.ErrDescription);
         Assert.Equal(1, Waiting(t.Id));
+
+        // The server runs it: the business table's new rows become records of the template.
+        Db.Exec($"insert into {n}T(No, Qty) values (1, 10), (2, 20)");
+        Assert.Equal("Done ", RunByServer(t.Id));
+        Assert.Equal(2, Db.Query($"select count(*) from {n}T d join ES_RepCase c on c.RcId = d.ExcelServerRcId and c.RtId = '{rt}'").get_fieldsInt(0));
         Assert.True(repo.cgu(rt), repo.ErrDescription);
         Assert.Equal(0, Db.Query("select count(*) from ES_InitDataTask where RtId = '" + rt + "'").get_fieldsInt(0));
         Assert.Equal(0, Waiting(t.Id));

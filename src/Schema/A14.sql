@@ -68,3 +68,6 @@ do $$ begin
       from ES_SmQry q join ES_v_BOAclUser a on a.ObjId = q.ObjId join ES_User u on u.UserId = a.UserId where a.R = 1;
   end if;
 end $$;
+-- The distribution plans' own rows (an automatic task of type AutoFill): a row per user to remind, with the
+-- template to fill (read by the server's task duty for cESM.NewCaseNotify).
+create table if not exists ES_AfPlan (TaskId int, UserId int, RtIds varchar(200), primary key (TaskId, UserId));
