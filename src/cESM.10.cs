@@ -665,6 +665,7 @@ public partial class cESM : BaseDBOperator
         IESRecordset resultRs = null;
         cRuleAgent agent = new cRuleAgent();
         agent.Connect(this.st, "", this.m_sLocalDbKey);
+        agent.JoinTrans(this);  // the filter reads the record as this save has just written it
         // A local server queues one item per sub-server. Any other role queues a single item with
         // SubServerId 0.
         int imax = 1;
@@ -689,12 +690,13 @@ public partial class cESM : BaseDBOperator
             errmsg = "";
             if (syncSetting.CheckDirection(rtId, subServerId, ref errmsg))
             {
-                // A non-empty text returned through errmsg is applied as a rule against this case.
-                // The sub-server is skipped when the result has no row or its first column is not
-                // positive.
+                // A non-empty text returned through errmsg is applied as a rule against this case
+                // (no local data key: the filter's spec for data in the database, limited to the
+                // record). The sub-server is skipped when the result has no row or its first column
+                // is not positive.
                 if (!string.IsNullOrEmpty(errmsg))
                 {
-                    agent.InitForApp(rtId, 1, rcId, operate_address, "", null, null, true);
+                    agent.InitForApp(rtId, 1, rcId, "", "", null, null, true);
                     resultRs = agent.ApplySimple(errmsg, ref resultNum);
                     if (resultRs == null)
                     {

@@ -301,6 +301,56 @@ public class A16SyncTests
     }
 
     /// <summary>
+    /// A16.J5: a record is queued on save only when it is within the subscriber's scope for its template
+    /// (the scope's filter tested on the record, not on the whole table, where another record is within it).
+    /// </summary>
+    [Fact]
+    public void ASavedRecordIsQueuedOnlyWithinTheScope()
+    {
+        string db = "ESApp16f", n = "A16F" + Pubfunc.RandomNumberStr(5);
+        CESTypeConnState st = Db.St;
+        st.db = db;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        ESSchemaInstaller.CreateAppDb(db);
+        ESRtTable t = TemplateIn(st, n);
+        var sub = new ESSyncSetting { DB = db, UseSync = true, SyncRole = CESEnum_SyncRole.Subscriber, SubServerName = Uniq("sub"),
+            DistServer = new ESDistServer { DistServerName = Uniq("dist"), DistServerIp = "10.0.0.9", DistServerPort = 9000, WinLogin = "u", WinPwd = "p", RootPath = @"D:\" + Uniq("dist") } };
+        sub.Schedule.TimesOneDay = 1;
+        ESSyncSettingRepo repo = Sync();
+        Assert.True(repo.Save(sub), repo.ErrDescription);
+        sub = Sync().GetOne(sub.SyncId);
+        var scopes = new ESSubscribeScopes();
+        scopes.Add(t.RtId, new ESSubscribeScope { RtId = t.RtId, Direction = CESEnum_SyncDirection.Both, FilterDesc = n + "T.Qty>5" }, 0);
+        sub.Scopes[0] = scopes;
+        repo = Sync();
+        Assert.True(repo.Save(sub), repo.ErrDescription);
+        try
+        {
+            Db.Exec($"insert into {n}T(ExcelServerRcId, Qty) values ('other', 9)", db);
+            var m = new cESM();
+            m.Connect(st, "", "A16FKEY");
+            m.xlFileFormat = CESEnum_fileFormat.xlsx;
+            string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "", autoIds = "", prompt = "", openIds = "", wiIds = "", reSave = "";
+            int wftId = 0;
+            bool logout = false;
+            foreach (string qty in new[] { "null", "7" })
+            {
+                rcId = file = kk = wiId = "";
+                Assert.True(m.CaseNew(t.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+                IDBAccessor local = DBHelper.CreateDba2Local("A16FKEY");
+                var ps = new cESParams();
+                ps.SetText(0, "kk", kk);
+                string sql = $"update T{t.Id} set F{t.Fields.Item("Qty").Id} = {qty} where kk = ?";
+                Assert.True(local.ExecSql(ref sql, ps), local.errDescription);
+                local.CloseConn();
+                Assert.True(m.CaseSave(kk, t.RtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref reSave, true), m.ErrDescription);
+                Assert.Equal(qty == "7" ? 1 : 0, Db.Query($"select count(*) from ES_SyncQueue where RcId = '{rcId}'", db).get_fieldsInt(0));
+            }
+        }
+        finally { Assert.True(Sync().Delete(sub.SyncId)); }
+    }
+
+    /// <summary>
     /// The LDAP import, as the server runs it. On Mono it reads the directory first through LdapConnection,
     /// which Mono does not implement, then through DirectoryEntry, whose users it imports.
     /// </summary>
