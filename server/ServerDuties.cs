@@ -10,9 +10,9 @@ using ObraVan;
 /// (ESSyncSettingRepo.RefreshSyncInfo, "called when the server starts"); backup plans and LDAP
 /// imports are automatic tasks (ES_AutoTask of type BackupDB, Ldap or LdapUpdate) that
 /// Program.RunDueTasks runs through TaskRunners, as are (Register) the receive-data, re-save and
-/// delete-data tasks of part A15 and the distribution plans of part A14; the planned runs of the synchronisation settings
-/// (ES_SyncSche) are looked at every server.ini syncPeriod seconds and the mail queue is sent
-/// every mailPeriod seconds.
+/// delete-data tasks of part A15 and the distribution plans of part A14; the planned runs of the
+/// synchronisation settings (ES_SyncSche) are looked at every server.ini syncPeriod seconds and the
+/// mail queue is sent every mailPeriod seconds.
 /// </summary>
 public static class ServerDuties
 {
