@@ -88,11 +88,19 @@ public class A16SyncTests
         Assert.True(Sync().Save(centre));
         Assert.Equal(sub.SubServerNo, Sync().GetOne(db).SubServers.Item(name).SubServerNo);
 
-        // The rename is kept; renaming it in the synchronisation info of the distribution servers then
-        // stops at the first one that has none (the file service answers "No such file").
-        string renamed = Uniq("sub");
-        Sync().ChangeServerName(renamed, sub.SubServerNo);
+        // The rename is kept, and made in the synchronisation info of every distribution server that has one
+        // (the centre's has none: the file service answers "No such file").
+        ESDistServer other = NewSetting(Uniq("db"), CESEnum_SyncRole.Publisher).DistServer;
+        string info = Path.GetTempFileName(), renamed = Uniq("sub");
+        File.WriteAllText(info, $"<Root><SubServers><SubServer name='{name}'/></SubServers></Root>");
+        NFS_Cmd nfs = NFSCmd.GetNFSCmd(Db.St);
+        int size = 0;
+        Assert.True(nfs.Upload("", 0, "", "", info, other.RootPath + @"\SyncInfo\x.xml", false, ref size), nfs.ErrDesc);
+        repo = Sync();
+        Assert.True(repo.ChangeServerName(renamed, sub.SubServerNo), repo.ErrDescription);
         Assert.True(Sync().GetOne(db).SubServers.ContainsKey(renamed));
+        Assert.True(nfs.Download("", 0, "", "", other.RootPath + @"\SyncInfo\x.xml", Path.GetDirectoryName(info), "x.xml", false, ref size), nfs.ErrDesc);
+        Assert.Contains($"name=\"{renamed}\"", File.ReadAllText(Path.Combine(Path.GetDirectoryName(info), "x.xml")));
         repo = Sync();
         Assert.False(repo.ChangeServerName(renamed, sub.SubServerNo));
         Assert.Equal("36622 " + renamed, repo.ErrDescription);
@@ -297,13 +305,61 @@ public class A16SyncTests
     }
 
     /// <summary>
-    /// The LDAP import, as the server runs it (not run yet: ESSyncLdap.cs waits for ESUsers, ESUserRepo
-    /// and ESDeptRepo of part A03). On Mono it reads the directory first through LdapConnection, which
-    /// Mono does not implement, and the given code raises that error even after DirectoryEntry has read
-    /// the users, so the import stops there and creates no user.
+    /// A16.J5: a record is queued on save only when it is within the subscriber's scope for its template
+    /// (the scope's filter tested on the record, not on the whole table, where another record is within it).
     /// </summary>
     [Fact]
-    public void LdapImportTaskIsKeptAndStopsAtTheProtocolsPathOnMono()
+    public void ASavedRecordIsQueuedOnlyWithinTheScope()
+    {
+        string db = "ESApp16f", n = "A16F" + Pubfunc.RandomNumberStr(5);
+        CESTypeConnState st = Db.St;
+        st.db = db;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        ESSchemaInstaller.CreateAppDb(db);
+        ESRtTable t = TemplateIn(st, n);
+        var sub = new ESSyncSetting { DB = db, UseSync = true, SyncRole = CESEnum_SyncRole.Subscriber, SubServerName = Uniq("sub"),
+            DistServer = new ESDistServer { DistServerName = Uniq("dist"), DistServerIp = "10.0.0.9", DistServerPort = 9000, WinLogin = "u", WinPwd = "p", RootPath = @"D:\" + Uniq("dist") } };
+        sub.Schedule.TimesOneDay = 1;
+        ESSyncSettingRepo repo = Sync();
+        Assert.True(repo.Save(sub), repo.ErrDescription);
+        sub = Sync().GetOne(sub.SyncId);
+        var scopes = new ESSubscribeScopes();
+        scopes.Add(t.RtId, new ESSubscribeScope { RtId = t.RtId, Direction = CESEnum_SyncDirection.Both, FilterDesc = n + "T.Qty>5" }, 0);
+        sub.Scopes[0] = scopes;
+        repo = Sync();
+        Assert.True(repo.Save(sub), repo.ErrDescription);
+        try
+        {
+            Db.Exec($"insert into {n}T(ExcelServerRcId, Qty) values ('other', 9)", db);
+            var m = new cESM();
+            m.Connect(st, "", "A16FKEY");
+            m.xlFileFormat = CESEnum_fileFormat.xlsx;
+            string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "", autoIds = "", prompt = "", openIds = "", wiIds = "", reSave = "";
+            int wftId = 0;
+            bool logout = false;
+            foreach (string qty in new[] { "null", "7" })
+            {
+                rcId = file = kk = wiId = "";
+                Assert.True(m.CaseNew(t.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+                IDBAccessor local = DBHelper.CreateDba2Local("A16FKEY");
+                var ps = new cESParams();
+                ps.SetText(0, "kk", kk);
+                string sql = $"update T{t.Id} set F{t.Fields.Item("Qty").Id} = {qty} where kk = ?";
+                Assert.True(local.ExecSql(ref sql, ps), local.errDescription);
+                local.CloseConn();
+                Assert.True(m.CaseSave(kk, t.RtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref reSave, true), m.ErrDescription);
+                Assert.Equal(qty == "7" ? 1 : 0, Db.Query($"select count(*) from ES_SyncQueue where RcId = '{rcId}'", db).get_fieldsInt(0));
+            }
+        }
+        finally { Assert.True(Sync().Delete(sub.SyncId)); }
+    }
+
+    /// <summary>
+    /// The LDAP import, as the server runs it. On Mono it reads the directory first through LdapConnection,
+    /// which Mono does not implement, then through DirectoryEntry, whose users it imports.
+    /// </summary>
+    [Fact]
+    public void LdapImportTaskIsListedAndImportsTheDirectorysUsers()
     {
         var homes = new ESHomeRepo();
         homes.Connect(Db.St, "", "");
@@ -325,10 +381,10 @@ public class A16SyncTests
         Assert.Equal("LDAP", repo.GetOne().Name);
         Assert.True(repo.RefreshSche(task), repo.ErrDescription);
 
-        ESSyncLdap ran = null;
-        Assert.False(repo.LdapTimingSync(task.Id, ref ran));
-        Assert.Contains("not implemented", repo.ErrDescription);
-        Assert.Equal(0, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));
+        Assert.Contains(repo.GetAll(), x => x.Id == task.Id);
+
+        Assert.Null(ServerDuties.RunLdapImport(task, Db.St));
+        Assert.Equal(2, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));   // ann and bob; carl's account is disabled
         Assert.True(repo.Delete(task.Id), repo.ErrDescription);
     }
 
