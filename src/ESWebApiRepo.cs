@@ -1968,10 +1968,9 @@ public partial class ESWebApiRepo : BOSet
             string xmlResponseData = "";
             string xmlRequestData = "";
             Dictionary<string, string> headers = new Dictionary<string, string>();
-            // The request that was built is returned instead of the response.
             webApi.Call("", webApi.RequestData, headers, ref xmlResponseData, ref xmlRequestData);
 
-            return xmlRequestData;
+            return xmlResponseData;
         }
         catch (Exception e)
         {

@@ -413,6 +413,8 @@ public class A12Tests
             Assert.Equal("o1", (string)JObject.Parse(sent.Body)["item"]);
             // The API is a data source: its answer (the stand-in echoes the body) is kept in its answer table.
             Assert.Equal(1, Count("select count(*) from " + name + "_r where item = 'o1'"));
+            // Run by name, the API gives its answer.
+            Assert.Equal("/stock", (string)JObject.Parse(Db.Repo<ESWebApiRepo>().Execute(name))["path"]);
         }
     }
     #endregion
