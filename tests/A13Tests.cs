@@ -157,9 +157,13 @@ public class A13Tests
         var repo = DsRepo();
         Assert.NotNull(repo.Add(Linked("A13_Upd")));
         cESDataSource ds = DsRepo().GetOne("A13_Upd");
+        // A new source is stamped with its creation time, which an edit keeps.
+        Assert.True(ds.CreTime > DateTime.Now.AddDays(-1));
+        ds.CreTime = new DateTime(2020, 1, 2);
         ds.DataSrc = "db.example";
         Assert.NotNull(DsRepo().Update(ds));
         Assert.Equal("db.example", DsRepo().GetOne("A13_Upd").DataSrc);
+        Assert.Equal(new DateTime(2020, 1, 2), DsRepo().GetOne("A13_Upd").CreTime);
         Assert.Contains(DsRepo().GetAppFDS(), d => d.Name == "A13_Upd");
         Assert.True(DsRepo().Delete(ds.Id));
     }

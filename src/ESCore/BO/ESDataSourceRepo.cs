@@ -104,16 +104,14 @@ namespace ESCore.BO
             this.MainTable.SetFldValue("Pwd", b.Pwd, row);
             this.MainTable.SetFldValue("Db", b.Db, row);
             this.MainTable.SetFldValue("SubType", b.SubType, row);
-            // A CreTime that is already set is replaced with the current time, while an unset
-            // MinValue is written as it is. The else branch always writes to row 0, whatever row
-            // is given.
-            if (b.CreTime != DateTime.MinValue)
+            // An unset CreTime (MinValue) is stamped with the current time; a set one is kept.
+            if (b.CreTime == DateTime.MinValue)
             {
                 this.MainTable.SetFldValueCurrentTime("CreTime", row);
             }
             else
             {
-                this.MainTable.SetFldValue("CreTime", b.CreTime, 0);
+                this.MainTable.SetFldValue("CreTime", b.CreTime, row);
             }
 
             // The SQL Server home instance has no link server, so it stores an empty name. Every
