@@ -1487,9 +1487,8 @@ public partial class ESQryRepo : cBORepo
 
                 if (!string.IsNullOrEmpty(likeFlds))
                 {
-                    // For sub-table columns the likeFlds test uses FldName only, never the alias,
-                    // unlike the main-table test above.
-                    if (!likeFlds.Contains(subTableQry.DtName + "." + fld.FldName))
+                    string name = string.IsNullOrEmpty(fld.Alias) ? fld.FldName : fld.Alias;
+                    if (!likeFlds.Contains(subTableQry.DtName + "." + name))
                         continue;
                 }
 

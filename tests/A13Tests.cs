@@ -320,6 +320,18 @@ public class A13Tests
         string[] lines = System.IO.File.ReadAllLines(folder + fileName);
         Assert.Equal("a13 stock", lines[0]);
         Assert.Contains(lines, l => l.Contains("c") && l.Contains("9"));
+
+        // A keyword search limited to an aliased column of a sub table tests that column.
+        Db.Exec("drop table if exists a13_lot; create table a13_lot (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50), Lot varchar(20));"
+            + "insert into a13_lot (Item, Lot) values ('a', 'L1'), ('b', 'L2'); delete from ES_DataField where DtId = 9132; delete from ES_DataTable where DtId = 9132;"
+            + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9132, 'a13_lot', 'a13_lot', 1);"
+            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913201, 9132, 'Lot', 'Lot', 1, 1, 'varchar')");
+        read.AddSubTab(new cESQrySubTab { DtName = "a13_lot", DtId = 9132 });
+        read.AddSubTabFld(9132, new cESQryFld { FldId = 913201, FldName = "Lot", RealName = "Lot", Alias = "Batch", DtId = 9132, IsFilter = true, BaseType = CESEnum_BaseType.esBaseTypeString });
+        repo = Qrys();
+        Assert.True(repo.Save(ref read), repo.ErrDescription);
+        Assert.NotNull(Qrys().GetData(read, ref total, ref hidden, 0, 1, keyword: "L9", likeFlds: "a13_lot.Batch"));
+        Assert.Equal(0, total);
         read.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1, R = true });
         repo = Qrys();
         Assert.True(repo.UpdateAcl(ref read), repo.ErrDescription);
