@@ -402,8 +402,7 @@ public class cRuleNewWord : cRuleBase
         rc.SetAttribute("DBType", ((int)this.DbType).ToString());
         rc.SetAttribute("RtNameDest", this.RtNameDest);
         rc.SetAttribute("UseIsNull", (UseIsNull) ? "1" : "0");
-        // Exported as IsDistinctFromSelf, while the importer reads DistinctFromSelf.
-        rc.SetAttribute("IsDistinctFromSelf", (DistinctFromSelf) ? "1" : "0");
+        rc.SetAttribute("DistinctFromSelf", (DistinctFromSelf) ? "1" : "0");
         rc.SetAttribute("AppHide", (AppHide) ? "1" : "0");
         rc.SetAttribute("AppMenu", (AppMenu) ? "1" : "0");
         rc.SetAttribute("AppVBA", (AppVBA) ? "1" : "0");

@@ -514,6 +514,10 @@ public class A11RulesTests
         cRuleNewWord read = R2<cRuleNewWordRepo>().GetOne(rule.RuleId);
         Assert.Equal("a11_letter.Amt > 0", read.ExecCond);
         Assert.Equal(1, read.FillManner.Count);
+        // Exported and imported over itself, it keeps "distinct from self".
+        read.DistinctFromSelf = true;
+        Assert.NotNull(R2<cRuleNewWordRepo>().ImportFromXml(read.Translate2Xml(new System.Xml.XmlDocument()), read.RtId, read.RuleId));
+        Assert.True(R2<cRuleNewWordRepo>().GetOne(rule.RuleId).DistinctFromSelf);
         read.ExecCond = "a11_letter.Amt >";
         Assert.False(R2<cRuleNewWordRepo>().Update(ref read));
         Assert.True(R2<cRuleNewWordRepo>().Delete(rule.RuleId));
@@ -704,5 +708,10 @@ public class A11RulesTests
             Assert.Equal(4, rs.get_fieldsInt(0));
         }
         Assert.Equal(1, Db.Query("select count(*) from ES_RepCase where RtId = '" + dest.RtId + "'").get_fieldsInt(0));
+        // Exported and imported over itself, it keeps "distinct from self".
+        cRuleNewCase back = R2<cRuleNewCaseRepo>().GetOne(rule.RuleId, true);
+        back.DistinctFromSelf = true;
+        Assert.NotNull(R2<cRuleNewCaseRepo>()._Translate(back.ToXmlElement(new System.Xml.XmlDocument()), src.RtId, rule.RuleId));
+        Assert.True(R2<cRuleNewCaseRepo>().GetOne(rule.RuleId).DistinctFromSelf);
     }
 }

@@ -536,7 +536,7 @@ namespace ESFramework.Rule
             rule.SetAttribute("DTName", this.m_sDTName);
 
             rule.SetAttribute("UseIsNull", this.UseIsNull ? "1" : "0");
-            rule.SetAttribute("IsDistinctFromSelf", this.DistinctFromSelf ? "1" : "0");
+            rule.SetAttribute("DistinctFromSelf", this.DistinctFromSelf ? "1" : "0");
             rule.SetAttribute("AppHide", this.AppHide ? "1" : "0");
             rule.SetAttribute("AppMenu", this.AppMenu ? "1" : "0");
             rule.SetAttribute("AppVBA", this.AppVBA ? "1" : "0");
