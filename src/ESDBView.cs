@@ -86,7 +86,9 @@ public class ESDBView : cPureDt
                 ErrInfo.SetError(r.ErrInfo.ErrNumber, r.ErrInfo.ErrDescription);
                 return false;
             }
-            SelectStmt = spec;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(spec);
+            SelectStmt = doc.DocumentElement.GetAttribute("sql");
             ri = r.Rela;
             foreach (ESDBField f in Fields) f.RealName = f.Name;
             return true;

@@ -276,7 +276,7 @@ public class ESDBViewRepo : cPurDtRepo
     {
         this._DropView(name);
         cESParams p = new cESParams();
-        this.m_oDba.ExecSql(ref stmt, p, "", false, 0);
+        if (!this.m_oDba.ExecSql(ref stmt, p, "", false, 0)) ThrowError(this.m_oDba.errDescription);
     }
     /// <summary>
     /// 删除数据库视图

@@ -269,6 +269,22 @@ public class A13Tests
         Assert.True(repo.Delete(x.Id), repo.ErrDescription);
         Assert.Equal(0, Count("select count(*) from ES_DataTable where DtId = " + x.Id));
         Assert.Equal(0, Count("select count(*) from information_schema.views where table_name = 'a13_users'"));
+
+        // A designed view is made from its fields' expressions over its tables.
+        Db.Exec("drop table if exists a13_vsrc cascade; create table a13_vsrc (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50));"
+            + "insert into a13_vsrc (Item) values ('a'), ('b'); delete from ES_DataField where DtId = 9133; delete from ES_DataTable where DtId = 9133;"
+            + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9133, 'a13_vsrc', 'a13_vsrc', 1);"
+            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913301, 9133, 'Item', 'Item', 1, 1, 'varchar')");
+        var d = new ESDBView { Name = "a13_items", BaseTables = "a13_vsrc" };
+        d.Fields.Add(new ESDBField { Name = "Thing", Expr = "a13_vsrc.Item", BaseType = CESEnum_BaseType.esBaseTypeString });
+        repo = new ESDBViewRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref d), repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from a13_items where Thing = 'b'"));
+        Assert.True(repo.Delete(d.Id), repo.ErrDescription);
+        // A view the database cannot create is not saved.
+        var clash = new ESDBView { Name = "ES_User", DefineType = CESEnum_ViewDefineType.DirectSql, SelectStmt = "select 1 as one" };
+        Assert.False(repo.Save(ref clash));
     }
     #endregion
 
