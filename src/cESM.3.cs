@@ -404,6 +404,7 @@ public partial class cESM : BaseDBOperator
         ESRtField field = null;
         WordData wordData = null;
         string key = "";
+        var written = new List<string>();
         foreach (bc current in cases.Values)
         {
             key = current.aem;
@@ -511,7 +512,11 @@ public partial class cESM : BaseDBOperator
             }
             if (!tmpWord.MailMerge)
             {
-                fileName = tmpWord.MakeFileName(CESEnum_TmpWordNamingRule.create, tablesData, "", rtTables) + tmpWord.FileExt(true);
+                string baseName = tmpWord.MakeFileName(CESEnum_TmpWordNamingRule.create, tablesData, "", rtTables);
+                fileName = baseName + tmpWord.FileExt(true);
+                // Each record gets its own file: a name an earlier record took gets a number.
+                for (int n = 2; written.Contains(fileName); n++) fileName = baseName + "-" + n + tmpWord.FileExt(true);
+                written.Add(fileName);
                 int ret = XmlWord.FillDataToWord(tmpWord, tablesData, path + fileName, this.st, true);
                 // Only the return codes -1 and -2 raise errors; other negative values are passed
                 // over.

@@ -280,6 +280,10 @@ public partial class A24FacadeTests
         using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(dir + "letter-Ann.docx"))
             Assert.Equal(png.Length, zip.GetEntry("word/media/es_image1.png").Size);
         Assert.Equal(1, Db.Query($"select count(*) from {name}_T where ExcelServerRcId='{rcId}'").get_fieldsInt(0));
+        // Named by default (the template's name and the time), each row still gets its own document.
+        Db.Exec($"update ES_TmpWord set CreateNamingRuleSpec='' where RtName='{name}_d'");
+        Assert.True(SaveNewCase(m, rtId, out _, out files), m.ErrDescription);
+        Assert.Equal(2, files.Split(',').Length);
     }
 
     // A11: saving a record runs its new-record rule, which makes a record of its destination template per row it selects.
