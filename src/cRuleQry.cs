@@ -157,7 +157,7 @@ public partial class cRuleQry : cRuleBase
     {
         // Resolves tables and names first; the destination lookup below depends on RtTables being
         // filled by this call.
-        Init(st, Dts, "", replaceDtName, replaceFldNames);
+        Init(st, Dts, RtId, replaceDtName, replaceFldNames);
 
         if (!string.IsNullOrEmpty(m_oFillManner.DtNameDest))
         {

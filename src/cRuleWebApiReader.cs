@@ -245,7 +245,7 @@ public partial class cRuleWebApiReader : cRuleBase
     /// </summary>
     protected override void _PreCompile(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
     {
-        Init(st, Dts_Resp, "", replaceDtName, replaceFldNames);
+        Init(st, Dts_Resp, RtId, replaceDtName, replaceFldNames);
 
         //
         // checking dest table by its name

@@ -433,6 +433,14 @@ public class A11RulesTests
         var upd = R2<cRuleQryRepo>();
         Assert.False(upd.Update(ref read));
         Assert.Contains("NoSuchTable", upd.ErrDescription);
+        // One filling into a table of its template is added and, read back, updated.
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp("A11_Q" + Run), "A11_QT" + Run, false, "Price");
+        var into = new cRuleQry { RtId = t.RtId, RuleName = "into", Op = "1", Dts = "a11_price" };
+        into.FillManner.DtNameDest = t.Name;
+        into.FillManner.Add(t.Fields.Item(0).Id, "Price", "a11_price.Price", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        Assert.True(repo.Add(ref into), repo.ErrDescription);
+        into = R2<cRuleQryRepo>().GetOne(into.RuleId);
+        Assert.True(upd.Update(ref into), upd.ErrDescription);
         Assert.True(R2<cRuleQryRepo>().Delete(rule.RuleId));
         Assert.Empty(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
     }

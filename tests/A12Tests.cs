@@ -334,6 +334,14 @@ public class A12Tests
         Assert.Single(Db.Repo<cRuleWebApiReaderRepo>().GetList(rule.RuleId));
         string msg = "";
         Assert.False(Db.Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg), "unique");
+        // One filling into a table of its template is added and, read back, updated.
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(name), name + "T", false, "Qty");
+        var into = new cRuleWebApiReader { RtId = t.RtId, RuleName = "into", Op = "1", WebApiIdDest = api.Id };
+        into.FillManner.DtNameDest = t.Name;
+        into.FillManner.Add(t.Fields.Item(0).Id, "Qty", name + "_r.qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        Assert.True(rr.Add(ref into), rr.ErrDescription);
+        into = Db.Repo<cRuleWebApiReaderRepo>().GetOne(into.RuleId, true);
+        Assert.True(rr.Update(ref into), rr.ErrDescription);
         var rd = Db.Repo<cRuleWebApiReaderRepo>();
         Assert.True(rd.Delete(rule.RuleId), rd.ErrDescription);
         Assert.Equal("", Db.Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId).RuleId);
