@@ -2853,7 +2853,7 @@ public partial class cRuleAgent : BaseDBOperator
                         {
                             sql = sql.Replace(",1 as ExcelServerCHG", ",0 as ExcelServerCHG");
                         }
-                        execDba.ExecSql(ref sql, ps, null, false, useTrans);
+                        if (!execDba.ExecSql(ref sql, ps, null, false, useTrans)) ThrowError(execDba.errDescription);
                         if (!_updateTmpCase(rule, sql, ps, useTrans, execDba))
                         {
                             return false;

@@ -243,6 +243,25 @@ public class A11RulesTests
             Assert.Equal(4.0, rs.get_fieldsDouble(1));
             Assert.Equal(2, rs.get_fieldsInt(2));
         }
+        // Run for a form open in a session (its key given), the rule adds the rows again, from that form.
+        Db.Exec("delete from a11_det where ExcelServerRc1 = 'rc1'");
+        RuleUser();
+        Db.Exec("delete from ES_SesLog where SesId='A11S4'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S4', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "A11S4";
+        var m = new cESM();
+        m.Connect(st, "", "A11KEY4");
+        var rules = new cRules();
+        rules.Add(rule.RuleId, rule, 0);
+        string openIds = "", words = "", reSave = "";
+        string rtId = A07JobTests.NewTmp("A11_Id" + Run).RtId;
+        Assert.True(m.ExecURules(rules, rtId, "rc2", ref openIds, ref words, ref reSave, "kkA11"), m.ErrDescription);
+        Assert.Equal(2, Db.Query("select count(*) from a11_det where ExcelServerRc1 = 'rc2'").get_fieldsInt(0));
+        // A statement of the rule that fails fails the run.
+        var bad = new ESCore3.cRuleInsDetail { RuleName = "bad", RuleId = "badA11I", RuleSpec = "<specs><spec usedb=\"0\" sql=\"insert into a11_nosuch values (1)\"/></specs>" };
+        rules.Add(bad.RuleId, bad, 0);
+        Assert.False(m.ExecURules(rules, rtId, "rc2", ref openIds, ref words, ref reSave, "kkA11"));
         ESCore3.cRuleInsDetail read = R2<cRuleInsDetailRepo>().GetOne(rule.RuleId);
         Assert.Equal(2, read.SetManner.Count);
         Assert.True(read.SetManner.Item("Item").IsUnique);

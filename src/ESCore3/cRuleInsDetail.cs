@@ -166,6 +166,8 @@ namespace ESCore3
                 // Attributes set above are kept only when non-empty, so a missing attribute means
                 // that script was not produced.
                 this.getSpec_(ref spec, false);
+                XmlElement pars = (XmlElement)spec.SelectSingleNode("params");
+                this._getSpec_newParam(ref pars, Enum_ParamType.esParamRcId, Enum_ExpDataType.esDTypeString, cst_SysVar_RcId);
 
 
                 //step 2: insert into select，保存案例
