@@ -753,7 +753,7 @@ public class cRuleBase : BOItem
         }
     }
 
-    /// <summary>A new spec element for sql, completed by getSpec_; caxDocType is kept for CAX rules, paramPart marks a spec whose values come from the parameter part.</summary>
+    /// <summary>A new spec element for sql, completed by getSpec_; caxDocType is kept for CAX rules, paramPart marks a spec whose values come from the parameter part (declared as its &lt;ProcParams&gt; parameter).</summary>
     protected XmlElement getSpec_(string sql, bool useDb = false, int caxDocType = 0, XmlElement scope = null, bool paramPart = false)
     {
         XmlElement spec = m_oDoc.CreateElement("spec");
@@ -762,6 +762,8 @@ public class cRuleBase : BOItem
         if (caxDocType != 0) spec.SetAttribute("caxDocType", caxDocType.ToString());
         if (paramPart) spec.SetAttribute("paramPart", "1");
         getSpec_(ref spec, useDb, scope);
+        XmlElement pars = (XmlElement)spec.SelectSingleNode("params");
+        if (paramPart) _getSpec_newParam(ref pars, Enum_ParamType.esParamProcParams, Enum_ExpDataType.esDTypeString, cst_SysVar_Pro_Func_Params);
         return spec;
     }
 

@@ -485,6 +485,26 @@ public class A11RulesTests
         Assert.Equal("a11_tax", read.SqlObjectInfo.Name);
         Assert.Equal("8", read.ParamSet.Item("@rate").InputExpr);
         Assert.Single(R2<cRuleProceduresRepo>().GetList(rule.RuleId));
+        // Run through a facade, for a saved record and for an open form, an exec rule calls it with its values.
+        Db.Exec("insert into a11_inv (No, Amt) values ('i1', 100); drop table if exists a11_plog; create table a11_plog (v float); create or replace function a11_note(amt float) returns int language sql as 'insert into a11_plog values (amt); select 1'");
+        string rtId = A07JobTests.NewTmp("A11_P" + Run).RtId;
+        var exec = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureExec) { RtId = rtId, RuleName = "note", Op = "1", Dts = "a11_inv" };
+        Assert.True(repo.GetSqlObjectInfo("a11_note", ref exec), repo.ErrDescription);
+        exec.ParamSet.Item("@amt").InputExpr = "7";
+        Assert.True(repo.Add(ref exec), repo.ErrDescription);
+        RuleUser();
+        Db.Exec("delete from ES_SesLog where SesId='A11S5'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S5', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "A11S5";
+        var m = new cESM();
+        m.Connect(st, "", "A11KEY5");
+        var rules = new cRules();
+        rules.Add(exec.RuleId, exec, 0);
+        string openIds = "", words = "", reSave = "";
+        Assert.True(m.ExecURules(rules, rtId, "rcP1", ref openIds, ref words, ref reSave), m.ErrDescription);
+        Assert.True(m.ExecURules(rules, rtId, "rcP2", ref openIds, ref words, ref reSave, "kkA11P"), m.ErrDescription);
+        Assert.Equal(2, Db.Query("select count(*) from a11_plog where v = 7").get_fieldsInt(0));
 
         var none = new ESRule.cRuleProcedure();
         var bad = R2<cRuleProceduresRepo>();

@@ -252,6 +252,9 @@ namespace ESRule
                     EspecV.SetAttribute("sql", s53);
                 }
                 EspecRoot.AppendChild(EspecV);
+                // The call is the same on a saved record: the record-side spec (usedb 1) repeats it.
+                XmlElement EspecDb = (XmlElement)EspecRoot.AppendChild(EspecV.CloneNode(true));
+                EspecDb.SetAttribute("usedb", "1");
                 s2 = EspecRoot.OuterXml;
             }
             catch (Exception exp)
@@ -628,14 +631,14 @@ namespace ESRule
         }
 
         /// <summary>
-        /// On SqlServer2000 the parameter name is wrapped in brackets unless it already starts with
-        /// "["; the name must not be empty here, or Substring throws.
+        /// On SQL Server the parameter name (@name, which T-SQL takes for a variable) is wrapped in
+        /// brackets unless it already starts with "["; the name must not be empty here, or Substring throws.
         /// </summary>
         private string getSql_param_parseParamName_(ESRuleProcedure_Param oParam)
         {
             string str = "";
             str = oParam.Name;
-            if (this.DbType == DBMSTypes.SqlServer2000 && str.Substring(0, 1) != "[")
+            if ((this.DbType == DBMSTypes.SqlServer2000 || this.DbType == DBMSTypes.SQLServer) && str.Substring(0, 1) != "[")
             {
                 str = "[" + str + "]";
             }
