@@ -243,6 +243,25 @@ public class A11RulesTests
             Assert.Equal(4.0, rs.get_fieldsDouble(1));
             Assert.Equal(2, rs.get_fieldsInt(2));
         }
+        // Run for a form open in a session (its key given), the rule adds the rows again, from that form.
+        Db.Exec("delete from a11_det where ExcelServerRc1 = 'rc1'");
+        RuleUser();
+        Db.Exec("delete from ES_SesLog where SesId='A11S4'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S4', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "A11S4";
+        var m = new cESM();
+        m.Connect(st, "", "A11KEY4");
+        var rules = new cRules();
+        rules.Add(rule.RuleId, rule, 0);
+        string openIds = "", words = "", reSave = "";
+        string rtId = A07JobTests.NewTmp("A11_Id" + Run).RtId;
+        Assert.True(m.ExecURules(rules, rtId, "rc2", ref openIds, ref words, ref reSave, "kkA11"), m.ErrDescription);
+        Assert.Equal(2, Db.Query("select count(*) from a11_det where ExcelServerRc1 = 'rc2'").get_fieldsInt(0));
+        // A statement of the rule that fails fails the run.
+        var bad = new ESCore3.cRuleInsDetail { RuleName = "bad", RuleId = "badA11I", RuleSpec = "<specs><spec usedb=\"0\" sql=\"insert into a11_nosuch values (1)\"/></specs>" };
+        rules.Add(bad.RuleId, bad, 0);
+        Assert.False(m.ExecURules(rules, rtId, "rc2", ref openIds, ref words, ref reSave, "kkA11"));
         ESCore3.cRuleInsDetail read = R2<cRuleInsDetailRepo>().GetOne(rule.RuleId);
         Assert.Equal(2, read.SetManner.Count);
         Assert.True(read.SetManner.Item("Item").IsUnique);
@@ -433,6 +452,14 @@ public class A11RulesTests
         var upd = R2<cRuleQryRepo>();
         Assert.False(upd.Update(ref read));
         Assert.Contains("NoSuchTable", upd.ErrDescription);
+        // One filling into a table of its template is added and, read back, updated.
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp("A11_Q" + Run), "A11_QT" + Run, false, "Price");
+        var into = new cRuleQry { RtId = t.RtId, RuleName = "into", Op = "1", Dts = "a11_price" };
+        into.FillManner.DtNameDest = t.Name;
+        into.FillManner.Add(t.Fields.Item(0).Id, "Price", "a11_price.Price", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        Assert.True(repo.Add(ref into), repo.ErrDescription);
+        into = R2<cRuleQryRepo>().GetOne(into.RuleId);
+        Assert.True(upd.Update(ref into), upd.ErrDescription);
         Assert.True(R2<cRuleQryRepo>().Delete(rule.RuleId));
         Assert.Empty(R2<cRuleQryRepo>().GetAll("rtQ" + Run));
     }
@@ -458,6 +485,26 @@ public class A11RulesTests
         Assert.Equal("a11_tax", read.SqlObjectInfo.Name);
         Assert.Equal("8", read.ParamSet.Item("@rate").InputExpr);
         Assert.Single(R2<cRuleProceduresRepo>().GetList(rule.RuleId));
+        // Run through a facade, for a saved record and for an open form, an exec rule calls it with its values.
+        Db.Exec("insert into a11_inv (No, Amt) values ('i1', 100); drop table if exists a11_plog; create table a11_plog (v float); create or replace function a11_note(amt float) returns int language sql as 'insert into a11_plog values (amt); select 1'");
+        string rtId = A07JobTests.NewTmp("A11_P" + Run).RtId;
+        var exec = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureExec) { RtId = rtId, RuleName = "note", Op = "1", Dts = "a11_inv" };
+        Assert.True(repo.GetSqlObjectInfo("a11_note", ref exec), repo.ErrDescription);
+        exec.ParamSet.Item("@amt").InputExpr = "7";
+        Assert.True(repo.Add(ref exec), repo.ErrDescription);
+        RuleUser();
+        Db.Exec("delete from ES_SesLog where SesId='A11S5'", "ESSystem");
+        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S5', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "A11S5";
+        var m = new cESM();
+        m.Connect(st, "", "A11KEY5");
+        var rules = new cRules();
+        rules.Add(exec.RuleId, exec, 0);
+        string openIds = "", words = "", reSave = "";
+        Assert.True(m.ExecURules(rules, rtId, "rcP1", ref openIds, ref words, ref reSave), m.ErrDescription);
+        Assert.True(m.ExecURules(rules, rtId, "rcP2", ref openIds, ref words, ref reSave, "kkA11P"), m.ErrDescription);
+        Assert.Equal(2, Db.Query("select count(*) from a11_plog where v = 7").get_fieldsInt(0));
 
         var none = new ESRule.cRuleProcedure();
         var bad = R2<cRuleProceduresRepo>();
@@ -514,6 +561,10 @@ public class A11RulesTests
         cRuleNewWord read = R2<cRuleNewWordRepo>().GetOne(rule.RuleId);
         Assert.Equal("a11_letter.Amt > 0", read.ExecCond);
         Assert.Equal(1, read.FillManner.Count);
+        // Exported and imported over itself, it keeps "distinct from self".
+        read.DistinctFromSelf = true;
+        Assert.NotNull(R2<cRuleNewWordRepo>().ImportFromXml(read.Translate2Xml(new System.Xml.XmlDocument()), read.RtId, read.RuleId));
+        Assert.True(R2<cRuleNewWordRepo>().GetOne(rule.RuleId).DistinctFromSelf);
         read.ExecCond = "a11_letter.Amt >";
         Assert.False(R2<cRuleNewWordRepo>().Update(ref read));
         Assert.True(R2<cRuleNewWordRepo>().Delete(rule.RuleId));
@@ -760,5 +811,10 @@ public class A11RulesTests
             Assert.Equal(4, rs.get_fieldsInt(0));
         }
         Assert.Equal(1, Db.Query("select count(*) from ES_RepCase where RtId = '" + dest.RtId + "'").get_fieldsInt(0));
+        // Exported and imported over itself, it keeps "distinct from self".
+        cRuleNewCase back = R2<cRuleNewCaseRepo>().GetOne(rule.RuleId, true);
+        back.DistinctFromSelf = true;
+        Assert.NotNull(R2<cRuleNewCaseRepo>()._Translate(back.ToXmlElement(new System.Xml.XmlDocument()), src.RtId, rule.RuleId));
+        Assert.True(R2<cRuleNewCaseRepo>().GetOne(rule.RuleId).DistinctFromSelf);
     }
 }

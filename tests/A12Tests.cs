@@ -340,6 +340,14 @@ public class A12Tests
         Assert.Single(Db.Repo<cRuleWebApiReaderRepo>().GetList(rule.RuleId));
         string msg = "";
         Assert.False(Db.Repo<cRuleWebApiReaderRepo>().CheckUnique(new cRuleWebApiReader { RtId = rule.RtId, RuleName = "stock" }, ref msg), "unique");
+        // One filling into a table of its template is added and, read back, updated.
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(name), name + "T", false, "Qty");
+        var into = new cRuleWebApiReader { RtId = t.RtId, RuleName = "into", Op = "1", WebApiIdDest = api.Id };
+        into.FillManner.DtNameDest = t.Name;
+        into.FillManner.Add(t.Fields.Item(0).Id, "Qty", name + "_r.qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+        Assert.True(rr.Add(ref into), rr.ErrDescription);
+        into = Db.Repo<cRuleWebApiReaderRepo>().GetOne(into.RuleId, true);
+        Assert.True(rr.Update(ref into), rr.ErrDescription);
         var rd = Db.Repo<cRuleWebApiReaderRepo>();
         Assert.True(rd.Delete(rule.RuleId), rd.ErrDescription);
         Assert.Equal("", Db.Repo<cRuleWebApiReaderRepo>().GetOne(rule.RuleId).RuleId);
@@ -419,6 +427,8 @@ public class A12Tests
             Assert.Equal("o1", (string)JObject.Parse(sent.Body)["item"]);
             // The API is a data source: its answer (the stand-in echoes the body) is kept in its answer table.
             Assert.Equal(1, Count("select count(*) from " + name + "_r where item = 'o1'"));
+            // Run by name, the API gives its answer.
+            Assert.Equal("/stock", (string)JObject.Parse(Db.Repo<ESWebApiRepo>().Execute(name))["path"]);
         }
     }
     #endregion

@@ -157,9 +157,13 @@ public class A13Tests
         var repo = DsRepo();
         Assert.NotNull(repo.Add(Linked("A13_Upd")));
         cESDataSource ds = DsRepo().GetOne("A13_Upd");
+        // A new source is stamped with its creation time, which an edit keeps.
+        Assert.True(ds.CreTime > DateTime.Now.AddDays(-1));
+        ds.CreTime = new DateTime(2020, 1, 2);
         ds.DataSrc = "db.example";
         Assert.NotNull(DsRepo().Update(ds));
         Assert.Equal("db.example", DsRepo().GetOne("A13_Upd").DataSrc);
+        Assert.Equal(new DateTime(2020, 1, 2), DsRepo().GetOne("A13_Upd").CreTime);
         Assert.Contains(DsRepo().GetAppFDS(), d => d.Name == "A13_Upd");
         Assert.True(DsRepo().Delete(ds.Id));
     }
@@ -265,6 +269,22 @@ public class A13Tests
         Assert.True(repo.Delete(x.Id), repo.ErrDescription);
         Assert.Equal(0, Count("select count(*) from ES_DataTable where DtId = " + x.Id));
         Assert.Equal(0, Count("select count(*) from information_schema.views where table_name = 'a13_users'"));
+
+        // A designed view is made from its fields' expressions over its tables.
+        Db.Exec("drop table if exists a13_vsrc cascade; create table a13_vsrc (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50));"
+            + "insert into a13_vsrc (Item) values ('a'), ('b'); delete from ES_DataField where DtId = 9133; delete from ES_DataTable where DtId = 9133;"
+            + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9133, 'a13_vsrc', 'a13_vsrc', 1);"
+            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913301, 9133, 'Item', 'Item', 1, 1, 'varchar')");
+        var d = new ESDBView { Name = "a13_items", BaseTables = "a13_vsrc" };
+        d.Fields.Add(new ESDBField { Name = "Thing", Expr = "a13_vsrc.Item", BaseType = CESEnum_BaseType.esBaseTypeString });
+        repo = new ESDBViewRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref d), repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from a13_items where Thing = 'b'"));
+        Assert.True(repo.Delete(d.Id), repo.ErrDescription);
+        // A view the database cannot create is not saved.
+        var clash = new ESDBView { Name = "ES_User", DefineType = CESEnum_ViewDefineType.DirectSql, SelectStmt = "select 1 as one" };
+        Assert.False(repo.Save(ref clash));
     }
     #endregion
 
@@ -316,6 +336,18 @@ public class A13Tests
         string[] lines = System.IO.File.ReadAllLines(folder + fileName);
         Assert.Equal("a13 stock", lines[0]);
         Assert.Contains(lines, l => l.Contains("c") && l.Contains("9"));
+
+        // A keyword search limited to an aliased column of a sub table tests that column.
+        Db.Exec("drop table if exists a13_lot; create table a13_lot (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50), Lot varchar(20));"
+            + "insert into a13_lot (Item, Lot) values ('a', 'L1'), ('b', 'L2'); delete from ES_DataField where DtId = 9132; delete from ES_DataTable where DtId = 9132;"
+            + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9132, 'a13_lot', 'a13_lot', 1);"
+            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913201, 9132, 'Lot', 'Lot', 1, 1, 'varchar')");
+        read.AddSubTab(new cESQrySubTab { DtName = "a13_lot", DtId = 9132 });
+        read.AddSubTabFld(9132, new cESQryFld { FldId = 913201, FldName = "Lot", RealName = "Lot", Alias = "Batch", DtId = 9132, IsFilter = true, BaseType = CESEnum_BaseType.esBaseTypeString });
+        repo = Qrys();
+        Assert.True(repo.Save(ref read), repo.ErrDescription);
+        Assert.NotNull(Qrys().GetData(read, ref total, ref hidden, 0, 1, keyword: "L9", likeFlds: "a13_lot.Batch"));
+        Assert.Equal(0, total);
         read.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1, R = true });
         repo = Qrys();
         Assert.True(repo.UpdateAcl(ref read), repo.ErrDescription);
