@@ -243,9 +243,9 @@ public class ESAgentSetRepo : BOSet
         // Only RevokeStyle 0 rows are checked against DueTime here. Other styles are left active
         // by this sweep.
         MainTable.SetFilter("RevokeStyle", 0);
-        // Comparing with tomorrow at midnight catches every DueTime up to the end of today. That
-        // includes one that falls later today, so such a delegation is revoked on its last day.
-        MainTable.SetFilter("DueTime", DateTime.Today.AddDays(1), "<", null);
+        // Comparing with today at midnight catches every DueTime before today, so a delegation is
+        // revoked once its last day is over.
+        MainTable.SetFilter("DueTime", DateTime.Today, "<", null);
         MainTable.SetFldValue("State", 1);
 
         bool TransLocal = false;

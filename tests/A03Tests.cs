@@ -816,6 +816,13 @@ public class A03Tests
 
         x.DueTime = DateTime.Today;
         Assert.True(Db.Repo<ESAgentSetRepo>().Save(ref x));
+        // The nightly sweep ends a date-bound delegation after its last day, not on it.
+        Assert.True(Db.Repo<ESAgentSetRepo>().Revoke());
+        Assert.Equal(0, Count("select State from ES_AgentSet where UserId = " + boss.Id));
+        Db.Exec("update ES_AgentSet set DueTime = current_date - 1 where UserId = " + boss.Id);
+        Assert.True(Db.Repo<ESAgentSetRepo>().Revoke());
+        Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));
+        Assert.True(Db.Repo<ESAgentSetRepo>().Save(ref x));
         repo = Db.Repo<ESAgentSetRepo>();
         Assert.Null(repo.GetCurrent(boss.Id));
         Assert.Equal(31714, repo.ErrNumber);
