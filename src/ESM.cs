@@ -682,7 +682,7 @@ public class cESMapRepo : cBORepo
                 {
                     // Substitution happens before hashing, so a hash is computed over the
                     // filled-in user value and not over the placeholder.
-                    spec =spec.Replace("<" + aSysVars[i]+ ">",ht[aSysVarsAlias[i]].ToString());
+                    spec =spec.Replace("<" + aSysVars[i]+ ">",Convert.ToString(ht[aSysVarsAlias[i]]));
                 }
             }
             string hashAlgo = "";

@@ -395,6 +395,14 @@ public class A04Tests
         cESMap read = Db.Repo<cESMapRepo>().GetOne(map.MapId);
         Assert.Equal("a04 map", read.MapName);
         Assert.Equal("<map><n id=\"1\" /></map>", read.MapSpec);
+        // A link's parameters take the user's values; one the profile leaves empty (no mobile phone) gives "".
+        Db.Exec("update ES_User set MobilePhone = null where UserId = 1");
+        string spec = "";
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "";
+        repo.Connect(st);
+        Assert.True(repo.MakeParam("u=<vUserLogin>&m=<vUserMobilePhone>", ref spec), repo.ErrDescription);
+        Assert.Equal("u=admin&m=", spec);
 
         Assert.True(Db.Repo<cESMapRepo>().Delete(map.MapId));
         Assert.Equal(0, Count("select count(*) from ES_FuncMap where MapId = " + map.MapId));
