@@ -69,6 +69,9 @@ public class A04Tests
         Assert.Equal(1, Count("select count(*) from ES_Acl where ObjId = " + a.ObjId));
         Assert.Equal(2, Count("select count(*) from ES_AclDept where ObjId = " + a.ObjId));
         Assert.Equal(4114, Count("select UserId from ES_DesignAcl where ObjId = " + a.ObjId));
+        Db.Exec($"insert into ES_Tmp (RtId, ObjId, RtNo, RtName) values ('rt_a04acl', {a.ObjId}, 'A04ACL', 'acl a')");
+        cBO read = Db.Repo<cBORepo>().GetOneByRtId("rt_a04acl", true);
+        Assert.Equal("3,4", read.Acl.Single().DeptIds);
         Assert.False(Db.Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4111 }).ContainsId(a.ObjId));
     }
 

@@ -1187,7 +1187,7 @@ namespace ESCore3
         {
             this.ClearValuesAndFilter();
             this.MainTable.SetFilter("RtId",rtId);
-            if (!this.GetOne(false, "", "", true))
+            if (!this.GetOne(false, withAcl ? "ES_Acl,ES_AclDept" : "", "", true))
             {
                 return null;
             }
