@@ -248,7 +248,10 @@ public class ESDBIndexRepo:BOSet
 				MainTable.ClearFilter();
 				MainTable.SetFilter("IdxId",x.Id);
 				//delete 过程中修改索引文件
-				return Delete(true, true, true);
+				if (!Delete(true, true, true)) { return false; }
+				DBHelper.DropIndex(m_oDba,x.DtName,x.Name,x.IsIndex);
+				DBHelper.DropIndex(m_oDba,x.DtName + "_wi",x.Name,x.IsIndex);
+				return true;
 			}
 
 			//id为0的一定是新索引

@@ -119,6 +119,7 @@ public class A05Tests
         Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref a, true) && Db.Repo<ESDBFieldRepo>().Save(ref b, true));
         var idxs = new ESDBIndexs();
         idxs.Add(NewIndex(dtId, "A05_Idx", "IX_A05", true, a, b));
+        idxs.Add(NewIndex(dtId, "A05_Idx", "IX_A05b", false, a));
         ESDBIndexRepo repo = Db.Repo<ESDBIndexRepo>();
         Assert.True(repo.Save(ref idxs), repo.ErrDescription);
         Assert.True(IndexExists("A05_Idx$IX_A05") && IndexExists("A05_Idx_wi$IX_A05"));
@@ -135,7 +136,10 @@ public class A05Tests
         var del = new ESDBIndexs();
         del.Add(x);
         Assert.True(Db.Repo<ESDBIndexRepo>().Save(ref del));
-        Assert.False(IndexExists("A05_Idx$IX_A05") || IndexExists("A05_Idx_wi$IX_A05"));
+        ESDBIndex y = read.Item("IX_A05b");
+        y.IsDelete = true;
+        Assert.True(Db.Repo<ESDBIndexRepo>().Save(ref y));
+        Assert.False(IndexExists("A05_Idx$IX_A05") || IndexExists("A05_Idx_wi$IX_A05") || IndexExists("A05_Idx$IX_A05b") || IndexExists("A05_Idx_wi$IX_A05b"));
         Assert.Equal(0, Db.Repo<ESDBIndexRepo>().GetAll(dtId).Count);
     }
 
