@@ -20,6 +20,9 @@ public class A05Tests
     private static string ColType(string table, string col) =>
         Db.Query($"select data_type from information_schema.columns where table_schema='esapp' and table_name='{table.ToLower()}' and column_name='{col.ToLower()}'") is IESRecordset rs && !rs.eof ? rs.get_fieldsText(0) : "";
 
+    private static string ColLen(string table, string col) =>
+        Db.Query($"select character_maximum_length from information_schema.columns where table_schema='esapp' and table_name='{table.ToLower()}' and column_name='{col.ToLower()}'").get_fieldsText(0);
+
     private static bool IndexExists(string name) => Db.Query($"select 1 from pg_indexes where schemaname='esapp' and indexname='{name.ToLower()}'").rowCount > 0;
 
     private static ESDBField NewField(int dtId, string dt, string name, string innerType = "int", int no = 1) =>
@@ -284,6 +287,11 @@ public class A05Tests
         d.DataLen = 30;
         Assert.True(Domains().Save(ref d));
         Assert.Equal("nvarchar(30)", Db.Query($"select InnerType from ES_DataField where FldId={f.Id}").get_fieldsText(0));
+        Assert.Equal("30", ColLen("A05_Dom", "Code"));
+        d.Name = "A05Code2";
+        d.DataLen = 40;
+        Assert.True(Domains().Save(ref d));
+        Assert.Equal("40", ColLen("A05_Dom", "Code"));
     }
 
     [Fact]

@@ -338,18 +338,16 @@ namespace ESFT /// ESDataDomainRepo - 从数据库获取元数据操作
                     return false;
                 }
                 tabFld.ClearValues();
-                // The old name is used as the filter even though the rows were just renamed above.
-                // This is because the list is read through the ES_v_DataField view with the
-                // filters set here.
-                tabFld.SetFilter("DataType", x.Name_0);
+                // The rows were just renamed above, so the fields are found by the new name.
+                tabFld.SetFilter("DataType", x.Name);
                 // Only physical columns are altered. Built-in fields, view fields, fields whose
-                // State is not 1 and fields with a non-zero DsId are left as they are. Columns
-                // that already have the new inner type are skipped as well.
+                // State is not 1 and fields with a non-zero DsId are left as they are. When the
+                // inner type is unchanged (a rename only), the columns already have it.
                 tabFld.SetFilter("BuiltIn", 0);
                 tabFld.SetFilter("IsView", 0);
                 tabFld.SetFilter("State", 1);
                 tabFld.SetFilter("DsId", 0);
-                tabFld.SetFilter("InnerType", x.InnerType, "<>");
+                if (x.InnerType == x.InnerType_0) return true;
                 if (!tabFld.GetList(false, "TabRealName,FldRealName,IsPk"))
                     return false;
                 string tabName = "";
