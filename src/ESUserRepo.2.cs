@@ -406,7 +406,8 @@ public partial class ESUserRepo : BOSet
         MainTable.SetFldValue("UserName", pUser.Name, pUser.orgName, pos);
         MainTable.SetFldValue("DispName", pUser.DispName, pos);
         MainTable.SetFldValue("UserLogin", pUser.Login, pUser.orgLogin, pos);
-        MainTable.SetFldValue("UserPwd", pUser.UserPwd, pos);
+        // A copy saved on a login in another database (SaveOnLogin false) keeps its stored password.
+        if (pUser.SaveOnLogin) MainTable.SetFldValue("UserPwd", pUser.UserPwd, pos);
         MainTable.SetFldValue("PwdType", pUser.PwdType, pos);
         MainTable.SetFldValue("P2", pUser.P2, pos);
         MainTable.SetFldValue("MobilePhone", pUser.MobilePhone, pos);

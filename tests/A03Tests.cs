@@ -667,8 +667,9 @@ public class A03Tests
     {
         var top = new ESDept { No = "A03GT", Name = "Group" };
         Assert.True(Depts("ESSystem").Save(top));
-        ESUser g = Saved("a03gsync", top.Id, null, "ESSystem");
-        Assert.True(Depts("ESSystem").SaveDeptApp(top.Id, 1));
+        ESUser g = Saved("a03gsync", top.Id, "Gsync1", "ESSystem");
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        Assert.True(Depts("ESSystem").SaveDeptApp(top.Id, 900));
 
         Assert.True(Depts().SyncGlobalDeptAndUser(top.Id.ToString(), "ESApp"));
         ESDept copy = Depts().GetOne("A03GT");
@@ -677,7 +678,13 @@ public class A03Tests
         ESUser mirrored = Users().GetOne("a03gsync", CESEnum_KeyName.esByNo);
         Assert.Equal(copy.Id, mirrored.DeptId);
         Assert.Equal(1, Count("select count(*) from ES_DeptAddProp where DeptId = " + copy.Id));
-        Assert.True(Depts().DelDeptApp(1));
+        // A changed platform user synced again keeps the password of its copy.
+        g.Email = "gsync@example.org";
+        Users("ESSystem").SyncGlobalUserToApp(g);
+        Assert.Equal("gsync@example.org", Users().GetOne("a03gsync", CESEnum_KeyName.esByNo).Email);
+        Assert.True(Users().CheckPwdMd5("a03gsync", Pubfunc.MD5_Str("Gsync1")));
+        Assert.False(Users().CheckPwdMd5("a03gsync", Pubfunc.MD5_Str("")));
+        Assert.True(Depts().DelDeptApp(900));
     }
 
     // --- Departments (J18, J19).
