@@ -660,7 +660,25 @@ public class ESUser1Repo:BOSet
                 oldDb + ": "+ GetErrMsg(1146, new string[] { "" }) + " [" + 
                 (userName == "" ? userId.ToString() : userName) + "]", CESEnum_AppNo.SysConsole, CESEnum_LogType.UserOperation));
 
-            return CommitTrans(ref ret);
+            // The user's copy in each application, which LockGlobalUser locks, is unlocked by
+            // UnlockUser in its own transaction, found by the login.
+            bool committed = CommitTrans(ref ret);
+            string userLogin = GetOne(userId).Login;
+            BOTable applicationBO = new BOTable();
+            applicationBO.Connect(st, "ESSystem");
+            applicationBO.SetTableName("ES_Application");
+            applicationBO.AddField("Db", ESDataTypes.Varchar);
+            if (!applicationBO.GetList())
+            {
+                ThrowError(applicationBO.ErrInfo);
+            }
+            for (int i = 0; i < applicationBO.RecordNum; i++)
+            {
+                Connect(st, applicationBO.GetFldText("Db", i));
+                ESUser1 appUser = GetOne(userLogin, CESEnum_KeyName.esByNo);
+                if (appUser != null && appUser.Id > 0) UnlockUser(appUser.Id, userName);
+            }
+            return committed;
   
         }
         catch (Exception exc)

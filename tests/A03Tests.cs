@@ -444,6 +444,16 @@ public class A03Tests
         Assert.True(Users().UpdateUserState(u.Id.ToString(), CESEnum_UserState.stopped));
         Assert.Equal(2, Users().GetOne(u.Id).AccState);
         Assert.False(Users().GetList("", 0, -1, "", false, u.Id.ToString(), true).ContainsKey(u.Name));
+
+        // A platform user locked everywhere is unlocked everywhere, its copy in each application too.
+        ESUser g = Saved("a03glock", 0, null, "ESSystem");
+        Saved("a03glock");
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        Assert.True(Db.Repo<ESUser1Repo>("ESSystem").LockGlobalUser("a03glock"));
+        Assert.Equal(1, Count("select AccState from ES_User where UserLogin = 'a03glock'"));
+        ESUser1Repo repo = Db.Repo<ESUser1Repo>("ESSystem");
+        Assert.True(repo.UnlockGlobalUser(g.Id, g.Name), repo.ErrDescription);
+        Assert.Equal(0, Count("select AccState from ES_User where UserLogin = 'a03glock'"));
     }
 
     [Fact]
