@@ -631,12 +631,16 @@ public class ESSysSettingRepo:BOSet
             }
             var fullName = MainTable.GetFldSource("LoginImage").ToString();
             File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\IESWeb\\loginImage");
-            File.Copy(AppDomain.CurrentDomain.BaseDirectory + "\\loginImage", AppDomain.CurrentDomain.BaseDirectory + "IESWeb\\loginImage");
+            if (fullName != "")
+            {
+                Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "IESWeb");
+                File.Copy(fullName, AppDomain.CurrentDomain.BaseDirectory + "IESWeb\\loginImage");
+            }
             var custom = new cTpCustomSetting
             {
                 NewsUrl = MainTable.GetFldValue<string>("LoginNewsUrl"),
                 WindowCaption = MainTable.GetFldValue<string>("LoginWindowCaption"),
-                CustomNewsImg = string.IsNullOrEmpty(fullName),
+                CustomNewsImg = !string.IsNullOrEmpty(fullName),
                 Title = MainTable.GetFldValue<string>("LoginTitle"),
                 ShowSavePwd = MainTable.GetFldValue<int>("SavePwd") == 0 ? false : true,
                 Version = MainTable.GetFldValue<string>("Version"),

@@ -229,23 +229,22 @@ public class A02Tests
     [Fact]
     public void MobileLoginOptionsAreWrittenForTheWebFolder()
     {
-        // GetMbOption copies <program dir>\loginImage into the web folder IESWeb and writes the mobile login settings; under the
+        // GetMbOption copies the login image into the web folder IESWeb and writes the mobile login settings; under the
         // test runner the program directory has no trailing separator, so the copy lands in "<dir>IESWeb".
-        string dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
-        Directory.CreateDirectory(dir + "/IESWeb");
-        Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "IESWeb");
-        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "IESWeb/loginImage");
-        File.WriteAllText(dir + "/loginImage", "img");
-        Db.Exec("update ES_SysInfo set LoginTitle = 'mb', Version = '9.1'", "ESSystem");
+        string web = AppDomain.CurrentDomain.BaseDirectory + "IESWeb/loginImage";
+        File.Delete(web);
+        Db.Exec("update ES_SysInfo set LoginTitle = 'mb', Version = '9.1', LoginImage = decode('696d67', 'hex')", "ESSystem");
         ESSysSettingRepo repo = Sys();
         Assert.True(repo.GetMbOption(), repo.ErrDescription);
         string json = File.ReadAllText(CustomSetting.MbUiFile);
         Assert.Contains("\"Title\":\"mb\"", json);
         Assert.Contains("\"Version\":\"9.1\"", json);
-        File.Delete(dir + "/loginImage");
+        Assert.Contains("\"CustomNewsImg\":true", json);
+        Assert.Equal("img", File.ReadAllText(web));
+        Db.Exec("update ES_SysInfo set LoginImage = null", "ESSystem");
         repo = Sys();
-        Assert.False(repo.GetMbOption());
-        Assert.NotEqual("", repo.ErrDescription);
+        Assert.True(repo.GetMbOption(), repo.ErrDescription);
+        Assert.Contains("\"CustomNewsImg\":false", File.ReadAllText(CustomSetting.MbUiFile));
     }
 
     private static ESApplicationRepo Apps()
