@@ -87,23 +87,28 @@ public class ESDBFieldRepo : BOSet
         ESDBField x = new ESDBField();
         x.ExistsInDB = true;
         x.Id = this.MainTable.GetFldValue<int>("FldId", index, false);
+        x.Id_0 = x.Id;
         x.DataType = this.MainTable.GetFldValue<string>("DataType", index, false);
         x.DtId = this.MainTable.GetFldValue<int>("DtId", index, false);
+        x.DtName = this.MainTable.GetFldValue<string>("DtName", index, false);
         x.Name = this.MainTable.GetFldValue<string>("FldName", index, false);
+        x.Name_0 = x.Name;
         x.No = this.MainTable.GetFldValue<int>("FldNo", index, false);
         x.BaseType = (CESEnum_BaseType)this.MainTable.GetFldValue<int>("BaseType", index, false);
         x.InnerType = this.MainTable.GetFldValue<string>("InnerType", index, false);
+        x.InnerType_0 = x.InnerType;
         x.IsIdentity = this.MainTable.GetFldValue<int>("IsIdentity", index, false) == 1;
         x.NotNull = this.MainTable.GetFldValue<int>("NotNull", index, false) == 1;
         x.RealName = this.MainTable.GetFldValue<string>("RealName", index, false);
         x.IsPk = this.MainTable.GetFldValue<int>("IfPk", index, false) == 1;
+        x.IsPk_0 = x.IsPk;
         x.PicType = this.MainTable.GetFldValue<string>("PicType", index, false);
         x.L = this.MainTable.GetFldValue<int>("L", index, false);
         x.Expr = this.MainTable.GetFldValue<string>("Expr", index, false);
         x.IsVirtual = this.MainTable.GetFldValue<int>("IsVirtual", index, false) == 1;
+        x.IsVirtual_0 = x.IsVirtual;
         x.DataEncrypt = this.MainTable.GetFldValue<int>("DataEncrypt", index, false) == 1;
-        // The _0 copies keep the loaded encrypt and decrypt flags so a later change to them can be
-        // detected.
+        // The _0 copies keep the loaded values so a later change to them can be detected.
         x.DataEncrypt_0 = x.DataEncrypt;
         x.DataDecrypt = this.MainTable.GetFldValue<int>("DataDecrypt", index, false) == 1;
         x.DataDecrypt_0 = x.DataDecrypt;

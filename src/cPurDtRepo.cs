@@ -173,6 +173,7 @@ public class cPurDtRepo:BOSet
             f.ExistsInDB = true;
             
             f.DtId = subTable.GetFldValue<int>("DtId",i,false); 
+            f.DtName = subTable.GetFldValue<string>("DtName",i,false);
             f.Id = subTable.GetFldValue<int>("FldId",i,false);
             f.Id_0 = f.Id;
             f.Name = subTable.GetFldValue<string>("FldName",i,false);
@@ -182,6 +183,7 @@ public class cPurDtRepo:BOSet
             f.DataType = subTable.GetFldValue<string>("DataType",i,false);
             f.BaseType = (CESEnum_BaseType)subTable.GetFldValue<int>("BaseType",i,false);
             f.InnerType = subTable.GetFldValue<string>("InnerType",i,false);
+            f.InnerType_0 = f.InnerType;
             f.IsIdentity = subTable.GetFldValue<int>("IsIdentity",i,false) == 1;
             f.NotNull = subTable.GetFldValue<int>("NotNull",i,false) == 1;
             f.IsPk = subTable.GetFldValue<int>("IfPk",i,false) == 1;
@@ -191,6 +193,7 @@ public class cPurDtRepo:BOSet
             f.L = subTable.GetFldValue<int>("L",i,false);
             f.Expr = subTable.GetFldValue<string>("Expr",i,false);
             f.IsVirtual = subTable.GetFldValue<int>("IsVirtual",i,false) == 1;
+            f.IsVirtual_0 = f.IsVirtual;
             f.DataEncrypt = subTable.GetFldValue<int>("DataEncrypt", i,false) == 1;
             f.DataEncrypt_0 = f.DataEncrypt;
             f.DataDecrypt = subTable.GetFldValue<int>("DataDecrypt", i, false) == 1;

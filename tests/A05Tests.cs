@@ -39,7 +39,9 @@ public class A05Tests
         Assert.True(f.Id > 0 && f.ExistsInDB);
         foreach (string t in new[] { "A05_Fld", "A05_Fld_wi", "A05_Fld_bak" }) Assert.Equal("integer", ColType(t, "Amount"));
 
-        Assert.Equal("Amount", Db.Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
+        // The field as read back is renamed and retyped.
+        f = Db.Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0);
+        Assert.Equal("Amount", f.Name);
         f.Name = "Total";
         f.InnerType = "decimal(18,2)";
         Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f, true));
@@ -63,6 +65,8 @@ public class A05Tests
         ESDBField h = NewField(dtId, "A05_Plain", "Note", "nvarchar(20)", 2);
         Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref h, true));
         Assert.Equal("character varying", ColType("A05_Plain", "Note"));
+        ESDBField nameless = NewField(dtId, "", "Lost", "int", 3);
+        Assert.False(Db.Repo<ESDBFieldRepo>().Save(ref nameless, true));    // a column is not added to a table without a name
         ESDBFields all = Db.Repo<ESDBFieldRepo>().GetAllSimple(dtId);
         Assert.Equal(new[] { "Qty", "Note" }, new[] { all.Item(0).Name, all.Item(1).Name });
     }
@@ -195,7 +199,6 @@ public class A05Tests
 
         dt.Created = true;
         ESDBField note = Fld("Note", false, "nvarchar(100)", 2);
-        note.DtName = dt.Name;
         dt.Fields.Add(note.Name, note, 0);
         dt.Fields.Remove("Qty");
         Assert.True(Db.Repo<ESDBTableRepo>().Save(ref dt));
@@ -345,7 +348,8 @@ public class A05Tests
         st.loginInfo.sesId = cESM.cstStaticConnSesId;
         var m = new cESM();
         m.Connect(st);
-        var dt = new ESDBTable { Name = "A05_Reg", RealName = "A05_Reg" };
+        Db.Exec("drop table if exists A05_Reg; create table A05_Reg (Qty int)");
+        var dt = new ESDBTable { Name = "A05_Reg", RealName = "A05_Reg", Created = true };
         dt.Fields.Add("Qty", new ESDBField { Name = "Qty", RealName = "Qty", DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int" }, 0);
         var tables = new ESDBTables();
         tables.Add(dt.Name, dt, 0);
@@ -358,6 +362,7 @@ public class A05Tests
         back.Fields.Item("Qty").Name = "Amount";
         Assert.True(m.saveRegFldsTable(ref back, back.Name), m.ErrDescription);
         Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id}").get_fieldsText(0));
+        Assert.Equal("integer", ColType("A05_Reg", "Amount"));
     }
 
     // A05.J1: the workflow and sync callers make a table's copies on demand; a table not defined is refused.

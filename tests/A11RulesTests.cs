@@ -156,9 +156,9 @@ public class A11RulesTests
         Db.Exec($"insert into ES_DataTable (DtId, DtName, RealName, State) values ({id}, '{name}', '{name}', 1)");
         int n = 0;
         foreach (string f in numFlds.Split(',').Where(f => f != ""))
-            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 2, {n}, 'float')");
+            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType, InnerType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 2, {n}, 'float', 'float')");
         foreach (string f in textFlds.Split(',').Where(f => f != ""))
-            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 1, {n}, 'varchar')");
+            Db.Exec($"insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType, InnerType) values ({id * 100 + ++n}, {id}, '{f}', '{f}', 1, {n}, 'varchar', 'nvarchar(50)')");
         return id;
     }
 

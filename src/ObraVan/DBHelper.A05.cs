@@ -7,7 +7,7 @@ namespace ObraVan
     /// which SQL Server and the stand-in both have, and SQL Server DDL that the stand-in rewrites.
     /// Every helper leaves a missing table (e.g. an absent "_wi" or "_bak" copy) alone, as it runs
     /// inside the caller's transaction where a failed statement would spoil the rest; a statement
-    /// that fails throws ESDBException.
+    /// that fails, or a table given with no name, throws ESDBException.
     /// </summary>
     public static partial class DBHelper
     {
@@ -38,6 +38,10 @@ namespace ObraVan
 
         public static bool CheckTableExists(IDBAccessor dba, string table) => TableExists(dba, table);
 
+        /// <summary>TableExists for the DDL helpers: a table with no name (a field or index whose table name was not read) is an error, not a missing table.</summary>
+        private static bool DdlTableExists(IDBAccessor dba, string table) =>
+            Bare(table) != "" ? TableExists(dba, table) : throw new ESDBException("DDL without a table name");
+
         private static bool FldExists(IDBAccessor dba, string table, string fld) =>
             Scalar(dba, "select count(*) from information_schema.columns where " + InDb + " and lower(column_name)=lower(?)",
                 Bare(table), dba.db ?? "", dba.db ?? "", Bare(fld)) != "0";
@@ -45,14 +49,14 @@ namespace ObraVan
         /// <summary>Adds column fld of type typeSpec (e.g. "nvarchar(50)") unless the table lacks or already has it.</summary>
         public static bool AddFld(IDBAccessor dba, string table, string fld, string typeSpec)
         {
-            if (TableExists(dba, table) && !FldExists(dba, table, fld))
+            if (DdlTableExists(dba, table) && !FldExists(dba, table, fld))
                 Ddl(dba, "alter table " + Br(table) + " add " + Br(fld) + " " + typeSpec);
             return true;
         }
 
         public static bool DropFld(IDBAccessor dba, string table, string fld)
         {
-            if (TableExists(dba, table) && FldExists(dba, table, fld))
+            if (DdlTableExists(dba, table) && FldExists(dba, table, fld))
                 Ddl(dba, "alter table " + Br(table) + " drop column " + Br(fld));
             return true;
         }
@@ -60,7 +64,7 @@ namespace ObraVan
         /// <summary>Renames column oldName to newName (sp_rename).</summary>
         public static bool ModifyFldName(IDBAccessor dba, string table, string oldName, string newName)
         {
-            if (Bare(oldName).Equals(Bare(newName), StringComparison.OrdinalIgnoreCase) || !TableExists(dba, table) || !FldExists(dba, table, oldName)) return true;
+            if (Bare(oldName).Equals(Bare(newName), StringComparison.OrdinalIgnoreCase) || !DdlTableExists(dba, table) || !FldExists(dba, table, oldName)) return true;
             var p = new cESParams();
             p.SetText(0, "objname", Bare(table) + "." + Bare(oldName));
             p.SetText(1, "newname", Bare(newName));
@@ -71,7 +75,7 @@ namespace ObraVan
         /// <summary>Renames column oldName to newName where they differ, then gives it type typeSpec, NOT NULL when notNull.</summary>
         public static bool ModifyFldType(IDBAccessor dba, string table, string oldName, string newName, string typeSpec, bool notNull = false)
         {
-            if (!TableExists(dba, table)) return true;
+            if (!DdlTableExists(dba, table)) return true;
             ModifyFldName(dba, table, oldName, newName);
             if (FldExists(dba, table, newName))
                 Ddl(dba, "alter table " + Br(table) + " alter column " + Br(newName) + " " + typeSpec + (notNull ? " not null" : " null"));
@@ -84,7 +88,7 @@ namespace ObraVan
         /// </summary>
         public static bool CreateIndex(IDBAccessor dba, string table, string idx, string flds, bool unique = false, bool clustered = false, bool b7 = false)
         {
-            if (!TableExists(dba, table)) return true;
+            if (!DdlTableExists(dba, table)) return true;
             Ddl(dba, "drop index if exists " + Br(idx) + " on " + Br(table));
             Ddl(dba, "create " + (unique ? "unique " : "") + (clustered ? "clustered" : "nonclustered") + " index " + Br(idx) + " on " + Br(table) + " (" + flds + ")");
             return true;
@@ -93,7 +97,7 @@ namespace ObraVan
         /// <summary>Drops index idx of table; when isIndex is false idx names a constraint (a unique key).</summary>
         public static bool DropIndex(IDBAccessor dba, string table, string idx, bool isIndex = true)
         {
-            if (!TableExists(dba, table)) return true;
+            if (!DdlTableExists(dba, table)) return true;
             if (isIndex) Ddl(dba, "drop index if exists " + Br(idx) + " on " + Br(table));
             else if (Scalar(dba, "select count(*) from information_schema.table_constraints where " + InDb + " and lower(constraint_name)=lower(?)",
                          Bare(table), dba.db ?? "", dba.db ?? "", Bare(idx)) != "0")
@@ -104,7 +108,7 @@ namespace ObraVan
         /// <summary>Drops the primary key of table, whatever its name.</summary>
         public static bool DropPk(IDBAccessor dba, string table)
         {
-            if (!TableExists(dba, table)) return true;
+            if (!DdlTableExists(dba, table)) return true;
             string pk = Scalar(dba, "select constraint_name from information_schema.table_constraints where " + InDb + " and constraint_type='PRIMARY KEY'",
                 Bare(table), dba.db ?? "", dba.db ?? "");
             if (pk != "") Ddl(dba, "alter table " + Br(table) + " drop constraint " + Br(pk));
@@ -114,7 +118,7 @@ namespace ObraVan
         /// <summary>Makes flds (a comma list) the primary key of table, named pkName, replacing the one it had.</summary>
         public static bool CreatePk(IDBAccessor dba, string table, string pkName, string flds)
         {
-            if (!TableExists(dba, table)) return true;
+            if (!DdlTableExists(dba, table)) return true;
             DropPk(dba, table);
             string cols = string.Join(",", Array.ConvertAll(flds.Split(','), f => Br(f)));
             Ddl(dba, "alter table " + Br(table) + " add constraint " + Br(pkName) + " primary key (" + cols + ")");

@@ -222,6 +222,7 @@ namespace ESCore.RepoInstance
                         {
                             x.Fields[i].Id = fldId;
                             x.Fields[i].DtId = x.Id;
+                            x.Fields[i].DtName = x.Name;
                             fldId++;
                         }
                     }
