@@ -348,9 +348,10 @@ public class A05Tests
         st.loginInfo.sesId = cESM.cstStaticConnSesId;
         var m = new cESM();
         m.Connect(st);
-        Db.Exec("drop table if exists A05_Reg; create table A05_Reg (Qty int)");
+        Db.Exec("drop table if exists A05_Reg; create table A05_Reg (Qty int, Code varchar(20), Parent varchar(20))");
         var dt = new ESDBTable { Name = "A05_Reg", RealName = "A05_Reg", Created = true };
-        dt.Fields.Add("Qty", new ESDBField { Name = "Qty", RealName = "Qty", DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int" }, 0);
+        foreach (string f in new[] { "Qty", "Code", "Parent" })
+            dt.Fields.Add(f, new ESDBField { Name = f, RealName = f, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = f == "Qty" ? "int" : "nvarchar(20)" }, 0);
         var tables = new ESDBTables();
         tables.Add(dt.Name, dt, 0);
         Assert.True(m.SaveRegFldsTablesInBatch(ref tables), m.ErrDescription);
@@ -359,10 +360,20 @@ public class A05Tests
         var repo = new ESCore.RepoInstance.ESDBTableRepo();
         repo.Connect(Db.St);
         ESDBTable back = repo.GetOne("A05_Reg");
+        // A tree of the designer's own (others may not change it) shows the field.
+        var tree = new ESCore.ESStdTree { Name = "A05Tree", Style = CESEnum_TreeStyle.selfprop };
+        tree.Ds.DsType = 1; tree.Ds.DtId = back.Id; tree.Ds.DtName = back.Name;
+        tree.KeyFldName = "Code"; tree.KeyFldId = back.Fields.Item("Code").Id;
+        tree.FKeyFldName = "Parent"; tree.FKeyFldId = back.Fields.Item("Parent").Id;
+        tree.DispFldName = "Qty"; tree.DispFldId = back.Fields.Item("Qty").Id;
+        var trees = new ESCore3.ESStdTreeRepo();
+        trees.Connect(Db.St);
+        Assert.True(trees.Add(ref tree), trees.ErrDescription);
         back.Fields.Item("Qty").Name = "Amount";
         Assert.True(m.saveRegFldsTable(ref back, back.Name), m.ErrDescription);
-        Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id}").get_fieldsText(0));
+        Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id} and FldId={tree.DispFldId}").get_fieldsText(0));
         Assert.Equal("integer", ColType("A05_Reg", "Amount"));
+        Assert.Contains("[A05_Reg].[Amount] as [v]", trees.GetOne(tree.Id).ExpSpec);
     }
 
     // A05.J1: the workflow and sync callers make a table's copies on demand; a table not defined is refused.

@@ -205,7 +205,8 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    // A05.J7: after a template's fields change, the other templates tied to the same data table (references of kind 15) are read into the local cache again (cESM.refreshTmpTableWithMap).
+    // A05.J7: after a template's fields change, the other templates whose summaries name the same template table (references of kind 15, as
+    // cTmpRepo records them) are read into the local cache again (cESM.refreshTmpTableWithMap).
     [Fact]
     public void TheTemplatesTiedToTheSameDataTableAreRefreshedInTheLocalCache()
     {
@@ -213,7 +214,7 @@ public partial class A24FacadeTests
         int dtId = A11RulesTests.DataTable(n, "Qty", "");
         string a = Template("A24_MapA" + n.Substring(7)), b = Template("A24_MapB" + n.Substring(7)), c = Template("A24_MapC" + n.Substring(7));
         foreach (string rtId in new[] { a, b })
-            Assert.True(Db.Repo<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInSummary, rtId, "", "", dtId.ToString()));
+            Assert.True(Db.Repo<ESDataRef>().SetDataRef_(Enum_DataRef_RefType.eRefInSummary, rtId, dtId.ToString()));
         string local = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a24_map_" + Guid.NewGuid().ToString("N") + ".db");
         var m = new cESM();
         m.Connect(State(cESM.cstStaticConnSesId), "", local);

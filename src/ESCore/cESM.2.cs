@@ -31,10 +31,10 @@ using Newtonsoft.Json.Linq;
                     "select distinct objId from es_v_dataref where objType=? and refType=? and rtId=?" +
                     ") and objType=? and refType=? and rtId<>?";
                 ObraVan.cESParams ps = new cESParams();
-                DBHelper.SetCol(ref ps, "objType", 1, ESDataTypes.esdtInt, false, null, false, -1);
+                DBHelper.SetCol(ref ps, "objType", 3, ESDataTypes.esdtInt, false, null, false, -1);
                 DBHelper.SetCol(ref ps, "refType", 15, ESDataTypes.esdtInt, false, null, false, -1);
                 DBHelper.SetCol(ref ps, "rtId", rtId, ESDataTypes.esdtString, false, null, false, -1);
-                DBHelper.SetCol(ref ps, "objType", 1, ESDataTypes.esdtInt, false, null, false, -1);
+                DBHelper.SetCol(ref ps, "objType", 3, ESDataTypes.esdtInt, false, null, false, -1);
                 DBHelper.SetCol(ref ps, "refType", 15, ESDataTypes.esdtInt, false, null, false, -1);
                 DBHelper.SetCol(ref ps, "rtId", rtId, ESDataTypes.esdtString, false, null, false, -1);
                 IESRecordset rs = null;

@@ -312,9 +312,10 @@ using ESBasic;
                 return;
             }
             // The same filter object is reused for all four queries below. Only stdType changes
-            // between them.
+            // between them. With the designer given, the designer's own standards come too.
             CESType_FilterDropdown cESType_FilterDropdown = new CESType_FilterDropdown();
             cESType_FilterDropdown.Ids = text;
+            cESType_FilterDropdown.DesignerId = base.m_oConnState.loginInfo.userId;
             ESStdDropdownRepo eSStdDropdownRepo = new ESStdDropdownRepo();
             eSStdDropdownRepo.JoinTrans(this);
             cESType_FilterDropdown.stdType = CESEnum_StdType.stdDropdown;
@@ -357,7 +358,7 @@ using ESBasic;
             }
             ESStdTreeRepo eSStdTreeRepo = new ESStdTreeRepo();
             eSStdTreeRepo.JoinTrans(this);
-            cESType_FilterDropdown.stdType = CESEnum_StdType.stdList;
+            cESType_FilterDropdown.stdType = CESEnum_StdType.stdTree;
             ESStdTrees all3 = eSStdTreeRepo.GetAll(cESType_FilterDropdown, true, true);
             if (all3 == null)
             {
