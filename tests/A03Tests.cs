@@ -455,6 +455,16 @@ public class A03Tests
         Assert.True(Users().UpdateUserState(u.Id.ToString(), CESEnum_UserState.stopped));
         Assert.Equal(2, Users().GetOne(u.Id).AccState);
         Assert.False(Users().GetList("", 0, -1, "", false, u.Id.ToString(), true).ContainsKey(u.Name));
+
+        // A platform user locked everywhere is unlocked everywhere, its copy in each application too.
+        ESUser g = Saved("a03glock", 0, null, "ESSystem");
+        Saved("a03glock");
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        Assert.True(Db.Repo<ESUser1Repo>("ESSystem").LockGlobalUser("a03glock"));
+        Assert.Equal(1, Count("select AccState from ES_User where UserLogin = 'a03glock'"));
+        ESUser1Repo repo = Db.Repo<ESUser1Repo>("ESSystem");
+        Assert.True(repo.UnlockGlobalUser(g.Id, g.Name), repo.ErrDescription);
+        Assert.Equal(0, Count("select AccState from ES_User where UserLogin = 'a03glock'"));
     }
 
     [Fact]
@@ -689,8 +699,9 @@ public class A03Tests
     {
         var top = new ESDept { No = "A03GT", Name = "Group" };
         Assert.True(Depts("ESSystem").Save(top));
-        ESUser g = Saved("a03gsync", top.Id, null, "ESSystem");
-        Assert.True(Depts("ESSystem").SaveDeptApp(top.Id, 1));
+        ESUser g = Saved("a03gsync", top.Id, "Gsync1", "ESSystem");
+        Db.Exec("insert into ES_Application(AppId, AppName, Alias, Db) values (900, 'App', 'app', 'ESApp') on conflict do nothing", "ESSystem");
+        Assert.True(Depts("ESSystem").SaveDeptApp(top.Id, 900));
 
         // Run from a login to the platform, as its console runs it: each step works in the database the repository connected to.
         Assert.True(Depts("ESSystem").SyncGlobalDeptAndUser(top.Id.ToString(), "ESApp"));
@@ -702,7 +713,13 @@ public class A03Tests
         ESUser mirrored = Users().GetOne("a03gsync", CESEnum_KeyName.esByNo);
         Assert.Equal(copy.Id, mirrored.DeptId);
         Assert.Equal(1, Count("select count(*) from ES_DeptAddProp where DeptId = " + copy.Id));
-        Assert.True(Depts().DelDeptApp(1));
+        // A changed platform user synced again keeps the password of its copy.
+        g.Email = "gsync@example.org";
+        Users("ESSystem").SyncGlobalUserToApp(g);
+        Assert.Equal("gsync@example.org", Users().GetOne("a03gsync", CESEnum_KeyName.esByNo).Email);
+        Assert.True(Users().CheckPwdMd5("a03gsync", Pubfunc.MD5_Str("Gsync1")));
+        Assert.False(Users().CheckPwdMd5("a03gsync", Pubfunc.MD5_Str("")));
+        Assert.True(Depts().DelDeptApp(900));
     }
 
     // --- Departments (J18, J19).
@@ -841,6 +858,13 @@ public class A03Tests
         Assert.Null(Db.Repo<ESAgentSetRepo>().GetCurrent(boss.Id));
 
         x.DueTime = DateTime.Today;
+        Assert.True(Db.Repo<ESAgentSetRepo>().Save(ref x));
+        // The nightly sweep ends a date-bound delegation after its last day, not on it.
+        Assert.True(Db.Repo<ESAgentSetRepo>().Revoke());
+        Assert.Equal(0, Count("select State from ES_AgentSet where UserId = " + boss.Id));
+        Db.Exec("update ES_AgentSet set DueTime = current_date - 1 where UserId = " + boss.Id);
+        Assert.True(Db.Repo<ESAgentSetRepo>().Revoke());
+        Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));
         Assert.True(Db.Repo<ESAgentSetRepo>().Save(ref x));
         repo = Db.Repo<ESAgentSetRepo>();
         Assert.Null(repo.GetCurrent(boss.Id));

@@ -69,6 +69,9 @@ public class A04Tests
         Assert.Equal(1, Count("select count(*) from ES_Acl where ObjId = " + a.ObjId));
         Assert.Equal(2, Count("select count(*) from ES_AclDept where ObjId = " + a.ObjId));
         Assert.Equal(4114, Count("select UserId from ES_DesignAcl where ObjId = " + a.ObjId));
+        Db.Exec($"insert into ES_Tmp (RtId, ObjId, RtNo, RtName) values ('rt_a04acl', {a.ObjId}, 'A04ACL', 'acl a')");
+        cBO read = Db.Repo<cBORepo>().GetOneByRtId("rt_a04acl", true);
+        Assert.Equal("3,4", read.Acl.Single().DeptIds);
         Assert.False(Db.Repo<cBORepo>().GetAll(new CESType_FilterObj { OpType = -1, UserId = 4111 }).ContainsId(a.ObjId));
     }
 
@@ -414,6 +417,14 @@ public class A04Tests
         cESMap read = Db.Repo<cESMapRepo>().GetOne(map.MapId);
         Assert.Equal("a04 map", read.MapName);
         Assert.Equal("<map><n id=\"1\" /></map>", read.MapSpec);
+        // A link's parameters take the user's values; one the profile leaves empty (no mobile phone) gives "".
+        Db.Exec("update ES_User set MobilePhone = null where UserId = 1");
+        string spec = "";
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = "";
+        repo.Connect(st);
+        Assert.True(repo.MakeParam("u=<vUserLogin>&m=<vUserMobilePhone>", ref spec), repo.ErrDescription);
+        Assert.Equal("u=admin&m=", spec);
 
         Assert.True(Db.Repo<cESMapRepo>().Delete(map.MapId));
         Assert.Equal(0, Count("select count(*) from ES_FuncMap where MapId = " + map.MapId));

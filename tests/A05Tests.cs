@@ -20,6 +20,9 @@ public class A05Tests
     private static string ColType(string table, string col) =>
         Db.Query($"select data_type from information_schema.columns where table_schema='esapp' and table_name='{table.ToLower()}' and column_name='{col.ToLower()}'") is IESRecordset rs && !rs.eof ? rs.get_fieldsText(0) : "";
 
+    private static string ColLen(string table, string col) =>
+        Db.Query($"select character_maximum_length from information_schema.columns where table_schema='esapp' and table_name='{table.ToLower()}' and column_name='{col.ToLower()}'").get_fieldsText(0);
+
     private static bool IndexExists(string name) => Db.Query($"select 1 from pg_indexes where schemaname='esapp' and indexname='{name.ToLower()}'").rowCount > 0;
 
     private static ESDBField NewField(int dtId, string dt, string name, string innerType = "int", int no = 1) =>
@@ -36,7 +39,9 @@ public class A05Tests
         Assert.True(f.Id > 0 && f.ExistsInDB);
         foreach (string t in new[] { "A05_Fld", "A05_Fld_wi", "A05_Fld_bak" }) Assert.Equal("integer", ColType(t, "Amount"));
 
-        Assert.Equal("Amount", Db.Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0).Name);
+        // The field as read back is renamed and retyped.
+        f = Db.Repo<ESDBFieldRepo>().GetList(f.Id.ToString()).Item(0);
+        Assert.Equal("Amount", f.Name);
         f.Name = "Total";
         f.InnerType = "decimal(18,2)";
         Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref f, true));
@@ -60,6 +65,8 @@ public class A05Tests
         ESDBField h = NewField(dtId, "A05_Plain", "Note", "nvarchar(20)", 2);
         Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref h, true));
         Assert.Equal("character varying", ColType("A05_Plain", "Note"));
+        ESDBField nameless = NewField(dtId, "", "Lost", "int", 3);
+        Assert.False(Db.Repo<ESDBFieldRepo>().Save(ref nameless, true));    // a column is not added to a table without a name
         ESDBFields all = Db.Repo<ESDBFieldRepo>().GetAllSimple(dtId);
         Assert.Equal(new[] { "Qty", "Note" }, new[] { all.Item(0).Name, all.Item(1).Name });
     }
@@ -119,6 +126,7 @@ public class A05Tests
         Assert.True(Db.Repo<ESDBFieldRepo>().Save(ref a, true) && Db.Repo<ESDBFieldRepo>().Save(ref b, true));
         var idxs = new ESDBIndexs();
         idxs.Add(NewIndex(dtId, "A05_Idx", "IX_A05", true, a, b));
+        idxs.Add(NewIndex(dtId, "A05_Idx", "IX_A05b", false, a));
         ESDBIndexRepo repo = Db.Repo<ESDBIndexRepo>();
         Assert.True(repo.Save(ref idxs), repo.ErrDescription);
         Assert.True(IndexExists("A05_Idx$IX_A05") && IndexExists("A05_Idx_wi$IX_A05"));
@@ -135,7 +143,10 @@ public class A05Tests
         var del = new ESDBIndexs();
         del.Add(x);
         Assert.True(Db.Repo<ESDBIndexRepo>().Save(ref del));
-        Assert.False(IndexExists("A05_Idx$IX_A05") || IndexExists("A05_Idx_wi$IX_A05"));
+        ESDBIndex y = read.Item("IX_A05b");
+        y.IsDelete = true;
+        Assert.True(Db.Repo<ESDBIndexRepo>().Save(ref y));
+        Assert.False(IndexExists("A05_Idx$IX_A05") || IndexExists("A05_Idx_wi$IX_A05") || IndexExists("A05_Idx$IX_A05b") || IndexExists("A05_Idx_wi$IX_A05b"));
         Assert.Equal(0, Db.Repo<ESDBIndexRepo>().GetAll(dtId).Count);
     }
 
@@ -188,7 +199,6 @@ public class A05Tests
 
         dt.Created = true;
         ESDBField note = Fld("Note", false, "nvarchar(100)", 2);
-        note.DtName = dt.Name;
         dt.Fields.Add(note.Name, note, 0);
         dt.Fields.Remove("Qty");
         Assert.True(Db.Repo<ESDBTableRepo>().Save(ref dt));
@@ -280,6 +290,11 @@ public class A05Tests
         d.DataLen = 30;
         Assert.True(Domains().Save(ref d));
         Assert.Equal("nvarchar(30)", Db.Query($"select InnerType from ES_DataField where FldId={f.Id}").get_fieldsText(0));
+        Assert.Equal("30", ColLen("A05_Dom", "Code"));
+        d.Name = "A05Code2";
+        d.DataLen = 40;
+        Assert.True(Domains().Save(ref d));
+        Assert.Equal("40", ColLen("A05_Dom", "Code"));
     }
 
     [Fact]
@@ -333,8 +348,10 @@ public class A05Tests
         st.loginInfo.sesId = cESM.cstStaticConnSesId;
         var m = new cESM();
         m.Connect(st);
-        var dt = new ESDBTable { Name = "A05_Reg", RealName = "A05_Reg" };
-        dt.Fields.Add("Qty", new ESDBField { Name = "Qty", RealName = "Qty", DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int" }, 0);
+        Db.Exec("drop table if exists A05_Reg; create table A05_Reg (Qty int, Code varchar(20), Parent varchar(20))");
+        var dt = new ESDBTable { Name = "A05_Reg", RealName = "A05_Reg", Created = true };
+        foreach (string f in new[] { "Qty", "Code", "Parent" })
+            dt.Fields.Add(f, new ESDBField { Name = f, RealName = f, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = f == "Qty" ? "int" : "nvarchar(20)" }, 0);
         var tables = new ESDBTables();
         tables.Add(dt.Name, dt, 0);
         Assert.True(m.SaveRegFldsTablesInBatch(ref tables), m.ErrDescription);
@@ -343,9 +360,20 @@ public class A05Tests
         var repo = new ESCore.RepoInstance.ESDBTableRepo();
         repo.Connect(Db.St);
         ESDBTable back = repo.GetOne("A05_Reg");
+        // A tree of the designer's own (others may not change it) shows the field.
+        var tree = new ESCore.ESStdTree { Name = "A05Tree", Style = CESEnum_TreeStyle.selfprop };
+        tree.Ds.DsType = 1; tree.Ds.DtId = back.Id; tree.Ds.DtName = back.Name;
+        tree.KeyFldName = "Code"; tree.KeyFldId = back.Fields.Item("Code").Id;
+        tree.FKeyFldName = "Parent"; tree.FKeyFldId = back.Fields.Item("Parent").Id;
+        tree.DispFldName = "Qty"; tree.DispFldId = back.Fields.Item("Qty").Id;
+        var trees = new ESCore3.ESStdTreeRepo();
+        trees.Connect(Db.St);
+        Assert.True(trees.Add(ref tree), trees.ErrDescription);
         back.Fields.Item("Qty").Name = "Amount";
         Assert.True(m.saveRegFldsTable(ref back, back.Name), m.ErrDescription);
-        Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id}").get_fieldsText(0));
+        Assert.Equal("Amount", Db.Query($"select FldName from ES_DataField where DtId={back.Id} and FldId={tree.DispFldId}").get_fieldsText(0));
+        Assert.Equal("integer", ColType("A05_Reg", "Amount"));
+        Assert.Contains("[A05_Reg].[Amount] as [v]", trees.GetOne(tree.Id).ExpSpec);
     }
 
     // A05.J1: the workflow and sync callers make a table's copies on demand; a table not defined is refused.
