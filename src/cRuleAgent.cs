@@ -917,7 +917,7 @@ public partial class cRuleAgent : BaseDBOperator
                     rs = syncDba.CommitQuery(syncSql);
                 }
                 cESM oESM = new cESM();
-                oESM.Connect(m_oConnState);
+                oESM.Connect(m_oConnState, "", m_sLocalDbKey);
                 using (rs)
                 {
                     oESM.m_insertDatas(rs, m_oRuleQry.RuleId, true, m_tUserProps.m_sRcId, Enum_DataIn.eDataInLocalDB);

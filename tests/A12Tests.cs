@@ -454,5 +454,50 @@ public class A12Tests
             Assert.Equal("rcA", rs.get_fieldsText(0));
         }
     }
+
+    // A12.J8: a template's reader rule, queued by the agent of an open form, asks the API (what it sends read from the form) and fills the form with its answer.
+    [Fact]
+    public void ReaderRuleFillsTheOpenFormWithTheApisAnswer()
+    {
+        using (var ws = new WebApiStandIn.WebApiStandIn())
+        {
+            string name = "a12_" + Pubfunc.RandomString(5).ToLower();
+            ESWebApi api = StockApi(name, true);
+            foreach (ESWebApiFld f in api.ResponseTabs.Single().Flds) f.FldPath = f.FldName == "qty" ? "query.n" : "path";
+            api.ApiUrl = ws.Url + "stock?n=7";
+            var repo = Db.Repo<ESWebApiRepo>();
+            Assert.True(repo.Add(ref api), repo.ErrDescription);
+            cTmp x = A15Tests.Template(name, "Qty");
+            IESRecordset rtf = Db.Query($"select RtfId, RttId from ES_v_Rtfs where RtId='{x.RtId}'");
+            int fld = rtf.get_fieldsInt(0), rtt = rtf.get_fieldsInt(1);
+            var rule = new cRuleWebApiReader { RtId = x.RtId, RuleName = "stock", Op = "1", WebApiIdDest = api.Id };
+            rule.FillManner.DtNameDest = name + "T";
+            rule.FillManner.Add(fld, "Qty", name + "_r.qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
+            rule.FillMannerReq.Add(api.RequestTabs.Single().Flds.Single().ApiFId, "item", name + "T.Qty", CESEnum_BaseType.esBaseTypeString);
+            var rr = Db.Repo<cRuleWebApiReaderRepo>();
+            Assert.True(rr.Add(ref rule), rr.ErrDescription);
+            CESTypeConnState st = Db.St;
+            st.loginInfo.sesId = cESM.cstStaticConnSesId;
+            string localDb = Path.Combine(Path.GetTempPath(), name + ".db"), file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+            int wftId = 0;
+            bool logout = false;
+            var m = new cESM();
+            m.Connect(st, "", localDb);
+            m.xlFileFormat = CESEnum_fileFormat.xlsx;
+            Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+            var agent = new cRuleAgent();
+            agent.Connect(st, "", localDb);
+            agent.InitForApp(x.RtId, 1, rcId, kk, "", null, null, false);
+            agent.AppendRules(rule.RuleId);
+            cRuleBase popped = null;
+            agent.Pop(ref popped);
+            bool b = false;
+            string ins = "";
+            int total = 0;
+            Assert.True(agent.ApplyQry(false, ref b, ref b, ref ins, ref b, ref total), agent.ErrDescription);
+            Assert.Single(ws.Requests);
+            Assert.Equal(7, DBHelper.CreateDba2Local(localDb).ExecQuery($"select F{fld} from T{rtt} where kk='{kk}'", new cESParams()).get_fieldsInt(0));
+        }
+    }
     #endregion
 }

@@ -84,4 +84,13 @@ begin
   execute 'create or replace view ES_v_WebApiRef as select distinct a.WebApiId, m.RtName from
     (select RuleId, WebApiIdDest as WebApiId from ES_RuleWebApiReader union select RuleId, WebApiIdDest from ES_RuleWebApiWriter) a
     join ES_Rules r on r.RuleId = a.RuleId left join ' || tmp || ' m on m.RtId = r.RtId';
+  -- The query rules' view (A11) gives the reader rules too, as the rule agent reads them (cRuleQryRepo).
+  if position('es_rulewebapireader' in lower(pg_get_viewdef('es_v_ruleqry'))) = 0 then
+    execute 'create or replace view ES_v_RuleQry as ' || rtrim(pg_get_viewdef('es_v_ruleqry'), '; ') || ' union all select r.*, q.RttIdDest,
+      q.SDts, cast(q.JoinCond as varchar(4000)), cast(null as varchar(4000)), q.InputVars, q.IsDistinct, q.TopN, q.ExecCondition,
+      q.ExecConSpec, q.IfClearDataFld, q.IfDelRow, q.FillIfNotMatch, q.FillAtTop, q.IfReOrder, q.DistinctFromSelf, q.HInterval,
+      q.IntervalUnit, q.StartCondText, q.StartCondSpec, q.StopCondText, q.StopCondSpec, q.StopCondJudgeAt, 0, cast(null as varchar(500)),
+      cast(null as varchar(500)), 0, 0, q.OrdBySpec, q.OrdBy, 0, q.IsNullLock, q.IsUnLock, t.DtName, t.Style
+      from ES_Rules r join ES_RuleWebApiReader q on q.RuleId = r.RuleId left join ' || rtt || ' t on t.RttId = q.RttIdDest';
+  end if;
 end $a12$;
