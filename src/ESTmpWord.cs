@@ -50,9 +50,9 @@ public class ESTmpWord : cBO
     /// <summary>
     /// The name (without extension) of the document made from the data of one record (or, merged,
     /// of several) by the naming rule of the kind given: "&lt;{vTmpName}&gt;" gives the template's
-    /// name, "&lt;{vNow}&gt;" the time, "&lt;{vDate}&gt;" the date, "&lt;rcid&gt;" the record's id and
-    /// "&lt;T{RttId}.F{RtfId}&gt;" the field's value (its first value for a field of several rows);
-    /// characters a file name cannot hold become "_".
+    /// name, "&lt;{vNow}&gt;" the time, "&lt;{vDate}&gt;" the date, "&lt;&lt;rcid&gt;&gt;" (as the default
+    /// writes it) or "&lt;rcid&gt;" the record's id and "&lt;T{RttId}.F{RtfId}&gt;" the field's value
+    /// (its first value for a field of several rows); characters a file name cannot hold become "_".
     /// </summary>
     public string MakeFileName(CESEnum_TmpWordNamingRule rule, Dictionary<string, Dictionary<string, object>> data, string rcId, ESRtTables tables)
     {
@@ -62,6 +62,7 @@ public class ESTmpWord : cBO
             .Replace("<" + RulePubFunc.cst_SysVar_tmpName + ">", Name ?? "")
             .Replace("<" + RulePubFunc.cst_SysVar_currentDateTime + ">", now.ToString("yyyyMMddHHmmss"))
             .Replace("<" + RulePubFunc.cst_SysVar_currentDate + ">", now.ToString("yyyyMMdd"))
+            .Replace("<" + RulePubFunc.cst_SysVar_RcId + ">", rcId ?? "")
             .Replace(RulePubFunc.cst_SysVar_RcId, rcId ?? "");
         name = Regex.Replace(name, @"<T(\d+)\.F(\d+)>", m => FieldText(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), data, tables));
         foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');

@@ -382,6 +382,10 @@ public class A08JobTests
         tmp.ExportFileType = CESEnum_ExportFileType.PdfOnly;
         Assert.True(m.CreateWordByRc(tmp, "A08RD1", dir), m.ErrDescription);
         Assert.StartsWith("%PDF", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "doc-A08RD1.pdf")));
+        // Named by default (the template's name, the time and the record's id), without brackets round the id.
+        tmp.NamingRule.ReCreateNamingRuleSpec = "";
+        Assert.True(m.CreateWordByRc(tmp, "A08RD1", dir), m.ErrDescription);
+        Assert.Single(System.IO.Directory.GetFiles(dir, tmp.Name + "-*-A08RD1.pdf"));
     }
 
     // A08.J12: records of a Word template are deleted with their rows in the template's tables.
