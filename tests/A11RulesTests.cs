@@ -246,12 +246,7 @@ public class A11RulesTests
         // Run for a form open in a session (its key given), the rule adds the rows again, from that form.
         Db.Exec("delete from a11_det where ExcelServerRc1 = 'rc1'");
         RuleUser();
-        Db.Exec("delete from ES_SesLog where SesId='A11S4'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S4', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
-        CESTypeConnState st = Db.St;
-        st.loginInfo.sesId = "A11S4";
-        var m = new cESM();
-        m.Connect(st, "", "A11KEY4");
+        cESM m = RuleUserFacade("A11S4", "A11KEY4");
         var rules = new cRules();
         rules.Add(rule.RuleId, rule, 0);
         string openIds = "", words = "", reSave = "";
@@ -493,12 +488,7 @@ public class A11RulesTests
         exec.ParamSet.Item("@amt").InputExpr = "7";
         Assert.True(repo.Add(ref exec), repo.ErrDescription);
         RuleUser();
-        Db.Exec("delete from ES_SesLog where SesId='A11S5'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S5', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
-        CESTypeConnState st = Db.St;
-        st.loginInfo.sesId = "A11S5";
-        var m = new cESM();
-        m.Connect(st, "", "A11KEY5");
+        cESM m = RuleUserFacade("A11S5", "A11KEY5");
         var rules = new cRules();
         rules.Add(exec.RuleId, exec, 0);
         string openIds = "", words = "", reSave = "";
@@ -705,6 +695,18 @@ public class A11RulesTests
         Db.Exec("delete from ES_WiTodo where WiId in (select WiId from ES_v_WiSenderIsSelfAutoCommit union select WiId from ES_v_WiCommitByURule)");
     }
 
+    /// <summary>A facade of a session of the rules' user (see RuleUser), with a local cache of its own.</summary>
+    private static cESM RuleUserFacade(string sesId, string localKey)
+    {
+        Db.Exec($"delete from ES_SesLog where SesId='{sesId}'", "ESSystem");
+        Db.Exec($"insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('{sesId}', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.sesId = sesId;
+        var m = new cESM();
+        m.Connect(st, "", localKey);
+        return m;
+    }
+
     [Fact]
     public void FacadeRunsTheRulesOfARecordInOneTransaction()
     {
@@ -719,12 +721,7 @@ public class A11RulesTests
         rule.MakeDesc();
         var repo = R2<cRuleUpdRepo>();
         Assert.True(repo.Add(ref rule), repo.ErrDescription);
-        Db.Exec("delete from ES_SesLog where SesId='A11S1'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S1', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
-        CESTypeConnState st = Db.St;
-        st.loginInfo.sesId = "A11S1";
-        var m = new cESM();
-        m.Connect(st, "", "A11KEY");
+        cESM m = RuleUserFacade("A11S1", "A11KEY");
         var rules = new cRules();
         rules.Add(rule.RuleId, rule, 0);
         string openIds = "", words = "", reSave = "";
@@ -761,12 +758,7 @@ public class A11RulesTests
         rule.MakeDesc();
         var repo = R2<cRuleInsDTRepo>();
         Assert.True(repo.Add(ref rule), repo.ErrDescription);
-        Db.Exec("delete from ES_SesLog where SesId='A11S2'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S2', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
-        CESTypeConnState st = Db.St;
-        st.loginInfo.sesId = "A11S2";
-        var m = new cESM();
-        m.Connect(st, "", "A11KEY2");
+        cESM m = RuleUserFacade("A11S2", "A11KEY2");
         var rules = new cRules();
         rules.Add(rule.RuleId, rule, 0);
         string openIds = "", words = "", reSave = "";
@@ -795,12 +787,7 @@ public class A11RulesTests
         var repo = R2<cRuleNewCaseRepo>();
         Assert.True(repo.Add(ref rule), repo.ErrDescription);
         Assert.StartsWith("R", rule.RuleId);
-        Db.Exec("delete from ES_SesLog where SesId='A11S3'", "ESSystem");
-        Db.Exec("insert into ES_SesLog(SesId, UserId, UserLogin, UserName, BeginTime) values ('A11S3', 7311, 'a11ex', 'a11ex', getdate())", "ESSystem");
-        CESTypeConnState st = Db.St;
-        st.loginInfo.sesId = "A11S3";
-        var m = new cESM();
-        m.Connect(st, "", "A11KEY3");
+        cESM m = RuleUserFacade("A11S3", "A11KEY3");
         var rules = new cRules();
         rules.Add(rule.RuleId, rule, 0);
         string openIds = "", words = "", reSave = "";
