@@ -224,8 +224,8 @@ public class ESDeptRepo : BOSet
 
             if(addPropSettings!=null)
             {
-                // Added properties are saved in the same transaction; isNew chooses insert or
-                // update of the ES_DeptAddProp row.
+                // Added properties are saved in the same transaction; isNew, or no row yet, chooses
+                // insert or update of the ES_DeptAddProp row.
                 ret = SetAddProp(x.AddProp, curDept.Id,addPropSettings, isNew, dba);
                 if (!ret)
                 {
@@ -359,6 +359,14 @@ public class ESDeptRepo : BOSet
             bool keep = false;
             
             BOTable tbl = GenAddPropTable(settings, ref key);
+            if (!isNew)
+            {
+                // Update falls back to insert when the department has no property row yet.
+                tbl.SetFilter("DeptId", deptId);
+                tbl.GetOne();
+                isNew = (tbl.RecordNum == 0);
+                tbl.ClearValuesAndFilter();
+            }
             tbl.SetFldValue("DeptId", deptId, deptId);
             // Property columns are fixed as APF01 to APF50, matching the table built by
             // GenAddPropTable.

@@ -320,6 +320,17 @@ public class A03Tests
         Assert.Equal(0, Count("select count(*) from ES_DataField where FldId = " + badge.Id));
         Assert.Equal(0, Count("select count(*) from ES_UserAddPropSetting where FldId = " + badge.Id));
         Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = 9902 and APF01 is null"));
+
+        // A department saved before without properties gains its row when saved with them.
+        var floor = new ESAddPropSetting { Name = "Floor", DtId = Count("select DtId from ES_DataTable where RealName = 'ES_v_dept'"), No = 1,
+            BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "varchar(20)", RealName = "[APF01]", L = 20 };
+        Assert.True(Db.Repo<ESAddPropSettingRepo>().Save(ref floor, null, false));
+        var dept = new ESDept { No = "A03P", Name = "Props" };
+        Assert.True(Db.Repo<ESDeptRepo>().Save(dept));
+        dept = Db.Repo<ESDeptRepo>().GetOne(dept.Id, true);
+        dept.AddProp.List["APF01"] = "F-3";
+        Assert.True(Db.Repo<ESDeptRepo>().Save(dept, null, Db.Repo<ESAddPropSettingRepo>().GetAll(ref readDtId, false)));
+        Assert.Equal("F-3", Db.Repo<ESDeptRepo>().GetOne(dept.Id, true).AddProp.List["APF01"]);
     }
 
     // --- Users (J1..J16), through ESUserRepo as the server and the admin console call it.
