@@ -674,6 +674,9 @@ public class A03Tests
         Assert.Equal(CESEnum_UserRegState.waiting, Users().GetOne("a03regb", CESEnum_KeyName.esByNo).RegState);
         Assert.Equal(0, Users().GetRs_reg(CESEnum_UserRegState.rejected).rowCount);
 
+        // A registration refused for a taken login keeps no property row, so the next one can draw its id.
+        var twin = new ESUser { Name = "Reg B2", Login = "a03regb" };
+        Assert.False(Users().Reg(ref twin));
         var c = new ESUser { Name = "Reg C", Login = "a03regc" };
         Assert.True(Users().Reg(ref c));
         Assert.True(Users().RegAudit(c.Id.ToString(), false, 0, "", "no"));

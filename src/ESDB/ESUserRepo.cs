@@ -925,6 +925,7 @@ using Newtonsoft.Json;
                 string fileName = "";
                 bool isSaved = false;
                 BOTable uaTable = _CreateUserAddPropTable(addpropSettings, ref adPropFldName);
+                uaTable.JoinTrans(m_oDba);
 
                 if (!isAdd)
                 {
