@@ -854,7 +854,7 @@ public class A03Tests
     // --- Agents (J22).
 
     [Fact]
-    public void AnAgentIsAppointedFoundRevokedAndADelegationEndsOnItsDueDay()
+    public void AnAgentIsAppointedFoundRevokedAndADelegationEndsAfterItsDueDay()
     {
         ESUser boss = Saved("a03chief"), agent = Saved("a03agent");
         var x = new ESBasic.ObjectManagement.Data.ESAgentSet { ClientID = boss.Id, BeginTime = DateTime.Now.AddDays(-1), DueTime = DateTime.Today.AddDays(3) };
@@ -862,7 +862,7 @@ public class A03Tests
         var repo = Db.Repo<ESAgentSetRepo>();
         Assert.True(repo.Save(ref x), repo.ErrDescription);
         var cur = Db.Repo<ESAgentSetRepo>().GetCurrent(boss.Id);
-        Assert.Equal(3, cur.holydays);
+        Assert.Equal(4, cur.holydays);                  // today to the due day
         Assert.Equal(agent.Id.ToString(), ((System.Xml.XmlElement)cur.Scope.FirstChild).GetAttribute("AgentUserID"));
         string clients = "";
         Assert.True(Db.Repo<ESAgentSetRepo>().GetClients(agent.Id, ref clients));
@@ -873,13 +873,14 @@ public class A03Tests
 
         x.DueTime = DateTime.Today;
         Assert.True(Db.Repo<ESAgentSetRepo>().Save(ref x));
-        // The nightly sweep ends a date-bound delegation after its last day, not on it.
+        // A date-bound delegation ends after its last day, not on it: still current, and kept by the nightly sweep.
+        Assert.Equal(1, Db.Repo<ESAgentSetRepo>().GetCurrent(boss.Id).holydays);
         Assert.True(Db.Repo<ESAgentSetRepo>().Revoke());
         Assert.Equal(0, Count("select State from ES_AgentSet where UserId = " + boss.Id));
         Db.Exec("update ES_AgentSet set DueTime = current_date - 1 where UserId = " + boss.Id);
         Assert.True(Db.Repo<ESAgentSetRepo>().Revoke());
         Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));
-        Assert.True(Db.Repo<ESAgentSetRepo>().Save(ref x));
+        Db.Exec("update ES_AgentSet set State = 0 where UserId = " + boss.Id);
         repo = Db.Repo<ESAgentSetRepo>();
         Assert.Null(repo.GetCurrent(boss.Id));
         Assert.Equal(31714, repo.ErrNumber);

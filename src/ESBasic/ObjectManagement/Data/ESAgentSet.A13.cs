@@ -15,9 +15,10 @@ namespace ESBasic.ObjectManagement.Data
         public void AddItem(int agentUserId, int tmpScope, string tmpIds) => AddAgentUser(agentUserId, tmpScope, tmpIds ?? "");
 
         /// <summary>
-        /// Days left of a date-bound delegation (style 0): 0 from its due day on, as the nightly
-        /// ESAgentSetRepo.Revoke ends it then; -1 for one that only ends when revoked by hand.
+        /// Days left of a date-bound delegation (style 0), its due day counted: 0 once that day is
+        /// over, as the nightly ESAgentSetRepo.Revoke ends it then; -1 for one that only ends when
+        /// revoked by hand.
         /// </summary>
-        public int holydays => style != 0 ? -1 : Math.Max(0, (DueTime.Date - DateTime.Today).Days);
+        public int holydays => style != 0 ? -1 : Math.Max(0, (DueTime.Date - DateTime.Today).Days + 1);
     }
 }
