@@ -352,6 +352,10 @@ public class A15Tests
         Assert.Contains($"mt='{n}T'", read.XmlData.Replace("\"", "'"));
         Assert.True(repo.RefreshSche(read), repo.ErrDescription);
         Assert.Equal(1, Waiting(t.Id));
+        // A second task on the template keeps references of its own (MainRefId the task).
+        var t2 = new ESInitDataTask { Name = "init2" + rt, RtId = rt, HasSche = true, Schedule = Daily(6, 0), XmlData = t.XmlData };
+        Assert.True(repo.Save(ref t2), repo.ErrDescription);
+        Assert.Equal(1, Waiting(t2.Id));
 
         // The server runs it: the business table's new rows become records of the template.
         Db.Exec($"insert into {n}T(No, Qty) values (1, 10), (2, 20)");

@@ -31,15 +31,19 @@ create table if not exists ES_DomainMatch (DomainName varchar(100) not null, Pat
 -- Which object (ObjType 1 data table, 2 data field, ...) is used by which rule, query, template
 -- part ... (RefType/RefId, grouped under MainRefId).
 create table if not exists ES_DataRef (ObjType int not null, ObjId int not null, RefType int not null, RefId varchar(20) not null,
-  MainRefId varchar(20), UpdTime timestamp default getdate());
+  MainRefId varchar(20) default '', UpdTime timestamp default getdate());
 create index if not exists ES_DataRef_Obj on ES_DataRef (ObjType, ObjId);
--- Its key: one link of an object to a referrer (ESDataRef rewrites a referrer's links, one per object); ImportSysTab
--- finds a shipped row by it. Tables made before get it, less repeated links.
+-- Its key: one link of an object to a referrer within its group (ESDataRef rewrites a referrer's links, one per object;
+-- the tasks write one set per template and task: RefId the template, MainRefId the task); ImportSysTab finds a shipped
+-- row by it. Tables made before get it (MainRefId '' where none), less repeated links.
 do $d$ begin
-  if not exists (select 1 from pg_constraint where conrelid = 'es_dataref'::regclass and contype = 'p') then
+  if not exists (select 1 from pg_constraint c join pg_attribute a on a.attrelid = c.conrelid and a.attnum = any (c.conkey)
+      where c.conrelid = 'es_dataref'::regclass and c.contype = 'p' and a.attname = 'mainrefid') then
+    update ES_DataRef set MainRefId = '' where MainRefId is null;
+    alter table ES_DataRef alter MainRefId set default '', drop constraint if exists es_dataref_pkey;
     delete from ES_DataRef a using ES_DataRef b where a.ctid < b.ctid and a.ObjType = b.ObjType and a.ObjId = b.ObjId
-      and a.RefType = b.RefType and a.RefId = b.RefId;
-    alter table ES_DataRef add primary key (ObjType, ObjId, RefType, RefId);
+      and a.RefType = b.RefType and a.RefId = b.RefId and a.MainRefId = b.MainRefId;
+    alter table ES_DataRef add primary key (ObjType, ObjId, RefType, RefId, MainRefId);
   end if;
 end $d$;
 create index if not exists ES_DataRef_Ref on ES_DataRef (RefType, RefId);
