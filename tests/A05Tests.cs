@@ -92,7 +92,7 @@ public class A05Tests
         Db.Exec($"insert into ES_RuleRel_DtFld(RuleId,FldId) values ('r1',{used.Id}); insert into ES_IdxFld(IdxId,FldId) values (77,{free.Id})");
         ESDBFieldRepo repo = Db.Repo<ESDBFieldRepo>();
         Assert.False(repo.Delete(dtId, used.Id.ToString()));
-        Assert.NotEqual("", repo.ErrDescription);
+        Assert.Equal(10120, repo.ErrNumber);
         Assert.True(Db.Repo<ESDBFieldRepo>().Delete(dtId, free.Id.ToString()));
         Assert.Equal(0, Db.Query($"select 1 from ES_IdxFld where FldId={free.Id}").rowCount);
         Assert.Equal(1, Db.Repo<ESDBFieldRepo>().GetAllSimple(dtId).Count);
@@ -224,10 +224,15 @@ public class A05Tests
         Assert.False(repo.Save(ref b));
         Assert.NotEqual("", repo.ErrDescription);
 
-        Db.Exec($"insert into ES_DataRef(ObjType,ObjId,RefType,RefId) values (1,{a.Id},9,'q1')");
+        // A template field's condition refers to it: the refusal names the template and the field.
+        cTmp x = A07JobTests.NewTmp("A05_Rt");
+        ESRtField rtf = A07JobTests.NewTable(x, "A05_RtT", false, "Qty").Fields.Item("Qty");
+        Db.Exec($"insert into ES_DataRef(ObjType,ObjId,RefType,RefId) values (1,{a.Id},9,'{rtf.Id}')");
         repo = Db.Repo<ESDBTableRepo>();
         Assert.False(repo.Delete(a.Id));
-        Assert.NotEqual("", repo.ErrDescription);
+        Assert.Equal(10120, repo.ErrNumber);
+        Assert.Contains("[A05_Rt]", repo.ErrDescription);
+        Assert.Contains("[A05_RtT.Qty]", repo.ErrDescription);
         Assert.NotNull(Db.Repo<ESDBTableRepo>().GetOne(a.Id));
     }
 

@@ -423,14 +423,18 @@ namespace ObraVan
                 cp.Items.AddRange(p.Items);
                 if (fk.OnDelete == Enum_DelAction.restrict)
                 {
-                    string sql = "select count(*) from " + child.Source(true) + " where " + match;
+                    // The refusal (10120 unless the key names its own) carries the first referring row of a declared sub table in
+                    // brackets, its declared columns in order: "[ObjId,RefType,RefId,RefName,RtId,RtName]" (ESDBTableRepo.Delete reads it).
+                    string cols = child == m_main ? "" : string.Join(",", child.Flds.Values.Where(f => !f.ViewOnly && f.FldExpr == "").Select(f => SqlHelper.AddSquareBrackets(f.FldName)));
+                    string sql = "select top 1 " + (cols == "" ? "1" : cols) + " from " + child.Source(true) + " where " + match;
                     if (fk.Sub.Equals(t.TableName, StringComparison.OrdinalIgnoreCase)) sql += where != "" ? " and not (" + where + ")" : " and 1=0";
                     if (fk.Sub.Equals(t.TableName, StringComparison.OrdinalIgnoreCase)) cp.Items.AddRange(p.Items);
                     IESRecordset rs = m_oDba.ExecQuery(sql, cp);
                     if (rs == null) { SetErr(m_oDba.errDescription); return false; }
-                    if (rs.get_fieldsInt(0) > 0)
+                    if (!rs.eof)
                     {
-                        SetErr(fk.ErrNo != 0 ? GetErrMsg(fk.ErrNo) : MsgKey("can_not_delete", fk.Sub), fk.ErrNo != 0 ? fk.ErrNo : -1);
+                        string row = cols == "" ? "" : " [" + string.Join(",", Enumerable.Range(0, rs.fieldCount).Select(i => rs.get_fieldsText(i))) + "]";
+                        SetErr((fk.ErrNo != 0 ? GetErrMsg(fk.ErrNo) : MsgKey("can_not_delete", fk.Sub)) + row, fk.ErrNo != 0 ? fk.ErrNo : 10120);
                         return false;
                     }
                     continue;

@@ -94,9 +94,10 @@ create or replace view ES_v_DataDomain as select d.*,
 -- The references (those of the rules too) with the name of the object used (ObjName) and, for the
 -- kinds a template holds itself (lock, hide, notice and summary expressions: RefId is its RtId),
 -- the template (RtId); RtName, RefName and CreUId, which name the referring object, are filled by
--- the parts that own those objects.
+-- the parts that own those objects (A11). Made anew: RefName, a name, was an int before.
+drop view if exists ES_v_DataTableRef, ES_v_DataFieldRef, ES_v_DataRef;
 create or replace view ES_v_DataRef as select r.ObjType, r.ObjId, r.RefType, r.RefId, r.MainRefId, r.UpdTime,
-  coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(null as varchar(200)) as RtName, cast(null as int) as RefName,
+  coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(null as varchar(200)) as RtName, cast(null as varchar(200)) as RefName,
   cast(case when r.RefType in (7, 8, 14, 15, 18) then r.RefId end as varchar(20)) as RtId, cast(null as int) as CreUId
   from (select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
     union all select 1, DtId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Dt

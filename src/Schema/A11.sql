@@ -120,6 +120,23 @@ begin
   execute 'create or replace view ES_v_RuleNewWord as select u.*, m.RtName as RtNameDest from ES_RuleNewWord u left join '
     || tmp || ' m on m.RtId = u.RtIdDest';
 end $a11$;
+-- The references (A05) with the names of what refers: a rule (RefType 1, RefId its RuleId) and the condition of a template
+-- field (4, 6, 9: RefId its RtfId) give their own name (RefName; the field's as Table.Field) and their template, a template's
+-- expressions (7, 8, 14, 15, 18: RefId its RtId) the template; ESDBTableRepo.Delete names them when it refuses to delete a table.
+create or replace view ES_v_DataRef as select r.ObjType, r.ObjId, r.RefType, r.RefId, r.MainRefId, r.UpdTime,
+  coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(m.RtName as varchar(200)) as RtName,
+  cast(coalesce(u.RuleName, pf.FldFullName) as varchar(200)) as RefName, k.RtId, cast(null as int) as CreUId
+  from (select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
+    union all select 1, DtId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Dt
+    union all select 2, FldId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_DtFld
+    union all select 3, RttId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtts
+    union all select 4, RtfId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtfs) r
+  left join ES_DataTable t on r.ObjType = 1 and t.DtId = r.ObjId
+  left join ES_v_DataField f on r.ObjType = 2 and f.FldId = r.ObjId
+  left join ES_Rules u on r.RefType = 1 and u.RuleId = r.RefId
+  left join ES_Rtfs p on r.RefType in (4, 6, 9) and cast(p.RtfId as varchar(20)) = r.RefId left join ES_v_DataField pf on pf.FldId = p.FldId
+  cross join lateral (select cast(case when r.RefType in (7, 8, 14, 15, 18) then r.RefId else coalesce(u.RtId, p.RtId) end as varchar(20)) as RtId) k
+  left join ES_Tmp m on m.RtId = k.RtId;
 
 -- The data-writing rules' parts the client's local cache copies with a template's rules
 -- (LocalDB.GetRuleDefFromTmpDB): the update rules, the new-case rules' auto-commit flag, and the
