@@ -31,15 +31,19 @@ create table if not exists ES_DomainMatch (DomainName varchar(100) not null, Pat
 -- Which object (ObjType 1 data table, 2 data field, ...) is used by which rule, query, template
 -- part ... (RefType/RefId, grouped under MainRefId).
 create table if not exists ES_DataRef (ObjType int not null, ObjId int not null, RefType int not null, RefId varchar(20) not null,
-  MainRefId varchar(20), UpdTime timestamp default getdate());
+  MainRefId varchar(20) default '', UpdTime timestamp default getdate());
 create index if not exists ES_DataRef_Obj on ES_DataRef (ObjType, ObjId);
--- Its key: one link of an object to a referrer (ESDataRef rewrites a referrer's links, one per object); ImportSysTab
--- finds a shipped row by it. Tables made before get it, less repeated links.
+-- Its key: one link of an object to a referrer within its group (ESDataRef rewrites a referrer's links, one per object;
+-- the tasks write one set per template and task: RefId the template, MainRefId the task); ImportSysTab finds a shipped
+-- row by it. Tables made before get it (MainRefId '' where none), less repeated links.
 do $d$ begin
-  if not exists (select 1 from pg_constraint where conrelid = 'es_dataref'::regclass and contype = 'p') then
+  if not exists (select 1 from pg_constraint c join pg_attribute a on a.attrelid = c.conrelid and a.attnum = any (c.conkey)
+      where c.conrelid = 'es_dataref'::regclass and c.contype = 'p' and a.attname = 'mainrefid') then
+    update ES_DataRef set MainRefId = '' where MainRefId is null;
+    alter table ES_DataRef alter MainRefId set default '', drop constraint if exists es_dataref_pkey;
     delete from ES_DataRef a using ES_DataRef b where a.ctid < b.ctid and a.ObjType = b.ObjType and a.ObjId = b.ObjId
-      and a.RefType = b.RefType and a.RefId = b.RefId;
-    alter table ES_DataRef add primary key (ObjType, ObjId, RefType, RefId);
+      and a.RefType = b.RefType and a.RefId = b.RefId and a.MainRefId = b.MainRefId;
+    alter table ES_DataRef add primary key (ObjType, ObjId, RefType, RefId, MainRefId);
   end if;
 end $d$;
 create index if not exists ES_DataRef_Ref on ES_DataRef (RefType, RefId);
@@ -90,9 +94,10 @@ create or replace view ES_v_DataDomain as select d.*,
 -- The references (those of the rules too) with the name of the object used (ObjName) and, for the
 -- kinds a template holds itself (lock, hide, notice and summary expressions: RefId is its RtId),
 -- the template (RtId); RtName, RefName and CreUId, which name the referring object, are filled by
--- the parts that own those objects.
+-- the parts that own those objects (A11). Made anew: RefName, a name, was an int before.
+drop view if exists ES_v_DataTableRef, ES_v_DataFieldRef, ES_v_DataRef;
 create or replace view ES_v_DataRef as select r.ObjType, r.ObjId, r.RefType, r.RefId, r.MainRefId, r.UpdTime,
-  coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(null as varchar(200)) as RtName, cast(null as int) as RefName,
+  coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(null as varchar(200)) as RtName, cast(null as varchar(200)) as RefName,
   cast(case when r.RefType in (7, 8, 14, 15, 18) then r.RefId end as varchar(20)) as RtId, cast(null as int) as CreUId
   from (select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
     union all select 1, DtId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Dt
