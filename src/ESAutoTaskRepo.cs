@@ -400,8 +400,8 @@ public partial class ESAutoTaskRepo : BOSet
     internal void RemoveOtherSches(int taskId) => ClearTaskSche(taskId);
 
     /// <summary>
-    /// The first step of ESQryRepo.RefreshSch: drops the task's pending plans whose time has come (the
-    /// run that just fired), so that the next plan is made after the latest one still ahead.
+    /// The first step of ESQryRepo.RefreshSch: drops the task's pending plans, so that the task keeps
+    /// the one plan RefreshSch then makes.
     /// </summary>
     public bool DeleteOutDated(int taskId)
     {
@@ -412,7 +412,6 @@ public partial class ESAutoTaskRepo : BOSet
             tSche.SetFilter("TaskId", taskId);
             tSche.SetFilter("Db", st.db);
             tSche.SetFilter("State", (int)Enum_TaskScheState.NotStart);
-            tSche.SetFilter("PTime", DateTime.Now, "<=");
             if (!tSche.Delete())
             {
                 this.ThrowError(tSche.ErrInfo);

@@ -209,9 +209,9 @@ public partial class cESM : BaseDBOperator
                 {
                     foreach(cESQry qry in qrys)
                     {
-                        // Reconnects with this.st, which here is the same object as oTmpSt, so the
+                        // Reconnects with oTmpSt (a copy of this.st naming the application), so the
                         // refresh runs against the current application.
-                        oQryRepo.Connect(this.st, "", "");
+                        oQryRepo.Connect(oTmpSt, "", "");
                         oQryRepo.RefreshSch(qry);
                     }
                 }

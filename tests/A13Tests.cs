@@ -238,15 +238,13 @@ public class A13Tests
 
     #region A13.J5 scheduled query reminders
     [Fact]
-    public void AReminderRunThatFiredMakesWayForTheNextPlan()
+    public void RefreshingAReminderDropsItsPendingPlansDueOrAhead()
     {
         var tasks = new ESAutoTaskRepo();
         tasks.Connect(Db.St);
-        DateTime next = DateTime.Now.AddDays(1);
-        Assert.True(tasks.NewSche(9130, DateTime.Now.AddMinutes(-5)) && tasks.NewSche(9130, next));
+        Assert.True(tasks.NewSche(9130, DateTime.Now.AddMinutes(-5)) && tasks.NewSche(9130, DateTime.Now.AddDays(1)));
         Assert.True(tasks.DeleteOutDated(9130), tasks.ErrDescription);
-        Assert.Equal(1, Count("select count(*) from ES_TaskSche where TaskId=9130", "ESSystem"));
-        Assert.Equal(next.ToString("yyyy-MM-dd HH:mm"), tasks.GetLastPTime(9130).ToString("yyyy-MM-dd HH:mm"));
+        Assert.Equal(0, Count("select count(*) from ES_TaskSche where TaskId=9130", "ESSystem"));
     }
     #endregion
 

@@ -320,14 +320,11 @@ public class A16SyncTests
         var sub = new ESSyncSetting { DB = db, UseSync = true, SyncRole = CESEnum_SyncRole.Subscriber, SubServerName = Uniq("sub"),
             DistServer = new ESDistServer { DistServerName = Uniq("dist"), DistServerIp = "10.0.0.9", DistServerPort = 9000, WinLogin = "u", WinPwd = "p", RootPath = @"D:\" + Uniq("dist") } };
         sub.Schedule.TimesOneDay = 1;
-        ESSyncSettingRepo repo = Sync();
-        Assert.True(repo.Save(sub), repo.ErrDescription);
-        sub = Sync().GetOne(sub.SyncId);
         var scopes = new ESSubscribeScopes();
         scopes.Add(t.RtId, new ESSubscribeScope { RtId = t.RtId, Direction = CESEnum_SyncDirection.Both, FilterDesc = n + "T.Qty>5" }, 0);
         sub.Scopes[0] = scopes;
-        repo = Sync();
-        Assert.True(repo.Save(sub), repo.ErrDescription);
+        ESSyncSettingRepo repo = Sync();
+        Assert.True(repo.Save(sub), repo.ErrDescription);   // saved once, with its scope (A16.J1: the scope's filter is compiled on the first save)
         try
         {
             Db.Exec($"insert into {n}T(ExcelServerRcId, Qty) values ('other', 9)", db);

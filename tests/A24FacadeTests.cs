@@ -103,13 +103,28 @@ public partial class A24FacadeTests
     public void PeriodicDutiesRunOverTheApplications()
     {
         App();
-        cESM m = Facade();
+        var q = new cESQry { Name = "a24 nightly" + Pubfunc.RandomNumberStr(5), No = "A24Q" + Pubfunc.RandomNumberStr(5), AutoRmd = true,
+            Schedule = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = DateTime.Today.AddHours(4), EndTime = DateTime.Today.AddHours(4) } };
+        var qrys = new ESQryRepo();
+        qrys.Connect(Db.St);
+        Assert.True(qrys.Save(ref q), qrys.ErrDescription);
+        CESTypeConnState sys = State(cESM.cstStaticConnSesId);
+        sys.db = "ESSystem";   // the server's facade (FacadeDuties)
+        cESM m = new cESM();
+        m.Connect(sys);
         Assert.True(m.SetNoticeState(), m.ErrDescription);
         Assert.True(m.SetLocks(), m.ErrDescription);
         m.RevokeAgent();
         Assert.Equal(0, m.ErrNumber);
         m.QryRefreshSch();
         Assert.Equal(0, m.ErrNumber);
+        // A15.J7: the query's task keeps one pending plan, in its application's database.
+        IESRecordset plans = Db.Query("select Db from ES_TaskSche where State = 0 and TaskId = " + q.TaskId, "ESSystem");
+        Assert.Equal(1, plans.rowCount);
+        Assert.Equal("ESApp", plans.get_fieldsText(0));
+        qrys = new ESQryRepo();
+        qrys.Connect(Db.St);
+        Assert.True(qrys.Delete(q), qrys.ErrDescription);
         Assert.True(m.AutoCommit(), m.ErrDescription);
         Assert.True(m.MakeReminderMails(), m.ErrDescription);
     }

@@ -680,6 +680,8 @@ namespace ESCore3
                 c = true;
             }
 
+            RefreshFilterSpecs(ref s);
+
             WriteSetting(s);
 
             if (!Add())
