@@ -465,7 +465,8 @@ public class A11RulesTests
         Db.Exec("create or replace function a11_tax(amt float, rate int) returns float language sql as 'select amt * rate / 100.0'");
         DataTable("a11_inv", "Amt", "No");
         var repo = R2<cRuleProceduresRepo>();
-        var rule = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureQry) { RtId = "rtP" + Run, RuleName = "tax", Op = "1", Dts = "a11_inv" };
+        cTmp x = A15Tests.Template("A11_PQ" + Run, "Tax");
+        var rule = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureQry) { RtId = x.RtId, RuleName = "tax", Op = "1", Dts = "a11_inv" };
         Assert.True(repo.GetSqlObjectInfo("a11_tax", ref rule), repo.ErrDescription);
         Assert.Equal(Enum_SqlObjectType.FN, rule.SqlObjectInfo.Type);
         Assert.Equal(new[] { "@amt", "@rate" }, rule.ParamSet.Select(p => p.Name));
@@ -473,6 +474,10 @@ public class A11RulesTests
         Assert.Equal("col", rule.SqlObjectInfo.RecordsetCols);
         rule.ParamSet.Item("@amt").InputExpr = "a11_inv.Amt";
         rule.ParamSet.Item("@rate").InputExpr = "8";
+        IESRecordset rtf = Db.Query($"select RtfId, RttId from ES_v_Rtfs where RtId='{x.RtId}'");
+        int fld = rtf.get_fieldsInt(0), rtt = rtf.get_fieldsInt(1);
+        rule.DtNameDest = "A11_PQ" + Run + "T";
+        rule.FillManner.Item("col").RtfIdDest = fld;
         rule.MakeDesc();
         Assert.True(repo.Add(ref rule), repo.ErrDescription);
         Assert.Contains("a11_tax", rule.RuleSpec);
@@ -480,12 +485,13 @@ public class A11RulesTests
         Assert.Equal("a11_tax", read.SqlObjectInfo.Name);
         Assert.Equal("8", read.ParamSet.Item("@rate").InputExpr);
         Assert.Single(R2<cRuleProceduresRepo>().GetList(rule.RuleId));
-        // Run through a facade, for a saved record and for an open form, an exec rule calls it with its values.
-        Db.Exec("insert into a11_inv (No, Amt) values ('i1', 100); drop table if exists a11_plog; create table a11_plog (v float); create or replace function a11_note(amt float) returns int language sql as 'insert into a11_plog values (amt); select 1'");
+        // Run through a facade, for a saved record and for an open form, an exec rule calls its procedure with its values.
+        Db.Exec("insert into a11_inv (No, Amt) values ('i1', 100); drop table if exists a11_plog; create table a11_plog (v float, w varchar(20)); drop function if exists a11_note; create or replace procedure a11_note(amt float, who varchar) language sql as 'insert into a11_plog values (amt, who)'");
         string rtId = A07JobTests.NewTmp("A11_P" + Run).RtId;
         var exec = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureExec) { RtId = rtId, RuleName = "note", Op = "1", Dts = "a11_inv" };
         Assert.True(repo.GetSqlObjectInfo("a11_note", ref exec), repo.ErrDescription);
         exec.ParamSet.Item("@amt").InputExpr = "7";
+        exec.ParamSet.Item("@who").InputExpr = "'k2'";
         Assert.True(repo.Add(ref exec), repo.ErrDescription);
         RuleUser();
         cESM m = RuleUserFacade("A11S5", "A11KEY5");
@@ -494,7 +500,22 @@ public class A11RulesTests
         string openIds = "", words = "", reSave = "";
         Assert.True(m.ExecURules(rules, rtId, "rcP1", ref openIds, ref words, ref reSave), m.ErrDescription);
         Assert.True(m.ExecURules(rules, rtId, "rcP2", ref openIds, ref words, ref reSave, "kkA11P"), m.ErrDescription);
-        Assert.Equal(2, Db.Query("select count(*) from a11_plog where v = 7").get_fieldsInt(0));
+        Assert.Equal(2, Db.Query("select count(*) from a11_plog where v = 7 and w = 'k2'").get_fieldsInt(0));
+        // The query rule, loaded by the agent of a form of its template, fills the form with what its function gives.
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0, total = 0;
+        bool logout = false, b = false;
+        m.xlFileFormat = CESEnum_fileFormat.xlsx;
+        Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        var agent = new cRuleAgent();
+        agent.Connect(Db.St, "", "A11KEY5");
+        agent.InitForApp(x.RtId, 1, rcId, kk, "", null, null, false);
+        agent.AppendRules(rule.RuleId);
+        cRuleBase popped = null;
+        agent.Pop(ref popped);
+        Assert.Equal(rule.RuleId, popped?.RuleId);
+        Assert.True(agent.ApplyQry(false, ref b, ref b, ref words, ref b, ref total), agent.ErrDescription);
+        Assert.Equal(8, DBHelper.CreateDba2Local("A11KEY5").ExecQuery($"select F{fld} from T{rtt} where kk='{kk}'", new cESParams()).get_fieldsInt(0));
 
         var none = new ESRule.cRuleProcedure();
         var bad = R2<cRuleProceduresRepo>();

@@ -113,7 +113,7 @@ namespace ESRule
         /// </summary>
         protected override void _PreCompile(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
         {
-            base.Init(st, this.Dts, "", replaceDtName, replaceFldNames);
+            base.Init(st, this.Dts, this.RtId, replaceDtName, replaceFldNames);
             if (!string.IsNullOrEmpty(this.DtNameDest))
             {
                 ESRtTable destTab = this.RtTables.Item(this.DtNameDest);

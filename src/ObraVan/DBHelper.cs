@@ -96,6 +96,7 @@ namespace ObraVan
             // An empty text for a number or date column is no value (as a synchronised record's null fields travel).
             if (value is string s && s.Length == 0 && (type == ESDataTypes.Int || type == ESDataTypes.Double || type == ESDataTypes.DateTime)) value = null;
             p.Set(idx, name, value is Enum ? Convert.ToInt32(value) : value ?? DBNull.Value, type);
+            p.Items[idx < 0 ? p.Items.Count - 1 : idx].Plain = b7;   // b7: SQL text (a function call, a list of literals) that MakeSql writes as it is
         }
 
         public static void SetColObject(ref cESParams p, string name, object value, ESDataTypes type, bool b5 = false, string op = null, bool b7 = false, int idx = -1) =>

@@ -40,14 +40,14 @@ namespace ObraVan
             }
         }
 
-        /// <summary>Replaces every &lt;name&gt; place with the literal of the parameter of that name.</summary>
+        /// <summary>Replaces every &lt;name&gt; place with the literal of the parameter of that name (a plain one's text as it is).</summary>
         public static string MakeSql(string sql, cESParams p, DBMSTypes dbms, string dsName = "")
         {
             if (p == null) return sql;
             foreach (cESParam x in p.Items.Where(i => i != null))
             {
                 string name = x.Name.Trim('<', '>');
-                sql = Regex.Replace(sql, "<" + Regex.Escape(name) + ">", m => Literal(x.Value), RegexOptions.IgnoreCase);
+                sql = Regex.Replace(sql, "<" + Regex.Escape(name) + ">", m => x.Plain ? Convert.ToString(x.Value, CultureInfo.InvariantCulture) : Literal(x.Value), RegexOptions.IgnoreCase);
             }
             return sql;
         }

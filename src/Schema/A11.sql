@@ -95,11 +95,17 @@ declare
     where table_name = 'es_v_rtfs' and column_name = 'specialbasetype') then 'f.FldName, f.BaseType, f.HeadMark, f.SheetId, f.PicType, 0 as SpecialBaseType'
     else 'f.FldName, f.BaseType, f.HeadMark, f.SheetId, f.PicType, f.SpecialBaseType' end;
 begin
+  -- The query rules' view gives the procedure-query rules (type 16) too, as the rule agent reads them (cRuleQryRepo).
   execute 'create or replace view ES_v_RuleQry as select r.*, q.RttIdDest, q.SDts, q.JoinCond, q.SortFlds, q.InputVars, q.IsDistinct, q.TopN,
     q.ExecCondition, q.ExecConSpec, q.IfClearDataFld, q.IfDelRow, q.FillIfNotMatch, q.FillAtTop, q.IfReOrder, q.DistinctFromSelf,
     q.HInterval, q.IntervalUnit, q.StartCondText, q.StartCondSpec, q.StopCondText, q.StopCondSpec, q.StopCondJudgeAt, q.CaxDocType,
     q.CaxDts, q.CaxDtNames, q.OptimizedManualSelection, q.Optimized, q.OrdBySpec, q.OrdBy, q.PageSize, q.IsNullLock, q.IsUnLock,
-    t.DtName, t.Style from ES_Rules r join ES_RuleQry q on q.RuleId = r.RuleId left join ' || rtt || ' t on t.RttId = q.RttIdDest';
+    t.DtName, t.Style from ES_Rules r join ES_RuleQry q on q.RuleId = r.RuleId left join ' || rtt || ' t on t.RttId = q.RttIdDest
+    union all select r.*, p.RttIdDest, p.SDts, p.JoinCond, cast(null as varchar(4000)), cast(null as varchar(500)), 0, 0, cast(null as varchar(1500)),
+    cast(null as varchar(1500)), p.IfClearDataFld, p.IfDelRow, p.FillIfNotMatch, p.FillAtTop, 0, 0, p.HInterval, p.IntervalUnit, p.StartCondText,
+    p.StartCondSpec, p.StopCondText, p.StopCondSpec, p.StopCondJudgeAt, 0, cast(null as varchar(500)), cast(null as varchar(500)), 0, 0,
+    cast(null as varchar(3000)), 0, 0, 0, 0, t.DtName, t.Style from ES_Rules r join ES_RuleProcedure p on p.RuleId = r.RuleId
+    left join ' || rtt || ' t on t.RttId = p.RttIdDest where r.RuleType = 16';
   execute 'create or replace view ES_v_RuleProcedure as select r.*, p.ProcedureName, p.SqlObjectType, p.RecordsetCols, p.RttIdDest, p.SDts,
     p.JoinCond, p.IfClearDataFld, p.IfDelRow, p.FillIfNotMatch, p.FillAtTop, t.DtName, t.Style, p.HInterval, p.IntervalUnit,
     p.StartCondText, p.StartCondSpec, p.StopCondText, p.StopCondSpec, p.StopCondJudgeAt

@@ -70,6 +70,16 @@ namespace SqlServerStandIn
 
         internal void Run(string sql) { using (var c = new NpgsqlCommand(sql, pg)) c.ExecuteNonQuery(); }
 
+        /// <summary>Whether name is a procedure of the search path (PostgreSQL calls it; a function is selected from).</summary>
+        internal bool IsProcedure(string name)
+        {
+            using (var c = new NpgsqlCommand("select prokind = 'p' from pg_proc where oid = to_regproc(@n)", pg))
+            {
+                c.Parameters.AddWithValue("n", name);
+                return c.ExecuteScalar() is bool b && b;
+            }
+        }
+
         protected override DbTransaction BeginDbTransaction(IsolationLevel il)
         {
             Tx = new StandInTransaction(this, il == IsolationLevel.Unspecified ? pg.BeginTransaction() : pg.BeginTransaction(il));
@@ -146,6 +156,7 @@ namespace SqlServerStandIn
                 text = "exec " + text + " " + string.Join(",", new string[holder.Parameters.Count].Select(_ => "?"));
             // Text that begins with "-- postgresql" is PostgreSQL's own (the schema files): it is sent as it is.
             int n = 0;
+            TSql.IsProcedure = Conn.IsProcedure;
             string sql = text.StartsWith(PostgreSqlMark, StringComparison.Ordinal) ? text : TSql.Rewrite(text, "@__p", out n);
             var c = new NpgsqlCommand(sql, Conn.Inner) { CommandTimeout = CommandTimeout };
             if (n > holder.Parameters.Count)

@@ -422,7 +422,10 @@ namespace SqlServerStandIn
             l.InsertRange(i, outp);
         }
 
-        /// <summary>"exec p a,b" and a bare "p ?,?" at statement start -> "select * from p(a,b)"; "@x=v" arguments -> "x => v".</summary>
+        /// <summary>Tells whether a name, as PostgreSQL reads it, is a procedure (the connection rewriting on this thread sets it).</summary>
+        [ThreadStatic] public static Func<string, bool> IsProcedure;
+
+        /// <summary>"exec p a,b" and a bare "p ?,?" at statement start -> "select * from p(a,b)", "call p(a,b)" for a procedure; "@x=v" arguments -> "x => v".</summary>
         static List<T> Exec(List<T> l)
         {
             int s = 0;
@@ -434,7 +437,7 @@ namespace SqlServerStandIn
             }
             else return l;
             int a = s + 1; while (a + 1 < l.Count && l[a].Op(".")) a += 2;
-            var r = new List<T> { W("select * from", l[0].Pre) };
+            var r = new List<T> { W(IsProcedure?.Invoke(string.Concat(l.GetRange(s, a - s).Select(t => t.S))) == true ? "call" : "select * from", l[0].Pre) };
             r.AddRange(l.GetRange(s, a - s)); r[1].Pre = " ";
             r.Add(O("("));
             r.AddRange(l.Skip(a));
