@@ -239,7 +239,8 @@ public partial class ESTmpWordRepo : cBORepo
     void WriteTmpWord(ref ESTmpWord x, string fileName = "")
     {
         cBO bo = x;
-        _SetBO0(ref bo);
+        // A new template's designers (its creator) are added with it; an update leaves them as stored.
+        _SetBO0(ref bo, false, !x.ExistsInDB);
         int iRow = 0;
 
         BOTable dt = SubTable("ES_TmpWord");
@@ -1579,6 +1580,9 @@ public partial class ESTmpWordRepo : cBORepo
         bool InTrans = false;
         try
         {
+            // UpdAcl rewrites the designers too: they are taken as stored, so only the ACLs change.
+            x.DesignAcl.Clear();
+            GetDesigners(ref x, x.RtName);
             cBO bo = x;
 
             // BeginTrans

@@ -252,8 +252,13 @@ public class A08JobTests
 
         ESTmpWord y = Repo().GetOne(x.RtId);
         Repo().GetDesigners(ref y, y.RtName);
+        Assert.Equal(1, y.DesignAcl.Count); // the creator
+        y.DesignAcl.Add(new cBODesignAci { DesignerId = 601, DesignerName = "u601", Qry = true });
         Assert.True(Repo().SetDesigners(y));
-        Assert.True(Repo().SetAcl(ref y));
+        // Rights set on the template as GetOne reads it (without its designers) keep the designers.
+        ESTmpWord z = Repo().GetOne(x.RtId);
+        Assert.True(Repo().SetAcl(ref z));
+        Assert.Equal(2, Db.Query($"select count(*) from ES_DesignAcl where ObjId={x.ObjId}").get_fieldsInt(0));
     }
 
     // A08.J6: a document is named by the template's rule, or by the default one when the rule is empty.
