@@ -529,7 +529,7 @@ public partial class ESQryRepo : cBORepo
             ClearValuesAndFilter();
             BOTable t = SubTable("ES_StdQry");
             t.SetFilter("StdId", id);
-            string subTables = SubTablesToGet_() + (withFld ? ",ES_StdFld" : "");
+            string subTables = SubTablesToGet_() + ",ES_DesignAcl" + (withFld ? ",ES_StdFld" : "");
             // Group mode ignores the user filter, so all rights rows are loaded.
             if (userId != 0 && !isGrp)
             {
@@ -564,7 +564,7 @@ public partial class ESQryRepo : cBORepo
             MainTable.SetFilter("ObjId", objId);
 
             // The field table is added only when fields are wanted.
-            string subTables = SubTablesToGet_() + (withFld ? ",ES_StdFld" : "");
+            string subTables = SubTablesToGet_() + ",ES_DesignAcl" + (withFld ? ",ES_StdFld" : "");
 
             if (!GetOne(false, subTables))
                 return null;

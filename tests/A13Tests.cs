@@ -311,6 +311,7 @@ public class A13Tests
         q.AddFld(new cESQryFld { FldId = 913102, FldName = "Qty", DtId = 9131, BaseType = CESEnum_BaseType.esBaseTypeNum });
         ESQryRepo repo = Qrys();
         Assert.True(repo.Save(ref q), repo.ErrDescription);
+        Db.Exec($"insert into ES_DesignAcl (UserId, ObjId, Dgn) values (1, {q.ObjId}, 1)");
 
         cESQry read = Qrys().GetOne(q.Id);
         Assert.Equal("a13 stock", read.Name);
@@ -352,6 +353,7 @@ public class A13Tests
         repo = Qrys();
         Assert.True(repo.UpdateAcl(ref read), repo.ErrDescription);
         Assert.Equal(1, Count("select count(*) from ES_Acl where ObjId = " + read.ObjId));
+        Assert.Equal(1, Count("select count(*) from ES_DesignAcl where ObjId = " + read.ObjId));
         repo = Qrys();
         Assert.True(repo.Delete(read), repo.ErrDescription);
         Assert.Equal(0, Count("select count(*) from ES_StdQry where StdId = " + q.Id));
