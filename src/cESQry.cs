@@ -97,10 +97,12 @@ public class cESQry : cBO
             GrpSpec = HasGrp ? Parse(st, Ds.DtName, Ds.DtFilter, true, m_flds.Where(f => f.IsGrp), replaceDtName, replaceFldNames, rela) : "";
             foreach (cESQrySubTab t in m_subTabs)
             {
-                string cond = t.JoinCond ?? "";
-                if (!string.IsNullOrEmpty(Ds.DtFilter))
-                    cond = cond == "" ? Ds.DtFilter : "(" + cond + ") " + GetErrMsg(6306) + " (" + Ds.DtFilter + ")";
-                t.Expr = Parse(st, Ds.DtName + "," + t.DtName, cond, t.IsDistinct, t.Flds.Cast<cESQryFld>(), replaceDtName, replaceFldNames, rela);
+                // ESQryRepo takes a sub-table without JoinCond pairs as joined by its sql's where: the text
+                // between " where " and the last quote, so the sql is the spec's last attribute.
+                var spec = new XmlDocument();
+                spec.LoadXml(Parse(st, Ds.DtName + "," + t.DtName, Ds.DtFilter, t.IsDistinct, t.Flds.Cast<cESQryFld>(), replaceDtName, replaceFldNames, rela, t.JoinCond));
+                spec.DocumentElement.Attributes.Append(spec.DocumentElement.GetAttributeNode("sql"));
+                t.Expr = spec.OuterXml;
             }
             m_rela = rela;
         }
@@ -112,9 +114,10 @@ public class cESQry : cBO
     }
 
     private string Parse(CESTypeConnState st, string dts, string filter, bool distinct, IEnumerable<cESQryFld> flds,
-        string replaceDtName, string replaceFldNames, ESType_RuleRelation rela)
+        string replaceDtName, string replaceFldNames, ESType_RuleRelation rela, string joinCond = "")
     {
         var r = new cRuleQry();
+        r.JoinCond = joinCond ?? "";
         r.RuleName = Name;
         r.RuleType = Enum_RuleType.eRuleQrySimple;
         r.Dts = dts;
@@ -132,10 +135,11 @@ public class cESQry : cBO
         }
         string spec = r.GetSpec_(st, replaceDtName, replaceFldNames);
         if (string.IsNullOrEmpty(spec)) throw new ESProgException(r.ErrInfo.ErrDescription, r.ErrInfo.ErrNumber);
-        Pubfunc.f_appItemToList(r.Rela.RelaDataTables, ref rela.RelaDataTables);
-        Pubfunc.f_appItemToList(r.Rela.RelaDataFields, ref rela.RelaDataFields);
-        Pubfunc.f_appItemToList(r.Rela.RelaRtts, ref rela.RelaRtts);
-        Pubfunc.f_appItemToList(r.Rela.RelaRtfs, ref rela.RelaRtfs);
+        // Item by item: each list holds several ids, and a table or field read by two parts is referred to once.
+        foreach (string s in r.Rela.RelaDataTables.Split(',')) Pubfunc.f_appItemToList(s, ref rela.RelaDataTables);
+        foreach (string s in r.Rela.RelaDataFields.Split(',')) Pubfunc.f_appItemToList(s, ref rela.RelaDataFields);
+        foreach (string s in r.Rela.RelaRtts.Split(',')) Pubfunc.f_appItemToList(s, ref rela.RelaRtts);
+        foreach (string s in r.Rela.RelaRtfs.Split(',')) Pubfunc.f_appItemToList(s, ref rela.RelaRtfs);
         return spec;
     }
     #endregion

@@ -300,7 +300,7 @@ public class A13Tests
     public void AQueryIsDefinedRunByPagesGivenRightsAndDeleted()
     {
         Db.Exec("drop table if exists a13_stock; create table a13_stock (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50), Qty float);"
-            + "insert into a13_stock (Item, Qty) values ('a', 1), ('b', 5), ('c', 9);"
+            + "insert into a13_stock (ExcelServerRcId, Item, Qty) values ('r1', 'a', 1), ('r2', 'b', 5), ('r3', 'c', 9);"
             + "delete from ES_DataField where DtId = 9131; delete from ES_DataTable where DtId = 9131;"
             + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9131, 'a13_stock', 'a13_stock', 1);"
             + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913101, 9131, 'Item', 'Item', 1, 1, 'varchar'), (913102, 9131, 'Qty', 'Qty', 2, 2, 'float')");
@@ -340,7 +340,7 @@ public class A13Tests
 
         // A keyword search limited to an aliased column of a sub table tests that column.
         Db.Exec("drop table if exists a13_lot; create table a13_lot (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50), Lot varchar(20));"
-            + "insert into a13_lot (Item, Lot) values ('a', 'L1'), ('b', 'L2'); delete from ES_DataField where DtId = 9132; delete from ES_DataTable where DtId = 9132;"
+            + "insert into a13_lot (ExcelServerRcId, Item, Lot) values ('r1', 'a', 'L1'), ('r2', 'b', 'L2'); delete from ES_DataField where DtId = 9132; delete from ES_DataTable where DtId = 9132;"
             + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9132, 'a13_lot', 'a13_lot', 1);"
             + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913201, 9132, 'Lot', 'Lot', 1, 1, 'varchar')");
         read.AddSubTab(new cESQrySubTab { DtName = "a13_lot", DtId = 9132 });
@@ -349,6 +349,17 @@ public class A13Tests
         Assert.True(repo.Save(ref read), repo.ErrDescription);
         Assert.NotNull(Qrys().GetData(read, ref total, ref hidden, 0, 1, keyword: "L9", likeFlds: "a13_lot.Batch"));
         Assert.Equal(0, total);
+        // The sub table joined by its join pairs, then as a template's own detail table (joined on the record).
+        read.SubTabs[0].JoinCond = "<join><i left='a13_stock.Item' op='=' right='a13_lot.Item'/></join>";
+        Assert.True((repo = Qrys()).Save(ref read), repo.ErrDescription);
+        Assert.True((repo = Qrys()).GetData(read, ref total, ref hidden, 0, 1, keyword: "L2", likeFlds: "a13_lot.Batch") != null, repo.ErrDescription);
+        Assert.Equal(1, total);
+        Db.Exec("delete from ES_Rtts where RttId in (9131, 9132); insert into ES_Rtts (RttId, RtId, DtId) values (9131, 'A13RT.1', 9131), (9132, 'A13RT.1', 9132)");
+        read.SubTabs[0].JoinCond = "";
+        Assert.True((repo = Qrys()).Save(ref read), repo.ErrDescription);
+        Assert.True((repo = Qrys()).GetData(read, ref total, ref hidden, 0, 1, keyword: "L2", likeFlds: "a13_lot.Batch") != null, repo.ErrDescription);
+        Assert.Equal(1, total);
+        Db.Exec("delete from ES_Rtts where RttId in (9131, 9132)");
         read.Acl.Add(new cBOAci { AuthBy = 1, UserId = 1, R = true });
         repo = Qrys();
         Assert.True(repo.UpdateAcl(ref read), repo.ErrDescription);
