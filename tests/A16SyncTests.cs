@@ -324,8 +324,13 @@ public class A16SyncTests
         Assert.True(repo.Save(sub), repo.ErrDescription);
         sub = Sync().GetOne(sub.SyncId);
         var scopes = new ESSubscribeScopes();
-        scopes.Add(t.RtId, new ESSubscribeScope { RtId = t.RtId, Direction = CESEnum_SyncDirection.Both, FilterDesc = n + "T.Qty>5" }, 0);
+        scopes.Add(t.RtId, new ESSubscribeScope { RtId = t.RtId, Direction = CESEnum_SyncDirection.Both, FilterDesc = n + "T.NoQty>5" }, 0);
         sub.Scopes[0] = scopes;
+        repo = Sync();
+        // A field its table lacks is refused when the filter is compiled, not when a record is saved.
+        Assert.False(repo.Save(sub));
+        Assert.Contains("unknown_field " + n + "T.NoQty", repo.ErrDescription);
+        scopes.Item(t.RtId).FilterDesc = n + "T.Qty>5 and " + n + "T.ExcelServerRcId<>''";
         repo = Sync();
         Assert.True(repo.Save(sub), repo.ErrDescription);
         try

@@ -91,13 +91,15 @@ namespace ClESRule
 
         /// <summary>
         /// Checks expr and gives its parsed form in parsed. False, with ErrDescription set, when it
-        /// cannot be parsed, uses a table it may not use or does not yield type.
+        /// cannot be parsed, uses a table it may not use or a field its table lacks, or does not yield type.
         /// </summary>
         public bool Verify(ESRuleDataType type, string expr, ref string parsed)
         {
             ErrDescription = "";
             Server_();
-            string p = m_server.Parse(expr, type.Value, m_dts, out string err);
+            // A field is checked on a table that ES_DataTable holds (others, such as a CAX dictionary's classes, are not).
+            string p = m_server.Parse(expr, type.Value, m_dts, out string err, m_dba == null ? null : (Func<string, string, bool>)((t, f) =>
+                Id("select DtId from ES_DataTable where DtName=?", t) == 0 || Id("select count(*) from ES_v_DataField where DtName=? and lower(FldName)=lower(?)", t, f) != 0));
             if (p == null)
             {
                 ErrDescription = err;

@@ -40,10 +40,11 @@ namespace ExpressionServerStandIn
 
         /// <summary>
         /// Parses expr into its tree (an XML string). tables, when not empty, are the data tables
-        /// the expression may use. expected is the type it must yield. Null with error set when it
-        /// cannot be parsed or does not fit.
+        /// the expression may use. expected is the type it must yield. hasField, when given, tells
+        /// whether a data table has a field (its system columns, ExcelServer*, it always has). Null
+        /// with error set when it cannot be parsed or does not fit.
         /// </summary>
-        public string Parse(string expr, int expected, ICollection<string> tables, out string error)
+        public string Parse(string expr, int expected, ICollection<string> tables, out string error, Func<string, string, bool> hasField = null)
         {
             error = "";
             try
@@ -59,6 +60,8 @@ namespace ExpressionServerStandIn
                 foreach (XmlElement f in e.SelectNodes("descendant-or-self::n[@k='fld']"))
                     if (tables != null && tables.Count > 0 && !tables.Contains(f.GetAttribute("t"), StringComparer.OrdinalIgnoreCase))
                         throw new FormatException("unknown_table " + f.GetAttribute("t"));
+                    else if (hasField != null && !f.GetAttribute("f").StartsWith("ExcelServer", StringComparison.OrdinalIgnoreCase) && !hasField(f.GetAttribute("t"), f.GetAttribute("f")))
+                        throw new FormatException("unknown_field " + f.GetAttribute("t") + "." + f.GetAttribute("f"));
                 int rt = TypeOf(e);
                 if (expected == Logic && rt != Logic && rt != Any) { error = "not_a_condition " + expr; return null; }
                 if (expected != Logic && expected != Any && rt == Logic) { error = "condition_not_value " + expr; return null; }
