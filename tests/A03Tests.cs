@@ -315,8 +315,16 @@ public class A03Tests
         var twin = new ESAddPropSetting { Name = "Badge", DtId = dtId, RealName = "[APF02]" };
         Assert.False(Db.Repo<ESAddPropSettingRepo>().Save(ref twin));
 
-        Db.Exec("insert into ES_UserAddProp(UserId, APF01) values (9902, 'B-7')");
-        Assert.True(Db.Repo<ESAddPropSettingRepo>().Delete(badge.Id.ToString(), "[APF01]"));
+        Db.Exec("insert into ES_UserAddProp(UserId, APF01, APF02, APF03) values (9902, 'B-7', '', '')");
+        // A number or date property over slots users saved '' in: as on SQL Server, '' becomes 0 and 1900-01-01.
+        var grade = new ESAddPropSetting { Name = "Grade", DtId = dtId, No = 2, BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int", RealName = "[APF02]" };
+        var since = new ESAddPropSetting { Name = "Since", DtId = dtId, No = 3, BaseType = CESEnum_BaseType.esBaseTypeDate, InnerType = "datetime", RealName = "[APF03]" };
+        repo = Db.Repo<ESAddPropSettingRepo>();
+        Assert.True(repo.Save(ref grade), repo.ErrDescription);
+        repo = Db.Repo<ESAddPropSettingRepo>();
+        Assert.True(repo.Save(ref since), repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = 9902 and APF02 = 0 and APF03 = '1900-01-01'"));
+        Assert.True(Db.Repo<ESAddPropSettingRepo>().Delete(badge.Id + "," + grade.Id + "," + since.Id, "[APF01],[APF02],[APF03]"));
         Assert.Equal(0, Count("select count(*) from ES_DataField where FldId = " + badge.Id));
         Assert.Equal(0, Count("select count(*) from ES_UserAddPropSetting where FldId = " + badge.Id));
         Assert.Equal(1, Count("select count(*) from ES_UserAddProp where UserId = 9902 and APF01 is null"));

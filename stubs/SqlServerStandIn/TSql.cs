@@ -374,8 +374,11 @@ namespace SqlServerStandIn
             var r = l.GetRange(0, a + 2);
             r.Add(W("type"));
             r.AddRange(type);
-            r.Add(W("using " + l[a + 1].S + "::"));
+            // SQL Server makes '' (or blanks) 0 in a whole or floating number (a decimal refuses it) and 1900-01-01 in a date (the type is mapped already).
+            string ty = type[0].S.ToLowerInvariant(), zero = ty.Contains("int") || ty == "float" || ty == "real" || ty.EndsWith("money") ? "'0'" : ty == "timestamp" || ty == "date" ? "'1900-01-01'" : null;
+            r.Add(W("using " + (zero != null ? "case when trim(" + l[a + 1].S + "::text) = '' then " + zero + " else " : "") + l[a + 1].S + "::"));
             r.AddRange(type.Select((t, i) => new T(t.Kind, t.S) { Pre = i == 0 ? "" : t.Pre }));
+            if (zero != null) r.Add(W("end"));
             if (nul != null) { r.Add(O(",")); r.Add(W("alter column " + l[a + 1].S + " " + nul)); }
             return r;
         }
