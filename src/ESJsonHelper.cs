@@ -18,9 +18,9 @@ public static class ESJsonHelper
     }
 
     /// <summary>
-    /// Every value at path, one per element of its arrays, as text. prns gets, for each value, the
-    /// row number (1-based, in the order of all its rows) of the enclosing array element one level up,
-    /// or 1 when the path has only one array.
+    /// Every value at path, one per element of its arrays (null for an element without it), as text.
+    /// prns gets, for each value, the row number (1-based, in the order of all its rows) of the
+    /// enclosing array element one level up, or 1 when the path has only one array.
     /// </summary>
     public static List<object> JsonSelectToken_n_String(string json, string path, ref List<int> prns)
     {
@@ -28,11 +28,13 @@ public static class ESJsonHelper
         if (string.IsNullOrEmpty(json) || string.IsNullOrEmpty(path)) return ret;
         JToken root = JToken.Parse(json);
         string all = path.Replace("[0]", "[*]");
-        List<JToken> values = root.SelectTokens(all).ToList();
-        ret.AddRange(values.Select(Text));
+        int last = all.LastIndexOf("[*]");
+        // The elements of the innermost array; the rest of the path is read in each of them.
+        List<JToken> values = root.SelectTokens(last < 0 ? all : all.Substring(0, last + 3)).ToList();
+        string rest = last < 0 ? "" : all.Substring(last + 3).TrimStart('.');
+        ret.AddRange(values.Select(v => rest == "" ? Text(v) : v.SelectToken(rest) is JToken t ? Text(t) : null));
         if (prns == null) return ret;
         prns.Clear();
-        int last = all.LastIndexOf("[*]");
         int parentEnd = last > 0 ? all.LastIndexOf("[*]", last - 1) : -1;
         List<JToken> parents = parentEnd >= 0 ? root.SelectTokens(all.Substring(0, parentEnd + 3)).ToList() : new List<JToken>();
         foreach (JToken v in values)

@@ -246,6 +246,14 @@ public class A12Tests
         Assert.Equal(new[] { 1, 1 }, prns);
         Assert.Equal(new object[] { "bolt", "nut", "pin" }, ESJsonHelper.JsonSelectToken_n_String(resp, "orders[0].lines[0].item", ref prns));
         Assert.Equal(new[] { 1, 1, 2 }, prns);
+        // Kept by the job: an element lacking a member has null there, and its other members stay on its row.
+        string name = "a12_" + Pubfunc.RandomString(5).ToLower();
+        ESWebApi api = StockApi(name, true);
+        Assert.True(Db.Repo<ESWebApiRepo>().Add(ref api));
+        var repo = Db.Repo<ESWebApiRepo>();
+        Assert.True(repo.SaveResp2DB(api, "{\"rows\":[{\"qty\":1},{\"item\":\"nut\",\"qty\":2}]}", "rc1"), repo.ErrDescription);
+        Assert.Equal(1, Count($"select count(*) from {name}_r where item is null and qty = 1"));
+        Assert.Equal(1, Count($"select count(*) from {name}_r where item = 'nut' and qty = 2"));
     }
     #endregion
 
