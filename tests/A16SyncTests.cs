@@ -321,9 +321,14 @@ public class A16SyncTests
             DistServer = new ESDistServer { DistServerName = Uniq("dist"), DistServerIp = "10.0.0.9", DistServerPort = 9000, WinLogin = "u", WinPwd = "p", RootPath = @"D:\" + Uniq("dist") } };
         sub.Schedule.TimesOneDay = 1;
         var scopes = new ESSubscribeScopes();
-        scopes.Add(t.RtId, new ESSubscribeScope { RtId = t.RtId, Direction = CESEnum_SyncDirection.Both, FilterDesc = n + "T.Qty>5" }, 0);
+        scopes.Add(t.RtId, new ESSubscribeScope { RtId = t.RtId, Direction = CESEnum_SyncDirection.Both, FilterDesc = n + "T.NoQty>5" }, 0);
         sub.Scopes[0] = scopes;
         ESSyncSettingRepo repo = Sync();
+        // A field its table lacks is refused when the filter is compiled, not when a record is saved.
+        Assert.False(repo.Save(sub));
+        Assert.Contains("unknown_field " + n + "T.NoQty", repo.ErrDescription);
+        scopes.Item(t.RtId).FilterDesc = n + "T.Qty>5 and " + n + "T.ExcelServerRcId<>''";
+        repo = Sync();
         Assert.True(repo.Save(sub), repo.ErrDescription);   // saved once, with its scope (A16.J1: the scope's filter is compiled on the first save)
         try
         {
