@@ -17,6 +17,7 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        if (args.Length == 4 && args[0] == "ldap") return ServerDuties.ImportLdap(args[1], args[2], int.Parse(args[3]));   // the child process of an LDAP import
         ServerIni ini = DBHelper.Settings;
         UseProgramDirectory();
         ESSchemaInstaller.Install(ini.Get("appDbs").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
@@ -133,7 +134,7 @@ public static class Program
     }
 
     /// <summary>The connection state of the server's own duties: the system database.</summary>
-    private static CESTypeConnState DutyState()
+    internal static CESTypeConnState DutyState()
     {
         var st = new CESTypeConnState { db = "ESSystem", server = "127.0.0.1", port = DBHelper.Settings.listenPort };   // the duties' operation messages come here
         st.loginInfo.userName = "ESServer";

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Xml;
 using ESCore3;
 using ezCORE3;
@@ -127,13 +129,35 @@ public static class ServerDuties
         return repo.Exec(plan) ? null : repo.ErrDescription;
     }
 
-    /// <summary>Imports the users of the directory of the task's database (ESSyncLdapRepo.LdapTimingSync).</summary>
+    /// <summary>
+    /// Imports the users of the directory of the task's database in a child process (ESServer.exe ldap, ImportLdap)
+    /// given this process's settings file: Mono's directory reader can end the process it reads in (a finalized
+    /// LdapConnection throws on the finalizer thread), and then only this run fails.
+    /// </summary>
     public static string RunLdapImport(ESAutoTask task, CESTypeConnState st)
     {
+        var start = new ProcessStartInfo(typeof(Program).Assembly.Location, $"ldap \"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.ini")}\" \"{st.db}\" {task.Id}")
+        { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process child = Process.Start(start))
+        {
+            string err = child.StandardOutput.ReadToEnd();
+            child.WaitForExit();
+            return child.ExitCode == 0 ? null : child.ExitCode == 1 && err != "" ? err : "the LDAP import ended with exit code " + child.ExitCode;   // a crashed child's report is no message
+        }
+    }
+
+    /// <summary>The child process of RunLdapImport: imports the users of the directory (ESSyncLdapRepo.LdapTimingSync) and writes what went wrong.</summary>
+    public static int ImportLdap(string settings, string db, int taskId)
+    {
+        DBHelper.Settings.Read(settings);
+        CESTypeConnState st = Program.DutyState();
+        st.db = db;
         var repo = new ESSyncLdapRepo();
         repo.Connect(st);
         ESSyncLdap ldap = null;
-        return repo.LdapTimingSync(task.Id, ref ldap) ? null : repo.ErrDescription;
+        if (repo.LdapTimingSync(taskId, ref ldap)) return 0;
+        Console.Write(repo.ErrDescription);
+        return 1;
     }
 
     /// <summary>

@@ -383,7 +383,21 @@ public class A16SyncTests
 
         Assert.Contains(repo.GetAll(), x => x.Id == task.Id);
 
-        Assert.Null(ServerDuties.RunLdapImport(task, Db.St));
+        // The server's task duty imports in a child process: a run whose process ends abnormally (as Mono's directory
+        // reader can end it; here the child's runtime refuses to start) fails, and the next run goes on.
+        Program.TaskRunners[CESEnum_AutoTaskType.Ldap] = ServerDuties.RunLdapImport;
+        try
+        {
+            Environment.SetEnvironmentVariable("MONO_ENV_OPTIONS", "--no-such-option");
+            Assert.StartsWith("Fail ", A15Tests.RunByServer(task.Id));
+            Environment.SetEnvironmentVariable("MONO_ENV_OPTIONS", null);
+            Assert.Equal("Done ", A15Tests.RunByServer(task.Id));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MONO_ENV_OPTIONS", null);
+            Program.TaskRunners.Remove(CESEnum_AutoTaskType.Ldap);
+        }
         Assert.Equal(2, Db.Query("select count(*) from ES_User where LdDn like '%dc=es,dc=test'").get_fieldsInt(0));   // ann and bob; carl's account is disabled
         Assert.True(repo.Delete(task.Id), repo.ErrDescription);
     }
