@@ -340,7 +340,7 @@ public class A13Tests
         Db.Exec("drop table if exists a13_lot; create table a13_lot (ExcelServerRcId varchar(20), ExcelServerRn int, Item varchar(50), Lot varchar(20));"
             + "insert into a13_lot (ExcelServerRcId, Item, Lot) values ('r1', 'a', 'L1'), ('r2', 'b', 'L2'); delete from ES_DataField where DtId = 9132; delete from ES_DataTable where DtId = 9132;"
             + "insert into ES_DataTable (DtId, DtName, RealName, State) values (9132, 'a13_lot', 'a13_lot', 1);"
-            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913201, 9132, 'Lot', 'Lot', 1, 1, 'varchar')");
+            + "insert into ES_DataField (FldId, DtId, FldName, RealName, BaseType, FldNo, DataType) values (913201, 9132, 'Lot', 'Lot', 1, 1, 'varchar'), (913202, 9132, 'Item', 'Item', 1, 2, 'varchar')");
         read.AddSubTab(new cESQrySubTab { DtName = "a13_lot", DtId = 9132 });
         read.AddSubTabFld(9132, new cESQryFld { FldId = 913201, FldName = "Lot", RealName = "Lot", Alias = "Batch", DtId = 9132, IsFilter = true, BaseType = CESEnum_BaseType.esBaseTypeString });
         repo = Qrys();
