@@ -100,8 +100,27 @@ public class cRuleBase : BOItem
     #region parts of the spec
     /// <summary>The execution condition compiled into the spec (its cond part).</summary>
     public string ExecCondSpec => SpecPart("cond", true);
-    /// <summary>The parameter part of a procedure rule's spec.</summary>
-    public string RuleSpec_proc => SpecPart("specParam", false);
+    /// <summary>
+    /// The parameter part of a procedure rule's spec: its queries for a form open in the client and
+    /// for a saved record (specParam usedb 0 and 1) as specs, which the rule agent picks from as from the rule's.
+    /// </summary>
+    public string RuleSpec_proc
+    {
+        get
+        {
+            if (SpecPart("specParam", false) == "") return "";
+            var doc = new XmlDocument();
+            doc.LoadXml(RuleSpec);
+            XmlElement specs = doc.CreateElement("specs");
+            foreach (XmlElement n in doc.DocumentElement.SelectNodes("specParam"))
+            {
+                XmlElement spec = (XmlElement)specs.AppendChild(doc.CreateElement("spec"));
+                foreach (XmlAttribute a in n.Attributes) spec.SetAttribute(a.Name, a.Value);
+                spec.InnerXml = n.InnerXml;
+            }
+            return specs.OuterXml;
+        }
+    }
     /// <summary>The request part of a web-API rule's spec.</summary>
     public string RuleSpec_sync => SpecPart("specReq", false);
 
@@ -121,6 +140,9 @@ public class cRuleBase : BOItem
     public ESDBTables DBTables = new ESDBTables();
     /// <summary>The tables of the rule's template, loaded by Init.</summary>
     public ESRtTables RtTables = new ESRtTables();
+    /// <summary>The tables of the rule's own template (RtId), read when a spec first reads the open form's rows (see FormRows_); and those it reads.</summary>
+    private ESRtTables m_oFormTables;
+    private readonly List<ESRtTable> m_oFormTabs = new List<ESRtTable>();
     protected internal CESExpresstion m_oExp = new CESExpresstion();
     protected CESTypeConnState m_oConnState;
     /// <summary>The parsed expressions of the current compile.</summary>
@@ -252,6 +274,7 @@ public class cRuleBase : BOItem
             if (RtTables == null) throw new ESProgException(rtRepo.ErrDescription);
         }
         m_oExp.SetDts(dts);
+        m_oFormTables = null;
         ClearAllExpr_();
         Rela.Clear();
     }
@@ -286,6 +309,7 @@ public class cRuleBase : BOItem
     protected void ClearAllExpr_()
     {
         m_oAllExpr = m_oDoc.CreateElement("root");
+        m_oFormTabs.Clear();
     }
 
     /// <summary>
@@ -449,8 +473,9 @@ public class cRuleBase : BOItem
 
     #region assembling SQL
     /// <summary>
-    /// Adds the data tables to froms (key and value "[name]"): those the parsed expressions use,
-    /// or, when onlyUsed is false, all loaded ones.
+    /// Adds the data tables to froms (key and value "[name]", or the open form's rows of a table
+    /// of the rule's template, see FormRows_): those the parsed expressions use, or, when onlyUsed
+    /// is false, all loaded ones.
     /// </summary>
     protected void getSql_getFrom(ref Dictionary<string, string> froms, bool onlyUsed = true, XmlElement scope = null)
     {
@@ -462,8 +487,31 @@ public class cRuleBase : BOItem
         foreach (string n in names.Where(n => n != "").Distinct(StringComparer.OrdinalIgnoreCase))
         {
             string key = _AddSquareBrackets(n);
-            if (!froms.Keys.Any(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase))) froms.Add(key, key);
+            if (!froms.Keys.Any(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase))) froms.Add(key, FormRows_(key) ?? key);
         }
+    }
+
+    /// <summary>
+    /// In the spec for a form open in the client (FormDataIn 0; not query rules, whose tables are
+    /// the database's), a table of the rule's template is read from the form's rows: the temp table
+    /// the rule agent copies them into (a column F and the field's id per field), its columns named
+    /// as the table's fields; the table is listed in the spec's rtts (getSpec_). Null for other tables.
+    /// </summary>
+    private string FormRows_(string table)
+    {
+        if (m_oExp.FormDataIn != 0 || this is cRuleQry || string.IsNullOrEmpty(RtId)) return null;
+        if (m_oFormTables == null)
+        {
+            ESRtTableRepo rtRepo = new ESRtTableRepo();
+            rtRepo.Connect(DBHelper.CreateDba(m_oConnState).InOpenTrans);
+            m_oFormTables = rtRepo.GetAll(RtId);
+            if (m_oFormTables == null) throw new ESProgException(rtRepo.ErrDescription);
+        }
+        ESRtTable t = m_oFormTables.FirstOrDefault(x => string.Equals(_AddSquareBrackets(x.Name), table, StringComparison.OrdinalIgnoreCase));
+        if (t == null) return null;
+        if (!m_oFormTabs.Contains(t)) m_oFormTabs.Add(t);
+        return "(select " + string.Join(",", t.Fields.Select(f => "[F" + f.Id + "] as " + _AddSquareBrackets(f.Name)))
+            + " from " + getTabAlias_(enum_fromTableType.tbTempTable, t.Id) + ")";
     }
 
     /// <summary>The templates a data table belongs to (its MapByRtIds), or none when it is not loaded.</summary>
@@ -724,7 +772,7 @@ public class cRuleBase : BOItem
     /// <summary>
     /// Completes a spec element with what the collected expressions (of scope, or all) use: the
     /// parameters (params/p) and the template tables and fields (rtts/t/f) the rule agent loads
-    /// for the record; DBType gives the SQL dialect.
+    /// for the record, with the tables read from the open form's rows; DBType gives the SQL dialect.
     /// </summary>
     protected void getSpec_(ref XmlElement spec, bool useDb, XmlElement scope = null, Enum_esExpUseFor usage = Enum_esExpUseFor.esExpUseForUnknow, bool noRtts = false)
     {
@@ -738,9 +786,11 @@ public class cRuleBase : BOItem
                 ps.AppendChild(doc.ImportNode(p, true));
         if (noRtts) return;
         XmlElement rtts = spec.SelectSingleNode("rtts") as XmlElement ?? (XmlElement)spec.AppendChild(doc.CreateElement("rtts"));
-        foreach (XmlElement r in root.SelectNodes(".//rtf"))
+        var rtfs = root.SelectNodes(".//rtf").Cast<XmlElement>().Select(r => new[] { r.GetAttribute("rttId"), r.GetAttribute("rtfId") })
+            .Concat(m_oFormTabs.SelectMany(ft => ft.Fields.Select(f => new[] { ft.Id.ToString(), f.Id.ToString() })));
+        foreach (string[] r in rtfs)
         {
-            string rtt = r.GetAttribute("rttId"), rtf = r.GetAttribute("rtfId");
+            string rtt = r[0], rtf = r[1];
             XmlElement t = rtts.SelectSingleNode("t[@id='" + rtt + "']") as XmlElement;
             if (t == null)
             {

@@ -253,6 +253,20 @@ public class A11RulesTests
         string rtId = A07JobTests.NewTmp("A11_Id" + Run).RtId;
         Assert.True(m.ExecURules(rules, rtId, "rc2", ref openIds, ref words, ref reSave, "kkA11"), m.ErrDescription);
         Assert.Equal(2, Db.Query("select count(*) from a11_det where ExcelServerRc1 = 'rc2'").get_fieldsInt(0));
+        // A rule reading its template's own table reads the open form's row (Qty 3, not saved), not the saved records' (Qty 5).
+        string n = "A11_IdF" + Pubfunc.RandomNumberStr(6);
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(n), n + "T", true, "Qty");
+        Db.Exec($"insert into {n}T (ExcelServerRcId, Qty) values ('rcS', 5)");
+        var form = new ESCore3.cRuleInsDetail { RtId = t.RtId, RtIdDest = "rtI" + Run, RuleName = "form", Op = "1", DtIdDest = det, DtNameDest = "a11_det", FilterCond = n + "T.Qty > 1" };
+        form.SetManner.Add("Qty", Fill(det, 1, "Qty", n + "T.Qty", unique: true), det * 100 + 1);
+        Assert.True(repo.Add(ref form), repo.ErrDescription);
+        m.RefreshTmp(t.RtId);
+        string row = $"insert into T{t.Id} (kk, F{t.Fields.Item(0).Id}) values ('kkA11F', 3)";
+        Assert.True(DBHelper.CreateDba2Local("A11KEY4").ExecSql(ref row));
+        var formRules = new cRules();
+        formRules.Add(form.RuleId, form, 0);
+        Assert.True(m.ExecURules(formRules, t.RtId, "rc3", ref openIds, ref words, ref reSave, "kkA11F"), m.ErrDescription);
+        Assert.Equal(3, Db.Query("select Qty from a11_det where ExcelServerRc1 = 'rc3'").get_fieldsInt(0));
         // A statement of the rule that fails fails the run.
         var bad = new ESCore3.cRuleInsDetail { RuleName = "bad", RuleId = "badA11I", RuleSpec = "<specs><spec usedb=\"0\" sql=\"insert into a11_nosuch values (1)\"/></specs>" };
         rules.Add(bad.RuleId, bad, 0);
@@ -480,21 +494,25 @@ public class A11RulesTests
         Assert.Equal("a11_tax", read.SqlObjectInfo.Name);
         Assert.Equal("8", read.ParamSet.Item("@rate").InputExpr);
         Assert.Single(R2<cRuleProceduresRepo>().GetList(rule.RuleId));
-        // Run through a facade, for a saved record and for an open form, an exec rule calls it with its values.
+        // Run through a facade, for a saved record and for an open form, an exec rule calls it with the record's value of its template's table (2) and the form's (3, not saved).
         Db.Exec("insert into a11_inv (No, Amt) values ('i1', 100); drop table if exists a11_plog; create table a11_plog (v float); create or replace function a11_note(amt float) returns int language sql as 'insert into a11_plog values (amt); select 1'");
-        string rtId = A07JobTests.NewTmp("A11_P" + Run).RtId;
-        var exec = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureExec) { RtId = rtId, RuleName = "note", Op = "1", Dts = "a11_inv" };
+        string n = "A11_P" + Pubfunc.RandomNumberStr(6);
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(n), n + "T", true, "Qty");
+        Db.Exec($"insert into {n}T (ExcelServerRcId, Qty) values ('rcP0', 5), ('rcP1', 2)");
+        var exec = new ESRule.cRuleProcedure(Enum_RuleType.eRuleProcedureExec) { RtId = t.RtId, RuleName = "note", Op = "1", Dts = n + "T" };
         Assert.True(repo.GetSqlObjectInfo("a11_note", ref exec), repo.ErrDescription);
-        exec.ParamSet.Item("@amt").InputExpr = "7";
+        exec.ParamSet.Item("@amt").InputExpr = n + "T.Qty";
         Assert.True(repo.Add(ref exec), repo.ErrDescription);
         RuleUser();
         cESM m = RuleUserFacade("A11S5", "A11KEY5");
         var rules = new cRules();
         rules.Add(exec.RuleId, exec, 0);
         string openIds = "", words = "", reSave = "";
-        Assert.True(m.ExecURules(rules, rtId, "rcP1", ref openIds, ref words, ref reSave), m.ErrDescription);
-        Assert.True(m.ExecURules(rules, rtId, "rcP2", ref openIds, ref words, ref reSave, "kkA11P"), m.ErrDescription);
-        Assert.Equal(2, Db.Query("select count(*) from a11_plog where v = 7").get_fieldsInt(0));
+        Assert.True(m.ExecURules(rules, t.RtId, "rcP1", ref openIds, ref words, ref reSave), m.ErrDescription);
+        string row = $"insert into T{t.Id} (kk, F{t.Fields.Item(0).Id}) values ('kkA11P', 3)";
+        Assert.True(DBHelper.CreateDba2Local("A11KEY5").ExecSql(ref row));
+        Assert.True(m.ExecURules(rules, t.RtId, "rcP2", ref openIds, ref words, ref reSave, "kkA11P"), m.ErrDescription);
+        Assert.Equal("2,3", Db.Query("select string_agg(cast(v as varchar), ',' order by v) from a11_plog").get_fieldsText(0));
 
         var none = new ESRule.cRuleProcedure();
         var bad = R2<cRuleProceduresRepo>();

@@ -463,17 +463,21 @@ public class A12Tests
         {
             string name = "a12_" + Pubfunc.RandomString(5).ToLower();
             ESWebApi api = StockApi(name, true);
-            foreach (ESWebApiFld f in api.ResponseTabs.Single().Flds) f.FldPath = f.FldName == "qty" ? "query.n" : "path";
-            api.ApiUrl = ws.Url + "stock?n=7";
+            foreach (ESWebApiFld f in api.ResponseTabs.Single().Flds) f.FldPath = f.FldName == "qty" ? "body.item" : "path";
+            api.ApiUrl = ws.Url + "stock";
+            api.Method = "POST";
             var repo = Db.Repo<ESWebApiRepo>();
             Assert.True(repo.Add(ref api), repo.ErrDescription);
-            cTmp x = A15Tests.Template(name, "Qty");
-            IESRecordset rtf = Db.Query($"select RtfId, RttId from ES_v_Rtfs where RtId='{x.RtId}'");
+            cTmp x = A15Tests.Template(name, "Qty", "No");
+            Db.Exec($"insert into {name}T (ExcelServerRcId, No) values ('rcA', 1), ('rcB', 2)");
+            IESRecordset rtf = Db.Query($"select RtfId, RttId from ES_v_Rtfs where RtId='{x.RtId}' order by FldName desc");
             int fld = rtf.get_fieldsInt(0), rtt = rtf.get_fieldsInt(1);
+            rtf.MoveNext();
+            int no = rtf.get_fieldsInt(0);
             var rule = new cRuleWebApiReader { RtId = x.RtId, RuleName = "stock", Op = "1", WebApiIdDest = api.Id };
             rule.FillManner.DtNameDest = name + "T";
             rule.FillManner.Add(fld, "Qty", name + "_r.qty", Enum_RuleFillOp.esFillOpSetVal, CESEnum_OrdType.eOrderByNone, 1, false, CESEnum_BaseType.esBaseTypeNum);
-            rule.FillMannerReq.Add(api.RequestTabs.Single().Flds.Single().ApiFId, "item", name + "T.Qty", CESEnum_BaseType.esBaseTypeString);
+            rule.FillMannerReq.Add(api.RequestTabs.Single().Flds.Single().ApiFId, "item", name + "T.No", CESEnum_BaseType.esBaseTypeString);
             var rr = Db.Repo<cRuleWebApiReaderRepo>();
             Assert.True(rr.Add(ref rule), rr.ErrDescription);
             CESTypeConnState st = Db.St;
@@ -485,6 +489,9 @@ public class A12Tests
             m.Connect(st, "", localDb);
             m.xlFileFormat = CESEnum_fileFormat.xlsx;
             Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+            // The open form's No (3) is not saved; the saved records have 1 and 2.
+            string formNo = $"update T{rtt} set F{no} = 3 where kk='{kk}'";
+            Assert.True(DBHelper.CreateDba2Local(localDb).ExecSql(ref formNo));
             var agent = new cRuleAgent();
             agent.Connect(st, "", localDb);
             agent.InitForApp(x.RtId, 1, rcId, kk, "", null, null, false);
@@ -495,8 +502,8 @@ public class A12Tests
             string ins = "";
             int total = 0;
             Assert.True(agent.ApplyQry(false, ref b, ref b, ref ins, ref b, ref total), agent.ErrDescription);
-            Assert.Single(ws.Requests);
-            Assert.Equal(7, DBHelper.CreateDba2Local(localDb).ExecQuery($"select F{fld} from T{rtt} where kk='{kk}'", new cESParams()).get_fieldsInt(0));
+            Assert.Equal("3", (string)JObject.Parse(Assert.Single(ws.Requests).Body)["item"]);
+            Assert.Equal(3, DBHelper.CreateDba2Local(localDb).ExecQuery($"select F{fld} from T{rtt} where kk='{kk}'", new cESParams()).get_fieldsInt(0));
         }
     }
     #endregion

@@ -342,6 +342,8 @@ namespace ESDAL
 
             if (needDest)
             {
+                // The destination is the database's table, also where the open form's rows stood for it (getSql_getFrom).
+                if (dcDts.ContainsKey(cnDest) && dcDts[cnDest] != cnDest) dcDts.Remove(cnDest);
                 //加上目的表
                 if (!dcDts.ContainsKey(cnDest))
                 {

@@ -189,8 +189,9 @@ namespace ESRule
             this.MakeDesc();
         }
         /// <summary>
-        /// Builds the rule spec as a "specs" XML string: an optional "specParam" part holding the
-        /// query that computes parameter values, then the main part holding the call SQL. Any
+        /// Builds the rule spec as a "specs" XML string: optional "specParam" parts holding the
+        /// query that computes parameter values (from an open form, usedb 0, and from a saved
+        /// record, usedb 1), then the main part holding the call SQL. Any
         /// failure is recorded through SetErr and yields an empty string, so callers must test for
         /// "".
         /// </summary>
@@ -216,12 +217,20 @@ namespace ESRule
                 {
                     EspecV = alz.CreateElement("specParam");
                     EspecRoot.AppendChild(EspecV);
+                    // The values of a form open in the client (usedb 0) and those of a saved record (usedb 1, below).
+                    EspecV.SetAttribute("usedb", "0");
                     this.getSql_param(ref sql_param);
                     if (!string.IsNullOrEmpty(sql_param))
                     {
                         EspecV.SetAttribute("sql", sql_param);
                     }
                     this.getSpec_(ref EspecV, false, null, Enum_esExpUseFor.esExpUseForUnknow, false);
+                    this.ClearAllExpr_();
+                    EspecV = (XmlElement)EspecRoot.AppendChild(alz.CreateElement("specParam"));
+                    EspecV.SetAttribute("usedb", "1");
+                    this.getSql_param(ref sql_param, true);
+                    EspecV.SetAttribute("sql", sql_param);
+                    this.getSpec_(ref EspecV, true, null, Enum_esExpUseFor.esExpUseForUnknow, false);
                     this.ClearAllExpr_();
                 }
                 string s43 = "";
@@ -529,9 +538,10 @@ namespace ESRule
         }
         /// <summary>
         /// Builds the distinct select that computes one row of parameter values from the rule's
-        /// tables, filter and join condition.
+        /// tables, filter and join condition; the template's tables are the open form's rows, or
+        /// with formDataIn the saved record's.
         /// </summary>
-        private void getSql_param(ref string sSql)
+        private void getSql_param(ref string sSql, bool formDataIn = false)
         {
             Dictionary<string, string> mslSelList = new Dictionary<string, string>();
             Dictionary<string, string> mslMyTable = new Dictionary<string, string>();
@@ -548,9 +558,11 @@ namespace ESRule
             }
             //解析where
             this.getSql_param_parseWhere(ref mslWhereList, ref mslHavingList, ref mslMyTable);
+            this.m_oExp.FormDataIn = formDataIn ? 1 : 0;
             this.getSql_getFrom(ref mslMyTable, false, null);
             this.getSql_procSysVar_case(ref mslMyTable, ref mslWhereList, null);
             this.getSql_getJoinRcId(ref mslWhereList, mslMyTable);
+            this.getSql_formVarInDB(ref mslMyTable, ref mslWhereList, null);
             bool bLastHasAggFun = false;
             this.getSql_getGroupBy(ref bLastHasAggFun, ref mslGroupList, null, false, "");
             string s3 = this._getSql_JoinCondSql(mslMyTable, mslWhereList);
