@@ -540,10 +540,13 @@ public class cRuleBase : BOItem
                 }
     }
 
-    /// <summary>With the form's data in the database, the tables of the rule's template are limited to the current record.</summary>
+    /// <summary>
+    /// With the form's data in the database, the tables of the rule's template are limited to the current record;
+    /// on an open form, so is a table of it that stays the database's (a destination the rule changes there).
+    /// </summary>
     protected void getSql_formVarInDB(ref Dictionary<string, string> froms, ref List<string> wheres, XmlElement scope = null)
     {
-        if (m_oExp.FormDataIn != 1) return;
+        if (m_oExp.FormDataIn != 1 && !FormTables_(froms).Any()) return;
         string rc = _sysFldName(CESEnum_SysFld.sysRcId);
         foreach (string t in FormTables_(froms).ToList())
         {

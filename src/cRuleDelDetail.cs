@@ -159,14 +159,13 @@ public class cRuleDelDetail : cRuleBase
         ESDBTable t1 = DtDest();
         string strTab1 = _AddSquareBrackets(t1.Name);
         // Makes sure the destination table is in the FROM list even when no condition refers to
-        // it.
-        if (!Sets.ContainsKey(strTab1))
-            Sets.Add(strTab1, strTab1);
+        // it, and as the database's table, also where the open form's rows stood for it.
+        Sets[strTab1] = strTab1;
 
         getSql_getJoinRcId(ref Filters, Sets);
 
-        if (IsformDataIn)
-            getSql_formVarInDB(ref Sets, ref Filters);
+        // On an open form too for the destination (see getSql_formVarInDB).
+        getSql_formVarInDB(ref Sets, ref Filters);
 
         string backUpTab = _AddSquareBrackets(t1.NameBak());
 

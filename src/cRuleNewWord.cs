@@ -179,8 +179,9 @@ public class cRuleNewWord : cRuleBase
     }
 
     /// <summary>
-    /// Returns the spec XML: one SQL select element, plus a cond element when ExecCond is set. On
-    /// error it records the message and returns an empty string.
+    /// Returns the spec XML: the SQL select for an open form (usedb 0) and for a saved record
+    /// (usedb 1), plus a cond element when ExecCond is set. On error it records the message and
+    /// returns an empty string.
     /// </summary>
     internal string _GenSpec(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
     {
@@ -198,6 +199,9 @@ public class cRuleNewWord : cRuleBase
 
             spec_ = getSpec_(sqlSpec);
             specs.AppendChild(spec_);
+            // The saved record's (usedb 1), which the rule agent reads without an open form.
+            getSql(out sqlSpec, true);
+            specs.AppendChild(getSpec_(sqlSpec, true));
 
             //execCond
             if (!string.IsNullOrEmpty(this.ExecCond))
@@ -217,7 +221,7 @@ public class cRuleNewWord : cRuleBase
     }
 
     //select语句：只在一个临床主题表中查数
-    private void getSql(out string sql)
+    private void getSql(out string sql, bool formDataIn = false)
     {
         //保存fld
         #region 保存fld
@@ -240,6 +244,7 @@ public class cRuleNewWord : cRuleBase
         //设置表达式
         #region 设置表达式
         ClearAllExpr_();
+        m_oExp.FormDataIn = formDataIn ? 1 : 0;
         #endregion
 
         //解析fld
@@ -254,6 +259,7 @@ public class cRuleNewWord : cRuleBase
         getSql_getFrom(ref dicFrom);
         //加入[其中3：主索引的等值条件；如果是父子临床主题表则再加上父亲的主索引等值条件]
         getSql_getJoinRcId(ref lstWhere, dicFrom);
+        getSql_formVarInDB(ref dicFrom, ref lstWhere);
         //获取group by和having中的语句
         bool ifGrp = false;
         // The result is built in SQL clause order: select, from, where, group by, having.

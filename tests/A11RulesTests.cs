@@ -207,6 +207,23 @@ public class A11RulesTests
         Assert.False(R2<cRuleUpdRepo>().Update(ref read));
         Assert.True(R2<cRuleUpdRepo>().Delete(rule.RuleId));
         Assert.Equal("", R2<cRuleUpdRepo>().GetOne(rule.RuleId).RuleId);
+        // Run for a record, saved and then open in a session (its key given), a rule on its template's own table changes that record's row only.
+        RuleUser();
+        string n = "A11_UpF" + Pubfunc.RandomNumberStr(6);
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(n), n + "T", true, "Qty");
+        Db.Exec($"insert into {n}T (ExcelServerRcId, Qty) values ('rc1', 1), ('rc2', 1)");
+        int fld = t.Fields.Item(0).BaseFldId;
+        var own = new cRuleUpd { RtId = t.RtId, RuleName = "own", Op = "1", DtIdDest = t.DtId, DtNameDest = n + "T" };
+        own.SetManner.Add("Qty", new CESType_URuleFill { FldIdDest = fld, FldName = "Qty", Expr = n + "T.Qty + 1", BaseType = CESEnum_BaseType.esBaseTypeNum }, fld);
+        Assert.True(repo.Add(ref own), repo.ErrDescription);
+        cESM m = RuleUserFacade("A11S5", "A11KEY5");
+        m.RefreshTmp(t.RtId);
+        var rules = new cRules();
+        rules.Add(own.RuleId, own, 0);
+        string openIds = "", words = "", reSave = "";
+        Assert.True(m.ExecURules(rules, t.RtId, "rc1", ref openIds, ref words, ref reSave), m.ErrDescription);
+        Assert.True(m.ExecURules(rules, t.RtId, "rc1", ref openIds, ref words, ref reSave, "kkA11U"), m.ErrDescription);
+        Assert.Equal("3,1", Db.Query($"select string_agg(cast(Qty as varchar), ',' order by ExcelServerRcId) from {n}T").get_fieldsText(0));
     }
 
     private static T R2<T>() where T : BOSet, new()
@@ -255,7 +272,8 @@ public class A11RulesTests
         Assert.Equal(2, Db.Query("select count(*) from a11_det where ExcelServerRc1 = 'rc2'").get_fieldsInt(0));
         // A rule reading its template's own table reads the open form's row (Qty 3, not saved), not the saved records' (Qty 5).
         string n = "A11_IdF" + Pubfunc.RandomNumberStr(6);
-        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(n), n + "T", true, "Qty");
+        cTmp f = A07JobTests.NewTmp(n);
+        ESRtTable t = A07JobTests.NewTable(f, n + "T", true, "Qty"), l = A07JobTests.NewTable(f, n + "L", true, "Qty");
         Db.Exec($"insert into {n}T (ExcelServerRcId, Qty) values ('rcS', 5)");
         var form = new ESCore3.cRuleInsDetail { RtId = t.RtId, RtIdDest = "rtI" + Run, RuleName = "form", Op = "1", DtIdDest = det, DtNameDest = "a11_det", FilterCond = n + "T.Qty > 1" };
         form.SetManner.Add("Qty", Fill(det, 1, "Qty", n + "T.Qty", unique: true), det * 100 + 1);
@@ -267,6 +285,14 @@ public class A11RulesTests
         formRules.Add(form.RuleId, form, 0);
         Assert.True(m.ExecURules(formRules, t.RtId, "rc3", ref openIds, ref words, ref reSave, "kkA11F"), m.ErrDescription);
         Assert.Equal(3, Db.Query("select Qty from a11_det where ExcelServerRc1 = 'rc3'").get_fieldsInt(0));
+        // A rule adding rows to its own template's records reads the open form's row as that record's.
+        var own = new ESCore3.cRuleInsDetail { RtId = t.RtId, RtIdDest = t.RtId, RuleName = "own", Op = "1", DtIdDest = l.DtId, DtNameDest = n + "L", FilterCond = n + "T.Qty > 1" };
+        own.SetManner.Add("Qty", new CESType_URuleFill { FldIdDest = l.Fields.Item(0).BaseFldId, FldName = "Qty", Expr = n + "T.Qty", BaseType = CESEnum_BaseType.esBaseTypeNum }, l.Fields.Item(0).BaseFldId);
+        Assert.True(repo.Add(ref own), repo.ErrDescription);
+        var ownRules = new cRules();
+        ownRules.Add(own.RuleId, own, 0);
+        Assert.True(m.ExecURules(ownRules, t.RtId, "rc3", ref openIds, ref words, ref reSave, "kkA11F"), m.ErrDescription);
+        Assert.Equal(3, Db.Query($"select Qty from {n}L where ExcelServerRcId = 'rc3'").get_fieldsInt(0));
         // A statement of the rule that fails fails the run.
         var bad = new ESCore3.cRuleInsDetail { RuleName = "bad", RuleId = "badA11I", RuleSpec = "<specs><spec usedb=\"0\" sql=\"insert into a11_nosuch values (1)\"/></specs>" };
         rules.Add(bad.RuleId, bad, 0);
@@ -304,6 +330,21 @@ public class A11RulesTests
         Assert.False(repo2.Update(ref read));
         Assert.Contains("35857", repo2.ErrDescription);
         Assert.True(R2<cRuleDelDetailRepo>().Delete(rule.RuleId));
+        // Run for a form open in a session (its key given), a rule on its template's own table deletes that record's rows only.
+        RuleUser();
+        string n = "A11_DlF" + Pubfunc.RandomNumberStr(6);
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(n), n + "T", true, "Qty");
+        Db.Exec($"create table {n}T_bak as select * from {n}T where false");
+        Db.Exec($"insert into {n}T (ExcelServerRcId, ExcelServerRtId, Qty) values ('rc1', '{t.RtId}', 0), ('rc2', '{t.RtId}', 0)");
+        var own = new cRuleDelDetail { RtId = t.RtId, RtIdDest = t.RtId, RuleName = "own", Op = "1", DtIdDest = t.DtId, DtNameDest = n + "T", FilterCond = n + "T.Qty = 0" };
+        Assert.True(repo.Add(ref own), repo.ErrDescription);
+        cESM m = RuleUserFacade("A11S6", "A11KEY6");
+        m.RefreshTmp(t.RtId);
+        var rules = new cRules();
+        rules.Add(own.RuleId, own, 0);
+        string openIds = "", words = "", reSave = "";
+        Assert.True(m.ExecURules(rules, t.RtId, "rc1", ref openIds, ref words, ref reSave, "kkA11D"), m.ErrDescription);
+        Assert.Equal("rc2", Db.Query($"select string_agg(ExcelServerRcId, ',') from {n}T").get_fieldsText(0));
     }
 
     /// <summary>The records table of part A09 (its columns the rules read), while A09's schema is not there.</summary>
@@ -597,6 +638,21 @@ public class A11RulesTests
         read.ExecCond = "a11_letter.Amt >";
         Assert.False(R2<cRuleNewWordRepo>().Update(ref read));
         Assert.True(R2<cRuleNewWordRepo>().Delete(rule.RuleId));
+        // Run by the rule agent for a saved record (no form open), a rule reading its template's table reads that record's row.
+        string n = "A11_WdF" + Pubfunc.RandomNumberStr(6);
+        ESRtTable t = A07JobTests.NewTable(A07JobTests.NewTmp(n), n + "T", true, "Qty");
+        Db.Exec($"insert into {n}T (ExcelServerRcId, Qty) values ('rc1', 4), ('rc2', 6)");
+        var own = new cRuleNewWord { RtId = t.RtId, RtIdDest = rule.RtIdDest, RuleName = "own", Op = "1" };
+        own.FillManner.Add(601, "Name", n + "T.Qty", false, CESEnum_BaseType.esBaseTypeNum);
+        Assert.True(repo.Add(ref own), repo.ErrDescription);
+        var agent = new cRuleAgent();
+        agent.Connect(Db.St);
+        agent.InitForApp(t.RtId, 7311, "rc2");
+        IESRecordset got = null;
+        string bak = "";
+        Assert.True(agent.ajt(own, Enum_DataIn.eDataInLocalDB, ref got, ref bak), agent.ErrDescription);
+        Assert.Equal(1, got.rowCount);
+        Assert.Equal(6, got.get_fieldsInt(0));
     }
 
     [Fact]

@@ -554,10 +554,13 @@ namespace ESCore3
                 }
             }
             
-            arrWhere.Add(string.Format("{0}.{1}='{2}'", tabName, this._sysFldName(CESEnum_SysFld.sysRtId), _SqlStr(this.RtIdDest)));
+            // The open form's rows (getSql_getFrom) are the current record's.
+            bool formRows = tabExistedInList && hashTabs[tabName] != tabName;
+            if (!formRows)
+                arrWhere.Add(string.Format("{0}.{1}='{2}'", tabName, this._sysFldName(CESEnum_SysFld.sysRtId), _SqlStr(this.RtIdDest)));
 
             string rcIdFld = this._sysFldName(CESEnum_SysFld.sysRcId);
-            hashFlds.Add(rcIdFld, tabName + "." + rcIdFld);
+            hashFlds.Add(rcIdFld, formRows ? cst_SysVar_RcId : tabName + "." + rcIdFld);
             // identity(int,1,1) is valid only inside SELECT INTO; it numbers the temp rows from 1
             // for the Rn offset above.
             hashFlds.Add(this._sysFldName(CESEnum_SysFld.sysRn), "identity(int,1,1)");

@@ -247,10 +247,8 @@ namespace ESDAL
             this.getSql_getJoinRcId(ref lsConds, dcDts);
 
 
-            if (FormDataIn)
-            {//要从表单数据中读取
-                this.getSql_formVarInDB(ref dcDts, ref lsConds, null);
-            }
+            //要从表单数据中读取; on an open form too for the destination (see getSql_formVarInDB); its <rcid> goes into allExpr, the spec's
+            this.getSql_formVarInDB(ref dcDts, ref lsConds, allExpr);
 
             this._getSql_makeSubSelect(dcDts, lsConds, FormDataIn);
 
