@@ -546,9 +546,10 @@ public class cRuleBase : BOItem
     /// </summary>
     protected void getSql_formVarInDB(ref Dictionary<string, string> froms, ref List<string> wheres, XmlElement scope = null)
     {
-        if (m_oExp.FormDataIn != 1 && !FormTables_(froms).Any()) return;
+        List<string> tables = FormTables_(froms).ToList();
+        if (m_oExp.FormDataIn != 1 && tables.Count == 0) return;
         string rc = _sysFldName(CESEnum_SysFld.sysRcId);
-        foreach (string t in FormTables_(froms).ToList())
+        foreach (string t in tables)
         {
             string cond = string.Format("{0}.{1}={2}", t, rc, cst_SysVar_RcId);
             if (!wheres.Contains(cond)) wheres.Add(cond);

@@ -215,23 +215,20 @@ namespace ESRule
                 // afterwards so they do not leak into the main part's spec.
                 if (ParamSet.Count > 0)
                 {
-                    EspecV = alz.CreateElement("specParam");
-                    EspecRoot.AppendChild(EspecV);
-                    // The values of a form open in the client (usedb 0) and those of a saved record (usedb 1, below).
-                    EspecV.SetAttribute("usedb", "0");
-                    this.getSql_param(ref sql_param);
-                    if (!string.IsNullOrEmpty(sql_param))
+                    // One for the values of a form open in the client (usedb 0), one for those of a saved record (usedb 1).
+                    foreach (bool useDb in new[] { false, true })
                     {
-                        EspecV.SetAttribute("sql", sql_param);
+                        EspecV = alz.CreateElement("specParam");
+                        EspecRoot.AppendChild(EspecV);
+                        EspecV.SetAttribute("usedb", useDb ? "1" : "0");
+                        this.getSql_param(ref sql_param, useDb);
+                        if (!string.IsNullOrEmpty(sql_param))
+                        {
+                            EspecV.SetAttribute("sql", sql_param);
+                        }
+                        this.getSpec_(ref EspecV, useDb, null, Enum_esExpUseFor.esExpUseForUnknow, false);
+                        this.ClearAllExpr_();
                     }
-                    this.getSpec_(ref EspecV, false, null, Enum_esExpUseFor.esExpUseForUnknow, false);
-                    this.ClearAllExpr_();
-                    EspecV = (XmlElement)EspecRoot.AppendChild(alz.CreateElement("specParam"));
-                    EspecV.SetAttribute("usedb", "1");
-                    this.getSql_param(ref sql_param, true);
-                    EspecV.SetAttribute("sql", sql_param);
-                    this.getSpec_(ref EspecV, true, null, Enum_esExpUseFor.esExpUseForUnknow, false);
-                    this.ClearAllExpr_();
                 }
                 string s43 = "";
                 this.getSql(ref s43);
