@@ -562,18 +562,11 @@ public class A11RulesTests
         Assert.Equal("2,3", Db.Query("select string_agg(cast(v as varchar), ',' order by v) from a11_plog where w = 'k2'").get_fieldsText(0));
         // The query rule, loaded by the agent of a form of its template, fills the form with what its function gives.
         string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
-        int wftId = 0, total = 0;
-        bool logout = false, b = false;
+        int wftId = 0;
+        bool logout = false;
         m.xlFileFormat = CESEnum_fileFormat.xlsx;
         Assert.True(m.CaseNew(x.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
-        var agent = new cRuleAgent();
-        agent.Connect(Db.St, "", "A11KEY5");
-        agent.InitForApp(x.RtId, 1, rcId, kk, "", null, null, false);
-        agent.AppendRules(rule.RuleId);
-        cRuleBase popped = null;
-        agent.Pop(ref popped);
-        Assert.Equal(rule.RuleId, popped?.RuleId);
-        Assert.True(agent.ApplyQry(false, ref b, ref b, ref words, ref b, ref total), agent.ErrDescription);
+        Assert.Equal(rule.RuleId, ApplyQryOnForm(Db.St, "A11KEY5", x.RtId, rcId, kk, a => a.AppendRules(rule.RuleId))?.RuleId);
         Assert.Equal(8, DBHelper.CreateDba2Local("A11KEY5").ExecQuery($"select F{fld} from T{rtt} where kk='{kk}'", new cESParams()).get_fieldsInt(0));
 
         var none = new ESRule.cRuleProcedure();
@@ -763,21 +756,28 @@ public class A11RulesTests
         rule.FillManner.DestTabStyle = CESEnum_TabStyle.byRow;
         rule.FillManner.Add(fld, "Qty", "a11_fill.Qty", expType: CESEnum_BaseType.esBaseTypeNum);
         rule.RuleSpec = rule.GetSpec_(Db.St);
+        ApplyQryOnForm(st, localDb, x.RtId, rcId, kk, a => a.AppendRuleObj(rule));
+        IDBAccessor local = DBHelper.CreateDba2Local(localDb);
+        IESRecordset rs = local.ExecQuery($"select F{fld} from T{t.Id} where kk='{kk}' order by rowid", new cESParams());
+        var filled = new System.Collections.Generic.List<int>();
+        for (; !rs.eof; rs.MoveNext()) filled.Add(rs.get_fieldsInt(0));
+        Assert.Equal(new[] { 9, 6 }, filled);
+    }
+
+    /// <summary>The rule agent of the form open under kk (its client cache localDb) loads its query rule (load) and applies it; gives the rule it popped.</summary>
+    internal static cRuleBase ApplyQryOnForm(CESTypeConnState st, string localDb, string rtId, string rcId, string kk, System.Action<cRuleAgent> load)
+    {
         var agent = new cRuleAgent();
         agent.Connect(st, "", localDb);
-        agent.InitForApp(x.RtId, 1, rcId, kk, "", null, null, false);
-        agent.AppendRuleObj(rule);
+        agent.InitForApp(rtId, 1, rcId, kk, "", null, null, false);
+        load(agent);
         cRuleBase popped = null;
         agent.Pop(ref popped);
         bool b = false;
         string ins = "";
         int total = 0;
         Assert.True(agent.ApplyQry(false, ref b, ref b, ref ins, ref b, ref total), agent.ErrDescription);
-        IDBAccessor local = DBHelper.CreateDba2Local(localDb);
-        IESRecordset rs = local.ExecQuery($"select F{fld} from T{t.Id} where kk='{kk}' order by rowid", new cESParams());
-        var filled = new System.Collections.Generic.List<int>();
-        for (; !rs.eof; rs.MoveNext()) filled.Add(rs.get_fieldsInt(0));
-        Assert.Equal(new[] { 9, 6 }, filled);
+        return popped;
     }
 
     /// <summary>

@@ -500,16 +500,7 @@ public class A12Tests
             // The open form's No (3) is not saved; the saved records have 1 and 2.
             string formNo = $"update T{rtt} set F{no} = 3 where kk='{kk}'";
             Assert.True(DBHelper.CreateDba2Local(localDb).ExecSql(ref formNo));
-            var agent = new cRuleAgent();
-            agent.Connect(st, "", localDb);
-            agent.InitForApp(x.RtId, 1, rcId, kk, "", null, null, false);
-            agent.AppendRules(rule.RuleId);
-            cRuleBase popped = null;
-            agent.Pop(ref popped);
-            bool b = false;
-            string ins = "";
-            int total = 0;
-            Assert.True(agent.ApplyQry(false, ref b, ref b, ref ins, ref b, ref total), agent.ErrDescription);
+            A11RulesTests.ApplyQryOnForm(st, localDb, x.RtId, rcId, kk, a => a.AppendRules(rule.RuleId));
             Assert.Equal("3", (string)JObject.Parse(Assert.Single(ws.Requests).Body)["item"]);
             Assert.Equal(3, DBHelper.CreateDba2Local(localDb).ExecQuery($"select F{fld} from T{rtt} where kk='{kk}'", new cESParams()).get_fieldsInt(0));
         }
