@@ -400,8 +400,8 @@ public partial class ESAutoTaskRepo : BOSet
     internal void RemoveOtherSches(int taskId) => ClearTaskSche(taskId);
 
     /// <summary>
-    /// The first step of ESQryRepo.RefreshSch: drops the task's pending plans, so that the task keeps
-    /// the one plan RefreshSch then makes.
+    /// The first step of ESQryRepo.RefreshSch: drops the task's pending plans ahead of now, so that the
+    /// task keeps the one plan RefreshSch then makes; a plan that is due stays for the task duty to run.
     /// </summary>
     public bool DeleteOutDated(int taskId)
     {
@@ -412,6 +412,7 @@ public partial class ESAutoTaskRepo : BOSet
             tSche.SetFilter("TaskId", taskId);
             tSche.SetFilter("Db", st.db);
             tSche.SetFilter("State", (int)Enum_TaskScheState.NotStart);
+            tSche.SetFilter("PTime", DateTime.Now, ">");
             if (!tSche.Delete())
             {
                 this.ThrowError(tSche.ErrInfo);

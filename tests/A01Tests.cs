@@ -101,6 +101,18 @@ public class A01Tests
     }
 
     [Fact]
+    public void LoginsLoggedAtOnceKeepEveryRow()
+    {
+        // Eight connections at once, as the server logs its clients: each row's id is a drawn id of its own.
+        var threads = new System.Collections.Generic.List<System.Threading.Thread>();
+        for (int t = 0; t < 8; t++)
+            threads.Add(new System.Threading.Thread(() => { for (int i = 0; i < 25; i++) Logs().Add(4101, "a01many", "pc", "10.0.0.4", CESEnum_LoginType.logESWeb, 1); }));
+        threads.ForEach(t => t.Start());
+        threads.ForEach(t => t.Join());
+        Assert.Equal(200, Db.Query("select count(*) from ES_LoginLog where UserId = 4101").get_fieldsInt(0));
+    }
+
+    [Fact]
     public void LoginStatisticsAreListedAndSessionsCounted()
     {
         Db.Exec("delete from ES_LoginStats; delete from ES_SesLog", "ESSystem");

@@ -238,13 +238,15 @@ public class A13Tests
 
     #region A13.J5 scheduled query reminders
     [Fact]
-    public void RefreshingAReminderDropsItsPendingPlansDueOrAhead()
+    public void RefreshingAReminderDropsItsPlansAheadAndKeepsTheDueOne()
     {
         var tasks = new ESAutoTaskRepo();
         tasks.Connect(Db.St);
         Assert.True(tasks.NewSche(9130, DateTime.Now.AddMinutes(-5)) && tasks.NewSche(9130, DateTime.Now.AddDays(1)));
         Assert.True(tasks.DeleteOutDated(9130), tasks.ErrDescription);
-        Assert.Equal(0, Count("select count(*) from ES_TaskSche where TaskId=9130", "ESSystem"));
+        // The due plan stays for the server's task duty to run.
+        Assert.Equal(1, Count("select count(*) from ES_TaskSche where TaskId=9130 and PTime < getdate()", "ESSystem"));
+        Assert.Equal(1, Count("select count(*) from ES_TaskSche where TaskId=9130", "ESSystem"));
     }
     #endregion
 

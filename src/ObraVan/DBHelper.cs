@@ -67,14 +67,13 @@ namespace ObraVan
             var p = new cESParams();
             p.SetInt(0, "n", count);
             p.SetText(1, "IdName", kind.ToString());
-            string sql = "update ESSystem..ES_SysId set CurId=CurId+? where IdName=?";
-            if (!dba.ExecSql(ref sql, p)) throw new ESDBException(dba.errDescription);
-            var q = new cESParams();
-            q.SetText(0, "IdName", kind.ToString());
-            IESRecordset rs = dba.ExecQuery("select CurId from ESSystem..ES_SysId where IdName=?", q);
+            // One statement raises the counter and reads it, so connections drawing at once get ids of their own.
+            IESRecordset rs = dba.ExecQuery("update ESSystem..ES_SysId set CurId=CurId+? where IdName=? returning CurId", p);
             if (rs == null) throw new ESDBException(dba.errDescription);
             if (!rs.eof) return rs.get_fieldsInt(0) - count + 1;
-            sql = "insert into ESSystem..ES_SysId(IdName,CurId) values (?,?)";
+            var q = new cESParams();
+            q.SetText(0, "IdName", kind.ToString());
+            string sql = "insert into ESSystem..ES_SysId(IdName,CurId) values (?,?)";
             q.SetInt(1, "CurId", count);
             if (!dba.ExecSql(ref sql, q)) throw new ESDBException(dba.errDescription);
             return 1;
