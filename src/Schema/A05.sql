@@ -95,15 +95,16 @@ create or replace view ES_v_DataDomain as select d.*,
 -- kinds a template holds itself (lock, hide, notice and summary expressions: RefId is its RtId),
 -- the template (RtId); RtName, RefName and CreUId, which name the referring object, are filled by
 -- the parts that own those objects (A11). Made anew: RefName, a name, was an int before.
-drop view if exists ES_v_DataTableRef, ES_v_DataFieldRef, ES_v_DataRef;
+drop view if exists ES_v_DataTableRef, ES_v_DataFieldRef, ES_v_DataRef, ES_v_DataRefRows;
+create or replace view ES_v_DataRefRows as select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
+  union all select 1, DtId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Dt
+  union all select 2, FldId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_DtFld
+  union all select 3, RttId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtts
+  union all select 4, RtfId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtfs;
 create or replace view ES_v_DataRef as select r.ObjType, r.ObjId, r.RefType, r.RefId, r.MainRefId, r.UpdTime,
   coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(null as varchar(200)) as RtName, cast(null as varchar(200)) as RefName,
   cast(case when r.RefType in (7, 8, 14, 15, 18) then r.RefId end as varchar(20)) as RtId, cast(null as int) as CreUId
-  from (select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
-    union all select 1, DtId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Dt
-    union all select 2, FldId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_DtFld
-    union all select 3, RttId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtts
-    union all select 4, RtfId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtfs) r
+  from ES_v_DataRefRows r
   left join ES_DataTable t on r.ObjType = 1 and t.DtId = r.ObjId
   left join ES_v_DataField f on r.ObjType = 2 and f.FldId = r.ObjId;
 create or replace view ES_v_DataRef_1 as select ObjType, ObjId, RefType, RefId, MainRefId from ES_DataRef;

@@ -132,11 +132,7 @@ end $a11$;
 create or replace view ES_v_DataRef as select r.ObjType, r.ObjId, r.RefType, r.RefId, r.MainRefId, r.UpdTime,
   coalesce(t.DtName, f.DtName || '.' || f.FldName) as ObjName, cast(m.RtName as varchar(200)) as RtName,
   cast(coalesce(u.RuleName, pf.FldFullName) as varchar(200)) as RefName, k.RtId, cast(null as int) as CreUId
-  from (select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
-    union all select 1, DtId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Dt
-    union all select 2, FldId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_DtFld
-    union all select 3, RttId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtts
-    union all select 4, RtfId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Rtfs) r
+  from ES_v_DataRefRows r
   left join ES_DataTable t on r.ObjType = 1 and t.DtId = r.ObjId
   left join ES_v_DataField f on r.ObjType = 2 and f.FldId = r.ObjId
   left join ES_Rules u on r.RefType = 1 and u.RuleId = r.RefId
