@@ -76,6 +76,7 @@ public class ESAgentSetRepo : BOSet
         MainTable.SetFldValue("BeginTime", x.BeginTime, i, false, null, Enum_FldValueState.normal, true, false, true);
         MainTable.SetFldValue("DueTime", x.DueTime, i, false, null, Enum_FldValueState.normal, true, false, true);
         MainTable.SetFldValue("CreateTime", x.CreateTime, i, false, null, Enum_FldValueState.normal, true, false, true);
+        MainTable.SetFldValue("RevokeTime", x.RevokeTime, i, false, null, Enum_FldValueState.normal, true, false, true);
         MainTable.SetFldValue("State", x.State, i, false, null, Enum_FldValueState.normal, true, false, true);
                
         BOTable t = SubTable("ES_AgentUser");

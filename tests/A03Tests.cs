@@ -894,4 +894,14 @@ public class A03Tests
         Assert.Equal(31714, repo.ErrNumber);
         Assert.Equal(1, Count("select State from ES_AgentSet where UserId = " + boss.Id));
     }
+
+    [Fact]
+    public void ARevokedDelegationIsSavedWithItsRevokeTime()
+    {
+        ESUser boss = Saved("a03revk");
+        var x = new ESBasic.ObjectManagement.Data.ESAgentSet { ClientID = boss.Id, BeginTime = DateTime.Today, DueTime = DateTime.Today, State = 1, RevokeTime = new DateTime(2024, 5, 6, 7, 8, 9) };
+        var repo = Db.Repo<ESAgentSetRepo>();
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        Assert.Equal("2024-05-06 07:08:09", Db.Query("select to_char(RevokeTime, 'YYYY-MM-DD HH24:MI:SS') from ES_AgentSet where UserId = " + boss.Id).get_fieldsText(0));
+    }
 }
