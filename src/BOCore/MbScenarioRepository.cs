@@ -166,6 +166,7 @@ namespace BOCore
         {
             base.JoinTrans(q);
             _ConnectTablesToDba();
+            pageRepo.JoinTrans(q);
             rangeRepo.JoinTrans(q);
             linkRepo.JoinTrans(q);
         }
