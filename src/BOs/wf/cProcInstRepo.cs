@@ -868,6 +868,9 @@ using ES;
                     sFields += string.Format("{0}=t0.{0}", oFld0.RealName, oFld0.RealName);
                 }
 
+                if (string.IsNullOrEmpty(sFields))
+                    continue;
+
                 sql = string.Format(sSql, sFields, oTable.RefName);
                 m_oDba.ExecSql(ref sql, oArgs);
             } // end foreach
