@@ -360,7 +360,8 @@ public class ESDBFieldWordRepo : BOSet
             }
             // Runs inside the same transaction, so the field row and its standard commit or fail
             // together.
-            UpdateStd(x);
+            if (UpdateStd(x) == false)
+                return false;
             if (CommitTrans(ref inT) == false)
                 return false;
 
