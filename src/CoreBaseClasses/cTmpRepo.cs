@@ -355,14 +355,14 @@ using System.Linq;
                 // by a delete would remove the only file.
                 if (target != source)
                 {
-                    // Failures in the copy and the delete are swallowed one by one, so a failed
-                    // copy still goes on to delete the source.
+                    // Failures in the copy and the delete are swallowed one by one, and a failed
+                    // copy skips the delete so the source is kept.
                     try
                     {
                         File.Copy(source, target, true);
                     }
                     catch
-                    { }
+                    { continue; }
                     try
                     {
                         File.Delete(source);
@@ -553,7 +553,7 @@ using System.Linq;
                     }
                     else//变量sHiddenFlds里保存了字段隐藏的权限
                     {
-                        if (string.IsNullOrEmpty(flds))
+                        if (i == 0)
                         {
                             flds = sHiddenFlds;
                         }
@@ -829,18 +829,18 @@ using System.Linq;
             btTmpProp.ClearValuesAndFilter();
             btTmpProp.SetFilter(EnumRtInfo.RtId, rtId, "=");
 
-            if (!btTmpProp.GetOne("MakeThumbnail"))
+            if (!btTmpProp.GetOne("CanDownload"))
             {
                 this.ThrowError(btTmpProp.ErrInfo);
             }
             // If the template has no property row, the answer is false. The flag itself is read
-            // from the MakeThumbnail column.
+            // from the CanDownload column.
             if (btTmpProp.RecordNum == 0)
             {
                 return false;
             }
 
-            return btTmpProp.GetFldValue<int>("MakeThumbnail", 0) != 0;
+            return btTmpProp.GetFldValue<int>("CanDownload", 0) != 0;
         }
 
         internal void remakeWeb(string rtId)
@@ -1006,11 +1006,18 @@ using System.Linq;
             // views ahead of the views that use them. For example, if A is built on B and B is
             // built on C, the pushes go A, B, C and the pops give C, B, A.
             Stack<int> stack = new Stack<int>();
-            while (!rs.eof)
+            try
             {
-                stack.Push(rs.get_fieldsInt(0));
-                GetViews(rs.get_fieldsInt(0), stack);
-                rs.MoveNext();
+                while (!rs.eof)
+                {
+                    stack.Push(rs.get_fieldsInt(0));
+                    GetViews(rs.get_fieldsInt(0), stack);
+                    rs.MoveNext();
+                }
+            }
+            finally
+            {
+                rs.Dispose();
             }
             while (stack.Count > 0)
             {
@@ -1034,12 +1041,14 @@ using System.Linq;
             // dependencies.
             string sql = string.Format(@"select DtId from ES_DataTable  dt where IsView = 1 and charIndex( ',' + DtName + ',',(select ',' + BaseTables + ',' from ES_ViewTable where DtId = '{0}')) > 0 and CharIndex('sys_',dtName) = 0", dtId);
             cESParams p = new cESParams();
-            IESRecordset rs = this.m_oDba.ExecQuery(sql, p);
-            while (!rs.eof)
+            using (IESRecordset rs = this.m_oDba.ExecQuery(sql, p))
             {
-                stack.Push(rs.get_fieldsInt(0));
-                GetViews(rs.get_fieldsInt(0), stack);
-                rs.MoveNext();
+                while (!rs.eof)
+                {
+                    stack.Push(rs.get_fieldsInt(0));
+                    GetViews(rs.get_fieldsInt(0), stack);
+                    rs.MoveNext();
+                }
             }
         }
 
