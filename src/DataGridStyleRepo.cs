@@ -195,7 +195,10 @@ public class DataGridStyleRepo : BOSet
             if (builtIn == 1)
             {               
                 style.Name = "defineSelf";
-                SaveAsNew(style);
+                if (!SaveAsNew(style))
+                {
+                    return false;
+                }
             }
             else
             {
@@ -204,7 +207,10 @@ public class DataGridStyleRepo : BOSet
                 style.Id = MainTable.GetFldValue<int>("SId", 0);
                 style.OldId = style.Id;
                 style.Name = "defineSelf";
-                UpdateExisting(style);
+                if (!UpdateExisting(style))
+                {
+                    return false;
+                }
             }
            
             //写入系统日志
