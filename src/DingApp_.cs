@@ -112,12 +112,12 @@ public class DingApp_
     }
 
     /// <summary>
-    /// A record counts as existing when its Id is nonzero. Id0 is the stored key, and it is set
+    /// A record counts as existing when its stored key Id0 is nonzero. Id0 is the stored key, and it is set
     /// only through SetKeyValue.
     /// </summary>
     public bool Existing
     {
-        get { return id != 0; }
+        get { return id0 != 0; }
     }
     private int id0 = 0;
     public int Id0
