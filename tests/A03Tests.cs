@@ -423,6 +423,17 @@ public class A03Tests
     }
 
     [Fact]
+    public void UsersOfSeveralDepartmentsWithTheirSubDepartmentsAreListedByPath()
+    {
+        Db.Exec("insert into ES_Dept(DeptId, DeptNo, DeptName, SuperId) values (987, 'D987', 'Ops', 2), (9871, 'D9871', 'Lab', 2), (9872, 'D9872', 'Shop', 2)");
+        Db.Exec("select * from ES_p_AdjustDeptPath(0, '-')");
+        Saved("a03ops", 987); Saved("a03lab", 9871); Saved("a03shop", 9872);
+        ESUsers list = Users().GetList("", 0, -1, "9871,987", true);
+        Assert.True(list.ContainsKey("N a03ops") && list.ContainsKey("N a03lab"));
+        Assert.False(list.ContainsKey("N a03shop")); // 9872 is not below 987
+    }
+
+    [Fact]
     public void PasswordsAreCheckedChangedAndCleared()
     {
         ESUser u = Saved("a03pwd", 0, "Secret1");

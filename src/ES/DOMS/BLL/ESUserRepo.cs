@@ -220,8 +220,8 @@ using ObraVan;
 
         /// <summary>
         /// Reports only whether the login rules allow password reset by SMS. It returns false for
-        /// an unknown login. This method has no finally block, so after a switch to ESSystem the
-        /// repository stays connected there.
+        /// an unknown login. After a switch to ESSystem the repository is reconnected to the
+        /// caller's database.
         /// </summary>
         public bool GetResetPwdBySMS(string userLogin)
         {
@@ -232,6 +232,7 @@ using ObraVan;
                 return false;
             }
             int appDb = user.LinkId;
+            string curDb = this.st.db;
             if (user.LinkId > 0)
             {
                 this.Connect(this.st, "ESSystem", "");
@@ -248,6 +249,10 @@ using ObraVan;
                 globalSafeR.Connect(this.m_oConnState, "", "");
             } 
             CESType_LoginRule loginRule = globalSafeR.GetLoginRule();
+            if (appDb > 0)
+            {
+                this.Connect(this.st, curDb, "");
+            }
             return loginRule.ResetPwdBySMS;
         }
 
@@ -389,8 +394,16 @@ using ObraVan;
                 // log entry.
                 this.BeginTrans(ref trans);
 
-                this.MainTable.Update2DB(-1, "", "FpGathered");
-                optionTbl.Update2DB(-1, "", "FpTemplate1,FpTemplate2");
+                if (!this.MainTable.Update2DB(-1, "", "FpGathered"))
+                {
+                    this.SetErr(this.MainTable.ErrInfo);
+                    return false;
+                }
+                if (!optionTbl.Update2DB(-1, "", "FpTemplate1,FpTemplate2"))
+                {
+                    this.SetErr(optionTbl.ErrInfo);
+                    return false;
+                }
                 this.LogAction((int)EnumSentenceCode.GC_UpdateUserSFPTempSucc,
                     this.GetErrMsg((int)EnumSentenceCode.GC_UpdateUseSFPTempInfo, new string[] { userName }),
                     CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "");
@@ -651,7 +664,7 @@ using ObraVan;
                     this.MainTable.SetFilter("Path", @"." + arrs[0] + @".", "like");
                     for (int i = 1; i < arrs.Length; i++)
                     {
-                        this.MainTable.AddValue2Filter("Path", arrs[i]);
+                        this.MainTable.AddValue2Filter("Path", @"." + arrs[i] + @".");
                     }
                 }
                 else
