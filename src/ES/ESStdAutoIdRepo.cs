@@ -615,7 +615,7 @@ namespace ES
         /// <returns></returns>
         public string NewId(string idName, string sesId, string rcId, string wiId="",int n=1,int userId=0)
         {
-            if (this.m_curAutoId.Name != idName)
+            if (this.m_curAutoId == null || this.m_curAutoId.Name != idName)
             {
                 m_curAutoId = this.GetOne(idName);
             }
