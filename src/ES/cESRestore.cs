@@ -105,7 +105,7 @@ namespace ES
             try
             {
                 ClearValuesAndFilter();
-                // The main table stays connected to db after this call, not to ESSystem.
+                // The main table is connected to db for this query and put back on ESSystem in finally.
                 MainTable.Connect(st, db);
                 MainTable.SetFilter("Name", db + "_data", "=");
                 bool b = MainTable.GetOne();
@@ -128,6 +128,10 @@ namespace ES
             {
                 SetErr("Error in ESRestore.CheckDBExists:" + e.Message, CESEnum_ErrType.Customed);
                 return false;
+            }
+            finally
+            {
+                MainTable.Connect(st, "ESSystem");
             }
         }
 
