@@ -134,10 +134,10 @@ namespace ES
                         return bSend;
 
                     case 6://华为：http,post,urlencoded,plaintext
-                        // The values are inserted into the form body without escaping, and
+                        // The values are percent-escaped into the form body, and
                         // SendTime is left empty.
                         string hwTemplat = @"Account={0}&Password={1}&Phone={2}&Content={3}&SendTime=";
-                        postData = string.Format(hwTemplat, userName, pwd, mobile, msg);
+                        postData = string.Format(hwTemplat, Uri.EscapeDataString(userName), Uri.EscapeDataString(pwd), Uri.EscapeDataString(mobile), Uri.EscapeDataString(msg));
                         dicHeaders.Add("content-type", "application/x-www-form-urlencoded");
                         string respStr = ESHttpHelper.Call(SendSmsToUrl, "", postData, dicHeaders, method);
                         bool bSendSucc = true;
@@ -157,9 +157,9 @@ namespace ES
 
                     default:
                         // SendSmsToUrl holds the placeholders {mobile} and {content}, for example
-                        // "...?to={mobile}&text={content}". The mobile number is inserted as
-                        // given.
-                        string sendSmsToUrl = SendSmsToUrl.Replace("{mobile}", mobile);
+                        // "...?to={mobile}&text={content}". The mobile number is inserted
+                        // percent-escaped.
+                        string sendSmsToUrl = SendSmsToUrl.Replace("{mobile}", Uri.EscapeDataString(mobile));
                         string msgSend = msg;
                         if (EncodeUrl)
                         {
@@ -219,14 +219,11 @@ namespace ES
         }
 
         /// <summary>
-        /// The bytes in the system default code page are decoded as UTF-8. No percent-escaping is
-        /// done.
+        /// The value is percent-escaped from its UTF-8 bytes.
         /// </summary>
         private string urlEncode(string value)
         {
-            byte[] buff = System.Text.Encoding.Default.GetBytes(value);
-
-            return System.Text.Encoding.UTF8.GetString(buff);
+            return Uri.EscapeDataString(value);
         }
 
     }//end of class
