@@ -361,8 +361,10 @@ using System.Web;
                                 oRtTable = oNextTables.ItemById(iSubTableId);
                                 if (oRtTable.Style == CESEnum_TabStyle.simple && oRtTable.Id != iMainTableId)
                                 {
+                                    oDataTable = oDataTables[iSubTableId];
+                                    gjy(oIfExecRecs, oDataTable, sRcId, sNewRcId, sNewWiId, oTask, oRtTable, oHandler, ref oAutoIds, sLocalRcId, false, oNextTask.Flds);
                                     oWiTable = oWiTables[iSubTableId];
-                                    gjy(oIfExecRecs, oWiTable, sRcId, sNewRcId, sNewWiId, oTask, oRtTable, oHandler, ref oAutoIds, sLocalRcId, false, oNextTask.Flds);
+                                    gjy(oIfExecRecs, oWiTable, sRcId, sNewRcId, sNewWiId, oTask, oRtTable, oHandler, ref oAutoIds, sLocalRcId, true, oNextTask.Flds);
                                     if (bCopyToLocal)
                                     {
                                         oLocalTable = oLocalTables[iSubTableId];
@@ -412,9 +414,13 @@ using System.Web;
                     {
                         ThrowError(oWiTable.ErrInfo);
                     }
-                    // oLocalTable still refers to the last table used in the loop, not to the
-                    // local table for iSaveTableId.
-                    if (bCopyToLocal && !oLocalTable.Add2DB(-1, "", true, -1, false, true))
+                    // The local staging table for iSaveTableId is saved as well; the main table's was
+                    // saved per case above.
+                    if (bCopyToLocal)
+                    {
+                        oLocalTable = oLocalTables[iSaveTableId];
+                    }
+                    if (bCopyToLocal && iSaveTableId != iMainTableId && !oLocalTable.Add2DB(-1, "", true, -1, false, true))
                     {
                         ThrowError(oLocalTable.ErrInfo);
                     }
@@ -693,10 +699,9 @@ using System.Web;
                 bIsNull = oValue == null;
                 oTable.SetFldValue(sFldName, oValue, iRow, false, null, bIsNull ? Enum_FldValueState.isNull : Enum_FldValueState.normal, true, false, true);
             }
-            // The key and row number are always written to row 0, whichever row received the field
-            // values.
-            oTable.SetFldValue("kk", sTmpKey, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            oTable.SetFldValue("rn", iRow + 1, 0, false, null, Enum_FldValueState.normal, true, false, true);
+            // The key and row number are written to the row that received the field values.
+            oTable.SetFldValue("kk", sTmpKey, iRow, false, null, Enum_FldValueState.normal, true, false, true);
+            oTable.SetFldValue("rn", iRow + 1, iRow, false, null, Enum_FldValueState.normal, true, false, true);
         }
 
         /// <summary>
