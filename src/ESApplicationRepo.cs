@@ -577,7 +577,7 @@ public class ESApplicationRepo : BOSet
 
     public bool Create(cESApplication app, bool needInit = true)
     {
-        bool bTrans = false;
+        bool bTrans = false, bDbMade = false;
         try
         {
             this.BeginTrans(ref bTrans);
@@ -586,6 +586,7 @@ public class ESApplicationRepo : BOSet
             {
                 return false;
             }
+            bDbMade = true;
             //如果不需要初始化，到这一步就可以直接算执行完毕了，直接提交就可以
             if (!needInit)
             {
@@ -621,7 +622,8 @@ public class ESApplicationRepo : BOSet
             return this.CommitTrans(ref bTrans);
         }
         catch (Exception ex) { SetErr(ex); return false; }
-        finally { EndTrans(bTrans); }
+        // The database was made outside the transaction: a rolled back create drops it again.
+        finally { EndTrans(bTrans); if (bTrans && bDbMade) this.m_oDbManager.DropDB(app.Db); }
     }
 
     public bool CreateWithDB(cESApplication app)
@@ -1296,13 +1298,13 @@ public class ESApplicationRepo : BOSet
         obj_p.StartInfo.UseShellExecute = false;
         obj_p.StartInfo.RedirectStandardInput = true;
         obj_p.StartInfo.RedirectStandardOutput = false;
-        // Standard error is redirected but never read. If the tool writes enough to fill the pipe,
-        // WaitForExit may wait indefinitely.
+        // Standard error is redirected and read to the end before waiting for the tool to exit.
         obj_p.StartInfo.RedirectStandardError = true;
         obj_p.StartInfo.CreateNoWindow = isHide;
         obj_p.StartInfo.Arguments = param;
         obj_p.Start();
         obj_p.StandardInput.AutoFlush = true;
+        obj_p.StandardError.ReadToEnd();
         obj_p.WaitForExit();
         obj_p.Close();
     }

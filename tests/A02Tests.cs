@@ -296,6 +296,7 @@ public class A02Tests
         Assert.False(repo.Create(NewApp("Reg"), true));
         Assert.Contains("not_registered", repo.ErrDescription);
         Assert.Equal(0, Apps().GetOne(CESEnum_KeyName.esbyname, "Reg").AppId);
+        Assert.True(Db.Query("select 1 from information_schema.schemata where schema_name = 'esa_reg'").eof);   // nor its database
     }
 
     [Fact]
