@@ -983,7 +983,10 @@ public partial class ESAutoTaskRepo : BOSet
             }
 
 
-            this.NewSche(task.Id, nextTime);
+            if (!this.NewSche(task.Id, nextTime))
+            {
+                return false;
+            }
 
             return CommitTrans(ref isTrans);
         }
