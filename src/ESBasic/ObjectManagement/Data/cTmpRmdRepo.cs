@@ -447,16 +447,18 @@ AddFldInMain("Enable", ObraVan.ESDataTypes.ESInt, "", "", 0, false, CESEnum_SysI
                 }
                 else 
                 {
-                    int advanceTime = qry.RmdTimeType == 1 ? qry.RmdTimeNum : qry.RmdTimeType * -1;
-                    qry.Cond += convertType + "(" + filterDay + ",'YYYY-MM-DD')= '" + DateTime.Now.AddDays(advanceTime).ToString("yyyy-MM-dd")
+                    int advanceTime = qry.RmdTimeType == 1 ? qry.RmdTimeNum : qry.RmdTimeNum * -1;
+                    DateTime rmdTime = qry.RmdTimeUnit == 3 ? DateTime.Now.AddHours(advanceTime)
+                        : qry.RmdTimeUnit == 2 ? DateTime.Now.AddMinutes(advanceTime) : DateTime.Now.AddDays(advanceTime);
+                    qry.Cond += convertType + "(" + filterDay + ",'YYYY-MM-DD')= '" + rmdTime.ToString("yyyy-MM-dd")
                     + "'";
                     if (qry.RmdTimeUnit == 3)  //小时
                     {
-                        qry.Cond += exceptDayName +  convertHourType + "(" +  filterDay +")= " + DateTime.Now.AddHours(advanceTime).Hour;
+                        qry.Cond += exceptDayName +  convertHourType + "(" +  filterDay +")= " + rmdTime.Hour;
                     }
                     else if (qry.RmdTimeUnit == 2) //分钟 
                     {
-                        qry.Cond += exceptDayName + convertMinuteType + "(" + filterDay + ")= " + DateTime.Now.AddMinutes(advanceTime).Minute;
+                        qry.Cond += exceptDayName + convertMinuteType + "(" + filterDay + ")= " + rmdTime.Minute;
                     }
                 }
 
