@@ -474,9 +474,9 @@ namespace ESBo
             }
             catch (Exception ex)
             {
-                // The error is only recorded and not thrown, so Save carries on and can still
-                // commit its own work. The caller has to check the error state.
+                // The error is recorded and thrown on, so Save fails and rolls back its work.
                 SetErr(ex);
+                throw;
             }
             finally
             {
@@ -531,6 +531,7 @@ namespace ESBo
             catch (Exception ex)
             {
                 SetErr(ex);
+                throw;
             }
             finally
             {
@@ -815,20 +816,26 @@ namespace ESBo
 
             ClearValuesAndFilter();
 
-            // This method has no try/finally. If Delete fails, it returns while the transaction is
-            // still open and EndTrans is never called.
-            BeginTrans(ref inTrans);
-
-            BOTable table = SubTable("ES_TmpWaterMarking");
-            table.SetFilter("RtId", rtId, "=");
-            table.SetFilter("SheetId", SheetId, "=");
-            if (!table.Delete(true, 0, -1))
+            // If Delete fails or throws, the finally block's EndTrans ends the open transaction.
+            try
             {
-                SetErr(table.ErrInfo);
-                return false;
-            }
+                BeginTrans(ref inTrans);
 
-            return CommitTrans(ref inTrans);
+                BOTable table = SubTable("ES_TmpWaterMarking");
+                table.SetFilter("RtId", rtId, "=");
+                table.SetFilter("SheetId", SheetId, "=");
+                if (!table.Delete(true, 0, -1))
+                {
+                    SetErr(table.ErrInfo);
+                    return false;
+                }
+
+                return CommitTrans(ref inTrans);
+            }
+            finally
+            {
+                EndTrans(inTrans);
+            }
         }
 
         /// <summary>
@@ -878,6 +885,7 @@ namespace ESBo
                     ThrowError("Initialization pending");//请先初始化Sh
                 }
                 BOTable table = SubTable("ES_Rtfs");
+                table.ClearFilter();
                 table.SetFilter("RtId", rtId, "=");
                 table.SetFilter("SheetId", sh, "=");
                 if (overprint)
@@ -904,9 +912,9 @@ namespace ESBo
             }
             catch (Exception exc)
             {
-                // On failure the ref strings keep their earlier values, and Load then copies stale
-                // ids into the property.
+                // On failure the error is thrown on, so Load fails instead of using stale ids.
                 SetErr(exc);
+                throw;
             }
         }
 
@@ -918,8 +926,8 @@ namespace ESBo
         /// <returns>成功为真;失败为假</returns>
         public bool Load(bool getMore = false)
         {
-            // These strings are shared by every property in the loop. A failed lookup can leave
-            // values from the previous sheet in them.
+            // These strings are shared by every property in the loop. A failed lookup ends the
+            // load.
             string rtfIds = "", fldNames = "";
             try
             {
@@ -928,6 +936,7 @@ namespace ESBo
                     ThrowError("Initialization pending");
                 }
                 propMap.Clear();
+                ClearValuesAndFilter();
                 // Load keeps the filters set here while it reads. The filter on the watermark
                 // table is set separately.
                 MainTable.SetFilter("RtId", rtIdInit, "=");
