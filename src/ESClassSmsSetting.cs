@@ -321,6 +321,7 @@ public class ESSmsSettingRepo : BOSet
             {
                 return false;
             }
+            smsSetting.__n517a53d11601961337305597();
 
             ESLogItem log = new ESLogItem(GetErrMsg2(36607, ""), GetErrMsg2(36607, ""), CESEnum_AppNo.ExcelClient,
                  CESEnum_LogType.UserOperation);

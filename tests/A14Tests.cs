@@ -239,6 +239,11 @@ public class A14Tests
         repo = SmsSettings();
         Assert.Equal("", repo.MakeSmsTxt(1, "sig", "4711", 5, "app1"));
         Assert.NotEqual("", repo.ErrDescription);
+
+        Db.Exec("delete from ES_SMSModem", "ESSystem");
+        read = SmsSettings().GetOne();
+        repo = SmsSettings();
+        Assert.True(repo.Save(read) && repo.Save(read), repo.ErrDescription);   // a new setting saved twice is updated the second time
     }
 
     [Fact]
