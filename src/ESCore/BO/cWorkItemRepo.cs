@@ -579,7 +579,6 @@ namespace ESCore.BO
                                         e = (XmlElement)eleWis.SelectSingleNode(string.Format("wi[@i='{0}']", prevs[j]));
                                         if (e != null)
                                             e.SetAttribute("show", "1");
-                                        Pubfunc.f_appItemToList(prevs[j], ref ss1);
                                     }
                                 }
                             }
