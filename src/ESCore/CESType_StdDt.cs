@@ -64,9 +64,8 @@ namespace ESCore
                 string[] arrayfldMaps = outName.Split(':');
 
                 // outName is expected as "old:new". For example, "T1:T2" turns DtName T1 into T2.
-                // If the part before the colon matches DtName and there is no colon, indexing [1]
-                // throws.
-                if (this.DtName == arrayfldMaps[0]) //表名称修改
+                // Without a colon there is no new table name, and DtName stays.
+                if (arrayfldMaps.Length > 1 && this.DtName == arrayfldMaps[0]) //表名称修改
                     this.DtName = arrayfldMaps[1];
             }
 
