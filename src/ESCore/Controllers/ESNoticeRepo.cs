@@ -322,6 +322,7 @@ namespace ESCore.Controllers
                 else if (iToState == 3 || iToState == 4)
                 {
                     //撤回公告 
+                    MainTable.ClearValuesAndFilter();
                     MainTable.SetFilter("RcId", rcId);
                     MainTable.SetFilter("AppId", m_oConnState.loginInfo.appId);
                     if(!MainTable.Delete())
