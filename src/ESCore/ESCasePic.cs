@@ -2327,11 +2327,13 @@ namespace ESCore
     public void SaveRcFile_(string rtId, string rcId, string fileName)
     {
         bool inTrans = false;
-        BeginTrans(ref inTrans);
         if (string.IsNullOrEmpty(fileName))
         {
             return;
         }
+        try
+        {
+        BeginTrans(ref inTrans);
         BOTable table = SubTable("ES_RcAdd");
         table.SetFilter("RcId", rcId, "=");
         if (!table.Delete(true, 0, -1))
@@ -2381,6 +2383,16 @@ namespace ESCore
             }
         }
         CommitTrans(ref inTrans);
+        }
+        catch
+        {
+            RollbackTrans(ref inTrans);
+            throw;
+        }
+        finally
+        {
+            EndTrans(inTrans);
+        }
     }
 
     internal string GetRcIdsSavedInDb(string rtId)
@@ -2579,6 +2591,7 @@ namespace ESCore
             }
             if (isPic)
             {
+                thumbName = "";
                 haveThumb = table.GetFldValue<int>("haveThumbnail", i, false) != 0;
                 if (haveThumb)
                 {
@@ -3379,6 +3392,7 @@ namespace ESCore
                                                 GetEntry(ref ms, zip, entry);
                                             }
                                         }
+                                        zip.Close();
                                         ms.Position = 0L;
                                         hash = md5.ComputeHash(ms);
                                         ms.Close();
