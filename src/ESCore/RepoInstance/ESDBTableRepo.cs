@@ -356,7 +356,8 @@ namespace ESCore.RepoInstance
                         return false;
                     // Fields are saved inside the already open transaction, so a field failure
                     // undoes the table update.
-                    modified = UpdateFlds(ref x, commit : false);  
+                    if (withFlds)
+                        modified = UpdateFlds(ref x, commit : false);
                 }
 
                 if (!modified)
