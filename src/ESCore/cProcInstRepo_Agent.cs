@@ -694,7 +694,7 @@ using ESBasic.Helpers;
             // step is already on wi.
             if (en.IfSendSms || en.IfSendEmail || en.IfSendNews || en.IfSendWxAndDing)
             {
-                _CreateWi_Notice(opUser, en, ref wi, noticeKey, dlu);
+                _CreateWi_Notice(opUser, en, ref wi, noticeKey, iDesc);
             }
             
             ghg.gsi(wi);
@@ -730,6 +730,7 @@ using ESBasic.Helpers;
             {
                 //users是当前环节的所有人，需要过滤出wi的用户
                 //wi.UserIds可能有n多个，而users只有1个或2个，所以wi.UserIds更小。
+                toUsers = new ESUsers();
                 int[] newUserIds = Pubfunc.ToIntArray(wi.UserIds, ',');
                 ESUser u = null;
                 foreach (int newUserId in newUserIds)
