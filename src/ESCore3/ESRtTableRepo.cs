@@ -2738,7 +2738,7 @@ namespace ESCore3
                     + " where not exists(select 1 from " + tabD + " where D.kk=R.kk)"
                     + " and not exists(select 1 from " + tabC + " where C.kk=R.kk)"
                     + " union"
-                    + " select kk,rn,1 as cn," + rNulls + "," + cFlds + "," + dNulls
+                    + " select kk,1 as rn,rn as cn," + rNulls + "," + cFlds + "," + dNulls
                     + " from " + tabC
                     + " where not exists(select 1 from " + tabD + " where D.kk=C.kk)"
                     + " and not exists(select 1 from " + tabR + " where C.kk=R.kk)"
@@ -2947,11 +2947,11 @@ namespace ESCore3
                         v = rs.get_fields(i, System.Reflection.Missing.Value);
                         if (rs.get_fieldType(i) == ESDataTypes.ESftDateTime && v != null)
                         {
-                            if (t.Fields.Item(rs.get_fieldName(i)).TimeFmt == CESEnum_TimeFmt.pureDate)
+                            if (t.Fields.ItemById(Int32.Parse(rs.get_fieldName(i).Substring(1))).TimeFmt == CESEnum_TimeFmt.pureDate)
                             {
                                 v = v.ToString().Split(' ')[0];
                             }
-                            else if (t.Fields.Item(rs.get_fieldName(i)).TimeFmt == CESEnum_TimeFmt.pureTime)
+                            else if (t.Fields.ItemById(Int32.Parse(rs.get_fieldName(i).Substring(1))).TimeFmt == CESEnum_TimeFmt.pureTime)
                             {
                                 v = v.ToString().Split(' ')[1];
                             }
