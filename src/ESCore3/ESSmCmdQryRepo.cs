@@ -404,10 +404,9 @@ namespace ESCore3 {
                     t.SetFldValue("State"       , Enum_SmState.inited, row);
                 }
 
-                // An insert failure only records the error. The commit still runs, so the result
-                // reflects the commit alone.
+                // An insert failure throws, so the catch returns false and EndTrans rolls back.
                 if (!t.Add2DB(-1, "", true, -1, false, true)) {
-                    SetErr(t.ErrInfo);
+                    ThrowError(t.ErrInfo);
                 }
 
                 return CommitTrans(ref isBeginTrans);
@@ -469,6 +468,7 @@ namespace ESCore3 {
                 if (cmd != m_cmd.Name) {
                     m_cmd               = GetOne(cmd);
                     if (m_cmd == null) {
+                        m_cmd           = new ESSmCmdQry();
                         ThrowError(29204);
                     }
                 }
