@@ -164,8 +164,13 @@ namespace ESCore3
 
             BOTable sub = null;
             sub = SubTable("ES_RTF_STD");
-            // This counts every loaded ES_RTF_STD row, not only rows for this tree's Id.
-            tree.RefByFldNum = sub.RecordNum;
+            // Only ES_RTF_STD rows for this tree's Id are counted.
+            tree.RefByFldNum = 0;
+            for (int refRow = 0; refRow <= sub.RecordNum - 1; refRow++)
+            {
+                if (sub.GetFldValue<int>("StdId", refRow, false) == tree.Id)
+                    tree.RefByFldNum++;
+            }
             // DsType 0 means the tree holds fixed values. Any other value means a database source
             // described by field rows.
             if (tree.Ds.DsType == 0)
@@ -530,6 +535,8 @@ namespace ESCore3
                 {
                     if(!RefreshFilterOnRtf(x, "", "", ""))
                         return false;
+                    if (x.Ds.DsType == 1)
+                        x.djz(m_oConnState, "", "", "", "");
                 }
                 if(!m_dataRefs.cbk(Enum_DataRef_RefType.eRefInFillStd, x.Id.ToString(), x.gvx.RelaRtts, x.gvx.RelaRtfs, x.gvx.RelaDataTables, x.gvx.RelaDataFields, ""))
                 {
@@ -664,8 +671,8 @@ namespace ESCore3
                 bool committed = CommitTrans(ref inTrans);
                 if (committed)
                     LogAction((int)ResId.del_logFunc, GetErrMsg((int)ResId.del_logDesc, ""), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", true, "");
-                // Returns true once the delete steps pass, whatever CommitTrans reports.
-                return true;
+                // Returns what CommitTrans reports once the delete steps pass.
+                return committed;
             }
             catch (Exception ex)
             {
