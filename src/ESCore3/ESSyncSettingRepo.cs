@@ -2828,13 +2828,13 @@ namespace ESCore3
                     {
                         if (!f0.IsIdentity)
                         {
-                            DBHelper.ModifyFldType(m_oDba, f0.DtName, f1.Name, f0.Name,
+                            DBHelper.ModifyFldType(conn, f0.DtName, f1.Name, f0.Name,
                                 f0.InnerType, (f0.NotNull || f0.IsPk));
 
-                            DBHelper.ModifyFldType(m_oDba, f0.DtName + "_wi", f1.Name, f0.Name,
+                            DBHelper.ModifyFldType(conn, f0.DtName + "_wi", f1.Name, f0.Name,
                                 f0.InnerType, f0.NotNull);
 
-                            DBHelper.ModifyFldType(m_oDba, f0.DtName + "_bak", f1.Name, f0.Name,
+                            DBHelper.ModifyFldType(conn, f0.DtName + "_bak", f1.Name, f0.Name,
                                 f0.InnerType, f0.NotNull);
                         }
 
@@ -2842,11 +2842,11 @@ namespace ESCore3
                             && f0.InnerType == f1.InnerType
                         )
                         {
-                            DBHelper.ModifyFldName(m_oDba, f0.DtName, f1.Name, f0.Name);
+                            DBHelper.ModifyFldName(conn, f0.DtName, f1.Name, f0.Name);
 
-                            DBHelper.ModifyFldName(m_oDba, f0.DtName + "_wi", f1.Name, f0.Name);
+                            DBHelper.ModifyFldName(conn, f0.DtName + "_wi", f1.Name, f0.Name);
 
-                            DBHelper.ModifyFldName(m_oDba, f0.DtName + "_bak", f1.Name, f0.Name);
+                            DBHelper.ModifyFldName(conn, f0.DtName + "_bak", f1.Name, f0.Name);
                         }
                     }
                 }
