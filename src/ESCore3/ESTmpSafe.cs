@@ -236,7 +236,7 @@ namespace ESCore3
                         string tmpPwd = "";
                         for (int i = 0; i < tmpTable.RecordNum; i++)
                         {
-                            tmpPwd = m_ESGlobalInfo._DecodePwd(tmpTable.GetFldText("RtPwd", i));
+                            tmpPwd = new ESTmpSafe()._DecodePwd(tmpTable.GetFldText("RtPwd", i));
                             if (tmpPwd == "DraGon")
                             {
                                 tmpTable.SetFldValue("RtPwd", "", i);
