@@ -620,14 +620,15 @@ using ObraVan;
             bool picTrans = false;
             bool trans = false;
             cSaveResult cSaveResult = null;
+            int lockState = 0; //锁定
+            bool lockTaken = false;
             try
             {
                 abb();
                 ClearErr(); //清除错误日志
-                int lockState = 0; //锁定
-                // A lock on the template is taken here and released at the end of a successful
-                // save.
+                // A lock on the template is taken here and released when the save ends.
                 lockState = el.gaz(ref m_oConnState, m_oConnState.db, rtId, (userId == 0 ? xb.UserId : userId));
+                lockTaken = true;
                 bool isWfCase = !string.IsNullOrEmpty(wiId);
                 abo();
                 abp();
@@ -660,6 +661,10 @@ using ObraVan;
                 // All detail-table writes happen in ack, inside the open transaction.
                 if (!ack(kk, rtId, rcId, ref cSaveResult,isNewCase, wiId, wftId, wftName, temporary, userId, nextWfts, wiReadOnly, bothPicLink, bothPic, isCritical, false, "", formFile))
                 {
+                    if (picTrans)
+                    {
+                        ya.bxe();
+                    }
                     return false;
                 }
                 openWordFiles = cSaveResult.OpenWordFiles;
@@ -731,6 +736,11 @@ using ObraVan;
                     }
                     if (!CommitDataWriterWorkItems(ref wiIds, false, false, dbAgent))
                     {
+                        if (picTrans)
+                        {
+                            ya.byi();
+                            ya.bxd();
+                        }
                         return false;
                     }
                     if (picTrans)
@@ -758,8 +768,9 @@ using ObraVan;
                 {
                     cIMA.SendMsgNotify(m_oConnState, CESEnum_IMesop.esopRuleMessageApply);
                 }
-                // Not reached on the early-return paths.
+                // On the early-return paths the lock is released in finally.
                 el.gba(ref m_oConnState, m_oConnState.db, lockState, "", rtId);
+                lockTaken = false;
                 return true;
             }
             catch (Exception exception)
@@ -779,6 +790,10 @@ using ObraVan;
                 if (!isCaxForm)
                 {
                     EndTrans(trans);
+                }
+                if (lockTaken)
+                {
+                    el.gba(ref m_oConnState, m_oConnState.db, lockState, "", rtId);
                 }
                 // openIds is filled even on failure, provided saving got far enough to create a
                 // result.
