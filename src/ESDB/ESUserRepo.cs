@@ -99,7 +99,10 @@ using Newtonsoft.Json;
                 {
                     // Non-global rejection deletes the records currently loaded, i.e. only the
                     // users that matched the waiting filter.
-                    this.Delete(false, true, true);
+                    if (!this.Delete(false, true, true))
+                    {
+                        return false;
+                    }
 
                     ESLogItem newLogItem = new ESLogItem(GetErrMsg(21225), GetErrMsg(21226, this.st.loginInfo.userName, String.Join(",", removeAccountMap.Keys), GetErrMsg(21230)), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "");
                     DBHelper.LogAction(newLogItem, m_oDba, this.m_oConnState);
@@ -1076,9 +1079,11 @@ using Newtonsoft.Json;
                 this.BeginTrans(ref bTrans);
                 foreach (var u in us)
                 {
-                    // Per-user failures are not checked here; a false result from one user does
-                    // not stop the rest or the commit.
-                    this._SaveAddPropOne(u.AddProp, u.Id, addpropSettings, (u.OldId == 0));
+                    // A false result from one user stops the rest and skips the commit.
+                    if (!this._SaveAddPropOne(u.AddProp, u.Id, addpropSettings, (u.OldId == 0)))
+                    {
+                        return false;
+                    }
                 }
 
 
