@@ -129,6 +129,7 @@ public partial class ESDBField:BOItem
 		Name_0 = Name;
 		InnerType_0 = InnerType;
 		IsVirtual_0 = IsVirtual;
+		IsPk_0 = IsPk;
 		ExistsInDB = true;
 	}
 
