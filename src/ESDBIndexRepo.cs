@@ -275,6 +275,10 @@ public class ESDBIndexRepo:BOSet
 			}
 			else {
 				retval = Update();
+				if (retval && x.Name != x.Name_0) {
+					DBHelper.DropIndex(m_oDba,x.DtName,x.Name_0,x.IsIndex_0);
+					DBHelper.DropIndex(m_oDba,x.DtName + "_wi",x.Name_0,x.IsIndex_0);
+				}
 			}
 			if(!retval) { return false; }
 			//1.创建索引   2.重建索引  都需要执行
