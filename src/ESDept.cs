@@ -110,7 +110,8 @@ public class ESDept : BOItem
     internal override void __n517a53d11601961337305597()
     {
         #region 设置内部属性_0的值
-        // Id_0 is not refreshed here, so after a save it still holds the id it had earlier.
+        // Id_0 is refreshed here as well, so after a save it holds the current id.
+        Id_0 = Id;
         No_0 = No;
         Name_0 = Name;
         SuperId_0 = SuperId;
