@@ -639,6 +639,10 @@ public class ESDeptRepo : BOSet
             else
             {
                 ESDept dept = GetOne(no);
+                if (dept == null)
+                {
+                    return false;
+                }
                 // The log item is built before deleting, since the name can no longer be read
                 // afterwards.
                 ESLogItem log = new ESLogItem(GetErrMsg(1013), GetErrMsg(1019, dept.Name), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
@@ -1000,6 +1004,10 @@ public class ESDeptRepo : BOSet
             else
             {
                 ESDept dept = GetOne(no);
+                if (dept == null)
+                {
+                    return false;
+                }
                 MainTable.ClearFilter();
                 MainTable.SetFilter("DeptNo", no);
                 ret = MainTable.Delete();
@@ -1253,13 +1261,14 @@ public class ESDeptRepo : BOSet
 
         if (newDept)
         {
+            int centralSuperId = m_oDept.SuperId;
             foreach (cESApplication app in appLst)
             {
                 oDeptRepo.Connect(this.st, app.Db);
 
                 // A new department is copied only into applications that already hold a linked
                 // copy of its parent; Id is reset to 0 so Save inserts it there.
-                ESDept parDept = oDeptRepo.GetList(-1, "").FirstOrDefault(b => b.LinkId == m_oDept.SuperId);
+                ESDept parDept = oDeptRepo.GetList(-1, "").FirstOrDefault(b => b.LinkId == centralSuperId);
                 if (parDept!=null)
                 {
                     m_oDept.Id = 0;
