@@ -216,6 +216,10 @@ public class ESFormFileRepo : BOSet
             if (rs.get_fieldsInt("SaveInto", 0) == 0)  //数据库
             {
                 rs.ReadBlobToFile("Img", fileName, ref onErr);
+                if (onErr)
+                {
+                    return false;
+                }
             }
             else   //共享存储
             {
@@ -223,7 +227,7 @@ public class ESFormFileRepo : BOSet
                 InitNfs();
                 string folder = rs.get_fieldsText("folderPath") + "\\" + rs.get_fieldsText("RelaFolder") + "\\" + rs.get_fieldsText("PhyFileName");
                 if (!NFSCmd.g_oNFSCmd.Download(rs.get_fieldsText("Ip"), rs.get_fieldsInt("Port", 0),
-                                               rs.get_fieldsText("WinUser", ""), rs.get_fieldsText("winUserPwd", ""), folder, m_LocalDownLoadPath, disp, false, ref downSize))
+                                               rs.get_fieldsText("WinUser", ""), rs.get_fieldsText("winUserPwd", ""), folder, m_LocalDownLoadPath, fileName.Substring(m_LocalDownLoadPath.Length + 1), false, ref downSize))
                 {
                     SetErr(55105, NFSCmd.g_oNFSCmd.ErrDesc);
                     return false;
@@ -281,6 +285,10 @@ public class ESFormFileRepo : BOSet
             if (intSaveInto == 0)  //数据库
             {
                 rs.ReadBlobToFile("Img", fileName, ref onErr);
+                if (onErr)
+                {
+                    return false;
+                }
             }
             else   //共享存储
             {
