@@ -555,8 +555,9 @@ public class ESHomeRepo : BOSet
             }
 
             #region global active
-            // The same BOTable is reused here and given a new table name. Each flag adds its own
+            // A fresh BOTable is used here for ES_UserOption. Each flag adds its own
             // columns and values before it is written.
+            deptTbl = new BOTable();
             deptTbl.SetTableName("ES_UserOption");
             if (applyUiOption2AllUsers)
             {
@@ -783,6 +784,11 @@ public class ESHomeRepo : BOSet
         // saves it. The fields that are not copied keep the application's own values.
         Connect(st, db);
         ESHome h = GetOne();
+        if (h == null)
+        {
+            Connect(st, "ESSystem");
+            return false;
+        }
 
         h.AcctDay = glbHome.AcctDay;
         h.AcctMonth = glbHome.AcctMonth;
