@@ -227,7 +227,7 @@ public class ESImQ : BOSet
                 // The end date is pushed one day later so that the whole end day is included. For
                 // example, a StartDate of 3 May and an EndDate of 5 May give between 3 May and 6
                 // May.
-                if (filter.EndDate > filter.StartDate)
+                if (filter.EndDate >= filter.StartDate)
                     bo.SetFilter("SendTime", filter.StartDate, "between", filter.EndDate.AddDays(1));
                 else
                     bo.SetFilter("SendTime", filter.StartDate, ">=");
@@ -654,7 +654,9 @@ public class ESImQ : BOSet
                 Pars.SetText(13, "FromDisp", item.FromDisp);
                 // The insert goes straight through the data access layer with positional
                 // parameters 0 to 13. Their order has to match the names given.
-                this.m_oDba.InsertTable("ES_ImQ", Pars);
+                bSucc = this.m_oDba.InsertTable("ES_ImQ", Pars);
+                if (!bSucc)
+                    break;
             }
 
             if (!bSucc)

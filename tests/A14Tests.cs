@@ -389,6 +389,8 @@ public class A14Tests
         Assert.True(Ims().SendAgain((id + 100000).ToString()));
         Assert.Equal(0, ImList(new CESType_ImFilter { State = CESEnum_ImQSendState.err }).rowCount);
         Assert.Equal(2, ImList(new CESType_ImFilter { }).rowCount);
+        // A one-day range (start = end) reaches the end of that day only.
+        Assert.Equal(0, ImList(new CESType_ImFilter { StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddDays(-1) }).rowCount);
 
         Assert.True(Ims().Delete(7, "wi1,wi2"));
         Assert.Equal(0, ImList(new CESType_ImFilter { }).rowCount);
