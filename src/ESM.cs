@@ -523,9 +523,8 @@ public class cESMapRepo : cBORepo
             tbMap.SetFldValue("BGImg", map.BGImg);
             if (!string.IsNullOrEmpty(map.BGImg)) tbMap.SetFldBlob("BGImg", map.BGImg);
             tbMap.SetFldValue("BGImgLayout", (int)map.BGImgLayout);
-            // Only mapId and mapName are named in this update; the other values set above are
-            // passed to SetFldValue all the same.
-            tbMap.Update2DB(-1, "mapId", "mapName");
+            // The map id, the name and the background settings set above are named in this update.
+            tbMap.Update2DB(-1, "mapId", "mapName,BGColor,BGImg,BGImgLayout");
 
             return CommitTrans(ref blTrans);
         }

@@ -417,6 +417,10 @@ public class A04Tests
         cESMap read = Db.Repo<cESMapRepo>().GetOne(map.MapId);
         Assert.Equal("a04 map", read.MapName);
         Assert.Equal("<map><n id=\"1\" /></map>", read.MapSpec);
+        // UpdateProp writes the background settings with the name.
+        read.BGColor = 255;
+        Assert.True(repo.UpdateProp(read), repo.ErrDescription);
+        Assert.Equal(255, Db.Repo<cESMapRepo>().GetOne(map.MapId).BGColor);
         // A link's parameters take the user's values; one the profile leaves empty (no mobile phone) gives "".
         Db.Exec("update ES_User set MobilePhone = null where UserId = 1");
         string spec = "";
