@@ -10,6 +10,7 @@ public class ESMbCore20 : ObraVan.BOSet
     private string reportStatisticsTable;
     private MbFuncInfoRepository mbFuncInfoRepository;
     private MbInventoryListRepository mbInventoryListRepository;
+    private string filterWhereSql = "";
 
     public ESMbCore20()
     {
@@ -312,7 +313,7 @@ public class ESMbCore20 : ObraVan.BOSet
                 {
                     //var3特值，是资料Id
                     WEBvar3Sql =
-                        "select RcId, 1 as u, 1 as d, 1 as e, 1 as p, 0 as lock, 0 as unlock from ES_RepCase where RtId = N'"
+                        "select RcId, 1 as u, 1 as d, 1 as e, 1 as p, 0 as lock, 0 as unlock, 1 as wfProc from ES_RepCase where RtId = N'"
                         + (rtName ?? "").Replace("'", "''") +
                         "' and State = 1 AND OpenId = '" +
                         m_oConnState.loginInfo.openId.Replace("'", "''") + "'";
@@ -680,7 +681,7 @@ public class ESMbCore20 : ObraVan.BOSet
                 if (filterList.Where(x => !string.IsNullOrWhiteSpace(x.fid)).Count() > 0)
                 {
                     string whereFld = MkSqlCondWhereFld(rttab, filterList, alsDtTab);
-                    Pubfunc.f_appItemToList(whereFld, ref whereSql_Local, " AND ");
+                    Pubfunc.f_appItemToList(whereFld, ref filterWhereSql, " AND ");
                 }
             }
         }
@@ -861,6 +862,10 @@ public class ESMbCore20 : ObraVan.BOSet
 
         foreach (FilterModel item in filterList)
         {
+            if (string.IsNullOrWhiteSpace(item.fid))
+            {
+                continue;
+            }
             sTrueVal = item.v;
             //条件检测
             bool bDate = Pubfunc.IsDate(sTrueVal);
@@ -1013,6 +1018,7 @@ public class ESMbCore20 : ObraVan.BOSet
             ref string tablesSqlWi, ref string fldIdList, ref ESRtTable rttab_Local, List<FilterModel> filterList = null)
         {
             Hashtable hs = new Hashtable();
+            filterWhereSql = "";
             // Index i of sysVars pairs with index i of sysVarOfList; both arrays must keep the
             // same order and length.
             string[] sysVars = new string[] { "sysVar.SysRcDesc", "sysVar.SysFillTime", "sysVar.SysFillDay" };
@@ -1048,6 +1054,10 @@ public class ESMbCore20 : ObraVan.BOSet
                     // not split them.
                     whereSql_Local = "(" + whereSql_Local + ")";
                 }
+                if (!string.IsNullOrEmpty(filterWhereSql))
+                {
+                    Pubfunc.f_appItemToList(filterWhereSql, ref whereSql_Local, " AND ");
+                }
 
                 return true;
             }
@@ -1079,6 +1089,11 @@ public class ESMbCore20 : ObraVan.BOSet
             if (!string.IsNullOrEmpty(whereSql_Local))
             {
                 whereSql_Local = "(" + whereSql_Local + ")";
+            }
+
+            if (!string.IsNullOrEmpty(filterWhereSql))
+            {
+                Pubfunc.f_appItemToList(filterWhereSql, ref whereSql_Local, " AND ");
             }
 
             return true;
