@@ -686,7 +686,8 @@ using ICSharpCode.SharpZipLib.Zip;
                 }
 
                 // The department is matched by its full path name or by its plain name; no match
-                // places the user under the root department.
+                // places the user under the root department, except that an existing user keeps
+                // its department when the row has no department column.
                 ESDept esde = alldepts.Find(delegate(ESDept dpt) { return GlobalFuncs.f_getDeptFullName(m_oDba, esHomeRepo, dpt.Id, alldepts) == DeptFullName 
                     || dpt.Name == DeptFullName; });//机构全路径名和机构名称
                 
@@ -698,7 +699,10 @@ using ICSharpCode.SharpZipLib.Zip;
                 {
                     esuser.DispName = DispName;
                 }
-                esuser.DeptId = (esde == null) ? rootDept.Id : esde.Id;
+                if (DeptFullName != "notSetManner" || esuser.Id == 0)
+                {
+                    esuser.DeptId = (esde == null) ? rootDept.Id : esde.Id;
+                }
                 if (UserLogin != "")
                 {
                     esuser.Login = UserLogin;
