@@ -264,10 +264,11 @@ public class A15Tests
         Assert.Contains(DelTasks().GetAll(), x => x.Id == two.Id);
         Assert.Equal(1, Waiting(one.Id));
 
-        // The server runs it: the template's record goes.
-        Db.Exec($"insert into ES_RepCase(RcId, RtId, State) values ('{n}', '{rt}', 1); insert into {n}T(ExcelServerRcId, F1) values ('{n}', 5)");
+        // The server runs it: the template's record goes, with its picture.
+        Db.Exec($"insert into ES_RepCase(RcId, RtId, State) values ('{n}', '{rt}', 1); insert into {n}T(ExcelServerRcId, F1) values ('{n}', 5); insert into ES_CasePic(RcId, PicNo) values ('{n}', '1')");
         Assert.Equal("Done ", RunByServer(one.Id));
         Assert.Equal(0, Db.Query($"select count(*) from ES_RepCase where RcId = '{n}'").get_fieldsInt(0) + Db.Query($"select count(*) from {n}T").get_fieldsInt(0));
+        Assert.Equal(0, Db.Query($"select count(*) from ES_CasePic where RcId = '{n}'").get_fieldsInt(0));
 
         // The template is deleted (cTmpRepo.Delete): the task of only its step goes, the other stays.
         Assert.True(DelTasks().cgl(rt));

@@ -765,21 +765,8 @@ namespace ESNfs
                 }
             }
 
-            // ES_RepCase is cleared after the data tables, because without a filter it is the
-            // source of the ids they are matched against.
-            if(hasFilter)
-            {
-                sql = "delete a from ES_RepCase a where exists(select 1 from {0} _rep where _rep.rcId=a.rcId)";
-                sql = string.Format(sql, virTbl);
-            }
-            else
-            {
-                sql = "delete from ES_RepCase where rtId = '" + rtIdLit + "'";
-            }
-            this.m_oDba.ExecSql(ref sql, aParas);
-
-            // After the unfiltered ES_RepCase delete these joins find no rows in ES_RepCase, so
-            // pictures, links, formats and notices are removed only when a filter was used.
+            // Pictures, links, formats and notices are removed while ES_RepCase still holds the
+            // matching rows.
             sql = "delete a from ES_CasePic a where exists (select 1 from {0} _rep where a.rcId = _rep.rcId {1})";
             sql = string.Format(sql, virTbl, virTblLnk);
             this.m_oDba.ExecSql(ref sql, aParas);
@@ -798,6 +785,26 @@ namespace ESNfs
             sql = string.Format(sql, virTbl, virTblLnk);
             DBHelper.SetCol(ref aParas, "appId", m_oConnState.loginInfo.appId, ESDataTypes.Int32, false);
             this.m_oDba.ExecSql(ref sql, aParas);
+
+            // ES_RepCase is cleared after the data tables, because without a filter it is the
+            // source of the ids they are matched against.
+            aParas.Clear();
+            if(hasFilter)
+            {
+                sql = "delete a from ES_RepCase a where exists(select 1 from {0} _rep where _rep.rcId=a.rcId)";
+                sql = string.Format(sql, virTbl);
+            }
+            else
+            {
+                sql = "delete from ES_RepCase where rtId = '" + rtIdLit + "'";
+            }
+            this.m_oDba.ExecSql(ref sql, aParas);
+
+            if (hasFilter)
+            {
+                sql = "drop table " + virTbl;
+                m_oDba.ExecSql(ref sql, null, null, false);
+            }
         }
 
         public bool CheckUnique(ESDelTask x, ref string msg)
