@@ -493,35 +493,35 @@ public class ESResaveTaskRepo : ESAutoTaskRepo
             // and a non-numeric id throws in int.Parse.
             string[] ss1 = rtIds.Split(',');
             string[] ss2 = ids.Split(',');
-            for (int i = 0; i < ss1.Length; i++)
-            {
-                t.SetFilter("RtId", ss1[i]);
-                t.SetFilter("TaskId", int.Parse(ss2[i]));
-                GetSubTableByFilter(t.TableName); //执行查询后，SubTable("ES_ResaveStep")的数据被重置了，即重新填入了。
-                                                               //子表的值将会被清空。
-            }
-            if (t.RecordNum == 0)
-            {
-                return true;
-            }
-
             BeginTrans(ref bTrans);
             CESType_ResaveStep step = null;
             ESType_RuleRelation rltRuleRela = null;
-            for (int i = 0; i < t.RecordNum; i++)
+            for (int k = 0; k < ss1.Length; k++)
             {
-                step = ReadStep(i);
-                // A fresh relation for each step; the merged references are not used here, since
-                // only the condition texts are refreshed.
-                rltRuleRela = new ESType_RuleRelation();
-                ParseStepCond(ref step, ref rltRuleRela, LocToSrv_Td, LocToSrv_Base);
+                t.SetFilter("RtId", ss1[k]);
+                t.SetFilter("TaskId", int.Parse(ss2[k]));
+                GetSubTableByFilter(t.TableName); //执行查询后，SubTable("ES_ResaveStep")的数据被重置了，即重新填入了。
+                                                               //子表的值将会被清空。
+                if (t.RecordNum == 0)
+                {
+                    continue;
+                }
 
-                t.SetFldValue("CondExp", step.CondExp, i, false, null, Enum_FldValueState.normal, true, false, true);
-                t.SetFldValue("CondSpec", step.CondSpec, i, false, null, Enum_FldValueState.normal, true, false, true);
+                for (int i = 0; i < t.RecordNum; i++)
+                {
+                    step = ReadStep(i);
+                    // A fresh relation for each step; the merged references are not used here, since
+                    // only the condition texts are refreshed.
+                    rltRuleRela = new ESType_RuleRelation();
+                    ParseStepCond(ref step, ref rltRuleRela, LocToSrv_Td, LocToSrv_Base);
 
+                    t.SetFldValue("CondExp", step.CondExp, i, false, null, Enum_FldValueState.normal, true, false, true);
+                    t.SetFldValue("CondSpec", step.CondSpec, i, false, null, Enum_FldValueState.normal, true, false, true);
+
+                }
+                // Writes back only the two condition columns for all loaded rows.
+                t.Update2DB(-1, "", "CondExp,CondSpec");
             }
-            // Writes back only the two condition columns for all loaded rows.
-            t.Update2DB(-1, "", "CondExp,CondSpec");
             return CommitTrans(ref bTrans);
         }
         catch (System.Exception ex)
