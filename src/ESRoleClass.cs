@@ -49,12 +49,13 @@ public class ESRoleClassItem : BOItem
 
 	/// <summary>
 	/// Runs only after a commit succeeds. It resets the originals to the saved values and marks the
-	/// item as stored, so the next Save becomes an update. SuperId_0 is not reset here.
+	/// item as stored, so the next Save becomes an update. SuperId_0 is reset here as well.
 	/// </summary>
 	internal override void __n517a53d11601961337305597()
 	{
 		this.Id_0 = this.Id;
 		this.Name_0 = this.Name;
+		this.SuperId_0 = this.SuperId;
 		this.ExistsInDB = true;
 	}
 
