@@ -568,13 +568,13 @@ public class ESRtTableWordRepo : BOSet
         bool transReady = false;
         try
         {
-            // Existence is checked before any change, so the create/drop choice below depends on
-            // the state before this save.
-            bool tableExists = DBHelper.CheckTableExists(m_oDba, x.Name);
             if (dba != null)
             {
                 JoinTrans(dba);
             }
+            // Existence is checked before any change, so the create/drop choice below depends on
+            // the state before this save.
+            bool tableExists = DBHelper.CheckTableExists(m_oDba, x.Name);
             ESRtFieldWord fWord;
 
             bool needAddTx = false;
@@ -647,9 +647,9 @@ public class ESRtTableWordRepo : BOSet
                 if (withField)
                 {
                     br = Update(false, "", false, "");
-                    // The return value is ignored, and this call resolves to the dba overload,
+                    // The return value is folded into br, and this call resolves to the dba overload,
                     // which also deletes fields that were removed.
-                    UpdateFlds(ref x, dba);
+                    br = br && UpdateFlds(ref x, dba);
                 }
                 else
                 {
@@ -1002,8 +1002,8 @@ public class ESRtTableWordRepo : BOSet
         return bo;
     }
     /// <summary>
-    /// Returns true without any work only when the table is absent and not marked created. The
-    /// result of the State update is not checked.
+    /// Returns true without any work only when the table is absent and not marked created. A
+    /// failed State update makes it return false.
     /// </summary>
     public bool UnCreateTable(ref ESRtTableWord x)
     {
@@ -1021,7 +1021,11 @@ public class ESRtTableWordRepo : BOSet
             BOTable sub = SubTable("ES_DataTable");
             sub.SetFldValue("DtId", x.DtId, x.DtId);
             sub.SetFldValue("State", 0);
-            sub.Update2DB(-1, "", "State");
+            if (!sub.Update2DB(-1, "", "State"))
+            {
+                SetErr(sub.ErrInfo);
+                return false;
+            }
             bool br = CommitTrans(ref transReady);
             if (br)
             {
@@ -1184,8 +1188,12 @@ public class ESRtTableWordRepo : BOSet
             ClearValues();
             MainTable.SetFldValue("RttId", t.Id, t.Id);
             MainTable.SetFldValue("HasGrp", hasGrp ? 1 : 0, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            // The result of Update2DB is not checked here, so a failure does not stop the commit.
-            MainTable.Update2DB(-1, "", "HasGrp");
+            // A failure of Update2DB stops here, before the commit.
+            if (!MainTable.Update2DB(-1, "", "HasGrp"))
+            {
+                SetErr(MainTable.ErrInfo);
+                return false;
+            }
 
             // 字段方面的更新
             fieldRepo.cly(t.Fields, "GrpNo,GrpOrdType");
