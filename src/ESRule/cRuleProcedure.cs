@@ -846,7 +846,7 @@ namespace ESRule
                 }
                 if (mslHavingList.Count > 0)
                 {
-                    s2 = s2 + " having " + Set2String_(mslHavingList, ",");
+                    s2 = s2 + " having " + Set2String_(mslHavingList, " and ");
                 }
                 // The fill-if-not-match wrapper is applied before the procedure prefix is added,
                 // so it wraps only the select.
