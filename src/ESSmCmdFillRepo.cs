@@ -476,9 +476,9 @@ class ESSmCmdFillRepo : BOSet // 继承BOSet，可读写数据库
             // 取参数信息（msg用NPCmd#号分割，NPCmd用“|”分割，NPCmd的DfineId用“,”分割）
             var e = msg.IndexOf(CmdSep);
             string k = msg.Substring(e + 1).Trim();
-            // Separators are used as regex patterns, so characters like '|' or '.' in SepaT, SepaR
-            // or SepaF act as regex syntax.
-            var m = System.Text.RegularExpressions.Regex.Split(k, x.SepaSigT, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            // Separators are matched as literal text, so characters like '|' or '.' in SepaT, SepaR
+            // or SepaF carry no regex meaning.
+            var m = System.Text.RegularExpressions.Regex.Split(k, System.Text.RegularExpressions.Regex.Escape(x.SepaSigT), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             var l = x.Spec.Split('|');
             string[] g = null;
             string[] f = null;
@@ -492,7 +492,7 @@ class ESSmCmdFillRepo : BOSet // 继承BOSet，可读写数据库
                 // d:p1,t2,t3|T4,t5,t6|
                 g = l[q].Split(',');
                 // t:a1,a2,a3|cx,k2,k3|
-                f = System.Text.RegularExpressions.Regex.Split(m[q], x.SepaSigR, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                f = System.Text.RegularExpressions.Regex.Split(m[q], System.Text.RegularExpressions.Regex.Escape(x.SepaSigR), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 o = h.CreateElement("t");
                 c.AppendChild(o);
                 o.SetAttribute("i", g[0]);
@@ -503,7 +503,7 @@ class ESSmCmdFillRepo : BOSet // 继承BOSet，可读写数据库
                     o.AppendChild(p);
                     // Row numbers start at 1 and follow the order of the input rows.
                     p.SetAttribute("n", (r + 1).ToString());
-                    n = System.Text.RegularExpressions.Regex.Split(f[r], x.SepaSigF, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    n = System.Text.RegularExpressions.Regex.Split(f[r], System.Text.RegularExpressions.Regex.Escape(x.SepaSigF), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     // Field values are matched by position to the group's field ids: value s-1
                     // goes with id g[s], because g[0] is the table id.
                     for (int s = 1; s < g.Length; s++)
@@ -550,7 +550,7 @@ class ESSmCmdFillRepo : BOSet // 继承BOSet，可读写数据库
         bb = bb.Substring(g + 1);
         // 取参数信息（msg用NPCmd#号分割，NPCmd的A用“|”分割，NPCmd的A的值用“,”分割）
         // 取key集
-        var i = System.Text.RegularExpressions.Regex.Split(bb, x2.SepaSigT, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var i = System.Text.RegularExpressions.Regex.Split(bb, System.Text.RegularExpressions.Regex.Escape(x2.SepaSigT), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         // 检查inputSet的数量是否正确
         if (CountOf(x2.SepaSigT, bb) != CountOf("|", x2.Spec))
         {
@@ -567,7 +567,7 @@ class ESSmCmdFillRepo : BOSet // 继承BOSet，可读写数据库
         {
             if (!string.IsNullOrEmpty(i[k]))
             {
-                j = System.Text.RegularExpressions.Regex.Split(i[k], x2.SepaSigR, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                j = System.Text.RegularExpressions.Regex.Split(i[k], System.Text.RegularExpressions.Regex.Escape(x2.SepaSigR), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 for (int l = 0; l < j.Length; l++)
                 {
                     // A group of k ids holds k-1 fields, so each row needs k-2 field separators;
