@@ -477,9 +477,11 @@ public class ESStdClassRepo : BOSet //继承 BOSet
                     item.FullName = item.Name;
                 }
 
-                // The result of _New is not checked. If it fails, item.Id has already been set
-                // from GetSysId, so the loop continues with an id whose insert failed.
-                _New(ref item);
+                // If _New fails, item.Id has already been set from GetSysId, so stop and return 0.
+                if (!_New(ref item))
+                {
+                    return 0;
+                }
                 itemSuper = item;
             }
             else
