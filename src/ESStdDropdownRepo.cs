@@ -198,6 +198,8 @@ public class ESStdDropdownRepo : BOSet
         // under the alternate key StdName+StdType with that type; CheckUnique relies on the same
         // value.
         MainTable.SetFldValue("StdType", 3, 3, 0);
+        MainTable.SetFldValue("BuiltIn", spec.BuiltIn ? 1 : 0, 0, false);
+        MainTable.SetFldValue("BuiltInId", spec.BuiltInId, 0, false);
         MainTable.SetFldValue("DsType", spec.Ds.DsType, 0, false);
         MainTable.SetFldValue("DtId", spec.Ds.DtId, 0, false);
         MainTable.SetFldValue("Filter", spec.Ds.DtFilter, 0, false);
@@ -473,9 +475,8 @@ public class ESStdDropdownRepo : BOSet
                 GetErrMsg((int)Enum_Err_Code.del_logDesc, ""));
             }
 
-            // The return is true even when CommitTrans reports false; only the log entry depends
-            // on the commit result.
-            return true;
+            // Both the return value and the log entry depend on the commit result.
+            return re;
         }
         catch (Exception ex)
         {
