@@ -420,10 +420,9 @@ public class ESStdFormControlRepo : BOSet
                 Int32 logDesc = (Int32)ErrCode.del_logDesc;
                 LogAction(logType, GetErrMsg(logDesc, ""));
             }
-            // This returns true even when CommitTrans fails. Callers cannot tell from the return
-            // value alone that the delete was committed; rt only decides whether the action is
-            // logged.
-            return true;
+            // The result of CommitTrans is returned, so callers can tell from the return value
+            // whether the delete was committed; rt also decides whether the action is logged.
+            return rt;
         }
         catch (Exception ex)
         {
