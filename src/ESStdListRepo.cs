@@ -593,6 +593,7 @@ public class ESStdListRepo : BOSet
                 {
                     return false;
                 }
+                x.RefreshMissingSpecFlds(m_oConnState, "", "");
             }
             //先删除此列表里特有定义所涉及的RT和RTF的关联。
             if (!this.RelationManager.Save(Enum_DataRef_RefType.eRefInFillStd, x.Id.ToString(), x.gvw.RelaRtts, x.gvw.RelaRtfs, x.gvw.RelaDataTables, x.gvw.RelaDataFields))
@@ -695,6 +696,7 @@ public class ESStdListRepo : BOSet
                 dtFilter.SetFldValue("FilterSpec", sSpec, i);
                 dtFilter.SetFldValue("FilterSpecListGrp", sSpecListGrp, i);
             }
+            x.Ds.DtName = sOldDtName;
             // Only the three filter columns are written back, for every loaded row.
             if (!dtFilter.Update2DB(-1, "", "FilterSpec,FilterSpecListGrp,Filter"))
             {
@@ -740,9 +742,9 @@ public class ESStdListRepo : BOSet
             {
                 LogAction((int)dd.del_logFunc, GetErrMsg((int)dd.del_logDesc, ""));
             }
-            // True is returned even when the commit fails, and the delete log entry is written
-            // only on a successful commit.
-            return true;
+            // The commit result is returned, and the delete log entry is written only on a
+            // successful commit.
+            return b;
         }
         catch (Exception E)
         {
