@@ -390,6 +390,11 @@ public class ESSyncQueueRepo : BOSet
             foreach (int subServerId in d.Keys)
             {
                 ResetXml();
+                dataFilePicFolderName = Pubfunc.FileSpec(AppDomain.CurrentDomain.BaseDirectory, "PicLink");
+                if (Directory.Exists(dataFilePicFolderName))
+                {
+                    Directory.Delete(dataFilePicFolderName, true);
+                }
                 queues = d[subServerId];
                 foreach (ESSyncQueue item in queues)
                 {
@@ -750,10 +755,6 @@ public class ESSyncQueueRepo : BOSet
             }
         }
         var picPath = Pubfunc.FileSpec(AppDomain.CurrentDomain.BaseDirectory, "PicLink") + "\\";
-        if (Directory.Exists(picPath))
-        {
-            Directory.Delete(picPath, true);
-        }
         //获取文件
         Dictionary<string, string> pStr = new Dictionary<string, string>();
         Dictionary<string, string> lStr = new Dictionary<string, string>();
@@ -891,7 +892,7 @@ public class ESSyncQueueRepo : BOSet
                         {
                             continue;
                         }
-                        if (remoteOriFile.IndexOf(s.SubServerNo) == -1)//发布者发给其它订阅者的不用理会
+                        if (!remoteOriFile.StartsWith("publisher_" + s.SubServerNo + "_", StringComparison.Ordinal))//发布者发给其它订阅者的不用理会
                         {
                             continue;
                         }
@@ -1204,7 +1205,7 @@ public class ESSyncQueueRepo : BOSet
                         {
                             continue;
                         }
-                        eSm.Undo(item.WiId, ref repWfts, ref backNext, ref rst, item.UndoNext);
+                        eSm.Undo(wiId, ref repWfts, ref backNext, ref rst, item.UndoNext);
                         break;
                     case CESEnum_SyncQueueOp.Repear:
                         eSm.RepearWorkItem(item.WiId, ref repWfts, ref rst, checkUndo:true);
