@@ -287,9 +287,9 @@ public class ESTmpNoticeRepo : BOSet
             {
                 ThrowError(busTable.ErrInfo);
             }
-            // Reference rows are written on every save; when no parse ran, rela is still the empty
-            // relation built above.
-            if (!dataRef.cbk(Enum_DataRef_RefType.eRefInNoticeExp, x.RtId, rela.RelaRtts, rela.RelaRtfs, rela.RelaDataTables, rela.RelaDataFields, ""))
+            // Reference rows are written only when the expression was parsed; otherwise the stored
+            // rows are kept.
+            if (refreshNeeded && !dataRef.cbk(Enum_DataRef_RefType.eRefInNoticeExp, x.RtId, rela.RelaRtts, rela.RelaRtfs, rela.RelaDataTables, rela.RelaDataFields, ""))
             {
                 ThrowError(dataRef.ErrInfo);
             }
