@@ -911,7 +911,8 @@ public partial class ESTmpWordRepo : cBORepo
                                 Pubfunc.SplitStr(aryDefine[i], "->", ref newFieldId, ref newParamId);
                                 // Item returns the parameter by name; a name missing from this
                                 // template leaves nothing to read ParamId from.
-                                iNewFillParamId = x.Params.Item(newParamId).ParamId;
+                                ESWordParam fillParam = x.Params.Item(newParamId);
+                                iNewFillParamId = fillParam != null ? fillParam.ParamId : 0;
                                 iNewFillFieldId = 0;
                                 for (int j = 0; j < list.CountListFld; j++)
                                 {
