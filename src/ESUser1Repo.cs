@@ -435,7 +435,7 @@ public class ESUser1Repo:BOSet
         // Filtering by login and code together means a wrong code and an unknown login both end in
         // the RecordNum 0 branch with error 21212.
         MainTable.SetFilter("SmsVCode", verCode, "=");
-        if (!MainTable.GetOne("SmsVCodeTime"))
+        if (!MainTable.GetOne("SmsVCode,SmsVCodeTime"))
         {
             SetErr(MainTable.ErrInfo);
             return false;

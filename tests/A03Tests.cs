@@ -513,6 +513,11 @@ public class A03Tests
         Db.Exec("update ES_User set SmsVCodeTime = getdate() - interval '1 minute' where UserId = " + u.Id);
         Assert.False(Users().VerifyCode("a03code", code, ref err));
         Assert.Equal(CESEnum_LoginErrResult.kloginVerCodeExpireTime, err);
+        // Codes compared with their case (SmsVerifyType set, case not ignored): the right code passes.
+        Db.Exec("update ES_User set SmsVCodeTime = getdate() + interval '5 minute' where UserId = " + u.Id);
+        Db.Exec("update ES_SysInfo set SmsVerifyType = 1, SmsVerifyIgnoreCase = 0 where Id = 1", "ESSystem");
+        try { Assert.True(Db.Repo<ESUser1Repo>().VerifyCode("a03code", code, ref err)); }
+        finally { Db.Exec("update ES_SysInfo set SmsVerifyType = null, SmsVerifyIgnoreCase = null where Id = 1", "ESSystem"); }
 
         // The SMS goes to the queue of part A14 (ESSystem..ES_SmQSend); sending is the queue's job.
         ESUserRepo repo = Users();
