@@ -192,6 +192,7 @@ public partial class ESUserRepo : BOSet
         {
             return;
         }
+        idx = 0;
         pUser.IsAdministrator = tmpTable.GetFldValue<int>("IsAdmin", idx) == 1;
         // IsAdministrator implies every other role flag, whatever its own column holds.
         pUser.IsDesigner = pUser.IsAdministrator || tmpTable.GetFldValue<int>("IsDesigner", idx) == 1;
@@ -451,7 +452,7 @@ public partial class ESUserRepo : BOSet
 
         if (!String.IsNullOrEmpty(pUser.AccessToken))
         {
-            MainTable.SetFldValue("AccessToken", "", pos);
+            MainTable.SetFldValue("AccessToken", pUser.AccessToken, pos);
         }
 
         // A new user starts with no lock, no SMS code time and no last login, and PwdDate takes

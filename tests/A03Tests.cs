@@ -359,6 +359,7 @@ public class A03Tests
     {
         ESUser u = Saved("a03dora");
         Assert.True(u.Id > 100 && u.ExistsInDB);
+        Db.Exec("update ES_User set AccessToken = 'tok-dora' where UserId = " + u.Id);
         ESUser read = Users().GetOne(u.Id);
         Assert.Equal("a03dora", read.Login);
         Assert.Equal(2, read.DeptId);                   // the root department "_root"
@@ -372,6 +373,7 @@ public class A03Tests
         Assert.Equal("Dora Two", Users().GetOne("a03dora", CESEnum_KeyName.esByNo).Name);
         Assert.Equal(u.Id, Users().GetOne("a03dora@example.org", CESEnum_UserFilterType.email).Id);
         Assert.Equal(1, Count("select count(*) from ES_User where UserId = " + u.Id + " and LstLoginTime is null"));
+        Assert.Equal(1, Count("select count(*) from ES_User where UserId = " + u.Id + " and AccessToken = 'tok-dora'"));
 
         // WeChat identities (J15).
         Assert.True(Users().SaveOpenId("a03dora", "open-1"));
