@@ -215,9 +215,9 @@ public partial class ESUserRepo : BOSet
         try
         {
             this.BeginTrans(ref b);
-            // The new password is checked before a new id is assigned. For a new user x.Id is 0,
-            // so CheckNewPassword applies the login rules but skips the history check.
-            if (x.dua && !this.CheckNewPassword(x.gwl, x.Id))
+            // The new password is checked before a new id is assigned. For a new user the id 0 is
+            // passed, so CheckNewPassword applies the login rules but skips the history check.
+            if (x.dua && !this.CheckNewPassword(x.gwl, ((x.Id == 0) || !x.ExistsInDB) ? 0 : x.Id))
             {
                 return false;
             }
