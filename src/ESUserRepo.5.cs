@@ -382,6 +382,10 @@ public partial class ESUserRepo : BOSet
             SetErr(ex);
             return false;
         }
+        finally
+        {
+            EndTrans(rv);
+        }
     }
 
     // 创建用户记录集
@@ -484,7 +488,7 @@ public partial class ESUserRepo : BOSet
             // The same applies to the two checks below.
             if (sUser.LstLoginTime == new DateTime(1899, 12, 30))
             {
-                MainTable.SetFldValue("LstLoginTime", null, 0, false, null, Enum_FldValueState.isNull);
+                MainTable.SetFldValue("LstLoginTime", null, recIdx, false, null, Enum_FldValueState.isNull);
             }
             else
             {
@@ -493,7 +497,7 @@ public partial class ESUserRepo : BOSet
 
             if (sUser.SmsVCodeTime == new DateTime(1899, 12, 30))
             {
-                MainTable.SetFldValue("SmsVCodeTime", null, 0, false, null, Enum_FldValueState.isNull);
+                MainTable.SetFldValue("SmsVCodeTime", null, recIdx, false, null, Enum_FldValueState.isNull);
             }
             else
             {
@@ -502,7 +506,7 @@ public partial class ESUserRepo : BOSet
 
             if (sUser.LockDate == new DateTime(1899, 12, 30))
             {
-                MainTable.SetFldValue("LockDate", null, 0, false, null, Enum_FldValueState.isNull);
+                MainTable.SetFldValue("LockDate", null, recIdx, false, null, Enum_FldValueState.isNull);
             }
             else
             {
@@ -521,6 +525,7 @@ public partial class ESUserRepo : BOSet
         bool rv = false;
         try
         {
+            BeginTrans(ref rv);
             ClearValues();
             // The old password must verify before anything is staged. Otherwise error 1129 is set
             // and nothing is written.
@@ -542,9 +547,8 @@ public partial class ESUserRepo : BOSet
 
             MainTable.SetFldValue("AccessToken", "", 0, false); //改密码强制退出
 
-            BeginTrans(ref rv);
             // Only the listed fields are updated, matched on the UserId key set above.
-            if (!MainTable.Update2DB(-1, "", "UserPwd,PwdDate,AccessToken"))
+            if (!MainTable.Update2DB(-1, "", "UserPwd,PwdType,P2,PwdDate,AccessToken"))
             {
                 SetErr(MainTable.ErrInfo);
                 return false;
@@ -557,6 +561,10 @@ public partial class ESUserRepo : BOSet
             SetErr(ex);
             SetErr("Error in ESUserRepo.ChgGlobalUserPwd: " + ex.Message, CESEnum_ErrType.Customed);
             return false;
+        }
+        finally
+        {
+            EndTrans(rv);
         }
     }
 
