@@ -414,7 +414,10 @@ public class ESViewClassRepo : BOSet
                 {
                     bo.FullName = bo.Name;
                 }
-                AddItem(ref bo);
+                if (!AddItem(ref bo))
+                {
+                    return 0;
+                }
                 superBo = bo;
             }
         }
