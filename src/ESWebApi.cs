@@ -316,11 +316,11 @@ public class ESWebApiTab
 		if (name.IndexOf("']") > -1)
 		{
 			int i = parts.Length - 1;
-			do
+			while (name.IndexOf("['") == -1 && i > 0)
 			{
 				name = parts[i - 1] + "." + name;
 				i--;
-			} while (name.IndexOf("['") == -1);
+			}
 			name = name.Replace("['", "");
 			name = name.Replace("']", "");
 		}
