@@ -158,6 +158,10 @@ public class ESWebApiClassRepo : BOSet
         if (x.Id == 0)
         {
             blnRet = this.Insert(ref x);
+            if (!blnRet)
+            {
+                x.Id = 0;
+            }
         }
         else
         {
@@ -446,9 +450,11 @@ public class ESWebApiClassRepo : BOSet
                 {
                     classItem.FullName = classItem.Name;
                 }
-                // The result of Insert is not checked, so on failure the next level is built on a
-                // node whose Id may not be a saved row.
-                this.Insert(ref classItem);
+                // If Insert fails, no deeper level is built and 0 is returned.
+                if (!this.Insert(ref classItem))
+                {
+                    return 0;
+                }
                 superItem = classItem;
             }
         }
