@@ -1984,7 +1984,8 @@ public partial class ESWebApiRepo : BOSet
     /// transaction. Old rows for rcId are deleted before the new ones are inserted, so repeated
     /// calls do not pile up rows. A TAB-type tab stores a single row with line 1 and parent line 1.
     /// Other tabs store one row per array element. The row count is the longest value list among
-    /// the fields, and line numbers run 1..n. Parent line numbers come from the first field's path.
+    /// the fields, and line numbers run 1..n. Parent line numbers come from the path of the field
+    /// with the most values.
     /// </summary>
     public bool SaveResp2DB(ESWebApi x, string resp, string rcId)
     {
@@ -2019,10 +2020,11 @@ public partial class ESWebApiRepo : BOSet
                 {
                     List<int> prns = null;
                     int rowCount = 0;
+                    string prnPath = null;
                     foreach (ESWebApiFld wf in wt.Flds)
                     {
                         // prns is passed in null and is not read afterwards. Parent line numbers
-                        // are fetched again below from the first field only.
+                        // are fetched again below from the field with the most values.
                         List<object> lst = ESJsonHelper.JsonSelectToken_n_String(resp, wf.FldPath, ref prns);
                         for (int j = 0; j < lst.Count; j++)
                         {
@@ -2033,12 +2035,13 @@ public partial class ESWebApiRepo : BOSet
                         if (lst.Count > rowCount)
                         {
                             rowCount = lst.Count;
+                            prnPath = wf.FldPath;
                         }
                     }
 
                     prns = new List<int>();
                     // Flds.Item(0) requires at least one field on a multi-row tab.
-                    ESJsonHelper.JsonSelectToken_n_String(resp, wt.Flds.Item(0).FldPath, ref prns);
+                    ESJsonHelper.JsonSelectToken_n_String(resp, prnPath ?? wt.Flds.Item(0).FldPath, ref prns);
                     for (int j = 0; j < rowCount; j++)
                     {
                         bo.SetFldValueCurrentTime(SqlHelper.AddSquareBrackets(this.GetSysFldName(CESEnum_SysFld_WebApi.sysUpdTime)), j);
@@ -2148,14 +2151,14 @@ public partial class ESWebApiRepo : BOSet
             string op = "";
             dec = em.gby("R85830", "\r\n\r\n  调用结果：") + xmlResponseData;
             op = xmlDesc;
-            if (logSetting.SaveResponse)
+            if (logSetting != null && logSetting.SaveResponse)
             {
                 op += dec;
             }
             //2、记录
             _AddLog(op, webApi.Id, ret ? 1 : 0);
             //3、清理日志
-            if (logSetting.KeepTimeDays > 0)
+            if (logSetting != null && logSetting.KeepTimeDays > 0)
             {
                 ClearLog(logSetting.KeepTimeDays);
             }
