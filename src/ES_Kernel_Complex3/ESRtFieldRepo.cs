@@ -867,10 +867,11 @@ namespace ES_Kernel_Complex3
                                 tbl.SetFldValue("OpCond", opCond, j);
                             }
                             fldLink.OpCond = opCond;
+                            fldLinks.Add(fldLink.LinkRtId, fldLink, 0);
                         }
                     }
-                    // fldLinks is created fresh here, and the links built in the loop above are
-                    // not added to it. As written, chx runs on this new collection.
+                    // fldLinks is created fresh for each field and holds the links built in the
+                    // loop above. chx runs on this collection.
                     linkOpSpec = fldLinks.chx(this.m_oConnState, rtId, rtfId1, ref rela, oldLiteral, newLiteral);
                     // Each field's references used in link conditions are re-registered with the
                     // reference checker inside the same transaction.
