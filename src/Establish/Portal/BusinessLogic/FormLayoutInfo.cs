@@ -67,9 +67,13 @@ namespace Establish.Portal.BusinessLogic
         /// </summary>
         public bool Init()
         {
-            // The result of this lookup is not checked for errors; a failed lookup still flows
-            // into the FormList and LinkType tests below.
+            // A failed lookup stops here, before the FormList and LinkType tests below.
             this.mbFuncInfo = this.mbFuncInfoRepo.GetOne(this.mfId, false);
+            if (this.mbFuncInfoRepo.ErrInfo.ErrNumber != 0)
+            {
+                this.ErrInfo.SetError(this.mbFuncInfoRepo.ErrInfo.ErrDescription, CESEnum_ErrType.Customed);
+                return false;
+            }
 
             // A FormList of 0 means no form list, and MbFormList then stays null.
             if (this.mbFuncInfo.FormList != 0)
