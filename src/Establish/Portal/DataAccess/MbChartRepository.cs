@@ -234,10 +234,9 @@ namespace Establish.Portal.DataAccess
                     return false;
                 }
 
-                // This early return skips CommitTrans; when this call opened the transaction, its
-                // result depends on what EndTrans does with an uncommitted transaction.
+                // With no items to delete, the transaction is committed here.
                 if (x.Items == null)
-                    return true;
+                    return this.CommitTrans(ref bOpened);
 
                 foreach (var item in x.Items)
                 {
