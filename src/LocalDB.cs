@@ -1147,6 +1147,7 @@ public class LocalDB : ESBaseObj
         {
             newVersion = 1;
         }
+        t.Connect(localAccessor);
 
         // changeVer compares TableVer, not Ver. TableVer is written only by UpdateLocalTmpVer
         // after a full copy, so it tracks which version the local definition tables came from.
@@ -1212,37 +1213,46 @@ public class LocalDB : ESBaseObj
         // Unlike TmpDef2LocalWithVer, this always opens its own transaction, so it must not be
         // called with one already open on the local accessor.
         localAccessor.BeginTrans();
-
-        List<string> ls = new List<string>();
-
-        List<string> ls2 = new List<string>();
-
-        remoteAccessor.BeginQueryBatch();
-
-        cESParams ps = new cESParams();
-        //smp issue about version 补充根目录和制表符同名时报错bug
-        if (bCheckout)
+        try
         {
+            List<string> ls = new List<string>();
+
+            List<string> ls2 = new List<string>();
+
+            remoteAccessor.BeginQueryBatch();
+
+            cESParams ps = new cESParams();
             DBHelper.SetCol(ref ps, "RtId", rtId, ESDataTypes.esdatatypeText);
-            SelectTableLocal(ls, ls2, "ES_Tmp", ps);
+            //smp issue about version 补充根目录和制表符同名时报错bug
+            if (bCheckout)
+            {
+                SelectTableLocal(ls, ls2, "ES_Tmp", ps);
+            }
+            
+            SelectTmpDefTables(ls, ls2, rtId, tableVer, bCheckout);
+
+            remoteAccessor.ExecQueryBatch();
+
+            IESRecordset rs = null;
+            for (int i = 0; i < ls.Count; i++)
+            {
+                rs = remoteAccessor.get_rsListItem(i);
+
+                EmptyCompleteTable(ls[i], rs, ps, ls2[i]);
+            }
+
+            //smp issue about version 补充根目录和制表符同名时报错bug
+            UpdateLocalTmpVer(tableVer, rtId, bCheckout);
+
+            localAccessor.CommitTrans();
         }
-        
-        SelectTmpDefTables(ls, ls2, rtId, tableVer, bCheckout);
-
-        remoteAccessor.ExecQueryBatch();
-
-        IESRecordset rs = null;
-        for (int i = 0; i < ls.Count; i++)
+        finally
         {
-            rs = remoteAccessor.get_rsListItem(i);
-
-            EmptyCompleteTable(ls[i], rs, ps, ls2[i]);
+            if (localAccessor.inTrans)
+            {
+                localAccessor.RollbackTrans();
+            }
         }
-
-        //smp issue about version 补充根目录和制表符同名时报错bug
-        UpdateLocalTmpVer(tableVer, rtId, bCheckout);
-
-        localAccessor.CommitTrans();
     }
 
     /// <summary>
@@ -1451,9 +1461,10 @@ public class LocalDB : ESBaseObj
             t = defTables[tabName];
         }
 
-        if (t == null && caseTables.ContainsKey(tabName))
+        string caseKey = caseTables.Keys.FirstOrDefault(k => string.Equals(k, tabName, StringComparison.OrdinalIgnoreCase));
+        if (t == null && caseKey != null)
         {
-            t = caseTables[tabName];
+            t = caseTables[caseKey];
         }
 
         if (t != null)
