@@ -237,7 +237,7 @@ public class cRuleCadWriterRepo : cRuleBaseRepo {
     /// <returns></returns>
     public bool Update(ref cRuleCadWriter x, string replaceDtName = "", string replaceFldNames = "") {
         ClearErr();
-        string encryptKey = x.Pack(m_oConnState);
+        string encryptKey = x.Pack(m_oConnState, replaceDtName, replaceFldNames);
         if (string.IsNullOrEmpty(encryptKey)) {
             SetErr(x.ErrInfo);
             return false;
