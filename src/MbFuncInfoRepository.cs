@@ -724,9 +724,13 @@ public class MbFuncInfoRepository : BOSet
             ClearValuesAndFilter();
             MainTable.SetFilter(TN_ES_MbFunc.LinkId, rtId);
             MainTable.GetList();
+            List<MbFuncInfo> items = new List<MbFuncInfo>();
             for (int i = 0; i < MainTable.RecordNum; i++)
             {
-                MbFuncInfo item = GetMainInfo(i);
+                items.Add(GetMainInfo(i));
+            }
+            foreach (MbFuncInfo item in items)
+            {
                 if (!this.Delete(item))
                 {
                     return false;

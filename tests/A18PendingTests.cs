@@ -57,6 +57,9 @@ public class A18PendingTests
         Assert.True(repo.Delete(f.FuncId), repo.ErrDescription);
         Assert.Equal(0, repo.GetOne(f.FuncId).FuncId);
         Assert.Equal(0, Count($"select count(*) from ES_MbScenario where ScenarioId={sid}"));
+        NewFunc("A18 link a", "1816"); NewFunc("A18 link b", "1816");
+        Assert.True(repo.Delete("1816"), repo.ErrDescription);
+        Assert.Equal(0, Count("select count(*) from ES_MbFunc where LinkId = '1816'"));
     }
 
     [Fact]
