@@ -162,12 +162,20 @@ public class MbListRepository : BOSet
             // exception that the catch below turns into an error.
             var funcInfo = _funcBus.GetOne(funcId);
             funcInfo.FormList = x.ListId;
-            _funcBus.Save(ref funcInfo, false);
+            if (!_funcBus.Save(ref funcInfo, false))
+            {
+                this.SetErr(_funcBus.ErrInfo);
+                return false;
+            }
             // Items get the final ListId only after the insert, so new lists can save their items.
             foreach (MbListItem item in x.Items)
             {
                 item.ListId = x.ListId;
-                _subRepo.Save(item);
+                if (!_subRepo.Save(item))
+                {
+                    this.SetErr(_subRepo.ErrInfo);
+                    return false;
+                }
             }
 
             // 关联关系
@@ -390,7 +398,11 @@ public class MbListRepository : BOSet
             foreach (MbListItem item in x.Items)
             {
                 item.ListId = x.ListId;
-                _subRepo.Save(item);
+                if (!_subRepo.Save(item))
+                {
+                    this.SetErr(_subRepo.ErrInfo);
+                    return false;
+                }
             }
             return this.CommitTrans(ref bNewTrans);
         }
@@ -424,6 +436,7 @@ public class MbListRepository : BOSet
                 return false;
             }
 
+            _subRepo.JoinTrans(dba);
             if (!DeleteListLayoutItems(x.Items))
             {
                 return false;
