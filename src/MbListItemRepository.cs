@@ -273,7 +273,11 @@ public class MbListItemRepository : BOSet
                 foreach (MbListItemGrid gridLi in x.GridCols)
                 {
                     gridLi.ListItemId = x.ListItemId;
-                    ligrTable.Save(gridLi);
+                    if (ligrTable.Save(gridLi) == false)
+                    {
+                        SetErr(ligrTable.ErrInfo);
+                        return false;
+                    }
                 }
             }
 
