@@ -251,7 +251,7 @@ public class MbMenuRangeRepo: BOSet
             this.BeginTrans(ref bTrans);
 
             this.ClearValuesAndFilter();
-            this.MainTable.SetFilter("MRId", x.MRId);
+            this.MainTable.SetFilter("MRId", x.ExistsInDB ? x.r_sMRID : x.MRId);
             if (!this.MainTable.Delete(true))
             {
                 this.SetErr(MainTable.ErrInfo);
