@@ -289,6 +289,7 @@ public class MbMenuRepo: cBORepo
         try
         {
             BeginTrans(ref bTrans);
+            this.ClearValuesAndFilter();
             cBO boo = x;
 
             var mbTable = this.SubTable("ES_MbMenu");
