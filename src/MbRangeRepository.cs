@@ -212,10 +212,8 @@ public class MbRangeRepository : BOSet
 
         // The ids are joined as a comma list; for example, ranges 3 and 7 give "3,7".
         List<MbRangeItem> items = this.rangeItemRepository.GetAll(string.Join(",", rangeIds));
-        // If no range in the scenario has any item, this returns an empty list even when range
-        // rows exist. A range is included only when the scenario holds at least one item
-        // somewhere.
-        if (items.Count > 0)
+        // Every range row of the scenario is included, whether or not it has items.
+        if (rangeIds.Count > 0)
         {
             for (int i = 0; i < this.MainTable.RecordNum; i++)
             {
@@ -327,6 +325,8 @@ public class MbRangeRepository : BOSet
                 SetErr(MainTable.ErrInfo);
                 return false;
             }
+
+            x.RangeId = this.MainTable.GetFldValue<int>("RangeId", 0);
 
             // 生成子项ID
             int ItemId = DBHelper.GetSysId(m_oDba, CESEnum_SysId.SysIdMbRangeItemId, x.Items.Count);

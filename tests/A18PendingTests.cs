@@ -256,6 +256,14 @@ public class A18PendingTests
         Assert.Equal(0, Count($"select count(*) from ES_MbRangeItem where RangeId={rid}"));
         Assert.True(repo.Delete(read));
         Assert.Equal(0, Count($"select count(*) from ES_MbList where ListId={r.ListId}"));
+
+        // A new range (RangeId 0) keeps its items under the id it gets; a range without items is listed too.
+        Assert.True(repo.Clear(1851), repo.ErrDescription);
+        Assert.True(repo.Save(new MbRange { PageId = 1851, ScenarioId = 1851, RangeTitle = "empty", Items = new List<MbRangeItem>() }), repo.ErrDescription);
+        Assert.Single(repo.GetAll(1851));
+        Assert.True(repo.Save(new MbRange { PageId = 1851, ScenarioId = 1851, RangeTitle = "new", Items = new List<MbRangeItem> { Item(1, "c", 1) } }), repo.ErrDescription);
+        Assert.Equal(1, Count("select count(*) from ES_MbRangeItem i join ES_MbRange g on g.RangeId = i.RangeId where g.ScenarioId=1851"));
+        Assert.True(repo.Clear(1851), repo.ErrDescription);
     }
 
     // A18.J6
