@@ -245,7 +245,7 @@ public class NFSFolderRepo : BOSet{
             if (filter.AppId != 0)
                 this.MainTable.SetFilter("AppId", filter.AppId);
             if (!string.IsNullOrEmpty(filter.ExceptNames))
-                this.MainTable.SetFilter("FolderName", filter.ExceptNames, "in");
+                this.MainTable.SetFilter("FolderName", filter.ExceptNames, "not in");
             
             bool succ = this.MainTable.GetList();
             if (!succ) {
@@ -327,6 +327,8 @@ public class NFSFolderRepo : BOSet{
         } catch (Exception e) {
             this.SetErr("Error in NFSFolderRepo.Save:" + e.Message);
             return false;
+        } finally {
+            this.EndTrans(fOwnerTrans);
         }
     }
 
@@ -643,6 +645,7 @@ public class NFSFolderRepo : BOSet{
 
             bool succ;
             BOTable bt = this.SubTable("ES_v_NfsUserAuth");
+            bt.SetFilter("UserId", userId);
             if (readable) {
                 bt.SetFilter("Readable", 1);
                 bt.SetFilter("Writeable", 0);
@@ -857,6 +860,7 @@ public class NFSFolderRepo : BOSet{
             for (i = 0; i < btSys.RecordNum; i++) {
                 if (!phyFiles.ContainsKey(btSys.GetFldValue<string>("PhyFileName",i))) {
                     SetErr(42211, "NFSFolder.CheckSysFiles", btSys.GetFldValue<string>("RelaFolder", i) + "\\" + btSys.GetFldValue<string>("PhyFileName",i));
+                    return false;
                 }
             }
             return true;

@@ -165,7 +165,7 @@ public class A17SpaceTests
         Assert.Equal("1", e.GetAttribute("creDir"));
         Assert.Equal("", Folders().GetUserFolder(user + 1));
 
-        // The spaces anyone may read or write (the list is not limited to the user).
+        // The spaces the user may read or write.
         string folders = "";
         Assert.True(Folders().NFS_listRemoteDir(user, true, true, ref folders));
         Assert.Contains(f.FolderName, folders.Split(','));
