@@ -202,7 +202,11 @@ public class NFSServerRepo : BOSet
             if (server.ExistsInDB || server.OldServerId != 0)
             {
                 this.FillServerInRecord_(server);
-                this.MainTable.Update2DB();
+                if (!this.MainTable.Update2DB())
+                {
+                    this.SetErr(this.MainTable.ErrInfo);
+                    return false;
+                }
             }
             else
             {
@@ -211,7 +215,11 @@ public class NFSServerRepo : BOSet
                 int id = DBHelper.GetSysId(this.st, CESEnum_SysId.SysIdNFSServerId);
                 server.ServerId = id;
                 this.FillServerInRecord_(server);
-                this.MainTable.Add2DB();
+                if (!this.MainTable.Add2DB())
+                {
+                    this.SetErr(this.MainTable.ErrInfo);
+                    return false;
+                }
             }
             return this.CommitTrans(ref blnTrans);
         }
@@ -389,6 +397,7 @@ public class NFSServerRepo : BOSet
     {
         try
         {
+            this.ClearValuesAndFilter();
             if (!this.MainTable.GetList())
             {
                 this.SetErr(this.MainTable.ErrInfo);
