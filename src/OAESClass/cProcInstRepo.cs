@@ -822,6 +822,7 @@ using ObraVan;
                 cutwis = oWi.gqp.Split(',');
                 for (int i = 0; i < cutwis.Length; i++)
                 {
+                    if (!wilist.ContainsKey(cutwis[i])) continue;
                     oSubWi = wilist.Item(cutwis[i]);
 
                     if (oSubWi.gya)
