@@ -209,9 +209,9 @@ using ObraVan;
                 if (BackupDB("ESSystem", fileName, dbPath) == false) return false;
 
                 dbField = "";
-                // A trailing comma ("2,3,") leaves an empty last entry, and int.Parse throws on
-                // it. Nothing catches that exception here, so the caller must trim the list.
-                arAppId = ids.Split(',');
+                // Empty entries, such as the one after a trailing comma ("2,3,"), are dropped by
+                // the split, so the documented format can be passed as is.
+                arAppId = ids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < arAppId.Length; i++)
                 {
                     dbField = efl.GetDBNameByAppId(int.Parse(arAppId[i]));
