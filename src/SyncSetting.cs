@@ -114,8 +114,8 @@ public class ESSyncSetting : BOItem
         }
         else
         {
-            // A subscriber does not check the key first, so an unknown subServerId throws
-            // KeyNotFoundException.
+            // A subscriber with no scope entry for this server syncs nothing.
+            if (!Scopes.ContainsKey(subServerId)) return false;
             if (Scopes[subServerId] == null) return true; // 默认在订阅端订阅了所有的表
         }
 

@@ -48,7 +48,7 @@ public class A16Tests
         Assert.Equal("kept", spec);
         Assert.False(new ESSyncSetting().CheckDirection("any", 3, ref spec));
         var sub = new ESSyncSetting { SyncRole = CESEnum_SyncRole.Subscriber };
-        Assert.Throws<KeyNotFoundException>(() => sub.CheckDirection("any", 0, ref spec));
+        Assert.False(sub.CheckDirection("any", 0, ref spec));
     }
 
     /// <summary>The directory of tests/ldap (slapd started by run.sh), as the home settings point the import at it.</summary>
