@@ -80,6 +80,7 @@ public class cTmpHistoryRepo:BOSet
         history.CreUid = MainTable.GetFldValue<int>("CreUid",row);
         history.CreUName = MainTable.GetFldValue<string>("CreUName",row);
         history.CreTime = MainTable.GetFldValue<DateTime>("CreTime",row);
+        history.__n517a53d11601961337305597();
         return history;
     }
 

@@ -193,6 +193,9 @@ public class A07Tests
         Assert.EndsWith(rtId + ".xlsx", file);
         Assert.Equal(new byte[] { 80, 75, 3, 4, 1, 2, 3 }, File.ReadAllBytes(file));
         Assert.Single(repo.GetAll(rtId));
+        // A version read back and saved again is updated, not added a second time.
+        Assert.True(repo.Save(ref back), repo.ErrDescription);
+        Assert.Single(repo.GetAll(rtId));
 
         Assert.True(repo.Delete(h.Id), repo.ErrDescription);
         Assert.Empty(repo.GetAll(rtId));
