@@ -127,12 +127,12 @@ public class TodoRepository : BOSet
             }
             else
             {
-                sSQL = sSQL + "?)";
+                sSQL = sSQL + "?) ORDER BY todo.WiId";
             }
         }
 
         // The grouping below relies on rows with the same WiId arriving next to each other; the
-        // query has no ORDER BY to guarantee this.
+        // query orders by WiId to guarantee this.
         IESRecordset oRs = m_oDba.ExecQuery(sSQL, oParams);
         var lastWiId = "";
         var curWiId = "";
