@@ -178,6 +178,7 @@ public class WxMpMenuRepository : BOSet
                 }
                 // Copies the key assigned during the insert back to the caller's object.
                 x.Id = this.MainTable.GetFldValue<int>("Id", 0);
+                x.Id_0 = x.Id;
             }
             else
             {
