@@ -164,6 +164,7 @@ public class WxMpReplyRepository: BOSet
         MainTable.SetFldValue("CreTime", x.CreTime, row);
         MainTable.SetFldValue("UpdUId",x.UpdUId, row);
         MainTable.SetFldValue("UpdUName",x.UpdUName, row);
+        MainTable.SetFldValue("UpdTime", x.UpdTime, row);
         MainTable.SetFldValue("OtherCanUpd", x.OtherCanUpd? 1: 0, row);
         MainTable.SetFldValue("UseIsNull",x.UseIsNull ? 1: 0, row);
         MainTable.SetFldValue("ReplyContent",x.ReplyContent, row);
