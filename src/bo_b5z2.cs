@@ -238,11 +238,11 @@ public partial class MbKpiRepository: BOSet
 				this.SetErr(MainTable.ErrInfo);
 				return false;
 			}
-		    // When Items is null, the chart row is deleted and the method returns true before
-		    // CommitTrans. The item rows and the data references are left untouched.
+		    // When Items is null, the chart row delete is committed and the method returns. The
+		    // item rows and the data references are left untouched.
 		    if(x.Items==null)
 		    {
-			    return true;
+			    return this.CommitTrans(ref b_inTrans);
 		    }
 			foreach(MbKpiItem item in x.Items)//删列表中所有子对象
 			{
@@ -605,7 +605,10 @@ public partial class MbKpiRepository: BOSet
             {
                 // GetOne returns null when the record is not found.
                 MbKpi x = GetOne(kpId);
-                UpdateSpec(x, specParam1, specParam2);
+                if (x != null)
+                {
+                    UpdateSpec(x, specParam1, specParam2);
+                }
             }
         }
     }
