@@ -165,11 +165,11 @@ public partial class cACMgr : BaseDBOperator
     internal bool checkOpenAuth(ref string hiddenFlds, string rtId, string rcId, int userId,
         bool readOnly = true, ESRtTables rtTables = null)
     {
+        IESRecordset rs = null;
         try
         {
             string sqlAcl = "";
             var dbParams = new cESParams();
-            IESRecordset rs = null;
 
             // For the logWxMp login type, access depends only on the record's OpenId matching the
             // login. Template ACL rows are not used.
@@ -305,6 +305,8 @@ public partial class cACMgr : BaseDBOperator
 
             // No row produced a query, meaning no readable row exists, so access is denied.
             if (string.IsNullOrEmpty(sqlAcl)) return false;
+            rs.Dispose();
+            rs = null;
             rs = m_oDba.ExecQuery(sqlAcl, dbParams);
             return !rs.eof;
         }
@@ -313,6 +315,10 @@ public partial class cACMgr : BaseDBOperator
             // Unlike the public checks, this method raises the error instead of only recording it.
             ThrowError("Error in cACMgr.OpenAuthForRcIdByUser: " + ex.Message);
             return false;
+        }
+        finally
+        {
+            rs?.Dispose();
         }
     }
 
