@@ -156,7 +156,7 @@ public partial class cESM : BaseDBOperator
             while (!card.eof)
             {
                 // The first pass reads the current row; every later pass moves first. After the
-                // last MoveNext the body still runs once on the eof position before the loop ends.
+                // last MoveNext the loop ends at the eof position.
                 if (f1)
                 {
                     f1 = false;
@@ -164,6 +164,7 @@ public partial class cESM : BaseDBOperator
                 else
                 {
                     card.MoveNext();
+                    if (card.eof) break;
                 }
                 id = card.get_fieldsText(1);
                 // An empty id always counts as unused. A non-empty one is looked up with dgu
