@@ -202,10 +202,9 @@ public partial class cESM : BaseDBOperator
         if (tb.Style != CESEnum_TabStyle.simple)
         {
             trackTabName = "";
-            // A LIKE prefix match means any object whose name starts with the work table name
-            // marks the table as present. Its presence switches the copy to set-based SQL instead
-            // of reading rows one by one.
-            trackTabName = "select * from sysobjects where name like N'{0}%'";
+            // An object whose name equals the work table name marks the table as present. Its
+            // presence switches the copy to set-based SQL instead of reading rows one by one.
+            trackTabName = "select * from sysobjects where name = N'{0}'";
             trackTabName = string.Format(trackTabName, tabName);
             cESParams osPara = new cESParams();
             IESRecordset rs = m_oDba.ExecQuery(trackTabName, osPara);
@@ -952,14 +951,14 @@ public partial class cESM : BaseDBOperator
                         ThrowError(autoIdRepo.ErrInfo);
                     }
                 }
-                commitOk = CommitTrans(ref doStart);
+                commitOk &= CommitTrans(ref doStart);
             }
 
             BeginTrans(ref doStart);
             clearRuleTree_(xj);
             CommitTrans(ref doStart);
 
-            commitOk = CommitDataWriterWorkItems(ref wiIds);
+            commitOk &= CommitDataWriterWorkItems(ref wiIds);
 
             if (xn != 0)
             {
