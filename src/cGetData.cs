@@ -162,7 +162,7 @@ public class cGetData : BOSet
                     RulePubFunc.f_getUserInfo(ref dictUInfo, this.m_oDba, st.loginInfo.userId, true, st.loginInfo.sesId);
                     foreach (string key in dictUInfo.Keys)
                     {
-                        f.AttchExprSpec = f.AttchExprSpec.Replace(key, "'" + dictUInfo[key].ToString() + "'");
+                        f.AttchExprSpec = f.AttchExprSpec.Replace(key, "'" + dictUInfo[key].ToString().Replace("'", "''") + "'");
                     }
                 }
             }
@@ -247,7 +247,7 @@ public class cGetData : BOSet
         {
             foreach (ESRtField f in t.Fields)
             {
-                if (f.OrdNo != 0)
+                if (f.OrdNo != 0 && f.OrdNo <= maxSysOrd)
                     fldOrd[f.OrdNo - 1] = "[" + (fromMobile ? "F" + f.Id : f.Alias == "" ? f.Name : f.Alias) + "]" + (f.OrdType == CESEnum_OrdType.eOrderByAsc ? " asc" : " desc");
             }
         }
@@ -866,8 +866,7 @@ public class cGetData : BOSet
             whereDataPart += " and wi.State=0 and wi.WiType<=2";
             whereDataPart += " and wi.State1<>1";
             whereDataPart += " and wi.IsFirst<>1";
-            whereDataPart += " and _todo.UserId={0}";
-            whereDataPart = string.Format(whereDataPart, userId);
+            whereDataPart += string.Format(" and _todo.UserId={0}", userId);
 
             if (wftId != 0)
                 whereTable += string.Format(" and wi.TId={0}", wftId);
@@ -881,8 +880,7 @@ public class cGetData : BOSet
                 whereTable += " and ((wi.State1=1 and ((wi.ComBy = _todo.UserId and wft.OtherVisible=0) or wft.OtherVisible=1)) or (wi.State1=2 and wi.IsFirst!=0) or (wi.State1=0 and wi.IsFirst=1))";
             }
             whereTable += " and wi.wiId=dt.ExcelServerWiId";
-            whereTable += " and _todo.UserId={0}";
-            whereTable = string.Format(whereTable, userId);
+            whereTable += string.Format(" and _todo.UserId={0}", userId);
 
             if (!string.IsNullOrEmpty(rcIds))
             {
@@ -942,8 +940,7 @@ public class cGetData : BOSet
             whereDataPart += " and wi.State=0 and wi.WiType<=2";
             whereDataPart += " and wi.State1<>1";
             whereDataPart += " and wi.IsFirst<>1";
-            whereDataPart += " and ES_WiTodo.UserId={0}";
-            whereDataPart = string.Format(whereDataPart, userId);
+            whereDataPart += string.Format(" and ES_WiTodo.UserId={0}", userId);
 
             if (wftId != 0)
                 updateCondTable += string.Format(" and wi.TId={0}", wftId);
@@ -957,8 +954,7 @@ public class cGetData : BOSet
                 updateCondTable += " and ((wi.State1=1 and ((wi.ComBy = ES_WiTodo.UserId and wft.OtherVisible=0) or wft.OtherVisible=1)) or (wi.State1=2 and wi.IsFirst!=0) or (wi.State1=0 and wi.IsFirst=1))";
             }
             updateCondTable += " and wi.wiId=dt.ExcelServerWiId";
-            updateCondTable += " and ES_WiTodo.UserId={0}";
-            updateCondTable = string.Format(updateCondTable, userId);
+            updateCondTable += string.Format(" and ES_WiTodo.UserId={0}", userId);
 
             string tmp = "update ES_WiTodo set HaveRead =1";
             tmp += " from {0} ";
@@ -1003,9 +999,8 @@ public class cGetData : BOSet
             selectCols += SqlHelper.MakeSql(",isNull((select max(CanWatchWfProc) from ES_v_TmpAclUser where rtId=<rtId> and userId=<userId>),0) as _canWatchWfProc", np, m_oConnState.dbmsType);
             if (wftId != 0)
                 whereDataPart += string.Format(" and wi.TId={0}", wftId);
-            whereDataPart += " and wi.State={0} and wi.WiType<=2";
-            whereDataPart += " and wi.ComBy={1} and wi.wiId=dt.ExcelServerWiId";
-            whereDataPart = string.Format(whereDataPart, 2, userId);
+            whereDataPart += string.Format(" and wi.State={0} and wi.WiType<=2", 2);
+            whereDataPart += string.Format(" and wi.ComBy={0} and wi.wiId=dt.ExcelServerWiId", userId);
 
             if (!string.IsNullOrEmpty(rcIds))
             {
@@ -1454,6 +1449,7 @@ public class cGetData : BOSet
             strRttid = Pubfunc.getNodeAttr(n, "rtfId", "");
 
             type = Pubfunc.getNodeAttr(n, "type", 0);
+            isencrypt = false;
             if (type > 0)
             {
                 switch (type)
