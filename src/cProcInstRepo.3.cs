@@ -359,11 +359,14 @@ public partial class cProcInstRepo : BOSet1
     private void CopyRtTableToWi(ESRtTable rtt, string rcId, string wiId)
     {
         string col = "";
-        // Every field of the table is listed, virtual ones included, followed by the bookkeeping
+        // Every field of the table is listed, virtual ones skipped, followed by the bookkeeping
         // columns except ExcelServerWiId. That column is filled from the first "?".
         for (int i = 0; i < rtt.Fields.Count; i++)
         {
-            if (i > 0)
+            if (rtt.Fields.Item(i).IsVirtual == true)
+                continue;
+
+            if (col != "")
                 col += ",";
 
             col += rtt.Fields.Item(i).RealName;
@@ -653,7 +656,7 @@ public partial class cProcInstRepo : BOSet1
         //设置当前工作项的流程任务ID
         cWorkflowRepo oW = new cWorkflowRepo();
         oW.Connect(this.st, "", "");
-        cWfTask oWFT = oW.GetOneTask(startTId, true);
+        cWfTask oWFT = oW.GetOneTask(oCurWI.TId, true);
         this.gke(oAct, oWFT, oCurWI, data, rcRtHistItems);
         wiUpdated = ghg.gsv(oCurWI, oAct.UserId);
 
