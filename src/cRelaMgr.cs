@@ -361,19 +361,34 @@ public class cRelaMgr : BOSet
     {
         this.ClearValuesAndFilter();
         Boolean blSelfTrans = false;
-        BeginTrans(ref blSelfTrans);
-        MainTable.SetFilter("DOC_ID", docId);
-        MainTable.Delete();
+        try
+        {
+            BeginTrans(ref blSelfTrans);
+            MainTable.SetFilter("DOC_ID", docId);
+            if (MainTable.Delete() == false)
+                this.ThrowError(MainTable.ErrInfo);
 
-        this.ClearValuesAndFilter();
-        BOTable t = this.SubTable("ES_DMDOC_LINK");
-        t.SetFilter("DOC_ID", docId);
-        t.Delete();
+            this.ClearValuesAndFilter();
+            BOTable t = this.SubTable("ES_DMDOC_LINK");
+            t.SetFilter("DOC_ID", docId);
+            if (t.Delete() == false)
+                this.ThrowError(t.ErrInfo);
 
-        this.ClearValuesAndFilter();
-        t.SetFilter("LINKTO_DOC_ID", docId);
-        t.Delete();
-        CommitTrans(ref blSelfTrans);
-        return true;
+            this.ClearValuesAndFilter();
+            t.SetFilter("LINKTO_DOC_ID", docId);
+            if (t.Delete() == false)
+                this.ThrowError(t.ErrInfo);
+            return CommitTrans(ref blSelfTrans);
+        }
+        catch (Exception exp)
+        {
+            this.SetErr("Error in cRelaMgr.DeleteDocRela: " + exp.Message, CESEnum_ErrType.Customed);
+            RollbackTrans(ref blSelfTrans);
+            return false;
+        }
+        finally
+        {
+            EndTrans(blSelfTrans);
+        }
     }
 }
