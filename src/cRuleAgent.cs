@@ -264,7 +264,7 @@ public partial class cRuleAgent : BaseDBOperator
             sql = SqlHelper.MakeSql(sql, ps, oBSql.DbmsType, oBSql.DsName);
             if (DBHelper.IsOracle(oBSql.DbmsType) && (oBSql.MarkMatchOnly))
             {
-                sql = string.Format("select a.*,isnull(b.rn,0) as rn from ({0}) a, {1} b where {2}", sql, oBSql.TempTabName, oBSql.MatchRtfIds);
+                sql = string.Format("select a.*,nvl(b.rn,0) as rn from ({0}) a, {1} b where {2}", sql, oBSql.TempTabName, oBSql.MatchRtfIds);
             }
             rs = SqlHelper.getPageData(m_oDba, sql, pageSize, pageNo, ref totalRowCount, st.dbMajorVersion, true, notUseOffset);
             return rs;
@@ -984,6 +984,10 @@ public partial class cRuleAgent : BaseDBOperator
                 {
                     if (expanded)
                     {
+                        if ((!exists) && m_oAssistDba.inTrans)
+                        {
+                            m_oAssistDba.CommitTrans();
+                        }
                         return true;
                     }
                 }
@@ -1046,6 +1050,10 @@ public partial class cRuleAgent : BaseDBOperator
                     if (!oPic.bws(m_oAssistDba, m_tUserProps.m_sKk, rootPaths[picPath], true, false))
                     {
                         SetErr(oPic.ErrInfo);
+                        if ((!exists) && m_oAssistDba.inTrans)
+                        {
+                            m_oAssistDba.RollbackTrans();
+                        }
                         return false;
                     }
                 }
@@ -1093,6 +1101,10 @@ public partial class cRuleAgent : BaseDBOperator
                         getLinkFile))
                     {
                         SetErr(oLink.ErrInfo);
+                        if ((!exists) && m_oAssistDba.inTrans)
+                        {
+                            m_oAssistDba.RollbackTrans();
+                        }
                         return false;
                     }
                 }
@@ -1413,13 +1425,10 @@ public partial class cRuleAgent : BaseDBOperator
                         }
                     }
 
-                    if (i == fldsCount - 1)
-                    {
-                        seq++;
-                        ps.SetInt(seq, "mark", (m_oRuleQry.FillManner.HasMatchOp
-                            && (prt_rn > 0)) ? 1 : 0);
-                    }
                 }
+                seq++;
+                ps.SetInt(seq, "mark", (m_oRuleQry.FillManner.HasMatchOp
+                    && (prt_rn > 0)) ? 1 : 0);
 
                 rsApply.MoveNext();
                 newRow++;
@@ -2862,11 +2871,11 @@ public partial class cRuleAgent : BaseDBOperator
 
                     if (!string.IsNullOrEmpty(oBSql.SelectSql))
                     {
-                        _execSelectSql_(rule, ref recordSet, isInTrans);
+                        _execSelectSql_(rule, ref recordSet, isBak);
                     }
                     if (!string.IsNullOrEmpty(oBSql.ResaveSql))
                     {
-                        _execResaveSql_(rule, ref rootBackupSpec, isInTrans);
+                        _execResaveSql_(rule, ref rootBackupSpec, isBak);
                     }
                     break;
                 case Enum_RuleType.eRuleMail:
