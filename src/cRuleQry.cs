@@ -712,7 +712,7 @@ public partial class cRuleQry : cRuleBase
 
         if (havingArray.Count > 0) 
         {
-            sTmpSql += " having " + this.Set2String_(havingArray, ",");
+            sTmpSql += " having " + this.Set2String_(havingArray, " and ");
         }
 
         //一定要放在最后
