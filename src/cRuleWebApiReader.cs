@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Data;
+using System.Text.RegularExpressions;
 
 using ObraVan;
 using ClESRule;
@@ -477,7 +478,7 @@ public partial class cRuleWebApiReader : cRuleBase
                             {
                                 newAlias = tabAlias + "_rn";
 
-                                sql = sql.Replace(tabAlias, newAlias);
+                                sql = Regex.Replace(sql, @"(?<!\w)" + Regex.Escape(tabAlias) + @"(?!\w)", newAlias);
 
                                 oRttNode = Pubfunc.getNode(spec, string.Format("rtts/t[@id='{0}']", iTabId));
                                 if (oRttNode != null)
@@ -489,7 +490,7 @@ public partial class cRuleWebApiReader : cRuleBase
                             {
                                 newAlias = tabAlias + "_cn";
 
-                                sql = sql.Replace(tabAlias, newAlias);
+                                sql = Regex.Replace(sql, @"(?<!\w)" + Regex.Escape(tabAlias) + @"(?!\w)", newAlias);
 
                                 oRttNode = Pubfunc.getNode(spec, string.Format("rtts/t[@id='{0}']", iTabId));
                                 if (oRttNode != null)
@@ -565,12 +566,12 @@ public partial class cRuleWebApiReader : cRuleBase
                                             if (oTable.Fields.ItemById(iFldId).HeadMark == 1)
                                             {
                                                 realTabHos.AppendChild(fldNode);
-                                                sql = sql.Replace(tabAlias + ".F" + iFldId.ToString(), replaceAlias + "_rn.F" + iFldId.ToString());
+                                                sql = Regex.Replace(sql, @"(?<!\w)" + Regex.Escape(tabAlias + ".F" + iFldId.ToString()) + @"(?!\w)", replaceAlias + "_rn.F" + iFldId.ToString());
                                             }
                                             if (oTable.Fields.ItemById(iFldId).HeadMark == 2)
                                             {
                                                 realTabRn.AppendChild(fldNode);
-                                                sql = sql.Replace(tabAlias + ".F" + iFldId.ToString(), replaceAlias + "_cn.F" + iFldId.ToString());
+                                                sql = Regex.Replace(sql, @"(?<!\w)" + Regex.Escape(tabAlias + ".F" + iFldId.ToString()) + @"(?!\w)", replaceAlias + "_cn.F" + iFldId.ToString());
                                             }
                                         }
                                     }
@@ -579,7 +580,7 @@ public partial class cRuleWebApiReader : cRuleBase
                                     // list, e.g. "T7" becomes "T7_rn,T7_cn". Fields were already
                                     // moved to the "#t7" placeholder so this pass cannot touch
                                     // them; the next line turns "#t7_rn.F3" back into "T7_rn.F3".
-                                    sql = sql.Replace(tabAlias, tabAlias + "_rn," + tabAlias + "_cn");
+                                    sql = Regex.Replace(sql, @"(?<!\w)" + Regex.Escape(tabAlias) + @"(?!\w)", tabAlias + "_rn," + tabAlias + "_cn");
                                     sql = sql.Replace(replaceAlias, tabAlias);
                                 }
                             }
@@ -803,9 +804,8 @@ public partial class cRuleWebApiReader : cRuleBase
         /// having conditions
         if (havingItems.Count > 0)
         {
-            // Having items are joined with "," here, unlike where items, which are joined with "
-            // and ".
-            sSql = sSql + " having " + Set2String_(havingItems, ",");
+            // Having items are joined with " and ", as where items are.
+            sSql = sSql + " having " + Set2String_(havingItems, " and ");
         }
         /// apply DrowdownOrderBy_
         getSql_pagingWithDropdownOrderBy_(ref sSql, ref orderItems);
