@@ -1184,7 +1184,13 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 
         pptReg.WebApiNameDest = Pubfunc.getNodeAttr(reqNode, "WebApiNameDest", "");
         // The id is taken from the web API with the exported name, not from any id in the XML.
-        pptReg.WebApiIdDest = webApiSet.Item(pptReg.WebApiNameDest).Id;
+        var webApiDest = webApiSet.Item(pptReg.WebApiNameDest);
+        if (webApiDest == null)
+        {
+            this.SetErr("Error in cRuleWebApiReader.ImportFromXml: web API not found: " + pptReg.WebApiNameDest, CESEnum_ErrType.Customed, "");
+            return null;
+        }
+        pptReg.WebApiIdDest = webApiDest.Id;
 
         //--------
 
