@@ -137,10 +137,10 @@ public class cTmpActionRepo:BOSet
 
     //生成"<TmpAction><Item/>...<Item/></TmpAction>"的xml节点
     public string ToXml(string rtId) {
-        // GetList returns null on failure, so Count is read on a null reference in that case; an
-        // empty list yields null instead of an empty element.
+        // GetList returns null on failure; that case, like an empty list, yields null instead of
+        // an empty element.
         List<TmpAction> acts = GetList(rtId);
-        if (acts.Count == 0)
+        if (acts == null || acts.Count == 0)
             return null;
 
         System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
