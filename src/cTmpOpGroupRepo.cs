@@ -397,6 +397,10 @@ public class cTmpOpGroupRepo : BOSet
                 // Rules are resolved by RuleName within this template only, so the export and
                 // import must use the same rule names for each template.
                 var rule = rules.Find(x => x.RuleName == ruleName);
+                if (rule == null)
+                {
+                    continue;
+                }
                 var opRule = new cTmpOpGroupRule();
                 opRule.RuleId = rule.RuleId;
                 opRule.RuleType = Pubfunc.getNodeAttr(ruleNode, "RuleType", 0);
