@@ -167,7 +167,7 @@ public partial class cTmpRepo : cBORepo
             {
                 // The stored FileFormat decides the file extension, for example xlsx for
                 // CESEnum_fileFormat.xlsx; an unknown format falls back to xls.
-                _xfmGetFile(rtId, ref fileName, workDir, _fileExt((CESEnum_fileFormat)fileFormat));
+                if (!_xfmGetFile(rtId, ref fileName, workDir, _fileExt((CESEnum_fileFormat)fileFormat))) return false;
             }
             BeginTrans(ref b);
 
@@ -490,10 +490,12 @@ public partial class cTmpRepo : cBORepo
             // false, so a second failure is reported instead of looping.
             if (tryDeleteInvalidRef && e.Message.Contains("24103"))
             {
+                EndTrans(b);
+                b = false;
                 DBHelper.DeleteInvalidRef(st);
-                // The recursive call opens its own transaction scope after this one's EndTrans
-                // runs in finally, so the retry does not depend on the state of the failed
-                // attempt.
+                // The failed attempt's transaction is ended above, so the recursive call opens
+                // its own transaction scope and the retry does not depend on the state of the
+                // failed attempt.
                 return _delete(objId, rtId, objName, false);
             }
             SetErr(e);
