@@ -202,10 +202,10 @@ public class cDataFilterRepo : BOSet
 
     public bool SetDataFilter(ref CESType_DataFilter x)
     {
+        // A DfId of 0 marks a new record; it gets a system-issued id before being inserted.
+        bool isNew = x.DfId == 0;
         try
         {
-            // A DfId of 0 marks a new record; it gets a system-issued id before being inserted.
-            bool isNew = x.DfId == 0;
             if (isNew)
             {
                 x.DfId = DBHelper.GetSysId(m_oDba, CESEnum_SysId.SysIdDFId);
@@ -221,12 +221,14 @@ public class cDataFilterRepo : BOSet
             // Old values are refreshed only after a successful write, so a failed save can be
             // retried against the same stored row.
             if (ret) x.KeepOld();
+            else if (isNew) x.DfId = 0;
             return ret;
         }
         catch (Exception ex)
         {
             // Exceptions are turned into a stored error and a false return instead of being
             // rethrown.
+            if (isNew) x.DfId = 0;
             SetErr("Error in cDataFilterRepo.SetDataFilter: " + ex.Message, CESEnum_ErrType.Customed);
             return false;
         }
