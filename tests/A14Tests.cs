@@ -356,6 +356,26 @@ public class A14Tests
         }
     }
 
+    // A capped run that leaves no recipient over finishes the mail, so it is not sent again.
+    [Fact]
+    public void CappedMailWithNoRecipientLeftIsSentOnce()
+    {
+        Db.Exec("delete from ES_MailQ; delete from ES_MailQ_Bak", "ESSystem");
+        using (var smtp = new MessageStandIns.SmtpStandIn())
+        {
+            Db.Exec($"update ES_SysInfo set SmtpServer = '127.0.0.1', SmtpPort = {smtp.Port}, SmtpAuth = 0, SmtpUseSSL = 0, SmtpMaxNum = 1, EmailAddress = 'es@example.org' where Id = 1", "ESSystem");
+            try
+            {
+                Mails().Push(new CESType_mail { AppId = 7, MailTo = "b@example.org,", Subject = "Due", Body = "work item", EmType = CESEnum_mailType.emWi }, DBHelper.CreateDba(Db.St, "ESSystem"));
+                ServerDuties.SendWaitingMail(App7());
+                ServerDuties.SendWaitingMail(App7());
+                Assert.Single(smtp.Mails);
+                Assert.Equal(0, MailList(CESEnum_mailState.mailWait).rowCount);
+            }
+            finally { Db.Exec("update ES_SysInfo set SmtpServer = null, SmtpPort = null, SmtpMaxNum = 0 where Id = 1", "ESSystem"); }
+        }
+    }
+
     private static ESImQ Ims()
     {
         var q = new ESImQ();

@@ -889,9 +889,9 @@ namespace ezCORE3
                                     {
                                         Pubfunc.f_appItemToList(mailTo[j], ref failStr, ",");
                                     }
-                                    // With no leftover recipients collected, the loop ends with
-                                    // lastok false, so the row is not rewritten and not marked.
-                                    if (string.IsNullOrEmpty(failStr)) break;
+                                    // With no leftover recipients collected, the row is finished
+                                    // and gets its State like any other.
+                                    if (string.IsNullOrEmpty(failStr)) { lastok = true; break; }
 
                                     this.MainTable.ClearValuesAndFilter();
                                     // Only MailTo is rewritten. State stays 0, so the archive step
