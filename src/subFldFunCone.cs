@@ -336,9 +336,9 @@ public class cRuleCadWriter : cRuleBase
         if (dts.Count > 0) { rt = rt + " from " + Set2String_(dts, ",", true, DbType == ObraVan.DBMSTypes.ACCESS ? " as " : " "); }
         if (cond.Count > 0) { rt = rt + " where " + Set2String_(cond, " and "); }
         if (grp.Count > 0) { rt = rt + " group by " + Set2String_(grp, ","); }
-        // HAVING items are joined with "," here, unlike WHERE, which uses " and ". When there is
-        // more than one match item under grouping, the clause is a comma list.
-        if (having.Count > 0) { rt = rt + " having " + Set2String_(having, ","); }
+        // HAVING items are joined with " and ", the same as WHERE. When there is
+        // more than one match item under grouping, each one is a separate condition.
+        if (having.Count > 0) { rt = rt + " having " + Set2String_(having, " and "); }
         if (order.Count > 0) { rt = rt + " order by " + Set2String_(order, ","); }
 
         resultXmlSql = rt;
