@@ -787,7 +787,7 @@ public class MbFuncInfoRepository : BOSet
 
             //删除场景（内含数据采集处理）
             MbScenarioRepository scenarioRepository = new MbScenarioRepository(st);
-            scenarioRepository.JoinTrans(this.dba);
+            scenarioRepository.JoinTrans(this);
             List<MbScenario> scenarioList = scenarioRepository.GetAll(item.FuncId);
             if (scenarioList == null)
             {
