@@ -1660,7 +1660,7 @@ namespace ES
         /// </summary>
         internal void SetFixText(int stdId, string no, int partId)
         {
-            if (this.m_curAutoId.Id != stdId)
+            if (this.m_curAutoId == null || this.m_curAutoId.Id != stdId)
             {
                 this.m_curAutoId = this.GetOne(stdId);
             }
