@@ -325,9 +325,13 @@ public class ESStdListRepo : BOSet
         x.MouseEnterShowPic = MainTable.GetFldValue<int>("MouseEnterShowPic", rowIndex, false) != 0;
 
         BOTable tbStdFld = this.SubTable("ES_RTF_STD");
-        // This counts every row loaded into ES_RTF_STD, which is the number of references to this
-        // list.
-        x.RefByFldNum = tbStdFld.RecordNum;
+        // Only the ES_RTF_STD rows of this list are counted; several lists may be loaded.
+        x.RefByFldNum = 0;
+        for (int i = 0; i < tbStdFld.RecordNum; i++)
+        {
+            if (tbStdFld.GetFldValue<int>("StdId", i, false) == x.Id)
+                x.RefByFldNum++;
+        }
 
         tbStdFld = this.SubTable("ES_StdFld");
         CESType_ListFld listFld = null;
