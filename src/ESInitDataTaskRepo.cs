@@ -473,30 +473,29 @@ public partial class ESInitDataTaskRepo : ESAutoTaskRepo
             string[] rts = rtIds.Split(',');
             string[] ids = taskIds.Split(',');
 
-            for (int i = 0; i < rts.Length; i++)
-            {                
-                tSub.SetFilter("RtId", rts[i]);
-                tSub.SetFilter("TaskId", int.Parse(ids[i]));
-                GetSubTableByFilter(tSub.TableName);
-
-            }
-
-            if (tSub.RecordNum == 0) { return true; }
-
             BeginTrans(ref act);        //开启事物
             ESInitDataTask x = null;
             ESType_RuleRelation rela = null;                    //为关系表的准备做准备
-            for (int i = 0; i < tSub.RecordNum; i++)
-            {
-                x = new ESInitDataTask();
-                x.TaskId = tSub.GetFldValue<int>("TaskId", i);
-                x.RtId = tSub.GetFldValue<string>("RtId", i);
-                x.XmlData = tSub.GetFldValue<string>("XmlData", i);
-                rela = new ESType_RuleRelation();
-                PrepareRelation(ref x, ref rela, fConds, pConds);
-                tSub.SetFldValue("XmlData", x.XmlData, i, false, null);
+            for (int k = 0; k < rts.Length; k++)
+            {                
+                // Each query reloads the sub table, so each pair's tasks are refreshed and written
+                // before the next pair is read.
+                tSub.SetFilter("RtId", rts[k]);
+                tSub.SetFilter("TaskId", int.Parse(ids[k]));
+                GetSubTableByFilter(tSub.TableName);
+
+                for (int i = 0; i < tSub.RecordNum; i++)
+                {
+                    x = new ESInitDataTask();
+                    x.TaskId = tSub.GetFldValue<int>("TaskId", i);
+                    x.RtId = tSub.GetFldValue<string>("RtId", i);
+                    x.XmlData = tSub.GetFldValue<string>("XmlData", i);
+                    rela = new ESType_RuleRelation();
+                    PrepareRelation(ref x, ref rela, fConds, pConds);
+                    tSub.SetFldValue("XmlData", x.XmlData, i, false, null);
+                }
+                tSub.Update2DB(-1, "", "XmlData");
             }
-            tSub.Update2DB(-1, "", "XmlData");
 
             return CommitTrans(ref act);
 

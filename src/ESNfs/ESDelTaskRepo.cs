@@ -427,35 +427,31 @@ namespace ESNfs
                 // number of items, and each task id must parse as an integer.
                 string[] ids = rtIds.Split(',');
                 string[] tids = taskIds.Split(',');
-                for (int i = 0; i < ids.Length; i++)
-                {
-                    tbl.SetFilter("RtId", ids[i]);
-                    tbl.SetFilter("TaskId", int.Parse(tids[i]));
-                    this.GetSubTableByFilter(tbl.TableName);
-                }
-
-                // No step with a condition matched, so there is nothing to recompile and no
-                // transaction is opened.
-                if (tbl.RecordNum == 0)
-                {
-                    return true;
-                }
                 BeginTrans(ref scopeBeginHere);
 
                 CESType_DelStep step = null;
                 ESType_RuleRelation rr = null;
-                for (int i = 0; i < tbl.RecordNum; i++)
+                for (int k = 0; k < ids.Length; k++)
                 {
-                    step = GetBO_Step(i);
-                    rr = new ESType_RuleRelation();
-                    LoadCondSpec_(ref step, ref rr, appName, appVo);
+                    // Each query reloads the step table, so the steps of each pair are recompiled
+                    // and written before the next pair is read.
+                    tbl.SetFilter("RtId", ids[k]);
+                    tbl.SetFilter("TaskId", int.Parse(tids[k]));
+                    this.GetSubTableByFilter(tbl.TableName);
 
-                    tbl.SetFldValue("CondExp", step.CondExp, i);
-                    tbl.SetFldValue("CondSpec", step.CondSpec, i);
+                    for (int i = 0; i < tbl.RecordNum; i++)
+                    {
+                        step = GetBO_Step(i);
+                        rr = new ESType_RuleRelation();
+                        LoadCondSpec_(ref step, ref rr, appName, appVo);
+
+                        tbl.SetFldValue("CondExp", step.CondExp, i);
+                        tbl.SetFldValue("CondSpec", step.CondSpec, i);
+                    }
+                    // Only the two condition columns are written back; other step fields stay as
+                    // loaded.
+                    tbl.Update2DB(-1, "", "CondExp,CondSpec");
                 }
-                // Only the two condition columns are written back; other step fields stay as
-                // loaded.
-                tbl.Update2DB(-1, "", "CondExp,CondSpec");
 
                 return CommitTrans(ref scopeBeginHere);
             }
