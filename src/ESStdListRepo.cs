@@ -388,6 +388,8 @@ public class ESStdListRepo : BOSet
         MainTable.SetFldValue("StdId", x.Id, (object)x.Id_0, rowIndex);
         MainTable.SetFldValue("StdName", x.Name, x.Name_0);
         MainTable.SetFldValue("StdType", x.StdType, (object)x.StdType, rowIndex);
+        MainTable.SetFldValue("BuiltIn", x.BuiltIn ? 1 : 0, rowIndex);
+        MainTable.SetFldValue("BuiltInId", x.BuiltInId, rowIndex);
         MainTable.SetFldValue("DsType", x.Ds.DsType, rowIndex);
         MainTable.SetFldValue("DtId", x.Ds.DtId, rowIndex);
         MainTable.SetFldValue("Filter", x.Ds.DtFilter, rowIndex);

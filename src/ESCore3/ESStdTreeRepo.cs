@@ -258,6 +258,8 @@ namespace ESCore3
             MainTable.SetFldValue("StdId", tree.Id, tree.Id_0, row, null, Enum_FldValueState.normal, true, false);
             MainTable.SetFldValue("StdName", tree.Name, tree.Name_0, row, null, Enum_FldValueState.normal, true, false);
             MainTable.SetFldValue("StdType", tree.StdType, tree.StdType, row, null, Enum_FldValueState.normal, true, false);
+            MainTable.SetFldValue("BuiltIn", tree.BuiltIn ? 1 : 0, row, false, null, Enum_FldValueState.normal, true, false, true);
+            MainTable.SetFldValue("BuiltInId", tree.BuiltInId, row, false, null, Enum_FldValueState.normal, true, false, true);
             MainTable.SetFldValue("DsType", Convert.ToInt32(tree.Ds.DsType), row, false, null, Enum_FldValueState.normal, true, false, true);
             MainTable.SetFldValue("DtId", Convert.ToInt32(tree.Ds.DtId), row, false, null, Enum_FldValueState.normal, true, false, true);
             MainTable.SetFldValue("Filter", Convert.ToString(tree.Ds.DtFilter), row, false, null, Enum_FldValueState.normal, true, false, true);
