@@ -106,6 +106,10 @@ public class ESStdClassRepo : BOSet //继承 BOSet
         if (x.Id == 0)
         {
             isNew = _New(ref x);
+            if (!isNew)
+            {
+                x.Id = 0;
+            }
         }
         else
         {
