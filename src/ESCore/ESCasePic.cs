@@ -1111,7 +1111,7 @@ namespace ESCore
             {
                 if (rtts.ItemById(rttId).Style != CESEnum_TabStyle.simple)
                 {
-                    rsTmp = m_oDba.ExecQuery(string.Format("select * from sysobjects where name like N'{0}%'", SqlText(tmpTableName)));
+                    rsTmp = m_oDba.ExecQuery(string.Format("select * from sysobjects where name = N'{0}'", SqlText(tmpTableName)));
                     using (rsTmp)
                     {
                         if (!rsTmp.eof)
