@@ -971,6 +971,7 @@ using ObraVan;
                 cWorkItem delWi = null;
                 foreach (var id in delIds)
                 {
+                    if (!wiList.ContainsKey(id)) continue;
                     delWi = wiList.Item(id);
                     if (delWi.gya)
                     {
