@@ -2,7 +2,7 @@ using System;
 using ObraVan;
 
 /// <summary>
-/// The facade's periodic duties (issue 24), run every server.ini facadePeriod seconds from
+/// The facade's periodic duties, run every server.ini facadePeriod seconds from
 /// Program.StartDuties: the facades of ended sessions let go (SessionFacades), work items due for automatic commit, the lock / delete-lock / hide
 /// expressions, the notices, expired agents, the scheduled query refreshes and the deadline
 /// reminders (each over every application), then the to-do changes of each application to the

@@ -2,7 +2,7 @@ using ESBasic.ObjectManagement.Data;
 using ObraVan;
 
 /// <summary>
-/// Part A13's automatic tasks: the planned runs of kind Qry (a query's scheduled reminder) and
+/// The query part's automatic tasks: the planned runs of kind Qry (a query's scheduled reminder) and
 /// TmpRmd (a memo) send their notices to the queues (ESMailQ, ESSmsQ, ESImQ), which the server's
 /// queue duties then send.
 /// </summary>

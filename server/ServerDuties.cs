@@ -7,12 +7,12 @@ using ezCORE3;
 using ObraVan;
 
 /// <summary>
-/// The start-up and periodic duties of the queues, synchronisation, LDAP and backup parts
-/// (A14, A16, A17), called from Program: the synchronisation info is refreshed at start
+/// The start-up and periodic duties of the queues, synchronisation, LDAP and backup parts,
+/// called from Program: the synchronisation info is refreshed at start
 /// (ESSyncSettingRepo.RefreshSyncInfo, "called when the server starts"); backup plans and LDAP
 /// imports are automatic tasks (ES_AutoTask of type BackupDB, Ldap or LdapUpdate) that
 /// Program.RunDueTasks runs through TaskRunners, as are (Register) the receive-data, re-save and
-/// delete-data tasks of part A15 and the distribution plans of part A14; the planned runs of the
+/// delete-data tasks of the automatic tasks and the distribution plans of the queues; the planned runs of the
 /// synchronisation settings (ES_SyncSche) are looked at every server.ini syncPeriod seconds and the
 /// mail queue is sent every mailPeriod seconds.
 /// </summary>
@@ -110,7 +110,7 @@ public static class ServerDuties
         return m.NewCaseNotify(plan) ? null : m.ErrDescription;
     }
 
-    /// <summary>Start-up duty of part A16: the synchronisation info of the settings in use.</summary>
+    /// <summary>Start-up duty of the synchronisation part: the synchronisation info of the settings in use.</summary>
     public static void RefreshSyncInfo(CESTypeConnState sys)
     {
         var repo = new ESSyncSettingRepo();

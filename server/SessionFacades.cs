@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using ObraVan;
 
 /// <summary>
-/// The facade of each open session (issue 24): once a login has opened its session, a cESM is
+/// The facade of each open session: once a login has opened its session, a cESM is
 /// connected for the client's state, with the licence feature information that GetInitInfo reads
 /// from the local files named by server.ini initInfo (beside the program). No such files are made
 /// here: the read fails and the state keeps feature 0, so every feature check stays in force. A

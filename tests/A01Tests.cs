@@ -297,7 +297,7 @@ public class A01Tests
         finally { listener.Stop(); }
     }
 
-    // A01.J6: a desktop client's session (login type 0) is ended from another session, which logs it by its kind.
+    // A desktop client's session (login type 0) is ended from another session, which logs it by its kind.
     [Fact]
     public void ADesktopSessionIsEndedFromAnotherSession()
     {

@@ -448,7 +448,7 @@ public class A02Tests
         Assert.Equal("guard", pwd);
     }
 
-    // A02.J14 (ESGlobalSafeRepo): the password and rights rules of a database.
+    // ESGlobalSafeRepo: the password and rights rules of a database.
     [Fact]
     public void SecurityRulesAreReadFromTheDatabaseAndDefaultToNone()
     {

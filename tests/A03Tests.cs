@@ -26,7 +26,7 @@ public class A03Tests
         return rs.get_fieldsInt(0);
     }
 
-    // --- Passwords (J3): SM3 and SM4 as the password columns store them.
+    // --- Passwords: SM3 and SM4 as the password columns store them.
 
     [Fact]
     public void PasswordsAreHashedWithSM3AndEncryptedWithSM4()
@@ -52,7 +52,7 @@ public class A03Tests
         Assert.Equal(".2.", Db.Query("select Path from ES_Dept where DeptNo = '_root'").get_fieldsText(0));
     }
 
-    // --- Role classes and role groups (J21).
+    // --- Role classes and role groups.
 
     [Fact]
     public void RoleClassesFormATreeWithPathsAndNames()
@@ -131,7 +131,7 @@ public class A03Tests
         Assert.Equal(0, Count("select count(*) from ES_GrpRole where GId = " + g.Id));
     }
 
-    // --- User roles with department scope (J9).
+    // --- User roles with department scope.
 
     [Fact]
     public void UserRolesAreSavedWithTheirDepartments()
@@ -178,7 +178,7 @@ public class A03Tests
         Assert.Equal("Guard", Db.Query("select dbo.fCheckRoles(2, 'Cashier,Guard')").get_fieldsText(0));
     }
 
-    // --- Roles (J20).
+    // --- Roles.
 
     private static ESRoleRepo Roles() => Db.Repo<ESRoleRepo>();
 
@@ -261,7 +261,7 @@ public class A03Tests
         Assert.True(dr.Delete(boss.Id), dr.ErrDescription);
     }
 
-    // --- Electronic signatures (J23).
+    // --- Electronic signatures.
 
     [Fact]
     public void SignatureImagesAreStoredAndReturnedAsFiles()
@@ -294,7 +294,7 @@ public class A03Tests
         Assert.Equal(0, Db.Repo<ESSignatureRepo>().GetUserSign(9702).Count);
     }
 
-    // --- Custom properties of users and departments (J11).
+    // --- Custom properties of users and departments.
 
     [Fact]
     public void CustomPropertiesAreDefinedAndRemoved()
@@ -341,7 +341,7 @@ public class A03Tests
         Assert.Equal("F-3", Db.Repo<ESDeptRepo>().GetOne(dept.Id, true).AddProp.List["APF01"]);
     }
 
-    // --- Users (J1..J16), through ESUserRepo as the server and the admin console call it.
+    // --- Users, through ESUserRepo as the server and the admin console call it.
 
     private static ESUserRepo Users(string db = "") => Db.Repo<ESUserRepo>(db);
 
@@ -375,7 +375,7 @@ public class A03Tests
         Assert.Equal(1, Count("select count(*) from ES_User where UserId = " + u.Id + " and LstLoginTime is null"));
         Assert.Equal(1, Count("select count(*) from ES_User where UserId = " + u.Id + " and AccessToken = 'tok-dora'"));
 
-        // WeChat identities (J15).
+        // WeChat identities.
         Assert.True(Users().SaveOpenId("a03dora", "open-1"));
         Assert.True(Users().SaveWxUserId("a03dora", "wxu-1"));
         Assert.Equal("open-1", Users().GetOne("open-1", CESEnum_UserFilterType.openId).OpenId);
@@ -762,7 +762,7 @@ public class A03Tests
         Assert.True(Depts().DelDeptApp(900));
     }
 
-    // --- Departments (J18, J19).
+    // --- Departments.
 
     private static ESDeptRepo Depts(string db = "") => Db.Repo<ESDeptRepo>(db);
 
@@ -809,7 +809,7 @@ public class A03Tests
         Assert.Empty(Depts().GetDeptAppList(7));
     }
 
-    // --- IM accounts (J17).
+    // --- IM accounts.
 
     [Fact]
     public void ImAccountsAreReadPerApplication()
@@ -823,7 +823,7 @@ public class A03Tests
         Assert.False(acc.CheckPwd("x"));
         Assert.Equal("", im.GetOne("nobody@ESApp").ImId);      // no such account: an empty one
     }
-    // --- Manager line (J8) as the workflow finds actors, and users by ids.
+    // --- Manager line as the workflow finds actors, and users by ids.
 
     private static void ManagedBy(ESUser u, ESUser mgr)
     {
@@ -851,7 +851,7 @@ public class A03Tests
         Assert.Equal(0, Users().FindByIds("").Count);
     }
 
-    // --- Impact check and authorisations (J13).
+    // --- Impact check and authorisations.
 
     [Fact]
     public void DeletingAUserWithFilledCasesIsAnnounced()
@@ -864,7 +864,7 @@ public class A03Tests
         Assert.NotNull(Users().GetUserAuth(idle.Id));
     }
 
-    // --- WeChat identities (J15).
+    // --- WeChat identities.
 
     [Fact]
     public void WeChatIdentitiesAreBoundToALogin()
@@ -877,7 +877,7 @@ public class A03Tests
         Assert.Equal("wx-1", rs.get_fieldsText(1));
     }
 
-    // --- Agents (J22).
+    // --- Agents.
 
     [Fact]
     public void AnAgentIsAppointedFoundRevokedAndADelegationEndsAfterItsDueDay()

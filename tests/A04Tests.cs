@@ -35,7 +35,6 @@ public class A04Tests
 
     private static int Count(string sql, string db = "ESApp") => Db.Query(sql, db).get_fieldsInt(0);
 
-    // A04.J1
     [Fact]
     public void RegistryListsWhatAUserMayUseOrDesignAndSavesTheirOrder()
     {
@@ -90,7 +89,6 @@ public class A04Tests
         Assert.Throws<ESProgException>(() => Db.Repo<cBORepo>().CopyUserAuthAssignPerson(4129, "4123"));
     }
 
-    // A04.J2
     [Fact]
     public void PlainObjectRowsAreAddedReadUpdatedAndDeletedInTheCallersTransaction()
     {
@@ -117,7 +115,6 @@ public class A04Tests
         Assert.Null(Db.Repo<ESBORepo>().GetOne(x.ObjId.ToString()));
     }
 
-    // A04.J5
     [Fact]
     public void MenusShowTheObjectsAUserMayUseUnderTheirClasses()
     {
@@ -165,7 +162,6 @@ public class A04Tests
         Assert.Equal(new[] { "rt_a04m/4511-0", "Approve", "menu t", ".4501.4502.", "1" }, new[] { task.Id, task.Name, task.Path, task.MenuIdPath, task.MenuPath });
     }
 
-    // A04.J6
     [Fact]
     public void BannersAreKeptWithTheirItemsOrderedAndShownToWhoMaySeeThem()
     {
@@ -224,7 +220,6 @@ public class A04Tests
         Assert.Equal("bn other", Db.Repo<cESBannerRepo>().GetOne(b.BannerId).BannerName);
     }
 
-    // A04.J8
     [Fact]
     public void PersonalDataFiltersAreSavedListedAndDeleted()
     {
@@ -251,7 +246,6 @@ public class A04Tests
         Assert.Equal("", Db.Repo<cDataFilterRepo>().GetFilters(f.DfId));
     }
 
-    // A04.J9
     [Fact]
     public void GridStyleIsSavedAsOneCustomStyleAndBuiltInsComeBack()
     {
@@ -286,7 +280,6 @@ public class A04Tests
         Assert.True(Styles().ToResume());
     }
 
-    // A04.J10
     [Fact]
     public void GridLayoutOfAUserIsRememberedPerTemplateAndQuery()
     {
@@ -318,7 +311,6 @@ public class A04Tests
         Assert.Equal("", ids);
     }
 
-    // A04.J12
     [Fact]
     public void PortalResourcesAreKeptWithTheirPictureAndOrder()
     {
@@ -344,7 +336,6 @@ public class A04Tests
         Assert.Equal(0, new ResBlogRepo(Db.St).GetOne(b.ResId)?.ResId ?? 0);
     }
 
-    // A04.J3
     [Fact]
     public void AUserMayCreateCasesOfATemplateOnlyWhenAnEntryLetsHim()
     {
@@ -370,7 +361,6 @@ public class A04Tests
         Assert.False(Db.Repo<cACMgr>().UserCanNewWord(CESEnum_KeyName.esbyname, "a04 word", 2, ref rtId));
     }
 
-    // A04.J4
     [Fact]
     public void DesignOfStandardsAndDomainsIsHandedOverAndTheGiversRecentListCleared()
     {
@@ -386,7 +376,6 @@ public class A04Tests
         Assert.True(Db.Repo<cACMgr>().HandOverDesign(1, 999999));   // no such heir: nothing to hand over
     }
 
-    // A04.J7
     [Fact]
     public void OuterLinksAreKeptWithTheRolesThatSeeThem()
     {
@@ -406,7 +395,6 @@ public class A04Tests
         Assert.Equal(0, Count("select count(*) from ES_OuterLinkAcl where LinkId = " + link.Id));
     }
 
-    // A04.J11
     [Fact]
     public void FunctionMapsAreStoredReadAndDeleted()
     {

@@ -28,7 +28,6 @@ public class A05Tests
     private static ESDBField NewField(int dtId, string dt, string name, string innerType = "int", int no = 1) =>
         new ESDBField { DtId = dtId, DtName = dt, Name = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, No = no };
 
-    // A05.J3
     [Fact]
     public void FieldIsAddedRenamedRetypedAndMadeVirtualOnTheTableAndItsCopies()
     {
@@ -117,7 +116,6 @@ public class A05Tests
         return x;
     }
 
-    // A05.J4
     [Fact]
     public void IndexIsDefinedCreatedOnTheTableAndItsWorkCopyAndDropped()
     {
@@ -177,7 +175,6 @@ public class A05Tests
     private static ESDBField Fld(string name, bool pk = false, string innerType = "int", int no = 0) =>
         new ESDBField { Name = name, RealName = name, DataType = "d", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = innerType, IsPk = pk, No = no };
 
-    // A05.J1
     [Fact]
     public void DataTableIsDefinedCreatedWithItsCopiesChangedAndDeleted()
     {
@@ -236,7 +233,6 @@ public class A05Tests
         Assert.NotNull(Db.Repo<ESDBTableRepo>().GetOne(a.Id));
     }
 
-    // A05.J2
     [Fact]
     public void TablesAreListedByFilterForDesignersAndFromXml()
     {
@@ -271,7 +267,6 @@ public class A05Tests
 
     private static ESFT.ESDataDomainRepo Domains() => Db.Repo<ESFT.ESDataDomainRepo>();
 
-    // A05.J5
     [Fact]
     public void DataDomainIsDefinedFoundByNameIdAndPatternAndRetypesItsFields()
     {
@@ -322,7 +317,6 @@ public class A05Tests
         Assert.Equal(0, Domains().GetOne("A05Used").Id);
     }
 
-    // A05.J6
     [Fact]
     public void ReferencesAreRecordedReplacedAndProtectTheObjectsUsed()
     {
@@ -344,7 +338,7 @@ public class A05Tests
         Assert.True(Db.Repo<ESDataRef>().CheckNoRef(Enum_DataRef_ObjType.eObjIsDT, "9001"));
     }
 
-    // A05.J8 and A05.J7: the facade registers a batch of tables; a field renamed afterwards is saved with the rename
+    // The facade registers a batch of tables; a field renamed afterwards is saved with the rename
     // carried to what refers to it (cESM.yl) in the same transaction.
     [Fact]
     public void TablesAreRegisteredInABatchAndAFieldIsRenamed()
@@ -381,7 +375,7 @@ public class A05Tests
         Assert.Contains("[A05_Reg].[Amount] as [v]", trees.GetOne(tree.Id).ExpSpec);
     }
 
-    // A05.J1: the workflow and sync callers make a table's copies on demand; a table not defined is refused.
+    // The workflow and sync callers make a table's copies on demand; a table not defined is refused.
     [Fact]
     public void CopiesOfATableAreMadeOnDemandAndAnUnknownTableIsRefused()
     {
@@ -397,7 +391,7 @@ public class A05Tests
         Assert.False(repo.ChkDSCond("A05_NoSuch", 2));
     }
 
-    // A05.J1: the tables sharing a template with a table are found (created ones only); a template without workflow lets
+    // The tables sharing a template with a table are found (created ones only); a template without workflow lets
     // its tables go without one.
     [Fact]
     public void TablesOnTheSameTemplateAreFound()

@@ -33,7 +33,7 @@ public class A07Tests
         Db.Exec($"insert into ES_Acl(AuthId,ObjId,AuthBy,UserId,{string.Join(",", rights)}) values ({NextId(CESEnum_SysId.SysIdAuthId)},{ObjIdOf(rtId)},1,{userId},"
             + string.Join(",", rights.Select(_ => "1")) + ")");
 
-    // A07.J7: a template's protection is derived from its sheets and travels with them as XML.
+    // A template's protection is derived from its sheets and travels with them as XML.
     [Fact]
     public void SheetsGiveTheWorkbookProtectionAndComeBackFromTheirXml()
     {
@@ -57,7 +57,7 @@ public class A07Tests
         Assert.False(copy.FromXml("<bk><sh n='x'/>text</bk>"));
     }
 
-    // A07.J2: the protection password is stored encrypted (ES_Tmp.RtPwd) and read back plain.
+    // The protection password is stored encrypted (ES_Tmp.RtPwd) and read back plain.
     [Fact]
     public void ProtectionPasswordIsStoredEncrypted()
     {
@@ -69,7 +69,7 @@ public class A07Tests
         Assert.Equal("", new cTmpProp { ProtectPwd = "" }.RtPwd);
     }
 
-    // A07.J15: a field's sheet range gives its first and last row and column.
+    // A field's sheet range gives its first and last row and column.
     [Fact]
     public void SheetRangesGiveTheirBounds()
     {
@@ -84,7 +84,7 @@ public class A07Tests
         Assert.Equal("B3:", xlFunc.errMsg);
     }
 
-    // A07.J8: what a user may do with a template: fill (C/U/D), read (R), nothing; an administrator all.
+    // What a user may do with a template: fill (C/U/D), read (R), nothing; an administrator all.
     [Fact]
     public void UserAccessLevelOnATemplateComesFromTheGrants()
     {
@@ -101,7 +101,7 @@ public class A07Tests
         Assert.True(cESAcl.f_isPermitted(st.db, cESAcl.f_getAclLevel(ref st, st.db, rtId, 503)));
     }
 
-    // A07.J19: encrypted fields hold SM4 cipher text; values stored before encryption read as they are.
+    // Encrypted fields hold SM4 cipher text; values stored before encryption read as they are.
     [Fact]
     public void EncryptedFieldValuesRoundTripAndPlainOnesPassThrough()
     {
@@ -120,7 +120,7 @@ public class A07Tests
         Assert.Equal("old", rs.get_fieldsText("Name"));
     }
 
-    // A07.J5: before a template is deleted again, references left by objects that are gone are removed.
+    // Before a template is deleted again, references left by objects that are gone are removed.
     [Fact]
     public void InvalidReferencesAreRemovedAndValidOnesKept()
     {
@@ -135,7 +135,7 @@ public class A07Tests
         Assert.Equal(rtId, rs.get_fieldsText("RefId"));
     }
 
-    // A07.J15/J17: the physical tables of a report table are renamed, lose dropped columns and are dropped.
+    // The physical tables of a report table are renamed, lose dropped columns and are dropped.
     [Fact]
     public void PhysicalTablesAreRenamedNarrowedAndDropped()
     {
@@ -159,7 +159,7 @@ public class A07Tests
         return cols.ToArray();
     }
 
-    // A07.J8: hidden fields of several grants: only those every grant hides stay hidden.
+    // Hidden fields of several grants: only those every grant hides stay hidden.
     [Fact]
     public void HiddenFieldsOfSeveralGrantsAreTheirIntersection()
     {
@@ -169,7 +169,7 @@ public class A07Tests
         Assert.False(Pubfunc.IsNumeric("T12"));
     }
 
-    // A07.J11: earlier versions of a template's workbook and CSS are kept, read back as files and removed.
+    // Earlier versions of a template's workbook and CSS are kept, read back as files and removed.
     [Fact]
     public void TemplateHistoryKeepsAWorkbookVersionAndGivesItBack()
     {
@@ -201,7 +201,7 @@ public class A07Tests
         Assert.Empty(repo.GetAll(rtId));
     }
 
-    // A07.J11: a version without a stored workbook gives no file.
+    // A version without a stored workbook gives no file.
     [Fact]
     public void HistoryWithoutWorkbookGivesNoFile()
     {
@@ -252,7 +252,7 @@ public class A07JobTests
         return x;
     }
 
-    // A07.J1: a new template is registered with its workbook, sheets and CSS; each save raises its version.
+    // A new template is registered with its workbook, sheets and CSS; each save raises its version.
     [Fact]
     public void NewTemplateIsStoredWithWorkbookSheetsAndCss()
     {
@@ -284,7 +284,7 @@ public class A07JobTests
         Assert.Contains(x.RtId, repo.GetIfMakeWeb(x.RtId));
     }
 
-    // A07.J1: a second template of the same name or number is refused.
+    // A second template of the same name or number is refused.
     [Fact]
     public void TemplateNameAndNumberAreUnique()
     {
@@ -300,7 +300,7 @@ public class A07JobTests
         Assert.True(nameOk);
     }
 
-    // A07.J3: templates are loaded by name and listed with their sheets.
+    // Templates are loaded by name and listed with their sheets.
     [Fact]
     public void TemplatesAreLoadedByNameAndListed()
     {
@@ -320,7 +320,7 @@ public class A07JobTests
         Assert.Equal("A07_Load", repo.GetRtNames(x.RtId)[x.RtId]);
     }
 
-    // A07.J4: a template is checked out to one designer with its workbook, refused to a second, and checked in.
+    // A template is checked out to one designer with its workbook, refused to a second, and checked in.
     [Fact]
     public void TemplateIsCheckedOutOnceAndCheckedIn()
     {
@@ -341,7 +341,7 @@ public class A07JobTests
         Assert.Equal("xls", ext);
     }
 
-    // A07.J10: the class tree: classes are added under their parent, named uniquely, renamed keeping their creation time, and kept while they have children.
+    // The class tree: classes are added under their parent, named uniquely, renamed keeping their creation time, and kept while they have children.
     [Fact]
     public void TemplateClassTreeKeepsPathsAndRefusesDeletingAParent()
     {
@@ -388,7 +388,7 @@ public class A07JobTests
         return t;
     }
 
-    // A07.J2: properties and access rights are saved; rights are copied to other templates and designers kept.
+    // Properties and access rights are saved; rights are copied to other templates and designers kept.
     [Fact]
     public void PropertiesAndRightsAreSavedAndCopied()
     {
@@ -415,7 +415,7 @@ public class A07JobTests
         Assert.Contains(d.DesignAcl, a => a.DesignerId == Db.St.loginInfo.userId && a.Dgn);
     }
 
-    // A07.J6: a template is made from an exported definition, filed under the class its path names.
+    // A template is made from an exported definition, filed under the class its path names.
     [Fact]
     public void TemplateIsImportedFromXmlIntoItsClass()
     {
@@ -431,7 +431,7 @@ public class A07JobTests
         Assert.False(TmpRepo().FromSXml("<Tmp rtName='A07_Imp' rtNo='A07_ImpNo2'/>", "", ref again));
     }
 
-    // A07.J7: versions rise, order and sheet protection are saved.
+    // Versions rise, order and sheet protection are saved.
     [Fact]
     public void VersionOrderAndSheetProtectionAreSaved()
     {
@@ -462,7 +462,7 @@ public class A07JobTests
         Assert.False(TmpRepo().hasPk(x.RtId));
     }
 
-    // A07.J8: a user's fill and read rights on a template, with the hidden fields every grant hides.
+    // A user's fill and read rights on a template, with the hidden fields every grant hides.
     [Fact]
     public void UserRightsOnATemplateAreMergedOverGrants()
     {
@@ -493,7 +493,7 @@ public class A07JobTests
         Assert.Equal(new[] { 1, 0, 0, 1 }, new[] { rw.R, rw.W, w.R, w.W });
     }
 
-    // A07.J9: pictures are numbered, stored and cleared.
+    // Pictures are numbered, stored and cleared.
     [Fact]
     public void TemplatePicturesAreStoredAndCleared()
     {
@@ -508,7 +508,7 @@ public class A07JobTests
         Assert.Equal(0, Count($"select count(*) from ES_TmpPic where RtId='{x.RtId}'"));
     }
 
-    // A07.J12: operation groups keep their rules in order and unique names; actions are replaced per template.
+    // Operation groups keep their rules in order and unique names; actions are replaced per template.
     [Fact]
     public void OperationGroupsAndActionsAreSaved()
     {
@@ -535,7 +535,7 @@ public class A07JobTests
         Assert.True(a.TriggerLink);
     }
 
-    // A07.J13: a sheet's print settings are saved from the designer's XML and read back.
+    // A sheet's print settings are saved from the designer's XML and read back.
     [Fact]
     public void SheetPrintSettingsAreSavedAndLoaded()
     {
@@ -555,7 +555,7 @@ public class A07JobTests
         Assert.False(new ESBo.ESSheetPropRepo().Load());
     }
 
-    // A07.J13: a sheet's picture watermark is stored, changed in place and removed.
+    // A sheet's picture watermark is stored, changed in place and removed.
     [Fact]
     public void SheetWatermarkIsStoredChangedAndRemoved()
     {
@@ -576,7 +576,7 @@ public class A07JobTests
         Assert.Null(repo.GetWaterMarking(x.RtId, 1));
     }
 
-    // A07.J15: a report table over a new data table is made with its fields and physical table, reordered and grouped.
+    // A report table over a new data table is made with its fields and physical table, reordered and grouped.
     [Fact]
     public void ReportTableIsMadeWithItsFieldsAndPhysicalTable()
     {
@@ -605,7 +605,7 @@ public class A07JobTests
         Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
     }
 
-    // A07.J24: the facade saves a renamed field of a created report table, column and definition together.
+    // The facade saves a renamed field of a created report table, column and definition together.
     [Fact]
     public void FacadeSavesARenamedFieldWithItsColumn()
     {
@@ -623,7 +623,7 @@ public class A07JobTests
         Assert.Contains(FieldRepo().GetAllFldsInTmp(x.RtId), g => g.Name == "Cost");
     }
 
-    // A07.J20/J21: a report field is read, kept unique by name, and given a display format.
+    // A report field is read, kept unique by name, and given a display format.
     [Fact]
     public void ReportFieldIsReadCheckedAndFormatted()
     {
@@ -656,7 +656,7 @@ public class A07JobTests
         + "FillUser int default 0, LockState int default 0, LockInServer int default 0, LockDeleteState int default 0, LockDeleteInServer int default 0, "
         + "HidState int default 0, HidInServer int default 0, NoticeState int default 0, SetNStateInServer int default 0, State int default 0)");
 
-    // A07.J3: the templates a user may fill, design or open from the menu.
+    // The templates a user may fill, design or open from the menu.
     [Fact]
     public void TemplateListsFollowTheUsersRights()
     {
@@ -671,7 +671,7 @@ public class A07JobTests
         Assert.Contains(TmpRepo().GetAll_UseByUser(621), t => t.RtId == x.RtId);
     }
 
-    // A07.J5: a template with filed records is not deleted; without them it goes with its rows.
+    // A template with filed records is not deleted; without them it goes with its rows.
     [Fact]
     public void TemplateIsDeletedOnlyWithoutFiledRecords()
     {
@@ -698,7 +698,7 @@ public class A07JobTests
         Assert.True(TmpRepo().Delete(x.RtId));
     }
 
-    // A07.J16: report tables are written as XML and a table is read back from it.
+    // Report tables are written as XML and a table is read back from it.
     [Fact]
     public void ReportTablesGoToXmlAndComeBack()
     {
@@ -716,7 +716,7 @@ public class A07JobTests
         Assert.Equal(new[] { "Qty", "Price" }, t.Fields.Select(f => f.Name));
     }
 
-    // A07.J17: the session tables of a big detail area and of a big cross area (three tables and a view over them) are made and removed.
+    // The session tables of a big detail area and of a big cross area (three tables and a view over them) are made and removed.
     [Fact]
     public void BigDetailTableIsMadeAndRemoved()
     {
@@ -738,7 +738,7 @@ public class A07JobTests
         Assert.False(DBHelper.TableExists(DBHelper.CreateDba(Db.St), name) || DBHelper.TableExists(DBHelper.CreateDba(Db.St), name + "_0"));
     }
 
-    // A07.J19: switching a field to encrypted re-writes its stored values as cipher text.
+    // Switching a field to encrypted re-writes its stored values as cipher text.
     [Fact]
     public void EncryptingAFieldRewritesItsStoredValues()
     {
@@ -755,7 +755,7 @@ public class A07JobTests
         Assert.Equal("Jane", DBHelper.DataDecryptSM4(stored));
     }
 
-    // A07.J21: a field links to another template and the link is removed again.
+    // A field links to another template and the link is removed again.
     [Fact]
     public void FieldLinkToAnotherTemplateIsSavedAndRemoved()
     {
@@ -776,7 +776,7 @@ public class A07JobTests
         Assert.Equal(0, Count($"select count(*) from ES_RtfLink where RtfId={f.Id}"));
     }
 
-    // A07.J18: the filed rows of a template's tables are read into an accessor and a record's rows rewritten.
+    // The filed rows of a template's tables are read into an accessor and a record's rows rewritten.
     [Fact]
     public void CaseDataIsReadAndARecordsRowsRewritten()
     {
@@ -798,7 +798,7 @@ public class A07JobTests
         Assert.Equal(1, Count("select Qty from A07_DataT where ExcelServerRcId='rcA'"));
     }
 
-    // A07.J22: the parts of an OCR and an info-collection standard a field's parts are bound to.
+    // The parts of an OCR and an info-collection standard a field's parts are bound to.
     [Fact]
     public void FieldGetsThePartsOfItsOcrAndInfoCollectionStandards()
     {
@@ -814,7 +814,7 @@ public class A07JobTests
         Assert.Equal(1, f.FldIdBinds.Count);
     }
 
-    // A07.J25: clearing a template's lock rule releases the filed records it had locked, not those locked by hand.
+    // Clearing a template's lock rule releases the filed records it had locked, not those locked by hand.
     [Fact]
     public void ClearedLockRuleReleasesTheRecordsItLocked()
     {
@@ -843,7 +843,7 @@ public class A07JobTests
         Assert.Equal((int)CESAcl.CESEnum_ActLevel.forceR, Count("select LockState from ES_RepCase where RcId='a07l.5'"));
     }
 
-    // A07.J15/J23: an attached field computed over the record is saved with its report table, renumbered and removed.
+    // An attached field computed over the record is saved with its report table, renumbered and removed.
     [Fact]
     public void AttachedFieldIsSavedAndRemoved()
     {
@@ -863,7 +863,7 @@ public class A07JobTests
         Assert.Equal(0, repo.GetOne(a.Id).Id);
     }
 
-    // A07.J14: a template's notice condition is unique per template and application and listed for its designers.
+    // A template's notice condition is unique per template and application and listed for its designers.
     [Fact]
     public void NoticeConditionsAreUniqueAndListedForDesigners()
     {

@@ -29,7 +29,7 @@ public class A08Tests
         return repo;
     }
 
-    // A08.J7: a Word report table is defined with its fields, made physical, read back with the template's tables, changed and renamed.
+    // A Word report table is defined with its fields, made physical, read back with the template's tables, changed and renamed.
     [Fact]
     public void WordTableIsAddedCreatedAndReadBack()
     {
@@ -75,7 +75,7 @@ public class A08Tests
         Assert.Equal(2, Db.Query("select count(*) from information_schema.columns where lower(table_name)='w_order2' and lower(column_name) in ('ordercode','memo')").get_fieldsInt(0));
     }
 
-    // A08.J8: a field saved alone joins its table's data table; removing a field of a created Word table drops its column as well; a second table of the same name is refused.
+    // A field saved alone joins its table's data table; removing a field of a created Word table drops its column as well; a second table of the same name is refused.
     [Fact]
     public void FieldDeleteDropsTheColumnAndATableNameIsUnique()
     {
@@ -152,7 +152,7 @@ public class A08JobTests
         return f;
     }
 
-    // A08.J1: a Word template is saved with its parameters, found by id, number and name, listed, and deleted.
+    // A Word template is saved with its parameters, found by id, number and name, listed, and deleted.
     [Fact]
     public void WordTemplateIsSavedFoundListedAndDeleted()
     {
@@ -178,7 +178,7 @@ public class A08JobTests
         Assert.Equal(0, Db.Query($"select 1 from ES_WordParam where RtId='{x.RtId}'").rowCount);
     }
 
-    // A08.J2: the template's file is stored and extracted under the name asked for.
+    // The template's file is stored and extracted under the name asked for.
     [Fact]
     public void WordTemplateFileIsStoredAndExtracted()
     {
@@ -192,7 +192,7 @@ public class A08JobTests
         Assert.Equal(System.IO.File.ReadAllBytes(src), System.IO.File.ReadAllBytes(to));
     }
 
-    // A08.J3: a user's own sub-template must carry the field bookmarks; it is stored, replaced and removed.
+    // A user's own sub-template must carry the field bookmarks; it is stored, replaced and removed.
     [Fact]
     public void SubTemplateNeedsBookmarksAndIsStoredReplacedAndRemoved()
     {
@@ -208,7 +208,7 @@ public class A08JobTests
         Assert.Equal(0, Db.Query(sql).get_fieldsInt(0));
     }
 
-    // A08.J4: a template comes from its export with its parameters, and the naming rule's names become table and field ids.
+    // A template comes from its export with its parameters, and the naming rule's names become table and field ids.
     [Fact]
     public void WordTemplateIsImportedWithParametersAndNamingRule()
     {
@@ -237,7 +237,7 @@ public class A08JobTests
         Assert.Equal($"<T{t.Id}.F{rtfId}>-x", Repo().GetOne(back.RtId).NamingRule.CreateNamingRuleSpec);
     }
 
-    // A08.J5: a version bump, designers and the views a template depends on.
+    // A version bump, designers and the views a template depends on.
     [Fact]
     public void WordTemplateVersionDesignersAndDependenciesAreKept()
     {
@@ -261,7 +261,7 @@ public class A08JobTests
         Assert.Equal(2, Db.Query($"select count(*) from ES_DesignAcl where ObjId={x.ObjId}").get_fieldsInt(0));
     }
 
-    // A08.J6: a document is named by the template's rule, or by the default one when the rule is empty.
+    // A document is named by the template's rule, or by the default one when the rule is empty.
     [Fact]
     public void NamingRuleFallsBackToTheDefault()
     {
@@ -273,7 +273,7 @@ public class A08JobTests
         Assert.Equal("<T1.F2>", r.GetSpec_(CESEnum_TmpWordNamingRule.reCreate));
     }
 
-    // A08.J9: a data table of Word fields is saved with its fields, read back by name and for export, and deleted.
+    // A data table of Word fields is saved with its fields, read back by name and for export, and deleted.
     [Fact]
     public void WordDataTableIsSavedReadAndDeleted()
     {
@@ -311,7 +311,7 @@ public class A08JobTests
         Assert.Equal(0, Db.Query($"select 1 from ES_DataTable where DtId={dt.Id}").rowCount);
     }
 
-    // A08.J4: parameters read from an export update those of the same name, which keep their ids; nameless ones are skipped.
+    // Parameters read from an export update those of the same name, which keep their ids; nameless ones are skipped.
     [Fact]
     public void ExportedParametersUpdateThoseOfTheSameName()
     {
@@ -328,7 +328,7 @@ public class A08JobTests
         Assert.Equal(2, ps.Count);
     }
 
-    // A08.J11: the values a Word form collected are stored as a new record of the template's table.
+    // The values a Word form collected are stored as a new record of the template's table.
     [Fact]
     public void ValuesOfAWordFormAreStoredAsANewRecord()
     {
@@ -352,7 +352,7 @@ public class A08JobTests
         Assert.Equal(new[] { "hello", x.RtId }, new[] { rs.get_fieldsText(0), rs.get_fieldsText(1) });
     }
 
-    // A08.J10: a document is made from each record with the record's values at the fields' bookmarks, named by the rule.
+    // A document is made from each record with the record's values at the fields' bookmarks, named by the rule.
     [Fact]
     public void DocumentsAreMadeFromRecords()
     {
@@ -393,7 +393,7 @@ public class A08JobTests
         Assert.Single(System.IO.Directory.GetFiles(dir, tmp.Name + "-*-A08RD1.pdf"));
     }
 
-    // A08.J12: records of a Word template are deleted with their rows in the template's tables.
+    // Records of a Word template are deleted with their rows in the template's tables.
     [Fact]
     public void RecordsOfAWordTemplateAreDeleted()
     {

@@ -89,7 +89,7 @@ public class A09Tests
         Db.Exec("insert into ES_RepCase (RcId, RtId, RcDesc, FillDate, LstFillerName" + extra + ") values ('" + rcId + "', '" + rtId + "', '" + desc + "', '2026-03-01', 'admin'" + values + ")");
 
     [Fact]
-    public void RecordLocksToggleAndTheStateTellsWhoHoldsTheRecord() // J3
+    public void RecordLocksToggleAndTheStateTellsWhoHoldsTheRecord()
     {
         NewCase("A09L1", "RT9L", "locked one");
         ES.cRepCaseRepo repo = Cases();
@@ -132,7 +132,7 @@ public class A09Tests
     }
 
     [Fact]
-    public void RecordsAreDescribedDatedAndTheirLinksFound() // J10
+    public void RecordsAreDescribedDatedAndTheirLinksFound()
     {
         NewCase("A09D1", "RT9D", "first");
         NewCase("A09D2", "RT9D", "second", ", OpenId, State", ", 'oid9', 1");
@@ -158,7 +158,7 @@ public class A09Tests
     }
 
     [Fact]
-    public void PrintsAreLoggedListedAndDeleted() // J11
+    public void PrintsAreLoggedListedAndDeleted()
     {
         NewCase("A09P1", "RT9P", "printed");
         ES.cRepCaseRepo repo = Cases();
@@ -172,7 +172,7 @@ public class A09Tests
     }
 
     [Fact]
-    public void DocumentsAreLinkedToRecordsAndToEachOther() // J12
+    public void DocumentsAreLinkedToRecordsAndToEachOther()
     {
         NewCase("A09R1", "RT9R", "with a drawing");
         NewCase("A09R2", "RT9R", "another");
@@ -200,7 +200,7 @@ public class A09Tests
     }
 
     [Fact]
-    public void CaseDataAndTheWorkbenchRightsOfATemplate() // J9, J6
+    public void CaseDataAndTheWorkbenchRightsOfATemplate()
     {
         cTmp x = A07JobTests.NewTmp("A09_Lst");
         A07JobTests.NewTable(x, "A09_LstT", true, "Qty");
@@ -209,7 +209,7 @@ public class A09Tests
         var tables = new ESCore3.ESRtTableRepo();
         tables.Connect(Db.St);
         ESRtTables ts = tables.GetAll(new ESSchema.CESType_FilterRtTable { RtId = x.RtId, CreatedOnly = true }, true, false, false);
-        // J6: the workbench takes the user's rights on the template onto its tables.
+        // The workbench takes the user's rights on the template onto its tables.
         A07Tests.Grant(x.RtId, 1, "R");
         var facade = new cESM();
         var st = new CESTypeConnState { db = "ESApp" };
@@ -225,7 +225,7 @@ public class A09Tests
     }
 
     [Fact]
-    public void ListPageShowsTheRowsOfTheTemplatesTableWithTheirRecordColumns() // J9
+    public void ListPageShowsTheRowsOfTheTemplatesTableWithTheirRecordColumns()
     {
         cTmp x = A07JobTests.NewTmp("A09_Page");
         A07JobTests.NewTable(x, "A09_PageT", true, "Qty");

@@ -73,7 +73,7 @@ public class A10ProcInstTests
         return nextWiIds;
     }
 
-    // A10.J3: one process instance and one first work item, open and checked out by its starter, for each record.
+    // One process instance and one first work item, open and checked out by its starter, for each record.
     [Fact]
     public void ProcessStartsForEachRecord()
     {
@@ -94,7 +94,7 @@ public class A10ProcInstTests
         Assert.Equal(1, Int($"select UserId from ES_WiTodo where WiId='{wis[0]}'"));
     }
 
-    // A10.J3/J5 errors: no process starts for a template without a workflow; work is not routed to a task nobody may do.
+    // Errors: no process starts for a template without a workflow; work is not routed to a task nobody may do.
     [Fact]
     public void NoStartWithoutWorkflowNoRouteWithoutPerformers()
     {
@@ -113,7 +113,7 @@ public class A10ProcInstTests
         Assert.Contains("35513", e.Message);
     }
 
-    // A10.J4: a task's performers are its scopes' users who may act; an actor scope names the starter.
+    // A task's performers are its scopes' users who may act; an actor scope names the starter.
     [Fact]
     public void TaskUsersAreWorkedOut()
     {
@@ -129,7 +129,7 @@ public class A10ProcInstTests
         Assert.Equal("", p.TestTaskUser(new cWfTask { TName = "Free", RtId = "x" }, 1, 1));
     }
 
-    // A10.J5: committing the first item routes the record to the next task, whose performers get it to do.
+    // Committing the first item routes the record to the next task, whose performers get it to do.
     [Fact]
     public void CommitRoutesToTheNextTask()
     {
@@ -149,7 +149,7 @@ public class A10ProcInstTests
         Assert.Equal(1, Int($"select State from ES_WfCase where PiId=(select PiId from ES_WorkItem where WiId='{next}')"));
     }
 
-    // A10.J5: a parallel task gives each performer a work item; the first keeps the record, the others work on copies of it.
+    // A parallel task gives each performer a work item; the first keeps the record, the others work on copies of it.
     [Fact]
     public void ParallelTaskGivesEachPerformerAnItem()
     {
@@ -165,7 +165,7 @@ public class A10ProcInstTests
         Assert.Equal((int)CESEnum_wiType.ParallelWi, Int($"select WiType from ES_WorkItem where WiId='{next[1]}'"));
     }
 
-    // A10.J5: a multi-person task gives each performer an item on the same record, and a host item that gathers them.
+    // A multi-person task gives each performer an item on the same record, and a host item that gathers them.
     [Fact]
     public void MultiPersonTaskGathersItsItemsUnderAHost()
     {
@@ -179,7 +179,7 @@ public class A10ProcInstTests
         Assert.Equal(1, Int($"select count(*) from ES_WorkItem where RcId='PI_J5m' and WiType={(int)CESEnum_wiType.MultiBeginWi}"));
     }
 
-    // A10.J5: two parallel branches meet in a joint task; the task after it gets its item only when both branches are committed.
+    // Two parallel branches meet in a joint task; the task after it gets its item only when both branches are committed.
     [Fact]
     public void JointWaitsForEveryBranch()
     {
@@ -214,7 +214,7 @@ public class A10ProcInstTests
         Assert.Equal(wf.Tasks.Item("Check").TId, Int($"select TId from ES_WorkItem where WiId='{next}'"));
     }
 
-    // A10.J5: a transfer task hands the record's data to a new record of another workflow; the transfer's performers get its first item to do.
+    // A transfer task hands the record's data to a new record of another workflow; the transfer's performers get its first item to do.
     [Fact]
     public void TransferStartsTheOtherWorkflow()
     {
@@ -251,7 +251,7 @@ public class A10ProcInstTests
         Assert.Equal(42, Int($"select F1 from A10_PI_TrT_T_wi where ExcelServerWiId='{next}'"));
     }
 
-    // A10.J1/J6: the performers of a new work item get the to-do mail and news of the task as its workflow was saved.
+    // The performers of a new work item get the to-do mail and news of the task as its workflow was saved.
     [Fact]
     public void PerformersAreNotified()
     {
@@ -271,7 +271,7 @@ public class A10ProcInstTests
         Assert.Equal(1002, Int("select UserId from ESSystem..ES_ImQ where SourceId='PI_J6W' and Target=0"));
     }
 
-    // A10.J7: the progress of a process lists its steps; its instance is read by a work item.
+    // The progress of a process lists its steps; its instance is read by a work item.
     [Fact]
     public void ScheduleShowsTheSteps()
     {
@@ -287,7 +287,7 @@ public class A10ProcInstTests
         Assert.Equal(Text($"select PiId from ES_WorkItem where WiId='{wiId}'"), pi.PiId);
     }
 
-    // A10.J8: stopping a record's process closes its open items and the process.
+    // Stopping a record's process closes its open items and the process.
     [Fact]
     public void ProcessIsStopped()
     {
@@ -302,7 +302,7 @@ public class A10ProcInstTests
         Assert.Equal(2, Int($"select c.State from ES_WfCase c join ES_WorkItem w on w.PiId=c.PiId where w.WiId='{wiId}'"));
     }
 
-    // A10.J10: a committed item is taken back: the next item goes and the item is open again; a checked-out item is released.
+    // A committed item is taken back: the next item goes and the item is open again; a checked-out item is released.
     [Fact]
     public void CommitIsUndoneAndItemReleased()
     {
@@ -321,7 +321,7 @@ public class A10ProcInstTests
         Assert.Equal(0, Int($"select ComBy from ES_WorkItem where WiId='{wiId}'"));
     }
 
-    // A10.J10: work sent back from the next task returns to the item it came from, and the returning item waits again.
+    // Work sent back from the next task returns to the item it came from, and the returning item waits again.
     [Fact]
     public void WorkIsReturnedToTheSender()
     {
@@ -338,7 +338,7 @@ public class A10ProcInstTests
         Assert.Equal("", multi);
     }
 
-    // A10.J12: the next steps of a task and who will be assigned to them.
+    // The next steps of a task and who will be assigned to them.
     [Fact]
     public void NextStepsAndTheirPerformersAreTold()
     {
@@ -354,7 +354,7 @@ public class A10ProcInstTests
         Assert.Equal("1002", users);
     }
 
-    // A10.J13: items whose performer sent them to himself are committed automatically when the task says so.
+    // Items whose performer sent them to himself are committed automatically when the task says so.
     [Fact]
     public void SelfSentItemsAreAutoCommitted()
     {
@@ -368,7 +368,7 @@ public class A10ProcInstTests
         Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=0 where PId={wf.PId}"); // PI_J13 has no case row: later saves of user 1 must not commit its item
     }
 
-    // A10.J14: a work item due for reminding is listed and gets the task's deadline mail; a one-time reminder is not repeated.
+    // A work item due for reminding is listed and gets the task's deadline mail; a one-time reminder is not repeated.
     [Fact]
     public void DeadlineReminderIsMailed()
     {

@@ -28,7 +28,7 @@ public class A10Tests
     }
 
     [Fact]
-    public void WorkflowIsStoredReadAndRemoved() // J1
+    public void WorkflowIsStoredReadAndRemoved()
     {
         cWorkflowRepo r = Repo();
         cWorkflow wf = Flow("RT_J1");
@@ -58,7 +58,7 @@ public class A10Tests
     }
 
     [Fact]
-    public void StructureIsAnswered() // J2
+    public void StructureIsAnswered()
     {
         cWorkflowRepo r = Repo();
         cWorkflow wf = Flow("RT_J2");
@@ -92,7 +92,7 @@ public class A10Tests
     }
 
     [Fact]
-    public void WorkItemsMakeTheToDoAndDoneLists() // J9
+    public void WorkItemsMakeTheToDoAndDoneLists()
     {
         cWorkflow wf = Flow("RT_J9");
         Assert.True(Repo().Save(ref wf), "save");

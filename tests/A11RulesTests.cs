@@ -717,7 +717,7 @@ public class A11RulesTests
         Assert.Equal("default", agent.aka("", "default"));
     }
 
-    // A11.J1: a query rule fills the rows it reads, in its order, into the repeating table of the open form (its local copy, under the form's key).
+    // A query rule fills the rows it reads, in its order, into the repeating table of the open form (its local copy, under the form's key).
     [Fact]
     public void QueryRuleFillsTheRowsItReadsIntoTheOpenForm()
     {
@@ -865,7 +865,7 @@ public class A11RulesTests
             Assert.Equal("Dear B", rs.get_fieldsText(1));
         }
     }
-    // A11.J4: a new-case rule run through the facade makes one new record of its target template per selected row.
+    // A new-case rule run through the facade makes one new record of its target template per selected row.
     [Fact]
     public void FacadeNewCaseRuleMakesTheNewRecords()
     {

@@ -13,7 +13,7 @@ public class A12Tests
 {
     private static int Count(string sql) => Db.Query(sql).get_fieldsInt(0);
 
-    #region A12.J2 API categories
+    #region API categories
     [Fact]
     public void WebApiClassTreeKeepsFullNamesOrderAndUniqueSiblings()
     {
@@ -55,7 +55,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J7 inbound request log
+    #region Inbound request log
     [Fact]
     public void RequestLogCountsSuccessesPagesAndExports()
     {
@@ -92,7 +92,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J4 call an API
+    #region Call an API
     private static ESWebApi OrderApi(string url)
     {
         var api = new ESWebApi { Id = 1, Name = "A12_order", ApiUrl = url, Method = "POST" };
@@ -170,7 +170,7 @@ public class A12Tests
         Assert.Equal(4, x.SelectNodes("ReqTabs/Tab").Count);
         Assert.Equal("order.lines[0].qty", ((XmlElement)x.SelectSingleNode("ReqTabs/Tab[@TabName='lines']/Fld[@FldName='qty']")).GetAttribute("FldPath"));
 
-        // A rule's field names resolve to the API's field ids (A12.J6).
+        // A rule's field names resolve to the API's field ids.
         var apis = new ESWebApis();
         apis.Add(api);
         CESEnum_BaseType bt = CESEnum_BaseType.esBaseTypeString;
@@ -181,7 +181,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J11 push work-item changes to outside web services
+    #region Push work-item changes to outside web services
     [Fact]
     public void WebServiceMgrReadsItsSettingsAndReportsMissingInterfaces()
     {
@@ -215,7 +215,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J9 writer rules: what is sent to the API
+    #region Writer rules: what is sent to the API
     [Fact]
     public void FillMannerDescribesAndExportsWhatIsSent()
     {
@@ -234,7 +234,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J4 the answer's rows
+    #region The answer's rows
     [Fact]
     public void AnswerRowsAreReadWithTheirParentRows()
     {
@@ -257,7 +257,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J1/J3/J5/J6 defining APIs, their export, log and uses
+    #region Defining APIs, their export, log and uses
     private static ESWebApi StockApi(string name, bool dataSource)
     {
         var api = new ESWebApi { Name = name, ApiUrl = "http://127.0.0.1:1/stock", Method = "GET", IsDataSource = dataSource };
@@ -295,14 +295,14 @@ public class A12Tests
         Assert.True(saveAs.SaveAs(ref copy), saveAs.ErrDescription);
         Assert.NotEqual(api.Id, Db.Repo<ESWebApiRepo>().GetOne(name + "c").Id);
 
-        // Exported with a template whose rule calls it (A12.J3), it comes back under its name.
+        // Exported with a template whose rule calls it, it comes back under its name.
         string rtId = "rt" + name;
         Db.Exec("insert into ES_Rules (RuleId, RtId, RuleName, RuleType) values ('" + name + "', '" + rtId + "', 'w', " + (int)Enum_RuleType.eRuleWebApiWriter + ")");
         Db.Exec("insert into ES_RuleWebApiWriter (RuleId, WebApiIdDest) values ('" + name + "', " + api.Id + ")");
         Db.Exec("insert into ES_Tmp (RtId, RtName) values ('" + rtId + "', '" + rtId + "')");
         string xml = Db.Repo<ESWebApiRepo>().ToXml(rtId);
         Assert.Contains(name, xml);
-        // Where it is used (A12.J6).
+        // Where it is used.
         using (IESRecordset rs = Db.Repo<ESWebApiRepo>().GetRefInfo(api.Id))
             Assert.Equal(rtId, rs.get_fieldsText("RtName"));
         var del = Db.Repo<ESWebApiRepo>();
@@ -314,7 +314,7 @@ public class A12Tests
         Assert.True(imp.FromXml((XmlElement)doc.DocumentElement.FirstChild), imp.ErrDescription);
         Assert.Equal("item", Db.Repo<ESWebApiRepo>().GetOne(name).RequestTabs.Item(name + "_q").Flds.Item("item").FldName);
 
-        // The log keeps what the settings say (A12.J5).
+        // The log keeps what the settings say.
         Assert.True(repo.SaveLogSetting(new ESWebApiLogSetting { KeepTimeDays = 7, SaveResponse = true }), repo.ErrDescription);
         Assert.Equal(7, Db.Repo<ESWebApiRepo>().GetLogSetting().KeepTimeDays);
         Assert.True(Db.Repo<ESWebApiRepo>().GetLogSetting().SaveResponse, "save response");
@@ -329,7 +329,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J8 reader rules
+    #region Reader rules
     [Fact]
     public void ReaderRuleIsStoredWithTheApiItReadsFrom()
     {
@@ -362,7 +362,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J9 writer rules
+    #region Writer rules
     [Fact]
     public void WriterRuleSelectsWhatIsSentToTheApi()
     {
@@ -397,7 +397,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J10 API answers applied to a case
+    #region API answers applied to a case
     [Fact]
     public void FacadeSendsAWriterRuleRowsToTheApiAndKeepsTheAnswer()
     {
@@ -441,7 +441,7 @@ public class A12Tests
     }
     #endregion
 
-    #region A12.J8 reader rules read the answer of the record they run for
+    #region Reader rules read the answer of the record they run for
     [Fact]
     public void ReaderRuleReadsOnlyTheAnswerKeptForTheCurrentRecord()
     {
@@ -463,7 +463,7 @@ public class A12Tests
         }
     }
 
-    // A12.J8: a template's reader rule, queued by the agent of an open form, asks the API (what it sends read from the form) and fills the form with its answer.
+    // A template's reader rule, queued by the agent of an open form, asks the API (what it sends read from the form) and fills the form with its answer.
     [Fact]
     public void ReaderRuleFillsTheOpenFormWithTheApisAnswer()
     {

@@ -25,7 +25,7 @@ public class A13Tests
         Db = db, UId = "sa", Pwd = "pw", Provider = "SQLNCLI"
     };
 
-    #region A13.J8 view classes
+    #region View classes
     [Fact]
     public void ViewClassTreeKeepsPathsNamesAndOrder()
     {
@@ -76,7 +76,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J9 outside data sources
+    #region Outside data sources
     [Fact]
     public void DataSourceIsRegisteredWithItsLinkServerCheckedAndDeleted()
     {
@@ -169,7 +169,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J10 tables and columns of a data source
+    #region Tables and columns of a data source
     [Fact]
     public void TablesAndColumnsOfALinkedDatabaseAreListed()
     {
@@ -236,7 +236,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J5 scheduled query reminders
+    #region Scheduled query reminders
     [Fact]
     public void RefreshingAReminderDropsItsPlansAheadAndKeepsTheDueOne()
     {
@@ -250,7 +250,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J7 SQL views
+    #region SQL views
     [Fact]
     public void AViewGivenBySqlIsCheckedCreatedPagedAndDropped()
     {
@@ -288,7 +288,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J1 J2 J4 queries
+    #region Queries
     private static ESQryRepo Qrys()
     {
         var r = new ESQryRepo();
@@ -327,7 +327,7 @@ public class A13Tests
         Assert.False(Qrys().CheckUnique("a13 stock", "other", ref msg));
         Assert.True(Qrys().CheckUnique("a13 other", "A13R", ref msg), msg);
 
-        // A13.J3: the whole result exported as a text file named after the query's title.
+        // The whole result exported as a text file named after the query's title.
         string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a13_" + Guid.NewGuid().ToString("N")) + "/";
         System.IO.Directory.CreateDirectory(folder);
         string fileName = "stock";
@@ -371,7 +371,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J6 memos
+    #region Memos
     [Fact]
     public void AMemoIsSavedReadUniqueByNameAndDeleted()
     {
@@ -393,7 +393,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J5 J6 the server's reminder duty
+    #region The server's reminder duty
     [Fact]
     public void TheServerRunsDueQueryAndMemoReminders()
     {
@@ -421,7 +421,7 @@ public class A13Tests
     }
     #endregion
 
-    #region A13.J11 database procedures and functions
+    #region Database procedures and functions
     [Fact]
     public void TheFacadeCallsADatabaseFunctionAndProcedure()
     {

@@ -249,7 +249,7 @@ public class A16SyncTests
     }
 
     /// <summary>
-    /// A16.J6: a record filed in the subscriber's application database is queued, shipped to the distribution
+    /// A record filed in the subscriber's application database is queued, shipped to the distribution
     /// server, read back by the publisher's and replayed there. (The two servers' databases share one name; here
     /// they are two schemas, and the publisher's setting names the subscriber's so that both use one folder.)
     /// </summary>
@@ -305,7 +305,7 @@ public class A16SyncTests
     }
 
     /// <summary>
-    /// A16.J5: a record is queued on save only when it is within the subscriber's scope for its template
+    /// A record is queued on save only when it is within the subscriber's scope for its template
     /// (the scope's filter tested on the record, not on the whole table, where another record is within it).
     /// </summary>
     [Fact]
@@ -329,7 +329,7 @@ public class A16SyncTests
         Assert.Contains("unknown_field " + n + "T.NoQty", repo.ErrDescription);
         scopes.Item(t.RtId).FilterDesc = n + "T.Qty>5 and " + n + "T.ExcelServerRcId<>''";
         repo = Sync();
-        Assert.True(repo.Save(sub), repo.ErrDescription);   // saved once, with its scope (A16.J1: the scope's filter is compiled on the first save)
+        Assert.True(repo.Save(sub), repo.ErrDescription);   // saved once, with its scope (the scope's filter is compiled on the first save)
         try
         {
             Db.Exec($"insert into {n}T(ExcelServerRcId, Qty) values ('other', 9)", db);

@@ -32,7 +32,6 @@ public class A18PendingTests
 
     private static MbRangeItem Item(int rtfId, string title, int order) => new MbRangeItem { RtfId = rtfId, Title = title, FldOrder = order };
 
-    // A18.J1
     [Fact]
     public void AFunctionIsPublishedReadByIdAndLinkAndDeletedWithItsScenarios()
     {
@@ -146,7 +145,6 @@ public class A18PendingTests
         Assert.Contains(repo.GetFuncClass(false), c => c.FuncId == off.FuncId);
     }
 
-    // A18.J2
     [Fact]
     public void RecentFunctionsAreTheNewestOpenedOnesTheUserMayStillUse()
     {
@@ -186,7 +184,6 @@ public class A18PendingTests
         Assert.False(repo.UserHasHunc(ids[2].ToString(), 1820));
     }
 
-    // A18.J4
     [Fact]
     public void ScenariosOfAFunctionAreSavedFoundByKindAndTaskAndDeletedWithTheirPagesAndRanges()
     {
@@ -221,7 +218,6 @@ public class A18PendingTests
         Assert.True(repo.Delete(flow));
     }
 
-    // A18.J5
     [Fact]
     public void ARangeIsStoredWithItsFieldsAndDetailListReorderedAndCleared()
     {
@@ -266,7 +262,6 @@ public class A18PendingTests
         Assert.True(repo.Clear(1851), repo.ErrDescription);
     }
 
-    // A18.J6
     [Fact]
     public void AFormListIsSavedForItsFunctionWithItsItemsAndGridColumnsAndDeleted()
     {
@@ -315,7 +310,6 @@ public class A18PendingTests
         Assert.Equal(3, items.GetAll(x.ListId).Count);
     }
 
-    // A18.J12
     [Fact]
     public void APhoneFolderKeepsItsNameAndIconAndIsUpdatedInPlace()
     {
@@ -339,7 +333,7 @@ public class A18PendingTests
         Assert.Equal(0, repo.GetOne(1871).ClassId);
     }
 
-    // A18.J16 (loading a function's layout in one call)
+    // Loading a function's layout in one call.
     [Fact]
     public void AFunctionsLayoutLoadsItsListAndScenarios()
     {

@@ -19,7 +19,6 @@ public class A18Tests
         return f;
     }
 
-    // A18.J5
     [Fact]
     public void PagesOfAScenarioAreAddedListedAndCleared()
     {
@@ -33,7 +32,6 @@ public class A18Tests
         Assert.Empty(repo.GetAll(1801));
     }
 
-    // A18.J7
     [Fact]
     public void ListCardFieldsAreReorderedAndTheOnesNotSavedAgainAreCleared()
     {
@@ -55,7 +53,6 @@ public class A18Tests
         Assert.Empty(adv.GetAll(1802));
     }
 
-    // A18.J8
     [Fact]
     public void ChartIsStoredWithItsSeriesAndDeletedWithThem()
     {
@@ -74,7 +71,6 @@ public class A18Tests
         Assert.Equal(0, Count($"select count(*) from ES_MbChartItem where ChartId={c.ChartId}"));
     }
 
-    // A18.J10
     [Fact]
     public void MenusAreSavedRenamedResetAndDeletedWithTheirObject()
     {
@@ -170,7 +166,6 @@ public class A18Tests
         Assert.Equal(1, Count($"select count(*) from ES_MbMenuRangeList where MRId={l.MRId}"));
     }
 
-    // A18.J11
     [Fact]
     public void ThemesAreCopiedWithTheirStylesAndOnlyOneIsSelected()
     {
@@ -207,7 +202,6 @@ public class A18Tests
         Assert.Contains(themes.GetAll(), t => t.ThemeId == blue.ThemeId);
     }
 
-    // A18.J13
     [Fact]
     public void PortalSettingsAreStoredOnceWithTheLoginBackgroundImage()
     {
@@ -249,7 +243,7 @@ public class A18Tests
         Assert.Equal(0, Count("select count(*) from ES_MbUserSet where UserId=1805"));
     }
 
-    // A18.J4 (the tasks a scenario applies to)
+    // The tasks a scenario applies to.
     [Fact]
     public void AScenarioIsLinkedToTasksOnceEach()
     {
@@ -283,7 +277,7 @@ public class A18Tests
         }
     }
 
-    // A18.J16 (the fields a scenario may show and fill)
+    // The fields a scenario may show and fill.
     [Fact]
     public void AScenarioWithoutItsOwnFieldsListsTheTemplateFieldsAndTheMasterDataFieldsHidden()
     {
@@ -342,7 +336,6 @@ public class A18Tests
     }
 
 
-    // A18.J17
     [Fact]
     public void GenericQueryJoinsFiltersAndPages()
     {
@@ -404,7 +397,6 @@ public class A18Tests
         Assert.True(q.RecordNum > 0);
     }
 
-    // A18.J3
     [Fact]
     public void TheProposedFunctionNumberFollowsTheHighestOne()
     {
@@ -415,7 +407,6 @@ public class A18Tests
         Db.Exec("delete from ES_MbFunc where FuncId = 18301");
     }
 
-    // A18.J15
     [Fact]
     public void ToDoPagesAndItemsOfAUserOnThePhone()
     {
@@ -432,7 +423,6 @@ public class A18Tests
         Assert.NotNull(new MbTodoList(Db.St).GetDoingList(p.U1));
     }
 
-    // A18.J9
     [Fact]
     public void AKpiIsStoredUnderItsNumberedTitleWithItsItemsAndDeleted()
     {
@@ -453,7 +443,6 @@ public class A18Tests
         Assert.Empty(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
     }
 
-    // A18.J14
     [Fact]
     public void ATemplatesRecordsAreListedPageByPageOnThePhone()
     {

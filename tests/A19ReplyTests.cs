@@ -1,4 +1,4 @@
-// Tests of A19.J5 (keyword replies) without fills.
+// Tests of keyword replies without fills.
 using System;
 using System.Linq;
 using ObraVan;

@@ -1,4 +1,4 @@
-// Tests of A19.J6 (to-do list and next steps).
+// Tests of the to-do list and next steps.
 using System;
 using System.Linq;
 using ObraVan;

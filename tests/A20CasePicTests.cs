@@ -43,7 +43,6 @@ public class A20CasePicTests
 
     private static string Hex(byte[] b) => BitConverter.ToString(b).Replace("-", "");
 
-    // A20.J1
     [Fact]
     public void FormFileIsStoredInTheDatabaseReplacedAndReadBack()
     {
@@ -67,7 +66,6 @@ public class A20CasePicTests
         Assert.Equal(new byte[] { 2, 2, 2 }, File.ReadAllBytes(viaRepo));
     }
 
-    // A20.J1
     [Fact]
     public void StoredPictureAndLinkFilesAreReplacedAndMissingFilesIgnored()
     {
@@ -81,7 +79,6 @@ public class A20CasePicTests
         Assert.Equal("4142", Db.Query("select encode(Data,'hex') from ES_CaseLink where LinkNo='LU1'").get_fieldsText(0));
     }
 
-    // A20.J2
     [Fact]
     public void PicturesAndLinksAreFetchedToALocalFolderWithTheirNames()
     {
@@ -111,7 +108,7 @@ public class A20CasePicTests
         Assert.Empty(pics.GetPicsToLocal("PG9", Path.Combine(Dir, "pics")));
     }
 
-    // A20.J3: pictures sent as base64 are stored under the numbers their table's rows hold, at the rows' cells.
+    // Pictures sent as base64 are stored under the numbers their table's rows hold, at the rows' cells.
     [Fact]
     public void Base64PicturesAreStoredAtTheCellsOfTheRowsHoldingTheirNumbers()
     {
@@ -140,7 +137,7 @@ public class A20CasePicTests
         Assert.Equal(6, rs.get_fieldsInt(1));
     }
 
-    // A20.J4: the facade lists a template's records whose pictures or links are kept in the database and those on the file server.
+    // The facade lists a template's records whose pictures or links are kept in the database and those on the file server.
     [Fact]
     public void RecordsWithPicturesInTheDatabaseOrOnTheFileServerAreListed()
     {
@@ -158,7 +155,7 @@ public class A20CasePicTests
         Assert.Equal("A20NF1", inNfs);
     }
 
-    // A20.J10: the hash of the values of a record's signed fields, taken from the facade's local cache.
+    // The hash of the values of a record's signed fields, taken from the facade's local cache.
     [Fact]
     public void SignatureHashIsTakenOverTheSignedFieldsValues()
     {
@@ -187,7 +184,7 @@ public class A20CasePicTests
         Assert.True(dba.ExecSql(ref sql), dba.errDescription);
         Assert.Equal(Pubfunc.MD5_Str("5|||7|||signed"), m.GetSignFldsValues("kkA20", x.RtId, flds + "||" + t.Id + ".9"));
     }
-    // A20.J5: a picture put into and taken out of a picture field of the case being edited, in the facade's local cache.
+    // A picture put into and taken out of a picture field of the case being edited, in the facade's local cache.
     [Fact]
     public void PictureIsInsertedIntoAndDeletedFromTheCaseInTheLocalCache()
     {
@@ -228,7 +225,7 @@ public class A20CasePicTests
         Assert.Equal(new[] { 0, 0 }, new[] { rs.get_fieldsInt(0), rs.get_fieldsInt(1) });
         Assert.Equal("", q($"select F{fld} from T{t.Id} where kk='{kk}' and mark=0").get_fieldsText(0));
     }
-    // A20: a template's stored pictures are turned into links (cESM.HasPicData / ChangePic2Link).
+    // A template's stored pictures are turned into links (cESM.HasPicData / ChangePic2Link).
     [Fact]
     public void StoredPicturesOfATemplateFieldBecomeLinks()
     {

@@ -54,7 +54,6 @@ public class A20Tests
         return x;
     }
 
-    // A20.J7
     [Fact]
     public void BarcodeStandardIsSavedReadListedCopiedAndDeleted()
     {
@@ -142,7 +141,7 @@ public class A20Tests
         Assert.Equal(id, repo.newOneFromOther(doc.DocumentElement, Dir, "A20Imp"));
     }
 
-    // A20.J7: a standard's export comes back with the right of others to design it.
+    // A standard's export comes back with the right of others to design it.
     [Fact]
     public void BarcodeStandardComesBackFromItsExportWithItsDesignRight()
     {
@@ -158,7 +157,6 @@ public class A20Tests
         Assert.True(BarcodeRepo().GetOne(id).OtherCanDesign);
     }
 
-    // A20.J6
     [Fact]
     public void QrCodeAndBarcodePicturesCarryTheirText()
     {
@@ -182,7 +180,6 @@ public class A20Tests
         Assert.ThrowsAny<ArgumentException>(() => helper.EncodeAndSaveFile("", CESEnum_CodeType.kQRCode, 100, 100, false, "", bar, false, "", 1, false));
     }
 
-    // A20.J11
     [Fact]
     public void PlacesOfRecordsAreStoredAndFoundByKeyAddressAndTrack()
     {
@@ -208,7 +205,6 @@ public class A20Tests
         Assert.Contains(track, l => l.Name == "stop" && l.Longitude == 121.6);
     }
 
-    // A20.J2
     [Fact]
     public void FormFilePictureAndLinkAreFetchedFromTheDatabase()
     {
@@ -259,7 +255,6 @@ public class A20Tests
         public static string ToBase64(string file) => ImageToBase64(file);
     }
 
-    // A20.J9
     [Fact]
     public void CloudOcrIsSignedPostedAndReadsTheText()
     {
@@ -318,7 +313,7 @@ public class A20Tests
         Assert.Contains("Errror:", answer);
     }
 
-    // A20.J8: an OCR standard is found by id and by name with the parts of its result; an unknown one is none.
+    // An OCR standard is found by id and by name with the parts of its result; an unknown one is none.
     [Fact]
     public void OcrStandardIsFoundByIdAndNameWithItsParts()
     {
@@ -335,7 +330,7 @@ public class A20Tests
         Assert.Null(repo.GetOne(9899));
     }
 
-    // A20.J8: a tree standard's grade fields keep their order; a grade outside them is an error.
+    // A tree standard's grade fields keep their order; a grade outside them is an error.
     [Fact]
     public void TreeGradeFieldsKeepTheirOrderAndAGradeOutsideIsAnError()
     {

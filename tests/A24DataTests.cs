@@ -5,7 +5,7 @@ using ESDAL;
 using ObraVan;
 using Xunit;
 
-/// <summary>Issue 24: the facade's data import, reference, user-information and rights jobs (A09.J8, A05.J6-J8, A04.J3).</summary>
+/// <summary>The facade's data import, reference, user-information and rights jobs.</summary>
 public partial class A24FacadeTests
 {
     /// <summary>A sheet as Excel hands a range over: rows and columns counted from 1, row 1 the header.</summary>
@@ -27,7 +27,7 @@ public partial class A24FacadeTests
         return rtts;
     }
 
-    // A09.J8: sheet rows (arrays as Excel gives them) become new cases of the template, each Excel-side id one case, with their locations.
+    // Sheet rows (arrays as Excel gives them) become new cases of the template, each Excel-side id one case, with their locations.
     [Fact]
     public void SheetRowsAreImportedAsNewCasesWithTheirLocations()
     {
@@ -49,7 +49,7 @@ public partial class A24FacadeTests
         Assert.Equal("Dock 4", rs.get_fieldsText(1));
     }
 
-    // A09.J8: the DataSet form: rows of one Excel-side id make one case; a field the table does not have undoes the whole import.
+    // The DataSet form: rows of one Excel-side id make one case; a field the table does not have undoes the whole import.
     [Fact]
     public void DataSetRowsAreImportedAndAnUnknownFieldUndoesTheImport()
     {
@@ -76,7 +76,7 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    // A05.J8 and A05.J7: a field of a registered table renamed through the facade (saveRegFldsTable); the query rule whose expressions name it is rewritten (cESM.yl).
+    // A field of a registered table renamed through the facade (saveRegFldsTable); the query rule whose expressions name it is rewritten (cESM.yl).
     [Fact]
     public void AFieldRenamedThroughTheFacadeIsRenamedInTheRulesThatNameIt()
     {
@@ -109,7 +109,7 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    // A05.J6: who uses a data field (a query rule reading it), which views are used and which are not (cESM.getRefInfo / getRefInfo2).
+    // Who uses a data field (a query rule reading it), which views are used and which are not (cESM.getRefInfo / getRefInfo2).
     [Fact]
     public void TheUsersOfAFieldAndTheUsedAndUnusedViewsAreListed()
     {
@@ -147,7 +147,7 @@ public partial class A24FacadeTests
         return ids;
     }
 
-    // A05.J6: a view's references are bound when it is saved and go when it is deleted (ESDataRefRepo, named for ESDataRef.SetDataRef_).
+    // A view's references are bound when it is saved and go when it is deleted (ESDataRefRepo, named for ESDataRef.SetDataRef_).
     [Fact]
     public void AViewsReferencesAreReplacedAndRemovedWithIt()
     {
@@ -164,7 +164,7 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    // A04.J3: a user may open an object of a banner only with rights on both; the item gives its kind and id (cESM.CheckObjAuth / CheckContentAuth).
+    // A user may open an object of a banner only with rights on both; the item gives its kind and id (cESM.CheckObjAuth / CheckContentAuth).
     [Fact]
     public void AnObjectOfABannerIsOpenedOnlyWithRightsOnBoth()
     {
@@ -186,7 +186,7 @@ public partial class A24FacadeTests
         Assert.False(m.CheckContentAuth(objId, 9931, 2));
     }
 
-    // A11 through the facade: the system variables of the session's user (cESM.getUserInfo / getUserInfoKey).
+    // Rules through the facade: the system variables of the session's user (cESM.getUserInfo / getUserInfoKey).
     [Fact]
     public void TheSessionUsersVariablesAreRead()
     {
@@ -205,7 +205,7 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    // A05.J7: after a template's fields change, the other templates whose summaries name the same template table (references of kind 15, as
+    // After a template's fields change, the other templates whose summaries name the same template table (references of kind 15, as
     // cTmpRepo records them) are read into the local cache again (cESM.refreshTmpTableWithMap).
     [Fact]
     public void TheTemplatesTiedToTheSameDataTableAreRefreshedInTheLocalCache()
@@ -229,7 +229,7 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    // A09.J8: a sheet row of an Excel-side id the id sheet does not give undoes the whole import; a sheet of only its header imports nothing.
+    // A sheet row of an Excel-side id the id sheet does not give undoes the whole import; a sheet of only its header imports nothing.
     [Fact]
     public void ARowOfAnUnknownCaseUndoesTheImportAndAnEmptySheetImportsNothing()
     {
@@ -248,7 +248,7 @@ public partial class A24FacadeTests
 
 public partial class A24FacadeTests
 {
-    // A05.J8 and A05.J7: a registered table renamed through the facade (saveRegFldsTable); the query rule reading it is rewritten and still runs (cESM.yl).
+    // A registered table renamed through the facade (saveRegFldsTable); the query rule reading it is rewritten and still runs (cESM.yl).
     [Fact]
     public void ATableRenamedThroughTheFacadeIsRenamedInTheRulesThatReadIt()
     {

@@ -4,10 +4,10 @@ using ObraVan;
 using ESCore3;
 using Xunit;
 
-/// <summary>Issue 24: the cESM facade's calls for template design and the local cache of template definitions (A07.J24, A01.J15).</summary>
+/// <summary>The cESM facade's calls for template design and the local cache of template definitions.</summary>
 public partial class A24FacadeTests
 {
-    // A07.J24: a designer's save of the workbook moves the fields' ranges and sheets, stores its pictures and raises the template's version.
+    // A designer's save of the workbook moves the fields' ranges and sheets, stores its pictures and raises the template's version.
     [Fact]
     public void ATemplateIsSavedWithItsSheetsAndFieldRanges()
     {
@@ -47,7 +47,7 @@ public partial class A24FacadeTests
         return dba.ExecQuery(sql, new cESParams());
     }
 
-    // A01.J15, A07.J24: a client reads the template of a case from its local cache, fetched again when the template's version
+    // A client reads the template of a case from its local cache, fetched again when the template's version
     // changed; the designer's sheets go to the server and the local cache at once.
     [Fact]
     public void TheTemplateOfACaseIsReadFromTheLocalCacheAndItsSheetsKeptInBoth()
@@ -85,7 +85,7 @@ public partial class A24FacadeTests
         return ts;
     }
 
-    // A07.J24: a designer renames one table of a template, then several in one call; the physical tables follow.
+    // A designer renames one table of a template, then several in one call; the physical tables follow.
     [Fact]
     public void TablesOfATemplateAreRenamedOneAndManyAtATime()
     {
@@ -126,7 +126,7 @@ public partial class A24FacadeTests
     private static bool HasColumn(string table, string column) =>
         Db.Query($"select count(*) from information_schema.columns where lower(table_name)=lower('{table}') and lower(column_name)=lower('{column}')").get_fieldsInt(0) == 1;
 
-    // A07.J24: a designer renames the fields of a table in one save, then one field alone, making it the table's key;
+    // A designer renames the fields of a table in one save, then one field alone, making it the table's key;
     // the columns follow.
     [Fact]
     public void FieldsOfATableAreRenamedTogetherAndOneAlone()
@@ -166,7 +166,7 @@ public partial class A24FacadeTests
         Assert.Equal("total", Db.Query($"select a.attname from pg_index i join pg_attribute a on a.attrelid=i.indrelid and a.attnum=any(i.indkey) where i.indisprimary and i.indrelid=lower('{name}_D')::regclass").get_fieldsText(0));
     }
 
-    // A07.J24: a designer's view is made in the database, then renamed; what refers to it follows, and a view without its SQL is refused.
+    // A designer's view is made in the database, then renamed; what refers to it follows, and a view without its SQL is refused.
     [Fact]
     public void AViewIsSavedAndRenamed()
     {
@@ -188,7 +188,7 @@ public partial class A24FacadeTests
         Assert.Equal(24204, m.ErrNumber);
     }
 
-    // A07.J24: after a table's key or system columns are made or dropped, the rules reading it are made again from the table as it is now.
+    // After a table's key or system columns are made or dropped, the rules reading it are made again from the table as it is now.
     [Fact]
     public void RulesOnATableAreMadeAgainAfterItIsCreatedOrUncreated()
     {
@@ -209,7 +209,7 @@ public partial class A24FacadeTests
         Assert.Equal(spec, Db.Query($"select RuleSpec from ES_Rules where RuleId='{rule.RuleId}'").get_fieldsText(0));
     }
 
-    // A07.J24, A01.J15: a client's cached definition of a template's tables is fetched again (at once, or when its version changed)
+    // A client's cached definition of a template's tables is fetched again (at once, or when its version changed)
     // and its local tables made; the form is saved the new way.
     [Fact]
     public void TheCachedTablesOfATemplateAreRefreshed()
@@ -235,7 +235,7 @@ public partial class A24FacadeTests
         Assert.Equal("", err);
     }
 
-    // A07.J24: the pictures of a mobile form list are written to a folder; no list gives nothing.
+    // The pictures of a mobile form list are written to a folder; no list gives nothing.
     [Fact]
     public void ThePicturesOfAMobileFormListAreWrittenToAFolder()
     {

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using ObraVan;
 using Xunit;
 
-/// <summary>Issue 24: the cESM facade as the server joins it (Connect per client state, its periodic duties).</summary>
+/// <summary>The cESM facade as the server joins it (Connect per client state, its periodic duties).</summary>
 [Collection("db")]
 public partial class A24FacadeTests
 {
@@ -118,7 +118,7 @@ public partial class A24FacadeTests
         Assert.Equal(0, m.ErrNumber);
         m.QryRefreshSch();
         Assert.Equal(0, m.ErrNumber);
-        // A15.J7: the query's task keeps one pending plan, in its application's database.
+        // The query's task keeps one pending plan, in its application's database.
         IESRecordset plans = Db.Query("select Db from ES_TaskSche where State = 0 and TaskId = " + q.TaskId, "ESSystem");
         Assert.Equal(1, plans.rowCount);
         Assert.Equal("ESApp", plans.get_fieldsText(0));
@@ -693,7 +693,7 @@ public partial class A24FacadeTests
         dba.CloseConn();
     }
 
-    // A24: the record a link matches by its field values (cESM.GetLinkCaseRcId), with its work item, lock and last filler.
+    // The record a link matches by its field values (cESM.GetLinkCaseRcId), with its work item, lock and last filler.
     [Fact]
     public void TheLinkedRecordIsFoundByItsFieldValues()
     {
@@ -715,7 +715,7 @@ public partial class A24FacadeTests
         Assert.Equal("", rcId);
     }
 
-    // A24: rows of a business table not yet received become cases of the template (cESM.initData).
+    // Rows of a business table not yet received become cases of the template (cESM.initData).
     [Fact]
     public void BusinessRowsAreReceivedAsCases()
     {

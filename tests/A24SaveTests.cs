@@ -5,10 +5,10 @@ using ESSchema;
 using ObraVan;
 using Xunit;
 
-/// <summary>Issue 24: saving and workflow through the facade, Word forms and CAX forms (A09, A10, A08, A11).</summary>
+/// <summary>Saving and workflow through the facade, Word forms and CAX forms.</summary>
 public partial class A24FacadeTests
 {
-    // A09.J4: a CAX form's save is left open and its commit comes later (CaseSaveCommitOutside).
+    // A CAX form's save is left open and its commit comes later (CaseSaveCommitOutside).
     [Fact]
     public void ACaxFormsSaveIsCommittedOutside()
     {
@@ -29,7 +29,7 @@ public partial class A24FacadeTests
         Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RcId='{rcId}'").get_fieldsInt(0));
     }
 
-    // A10: work items their performer sent to himself are committed by the facade when their task says so.
+    // Work items their performer sent to himself are committed by the facade when their task says so.
     [Fact]
     public void SelfSentWorkItemsAreCommittedByTheFacade()
     {
@@ -48,7 +48,7 @@ public partial class A24FacadeTests
         finally { Db.Exec($"update ES_WfTask set SenderIsSelfAutoCommit=0 where TId={tId}"); }
     }
 
-    // A10: a work item whose deadline passed is committed by the server's automatic commit when its task says
+    // A work item whose deadline passed is committed by the server's automatic commit when its task says
     // so (cESM.AutoCommit over the applications; the server's facades have local databases of their own).
     [Fact]
     public void WorkItemsPastTheirDeadlineAreCommitted()
@@ -113,7 +113,7 @@ public partial class A24FacadeTests
         return Db.Query($"select string_agg(cast(UserId as varchar), ',' order by UserId) from ES_WiTodo where WiId='{next}'").get_fieldsText(0);
     }
 
-    // A09.J6, A10: the fields whose values name the performers of the next task are asked for, filled (a login) and the case saved.
+    // The fields whose values name the performers of the next task are asked for, filled (a login) and the case saved.
     [Fact]
     public void TheFieldsNamingTheNextPerformersAreFilledBeforeTheSave()
     {
@@ -121,7 +121,7 @@ public partial class A24FacadeTests
         Assert.Equal("9442,9443", PerformersNamedByAField(CESEnum_wfMean.Login, 9443, 9442, "A24F4S42"));
     }
 
-    // A10: a field naming an organisation (by its number) gives the next step to the users of its departments.
+    // A field naming an organisation (by its number) gives the next step to the users of its departments.
     [Fact]
     public void AFieldNamingAnOrganisationGivesTheStepToItsDepartmentsUsers()
     {
@@ -131,7 +131,7 @@ public partial class A24FacadeTests
         Assert.Equal("9442,9451", PerformersNamedByAField(CESEnum_wfMean.orgId, 9449, 9452, "A24F4S52"));
     }
 
-    // A09.J6: the latest CAX form record of a document.
+    // The latest CAX form record of a document.
     [Fact]
     public void TheLatestCaxRecordOfADocumentIsFound()
     {
@@ -177,7 +177,7 @@ public partial class A24FacadeTests
         return m;
     }
 
-    // A08: the Word template's workbench has its created tables and the user's Word rights.
+    // The Word template's workbench has its created tables and the user's Word rights.
     [Fact]
     public void AWordTemplatesWorkbenchHasItsTablesAndTheUsersRights()
     {
@@ -189,7 +189,7 @@ public partial class A24FacadeTests
         Assert.True(m.GetBenchTmpTable_Word(ref tabs, rtId, 9444), m.ErrDescription);
         Assert.Equal(name + "_w", tabs.Item(0).Name, ignoreCase: true);
         Assert.Equal("<userAuths><userAuth d=\"1\" createWord=\"1\" /></userAuths>", tabs.Item(0).cmf);
-        // A01.J15: the template's table changed and its version raised (the first time), the local cache has it anew.
+        // The template's table changed and its version raised (the first time), the local cache has it anew.
         Db.Exec($"update ES_Rtts set Alias = 'a24b' where RtId = '{rtId}'; update ES_TmpWord set Ver = Ver + 1 where RtId = '{rtId}'");
         Assert.True(m.GetBenchTmpTable_Word(ref tabs, rtId, 9444), m.ErrDescription);
         Assert.Equal("a24b", DBHelper.CreateDba2Local("A24KEY").ExecQuery($"select Alias from ES_Rtts where RtId = '{rtId}'", new cESParams()).get_fieldsText(0));
@@ -260,7 +260,7 @@ public partial class A24FacadeTests
         return m.CaseSave(kk, rtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref files, ref reSave, true);
     }
 
-    // A08.J10, A11: saving a record runs its template's Word rule, which writes one document per row it selects, its picture in it.
+    // Saving a record runs its template's Word rule, which writes one document per row it selects, its picture in it.
     [Fact]
     public void SavingARecordWritesTheDocumentsOfItsWordRule()
     {
@@ -290,7 +290,7 @@ public partial class A24FacadeTests
         Assert.Equal(2, files.Split(',').Length);
     }
 
-    // A11: saving a record runs its new-record rule, which makes a record of its destination template per row it selects.
+    // Saving a record runs its new-record rule, which makes a record of its destination template per row it selects.
     [Fact]
     public void SavingARecordRunsItsNewRecordRule()
     {

@@ -3,7 +3,7 @@ using System;
 namespace ObraVan
 {
     /// <summary>
-    /// Physical DDL for the data model (part A05): existence checks through information_schema,
+    /// Physical DDL for the data model: existence checks through information_schema,
     /// which SQL Server and the stand-in both have, and SQL Server DDL that the stand-in rewrites.
     /// Every helper leaves a missing table (e.g. an absent "_wi" or "_bak" copy) alone, as it runs
     /// inside the caller's transaction where a failed statement would spoil the rest; a statement

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace ObraVan
 {
-    /// <summary>Helpers of the template part (A07): physical tables of templates, data encryption of fields, reference cleanup.</summary>
+    /// <summary>Helpers of the template part: physical tables of templates, data encryption of fields, reference cleanup.</summary>
     public static partial class DBHelper
     {
         /// <summary>True when the caller works with the workbook itself (the Excel client), false for the web, which never opens the file.</summary>

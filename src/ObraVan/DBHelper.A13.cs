@@ -1,7 +1,7 @@
 namespace ObraVan
 {
     /// <summary>
-    /// Link servers (part A13). SQL Server keeps them in sys.servers; the stand-in keeps them as rows
+    /// Link servers. SQL Server keeps them in sys.servers; the stand-in keeps them as rows
     /// of ESSystem..ES_LinkSvr (cIDBM reads and removes them there).
     /// </summary>
     public static partial class DBHelper

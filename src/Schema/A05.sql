@@ -48,7 +48,7 @@ do $d$ begin
 end $d$;
 create index if not exists ES_DataRef_Ref on ES_DataRef (RefType, RefId);
 -- Rows of other parts that refer to data fields and so keep them from being deleted: field
--- references of rules (A11), update-rule fills (A11) and Word standards (A08). The rules keep
+-- references of rules, update-rule fills and Word standards. The rules keep
 -- their references (data tables, data fields, template tables and fields) in ES_RuleRel_*, which
 -- ES_v_DataRef gives as references of RefType 1 (eRefInRuleExp) by RuleId.
 create table if not exists ES_RuleRel_DtFld (RuleId varchar(20) not null, FldId int not null, UpdTime timestamp);
@@ -94,7 +94,7 @@ create or replace view ES_v_DataDomain as select d.*,
 -- The references (those of the rules too) with the name of the object used (ObjName) and, for the
 -- kinds a template holds itself (lock, hide, notice and summary expressions: RefId is its RtId),
 -- the template (RtId); RtName, RefName and CreUId, which name the referring object, are filled by
--- the parts that own those objects (A11). Made anew: RefName, a name, was an int before.
+-- the parts that own those objects. Made anew: RefName, a name, was an int before.
 drop view if exists ES_v_DataTableRef, ES_v_DataFieldRef, ES_v_DataRef, ES_v_DataRefRows;
 create or replace view ES_v_DataRefRows as select ObjType, ObjId, RefType, RefId, MainRefId, UpdTime from ES_DataRef
   union all select 1, DtId, 1, RuleId, cast(null as varchar(20)), UpdTime from ES_RuleRel_Dt

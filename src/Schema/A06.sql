@@ -1,7 +1,7 @@
 -- Part A06: field standards (auto-numbering, dropdowns, trees, lists, form controls), their class
 -- tree and the bindings of standards to fields.
 -- @App
--- The fields a standard (or a query, A13) reads, shows or returns: Op tells the role of the field.
+-- The fields a standard (or a query) reads, shows or returns: Op tells the role of the field.
 create table if not exists ES_StdFld (StdId int not null, FldId int not null, Op int not null default 0, IsReturn int not null default 0,
   OrdType int not null default 0, GrpInList int not null default 0, HiddenInList int not null default 0, DispName varchar(50),
   Num int not null default 0, TreeId int not null default 0, TreeFldId int not null default 0, DispTotal int not null default 0,
@@ -45,7 +45,7 @@ create table if not exists ES_IdUsed (StdId int not null, TheId varchar(200) not
   State int not null default 1, Prefix varchar(200), Prefix_1 varchar(200), Ymd timestamp, Yy int, Mm int, Dd int, primary key (StdId, TheId));
 create table if not exists ES_IdDel (StdId int not null, TheId varchar(200) not null, Prefix varchar(200), Prefix_1 varchar(200),
   Ymd timestamp, Yy int, Mm int, Dd int, RcId varchar(20) not null default '', primary key (StdId, TheId));
--- How report fields (A07) use standards and which fields feed the parts of their auto numbers.
+-- How report fields use standards and which fields feed the parts of their auto numbers.
 create table if not exists ES_RTF_STD (StdId int not null, RtfId int not null, No int not null default 0, OpCond text, Filter text,
   FilterSpec text, FilterSpecListGrp text, TreeSeparateFill int not null default 0, ListMultiSel int not null default 0, ListFill text,
   AutoIdGen int not null default 0, NoBindNoId int not null default 0, NewIdBindChg int not null default 0, StdValRefresh int not null default 0,

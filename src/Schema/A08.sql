@@ -1,7 +1,7 @@
 -- Part A08: Word templates (ES_TmpWord beside their business object ES_BO; the file in ES_TmpAdd,
 -- part A07), their parameters (ES_WordParam, with the standard's name and kind in ES_v_WordParam)
 -- and the users' own sub-templates (ES_WordSubTmpAdd). The Word report tables and fields use
--- ES_Rtts/ES_Rtfs (A07); the Word standards of data fields are ES_WordStd (A05).
+-- ES_Rtts/ES_Rtfs; the Word standards of data fields are ES_WordStd.
 -- @App
 create table if not exists ES_TmpWord (RtId varchar(20) primary key, ObjId int, RtNo varchar(50), RtName varchar(100),
   ClassId int default 0, Ver int default 1, OrdNum int default 0, ExportFileType int default 0, MailMerge int default 0,

@@ -2,7 +2,7 @@
 -- rights, data transfers, joint conditions, notices and self-service rights; task rules are
 -- ES_WftRules of A11.sql) and the process engine's tables (cases ES_WfCase, work items
 -- ES_WorkItem with their to-do and done users, links and virtual groups).
--- Views that also read users (A03), templates and their fields (A07) or records (ES_RepCase, A09)
+-- Views that also read users, templates and their fields or records (ES_RepCase)
 -- come with those parts' tables; here are the views over this part's own tables.
 -- @App
 create table if not exists ES_WorkFlow (PId int primary key, RtId varchar(20), PName varchar(100), PDesc varchar(200),

@@ -75,8 +75,8 @@ create table if not exists ES_RuleProcedureParam (RuleId varchar(20) not null, N
   D int default 0, IsOutput int default 0, InputExpr varchar(4000), Num int default 0, RtfIdDest int default 0, UpdTime timestamp,
   primary key (RuleId, Name));
 
--- The views add the names the repositories show: of data tables and fields (A05), workflow tasks
--- (A10), and of templates, their tables and fields (A07: ES_Tmp, ES_v_Rtts, ES_v_Rtfs), which stay
+-- The views add the names the repositories show: of data tables and fields, workflow tasks
+-- and of templates, their tables and fields (ES_Tmp, ES_v_Rtts, ES_v_Rtfs), which stay
 -- empty while part A07's schema is not there.
 create or replace view ES_v_WftRules as select w.TId, w.RuleId, t.TName, w.UpdTime
   from ES_WftRules w left join ES_WfTask t on t.TId = w.TId;
@@ -126,7 +126,7 @@ begin
   execute 'create or replace view ES_v_RuleNewWord as select u.*, m.RtName as RtNameDest from ES_RuleNewWord u left join '
     || tmp || ' m on m.RtId = u.RtIdDest';
 end $a11$;
--- The references (A05) with the names of what refers: a rule (RefType 1, RefId its RuleId) and the condition of a template
+-- The references with the names of what refers: a rule (RefType 1, RefId its RuleId) and the condition of a template
 -- field (4, 6, 9: RefId its RtfId) give their own name (RefName; the field's as Table.Field) and their template, a template's
 -- expressions (7, 8, 14, 15, 18: RefId its RtId) the template; ESDBTableRepo.Delete names them when it refuses to delete a table.
 create or replace view ES_v_DataRef as select r.ObjType, r.ObjId, r.RefType, r.RefId, r.MainRefId, r.UpdTime,

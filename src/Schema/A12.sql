@@ -51,8 +51,8 @@ create table if not exists ES_WebApiRequestLog (Hint varchar(20), ErrCode int de
   RequestTime timestamp, AppKey varchar(100), FromIp varchar(100));
 create index if not exists ES_WebApiRequestLog_Time on ES_WebApiRequestLog (RequestTime);
 
--- Web-API rules (main rows in ES_Rules, A11): reader rules fill a form from an API's answer, writer
--- rules send form data to an API; ES_URuleFillRt (A11) holds what each sends, keyed by the API field.
+-- Web-API rules (main rows in ES_Rules): reader rules fill a form from an API's answer, writer
+-- rules send form data to an API; ES_URuleFillRt holds what each sends, keyed by the API field.
 create table if not exists ES_RuleWebApiReader (RuleId varchar(20) primary key, RttIdDest int default 0, WebApiIdDest int default 0,
   SDts varchar(500), JoinCond varchar(1000), InputVars varchar(500), IsDistinct int default 0, TopN int default 0,
   ExecCondition varchar(1500), ExecConSpec varchar(1500), IfClearDataFld int default 0, IfDelRow int default 0,
@@ -84,7 +84,7 @@ begin
   execute 'create or replace view ES_v_WebApiRef as select distinct a.WebApiId, m.RtName from
     (select RuleId, WebApiIdDest as WebApiId from ES_RuleWebApiReader union select RuleId, WebApiIdDest from ES_RuleWebApiWriter) a
     join ES_Rules r on r.RuleId = a.RuleId left join ' || tmp || ' m on m.RtId = r.RtId';
-  -- The query rules' view (A11) gives the reader rules too, as the rule agent reads them (cRuleQryRepo).
+  -- The query rules' view gives the reader rules too, as the rule agent reads them (cRuleQryRepo).
   if position('es_rulewebapireader' in lower(pg_get_viewdef('es_v_ruleqry'))) = 0 then
     execute 'create or replace view ES_v_RuleQry as ' || rtrim(pg_get_viewdef('es_v_ruleqry'), '; ') || ' union all select r.*, q.RttIdDest,
       q.SDts, cast(q.JoinCond as varchar(4000)), cast(null as varchar(4000)), q.InputVars, q.IsDistinct, q.TopN, q.ExecCondition,

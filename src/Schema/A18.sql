@@ -3,7 +3,7 @@
 -- their sections; colour themes and styles; portal-wide and per-user settings; the phone folders.
 -- The list screens (ES_MbInventoryList/Item/ItemAdv) are in Shared.sql, which runs after this file.
 -- What the views take from templates (ES_Tmp, ES_v_Rtfs: part A07), custom queries
--- (ES_StdQry, ES_StdFld: part A13), users (A03) and work items (A10) is made with those parts' tables
+-- (ES_StdQry, ES_StdFld: part A13), users and work items is made with those parts' tables
 -- where they are there, else looked up when queried or left empty.
 -- @App
 -- Functions: a template (LinkType 0, LinkId its RtId) or a query (LinkType 1, LinkId its StdId).

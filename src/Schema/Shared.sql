@@ -1,4 +1,4 @@
--- Tables of the shared repositories (issue 3): security rules, the link-server catalog of the
+-- Tables of the shared repositories: security rules, the link-server catalog of the
 -- SQL Server stand-in, shared documents.
 -- @ESSystem
 create table if not exists ES_GlobalSafe (Id int primary key, TmpProtectPwd varchar(500), DelTmpNeedPwd int, DelTmpDataNeedPwd int,
