@@ -1,92 +1,135 @@
 using System.Collections.Generic;
+using ObraVan;
 
-/// <summary>
-/// 待办提醒数量实体
-/// </summary>
-public  class  ESTodoNum
+public class TodoNum_
 {
-    private TodoNum_ m_Info = new TodoNum_();
-    /// <summary>
-    /// 构造函数
-    /// </summary>
-    /// <param name="todoNum"></param>
-    public ESTodoNum(TodoNum_ todoNum)
-    {
-        m_Info = todoNum;
-    }
-    public int UserId { get { return m_Info.UserId; } }
-    /// <summary>
-    /// 模块标识
-    /// </summary>
-    public string RtId { get { return m_Info.RtId; } }
-    /// <summary>
-    /// 模块名称
-    /// </summary>
-    public string RtName { get { return m_Info.RtName; } }
-    /// <summary>
-    /// 任务Id
-    /// </summary>
-    public int TaskId { get { return m_Info.TaskId; } }
-    /// <summary>
-    /// 任务名称
-    /// </summary>
-    public string TaskName { get { return m_Info.TaskName; } }
-    /// <summary>
-    /// 数量
-    /// </summary>
-    public int Num { get { return m_Info.Num; } }
-    /// <summary>
-    /// 图标
-    /// </summary>
-    public string IconProp { get { return m_Info.IconProp; } }
-    /// <summary>
-    /// 已读数
-    /// </summary>
-    public int ReadCount { get { return m_Info.ReadCount; } }
-}
-/// <summary>
-/// 待办对象集合
-/// </summary>
-public class ESTodoNums : Dictionary<int, ESTodoNum>
-{
-    /// <summary>
-    /// Reports the error of the count repository only.
-    /// </summary>
-    public CESError err
-    {
-        get { return m_Repository.ErrInfo; }
-    }
+    private int pmUserId;
+    private string pmRtId;
+    private string pmRtName;
+    private int pmTaskId;
+    private string pmTaskName;
+    private int pmNum;
 
-    private  TodoNumRepository m_Repository = new TodoNumRepository();
-    private CESTypeConnState m_CurrConn;
-    private WxWorkItemsRepository m_WxRepository = new WxWorkItemsRepository();
-    /// <summary>
-    /// 构造
-    /// </summary>
-    public ESTodoNums() { }
-    /// <summary>
-    /// 构造函数
-    /// </summary>
-    /// <param name="p_o"></param>
-    public ESTodoNums(CESTypeConnState p_o)
+    public int UserId
     {
-        m_CurrConn = p_o;
-        this.m_Repository = new TodoNumRepository(p_o);
-       this. m_WxRepository = new WxWorkItemsRepository(p_o);
+        get { return pmUserId; }
+        set { pmUserId = value; }
     }
-    /// <summary>
-    /// 获取默认提醒格式
-    /// </summary>
-    /// <param name="userId"></param>
-    /// <param name="filter"></param>
-    public void GetAll(int userId, string filter = "")
+    public string RtId
     {
-        // Cleared first so counts from an earlier user or call do not remain.
-        Clear();
-        List<TodoNum_> list = m_Repository.GetAll( userId);
-        for (int i = 0; i < list.Count; i++)
+        get { return pmRtId; }
+        set { pmRtId = value; }
+    }
+    public string RtName
+    {
+        get { return pmRtName; }
+        set { pmRtName = value; }
+    }
+    public int TaskId
+    {
+        get { return pmTaskId; }
+        set { pmTaskId = value; }
+    }
+    public string TaskName
+    {
+        get { return pmTaskName; }
+        set { pmTaskName = value; }
+    }
+    public int Num
+    {
+        get { return pmNum; }
+        set { pmNum = value; }
+    }
+    private string pmText = "";
+    public string Text
+    {
+        get
         {
-            Add(list[i].TaskId, new ESTodoNum(list[i]));
+            return pmText;
         }
+    }
+    public void SetText(string s)
+    {
+        pmText = s;
+    }
+    public string IconProp="";
+    private int pmReadCount;
+    public int ReadCount {
+        get { return pmReadCount; }
+        set { pmReadCount = value; }
+    }
+}
+public class TodoNumRepository:BOSet
+{
+    protected override void Init_()
+    {
+        MainTable.SetTableName("ES_v_MbTodoNum", "", "", "", "");
+        MainTable.AddField("UserId", ESDataTypes.UnSigned, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+        MainTable.AddField("RtId", ESDataTypes.Text, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+        MainTable.AddField("RtName", ESDataTypes.Text, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+        MainTable.AddField("TaskId", ESDataTypes.UnSigned, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+        MainTable.AddField("TaskName", ESDataTypes.Text, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+        MainTable.AddField("Num", ESDataTypes.UnSigned, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+        MainTable.AddField("IconProp", ESDataTypes.Text, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+        MainTable.AddField("ReadCount", ESDataTypes.UnSigned, "", "", 0, false, CESEnum_SysId.none, false, "",
+            "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false);
+    }
+    public TodoNumRepository()
+    {
+        Init_();
+    }
+    public TodoNumRepository(CESTypeConnState oConnState)
+        :this()
+    {
+        Connect(oConnState, "", "");
+    }
+    private TodoNum_ fFillDataFromCurRow(int row=0)
+    {
+        TodoNum_ tn = new TodoNum_();
+        tn.UserId = MainTable.GetFldValue<int>("UserId", row);
+        tn.RtId = MainTable.GetFldValue<string>("RtId", row);
+        tn.RtName = MainTable.GetFldValue<string>("RtName", row);
+        tn.TaskId = MainTable.GetFldValue<int>("TaskId", row);
+        tn.TaskName = MainTable.GetFldValue<string>("TaskName", row);
+        tn.Num = MainTable.GetFldValue<int>("Num", row);
+        tn.SetText(MainTable.ToString(row));
+        tn.IconProp = MainTable.GetFldValue<string>("IconProp", row);
+        tn.ReadCount = MainTable.GetFldValue<int>("ReadCount", row);
+        return tn;
+    }
+    private void fFillDataToCurRow(TodoNum_ tn)
+    {
+        MainTable.SetFldValue("UserId", tn.UserId);
+        MainTable.SetFldValue("RtId", tn.RtId);
+        MainTable.SetFldValue("RtName", tn.RtName);
+        MainTable.SetFldValue("TaskId", tn.TaskId);
+        MainTable.SetFldValue("TaskName", tn.TaskName);
+        MainTable.SetFldValue("Num", tn.Num);
+        MainTable.SetFldValue("IconProp", tn.IconProp);
+        MainTable.SetFldValue("ReadCount", tn.ReadCount);
+    }
+    public List<TodoNum_> GetAll(int userId)
+    {
+        ClearErr();
+        List<TodoNum_> tn_ = new List<TodoNum_>();
+        ClearValuesAndFilter();
+        MainTable.SetFilter("UserId", userId, "=");
+        if (!MainTable.GetList(false, "", "RtName"))
+        {
+            SetErr(MainTable.ErrInfo);
+            return tn_;
+        }
+        for (int i = 0; i < MainTable.RecordNum; i++)
+        {
+            tn_.Add(fFillDataFromCurRow(i));
+        }
+        return tn_;
     }
 }
