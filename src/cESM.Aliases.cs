@@ -4,7 +4,7 @@ using ObraVan;
 
 /// <summary>
 /// The facade's helpers that its parts call under two names: the short (obfuscated) names of the
-/// compiled parts and the readable names of the rewritten parts (cESM.4, cESM.5, cESM.9). Each one
+/// compiled parts and the readable names of the rewritten parts (cESM.CaseOpenDelete, cESM.CaseCommit, cESM.BarcodesAndPictures). Each one
 /// is the member of the other parts that does the work, matched by its arguments and its place in
 /// the calling sequence.
 /// </summary>

@@ -35,7 +35,7 @@ public partial class cProcInstRepo : BOSet1
         public string OrgIds { get => glb; set => glb = value; }
     }
 
-    // The names the transfer code calls the routing steps by (cProcInstRepo.3.cs).
+    // The names the transfer code calls the routing steps by (cProcInstRepo.Routing.cs).
     private string gja(string data, string rtId, string rcId, int tId, cWorkflow wf, bool excludeCurUser = false) => GetNextTaskIds(data, rtId, rcId, tId, wf, excludeCurUser);
     private string gjc(CESType_Operator oAct, string rcId, string prevWiId, string piId, int nextTId, cWorkflow wf, string data = "", string nextUserInfo = "",
         string rcRtHistItems = "", cWfTask srcTask = null, bool notFirst = false) => CreateNextWorkItem(oAct, rcId, prevWiId, piId, nextTId, wf, data, nextUserInfo, rcRtHistItems, srcTask, notFirst);

@@ -3,7 +3,7 @@ using System.Linq;
 namespace ObraVan
 {
     // In ObraVan (imported everywhere) rather than the global namespace, so that a file's own alias
-    // em (cESM.10.cs: ESMultiLanguage_VSNET.cESBaseMultiLang) takes precedence over it.
+    // em (cESM.HandoverAndQueues.cs: ESMultiLanguage_VSNET.cESBaseMultiLang) takes precedence over it.
     /// <summary>
     /// Message texts by resource key. The texts are resources this tree does not hold, so a key
     /// stands for its text, with any arguments after it.

@@ -6,7 +6,7 @@ using ESCore3;
 using ObraVan;
 using Xunit;
 
-/// <summary>Pictures, links, fingerprints and the system password through the facade (cESM.8/cESM.9).</summary>
+/// <summary>Pictures, links, fingerprints and the system password through the facade (cESM.PicsImportRefs/cESM.BarcodesAndPictures).</summary>
 public partial class A24FacadeTests
 {
     /// <summary>A facade with a local cache of its own, opened (its case tables made).</summary>

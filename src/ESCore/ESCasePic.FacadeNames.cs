@@ -4,7 +4,7 @@ namespace ESCore
 {
     /// <summary>
     /// The members the facade (cESM) calls by their short names, and by the names of its rewritten
-    /// parts (cESM.5), each the member of this class that does the work.
+    /// parts (cESM.CaseCommit), each the member of this class that does the work.
     /// </summary>
     public partial class ESCasePic
     {

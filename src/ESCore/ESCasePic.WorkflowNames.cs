@@ -2,7 +2,7 @@ using ObraVan;
 
 namespace ESCore
 {
-    /// <summary>The names the workflow engine and the query rules call ESCasePic's members by (the facade's are in ESCasePic.Cycle.cs).</summary>
+    /// <summary>The names the workflow engine and the query rules call ESCasePic's members by (the facade's are in ESCasePic.FacadeNames.cs).</summary>
     public partial class ESCasePic
     {
         /// <summary>A query rule's fill: copies the pictures (isPic) or links numbered nos of this database into the local cache for kk; getLinkFile brings the link files too (ApplyFill_PicOrLink).</summary>

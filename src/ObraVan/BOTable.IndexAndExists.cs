@@ -5,7 +5,7 @@ namespace ObraVan
 {
     public partial class BOTable
     {
-        /// <summary>A text field (cESM.2: the id column of a standard's rows).</summary>
+        /// <summary>A text field (cESM.Rules: the id column of a standard's rows).</summary>
         public BOFld AddField(string name) => AddField(name, ESDataTypes.String);
 
         /// <summary>Creates index name on this table over flds (a comma list, each optionally followed by asc or desc) unless it exists.</summary>
