@@ -239,7 +239,7 @@ namespace ObraVan
         /// a workflow without its other tables); b true reads only those named, none when none are (the
         /// callers that read only the main row: HasWorkflow on the local cache, which holds no ES_v_WfSelfAcl,
         /// CheckSesIdExists). No such row is no error: true with RecordNum 0, as BOTable.GetOne ("GetOne can
-        /// succeed yet find no row", AgentRep.GetCurrent; ES_StandardOCR.GetOne: RecordNum tells whether it exists).
+        /// succeed yet find no row", ESAgentSetRepo.GetCurrent; ES_StandardOCR.GetOne: RecordNum tells whether it exists).
         /// </summary>
         public bool GetOne(bool b = false, string subTabNames = "", string mainFlds = "", bool filterOnMainOnly = false, bool b5 = false)
         {

@@ -2,7 +2,7 @@ using System;
 
 namespace ESBasic.ObjectManagement.Data
 {
-    /// <summary>The members ESAgentSetRepo (AgentRep.cs) reads and fills a delegation through.</summary>
+    /// <summary>The members ESAgentSetRepo reads and fills a delegation through.</summary>
     public partial class ESAgentSet
     {
         /// <summary>The user the delegation is read for (ESAgentSetRepo takes the principal's own id).</summary>
