@@ -2356,7 +2356,7 @@ left join ESSystem..ES_SesLog b on b.sesId = a.checkoutBySesId where wiId = ?";
         internal cWorkItems gsu() => GetReminds();
         internal bool gsv(cWorkItem wi, int userId) => Repeat(wi, userId);
 
-        // The engine of BOs/wf/cProcInstRepo.cs names an item's links and performers by what it received:
+        // The engine of cProcInstRepo.CreateWorkItems.cs names an item's links and performers by what it received:
         // ReceiveRtId the items it came from, UpNewIds its to-do users, HandledIds (of a joint) the
         // arrivals joined in it.
         /// <summary>Writes new items as AddWi does, their links, to-do users and joined arrivals taken from those fields where unset.</summary>
