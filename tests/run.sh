@@ -8,7 +8,7 @@ source ../server/pg.sh
 # The LDAP directory the user import reads (slapd on 127.0.0.1:$LDAPPORT, loaded from ldap/users.ldif).
 export LDAPPORT=3899
 bash ldap/slapd.sh
-# Part A20's outside services: the cloud OCR stand-in reads images with Debian's tesseract and makes its
+# The outside services of the barcode and OCR tests: the cloud OCR stand-in reads images with Debian's tesseract and makes its
 # certificate with openssl; the OCR test draws its text in DejaVu Sans.
 need=""
 command -v tesseract >/dev/null || need="$need tesseract-ocr"
