@@ -209,19 +209,19 @@ public class BarcodeAndOcrTests
     public void FormFilePictureAndLinkAreFetchedFromTheDatabase()
     {
         Db.Exec("insert into ES_RcAdd(RcId,XlsFile,FileType,SaveInto) values ('A20RF1',decode('" + Hex(new byte[] { 80, 75, 3, 4 }) + "','hex'),'.xlsx',0)");
-        Db.Exec("insert into ES_CasePic(RcId,PicNo,Img,FileType,RtfId,Sh,R,C,SaveInto) values ('A20RF1','P1',decode('0102','hex'),'.png',3,1,2,2,0)");
-        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,FileType,RtfId,Sh,R,C,Display,SaveInto) values ('A20RF1','L1',decode('414243','hex'),'.txt',4,1,3,2,'notes',0)");
+        Db.Exec("insert into ES_CasePic(RcId,PicNo,Img,FileType,RtfId,Sh,R,C,SaveInto) values ('A20RF1','P0',decode('0102','hex'),'.png',3,1,2,2,0)");
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,FileType,RtfId,Sh,R,C,Display,SaveInto) values ('A20RF1','L0',decode('414243','hex'),'.txt',4,1,3,2,'notes',0)");
         var repo = FormFileRepo();
 
         string form = "form.xlsx";
         Assert.True(repo.GetFormFile("A20RF1", ref form, "kk1", "ESApp"), repo.ErrDescription);
         Assert.Equal(new byte[] { 80, 75, 3, 4 }, File.ReadAllBytes(form));
         string pic = "";
-        Assert.True(repo.GetPicFile("A20RF1", "P1", ref pic, "ESApp"), repo.ErrDescription);
-        Assert.EndsWith("P1.png", pic);
+        Assert.True(repo.GetPicFile("A20RF1", "P0", ref pic, "ESApp"), repo.ErrDescription);
+        Assert.EndsWith("P0.png", pic);
         Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(pic));
         string link = "";
-        Assert.True(repo.GetLinkFile("A20RF1", "L1", ref link, "ESApp"), repo.ErrDescription);
+        Assert.True(repo.GetLinkFile("A20RF1", "L0", ref link, "ESApp"), repo.ErrDescription);
         Assert.EndsWith("notes.txt", link);
         Assert.Equal("ABC", File.ReadAllText(link));
     }
@@ -229,11 +229,11 @@ public class BarcodeAndOcrTests
     [Fact]
     public void FormFilesThatAreMissingOrNamedOutsideTheFolderAreRefused()
     {
-        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,FileType,Display,SaveInto) values ('A20RF2','L1',decode('41','hex'),'.txt','..\\..\\evil',0)");
+        Db.Exec("insert into ES_CaseLink(RcId,LinkNo,Data,FileType,Display,SaveInto) values ('A20RF2','L0',decode('41','hex'),'.txt','..\\..\\evil',0)");
         Db.Exec("insert into ES_RcAdd(RcId,FileType,SaveInto) values ('A20RF2','.xlsx',0)");
         var repo = FormFileRepo();
         string link = "";
-        Assert.False(repo.GetLinkFile("A20RF2", "L1", ref link, "ESApp"));
+        Assert.False(repo.GetLinkFile("A20RF2", "L0", ref link, "ESApp"));
         Assert.Contains("invalid file name", repo.ErrDescription);
         string none = "kept";
         Assert.True(repo.GetPicFile("A20RF2", "P9", ref none, "ESApp"));

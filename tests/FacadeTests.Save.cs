@@ -88,6 +88,7 @@ public partial class FacadeTests
     private static string PerformersNamedByAField(CESEnum_wfMean meaning, int value, int userId, string sesId)
     {
         string rtfId = "";
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9442, 'a24u9442', 'a24u9442') on conflict do nothing");
         string rtId = Template("A24_Actor" + Pubfunc.RandomNumberStr(6), "9442", t =>
         {
             rtfId = Db.Query($"select RtfId from ES_Rtfs where RtId='{t.RtId}'").get_fieldsText(0);

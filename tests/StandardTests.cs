@@ -164,7 +164,7 @@ public class StandardTests
         Assert.Equal(new[] { "b", "a", "c" }, Col(Drops().Execute(Drops().GetOne(id))));
         Assert.Equal(id, Drops().dhz(Xml(xml), "A06Drop1"));
         ESStdDropdownRepo bad = Drops();
-        Assert.Equal(0, bad.dhz(Xml("<std Name=\"A06Drop2\" dsType=\"1\" DTName=\"A06NoSuchTable\"/>"), "A06Drop2"));
+        Assert.Equal(0, bad.dhz(Xml("<std Name=\"A06BadDrop\" dsType=\"1\" DTName=\"A06NoSuchTable\"/>"), "A06BadDrop"));
         Assert.NotEqual("", bad.ErrDescription);
     }
 
