@@ -713,7 +713,9 @@ public class TemplateJobTests
         Assert.NotNull(node);
         var t = new ESRtTable();
         Assert.True(TableRepo().FromXml(node, ref t, false), TableRepo().ErrDescription);
-        Assert.Equal(new[] { "Qty", "Price" }, t.Fields.Select(f => f.Name));
+        // Fields of the same RtfNo (the test sets none) come in the database's order; the XML keeps it.
+        Assert.Equal(ts.Item(0).Fields.Select(f => f.Name), t.Fields.Select(f => f.Name));
+        Assert.Equal(new[] { "Price", "Qty" }, t.Fields.Select(f => f.Name).OrderBy(n => n));
     }
 
     // The session tables of a big detail area and of a big cross area (three tables and a view over them) are made and removed.
