@@ -120,7 +120,7 @@ using ObraVan;
                                 }
                             }
                         }
-                        value = isEmpty ? (object)null : rs.get_fields(fldName, Missing.Value);
+                        value = isEmpty ? null : rs.get_fields(fldName, Missing.Value);
                         if (fld.DataEncrypt)
                         {
                             if (fld.BaseType == CESEnum_BaseType.esBaseTypeString || fld.BaseType == CESEnum_BaseType.esBaseTypeString)
@@ -251,7 +251,7 @@ using ObraVan;
                             }
                         }
                     }
-                    value = isEmpty ? (object)null : rs.get_fields(fldName, Missing.Value);
+                    value = isEmpty ? null : rs.get_fields(fldName, Missing.Value);
                     if (fld.DataEncrypt)
                     {
                         if (fld.BaseType == CESEnum_BaseType.esBaseTypeString || fld.BaseType == CESEnum_BaseType.esBaseTypeString)

@@ -176,7 +176,7 @@ public partial class cESM : BaseDBOperator
                     fields = "";
                     picFields.Add(fillRt.RttId, fields);
                 }
-                Pubfunc.f_appItemToList(string.Format("F{0}", (object)fillRt.RtfIdDest), ref fields, ",", false);
+                Pubfunc.f_appItemToList(string.Format("F{0}", fillRt.RtfIdDest), ref fields, ",", false);
                 picFields[fillRt.RttId] = fields;
             }
         }

@@ -185,7 +185,7 @@ public partial class cESM : BaseDBOperator
                         {
                             // Bind values are read by column name, so each bound column must be in
                             // the select list built above.
-                            string fv = ((object)card.get_fields("F" + b.BindRtfId.ToString(), "")).ToString();
+                            string fv = card.get_fields("F" + b.BindRtfId.ToString(), "").ToString();
                             if (string.IsNullOrEmpty(fv))
                             {
                                 // With NoBindNoId, one empty bind value makes the row get no id at

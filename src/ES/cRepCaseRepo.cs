@@ -1213,11 +1213,11 @@ namespace ES
                 }
 
                 // An aggregate over no rows returns NULL, so an empty range returns false.
-                if (rs.get_fields("startTime", Missing.Value) == (object)null)
+                if (rs.get_fields("startTime", Missing.Value) == null)
                 {
                     return false;
                 }
-                if (rs.get_fields("endTime", Missing.Value) == (object)null)
+                if (rs.get_fields("endTime", Missing.Value) == null)
                 {
                     return false;
                 }

@@ -445,7 +445,7 @@ namespace ESBo
                 table.ClearValues();
                 table.SetFldValue("SheetId", sh, sh, 0);
                 table.SetFldValue("RtId", rtId, rtId);
-                table.SetFldValue("Overprint", (int)0, (int)1, 0);
+                table.SetFldValue("Overprint", 0, 1, 0);
                 // First all fields of the sheet are cleared. The new value 0 and old value 1 on
                 // row 0 are written, with SheetId, RtId and Overprint as the key columns, so only
                 // rows still set to 1 change.

@@ -271,7 +271,7 @@ namespace ESCore
                     name = rs.get_fieldsText("No");
                     c++;
                     lTable.SetFldValue("kk", kk, kk, c);
-                    lTable.SetFldValue("state", (int)1, (int)1, c);
+                    lTable.SetFldValue("state", 1, 1, c);
                     lTable.SetFldValue("name", name, name, c);
                     lTable.SetFldValue("path", filePath, "", c, null, string.IsNullOrEmpty(filePath) ? Enum_FldValueState.isNull : Enum_FldValueState.normal);
                     lTable.SetFldValue("type", fileType, c, false);
@@ -313,7 +313,7 @@ namespace ESCore
             }
             lTable.ClearFilter();
             lTable.SetFilter("kk", kk, "=");
-            lTable.SetFilter("state", (int)1, "=");
+            lTable.SetFilter("state", 1, "=");
             lTable.SetFilter("path", "", "=");
             if (c >= 0)
             {
@@ -1901,7 +1901,7 @@ namespace ESCore
         }
         table.SetFldValue("kk", kk, row, false);
         table.SetFldValue("no", asFrom ? "" : no, row, false);
-        table.SetFldValue("state", (int)1, (int)1, row);
+        table.SetFldValue("state", 1, 1, row);
         table.SetFldValue("name", no, no, row);
         table.SetFldValue("type", rs.get_fieldsText("FileType", ""), row, false);
         table.SetFldValue("path", filePath, "", row, null, string.IsNullOrEmpty(filePath) ? Enum_FldValueState.isNull : Enum_FldValueState.normal);
