@@ -311,6 +311,19 @@ public class WordTemplateJobTests
         Assert.Equal(0, Db.Query($"select 1 from ES_DataTable where DtId={dt.Id}").rowCount);
     }
 
+    // A new table whose field cannot be saved is not saved at all.
+    [Fact]
+    public void NewWordDataTableWithAFieldThatFailsIsNotSaved()
+    {
+        var dt = new ESDBTableWord { Name = "A08_WDtBad", RealName = "A08_WDtBad" };
+        dt.Fields.Add(new ESDBFieldWord { Name = "Title", RealName = "Title", DataType = "s", BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "nvarchar(50)" });
+        dt.Fields.Add(new ESDBFieldWord { Name = "Title", RealName = "Title2", DataType = "s", BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "nvarchar(50)" });
+        var repo = new ESDBTableWordRepo();
+        repo.Connect(Db.St);
+        Assert.False(repo.Save(ref dt));
+        Assert.Equal(0, Db.Query("select 1 from ES_DataTable where DtName='A08_WDtBad'").rowCount);
+    }
+
     // Parameters read from an export update those of the same name, which keep their ids; nameless ones are skipped.
     [Fact]
     public void ExportedParametersUpdateThoseOfTheSameName()

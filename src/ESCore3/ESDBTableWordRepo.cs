@@ -618,9 +618,8 @@ namespace ESCore3
                         if (withFlds)
                         {
                             // For a new table only the fields not yet in the database are written,
-                            // and without a commit of their own. The result is not checked, so rlt
-                            // keeps the value returned by Add.
-                            UpdateFlds(ref x, true, false);
+                            // and without a commit of their own.
+                            rlt = rlt && UpdateFlds(ref x, true, false);
                         }
                     }
                     else//update it
