@@ -297,6 +297,19 @@ public class DataTableAndFieldTests
         Assert.Equal("40", ColLen("A05_Dom", "Code"));
     }
 
+    // A list read after a single domain on the same repository is not narrowed to that domain.
+    [Fact]
+    public void DataDomainListAfterOneIsWhole()
+    {
+        var a = new ESDataDomain { Name = "A05ListA", BaseType = CESEnum_BaseType.esBaseTypeString, DataLen = 5 };
+        var b = new ESDataDomain { Name = "A05ListB", BaseType = CESEnum_BaseType.esBaseTypeString, DataLen = 6 };
+        Assert.True(Domains().Save(ref a));
+        Assert.True(Domains().Save(ref b));
+        ESFT.ESDataDomainRepo repo = Domains();
+        Assert.Equal(a.Id, repo.GetOne("A05ListA").Id);
+        Assert.Contains(repo.GetAll(), x => x.Name == "A05ListB");
+    }
+
     [Fact]
     public void DataDomainUsedByAFieldCannotBeDeletedAndNamesAreUnique()
     {

@@ -409,6 +409,7 @@ namespace ESFT /// ESDataDomainRepo - 从数据库获取元数据操作
         public ESDataDomains GetAll(string names = "")
         {
             ESDataDomains ret = new ESDataDomains();
+            this.ClearValuesAndFilter();
             // An empty or null names string lists every domain. Otherwise names is a
             // comma-separated IN list.
             if (!string.IsNullOrEmpty(names))
