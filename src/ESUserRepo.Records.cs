@@ -392,8 +392,11 @@ public partial class ESUserRepo : BOSet
         string clientSecret = Pubfunc.MD5_Str1("<CLIENT_SECRET>");
         string timeStamp = Pubfunc.GetTimeStamp();
         mailAccount = (base.m_oConnState.db.ToString() + "_" + userId.ToString()).ToLower() + "@mail.example";
-        // The password ends with the same timestamp that is used in the signature.
-        mailAccountPwd = "<PASSWORD_PREFIX>" + timeStamp;
+        // The password ends with ten digits from a cryptographic random generator, so it cannot
+        // be worked out from the time the user was created.
+        byte[] rnd = new byte[8];
+        using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(rnd);
+        mailAccountPwd = "<PASSWORD_PREFIX>" + (BitConverter.ToUInt64(rnd, 0) % 10000000000UL).ToString("D10");
         // The signature is an MD5 of the query string with the hashed client secret appended. It
         // must use the same email and time values that go in the request.
         string signature = string.Format("action=createUser&appid=<APP_ID>&email={0}&time={1}{2}", mailAccount, timeStamp, clientSecret);
