@@ -288,6 +288,11 @@ public class BarcodeAndOcrTests
                 System.Globalization.CultureInfo.CurrentCulture.ClearCachedData();
                 JObject noImage = JObject.Parse(new OcrCaller("AKIDa20", "secret20").Post(cloud.Host, "GeneralBasicOCR", "{}"));
                 Assert.Equal("InvalidParameter", (string)noImage["Response"]["Error"]["Code"]);
+                // Nor in a zone now on summer time (one of the two always is), whose offset differs from 1970's.
+                Environment.SetEnvironmentVariable("TZ", TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin").IsDaylightSavingTime(DateTime.UtcNow) ? "Europe/Berlin" : "Australia/Sydney");
+                System.Globalization.CultureInfo.CurrentCulture.ClearCachedData();
+                noImage = JObject.Parse(new OcrCaller("AKIDa20", "secret20").Post(cloud.Host, "GeneralBasicOCR", "{}"));
+                Assert.Equal("InvalidParameter", (string)noImage["Response"]["Error"]["Code"]);
             }
             finally
             {

@@ -4,9 +4,9 @@
 // request (in Requests) and answers from what it received, in the cloud's JSON form
 // {"Response": {..., "RequestId": ...}}: a request whose TC3-HMAC-SHA256 signature does not match the
 // secret key known for its SecretId gets the error AuthFailure.SignatureFailure (an unknown SecretId
-// AuthFailure.SecretIdNotFound); an OCR action (X-TC-Action ending in "OCR") hands the image of its
-// ImageBase64 to Debian's tesseract and answers its lines as TextDetections; any other action gets
-// the error InvalidAction.
+// AuthFailure.SecretIdNotFound, a timestamp more than 5 minutes off AuthFailure.SignatureExpire); an
+// OCR action (X-TC-Action ending in "OCR") hands the image of its ImageBase64 to Debian's tesseract
+// and answers its lines as TextDetections; any other action gets the error InvalidAction.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -177,6 +177,8 @@ namespace TencentCloudStandIn
             if (!m_keys.TryGetValue(scope[0], out string secretKey)) return "AuthFailure.SecretIdNotFound";
             // The service signs with the UTC date of the request's timestamp, so a credential of another date does not verify.
             long.TryParse(Header(headers, "X-TC-Timestamp"), out long timestamp);
+            // As the cloud, a timestamp more than 5 minutes from the present has expired.
+            if (Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - timestamp) > 300) return "AuthFailure.SignatureExpire";
             if (scope[1] != DateTimeOffset.FromUnixTimeSeconds(timestamp).UtcDateTime.ToString("yyyy-MM-dd")) return "AuthFailure.SignatureFailure";
             string signedHeaders = fields.TryGetValue("SignedHeaders", out string sh) ? sh : "";
             string canonicalHeaders = string.Concat(signedHeaders.Split(';').Select(h => h + ":" + Header(headers, h).ToLowerInvariant() + "\n"));
