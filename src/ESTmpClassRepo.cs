@@ -332,9 +332,17 @@ public class ESTmpClassRepo : BOSet
 
     public bool UpdateItem(ref ESTmpClass x)
     {
-        // Admins, user 1 and the creator may update the category. Everyone else is refused before
-        // any write is made.
-        if (!st.loginInfo.isAdmin && st.loginInfo.userId != 1 && x.CreUid != st.loginInfo.userId)
+        // Admins, user 1 and the creator stored with the category may update it. Everyone else is
+        // refused before any write is made.
+        ClearValuesAndFilter();
+        this.MainTable.SetFilter("ClassId", x.ClassId);
+        if (!this.MainTable.GetOne("CreUid"))
+        {
+            this.SetErr(MainTable.ErrInfo);
+            return false;
+        }
+        int creUid = this.MainTable.RecordNum == 0 ? x.CreUid : this.MainTable.GetFldValue<int>("CreUid");
+        if (!st.loginInfo.isAdmin && st.loginInfo.userId != 1 && creUid != st.loginInfo.userId)
         {
             this.SetErr(Enum_PubError.NoUpdTmpClassPermission);
             return false;

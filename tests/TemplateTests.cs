@@ -368,6 +368,23 @@ public class TemplateJobTests
         Assert.Null(repo.GetOne(made));
     }
 
+    // Someone else's class is refused to a user who names himself its creator.
+    [Fact]
+    public void TemplateClassIsUpdatedOnlyByItsStoredCreator()
+    {
+        var mine = new ESTmpClass { ClassName = "A07_Mine" };
+        Assert.True(Db.Repo<ESTmpClassRepo>().AddItem(ref mine));
+        CESTypeConnState stranger = Db.St;
+        stranger.loginInfo.userId = 777;
+        var repo = new ESTmpClassRepo();
+        repo.Connect(stranger);
+        ESTmpClass x = repo.GetOne(mine.ClassId);
+        x.CreUid = 777;
+        x.ClassName = "A07_Taken";
+        Assert.False(repo.UpdateItem(ref x));
+        Assert.Equal("A07_Mine", Db.Repo<ESTmpClassRepo>().GetOne(mine.ClassId).ClassName);
+    }
+
     private static int Count(string sql) => Db.Query(sql).get_fieldsInt(0);
 
     /// <summary>A report table of the template with one field per name (numbers, one row each from row 3), made physically when create.</summary>
