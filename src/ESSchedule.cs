@@ -618,10 +618,11 @@ public class ESSchedule : BOItem
 
         // Clamp check: if the candidate falls after today's EndTime time of day and runs are
         // repeated within the day, search again from that candidate, so a time past the daily
-        // window rolls to the next valid day. When TimesOneDay is 1 the candidate is returned as
-        // is, even if later than EndTime.
+        // window rolls to the next valid day. When TimesOneDay is 1, or the custom schedule runs
+        // only once (it has no later day), the candidate is returned as is, even if later than
+        // EndTime.
         newTime = new DateTime(_newTime.Year, _newTime.Month, _newTime.Day, EndTime.Hour, EndTime.Minute, EndTime.Second);
-        if (_newTime.CompareTo(newTime) > 0 && TimesOneDay == 0)
+        if (_newTime.CompareTo(newTime) > 0 && TimesOneDay == 0 && !(Cycle == CESEnum_TimeUnit.tuCustom && CustomInterval == 0))
             return GetNextTime(_newTime);
         else
             return _newTime;

@@ -83,6 +83,14 @@ public class ScheduledTaskTests
         Assert.Throws<ArgumentOutOfRangeException>(() => new ESSchedule { Cycle = CESEnum_TimeUnit.tuWeek, TimesOneDay = 1 }.GetNextTime(wed));
     }
 
+    // A custom schedule that runs once, with several runs a day and no end time, gives its one run.
+    [Fact]
+    public void RunOnceCustomScheduleGivesItsRunPastTheDailyWindow()
+    {
+        var once = new ESSchedule { Cycle = CESEnum_TimeUnit.tuCustom, Interval = 2, BaseTime = new DateTime(2099, 1, 5), StartTime = new DateTime(2000, 1, 1, 8, 0, 0) };
+        Assert.Equal(new DateTime(2099, 1, 5, 8, 0, 0), once.GetNextTime(new DateTime(2026, 3, 11, 9, 0, 0)));
+    }
+
     [Fact]
     public void TaskIsSavedPlannedDisabledAndDeleted()
     {
