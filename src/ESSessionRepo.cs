@@ -483,6 +483,9 @@ public class ESSessionRepo : BOSet
             t.SetFilterIn("SesId", sesIds, false);
             t.SetFilter("State", (int)ESEnSesState.DelMarkByUser);
             t.SetFldValue("State", (int)ESEnSesState.RetrieveGone);
+            if (!t.UpdateByFilter("State")) {
+                ThrowError(t.ErrInfo);
+            }
 
             CommitTrans(ref atomB);
 

@@ -308,4 +308,15 @@ public class LoginAndSessionTests
         Assert.True(sessions.Terminate("A01D1"), sessions.ErrDescription);
         Assert.False(sessions.CheckSesIdExists("A01D1"));
     }
+
+    // A saved number that the session's user gave up is back to saved when the session ends.
+    [Fact]
+    public void NumberGivenUpInASessionIsSavedAgainWhenItEnds()
+    {
+        Db.Exec("insert into ES_IdUsed(StdId, TheId, SesId, State) values (9901, 'A01N1', 'A01D2', 3)");
+        var sessions = new ESSessionRepo();
+        sessions.Connect(Db.St);
+        Assert.True(sessions.Terminate("A01D2"), sessions.ErrDescription);
+        Assert.Equal(2, Db.Query("select State from ES_IdUsed where StdId = 9901 and TheId = 'A01N1'").get_fieldsInt(0));
+    }
 }
