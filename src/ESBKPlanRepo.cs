@@ -729,16 +729,15 @@ public class ESBKPlanRepo : BOSet
             str = fileName;
 
         // The check only needs "nfs" somewhere in the name, but the date part is always read from
-        // index 4. A name shorter than 4 characters makes Substring throw.
+        // index 4. A name shorter than that (such as "nfs") is not a backup folder.
         i = str.ToLower().IndexOf("nfs");
-        if (i == -1)
+        if (i == -1 || str.Length < 4)
         {
             return false;
         }
 
-        // Example: "nSFILE_20150419174741" gives "LE_20150419174741" at index 4. The cut at the
-        // first "_" then leaves "LE", which fails the length check. The date only passes when the
-        // 14 digits start at index 4 and are followed by "_".
+        // ESBackUpRepo.BackupNFS names the folders "nfs_" + yyyyMMddHHmmss + "_" + ..., so the
+        // date only passes when the 14 digits start at index 4 and are followed by "_".
         string dateParam = str.Substring(4); //待检查的时间部分
         i = dateParam.IndexOf("_");
         if (i == -1)

@@ -273,6 +273,28 @@ public class SpaceAndBackupTests
         Assert.Equal(0, Db.Query($"select count(*) from ES_TaskSche where TaskId = {plan.TaskId} and State = 0", "ESSystem").get_fieldsInt(0));
     }
 
+    // Old file backup folders are removed beside a folder named just "nfs", which is kept.
+    [Fact]
+    public void BackupPlanRemovesOldFileBackupFoldersBesideAShortNamedOne()
+    {
+        App(1705, "ESApp17nf");
+        string dir = Path.Combine(Path.GetTempPath(), Uniq("plan")), fileDir = Path.Combine(Path.GetTempPath(), Uniq("bkf"));
+        string shortName = Path.Combine(fileDir, "nfs"), old = Path.Combine(fileDir, "nfs_20000101000000_x");
+        Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(shortName);
+        Directory.CreateDirectory(old);
+        Directory.SetLastWriteTime(shortName, new DateTime(2000, 1, 1));
+        Directory.SetLastWriteTime(old, new DateTime(2000, 1, 1));
+        CESTypeConnState sys = Db.St;
+        sys.db = "ESSystem";
+        var repo = new ESBKPlanRepo();
+        repo.Connect(sys);
+        var plan = new cESBKPlan { Path = dir, AppIds = "1705", DelOld = true, DelNum = 1, DelUnit = 0, BkNFSFile = true, FilePath = fileDir };
+        Assert.True(repo.Exec(plan), repo.ErrDescription);
+        Assert.False(Directory.Exists(old));
+        Assert.True(Directory.Exists(shortName));
+    }
+
     [Fact]
     public void RestoredApplicationIsComparedWithItsBackupAndRepointed()
     {
