@@ -173,8 +173,8 @@ using Newtonsoft.Json.Linq;
                             rsds0.MoveNext();
                         }
                         //删除掉这些记录
-                        s = "delete from {0} where ExcelServerRcId is null";//已经上传过的不再处理
-                        s = string.Format(s, rt.RefName);
+                        s = "delete b from {0} b where not exists (select 1 from ES_v_User u where b.{1} = u.userName) and b.ExcelServerRcId is null";//已经上传过的不再处理
+                        s = string.Format(s, rt.RefName, filler);
                         m_oDba.ExecSql(ref s, dsps0);
 
                         this.CommitTrans(ref success);

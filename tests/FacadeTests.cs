@@ -742,4 +742,22 @@ public partial class FacadeTests
         Assert.True(m.initData(para, rtts, ref wiIds, ref rcIds, ref ruleRcIds, 0, 9904), m.ErrDescription);
         Assert.Equal(2, Db.Query("select count(*) from ES_RepCase where RtId='" + x.RtId + "'").get_fieldsInt(0));
     }
+
+    // Rows whose filler is no user are dropped with an error; the other rows wait to be received.
+    [Fact]
+    public void RowsOfAnUnknownFillerAreDroppedAndTheOthersKept()
+    {
+        string n = "A24_Fill" + Pubfunc.RandomNumberStr(6);
+        cTmp x = TemplateJobTests.NewTmp(n);
+        ESRtTable t = TemplateJobTests.NewTable(x, n + "T", true, "Code", "Who");
+        Db.Exec($"alter table {n}T alter column Who type varchar(50)");
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9904, 'a24filler', 'a24filler') on conflict do nothing");
+        Db.Exec($"insert into {n}T(Code, Who) values (1, 'a24filler'), (2, 'a24nobody')");
+        var rtts = new ESRtTables();
+        rtts.Add(t);
+        string wiIds = "", rcIds = "", ruleRcIds = "";
+        string para = $"<r mt='{n}T' pk='Code' rtid='{x.RtId}' fillerOption='1' fillerField='Who'/>";
+        Assert.False(Facade().initData(para, rtts, ref wiIds, ref rcIds, ref ruleRcIds, 0, 9904));
+        Assert.Equal("1", Db.Query($"select string_agg(cast(Code as varchar), ',') from {n}T").get_fieldsText(0));
+    }
 }
