@@ -257,11 +257,11 @@ public class ESAddPropSettingRepo : BOSet
                 {
                     return false;
                 }
+            }
 
-                if (!m_oDba.CommitTrans()) // inside there is rollback
-                {
-                    return false;
-                }
+            if (!CommitTrans(ref TransBegined))
+            {
+                return false;
             }
 
             return true;

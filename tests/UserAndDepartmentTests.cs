@@ -341,6 +341,18 @@ public class UserAndDepartmentTests
         Assert.Equal("F-3", Db.Repo<ESDeptRepo>().GetOne(dept.Id, true).AddProp.List["APF01"]);
     }
 
+    // A property is removed with no column given to clear.
+    [Fact]
+    public void CustomPropertyIsRemovedWithoutClearingItsColumn()
+    {
+        var size = new ESAddPropSetting { Name = "Size", DtId = Count("select DtId from ES_DataTable where RealName = 'ES_v_User1'"), No = 4,
+            BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "varchar(20)", RealName = "[APF04]", L = 20 };
+        var repo = Db.Repo<ESAddPropSettingRepo>();
+        Assert.True(repo.Save(ref size), repo.ErrDescription);
+        Assert.True(Db.Repo<ESAddPropSettingRepo>().Delete(size.Id.ToString(), ""));
+        Assert.Equal(0, Count("select count(*) from ES_UserAddPropSetting where FldId = " + size.Id));
+    }
+
     // --- Users, through ESUserRepo as the server and the admin console call it.
 
     private static ESUserRepo Users(string db = "") => Db.Repo<ESUserRepo>(db);
