@@ -405,6 +405,10 @@ public partial class cESM : BaseDBOperator
             SetErr("Error in cESM.CaseNew: " + e.Message, CESEnum_ErrType.Customed);
             return false;
         }
+        finally
+        {
+            EndTrans(inTrans);
+        }
     }
 
     #region method GetOperator

@@ -29,6 +29,22 @@ public partial class FacadeTests
         Assert.Equal(1, Db.Query($"select count(*) from ES_RepCase where RcId='{rcId}'").get_fieldsInt(0));
     }
 
+    // A new case that fails (its RcId is taken) is rolled back with the work item it started, which the next case does not commit.
+    [Fact]
+    public void AFailedNewCaseLeavesNoWorkItem()
+    {
+        string rtId = Template("A24_Fail" + Pubfunc.RandomNumberStr(6), "9454");
+        cESM m = UserFacade(9454, "A24F4S54", rtId);
+        string file = "", rcId = NewCase(m, rtId, out _, out _), wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        string count = $"select count(*) from ES_WorkItem where RcId='{rcId}'";
+        int before = Db.Query(count).get_fieldsInt(0);
+        Assert.False(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout));
+        NewCase(m, rtId, out _, out _);
+        Assert.Equal(before, Db.Query(count).get_fieldsInt(0));
+    }
+
     // Work items their performer sent to himself are committed by the facade when their task says so.
     [Fact]
     public void SelfSentWorkItemsAreCommittedByTheFacade()
