@@ -145,9 +145,9 @@ public class DataSourceAndQueryTests
         Assert.False(del.Delete(ds.Id));
         Assert.Equal(55020, del.ErrNumber);
 
-        // Unused, the source goes and its registered tables with it.
+        // Unused, the source goes and its registered tables with it (the refused delete left no transaction open).
         Db.Exec($"delete from ES_DataRef where ObjId={dtId}");
-        Assert.True(DsRepo().Delete(ds.Id));
+        Assert.True(del.Delete(ds.Id), del.ErrDescription);
         Assert.Equal(0, Count($"select count(*) from ES_DataTable where DtId={dtId}"));
     }
 

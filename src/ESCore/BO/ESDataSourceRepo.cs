@@ -209,8 +209,6 @@ namespace ESCore.BO
                 // code 55020 names the source.
                 if (!this.CheckCanDelete(ds.Id))  // （同步，1.有FRC使用它） 且  (2.无 匹配规则 使用它)
                 {
-                    // Returns with the transaction already begun, and this method has no finally
-                    // block to end it.
                     return false;
                 }
 
@@ -251,6 +249,10 @@ namespace ESCore.BO
             {
                 SetErr("Error in ESDataSourceRepo.Delete:" + er.Message, CESEnum_ErrType.Customed, "");
                 return false;
+            }
+            finally
+            {
+                this.EndTrans(bTransActionHere);
             }
         }
 
