@@ -218,6 +218,9 @@ public class DataSourceAndQueryTests
         Assert.Equal("varchar(128)", cols.Item(0).mapType);
         Assert.Equal("int", cols.Item(1).mapType);
         Assert.Equal("[ESSystem]..[ES_LinkSvr]", linkName);
+        // A bracket in a name is doubled, so the name stays one identifier.
+        DsRepo().GetNativeTabDef("", DBMSTypes.None, "ESSystem", "A13_Q]1", "", ref linkName, ref canMap);
+        Assert.Equal("[ESSystem]..[A13_Q]]1]", linkName);
         Assert.True(DsRepo().Delete(ds.Id));
     }
 

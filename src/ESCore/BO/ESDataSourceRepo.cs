@@ -2036,54 +2036,52 @@ namespace ESCore.BO
                 case DBMSTypes.None:
                     if (!String.IsNullOrEmpty(linkServer))
                     {
-                        mixTable = "[" + linkServer + "].";
+                        mixTable = "[" + QuoteName(linkServer) + "].";
                     }
                     // Gives [ls].[db].[schem].[table], or [ls].[db]..[table] when there is no
                     // schema, because the separator before the table is always added.
-                    mixTable = mixTable + "[" + db + "].";
+                    mixTable = mixTable + "[" + QuoteName(db) + "].";
                     if (!String.IsNullOrEmpty(schem))
                     {
-                        mixTable = mixTable + "[" + schem + "]";
+                        mixTable = mixTable + "[" + QuoteName(schem) + "]";
                     }
-                    mixTable = mixTable + ".[" + table + "]";
+                    mixTable = mixTable + ".[" + QuoteName(table) + "]";
                     break;
                 case DBMSTypes.MySQL:
                 case DBMSTypes.FoxPro:
-                    // db and table are put in without escaping, unlike the QuoteName and
-                    // QuoteInner helpers used for the metadata queries.
-                    mixTable = String.Format("OPENQUERY([{0}], 'select * from  {1}.{2} ')", linkServer, db, table);
+                    mixTable = String.Format("OPENQUERY([{0}], 'select * from  {1}.{2} ')", QuoteName(linkServer), QuoteOuter(db), QuoteOuter(table));
                     break;
                 case DBMSTypes.Ingres:
-                    mixTable = String.Format("OPENQUERY([{0}], 'select * from {1} ')", linkServer, table);
+                    mixTable = String.Format("OPENQUERY([{0}], 'select * from {1} ')", QuoteName(linkServer), QuoteOuter(table));
                     break;
                 case DBMSTypes.Oracle:
                 case DBMSTypes.FDOracle:
                 case DBMSTypes.DB2:
                     // Three-part form with an empty catalog, such as [ls]..[schem].[table].
-                    mixTable = "[" + linkServer + "]..";
+                    mixTable = "[" + QuoteName(linkServer) + "]..";
                     if (!String.IsNullOrEmpty(schem))
                     {
-                        mixTable = mixTable + "[" + schem + "]";
+                        mixTable = mixTable + "[" + QuoteName(schem) + "]";
                     }
-                    mixTable = mixTable + ".[" + table + "]";
+                    mixTable = mixTable + ".[" + QuoteName(table) + "]";
                     break;
                 case DBMSTypes.FoxBASE:
                     // No dot goes between db and schema here, so a schema directly follows [db].
-                    mixTable = String.Format("[{0}].[{1}]", linkServer, db);
+                    mixTable = String.Format("[{0}].[{1}]", QuoteName(linkServer), QuoteName(db));
                     if (!String.IsNullOrEmpty(schem))
                     {
-                        mixTable = mixTable + "[" + schem + "]";
+                        mixTable = mixTable + "[" + QuoteName(schem) + "]";
                     }
-                    mixTable = mixTable + ".[" + table + "]";
+                    mixTable = mixTable + ".[" + QuoteName(table) + "]";
                     break;
                 case DBMSTypes.FDSQLServer:
-                    mixTable = String.Format("OPENQUERY([{0}], 'select * from {1} ')", linkServer, table);
+                    mixTable = String.Format("OPENQUERY([{0}], 'select * from {1} ')", QuoteName(linkServer), QuoteOuter(table));
                     break;
                 case DBMSTypes.HANA:
-                    mixTable = String.Format("OPENQUERY([{0}], 'select * from  {1}.{2} ')", linkServer, db, table);
+                    mixTable = String.Format("OPENQUERY([{0}], 'select * from  {1}.{2} ')", QuoteName(linkServer), QuoteOuter(db), QuoteOuter(table));
                     break;
                 default:
-                    mixTable = "[" + linkServer + "].";
+                    mixTable = "[" + QuoteName(linkServer) + "].";
                     // With no db, an extra dot leaves an empty catalog, as in
                     // [ls]..[schem].[table].
                     if (String.IsNullOrEmpty(db))
@@ -2092,13 +2090,13 @@ namespace ESCore.BO
                     }
                     else
                     {
-                        mixTable = mixTable + "[" + db + "]";
+                        mixTable = mixTable + "[" + QuoteName(db) + "]";
                     }
                     if (!String.IsNullOrEmpty(schem))
                     {
-                        mixTable = mixTable + ".[" + schem + "]";
+                        mixTable = mixTable + ".[" + QuoteName(schem) + "]";
                     }
-                    mixTable = mixTable + ".[" + table + "]";
+                    mixTable = mixTable + ".[" + QuoteName(table) + "]";
                     break;
             }
             return mixTable;
