@@ -305,6 +305,25 @@ public class RuleTests
     }
 
     [Fact]
+    public void InsertDetailRuleWithAnOrderedFillAndAnAggregateConditionRuns()
+    {
+        int src = DataTable("a11_agg", "Qty", "Item");
+        int det = DataTable("a11_aggd", "Qty", "Item");
+        Db.Exec("insert into a11_agg (Item, Qty) values ('x', 2), ('x', 3), ('y', 1)");
+        Db.Exec("insert into a11_aggd (ExcelServerRcId, ExcelServerRtId, ExcelServerRn) values ('rcG', 'rtG" + Run + "', 1)");
+        var rule = new ESCore3.cRuleInsDetail { RtId = "rtS" + Run, RtIdDest = "rtG" + Run, RuleName = "sums", Op = "1", DtIdDest = det, DtNameDest = "a11_aggd",
+            FilterCond = "sum(a11_agg.Qty) > 1" };
+        CESType_URuleFill item = Fill(det, 2, "Item", "a11_agg.Item", CESEnum_BaseType.esBaseTypeString);
+        item.Ord = CESEnum_OrdType.eOrderByAsc;
+        rule.SetManner.Add("Item", item, det * 100 + 2);
+        rule.SetManner.Add("Qty", Fill(det, 1, "Qty", "sum(a11_agg.Qty)"), det * 100 + 1);
+        var repo = R2<cRuleInsDetailRepo>();
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        Db.Exec(SpecSql(rule.RuleSpec, "sql", "rcG"));
+        Assert.Equal("x:5", Db.Query("select string_agg(Item || ':' || Qty, ',') from a11_aggd where Item is not null").get_fieldsText(0));
+    }
+
+    [Fact]
     public void DeleteDetailRuleBacksUpAndDeletesTheRowsItsConditionSelects()
     {
         int det = DataTable("a11_del", "Qty", "Item");

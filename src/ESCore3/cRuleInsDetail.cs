@@ -308,15 +308,13 @@ namespace ESCore3
             {
                 sql += " group by " + Set2String_(arrGroup, ",");
             }
-            // ORDER BY is placed before HAVING here. The text follows this order whenever both are
-            // present.
-            if (!string.IsNullOrEmpty(strOrder))
-            {
-                sql += " order by " + strOrder;
-            }
             if (arrHaving.Count > 0)
             {
                 sql += " having " + Set2String_(arrHaving, " and ");
+            }
+            if (!string.IsNullOrEmpty(strOrder))
+            {
+                sql += " order by " + strOrder;
             }
             sql += "; ";
 
