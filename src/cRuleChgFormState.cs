@@ -118,6 +118,8 @@ public class cRuleChgFormState : cRuleBase
 			tmpWhere = tmpWhere.Replace(cst_SysVar_RcId, string.Format("{0}.RcId", mainTabAlias));
 			tmpWhere += string.Format(" and {0}.RcId=@rcId", mainTabAlias);
 		}
+		else
+			tmpWhere = string.Format("where {0}.RcId=@rcId", mainTabAlias);
 
 		string setStatement = "";
 		switch (Usage)

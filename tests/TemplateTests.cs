@@ -902,4 +902,20 @@ public class TemplateJobTests
         Assert.Empty(repo.GetAllForDesigner(8888).Where(t => t.RtId == x.RtId));
         Db.Exec($"delete from essystem.ES_TmpNotice where RtId='{x.RtId}'"); // its Spec is not compiled: the server's notice duty must not meet it
     }
+
+    // A notice condition with no text marks the records of its own template, not those of others.
+    [Fact]
+    public void AnEmptyNoticeConditionMarksOnlyTheRecordsOfItsTemplate()
+    {
+        cTmp x = NewTmp("A07_NtE");
+        Db.Exec($"insert into ES_RepCase(RcId, RtId) values ('rc_a07e1', '{x.RtId}'), ('rc_a07e2', 'rt_a07e')");
+        CESTypeConnState st = Db.St;
+        st.loginInfo.appId = 1;
+        var repo = new ESTmpNoticeRepo();
+        repo.Connect(st);
+        var n = new ESTmpNotice { RtId = x.RtId, ValidDays = 1 };
+        Assert.True(repo.Save(ref n), repo.ErrDescription);
+        Assert.Equal("1,0", Db.Query("select string_agg(NoticeState::text, ',' order by RcId) from ES_RepCase where RcId like 'rc_a07e%'").get_fieldsText(0));
+        Db.Exec($"delete from essystem.ES_TmpNotice where RtId='{x.RtId}'; delete from essystem.ES_Notice where RtId='{x.RtId}'; delete from ES_RepCase where RcId like 'rc_a07e%'");
+    }
 }
