@@ -844,6 +844,13 @@ public class ESStdDropdownRepo : BOSet
 
             d.VFldId = vf.Id;
             d.VFldName = vf.Name;
+            ESDBField of = dt.Fields.Item(Pubfunc.getNodeAttr(e, "ordFldName", ""));
+            if (of != null)
+            {
+                d.OrderFldId = of.Id;
+                d.OrderFldName = of.Name;
+                d.OrderType = (CESEnum_OrdType)Pubfunc.getNodeAttr(e, "ordType", 0);
+            }
         }
 
         d.ClassFullName = Pubfunc.getNodeAttr(e, "classFullName", "");

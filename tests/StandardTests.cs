@@ -168,6 +168,25 @@ public class StandardTests
         Assert.NotEqual("", bad.ErrDescription);
     }
 
+    [Fact]
+    public void DropdownOverATableKeepsItsSortInItsExport()
+    {
+        ESDBTable dt = OrgTable();
+        var d = new ESStdDropdown { Name = "A06DropSort", VFldName = "Title", VFldId = dt.Fields.Item("Title").Id,
+            OrderFldName = "Code", OrderFldId = dt.Fields.Item("Code").Id, OrderType = CESEnum_OrdType.eOrderByDesc };
+        d.Ds.DsType = 1;
+        d.Ds.DtId = dt.Id;
+        d.Ds.DtName = dt.Name;
+        ESStdDropdownRepo repo = Drops();
+        Assert.True(repo.Add(ref d), repo.ErrDescription);
+        string xml = d.ToXml_Std();
+        Assert.True(Drops().Delete(d.Id));
+        ESStdDropdown back = Drops().GetOne(Drops().FromXml_Std(Xml(xml), "A06DropSort"));
+        Assert.Equal("Code", back.OrderFldName);
+        Assert.Equal(CESEnum_OrdType.eOrderByDesc, back.OrderType);
+        Assert.True(Drops().Delete(back.Id));
+    }
+
     /// <summary>A data table A06_Org(Code, Parent, Title) with rows, defined through the table repository.</summary>
     internal static ESDBTable OrgTable()
     {

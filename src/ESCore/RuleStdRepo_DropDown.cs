@@ -219,6 +219,8 @@ namespace ESCore
 
             stdEle.SetAttribute("vfldName", this.VFldName);
             //绑定数据排序方式
+            stdEle.SetAttribute("ordFldName", this.OrderFldName);
+            stdEle.SetAttribute("ordType", ((int)this.OrderType).ToString());
             stdEle.SetAttribute("useIsNull", Ds.UseIsNull ? "1" : "0");
             stdEle.SetAttribute("classFullName", ClassFullName );
             // Only a table-mapping source (DsType 0) carries its value list as a child element.
