@@ -118,7 +118,7 @@ public class ESAttchFieldRepo : BOSet {
         if (!String.IsNullOrEmpty(o))
             Pubfunc.f_appItemToList(o.Split(':')[0], ref dts);
         if (!String.IsNullOrEmpty(n))
-            Pubfunc.f_appItemToList(o.Split('.')[0], ref dts);
+            Pubfunc.f_appItemToList(n.Split('.')[0], ref dts);
         if (!String.IsNullOrEmpty(dts)) m_oExp.SetDts(dts);
         m_oExp.FormDataIn = 1;
         //则是拷贝过程中替换名字
