@@ -2769,9 +2769,9 @@ public partial class ESQryRepo : cBORepo
                     // name.
                     flen[i] = Encoding.Unicode.GetByteCount(oRs.get_fieldName(i));
                 }
-                else if (Encoding.Unicode.GetByteCount(oRs.get_fields(i).ToString()) > flen[i])
+                else if (Encoding.Unicode.GetByteCount(oRs.get_fields(i, "").ToString()) > flen[i])
                 {
-                    flen[i] = Encoding.Unicode.GetByteCount(oRs.get_fields(i).ToString());
+                    flen[i] = Encoding.Unicode.GetByteCount(oRs.get_fields(i, "").ToString());
                 }
             }
             if (c > -1)
@@ -2791,7 +2791,7 @@ public partial class ESQryRepo : cBORepo
                     continue;
                 // Header cells and value cells use the same padded width. A tab follows each cell
                 // and a newline each row.
-                string val = (c == -1 ? fieldName : oRs.get_fields(i).ToString()).PadRight(flen[i]);
+                string val = (c == -1 ? fieldName : oRs.get_fields(i, "").ToString()).PadRight(flen[i]);
                 detailStr += val + "\t";
             }
             detailStr += "\n";

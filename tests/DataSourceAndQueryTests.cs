@@ -372,6 +372,24 @@ public class DataSourceAndQueryTests
         Assert.True(repo.Delete(read), repo.ErrDescription);
         Assert.Equal(0, Count("select count(*) from ES_StdQry where StdId = " + q.Id));
     }
+
+    private class NoticeQrys : ESQryRepo
+    {
+        public string Im(cESQry q, IESRecordset rs)
+        {
+            string im = "", title = "", body = "", sms = "";
+            CreateNotice(q, rs, ref im, ref title, ref body, ref sms);
+            return im;
+        }
+    }
+
+    [Fact]
+    public void AQueryNoticeListsRowsWithEmptyCells()
+    {
+        var q = new cESQry { Name = "a13 notice", AutoRmd = true, RmdByIm = true, ImSpec = "<" + RulePubFunc.cst_SysVar_QryDataDetail + ">" };
+        string im = new NoticeQrys().Im(q, Db.Query("select 'a' as Item, null::float as Qty"));
+        Assert.Equal("item    \tqty   \t\na       \t      \t\n", im);
+    }
     #endregion
 
     #region Memos
