@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Net;
+using ObraVan;
 namespace ESPlus.Application.GisOcr
 {
     /// <summary>
@@ -53,14 +54,11 @@ namespace ESPlus.Application.GisOcr
                 api_log = "ErrorDesc: \n Host:" + host + "\n service:"
                         + service + "\n ap:" + ap + "\n action:" + action;
 
-                // UTC now minus the epoch gives the UTC seconds, whatever the local offset.
-                DateTime measureEpoch = new DateTime(1970, 1, 1);
-
                 /***************** 指定API请求身份信息* ***************/
                 string region = ap;
                 string version = "2018-11-19";
                 string algorithm = "TC3-HMAC-SHA256";
-                string timestamp = Convert.ToInt64((DateTime.UtcNow - measureEpoch).TotalSeconds).ToString();
+                string timestamp = Pubfunc.GetTimeStamp();
                 // The service checks the date against the UTC date of the timestamp.
                 string date = DateTime.UtcNow.ToString("yyyy-MM-dd");
                 //************* 步骤 1：拼接规范请求串 **************/
