@@ -603,7 +603,8 @@ public class TemplateJobTests
         Assert.True(DBHelper.TableExists(DBHelper.CreateDba(Db.St), "A07_RtOrder"));
         ESRtTables ts = TableRepo().GetRtTablesOnRt(x.RtId);
         ESRtTable back = Assert.Single(ts);
-        Assert.Equal(new[] { "Qty", "Price" }, back.Fields.Select(f => f.Name));
+        // The fields come in the database's order, which the read does not fix.
+        Assert.Equal(new[] { "Price", "Qty" }, back.Fields.Select(f => f.Name).OrderBy(n => n));
         Assert.True(back.Created);
         Assert.True(TableRepo().ValidFldsRng(back), "ranges");
         Assert.Equal("A07_RtOrder", TableRepo().GetOne(t.Id).Name);
