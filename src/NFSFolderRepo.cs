@@ -932,6 +932,9 @@ public class NFSFolderRepo : BOSet{
         } catch (Exception e) {
             this.SetErr("Error in NFSFolderRepo.CheckNFSFolderPathCross:" + e.Message);
             return false;
+        } finally {
+            // The main table was connected to each application's database in turn; it goes back to the repository's own.
+            this.MainTable.Connect(this.m_oDba);
         }
     }
 

@@ -118,6 +118,19 @@ public class SpaceAndBackupTests
         Assert.False(Folders().CheckNFSFolderPathCross("", f.Path));
     }
 
+    // The overlap check reads the spaces of every application; the repository then reads its own database again.
+    [Fact]
+    public void SpaceIsReadFromItsOwnDatabaseAfterTheOverlapCheck()
+    {
+        foreach (CESTypeConnState st in new[] { Db.St, App(1703, "ESApp17sp") })
+        {
+            cNFSFolder f = NewFolder(st, NewServer(st).ServerId);
+            NFSFolderRepo repo = Folders(st);
+            Assert.True(repo.CheckNFSFolderPathCross("10.9.9.8", f.Path), repo.ErrDescription);
+            Assert.Equal(f.FolderName, repo.GetOne(f.FolderId)?.FolderName);
+        }
+    }
+
     private static cNFSFolder SpaceWithRights(int user)
     {
         cNFSServer s = NewServer(Db.St);
