@@ -353,11 +353,11 @@ public class ESBKPlanRepo : BOSet
         {
             this.ClearValuesAndFilter();
             MainTable.SetFilter("TaskName", taskName);
-            // The filter is on TaskName, which is a field of ES_AutoTask rather than of the main
-            // table, and only the main table is loaded here.
-            bool cr = this.MainTable.GetOne();
+            // TaskName is kept in ES_AutoTask; the main table's view carries it, and the base
+            // GetOne loads the sub tables that ConvertToEntity needs with the main row.
+            bool cr = GetOne();
             if (!cr)
-                this.ThrowError(MainTable.ErrInfo);
+                this.ThrowError(ErrInfo);
             return ConvertToEntity();
         }
         catch (Exception ex)

@@ -286,6 +286,25 @@ public class SpaceAndBackupTests
         Assert.Equal(0, Db.Query($"select count(*) from ES_TaskSche where TaskId = {plan.TaskId} and State = 0", "ESSystem").get_fieldsInt(0));
     }
 
+    // A plan found by its name comes with its name, schedule and applications.
+    [Fact]
+    public void BackupPlanFoundByItsNameHasItsScheduleAndApplications()
+    {
+        CESTypeConnState sys = Db.St;
+        sys.db = "ESSystem";
+        var plan = new cESBKPlan { TaskName = Uniq("plan"), Path = Path.GetTempPath(), AppIds = "1702" };
+        plan.Schedule.Cycle = CESEnum_TimeUnit.tuDay;
+        plan.Schedule.TimesOneDay = 1;
+        var repo = new ESBKPlanRepo();
+        repo.Connect(sys);
+        Assert.True(repo.Save(ref plan), repo.ErrDescription);
+        cESBKPlan read = repo.GetOne(plan.TaskName);
+        Assert.Equal(plan.TaskName, read.TaskName);
+        Assert.Equal(1, read.Schedule.TimesOneDay);
+        Assert.Equal("1702", read.AppIds);
+        Assert.True(repo.Delete(read), repo.ErrDescription);
+    }
+
     // Old file backup folders are removed beside a folder named just "nfs", which is kept.
     [Fact]
     public void BackupPlanRemovesOldFileBackupFoldersBesideAShortNamedOne()
