@@ -410,15 +410,16 @@ public class ESSchedule : BOItem
 
                     if (_newTime == DateTime.MinValue)
                     {
-                        // AddMonths keeps the day number when it can, so for MonthDay 0 the day is
-                        // reset to the last day of the target month below; 30 Apr + 1 month stays
-                        // 30 May without that.
+                        // AddMonths keeps the day number when it can, so for MonthDay 0, or a
+                        // MonthDay the current month lacks, the day is reset below to MonthDay or to
+                        // the target month's last day if that comes first (always, for MonthDay 0);
+                        // 30 Apr + 1 month stays 30 May without that.
                         _newTime = times[0].AddMonths(CycleNum);
 
-                        if (MonthDay == 0)
+                        if (MonthDay == 0 || MonthDay > _newTime.Day)
                         {
                             baseTime = _newTime.AddMonths(1);
-                            _newTime = new DateTime(_newTime.Year, _newTime.Month, new DateTime(baseTime.Year, baseTime.Month, 1).AddDays(-1).Day, _newTime.Hour, _newTime.Minute, _newTime.Second);
+                            _newTime = new DateTime(_newTime.Year, _newTime.Month, Math.Min(MonthDay != 0 ? MonthDay : 32, new DateTime(baseTime.Year, baseTime.Month, 1).AddDays(-1).Day), _newTime.Hour, _newTime.Minute, _newTime.Second);
                         }
                     }
                 }

@@ -83,6 +83,15 @@ public class ScheduledTaskTests
         Assert.Throws<ArgumentOutOfRangeException>(() => new ESSchedule { Cycle = CESEnum_TimeUnit.tuWeek, TimesOneDay = 1 }.GetNextTime(wed));
     }
 
+    // A monthly run on the 31st, past in a 30-day month, comes next on the 31st of the month after.
+    [Fact]
+    public void MonthlyScheduleOnThe31stKeepsItsDayAfterAShortMonth()
+    {
+        var on31 = new ESSchedule { Cycle = CESEnum_TimeUnit.tuMonth, MonthDay = 31, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 18, 0, 0) };
+        Assert.Equal(new DateTime(2026, 4, 30, 18, 0, 0), on31.GetNextTime(new DateTime(2026, 4, 10)));
+        Assert.Equal(new DateTime(2026, 5, 31, 18, 0, 0), on31.GetNextTime(new DateTime(2026, 4, 30, 19, 0, 0)));
+    }
+
     // A custom schedule that runs once, with several runs a day and no end time, gives its one run.
     [Fact]
     public void RunOnceCustomScheduleGivesItsRunPastTheDailyWindow()
