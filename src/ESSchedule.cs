@@ -597,18 +597,18 @@ public class ESSchedule : BOItem
 
                         if (_newTime == DateTime.MinValue)
                         {
-                            _newTime = times[0].AddMonths(CustomInterval);
+                            _newTime = times[0];
 
                             // Month jumps can shorten the day (31 Jan + 1 month = 28 or 29 Feb);
-                            // for MonthDay 0 each step resets to the month's last day. The first
-                            // jump from times[0] is not reset.
-                            while (_newTime < nowTime)
+                            // each step, the first from times[0] too, resets the day to MonthDay, or
+                            // to the month's last day if that comes first (always, for MonthDay 0).
+                            while (_newTime <= nowTime)
                             {
                                 _newTime = _newTime.AddMonths(CustomInterval);
-                                if (MonthDay == 0)
+                                if (MonthDay == 0 || MonthDay > _newTime.Day)
                                 {
                                     baseTime = _newTime.AddMonths(1);
-                                    _newTime = new DateTime(_newTime.Year, _newTime.Month, new DateTime(baseTime.Year, baseTime.Month, 1).AddDays(-1).Day, _newTime.Hour, _newTime.Minute, _newTime.Second);
+                                    _newTime = new DateTime(_newTime.Year, _newTime.Month, Math.Min(MonthDay != 0 ? MonthDay : 32, new DateTime(baseTime.Year, baseTime.Month, 1).AddDays(-1).Day), _newTime.Hour, _newTime.Minute, _newTime.Second);
                                 }
                             }
                         }

@@ -92,6 +92,17 @@ public class ScheduledTaskTests
         Assert.Equal(new DateTime(2026, 5, 31, 18, 0, 0), on31.GetNextTime(new DateTime(2026, 4, 30, 19, 0, 0)));
     }
 
+    // A custom monthly run at month end, or on the 31st, based in a short month, comes next on that day of the month after.
+    [Fact]
+    public void CustomMonthlyScheduleBasedInAShortMonthKeepsItsDay()
+    {
+        var monthEnd = new ESSchedule { Cycle = CESEnum_TimeUnit.tuCustom, CustomInterval = 1, CustomUnit = (int)CESEnum_TimeUnit.tuMonth, BaseTime = new DateTime(2026, 2, 10), TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 18, 0, 0) };
+        Assert.Equal(new DateTime(2026, 3, 31, 18, 0, 0), monthEnd.GetNextTime(new DateTime(2026, 3, 1)));
+        monthEnd.MonthDay = 31;
+        monthEnd.BaseTime = new DateTime(2026, 4, 10);
+        Assert.Equal(new DateTime(2026, 5, 31, 18, 0, 0), monthEnd.GetNextTime(new DateTime(2026, 5, 1)));
+    }
+
     // A custom schedule that runs once, with several runs a day and no end time, gives its one run.
     [Fact]
     public void RunOnceCustomScheduleGivesItsRunPastTheDailyWindow()
