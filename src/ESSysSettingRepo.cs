@@ -324,7 +324,10 @@ public class ESSysSettingRepo:BOSet
             ClearValuesAndFilter();
             var subSet = SubTable("ES_SysOpInterval");
             WriteOpIntervals(sysOpInteVal);
-            subSet.Update2DB();
+            if (!subSet.Update2DB())
+            {
+                ThrowError(subSet.ErrInfo);
+            }
 
             //记录操作日志
             var esLogRepo = new ESSysLogRepo();
