@@ -1128,13 +1128,15 @@ public partial class ESQryRepo : cBORepo
 
                     }
                 }
-                // The keyword group is AND-ed with whatever filter was built before it.
-                if (!string.IsNullOrEmpty(dataFilterClose))
-                    dataFilterClose += " and ";
+                // The keyword group is AND-ed with whatever filter was built before it. Words that
+                // yield no clause add nothing to the filter.
+                if (!string.IsNullOrEmpty(tmpWhere))
+                {
+                    if (!string.IsNullOrEmpty(dataFilterClose))
+                        dataFilterClose += " and ";
 
-                // The bracket is appended even when every word was blank. In that case tmpWhere is
-                // empty and the result ends in "()".
-                dataFilterClose = dataFilterClose + "(" + tmpWhere + ")";
+                    dataFilterClose = dataFilterClose + "(" + tmpWhere + ")";
+                }
             }
             else
             {

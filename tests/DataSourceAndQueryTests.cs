@@ -326,6 +326,9 @@ public class DataSourceAndQueryTests
         Assert.True(rs != null, repo.ErrDescription);
         Assert.Equal(3, total);
         Assert.Equal(2, rs.rowCount);
+        // Two words with no column to search in leave the rows unfiltered.
+        Assert.True((repo = Qrys()).GetData(read, ref total, ref hidden, 0, 1, keyword: "a b") != null, repo.ErrDescription);
+        Assert.Equal(3, total);
         string msg = "";
         Assert.False(Qrys().CheckUnique("a13 stock", "other", ref msg));
         Assert.True(Qrys().CheckUnique("a13 other", "A13R", ref msg), msg);
