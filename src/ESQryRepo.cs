@@ -2361,6 +2361,8 @@ public partial class ESQryRepo : cBORepo
                 userLogin = oRs.fieldsText["UserLogin"];
 
                 //根据userId获取结果集
+                // An earlier user's failure is cleared first, so it does not skip this user too.
+                this.ClearErr();
                 IESRecordset dataRs = this.GetData(x, ref totalRowCount, ref impl, 0, 1, "", "", false, "", CESEnum_OrdType.eOrderByNone, "", (int)userId);
 
                 //处理整个数据表
