@@ -106,8 +106,8 @@ public class ESOuterLinkAclRepo : BOSet
         bool existTrans = false;
         try
         {
-            // An empty list returns success without deleting anything, so this method cannot clear
-            // all of a link's rules.
+            // An empty list names no link, so it returns success without deleting anything; to clear
+            // all of a link's rules, call Delete with the link id (as ESOuterLinkRepo.Update does).
             if (acl.Count == 0)
             {
                 return true;

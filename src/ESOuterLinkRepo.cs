@@ -295,7 +295,9 @@ public class ESOuterLinkRepo : BOSet
             ESOuterLinkAclRepo repo = new ESOuterLinkAclRepo();
             repo.Connect(m_oDba);
             repo.JoinTrans(this);
-            if (!repo.Save(outerlink.Acl))
+            // Save skips an empty list, which names no link, so a link left with no rules has its
+            // rows deleted by its id.
+            if (!(outerlink.Acl.Count == 0 ? repo.Delete(outerlink.Id) : repo.Save(outerlink.Acl)))
             {
                 ThrowError(repo.ErrInfo);
             }

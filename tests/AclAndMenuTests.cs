@@ -390,6 +390,9 @@ public class AclAndMenuTests
         read.Url = "http://127.0.0.1/q";
         Assert.True(Db.Repo<ESOuterLinkRepo>().Update(read));
         Assert.Equal("http://127.0.0.1/q", Db.Repo<ESOuterLinkRepo>().GetOne(link.Id).Url);
+        read.Acl.Clear();   // taking away every role leaves the link with no rules
+        Assert.True(Db.Repo<ESOuterLinkRepo>().Update(read));
+        Assert.Empty(Db.Repo<ESOuterLinkRepo>().GetAcl(link.Id));
         Assert.Contains(Db.Repo<ESOuterLinkRepo>().GetAll(), l => l.Id == link.Id);
         Assert.True(Db.Repo<ESOuterLinkRepo>().Delete(link.Id));
         Assert.Equal(0, Count("select count(*) from ES_OuterLinkAcl where LinkId = " + link.Id));
