@@ -905,14 +905,15 @@ namespace ES
 
         /// <summary>
         /// Reserves pool numbers in two steps. First, every free matching row is stamped with rcId
-        /// through a separate accessor, dba2. Then up to returnMax of those rows are read back.
-        /// NewIdInner later clears the stamp on any reserved rows it did not take.
+        /// through a separate accessor, dba2, which is closed when the method ends, also on an error.
+        /// Then up to returnMax of those rows are read back. NewIdInner later clears the stamp on any
+        /// reserved rows it did not take.
         /// </summary>
         private string GetMayReUsedId(string rcId,int returnMax,ref int haveNum,int userId)
         {
             string prefix = this.m_curAutoId.GetPrefix(this.m_sysVar,false);
             BOTable t = this.SubTable("ES_IdDel");
-            ObraVan.IDBAccessor dba2 = DBHelper.CreateDba(this.m_oConnState, "");
+            using ObraVan.IDBAccessor dba2 = DBHelper.CreateDba(this.m_oConnState, "");
             t.Connect(dba2);
             t.SetFilter("StdId", this.m_curAutoId.Id);
             t.SetFilter("Prefix", prefix);
