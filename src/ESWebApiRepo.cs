@@ -2173,8 +2173,9 @@ public partial class ESWebApiRepo : BOSet
             if (webApi.IsDataSource)
             {
                 // Response rows are saved through a new connection and repo with their own
-                // transaction, so they commit independently of the caller's transaction.
-                IDBAccessor dba = DBHelper.CreateDba(st, "");
+                // transaction, so they commit independently of the caller's transaction; the
+                // connection is closed after the save.
+                using IDBAccessor dba = DBHelper.CreateDba(st, "");
                 ESWebApiRepo iRepository = new ESWebApiRepo();
                 ((BOSet)iRepository).Connect(dba);
                 if (!iRepository.SaveResp2DB(webApi, xmlResponseData, rcId))
@@ -2374,14 +2375,14 @@ public partial class ESWebApiRepo : BOSet
     }
 
     /// <summary>
-    /// Inserts the log row on its own new connection and commits it there. The log entry therefore
-    /// survives even if the caller's transaction rolls back.
+    /// Inserts the log row on its own new connection, commits it there and closes it. The log entry
+    /// therefore survives even if the caller's transaction rolls back.
     /// </summary>
     private void _AddLog(string description, int webApiId, int state)
     {
         try
         {
-            IDBAccessor dba = DBHelper.CreateDba(st, "");
+            using IDBAccessor dba = DBHelper.CreateDba(st, "");
 
             string logId = DBHelper.GetSysId_s(dba, CESEnum_SysId.SysIdLogId, 1);
 
