@@ -225,9 +225,9 @@ public class ESTmpClassRepo : BOSet
         cESParams Params = new cESParams();
         Params.SetText(0, "fullClassPath", fullClassPath);
         // Picks the deepest existing category whose FullName is a prefix of the path, e.g. "A,B"
-        // for "A,B,C", so only the missing tail has to be created. The plain prefix test also
-        // matches a partial name, so "A,Bx" would take "A,B" as its base.
-        string sql = @"select top 1 * from ES_v_TmpClass where ? like FullName+'%' order by [Level] desc, len(FullName) desc";
+        // for "A,B,C", so only the missing tail has to be created. Both sides end in a comma, so
+        // only whole names match: "A,Bx" does not take "A,B" as its base.
+        string sql = @"select top 1 * from ES_v_TmpClass where ?+',' like FullName+',%' order by [Level] desc, len(FullName) desc";
         IESRecordset rs = this.m_oDba.ExecQuery(sql, Params);
         string matchedFullName = "";
         int superId = 0;

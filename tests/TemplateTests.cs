@@ -357,6 +357,7 @@ public class TemplateJobTests
         Assert.Equal(sub.ClassId, repo.cwn("A07_Top,A07_Sub"));
         int made = repo.cwn("A07_Top,A07_Sub,A07_Leaf");
         Assert.Equal("A07_Top,A07_Sub,A07_Leaf", repo.GetOne(made).FullName);
+        Assert.Equal("A07_Top,A07_Subway", repo.GetOne(repo.cwn("A07_Top,A07_Subway")).FullName);
         Db.Exec($"update ES_TmpClass set CreTime='2020-01-02' where ClassId={made}");
         ESTmpClass leaf = repo.GetOne(made);
         leaf.ClassName = "A07_Leaf2";
