@@ -526,7 +526,7 @@ public class ESTmpClassRepo : BOSet
     public bool CheckUnique(ESTmpClass tmpClass)
     {
         ClearValuesAndFilter();
-        MainTable.SetFldValue("SuperId", tmpClass.SuperId, tmpClass.SuperId_0);
+        MainTable.SetFldValue("SuperId", tmpClass.SuperId, tmpClass.SuperId_0, 0, null, tmpClass.SuperId == 0 ? Enum_FldValueState.setnull : Enum_FldValueState.normal);
         MainTable.SetFldValue("ClassName", tmpClass.ClassName, tmpClass.ClassName_0);
         MainTable.SetFldValue("ClassId", tmpClass.ClassId, tmpClass.ClassId_0);
         if (!this.MainTable.CheckUnique())

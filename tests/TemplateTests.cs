@@ -354,6 +354,7 @@ public class TemplateJobTests
         Assert.Equal("A07_Top,A07_Sub", back.FullName);
         Assert.Equal($".{top.ClassId}.{sub.ClassId}.", back.Path);
         Assert.False(repo.CheckUnique(new ESTmpClass { ClassName = "A07_Sub", SuperId = top.ClassId }));
+        Assert.False(repo.CheckUnique(new ESTmpClass { ClassName = "A07_Top" }));
         Assert.Equal(sub.ClassId, repo.cwn("A07_Top,A07_Sub"));
         int made = repo.cwn("A07_Top,A07_Sub,A07_Leaf");
         Assert.Equal("A07_Top,A07_Sub,A07_Leaf", repo.GetOne(made).FullName);
