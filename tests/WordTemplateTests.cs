@@ -324,6 +324,30 @@ public class WordTemplateJobTests
         Assert.Equal(0, Db.Query("select 1 from ES_DataTable where DtName='A08_WDtBad'").rowCount);
     }
 
+    // An imported list fill keeps its pairs whose fields the table has and drops one naming a field it lacks.
+    [Fact]
+    public void ImportedListFillDropsAFieldTheTableLacks()
+    {
+        ESDBTable org = StandardTests.OrgTable();
+        var list = new ESStdList { Name = "A08FillList", OtherCanDesign = true };
+        list.Ds.DsType = 1; list.Ds.DtId = org.Id; list.Ds.DtName = org.Name;
+        list.AddListFld(new CESType_ListFld { FldId = org.Fields.Item("Code").Id, FldName = "Code", DispName = "Code" });
+        var lists = new ESStdListRepo();
+        lists.Connect(Db.St);
+        Assert.True(lists.Add(ref list), lists.ErrDescription);
+        var dt = new ESDBTableWord { Name = "A08_WFill", RealName = "A08_WFill" };
+        dt.Fields.Add(new ESDBFieldWord { Name = "Title", RealName = "Title", DataType = "s", BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "nvarchar(50)" });
+        var repo = new ESDBTableWordRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref dt), repo.ErrDescription);
+        var x = new ESDBTablesWord();
+        x.Add(dt.Name, dt);
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml("<t><wordStds><s TableName='A08_WFill' FldName='Title' StdName='A08FillList' StdType='5' ListFillDesc='Code->NoSuch,Code->Title'/></wordStds></t>");
+        Assert.True(repo.FromXml_Std(doc.DocumentElement, x), repo.ErrDescription);
+        Assert.Equal($"{org.Fields.Item("Code").Id}->{dt.Fields.Item("Title").Id}", dt.Fields.Item("Title").ListFill);
+    }
+
     // Parameters read from an export update those of the same name, which keep their ids; nameless ones are skipped.
     [Fact]
     public void ExportedParametersUpdateThoseOfTheSameName()

@@ -1122,9 +1122,8 @@ namespace ESCore3
                             {
                                 Pubfunc.SplitStr(pairs[i], "->", ref lFld_, ref sFld_);
                                 // Item returns the field by its name in the target table; if no
-                                // field has that name, reading Id from the result fails instead of
-                                // skipping the pair.
-                                sFldId = dtm.Fields.Item(sFld_).Id;
+                                // field has that name, sFldId is 0 and the pair is dropped below.
+                                sFldId = dtm.Fields.Item(sFld_)?.Id ?? 0;
 
 
                                 lFldId = 0;
