@@ -165,8 +165,8 @@ public partial class ESInitDataTaskRepo : ESAutoTaskRepo
 
             //删除相关对象
             __m_repoDesignLocals.JoinTrans(this.m_oDba);
-            __m_repoDesignLocals.cbk(
-                Enum_DataRef_RefType.eRefInInitDataTask, "", "", "", "", "", id.ToString());
+            if (!__m_repoDesignLocals.cbk(
+                Enum_DataRef_RefType.eRefInInitDataTask, "", "", "", "", "", id.ToString())) { SetErr(__m_repoDesignLocals.ErrInfo); return false; }
 
 
             //记录日志
