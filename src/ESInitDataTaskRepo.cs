@@ -369,7 +369,9 @@ public partial class ESInitDataTaskRepo : ESAutoTaskRepo
                 {
                     p = pc.Split(':');
 
-                    if (p[0] == mt + "." + s)
+                    // A field rule names its table by the new name (RulePubFunc.RedefineRenameParam),
+                    // as the detail joins below compare it once mt is replaced.
+                    if (p[0] == (f != null && mt == f[0] ? f[1] : mt) + "." + s)
                     {
                         t = p[1];
                         break;

@@ -395,6 +395,20 @@ public class ScheduledTaskTests
         Assert.Equal(0, Waiting(t.Id));
     }
 
+    // Renaming the main table and its key field together renames both in the task's definition.
+    [Fact]
+    public void ReceiveDataTaskFollowsARenameOfItsMainTableAndKey()
+    {
+        string n = "A15_Rn" + Pubfunc.RandomNumberStr(6), rt = Template(n, "No", "Qty").RtId;
+        var t = new ESInitDataTask { Name = "init" + rt, RtId = rt, XmlData = $"<set><para ds='0' mt='{n}T' pk='No' wfOption='0' fillerOption='0' filler='admin'/></set>" };
+        var repo = new ESInitDataTaskRepo();
+        repo.Connect(Db.St);
+        Assert.True(repo.Save(ref t), repo.ErrDescription);
+        Db.Exec($"update ES_DataField set FldName = 'Nr', RealName = 'Nr' where FldName = 'No' and DtId = (select DtId from ES_DataTable where DtName = '{n}T'); update ES_DataTable set DtName = '{n}U', RealName = '{n}U' where DtName = '{n}T'");
+        Assert.True(repo.cgw(rt, t.Id.ToString(), $"{n}T:{n}U", $"{n}U.No:Nr"), repo.ErrDescription);
+        Assert.Contains($"mt='{n}U' pk='Nr'", repo.GetOne(t.Name).XmlData.Replace("\"", "'"));
+    }
+
     // A sub-table filter picks the main rows; the sub tables read with them come whole: a task with
     // another template's step too loses only the deleted template's step (ESDelTaskRepo.cgl, ESResaveTaskRepo.chs).
     [Fact]
