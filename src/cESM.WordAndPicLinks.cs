@@ -627,7 +627,10 @@ using ObraVan;
                         }
                         table.SetFldValue(fld, link, row, false, null, Enum_FldValueState.normal, true, false, true);
                     }
-                    table.Update2DB(-1, fldList, fld);
+                    if (!table.Update2DB(-1, fldList, fld))
+                    {
+                        ThrowError(table.ErrInfo);
+                    }
                     CommitTrans(ref inTrans);
                     table.GetList(false, fldList, "", false, 100, false);
                 }

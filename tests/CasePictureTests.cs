@@ -225,11 +225,9 @@ public class CasePictureTests
         Assert.Equal(new[] { 0, 0 }, new[] { rs.get_fieldsInt(0), rs.get_fieldsInt(1) });
         Assert.Equal("", q($"select F{fld} from T{t.Id} where kk='{kk}' and mark=0").get_fieldsText(0));
     }
-    // A template's stored pictures are turned into links (cESM.HasPicData / ChangePic2Link).
-    [Fact]
-    public void StoredPicturesOfATemplateFieldBecomeLinks()
+    // A template field Photo holding a stored picture of the record A20P2L1.
+    private static ESRtTable PicTable(string n, out string pic)
     {
-        string n = "A20_P2L" + Pubfunc.RandomNumberStr(6);
         cTmp x = TemplateJobTests.NewTmp(n);
         Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, InnerType) values ('A20_PicNo', -21, 6, 'varchar(50)') on conflict do nothing");
         var t = new ESRtTable { RtId = x.RtId, SheetId = 1, Style = CESEnum_TabStyle.simple, Name = n + "T" };
@@ -238,9 +236,18 @@ public class CasePictureTests
         var tables = new ESRtTableRepo();
         tables.Connect(Db.St);
         Assert.True(tables.Add(ref t, true), tables.ErrDescription);
-        string pic = DBHelper.GetSysId_s(Db.St, CESEnum_SysId.SysIdPicNo);   // a picture number as the server gives it
+        pic = DBHelper.GetSysId_s(Db.St, CESEnum_SysId.SysIdPicNo);   // a picture number as the server gives it
         Db.Exec($"insert into {n}T(ExcelServerRtId, ExcelServerRcId, Photo) values ('{x.RtId}', 'A20P2L1', '{pic}')");
         Db.Exec($"insert into ES_CasePic(RcId,PicNo,Img,FileType,SaveInto) values ('A20P2L1','{pic}',decode('0102','hex'),'.png',0)");
+        return t;
+    }
+
+    // A template's stored pictures are turned into links (cESM.HasPicData / ChangePic2Link).
+    [Fact]
+    public void StoredPicturesOfATemplateFieldBecomeLinks()
+    {
+        string n = "A20_P2L" + Pubfunc.RandomNumberStr(6);
+        ESRtTable t = PicTable(n, out string pic);
         var st = Db.St;
         st.loginInfo.sesId = cESM.cstStaticConnSesId;
         var m = new cESM();
@@ -253,5 +260,21 @@ public class CasePictureTests
         IESRecordset rs = Db.Query($"select RcId, encode(Data,'hex'), Display from ES_CaseLink where LinkNo='{link}'");
         Assert.Equal(new[] { "A20P2L1", "0102", pic + ".png" }, new[] { rs.get_fieldsText(0), rs.get_fieldsText(1), rs.get_fieldsText(2) });
         Assert.True(Db.Query($"select 1 from ES_CasePic where PicNo='{pic}'").eof);
+    }
+
+    // A link the table refuses ends the conversion with an error instead of fetching the same rows again.
+    [Fact]
+    public void AFailedLinkUpdateEndsTheConversion()
+    {
+        string n = "A20_P2LF" + Pubfunc.RandomNumberStr(6);
+        ESRtTable t = PicTable(n, out string pic);
+        Db.Exec($"alter table {n}T add check (Photo like 'P%')");
+        var st = Db.St;
+        st.loginInfo.sesId = cESM.cstStaticConnSesId;
+        var m = new cESM();
+        m.Connect(st);
+        var run = System.Threading.Tasks.Task.Run(() => m.ChangePic2Link(t, "Photo"));
+        Assert.True(run.Wait(30000) && !run.Result);
+        Assert.Equal(pic, Db.Query($"select Photo from {n}T where ExcelServerRcId='A20P2L1'").get_fieldsText(0));
     }
 }
