@@ -72,6 +72,16 @@ public class WorkflowDefinitionTests
         Assert.Equal("Check", r.GetOneTask(wf.Tasks.Item("Check").TId).TName);
     }
 
+    // The reminder run reads its work items' tasks by id, also those without a deadline row.
+    [Fact]
+    public void TasksAreReadByIdWithOrWithoutADeadline()
+    {
+        cWorkflow wf = Flow("RT_TIDS");
+        Assert.True(Repo().Save(ref wf), "save");
+        Db.Exec("delete from ES_WftDeadline where TId=" + wf.Tasks.Item("End").TId);
+        Assert.Equal(3, Repo().GetTasksByTids(string.Join(",", wf.Tasks.Select(t => t.TId))).Count);
+    }
+
     [Fact]
     public void RouteChecksFollowTheLinksBothWays()
     {

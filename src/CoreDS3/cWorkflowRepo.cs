@@ -2661,7 +2661,7 @@ namespace CoreDS3
 
             cWfTasks rWfTasks = new cWfTasks();
             cWfTask wft = null;
-            for (int k = 0; k < bo.RecordNum; k++)
+            for (int k = 0; k < SubTable("ES_WfTask").RecordNum; k++)
             {
                 wft = init_Task(k);
                 init_Deadline(ref wft);
