@@ -101,6 +101,17 @@ public class WorkflowDefinitionTests
         Assert.Equal("7|42", other);
     }
 
+    // A joint's fade-in tasks: every task before it, also one whose id is part of the text of another's.
+    [Fact]
+    public void TasksBeforeATaskAreFoundBackToTheStart()
+    {
+        Db.Exec("delete from ES_WfLink where RouteId in (90401, 90402)");
+        Db.Exec("insert into ES_WfLink (RouteId, PId, TId, TTId) values (90401, 904, 9001, 90012), (90402, 904, 90012, 900123)");
+        string ids = "";
+        Assert.True(Repo().GetTaskList_FromFadeIn(900123, ref ids));
+        Assert.Equal("90012,9001", ids);
+    }
+
     [Fact]
     public void WorkItemsMakeTheToDoAndDoneLists()
     {

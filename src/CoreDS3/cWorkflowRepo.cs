@@ -2944,7 +2944,7 @@ namespace CoreDS3
             {
                 // Appends each predecessor not yet in ttids and recurses into it. The list also
                 // stops cycles.
-                if (!ttids.Contains(s.ToString()))
+                if (s != "" && !Pubfunc.f_itemExists(s, ttids))
                 {
                     Pubfunc.f_appItemToList(s, ref ttids);
                     GetPrevTaskIds(int.Parse(s), ref ttids);
