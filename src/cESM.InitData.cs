@@ -501,6 +501,11 @@ using Newtonsoft.Json.Linq;
                     }
 
                     success1 = this.CommitTrans(ref success);
+                    if (success1)
+                    {
+                        Pubfunc.f_appItemToList(ids, ref wiIds, ",", false);
+                        Pubfunc.f_appItemToList(idsrc, ref rcIds, ",", false);
+                    }
 
                     if (this.xn != 0)
                     {

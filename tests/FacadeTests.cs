@@ -743,6 +743,25 @@ public partial class FacadeTests
         Assert.Equal(2, Db.Query("select count(*) from ES_RepCase where RtId='" + x.RtId + "'").get_fieldsInt(0));
     }
 
+    // With a workflow the caller gets the records received and their work items (cESM.initData).
+    [Fact]
+    public void BusinessRowsReceivedIntoAWorkflowAreReturned()
+    {
+        string n = "A24_RcWf" + Pubfunc.RandomNumberStr(6);
+        cWorkflow wf = ProcessEngineTests.Flow(n, "1");
+        var tables = new ESCore3.ESRtTableRepo();
+        tables.Connect(Db.St);
+        Db.Exec("insert into ES_User(UserId, UserName, UserLogin) values (9904, 'a24filler', 'a24filler') on conflict do nothing");
+        Db.Exec($"insert into {n}_T(F1) values (1), (2)");
+        string wiIds = "", rcIds = "", ruleRcIds = "";
+        string para = $"<r mt='{n}_T' pk='F1' rtid='{wf.RtId}' fillerOption='0' filler='a24filler' wfOption='1' wftId='{wf.Tasks.Item("Start").TId}'/>";
+        var m = new cESM();
+        m.Connect(State(cESM.cstStaticConnSesId), "", Path.Combine(Path.GetTempPath(), "a24_recv_" + Guid.NewGuid().ToString("N") + ".db"));
+        Assert.True(m.initData(para, tables.GetRtTablesOnRt(wf.RtId, true), ref wiIds, ref rcIds, ref ruleRcIds, 0, 9904), m.ErrDescription);
+        Assert.Equal(rcIds, Db.Query($"select string_agg(ExcelServerRcId, ',' order by F1) from {n}_T").get_fieldsText(0));
+        Assert.Equal(2, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wiIds.Replace(",", "','")}') and RcId in ('{rcIds.Replace(",", "','")}')").get_fieldsInt(0));
+    }
+
     // Rows whose filler is no user are dropped with an error; the other rows wait to be received.
     [Fact]
     public void RowsOfAnUnknownFillerAreDroppedAndTheOthersKept()
