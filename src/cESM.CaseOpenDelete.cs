@@ -904,9 +904,6 @@ public partial class cESM : BaseDBOperator
 
         #region c1
 
-        // yb holds the state returned here, and the finally block hands it back through el.gba on
-        // every exit.
-        yb = el.gaz(ref m_oConnState, m_oConnState.db, "", xb.UserId);
         bool isNextStep = !string.IsNullOrEmpty(wiId);
 
         #endregion
@@ -1026,6 +1023,9 @@ public partial class cESM : BaseDBOperator
             }
         }
 
+        // yb holds the state returned here, and the finally block hands it back through el.gba on
+        // every exit.
+        yb = el.gaz(ref m_oConnState, m_oConnState.db, "", xb.UserId);
         bool blnTrans = false;
         try
         {
@@ -1173,8 +1173,7 @@ public partial class cESM : BaseDBOperator
         {
             EndTrans(blnTrans);
 
-            // Runs even on failure. result.rtId is empty when the state check failed before it was
-            // set.
+            // Runs even on failure.
             el.gba(ref m_oConnState, m_oConnState.db, yb, "", result.rtId);
         }
     }

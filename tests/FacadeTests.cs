@@ -241,6 +241,19 @@ public partial class FacadeTests
         Assert.True(Db.Query("select RtId from ES_RepCase where RcId='" + rcId + "'").eof);
     }
 
+    // An open refused before it starts (a record with a work item opened directly for editing) leaves no open registered (el).
+    [Fact]
+    public void ARefusedOpenLeavesNoOpenRegistered()
+    {
+        Db.Exec("insert into ES_RepCase (RcId, RtId, WiId, HidState) values ('A24ROPEN', 'RT_ROPEN', 'A24ROW1', 0) on conflict do nothing");
+        CESTypeConnState st = Db.St;
+        int Running() { int r = el.gaz(ref st, st.db, "", 0); el.gba(ref st, st.db, r, "", ""); return r; }
+        int running = Running();
+        var open = new cOpenResult();
+        Assert.Throws<ESProgException>(() => Facade().CaseOpen(ref open, "A24ROPEN", false, "", true));
+        Assert.Equal(running, Running());
+    }
+
     [Fact]
     public void ToDoCountAndInfoOfAUserWithNothingToDo()
     {
