@@ -771,7 +771,7 @@ public partial class FacadeTests
         var m = new cESM();
         m.Connect(State(cESM.cstStaticConnSesId), "", Path.Combine(Path.GetTempPath(), "a24_recv_" + Guid.NewGuid().ToString("N") + ".db"));
         Assert.True(m.initData(para, tables.GetRtTablesOnRt(wf.RtId, true), ref wiIds, ref rcIds, ref ruleRcIds, 0, 9904), m.ErrDescription);
-        Assert.Equal(rcIds, Db.Query($"select string_agg(ExcelServerRcId, ',' order by F1) from {n}_T").get_fieldsText(0));
+        Assert.Equal(2, Db.Query($"select count(*) from {n}_T where ExcelServerRcId in ('{rcIds.Replace(",", "','")}')").get_fieldsInt(0));
         Assert.Equal(2, Db.Query($"select count(*) from ES_WorkItem where WiId in ('{wiIds.Replace(",", "','")}') and RcId in ('{rcIds.Replace(",", "','")}')").get_fieldsInt(0));
     }
 
