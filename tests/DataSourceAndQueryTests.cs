@@ -201,6 +201,20 @@ public class DataSourceAndQueryTests
     }
 
     [Fact]
+    public void ColumnsOfAnFDSQLServerTableAreReadFromItsDatabase()
+    {
+        Db.Exec("drop table if exists A13_FdExt; create table A13_FdExt (Code varchar(20), Qty int)");
+        cESDataSource ds = Linked("A13_Fds");
+        ds.DbmsType = DBMSTypes.FDSQLServer;
+        Assert.True(DsRepo().RegisterFDS(ds));
+        string linkName = "";
+        bool canMap = true;
+        DDColumns cols = DsRepo().GetNativeTabDef("A13_Fds", DBMSTypes.FDSQLServer, "ESApp", "A13_FdExt", "dbo", ref linkName, ref canMap);
+        Assert.Equal(new[] { "code", "qty" }, cols.Select(c => c.columnName));
+        Assert.True(DsRepo().Delete(ds.Id));
+    }
+
+    [Fact]
     public void TablesOfAnotherDatabaseOfTheHomeServerAreListedWithoutLinkServer()
     {
         ESDataSourceRepo repo = DsRepo();

@@ -782,11 +782,11 @@ namespace ESCore.BO
                 case DBMSTypes.DB2:
                     NativeTabDef_DB2(ref cols, linkServer, table, schem);
                     break;
-                // Access and FDSQLServer share the sp_columns_ex path, which passes the link
-                // server name as the catalog too.
+                // Access and FDSQLServer share the sp_columns_ex path, which passes db as the
+                // catalog.
                 case DBMSTypes.Access:
                 case DBMSTypes.FDSQLServer:
-                    NativeTabDef_OLEDB(ref cols, linkServer, table, schem);
+                    NativeTabDef_OLEDB(ref cols, linkServer, table, schem, db);
                     break;
                 case DBMSTypes.FoxBASE:
                     NativeTabDef_FoxBASE(ref cols, linkServer, table, schem, db);
@@ -986,7 +986,7 @@ namespace ESCore.BO
 
         #region ' FoxBase ODBC
 
-        private void NativeTabDef_OLEDB(ref DDColumns cols, string linkServer, string table, string schem)
+        private void NativeTabDef_OLEDB(ref DDColumns cols, string linkServer, string table, string schem, string db)
         {
             IDBAccessor dba = this.m_oDba;
 
@@ -997,8 +997,7 @@ namespace ESCore.BO
 
             cESParams pms = new cESParams();
             DBHelper.SetCol(ref pms, "table_server", linkServer, ESDataTypes.ESString);
-            // The table_catalog parameter is given the link server name, not a database.
-            DBHelper.SetCol(ref pms, "table_catalog", linkServer, ESDataTypes.ESString);
+            DBHelper.SetCol(ref pms, "table_catalog", db, ESDataTypes.ESString);
             DBHelper.SetCol(ref pms, "table_name", table, ESDataTypes.ESString);
             DBHelper.SetCol(ref pms, "table_schema", schem, ESDataTypes.ESString);
 
