@@ -2065,8 +2065,8 @@ namespace ESCore.BO
                     mixTable = mixTable + ".[" + QuoteName(table) + "]";
                     break;
                 case DBMSTypes.FoxBASE:
-                    // No dot goes between db and schema here, so a schema directly follows [db].
-                    mixTable = String.Format("[{0}].[{1}]", QuoteName(linkServer), QuoteName(db));
+                    // Gives [ls].[db].[schem].[table], or [ls].[db]..[table] when there is no schema.
+                    mixTable = String.Format("[{0}].[{1}].", QuoteName(linkServer), QuoteName(db));
                     if (!String.IsNullOrEmpty(schem))
                     {
                         mixTable = mixTable + "[" + QuoteName(schem) + "]";
