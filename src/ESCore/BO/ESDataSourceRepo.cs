@@ -1992,8 +1992,7 @@ namespace ESCore.BO
             }
             else if (metaDataType == "DECIMAL" || metaDataType == "SMALLDECIMAL")
             {
-                // This value is overwritten by the scale branch below, so the result keeps the
-                // source name. For example, SMALLDECIMAL with len 16 gives SMALLDECIMAL(16).
+                // Both map to DECIMAL. For example, SMALLDECIMAL with len 16 gives DECIMAL(16).
                 mapType = String.Format("DECIMAL({0})", len);
                 if (len < 0 || len > 50)
                 {
@@ -2001,11 +2000,11 @@ namespace ESCore.BO
                 }
                 if (scale == 0)
                 {
-                    mapType = String.Format("{0}({1})", metaDataType, len);
+                    mapType = String.Format("DECIMAL({0})", len);
                 }
                 else
                 {
-                    mapType = String.Format("{0}({1},{2})", metaDataType, len, scale);
+                    mapType = String.Format("DECIMAL({0},{1})", len, scale);
                 }
             }
             else if (metaDataType == "SECONDDATE")
@@ -2021,7 +2020,9 @@ namespace ESCore.BO
             }
             else
             {
-                mapType = metaDataType;
+                // Other types, such as VARCHAR and NVARCHAR, take the OLEDB/SQLServer mapping,
+                // which keeps their length.
+                mapType = this.GetMapType_OLEDB_SQLServer(metaDataType, len, scale);
             }
             return mapType;
         }
@@ -2130,12 +2131,10 @@ namespace ESCore.BO
                     col = new CESType_DDColumn();
                     col.columnName = rs.get_fieldsText("COLUMN_NAME");
                     col.typeName = rs.get_fieldsText("TYPE_NAME");
-                    // The HANA columns are classified and mapped with the DB2 rules, which lead to
-                    // the OLEDB/SQLServer mapper, not GetMapType_HANA.
-                    col.baseType = this.GetBaseType(DBMSTypes.DB2, col.typeName);
+                    col.baseType = this.GetBaseType(DBMSTypes.HANA, col.typeName);
                     col.Length = rs.get_fieldsInt("COLUMN_SIZE");
                     col.scale = rs.get_fieldsInt("DECIMAL_DIGITS");
-                    col.mapType = this.GetMapType(DBMSTypes.DB2, col.typeName, col.Length, col.scale);
+                    col.mapType = this.GetMapType(DBMSTypes.HANA, col.typeName, col.Length, col.scale);
                     // HANA reports IS_NULLABLE as the text TRUE or FALSE, so only an exact "TRUE"
                     // counts as nullable.
                     col.nullable = (rs.get_fieldsText("NULLABLE") == "TRUE");
