@@ -687,6 +687,19 @@ public partial class cESM : BaseDBOperator
             {
                 subServerId = 0;
             }
+            // An empty rtId is filled from the case once, before the direction check and the
+            // filter use it, and the filled value is reused for the later sub-servers in this loop.
+            if (string.IsNullOrEmpty(rtId))
+            {
+                cRepCaseRepo RcepRepo = new cRepCaseRepo();
+                RcepRepo.Connect(this.st, "", "");
+                cRepCase repCase = RcepRepo.GetOne(rcId);
+                if (repCase == null)
+                {
+                    this.ThrowError(RcepRepo.ErrInfo);
+                }
+                rtId = repCase.RtId;
+            }
             errmsg = "";
             if (syncSetting.CheckDirection(rtId, subServerId, ref errmsg))
             {
@@ -707,20 +720,6 @@ public partial class cESM : BaseDBOperator
                     {
                         continue;
                     }
-                }
-
-                // An empty rtId is filled from the case once, and the filled value is reused for
-                // the later sub-servers in this loop.
-                if (string.IsNullOrEmpty(rtId))
-                {
-                    cRepCaseRepo RcepRepo = new cRepCaseRepo();
-                    RcepRepo.Connect(this.st, "", "");
-                    cRepCase repCase = RcepRepo.GetOne(rcId);
-                    if (repCase == null)
-                    {
-                        this.ThrowError(RcepRepo.ErrInfo);
-                    }
-                    rtId = repCase.RtId;
                 }
 
                 item = new ESSyncQueue();

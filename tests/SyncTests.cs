@@ -351,6 +351,9 @@ public class SyncTests
                 local.CloseConn();
                 Assert.True(m.CaseSave(kk, t.RtId, rcId, ref autoIds, ref prompt, ref openIds, ref wiIds, ref reSave, true), m.ErrDescription);
                 Assert.Equal(qty == "7" ? 1 : 0, Db.Query($"select count(*) from ES_SyncQueue where RcId = '{rcId}'", db).get_fieldsInt(0));
+                // Stopping its process names the record only: the scope is tested on the record's template.
+                Assert.True(m.StopProc(rcId), m.ErrDescription);
+                Assert.Equal(qty == "7" ? 2 : 0, Db.Query($"select count(*) from ES_SyncQueue where RcId = '{rcId}'", db).get_fieldsInt(0));
             }
         }
         finally { Assert.True(Sync().Delete(sub.SyncId)); }
