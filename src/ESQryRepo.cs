@@ -2667,8 +2667,9 @@ public partial class ESQryRepo : cBORepo
 
                 fld = flds.ItemById(fldId);
 
-                // A placeholder for a hidden column is left in the text unchanged.
-                if (fld.Hidden == true)
+                // A placeholder for a hidden column, or for a field not among the query's columns
+                // (a sub-table's or a removed one), is left in the text unchanged.
+                if (fld == null || fld.Hidden == true)
                     continue;
 
                 // Values are read by alias or name, the same column name GetData returns.

@@ -406,6 +406,10 @@ public class DataSourceAndQueryTests
         var q = new cESQry { Name = "a13 notice", AutoRmd = true, RmdByIm = true, ImSpec = "<" + RulePubFunc.cst_SysVar_QryDataDetail + ">" };
         string im = new NoticeQrys().Im(q, Db.Query("select 'a' as Item, null::float as Qty"));
         Assert.Equal("item    \tqty   \t\na       \t      \t\n", im);
+        // A placeholder for a field that is not a column of the query (a sub table's) stays as written.
+        q.AddFld(new cESQryFld { FldId = 913101, FldName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString });
+        q.ImSpec = "<a13_stock.F913101> <a13_lot.F913201>";
+        Assert.Equal("a <a13_lot.F913201>", new NoticeQrys().Im(q, Db.Query("select 'a' as Item")));
     }
     #endregion
 
