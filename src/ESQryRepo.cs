@@ -2619,8 +2619,8 @@ public partial class ESQryRepo : cBORepo
 
         #region 获取要替换的字段信息
         // Only placeholders whose text contains a dot, such as <T.F12>, refer to columns. The part
-        // after the dot, minus its first character, must be an integer field id. Anything else
-        // makes int.Parse throw.
+        // after the dot, minus its first character, must be an integer field id. Anything else,
+        // such as a mail address in angle brackets, is left in the text unchanged.
         beginPos = detailStr.IndexOf('<');
         while (beginPos >= 0)
         {
@@ -2663,7 +2663,8 @@ public partial class ESQryRepo : cBORepo
             for (int i = 0; i < comments.Count; i++)
             {
                 string tmpStr = comments[i];
-                fldId = int.Parse(tmpStr.Split('.')[1].Substring(1));
+                if (!int.TryParse(tmpStr.Split('.')[1].Substring(1), out fldId))
+                    continue;
 
                 fld = flds.ItemById(fldId);
 

@@ -410,6 +410,9 @@ public class DataSourceAndQueryTests
         q.AddFld(new cESQryFld { FldId = 913101, FldName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString });
         q.ImSpec = "<a13_stock.F913101> <a13_lot.F913201>";
         Assert.Equal("a <a13_lot.F913201>", new NoticeQrys().Im(q, Db.Query("select 'a' as Item")));
+        // A mail address in angle brackets is no placeholder and stays as written.
+        q.ImSpec = "<a13_stock.F913101> <it.desk@example.com>";
+        Assert.Equal("a <it.desk@example.com>", new NoticeQrys().Im(q, Db.Query("select 'a' as Item")));
     }
     #endregion
 
