@@ -170,8 +170,9 @@ public partial class MbKpiRepository: BOSet
 		{
 			this.BeginTrans(ref b_inTrans);
 	        // Spec is regenerated before each save, so the stored query follows the current
-	        // definition.
-	        x.GetSpec_(this.st, "", "");
+	        // definition; a definition that does not parse fails the save.
+	        if (string.IsNullOrEmpty(x.GetSpec_(this.st, "", "")))
+	            ThrowError(x.ErrInfo);
 		    if (!x.ExistsInDB)
 	        {
 		        Insert(x);
@@ -615,7 +616,8 @@ public partial class MbKpiRepository: BOSet
 
     private void UpdateSpec(MbKpi x, string specParam1, string specParam2)
     {
-        x.GetSpec_(this.st, specParam1, specParam2);
+        if (string.IsNullOrEmpty(x.GetSpec_(this.st, specParam1, specParam2)))
+            ThrowError(x.ErrInfo);
         Update(x);
     }
     #endregion

@@ -441,6 +441,11 @@ public class MobilePortalTests
         Assert.Equal(1, Count("select count(*) from ES_MbKpiItem where KPId = " + kpi.KPId));
         Assert.True(new MbKpiRepository(Db.St).Delete(read));
         Assert.Empty(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
+        // A chart whose value names a field its table lacks has no query to store: the save fails.
+        kpi = new MbKpi { RtId = "rt_a18kpi", Title = "Sales", ChartType = "bar", Dts = "a18_kpi" };
+        kpi.Items.Add(new MbKpiItem { FldId = 1, ItemType = 1, StaticType = 1, OrdNum = 1, FullName = "a18_kpi.NoQty", BaseType = 2 });
+        Assert.False(repo.Save(ref kpi));
+        Assert.Empty(new MbKpiRepository(Db.St).GetAll("rt_a18kpi"));
     }
 
     [Fact]
