@@ -218,7 +218,7 @@ public partial class cESM : BaseDBOperator
         {
             try
             {
-                var emDba = DBHelper.CreateDba(st);
+                using var emDba = DBHelper.CreateDba(st);
                 var fldRepo = new ESRtFieldRepo();
                 fldRepo.Connect(emDba);
                 // Field encryption for the work table runs on its own connection and is committed

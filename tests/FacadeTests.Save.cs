@@ -45,6 +45,28 @@ public partial class FacadeTests
         Assert.Equal(before, Db.Query(count).get_fieldsInt(0));
     }
 
+    // A list saved from its session work table has its encrypted fields written on a connection of its own, which each save closes again.
+    [Fact]
+    public void SavingAListFromItsWorkTableLeavesNoConnectionOpen()
+    {
+        string name = "A24_Enc" + Pubfunc.RandomNumberStr(6);
+        string rtId = Template(name);
+        var t = new ESRtTable { RtId = rtId, SheetId = 1, Style = CESEnum_TabStyle.byRow, Name = name + "_L" };
+        t.Fields.Add(new ESRtField { RtId = rtId, SheetId = 1, Name = "Who", RealName = "Who", BaseType = CESEnum_BaseType.esBaseTypeString, L = 200,
+            InnerType = "nvarchar(200)", DataType = "", DataEncrypt = true, Rf = 5, Rt = 8, Cf = 2, Ct = 2 });
+        var tables = new ESCore3.ESRtTableRepo();
+        tables.Connect(State("A24F4S60"));
+        Assert.True(tables.Add(ref t, true), tables.ErrDescription);
+        Assert.True(tables.CreateBigDetailTable(t), tables.ErrDescription);
+        cESM m = UserFacade(9460, "A24F4S60", rtId);
+        string count = "-- postgresql\nselect count(*) from pg_stat_activity where datname = current_database()";
+        NewCase(m, rtId, out _, out _);
+        int open = Db.Query(count).get_fieldsInt(0);
+        NewCase(m, rtId, out _, out _);
+        NewCase(m, rtId, out _, out _);
+        Assert.Equal(open, Db.Query(count).get_fieldsInt(0));
+    }
+
     // Work items their performer sent to himself are committed by the facade when their task says so.
     [Fact]
     public void SelfSentWorkItemsAreCommittedByTheFacade()
