@@ -975,6 +975,7 @@ public class cGetData : BOSet
         }
         catch (Exception ee)
         {
+            this.m_oDba.RollbackTrans();
             throw ee;
         }
     }

@@ -224,6 +224,16 @@ public class RecordTests
         Assert.True(data.GetWorkItemData("A09G1").eof);
     }
 
+    // Marking the to-dos of a table the template lacks as read fails, and leaves no transaction open on the connection.
+    [Fact]
+    public void MarkingToDosOfAnUnknownTableReadLeavesNoTransactionOpen()
+    {
+        var data = new cGetData();
+        data.Connect(Db.St);
+        Assert.ThrowsAny<Exception>(() => data.SetRead_todo("A09_NoRt", new ESRtTables(), "A09_NoT", 0, new ESCore3.CESType_UserOption(), 1));
+        Assert.False(data.dba.inTrans);
+    }
+
     [Fact]
     public void ListPageShowsTheRowsOfTheTemplatesTableWithTheirRecordColumns()
     {
