@@ -424,8 +424,14 @@ MainTable.SetFldValue("AccessToken", "", 0, false, null, Enum_FldValueState.norm
    t.SetFldValue("UserId", u.Id, 0, false, null, Enum_FldValueState.normal, true, false, true);
    t.SetFldValue("Pwd", u.EncPwd, 0, false, null, Enum_FldValueState.normal, true, false, true);
    t.SetFldValue("PwdType", u.PwdType, 0, false, null, Enum_FldValueState.normal, true, false, true);
-   MainTable.Update2DB(-1,"","UserPwd,PwdType,P2,PwdDate,AccessToken");
-   t.Add2DB(-1,"UserId,Pwd,PwdType",false);
+   if (!MainTable.Update2DB(-1,"","UserPwd,PwdType,P2,PwdDate,AccessToken"))
+   {
+   throw new ESDBException(MainTable.ErrDescription);
+   }
+   if (!t.Add2DB(-1,"UserId,Pwd,PwdType",false))
+   {
+   throw new ESDBException(t.ErrDescription);
+   }
    
    if(u.LinkId>0)
    {
