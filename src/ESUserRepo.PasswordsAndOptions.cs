@@ -120,7 +120,11 @@ public bool SetManager(ESUser u, ObraVan.IDBAccessor dba=null)
         t1.SetFldValue("RoleId", u.UserMgr.RoleId, 0, false, null, Enum_FldValueState.normal, true, false, true);
         t1.SetFldValue("DeptId", u.UserMgr.DeptId, 0, false, null, Enum_FldValueState.normal, true, false, true);
         t1.SetFldValue("MgrId", u.UserMgr.MgrId, 0, false, null, Enum_FldValueState.normal, true, false, true);
-        t1.Update2DB();
+        if (!t1.Update2DB())
+        {
+        SetErr(t1.ErrInfo);
+        return false;
+        }
     if(dba==null)
     { //若为顶层调用。
                        string msg1 = "";
