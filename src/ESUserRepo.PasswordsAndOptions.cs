@@ -570,7 +570,11 @@ t.ClearValues();
 t.SetFldValue("UserId", userId, userId, 0, null, Enum_FldValueState.normal, true, false);
 t.SetFldValue((colName), colValue, 0, false, null, Enum_FldValueState.normal, true, false, true);
 this.BeginTrans(ref b);
-t.Update2DB(-1,"",colName);
+if (!t.Update2DB(-1,"",colName))
+{
+SetErr(t.ErrInfo);
+return false;
+}
 return this.CommitTrans(ref b);
 }
 catch(Exception e)
