@@ -283,8 +283,10 @@ public class ESUser1Repo:BOSet
             pwdHisTable.SetFldValue("UserId",esUser.Id);
             pwdHisTable.SetFldValue("Pwd",esUser.gwq);
             pwdHisTable.SetFldValue("PwdType", esUser.gwp);
-            MainTable.Update2DB(flds: "UserPwd,PwdDate,PwdType,P2");
-            pwdHisTable.Add2DB(changeUpdTime: false, flds: "UserId,Pwd,PwdType");
+            if (!MainTable.Update2DB(flds: "UserPwd,PwdDate,PwdType,P2"))
+                throw new ESDBException(MainTable.ErrDescription);
+            if (!pwdHisTable.Add2DB(changeUpdTime: false, flds: "UserId,Pwd,PwdType"))
+                throw new ESDBException(pwdHisTable.ErrDescription);
             // When the connection has no logged-in user yet, it takes this user's identity so the
             // log entry below is attributed to them.
             if (m_oConnState.loginInfo.userId == 0)
