@@ -270,10 +270,10 @@ public class ESSchedule : BOItem
                 while (i < 24 * 60)
                 {
                     times.Add(baseTime.AddMinutes(i).AddSeconds(StartTime.Second));
-                    if (TimesOneDay == 0)
+                    if (TimesOneDay == 0 && Interval > 0)
                     {
                         // ValUnit 0 means Interval counts hours, otherwise minutes. Interval 0
-                        // with TimesOneDay 0 never advances i and the loop never ends.
+                        // gives the one run at StartTime, as TimesOneDay 1 does.
                         if (ValUnit == 0)
                             i = i + Interval * 60;
                         else
@@ -323,7 +323,7 @@ public class ESSchedule : BOItem
                         while (j < 24 * 60)
                         {
                             times.Add(baseTime.AddMinutes(j).AddSeconds(StartTime.Second));
-                            if (TimesOneDay == 0)
+                            if (TimesOneDay == 0 && Interval > 0)
                             {
                                 if (ValUnit == 0)
                                     j = j + Interval * 60;
@@ -386,7 +386,7 @@ public class ESSchedule : BOItem
                     while (i < 24 * 60)
                     {
                         times.Add(baseTime.AddMinutes(i).AddSeconds(StartTime.Second));
-                        if (TimesOneDay == 0)
+                        if (TimesOneDay == 0 && Interval > 0)
                         {
                             if (ValUnit == 0)
                                 i = i + Interval * 60;
@@ -471,7 +471,7 @@ public class ESSchedule : BOItem
                         }
                         else
                         {
-                            if (TimesOneDay == 0)
+                            if (TimesOneDay == 0 && Interval > 0)
                             {
                                 if (ValUnit == 0)
                                     i = i + Interval * 60;
@@ -517,7 +517,7 @@ public class ESSchedule : BOItem
                         while (i < 24 * 60)
                         {
                             times.Add(baseTime.AddMinutes(i).AddSeconds(StartTime.Second));
-                            if (TimesOneDay == 0)
+                            if (TimesOneDay == 0 && Interval > 0)
                             {
                                 if (ValUnit == 0)
                                     i = i + Interval * 60;
@@ -573,7 +573,7 @@ public class ESSchedule : BOItem
                         while (i < 24 * 60)
                         {
                             times.Add(baseTime.AddMinutes(i).AddSeconds(StartTime.Second));
-                            if (TimesOneDay == 0)
+                            if (TimesOneDay == 0 && Interval > 0)
                             {
                                 if (ValUnit == 0)
                                     i = i + Interval * 60;
@@ -619,11 +619,11 @@ public class ESSchedule : BOItem
 
         // Clamp check: if the candidate falls after today's EndTime time of day and runs are
         // repeated within the day, search again from that candidate, so a time past the daily
-        // window rolls to the next valid day. When TimesOneDay is 1, or the custom schedule runs
-        // only once (it has no later day), the candidate is returned as is, even if later than
-        // EndTime.
+        // window rolls to the next valid day. When TimesOneDay is 1 or Interval is 0 (one run a
+        // day), or the custom schedule runs only once (it has no later day), the candidate is
+        // returned as is, even if later than EndTime.
         newTime = new DateTime(_newTime.Year, _newTime.Month, _newTime.Day, EndTime.Hour, EndTime.Minute, EndTime.Second);
-        if (_newTime.CompareTo(newTime) > 0 && TimesOneDay == 0 && !(Cycle == CESEnum_TimeUnit.tuCustom && CustomInterval == 0))
+        if (_newTime.CompareTo(newTime) > 0 && TimesOneDay == 0 && Interval > 0 && !(Cycle == CESEnum_TimeUnit.tuCustom && CustomInterval == 0))
             return GetNextTime(_newTime);
         else
             return _newTime;

@@ -68,6 +68,8 @@ public class ScheduledTaskTests
         var every2h = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, Interval = 2, StartTime = new DateTime(2000, 1, 1, 8, 0, 0), EndTime = new DateTime(2000, 1, 1, 12, 0, 0) };
         Assert.Equal(new DateTime(2026, 3, 11, 10, 0, 0), every2h.GetNextTime(wed));
         Assert.Equal(new DateTime(2026, 3, 12, 8, 0, 0), every2h.GetNextTime(wed.AddHours(3.5)));
+        var noStep = new ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, StartTime = new DateTime(2000, 1, 1, 8, 0, 0) };   // several runs a day, Interval and EndTime left unset
+        Assert.Equal(new DateTime(2026, 3, 12, 8, 0, 0), noStep.GetNextTime(wed));
 
         var mondays = new ESSchedule { Cycle = CESEnum_TimeUnit.tuWeek, Wks = "1000000", TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 8, 0, 0) };
         Assert.Equal(new DateTime(2026, 3, 16, 8, 0, 0), mondays.GetNextTime(wed));
