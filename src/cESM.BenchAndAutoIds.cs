@@ -258,9 +258,9 @@ using ESBasic.Helpers;
 
                     for (idx = 0; idx < tabFlds.Count; idx++)
                     {
-                        // The key "7_31" splits back into [7, 31]. The loop breaks at the first
-                        // key with a matching stdId, so when one stdId appears with several
-                        // specialBaseType values only the first key receives values here.
+                        // The key "7_31" splits back into [7, 31]. Every key with a matching
+                        // stdId receives values, so one stdId used with several specialBaseType
+                        // values fills each of its keys.
                         int[] temp = Pubfunc.ToIntArray(tabFlds[idx], '_');
                         if (temp[0] == stdId)
                         {
@@ -268,7 +268,6 @@ using ESBasic.Helpers;
                             //此处数据库中得值类型可能都是int
                             SaveTempTabVal(kk, stdId, objTmpVal.GetFldValue<int>("BuiltInId", i),
                                 objTmpVal.GetFldValue<int>("DsType", i), objTmpVal.GetFldValue<string>("Expr", i), specialBaseType);
-                            break;
                         }                           
                     }//for
                 }//for 

@@ -706,6 +706,35 @@ public partial class FacadeTests
         dba.CloseConn();
     }
 
+    // One dropdown on a date field (31) and on a time field (32): the new case's work data has the values of both (cESM.CleanTim).
+    [Fact]
+    public void ADropdownOnTheDateAndTheTimeOfFieldsFillsBoth()
+    {
+        string name = "A24_Dd" + Pubfunc.RandomNumberStr(6);
+        string rtId = ScheduledTaskTests.Template(name, "D1", "D2").RtId;
+        var d = new ESCore.ESStdDropdown { Name = name };
+        d.ValSet.Add("2026-03-11 08:30");
+        var drops = new ESStdDropdownRepo();
+        drops.Connect(Db.St);
+        Assert.True(drops.Add(ref d), drops.ErrDescription);
+        Db.Exec("insert into ES_DataDomain(DomainName, DomainId, BaseType, TimeFmt) values ('A24_Date1', -241, 3, 1), ('A24_Time2', -242, 3, 2) on conflict do nothing");
+        Db.Exec($"update ES_DataField set BaseType=3, DataType=case FldName when 'D1' then 'A24_Date1' else 'A24_Time2' end where FldId in (select FldId from ES_Rtfs where RtId='{rtId}')");
+        Db.Exec($"update ES_Rtfs set StdType=3, StdId={d.Id} where RtId='{rtId}'");
+        Db.Exec($"insert into ES_RTF_STD(StdId, RtfId, No) select {d.Id}, RtfId, 1 from ES_Rtfs where RtId='{rtId}'");
+        cESM m = UserFacade(9922, "A24S22", rtId);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(m.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), m.ErrDescription);
+        IDBAccessor dba = DBHelper.CreateDba2Local("A24KEY");
+        var ps = new cESParams();
+        ps.SetText(0, "kk", kk);
+        var got = new System.Collections.Generic.List<string>();
+        for (IESRecordset rs = dba.ExecQuery("select cboName || ':' || v from case_dd_v where kk=? order by cboName", ps); !rs.eof; rs.MoveNext()) got.Add(rs.get_fieldsText(0));
+        Assert.Equal(new[] { $"{d.Id}_31:2026-03-11", $"{d.Id}_32:08:30" }, got);
+        dba.CloseConn();
+    }
+
     // The record a link matches by its field values (cESM.GetLinkCaseRcId), with its work item, lock and last filler.
     [Fact]
     public void TheLinkedRecordIsFoundByItsFieldValues()
