@@ -225,6 +225,7 @@ public class StandardTests
         ESStdTreeRepo trees = Trees();
         Assert.True(trees.CreateLocalData("a06tree", read, ref nodes, "", "", local), trees.ErrDescription);
         Assert.Equal(new[] { "1::1", "11:1:0", "12:1:0" }, Col(local.ExecQuery($"select k || ':' || fk || ':' || flag from Tree_{t.Id} order by k")));
+        Assert.Equal(3, nodes);
         Db.Exec($"update ES_DataField set FldName='Caption' where DtId={dt.Id} and FldName='Title'");
         Assert.True(Trees().RefreshSpec(read, null, "", "A06_Org.Title:Caption"));
         Assert.Equal("Caption", read.DispFldName);
@@ -240,6 +241,26 @@ public class StandardTests
         Assert.Equal(new[] { "Code", "Parent", "Title" }, new[] { back.KeyFldName, back.FKeyFldName, back.DispFldName });
         Assert.Equal(CESEnum_TreeStyle.selfprop, back.Style);
         Assert.NotEqual("", back.ExpSpec);
+    }
+
+    // A tree of one column per grade gives as many nodes as it writes to its local table.
+    [Fact]
+    public void TreeOfGradeColumnsCountsTheNodesItWrites()
+    {
+        ESDBTable dt = OrgTable();
+        var t = new ESStdTree { Name = "A06Tree2", Style = CESEnum_TreeStyle.multiflds };
+        t.Ds.DsType = 1;
+        t.Ds.DtId = dt.Id;
+        t.Ds.DtName = dt.Name;
+        t.AddGradeFld(0, dt.Fields.Item("Parent").Id, "Parent");
+        t.AddGradeFld(1, dt.Fields.Item("Title").Id, "Title");
+        ESStdTreeRepo repo = Trees();
+        Assert.True(repo.Add(ref t), repo.ErrDescription);
+        IDBAccessor local = DBHelper.CreateDba2Local("a06tree2", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a06tree_" + Guid.NewGuid().ToString("N") + ".db"));
+        int nodes = 0;
+        Assert.True(repo.CreateLocalData("a06tree2", t, ref nodes, "", "", local), repo.ErrDescription);
+        Assert.Equal(new[] { "1", "1East", "1West", "Head" }, Col(local.ExecQuery($"select k from Tree_{t.Id} order by k")));
+        Assert.Equal(4, nodes);
     }
 
     [Fact]

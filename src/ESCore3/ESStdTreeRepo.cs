@@ -980,7 +980,7 @@ namespace ESCore3
                 if(!ok)
                     SetErr(table.ErrInfo);
                 // row is the last row index written, or -1 when nothing was written.
-                nodeCount = row;
+                nodeCount = row + 1;
                 return ok;
             }
             catch (Exception ex)
@@ -1076,7 +1076,7 @@ namespace ESCore3
                 added = table.Add2DB(-1, "", true, -1, false, true);
                 if(!added)
                     SetErr(table.ErrInfo);
-                nodeCount = row;
+                nodeCount = row + 1;
                 result = added;
             }
             catch (Exception ex)
@@ -1148,7 +1148,7 @@ namespace ESCore3
                 bool ok = table.Add2DB(-1, "", true, -1, false, true);
                 if(!ok)
                     SetErr(table.ErrInfo);
-                nodeCount = row;
+                nodeCount = row + 1;
                 return ok;
             }
             catch (Exception ex)
